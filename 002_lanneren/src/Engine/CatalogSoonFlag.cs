@@ -1,0 +1,10 @@
+namespace lanneren.Engine
+{
+    public static class CatalogSoonFlag
+    {
+        /// <summary>
+        /// Must keep its exact spelling, including the accented letter.
+        /// </summary>
+        public static string Token = "wkrótce";
+    }
+}

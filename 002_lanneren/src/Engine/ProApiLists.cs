@@ -1,0 +1,135 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Microsoft.UI.Xaml;
+
+namespace lanneren.Engine
+{
+    /// <summary>Loads the process lists from the configured API endpoint.</summary>
+    internal static partial class ProApiLists
+    {
+        /// <summary>
+        /// Fetches "name|level" or "name:level" lines and maps each normalized process name to its
+        /// skip level.
+        /// </summary>
+        internal static async Task<Dictionary<string, ProcessSkipKind>> FetchLevelsAsync(
+            string url, string action, string login, string password, string hash)
+        {
+            string payload = await Task.Run(() => Functions.Post(url, new Dictionary<string, string>
+            {
+                ["action"] = action,
+                ["login"] = login,
+                ["password"] = password,
+                ["hash"] = hash,
+                ["kind"] = "inner"
+            })).ConfigureAwait(false);
+
+            var levels = new Dictionary<string, ProcessSkipKind>(StringComparer.OrdinalIgnoreCase);
+            // An empty or blank reply yields an empty map, never null.
+            if (string.IsNullOrWhiteSpace(payload))
+                return levels;
+
+            foreach (var line in Parse(payload))
+            {
+                int sep = line.IndexOf('|');
+                if (sep < 0)
+                    sep = line.IndexOf(':');
+                // A separator at index 0 leaves no name, and a line with neither separator is
+                // skipped rather than treated as a bare name.
+                if (sep <= 0)
+                    continue;
+                // Only text before the first separator is the name; "|" wins over ":" when both
+                // appear, so a level may itself contain ":".
+                string name = ProcessSkipLists.NormalizeName(line.Substring(0, sep).Trim());
+                if (string.IsNullOrWhiteSpace(name))
+                    continue;
+                // A repeated name overwrites the earlier entry, so the last line for a process
+                // sets its level; names differ by case only count as one.
+                levels[name] = ProcessSkipLists.ParseSkipLevel(line.Substring(sep + 1).Trim());
+            }
+
+            return levels;
+        }
+
+        /// <summary>
+        /// Returns the parsed lines of one list, or an empty array when the reply is blank.
+        /// </summary>
+        internal static async Task<string[]> FetchAsync(
+            string url, string action, string login, string password, string hash)
+        {
+            string payload = await Task.Run(() => Functions.Post(url, new Dictionary<string, string>
+            {
+                ["action"] = action,
+                ["login"] = login,
+                ["password"] = password,
+                ["hash"] = hash,
+                ["kind"] = "inner"
+            })).ConfigureAwait(false);
+
+            if (string.IsNullOrWhiteSpace(payload))
+                return Array.Empty<string>();
+
+            return Parse(payload);
+        }
+
+        internal static async Task<ProApiListSnapshot> LoadAsync()
+        {
+            var snap = new ProApiListSnapshot();
+            // Without an App instance or pro catalog access, the snapshot comes back with Loaded
+            // false and every list empty.
+            if (Application.Current is not App app || !ApiCrypto.LicenseAccessGate.HasProCatalog(app))
+                return snap;
+
+            string url = await Task.Run(() => Functions.Get(Vars.registryKey, "ApiAddress")).ConfigureAwait(false);
+            if (string.IsNullOrWhiteSpace(url))
+                return snap;
+
+            string login = DeviceIdentity.GetStableMachineId();
+            string pass = DeviceIdentity.CreateAntiCheatSignature();
+            string hash = LiteLoader.EffectiveHash;
+
+            // Lists are fetched one after another with the same credentials; an exception from any
+            // fetch ends the load with nothing returned.
+            snap.ExcludesPro = await FetchAsync(url, "FetchListPro", login, pass, hash).ConfigureAwait(false);
+            snap.ProcessToKill = await FetchAsync(url, "FetchList", login, pass, hash).ConfigureAwait(false);
+            snap.ProcessToKillReenable = await FetchAsync(url, "FetchListReenable", login, pass, hash).ConfigureAwait(false);
+            snap.ProcessToSuspend = await FetchAsync(url, "FetchListToDelayedKill", login, pass, hash).ConfigureAwait(false);
+            snap.ProcessToKillExcludes = await FetchAsync(url, "FetchExPKill", login, pass, hash).ConfigureAwait(false);
+            snap.ProcessToSuspendExcludes = await FetchAsync(url, "FetchExPSuspend", login, pass, hash).ConfigureAwait(false);
+            snap.RamCleanExcludes = await FetchAsync(url, "FetchMemClnExclusion", login, pass, hash).ConfigureAwait(false);
+
+            var ramVar = ram.Engine.RamCleanStore.TryReadVars();
+            // Levels stored by the RAM cleaner win only when they are valid and non-blank;
+            // otherwise the built-in levels are used.
+            if (ramVar.ValidLevels && !string.IsNullOrWhiteSpace(ramVar.LevelsText))
+                snap.RamCleanLevelsRaw = ramVar.LevelsText;
+            else
+                snap.RamCleanLevelsRaw = Vars.Levels;
+
+            // Loaded is set only once every list has been fetched.
+            snap.Loaded = true;
+            return snap;
+        }
+
+        internal static async Task LoadAndApplyAsync(Action<ProApiListSnapshot> apply)
+        {
+            var snap = await LoadAsync().ConfigureAwait(false);
+            // The callback runs on whatever thread the load resumed on, not necessarily the UI
+            // thread.
+            apply(snap);
+        }
+    }
+
+    internal sealed class ProApiListSnapshot
+    {
+        public bool Loaded;
+        public string[] ExcludesPro = Array.Empty<string>();
+        public string[] ProcessToKill = Array.Empty<string>();
+        public string[] ProcessToKillReenable = Array.Empty<string>();
+        public string[] ProcessToSuspend = Array.Empty<string>();
+        public string[] ProcessToKillExcludes = Array.Empty<string>();
+        public string[] ProcessToSuspendExcludes = Array.Empty<string>();
+        public string[] RamCleanExcludes = Array.Empty<string>();
+        public string RamCleanLevelsRaw = "";
+    }
+}

@@ -1,0 +1,7 @@
+namespace lanneren.Models
+{
+    public interface ICloneableTrayItem
+    {
+        ITrayItem Clone();
+    }
+}

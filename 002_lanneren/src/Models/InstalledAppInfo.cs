@@ -1,0 +1,46 @@
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+
+namespace lanneren.Models
+{
+    /// <summary>
+    /// Only IconPath raises change notifications; changes to the other properties are not pushed to
+    /// bound views.
+    /// </summary>
+    public class InstalledAppInfo : INotifyPropertyChanged
+    {
+        private string _iconPath;
+
+        public string DisplayName { get; set; }
+        public string InstallLocation { get; set; }
+        public string ExecutablePath { get; set; }
+
+        public string IconPath
+        {
+            get => _iconPath;
+            set
+            {
+                // Equal values return before raising PropertyChanged, so assigning the same path
+                // again makes bound views do no icon refresh; string equality compares contents,
+                // and two nulls also count as equal.
+                if (_iconPath == value)
+                {
+                    return;
+                }
+                _iconPath = value;
+                OnPropertyChanged(nameof(IconPath));
+            }
+        }
+
+        public string RegistryKeyName { get; set; }
+        public nint IconHandle { get; set; }
+        public string DisplayVersion { get; set; }
+
+        public event PropertyChangedEventHandler? PropertyChanged;
+
+        protected void OnPropertyChanged([CallerMemberName] string propertyName = null)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using System;
+using System.Runtime.InteropServices;
+
+[StructLayout(LayoutKind.Auto, CharSet = CharSet.Auto)]
+internal class ProcessorCallFrame
+{
+    public object Target;
+    public IntPtr Handle;
+    public object[] Arguments;
+    public int Index;
+
+    public ProcessorCallFrame(object target, IntPtr handle, object[] arguments, int index)
+    {
+        Target = target;
+        Handle = handle;
+        Arguments = arguments;
+        Index = index;
+    }
+}

@@ -1,0 +1,4 @@
+internal class RuntimeFlags
+{
+    internal static bool Enabled;
+}

@@ -1,0 +1,882 @@
+using H.NotifyIcon;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
+using Microsoft.UI.Xaml.Media.Imaging;
+using lanneren.Core;
+using lanneren.Engine;
+using lanneren.Engine.Windows;
+using lanneren.Views.Games;
+using lanneren.Views.Optimize.Settings;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using Windows.Storage;
+using Windows.Storage.Pickers;
+using WinRT.Interop;
+
+namespace lanneren.Views;
+
+public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayRestorable
+{
+    private void ApplyAppHeroIconSource(ImageSource? source)
+    {
+        // A null source leaves the current artwork in place, unlike ApplyAppHeroSource, which
+        // clears its brushes on null.
+        if (source is null) return;
+
+        if (Right_image is not null)
+            Right_image.Source = source;
+
+        if (HeroAppIcon is not null)
+        {
+            HeroAppIcon.Background = new ImageBrush
+            {
+                ImageSource = source,
+                Stretch = Stretch.UniformToFill,
+                AlignmentX = AlignmentX.Center,
+                AlignmentY = AlignmentY.Center,
+            };
+        }
+    }
+
+    private void ApplyAppHeroBitmap(string path)
+    {
+        try
+        {
+            // Decoded at 480 pixels to bound memory; a file that cannot be loaded leaves the
+            // existing artwork untouched.
+            ApplyAppHeroSource(BitmapDecodeHelper.LoadFromFile(path, 480));
+        }
+        catch
+        {
+        }
+    }
+
+    private void ApplyAppHeroSource(ImageSource? source)
+    {
+        if (GamingBackgroundFront is not null)
+        {
+            GamingBackgroundFront.Background = source is null
+                ? null
+                : new ImageBrush
+                {
+                    ImageSource = source,
+                    Stretch = Stretch.UniformToFill,
+                    AlignmentY = AlignmentY.Center,
+                };
+        }
+
+        if (FunctionsMirrorFill is not null)
+        {
+            FunctionsMirrorFill.Background = source is null
+                ? null
+                : new ImageBrush
+                {
+                    ImageSource = source,
+                    Stretch = Stretch.UniformToFill,
+                    AlignmentY = AlignmentY.Center,
+                    RelativeTransform = new ScaleTransform { ScaleX = 1, ScaleY = -1, CenterX = .5, CenterY = .5 },
+                    Opacity = .42,
+                };
+        }
+
+        // The blurred acrylic host does not pick up a new background by itself, so a refresh is
+        // scheduled whenever an image is set.
+        if (source is not null && FunctionsHeroMirrorHost is not null)
+            BlurAcrylicRefreshHelper.ScheduleRefresh(FunctionsHeroMirrorHost);
+    }
+
+    async Task RefreshInstallFolderAndBackupUiAsync()
+    {
+        if (InstallFolder is null) return;
+
+        await Task.Run(async () =>
+        {
+            try
+            {
+                string? saved = await ReadFolder();
+                if (!string.IsNullOrWhiteSpace(saved))
+                {
+                    Apps? app = null;
+                    // _installedApps is locked because this runs on a worker thread;
+                    // CheckIfAppInstalledAsync reads it without the lock.
+                    lock (_installedApps) app = _installedApps.FirstOrDefault(a => SameApp(a.Name, saved));
+                    // UI controls can only be touched from their dispatcher, so all text and
+                    // visibility changes are queued there while the folder size is computed off
+                    // the UI thread.
+                    InstallFolder.DispatcherQueue.TryEnqueue(() =>
+                    {
+                        InstallFolder.Text = saved;
+                        OpenFolder.IsEnabled = app is not null;
+                        ResetPath.Visibility = app is not null ? Visibility.Collapsed : Visibility.Visible;
+                        SetBackup();
+                    });
+                    if (app is not null) await _games.FolderSize(app, saved);
+                    // A saved folder wins; the app-id lookup below runs only when no folder was
+                    // saved or reading it threw.
+                    return;
+                }
+            }
+            catch
+            {
+            }
+
+            if (_selected?.Id is { Length: > 0 } id)
+            {
+                string? folder = await AppCurrent.GetAppFolder(id);
+                InstallFolder.DispatcherQueue.TryEnqueue(() =>
+                {
+                    // By the time this queued work runs the app may have been removed from the
+                    // sidebar, so the stale result is dropped.
+                    if (IsAppSidebarRemoved(id)) return;
+                    if (!string.IsNullOrWhiteSpace(folder))
+                        InstallFolder.Text = folder;
+                    OpenFolder.IsEnabled = !string.IsNullOrWhiteSpace(folder);
+                    ResetPath.Visibility = OpenFolder.IsEnabled ? Visibility.Collapsed : Visibility.Visible;
+                    SetBackup();
+                });
+            }
+        });
+    }
+
+    Task CheckIfAppInstalledAsync(string name, CancellationToken token)
+    {
+        if (_selected is not { } app || !SameApp(app.Name, name) || token.IsCancellationRequested) return Task.CompletedTask;
+
+        return Task.Run(async () =>
+        {
+            bool installed = _installedApps.Any(a => SameApp(a.Name, name) && a.IsInstalled);
+            bool added = IsInAppsMode(name);
+
+            if (DispatcherQueue is not null)
+            {
+                RunOnMainOrNow(() =>
+                {
+                    // Selection or cancellation is checked again on the UI thread because the user
+                    // may have picked another app while the install check ran.
+                    if (token.IsCancellationRequested || _selected is null || !SameApp(_selected.Name, name)) return;
+                    AppInstalledOrAdded.Visibility = installed || added ? Visibility.Visible : Visibility.Collapsed;
+                    AppInstalledOrAdded.Text = installed ? "Already installed" : added ? "Already in LanneRen" : "";
+                });
+            }
+
+            await Task.Yield();
+        }, token);
+    }
+
+    async Task ResolveAppStartCommandAsync(string appName, string exe, string? functions, CancellationToken token)
+    {
+        if (_selected is not { } app || !SameApp(app.Name, appName) || token.IsCancellationRequested)
+            return;
+
+        // A non-zero lookup generation means a local product scan has completed, so the resolver
+        // is allowed to use it.
+        bool fromProduct = InstalledAppScanner.LocalLookupGeneration > 0;
+        string? resolved = await InstalledAppScanner.TryResolveStartCommandAsync(appName, exe, functions, fromProduct, token)
+            .ConfigureAwait(false);
+
+        if (token.IsCancellationRequested) return;
+
+        RunUi(() =>
+        {
+            // Checked again after the await, which resumed off the UI thread; a different selected
+            // app must not get this command.
+            if (token.IsCancellationRequested || _selected is null || !SameApp(_selected.Name, appName))
+                return;
+
+            ApplyStartCommandUi(resolved ?? "");
+        });
+    }
+
+    void ApplyStartCommandUi(string command)
+    {
+        if (StartCommandLabel is null || StartCommandText is null) return;
+
+        if (string.IsNullOrWhiteSpace(command))
+        {
+            StartCommandLabel.Visibility = Visibility.Collapsed;
+            StartCommandText.Visibility = Visibility.Collapsed;
+            StartCommandText.Text = "";
+            ToolTipService.SetToolTip(StartCommandText, null);
+            return;
+        }
+
+        StartCommandLabel.Text = IsPl() ? "Komenda startu" : "Start command";
+        StartCommandText.Text = InstalledAppScanner.FormatStartCommandForUi(command);
+        StartCommandLabel.Visibility = Visibility.Visible;
+        StartCommandText.Visibility = Visibility.Visible;
+        // The full raw command goes into the tooltip, since the visible text is the formatted
+        // form.
+        ToolTipService.SetToolTip(StartCommandText, command);
+    }
+
+    async Task LoadInstructionsAppAsync(string id, CancellationToken token)
+    {
+        SetPolishInstructions(id, await AppInstructions.GetAsync(id, token));
+        if (token.IsCancellationRequested) return;
+        instruction.Text = AddInstruction.TextFile(AppCurrent.Instructions);
+    }
+
+    async Task LoadAppPriorityAsync(CancellationToken token)
+    {
+        if (_games is null || _selected is null) return;
+
+        string? exe = _selected.Exe;
+        if (string.IsNullOrWhiteSpace(exe)) return;
+
+        // The ".exe" suffix is stripped before lookup, so "game.exe" is queried as "game"; names
+        // without the suffix pass through unchanged.
+        if (exe.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
+            exe = exe[..^4];
+
+        PriorityApp app = await _games.GetPriorityApp(exe);
+        if (token.IsCancellationRequested || _selected is null) return;
+
+        // The flag stops SelectionChange_Priority from writing the loaded value straight back as
+        // if the user had picked it; it is cleared right after the index is set.
+        _suppressPrioritySave = true;
+        // Labels from GetPriorityApp use spaces ("Above normal"), while ApplyPriority sends
+        // "AboveNormal"; anything unrecognised, including "Normal", maps to index 0.
+        ChoosePriority.SelectedIndex = app.Priority switch
+        {
+            "Above normal" => 1,
+            "High" => 2,
+            _ => 0
+        };
+        _suppressPrioritySave = false;
+
+        AppPriority.Visibility = Visibility.Visible;
+        Log(exe, "Priority loaded", app.Priority);
+    }
+
+    void OpenFolder_Click(object sender, RoutedEventArgs e) =>
+        ExplorerFolder.TryOpen(InstallFolder?.Text ?? "");
+
+    async void SetPath_Click(object sender, RoutedEventArgs e)
+    {
+        FolderPicker picker = new()
+        {
+            ViewMode = PickerViewMode.List,
+            SuggestedStartLocation = PickerLocationId.Downloads,
+        };
+        picker.FileTypeFilter.Clear();
+        picker.FileTypeFilter.Add("*");
+        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(Start.win));
+
+        StorageFolder f = await picker.PickSingleFolderAsync();
+        if (f is null) return;
+
+        string path = f.Path;
+        InstallFolder.Text = path;
+        if (AppCurrent.isDarklegacy) await _darkLegacy?.AddPath(path);
+        if (AppCurrent.isRetroelec) await _elec?.AddPath(path, _selected.Id);
+        if (AppCurrent.isEmulator) await _emul?.AddPath(path, _selected.Id);
+        await AppCurrent.Folder(path);
+        OpenFolder.IsEnabled = true;
+        ResetPath.Visibility = Visibility.Collapsed;
+        SetBackup();
+        Log("path user app", path);
+    }
+
+    async void ResetPath_Click(object sender, RoutedEventArgs e)
+    {
+        if (string.IsNullOrWhiteSpace(InstallFolder.Text)) return;
+
+        // The per-mode registry calls run before the confirmation, so they still run if the user
+        // then cancels.
+        if (AppCurrent.isDarklegacy) await _darkLegacy?.Registry();
+        if (AppCurrent.isRetroelec) await _elec?.Registry();
+        if (AppCurrent.isEmulator) await _emul?.Registry();
+        string title = L.Lan == "pl" ? "Reset ścieżki instalacji" : "Reset app path";
+        string message = L.Lan == "pl"
+            ? "Czy na pewno chcesz wyczyścić ścieżkę instalacji? LanneRen zapomni, że ta aplikacja jest zainstalowana w tym folderze i odblokuje wszystkie funkcje."
+            : "Are you sure you want to clear the install path? LanneRen will forget this app is installed there and unlock all tools.";
+        // Anything other than the primary button, including closing the dialog, cancels the reset.
+        // The "don't ask again" option is offered except in Darklegacy mode.
+        if (await MessagesSmooth.ShowConfirm(win, title, message, "OK", Lang.Get("cancel"), !AppCurrent.isDarklegacy, Lang.Get("dont_ask_again"), MessagesSmooth.GetMessageType("app_reset_path_confirm")) != ContentDialogResult.Primary) return;
+
+        try
+        {
+            await AppCurrent.Folder("");
+            InstallFolder.Text = "";
+            OpenFolder.IsEnabled = false;
+            ResetPath.Visibility = Visibility.Visible;
+            BackupFolderBtn.Visibility = Visibility.Collapsed;
+            BackupConfigBtn.Visibility = Visibility.Collapsed;
+            StatusApp.Text = "";
+            AfterOptimization.Visibility = Visibility.Collapsed;
+            AppPriority.Visibility = Visibility.Collapsed;
+            Log("path app", "Path cleared OK");
+        }
+        catch (Exception ex) { Log("path app", ex.Message); }
+        finally
+        {
+            // Runs even after an exception: a non-empty path box means the clear did not take
+            // effect, so the user is told to restart the process. The app selection page is
+            // reopened in every case.
+            if (InstallFolder.Text.Length > 0)
+                await MessagesSmooth.ShowInfo(win, "Uninstall", L.Lan == "pl"
+                    ? "Nie udało się wyczyścić ścieżki. Rozpocznij proces od nowa."
+                    : "Not cleared. Please start again.", Lang.Get("ok"));
+            await OpenAppPleaseSelectAppAsync(win);
+        }
+    }
+
+    // ─────────────────────────── Steam client ───────────────────────────
+
+    // Adds a Steam entry to the app list when Steam is installed and no entry exists yet.
+    void EnsureLocalSteamApp()
+    {
+        if (!SteamClientSettings.IsInstalled()) return;
+
+        AppsListDataSimple? existing = _allApps.FirstOrDefault(a =>
+            string.Equals(a.Exe, "steam.exe", StringComparison.OrdinalIgnoreCase) ||
+            string.Equals(a.Name, "Steam", StringComparison.OrdinalIgnoreCase));
+        if (existing is not null)
+        {
+            if (string.IsNullOrWhiteSpace(existing.LaunchImageUrl))
+                existing.LaunchImageUrl = "pack://application:,,,/Images/addon_apps/steam.png";
+            return;
+        }
+
+        AppsListDataSimple? item = ParseAppLine("steam|Steam|pack://application:,,,/Images/addon_apps/steam.png|steam.exe|steam;steam_overlay=0;steam_gpu=0;steam_h264=0;steam_shaderbg=0;steam_downloads=0|0");
+        if (item is null) return;
+        item.OnClick = () => SelectApp(item);
+        _allApps.Add(item);
+        // Appended to both lists: _allApps is what the duplicate lookup above searches, so a later
+        // call finds this entry and returns early instead of adding Steam again.
+        _apps.Add(item);
+    }
+
+    // Hook the five pickers' change events once.
+    void HookSteamChoices()
+    {
+        if (_steamChoiceHooked) return;
+        _steamChoiceHooked = true;
+        Steam_OptOverlay.SelectionChanged += SteamChoice_Changed;
+        Steam_OptGpu.SelectionChanged += SteamChoice_Changed;
+        Steam_OptH264.SelectionChanged += SteamChoice_Changed;
+        Steam_OptShader.SelectionChanged += SteamChoice_Changed;
+        Steam_OptDownloads.SelectionChanged += SteamChoice_Changed;
+    }
+
+    void PaintSteamChoices(SteamClientSettings.State state)
+    {
+        // Easy action settings follow Steam's actual file instead of remembering the
+        // last ComboBox position after another surface has changed it.
+        SetSteamChoice(Steam_OptOverlay, state.OverlayOff);
+        SetSteamChoice(Steam_OptGpu, state.GpuWebOff);
+        SetSteamChoice(Steam_OptH264, state.H264Off);
+        SetSteamChoice(Steam_OptShader, state.ShaderBackgroundOff);
+        SetSteamChoice(Steam_OptDownloads, state.DownloadsWhilePlayingOff);
+    }
+
+    void BindSteamUi()
+    {
+        HookSteamChoices();
+
+        FillSteamChoices();
+
+        SteamClientSettings.State state = SteamClientSettings.Read();
+        // Without Steam there is no file to mirror, so every picker shows the "off" choice; the
+        // status line below explains why.
+        if (!state.Installed)
+        {
+            state.OverlayOff = true;
+            state.GpuWebOff = true;
+            state.H264Off = true;
+            state.ShaderBackgroundOff = true;
+            state.DownloadsWhilePlayingOff = true;
+        }
+
+        _steamChoiceState = state;
+        // Bumping the serial invalidates any restore queued by an earlier bind, so only the newest
+        // state is repainted by ScheduleSteamChoiceRestore.
+        _steamChoiceSerial++;
+        PaintSteamChoices(state);
+        SteamStatus.Text = state.Installed ? "" : Lang.Get("steam_missing", "Steam was not found.");
+
+        ScheduleSteamChoiceRestore();
+    }
+
+    void ScheduleSteamChoiceRestore()
+    {
+        int serial = _steamChoiceSerial;
+        // Runs at low priority so it lands after the pickers have processed the current layout and
+        // selection work; the serial check drops it if BindSteamUi ran again in between.
+        DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () =>
+        {
+            if (serial != _steamChoiceSerial || _steamChoiceState is null) return;
+            SupersampledTextBoxHelper.RepaintOpenedCombo(Steam_OptOverlay);
+            SupersampledTextBoxHelper.RepaintOpenedCombo(Steam_OptGpu);
+            SupersampledTextBoxHelper.RepaintOpenedCombo(Steam_OptH264);
+            SupersampledTextBoxHelper.RepaintOpenedCombo(Steam_OptShader);
+            SupersampledTextBoxHelper.RepaintOpenedCombo(Steam_OptDownloads);
+            // Repaints from the stored state rather than the pickers, so a pick made while a
+            // dropdown was open cannot survive the rebind.
+            PaintSteamChoices(_steamChoiceState);
+        });
+    }
+
+    // Suppress closed picks before rebinding.
+    void SuppressSteamPicks()
+    {
+        Steam_OptOverlay?.SuppressClosedPick();
+        Steam_OptGpu?.SuppressClosedPick();
+        Steam_OptH264?.SuppressClosedPick();
+        Steam_OptShader?.SuppressClosedPick();
+        Steam_OptDownloads?.SuppressClosedPick();
+    }
+
+    SteamClientSettings.ApplyResult ApplySteamFromUi()
+    {
+        // Closed picks are suppressed before the pickers are refilled and read, so the state sent
+        // to Apply comes from the current selections.
+        SuppressSteamPicks();
+        FillSteamChoices();
+        return SteamClientSettings.Apply(new SteamClientSettings.State
+        {
+            OverlayOff = SteamChoiceIsOff(Steam_OptOverlay),
+            GpuWebOff = SteamChoiceIsOff(Steam_OptGpu),
+            H264Off = SteamChoiceIsOff(Steam_OptH264),
+            ShaderBackgroundOff = SteamChoiceIsOff(Steam_OptShader),
+            DownloadsWhilePlayingOff = SteamChoiceIsOff(Steam_OptDownloads),
+        });
+    }
+
+    void PaintSteamStatus(SteamClientSettings.ApplyResult result)
+    {
+        if (SteamStatus is null) return;
+        if (result.SteamMissing) { SteamStatus.Text = Lang.Get("steam_missing", "Steam was not found."); return; }
+        if (!result.Ok) { SteamStatus.Text = Lang.Get("steam_fail", "Could not write the Steam settings."); return; }
+        SteamStatus.Text = result.SteamRunning
+            ? Lang.Get("steam_restart", "Saved. Restart Steam so it picks this up.")
+            : Lang.Get("steam_saved", "Saved.");
+    }
+
+    private void Steam_Apply_Click(object sender, RoutedEventArgs e)
+    {
+        SteamClientSettings.ApplyResult result = ApplySteamFromUi();
+        // Only a successful write rebinds from Steam's file; on failure the pickers keep what the
+        // user chose so it can be retried.
+        if (result.Ok) BindSteamUi();
+        PaintSteamStatus(result);
+    }
+
+    // ─────────────────────────── Optimize / Backup ───────────────────────────
+
+    async void OptimizeButton_click(object sender, RoutedEventArgs e)
+    {
+        if (_config is null) return;
+
+        // Only selections 1 to 3 continue; any other value means the remote choice was dismissed.
+        int remoteSel = PrepareBatchRemote();
+        if (remoteSel != 1 && remoteSel != 2 && remoteSel != 3)
+            return;
+
+        // Selection 3 switches on the all-apps download only for the duration of the optimize run
+        // and switches it off afterwards.
+        if (remoteSel == 3)
+            GamingAppOfferCaches.EnsureAllAppsDownloadForOptimize(true);
+
+        AppConfigRunResult r = await _config.OptimizeCurrent(_batchRemotePahLines);
+
+        switch (remoteSel)
+        {
+            case 1: GamingAppCaches.ResetGamingSessionCaches(); break;
+            case 2: GamingAppCaches.InvalidateAll(); GamingAppOfferCaches.InvalidateAll(); break;
+        }
+
+        if (remoteSel == 3)
+            GamingAppOfferCaches.EnsureAllAppsDownloadForOptimize(false);
+
+        int skippedSvg = r.SkippedCount;
+        string sid = r.SessionId;
+        bool pickCancelled = r.PickCancelled;
+        bool ok = r.Succeeded;
+
+        // The app view is refreshed even when the file pick was cancelled, so the UI reflects
+        // whatever the run changed.
+        await RefreshAppAfterOptimizeAsync();
+        if (pickCancelled) return;
+
+        if (skippedSvg > 0)
+            Log("optimize app", IsPl() ? $"Pominięte SVG (brak pliku lub brak w remote, bo już w sidebarze): {skippedSvg}" : $"Skipped SVG (file missing or already on sidebar): {skippedSvg}");
+
+        if (!ok)
+            win.DispatcherQueue.TryEnqueue(() =>
+                MessagesSmooth.ShowInfo(win, "lanneren",
+                    IsPl() ? "Optymalizacja nie dokończyła configu. Uruchom aplikację choć raz i spróbuj ponownie." : "Config optimize did not finish. Launch the app once, then try again.", Lang.Get("ok")));
+    }
+
+    void ShowGConfigRunSummary(bool pickCancelled, bool ok, GConfigRunSummary? sum)
+    {
+        if (pickCancelled) return;
+
+        if (sum is not null && sum.HasIssues)
+        {
+            bool pl = IsPl();
+            OptimizeMessageWindow.ShowSummaryOnUi(sum.Format(pl), pl ? "Podsumowanie konfiguracji" : "Config summary");
+            return;
+        }
+
+        if (!ok)
+            OptimizeMessageWindow.ShowOnUi(IsPl() ? "Optymalizacja nie dokończyła configu. Uruchom aplikację choć raz i spróbuj ponownie." : "Config optimize did not finish. Launch the app once, then try again.", null, null, null);
+    }
+
+    async void BackupConfigBtn_Click(object sender, RoutedEventArgs e)
+    {
+        if (_config is null) return;
+
+        int remoteSel = PrepareBatchRemote();
+        if (remoteSel != 1 && remoteSel != 2 && remoteSel != 3)
+            return;
+
+        if (remoteSel == 3)
+            GamingAppOfferCaches.EnsureAllAppsDownloadForOptimize(true);
+
+        AppConfigRunResult r = await _config.BackupCurrent(_batchRemotePahLines);
+
+        switch (remoteSel)
+        {
+            case 1: GamingAppCaches.ResetGamingSessionCaches(); break;
+            case 2: GamingAppCaches.InvalidateAll(); GamingAppOfferCaches.InvalidateAll(); break;
+        }
+        if (remoteSel == 3)
+            GamingAppOfferCaches.EnsureAllAppsDownloadForOptimize(false);
+
+        int skippedSvg = r.SkippedCount;
+        string sid = r.SessionId;
+        bool pickCancelled = r.PickCancelled;
+        bool ok = r.Succeeded;
+
+        await RefreshAppAfterOptimizeAsync();
+        if (pickCancelled) return;
+
+        if (skippedSvg > 0)
+            Log("backup app", IsPl() ? $"Pominięte SVG (brak pliku lub brak w remote, bo już w sidebarze): {skippedSvg}" : $"Skipped SVG (file missing or already on sidebar): {skippedSvg}");
+
+        if (!ok)
+            win.DispatcherQueue.TryEnqueue(() =>
+                MessagesSmooth.ShowInfo(win, "lanneren", IsPl() ? "Backup nie dokończony. Uruchom aplikację i zainstaluj ponownie." : "Backup did not finish. Open the app then try again."));
+    }
+
+    async Task<string> RunAppGConfigAsync(string action, string startStatus, string doneStatus, string? restoreSessionId = null)
+    {
+        if (_config is null) return "-";
+
+        // Remote users are blocked for up to 30000 ms while the config runs and released once it
+        // finishes.
+        bool use = FolderEdit.BlockRemoteUsers(true, 30000);
+
+        await Task.Run(() =>
+        {
+            if (DispatcherQueue is null)
+                win.StatusBar.Text = startStatus;
+            else
+                DispatcherQueue.TryEnqueue(() => win.StatusBar.Text = startStatus);
+        });
+
+        AppConfigRunResult r = await _config.RunForCurrent(action, restoreSessionId);
+        string sid = r.SessionId;
+
+        await Task.Run(() =>
+        {
+            if (DispatcherQueue is null)
+            {
+                AfterOptimization.Visibility = Visibility.Visible;
+                win.StatusBar.Text = doneStatus;
+            }
+            else
+            {
+                DispatcherQueue.TryEnqueue(() =>
+                {
+                    AfterOptimization.Visibility = Visibility.Visible;
+                    win.StatusBar.Text = doneStatus;
+                });
+            }
+
+            FolderEdit.BlockRemoteUsers(false, 500);
+        });
+
+        return sid;
+    }
+
+    void BackupFolderBtn_Click(object sender, RoutedEventArgs e)
+    {
+        string root = Path.Combine(AppCurrent?.mainfolderofapp ?? "", "backup", "apps");
+        string path = Path.Combine(root, _selected?.Id ?? "");
+        // CreateDirectory also builds the missing "backup\apps" parents, so Explorer always has a
+        // folder to open.
+        if (!Directory.Exists(path)) Directory.CreateDirectory(path);
+        ExplorerFolder.TryOpen(path);
+    }
+
+    async void StartApp_Button_click(object sender, RoutedEventArgs e)
+    {
+        if (_selected is null) return;
+
+        BackupConfigBtn.Visibility = Visibility.Collapsed;
+        AfterOptimization.Visibility = Visibility.Collapsed;
+        AppPriority.Visibility = Visibility.Collapsed;
+        StatusApp.Text = "";
+
+        StartApp(_selected.Id);
+        // One second is allowed for the process to show up before it is checked; Paramount apps
+        // get a further four seconds because they start slower.
+        await Task.Delay(1000);
+
+        bool started = ProcessOfAppId.IsRunning(_selected.Id);
+        if (!started && AppCurrent.isParamount)
+        {
+            await Task.Delay(4000);
+            started = ProcessOfAppId.IsRunning(_selected.Id);
+        }
+
+        if (started)
+        {
+            win.StatusBar.Text = "Verified";
+            Log("start app", _selected.Id + " started OK");
+            return;
+        }
+
+        // When the start cannot be verified, the install folder is opened so the user can launch
+        // the app by hand.
+        if (Directory.Exists(InstallFolder?.Text))
+        {
+            ExplorerFolder.TryOpen(InstallFolder.Text);
+            Log("start folder", InstallFolder.Text);
+        }
+
+        if (App.GetIcon(_selected.Id) is { } icon)
+            TrayIcon.Icon = new System.Drawing.Icon(icon);
+        win.StatusBar.Text = "No response";
+        Log("start app", _selected.Id + " start failed");
+    }
+
+    void GetPr_click(object sender, RoutedEventArgs e) =>
+        _ = LoadAppPriorityAsync(_detailLoadCts?.Token ?? CancellationToken.None);
+
+    private void SelectionChange_Priority(object sender, EventArgs e)
+    {
+        if (_suppressPrioritySave) return;
+        ApplyPriority(ChoosePriority.SelectedIndex);
+    }
+
+    private void Priority_Normal_Click(object sender, RoutedEventArgs e) => ApplyPriority(0);
+    private void Priority_AboveNormal_Click(object sender, RoutedEventArgs e) => ApplyPriority(1);
+    private void Priority_High_Click(object sender, RoutedEventArgs e) => ApplyPriority(2);
+
+    void ApplyPriority(int index)
+    {
+        if (_selected is null || string.IsNullOrWhiteSpace(_selected.Exe)) return;
+        string priority = index switch
+        {
+            1 => "AboveNormal",
+            2 => "High",
+            _ => "Normal"
+        };
+        _games.Priority(priority, _selected.Exe);
+    }
+
+    // ─────────────────────────── NVIDIA Control Panel ───────────────────────────
+
+    private void NvidiaCp_NpiVersion_Changed(object sender, EventArgs e)
+    {
+        var selectedVersion = NvidiaNpiCatalog.GetSelectedVersion(ChooseNvidiaCpNpiVersion);
+        NvidiaNpiCatalog.SaveSelection(ChooseNvidiaCpNpiVersion.SelectedIndex, selectedVersion);
+    }
+
+    async Task RefreshNvidiaCpUiAsync(string? functionsFromApi = null)
+    {
+        await NvidiaNpiCatalog.HydrateFromConfigAsync();
+        await NvidiaNpiCatalog.RefreshNpiReferencesAsync().ConfigureAwait(false);
+
+        if (!string.IsNullOrWhiteSpace(functionsFromApi))
+            _nvidiaCpFunctionsCache = functionsFromApi;
+
+        DispatcherQueue.TryEnqueue(() => ApplyNvidiaCpOptionsFromApi(_nvidiaCpFunctionsCache ?? ""));
+    }
+
+    void ApplyNvidiaCpOptionsFromApi(string functions)
+    {
+        var o = NvidiaControlPanel.ParseOptionsFromFunctions(functions);
+        // Any catalog value except "off" or "-" ticks these boxes. Threaded, Vsync and LOD use
+        // fixed accepted values instead: Vsync "0" or "off" and LOD "0" or "clamp" tick the box.
+        if (NvidiaCp_OptPower is not null) NvidiaCp_OptPower.IsChecked = o.Power != "off" && o.Power != "-";
+        if (NvidiaCp_OptTex is not null) NvidiaCp_OptTex.IsChecked = o.TexFilter != "off" && o.TexFilter != "-";
+        if (NvidiaCp_OptThreaded is not null) NvidiaCp_OptThreaded.IsChecked = o.Threaded == "1" || o.Threaded.Equals("on", StringComparison.OrdinalIgnoreCase);
+        if (NvidiaCp_OptPreRender is not null) NvidiaCp_OptPreRender.IsChecked = o.PreRender != "off" && o.PreRender != "-";
+        if (NvidiaCp_OptVsync is not null) NvidiaCp_OptVsync.IsChecked = o.Vsync == "0" || o.Vsync.Equals("off", StringComparison.OrdinalIgnoreCase);
+        if (NvidiaCp_OptLod is not null) NvidiaCp_OptLod.IsChecked = o.LodBias == "0" || o.LodBias.Equals("clamp", StringComparison.OrdinalIgnoreCase);
+
+        if (NvidiaCp_LlmMode is not null)
+        {
+            var ll = o.LowLatency ?? "0";
+            int idx = 0;
+            // "1"/"on" maps to index 1 and "2"/"ultra" to index 2; anything else, including null,
+            // falls back to 0. The index is bounds-checked against the item count.
+            if (ll == "1" || ll.Equals("on", StringComparison.OrdinalIgnoreCase)) idx = 1;
+            else if (ll == "2" || ll.Equals("ultra", StringComparison.OrdinalIgnoreCase)) idx = 2;
+            if (idx < NvidiaCp_LlmMode.ItemCount) NvidiaCp_LlmMode.SetSelectedIndex(idx, updateInteractionPhase: false);
+        }
+    }
+
+    NvidiaControlPanel.PresetOptions CollectNvidiaCpOptionsFromUi()
+    {
+        // Ticked boxes keep the catalog's value where one exists; an empty or "off" catalog entry
+        // falls back to a default (Power "1", TexFilter "20", PreRender "1").
+        var catalog = NvidiaControlPanel.ParseOptionsFromFunctions(_nvidiaCpFunctionsCache ?? "");
+        return new NvidiaControlPanel.PresetOptions
+        {
+            Power = NvidiaCp_OptPower?.IsChecked == true
+                ? (string.IsNullOrEmpty(catalog.Power) || catalog.Power == "off" ? "1" : catalog.Power)
+                : "off",
+            TexFilter = NvidiaCp_OptTex?.IsChecked == true
+                ? (string.IsNullOrEmpty(catalog.TexFilter) || catalog.TexFilter == "off" ? "20" : catalog.TexFilter)
+                : "off",
+            Threaded = NvidiaCp_OptThreaded?.IsChecked == true ? "1" : "0",
+            PreRender = NvidiaCp_OptPreRender?.IsChecked == true
+                ? (string.IsNullOrEmpty(catalog.PreRender) || catalog.PreRender == "off" ? "1" : catalog.PreRender)
+                : "off",
+            Vsync = NvidiaCp_OptVsync?.IsChecked == true ? "0" : "off",
+            LodBias = NvidiaCp_OptLod?.IsChecked == true ? "0" : "off",
+            LowLatency = (NvidiaCp_LlmMode?.SelectedTag as string) ?? "0",
+        };
+    }
+
+    async void NvidiaCp_Apply_Click(object sender, RoutedEventArgs e)
+    {
+        await EnsureProfilePreparedAndOpenedForScriptAsync(win);
+        // Every Nvidia action proceeds only once profile switching is active and run by owner 1;
+        // otherwise the panel is just refreshed.
+        if (!GStore.ProfileSwitching || GStore.ProfileRunWho != 1)
+        {
+            await RefreshNvidiaCpUiAsync();
+            return;
+        }
+
+        EnsureProfilesListed();
+
+        string? appName = _selected?.Name;
+        if (string.IsNullOrWhiteSpace(appName))
+        {
+            await RefreshNvidiaCpUiAsync();
+            return;
+        }
+
+        // Interlocked keeps the batch id unique across overlapping async clicks; each click
+        // compares its own id against the field after every await.
+        int batch = Interlocked.Increment(ref _nvidiaCpGConfigBatchId);
+        _nvidiaCpBackupBusy = true;
+        NvidiaCp_Cancel.Visibility = Visibility.Visible;
+        try
+        {
+            string raw = NvidiaCp_Functions.Text ?? "";
+            if (NvidiaCp_UseDefinition.IsChecked == true)
+                raw = NvidiaProfile.PrepareTextboxApplyRaw(raw);
+            // An empty textbox, or one emptied by definition preparation, falls back to the cached
+            // catalog functions.
+            if (string.IsNullOrWhiteSpace(raw))
+                raw = _nvidiaCpFunctionsCache ?? "";
+
+            NvidiaUpdate.GConfigResult result = await NvidiaUpdate.ApplyGConfigFilterAsync(appName!, new NvidiaUpdate.GConfigApplyOptions
+            {
+                UseCustomText = NvidiaCp_UseDefinition.IsChecked == true,
+                RawText = raw,
+                IncludeVelocity = NvidiaCp_OptVelocity is null || NvidiaCp_OptVelocity.IsChecked == true,
+                IncludeGDeviceGeneral = NvidiaCp_OptGDeviceGeneral is null || NvidiaCp_OptGDeviceGeneral.IsChecked == true,
+            });
+
+            // A newer Apply click has taken over this batch id; returning here leaves its status
+            // and busy flag alone. The finally block also clears the busy flag only when the ids
+            // still match.
+            if (batch != _nvidiaCpGConfigBatchId) return;
+
+            if (result.Cancelled) return;
+
+            if (!result.Ok)
+            {
+                await Task.Run(() => DispatcherQueue.TryEnqueue(() => win.StatusBar.Text = L.Lan == "pl" ? "GConfig: niepowodzenie" : "GConfig: failed"));
+                return;
+            }
+
+            await RefreshNvidiaCpUiAsync();
+            // The UI is repainted from the text that was actually applied, not from the catalog
+            // cache.
+            ApplyNvidiaCpOptionsFromApi(raw);
+            await Task.Run(() => DispatcherQueue.TryEnqueue(() => win.StatusBar.Text = L.Lan == "pl" ? "GConfig: przygotowany przez WSP" : "GConfig prepared by WSP"));
+
+            bool restart = await MessagesSmooth.ShowConfirm(
+                win,
+                L.Lan == "pl" ? "Restart CP" : "Restart CP",
+                L.Lan == "pl" ? "Ustawienia NCP zostały przygotowane. Czy zrestartować Panel sterowania NVIDIA?" : "NCP settings are prepared. Restart NVIDIA Control Panel process?",
+                L.Lan == "pl" ? "Tak" : "Yes",
+                L.Lan == "pl" ? "Nie" : "No",
+                false,
+                Lang.Get("dont_ask_again"),
+                MessagesSmooth.GetMessageType("nvidia_cp_restart_after_prepare"));
+
+            if (restart)
+            {
+                try
+                {
+                    // The restart batch file is written into the WSP folder, so that folder must
+                    // exist first.
+                    Directory.CreateDirectory(Paths.WpsRoot);
+                    NvidiaCp.RestartBlockingFromBatFile(NvidiaControlPanel.WriteRestartNvidiaCpBatAlwaysInWspDir());
+                    await Task.Run(() => DispatcherQueue.TryEnqueue(() => win.StatusBar.Text = L.Lan == "pl" ? "NCP zrestartowane" : "NCP restarted"));
+                }
+                catch (Exception ex)
+                {
+                    ErrorLog.Write("NvidiaCpV.Apply.RestartCp", ex);
+                    await MessagesSmooth.ShowError(win, L.Lan == "pl" ? "Restart CP" : "Restart CP", ex.Message, MessagesSmooth.GetMessageType("nvidia_cp_restart_error"));
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            ErrorLog.Write("NvidiaCpV.Apply.GConfig", ex);
+            RunUi(() => win.StatusBar.Text = ex.Message);
+        }
+        finally
+        {
+            NvidiaCp_Cancel.Visibility = Visibility.Collapsed;
+            if (batch == _nvidiaCpGConfigBatchId)
+                _nvidiaCpBackupBusy = false;
+        }
+    }
+
+    async void NvidiaCp_Backup_Click(object sender, RoutedEventArgs e)
+    {
+        await EnsureProfilePreparedAndOpenedForScriptAsync(win);
+        if (!GStore.ProfileSwitching || GStore.ProfileRunWho != 1)
+        {
+            await RefreshNvidiaCpUiAsync();
+            return;
+        }
+
+        EnsureProfilesListed();
+
+        await ExportCurrentProfileAsync();
+    }
+
+    async void NvidiaCp_Restore_Click(object sender, RoutedEventArgs e)
+    {
+        await EnsureProfilePreparedAndOpenedForScriptAsync(win);
+        if (!GStore.ProfileSwitching || GStore.ProfileRunWho != 1)
+        {
+            await RefreshNvidiaCpUiAsync();
+            return;
+        }
+
+        EnsureProfilesListed();
+
+        await RestoreCurrentProfileAsync();
+    }
+}

@@ -1,0 +1,614 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json;
+using System.Threading.Tasks;
+using Windows.UI.Text;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
+using Microsoft.UI.Xaml.Navigation;
+using lanneren.Engine.Windows;
+using lanneren.Services;
+
+namespace lanneren.Views;
+
+/// <summary>
+/// Sekcja „Zgłoszenia" — tablica zgłoszeń funkcji, błędów, gier i aplikacji z głosowaniem, obserwowaniem i komentarzami.
+/// </summary>
+public sealed partial class RequestsView : UserControl
+{
+
+    private void BuildAdminStatusTabs()
+    {
+        // Both tab rows are cleared before filling, so calling this again does not duplicate
+        // buttons.
+        AdminStatusTabs.Children.Clear();
+        foreach (var s in new[] { "new", "planned", "progress", "done", "rejected" })
+            AdminStatusTabs.Children.Add(Seg("ReqAdminStatus", s, StatusLabel(s)));
+        AdminCatTabs.Children.Clear();
+        foreach (var c in RequestsApi.Categories) AdminCatTabs.Children.Add(Seg("ReqAdminCat", c, CatLabel(c)));
+    }
+
+    private void RebuildCatalog()
+    {
+        _catalog.Clear();
+        try
+        {
+            // The catalog stays empty when the app has no game list.
+            if (Application.Current is not App app || app.gamelist == null || app.gamelist.Length == 0) return;
+            foreach (var raw in app.gamelist)
+            {
+                if (string.IsNullOrWhiteSpace(raw)) continue;
+                // Each entry is pipe-separated: id, name, image, exe, function, required path,
+                // Steam path, config counter; missing trailing fields become empty strings.
+                var f = raw.Split('|');
+                // With a single field, the id doubles as the name.
+                var name = f.Length > 1 ? f[1] : f[0];
+                if (string.IsNullOrWhiteSpace(name)) continue;
+                _catalog.Add(new CatalogGameEntry
+                {
+                    Id = f[0], Name = name, ImageUrl = (f.Length > 2 ? f[2] : "").Replace("\\", ""),
+                    Exe = f.Length > 3 ? f[3] : "", Function = f.Length > 4 ? f[4] : "",
+                    PathRequired = f.Length > 5 ? f[5] : "", PathSteam = f.Length > 6 ? f[6] : "",
+                    ConfigCounter = f.Length > 7 ? f[7] : "",
+                });
+            }
+        }
+        catch { }
+    }
+
+    private bool InCatalog(string name)
+    {
+        if (string.IsNullOrWhiteSpace(name)) return false;
+        // A request title counts as catalogued if it matches either a game name or its id,
+        // ignoring case.
+        return _catalog.Any(e =>
+            string.Equals(e.Name, name, StringComparison.OrdinalIgnoreCase) ||
+            string.Equals(e.Id, name, StringComparison.OrdinalIgnoreCase));
+    }
+
+    // =================== Ładowanie ===================
+
+    private async Task LoadAsync(bool append)
+    {
+        // Only one load runs at a time; a call that arrives while one is in flight is dropped, not
+        // queued.
+        if (_loading) return;
+        _loading = true;
+        // A fresh load (filter, sort or admin change) always restarts from the first page.
+        if (!append) _offset = 0;
+        try
+        {
+            // The server pages by offset; on append the current _offset asks for the next page,
+            // and the returned Offset is stored below as the start of the following one.
+            var list = await RequestsApi.ListRequestsAsync(_cat, _sort, _search, _offset);
+            if (!append)
+            {
+                _items.Clear();
+                RequestsList.ItemsSource = null;
+                // Scrolling to the top on a fresh load keeps a stale scroll position from
+                // triggering CheckNearEnd and an immediate append.
+                _listScroll?.ScrollToVerticalOffset(0);
+            }
+            foreach (var rec in list.Items) _items.Add(new RequestCard(rec));
+            RequestsList.ItemsSource = _items;
+            // Setting ItemsSource to null and back makes the list rebuild its containers from
+            // _items, including cards appended to the same collection instance.
+            if (ReferenceEquals(RequestsList.ItemsSource, _items)) RequestsList.ItemsSource = null;
+            RequestsList.ItemsSource = _items;
+            // ContainerFromItem returns null for items the virtualizing list has not realized, so
+            // only cards with a live container get their status colour here.
+            foreach (var c in _items) if (RequestsList!.ContainerFromItem(c) is ContentPresenter p &&
+                    Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChild(p, 0) is Microsoft.UI.Xaml.Controls.Border b) c.ApplyStatusColor(b);
+
+            _offset = list.Offset;
+            _more = list.HasMore;
+            RequestsList.Visibility = _items.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+            EmptyText.Visibility = _items.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+            EmptyText.Text = L("req_empty", "Nie ma zgłoszeń w tej kategorii. Dodaj pierwsze.");
+
+            PinnedText.Text = string.Join("  •  ", list.Pinned.Select(k => k.Title + " — " + k.StatusLabel));
+            PinnedBox.Visibility = list.Pinned.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+            LoadMoreBtn.Visibility = _more ? Visibility.Visible : Visibility.Collapsed;
+
+            FilterHint.Text = list.Total > 0 ? Lf("req_total", "Łącznie: {0}", list.Total) : "";
+
+            ((AdminFilters as UIElement)).Visibility = (_admin ? Visibility.Visible : Visibility.Collapsed);
+
+            BottomPane.ConfigViewStats("requests_stats");
+        }
+        catch (Exception ex) { lanneren.Diagnostics.CrashLog.Record("requests.load", ex); }
+        finally
+        {
+            // _loading must be cleared before CheckNearEnd, or that check would always bail out.
+            _loading = false;
+            // Krótka lista nie przewija się, więc sprawdzamy od razu, czy doładować kolejną stronę.
+            CheckNearEnd();
+        }
+    }
+
+    private void RequestsList_Loaded(object sender, RoutedEventArgs e)
+    {
+        // Subscribes to ViewChanged only once, even if Loaded fires again after the control is
+        // re-attached.
+        if (_listScroll is not null) return;
+        _listScroll = FindChild<ScrollViewer>(RequestsList);
+        if (_listScroll is not null) _listScroll.ViewChanged += (_, _) => CheckNearEnd();
+    }
+
+    private void CheckNearEnd()
+    {
+        // A hidden view never pages, and nothing loads once the server reports no more items.
+        if (!_more || _loading || _listScroll is null || Visibility != Visibility.Visible) return;
+        // Loads the next page when the remaining scroll distance is within the larger of 400 px
+        // and 1.5 viewports; with a 600 px viewport that is 900 px from the bottom.
+        if (_listScroll.ScrollableHeight - _listScroll.VerticalOffset <= Math.Max(400.0, _listScroll.ViewportHeight * 1.5))
+            _ = LoadAsync(append: true);
+    }
+
+    /// <summary>
+    /// Depth-first search returning the first descendant of type T, or null when none exists.
+    /// </summary>
+    private static T? FindChild<T>(DependencyObject root) where T : DependencyObject
+    {
+        var n = Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChildrenCount(root);
+        for (int i = 0; i < n; i++)
+        {
+            var c = Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChild(root, i);
+            if (c is T t) return t;
+            var f = FindChild<T>(c);
+            if (f is not null) return f;
+        }
+        return default;
+    }
+
+    // =================== Tożsamość: swoje imię i nick ===================
+
+    private void ApplyMe(JsonElement root)
+    {
+        // Without a "me" object the identity bar is hidden only for a signed-out user; a signed-in
+        // user keeps the last identity shown.
+        if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("me", out var me) || me.ValueKind != JsonValueKind.Object)
+        {
+            if (string.IsNullOrEmpty(_user)) { IdentityBar.Visibility = IdentityHint.Visibility = Visibility.Collapsed; }
+            return;
+        }
+        _meNick = RequestsApi.Str(me, "nick");
+        _meDisplay = RequestsApi.Str(me, "display");
+        _meAnon = RequestsApi.Int(me, "anon") == 1;
+        UpdateIdentity();
+    }
+
+    private void UpdateIdentity()
+    {
+        bool hasNick = !string.IsNullOrEmpty(_meNick);
+        IdentityBar.Visibility = Visibility.Visible;
+        IdentityName.Text = _meDisplay;
+        ChangeNickLink.Content = hasNick ? L("req_change_nick_account", "Zmień nick w Koncie") : L("req_set_nick_account", "Ustaw nick w Koncie");
+        AnonChk.IsChecked = _meAnon;
+        // Anonymous mode is only selectable once a nick exists.
+        AnonChk.IsEnabled = hasNick;
+        IdentityHint.Text = Lf("req_no_nick_hint", "Nie masz jeszcze nicku, więc inni widzą Cię jako {0}. Nick ustawisz w Znajomych.", _meDisplay);
+        IdentityHint.Visibility = hasNick ? Visibility.Collapsed : Visibility.Visible;
+        ComposeAs.Text = Lf("req_compose_as", "Podpiszesz się jako: {0}", _meDisplay);
+    }
+
+    private void ChangeNick_Click(object sender, RoutedEventArgs e)
+    {
+        // The flag makes the profile reload when the view is activated again after the user
+        // returns from Account.
+        _refreshProfileOnActivate = true;
+        try { App.ResolveMainWindow()?.AppShell?.NavigateToAccount(); } catch { }
+    }
+
+    private async void AnonChk_Click(object sender, RoutedEventArgs e)
+    {
+        // Bez nicku tryb anonimowy jest niedostępny; pole wraca do stanu z serwera.
+        if (string.IsNullOrEmpty(_meNick)) { AnonChk.IsChecked = _meAnon; return; }
+        try
+        {
+            // The server response decides the final state; the checkbox is then set from _meAnon.
+            var pick = AnonChk.IsChecked == true;
+            var root = await RequestsApi.SetAnonAsync(pick);
+            _meAnon = RequestsApi.Int(root, "anon") == 1;
+        }
+        catch { _meAnon = !(AnonChk.IsChecked == true); }
+        AnonChk.IsChecked = _meAnon;
+        // Author names on cards depend on anonymity, so the list reloads from the first page.
+        _items.Clear();
+        RequestsList.ItemsSource = null;
+        _offset = 0;
+        await LoadAsync(append: false);
+    }
+
+    private void UpdateBanner()
+    {
+        if (string.IsNullOrEmpty(_user))
+            ShowBanner(L("req_login_needed", "Zaloguj się, aby głosować, komentować i dodawać zgłoszenia."), null);
+        else if (IsLegacyCat(_cat) && !_hasPro)
+            ShowBanner(L("req_pro_needed", "Głosowanie na gry i aplikacje oraz ich dodawanie jest w wersji PRO. Funkcje i błędy możesz zgłaszać za darmo."), L("gamelist_5", "Kup PRO"));
+        else InfoBanner.Visibility = Visibility.Collapsed;
+    }
+
+    private void ShowBanner(string text, string? button)
+    {
+        InfoBannerText.Text = text;
+        InfoBannerBtn.Content = button ?? "";
+        InfoBannerBtn.Visibility = button is null ? Visibility.Collapsed : Visibility.Visible;
+        InfoBanner.Visibility = Visibility.Visible;
+    }
+
+    private void InfoBanner_Click(object sender, RoutedEventArgs e)
+        => TrialUpsellService.OpenPurchase(_cat == "app" ? "app_vote" : "game_vote", upgrade: true);
+
+    // =================== Filtry ===================
+
+    private void Cat_Checked(object sender, RoutedEventArgs e)
+    {
+        // Events raised before the view is ready are ignored, so initial radio setup does not
+        // start loads.
+        if (sender is not RadioButton rb || !_ready) return;
+        _cat = rb.Tag as string ?? "all";
+        _ = LoadAsync(append: false);
+    }
+
+    private void Sort_Checked(object sender, RoutedEventArgs e)
+    {
+        if (sender is not RadioButton rb || !_ready) return;
+        _sort = rb.Tag as string ?? "hot";
+        _ = LoadAsync(append: false);
+    }
+
+    private void Search_TextChanged(object sender, Microsoft.UI.Xaml.Controls.TextChangedEventArgs e)
+    {
+        // Every keystroke restarts the debounce timer, so the search runs only after typing
+        // pauses.
+        _searchDebounce.Stop();
+        _searchDebounce.Start();
+    }
+
+    // =================== Klik w kartę ===================
+
+    // Karta otwiera szczegóły, głosy zmieniają tylko przyciski strzałek.
+    private void RequestsList_ItemClick(object sender, ItemClickEventArgs e)
+    {
+        if (e.ClickedItem is RequestCard card) _ = OpenDetailAsync(card);
+    }
+
+    // =================== Głosowanie ===================
+
+    // Głosy na gry i aplikacje wymagają PRO; zgłoszenia funkcji i błędów pozostają otwarte.
+    private bool CanWrite(string cat)
+    {
+        if (string.IsNullOrEmpty(_user))
+        {
+            ShowMessageAsync(L("req_login_needed", "Zaloguj się, aby głosować, komentować i dodawać zgłoszenia."));
+            return false;
+        }
+        if (IsLegacyCat(cat) && !_hasPro)
+        {
+            TrialUpsellService.OpenPurchase(cat == "app" ? "app_vote" : "game_vote", upgrade: true);
+            return false;
+        }
+        return true;
+    }
+
+    private void VoteUp_Click(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.Tag is RequestCard card) _ = VoteAsync(card, 1);
+    }
+
+    private void VoteDown_Click(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.Tag is RequestCard card) _ = VoteAsync(card, -1);
+    }
+
+    private void DetailVoteUp_Click(object sender, RoutedEventArgs e)
+    {
+        if (_detail != null) _ = VoteAsync(_detail, 1);
+    }
+
+    private void DetailVoteDown_Click(object sender, RoutedEventArgs e)
+    {
+        if (_detail != null) _ = VoteAsync(_detail, -1);
+    }
+
+    private async Task VoteAsync(RequestCard card, int dir)
+    {
+        // Ponowne kliknięcie tej samej strzałki cofa głos.
+        int next = card.Vote == dir ? 0 : dir;
+        // Withdrawing a vote (next == 0) skips the login and PRO check.
+        if (next != 0 && !CanWrite(card.Cat)) return;
+        try
+        {
+            var root = await RequestsApi.VoteAsync(card.Id, next);
+            // The vote response may carry refreshed items; the matching one is used in preference
+            // to a separate stats request.
+            var list = root.TryGetProperty("items", out var items) ? RequestsApi.ParseList(items, null) : null;
+            var upd = list?.FirstOrDefault(x => x.Id == card.Id);
+            if (upd != null) { Mirror(upd); return; }
+            // When the response has no matching item and the vote was not a withdrawal, stats are
+            // fetched; if that returns null, the card's own values are mirrored back.
+            if (next != 0) Mirror(await RequestsApi.GetStatsAsync(card.Id) ?? card);
+        }
+        catch { }
+    }
+
+    private void Mirror(RequestCard src)
+    {
+        // The same request can appear as several card objects, so every copy in the list is
+        // updated.
+        foreach (var k in _items.Where(z => z.Id == src.Id)) k.CopyVotesFrom(src);
+        // The detail card may be a separate instance with the same Id; copying into itself is
+        // skipped.
+        if (_detail != null && _detail.Id == src.Id && !ReferenceEquals(_detail, src)) _detail.CopyVotesFrom(src);
+        if (_detail != null && _detail.Id == src.Id) RenderDetailVotes();
+    }
+
+    // ---------- detail view ----------
+
+    private void RenderDetailHeader(RequestCard card)
+    {
+        DetailCatChip.Background = card.CatBg;
+        DetailCatText.Foreground = card.CatFg;
+        DetailCatText.Text = card.CatLabel;
+        DetailStatusChip.Background = card.StatusBg;
+        DetailStatusText.Foreground = card.StatusFg;
+        DetailStatusText.Text = card.StatusLabel;
+        DetailTitle.Text = card.Title;
+        DetailMeta.Text = card.MetaText;
+        DetailBadges.Content = card.AuthorBadges;
+        DetailNote.Text = card.Note;
+        DetailNoteBox.Visibility = card.NoteVisibility;
+        RenderDetailVotes();
+    }
+
+    private void RenderFollow()
+    {
+        FollowBtn.Visibility = string.IsNullOrEmpty(_user) ? Visibility.Collapsed : Visibility.Visible;
+        FollowText.Text = _following ? L("req_following", "Obserwujesz") : L("req_follow", "Obserwuj");
+        FollowIcon.Glyph = _following ? "\uE73E" : "\uEA8F";
+        ToolTipService.SetToolTip(FollowBtn, L("req_follow_tip", "Powiadomienia o komentarzach, odpowiedziach zespołu i zmianie statusu."));
+    }
+
+    private async void Follow_Click(object sender, RoutedEventArgs e)
+    {
+        // This button only follows; it does nothing while a follow is in flight or is already
+        // active.
+        if (_following || _followBusy || string.IsNullOrEmpty(_user) || _detail is null) return;
+        _followBusy = true;
+        try
+        {
+            await RequestsApi.FollowAsync(_detail.Id);
+            // The follow state is read back from the server rather than set locally.
+            var r = await RequestsApi.GetRequestAsync(_detail.Id);
+            ApplyFollow(r);
+            if (!string.IsNullOrEmpty(_followBanner)) await ShowMessageAsync(_followBanner);
+        }
+        catch { }
+        finally { _followBusy = false; }
+    }
+
+    private void RenderDetailVotes()
+    {
+        if (_detail == null) return;
+        DetailScore.Text = _detail.ScoreText;
+        DetailScore.Foreground = _detail.ScoreBrush;
+        DetailUpIcon.Foreground = _detail.UpBrush;
+        DetailDownIcon.Foreground = _detail.DownBrush;
+    }
+
+    private void DetailBack_Click(object sender, RoutedEventArgs e) => CloseOverlays();
+
+    // =================== Komentarze ===================
+
+    private async void CommentSend_Click(object sender, RoutedEventArgs e)
+    {
+        if (!CanWrite(_cat) || _detail == null || _busy) return;
+        // The trimmed text is what is checked and sent; the raw text is kept so it can be restored
+        // in the box if sending fails.
+        string txt = CommentBox.Text.Trim(); var shown = CommentBox.Text;
+        if (txt.Length == 0)
+        {
+            await ShowMessageAsync(L("req_comment_empty", "Wpisz treść komentarza."));
+            return;
+        }
+        // Admins get a 5000-character limit, everyone else 2000, counted after trimming.
+        int limit = _admin ? 5000 : 2000;
+        if (txt.Length > limit)
+        {
+            await ShowMessageAsync(Lf("req_comment_long", "Komentarz jest za długi ({0} / {1} znaków).", txt.Length, limit));
+            return;
+        }
+        // Only an explicit false answer ("fix characters") rewrites the box and stops without
+        // sending; any other answer goes on to send.
+        if (txt.IndexOfAny(new[] { '<', '>', '&' }) >= 0 &&
+            await YesNoAsync(L("req_comment_tag_title", "Treść zawiera „<”. Zmieniamy je na inne symbole?"),
+                L("req_comment_tag_body", "Kod strony stroi te znaki w olbrzymie pod swojego umysłu. „Napraw znaki” zmienia je jedynie w komentarzu (sprawozdanie wysyłane normalnie). Po naprawie nie wklejaj więcej w jednym cięciu, bo znaki wklejone uderzają powrotem i komentarz zostaje nienaprawiony!"),
+                L("req_comment_tag_send", "Wyślij mimo to"), L("req_comment_tag_fix", "Napraw znaki")) == false)
+        { CommentBox.Text = RequestsApi.FixedBalloon(CommentBox.Text); return; }
+
+        string text = txt;
+        // _busy is shared with admin operations, so a comment cannot be sent while one of them
+        // runs.
+        _busy = true;
+        try
+        {
+            BusyRing.IsActive = true;
+            var r = await RequestsApi.SendCommentAsync(_detail.Id, text);
+            ApplyCommentResult(r);
+        }
+        catch { CommentBox.Text = shown; }
+        finally { BusyRing.IsActive = false; _busy = false; }
+    }
+
+    private async void CommentHide_Click(object sender, RoutedEventArgs e)
+    {
+        if (!_admin || _detail == null || (sender as FrameworkElement)?.Tag is not RequestComment c) return;
+        await AdminOpAsync("comment-hide", c.Id, new() { ["value"] = c.Hidden ? "0" : "1" });
+        await ReloadDetailAsync(_detail.Id);
+    }
+
+    private async void AdminSave_Click(object sender, RoutedEventArgs e)
+    {
+        if (!_admin || _detail == null) return;
+        string tier = AdminTierSeg.SelectedItem as string ?? "";
+        // The selected tier label sets the operator: "≈" gives "eq", "+∞" gives "inf", anything
+        // else an empty operator.
+        string eq = tier.Contains('≈') ? "eq" : tier.Contains("+∞") ? "inf" : "";
+        // The operation is applied to the detail's group id, not to the request id.
+        await AdminOpAsync("group-geek", _detail.GroupId, new() { ["geek"] = "1", ["operator"] = eq, ["value"] = AdminGeekNum.Text });
+        await ReloadDetailAsync(_detail.Id);
+        // The tier change can affect the cards, so both the detail and the list are reloaded.
+        _items.Clear();
+        RequestsList.ItemsSource = null;
+        _offset = 0;
+        await LoadAsync(append: false);
+    }
+
+    // Ukrycie i przywrócenie idą na serwer dopiero po potwierdzeniu.
+    private async void AdminHide_Click(object sender, RoutedEventArgs e)
+    {
+        if (!_admin || _detail == null) return;
+        // The id is captured before the dialog so the chosen request is used even if _detail
+        // changes while the dialog is open.
+        var hide = !_detail.Hidden; var id = _detail.Id;
+        if (!await YesNoAsync(hide
+                    ? Lf("req_admin_hide_title", "Ukryć zgłoszenie: „{0}”?", _detail.Title)
+                    : Lf("req_admin_unhide_title", "Przywrócić zgłoszenie „{0}”?", _detail.Title),
+                hide ? L("req_admin_hide_body", "Znika ono z tablicy dla wszystkich osób. Stan zgłoszenia pozostaje bez zmian.")
+                     : L("req_admin_unhide_body", "Znów będzie widoczne dla wszystkich osób."),
+                hide ? L("req_admin_hide", "Ukryj zgłoszenie") : L("req_admin_unhide", "Przywróć")))
+            return;
+        await AdminOpAsync(hide ? "request-hide" : "request-unhide", id, null);
+        _items.Clear();
+        RequestsList.ItemsSource = null;
+        _offset = 0;
+        await LoadAsync(append: false);
+    }
+
+    // ---------- misc UI action ----------
+
+    private void Card_PointerEntered(object sender, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs e)
+    { if (sender is Border b) b.BorderBrush = lanneren.Engine.Windows.RequestCard.Res("SwCtlLineBrush"); }
+    private void Card_PointerExited(object sender, Microsoft.UI.Xaml.Input.PointerRoutedEventArgs e)
+    { if (sender is Border b) b.BorderBrush = lanneren.Engine.Windows.RequestCard.Res("SwTileBorderBrush"); }
+
+    private void Card_RightTapped(object sender, Microsoft.UI.Xaml.Input.RightTappedRoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement fe || fe.Tag is not RequestCard card) return;
+        e.Handled = true;
+        var menu = NewMenu();
+        if (_admin)
+        {
+            var st = new MenuFlyoutSubItem { Text = L("req_ctx_status", "Zmień status"), Icon = new FontIcon { Glyph = "\uE8FB" } };
+            foreach (var s in new[] { "new", "planned", "progress", "done", "rejected" })
+                st.Items.Add(MenuItem(StatusLabel(s) + (card.Status == s ? "  ✓" : ""), "\uE73E", () => AdminOpAsync("request-status", card.Id, new() { ["status"] = s }), false));
+            menu.Items.Add(st);
+            var cat = new MenuFlyoutSubItem { Text = L("req_ctx_category", "Zmień kategorię"), Icon = new FontIcon { Glyph = "\uE8EC" } };
+            foreach (var c in RequestsApi.Categories)
+                cat.Items.Add(MenuItem(CatLabel(c) + (card.Cat == c ? "  ✓" : ""), "\uE8EC", () => AdminOpAsync("request-category", card.Id, new() { ["category"] = c }), false));
+            menu.Items.Add(cat);
+            // The pin action sends no value; the same operation is sent whether pinning or
+            // unpinning.
+            menu.Items.Add(MenuItem(card.Pinned ? L("req_ctx_unpin", "Odepnij") : L("req_ctx_pin", "Przypnij na górze"), card.Pinned ? "\uE77A" : "\uE718", () => AdminOpAsync("request-pin", card.Id, null), false));
+            menu.Items.Add(MenuItem(card.Hidden ? L("req_admin_unhide", "Przywróć") : L("req_admin_hide", "Ukryj zgłoszenie"), card.Hidden ? "\uE7B3" : "\uED1A", () => AdminOpAsync("request-hide", card.Id, null), false));
+            // "Copy log" is offered only on bug reports and falls back to the description when
+            // there is no log.
+            if (card.Cat == "bug") menu.Items.Add(MenuItem(L("req_copy_log", "Kopiuj log"), "\uE8C8", () => CopyText(card.HasLog ? card.Log : card.Description), false));
+            menu.Items.Add(new MenuFlyoutSeparator());
+        }
+        menu.Items.Add(MenuItem(L("req_ctx_copy_link", "Kopiuj link"), "\uE71B", () => CopyText(LinkOf(card.Id)), false));
+        if (_admin) menu.Items.Add(MenuItem(L("req_ctx_copy_id", "Kopiuj ID"), "\uE8C8", () => CopyText(card.Id.ToString(System.Globalization.CultureInfo.InvariantCulture)), false));
+        // Reporting is offered only to signed-in non-admins, and never on their own request.
+        if (!string.IsNullOrEmpty(_user) && !card.IsMine && !_admin)
+            menu.Items.Add(MenuItem(L("req_report_title", "Zgłoś nadużycie"), "\uE7C1", () => ReportAsync("request", card.Id), false));
+        if (_admin)
+        {
+            menu.Items.Add(new MenuFlyoutSeparator());
+            // Admins cannot block themselves; the block targets the request's publisher.
+            if (!card.IsMine) menu.Items.Add(MenuItem(L("req_ctx_ban", "Zablokuj autora w zgłoszeniach"), "\uE8F8", () => AdminOpAsync("requests-block", card.Id, new() { ["target"] = "publisher" }), true));
+            menu.Items.Add(MenuItem(L("req_admin_delete", "Usuń zgłoszenie"), "\uE74D", () => AdminOpAsync("request-delete", card.Id, null), true));
+        }
+        menu.ShowAt(fe, e.GetPosition(fe));
+    }
+
+    private void Comment_RightTapped(object sender, Microsoft.UI.Xaml.Input.RightTappedRoutedEventArgs e)
+    {
+        if (sender is not FrameworkElement fe || fe.Tag is not RequestComment c) return;
+        e.Handled = true;
+        var menu = NewMenu();
+        menu.Items.Add(MenuItem(L("req_ctx_copy_text", "Kopiuj treść"), "\uE8C8", () => CopyText(c.Body), false));
+        if (_admin)
+        {
+            menu.Items.Add(MenuItem(c.Hidden ? L("req_admin_unhide", "Przywróć") : L("req_admin_hide_comment", "Ukryj"), c.Hidden ? "\uE7B3" : "\uED1A", async () => { await AdminOpAsync("comment-hide", c.Id, new() { ["value"] = c.Hidden ? "0" : "1" }); if (_detail != null) await ReloadDetailAsync(_detail.Id); }, false));
+            // The block is sent against the open request's id, or 0 when no detail is open, with
+            // "subscriber" as the target.
+            if (!c.IsMine) menu.Items.Add(MenuItem(L("req_ctx_ban", "Zablokuj autora w zgłoszeniach"), "\uE8F8", () => AdminOpAsync("requests-block", _detail?.Id ?? 0, new() { ["target"] = "subscriber" }), true));
+            menu.Items.Add(MenuItem(L("req_admin_delete_comment", "Usuń"), "\uE74D", () => AdminOpAsync("comment-delete", c.Id, null), true));
+        }
+        else if (!string.IsNullOrEmpty(_user) && !c.IsMine) menu.Items.Add(MenuItem(L("req_report", "Zgłoś"), "\uE7C1", () => ReportAsync("comment", c.Id), false));
+        menu.ShowAt(fe, e.GetPosition(fe));
+    }
+
+    /// <summary>
+    /// Click exceptions are swallowed; a lambda that returns a Task is not awaited here, so its
+    /// failures never reach this catch.
+    /// </summary>
+    private static MenuFlyoutItem MenuItem(string text, string glyph, Action onClick, bool danger = false)
+    {
+        var item = new MenuFlyoutItem { Text = text, Icon = new FontIcon { Glyph = glyph } };
+        var st = ResStyle("SwFlyoutItem"); if (st is not null) item.Style = st;
+        // The danger colour marks destructive items such as block and delete.
+        if (danger) item.Foreground = new SolidColorBrush(Windows.UI.Color.FromArgb(255, 0xFF, 0x8A, 0x8A));
+        item.Click += (_, _) => { try { onClick(); } catch { } };
+        return item;
+    }
+
+    private static MenuFlyout NewMenu()
+    {
+        var m = new MenuFlyout(); var st = ResStyle("SwFlyoutPresenter"); if (st is not null) m.MenuFlyoutPresenterStyle = st;
+        return m;
+    }
+
+    private static Style? ResStyle(string key)
+    {
+        // Returns null when the resource is missing, so callers keep the default style.
+        try { return Application.Current.Resources[key] as Style; } catch { return null; }
+    }
+
+    private static void CopyText(string text)
+    {
+        try
+        {
+            var dp = new Windows.ApplicationModel.DataTransfer.DataPackage();
+            dp.SetText(text);
+            Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(dp);
+        }
+        catch { }
+    }
+
+    /// <summary>
+    /// Invariant culture keeps the id free of culture-specific formatting in the link.
+    /// </summary>
+    private static string LinkOf(int id) => "lanneren://requests/" + id.ToString(System.Globalization.CultureInfo.InvariantCulture);
+
+    private async Task AdminOpAsync(string op, int id, Dictionary<string, string>? extra)
+    {
+        // Operations are ignored for non-admins and while another operation or comment send is
+        // running.
+        if (!_admin || _busy) return;
+        _busy = true;
+        try
+        {
+            await ResolveUI.RequestsOpAsync(op, id, extra);
+        }
+        catch (Exception ex)
+        {
+            // Failures go only to debug output; the user sees no message.
+            System.Diagnostics.Debug.WriteLine(ex);
+        }
+        finally { _busy = false; }
+    }
+}

@@ -1,0 +1,417 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Microsoft.UI;
+using Microsoft.UI.Windowing;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
+using Windows.System;
+using lanneren.Engine.Windows;
+using lanneren.Services;
+
+namespace lanneren.Views
+{
+    public sealed partial class RequestsView : UserControl
+    {
+        private async Task AdminCommentOpAsync(string op, int cid)
+        {
+            try
+            {
+                bool ok = await RequestsApi.AdminCommentOpAsync(op, cid);
+                if (ok)
+                {
+                    if (op == "delete") ShowMessageAsync(L("req_admin_comment_deleted", "Komentarz został usunięty."));
+                    else if (op == "hidden") ShowMessageAsync(L("req_admin_comment_hidden", "Komentarz został ukryty."));
+                    else if (op == "restored") ShowMessageAsync(L("req_admin_comment_restored", "Komentarz został przywrócony."));
+
+                    if (op != "delete")
+                        await OpenByIdAsync(_detail!.Id);
+                    else
+                        await OpenByIdAsync(_detail!.Id);
+                }
+            }
+            catch { }
+        }
+
+        private async Task DeleteRequestAsync(int id)
+        {
+            var r = await RequestsApi.DeleteRequestAsync(id);
+            if (r.Ok)
+            {
+                CloseOverlays();
+                ShowMessageAsync(L("req_admin_deleted", "Zgłoszenie zostało usunięte."));
+            }
+        }
+
+        private async Task DeleteCommentAsync(int cid)
+        {
+            var r = await RequestsApi.CommentAsync(_detail!.Id, "delete", cid);
+            if (r.Ok)
+            {
+                var d = _detail!;
+                d.UserComments.RemoveAll(c => c.Id == cid);
+                // The list is removed in place and then copied into a new record, so the detail
+                // view gets a new instance to render rather than the one it already holds.
+                _detail = d with { UserComments = new List<RequestComment>(d.UserComments) };
+                FillDetail(_detail);
+            }
+        }
+
+        private async void AdminDelete_Click(object sender, RoutedEventArgs e)
+        {
+            if (await ConfirmAsync(L("req_admin_delete", "Usunąć to zgłoszenie?"), L("btn_delete", "Usuń")))
+                await DeleteRequestAsync(_detail!.Id);
+        }
+
+        private async void CommentDelete_Click(object sender, RoutedEventArgs e)
+        {
+            if (await ConfirmAsync(L("req_admin_comment_confirm", "Usunąć ten komentarz?"), L("btn_delete", "Usuń")))
+                await DeleteCommentAsync((int)((FrameworkElement)sender).Tag);
+        }
+
+        private async Task BanAuthorAsync(string type, int id)
+        {
+            try
+            {
+                bool ok = await RequestsApi.BanAsync(type, id);
+                if (!ok) return;
+                if (type == "comment")
+                {
+                    var cid = id;
+                    // The detail may already be closed while the ban call was pending, so the
+                    // local update is skipped then, but the confirmation is still shown.
+                    if (_detail != null)
+                    {
+                        var d = _detail;
+                        d.UserComments.RemoveAll(c => c.Id == cid);
+                        // This mirrors the comment-delete path; for a comment ban the id passed in
+                        // is the comment id, so it is removed locally without reloading the
+                        // request.
+                        _detail = d with { UserComments = new List<RequestComment>(d.UserComments) };
+                        FillDetail(_detail);
+                    }
+                    ShowMessageAsync(L("req_admin_ban_comment_done", "Komentarz usunięty, konto zbanowane."));
+                }
+                else
+                {
+                    // Banning from a request removes the request itself, so the overlays are
+                    // closed instead of refreshing a detail that is gone.
+                    CloseOverlays();
+                    ShowMessageAsync(L("req_admin_ban_done", $"Konto zbanowane, zgłoszenie #{id} usunięte."));
+                }
+            }
+            catch { }
+        }
+
+        private async Task CopyLogOfAsync(int id)
+        {
+            try
+            {
+                var probe = await RequestsApi.ProbeLogAsync(id);
+                if (probe.HasPayload)
+                {
+                    var dp = new Windows.ApplicationModel.DataTransfer.DataPackage();
+                    dp.SetText(probe.Text);
+                    Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(dp);
+                    ShowMessageAsync(L("req_copied", "Skopiowano") + $" (#{id})");
+                }
+                else
+                {
+                    ShowMessageAsync(L("req_log_missing", "Brak zapisanego logu dla tego zgłoszenia."));
+                }
+            }
+            catch
+            {
+                // Any failure while fetching the log is reported the same way as a request without
+                // a log.
+                ShowMessageAsync(L("req_log_missing", "Brak zapisanego logu dla tego zgłoszenia."));
+            }
+        }
+
+        private void CopyLog_Click(object sender, RoutedEventArgs e)
+        {
+            // The stored probe text is copied as is; when there is no log the button does nothing.
+            if (string.IsNullOrEmpty(_detailProbe)) return;
+            try
+            {
+                var dp = new Windows.ApplicationModel.DataTransfer.DataPackage();
+                dp.SetText(_detailProbe);
+                Windows.ApplicationModel.DataTransfer.Clipboard.SetContent(dp);
+                // The button text changes to confirm the copy, since no message is shown here.
+                DetailCopyLogBtn.Content = L("req_copied", "Skopiowano");
+            }
+            catch { }
+        }
+
+        private void NewRequest_Click(object sender, RoutedEventArgs e)
+        {
+            // A user who is not logged in gets a prompt instead of the compose form.
+            if (string.IsNullOrEmpty(_user)) { ShowMessageAsync(L("req_login_needed", "Zaloguj się, aby głosować, komentować i dodawać zgłoszenia.")); return; }
+            DetailOverlay.Visibility = Visibility.Collapsed;
+            // The detail is cleared so handlers that use _detail do not act on the request that
+            // was open before composing.
+            _detail = null;
+            ComposeTitle.Text = ""; ComposeBody.Text = "";
+            _similar.Clear(); SimilarPanel.Visibility = Visibility.Collapsed; CatalogPanel.Visibility = Visibility.Collapsed;
+            // The "all" filter has no matching compose category, so "feature" is preselected then.
+            var cat = _cat != "all" ? _cat : "feature";
+            var first = ComposeCats.Children.OfType<RadioButton>().FirstOrDefault(b => b.Tag is string t && t == cat);
+            if (first != null)
+            {
+                // Setting IsChecked to true on a button that is already checked raises no Checked
+                // event, so the category is applied directly in that case.
+                if (first.IsChecked == true) ApplyComposeCategory();
+                else first.IsChecked = true;
+            }
+            // Admins have no daily limit, so the remaining-count line is left empty for them.
+            ComposeLeft.Text = _admin ? "" : Lf("req_left_today", "Dziś możesz dodać jeszcze: {0}", _left);
+            ComposeSendBtn.IsEnabled = true;
+            ComposeOverlay.Visibility = Visibility.Visible;
+            ComposeTitle.Focus(FocusState.Programmatic);
+        }
+
+        private void ApplyComposeCategory()
+        {
+            var cat = _composeCat;
+            ComposeCatHint.Text = cat switch
+            {
+                "game" => L("req_hint_game", "Gra, dla której mamy przygotować optymalizację. Wpisz samą nazwę gry."),
+                "app" => L("req_hint_app", "Aplikacja, którą mamy dodać do listy optymalizacji. Wpisz samą nazwę."),
+                "feature" => L("req_hint_feature", "Pomysł na nową funkcję albo usprawnienie w LanneRen."),
+                "bug" => L("req_hint_bug", "Coś nie działa? Opisz krok po kroku, co zrobiłeś i co się stało."),
+                _ => L("req_hint_other", "Wszystko inne: pytania, uwagi, opinie.")
+            };
+            ComposeTitle.PlaceholderText = cat switch
+            {
+                "game" => L("req_title_ph_game", "np. Marvel Rivals"),
+                "app" => L("req_title_ph_app", "np. OBS Studio"),
+                "bug" => L("req_title_ph_bug", "Krótko: co nie działa?"),
+                _ => L("req_title_ph", "Krótki, konkretny tytuł")
+            };
+            ComposeBodyLabel.Text = IsLegacyCat(cat)
+                ? L("req_field_body_opt", "Opis (opcjonalnie)")
+                : cat == "bug" ? L("req_field_body_bug", "Opis błędu: kroki, co się stało, czego oczekiwałeś")
+                : L("req_field_body", "Opis");
+            ComposeBody.PlaceholderText = cat == "bug"
+                ? L("req_body_ph_bug", "1. Otwieram…\n2. Klikam…\n3. Aplikacja…")
+                : L("req_body_ph", "Opisz, o co chodzi i dlaczego to ważne.");
+            AttachDiagChk.Visibility = cat == "bug" ? Visibility.Visible : Visibility.Collapsed;
+            AttachTeamOnly.Visibility = AttachDiagChk.Visibility;
+            AttachDiagChk.Content = Lf("req_attach_chk",
+                "Dołącz wersję aplikacji ({0}) i log diagnostyczny (sw-v2-probe.log)",
+                RequestsApi.AppVersion());
+            // For game and app requests without PRO, the PRO notice replaces the daily-limit line.
+            if (IsLegacyCat(cat) && !_hasPro) ComposeLeft.Text = L("req_pro_needed_short", "Dodawanie gier i aplikacji jest w PRO.");
+            else ComposeLeft.Text = _admin ? "" : Lf("req_left_today", "Dziś możesz dodać jeszcze: {0}", _left);
+            RefreshCatalogMatches();
+            UpdateBodyCount();
+            // Stop then Start restarts the debounce, so the similar search runs once after typing
+            // or switching category pauses, not on every change.
+            _similarDebounce.Stop();
+            _similarDebounce.Start();
+        }
+
+        private void ComposeTitle_TextChanged(object sender, TextChangedEventArgs e)
+        {
+            RefreshCatalogMatches();
+            _similarDebounce.Stop();
+            _similarDebounce.Start();
+        }
+
+        private void ComposeBody_TextChanged(object sender, TextChangedEventArgs e) => UpdateBodyCount();
+        private void UpdateBodyCount() { ComposeBodyCount.Text = $"{(ComposeBody.Text ?? "").Length} / 4000"; }
+
+        private void RefreshCatalogMatches()
+        {
+            _catalogMatches.Clear();
+            var q = (ComposeTitle.Text ?? "").Trim();
+            // Catalog matching runs only for games and only from 2 characters on, so one letter
+            // does not list half the catalog.
+            if (_composeCat != "game" || q.Length < 2) { CatalogPanel.Visibility = Visibility.Collapsed; return; }
+            // A trailing ".exe" is stripped so "game.exe" matches a catalog entry stored as
+            // "game". The reverse check also catches a typed name that contains the catalog exe,
+            // e.g. "mygame_x64" against "mygame".
+            var qExe = q.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? q[..^4] : q;
+            foreach (var g in _catalog.Where(c => c.Name.Contains(q, StringComparison.OrdinalIgnoreCase)
+                                                  || c.Exe.Contains(q, StringComparison.OrdinalIgnoreCase)
+                                                  || c.Exe.Contains(qExe, StringComparison.OrdinalIgnoreCase)
+                                                  || qExe.Contains(c.Exe, StringComparison.OrdinalIgnoreCase))
+                .OrderBy(c => c.Name, StringComparer.OrdinalIgnoreCase).Take(8))
+                _catalogMatches.Add(g);
+            CatalogPanel.Visibility = _catalogMatches.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        private void CatalogList_ItemClick(object sender, ItemClickEventArgs e)
+        {
+            // A catalog entry is opened in the games view instead of being submitted as a new
+            // request.
+            if (e.ClickedItem is not CatalogGameEntry g || string.IsNullOrWhiteSpace(g.Name)) return;
+            CloseOverlays();
+            try
+            {
+                var shell = App.ResolveMainWindow()?.AppShell;
+                // Navigation is skipped when the main window or shell cannot be resolved.
+                if (shell == null) return;
+                shell.NavigateToOptimizeGames();
+                shell.TryGetOptimizeGamesView()?.OpenGameFromSuggestion(g.Id, g.Name, g.Exe, g.ImageUrl, g.Function, g.PathRequired, g.PathSteam, g.ConfigCounter);
+            }
+            catch { }
+        }
+
+        private async Task RefreshSimilarAsync()
+        {
+            var title = (ComposeTitle.Text ?? "").Trim();
+            // For games the local catalog replaces the server's similar-request search, so no
+            // request is sent.
+            if (_composeCat == "game") { RefreshCatalogMatches(); return; }
+            // Apps get no similar list, and titles under 3 characters are too short to search; 3
+            // is also the minimum title length accepted on send.
+            if (_composeCat == "app" || title.Length < 3) { _similar.Clear(); SimilarPanel.Visibility = Visibility.Collapsed; return; }
+            try
+            {
+                var page = await RequestsApi.ListAsync("all", "similar", title, 0, 20);
+                _similar.Clear();
+                // Up to 20 results are fetched but only 6 are shown.
+                foreach (var r in page.Items.Take(6)) _similar.Add(r);
+                SimilarPanel.Visibility = _similar.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+            }
+            catch { }
+        }
+
+        private void SimilarList_ItemClick(object sender, ItemClickEventArgs e)
+        {
+            if (e.ClickedItem is RequestCard r) _ = OpenDetailAsync(r);
+        }
+
+        private void ComposeCancel_Click(object sender, RoutedEventArgs e) => CloseOverlays();
+
+        private async void ComposeSend_Click(object sender, RoutedEventArgs e)
+        {
+            var cat = _composeCat;
+            // Game and app requests need PRO; this is checked before any other validation.
+            if (IsLegacyCat(cat) && !_hasPro) { ShowMessageAsync(L("req_pro_needed_short", "Dodawanie gier i aplikacji jest w PRO.")); return; }
+            var title = (ComposeTitle.Text ?? "").Trim();
+            var body = (ComposeBody.Text ?? "").Trim();
+            if (title.Length < 3) { ShowMessageAsync(L("req_err_short_title", "Tytuł jest za krótki (min. 3 znaki).")); ComposeTitle.Focus(FocusState.Programmatic); return; }
+            // Game and app requests may have an empty body; other categories need at least 10
+            // characters after trimming.
+            if (!IsLegacyCat(cat) && body.Length < 10)
+            {
+                ShowMessageAsync(L("req_err_short_desc", "Opis jest za krótki (min. 10 znaków)."));
+                ComposeBody.Focus(FocusState.Programmatic);
+                return;
+            }
+            // The counter is reset to the trimmed length, which can be shorter than what the
+            // text-changed handler showed.
+            ComposeBodyCount.Text = $"{body.Length} / 4000";
+            string attach = "";
+            // The diagnostic attachment is sent only when the checkbox is both visible, which
+            // means the bug category, and checked. It always holds the app version, and the log is
+            // appended only if the cleaned-up text is non-empty.
+            if (AttachDiagChk.Visibility == Visibility.Visible && AttachDiagChk.IsChecked == true)
+                attach = "v" + RequestsApi.AppVersion() + (ProbeLog.SanitizeForCopy(ProbeLog.Read()) is var p && !string.IsNullOrEmpty(p) ? "\n\n----- LOG -----\n" + p : "");
+            // The button stays disabled during the call to prevent double submission, and every
+            // failure path turns it back on.
+            ComposeSendBtn.IsEnabled = false;
+            try
+            {
+                var r = await RequestsApi.CreateAsync(cat, title, body, attach);
+                if (r.Ok)
+                {
+                    CloseOverlays();
+                    if (r.Id > 0) OpenByIdAsync(r.Id); // pokaż od razu swoje zgłoszenie
+                }
+                else if (r.Reason != "")
+                {
+                    ShowMessageAsync(ModerationText(r.Reason));
+                    ComposeSendBtn.IsEnabled = true;
+                }
+                else
+                {
+                    ShowMessageAsync(ErrorText(r.Error));
+                    ComposeSendBtn.IsEnabled = true;
+                }
+            }
+            catch { ComposeSendBtn.IsEnabled = true; }
+        }
+
+        private async Task OpenByIdAsync(int id)
+        {
+            // The page already on screen is searched first to avoid a network round trip after
+            // creating or moderating a request.
+            List<RequestCard> pool = _lastPage?.Items ?? new List<RequestCard>();
+            var found = pool.FirstOrDefault(x => x.Id == id);
+            if (found == null)
+            {
+                // A failed lookup is swallowed on purpose, so the fallback card below is used
+                // instead of leaving the user with nothing.
+                try { var p = await RequestsApi.ListAsync("all", "new", "", 0, 60); pool = p.Items; found = pool.FirstOrDefault(x => x.Id == id); } catch { }
+            }
+            // When the id is in neither the current page nor the 60 newest requests, a placeholder
+            // card is built from the compose form so the detail view still opens; it relies on the
+            // compose fields not yet being cleared.
+            OpenDetailAsync(found ?? new RequestCard(id, _composeCat, (ComposeTitle.Text ?? "").Trim(), "", "guest", "", null, null, null, 0, false, false, "visible", null, null, null, null, null));
+        }
+
+        private void CloseOverlays()
+        {
+            DetailOverlay.Visibility = Visibility.Collapsed;
+            ComposeOverlay.Visibility = Visibility.Collapsed;
+            _detail = null;
+            _similarDebounce.Stop();
+        }
+
+        private void Overlay_Tapped(object sender, TappedRoutedEventArgs e)
+        {
+            // Only taps on the dimmed backdrop itself close the overlays; taps that bubble up from
+            // the card have a different OriginalSource.
+            if (ReferenceEquals(e.OriginalSource, sender)) CloseOverlays();
+        }
+
+        /// <summary>
+        /// Marks the tap as handled so taps inside the card are not treated as backdrop taps.
+        /// </summary>
+        private void Card_Tapped(object sender, TappedRoutedEventArgs e) => e.Handled = true;
+
+        private void RootBorder_KeyDown(object sender, KeyRoutedEventArgs e)
+        {
+            if (e.Key == VirtualKey.Escape)
+            {
+                // Escape is consumed only while an overlay is open, so it still reaches other
+                // handlers otherwise.
+                if (DetailOverlay.Visibility == Visibility.Visible || ComposeOverlay.Visibility == Visibility.Visible)
+                {
+                    CloseOverlays();
+                    e.Handled = true;
+                }
+            }
+        }
+
+        private static string ModerationText(string reason) => reason switch
+        {
+            "profanity" or "hate" => L("req_mod_profanity", "Usuń wulgaryzmy lub obraźliwe słowa."),
+            "scam" => L("req_mod_scam", "Treść wygląda na oszustwo lub reklamę (darmowe skiny, nitro, krypto, zaproszenia na Discord)."),
+            "personal" => L("req_mod_personal", "Usuń dane osobowe: e-mail, telefon, numer karty, hasło albo klucz licencji. Zgłoszenia są publiczne."),
+            "spam" => L("req_mod_spam", "Treść wygląda na spam. Napisz ją normalnie, bez powtórzeń."),
+            "too_long" => L("req_mod_too_long", "Tekst jest za długi."),
+            "empty" => L("req_err_bad_input", "Sprawdź wpisane dane."),
+            _ when reason != null && reason.Contains("link", StringComparison.OrdinalIgnoreCase) => L("req_mod_link", "Linki są dozwolone tylko do app-portal.example. Usuń pozostałe adresy."),
+            _ => L("req_mod_other", "Tej treści nie można opublikować. Popraw ją i spróbuj ponownie.")
+        };
+
+        private static string ErrorText(string code) => code switch
+        {
+            "limit" => L("req_err_limit", "Osiągnięto dzienny limit. Spróbuj jutro."),
+            "rate" => L("req_err_rate", "Za dużo głosów w krótkim czasie. Odczekaj chwilę."),
+            "banned" => L("req_err_banned", "Twoje konto nie może dodawać zgłoszeń ani głosować."),
+            "not_found" => L("req_err_not_found", "To zgłoszenie nie jest już dostępne."),
+            "auth" => L("req_err_auth", "Zaloguj się ponownie, aby kontynuować."),
+            "forbidden" => L("req_err_forbidden", "Brak uprawnień."),
+            "bad_input" => L("req_err_bad_input", "Sprawdź wpisane dane."),
+            "need_pro" => L("req_pro_needed_short", "Dodawanie gier i aplikacji jest w PRO."),
+            _ => L("req_err_unavailable", "Serwer zgłoszeń jest chwilowo niedostępny. Spróbuj za moment.")
+        };
+    }
+}
