@@ -80,7 +80,8 @@ namespace Updater_LanneRen
                 }
             }
 
-            string[] endpoints = { ApiV2, ApiPhp };
+            string local = Properties.Settings.Default.UpdateApiBase;
+            string[] endpoints = string.IsNullOrWhiteSpace(local) ? new[] { ApiV2, ApiPhp } : new[] { local.Trim() };
             foreach (string url in endpoints)
             {
                 try

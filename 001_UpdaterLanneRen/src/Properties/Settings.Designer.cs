@@ -12,5 +12,14 @@ namespace Updater_LanneRen.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("")]
+        public string UpdateApiBase {
+            get {
+                return ((string)(this["UpdateApiBase"]));
+            }
+        }
     }
 }
