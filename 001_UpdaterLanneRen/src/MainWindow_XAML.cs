@@ -104,7 +104,7 @@ namespace Updater_LanneRen {
         private async Task<bool> RunUpdateWithManualRetryAsync() {
             while (true) {
                 bool ok = await RunUpdateOnceAsync();
-                if (ok || !_restartDownload) {
+                if (ok || !(_restartDownload || _forceFullZip || _verifyFiles)) {
                     return ok;
                 }
                 _restartDownload = false;
