@@ -34,6 +34,9 @@ namespace XamlCompiler
             "Microsoft.UI.Xaml.Markup", "Microsoft.UI.Xaml.Automation",
         };
 
+        // Markup extensions written as elements: the XAML parser's own, no type behind them.
+        static readonly HashSet<string> Intrinsics = new HashSet<string> { "StaticResource", "ThemeResource", "CustomResource" };
+
         static readonly DiagnosticDescriptor Skipped = new DiagnosticDescriptor("XAMLC001",
             "XAML file skipped", "{0}: skipped, {1}", "XamlCompiler", DiagnosticSeverity.Warning, true);
         static readonly DiagnosticDescriptor Unresolved = new DiagnosticDescriptor("XAMLC002",
@@ -112,7 +115,7 @@ namespace XamlCompiler
             readonly XamlInput file;
             readonly HashSet<string> done;
             INamedTypeSymbol cls;
-            bool rootIsWindow, rootIsApp;
+            bool rootIsWindow, rootIsApp, emitInit;
             readonly List<FieldInfo> fields = new List<FieldInfo>();
             readonly List<string> hookups = new List<string>();
             int locals;
@@ -153,6 +156,8 @@ namespace XamlCompiler
                 if (!IsPartialInSource(cls)) { Report(Skipped, root, "x:Class " + xclass + " is not declared partial in the sources"); return; }
                 if (!done.Add(xclass)) { Report(Skipped, root, "another XAML file already has x:Class " + xclass); return; }
 
+                // Where the sources hold InitializeComponent, they load and wire the XAML themselves.
+                emitInit = !HasOwnMember(cls, "InitializeComponent");
                 Walk(root, cls, new Access { Name = "this", Type = cls }, false);
 
                 var ns = cls.ContainingNamespace.IsGlobalNamespace ? null : cls.ContainingNamespace.ToDisplayString();
@@ -188,7 +193,7 @@ namespace XamlCompiler
 
             void EmitInitializeComponent(StringBuilder sb)
             {
-                if (HasOwnMember(cls, "InitializeComponent")) return;
+                if (!emitInit) return;
                 if (!HasOwnMember(cls, "_contentLoaded"))
                 {
                     sb.AppendLine("        [global::System.CodeDom.Compiler.GeneratedCodeAttribute(\"XamlCompiler.Stub\", \"1.0\")]");
@@ -260,7 +265,7 @@ namespace XamlCompiler
                     else access = AddField(e, name, type) ?? access;
                 }
 
-                foreach (var a in e.Attributes())
+                foreach (var a in emitInit ? e.Attributes() : Enumerable.Empty<XAttribute>())
                 {
                     if (a.IsNamespaceDeclaration || a.Name.NamespaceName.Length > 0 || a.Name.LocalName.Contains(".")) continue;
                     var value = a.Value.Trim();
@@ -402,7 +407,7 @@ namespace XamlCompiler
             INamedTypeSymbol ResolveElement(XElement e)
             {
                 var t = Resolve(e.Name);
-                if (t == null && !IsPropertyElement(e) && e.Name.NamespaceName != XamlNs)
+                if (t == null && !IsPropertyElement(e) && e.Name.NamespaceName != XamlNs && !Intrinsics.Contains(e.Name.LocalName))
                     Report(Unresolved, e, e.Name.LocalName, "its names and handlers are left out");
                 return t;
             }
