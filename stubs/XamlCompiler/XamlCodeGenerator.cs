@@ -114,7 +114,7 @@ namespace XamlCompiler
             readonly ParseOptions parseOptions;
             readonly XamlInput file;
             readonly HashSet<string> done;
-            INamedTypeSymbol cls;
+            INamedTypeSymbol cls, baseToEmit;
             bool rootIsWindow, rootIsApp, emitInit;
             readonly List<FieldInfo> fields = new List<FieldInfo>();
             readonly List<string> hookups = new List<string>();
@@ -147,9 +147,12 @@ namespace XamlCompiler
 
                 cls = compilation.GetTypeByMetadataName(xclass);
                 if (cls == null) { Report(Skipped, root, "x:Class " + xclass + " is not in the compilation"); return; }
-                rootIsWindow = DerivesFrom(cls, "Microsoft.UI.Xaml.Window");
-                rootIsApp = DerivesFrom(cls, "Microsoft.UI.Xaml.Application");
-                if (!rootIsWindow && !rootIsApp && !DerivesFrom(cls, "Microsoft.UI.Xaml.DependencyObject"))
+                // Like the compiler's .g.i.cs, the partial takes the root element as base where the sources name none.
+                var self = cls;
+                if (cls.BaseType?.SpecialType == SpecialType.System_Object && (baseToEmit = Resolve(root.Name)) != null) self = baseToEmit;
+                rootIsWindow = DerivesFrom(self, "Microsoft.UI.Xaml.Window");
+                rootIsApp = DerivesFrom(self, "Microsoft.UI.Xaml.Application");
+                if (!rootIsWindow && !rootIsApp && !DerivesFrom(self, "Microsoft.UI.Xaml.DependencyObject"))
                 { Report(Skipped, root, "x:Class " + xclass + " is not a WinUI class"); return; }
                 if (cls.ContainingType != null || cls.IsGenericType || cls.TypeKind != TypeKind.Class)
                 { Report(Skipped, root, "x:Class " + xclass + " is nested or generic"); return; }
@@ -158,7 +161,7 @@ namespace XamlCompiler
 
                 // Where the sources hold InitializeComponent, they load and wire the XAML themselves.
                 emitInit = !HasOwnMember(cls, "InitializeComponent");
-                Walk(root, cls, new Access { Name = "this", Type = cls }, false);
+                Walk(root, self, new Access { Name = "this", Type = self }, false);
 
                 var ns = cls.ContainingNamespace.IsGlobalNamespace ? null : cls.ContainingNamespace.ToDisplayString();
                 var sb = new StringBuilder();
@@ -173,15 +176,17 @@ namespace XamlCompiler
                     members.Append("        ").Append(f.Modifier).Append(' ').Append(f.Type.ToDisplayString(Fq)).Append(' ').Append(f.Name).AppendLine(";");
                 }
                 EmitInitializeComponent(members);
-                if (members.Length > 0)
+                if (members.Length > 0 || baseToEmit != null)
                 {
                     if (ns != null) sb.Append("namespace ").AppendLine(ns).AppendLine("{");
-                    sb.Append("    partial class ").AppendLine(cls.Name).AppendLine("    {").Append(members).AppendLine("    }");
+                    sb.Append("    partial class ").Append(cls.Name);
+                    if (baseToEmit != null) sb.Append(" : ").Append(baseToEmit.ToDisplayString(Fq));
+                    sb.AppendLine().AppendLine("    {").Append(members).AppendLine("    }");
                     if (ns != null) sb.AppendLine("}");
                 }
                 var header = sb.Length;
                 if (rootIsApp && file.Kind == "ApplicationDefinition") EmitMain(sb, ns);
-                if (members.Length == 0 && sb.Length == header) return;
+                if (sb.Length == header && members.Length == 0 && baseToEmit == null) return;
                 spc.AddSource(xclass + ".xamlc.g.cs", SourceText.From(sb.ToString(), Encoding.UTF8));
             }
 
