@@ -1,8 +1,5 @@
 using System;
 using Microsoft.Win32;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Forms;
 using System.Speech.Synthesis;
 using System.Runtime.InteropServices;
 

@@ -1,8 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Security.AccessControl;
-using System.Windows;
-using System.Windows.Forms;
 
 namespace vrcosc_magicchatbox
 {

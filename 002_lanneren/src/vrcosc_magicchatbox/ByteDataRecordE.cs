@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Security.Policy;
-using System.Windows.Threading;
 
 namespace vrcosc_magicchatbox
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
-using System.Windows;
 
-using vrcosc_magicchatbox.Classes;
 
 namespace vrcosc_magicchatbox
 {

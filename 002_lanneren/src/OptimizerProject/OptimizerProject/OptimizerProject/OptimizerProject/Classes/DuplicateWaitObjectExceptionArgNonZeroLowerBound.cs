@@ -3,7 +3,6 @@ using System;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Security.Principal;
-using System.Windows.Media.Media3D;
 using static System.Net.WebRequestMethods;
 
 namespace OptimizerProject.OptimizerProject.OptimizerProject.OptimizerProject.Classes

@@ -1,7 +1,6 @@
 using OptimizerProject.OptimizerProject.OptimizerProject.OptimizerProject.Classes;
 using System;
 using System.Runtime.InteropServices;
-using System.Runtime.Remoting.Messaging;
 using System.Runtime.Versioning;
 
 namespace OptimizerProject.OptimizerProject.OptimizerProject.OptimizerProject.Classes
