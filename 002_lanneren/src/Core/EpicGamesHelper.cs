@@ -67,7 +67,12 @@ namespace lanneren.Core
         }
 
 
-        private static string NormalizeLaunchCommand(string q)
+        /// <summary>
+        /// True when the text is a launcher protocol URI that names an app slug.
+        /// </summary>
+        public static bool IsEpicLaunchCommand(string command) => TryParseAppSlug(command, out _);
+
+        public static string NormalizeLaunchCommand(string q)
         {
             if (string.IsNullOrWhiteSpace(q)) return string.Empty;
             return q.Trim();

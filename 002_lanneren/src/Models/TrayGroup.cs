@@ -25,6 +25,28 @@ public sealed class TrayGroup : TrayItemBase
     /// </summary>
     public static string DefaultSubMenuIconMsAppx = "ms-appx:///Assets/TrayIcons/submenu-icon.svg";
 
+    public override bool IsGroup => true;
+
+    public override ObservableCollection<ITrayItem> Children => _children;
+
+    protected override string DefaultIconPath => IsSubMenuGroup ? DefaultSubMenuIconMsAppx : DefaultGroupIconMsAppx;
+
+    /// <summary>
+    /// True when the group opens as a submenu; false when its row launches every child.
+    /// </summary>
+    [JsonIgnore]
+    public bool IsSubMenuGroup
+    {
+        get => MenuBehavior == TrayGroupMenuBehavior.SubMenu;
+        set => MenuBehavior = value ? TrayGroupMenuBehavior.SubMenu : TrayGroupMenuBehavior.LaunchAll;
+    }
+
+    public override void RefreshWindowPlacementBindings()
+    {
+        foreach (var child in _children)
+            (child as TrayItemBase)?.RefreshWindowPlacementBindings();
+    }
+
     
     #region Menu Behavior
     
@@ -44,6 +66,8 @@ public sealed class TrayGroup : TrayItemBase
             {
                 _menuBehavior = value;
                 OnPropertyChanged(nameof(MenuBehavior));
+                OnPropertyChanged(nameof(IsSubMenuGroup));
+                OnPropertyChanged(nameof(EffectiveIconPath));
             }
         }
     }

@@ -48,6 +48,78 @@ public abstract class TrayItemBase : ITrayItem, INotifyPropertyChanged
     /// </summary>
     public abstract bool IsGroup { get; }
 
+    protected TrayItemBase()
+    {
+        _id = Guid.NewGuid().ToString("N");
+        _name = string.Empty;
+        _iconPath = string.Empty;
+    }
+
+    public string Id => _id;
+
+    public string Name
+    {
+        get => _name;
+        set { if (_name != value) { _name = value; OnPropertyChanged(nameof(Name)); } }
+    }
+
+    public string IconPath
+    {
+        get => _iconPath;
+        set
+        {
+            if (_iconPath != value)
+            {
+                _iconPath = value;
+                OnPropertyChanged(nameof(IconPath));
+                OnPropertyChanged(nameof(EffectiveIconPath));
+            }
+        }
+    }
+
+    /// <summary>
+    /// The icon to show: the chosen one, or the type's default when none is chosen.
+    /// </summary>
+    public string EffectiveIconPath => string.IsNullOrWhiteSpace(_iconPath) ? DefaultIconPath : _iconPath;
+
+    protected abstract string DefaultIconPath { get; }
+
+    public DropPosition DropPosition
+    {
+        get => _dropPosition;
+        set { if (_dropPosition != value) { _dropPosition = value; OnPropertyChanged(nameof(DropPosition)); } }
+    }
+
+    public bool IsBeingDragged
+    {
+        get => _isBeingDragged;
+        set { if (_isBeingDragged != value) { _isBeingDragged = value; OnPropertyChanged(nameof(IsBeingDragged)); } }
+    }
+
+    public virtual ObservableCollection<ITrayItem> Children => _children;
+
+    /// <summary>
+    /// The collection that holds this item (the root tree or a group's Children); not saved.
+    /// </summary>
+    [Newtonsoft.Json.JsonIgnore]
+    public ObservableCollection<ITrayItem>? ParentCollection { get; set; }
+
+    /// <summary>
+    /// Keeps the id read from the saved tree instead of the new one made by the constructor.
+    /// </summary>
+    public void AssignPersistedId(string id)
+    {
+        if (!string.IsNullOrWhiteSpace(id))
+            _id = id;
+    }
+
+    /// <summary>
+    /// Raises change notices for the window placement texts after the placement was replaced or edited.
+    /// </summary>
+    public virtual void RefreshWindowPlacementBindings()
+    {
+    }
+
     /// <summary>
     /// 属性变成监听
     /// </summary>
