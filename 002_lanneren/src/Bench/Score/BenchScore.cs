@@ -168,6 +168,8 @@ public static class BenchScore
         return (int)Round(Exp(logSum));
     }
 
+    public static ScoreInfo Compute(BenchParts r) => Aggregate(r);
+
     public static ScoreInfo Aggregate(BenchParts r)
     {
         var inf = new ScoreInfo();
