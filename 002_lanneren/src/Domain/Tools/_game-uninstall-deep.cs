@@ -4,14 +4,10 @@ using System.Text.Json;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
-using lanneren.Data.Json;
 using lanneren.Domain.Tools;
 using Windows.Storage;
 using Windows.Storage.Streams;
 using Microsoft.Win32;
-using lanneren.Infrastructure.Diagnostics;
-using lanneren.Presentation.Models;
-using lanneren.Presentation.UI.Pages;
 
 namespace lanneren.Domain.Tools
 {
