@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using CommunityToolkit.WinUI.Media;
 
 namespace lanneren.Core.Compat
 {
