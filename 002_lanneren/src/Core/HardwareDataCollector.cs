@@ -7,8 +7,6 @@ using System.Collections.Generic;
 using LibreHardwareMonitor.Hardware;
 using Microsoft.UI.Xaml;
 using System.Management;
-using sysIntel = System.Management.Automation.Runspaces;
-using sysPower = System.Management.Automation;
 using lanneren.Services;
 using lanneren.Core.Compat;
 
