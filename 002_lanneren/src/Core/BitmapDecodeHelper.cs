@@ -10,14 +10,14 @@ namespace lanneren.Core;
 /// <summary>
 /// Decodes bitmaps at a scaled width to limit GPU/CPU work.
 /// </summary>
-public static class BitmapDecodeHelper
+public static partial class BitmapDecodeHelper
 {
     public const int ListIconPixels = 48;
     public const int DetailIconPixels = 96;
     public const int BannerPixels = 480;
     public const int TrayLogoPixels = 128;
 
-    private static void ApplyLogicalDecode(BitmapImage bitmap, int decodePixelWidth)
+    internal static void ApplyLogicalDecode(BitmapImage bitmap, int decodePixelWidth)
     {
         // Logical pixels let the decoded size follow display scaling. With a width of 48 at 150%
         // scale, roughly 72 physical pixels are decoded.

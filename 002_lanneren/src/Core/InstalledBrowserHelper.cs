@@ -56,7 +56,7 @@ namespace lanneren.Core
             return options;
         }
 
-        private static IEnumerable<string> EnumerateInstalledBrowserExecutables()
+        internal static IEnumerable<string> EnumerateInstalledBrowserExecutables()
         {
             HashSet<string> seen = new(StringComparer.OrdinalIgnoreCase);
 
