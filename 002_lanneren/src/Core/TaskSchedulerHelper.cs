@@ -1,4 +1,5 @@
 using Microsoft.Win32.TaskScheduler;
+using Task = Microsoft.Win32.TaskScheduler.Task;
 using System;
 
 namespace lanneren.Core

@@ -35,6 +35,10 @@ namespace lanneren.Models
         public string RegistryKeyName { get; set; }
         public nint IconHandle { get; set; }
         public string DisplayVersion { get; set; }
+        /// <summary>The install folder when it exists on disk, else empty.</summary>
+        public string PackageFolder { get; set; } = "";
+        /// <summary>Where the entry was found: "Registry", "Steam", "Epic Games", "GOG Galaxy", "UWP Store".</summary>
+        public string SourceType { get; set; } = "Registry";
 
         public event PropertyChangedEventHandler? PropertyChanged;
 
