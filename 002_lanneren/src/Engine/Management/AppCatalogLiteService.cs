@@ -4,8 +4,6 @@ using System.Text.Json;
 using System.Threading.Channels;
 using Microsoft.Win32;
 using lanneren.Core;
-using lanneren.Core.Management;
-using lanneren.Core.Management.Models;
 
 namespace lanneren.Engine.Management;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.UI.Xaml;
-using lanneren.Helpers;
 
 namespace lanneren.Engine.Management
 {

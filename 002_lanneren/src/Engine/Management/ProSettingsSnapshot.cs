@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using LanneRen.Services;
 
 namespace lanneren.Engine.Management;
 
