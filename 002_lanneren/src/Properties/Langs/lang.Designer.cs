@@ -9516,5 +9516,71 @@ namespace lanneren.Properties.Langs {
                 return ResourceManager.GetString("YourLicenseType", resourceCulture);
             }
         }
+
+        public static string CockpitTray_DnsOptimize {
+            get {
+                return ResourceManager.GetString("CockpitTray_DnsOptimize", resourceCulture);
+            }
+        }
+
+        public static string License_NewDevice {
+            get {
+                return ResourceManager.GetString("License_NewDevice", resourceCulture);
+            }
+        }
+
+        public static string License_Required {
+            get {
+                return ResourceManager.GetString("License_Required", resourceCulture);
+            }
+        }
+
+        public static string License_TrialTimeUp {
+            get {
+                return ResourceManager.GetString("License_TrialTimeUp", resourceCulture);
+            }
+        }
+
+        public static string PawnIO_Install_Failed_Title {
+            get {
+                return ResourceManager.GetString("PawnIO_Install_Failed_Title", resourceCulture);
+            }
+        }
+
+        public static string PawnIO_Installed_Reboot {
+            get {
+                return ResourceManager.GetString("PawnIO_Installed_Reboot", resourceCulture);
+            }
+        }
+
+        public static string banlogin {
+            get {
+                return ResourceManager.GetString("banlogin", resourceCulture);
+            }
+        }
+
+        public static string lanneren_not_installed {
+            get {
+                return ResourceManager.GetString("lanneren_not_installed", resourceCulture);
+            }
+        }
+
+        public static string optimize_msg {
+            get {
+                return ResourceManager.GetString("optimize_msg", resourceCulture);
+            }
+        }
+
+        public static string paywall_apps_detected_none {
+            get {
+                return ResourceManager.GetString("paywall_apps_detected_none", resourceCulture);
+            }
+        }
+
+        public static string tray_shortcut_default_name {
+            get {
+                return ResourceManager.GetString("tray_shortcut_default_name", resourceCulture);
+            }
+        }
     }
 }
