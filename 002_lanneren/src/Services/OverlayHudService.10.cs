@@ -647,12 +647,14 @@ namespace lanneren.Services
             else HideManualPro();
         }
 
+#if false // older copy of RepaintMusic; OverlayHudService.8.cs holds the newer one
         internal static void RepaintMusic()
         {
             if (!_musicOn || !_started || !WantsWatch()) return;
             _musicStamp = "";
             PlaceAndPaint();
         }
+#endif
 
         internal static string ThermalPartText(string name, ThermalPart p)
         {

@@ -11,7 +11,7 @@ public sealed class BenchInstallException : Exception
 {
     public string Code { get; }
     public string Detail { get; }
-
+    public BenchInstallException(string code, string detail = null) : base(code) { Code = code; Detail = detail; }
 }
 
 public sealed class BenchRankPref
