@@ -1,0 +1,104 @@
+using lanneren.Models;
+
+namespace lanneren;
+
+/// <summary>Features that the free plan locks behind a Pro licence.</summary>
+public enum ProductFeature
+{
+    BasicOptimizer,
+    BrowserCleanup,
+}
+
+// Licence state of the running app. The login, licence and trial code (LoginWindow, StartupPipeline,
+// AppSessionTimers, Functions) set these fields; everything here only reads them. Nothing is granted
+// by default: a fresh App is logged out, on the basic type, with no trial and no partner licence.
+public partial class App
+{
+    private string _licenseType = "";
+    private bool _trialbool;
+    private bool _trialPartner;
+
+    /// <summary>Raised whenever a licence, trial or partner flag changes, and by NotifyLicenseUiChanged.</summary>
+    public event EventHandler LicenseUiChanged;
+
+    /// <summary>Licence type reported by the server ("basic", "pro"); empty until a check ran.</summary>
+    public string license_type
+    {
+        get => _licenseType;
+        set
+        {
+            if (string.Equals(_licenseType, value, StringComparison.Ordinal)) return;
+            _licenseType = value;
+            NotifyLicenseUiChanged();
+        }
+    }
+
+    /// <summary>A time-limited trial runs (set by the trial check).</summary>
+    public bool trialbool
+    {
+        get => _trialbool;
+        set
+        {
+            if (_trialbool == value) return;
+            _trialbool = value;
+            NotifyLicenseUiChanged();
+        }
+    }
+
+    /// <summary>A partner licence (PartnerLic) is active.</summary>
+    public bool trialPartner
+    {
+        get => _trialPartner;
+        set
+        {
+            if (_trialPartner == value) return;
+            _trialPartner = value;
+            NotifyLicenseUiChanged();
+        }
+    }
+
+    /// <summary>Trial marker the trial check writes ("tr" while the trial file is valid).</summary>
+    public string tb = "";
+    public string trial_timer_status = "";
+    public bool TrialOfferLocked;
+    public string license_tier = "";
+    public bool license_admin;
+    public string nextPayment = "";
+    public bool isParamount;
+
+    /// <summary>The partner licence record; null when none was found.</summary>
+    public static LicenseDataPLL PartnerLic;
+
+    /// <summary>A game configuration bought on its own (set by the catalogue code).</summary>
+    public static bool GameConfigOwned;
+
+    /// <summary>The current app is on a trial (time-limited or partner).</summary>
+    public static bool IsTrial => Current is App app && (app.trialbool || app.trialPartner);
+
+    /// <summary>Lower-case, trimmed licence type; "" for null or blank.</summary>
+    public static string NormalizeLicenseType(string licenseType) =>
+        string.IsNullOrWhiteSpace(licenseType) ? "" : licenseType.Trim().ToLowerInvariant();
+
+    /// <summary>Only the paid "pro" type counts (any casing); basic, trial and unknown types do not.</summary>
+    public static bool IsProLicenseType(string licenseType) =>
+        NormalizeLicenseType(licenseType) == "pro";
+
+    /// <summary>
+    /// Pro catalogue access: a partner licence, a running trial, or a logged-in account with a paid
+    /// Pro licence (the rule AccountV shows).
+    /// </summary>
+    public bool HasProCatalogAccess() =>
+        trialPartner || trialbool || (IsLoggedIn && IsProLicenseType(license_type));
+
+    public bool HasProCatalog() => HasProCatalogAccess();
+
+    /// <summary>A paid Pro licence on a logged-in account (no trial, no partner licence).</summary>
+    public bool HasProLicense() =>
+        IsLoggedIn && IsProLicenseType(license_type) && !trialbool && !trialPartner;
+
+    /// <summary>Every ProductFeature is a Pro feature: access follows HasProCatalogAccess.</summary>
+    public static bool HasFeatureAccess(ProductFeature feature) =>
+        Current is App app && app.HasProCatalogAccess();
+
+    public void NotifyLicenseUiChanged() => LicenseUiChanged?.Invoke(this, EventArgs.Empty);
+}

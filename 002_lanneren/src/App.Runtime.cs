@@ -1,0 +1,85 @@
+namespace lanneren;
+
+// Optimizer run state shared by the pages, the tray and the runners.
+public partial class App
+{
+    public bool BasicSessionApplying;
+    public bool BasicSessionOn;
+    public bool CockpitAutostartPendingBasic;
+    public bool CockpitAutostartPendingMobile;
+    public bool CockpitAutostartPendingPro;
+    public bool CockpitAutostartSessionActive;
+    public bool IsBasicBusy;
+    public bool OptimizeStepsIndeterminate;
+    public bool Test_Optimize_Probtn_show;
+    public bool fsopt;
+    public bool loadingBASIC;
+    public bool loadingMobile;
+    public bool loadingPRO;
+    public bool optimize;
+    public int optimizeBasicStepPercent;
+    public string optimizeBasicStepText = "";
+    public string optimizeMobileStepText = "";
+    public bool optimizePro;
+    public int optimizeProStepPercent;
+    public string optimizeProStepText = "";
+    public bool optimize_pro_fc;
+    public bool optimize_tab;
+    public bool proOptimizeStepIsDone;
+    public bool proOptimizeStepIsLoading;
+
+    /// <summary>Cancels a running Pro optimization; null when none runs.</summary>
+    public CancellationTokenSource OptimizerCancellationTokenSource;
+
+    /// <summary>Polls the critical-button state while Pro runs (OptimizerProCriticalButton).</summary>
+    public System.Timers.Timer CriticalButtonOptimizeProCheck;
+
+    public event EventHandler OptimizeStepUiChanged;
+    public event EventHandler AutostartUiChanged;
+    public event EventHandler ProSettingsUiChanged;
+    public event EventHandler HudMeasureUiChanged;
+
+    public void NotifyOptimizeStepUiChanged() => OptimizeStepUiChanged?.Invoke(this, EventArgs.Empty);
+    public void NotifyAutostartUiChanged() => AutostartUiChanged?.Invoke(this, EventArgs.Empty);
+    public void NotifyProSettingsUiChanged() => ProSettingsUiChanged?.Invoke(this, EventArgs.Empty);
+    public void NotifyHudMeasureUiChanged() => HudMeasureUiChanged?.Invoke(this, EventArgs.Empty);
+
+    public void SetBasicSessionOn(bool on)
+    {
+        if (BasicSessionOn == on) return;
+        BasicSessionOn = on;
+        NotifyOptimizeStepUiChanged();
+    }
+
+    /// <summary>Shows the mobile server's start/stop text on the cockpit.</summary>
+    public void OptimizeMobileStep(string text)
+    {
+        loadingMobile = true;
+        optimizeMobileStepText = text;
+        NotifyOptimizeStepUiChanged();
+    }
+
+    public void ClearOptimizeMobileStep()
+    {
+        loadingMobile = false;
+        optimizeMobileStepText = "";
+        NotifyOptimizeStepUiChanged();
+    }
+
+    /// <summary>Drops every busy and pending-autostart mark (logout).</summary>
+    public void ClearCockpitBusyFlags()
+    {
+        loadingBASIC = false;
+        loadingPRO = false;
+        loadingMobile = false;
+        IsBasicBusy = false;
+        optimizeBasicStepText = "";
+        optimizeProStepText = "";
+        optimizeMobileStepText = "";
+        CockpitAutostartPendingBasic = false;
+        CockpitAutostartPendingPro = false;
+        CockpitAutostartPendingMobile = false;
+        CockpitAutostartSessionActive = false;
+        NotifyOptimizeStepUiChanged();
+    }
+}

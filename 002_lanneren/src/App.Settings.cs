@@ -1,0 +1,45 @@
+using lanneren.Engine.Management;
+using lanneren.Services;
+
+namespace lanneren;
+
+// The settings API the pages call. All values live in the one settings store the code uses
+// everywhere: UserDataVault's key=value settings lines (AppSettingsLoader and OverlayPrefs read the
+// same lines back into App at startup). The App field itself is set by the caller.
+public partial class App
+{
+    /// <summary>Stores a bool setting ("true"/"false").</summary>
+    public void SettingUse(string key, bool enabled) => UserDataVault.UpsertSettingBool(key, enabled);
+
+    /// <summary>Stores a string setting.</summary>
+    public void SettingStringSave(string key, string value) => UserDataVault.UpsertSettingValue(key, value ?? "");
+
+    /// <summary>A stored string setting, or fallback when it is missing or blank.</summary>
+    public string SettingStringRead(string key, string fallback)
+    {
+        if (!UserDataVault.IsInitialized) return fallback;
+        string value = UserDataVault.GetSettingValue(key);
+        return string.IsNullOrWhiteSpace(value) ? fallback : value;
+    }
+
+    /// <summary>A stored setting as written, or null.</summary>
+    public string SettingGet(string key) =>
+        UserDataVault.IsInitialized ? UserDataVault.GetSettingValue(key) : null;
+
+    /// <summary>Reloads every setting from the store into App.</summary>
+    public void ReadSettings() => AppSettingsLoader.LoadFromVault(this);
+
+    /// <summary>The stored PowerShell 7 answer; null when none was stored yet.</summary>
+    public bool? GetCachedHomePowerShellMainstream()
+    {
+        string value = SettingGet("HomePowerShellMainstream");
+        if (string.IsNullOrWhiteSpace(value)) return null;
+        return UserDataVault.GetSettingBool("HomePowerShellMainstream", false);
+    }
+
+    public void SavePowerShellChoice(bool mainstream, bool halt)
+    {
+        UserDataVault.UpsertSettingBool("HomePowerShellMainstream", mainstream);
+        UserDataVault.UpsertSettingBool("HomePowerShellHalt", halt);
+    }
+}

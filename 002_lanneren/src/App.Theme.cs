@@ -1,0 +1,19 @@
+using Microsoft.UI.Xaml;
+
+namespace lanneren;
+
+// Theme, language and layout preferences.
+public partial class App
+{
+    public bool NavCollapsed;
+    public ApplicationTheme SystemTheme;
+    public string UiTheme = "onyx";
+    public string UiThemeCustomAcc = "";
+    public string UiThemeCustomBg = "";
+    public string UiThemeCustomCard = "";
+    public string UiThemeCustomFg = "";
+    public string UiThemeCustomIcon = "";
+    public bool UiWindowGlass;
+    public bool isDarklegacy;
+    public string language = "en-US";
+}
