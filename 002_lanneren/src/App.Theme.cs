@@ -15,5 +15,5 @@ public partial class App
     public string UiThemeCustomIcon = "";
     public bool UiWindowGlass;
     public bool isDarklegacy;
-    public string language = "en-US";
+    public string language = "en-GB";
 }

@@ -1,0 +1,81 @@
+using lanneren.Core;
+using Microsoft.UI.Xaml;
+
+namespace lanneren;
+
+/// <summary>
+/// The app's main window: hosts the shell (MainWindow.Shell.cs) and the tray icon
+/// (MainWindow.Tray.cs). Closing it hides the app to the tray while the tray icon is on;
+/// RequestForceExit really closes it.
+/// </summary>
+public sealed partial class MainWindow : Window
+{
+    private bool _forceExit;
+
+    /// <summary>The one main window of the process (null before it was created).</summary>
+    public static MainWindow Instance { get; private set; }
+
+    public App AppInstance => Application.Current as App;
+
+    // Filled in by MainWindow.Shell.cs and MainWindow.Tray.cs.
+    partial void InitShell();
+    partial void InitTray();
+    partial void DisposeTray();
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        Instance = this;
+        Closed += MainWindow_Closed;
+        InitShell();
+        InitTray();
+    }
+
+    private void MainWindow_Closed(object sender, WindowEventArgs args)
+    {
+        if (!_forceExit && AppInstance?.systemTray == true)
+        {
+            // Closing with the tray icon on keeps the app running in the tray.
+            args.Handled = true;
+            RequestHideToTray();
+            return;
+        }
+        DisposeTray();
+    }
+
+    /// <summary>Hides the window; the app keeps running in the tray.</summary>
+    public void RequestHideToTray()
+    {
+        BootLog("hide to tray");
+        AppWindow?.Hide();
+    }
+
+    /// <summary>Brings the window back from the tray and to the front.</summary>
+    public void ShowFromTray()
+    {
+        BootLog("show from tray");
+        AppWindow?.Show();
+        Activate();
+    }
+
+    /// <summary>Closes the window for good (exit from the tray menu or ExitManager).</summary>
+    public void RequestForceExit()
+    {
+        _forceExit = true;
+        Close();
+    }
+
+    /// <summary>Writes one startup/tray line to the live trace.</summary>
+    public static void BootLog(string message) => LiveTraceLog.Log("boot", message);
+
+    /// <summary>
+    /// An Unloaded that is no real removal: the element is still in the live tree, or the main
+    /// window is only hidden in the tray. Image clean-up skips those.
+    /// </summary>
+    public static bool IsSpuriousTabUnload(FrameworkElement element)
+    {
+        if (element == null) return false;
+        if (element.IsLoaded) return true;
+        return Instance?.AppWindow is { IsVisible: false };
+    }
+}
