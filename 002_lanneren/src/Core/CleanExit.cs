@@ -13,7 +13,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Windows.Storage.Pickers;
 using lanneren.Engine.IPC;
-using lanneren.Engine.Services;
 
 namespace lanneren.Core
    {

@@ -8,7 +8,7 @@ namespace lanneren.Core;
 /// Page lookups in Pages are ordinal and so case-sensitive, and several paths are aliases for one
 /// page, such as apply and optimize.
 /// </summary>
-internal static class DeepLink
+internal static partial class DeepLink
 {
     public static string Scheme = "lanneren";
 
