@@ -11,7 +11,6 @@ public partial class App
     public bool StartupApiReachable;
     public string StartupBlockReason = "";
     public bool StartupContinuedOffline;
-    public bool StartupHideToTray;
     public int StartupUiStep = -1;
     public bool UpdaterProcessStarted;
     public string all_data_load_action = "";
@@ -24,8 +23,43 @@ public partial class App
     /// <summary>Raised when the startup step, action text or block reason changes.</summary>
     public event EventHandler StartupUiChanged;
 
+    /// <summary>Launched by the logon autostart (-boot).</summary>
+    public bool LaunchedAtBoot;
+
+    /// <summary>Start hidden in the tray: logon autostart, or the "start minimized" setting.</summary>
+    public bool StartupHideToTray => LaunchedAtBoot || startMinimized;
+
+    /// <summary>Running elevated (set at launch).</summary>
+    public static bool BootAsAdmin;
+
     /// <summary>Startup state that the optimizer runners check before they start.</summary>
     public AppBootState Boot { get; } = new AppBootState();
+
+    /// <summary>The logon autostart (the scheduled logon task) is set up and healthy.</summary>
+    public bool CheckAutoStart() =>
+        TaskSchedulerHelper.IsLogonAutostartEnabled(TaskSchedulerHelper.GetNativeExecutablePath());
+
+    /// <summary>Turns the logon autostart task on or off; true when that worked.</summary>
+    public bool AutoStartChange(bool on)
+    {
+        bool ok;
+        if (on)
+        {
+            ok = TaskSchedulerHelper.TryEnableLogonAutostart(TaskSchedulerHelper.GetNativeExecutablePath(), out string error);
+            if (!ok) lanneren.Core.LiveTraceLog.Log("autostart", "enable failed: " + error);
+        }
+        else
+        {
+            TaskSchedulerHelper.DisableLogonAutostart();
+            ok = true;
+        }
+        NotifyAutostartUiChanged();
+        return ok;
+    }
+
+    /// <summary>The elevation task (run as admin without a UAC prompt) is registered for this exe.</summary>
+    public bool RunAsTask() =>
+        TaskSchedulerHelper.CheckIfElevationTaskExists(TaskSchedulerHelper.GetNativeExecutablePath());
 
     bool UsePolishText => language?.StartsWith("pl", StringComparison.OrdinalIgnoreCase) == true;
 
