@@ -185,34 +185,6 @@ public sealed partial class AboutV: UserControl, System.ComponentModel.INotifyPr
             SetExpandedRecursive(child, expanded);
     }
 
-    private async Task LoadAllDataAsync()
-    {
-        try
-        {
-            SetAboutLoad(8, "loading_about_os", "Loading system specs...");
-            await LoadSpecsAsync();
-            SetAboutLoad(38, "loading_about_sensors", "Loading sensor families...");
-            await InitComputerAsync();
-            SetAboutLoad(70, "loading_about_storage", "Loading storage details...");
-            await LoadStorageDeviceInfoAsync();
-            SetAboutLoad(88, "loading_about_system", "Loading extended system data...");
-            await LoadRamIdentityAsync();
-            // Deliberately not awaited, so the loading overlay hides without waiting for the extra
-            // PC info collection.
-            _ = CollectPcInfoAsync();
-            SetAboutLoad(100, "loading_about_done", "Almost done...");
-        }
-        catch (Exception ex)
-        {
-            CrashProbe.Fail("LoadAllDataAsync", ex);
-            PcInfoLog.Add("load", ex.GetType().Name + ": " + ex.Message, true);
-        }
-        finally
-        {
-            HideAboutLoad();
-        }
-    }
-
     private void UpdateVersionDisplay()
     {
         try

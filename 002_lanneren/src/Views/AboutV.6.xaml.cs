@@ -121,8 +121,6 @@ namespace lanneren.Views
         /// <summary>How <c>CPU_Temperature</c> is computed on this machine (SMU hints + optional Settings override).</summary>
         public string CpuTempSourceLabel => _cpuTempLabel ?? CpuTempDiagnosticsHelper.GetDefaultSensorsLogSource();
 
-        public string CpuTempSourceHint => _cpuTempHint ?? CpuTempDiagnosticsHelper.GetSensorsLogSourceTooltip();
-
         /// <summary>
         /// Tab refresh interval snapshot: this time we copy LibreHardwareMonitor readings onto the card and temp history
         /// (with telemetry refresh args). Otherwise any telemetry update only nudges <see cref="RamSubtitle"/> for the title color.

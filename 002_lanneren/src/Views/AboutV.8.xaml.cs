@@ -186,18 +186,6 @@ public sealed partial class AboutV : UserControl, INotifyPropertyChanged, ITrayR
         if (_pcTab == 3) RenderDevices();
     }
 
-    private async Task LoadDriversAsync()
-    {
-        if (_driversLoading) return;
-        _driversLoading = true;
-        if (_pcTab == 4) ShowLoading(PcPaneDrivers, LangExtension.Get("pc_drv_loading", "Reading drivers"));
-        try { _drivers = await Task.Run(DeviceInventory.ReadDrivers); if (_drivers.UsedFallback) PcInfoLog.Add("drivers", string.Format(LangExtension.Get("pc_log_fallback", "Fallback: {0}"), _drivers.Source), false); }
-        catch (Exception ex) { PcInfoLog.Add("drivers", ex.GetType().Name + ": " + ex.Message, true); _drivers = new DeviceInventory.Result<DeviceInventory.DriverEntry>(new List<DeviceInventory.DriverEntry>(), "-", true); }
-        finally { _driversLoading = false; }
-        // Tab 4 is the drivers pane; other tabs pick up _drivers when they next render.
-        if (_pcTab == 4) RenderDrivers();
-    }
-
     private async Task OpenAboutAsync()
     {
         if (this.loadingdata != null) this.loadingdata.Visibility = Visibility.Visible;

@@ -17,7 +17,6 @@ namespace lanneren.Views;
 
 public sealed partial class AboutV : UserControl, INotifyPropertyChanged, ITrayRestorable
 {
-    static string NvmlKeyPrefix;
     static SolidColorBrush _nvidiaGreen; // NVIDIA brand accent (set in WarmNvmlBrush)
     ExtraSpecLines _heroLines;
     bool _pawnLogged;
@@ -28,9 +27,6 @@ public sealed partial class AboutV : UserControl, INotifyPropertyChanged, ITrayR
     bool _devicesLoading;
     bool _driversLoading;
     bool _backgroundQueued;
-    static readonly HashSet<string> KeyDriverClasses;
-    static readonly Dictionary<int, string> NewTabIds;
-    static readonly string[] RealGpuNames;
     List<WuDriver> _wu;
     bool _wuSearching;
     string _wuInstalling;

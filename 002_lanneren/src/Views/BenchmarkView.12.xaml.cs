@@ -35,7 +35,6 @@ public sealed partial class BenchmarkView : UserControl
         } catch { PrefDeleteButton.IsEnabled = true; }
     }
     // Pref: Burst einer Aenderung zu einem Save zusammenfassen (Text-Tabs feuern je Tastendruck).
-    private DispatcherQueueTimer _prefTimer;
     /// <summary>
     /// Debounces preference saves: each call stops and replaces the pending timer, so a burst of
     /// toggles within 250 ms ends in a single save that reads the checkbox states at tick time.

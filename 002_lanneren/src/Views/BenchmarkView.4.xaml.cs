@@ -540,13 +540,6 @@ namespace lanneren.Views
         }
 
         // The actual launch: clears status, starts, and repaints the page into its running layout.
-        async Task StartModeAsync(string mode, int? minutes)
-        {
-            AppLogger.Info(Tf("bench_start", ModeName(mode), minutes is { } n ? (n == 0 ? T("bench_time_unlimited") : n + " " + T("bench_time_min")) : T("bench_normal")));
-            ModeError.Visibility = Visibility.Collapsed;
-            await BenchController.StartAsync(mode, minutes);
-            Refresh();
-        }
 
         // Error code "kind" or "kind:detail" → readable text, the detail in brackets
         static string ErrorText(string code)

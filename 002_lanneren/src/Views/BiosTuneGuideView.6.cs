@@ -171,28 +171,6 @@ public sealed partial class BiosTuneGuideView : UserControl, IComponentConnector
 		}
 	}
 
-	private async Task StartTestAsync(int minutes) {
-		this._testNote = "";
-		// The start time is saved before launching so that a crash mid-start still leaves a
-		// record; if the start fails it is cleared and saved again.
-		this._session.TestStartedUtc = DateTime.UtcNow;
-		this.Save();
-		string mode = this.ExpectedMode;
-		this._runMinutes = minutes;
-		this._runTimedOut = false;
-		// Only the RAM stress mode gets a memory profile; every other mode passes null.
-		string error = await BenchController.StartAsync(mode, minutes, mode == "stress-ram" ? this.RamProfile() : null, false, false, null, false, 1, true).ConfigureAwait(true);
-		if (error == null) {
-			BiosTuneMeter.Start();
-		}
-		if (error != null) {
-			this._session.TestStartedUtc = null;
-			this.Save();
-			this._testNote = (error == "missing") ? BiosTuneGuideView.T("bt_g_run_err_missing", "Brakuje narzędzia testów. Pobierz je ponownie.") : string.Format(CultureInfo.CurrentCulture, BiosTuneGuideView.T("bt_g_run_err", "Test się nie uruchomił ({0}). Spróbuj ponownie albo pobierz narzędzie jeszcze raz."), error);
-		}
-		this.Render();
-	}
-
 	private static async Task WithdrawLogUploadAsync() {
 		// When withdrawal fails, the upload flag is set back on, so the stored setting keeps
 		// matching the server state.

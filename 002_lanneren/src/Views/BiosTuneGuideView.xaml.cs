@@ -471,41 +471,6 @@ public sealed partial class BiosTuneGuideView : UserControl
         return Banner(string.Join("\n", msgs), noboot, false, false);
     }
 
-    /// <summary>Dociąga zdarzenia z telefonu.</summary>
-    private async Task PullPhoneAsync(string key)
-    {
-        var code = _session?.Id;
-        if (code == null) { _phonePulling = false; return; }
-        try
-        {
-            // Poza widokiem przewodnika się nie ruszamy.
-            if (Visibility != Visibility.Visible) return;
-            var all = await BiosPhoneLink.PendingEventsAsync(code);
-            // A null result clears the pulled key, so the next banner render tries again.
-            if (all == null) { _phonePulledFor = ""; return; }
-            _phoneEvents.Clear();
-            // Beyond 2000 events nothing is stored and the key is not set, so the banner stays
-            // empty and a later pull tries again.
-            if (all.Count > 2000) { _phonePulling = false; return; }
-            _phoneEvents.AddRange(all);
-            _phonePulledFor = key;
-            ApplyPhoneProgress(_phoneEvents);
-            // Odśwież tylko wtedy, gdy telefon zmienił bieżący krok: ciągły render
-            // zerowałby zaznaczone checkboxy i rwał edycję notatek.
-            var now = _session;
-            var rendered = now?.Id == code && now.Status == "active";
-            bool baseline = now is { Screen: "baseline" };
-            var curKey = rendered && now != null ? (baseline ? "base" : now.Step + "." + now.Sub) : "";
-            // A skip on any key still forces a render, while other kinds count only for the
-            // current key: manual_test on baseline, retry, or check on verify.
-            bool done = rendered && all.Any(e => e.Kind == "skip" || (e.Key == curKey &&
-                (baseline ? e.Kind == "manual_test" : e.Kind == "retry" || (now!.Screen == "verify" && e.Kind == "check"))));
-            if (done) Render();
-        }
-        catch (Exception ex) { Csv.Append(AppPaths.ErrorsCsv, "remote_events", ex.Message); }
-        finally { _phonePulling = false; }
-    }
-
     private static string PhotoText(string json)
     {
         try

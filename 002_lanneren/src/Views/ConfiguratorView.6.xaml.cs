@@ -134,7 +134,6 @@ namespace lanneren.Views
         }
 
         // ---------------- The outcome: classify what actually happened, and say why ----------------
-        enum StepKind { Waiting, Measuring, Measured, Base, Reference, Final, Kept, Same, Reverted, Skipped }
 
         static bool IsProRow(SeekRow r) => r.Id == "pro" || ProSeekRunner.IsProGroup(r.Group);
 

@@ -22,7 +22,6 @@ using lanneren.Engine.Optimization;
 namespace lanneren.Views;
 public sealed partial class ConfiguratorView : UserControl
 {
-    sealed record Change { public string Name = "", Now = "", To = "", Warn = ""; public bool Diff; }
         static List<Change> Changes(SeekView v)
         {
             var L = new List<Change>();

@@ -304,30 +304,6 @@ namespace lanneren.Views
         };
 
         /// <summary>
-        /// Single path for every friends action. It shows exactly one outcome (ban popup, success
-        /// notice or error notice) and then always asks for a fresh sync. That sync runs even on
-        /// failure or ban, so the lists reflect server state.
-        /// </summary>
-        private async Task<FriendsResult> RunAsync(string action, string pid = null, Dictionary<string, string> fields = null, string okText = null)
-        {
-            var r = await FriendsApi.FriendsActionAsync(action, pid, fields);
-            // A ban takes priority over Ok and Error and shows a modal popup instead of a notice.
-            // It falls back to a generic body when no reason is given.
-            if (r.Banned)
-            {
-                await Popups.ShowAsync(XamlRoot, L("friends_banned_title", "Znajomi są wyłączeni dla tego konta."),
-                    string.IsNullOrEmpty(r.Reason) ? L("friends_banned_body", "Skontaktuj się z nami, jeśli to błąd.")
-                                                   : (L("popup_reason_label", "Powód: ") + r.Reason), null, "DropDisconnected28");
-            }
-            else if (r.Ok) ShowNotice(okText ?? L("friends_ok", "Gotowe."));
-            else ShowNotice(ErrText(r.Error));
-            // The lists are never patched locally after an action; they are redrawn only from the
-            // next sync snapshot.
-            FriendsSync.RequestNow();
-            return r;
-        }
-
-        /// <summary>
         /// Prefers the host registered on FriendsSnapshot, then the main window's popup. With
         /// neither available it returns false, so the guarded action is skipped rather than run
         /// unconfirmed.
@@ -359,20 +335,6 @@ namespace lanneren.Views
             {
                 if (action != null) await action();
             }
-        }
-
-        /// <summary>
-        /// The share id is sent only when present, so a report from the friends list (shareId null)
-        /// carries just the person id.
-        /// </summary>
-        private async Task ReportAsync(string pid, string shareId)
-        {
-            var ok = await ConfirmAsync(L("friends_report_confirm", "Zgłosić tę osobę? Sprawdzimy zgłoszenie i zdjęcie link w razie potrzeby."),
-                primary: L("friends_report", "Zgłoś"), danger: true, glyph: "\uE846");
-            if (!ok) return;
-            var fields = new Dictionary<string, string>();
-            if (!string.IsNullOrEmpty(shareId)) fields["share"] = shareId;
-            await RunAsync("report", pid, fields, L("friends_report_sent", "Dzięki. Zgłoszenie trafi do nas."));
         }
 
         private void Refresh_Click(object sender, RoutedEventArgs e) => FriendsSync.RequestNow();
@@ -445,17 +407,6 @@ namespace lanneren.Views
             if (s == null || string.IsNullOrEmpty(s.Invite)) return;
             Copy(s.Invite);
             ShowNotice(L("friends_link_copied", "Link zaproszenia skopiowany. Wyślij go znajomemu."), true);
-        }
-
-        private async void NewCode_Click(object sender, RoutedEventArgs e)
-        {
-            var ok = await ConfirmAsync(L("friends_newcode_confirm", "Wygenerować nowy kod? Stary przestanie działać."),
-                primary: L("friends_new_code", "Nowy kod"), glyph: "\uE72C");
-            if (!ok) return;
-            // No success text is passed, so RunAsync shows the generic notice and the specific
-            // notice follows it.
-            var r = await RunAsync("new_code");
-            if (r.Ok) ShowNotice(L("friends_newcode_done", "Masz nowy kod."), true);
         }
 
         private void AddBox_KeyDown(object sender, Microsoft.UI.Xaml.Input.KeyRoutedEventArgs e)

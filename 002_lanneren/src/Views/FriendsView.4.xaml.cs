@@ -141,34 +141,6 @@ public sealed partial class FriendsView : UserControl
         await dlg.ShowAndXamlRootAsync();
     }
 
-    /// <summary>Pro-profile preview: review the decoded profile and offer the explicit
-    /// import. Returns true when it handled the share (caller stops here); false when the
-    /// payload isn't a valid codec file (caller falls through to the generic text preview).</summary>
-    private static async Task<bool> PreviewProProfileAsync(App app, ShareItem s, string payload)
-    {
-        try
-        {
-            // Returning false here, and from the catch, lets the caller fall back to the generic
-            // text preview instead of showing an error.
-            if (!SettingsProProfileExport.IsValid(payload)) return false;
-            var dlg = new ListsPasteDialog("Pro profile from " + s.FromNick,
-                settingsMode: true, shareMode: true, app.MainRootElement)
-            {
-                PaneText = SettingsProfilePreview.Build(payload)
-            };
-            dlg.Closed += (_, _) => _ = FriendsService.Instance.AckShareAsync(s.Id);
-            dlg.ApplyRequested += (_, _) =>
-            {
-                var outcome = SettingsProProfileExport.Import(payload);
-                if (outcome.Accepted)
-                    FriendsCardBuilder.ForceNextUpload();
-            };
-            await dlg.ShowAndXamlRootAsync();
-            return true;
-        }
-        catch { return false; }
-    }
-
     /// <summary>One click on your own crest → the "My Friends profile" card in the same
     /// builder look as a friend's card (eye = what friends see; 💌 = open your Inbox).</summary>
     private async Task ShowMyCardAsync()

@@ -168,15 +168,6 @@ public sealed partial class FriendsView : UserControl
         return grid;
     }
 
-    private async Task AckAsync(string id, string result)
-    {
-        // No friend pid is passed; the share id and result ("declined") identify what is
-        // acknowledged.
-        await RunAsync("friends_share_ack", null, new() { ["id"] = id, ["result"] = result });
-        // Reset after the acknowledgement so the shares list is not treated as already loaded.
-        _sharesLoadedFor = -1;
-    }
-
     private async void AddButton_Click(object sender, RoutedEventArgs e)
     {
         var text = (AddBox.Text ?? "").Trim();

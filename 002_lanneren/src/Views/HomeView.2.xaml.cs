@@ -64,30 +64,6 @@ public sealed partial class HomeView : UserControl
         ApplyHealth(CockpitHealthService.Build(_cockpitFound, hasPro, basic, pro, hasIntent));
     }
 
-    private async Task RefreshHealthAsync()
-    {
-        // The cockpit lookup result is kept in a field, so ApplyHealthFromApp can rebuild the
-        // report later without awaiting it again.
-        _cockpitFound = await CockpitHealthService.RefreshCockpitInfoAsync();
-        var app = Application.Current as App;
-        if (app == null) { return; }
-        bool hasPro = app.HasProCatalogAccess();
-        bool basic = app.optimize;
-        // This gate uses catalog access, while ApplyHealthFromApp uses
-        // OptimizeRunner.HasProLicense for the same flag.
-        bool pro = hasPro && app.optimizePro;
-        bool hasIntent = false;
-        try
-        {
-            if (SystemOptiVault.IsInitialized)
-            {
-                hasIntent = SystemOptiVault.HasIntent;
-            }
-        }
-        catch { /* best-effort */ }
-        ApplyHealth(CockpitHealthService.Build(_cockpitFound, hasPro, basic, pro, hasIntent));
-    }
-
     private void ApplyHealth(CockpitHealthReport report)
     {
         _health = report;
@@ -489,25 +465,6 @@ public sealed partial class HomeView : UserControl
     private async void CleanTemp_Click(object sender, RoutedEventArgs e)
     {
         await RunTempCleanAsync();
-    }
-
-    private async Task RunTempCleanAsync()
-    {
-        StopTempAnimation();
-        // Status 1 marks the card as working. It is reset to 0 after the clean whatever the freed
-        // count, which is not shown.
-        FakeStatus(CleanTemp_info, CleanTemp_border, 1, null);
-        int freed = 0;
-        await Task.Run(() => freed = TempCleaner.CleanTempFiles());
-
-        FakeStatus(CleanTemp_info, CleanTemp_border, 0, null);
-        if (HomeCleanTempDone != null)
-        {
-
-            HomeCleanTempDone.Visibility = Visibility.Visible;
-            HomeCleanTempDone.Opacity = 1;
-            _ = HideTempDoneAfterDelayAsync();
-        }
     }
 
     private async Task HideTempDoneAfterDelayAsync()

@@ -37,19 +37,5 @@ namespace lanneren.Views
         // Signed percentage formatter with one decimal (e.g. "+1.2%").
         internal static string huh(double p, System.Globalization.CultureInfo c) => (p >= 0 ? "+" : "") + p.ToString("0.0", c) + "%";
 
-        /// <summary>
-        /// One entry in the record of recently launched games.
-        /// </summary>
-        private sealed class RecentLaunch
-        {
-            /// <summary>
-            /// Each field starts as an empty string rather than null, so readers of a new record
-            /// can format or compare it without a null check.
-            /// </summary>
-            public string Id = "";
-            public string Name = "";
-            public string Exe = "";
-            public string Command = "";
-        }
     }
 }

@@ -153,32 +153,6 @@ public sealed partial class HomeView : UserControl
             _foundRunning = false;
         }
     }
-    private async Task ResolveMissingLaunchAsync(
-        List<GameCardItem> found,
-        Dictionary<string, string> known)
-    {
-        // Only games with a non-blank Id and no known command are resolved.
-        var pending = found.Where(g =>
-                !known.ContainsKey(g.Id ?? "") &&
-                !string.IsNullOrWhiteSpace(g.Id))
-            .ToList();
-        if (pending.Count == 0)
-            return;
-
-        var launches = await Task.Run(
-                () => optimizeGames.ResolveLaunchCommands(pending))
-            .ConfigureAwait(true);
-
-        foreach (var kv in launches)
-        {
-            // A button may be gone if the cards were rebuilt meanwhile; such results are ignored.
-            if (_foundLaunch.TryGetValue(kv.Key, out var btn))
-            {
-                btn.Tag = kv.Value;
-                btn.Visibility = Visibility.Visible;
-            }
-        }
-    }
     private static async Task<bool> EnsureOptimizedAsync()
     {
         var app = Application.Current as App;

@@ -290,19 +290,6 @@ namespace lanneren.Views
             await RefreshAsync();     // the page must reflect the new state
         }
 
-        private async Task RunDirectAsync(string what, Func<int> action)
-        {
-            try
-            {
-                var rc = await Task.Run(action);
-                // A nonzero return code counts as failure.
-                if (rc != 0) ShowError(what, LangExtension.Get("disp_failed", "Failed"));
-                else ShowInfo(LangExtension.Get("disp_applied", "Applied"));
-            }
-            catch (Exception ex) { ShowError(what, RefreshRateFlow.ExceptionText(ex)); }
-            await RefreshAsync();
-        }
-
         /// <summary> Rebuilds the tabs, the selected page and the layout gallery. </summary>
         private void Render()
         {

@@ -11,23 +11,6 @@ namespace lanneren.Views
 {
     public sealed partial class MonitorsView : UserControl
     {
-        /// <summary>Writes the current canvas arrangement back to Windows.</summary>
-        private async System.Threading.Tasks.Task ApplyLayoutAsync()
-        {
-            // Nothing is applied unless a primary is set and has a canvas position; that position
-            // becomes the origin every other monitor is placed relative to.
-            if (_layoutPrimary == null || !_layoutPos.TryGetValue(_layoutPrimary, out var origin)) return;
-            // A snapshot copy with case-insensitive keys, so later canvas edits during the
-            // countdown cannot change what is applied.
-            var positions = _layoutPos.ToDictionary(p => p.Key, p => p.Value, System.StringComparer.OrdinalIgnoreCase);
-            // The description prefers the monitor flagged primary and falls back to the canvas
-            // primary when none is flagged.
-            var primaryName = _monitors.FirstOrDefault(m => m.IsPrimary)?.Name ?? _layoutPrimary;
-            string desc = string.Format(LangExtension.Get("mon_layout_desc", "New layout, primary: {0}"), primaryName);
-
-            await RunLayoutAsync(LangExtension.Get("mon_layout_title", "Monitor layout"), desc,
-                s => DisplayTopology.ApplyPlacement(s, positions, origin.x, origin.y));
-        }
 
         /// <summary>Captures the current topology, applies the change and runs the shared
         /// keep/revert countdown, restoring the captured topology when the change is not kept.</summary>

@@ -38,15 +38,6 @@ public sealed partial class MonitorsView : UserControl
     private (int X, int Y) _dragFrom;
     private bool _dragMoved;
 
-    private async Task ReadLayoutAsync()
-    {
-        var result = await DisplayTopologyInspector.ReadAsync(false);
-        // An empty read is stored as null rather than an empty list. ResetLayoutEdits right after
-        // dereferences _screens.
-        _screens = result.Screens.Count > 0 ? result.Screens : null;
-        ResetLayoutEdits();
-    }
-
     /// <summary>
     /// Two screens are the same only if the device name (ignoring case) and the full rectangle
     /// match.

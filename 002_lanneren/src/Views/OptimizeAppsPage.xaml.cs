@@ -125,8 +125,6 @@ namespace lanneren.Views
             await RefreshInstallFolderAndBackupUiAsync();
         }
 
-        private bool _lockAppStart;
-
         private async void AppStart_Click(object sender, RoutedEventArgs e)
         {
             // Check and set both happen on the UI thread before the first await, so a second click

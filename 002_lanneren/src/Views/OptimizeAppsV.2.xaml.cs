@@ -141,24 +141,6 @@ namespace lanneren.Views
                 Enabled = _amdChecks.TryGetValue(o.Key, out var cb) && cb.IsEnabled && cb.IsChecked == true
             }).ToList();
 
-        /// <summary>
-        /// Whether any option is ticked decides which list is passed on. Either way, every parsed
-        /// option is sent.
-        /// </summary>
-        private async Task<bool> ApplyAmdCpFromUiAsync()
-        {
-            var picked = CollectAmdCpOptionsFromUi();
-            bool any = picked.Any(o => o.Enabled);
-            if (!any)
-            {
-                // When nothing is ticked, the list sent carries only keys with Enabled set to
-                // false, so Value stays at its default.
-                var disable = picked.Select(o => new AmdSoftwarePanel.Option { Key = o.Key, Enabled = false }).ToList();
-                return await AmdSoftwarePanel.ApplyOptionsAsync(disable);
-            }
-            return await AmdSoftwarePanel.ApplyOptionsAsync(picked);
-        }
-
         private async void AmdCp_Apply_Click(object sender, RoutedEventArgs e)
         {
             // The shared busy flag makes Apply, Backup and Restore mutually exclusive. A click

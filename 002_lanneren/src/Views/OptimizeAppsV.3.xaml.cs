@@ -151,39 +151,6 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
         }
     }
 
-    private async Task FillAppSidebarIconsAsync()
-    {
-        if (_allApps.Count == 0)
-            return;
-
-        var total = _allApps.Count;
-        var done = 0;
-        SetIconDownloadProgress(true, 0, total);
-
-        foreach (var app in _allApps)
-        {
-            // Stop early once the control is disposed or the user navigates away, so no UI is
-            // touched on a page no longer shown.
-            if (Volatile.Read(ref _isDisposed) != 0 || _vm.CurrentPage != AppCurrentPage.AppsCatalog)
-                break;
-
-            // The banner is reused as the sidebar icon whenever one is set.
-            if (!string.IsNullOrWhiteSpace(app.BannerPath))
-                app.IconPath = app.BannerPath;
-
-            done++;
-            SetIconDownloadProgress(true, done, total);
-            // Yields after each app so the progress bar can repaint and input stays responsive
-            // during a long list.
-            await Task.Yield();
-        }
-
-        // Banners are resolved after icons, and that method drives the same progress bar again
-        // from zero.
-        await FillAppTileBannersAsync();
-        SetIconDownloadProgress(false, 0, 0);
-    }
-
     private void SetIconDownloadProgress(bool visible, int done, int total)
     {
         if (IconDownloadProgressPanel == null)
@@ -198,40 +165,6 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
         }
         if (IconDownloadProgressText != null)
             IconDownloadProgressText.Text = $"{done}/{total}";
-    }
-
-    private async Task FillAppTileBannersAsync(bool forceRefresh = false)
-    {
-        if (_allApps.Count == 0)
-            return;
-
-        // Local lite-cache banners are applied first so tiles get images without waiting for the
-        // background sync.
-        ApplyAppCatalogLiteBanners();
-
-        if (AppCatalogLiteBackground.NeedsSync(forceRefresh))
-            AppCatalogLiteBackground.Start(forceRefresh);
-
-        var total = _allApps.Count;
-        var done = 0;
-        SetIconDownloadProgress(true, 0, total);
-
-        foreach (var app in _allApps)
-        {
-            if (Volatile.Read(ref _isDisposed) != 0 || _vm.CurrentPage != AppCurrentPage.AppsCatalog)
-                break;
-
-            var banner = DistinctAppBannerUrl(app);
-            if (banner != null)
-                app.BannerPath = banner;
-
-            done++;
-            SetIconDownloadProgress(true, done, total);
-            await Task.Yield();
-        }
-
-        SetIconDownloadProgress(false, 0, 0);
-        RelayoutAppWrapLists();
     }
 
     private void ApplyAppCatalogLiteBanners()

@@ -159,25 +159,6 @@ namespace lanneren.Views
             }
         }
 
-        /// <summary>After enable: keep on (recommended) or confirm when hardware fallback is proposed.</summary>
-        private async Task<bool> ConfirmHwEnableAsync(
-            ToggleSwitch box,
-            bool recommended,
-            string titleKey,
-            string titleFallback,
-            string reason)
-        {
-            // A recommended option is kept without asking; otherwise a declined prompt reverts the
-            // switch and returns false.
-            if (recommended)
-                return true;
-            var title = LangExtension.Get(titleKey, titleFallback);
-            if (await HwOptionUi.ConfirmEnableAsync(title, reason))
-                return true;
-            RevertProCheck(box);
-            return false;
-        }
-
         private static IEnumerable<ToggleButton> EnumerateCpuCoreToggles(Panel panel)
         {
             foreach (var child in panel.Children)

@@ -12,19 +12,6 @@ namespace lanneren.Views
                 await WarmSystemViewAsync().ConfigureAwait(true);
         }
 
-        private async Task WarmSystemViewAsync()
-        {
-            if (_systemViewWarmed)
-                return;
-            // Stays on the UI thread for the UI updates that follow.
-            await UpdateAllDataFromSystem().ConfigureAwait(true);
-            await RefreshHardwareRecommendationsAsync().ConfigureAwait(true);
-            ApplyRegistryAvailabilityUi();
-            await LoadDisplayGpuCardsAsync().ConfigureAwait(true);
-            // Set only after every step finishes; if one throws, the next call reloads everything.
-            _systemViewWarmed = true;
-        }
-
         private async void StartTrialAndWarm()
         {
             try

@@ -297,35 +297,6 @@ namespace lanneren.Views
             AppCurrent.SettingUse("GamesOnDgpu", DispDgpuSwitch.IsOn);
         }
 
-        /// <summary>Switch handler for Disp_WindowedMode.</summary>
-        private async void DispWindowedSwitch_Toggled(
-            object sender, RoutedEventArgs e)
-        {
-            // The preference is stored before any game is touched, so it holds even when no game
-            // is open.
-            FlipToApp.Use("WindowedBool", DispWindowedSwitch.IsOn);
-
-            try
-            {
-                string name = Exec.OpenedGameName;
-                if (!string.IsNullOrWhiteSpace(name))
-                {
-                    bool windowed = !string.IsNullOrEmpty(name)
-                        && GameDisplayOperator.HasWindow(name);
-                    // The display flip runs only for an open game that has no window; its status
-                    // outputs are discarded.
-                    if (!windowed)
-                    {
-                        bool ok;
-                        string status;
-                        _ = GameDisplayOperator.FlipDisplay4k(
-                            name, DispWindowedSwitch.IsOn, out ok, out status);
-                    }
-                }
-            }
-            catch { }
-        }
-
         private void ApplyHardwareRecommendationsUi(SystemOptimizeAdvice advice)
         {
             // Null advice leaves the current recommendation lines unchanged.

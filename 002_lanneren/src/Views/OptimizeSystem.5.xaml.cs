@@ -155,21 +155,6 @@ namespace lanneren.Views
             return null;
         }
 
-        /// <summary>
-        /// Runs one step of a batch and ignores any exception, so one failing step does not stop
-        /// the steps after it.
-        /// </summary>
-        private static void TryOptimizeAllStep(Action work)
-        {
-            try
-            {
-                work();
-            }
-            catch (Exception)
-            {
-            }
-        }
-
         private void ShowApplyFailure(TextBlock? rec, string? detail)
         {
             if (rec == null)

@@ -136,25 +136,6 @@ namespace lanneren.Views
             return section;
         }
 
-        static async Task<string> ImportAsync(OverlayWebImport.Source source, bool marks, bool history)
-        {
-            (int marks, int hist, int exts) res;
-            try
-            {
-                // Favorites, history and the extension count are all read inside one RunLocked
-                // call. Extensions are only counted here and are not installed; each one still
-                // goes through its Add button.
-                res = await OverlaySafe.RunLocked(() => (
-                    marks ? ImportTree(source) : 0,
-                    history ? OverlayWebPrefs.ImportHistory(OverlayWebImport.History(source)) : 0,
-                    OverlayWebImport.Extensions(source).Count));
-            }
-            catch (Exception ex) { return LangExtension.Get("overlay_web_import_busy", "WebView2 is busy.") + " (" + ex.Message + ")"; }
-            // With favorites checked and history unchecked, this might read "12 favorites and 0
-            // history entries imported. Extensions (3) ...".
-            return string.Format(LangExtension.Get("overlay_web_import_done", "{0} favorites and {1} history entries imported. Extensions ({2}) install through the regular flow."), res.marks, res.hist, res.exts);
-        }
-
         void WireMoreFlyout(Flyout flyout, StackPanel panel)
         {
             void AddAction(string glyph, string key, string shortcut, bool enabled,

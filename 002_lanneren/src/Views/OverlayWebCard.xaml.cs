@@ -140,7 +140,6 @@ public sealed partial class OverlayWebCard : UserControl
 
     // The embedded chat, pinned to the card's right edge.
     Microsoft.UI.Xaml.Controls.Button _chatBtn;
-    readonly Border _chatPanel;
     const double ChatWidth = 420;
     // The chat button for the header.
     Button ChatButton()

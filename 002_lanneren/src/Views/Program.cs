@@ -30,11 +30,6 @@ namespace lanneren.Views;
 
 public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayRestorable
 {
-    private AppsListDataSimple? _selected;
-    private int _steamChoiceSerial;
-
-    private readonly optimizeGames _games = new optimizeGames();
-    private readonly NvidiaControlPanel _nvcp = new NvidiaControlPanel();
 
     /// <summary>
     /// Needs a selected app; the ! only silences the compiler, so a null _selected throws here. A

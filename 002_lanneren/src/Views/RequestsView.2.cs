@@ -15,13 +15,6 @@ namespace lanneren.Views;
 
 public sealed partial class RequestsView : UserControl, IComponentConnector
 {
-    private async Task DeleteCommentAsync(int cid)
-    {
-        if (await ConfirmAsync(L("req_admin_delete_comment_confirm", "Usunąć ten komentarz?"), L("req_admin_delete_comment", "Usuń")))
-        {
-            await AdminCommentOpAsync("comment_delete", cid);
-        }
-    }
 
     private async Task RemoveItemAsync(int id)
     {

@@ -70,64 +70,6 @@ public sealed partial class RequestsView : UserControl
 
     // =================== Ładowanie ===================
 
-    private async Task LoadAsync(bool append)
-    {
-        // Only one load runs at a time; a call that arrives while one is in flight is dropped, not
-        // queued.
-        if (_loading) return;
-        _loading = true;
-        // A fresh load (filter, sort or admin change) always restarts from the first page.
-        if (!append) _offset = 0;
-        try
-        {
-            // The server pages by offset; on append the current _offset asks for the next page,
-            // and the returned Offset is stored below as the start of the following one.
-            var list = await RequestsApi.ListRequestsAsync(_cat, _sort, _search, _offset);
-            if (!append)
-            {
-                _items.Clear();
-                RequestsList.ItemsSource = null;
-                // Scrolling to the top on a fresh load keeps a stale scroll position from
-                // triggering CheckNearEnd and an immediate append.
-                _listScroll?.ScrollToVerticalOffset(0);
-            }
-            foreach (var rec in list.Items) _items.Add(new RequestCard(rec));
-            RequestsList.ItemsSource = _items;
-            // Setting ItemsSource to null and back makes the list rebuild its containers from
-            // _items, including cards appended to the same collection instance.
-            if (ReferenceEquals(RequestsList.ItemsSource, _items)) RequestsList.ItemsSource = null;
-            RequestsList.ItemsSource = _items;
-            // ContainerFromItem returns null for items the virtualizing list has not realized, so
-            // only cards with a live container get their status colour here.
-            foreach (var c in _items) if (RequestsList!.ContainerFromItem(c) is ContentPresenter p &&
-                    Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChild(p, 0) is Microsoft.UI.Xaml.Controls.Border b) c.ApplyStatusColor(b);
-
-            _offset = list.Offset;
-            _more = list.HasMore;
-            RequestsList.Visibility = _items.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
-            EmptyText.Visibility = _items.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
-            EmptyText.Text = L("req_empty", "Nie ma zgłoszeń w tej kategorii. Dodaj pierwsze.");
-
-            PinnedText.Text = string.Join("  •  ", list.Pinned.Select(k => k.Title + " — " + k.StatusLabel));
-            PinnedBox.Visibility = list.Pinned.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
-            LoadMoreBtn.Visibility = _more ? Visibility.Visible : Visibility.Collapsed;
-
-            FilterHint.Text = list.Total > 0 ? Lf("req_total", "Łącznie: {0}", list.Total) : "";
-
-            ((AdminFilters as UIElement)).Visibility = (_admin ? Visibility.Visible : Visibility.Collapsed);
-
-            BottomPane.ConfigViewStats("requests_stats");
-        }
-        catch (Exception ex) { lanneren.Diagnostics.CrashLog.Record("requests.load", ex); }
-        finally
-        {
-            // _loading must be cleared before CheckNearEnd, or that check would always bail out.
-            _loading = false;
-            // Krótka lista nie przewija się, więc sprawdzamy od razu, czy doładować kolejną stronę.
-            CheckNearEnd();
-        }
-    }
-
     private void RequestsList_Loaded(object sender, RoutedEventArgs e)
     {
         // Subscribes to ViewChanged only once, even if Loaded fires again after the control is
@@ -200,26 +142,6 @@ public sealed partial class RequestsView : UserControl
         // returns from Account.
         _refreshProfileOnActivate = true;
         try { App.ResolveMainWindow()?.AppShell?.NavigateToAccount(); } catch { }
-    }
-
-    private async void AnonChk_Click(object sender, RoutedEventArgs e)
-    {
-        // Bez nicku tryb anonimowy jest niedostępny; pole wraca do stanu z serwera.
-        if (string.IsNullOrEmpty(_meNick)) { AnonChk.IsChecked = _meAnon; return; }
-        try
-        {
-            // The server response decides the final state; the checkbox is then set from _meAnon.
-            var pick = AnonChk.IsChecked == true;
-            var root = await RequestsApi.SetAnonAsync(pick);
-            _meAnon = RequestsApi.Int(root, "anon") == 1;
-        }
-        catch { _meAnon = !(AnonChk.IsChecked == true); }
-        AnonChk.IsChecked = _meAnon;
-        // Author names on cards depend on anonymity, so the list reloads from the first page.
-        _items.Clear();
-        RequestsList.ItemsSource = null;
-        _offset = 0;
-        await LoadAsync(append: false);
     }
 
     private void UpdateBanner()
@@ -312,27 +234,6 @@ public sealed partial class RequestsView : UserControl
     private void DetailVoteDown_Click(object sender, RoutedEventArgs e)
     {
         if (_detail != null) _ = VoteAsync(_detail, -1);
-    }
-
-    private async Task VoteAsync(RequestCard card, int dir)
-    {
-        // Ponowne kliknięcie tej samej strzałki cofa głos.
-        int next = card.Vote == dir ? 0 : dir;
-        // Withdrawing a vote (next == 0) skips the login and PRO check.
-        if (next != 0 && !CanWrite(card.Cat)) return;
-        try
-        {
-            var root = await RequestsApi.VoteAsync(card.Id, next);
-            // The vote response may carry refreshed items; the matching one is used in preference
-            // to a separate stats request.
-            var list = root.TryGetProperty("items", out var items) ? RequestsApi.ParseList(items, null) : null;
-            var upd = list?.FirstOrDefault(x => x.Id == card.Id);
-            if (upd != null) { Mirror(upd); return; }
-            // When the response has no matching item and the vote was not a withdrawal, stats are
-            // fetched; if that returns null, the card's own values are mirrored back.
-            if (next != 0) Mirror(await RequestsApi.GetStatsAsync(card.Id) ?? card);
-        }
-        catch { }
     }
 
     private void Mirror(RequestCard src)
@@ -448,23 +349,6 @@ public sealed partial class RequestsView : UserControl
         if (!_admin || _detail == null || (sender as FrameworkElement)?.Tag is not RequestComment c) return;
         await AdminOpAsync("comment-hide", c.Id, new() { ["value"] = c.Hidden ? "0" : "1" });
         await ReloadDetailAsync(_detail.Id);
-    }
-
-    private async void AdminSave_Click(object sender, RoutedEventArgs e)
-    {
-        if (!_admin || _detail == null) return;
-        string tier = AdminTierSeg.SelectedItem as string ?? "";
-        // The selected tier label sets the operator: "≈" gives "eq", "+∞" gives "inf", anything
-        // else an empty operator.
-        string eq = tier.Contains('≈') ? "eq" : tier.Contains("+∞") ? "inf" : "";
-        // The operation is applied to the detail's group id, not to the request id.
-        await AdminOpAsync("group-geek", _detail.GroupId, new() { ["geek"] = "1", ["operator"] = eq, ["value"] = AdminGeekNum.Text });
-        await ReloadDetailAsync(_detail.Id);
-        // The tier change can affect the cards, so both the detail and the list are reloaded.
-        _items.Clear();
-        RequestsList.ItemsSource = null;
-        _offset = 0;
-        await LoadAsync(append: false);
     }
 
     // Ukrycie i przywrócenie idą na serwer dopiero po potwierdzeniu.

@@ -260,26 +260,6 @@ namespace lanneren.Views
             catch { }
         }
 
-        private async Task RefreshSimilarAsync()
-        {
-            var title = (ComposeTitle.Text ?? "").Trim();
-            // For games the local catalog replaces the server's similar-request search, so no
-            // request is sent.
-            if (_composeCat == "game") { RefreshCatalogMatches(); return; }
-            // Apps get no similar list, and titles under 3 characters are too short to search; 3
-            // is also the minimum title length accepted on send.
-            if (_composeCat == "app" || title.Length < 3) { _similar.Clear(); SimilarPanel.Visibility = Visibility.Collapsed; return; }
-            try
-            {
-                var page = await RequestsApi.ListAsync("all", "similar", title, 0, 20);
-                _similar.Clear();
-                // Up to 20 results are fetched but only 6 are shown.
-                foreach (var r in page.Items.Take(6)) _similar.Add(r);
-                SimilarPanel.Visibility = _similar.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
-            }
-            catch { }
-        }
-
         private void SimilarList_ItemClick(object sender, ItemClickEventArgs e)
         {
             if (e.ClickedItem is RequestCard r) _ = OpenDetailAsync(r);

@@ -71,23 +71,6 @@ namespace lanneren.Views
         private static DataTemplate CreateCardTemplate() => (DataTemplate)XamlReader.Load(CardTemplateXaml);
 
         // Operacja admina na komentarzu (ukryj/odkryj) — po sukcesie odświeża otwartą kartę.
-        private async Task AdminCommentOpAsync(string op, int cid)
-        {
-            var result = await RequestsApi.AdminAsync(op, new Dictionary<string, string>
-            {
-                ["cid"] = cid.ToString(CultureInfo.InvariantCulture),
-            });
-            // On failure the server error is shown and the open card is left as it was.
-            if (!result.Ok)
-            {
-                await ShowMessageAsync(ErrorText(result.Error));
-                return;
-            }
-            // Only an open card is refreshed; if the card was closed while the call was running,
-            // there is nothing to reload.
-            if (_detail != null)
-                await ReloadDetailAsync(_detail.Id);
-        }
 
         // Usunięcie otwartego zgłoszenia (tylko admin) — po potwierdzeniu, zamyka kartę i przeładowuje listę.
         private async void DeleteOpenRequest()

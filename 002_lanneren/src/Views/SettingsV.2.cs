@@ -97,37 +97,6 @@ public sealed partial class SettingsV : UserControl
             catch (Exception ex) { CrashProbe.Line("Settings badge preview: " + ex.Message); }
         }
 
-        private async void ProfileNew_Click(object sender, RoutedEventArgs e)
-        {
-            // Profile name + section picker, snapshot what is currently on
-            try
-            {
-                // The suggested number is the profile count plus one. It can repeat an existing
-                // name after a deletion.
-                int number = SettingsProfileStore.GetAll().Count + 1;
-                var name = new TextBox { Header = P("setprof_name", "Nazwa"), Text = string.Format(P("setprof_default_name", "Profil {0}"), number), MaxLength = 48 };
-                var picker = SectionPicker(SettingsProfileStore.AllSections, SettingsProfileStore.DefaultSections, false);
-                var host = new StackPanel { Spacing = 14, MaxWidth = 460d };
-                host.Children.Add(name);
-                host.Children.Add(new TextBlock { Text = P("setprof_pick", "Co zapisać w profilu"), Style = (Style)Application.Current.Resources["SwSetRowTitle"] });
-                host.Children.Add(picker.Panel);
-                var dialog = Dialog(P("setprof_new_title", "Nowy profil"), host, P("setprof_save", "Zapisz"));
-                name.Loaded += (_, __) => name.Focus(FocusState.Programmatic);
-                if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
-                var chosen = picker.CheckBoxes.Where(p => p.Box.IsChecked == true).Select(p => p.Section).ToList();
-                // A profile with no sections is refused after the dialog closes, and nothing is
-                // created.
-                if (chosen.Count == 0) { ShowProfileMessage(P("setprof_pick_one", "Zaznacz przynajmniej jedną sekcję.")); return; }
-                string entered = SettingsProfileStore.CleanName(name.Text, 48);
-                // An entry that is empty after cleaning falls back to the same numbered default
-                // name the box started with.
-                if (SettingsProfileStore.Create(entered.Length == 0 ? string.Format(P("setprof_default_name", "Profil {0}"), number) : entered, chosen) == null)
-                    ShowProfileMessage(P("setprof_save_fail", "Nie udało się zapisać profilu."));
-                RebuildProfiles();
-            }
-            catch (Exception ex) { CrashProbe.Fail("SettingsV.ProfileNew", ex); }
-        }
-
         private async void McpMode_Changed(object sender, SelectionChangedEventArgs e)
         {
             if (_syncing || AppCurrent == null || McpModeCombo.SelectedIndex < 0) return;
@@ -175,32 +144,4 @@ public sealed partial class SettingsV : UserControl
             ShortcutIconsStatus.Visibility = n > 0 ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        private async System.Threading.Tasks.Task ProfileRenameAsync(string id)
-        {
-            var profile = SettingsProfileStore.FindById(id);
-            if (profile == null) return;
-            var name = new TextBox { Header = P("setprof_name", "Nazwa"), Text = profile.Name, MaxLength = 48, MinWidth = 320d };
-            name.Loaded += (_, __) => name.Focus(FocusState.Programmatic);
-            var dialog = Dialog(P("setprof_rename", "Zmień nazwę"), name, P("setprof_save", "Zapisz"));
-            if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
-            // A name that cleans down to empty is dropped and the old name stays. The raw text is
-            // what gets passed on.
-            if (SettingsProfileStore.CleanName(name.Text, 48).Length == 0) return;
-            SettingsProfileStore.Rename(id, name.Text);
-            RebuildProfiles();
-        }
-
-        private async System.Threading.Tasks.Task ProfileDeleteAsync(string id)
-        {
-            var profile = SettingsProfileStore.FindById(id);
-            if (profile == null) return;
-            var dialog = Dialog(P("setprof_delete_title", "Usunąć profil?"),
-                new TextBlock { Text = string.Format(P("setprof_delete_body", "Profil „{0}” zniknie. Twoje bieżące ustawienia się nie zmienią."), profile.Name), TextWrapping = TextWrapping.Wrap, MaxWidth = 460d },
-                P("setprof_delete", "Usuń"));
-            // Same rule as reset: deleting needs an explicit click, Enter does nothing.
-            dialog.DefaultButton = ContentDialogButton.None;
-            if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
-            SettingsProfileStore.Delete(id);
-            RebuildProfiles();
-        }
     }

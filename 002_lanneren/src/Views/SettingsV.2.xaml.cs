@@ -169,8 +169,6 @@ namespace lanneren.Views
                 LayoutShortcutTiles(e.NewSize.Width >= 630 ? 4 : 2);
         }
 
-        private int _shortcutTileColumns;
-
         private void LayoutShortcutTiles(int columns)
         {
             // Skips the rebuild when the column count is unchanged, since SizeChanged fires on

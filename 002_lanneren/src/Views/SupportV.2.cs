@@ -205,12 +205,6 @@ namespace lanneren.Views
             await SendChatAsync();
         }
 
-        private async Task LoadCaptchaAsync()
-        {
-            using var doc = await PostAsync("support_captcha", null);
-            if (doc != null) ApplyCaptcha(doc.RootElement);
-        }
-
         private async void OnResetChat(object sender, RoutedEventArgs e)
         {
             // Reset shares the busy flag with sending, so it cannot run during a chat request, and

@@ -20,8 +20,6 @@ public sealed partial class ToolsView : UserControl
     readonly List<(Border, Grid, int)> _movedIcons = new();
     int _toolsCols = -1;
 
-    public ToolsView() => InitializeComponent();
-
     static string ViewFile =>
         Path.Combine(lanneren.Core.AppPaths.Data, "tools-view.txt");
 
@@ -363,18 +361,4 @@ public sealed partial class ToolsView : UserControl
         catch (Exception ex) { lanneren.Core.CrashProbe.Line("ToolsView folder popup: " + ex.Message); _closeFolder?.Invoke(); }
     }
 
-    /// <summary>
-    /// This walks depth-first in pre-order over the visual tree, so it sees only elements that are
-    /// already realized. Branches under any child that is not a FrameworkElement are skipped.
-    /// </summary>
-    static IEnumerable<FrameworkElement> Descendants(FrameworkElement root)
-    {
-        var count = VisualTreeHelper.GetChildrenCount(root);
-        for (var i = 0; i < count; i++)
-            if (VisualTreeHelper.GetChild(root, i) is FrameworkElement child)
-            {
-                yield return child;
-                foreach (var grand in Descendants(child)) yield return grand;
-            }
-    }
 }

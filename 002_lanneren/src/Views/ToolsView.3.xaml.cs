@@ -14,11 +14,6 @@ namespace lanneren.Views
 {
     public sealed partial class ToolsView : UserControl
     {
-        /// <summary>
-        /// True while code, not the user, is changing a toggle, so Toggled handlers can tell the
-        /// two apart and not re-apply the setting.
-        /// </summary>
-        private bool _syncing;
 
         private void ToolsView_Loaded(object sender, RoutedEventArgs e)
         {
@@ -44,23 +39,6 @@ namespace lanneren.Views
         // ---- RAMClean --------------------------------------------------
 
         private void RamClean_Click(object sender, RoutedEventArgs e) => RamCleanAsync();
-
-        private async Task RamCleanAsync()
-        {
-            var progress = new ProgressWindow();
-            TagForDiskDashboard(progress);
-            progress.Activate();
-            progress.Show("RAMCleaner");
-
-            // The cleanup runs off the UI thread. The 1 s and 3 s delays keep the progress window
-            // visible before it is completed and then closed.
-            await Task.Run(() => new optimizePRO().RAMClean());
-            await Task.Delay(1000);
-
-            progress.Complete();
-            await Task.Delay(3000);
-            progress.Close();
-        }
 
         private void RamSkip_Click(object sender, RoutedEventArgs e)
         {
@@ -278,7 +256,6 @@ namespace lanneren.Views
         }
 
         // Fixed hints, added once when the page loads.
-        private bool _hintsAdded;
 
         private void ApplyToolHints()
         {

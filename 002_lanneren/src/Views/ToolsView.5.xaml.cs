@@ -18,22 +18,6 @@ namespace lanneren.Views
 {
     public sealed partial class ToolsView : UserControl
     {
-        /// <summary>
-        /// Runs once before the first ToolsView is created or any static member is used;
-        /// RegisterUpsellThunk runs last, after the other setup calls.
-        /// </summary>
-        static ToolsView()
-        {
-            ContextFormgetTypedValue();
-            getRuntimeVersionIdnMapping();
-            MetadataSectionResourceTypeManifestResourcesDependencygetXML();
-            CheckValueReadPermissionVARFLAGS();
-            PropertyAttributesAddResourceFile();
-            LoadAssemblyFromStringWdiDiagnostic();
-            getSyncRootMetadataSectionRuntimeImageVersion();
-            SuppressChangeTypeFromDays();
-            RegisterUpsellThunk();
-        }
 
         /// <summary>
         /// Compares by reference, so only a TextBlock holding the exact "ToolTitle" resource

@@ -250,14 +250,6 @@ public sealed partial class ToolsView : UserControl, Microsoft.UI.Xaml.Markup.IC
         await RefreshSystemTweaksAsync();
     }
 
-    async Task RefreshReserveAsync()
-    {
-        if (!ToolsBundle.IsPrepared) return;
-        bool reserveOff = await Task.Run(WindowsTweaks.IsReservedStorageOff);
-        _reserveActionOn = !reserveOff;
-        ShowReserved(reserveOff);
-    }
-
     async void ReserveSwitch_Toggled(object sender, RoutedEventArgs e)
     {
         if (_tweakSync || ReserveDone.IsOpen) return;
@@ -273,36 +265,6 @@ public sealed partial class ToolsView : UserControl, Microsoft.UI.Xaml.Markup.IC
     void CustomOsCheck_Click(object sender, RoutedEventArgs e) => CustomOsCheckAsync();
 
     // explain exactly what CustomOsRepair changes before any admin click
-    async Task CustomOsCheckAsync()
-    {
-        if (!ToolsBundle.IsPrepared) return;
-        CustomOsCheckBtn.IsEnabled = false;
-        List<CustomOsRepair.Finding> list = await Task.Run(CustomOsRepair.Scan);
-        CustomOsCheckBtn.IsEnabled = true;
-        ShowCustomOsList(list);
-    }
-
-    async void CustomOsFix_Click(object sender, RoutedEventArgs e)
-    {
-        var selected = SelectedCustomOsFindings();
-        // Counts only CheckBoxes. Unfixable rows are StackPanels, so they never count toward the
-        // total.
-        int total = CustomOsList.Children.OfType<CheckBox>().Count();
-        if (selected.Count == 0) return;
-        CustomOsFixBtn.IsEnabled = false;
-        bool ok = await ToolAdminRunner.RunAsync(
-            total > 0 && selected.Count < total
-                ? $"{Get("cleanup_start_btn_custom", "Restore selected")} ({selected.Count})"
-                : "Restore everything",
-            ToolsBundle.Path(ToolsBundle.CustomOsRepairScript),
-            string.Join(" ", selected.Select(f => f.Id)));
-        CustomOsFixBtn.IsEnabled = true;
-        if (ok) CustomOsDone.IsOpen = true;
-        await RefreshSystemTweaksAsync();
-        // The footnote appears only after a successful run and only when the ExpAdvanced state is
-        // set.
-        if (ok && LastState.Get(LastState.ExpAdvanced)) TweaksFootnote.Visibility = Visibility.Visible;
-    }
 
     void ShowCustomOsList(List<CustomOsRepair.Finding> list)
     {
