@@ -1,0 +1,153 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading.Tasks;
+
+namespace lanneren.Core
+{
+    /// <summary>
+    /// Finding, starting and watching Updater_LanneRen.exe, which sits beside the app, and the file
+    /// helpers its download uses.
+    /// </summary>
+    internal static partial class UpdaterLaunchHelper
+    {
+        private const string UpdaterExe = "Updater_LanneRen.exe";
+        private const string UpdaterProcess = "Updater_LanneRen";
+
+        /// <summary>The updater beside the app's own program.</summary>
+        public static string GetUpdaterPath()
+            => Path.Combine(AppContext.BaseDirectory, UpdaterExe);
+
+        public static bool IsUpdaterRunning()
+        {
+            var running = Process.GetProcessesByName(UpdaterProcess);
+            try { return running.Length > 0; }
+            finally { foreach (var p in running) p.Dispose(); }
+        }
+
+        /// <summary>
+        /// Starts the updater with the given arguments ("--verify" checks the files) and waits up to
+        /// 15 s for its process. An updater already running counts as started. The updater asks for
+        /// elevation itself.
+        /// </summary>
+        public static async Task<(bool ok, string reason)> StartAndConfirmAsync(string arguments = "")
+        {
+            if (IsUpdaterRunning())
+                return (true, string.Empty);
+
+            string exePath = GetUpdaterPath();
+            if (!File.Exists(exePath))
+                return (false, UpdaterExe + " not found");
+
+            try
+            {
+                using var started = Process.Start(new ProcessStartInfo
+                {
+                    FileName = exePath,
+                    WorkingDirectory = Path.GetDirectoryName(exePath) ?? string.Empty,
+                    Arguments = arguments ?? string.Empty,
+                    UseShellExecute = true
+                });
+                if (started is null)
+                    return (false, "Updater did not start");
+
+                for (int i = 0; i < 30; i++)
+                {
+                    if (IsUpdaterRunning()) return (true, string.Empty);
+                    if (started.HasExited) return (false, "Updater exited with code " + started.ExitCode);
+                    await Task.Delay(500).ConfigureAwait(false);
+                }
+                return (false, "Updater did not stay running");
+            }
+            catch (Exception ex)
+            {
+                return (false, ex.Message);
+            }
+        }
+
+        /// <summary>FileVersion of a program file, or null when it is missing or has none.</summary>
+        private static string? GetInstalledFileVersion(string path)
+        {
+            try
+            {
+                if (!File.Exists(path)) return null;
+                var v = FileVersionInfo.GetVersionInfo(path).FileVersion;
+                return string.IsNullOrWhiteSpace(v) ? null : v.Trim();
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
+        private static void CopyFilesRecursively(DirectoryInfo source, DirectoryInfo target)
+        {
+            Directory.CreateDirectory(target.FullName);
+            foreach (var dir in source.GetDirectories())
+                CopyFilesRecursively(dir, target.CreateSubdirectory(dir.Name));
+            foreach (var file in source.GetFiles())
+                file.CopyTo(Path.Combine(target.FullName, file.Name), overwrite: true);
+        }
+
+        /// <summary>
+        /// Removes, from the app folder, what a downloaded updater package leaves behind and
+        /// proxy DLLs that do not belong to the app (they would load into it in place of the
+        /// system ones).
+        /// </summary>
+        private static void ScrubCrackLeftovers(string appDir)
+        {
+            foreach (var name in new[] { "update_updater.zip", "version.dll", "winmm.dll", "winhttp.dll", "dinput8.dll" })
+            {
+                try
+                {
+                    var path = Path.Combine(appDir, name);
+                    if (File.Exists(path)) File.Delete(path);
+                }
+                catch
+                {
+                }
+            }
+            try
+            {
+                var temp = Path.Combine(appDir, "update_updater");
+                if (Directory.Exists(temp)) Directory.Delete(temp, recursive: true);
+            }
+            catch
+            {
+            }
+        }
+
+        /// <summary>
+        /// Removes the *.swold backups an update swap leaves and loose *.bak files at the top of
+        /// the folder, as the updater's own cleanup does; nothing is touched while an update
+        /// journal (_swupdate_txn) is open, since its recovery needs the backups.
+        /// </summary>
+        public static void ScrubUpdateBackups(string directory)
+        {
+            if (string.IsNullOrWhiteSpace(directory) || !Directory.Exists(directory)) return;
+            if (Directory.Exists(Path.Combine(directory, "_swupdate_txn"))) return;
+            try
+            {
+                foreach (var f in Directory.GetFiles(directory, "*.swold", SearchOption.AllDirectories))
+                    TryDelete(f);
+                foreach (var f in Directory.GetFiles(directory, "*.bak", SearchOption.TopDirectoryOnly))
+                    TryDelete(f);
+            }
+            catch
+            {
+            }
+        }
+
+        private static void TryDelete(string path)
+        {
+            try
+            {
+                File.SetAttributes(path, FileAttributes.Normal);
+                File.Delete(path);
+            }
+            catch
+            {
+            }
+        }
+    }
+}
