@@ -24,7 +24,7 @@ namespace lanneren.Scripts.SystemOpt
         /// Any failure to read the key, or a missing key, yields a default options object, so
         /// callers always see every tweak as off rather than an exception.
         /// </summary>
-        private static ExplorerOptimizeOptions ReadOptions()
+        public static ExplorerOptimizeOptions ReadOptions()
         {
             var opts = new ExplorerOptimizeOptions();
             try
