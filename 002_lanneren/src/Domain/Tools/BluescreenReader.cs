@@ -2,7 +2,7 @@ namespace lanneren.Domain.Tools;
 
 // Reads system crash dumps so we can explain what probably caused a bluescreen.
 
-internal static class BluescreenReader
+internal static partial class BluescreenReader
 {
     private const int MaxHits = 40;
     private static readonly Dictionary<uint, string> Stops = new();

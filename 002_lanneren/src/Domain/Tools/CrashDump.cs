@@ -5,16 +5,16 @@ namespace lanneren.Domain.Tools;
 
 internal sealed class DumpModuleLine
 {
-    public string Name { get; init; } = "";
-    public uint Size { get; init; }
-    public ulong Base { get; init; }
+    public string Name { get; set; } = "";
+    public uint Size { get; set; }
+    public ulong Base { get; set; }
 }
 
 internal sealed class DumpThreadLine
 {
-    public uint Id { get; init; }
-    public uint Priority { get; init; }
-    public ulong StackBytes { get; init; }
+    public uint Id { get; set; }
+    public uint Priority { get; set; }
+    public ulong StackBytes { get; set; }
 }
 
 /// <summary>
@@ -23,27 +23,27 @@ internal sealed class DumpThreadLine
 /// </summary>
 internal sealed class CrashDumpReport
 {
-    public bool HasFile { get; init; }
-    public bool Readable { get; init; }
-    public bool Truncated { get; init; }
+    public bool HasFile { get; set; }
+    public bool Readable { get; set; }
+    public bool Truncated { get; set; }
     /// <summary>
     /// Set by the reader of the dump file; this class only carries the flag.
     /// </summary>
-    public bool Kernel { get; init; }
-    public long Bytes { get; init; }
-    public string File { get; init; } = "";
-    public string Code { get; init; } = "";
-    public string Stop { get; init; } = "";
-    public string Address { get; init; } = "";
-    public string AddressModule { get; init; } = "";
-    public string Parameters { get; init; } = "";
-    public string System { get; init; } = "";
-    public string Comment { get; init; } = "";
+    public bool Kernel { get; set; }
+    public long Bytes { get; set; }
+    public string File { get; set; } = "";
+    public string Code { get; set; } = "";
+    public string Stop { get; set; } = "";
+    public string Address { get; set; } = "";
+    public string AddressModule { get; set; } = "";
+    public string Parameters { get; set; } = "";
+    public string System { get; set; } = "";
+    public string Comment { get; set; } = "";
     /// <summary>
     /// Defaults to a shared empty array rather than null, so readers can enumerate Modules,
     /// Unloaded and Threads without null checks even when the dump was missing or unreadable.
     /// </summary>
-    public IReadOnlyList<DumpModuleLine> Modules { get; init; } = Array.Empty<DumpModuleLine>();
-    public IReadOnlyList<DumpModuleLine> Unloaded { get; init; } = Array.Empty<DumpModuleLine>();
-    public IReadOnlyList<DumpThreadLine> Threads { get; init; } = Array.Empty<DumpThreadLine>();
+    public IReadOnlyList<DumpModuleLine> Modules { get; set; } = Array.Empty<DumpModuleLine>();
+    public IReadOnlyList<DumpModuleLine> Unloaded { get; set; } = Array.Empty<DumpModuleLine>();
+    public IReadOnlyList<DumpThreadLine> Threads { get; set; } = Array.Empty<DumpThreadLine>();
 }
