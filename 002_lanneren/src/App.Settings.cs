@@ -1,4 +1,5 @@
 using lanneren.Engine.Management;
+using lanneren.Core;
 using lanneren.Services;
 
 namespace lanneren;
@@ -41,5 +42,26 @@ public partial class App
     {
         UserDataVault.UpsertSettingBool("HomePowerShellMainstream", mainstream);
         UserDataVault.UpsertSettingBool("HomePowerShellHalt", halt);
+    }
+
+    /// <summary>The stored UI language ("pl-PL" / "en-GB"); the running one when none is stored.</summary>
+    public string ReadLangFile() => AppLanguage.Normalize(SettingStringRead("language", language));
+
+    /// <summary>
+    /// Stores a new UI language. With preview the running UI switches at once; with
+    /// restartProgram the app restarts in it.
+    /// </summary>
+    public void LangChanger(string lang, bool restartProgram, bool preview)
+    {
+        string normalized = AppLanguage.Normalize(lang);
+        SettingStringSave("language", normalized);
+        if (preview)
+        {
+            language = normalized;
+            AppLanguage.Apply(this);
+            NotifyLang?.Invoke();
+        }
+        if (restartProgram)
+            RestartApplication("-newlang");
     }
 }

@@ -16,4 +16,10 @@ public partial class App
     public bool UiWindowGlass;
     public bool isDarklegacy;
     public string language = "en-GB";
+
+    /// <summary>Raised after the UI language changed.</summary>
+    public static event Action NotifyLang;
+
+    /// <summary>Raised after the theme changed.</summary>
+    public static event Action ThemeChanged;
 }

@@ -1,0 +1,124 @@
+using lanneren.Core;
+using lanneren.Services;
+using Microsoft.UI.Xaml;
+
+namespace lanneren;
+
+// The start of the app: crash hooks, command line, single instance, instance pipe, EULA gate,
+// the main window with shell and tray, then StartupPipeline. Exit goes through ExitManager.
+public partial class App
+{
+    protected override async void OnLaunched(LaunchActivatedEventArgs args)
+    {
+        CrashProbe.Reset();
+        CrashProbe.Hook();
+        CrashPending.CapturePreviousRun();
+        CrashPending.Hook();
+
+        string[] argv = Environment.GetCommandLineArgs().Skip(1).ToArray();
+        var flags = AppStartup.ParseArgs(argv);
+        CrashProbe.Line("Launch args=" + argv.Length + " task=" + flags.LaunchedFromTask + " boot=" + flags.BootAutostart + " elevated=" + flags.Elevated);
+        LaunchedAtBoot = flags.BootAutostart;
+        BootAsAdmin = TaskSchedulerHelper.IsRunningAsAdmin();
+
+        // A language restart waits for the old process to leave before taking its place.
+        if (flags.LanguageRestartFromPid > 0)
+            AppStartup.WaitForProcessExit(flags.LanguageRestartFromPid, 10000);
+
+        // An elevated re-exec skips the ping: its launcher is still there and would answer.
+        if (!flags.Elevated && flags.LanguageRestartFromPid <= 0)
+            AppStartup.GuardSingleInstance(flags.LaunchedFromTask, BootAsAdmin);
+        else
+            AppStartup.TryBecomePrimaryWithRetry();
+        AppWindowIpc.EnsureEarlyListener();
+        CrashPending.MarkAlive();
+
+        if (!await StartupPipeline.EnsureEulaAcceptedStandaloneAsync())
+        {
+            ExitManager.ExitWithLog(0, "EULA declined.", true);
+            return;
+        }
+
+        var window = new MainWindow();
+        MainWindow = window;
+        window.Activated += MainWindow_FirstActivated;
+        if (!StartupHideToTray || !systemTray)
+            window.Activate();
+        await StartupPipeline.RunAfterLaunchAsync(window);
+    }
+
+    private void MainWindow_FirstActivated(object sender, WindowActivatedEventArgs e)
+    {
+        if (sender is not Window window) return;
+        window.Activated -= MainWindow_FirstActivated;
+        AppWindowIpc.EnsurePipeServer(window);
+        AppWindowIpc.MarkShellReady();
+    }
+
+    /// <summary>Starts a new copy of the app and ends this one through ExitManager.</summary>
+    public static void RestartApplication(string arguments = "")
+    {
+        string exe = TaskSchedulerHelper.GetNativeExecutablePath();
+        string args = ("-frompid=" + Environment.ProcessId + " " + (arguments ?? "")).Trim();
+        try
+        {
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(exe, args) { UseShellExecute = true });
+        }
+        catch (Exception ex)
+        {
+            LiveTraceLog.Log("restart", "start failed: " + ex.GetType().Name);
+            return;
+        }
+        ExitManager.ExitWithLog(0, "Restart.", true);
+    }
+
+    public void RestartApplication() => RestartApplication("");
+
+    /// <summary>Runs the autostart optimizations the settings ask for, after the UI is up.</summary>
+    public async Task RunAutostartOptimizationsAfterUiAsync()
+    {
+        bool basic = AutostartOptimize;
+        bool pro = autostartoptimizepro && HasProCatalogAccess();
+        if (!basic && !pro) return;
+        Boot.OptimizeAppStartupOngoing = true;
+        CockpitAutostartSessionActive = true;
+        CockpitAutostartPendingBasic = basic;
+        CockpitAutostartPendingPro = pro;
+        NotifyOptimizeStepUiChanged();
+        try
+        {
+            if (basic)
+            {
+                CockpitAutostartPendingBasic = false;
+                await OptimizeRunner.OptimizeBasic_Run(true).ConfigureAwait(false);
+            }
+        }
+        finally
+        {
+            Boot.OptimizeAppStartupOngoing = false;
+        }
+        try
+        {
+            if (pro)
+            {
+                CockpitAutostartPendingPro = false;
+                await OptimizeRunner.OptimizePro_Run(false, true).ConfigureAwait(false);
+            }
+        }
+        finally
+        {
+            CockpitAutostartSessionActive = false;
+            NotifyOptimizeStepUiChanged();
+        }
+    }
+
+    /// <summary>Applies the settings just read that change the running app.</summary>
+    public Task UseFunctionFromSettings()
+    {
+        autostart = CheckAutoStart();
+        NotifyAutostartUiChanged();
+        NotifyProSettingsUiChanged();
+        ThemeChanged?.Invoke();
+        return Task.CompletedTask;
+    }
+}
