@@ -1,0 +1,125 @@
+using H.NotifyIcon;
+using lanneren.Core;
+using lanneren.Services;
+
+namespace lanneren;
+
+// The tray icon of the main window (H.NotifyIcon's TaskbarIcon). Left click brings the window
+// back, right click opens the app's own tray menu (TrayContextMenuService). Kept out of the build
+// until the TaskbarIcon stand-in and the tray services build.
+public sealed partial class MainWindow
+{
+    private System.Drawing.Icon _trayBaseIcon;
+    private DispatcherQueueTimerHolder _badgePreview;
+
+    /// <summary>The tray icon; the tray menu opens at it.</summary>
+    public TaskbarIcon TrayIconControl { get; private set; }
+
+    partial void InitTray()
+    {
+        _trayBaseIcon = LoadAppIcon();
+        TrayIconControl = new TaskbarIcon
+        {
+            ToolTipText = "LanneRen",
+            Icon = _trayBaseIcon,
+            LeftClickCommand = new TrayRelayCommand(ShowFromTray),
+            RightClickCommand = new TrayRelayCommand(() => TrayContextMenuService.Show(this)),
+        };
+        if (AppInstance?.systemTray != false)
+            TrayIconControl.ForceCreate(false);
+        BootLog("tray icon created");
+    }
+
+    partial void DisposeTray()
+    {
+        _badgePreview?.Stop();
+        TrayIconControl?.Dispose();
+        TrayIconControl = null;
+    }
+
+    /// <summary>Puts the plain app icon back (after a badge or an idle change).</summary>
+    public void RestoreTrayIcon()
+    {
+        if (TrayIconControl == null) return;
+        TrayIconControl.Icon = _trayBaseIcon;
+    }
+
+    /// <summary>Shows the tray icon with a badge of count for the given seconds.</summary>
+    public void PreviewTrayBadge(int count, int seconds)
+    {
+        if (TrayIconControl == null) return;
+        byte[] png = RenderTrayBadgePng(NotifyPrefs.TrayBadge, count, 32);
+        if (png == null) return;
+        using (var stream = new System.IO.MemoryStream(png))
+        using (var bitmap = new System.Drawing.Bitmap(stream))
+            TrayIconControl.Icon = System.Drawing.Icon.FromHandle(bitmap.GetHicon());
+        _badgePreview?.Stop();
+        _badgePreview = new DispatcherQueueTimerHolder(DispatcherQueue, TimeSpan.FromSeconds(seconds), RestoreTrayIcon);
+    }
+
+    /// <summary>Turns the Basic optimization on or off from the tray.</summary>
+    public Task RunTrayOptimizeBasicAsync()
+    {
+        var app = AppInstance;
+        if (app == null) return Task.CompletedTask;
+        return OptimizeRunner.OptimizeBasic_Run(!app.optimize);
+    }
+
+    /// <summary>Turns Optimize PRO on or off from the tray (Pro licence or trial only).</summary>
+    public Task RunTrayOptimizeProAsync()
+    {
+        var app = AppInstance;
+        if (app == null) return Task.CompletedTask;
+        if (!app.HasProCatalogAccess())
+        {
+            ShowFromTray();
+            AppShell?.NavigateToOptimizePro();
+            return Task.CompletedTask;
+        }
+        return OptimizeRunner.OptimizePro_Run(true, !app.optimizePro);
+    }
+
+    /// <summary>Turns the in-game overlay on or off from the tray (Pro only).</summary>
+    public Task ToggleOverlayFromTrayAsync()
+    {
+        var app = AppInstance;
+        if (app == null) return Task.CompletedTask;
+        if (!app.HasProCatalogAccess())
+        {
+            ShowFromTray();
+            AppShell?.NavigateToOverlay();
+            return Task.CompletedTask;
+        }
+        app.OverlayHudEnabled = !app.OverlayHudEnabled;
+        app.SettingUse("OverlayHudEnabled", app.OverlayHudEnabled);
+        OverlayHudService.ApplyEnabled();
+        return Task.CompletedTask;
+    }
+
+    private static System.Drawing.Icon LoadAppIcon()
+    {
+        try
+        {
+            string exe = TaskSchedulerHelper.GetNativeExecutablePath();
+            return System.Drawing.Icon.ExtractAssociatedIcon(exe) ?? System.Drawing.SystemIcons.Application;
+        }
+        catch (Exception) { return System.Drawing.SystemIcons.Application; }
+    }
+
+    /// <summary>One-shot timer on the window's queue.</summary>
+    private sealed class DispatcherQueueTimerHolder
+    {
+        private readonly Microsoft.UI.Dispatching.DispatcherQueueTimer _timer;
+
+        public DispatcherQueueTimerHolder(Microsoft.UI.Dispatching.DispatcherQueue queue, TimeSpan after, Action action)
+        {
+            _timer = queue.CreateTimer();
+            _timer.Interval = after;
+            _timer.IsRepeating = false;
+            _timer.Tick += (_, _) => action();
+            _timer.Start();
+        }
+
+        public void Stop() => _timer.Stop();
+    }
+}
