@@ -197,6 +197,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
         EnumNavRadios().FirstOrDefault(r => r.IsChecked == true)?.Name;
 
     /// <summary>Navigate via the same NavigateTo path the nav click takes.</summary>
+#if APPSHELL_OLDER_COPY // stays out: AppShell.11 holds the fuller copy
     public async Task<FrameworkElement?> McpOpenPageAsync(string navName)
     {
         var radio = FindNavRadio(navName);
@@ -206,8 +207,10 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
         await Task.Yield(); // let the panel's Loaded + first prime settle
         return CurrentPanel;
     }
+#endif
 
     /// <summary>Mount a page off-screen on a hidden popup without navigating (#671).</summary>
+#if APPSHELL_OLDER_COPY // stays out: AppShell.11 holds the copy its callers use (Panel, Restore)
     public async Task<(FrameworkElement Panel, Action Done)> McpPeekPageAsync(string navName)
     {
         var radio = FindNavRadio(navName) ?? throw new InvalidOperationException("unknown page");
@@ -246,6 +249,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
             host.UpdateLayout();
         });
     }
+#endif
 
     public async Task<JObject> McpToolAsync(string id, bool shortcut)
     {
@@ -327,6 +331,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
         return radio.Name!;
     }
 
+#if APPSHELL_OLDER_COPY // stays out: AppShell.10 holds the same method (public)
     private static IEnumerable<T> FindVisualChildren<T>(DependencyObject root) where T : DependencyObject
     {
         var count = Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChildrenCount(root);
@@ -337,6 +342,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
             foreach (var nested in FindVisualChildren<T>(child)) yield return nested;
         }
     }
+#endif
 
     private void SyncNavAvatar(App app)
     {
@@ -422,6 +428,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
     private static string RefreshBarKey(lanneren.Scripts.SystemOpt.DisplayMonitors.MonitorInfo m) =>
         "disp-bar:" + m.Name + ":" + m.Width.ToString() + "x" + m.Height.ToString() + "@" + m.MaxHz.ToString();
 
+#if APPSHELL_OLDER_COPY // stays out: AppShell.10 holds the fuller copy (RefreshRateFlow)
     private async Task CheckRefreshBarAsync()
     {
         try
@@ -439,6 +446,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
             ShowRefreshBar(null);
         }
     }
+#endif
 
     private void ShowRefreshBar(lanneren.Scripts.SystemOpt.DisplayMonitors.MonitorInfo? m)
     {
@@ -454,6 +462,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
         RefreshRateRow.Height = new GridLength(36);
     }
 
+#if APPSHELL_OLDER_COPY // stays out: AppShell.11 holds the fuller copy (RefreshRateFlow)
     private async void RefreshBarSet_Click(object sender, RoutedEventArgs e)
     {
         var m = _refreshBarMonitor;
@@ -473,6 +482,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
         // highest, or moves on to the next monitor.
         await CheckRefreshBarAsync();
     }
+#endif
 
     private void RefreshBarDismiss_Click(object sender, RoutedEventArgs e)
     {

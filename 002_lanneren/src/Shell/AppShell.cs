@@ -76,11 +76,8 @@ public sealed partial class AppShell : UserControl
     /// </summary>
     private IEnumerable<RadioButton> EnumNavRadios()
     {
-        yield return Radio_menu_cockpit;
-        yield return Radio_menu_optimize;
-        yield return Radio_menu_apps;
-        yield return Radio_menu_info;
-        yield return Radio_menu_settings;
+        foreach (var radio in EnumerateSidebarMenuLeaves())
+            yield return radio;
     }
 
     private void SyncNavItemChrome()

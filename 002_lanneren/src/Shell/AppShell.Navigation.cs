@@ -1,0 +1,23 @@
+using Microsoft.UI.Xaml.Controls;
+
+namespace lanneren.Shell;
+
+// Navigation by the sidebar radio's name (deep links, MCP tools, search hits).
+public sealed partial class AppShell : UserControl
+{
+    /// <summary>The sidebar radio with this x:Name (any case); null when there is none.</summary>
+    private RadioButton? FindNavRadio(string navName) =>
+        string.IsNullOrWhiteSpace(navName)
+            ? null
+            : EnumNavRadios().FirstOrDefault(r => string.Equals(r.Name, navName.Trim(), StringComparison.OrdinalIgnoreCase));
+
+    /// <summary>
+    /// Opens the radio's page the way a click does. Checking an already checked radio raises no
+    /// Checked event, so its page is shown directly.
+    /// </summary>
+    private void NavigateTo(RadioButton radio)
+    {
+        if (radio.IsChecked == true) ShowPanel(radio);
+        else radio.IsChecked = true;
+    }
+}
