@@ -32,6 +32,7 @@ public partial class App
             AppStartup.TryBecomePrimaryWithRetry();
         AppWindowIpc.EnsureEarlyListener();
         CrashPending.MarkAlive();
+        OpenStores();
 
         if (!await StartupPipeline.EnsureEulaAcceptedStandaloneAsync())
         {
@@ -45,6 +46,20 @@ public partial class App
         if (!StartupHideToTray || !systemTray)
             window.Activate();
         await StartupPipeline.RunAfterLaunchAsync(window);
+    }
+
+    /// <summary>Opens the app's data stores in the data folder (settings first).</summary>
+    private static void OpenStores()
+    {
+        string data = AppPaths.Data;
+        lanneren.Engine.Management.UserDataVault.Initialize(data);
+        lanneren.Engine.Management.TrayDataVault.Initialize(data);
+        lanneren.Engine.Management.MobileMacroVault.Initialize(data);
+        lanneren.Engine.Management.FpsSessionVault.Initialize(data);
+        lanneren.Engine.Management.SystemOptiVault.Initialize(data);
+        lanneren.Engine.Management.AppListCache.Initialize(data);
+        lanneren.Engine.Management.GameCatalogLiteCache.Initialize(data);
+        lanneren.Engine.Management.AppCatalogLiteCache.Initialize(data);
     }
 
     private void MainWindow_FirstActivated(object sender, WindowActivatedEventArgs e)

@@ -1,6 +1,4 @@
 using lanneren.Engine.Management;
-using lanneren.Core;
-using lanneren.Services;
 
 namespace lanneren;
 
@@ -27,9 +25,6 @@ public partial class App
     public string SettingGet(string key) =>
         UserDataVault.IsInitialized ? UserDataVault.GetSettingValue(key) : null;
 
-    /// <summary>Reloads every setting from the store into App.</summary>
-    public void ReadSettings() => AppSettingsLoader.LoadFromVault(this);
-
     /// <summary>The stored PowerShell 7 answer; null when none was stored yet.</summary>
     public bool? GetCachedHomePowerShellMainstream()
     {
@@ -42,26 +37,5 @@ public partial class App
     {
         UserDataVault.UpsertSettingBool("HomePowerShellMainstream", mainstream);
         UserDataVault.UpsertSettingBool("HomePowerShellHalt", halt);
-    }
-
-    /// <summary>The stored UI language ("pl-PL" / "en-GB"); the running one when none is stored.</summary>
-    public string ReadLangFile() => AppLanguage.Normalize(SettingStringRead("language", language));
-
-    /// <summary>
-    /// Stores a new UI language. With preview the running UI switches at once; with
-    /// restartProgram the app restarts in it.
-    /// </summary>
-    public void LangChanger(string lang, bool restartProgram, bool preview)
-    {
-        string normalized = AppLanguage.Normalize(lang);
-        SettingStringSave("language", normalized);
-        if (preview)
-        {
-            language = normalized;
-            AppLanguage.Apply(this);
-            NotifyLang?.Invoke();
-        }
-        if (restartProgram)
-            RestartApplication("-newlang");
     }
 }
