@@ -9582,5 +9582,29 @@ namespace lanneren.Properties.Langs {
                 return ResourceManager.GetString("tray_shortcut_default_name", resourceCulture);
             }
         }
+
+        public static string Generaltext_window_close {
+            get {
+                return ResourceManager.GetString("Generaltext_window_close", resourceCulture);
+            }
+        }
+
+        public static string mobile_macros_all_programs {
+            get {
+                return ResourceManager.GetString("mobile_macros_all_programs", resourceCulture);
+            }
+        }
+
+        public static string mobile_macros_duplicate {
+            get {
+                return ResourceManager.GetString("mobile_macros_duplicate", resourceCulture);
+            }
+        }
+
+        public static string mobile_macros_group_create {
+            get {
+                return ResourceManager.GetString("mobile_macros_group_create", resourceCulture);
+            }
+        }
     }
 }

@@ -1,0 +1,16 @@
+using lanneren.Core;
+using Xunit;
+
+namespace Lanneren.Tests.Strings;
+
+// Off Windows Application.Current cannot be reached, so LangExtension.Get ends in its fallback branch here.
+public class LangExtensionTests
+{
+    [Fact]
+    public void Missing_key_without_fallback_shows_the_key()
+        => Assert.Equal("no_such_key_in_lang", LangExtension.Get("no_such_key_in_lang"));
+
+    [Fact]
+    public void Missing_key_with_fallback_gives_the_fallback()
+        => Assert.Equal("Fallback text", LangExtension.Get("no_such_key_in_lang", "Fallback text"));
+}
