@@ -114,7 +114,7 @@ namespace lanneren.Engine
             try
             {
                 var content = new System.Net.Http.FormUrlEncodedContent(values);
-                var response = await client.PostAsync(url, content);
+                var response = await client.PostAsync(ApiAddress.Resolve(url), content);
                 var responseString = await response.Content.ReadAsStringAsync();
                 return responseString;
             }

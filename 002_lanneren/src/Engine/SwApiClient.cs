@@ -233,7 +233,7 @@ namespace lanneren.Engine
         /// </summary>
         public async Task<string> PostRequestAsync(string url, Dictionary<string, string> values)
         {
-            string response = await lanneren.Engine.ApiCrypto.ApiHttpTransport.PostFormAsync(url, values).ConfigureAwait(false);
+            string response = await lanneren.Engine.ApiCrypto.ApiHttpTransport.PostFormAsync(ApiAddress.Resolve(url), values).ConfigureAwait(false);
             return response;
         }
     }
