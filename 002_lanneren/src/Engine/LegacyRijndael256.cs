@@ -12,7 +12,7 @@ namespace lanneren.Engine
     /// BouncyCastle implementation of Rijndael-256 (256-bit block size),
     /// CBC mode with PKCS7 padding. No P/Invoke.
     /// </summary>
-    internal static class LegacyRijndael256
+    internal static partial class LegacyRijndael256
     {
         private const int BlockBits = 256;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using Newtonsoft.Json.Linq;
-using lanneren.Utils;
 
 namespace lanneren.Engine.ApiCrypto
 {
