@@ -54,7 +54,7 @@ internal static partial class ForcedUpdateGate
         ExitAfterAttempt(launched, pulseIfFailed);
     }
 
-    private static async Task<bool> TryStartAsync()
+    internal static async Task<bool> TryStartAsync()
     {
         if (UpdaterLaunchHelper.IsUpdaterRunning())
         {

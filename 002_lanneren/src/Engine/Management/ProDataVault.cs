@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace lanneren.Engine.Management
 {
-    public static class ProDataVault
+    public static partial class ProDataVault
     {
         /// <summary>
         /// The file name is public and not readonly, so it can be reassigned at run time. Any
@@ -84,7 +84,7 @@ namespace lanneren.Engine.Management
         /// migration flag, the named lists, the settings profiles and the id of the profile being
         /// edited.
         /// </summary>
-        private sealed class ProDataBlob
+        private sealed partial class ProDataBlob
         {
             private int _version;
             /// <summary>

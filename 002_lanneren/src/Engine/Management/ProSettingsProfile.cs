@@ -7,7 +7,7 @@ namespace lanneren.Engine.Management
     /// A named settings profile: the snapshot in Settings applies to the programs listed in
     /// ProcessNames. Collections start non-null, so callers can add without null checks.
     /// </summary>
-    public sealed class ProSettingsProfile
+    public sealed partial class ProSettingsProfile
     {
         /// <summary>
         /// Public and mutable static field, so any code can reassign this shared default
