@@ -1,4 +1,4 @@
-namespace lanneren.SolvoVia.View.Controls
+namespace lanneren.Views.Controls
 {
     public enum SparklineChartMode
     {

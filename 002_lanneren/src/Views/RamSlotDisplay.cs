@@ -1,6 +1,6 @@
 using System.ComponentModel;
 
-namespace lanneren.SolvoVia.View
+namespace lanneren.Views
 {
     /// <summary>
     /// Memory-slot item whose temperature text is bound by the view, which refreshes only when it

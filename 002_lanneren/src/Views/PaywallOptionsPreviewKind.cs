@@ -1,4 +1,4 @@
-namespace lanneren.SolvoVia.View
+namespace lanneren.Views
 {
     public enum PaywallOptionsPreviewKind
     {
