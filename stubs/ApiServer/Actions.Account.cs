@@ -1,0 +1,50 @@
+using System.Text.Json.Nodes;
+
+namespace ApiServer;
+
+// Sign-in, licence, catalogues, updater and the small reports (SwApiClient, Functions,
+// LegacyMysqlApi, StartupPipeline, UpdaterLaunchHelper, SecurityNoticeGate, SensCalcData,
+// MonitorOcReporter, ProFreezeCatalog, BetaFeedback).
+public sealed partial class ApiServer
+{
+    private void AddAccountActions()
+    {
+        _actions["check_username"] = r => State.HasAccount(r["username"]) ? "User found" : "User not found";
+        _actions["check_login"] = r => State.SignsIn(r["username"], r["password"]) ? "Authentication pass" : "Authentication failed";
+        _actions["its_ok"] = r => State.SignsIn(r["username"], r["password"]) ? "its_ok: ok" : "its_ok: denied";
+        // The licence check always refuses: the lowest of the four tiers the client knows (the
+        // one it falls back to itself), whoever asks.
+        _actions["check_LicenseType"] = _ => "0easyoptimizer.4.0.s";
+
+        _actions["get_games_lite"] = _ => new JsonArray(State.GamesLite.Select(g => (JsonNode)g.DeepClone()).ToArray()).ToJsonString();
+        _actions["get_apps_lite"] = _ => new JsonArray(State.AppsLite.Select(a => (JsonNode)a.DeepClone()).ToArray()).ToJsonString();
+        _actions["retrieve_distinctApp"] = _ => string.Concat(State.DistinctApps.Select(name => name + ".ext"));
+        _actions["get_games_addon_names_list"] = _ => new JsonArray(State.AddonGameNames.Select(n => (JsonNode)n).ToArray()).ToJsonString();
+        _actions["get_process_to_suspend"] = _ => string.Join(";", State.ProcessesToSuspend);
+        _actions["get_excludes_process_to_suspend"] = _ => string.Join(";", State.ExcludesProcessToSuspend);
+
+        _actions["updater_version_check"] = _ => State.UpdaterVersion.Length > 0 ? State.UpdaterVersion : "0";
+        _actions["get_update_updater_url"] = _ => State.UpdaterUrl.Length > 0 ? State.UpdaterUrl : "0";
+
+        _actions["security_notice"] = _ => State.SecurityNotice is { } notice
+            ? new JsonObject { ["ok"] = 1, ["show"] = 1, ["pl"] = notice.Pl, ["en"] = notice.En }.ToJsonString()
+            : new JsonObject { ["ok"] = 1, ["show"] = 0 }.ToJsonString();
+
+        _actions["get_sens_calculator"] = r =>
+        {
+            if (State.SensGames.Count == 0) return new JsonObject { ["ok"] = 0 }.ToJsonString();
+            if (r["v"] == State.SensVersion) return new JsonObject { ["ok"] = 1, ["same"] = 1 }.ToJsonString();
+            return new JsonObject { ["ok"] = 1, ["v"] = State.SensVersion, ["games"] = State.SensGames.DeepClone() }.ToJsonString();
+        };
+
+        _actions["beta_questions"] = _ => new JsonArray(State.BetaQuestions.Select(q => (JsonNode)q.DeepClone()).ToArray()).ToJsonString();
+        _actions["beta_feedback_submit"] = r => Record(r);
+        _actions["monitor_oc_report"] = r => Record(r);
+    }
+
+    private string Record(ApiRequest request)
+    {
+        State.Reports.Add((request["action"], new Dictionary<string, string>(request.Fields)));
+        return "ok";
+    }
+}

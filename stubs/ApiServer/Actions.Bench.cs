@@ -1,0 +1,86 @@
+using System.Text.Json.Nodes;
+
+namespace ApiServer;
+
+// Benchmark ranking (BenchRanking): preferences, submitted runs, the board, deletion.
+public sealed partial class ApiServer
+{
+    private const int BenchPageSize = 50;
+
+    private void AddBenchActions()
+    {
+        OnMember("bench_pref", (r, me) =>
+        {
+            if (r["set"] == "1")
+                foreach (string key in me.BenchPref.Keys.ToList())
+                    if (r[key] is "0" or "1") me.BenchPref[key] = r[key];
+            var pref = new JsonObject { ["nick"] = me.Nick, ["anon"] = "#" + me.Pid };
+            foreach (var (key, value) in me.BenchPref) pref[key] = int.Parse(value);
+            return Ok(new JsonObject { ["pref"] = pref });
+        });
+
+        OnMember("bench_submit", (r, me) =>
+        {
+            if (JsonNode.Parse(r["run"]) is not JsonObject run || run["run_id"]?.ToString() is not { Length: > 0 } runId)
+                return Fail("bad_run");
+            State.Bench.RemoveAll(e => e.Pid == me.Pid && e.RunId == runId);
+            var entry = new BenchEntry(me.Pid, runId, run["mode"]?.ToString() ?? "", run["suite"]?.ToString() ?? "",
+                run["ver"]?.ToString() ?? "", run["score"] as JsonObject ?? new JsonObject(), run["hw"] as JsonObject ?? new JsonObject(), Now());
+            State.Bench.Add(entry);
+            var board = Board(entry.Mode, entry.Suite, "");
+            return Ok(new JsonObject { ["rank"] = board.IndexOf(entry) + 1, ["total"] = board.Count });
+        });
+
+        OnMember("bench_top", (r, me) =>
+        {
+            var board = Board(r["mode"], r["suite"], r["q"].Trim());
+            int pages = Math.Max(1, (board.Count + BenchPageSize - 1) / BenchPageSize);
+            int page = Math.Clamp(int.TryParse(r["page"], out int p) ? p : 1, 1, pages);
+            var rows = new JsonArray(board.Skip((page - 1) * BenchPageSize).Take(BenchPageSize)
+                .Select(e => (JsonNode)Row(e, board.IndexOf(e) + 1, me)).ToArray());
+            var reply = new JsonObject
+            {
+                ["rows"] = rows, ["total"] = board.Count, ["page"] = page, ["pages"] = pages, ["suite"] = r["suite"],
+                ["suites"] = new JsonArray(State.Bench.Select(e => e.Suite).Where(s => s.Length > 0).Distinct().Select(s => (JsonNode)s).ToArray()),
+            };
+            int mine = board.FindIndex(e => e.Pid == me.Pid);
+            if (mine >= 0)
+                reply["me"] = new JsonObject
+                {
+                    ["rank"] = mine + 1, ["score"] = Score(board[mine]), ["page"] = mine / BenchPageSize + 1,
+                    ["row"] = Row(board[mine], mine + 1, me),
+                };
+            return Ok(reply);
+        });
+
+        OnMember("bench_delete", (_, me) => Ok(new JsonObject { ["deleted"] = State.Bench.RemoveAll(e => e.Pid == me.Pid) }));
+    }
+
+    /// <summary>The runs of one mode and suite, best overall score first, filtered by a query on name and hardware.</summary>
+    private List<BenchEntry> Board(string mode, string suite, string query) =>
+        State.Bench
+            .Where(e => e.Mode == mode && e.Suite == suite)
+            .Where(e => query.Length == 0 || Nick(e.Pid).Contains(query, StringComparison.OrdinalIgnoreCase)
+                        || e.Hardware.ToJsonString().Contains(query, StringComparison.OrdinalIgnoreCase))
+            .OrderByDescending(Score).ThenBy(e => e.At).ToList();
+
+    private static int Score(BenchEntry entry) =>
+        entry.Scores["overall"] is JsonValue v && v.TryGetValue(out double d) ? (int)Math.Round(d) : 0;
+
+    private JsonObject Row(BenchEntry entry, int rank, Member me)
+    {
+        var row = new JsonObject
+        {
+            ["rank"] = rank, ["name"] = Nick(entry.Pid), ["me"] = entry.Pid == me.Pid ? 1 : 0, ["score"] = Score(entry),
+            ["cpu"] = entry.Hardware["cpu"]?.ToString() ?? "", ["gpu"] = entry.Hardware["gpu"]?.ToString() ?? "",
+            ["ram_desc"] = entry.Hardware["ram"]?.ToString() ?? "", ["board"] = entry.Hardware["board"]?.ToString() ?? "",
+            ["ram_kit"] = entry.Hardware["ram_kit"]?.ToString() ?? "", ["ram_ic"] = entry.Hardware["ram_ic"]?.ToString() ?? "",
+            ["ver"] = entry.Version, ["at"] = entry.At,
+        };
+        foreach (var (part, value) in entry.Scores)
+            if (value is JsonValue v && v.TryGetValue(out double d)) row[part] = (int)Math.Round(d);
+        return row;
+    }
+
+    private string Nick(string pid) => State.ByPid(pid) is { Nick.Length: > 0 } m ? m.Nick : "#" + pid;
+}

@@ -1,0 +1,154 @@
+using System.Security.Cryptography;
+using System.Text.Json.Nodes;
+
+namespace ApiServer;
+
+// Friends (FriendsApi.CallAsync: "uid" names the caller): nick, invites, status, avatar, shares.
+public sealed partial class ApiServer
+{
+    private void AddFriendsActions()
+    {
+        OnMember("friends_set_nick", (r, me) =>
+        {
+            string nick = r["nick"].Trim();
+            if (nick.Length < 3 || nick.Length > 24 || !nick.All(c => char.IsLetterOrDigit(c) || c is '_' or '-' or '.'))
+                return Fail("nick_invalid");
+            if (State.Members.Values.Any(m => m != me && string.Equals(m.Nick, nick, StringComparison.OrdinalIgnoreCase)))
+                return Fail("nick_taken");
+            me.Nick = nick;
+            return Ok(new JsonObject { ["nick"] = nick });
+        });
+
+        OnMember("friends_add", (r, me) =>
+        {
+            Member? other = r["code"].Length > 0
+                ? State.Members.Values.FirstOrDefault(m => string.Equals(m.Code, r["code"].Trim(), StringComparison.OrdinalIgnoreCase))
+                : State.Members.Values.FirstOrDefault(m => m.Nick.Length > 0 && string.Equals(m.Nick, r["nick"].Trim(), StringComparison.OrdinalIgnoreCase));
+            if (other == null) return Fail("not_found");
+            if (other == me) return Fail("self");
+            if (me.Nick.Length == 0) return Fail("need_nick");
+            if (me.Friends.Contains(other.Pid) || other.Invites.Contains(me.Pid)) return Fail("already");
+            if (me.Invites.Remove(other.Pid))
+            {
+                me.Friends.Add(other.Pid);
+                other.Friends.Add(me.Pid);
+                return Ok(new JsonObject { ["state"] = "accepted" });
+            }
+            other.Invites.Add(me.Pid);
+            return Ok(new JsonObject { ["state"] = "sent" });
+        });
+
+        OnMember("friends_respond", (r, me) =>
+        {
+            Member? other = State.ByPid(r["pid"]);
+            if (other == null || !me.Invites.Remove(other.Pid)) return Fail("not_found");
+            if (r["accept"] == "1")
+            {
+                me.Friends.Add(other.Pid);
+                other.Friends.Add(me.Pid);
+            }
+            return Ok();
+        });
+
+        OnMember("friends_remove", (r, me) =>
+        {
+            Member? other = State.ByPid(r["pid"]);
+            if (other == null) return Fail("not_found");
+            bool removed = me.Friends.Remove(other.Pid) | other.Friends.Remove(me.Pid) | other.Invites.Remove(me.Pid);
+            return removed ? Ok() : Fail("not_found");
+        });
+
+        OnMember("friends_profile_get", (_, me) =>
+        {
+            var friends = new JsonObject();
+            foreach (string pid in me.Friends)
+                if (State.ByPid(pid) is { } friend)
+                    friends[pid] = new JsonObject { ["st"] = LiveStatus(friend), ["av"] = NullIfEmpty(friend.Avatar) };
+            JsonNode? status = LiveStatus(me) is { } text ? new JsonObject { ["t"] = text, ["exp"] = me.StatusExpires } : null;
+            return Ok(new JsonObject
+            {
+                ["me"] = new JsonObject { ["status"] = status, ["av"] = NullIfEmpty(me.Avatar) },
+                ["friends"] = friends,
+            });
+        });
+
+        OnMember("friends_status_set", (r, me) =>
+        {
+            me.Status = r["text"].Trim();
+            me.StatusExpires = long.TryParse(r["ttl"], out long ttl) && ttl > 0 ? Now() + ttl : 0;
+            JsonNode? status = me.Status.Length > 0 ? new JsonObject { ["t"] = me.Status, ["exp"] = me.StatusExpires } : null;
+            return Ok(new JsonObject { ["status"] = status });
+        });
+
+        OnMember("friends_set_privacy", (r, me) =>
+        {
+            me.Privacy = r["privacy"];
+            return Ok();
+        });
+
+        OnMember("friends_avatar_set", (r, me) =>
+        {
+            if (r["img"].Length > 0)
+            {
+                byte[] image = Convert.FromBase64String(r["img"]);
+                string hash = Convert.ToHexString(SHA256.HashData(image))[..24].ToLowerInvariant();
+                me.AvatarImages[hash] = image;
+                me.Avatar = hash;
+            }
+            else if (r["preset"].Length > 0) me.Avatar = r["preset"];
+            else return Fail("bad_request");
+            return Ok(new JsonObject { ["av"] = me.Avatar });
+        });
+
+        OnMember("friends_avatar_remove", (_, me) =>
+        {
+            me.Avatar = "";
+            return Ok(new JsonObject { ["av"] = null });
+        });
+
+        OnMember("friends_avatar_img", (r, me) =>
+        {
+            Member? owner = r["pid"].Length > 0 ? State.ByPid(r["pid"]) : me;
+            if (owner == null || !owner.AvatarImages.TryGetValue(r["hash"], out var image)) return Fail("not_found");
+            return Ok(new JsonObject { ["img"] = Convert.ToBase64String(image) });
+        });
+
+        OnMember("friends_share_send", (r, me) =>
+        {
+            Member? to = State.ByPid(r["to"]);
+            if (to == null || !me.Friends.Contains(to.Pid)) return Fail("not_found");
+            var share = new Share(State.NextId(), me.Pid, to.Pid, r["kind"], r["title"], r["summary"], r["payload"], Now());
+            State.Shares.Add(share);
+            return Ok(new JsonObject { ["id"] = share.Id });
+        });
+
+        OnMember("friends_share_get", (r, me) =>
+        {
+            Share? share = State.Shares.FirstOrDefault(s => s.Id.ToString() == r["id"] && (s.To == me.Pid || s.From == me.Pid));
+            if (share == null) return Fail("not_found");
+            return Ok(new JsonObject
+            {
+                ["share"] = new JsonObject
+                {
+                    ["id"] = share.Id, ["from"] = share.From, ["to"] = share.To, ["kind"] = share.Kind,
+                    ["title"] = share.Title, ["summary"] = share.Summary, ["payload"] = share.Payload, ["at"] = share.At,
+                },
+            });
+        });
+
+        OnMember("friends_report", (r, me) =>
+        {
+            State.Reports.Add((r["action"], new Dictionary<string, string>(r.Fields) { ["reporter"] = me.Pid }));
+            return Ok();
+        });
+    }
+
+    /// <summary>Adds an action of a member: the request must name a uid.</summary>
+    private void OnMember(string action, Func<ApiRequest, Member, string> handler) =>
+        _actions[action] = r => r["uid"].Length == 0 ? Fail("auth") : handler(r, State.Member(r["uid"]));
+
+    private static string? LiveStatus(Member member) =>
+        member.Status.Length > 0 && (member.StatusExpires == 0 || member.StatusExpires > Now()) ? member.Status : null;
+
+    private static string? NullIfEmpty(string text) => text.Length > 0 ? text : null;
+}
