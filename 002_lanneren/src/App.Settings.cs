@@ -38,4 +38,20 @@ public partial class App
         UserDataVault.UpsertSettingBool("HomePowerShellMainstream", mainstream);
         UserDataVault.UpsertSettingBool("HomePowerShellHalt", halt);
     }
+
+    /// <summary>Sets digit index (0..3) of the mobile pairing PIN and stores the PIN.</summary>
+    public void MobilePin(int index, string digit)
+    {
+        if (index < 0 || index > 3) return;
+        if (PIN_CODE == null || PIN_CODE.Length < 4) Array.Resize(ref PIN_CODE, 4);
+        PIN_CODE[index] = string.IsNullOrEmpty(digit) ? null : digit.Substring(0, 1);
+        SettingStringSave("LanneRenMobilePIN", string.Concat(PIN_CODE.Select(d => d ?? "")));
+    }
+
+    /// <summary>Loads the stored mobile pairing PIN into PIN_CODE (one digit an entry).</summary>
+    public void ReadMobilePinFromFile()
+    {
+        string pin = SettingGet("LanneRenMobilePIN") ?? "";
+        PIN_CODE = pin.Length == 0 ? null : pin.Take(4).Select(c => c.ToString()).ToArray();
+    }
 }
