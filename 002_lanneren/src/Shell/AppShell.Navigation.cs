@@ -20,4 +20,7 @@ public sealed partial class AppShell : UserControl
         if (radio.IsChecked == true) ShowPanel(radio);
         else radio.IsChecked = true;
     }
+
+    /// <summary>Opens a normalized lanneren:// route the way a link click does.</summary>
+    internal void NavigateToDeepLink(string route) => OpenDeepLink(route);
 }
