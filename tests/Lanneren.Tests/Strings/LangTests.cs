@@ -4,6 +4,7 @@ using Xunit;
 
 namespace Lanneren.Tests.Strings;
 
+[Collection("lang culture")]
 public class LangTests
 {
     [Fact]
