@@ -7,7 +7,6 @@ using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using Microsoft.UI.Xaml;
-using lanneren.Engine.Display;
 using lanneren.Engine.Management;
 
 namespace lanneren.Services

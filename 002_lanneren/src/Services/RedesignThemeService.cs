@@ -202,6 +202,10 @@ namespace lanneren.Services
             Changed?.Invoke(key);
         }
 
+        /// <summary>Apply with the callers' named options; this version saves nothing and has no stored contrast, so only
+        /// <paramref name="previewCustom"/> (a preview of the custom look) changes what happens.</summary>
+        public static void Apply(string id, bool saveSelection = true, bool applyStoredContrast = true, bool previewCustom = false) => Apply(id, previewCustom);
+
         /// <summary>The raw token map for a theme name.</summary>
         private static Dictionary<string, Color> TokensFor(string theme) => theme switch
         {
