@@ -7,12 +7,13 @@ using Microsoft.UI.Xaml;
 
 namespace lanneren.Services;
 
-internal static class FriendsApi
+internal static partial class FriendsApi
 {
     private static readonly Engine.SwApiClient Api = new Engine.SwApiClient();
 
-    private static async Task<FriendsResult> CallAsync(string action, Dictionary<string, string> fields)
+    public static async Task<FriendsResult> CallAsync(string action, Dictionary<string, string> fields = null)
     {
+        fields ??= new Dictionary<string, string>();
         // Ensure we have a session/uid
         string? uid = await Api.GetUidOrEstablishAsync().ConfigureAwait(false);
         if (string.IsNullOrWhiteSpace(uid))

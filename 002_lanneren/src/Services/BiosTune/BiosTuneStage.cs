@@ -17,7 +17,7 @@ internal static class BiosTuneStage
     /// <summary>
     /// Unknown step numbers get the FCLK title.
     /// </summary>
-    public static string Title(int step, bool am4, bool intel = false) => step switch
+    public static string Title(int step, bool am4 = false, bool intel = false) => step switch
     {
         CpuBase => T("bt_st_cpu", "Baza CPU"),
         Expo => intel ? T("bt_intel_step_2", "Baza XMP i Gear") : am4 ? T("bt_am4_step_1", "Baza XMP") : T("bt_step_1", "Baza EXPO"),
