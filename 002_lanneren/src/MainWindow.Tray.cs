@@ -23,8 +23,8 @@ public sealed partial class MainWindow
             ToolTipText = "LanneRen",
             Icon = _trayBaseIcon,
             LeftClickCommand = new TrayRelayCommand(ShowFromTray),
-            RightClickCommand = new TrayRelayCommand(() => TrayContextMenuService.Show(this)),
         };
+        TrayIconControl.TrayRightMouseUp += (_, _) => TrayContextMenuService.Show(this);
         if (AppInstance?.systemTray != false)
             TrayIconControl.ForceCreate(false);
         BootLog("tray icon created");
