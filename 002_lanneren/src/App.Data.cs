@@ -21,4 +21,7 @@ public partial class App
     public string mainfolderofappdata = lanneren.Core.AppPaths.Data;
     public string mc_version = "";
     public List<string> skipthisSystem = new();
+
+    /// <summary>File an installer writes into a finished install folder (NpiGithubInstaller).</summary>
+    public static string SmokenPathMarkerFile = "lanneren.installed";
 }

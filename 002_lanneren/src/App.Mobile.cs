@@ -39,4 +39,5 @@ public partial class App
     public bool TvFolderSyncMobileCanPush;
     public string TvTransport = "";
     public bool mobilePanelActive;
+    public bool LiveWindowsMirror;
 }
