@@ -1,5 +1,4 @@
 using lanneren.Engine.Management;
-using lanneren.Services;
 
 namespace lanneren;
 
@@ -25,9 +24,6 @@ public partial class App
     /// <summary>A stored setting as written, or null.</summary>
     public string SettingGet(string key) =>
         UserDataVault.IsInitialized ? UserDataVault.GetSettingValue(key) : null;
-
-    /// <summary>Reloads every setting from the store into App.</summary>
-    public void ReadSettings() => AppSettingsLoader.LoadFromVault(this);
 
     /// <summary>The stored PowerShell 7 answer; null when none was stored yet.</summary>
     public bool? GetCachedHomePowerShellMainstream()
