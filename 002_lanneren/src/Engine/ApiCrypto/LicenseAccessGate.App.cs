@@ -3,9 +3,9 @@ namespace lanneren.Engine.ApiCrypto
     internal static partial class LicenseAccessGate
     {
         /// <summary>
-        /// The Pro catalog (Pro lists, profiles, Pro sections) is open only to a Pro licence;
-        /// a running trial shows as the "pro" type, which the trial check sets.
+        /// The Pro catalog (Pro lists, profiles, Pro sections) is open to the app's rule: a partner
+        /// licence, a running trial, or a logged-in account with a paid Pro licence.
         /// </summary>
-        internal static bool HasProCatalog(App app) => app != null && IsProLicense(app.license_type);
+        internal static bool HasProCatalog(App app) => app != null && app.HasProCatalog();
     }
 }
