@@ -5,7 +5,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using System.Management;
 using Newtonsoft.Json;
-using lanneren.Utilities;
 using System.Runtime.CompilerServices;
 using System.Collections.Concurrent;
 using Microsoft.Win32;
