@@ -7,7 +7,7 @@ internal sealed record HwDumpConfig(bool Enabled, bool Wanted, string ConsentVer
 /// <summary>
 /// Id and ImagesSent are only meaningful when Ok is true.
 /// </summary>
-internal sealed record HwDumpSendResult(bool Ok, long Id, string? Error, int ImagesSent);
+internal sealed record HwDumpSendResult(bool Ok, long Id, string? Error, int ImagesSent = 0);
 
 /// <summary>
 /// Reward fields and Reason are nullable because a sent report may carry neither.
