@@ -1,0 +1,281 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
+using lanneren.Core;
+using Microsoft.UI.Dispatching;
+
+namespace lanneren.Services.Zones;
+
+/// Snaps windows into zones. While a window is dragged with the drag key held (or, in "always"
+/// mode, without Shift), the zones of the monitor under the cursor are shown; letting go over a
+/// zone moves the window into it. Other programs' drags come from a WinEvent hook; the app's own
+/// windows, which move themselves, report through OwnDragStart/OwnDragEnd. Runs on the UI thread.
+internal static class ZoneEngine
+{
+    private const uint EventMoveSizeStart = 0x000A, EventMoveSizeEnd = 0x000B, OutOfContext = 0x0000, SkipOwnProcess = 0x0002;
+
+    private static IntPtr _hook;
+    private static WinEventProc _proc;
+    private static DispatcherQueueTimer _timer;
+    private static IntPtr _drag;
+    private static ZoneSettings.Data _data;
+    private static List<ZoneRect> _zones;
+    private static int _zone = -1;
+    private static string _shown = "";
+    private static IntPtr _overlay;
+
+    /// <summary>Hooks window drags when zones are on and unhooks when they are off.</summary>
+    public static void Start()
+    {
+        try
+        {
+            bool on = ZoneSettings.Snapshot().Enabled;
+            if (on && _hook == IntPtr.Zero)
+            {
+                _proc ??= OnWinEvent;
+                _hook = SetWinEventHook(EventMoveSizeStart, EventMoveSizeEnd, IntPtr.Zero, _proc, 0, 0, OutOfContext | SkipOwnProcess);
+                CrashProbe.Line("Zones engine on hook=" + (_hook != IntPtr.Zero));
+            }
+            else if (!on && _hook != IntPtr.Zero)
+            {
+                UnhookWinEvent(_hook);
+                _hook = IntPtr.Zero;
+                EndDrag(false);
+            }
+        }
+        catch (Exception ex)
+        {
+            CrashProbe.Fail("Zones engine start", ex);
+        }
+    }
+
+    /// <summary>One of the app's own windows starts a drag it moves itself.</summary>
+    public static void OwnDragStart(IntPtr hwnd)
+    {
+        try { if (ZoneSettings.Snapshot().Enabled) BeginDrag(hwnd); }
+        catch (Exception ex) { CrashProbe.Fail("Zones own drag", ex); }
+    }
+
+    public static void OwnDragEnd(IntPtr hwnd)
+    {
+        if (hwnd == _drag) EndDrag(true);
+    }
+
+    private static void OnWinEvent(IntPtr hook, uint ev, IntPtr hwnd, int idObject, int idChild, uint thread, uint time)
+    {
+        // Only the window itself (OBJID_WINDOW), not its parts.
+        if (idObject != 0 || hwnd == IntPtr.Zero) return;
+        if (ev == EventMoveSizeStart) BeginDrag(hwnd);
+        else if (ev == EventMoveSizeEnd && hwnd == _drag) EndDrag(true);
+    }
+
+    private static void BeginDrag(IntPtr hwnd)
+    {
+        EndDrag(false);
+        _drag = hwnd;
+        _data = ZoneSettings.Snapshot();
+        if (_timer == null)
+        {
+            var q = DispatcherQueue.GetForCurrentThread();
+            if (q == null) return;
+            _timer = q.CreateTimer();
+            _timer.Interval = TimeSpan.FromMilliseconds(30);
+            _timer.Tick += (_, _) => Track();
+        }
+        _timer.Start();
+    }
+
+    private static void EndDrag(bool snap)
+    {
+        _timer?.Stop();
+        IntPtr hwnd = _drag;
+        int zone = _zone;
+        var zones = _zones;
+        _drag = IntPtr.Zero;
+        _zone = -1;
+        _zones = null;
+        _shown = "";
+        if (_overlay != IntPtr.Zero) ShowWindow(_overlay, 0);
+        if (snap && hwnd != IntPtr.Zero && zones != null && zone >= 0 && zone < zones.Count)
+            MoveInto(hwnd, zones[zone]);
+    }
+
+    /// <summary>Follows the cursor: which monitor, which zone, and whether snapping is wanted now.</summary>
+    private static void Track()
+    {
+        try
+        {
+            if (_drag == IntPtr.Zero || _data == null) return;
+            if (!GetCursorPos(out POINT pt)) return;
+            if (!Wanted(_data.DragKey))
+            {
+                _zone = -1;
+                _shown = "";
+                if (_overlay != IntPtr.Zero) ShowWindow(_overlay, 0);
+                return;
+            }
+            IntPtr mon = MonitorFromPoint(pt, 2);
+            var mi = new MONITORINFOEX { cbSize = Marshal.SizeOf<MONITORINFOEX>() };
+            if (!GetMonitorInfo(mon, ref mi)) return;
+            var work = new ZoneRect(mi.rcWork.Left, mi.rcWork.Top, mi.rcWork.Right - mi.rcWork.Left, mi.rcWork.Bottom - mi.rcWork.Top);
+            var full = new ZoneRect(mi.rcMonitor.Left, mi.rcMonitor.Top, mi.rcMonitor.Right - mi.rcMonitor.Left, mi.rcMonitor.Bottom - mi.rcMonitor.Top);
+            var layout = ZoneSettings.LayoutFor(_data, InstanceOf(mi.szDevice), full.H > full.W);
+            _zones = layout.Compute(work, layout.Spacing ?? _data.Spacing);
+            _zone = ZoneLayout.ZoneAt(_zones, pt.X, pt.Y);
+            string stamp = mi.szDevice + "|" + layout.Id + "|" + _zone;
+            if (stamp == _shown) return;
+            _shown = stamp;
+            using var bmp = ZoneOverlay.Render(full, _zones, _zone, layout.Name, ZoneSettings.OverlayHint(_data), ZoneOverlay.Style.Of(_data));
+            ShowOverlay(full, bmp);
+        }
+        catch (Exception ex)
+        {
+            CrashProbe.Fail("Zones track", ex);
+            EndDrag(false);
+        }
+    }
+
+    /// <summary>The drag key decides: held means snap; in "always" mode Shift means a free move.</summary>
+    private static bool Wanted(string mode)
+    {
+        static bool Down(int vk) => (GetAsyncKeyState(vk) & 0x8000) != 0;
+        return mode switch
+        {
+            "always" => !Down(0x10),
+            "ctrl" => Down(0x11),
+            "alt" => Down(0x12),
+            _ => Down(0x10),
+        };
+    }
+
+    /// <summary>The monitor's device instance ("DISPLAY\model\instance"), the key the zone settings map layouts by.</summary>
+    private static string InstanceOf(string adapterDevice)
+    {
+        var dd = new DISPLAY_DEVICE { cb = Marshal.SizeOf<DISPLAY_DEVICE>() };
+        // EDD_GET_DEVICE_INTERFACE_NAME gives \\?\DISPLAY#model#instance#{guid}.
+        if (!EnumDisplayDevices(adapterDevice, 0, ref dd, 1) || string.IsNullOrEmpty(dd.DeviceID)) return null;
+        string[] parts = dd.DeviceID.Split('#');
+        return parts.Length >= 3 ? "DISPLAY\\" + parts[1] + "\\" + parts[2] : null;
+    }
+
+    /// <summary>Moves the window so its visible frame fills the zone (the invisible resize border
+    /// of Windows 10/11 is added back around it).</summary>
+    private static void MoveInto(IntPtr hwnd, ZoneRect z)
+    {
+        try
+        {
+            if (IsZoomed(hwnd)) ShowWindow(hwnd, 9);
+            int l = 0, t = 0, r = 0, b = 0;
+            if (GetWindowRect(hwnd, out RECT wr) && DwmGetWindowAttribute(hwnd, 9, out RECT fr, Marshal.SizeOf<RECT>()) == 0)
+            {
+                l = fr.Left - wr.Left; t = fr.Top - wr.Top; r = wr.Right - fr.Right; b = wr.Bottom - fr.Bottom;
+            }
+            SetWindowPos(hwnd, IntPtr.Zero, z.X - l, z.Y - t, z.W + l + r, z.H + t + b, 0x0004 | 0x0010);
+        }
+        catch (Exception ex)
+        {
+            CrashProbe.Fail("Zones snap", ex);
+        }
+    }
+
+    /// <summary>A click-through, always-on-top layered popup over the monitor showing the rendered zones.</summary>
+    private static void ShowOverlay(ZoneRect at, Bitmap bmp)
+    {
+        if (_overlay == IntPtr.Zero)
+        {
+            // WS_EX_LAYERED | TRANSPARENT | TOPMOST | TOOLWINDOW | NOACTIVATE, WS_POPUP.
+            _overlay = CreateWindowEx(0x00080000 | 0x00000020 | 0x00000008 | 0x00000080 | 0x08000000, "Static", "",
+                unchecked((int)0x80000000), at.X, at.Y, at.W, at.H, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero);
+            if (_overlay == IntPtr.Zero) return;
+        }
+        IntPtr screen = GetDC(IntPtr.Zero), mem = CreateCompatibleDC(screen), dib = IntPtr.Zero, old = IntPtr.Zero;
+        try
+        {
+            var bi = new BITMAPINFOHEADER { biSize = Marshal.SizeOf<BITMAPINFOHEADER>(), biWidth = bmp.Width, biHeight = -bmp.Height, biPlanes = 1, biBitCount = 32 };
+            dib = CreateDIBSection(screen, ref bi, 0, out IntPtr bits, IntPtr.Zero, 0);
+            if (dib == IntPtr.Zero) return;
+            var data = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+            try
+            {
+                // UpdateLayeredWindow wants premultiplied alpha.
+                var row = new byte[bmp.Width * 4];
+                for (int y = 0; y < bmp.Height; y++)
+                {
+                    Marshal.Copy(data.Scan0 + y * data.Stride, row, 0, row.Length);
+                    for (int i = 0; i < row.Length; i += 4)
+                    {
+                        int a = row[i + 3];
+                        row[i] = (byte)(row[i] * a / 255); row[i + 1] = (byte)(row[i + 1] * a / 255); row[i + 2] = (byte)(row[i + 2] * a / 255);
+                    }
+                    Marshal.Copy(row, 0, bits + y * row.Length, row.Length);
+                }
+            }
+            finally { bmp.UnlockBits(data); }
+            old = SelectObject(mem, dib);
+            var pos = new POINT { X = at.X, Y = at.Y };
+            var size = new SIZE { cx = bmp.Width, cy = bmp.Height };
+            var src = new POINT();
+            var blend = new BLENDFUNCTION { BlendOp = 0, SourceConstantAlpha = 255, AlphaFormat = 1 };
+            UpdateLayeredWindow(_overlay, screen, ref pos, ref size, mem, ref src, 0, ref blend, 2);
+            SetWindowPos(_overlay, new IntPtr(-1), 0, 0, 0, 0, 0x0001 | 0x0002 | 0x0010);
+            ShowWindow(_overlay, 4);
+        }
+        finally
+        {
+            if (old != IntPtr.Zero) SelectObject(mem, old);
+            if (dib != IntPtr.Zero) DeleteObject(dib);
+            DeleteDC(mem);
+            ReleaseDC(IntPtr.Zero, screen);
+        }
+    }
+
+    private delegate void WinEventProc(IntPtr hook, uint ev, IntPtr hwnd, int idObject, int idChild, uint thread, uint time);
+
+    [StructLayout(LayoutKind.Sequential)] private struct POINT { public int X, Y; }
+    [StructLayout(LayoutKind.Sequential)] private struct SIZE { public int cx, cy; }
+    [StructLayout(LayoutKind.Sequential)] private struct RECT { public int Left, Top, Right, Bottom; }
+    [StructLayout(LayoutKind.Sequential)] private struct BLENDFUNCTION { public byte BlendOp, BlendFlags, SourceConstantAlpha, AlphaFormat; }
+    [StructLayout(LayoutKind.Sequential)]
+    private struct BITMAPINFOHEADER { public int biSize, biWidth, biHeight; public short biPlanes, biBitCount; public int biCompression, biSizeImage, biXPelsPerMeter, biYPelsPerMeter, biClrUsed, biClrImportant; }
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct MONITORINFOEX
+    {
+        public int cbSize; public RECT rcMonitor, rcWork; public uint dwFlags;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string szDevice;
+    }
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct DISPLAY_DEVICE
+    {
+        public int cb;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string DeviceName;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)] public string DeviceString;
+        public int StateFlags;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)] public string DeviceID;
+        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)] public string DeviceKey;
+    }
+
+    [DllImport("user32.dll")] private static extern IntPtr SetWinEventHook(uint min, uint max, IntPtr module, WinEventProc proc, uint pid, uint thread, uint flags);
+    [DllImport("user32.dll")] private static extern bool UnhookWinEvent(IntPtr hook);
+    [DllImport("user32.dll")] private static extern bool GetCursorPos(out POINT pt);
+    [DllImport("user32.dll")] private static extern short GetAsyncKeyState(int vk);
+    [DllImport("user32.dll")] private static extern IntPtr MonitorFromPoint(POINT pt, uint flags);
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern bool GetMonitorInfo(IntPtr monitor, ref MONITORINFOEX info);
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern bool EnumDisplayDevices(string device, uint index, ref DISPLAY_DEVICE dd, uint flags);
+    [DllImport("user32.dll")] private static extern bool IsZoomed(IntPtr hwnd);
+    [DllImport("user32.dll")] private static extern bool ShowWindow(IntPtr hwnd, int cmd);
+    [DllImport("user32.dll")] private static extern bool GetWindowRect(IntPtr hwnd, out RECT rect);
+    [DllImport("user32.dll")] private static extern bool SetWindowPos(IntPtr hwnd, IntPtr after, int x, int y, int cx, int cy, uint flags);
+    [DllImport("dwmapi.dll")] private static extern int DwmGetWindowAttribute(IntPtr hwnd, int attr, out RECT value, int size);
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    private static extern IntPtr CreateWindowEx(int exStyle, string cls, string name, int style, int x, int y, int w, int h, IntPtr parent, IntPtr menu, IntPtr inst, IntPtr param);
+    [DllImport("user32.dll")] private static extern bool UpdateLayeredWindow(IntPtr hwnd, IntPtr dst, ref POINT pos, ref SIZE size, IntPtr src, ref POINT srcPos, int key, ref BLENDFUNCTION blend, int flags);
+    [DllImport("user32.dll")] private static extern IntPtr GetDC(IntPtr hwnd);
+    [DllImport("user32.dll")] private static extern int ReleaseDC(IntPtr hwnd, IntPtr dc);
+    [DllImport("gdi32.dll")] private static extern IntPtr CreateCompatibleDC(IntPtr dc);
+    [DllImport("gdi32.dll")] private static extern bool DeleteDC(IntPtr dc);
+    [DllImport("gdi32.dll")] private static extern IntPtr CreateDIBSection(IntPtr dc, ref BITMAPINFOHEADER bmi, uint usage, out IntPtr bits, IntPtr section, uint offset);
+    [DllImport("gdi32.dll")] private static extern IntPtr SelectObject(IntPtr dc, IntPtr obj);
+    [DllImport("gdi32.dll")] private static extern bool DeleteObject(IntPtr obj);
+}
