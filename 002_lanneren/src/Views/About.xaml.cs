@@ -23,7 +23,6 @@ using lanneren.Core;
 using lanneren.Services;
 using Windows.UI.Core;
 using Microsoft.UI.Xaml.Media.Animation;
-using lanneren.Controls;
 using Microsoft.Web.WebView2.Core;
 using NAudio.CoreAudioApi;
 using Microsoft.Win32.TaskScheduler;

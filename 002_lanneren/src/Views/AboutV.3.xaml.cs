@@ -5,7 +5,6 @@ using Microsoft.UI.Xaml.Media;
 using lanneren.Core;
 using lanneren.Engine.Windows;
 using lanneren.Services.Hardware;
-using lanneren.ViewModels.Effects;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

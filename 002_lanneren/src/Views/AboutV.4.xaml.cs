@@ -10,7 +10,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using lanneren.Core;
-using lanneren.Elements;
 using Svg;
 using Microsoft.UI.Xaml.Shapes;
 using LibreHardwareMonitor.Hardware;

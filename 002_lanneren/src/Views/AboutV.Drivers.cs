@@ -5,7 +5,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using lanneren.Core;
-using lanneren.Infra;
 using lanneren.Services.Hardware;
 using static lanneren.Services.Hardware.DeviceInventory;
 using static lanneren.Services.Hardware.DriverUpdates;

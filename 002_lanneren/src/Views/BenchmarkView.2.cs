@@ -10,7 +10,6 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using lanneren.Engine;
-using lanneren.Engine.X3D;
 
 using static lanneren.Services.Prefs;
 using static lanneren.Views.UiHelpers;

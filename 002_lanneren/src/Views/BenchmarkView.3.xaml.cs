@@ -12,10 +12,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using lanneren.Core;
-using lanneren.Services.Auth;
 using lanneren.Services.Bench;
-using lanneren.Services.Media;
-using lanneren.Services.Network;
 
 namespace lanneren.Views;
 

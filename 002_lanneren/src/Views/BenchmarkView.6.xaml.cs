@@ -9,7 +9,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
 using Microsoft.UI.Xaml.Shapes;
-using lanneren.Helpers;
 using lanneren.Services.Bench;
 using static lanneren.Core.LangExtension;
 using Grid = Microsoft.UI.Xaml.Controls.Grid;

@@ -15,7 +15,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using lanneren.Core;
 using lanneren.Services.Bench;
-using lanneren.Services.Perf;
 using Windows.Storage;
 using Windows.System;
 

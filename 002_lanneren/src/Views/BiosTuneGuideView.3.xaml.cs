@@ -11,7 +11,6 @@ using Microsoft.UI.Xaml.Media;
 using Windows.UI.Popups;
 using lanneren.Core.Compat;
 using lanneren.Services.BiosTune;
-using lanneren.Services.Diag;
 using lanneren.Services.Bench;
 
 namespace lanneren.Views

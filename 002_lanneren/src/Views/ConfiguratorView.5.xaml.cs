@@ -7,9 +7,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using lanneren.Services;
 using lanneren.Services.Config;
-using lanneren.Services.Measure;
-using lanneren.Services.Updates;
-using lanneren.Services.Scan;
 
 namespace lanneren.Views;
 

@@ -14,11 +14,7 @@ using System.Linq;
 using lanneren.Engine.Elements;
 using lanneren.Engine.Management;
 using lanneren.Services;
-using lanneren.Animations;
-using lanneren.Messages;
-using lanneren.Engine.Analysis;
 using lanneren.Engine;
-using lanneren.Engine.Optimization;
 namespace lanneren.Views;
 public sealed partial class ConfiguratorView : UserControl
 {

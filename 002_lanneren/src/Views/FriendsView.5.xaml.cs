@@ -11,8 +11,6 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Input;
 using lanneren.Engine.Management;
 using lanneren.Engine.Windows;
-using lanneren.Engine.WinUI;
-using lanneren.PowerShellModule;
 using lanneren.Services;
 
 namespace lanneren.Views;

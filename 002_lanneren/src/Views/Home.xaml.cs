@@ -13,8 +13,6 @@ using Windows.Foundation;
 using System.ServiceProcess;
 using System.IO;
 using lanneren.Engine.Management;
-using lanneren.Engine.Decision;
-using lanneren.Engine.Context;
 using lanneren.Services;
 using lanneren.Core;
 using static lanneren.Core.SharedData;

@@ -8,8 +8,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using lanneren.Core;
 using lanneren.Engine;
-using lanneren.Engine.Diagnostics;
-using lanneren.Engine.Inventario;
 using lanneren.Engine.Management;
 using lanneren.Engine.Windows;
 using lanneren.Services;

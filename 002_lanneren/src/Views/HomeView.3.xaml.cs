@@ -15,10 +15,8 @@ using Microsoft.UI.Xaml.Media;
 using Windows.Graphics;
 using WinRT.Interop;
 using lanneren.Engine;
-using lanneren.Engine.Audio;
 using lanneren.Services;
 using lanneren.Shell;
-using lanneren.Theming;
 
 namespace lanneren.Views;
 

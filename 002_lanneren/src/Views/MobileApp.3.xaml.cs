@@ -17,9 +17,7 @@ using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Media.Imaging;
 using lanneren.Core;
 using lanneren.Engine.Windows;
-using lanneren.Modules;
 using lanneren.Services;
-using lanneren.Views.Mobile;
 
 namespace lanneren.Views
 {

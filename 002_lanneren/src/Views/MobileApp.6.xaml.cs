@@ -6,7 +6,6 @@ using Windows.Graphics.Imaging;
 using Windows.Storage.Streams;
 using Windows.UI.Popups;
 using lanneren.Core;
-using lanneren.Core.Models;
 using lanneren.Engine;
 using lanneren.Engine.Management;
 using static lanneren.Core.MobileIconsCore;

@@ -13,7 +13,6 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using QRCoder;
 using lanneren.Core;
 using lanneren.Services;
-using lanneren.Windows;
 
 namespace lanneren.Views;
 

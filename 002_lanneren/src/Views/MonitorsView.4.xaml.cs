@@ -8,7 +8,6 @@ using Windows.Graphics;
 using lanneren.Core;
 using lanneren.Scripts.SystemOpt;
 using static lanneren.Scripts.SystemOpt.DisplayTopology;
-using lanneren.Scripts.SystemOpt.DisplayMonitors;
 using lanneren.Services;
 
 namespace lanneren.Views;

@@ -10,10 +10,7 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using lanneren.Core;
 using lanneren.Scripts.SystemOpt;
-using lanneren.Scripts.SystemOpt.DisplayMonitors;
 using lanneren.Scripts.SystemOpt.DisplayTopology;
-using lanneren.Scripts.SystemOpt.DisplayRefreshRate;
-using lanneren.Scripts.SystemOpt.SDR;
 using lanneren.Services;
 
 namespace lanneren.Views;

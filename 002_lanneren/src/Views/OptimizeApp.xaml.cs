@@ -21,9 +21,6 @@ using lanneren.Data;
 using lanneren.Engine;
 using lanneren.Engine.Management;
 using lanneren.Engine.Native;
-using lanneren.UI;
-using lanneren.UI.Models;
-using lanneren.UI.Services;
 #pragma warning disable CS8632
 namespace lanneren.Views;
 

@@ -4,7 +4,6 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using lanneren.Core;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
-using lanneren.svg;
 using System;
 using System.Text;
 using System.Threading.Tasks;
@@ -18,7 +17,6 @@ using lanneren.Properties.Langs;
 using System.Diagnostics.Eventing.Reader;
 using lanneren.Models;
 using System.Management;
-using lanneren.Infrastructure;
 
 namespace lanneren.Views
 {

@@ -10,7 +10,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.Win32;
 using lanneren.Core;
-using lanneren.Core.Maintenance;
 using lanneren.Engine;
 using lanneren.Engine.Management;
 using lanneren.Services;

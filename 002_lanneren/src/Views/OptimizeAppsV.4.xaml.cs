@@ -6,8 +6,6 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using lanneren.Core;
 using lanneren.Engine;
 using lanneren.Engine.Windows;
-using lanneren.Views.Games;
-using lanneren.Views.Optimize.Settings;
 using System;
 using System.Collections.Generic;
 using System.IO;

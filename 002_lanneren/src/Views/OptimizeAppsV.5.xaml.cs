@@ -8,7 +8,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using lanneren.Core;
 using lanneren.Engine;
-using lanneren.Engine.Catalogs;
 using lanneren.Engine.Windows;
 using System;
 using System.Net.Http;

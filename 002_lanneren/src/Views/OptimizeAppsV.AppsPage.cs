@@ -2,7 +2,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using lanneren.Core;
 using lanneren.Engine;
-using lanneren.Engine.Catalogs;
 using System;
 using System.Net.Http;
 using System.Threading.Tasks;

@@ -13,7 +13,6 @@ using global::Microsoft.UI.Xaml.Shapes;
 using WinRT;
 using lanneren;
 using lanneren.Core;
-using lanneren.Diagnostics;
 using lanneren.Engine;
 using lanneren.Engine.Windows;
 using lanneren.Services;

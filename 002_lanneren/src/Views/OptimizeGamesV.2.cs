@@ -29,7 +29,6 @@ using Newtonsoft.Json;
 using Windows.Graphics;
 using System.Security.Policy;
 using System.IO.Compression;
-using lanneren.Engine.Classes;
 using System.Security.AccessControl;
 namespace lanneren.Views{
 public sealed partial class OptimizeGamesV : UserControl, Microsoft.UI.Xaml.Markup.IComponentConnector{

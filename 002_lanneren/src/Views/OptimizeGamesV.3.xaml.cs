@@ -19,7 +19,6 @@ using Windows.UI;
 using lanneren.Core;
 using lanneren.Engine;
 using lanneren.Services;
-using lanneren.Views.Dialogs;
 using lanneren.Properties.Langs;
 using H.NotifyIcon.Core;
 using Windows.Foundation;

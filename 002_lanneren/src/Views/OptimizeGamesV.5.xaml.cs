@@ -30,7 +30,6 @@ using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage.Streams;
 using Windows.UI;
 using lanneren.Core;
-using lanneren.Bootstrap;
 using lanneren.Views;
 using lanneren.Core.Compat;
 

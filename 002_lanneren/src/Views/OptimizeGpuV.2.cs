@@ -8,7 +8,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Documents;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
-using lanneren.Common;
 using lanneren.Core;
 using lanneren.Engine;
 using lanneren.Engine.Windows;

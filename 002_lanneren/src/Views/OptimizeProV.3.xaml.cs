@@ -11,7 +11,6 @@ using lanneren.Core.Compat;
 using lanneren.Engine.Elements;
 using lanneren.Engine.Management;
 using lanneren.Services;
-using lanneren.Workflows;
 
 namespace lanneren.Views;
 

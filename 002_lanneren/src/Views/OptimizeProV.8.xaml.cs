@@ -23,7 +23,6 @@ using lanneren.Core;
 using lanneren.Services;
 using lanneren.Engine;
 using lanneren.Engine.Windows;
-using lanneren.Tooltips;
 
 namespace lanneren.Views
 {

@@ -4,7 +4,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using lanneren.Core;
 using lanneren.Engine.Management;
-using lanneren.Engine.Logging;
 using lanneren.Services;
 using System;
 using System.Collections.Generic;

@@ -3,7 +3,6 @@ using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using lanneren.Helpers;
 using lanneren.Services;
 using WinRT.Interop;
 using lanneren.Engine.Windows;

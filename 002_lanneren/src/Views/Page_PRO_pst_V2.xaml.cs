@@ -30,7 +30,6 @@ using System.Text.Json;
 using QRCoder;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Windows.UI.WebUI;
-using lanneren.Services.Update;
 using lanneren.Engine.Management;
 
 namespace lanneren.Views

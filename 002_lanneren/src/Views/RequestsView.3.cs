@@ -10,7 +10,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
-using lanneren.Engine.Theming;
 using lanneren.Engine.Windows;
 using lanneren.Services;
 using Windows.UI;

@@ -12,7 +12,6 @@ using Windows.Storage.Pickers;
 using WinRT.Interop;
 using lanneren.Engine.Windows;
 using lanneren.Services;
-using lanneren.Views.Codex;
 
 namespace lanneren.Views;
 

@@ -7,7 +7,6 @@ using Microsoft.UI.Xaml.Media;
 using lanneren.Core;
 using lanneren.Engine.ApiCrypto;
 using lanneren.Engine.Management;
-using lanneren.Engine.Services;
 using lanneren.Engine.Windows;
 using lanneren.Properties;
 using static lanneren.Views.PageUi;

@@ -8,7 +8,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using lanneren.Core;
 using lanneren.Core.Compat;
-using lanneren.Helpers;
 using Microsoft.Win32;
 using Windows.Storage.Pickers;
 using Windows.System;

@@ -5,18 +5,11 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using lanneren.Engine;
-using lanneren.Engine.Helpers;
 using lanneren.Engine.Management;
-using lanneren.Engine.Philips.Hue;
-using lanneren.Engine.Cooling;
 using lanneren.Engine.Windows;
-using lanneren.Engine.Windows.Installation;
-using lanneren.Engine.Windows.System;
-using lanneren.Engine.Windows.Wifi;
 using lanneren.Properties;
 using lanneren.Properties.Langs;
 using System.Net.NetworkInformation;
-using lanneren.Module;
 using version = global::lanneren.WPFHelpers.Misc.Environment.version;
 
 namespace lanneren.Views;

@@ -9,7 +9,6 @@ using Microsoft.UI.Xaml.Media;
 using Windows.Storage.Pickers;
 using lanneren.Engine;
 using lanneren.Engine.Windows;
-using lanneren.Helpers;
 using lanneren.Properties.Langs;
 using lanneren.Services;
 using lanneren.Services.Optimize;

@@ -13,18 +13,10 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Markup;
 using Windows.UI.Text;
-using lanneren.Controls;
 using lanneren.Engine;
 using lanneren.Engine.Windows;
-using lanneren.Helpers;
 using lanneren.Services;
-using lanneren.Services.LogScanner.Library;
-using lanneren.Services.LogScanner.Models;
-using lanneren.Services.LogScanner.Sources;
 using lanneren.Services.Optimize;
-using lanneren.Services.Telemetry;
-using lanneren.Services.Params;
-using lanneren.Services.Params.Providers;
 using lanneren.Properties.Langs;
 
 namespace lanneren.Views;

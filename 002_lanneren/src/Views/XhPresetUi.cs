@@ -10,7 +10,6 @@ using Windows.System;
 using lanneren.Core;
 using lanneren.Core.Compat;
 using lanneren.Services;
-using lanneren.Views.Pages;
 using lanneren.Engine.Windows;
 
 namespace lanneren.Views
