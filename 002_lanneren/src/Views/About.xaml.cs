@@ -26,6 +26,7 @@ using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.Web.WebView2.Core;
 using NAudio.CoreAudioApi;
 using Microsoft.Win32.TaskScheduler;
+using Task = System.Threading.Tasks.Task;
 using Microsoft.Win32;
 using System.IO.Compression;
 using System.Text.RegularExpressions;

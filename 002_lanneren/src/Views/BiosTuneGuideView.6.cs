@@ -12,7 +12,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Markup;
 using Microsoft.UI.Xaml.Media.Imaging;
 namespace lanneren.Views {
-public sealed partial class BiosTuneGuideView : UserControl, IComponentConnector {
+public sealed partial class BiosTuneGuideView : UserControl {
 	private async Task StartInstall() {
 		this._installing = true;
 		this._installFrac = 0.0;

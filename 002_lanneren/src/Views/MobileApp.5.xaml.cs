@@ -616,7 +616,7 @@ public sealed partial class MobileApp : UserControl
 		}
 
 		[StructLayout(LayoutKind.Auto)]
-		private partial struct AudioOutLoadMachine : IAsyncStateMachine
+		private partial struct AudioOutLoadMachine
 		{
 			public int state;
 

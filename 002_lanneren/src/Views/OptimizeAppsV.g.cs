@@ -28,7 +28,7 @@ using System.Threading.Tasks;
 
 namespace lanneren.Views
 {
-    public sealed partial class OptimizeAppsV : global::Microsoft.UI.Xaml.Controls.UserControl, global::System.IDisposable, lanneren.Core.ITrayRestorable, global::Microsoft.UI.Xaml.Markup.IComponentConnector
+    public sealed partial class OptimizeAppsV : global::Microsoft.UI.Xaml.Controls.UserControl, global::System.IDisposable, lanneren.Core.ITrayRestorable
     {
 
         [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

@@ -21,7 +21,7 @@ using Windows.ApplicationModel.DataTransfer;
 
 namespace lanneren.Views
 {
-    public sealed partial class OptimizeGpuV : UserControl, global::Microsoft.UI.Xaml.Markup.IComponentConnector
+    public sealed partial class OptimizeGpuV : UserControl
     {
         private async Task ReadAsync()
         {

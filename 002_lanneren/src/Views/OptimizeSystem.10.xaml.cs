@@ -3,7 +3,7 @@ namespace lanneren.Views
     using System.Threading.Tasks;
     using lanneren.Engine;
 
-    public sealed partial class OptimizeSystem : Microsoft.UI.Xaml.Controls.UserControl, Microsoft.UI.Xaml.Markup.IComponentConnector
+    public sealed partial class OptimizeSystem : Microsoft.UI.Xaml.Controls.UserControl
     {
         private async void ApplyLicenseGateAndWarm()
         {

@@ -34,7 +34,7 @@ namespace lanneren.Views;
 
 [global::WinRT.WinRTRuntimeClassName("Microsoft.UI.Xaml.IUIElementOverrides")]
 [global::WinRT.WinRTExposedType(typeof(global::WinRT.lannerenVtableClasses.lanneren_Views_PaywallOptionsPreviewPanelWinRTTypeDetails))]
-public sealed partial class OptimizeSystem : UserControl, IComponentConnector
+public sealed partial class OptimizeSystem : UserControl
 {
     private bool _recSyncQueued;
 

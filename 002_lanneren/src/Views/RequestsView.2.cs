@@ -13,7 +13,7 @@ using lanneren.Services;
 
 namespace lanneren.Views;
 
-public sealed partial class RequestsView : UserControl, IComponentConnector
+public sealed partial class RequestsView : UserControl
 {
 
     private async Task RemoveItemAsync(int id)

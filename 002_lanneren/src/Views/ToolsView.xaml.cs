@@ -23,7 +23,7 @@ using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
 
 namespace lanneren.Views;
 
-public sealed partial class ToolsView : UserControl, Microsoft.UI.Xaml.Markup.IComponentConnector
+public sealed partial class ToolsView : UserControl
 {
     /// <summary>
     /// Asks for a description, then creates a restore point only after an admin check; a cancelled

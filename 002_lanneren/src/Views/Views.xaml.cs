@@ -21,7 +21,7 @@ using lanneren.Properties.Langs;
 
 namespace lanneren.Views;
 
-public sealed partial class OptimizeGamesV : Microsoft.UI.Xaml.Controls.UserControl, IComponentConnector
+public sealed partial class OptimizeGamesV : Microsoft.UI.Xaml.Controls.UserControl
 {
     /// <summary>
     /// Fills _mcLoaderCache for the versions. A single bulk fetch is tried first. When it yields
