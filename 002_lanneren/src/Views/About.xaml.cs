@@ -1,8 +1,6 @@
 using Fleck;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Sws1AuthAdapter;
-using Mcp;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;

@@ -16,7 +16,6 @@ using lanneren.Engine.Windows;
 using lanneren.Properties;
 using lanneren.Properties.Langs;
 using lanneren.Services;
-using lanneren.ViewModels;
 using lanneren.Views.Controls;
 using System;
 using System.Collections.Concurrent;

@@ -20,7 +20,6 @@ using Windows.System;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Windows.Storage.Pickers;
-using Microsoft.UI.ViewManagement;
 using Microsoft.UI;
 using Microsoft.UI.Composition.SystemBackdrops;
 using Windows.UI;

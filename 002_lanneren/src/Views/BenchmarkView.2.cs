@@ -3,7 +3,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using lanneren.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -11,8 +10,6 @@ using System.Linq;
 using System.Text.Json;
 using lanneren.Engine;
 
-using static lanneren.Services.Prefs;
-using static lanneren.Views.UiHelpers;
 
 namespace lanneren.Views {
     public sealed partial class BenchmarkView : UserControl {

@@ -3,7 +3,6 @@ using Microsoft.UI.Xaml.Media;
 using lanneren.Engine.Windows;
 using System;
 using System.Linq;
-using static lanneren.Views.Ui;
 namespace lanneren.Views;
 
 public sealed partial class ConfiguratorView

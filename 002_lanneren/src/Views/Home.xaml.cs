@@ -15,9 +15,6 @@ using System.IO;
 using lanneren.Engine.Management;
 using lanneren.Services;
 using lanneren.Core;
-using static lanneren.Core.SharedData;
-using static lanneren.Core.SharedBat;
-using static lanneren.Functions.SCLogic;
 using System.Linq;
 using System.Threading.Tasks;
 

@@ -14,7 +14,6 @@ using Microsoft.UI.Xaml.Navigation;
 using Microsoft.UI.Xaml.Shapes;
 using QRCoder;
 using lanneren.Models;
-using lanneren.ViewModels;
 using WinRT.Interop;
 using Windows.Graphics;
 using lanneren.Services;

@@ -8,8 +8,6 @@ using Newtonsoft.Json.Linq;
 using lanneren.Properties;
 using System;
 using Windows.ApplicationModel.DataTransfer;
-using static lanneren.Helpers.HardwareInfoHelper;
-using static lanneren.Views.Dialogs.GetKeyDialog;
 using static System.Net.Mime.MediaTypeNames;
 
 

@@ -10,10 +10,7 @@ using System.Security.Principal;
 using lanneren.Core.Compat;
 using Windows.Graphics;
 using Windows.UI;
-using static lanneren.Engine.Cmd_ArgumentsAndMore;
 using static lanneren.Engine.Windows.FriendCardWindow;
-using static lanneren.Microsoft.LanneRen_Code;
-using static lanneren.SetupWindow.SetupInTray;
 
 namespace lanneren.Views;
 

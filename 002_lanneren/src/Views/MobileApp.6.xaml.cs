@@ -10,7 +10,6 @@ using lanneren.Engine;
 using lanneren.Engine.Management;
 using static lanneren.Core.MobileIconsCore;
 using static lanneren.AppData;
-using static lanneren.Core.logout;
 using Windows.ApplicationModel.DataTransfer;
 using Microsoft.UI.Xaml;
 using CommunityToolkit.WinUI.Media;

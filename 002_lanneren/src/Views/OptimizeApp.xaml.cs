@@ -17,10 +17,8 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
 using Microsoft.Win32;
 using lanneren.Core;
-using lanneren.Data;
 using lanneren.Engine;
 using lanneren.Engine.Management;
-using lanneren.Engine.Native;
 #pragma warning disable CS8632
 namespace lanneren.Views;
 

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using Windows.Storage.Pickers;
 using Windows.System;
 using WinRT.Interop;
-using Strings = lanneren.Core.Strings;
 
 namespace lanneren.Views;
 

@@ -16,7 +16,6 @@ using lanneren.Core;
 using lanneren.Engine;
 using lanneren.Engine.Windows;
 using lanneren.Services;
-using lanneren.ViewModels;
 using lanneren.Views;
 using System;
 using System.Linq;

@@ -16,9 +16,7 @@ using System.Windows;
 using Microsoft.Win32.TaskScheduler;
 using lanneren.Core;
 using lanneren.Core.Compat;
-using lanneren.Core.Native;
 using lanneren.Engine.SteamClientSettings;
-using lanneren.Native;
 
 namespace lanneren.Views
 {

@@ -25,7 +25,6 @@ using Microsoft.UI.Text;
 using Microsoft.UI.Xaml.Data;
 using Microsoft.UI.Xaml.Markup;
 using Microsoft.UI.Xaml.Navigation;
-using Microsoft.System;
 using lanneren.Engine.Windows;
 
 namespace lanneren.Views;

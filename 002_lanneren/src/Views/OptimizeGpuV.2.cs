@@ -12,7 +12,6 @@ using lanneren.Core;
 using lanneren.Engine;
 using lanneren.Engine.Windows;
 using lanneren.Scripts.SystemOpt;
-using lanneren.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Linq;

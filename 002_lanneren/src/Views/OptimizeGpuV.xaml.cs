@@ -4,7 +4,6 @@ using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
 using lanneren.Core;
 using lanneren.Scripts.SystemOpt;
-using lanneren.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -5,7 +5,6 @@ using lanneren.Core;
 using lanneren.Engine;
 using lanneren.Engine.Management;
 using lanneren.Engine.Windows;
-using lanneren.Scripts.Pro;
 using System;
 using System.Diagnostics;
 using System.Linq;

@@ -1,4 +1,3 @@
-using Microsoft.Management.Infrastructure.Options;
 using Microsoft.UI;
 using Microsoft.UI.Input;
 using Microsoft.UI.Composition;
@@ -33,7 +32,6 @@ using WinRT;
 namespace lanneren.Views;
 
 [global::WinRT.WinRTRuntimeClassName("Microsoft.UI.Xaml.IUIElementOverrides")]
-[global::WinRT.WinRTExposedType(typeof(global::WinRT.lannerenVtableClasses.lanneren_Views_PaywallOptionsPreviewPanelWinRTTypeDetails))]
 public sealed partial class OptimizeSystem : UserControl
 {
     private bool _recSyncQueued;

@@ -32,7 +32,6 @@ using WinRT;
 namespace lanneren.Views;
 
 [WinRTRuntimeClassName("Microsoft.UI.Xaml.IUIElementOverrides")]
-[WinRTExposedType(typeof(lannerenVtableClasses.lanneren_Views_PaywallOptionsPreviewPanelWinRTTypeDetails))]
 public sealed class OverlayPinsCard : UserControl, IComponentConnector
 {
 	private sealed class PinRow

@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using H.NotifyIcon;
 using lanneren.Core;
-using lanneren.Native;
 using lanneren.Services;
 using WinRT.Interop;
 using Microsoft.UI.Input;

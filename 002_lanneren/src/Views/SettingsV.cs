@@ -22,7 +22,6 @@ using Windows.UI;
 using WinRT.Interop;
 using TextAlign = Microsoft.UI.Xaml.TextAlignment;
 using static lanneren.Core.LangExtension;
-using static lanneren.Extensions.WinRTExtensions;
 using SBorder = Microsoft.UI.Xaml.Controls.Border;
 using SButton = Microsoft.UI.Xaml.Controls.Button;
 using SCheckBox = Microsoft.UI.Xaml.Controls.CheckBox;

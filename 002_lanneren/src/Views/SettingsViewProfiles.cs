@@ -9,7 +9,6 @@ using lanneren.Engine.ApiCrypto;
 using lanneren.Engine.Management;
 using lanneren.Engine.Windows;
 using lanneren.Properties;
-using static lanneren.Views.PageUi;
 
 namespace lanneren.Views;
 

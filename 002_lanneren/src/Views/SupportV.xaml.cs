@@ -22,7 +22,6 @@ using Microsoft.UI.Xaml.Shapes;
 using lanneren.Core;
 using lanneren.Services;
 using lanneren.Services.Hardware;
-using lanneren.ViewModels;
 using Windows.Foundation;
 using Windows.Graphics;
 using Windows.System;

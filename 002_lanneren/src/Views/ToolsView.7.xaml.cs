@@ -10,7 +10,6 @@ using lanneren.Engine.Windows;
 using lanneren.Properties;
 using lanneren.Properties.Langs;
 using System.Net.NetworkInformation;
-using version = global::lanneren.WPFHelpers.Misc.Environment.version;
 
 namespace lanneren.Views;
 

@@ -8,7 +8,6 @@ using Microsoft.Win32;
 using lanneren.Engine.Windows;
 using lanneren.Core.Compat;
 using Process = System.Diagnostics.Process;
-using WinColor = Microsoft.UI.Color;
 
 namespace lanneren.Views
 {
