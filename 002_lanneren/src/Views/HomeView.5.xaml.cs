@@ -5,13 +5,9 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using lanneren.Helpers;
 using lanneren.Properties;
-using lanneren.Views.Dialogs;
 using System;
 using Windows.ApplicationModel.DataTransfer;
-using static lanneren.Helpers.HardwareInfoHelper;
-using static lanneren.Views.Dialogs.GetKeyDialog;
 using static System.Net.Mime.MediaTypeNames;
 
 

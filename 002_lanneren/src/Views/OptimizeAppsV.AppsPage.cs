@@ -2,14 +2,12 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using lanneren.Core;
 using lanneren.Engine;
-using lanneren.Engine.Catalogs;
 using System;
 using System.Net.Http;
 using System.Threading.Tasks;
 using Windows.Storage.Pickers;
 using Windows.System;
 using WinRT.Interop;
-using Strings = lanneren.Core.Strings;
 
 namespace lanneren.Views;
 
