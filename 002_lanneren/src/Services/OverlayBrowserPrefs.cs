@@ -198,5 +198,5 @@ internal static class OverlayBrowserPrefs
     /// </summary>
     internal static void RaiseChanged() => Changed?.Invoke();
 
-    public static string Url(string? module) => "http://127.0.0.1:" + Port + "/overlay" + (module is null ? "" : "/" + module);
+    public static string Url(string? module = null) => "http://127.0.0.1:" + Port + "/overlay" + (module is null ? "" : "/" + module);
 }
