@@ -1,0 +1,68 @@
+using Fleck;
+using Newtonsoft.Json.Linq;
+
+namespace lanneren.Core;
+
+/// <summary>
+/// The rest of the phone server: live log rows, feat gates, the media gate (started and stopped
+/// with the server, its token handed out on media.hello), macros, optimisation options and Find My PC.
+/// </summary>
+public sealed partial class Mobile_server
+{
+    partial void OnStarted()
+    {
+        MobileMediaGate.Start();
+        MobileLiveLog.ServerOn();
+    }
+
+    partial void OnStopped()
+    {
+        MobileMediaGate.Stop();
+        MobileLiveLog.ServerOff();
+    }
+
+    partial void OnPhoneOpened(IWebSocketConnection socket) => MobileLiveLog.PhoneOpened(socket, false);
+    partial void OnPhoneClosed(IWebSocketConnection socket) => MobileLiveLog.PhoneClosed(socket);
+    partial void OnPhoneAuthed(IWebSocketConnection socket) => MobileLiveLog.PhoneAuthed(socket);
+    partial void OnPhonePinBad(IWebSocketConnection socket) => MobileLiveLog.PhonePinBad(socket);
+    partial void OnPhoneHello(IWebSocketConnection socket, string? name, string? model, string? os) =>
+        MobileLiveLog.SetPhoneIdentity(socket, name, model, os);
+    partial void OnOp(string op) => MobileLiveLog.NoteOp("SWAPI", op);
+    partial void GateOp(string op, ref bool allowed) => allowed = MobileFeatSettings.AllowOp(op);
+
+    partial void RouteOp(string op, JObject data, ref JToken? result, ref string? err, ref bool handled)
+    {
+        handled = true;
+        switch (op)
+        {
+            case "media.hello": result = MobileMediaGate.HelloPayload(data.Value<bool?>("rotate") ?? false); err = "media_off"; break;
+            case "feat.state": result = MobileFeatSettings.Snapshot(); break;
+            case "macro.list": result = MobileMacroApi.ListForPhone(); break;
+            case "macro.run":
+                string? name = MobileMacroApi.Run(data.Value<string>("id") ?? "", out var macroErr);
+                result = name == null ? null : new JObject { ["name"] = name };
+                err = macroErr;
+                break;
+            case "opt.state": result = MobileOptApi.Snapshot(); break;
+            case "opt.set":
+                string? set = MobileOptApi.SetFlag(data.Value<string>("key") ?? "", data.Value<bool?>("on") ?? false, out var optErr);
+                result = set == null ? null : new JObject { ["key"] = set };
+                err = optErr;
+                break;
+            case "pc.find.start":
+                err = MobileFindPc.Start();
+                result = err == null ? MobileFindPc.Snapshot() : null;
+                break;
+            case "pc.find.stop": MobileFindPc.Stop(); result = MobileFindPc.Snapshot(); break;
+            default: handled = false; break;
+        }
+    }
+
+    /// <summary>Find My PC state to every paired phone.</summary>
+    public void PushFindState() =>
+        Broadcast(new JObject { ["function"] = "SWAPI", ["op"] = "pc.find.state", ["ok"] = true, ["data"] = MobileFindPc.Snapshot() });
+
+    /// <summary>Feat switches changed: paired phones get the new feat state.</summary>
+    public void ApplyClipWatch() =>
+        Broadcast(new JObject { ["function"] = "SWAPI", ["op"] = "feat.state", ["ok"] = true, ["data"] = MobileFeatSettings.Snapshot() });
+}

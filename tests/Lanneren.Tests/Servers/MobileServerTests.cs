@@ -1,0 +1,46 @@
+using System.Net.WebSockets;
+using System.Text;
+using lanneren.Core;
+using lanneren.Engine.Management;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Lanneren.Tests.Servers;
+
+public class MobileServerTests
+{
+    private static async Task<JObject> Ask(ClientWebSocket ws, object message)
+    {
+        await ws.SendAsync(Encoding.UTF8.GetBytes(JObject.FromObject(message).ToString()), WebSocketMessageType.Text, true, default);
+        var buf = new byte[1 << 16];
+        var r = await ws.ReceiveAsync(buf, new CancellationTokenSource(5000).Token);
+        return JObject.Parse(Encoding.UTF8.GetString(buf, 0, r.Count));
+    }
+
+    [Fact]
+    public async Task Phone_pairs_with_the_pin_only_and_then_lists_files()
+    {
+        UserDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-mobile-").FullName);
+        UserDataVault.UpsertSettingValue("LanneRenMobilePIN", "4821");
+        var server = new Mobile_server();
+        await server.StartServerAsync();
+        try
+        {
+            Assert.True(server.CheckServerStatus());
+            using var ws = new ClientWebSocket();
+            await ws.ConnectAsync(new Uri($"ws://127.0.0.1:{server.TCP_PORT}/"), default);
+
+            var list = new { function = "SWAPI", op = "file.list", id = 1 };
+            Assert.Equal("auth", (string?)(await Ask(ws, list))["error"]);
+            Assert.Equal("bad", (string?)(await Ask(ws, new { function = "PASSWORD", value = "4822" }))["value"]);
+            Assert.Equal("ok", (string?)(await Ask(ws, new { function = "PASSWORD", value = "4821" }))["value"]);
+
+            var reply = await Ask(ws, list);
+            Assert.True((bool?)reply["ok"], reply.ToString());
+            Assert.Equal(1, (int?)reply["id"]);
+            Assert.NotNull(reply["data"]);
+        }
+        finally { server.StopServer(); }
+        Assert.False(server.CheckServerStatus());
+    }
+}
