@@ -12,7 +12,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using lanneren.Core;
 using lanneren.Shell;
-using lanneren.Support;
 using lanneren.Views;
 
 namespace lanneren.Services.Mcp;
