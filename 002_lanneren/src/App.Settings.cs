@@ -1,5 +1,4 @@
 using lanneren.Engine.Management;
-using lanneren.Services;
 
 namespace lanneren;
 
@@ -26,9 +25,6 @@ public partial class App
     public string SettingGet(string key) =>
         UserDataVault.IsInitialized ? UserDataVault.GetSettingValue(key) : null;
 
-    /// <summary>Reloads every setting from the store into App.</summary>
-    public void ReadSettings() => AppSettingsLoader.LoadFromVault(this);
-
     /// <summary>The stored PowerShell 7 answer; null when none was stored yet.</summary>
     public bool? GetCachedHomePowerShellMainstream()
     {
@@ -41,5 +37,21 @@ public partial class App
     {
         UserDataVault.UpsertSettingBool("HomePowerShellMainstream", mainstream);
         UserDataVault.UpsertSettingBool("HomePowerShellHalt", halt);
+    }
+
+    /// <summary>Sets digit index (0..3) of the mobile pairing PIN and stores the PIN.</summary>
+    public void MobilePin(int index, string digit)
+    {
+        if (index < 0 || index > 3) return;
+        if (PIN_CODE == null || PIN_CODE.Length < 4) Array.Resize(ref PIN_CODE, 4);
+        PIN_CODE[index] = string.IsNullOrEmpty(digit) ? null : digit.Substring(0, 1);
+        SettingStringSave("LanneRenMobilePIN", string.Concat(PIN_CODE.Select(d => d ?? "")));
+    }
+
+    /// <summary>Loads the stored mobile pairing PIN into PIN_CODE (one digit an entry).</summary>
+    public void ReadMobilePinFromFile()
+    {
+        string pin = SettingGet("LanneRenMobilePIN") ?? "";
+        PIN_CODE = pin.Length == 0 ? null : pin.Take(4).Select(c => c.ToString()).ToArray();
     }
 }

@@ -10,31 +10,13 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Media.Animation;
 using Windows.UI.Core;
 using Microsoft.UI.Dispatching;
-using lanneren.Core.Logging;
-using lanneren.Core.Settings;
 using WinRT.Interop;
 using System.Text.Json;
 using System.Windows;
 using Microsoft.Win32.TaskScheduler;
 using lanneren.Core;
-using lanneren.Core.Boost;
 using lanneren.Core.Compat;
-using lanneren.Core.Native;
-using lanneren.Core.Security;
-using lanneren.Core.Services;
-using lanneren.Engine.Audio;
-using lanneren.Engine.BootOps;
-using lanneren.Engine.Config;
-using lanneren.Engine.Drivers.Amd;
-using lanneren.Engine.Drivers.Nvidia;
-using lanneren.Engine.Optimize;
-using lanneren.Engine.Results;
-using lanneren.Engine.SettingsBackup;
 using lanneren.Engine.SteamClientSettings;
-using lanneren.Engine.Steam;
-using lanneren.Engine.System;
-using lanneren.Property;
-using lanneren.Native;
 
 namespace lanneren.Views
 {

@@ -8,12 +8,10 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Documents;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
-using lanneren.Common;
 using lanneren.Core;
 using lanneren.Engine;
 using lanneren.Engine.Windows;
 using lanneren.Scripts.SystemOpt;
-using lanneren.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -22,7 +20,7 @@ using Windows.ApplicationModel.DataTransfer;
 
 namespace lanneren.Views
 {
-    public sealed partial class OptimizeGpuV : UserControl, global::Microsoft.UI.Xaml.Markup.IComponentConnector
+    public sealed partial class OptimizeGpuV : UserControl
     {
         private async Task ReadAsync()
         {
