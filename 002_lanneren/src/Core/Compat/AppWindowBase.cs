@@ -10,6 +10,8 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using WinRT.Interop;
+using Microsoft.UI;
+using lanneren.Engine.Scale;
 
 namespace lanneren.Core.Compat;
 
