@@ -1,0 +1,68 @@
+using System;
+using System.Runtime.InteropServices;
+using Microsoft.UI.Xaml;
+using Windows.Graphics;
+using WinRT.Interop;
+
+namespace lanneren.Core
+{
+    /// <summary>
+    /// Places toast windows at the tray corner (bottom right of the primary monitor's work area),
+    /// stacked upward, and sizes them from DIPs at the monitor's scale.
+    /// </summary>
+    public static class TrayIconAnchorHelper
+    {
+        private const int DefaultToastDipWidth = 380;
+        private const int DefaultToastDipHeight = 140;
+        private const int MarginPx = 12;
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct POINT { public int X, Y; }
+
+        [DllImport("user32.dll")] private static extern bool GetCursorPos(out POINT p);
+        [DllImport("user32.dll")] private static extern uint GetDpiForWindow(IntPtr hwnd);
+        [DllImport("user32.dll")] private static extern uint GetDpiForSystem();
+
+        public static PointInt32 GetCursorScreenPoint()
+        {
+            try { return GetCursorPos(out var p) ? new PointInt32(p.X, p.Y) : new PointInt32(0, 0); }
+            catch (Exception e) when (e is DllNotFoundException or EntryPointNotFoundException) { return new PointInt32(0, 0); }
+        }
+
+        /// <summary>The toast size in physical pixels at the window's (else the system's) scale.</summary>
+        public static SizeInt32 GetToastPixelSize(int dipWidth = DefaultToastDipWidth, int dipHeight = DefaultToastDipHeight, Window? window = null)
+        {
+            double scale = Scale(window);
+            return new SizeInt32((int)Math.Round(dipWidth * scale), (int)Math.Round(dipHeight * scale));
+        }
+
+        /// <summary>
+        /// Sizes the window and puts it in the tray corner; stack counts the toasts already shown,
+        /// each pushing this one up by its height plus a margin.
+        /// </summary>
+        public static void MoveToastWindow(Window window, SizeInt32 pixelSize, int stack)
+        {
+            var appWindow = window?.AppWindow;
+            if (appWindow is null) return;
+            var monitors = TrayDisplayHelper.GetMonitors();
+            RectInt32 work = new(0, 0, 1920, 1040);
+            foreach (var m in monitors) if (m.IsPrimary) { work = m.WorkArea; break; }
+            int x = work.X + work.Width - pixelSize.Width - MarginPx;
+            int y = work.Y + work.Height - (pixelSize.Height + MarginPx) * (Math.Max(0, stack) + 1);
+            appWindow.MoveAndResize(new RectInt32(Math.Max(work.X, x), Math.Max(work.Y, y), pixelSize.Width, pixelSize.Height));
+        }
+
+        private static double Scale(Window? window)
+        {
+            try
+            {
+                uint dpi = window != null ? GetDpiForWindow(WindowNative.GetWindowHandle(window)) : GetDpiForSystem();
+                return dpi > 0 ? dpi / 96.0 : 1.0;
+            }
+            catch
+            {
+                return 1.0;
+            }
+        }
+    }
+}
