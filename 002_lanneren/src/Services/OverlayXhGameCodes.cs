@@ -235,7 +235,7 @@ internal static class OverlayXhGameCodes
             inner = new OverlayXhLines(true, size, size, app.OverlayXhThick, app.OverlayXhGap, app.OverlayXhOpacity);
             outer = OverlayXhExtra.DefaultOuter;
             // Hides the outer lines so a non-Valorant shape exports with only its arms.
-            outer.Show = false;
+            outer = outer with { Show = false };
         }
         int outline = OverlayPrefs.NormalizeOutlineMode(app.OverlayXhOutlineMode);
         string color = OverlayPrefs.NormalizeColor(app.OverlayXhColor, "#2FEA15").TrimStart('#').ToUpperInvariant();
