@@ -1,4 +1,3 @@
-using Microsoft.Management.Infrastructure.Options;
 using Microsoft.UI;
 using Microsoft.UI.Input;
 using Microsoft.UI.Composition;
@@ -21,10 +20,6 @@ using lanneren.Core;
 using lanneren.Engine;
 using lanneren.Models;
 using lanneren.Services;
-using lanneren.Views.Settings;
-using lanneren.Services.Logging;
-using lanneren.Services.Policy;
-using lanneren.Views.Backup;
 using System;
 using System.CodeDom.Compiler;
 using System.Management;
@@ -37,8 +32,7 @@ using WinRT;
 namespace lanneren.Views;
 
 [global::WinRT.WinRTRuntimeClassName("Microsoft.UI.Xaml.IUIElementOverrides")]
-[global::WinRT.WinRTExposedType(typeof(global::WinRT.lannerenVtableClasses.lanneren_Views_PaywallOptionsPreviewPanelWinRTTypeDetails))]
-public sealed partial class OptimizeSystem : UserControl, IComponentConnector
+public sealed partial class OptimizeSystem : UserControl
 {
     private bool _recSyncQueued;
 

@@ -12,9 +12,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using lanneren.Core;
 using lanneren.Engine.Windows;
-using lanneren.Helpers;
-using lanneren.Scripts.BrowserCleanUp;
-using lanneren.Scripts.CPUOpt;
 using lanneren.Scripts.SystemOpt;
 using Windows.Foundation;
 using WinRT;
@@ -26,7 +23,7 @@ using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
 
 namespace lanneren.Views;
 
-public sealed partial class ToolsView : UserControl, Microsoft.UI.Xaml.Markup.IComponentConnector
+public sealed partial class ToolsView : UserControl
 {
     /// <summary>
     /// Asks for a description, then creates a restore point only after an admin check; a cancelled
