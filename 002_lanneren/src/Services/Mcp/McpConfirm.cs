@@ -14,9 +14,10 @@ public static class McpConfirm
 
     // Shows a permission prompt. Returns true when approved OR auto-approve is on.
     // Callers pass always=true to bypass AutoApprove and always get the prompt.
-    public static async Task<bool> AskAsync(string message, bool always = false)
+    // alwaysForSystem (Windows, GPU, BIOS, Tools pages) and countdown (monitor changes) ask like always.
+    public static async Task<bool> AskAsync(string message, bool always = false, bool alwaysForSystem = false, bool countdown = false)
     {
-        if (!always && AutoApprove) return true;
+        if (!always && !alwaysForSystem && !countdown && AutoApprove) return true;
 
         var conductor = App.ResolveMainWindow();
         // With no window content to host the dialog, the action is denied rather than allowed.
