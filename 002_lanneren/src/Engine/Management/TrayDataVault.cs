@@ -6,7 +6,7 @@ namespace lanneren.Engine.Management;
 /// Encrypted storage of the taskbar tray configuration and tray pins.
 /// Legacy plaintext files are imported once and then moved to an archive folder.
 /// </summary>
-public static class TrayDataVault
+public static partial class TrayDataVault
 {
 	public static string VaultFileName = "tray-data.vault";
 	private const int SchemaVersion = 1;
