@@ -17,7 +17,7 @@ using lanneren.Services.Bench;
 
 namespace lanneren.Views;
 
-public sealed partial class BenchmarkView : UserControl, IComponentConnector
+public sealed partial class BenchmarkView : UserControl
 {
     /// <summary>
     /// Checks for the latest package; when silent, no status or error is shown, but the page still

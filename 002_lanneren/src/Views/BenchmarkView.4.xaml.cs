@@ -334,47 +334,6 @@ namespace lanneren.Views
         // line like "Checking for benchmark updates …" per page visit would just be noise). Updates
         // the page when the check comes back empty once data were already shown. silent = the
         // background scan on entering the page (decides whether the update bar appears).
-        async Task CheckManifestAsync(bool silent)
-        {
-            // The flag is set before the await, so a second call during the network check cannot
-            // start another one.
-            _checked = true;
-            if (!silent) AppLogger.Info("Bench: Checking for updates");
-            (BenchManifest?, BenchManifest?) res = default;
-            try { res = await Task.Run(() => BenchInstaller.ResolveManifest(BenchInstaller.Installed)); } catch (Exception ex) { AppLogger.Warn("BenchUI.Resolve", ex); }
-            var (m, latest) = res;
-            bool notify = false;
-            if (m is not null) _manifest = m;
-            if (latest is not null) _latest = latest;
-            else if (m is null)
-            {
-                AppLogger.Warn("Bench: No manifest — benchmark not available");
-                // Only when data are already on screen is the guard reset, so a later visit can
-                // try again; otherwise the page stays on its first result.
-                if (DataLoaded) _checked = false;           // data already shown: allow a later retry
-            }
-            else if (!silent) AppLogger.Info("Bench: Installed version is the newest");
-            // _checking has to be cleared before the card and the update bar are refilled, since
-            // both disable their buttons while it is set.
-            _checking = false;
-            UpdateCheckBusy();
-            // the install card is offered once per session — when online, for an unknown machine
-            if (!silent && !_cardShown && _manifest is not null && _latest is not null)
-            {
-                _cardShown = true;
-                if (BenchInstaller.Installed is not { } inst0)
-                { _firstRun = true; ShowInstallCard(true); notify = true; }
-                else if ((SettingsService.Load().BenchUpdateBanner ?? true) && _updateLater == "" && BenchInstaller.IsNewer(_latest, inst0))
-                { _firstRun = true; ShowInstallCard(false); notify = true; }
-            }
-            // a machine the dongle has never been checked against: ask for the code right away,
-            // the benchmark is locked until the machine can be told apart from others — at a
-            // license's full machine count this refuses even already-known hosts
-            if (!silent && _licenseGate == LicenseGate.Required)
-            { _licenseNudged = true; ShowLicenseCard(); notify = true; }
-            ShowPage();
-            if (notify) _ = TryNotifyAsync();
-        }
 
         void ShowInstallError(string text, bool danger = true)
         {

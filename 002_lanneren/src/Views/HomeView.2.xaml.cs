@@ -561,49 +561,6 @@ public sealed partial class HomeView : UserControl
         ShaderCachePrefs.Save(ReadShaderCacheTargets());
     }
 
-    private async Task RunShaderCleanAsync()
-    {
-        var targets = ReadShaderCacheTargets();
-        // An empty selection shows the 'none' notice and returns without calling the cleaner or
-        // recording stats.
-        if (targets == ShaderCacheCleaner.ShaderCacheTarget.None)
-        {
-            if (HomeCleanShaderNone != null)
-            {
-                HomeCleanShaderNone.Visibility = Visibility.Visible;
-                HomeCleanShaderNone.Opacity = 1;
-                _ = HideShaderDoneAfterDelayAsync();
-            }
-
-            FakeStatus(CleanShader_info, CleanShader_border, 0,
-                LangExtension.Get("home_clean_shader_none"));
-            return;
-        }
-
-        StopShaderAnimation();
-        FakeStatus(CleanShader_info, CleanShader_border, 1,
-            LangExtension.Get("home_clean_shader_working"));
-
-        // Starts from a default result so the variable is assigned before the Task.Run lambda
-        // replaces it.
-        ShaderCacheCleaner.ShaderCacheCleanResult result = new ShaderCacheCleaner.ShaderCacheCleanResult();
-        await Task.Run(() => result = ShaderCacheCleaner.CleanSelected(targets));
-        ShaderStatsService.RecordClean(result.FilesDeleted, result.BytesFreed);
-        FakeStatus(CleanShader_info, CleanShader_border, 0, result.Message);
-        if (result.NothingFound && HomeCleanShaderNone != null)
-        {
-            HomeCleanShaderNone.Visibility = Visibility.Visible;
-            HomeCleanShaderNone.Opacity = 1;
-            _ = HideShaderDoneAfterDelayAsync();
-        }
-        else if (HomeCleanShaderDone != null)
-        {
-            HomeCleanShaderDone.Visibility = Visibility.Visible;
-            HomeCleanShaderDone.Opacity = 1;
-            _ = HideShaderDoneAfterDelayAsync();
-        }
-    }
-
     /// <summary>
     /// Both the 'done' and 'none' notices are hidden together, because either one may have been
     /// shown by the calling path.

@@ -26,37 +26,6 @@ public sealed partial class HomeView : UserControl
 
     private bool _powershellChecking;
 
-    private async Task ToggleMobileServerAsync()
-    {
-        if (AppServices.Current is not App app || HomeClearRamUpsellPanel is null)
-            return;
-
-        bool enable = !app.mobilePanelActive;
-        // The upsell is hidden first, so a failure shown below starts from a clean state.
-        HomeClearRamUpsellPanel.Visibility = Visibility.Collapsed;
-        app.OptimizeMobileStep(enable ? AppStrings.Text("app.mobile.starting") : AppStrings.Text("Mobile.SwitchingOff"));
-        bool ok;
-        try
-        {
-            ok = await app.SetMobileServerEnabledAsync(enable, lanneren.App.winuiapp.m_window);
-        }
-        catch (Exception ex)
-        {
-            AppDiagLog.Exception("Home.Mobile", ex);
-            ok = false;
-        }
-        finally
-        {
-            // The step text is cleared even after a failure, so the banner never keeps showing
-            // "starting" or "switching off".
-            try { app.ClearOptimizeMobileStep(); } catch { }
-        }
-
-        try { RefreshCockpitSessionStatus(); } catch { }
-        if (!ok)
-            ShowHomeClearRamUpsellBriefly();
-    }
-
     private async Task CheckPowershellAsync()
     {
         // The flag stops overlapping probes when the check is triggered again before it finishes.

@@ -256,6 +256,30 @@ namespace lanneren.Views
 
         // ---------------- runners ----------------
 
+        private async Task RunShaderCleanAsync()
+        {
+            // When no shader target exists the buttons are never disabled and the driver cache is
+            // left alone.
+            if (!TempCleanProvider.AnyShaderTargetExists())
+            {
+                showMsg("Clear shader cache", "Shader cache already empty.");
+                return;
+            }
+
+            var clearShaderBtn = FindName("ClearShaderBTN") as Button;
+            if (clearShaderBtn != null) clearShaderBtn.IsEnabled = false;
+            if (RunShaderCleanBtn != null) RunShaderCleanBtn.IsEnabled = false;
+
+            var (stopped, detail) = await GpuDriverCache.ClearAsync();
+
+            // The extra note is added only when nothing was stopped, to say that running games
+            // keep their caches.
+            var note = stopped ? detail : detail + "  (Existing games keep running - fresh caches build as you play.)";
+            showMsg("Clear shader cache", note);
+            if (clearShaderBtn != null) clearShaderBtn.IsEnabled = true;
+            if (RunShaderCleanBtn != null) RunShaderCleanBtn.IsEnabled = true;
+        }
+
         private async Task RunCockpitHealthActionsAsync(IReadOnlyList<CockpitHealthAction> picked)
         {
             var shell = App.ResolveMainWindow()?.AppShell;

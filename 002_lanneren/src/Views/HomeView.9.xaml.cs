@@ -149,6 +149,33 @@ namespace lanneren.Views
             }
         }
 
+        async Task ToggleMobileServerAsync()
+        {
+            if (Microsoft.UI.Xaml.Application.Current is not App app) return;
+
+            // Without a server instance the button does nothing.
+            if (app._mobileServer != null)
+            {
+                MobileServer_btn.IsEnabled = false;
+                if (_mobileServerLoading != null) _mobileServerLoading.Visibility = Visibility.Visible;
+                try
+                {
+                    // Stops the server when it reports running, otherwise starts it. The stop call
+                    // goes through Task.Run to keep it off the UI thread.
+                    if (app._mobileServer.CheckServerStatus())
+                        await Task.Run(() => app._mobileServer.StopServer()).ConfigureAwait(true);
+                    else
+                        await app._mobileServer.StartServerAsync().ConfigureAwait(true);
+                }
+                finally
+                {
+                    if (_mobileServerLoading != null) _mobileServerLoading.Visibility = Visibility.Collapsed;
+                    MobileServer_btn.IsEnabled = true;
+                    UpdateCockpitStatusUi();
+                }
+            }
+        }
+
         async Task RefreshConfigStripAsync()
         {
             try

@@ -378,51 +378,6 @@ namespace lanneren.Views
             return v;
         }
 
-        private async void RefreshFirewallStatus(bool forceRefresh)
-        {
-            try
-            {
-                ToolsPage.NetFirewalls currentFirewalls = await Task.Run(() => PowershellHelper.CheckCurrentPublicNetworkFirewallStatus());
-
-                if (PrivateEnabled != null && PublicInbound != null && PublicEnabled != null)
-                {
-                    PrivateEnabled.Text = SwitchText(currentFirewalls.PrivateFirewallEnabled);
-                    PrivateEnabled.Foreground = (Microsoft.UI.Xaml.Media.Brush)Microsoft.UI.Xaml.Application.Current
-                        .Resources[currentFirewalls.PrivateFirewallEnabled ? "SwAccHiBrush" : "SwMutedBrush"];
-                    PublicEnabled.Text = SwitchText(currentFirewalls.PublicFirewallEnabled);
-                    // Colours are reversed for the public profile: enabled shows muted, disabled
-                    // shows the accent brush.
-                    PublicEnabled.Foreground = (Microsoft.UI.Xaml.Media.Brush)Microsoft.UI.Xaml.Application.Current
-                        .Resources[currentFirewalls.PublicFirewallEnabled ? "SwMutedBrush" : "SwAccHiBrush"];
-                    // When the public firewall is off, the inbound field shows the third-party
-                    // firewall label if one is found.
-                    PublicInbound.Text = currentFirewalls.PublicFirewallEnabled
-                        ? SwitchText(currentFirewalls.PublicFirewallLan)
-                        : (PowershellHelper.ARE_THERE_ANY_3RD_FIREWALLS() ? FeatLabel("Firewall_inactive_3rd") : SwitchText(currentFirewalls.PublicFirewallLan));
-                    PublicInbound.Foreground = (Microsoft.UI.Xaml.Media.Brush)Microsoft.UI.Xaml.Application.Current
-                        .Resources[currentFirewalls.PublicFirewallLan ? "SwMutedBrush" : "SwAccHiBrush"];
-                }
-
-                PowershellHelper.FIREWALL_PF_EXCLUDES_TEST();
-                VirtualMode = PowershellHelper.CURRENT_PUBLIC_NETWORK_PROFILE_ALREADY_CONFIGURED_TO_ALLOW_IPSCAN;
-                ApplyFirewallState(VirtualMode ? FeatureAllow.ExcludedBehindFirewall : FeatureAllow.EnabledButExcludesMissing, isAccept: false);
-            }
-            catch
-            {
-                // Even if reading the firewall status fails, the exclusion test still sets
-                // VirtualMode. If that also throws, VirtualMode is false and the excludes-missing
-                // state is shown.
-                try { PowershellHelper.FIREWALL_PF_EXCLUDES_TEST(); VirtualMode = PowershellHelper.CURRENT_PUBLIC_NETWORK_PROFILE_ALREADY_CONFIGURED_TO_ALLOW_IPSCAN; }
-                catch { VirtualMode = false; }
-                ApplyFirewallState(VirtualMode ? FeatureAllow.ExcludedBehindFirewall : FeatureAllow.EnabledButExcludesMissing, isAccept: false);
-            }
-            // The group counts as fine when the profile already allows scanning or the public
-            // firewalls are really off.
-            bool isAllGood = VirtualMode || PowershellHelper.ArePublicFirewallsTrulyOff();
-            FirewallGroupBox_bottom.Text = isAllGood ? FeatLabel("Firewall_group_ok") : FeatLabel("Firewall_group_warn");
-            FirewallGroupBox_top.Text = isAllGood ? FeatLabel("Firewall_group_ok") : FeatLabel("Firewall_group_warn");
-        }
-
         private void SyncPairServerHint(bool on)
         {
             if (PairNeedServer != null) PairNeedServer.Visibility = on ? Visibility.Collapsed : Visibility.Visible;

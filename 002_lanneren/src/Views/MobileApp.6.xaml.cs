@@ -86,6 +86,38 @@ namespace lanneren.Views
             }
         }
 
+        private async void RefreshFirewallStatus(bool forceRefresh)
+        {
+            // Each call takes a new generation number; a refresh that finishes after a newer one
+            // has started sees the mismatch and leaves the labels alone, so the latest request
+            // always wins.
+            int gen = ++_firewallRefreshGen;
+            Firewall_status.Text = "...";
+            Network_private_or_public.Text = "...";
+            LanneRen_firewall_excludes.Text = "...";
+            try
+            {
+                var snap = await MobileFunctions.GetStatusSnapshotAsync(forceRefresh).ConfigureAwait(true);
+                if (gen != _firewallRefreshGen) return;
+                string net = FormatNetworkStatus(snap.Item2);
+                bool isPrivate = net.Contains("Private", StringComparison.OrdinalIgnoreCase);
+                SetFirewallValue(Firewall_status, LangExtension.Get(snap.Item1 ? "mobile_fw_on" : "mobile_fw_off", null), true);
+                SetFirewallValue(Network_private_or_public, net == "?" ? "?" : LangExtension.Get(isPrivate ? "mobile_fw_net_private" : "mobile_fw_net_public", null), isPrivate);
+                SetFirewallValue(LanneRen_firewall_excludes, LangExtension.Get(snap.Item3 ? "mobile_fw_access_ok" : "mobile_fw_access_missing", null), snap.Item3);
+                // An unknown network kind ("?") is not held against the summary; only a missing
+                // firewall access rule or a known public network makes it bad.
+                bool allOk = snap.Item3 && (isPrivate || net == "?");
+                if (FirewallSummaryText != null) SetFirewallValue(FirewallSummaryText, LangExtension.Get(allOk ? "mobile_fw_summary_ok" : "mobile_fw_summary_bad", null), allOk);
+            }
+            catch
+            {
+                if (gen != _firewallRefreshGen) return;
+                Firewall_status.Text = "?";
+                Network_private_or_public.Text = "?";
+                LanneRen_firewall_excludes.Text = "?";
+            }
+        }
+
         private async Task RefreshPairingAsync()
         {
             if (PairPane == null) return;

@@ -89,59 +89,6 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
             BlurAcrylicRefreshHelper.ScheduleRefresh(FunctionsHeroMirrorHost);
     }
 
-    async Task RefreshInstallFolderAndBackupUiAsync()
-    {
-        if (InstallFolder is null) return;
-
-        await Task.Run(async () =>
-        {
-            try
-            {
-                string? saved = await ReadFolder();
-                if (!string.IsNullOrWhiteSpace(saved))
-                {
-                    Apps? app = null;
-                    // _installedApps is locked because this runs on a worker thread;
-                    // CheckIfAppInstalledAsync reads it without the lock.
-                    lock (_installedApps) app = _installedApps.FirstOrDefault(a => SameApp(a.Name, saved));
-                    // UI controls can only be touched from their dispatcher, so all text and
-                    // visibility changes are queued there while the folder size is computed off
-                    // the UI thread.
-                    InstallFolder.DispatcherQueue.TryEnqueue(() =>
-                    {
-                        InstallFolder.Text = saved;
-                        OpenFolder.IsEnabled = app is not null;
-                        ResetPath.Visibility = app is not null ? Visibility.Collapsed : Visibility.Visible;
-                        SetBackup();
-                    });
-                    if (app is not null) await _games.FolderSize(app, saved);
-                    // A saved folder wins; the app-id lookup below runs only when no folder was
-                    // saved or reading it threw.
-                    return;
-                }
-            }
-            catch
-            {
-            }
-
-            if (_selected?.Id is { Length: > 0 } id)
-            {
-                string? folder = await AppCurrent.GetAppFolder(id);
-                InstallFolder.DispatcherQueue.TryEnqueue(() =>
-                {
-                    // By the time this queued work runs the app may have been removed from the
-                    // sidebar, so the stale result is dropped.
-                    if (IsAppSidebarRemoved(id)) return;
-                    if (!string.IsNullOrWhiteSpace(folder))
-                        InstallFolder.Text = folder;
-                    OpenFolder.IsEnabled = !string.IsNullOrWhiteSpace(folder);
-                    ResetPath.Visibility = OpenFolder.IsEnabled ? Visibility.Collapsed : Visibility.Visible;
-                    SetBackup();
-                });
-            }
-        });
-    }
-
     Task CheckIfAppInstalledAsync(string name, CancellationToken token)
     {
         if (_selected is not { } app || !SameApp(app.Name, name) || token.IsCancellationRequested) return Task.CompletedTask;

@@ -208,4 +208,46 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
         }
     }
 
+    private async Task RefreshInstallFolderAndBackupUiAsync()
+    {
+        if (_selected == null) return;
+        string gameId = _selected.Id ?? "";
+        string gameName = _selected.Name ?? "";
+        // These sections are hidden before the awaits, so stale state from the previous app does
+        // not show while loading.
+        PathNeededItems.Visibility = Visibility.Collapsed;
+        func_config.Visibility = Visibility.Collapsed;
+        func_priority.Visibility = Visibility.Collapsed;
+
+        string FuncP = "";
+        try
+        {
+            FuncP = await Task.Run(() => _games.FuncP(gameId)).ConfigureAwait(true);
+        }
+        catch { /* ignore */ }
+
+        // "no" is the value that means no folder is set, just like an empty string.
+        bool FuncP_Bool = !string.IsNullOrWhiteSpace(FuncP) && FuncP != "no";
+        if (FuncP_Bool && InstallFolder != null)
+        {
+            InstallFolder.Text = FuncP;
+            InstallFolder.Visibility = Visibility.Visible;
+        }
+        if (CustomFolderRemove != null) CustomFolderRemove.Visibility = FuncP_Bool ? Visibility.Visible : Visibility.Collapsed;
+        if (CustomFolderSet != null) CustomFolderSet.Visibility = FuncP_Bool ? Visibility.Collapsed : Visibility.Visible;
+        // The folder to open is FuncP when set, otherwise the displayed InstallFolder text. The
+        // button is hidden when that is empty, "no", a SHELL| entry, or a not-found message in
+        // either language.
+        if (OpenFolder != null) OpenFolder.Visibility = (string.IsNullOrWhiteSpace(FuncP_Bool ? FuncP : InstallFolder?.Text ?? "") || !((FuncP_Bool ? FuncP : InstallFolder?.Text ?? "") != "no") || (FuncP_Bool ? FuncP : InstallFolder?.Text ?? "").Contains("SHELL|", StringComparison.OrdinalIgnoreCase) || (FuncP_Bool ? FuncP : InstallFolder?.Text ?? "").Contains("nie znaleziono", StringComparison.OrdinalIgnoreCase) || (FuncP_Bool ? FuncP : InstallFolder?.Text ?? "").Contains("Not found", StringComparison.OrdinalIgnoreCase)) ? Visibility.Collapsed : Visibility.Visible;
+
+        bool backupExists = false;
+        try
+        {
+            backupExists = await Task.Run(() => _games.BackupExists(gameId, gameName)).ConfigureAwait(true);
+        }
+        catch { /* ignore */ }
+        BackupConfig_new.Visibility = backupExists ? Visibility.Visible : Visibility.Collapsed;
+        BackupFolder_new.Visibility = backupExists ? Visibility.Visible : Visibility.Collapsed;
+    }
+
 }

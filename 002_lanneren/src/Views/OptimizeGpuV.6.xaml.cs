@@ -77,4 +77,45 @@ public sealed partial class OptimizeGpuV : UserControl
         catch (Exception ex) { ShowPageError(ex); }
     }
 #endregion
+    private async Task LoadProfileAsync()
+    {
+        object prof = (_profileBox as Selector)?.SelectedItem is ComboBoxItem it ? it.Tag : null;
+        var profile = prof as GpuOcProfiles.Profile;
+        if (profile == null) return;
+        try
+        {
+            if (!await ConfirmTuneAsync().ConfigureAwait(true)) return;
+            // Anything other than the exact string "ok" is treated as a failure message and shown
+            // as is, leaving the sliders untouched.
+            string r = GpuOcProfiles.Apply(profile, _gpuName);
+            if (r != "ok") { ShowTuneResult(r); return; }
+            // Keep the sliders' change handlers from re-applying while the profile is set.
+            _profileLoading = true;
+            try
+            {
+                // A negative Power marks a profile without a power value, so the power slider
+                // keeps its current setting.
+                if (profile.Power >= 0) SetSlider(_powerSlider, profile.Power);
+                SetSlider(_coreSlider, profile.Core);
+                SetSlider(_memSlider, profile.Mem);
+                // A Clock of zero or less sets the clock slider to its maximum rather than to the
+                // stored value.
+                if (_clockSlider != null) SetSlider(_clockSlider, profile.Clock > 0 ? profile.Clock : (int)_clockSlider.Maximum);
+            }
+            finally { _profileLoading = false; }
+            // Carry the profile's own recorded peak as the first pass.
+            _passPeak = (profile.PeakTempC, profile.PeakCoreMhz);
+            SyncBootSwitch();
+            RefreshLive();
+            if (_tuneStatus != null)
+            {
+                _tuneStatus.Text = string.Format(
+                    System.Globalization.CultureInfo.CurrentCulture,
+                    Core.LangExtension.Get("gpu_prof_loaded", "Loaded profile {0}."), profile.Name);
+                _tuneStatus.Foreground = BrushOf("SwMutedBrush");
+            }
+        }
+        catch (Exception ex) { ShowPageError(ex); }
+    }
+
 }

@@ -16,6 +16,14 @@ namespace lanneren.Views;
 public sealed partial class RequestsView : UserControl
 {
 
+    private async Task DeleteCommentAsync(int cid)
+    {
+        if (await ConfirmAsync(L("req_admin_delete_comment_confirm", "Usunąć ten komentarz?"), L("req_admin_delete_comment", "Usuń")))
+        {
+            await AdminCommentOpAsync("comment_delete", cid);
+        }
+    }
+
     private async Task RemoveItemAsync(int id)
     {
         if (!await ConfirmAsync(L("req_admin_delete_confirm", "Usunąć to zgłoszenie? Zniknie dla wszystkich. Przywrócić je można w SOOAD."), L("req_admin_delete", "Usuń zgłoszenie")))

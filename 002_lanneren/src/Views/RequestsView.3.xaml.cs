@@ -45,20 +45,6 @@ namespace lanneren.Views
             }
         }
 
-        private async Task DeleteCommentAsync(int cid)
-        {
-            var r = await RequestsApi.CommentAsync(_detail!.Id, "delete", cid);
-            if (r.Ok)
-            {
-                var d = _detail!;
-                d.UserComments.RemoveAll(c => c.Id == cid);
-                // The list is removed in place and then copied into a new record, so the detail
-                // view gets a new instance to render rather than the one it already holds.
-                _detail = d with { UserComments = new List<RequestComment>(d.UserComments) };
-                FillDetail(_detail);
-            }
-        }
-
         private async void AdminDelete_Click(object sender, RoutedEventArgs e)
         {
             if (await ConfirmAsync(L("req_admin_delete", "Usunąć to zgłoszenie?"), L("btn_delete", "Usuń")))

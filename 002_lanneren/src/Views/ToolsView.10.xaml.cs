@@ -175,6 +175,33 @@ public sealed partial class ToolsView : UserControl
         await ShaderCleanAsync();
     }
 
+    private async Task ShaderCleanAsync()
+    {
+        var targets = ShaderTargets();
+        // With no target picked the clean returns before touching the button or progress bar, so
+        // there is nothing to restore.
+        if (targets == ShaderCacheCleaner.ShaderCacheTarget.None) return;
+        ToolsShaderBtn.IsEnabled = false;
+        ToolsShaderProgress.Visibility = Visibility.Visible;
+        try
+        {
+            await ShaderCacheSession.RunAsync(App.ResolveMainWindow(), targets)
+                .ConfigureAwait(true);
+            // The done marker shows only after RunAsync completes without throwing, and hides
+            // again after 5 seconds.
+            ToolsShaderDone.Visibility = Visibility.Visible;
+            await Task.Delay(5000).ConfigureAwait(true);
+            ToolsShaderDone.Visibility = Visibility.Collapsed;
+        }
+        catch { }
+        finally
+        {
+            ToolsShaderProgress.Visibility = Visibility.Collapsed;
+            // Runs in finally so the button comes back even when RunAsync throws.
+            ToolsShaderBtn.IsEnabled = true;
+        }
+    }
+
     private async void OnReserveToggle(object s, RoutedEventArgs e)
     {
         // _tweakSync is checked first so that setting IsOn from code while reading the current

@@ -117,53 +117,6 @@ namespace lanneren.Views
 
         private void ShaderClean_Click(object sender, RoutedEventArgs e) => ShaderCleanAsync();
 
-        private async Task ShaderCleanAsync()
-        {
-            var progress = new ProgressWindow();
-            TagForDiskDashboard(progress);
-            progress.Activate();
-            progress.Show("ShaderCache");
-
-            // The targets are read from the checkboxes on the UI thread, before the background
-            // work starts.
-            var targets = ShaderTargets();
-            bool any = false;
-            await Task.Run(() =>
-            {
-                foreach (var r in new lanneren.Engine.Management.ShaderCacheCleaner().ClearSelected(targets))
-                {
-                    // The flag becomes true if any GPU family reports success. It is read only
-                    // after the awaited Task.Run finishes.
-                    any = any || r.Success;
-                    Serilog.Log.Information("ShaderCache {GpuFamily}: {Detail}", r.GpuFamily, r.Detail);
-                }
-            });
-
-            await Task.Delay(1000);
-            progress.Complete();
-            await Task.Delay(3000);
-            progress.Close();
-
-            // Nothing removed means another app still holds the cache files.
-            if (!any)
-            {
-                // Any language other than "pl-PL", including a missing App, falls back to English.
-                bool pl = (Application.Current as App)?.language == "pl-PL";
-                var dlg = new ContentDialog
-                {
-                    XamlRoot = XamlRoot,
-                    Title = pl ? "Nic nie usunięto" : "Nothing was removed",
-                    Content = HintText(pl
-                        ? "Pliki cache są dzielone z aplikacjami, które akurat działają — najczęściej z klientem Steam. Wyczyść je gdy klient Steam jest wyłączony."
-                        : "The cache files are shared with apps that are currently running - most often the Steam client. Clear them while the Steam client is closed."),
-                    CloseButtonText = pl ? "OK" : "OK",
-                    DefaultButton = ContentDialogButton.Close
-                };
-                // The dialog is not awaited, so the method finishes while it is open.
-                _ = dlg.ShowAsync();
-            }
-        }
-
         // ---- Layout ------------------------------------------------------
 
         private void ToolsView_SizeChanged(object sender, SizeChangedEventArgs e)
@@ -340,46 +293,6 @@ namespace lanneren.Views
                 // The tooltip repeats the description text.
                 ToolTipService.SetToolTip(DiskUsageDesc, DiskUsageDesc.Text);
             }
-        }
-
-        private async void DNS_Search_Click(object sender, RoutedEventArgs e)
-        {
-            // A null hold means another optimization already holds the lock, so the user is asked
-            // to wait. The hold is released only after the result is shown.
-            var hold = lanneren.Services.Optimization.OptimizationLock.TryHold(
-                lanneren.Services.Optimization.OptimizationKind.ConnectionOnly);
-            if (hold == null) { _ = ShowWaitDialog(); return; }
-
-            DnsResultText.Text = Loc.T("dns.searching", "Searching... please wait");
-            DnsResultText.Visibility = Visibility.Visible;
-
-            DnsResultText.Text = await Task.Run(() => new OptimizePC().DNSSearch());
-
-            DnsResultText.Visibility = Visibility.Visible;
-            hold.Dispose();
-
-            RefreshDnsCurrent();
-        }
-
-        private async void DNS_Manual_Click(object sender, RoutedEventArgs e)
-        {
-            var hold = lanneren.Services.Optimization.OptimizationLock.TryHold(
-                lanneren.Services.Optimization.OptimizationKind.ConnectionOnly);
-            if (hold == null) { _ = ShowWaitDialog(); return; }
-
-            DnsResultText.Text = Loc.T("dns.testing", "Testing manual DNS...");
-            DnsResultText.Visibility = Visibility.Visible;
-
-            // Both boxes are passed as one "primary|secondary" string, and either part may be
-            // empty.
-            string manualDns = $"{DnsPrimaryBox.Text}|{DnsSecondaryBox.Text}";
-
-            DnsResultText.Text = await Task.Run(() => new OptimizePC().Ping(manualDns));
-
-            DnsResultText.Visibility = Visibility.Visible;
-            hold.Dispose();
-
-            RefreshDnsCurrent();
         }
 
         // Restores Windows DNS to automatic.

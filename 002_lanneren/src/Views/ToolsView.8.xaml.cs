@@ -99,6 +99,18 @@ namespace lanneren.Views
             Notify(message);
         }
 
+        private async void DNS_Manual_Click(object sender, RoutedEventArgs e)
+        {
+            var dns = await new OptimizePC().ShowManualDnsDialogAsync(null);
+            if (!string.IsNullOrWhiteSpace(dns)) SetDnsCurrentDisplay(dns);
+        }
+
+        private async void DNS_Search_Click(object sender, RoutedEventArgs e)
+        {
+            var dns = await new OptimizePC().GetBestDNSAsync(App.ResolveMainWindow());
+            if (!string.IsNullOrWhiteSpace(dns)) SetDnsCurrentDisplay(dns);
+        }
+
         /// <summary>
         /// Walks the visual content depth-first without recursion and yields every element below
         /// root, never root itself.
