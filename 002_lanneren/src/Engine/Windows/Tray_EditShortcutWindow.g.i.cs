@@ -12,7 +12,6 @@ using System.IO;
 
 namespace lanneren.Engine.Windows
 {
-    [global::WinRT.WinRTExposedType(typeof(global::WinRT.lannerenVtableClasses.lanneren_Engine_Windows_FriendCardWindowWinRTTypeDetails))]
     [global::WinRT.WinRTRuntimeClassName("Microsoft.UI.Xaml.Markup.IComponentConnector")]
     public sealed class Tray_EditShortcutWindow : global::lanneren.Core.Compat.AppWindowBase, global::Microsoft.UI.Xaml.Markup.IComponentConnector
     {

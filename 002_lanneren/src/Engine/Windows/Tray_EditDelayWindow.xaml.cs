@@ -1,13 +1,12 @@
 using System;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using lanneren.Dialogs;
-using BlurryControls.Controls;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Windowing;
+using lanneren.Core.Compat;
 
-namespace lanneren
+namespace lanneren.Engine.Windows
 {
-    public partial class Tray_EditDelayWindow : BlurryWindow
+    public sealed partial class Tray_EditDelayWindow : AppWindowBase
     {
         /// <summary>
         /// Delay must be set before Save is clicked, because Save_Click writes to it directly.
@@ -22,11 +21,13 @@ namespace lanneren
             set 
             { 
                 _delay = value; 
-                DataContext = value; 
+                RootContainer.DataContext = value; 
             } 
         }
 
         string lang;
+
+        public bool? DialogResult { get; private set; }
 
         /// <summary>
         /// Returns false only after warning the user, so callers just stop. Whitespace-only input
@@ -71,26 +72,34 @@ namespace lanneren
         public Tray_EditDelayWindow()
         {
             InitializeComponent();
+            UsePopupDialogChrome(true);
+            SetTitleBar(TitleBar);
 
-            // Width and height are read before the window loads, so the scaling helper gets the
-            // XAML size of 400 by 260.
-            var safeWidth = this.Width;
-            var safeHeight = this.Height;
+            // The design size of 400 by 260 goes to the scaling helper once the content has loaded.
+            var safeWidth = 400;
+            var safeHeight = 260;
+            SetSize(safeWidth, safeHeight);
+            if (AppWindow.Presenter is OverlappedPresenter p) { p.IsResizable = false; p.IsMaximizable = false; }
 
-                this.Loaded += (sender, e) =>
+                RootContainer.Loaded += (sender, e) =>
                 {
                              lanneren.Engine.Scale.WindowScalingHelper.ApplyScaling(this, RootContainer, safeWidth, safeHeight);
                 };
 
 
             // Any language other than "pl-PL" shows English warnings.
-            lang = System.Windows.Application.Current is App appInstance ? appInstance.language : "en-US";
+            lang = Application.Current is App appInstance ? appInstance.language : "en-US";
                             
-                this.Closing += (s, e) =>
+                this.Closed += (s, e) =>
                         {
-                        lanneren.Core.Dispose.CleanupHelper.ClearVisualBindingsAndAnimations(this);
-                        lanneren.Core.Dispose.ImageCleaner.ClearAllImages(this);
+                        lanneren.Core.Dispose.CleanupHelper.ClearVisualBindingsAndAnimations(RootContainer);
+                        lanneren.Core.Dispose.ImageCleaner.ClearAllImages(RootContainer);
                             };
+        }
+
+        public Tray_EditDelayWindow(lanneren.Models.TrayDelay delay) : this()
+        {
+            Delay = delay;
         }
 
         private void Save_Click(object sender, RoutedEventArgs e)
@@ -109,9 +118,6 @@ namespace lanneren
             Close();
         }
 
-        private void TopBar_MouseDown(object sender, MouseButtonEventArgs e)
-        {
-            if (e.ChangedButton == MouseButton.Left) DragMove();
-        }
+        private void Exit_func(object sender, RoutedEventArgs e) => Close();
     }
 }

@@ -1,18 +1,18 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Windows;
-using System.Windows.Input;
-using BlurryControls.Controls;
-using OptimizeGConfigFolderRow = lanneren.Engine.GConfigFolderChoice;
-using OptimizeGConfigFolderPickResult = lanneren.Engine.GConfigFolderPickResult;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Windowing;
+using lanneren.Core.Compat;
+using OptimizeGConfigFolderRow = lanneren.Services.GConfigFolderChoice;
+using OptimizeGConfigFolderPickResult = lanneren.Services.GConfigFolderPickResult;
 
-namespace lanneren
+namespace lanneren.Engine.Windows
 {
     /// <summary>
     /// Modal checkbox picker of GConfig folders.
     /// The chosen file paths are returned via Result.
     /// </summary>
-    public partial class OptimizeFolderPickWindow : BlurryWindow
+    public sealed partial class OptimizeFolderPickWindow : AppWindowBase
     {
         private IList<OptimizeGConfigFolderRow>? _folders;
 
@@ -21,7 +21,14 @@ namespace lanneren
         public OptimizeFolderPickWindow()
         {
             InitializeComponent();
+            UsePopupDialogChrome(true);
+            SetTitleBar(TitleBar);
+            SetSize(560, 480);
+            if (AppWindow.Presenter is OverlappedPresenter presenter) { presenter.IsResizable = false; presenter.IsMaximizable = false; }
         }
+
+        /// <summary>Raised once when a button has set Result, before the window closes.</summary>
+        public event Action<OptimizeGConfigFolderPickResult>? Completed;
 
         public OptimizeFolderPickWindow(string title, string hint, IList<OptimizeGConfigFolderRow> folders) : this()
         {
@@ -66,9 +73,10 @@ namespace lanneren
             SelectedButton.IsEnabled = _folders != null && _folders.Any(f => f.IsSelected);
         }
 
-        private void Border_MouseDown(object? sender, MouseButtonEventArgs e)
+        private void Finish()
         {
-            if (e.ChangedButton == MouseButton.Left) DragMove();
+            Completed?.Invoke(Result!);
+            SafeDismiss();
         }
 
         private void CancelButton_Click(object? sender, RoutedEventArgs e)
@@ -76,8 +84,7 @@ namespace lanneren
             // Cancelling returns an empty path list, never null, so callers can enumerate without
             // a check.
             Result = new OptimizeGConfigFolderPickResult { Cancelled = true, SelectedFilePaths = new List<string>() };
-            DialogResult = false;
-            Close();
+            Finish();
         }
 
         private void AllButton_Click(object? sender, RoutedEventArgs e)
@@ -88,8 +95,7 @@ namespace lanneren
                 Cancelled = false,
                 SelectedFilePaths = _folders.Select(f => f.FilePath).ToList()
             };
-            DialogResult = true;
-            Close();
+            Finish();
         }
 
         private void SelectedButton_Click(object? sender, RoutedEventArgs e)
@@ -99,34 +105,29 @@ namespace lanneren
                 Cancelled = false,
                 SelectedFilePaths = _folders.Where(f => f.IsSelected).Select(f => f.FilePath).ToList()
             };
-            DialogResult = true;
-            Close();
+            Finish();
         }
 
-        public static OptimizeGConfigFolderPickResult ShowOnUi(string title, string hint, IList<OptimizeGConfigFolderRow> folders, Window? owner = null)
+        public static Task<OptimizeGConfigFolderPickResult> ShowOnUiAsync(string title, string hint, IList<OptimizeGConfigFolderRow> folders, object? owner = null)
         {
-            var app = Application.Current;
-            // Without a running application the picker cannot be shown and the result is a
-            // cancellation.
-            if (app == null) return new OptimizeGConfigFolderPickResult { Cancelled = true, SelectedFilePaths = new List<string>() };
+            var closed = new TaskCompletionSource<OptimizeGConfigFolderPickResult>(TaskCreationOptions.RunContinuationsAsynchronously);
 
-            OptimizeGConfigFolderPickResult? result = null;
             void ShowCore()
             {
                 var win = new OptimizeFolderPickWindow(title, hint, folders);
-                var referenceOwner = owner ?? app.MainWindow;
-                if (referenceOwner != null && referenceOwner != win && referenceOwner.IsLoaded)
-                    win.Owner = referenceOwner;
-                win.ShowDialog();
+                win.Completed += r => closed.TrySetResult(r);
                 // Result stays null when the window is closed other than by a button, and that is
                 // reported as a cancellation.
-                result = win.Result ?? new OptimizeGConfigFolderPickResult { Cancelled = true, SelectedFilePaths = new List<string>() };
+                win.Closed += (_, _) => closed.TrySetResult(win.Result ?? new OptimizeGConfigFolderPickResult { Cancelled = true, SelectedFilePaths = new List<string>() });
+                if (owner is Window referenceOwner) win.AttachOwner(referenceOwner);
+                else win.CenterOnScreen();
+                win.Activate();
             }
 
-            if (app.Dispatcher.CheckAccess()) ShowCore();
-            else app.Dispatcher.Invoke(ShowCore);
-            // Every path out of this method returns a non-null result.
-            return result ?? new OptimizeGConfigFolderPickResult { Cancelled = true, SelectedFilePaths = new List<string>() };
+            if (UiDispatcher.CheckAccess()) ShowCore();
+            else UiDispatcher.BeginInvoke(ShowCore);
+            // Every path out of this method ends in a non-null result.
+            return closed.Task;
         }
     }
 }

@@ -1,14 +1,15 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Interop;
+using Microsoft.UI.Windowing;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Controls.Primitives;
+using lanneren.Core.Compat;
 
-namespace lanneren;
+namespace lanneren.Engine.Windows;
 
-public partial class MinimizeMask : Window {
+public sealed partial class MinimizeMask : AppWindowBase {
 	/// <summary>
 	/// Passed as hWndInsertAfter, this value puts the window at the bottom of the Z order, behind
 	/// other windows.
@@ -73,20 +74,9 @@ public partial class MinimizeMask : Window {
 		a.InitializeComponent();
 	}
 
-	static MinimizeMask() {
-		SubtractGetInspectable();
-		InternalParseTypeESystemX();
-		ArgCountCookies();
-		DTSubStringStoreOperationUnpinDeployment();
-		DeleteValueRTLOSVERSIONINFOEX();
-		GetExceptionCodeEvidenceEnumerator();
-		IDeploymentMetadataEntryDeleteSubKey();
-		FreeHStringgetIsConstructor();
-		TaskAwaiterRevertDeny();
-	}
-
 	public MinimizeMask() {
 		InitializeComponent();
+		UseDesktopMaskChrome();
 	}
 
 	private static Task CallWindowManager(MinimizeMask a, string b) {
@@ -121,9 +111,6 @@ public partial class MinimizeMask : Window {
 		a.Loaded += b;
 	}
 
-	private static void AddIsVisibleChangedHandler(UIElement a, DependencyPropertyChangedEventHandler b) {
-		a.IsVisibleChanged += b;
-	}
 
 	private static Button GetShowInterfaceNow(MinimizeMask a) {
 		return a.ShowInterfaceNow;
@@ -144,25 +131,20 @@ public partial class MinimizeMask : Window {
 	/// </summary>
 	private async Task WINDOW_MANAGER(string task) {
 		// The handle stays IntPtr.Zero until the window's native source exists.
-		IntPtr handle = new WindowInteropHelper(this).Handle;
+		IntPtr handle = WinRT.Interop.WindowNative.GetWindowHandle(this);
 		switch (task) {
 		case "hide":
-			ShowInTaskbar = false;
-			// WPF is hidden first, then the native window is hidden, so both agree that the mask
-			// is invisible.
-			Visibility = Visibility.Hidden;
-			ShowWindow(new WindowInteropHelper(this).Handle, 0);
+			// The app window is hidden first, then the native window is hidden, so both agree that
+			// the mask is invisible.
+			AppWindow.Hide();
+			ShowWindow(handle, 0);
 			break;
 		case "show":
-			ShowInTaskbar = false;
-			Visibility = Visibility.Visible;
-			WindowState = WindowState.Normal;
-			Left = 0.0;
-			Top = 0.0;
+			if (AppWindow.Presenter is OverlappedPresenter op) op.Restore();
 			// WorkArea leaves out the taskbar, so the mask covers the desktop without overlapping
 			// the taskbar.
-			Width = SystemParameters.WorkArea.Width;
-			Height = SystemParameters.WorkArea.Height;
+			AppWindow.MoveAndResize(DisplayArea.Primary.WorkArea);
+			AppWindow.Show(false);
 			ShowWindow(handle, 5);
 			// With flag 19, only the Z order changes: the window moves to the bottom without
 			// stealing focus, and the size just set is kept.
