@@ -89,12 +89,6 @@ namespace lanneren.Engine.Windows
 
             // Any language other than "pl-PL" shows English warnings.
             lang = Application.Current is App appInstance ? appInstance.language : "en-US";
-                            
-                this.Closed += (s, e) =>
-                        {
-                        lanneren.Core.Dispose.CleanupHelper.ClearVisualBindingsAndAnimations(RootContainer);
-                        lanneren.Core.Dispose.ImageCleaner.ClearAllImages(RootContainer);
-                            };
         }
 
         public Tray_EditDelayWindow(lanneren.Models.TrayDelay delay) : this()
