@@ -13,13 +13,8 @@ using Windows.Foundation;
 using System.ServiceProcess;
 using System.IO;
 using lanneren.Engine.Management;
-using lanneren.Engine.Decision;
-using lanneren.Engine.Context;
 using lanneren.Services;
 using lanneren.Core;
-using static lanneren.Core.SharedData;
-using static lanneren.Core.SharedBat;
-using static lanneren.Functions.SCLogic;
 using System.Linq;
 using System.Threading.Tasks;
 

@@ -13,11 +13,9 @@ using global::Microsoft.UI.Xaml.Shapes;
 using WinRT;
 using lanneren;
 using lanneren.Core;
-using lanneren.Diagnostics;
 using lanneren.Engine;
 using lanneren.Engine.Windows;
 using lanneren.Services;
-using lanneren.ViewModels;
 using lanneren.Views;
 using System;
 using System.Linq;
@@ -29,7 +27,7 @@ using System.Threading.Tasks;
 
 namespace lanneren.Views
 {
-    public sealed partial class OptimizeAppsV : global::Microsoft.UI.Xaml.Controls.UserControl, global::System.IDisposable, lanneren.Core.ITrayRestorable, global::Microsoft.UI.Xaml.Markup.IComponentConnector
+    public sealed partial class OptimizeAppsV : global::Microsoft.UI.Xaml.Controls.UserControl, global::System.IDisposable, lanneren.Core.ITrayRestorable
     {
 
         [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
