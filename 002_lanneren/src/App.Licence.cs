@@ -102,3 +102,39 @@ public partial class App
 
     public void NotifyLicenseUiChanged() => LicenseUiChanged?.Invoke(this, EventArgs.Empty);
 }
+
+// Licence-key cache SwApiClient.CheckLicenseTypeAsync reads before asking the server. It lives in memory
+// only and is filled only by SaveLicenseKeyAsync, which SwApiClient calls after the server answered with a
+// licence tier; a fresh App holds no verified key, so its first check always goes to the server.
+public partial class App
+{
+    private const string NoLicenseTier = "0easyoptimizer.4.0.s";
+    private DateTime? _licenseKeySavedUtc;
+    private string _licenseKeyUser = "";
+
+    /// <summary>The server confirmed this account's licence less than 24 hours ago (and it is still logged in).</summary>
+    public bool IsLicenseKeyVerified()
+    {
+        if (_licenseKeySavedUtc is not DateTime saved || !IsLoggedIn) return false;
+        if (!string.Equals(_licenseKeyUser, Username ?? "", StringComparison.Ordinal)) return false;
+        TimeSpan age = DateTime.UtcNow - saved;
+        return age >= TimeSpan.Zero && age < TimeSpan.FromHours(24);
+    }
+
+    /// <summary>The tier the last verified check stored in license_type; tier 0 when it holds no tier.</summary>
+    public string CachedLicenseType() =>
+        license_type is "0easyoptimizer.4.0.s" or "1easyoptimizer.4.0.s" or "2easyoptimizer.4.0.s" or "3easyoptimizer.4.0.s"
+            ? license_type
+            : NoLicenseTier;
+
+    /// <summary>The licence key saved for this machine ("" when none was saved); the server checks it.</summary>
+    public string GetHWIDLicenceKey() => SettingStringRead("HWIDLicenceKey", "");
+
+    /// <summary>Marks the licence as verified by the server at <paramref name="verifiedUtc"/>.</summary>
+    public Task SaveLicenseKeyAsync(DateTime verifiedUtc)
+    {
+        _licenseKeySavedUtc = verifiedUtc;
+        _licenseKeyUser = Username ?? "";
+        return Task.CompletedTask;
+    }
+}

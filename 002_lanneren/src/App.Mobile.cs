@@ -1,3 +1,6 @@
+using lanneren.Core;
+using Microsoft.UI.Xaml;
+
 namespace lanneren;
 
 // Mobile companion preferences (AppSettingsLoader loads them) and pairing state.
@@ -40,4 +43,34 @@ public partial class App
     public string TvTransport = "";
     public bool mobilePanelActive;
     public bool LiveWindowsMirror;
+
+    /// <summary>The phone companion's server; made with the App, started by the Mobile page, Home or the autostart.</summary>
+    public Mobile_server? _mobileServer = new();
+
+    /// <summary>
+    /// Starts or stops the mobile server (as the Mobile page's switch does), showing the mobile step on the
+    /// cockpit meanwhile. True when the server ended in the state asked for.
+    /// </summary>
+    public async Task<bool> SetMobileServerEnabledAsync(bool enable, Window owner = null)
+    {
+        Mobile_server server = _mobileServer;
+        if (server == null) return false;
+        OptimizeMobileStep("");
+        try
+        {
+            if (enable)
+                await server.StartServerAsync().ConfigureAwait(true);
+            else
+                await Task.Run(server.StopServer).ConfigureAwait(true);
+        }
+        catch (Exception ex)
+        {
+            LiveTraceLog.Log("mobile", (enable ? "start" : "stop") + " failed: " + ex.GetType().Name);
+        }
+        finally
+        {
+            ClearOptimizeMobileStep();
+        }
+        return server.CheckServerStatus() == enable;
+    }
 }
