@@ -1,6 +1,6 @@
 namespace lanneren.Engine.Management
 {
-    public static class ProSessionRuntime
+    public static partial class ProSessionRuntime
     {
         /// <summary>
         /// Null until Activate first runs; only Activate can set it.
