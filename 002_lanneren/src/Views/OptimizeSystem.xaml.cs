@@ -502,7 +502,6 @@ public sealed partial class OptimizeSystem : UserControl
     private bool _contentLoaded;
 
     [GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2608")]
-    private IOptimizeSystem_Bindings Bindings;
 
     private static nint[] DYMGetConfigurationBytes;
 
