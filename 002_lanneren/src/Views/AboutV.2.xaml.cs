@@ -39,7 +39,6 @@ namespace lanneren.Views
         private readonly Queue<double> _gpuTempHistory = new();
         private readonly List<HardwareInfoGroup> _hardwareInfoAllGroups = new();
 
-        private readonly ThisPC _thisPc = new();
         // One entry per Tag (SensorId / hardware section); dictionary holds stable pointer so values update but TreeView node identities survive refreshes.
         private readonly Dictionary<string, HardwareMonitorNode> _sensorNodes = new(StringComparer.OrdinalIgnoreCase);
         private string _sensorHwFilter = "";

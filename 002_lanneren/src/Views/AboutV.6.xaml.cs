@@ -284,45 +284,6 @@ namespace lanneren.Views
             RefreshAndSubscribeRamSection();
         }
 
-        /// <summary>
-        /// DDR5 <c>_05_15</c> is a shared Transcend bus id, not always the physical die — same id can appear on two laptops.
-        /// Then trust SPD/SmBus; never annotate Virtual+Sim that is merely an id, not a guarantee the sim is a *different* kit.
-        /// </summary>
-        private static string BuildVirtualRamUserInfoSuffix(MemoryVendorDatabase.MemoryDieInfo v, bool verifiedPresent)
-        {
-            // Without a verified vendor, only a note that no DIMM kit is confirmed is returned,
-            // and no vendor text is added.
-            if (!verifiedPresent) {
-                // PawnIO path was live and produced an SMU die hint, but no SPD/DIMM vendor was verified.
-                // Keep support context, but do not call this a DIMM kit or invent a kit-type mismatch.
-                return "\n\nPawnIO may have read a memory-controller/training trace here, not a confirmed DIMM vendor kit. " +
-                       "Enable SPD fallback or run Settings → System → Diagnostics → Export data if RAM looks wrong.";
-            }
-
-            // Vendor notes are added only when attribution came from SPD/SmBus; any other source
-            // gives an empty suffix.
-            if (v.VendorAttributionSource != MemoryAttributionSources.SpdSmBus)
-                return "";
-
-            var s =
-                "\n\n" +
-                "Note: The SMU's public JEDEC-language hook (used in HWMonitor-style readouts) sometimes gets stuck on an old id after six months of uptime; " +
-                "SmartWizardII now reads SPD/SmBus on every refresh and that path is authoritative. " +
-                "Sim kit id is a shared assignment (identical id can also appear on a different device) — id alone never proves both sticks are the same product; " +
-                "compare capacity and timings to silkscreen and SPD. If markings differ, that is the normal *registry-maps-the-same-id-twice* case, not only abnormal activity.";
-
-            // The DDR5 branch applies only for these three JEDEC bytes; every other case gets the
-            // generic note.
-            if (v.DieType == MemoryDieType.DDR5 && v.JedecByte is 0x15 or 0x1E or 0x23)
-                s +=
-                    "\n\nDDR5 high 7 bits 0x05,0x15 are a shared *Transcend simulated* assignment; two different vendors (or two devices with the same model) can imprint the same SPD tail one time. " +
-                    "Only identical product id *and* identical capacity/timings overlap physical-stick proof — the distinct logo check in SPD fallback stays on your side until you compare data packs.";
-            else
-                s += "\n\nIf your serial pack actually lists a named vendor, it can still appear on only one device — always close the chassis and photograph before believing the id-only bucket.";
-
-            return s;
-        }
-
         // --- Layout: hardware monitor, spec sheet and live RAM / GPU / CPU cards ---
 
         private Binding OneWayBinding(string path) =>
