@@ -1,0 +1,12 @@
+namespace lanneren.Services;
+
+/// <summary>One entry of the friends notification feed (the bell): its id, kind ("status",
+/// "staff_message", ...), the kind's parameters, whether it was read and when it was made.</summary>
+internal sealed class NotificationEntry
+{
+    public string Id { get; set; } = "";
+    public string Kind { get; set; } = "";
+    public Dictionary<string, string> Params { get; set; } = new();
+    public bool Read { get; set; }
+    public DateTime CreatedUtc { get; set; }
+}
