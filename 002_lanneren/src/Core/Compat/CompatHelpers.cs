@@ -390,6 +390,23 @@ public static class UiDispatcher
         return result!;
     }
 
+    /// <summary>
+    /// Runs the action on the UI thread (inline when already there) and completes when it has run;
+    /// the task faults with the action's exception.
+    /// </summary>
+    public static Task RunOnUiAsync(System.Action action)
+    {
+        if (action == null) { return Task.CompletedTask; }
+        if (TryCheckAccess())
+        {
+            try { action(); return Task.CompletedTask; }
+            catch (Exception ex) { return Task.FromException(ex); }
+        }
+        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        Enqueue(action, done);
+        return done.Task;
+    }
+
     public static void BeginInvoke(System.Action action) =>
         Queue.TryEnqueue(() =>
         {
