@@ -131,6 +131,8 @@ public partial class App
     public Task UseFunctionFromSettings()
     {
         autostart = CheckAutoStart();
+        // The local MCP server starts with the app when the setting is on (as SettingsV starts it).
+        if (McpServerEnabled) lanneren.Services.Mcp.McpHttpServer.Start();
         NotifyAutostartUiChanged();
         NotifyProSettingsUiChanged();
         ThemeChanged?.Invoke();

@@ -138,3 +138,30 @@ public partial class App
         return Task.CompletedTask;
     }
 }
+
+// Licence refresh: asks the server again (Functions.RefreshLicenseInfoAsync) and tells the UI.
+public partial class App
+{
+    private System.Threading.Timer _licenseRefreshTimer;
+
+    /// <summary>Reads the licence type from the server again (after a trial start or login change).</summary>
+    public async Task RefreshLicenseStateAsync()
+    {
+        await new lanneren.Engine.Functions().RefreshLicenseInfoAsync(true).ConfigureAwait(true);
+        NotifyLicenseUiChanged();
+    }
+
+    /// <summary>Refreshes the licence state once an hour from now on (StartupPipeline starts it once).</summary>
+    public void StartLicenseRefreshTimer()
+    {
+        if (_licenseRefreshTimer != null) return;
+        _licenseRefreshTimer = new System.Threading.Timer(_ => _ = RefreshLicenseStateSafeAsync(), null,
+            TimeSpan.FromHours(1), TimeSpan.FromHours(1));
+    }
+
+    private async Task RefreshLicenseStateSafeAsync()
+    {
+        try { await RefreshLicenseStateAsync().ConfigureAwait(false); }
+        catch (Exception ex) { lanneren.Core.LiveTraceLog.Log("licence", "refresh failed: " + ex.GetType().Name); }
+    }
+}

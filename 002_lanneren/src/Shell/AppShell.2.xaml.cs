@@ -9,7 +9,6 @@ using Microsoft.UI.Xaml.Media;
 using Newtonsoft.Json.Linq;
 using lanneren.Core;
 using lanneren.Services;
-using lanneren.Shell.Pages;
 
 namespace lanneren.Shell;
 

@@ -19,11 +19,9 @@ using Microsoft.UI.Dispatching;
 using WinRT.Interop;
 using H.NotifyIcon;
 using lanneren.Core;
-using lanneren.Core.Win32;
 using lanneren.Engine;
 using lanneren.Properties.Langs;
 using lanneren.Services;
-using lanneren.Services.Push;
 using lanneren.Views;
 
 namespace lanneren.Shell
@@ -465,7 +463,7 @@ namespace lanneren.Shell
             _shellTimer.Start();
         }
 
-        private void ShellHoldTick(DispatcherQueueTimer sender, object args)
+        private void ShellHoldTick(Microsoft.UI.Dispatching.DispatcherQueueTimer sender, object args)
         {
             // Post-decrement: starting from 12, the hold makes 12 late passes, one per 80 ms tick
             // (about 960 ms), and stops on the 13th tick, when the counter reads 0.
