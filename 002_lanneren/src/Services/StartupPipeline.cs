@@ -18,7 +18,7 @@ using lanneren.Shell;
 
 namespace lanneren.Services;
 
-public static class StartupPipeline
+public static partial class StartupPipeline
 {
     public static bool Done { get; private set; }
 
@@ -380,12 +380,6 @@ public static class StartupPipeline
         }
 
         return await tcs.Task.ConfigureAwait(true);
-    }
-
-    public static void ApplyCulture()
-    {
-        if (Application.Current is not App app) return;
-        AppLanguage.Apply(app);
     }
 
     private static bool IsEulaAccepted(string eulaPath)
