@@ -36,7 +36,7 @@ namespace lanneren.Engine.Windows
         {
             InitializeComponent();
 
-            UsePopupDialogChrome(useAcrylic: true);
+            UsePopupDialogChrome(true);
             SetTitleBar(TitleBar);
             SetSize(1000, 820);
             CenterOnScreen();

@@ -471,7 +471,7 @@ public sealed class ConfigRunWindow : AppWindowBase
         Padding = new Thickness(16, 14, 16, 14),
     };
 
-    private static Path IconPath(string data, double size, string brush) => new()
+    private static Microsoft.UI.Xaml.Shapes.Path IconPath(string data, double size, string brush) => new()
     {
         Data = (Geometry)XamlBindingHelper.ConvertValue(typeof(Geometry), data),
         Stroke = Res<Brush>(brush),

@@ -45,5 +45,7 @@ public sealed partial class CrashLogPaywallWindow : AppWindowBase
     private static void OpenPurchase(string slot, bool annual)
         => TrialUpsellService.OpenPurchase(slot, annual);
 
+    private void Buy_Click(object sender, RoutedEventArgs e) => OpenPurchase("crash_log", false);
+
     private void Exit_func(object sender, RoutedEventArgs e) => Close();
 }

@@ -69,6 +69,7 @@ public sealed partial class CrashLogWindow : AppWindowBase
     }
 
     private void Exit_func(object sender, RoutedEventArgs e) => Close();
+    private void Refresh_Click(object sender, RoutedEventArgs e) => _ = LoadAsync();
     private void Filter_Click(object sender, RoutedEventArgs e)
     {
         if (sender is FrameworkElement el && el.Tag is string tag) _filter = tag;

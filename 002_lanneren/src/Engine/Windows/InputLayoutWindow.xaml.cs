@@ -68,7 +68,7 @@ public sealed partial class InputLayoutWindow : AppWindowBase
         _mouse = OverlayInputPrefs.Mouse != 0;
 
         InitializeComponent();
-        UsePopupDialogChrome(draggable: true);
+        UsePopupDialogChrome(true);
         SetTitleBar(TitleBar);
         FitWindow();
         var pl = Core.LangExtension.Get("About_3", "").StartsWith("Aktualna", StringComparison.Ordinal);

@@ -37,7 +37,7 @@ namespace lanneren.Engine.Windows
             InitializeComponent();
 
             // Live-progress dialog chrome + native popup window style (no maximize/minimize).
-            UsePopupDialogChrome(useWideTitleBarInset: true);
+            UsePopupDialogChrome(true);
 
             // Setează TitleBar pentru Drag
             SetTitleBar(TitleBar);

@@ -23,7 +23,7 @@ public sealed partial class OptimizerProCriticalButton : AppWindowBase
 
         InitializeComponent();
         Title = string.IsNullOrWhiteSpace(MainName?.Text) ? lang.CriticalButton : MainName.Text;
-        UsePopupDialogChrome(accentable: true);
+        UsePopupDialogChrome(true);
         SetSize(292, 78);
 
         // Critical button only needs a close button — minimize/maximize/resize aren't

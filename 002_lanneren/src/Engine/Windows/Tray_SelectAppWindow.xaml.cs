@@ -33,7 +33,7 @@ public sealed partial class Tray_SelectAppWindow : AppWindowBase
     public Tray_SelectAppWindow()
     {
         InitializeComponent();
-        UsePopupDialogChrome(enableAdvanced: true);
+        UsePopupDialogChrome(true);
         _dispatcher = Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread();
         SetTitleBar(TitleBar);
         SetSize(700, 700);

@@ -386,7 +386,7 @@ public sealed partial class UpdateWindow : AppWindowBase
 
         // Must not show as a normal app window in taskbar/alt-tab.
         WindowDwmHelper.TrySetShownInSwitchers(AppWindow, false);
-        UseToastChrome(blurBehind: false);
+        UseToastChrome(false);
 
         // Each activation re-applies the no-activate, topmost style so the toast never takes focus
         // from the user's current window.
