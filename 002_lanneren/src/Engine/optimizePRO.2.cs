@@ -9,16 +9,7 @@ using Microsoft.UI.Xaml;
 using lanneren.Core;
 using lanneren.Engine.Management;
 using lanneren.Engine.Windows;
-using lanneren.Services.Apex;
-using lanneren.Helpers.Firewall;
-using lanneren.Helpers.OvrlayPRO;
-using lanneren.Helpers.Volume;
-using lanneren.ViewModels.HWADataContext;
-using lanneren.Telemetry;
-using lanneren.Helpers.NVPrp;
 using lanneren.Services;
-using lanneren.Engine.Audio;
-using lanneren.Core.Optimizations;
 namespace lanneren.Engine
 {
     public partial class optimizePRO

@@ -27,19 +27,10 @@ using H.NotifyIcon.Core;
 using H.NotifyIcon;
 using lanneren.Core;
 using lanneren.Core.Compat;
-using lanneren.Engine.Collections;
 using lanneren.Engine.Management;
-using lanneren.Engine.Services;
-using lanneren.Engine.View;
-using lanneren.Engine.Window;
 using lanneren.Engine.Windows;
 using lanneren.Services;
 using lanneren.Services.Bench;
-using lanneren.Services.DisplayTune;
-using lanneren.Services.Health;
-using lanneren.Services.Interface;
-using lanneren.Services.Localization;
-using lanneren.Services.Privacy;
 
 namespace lanneren.Engine
 {
