@@ -2,22 +2,24 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Media;
-using System.Windows.Shapes;
-using lanneren.Engine;
+using Microsoft.UI;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Media;
+using Microsoft.UI.Xaml.Shapes;
+using lanneren.Core.Compat;
 using lanneren.Models;
-using WinFormsScreen = System.Windows.Forms.Screen;
-using Point = System.Windows.Point;
+using Color = Windows.UI.Color;
+using Point = Windows.Foundation.Point;
+using Rect = Windows.Foundation.Rect;
 using Rectangle = System.Drawing.Rectangle;
 using Math = System.Math;
 
-namespace lanneren
+namespace lanneren.Engine.Windows
 {
     [SuppressMessage("Interoperability", "CA1416:Validate platform compatibility", Justification = "Tray applet is Windows-only.")]
-    public partial class Tray_FullscreenZonePickerWindow : Window
+    public sealed partial class Tray_FullscreenZonePickerWindow : AppWindowBase
     {
         private const double HandleInset = 22;
         private const double MinZoneSize = 80;
@@ -31,8 +33,8 @@ namespace lanneren
         /// <summary>Zone drawn inside <see cref="RootCanvas"/>, origin at <see cref="_availableBounds"/>.</summary>
         private Border _zoneOverlay;
 
-        private System.Windows.Shapes.Rectangle _resizeHandleBr;
-        private System.Windows.Shapes.Rectangle _resizeHandleTl;
+        private Microsoft.UI.Xaml.Shapes.Rectangle _resizeHandleBr;
+        private Microsoft.UI.Xaml.Shapes.Rectangle _resizeHandleTl;
         private readonly List<Border> _dimPanels = new List<Border>();
 
         private bool _isDraggingZone;
@@ -47,9 +49,13 @@ namespace lanneren
         /// <summary>Selected zone in virtual-screen coords (clipped to usable area).</summary>
         public Rectangle ResultZone { get; private set; }
 
+        public bool? DialogResult { get; private set; }
+
         public Tray_FullscreenZonePickerWindow(int monitorIndex, TrayGroupWindowPlacement initialPlacement, bool excludeTaskbar)
         {
             InitializeComponent();
+            UseSeeThroughOverlayChrome();
+            RootCanvas.Loaded += Window_Loaded;
             _monitorIndex = monitorIndex;
             _excludeTaskbar = excludeTaskbar;
 
@@ -66,10 +72,9 @@ namespace lanneren
                 // Cover exactly the usable area. Canvas local coordinates then equal screen
                 // coordinates minus _availableBounds.X and Y, which ToLocalX/ToLocalY and
                 // CommitOverlayToResult depend on.
-                Left = _availableBounds.X;
-                Top = _availableBounds.Y;
-                Width = Math.Max(1, _availableBounds.Width);
-                Height = Math.Max(1, _availableBounds.Height);
+                AppWindow.MoveAndResize(new global::Windows.Graphics.RectInt32(_availableBounds.X, _availableBounds.Y,
+                Math.Max(1, _availableBounds.Width),
+                Math.Max(1, _availableBounds.Height)));
             }
 
             // Reuse the saved custom zone only if it was made for this same monitor and has a
@@ -120,12 +125,12 @@ namespace lanneren
                         {
                             Width = tb.Width,
                             Height = tb.Height,
-                            Background = new SolidColorBrush(Color.FromArgb(200, 0, 0, 0)),
+                            Background = new SolidColorBrush(ColorHelper.FromArgb(200, 0, 0, 0)),
                             IsHitTestVisible = false
                         };
                         Canvas.SetLeft(hatch, lx);
                         Canvas.SetTop(hatch, ly);
-                        Panel.SetZIndex(hatch, 5);
+                        Canvas.SetZIndex(hatch, 5);
                         RootCanvas.Children.Add(hatch);
                     }
                 }
@@ -136,14 +141,14 @@ namespace lanneren
             {
                 Width = _availableBounds.Width,
                 Height = _availableBounds.Height,
-                BorderBrush = new SolidColorBrush(Color.FromArgb(90, 255, 255, 255)),
+                BorderBrush = new SolidColorBrush(ColorHelper.FromArgb(90, 255, 255, 255)),
                 BorderThickness = new Thickness(1),
-                Background = System.Windows.Media.Brushes.Transparent,
+                Background = new SolidColorBrush(Colors.Transparent),
                 IsHitTestVisible = false
             };
             Canvas.SetLeft(frame, 0);
             Canvas.SetTop(frame, 0);
-            Panel.SetZIndex(frame, 6);
+            Canvas.SetZIndex(frame, 6);
             RootCanvas.Children.Add(frame);
         }
 
@@ -164,31 +169,30 @@ namespace lanneren
             {
                 Width = Math.Max(MinZoneSize, ResultZone.Width),
                 Height = Math.Max(MinZoneSize, ResultZone.Height),
-                Background = new SolidColorBrush(Color.FromArgb(100, 76, 125, 255)),
-                BorderBrush = new SolidColorBrush(Color.FromRgb(122, 162, 255)),
-                BorderThickness = new Thickness(3),
-                Cursor = System.Windows.Input.Cursors.SizeAll
+                Background = new SolidColorBrush(ColorHelper.FromArgb(100, 76, 125, 255)),
+                BorderBrush = new SolidColorBrush(ColorHelper.FromArgb(255, 122, 162, 255)),
+                BorderThickness = new Thickness(3)
             };
 
-            _zoneOverlay.MouseLeftButtonDown += ZoneOverlay_MouseLeftButtonDown;
-            _zoneOverlay.MouseMove += ZoneOverlay_MouseMove;
-            _zoneOverlay.MouseLeftButtonUp += ZoneOverlay_MouseLeftButtonUp;
+            _zoneOverlay.PointerPressed += ZoneOverlay_MouseLeftButtonDown;
+            _zoneOverlay.PointerMoved += ZoneOverlay_MouseMove;
+            _zoneOverlay.PointerReleased += ZoneOverlay_MouseLeftButtonUp;
 
-            _resizeHandleBr = CreateResizeHandle(System.Windows.Input.Cursors.SizeNWSE);
-            _resizeHandleBr.MouseLeftButtonDown += ResizeBr_MouseLeftButtonDown;
-            _resizeHandleBr.MouseMove += ResizeBr_MouseMove;
-            _resizeHandleBr.MouseLeftButtonUp += ResizeBr_MouseLeftButtonUp;
+            _resizeHandleBr = CreateResizeHandle();
+            _resizeHandleBr.PointerPressed += ResizeBr_MouseLeftButtonDown;
+            _resizeHandleBr.PointerMoved += ResizeBr_MouseMove;
+            _resizeHandleBr.PointerReleased += ResizeBr_MouseLeftButtonUp;
 
-            _resizeHandleTl = CreateResizeHandle(System.Windows.Input.Cursors.SizeNWSE);
-            _resizeHandleTl.MouseLeftButtonDown += ResizeTl_MouseLeftButtonDown;
-            _resizeHandleTl.MouseMove += ResizeTl_MouseMove;
-            _resizeHandleTl.MouseLeftButtonUp += ResizeTl_MouseLeftButtonUp;
+            _resizeHandleTl = CreateResizeHandle();
+            _resizeHandleTl.PointerPressed += ResizeTl_MouseLeftButtonDown;
+            _resizeHandleTl.PointerMoved += ResizeTl_MouseMove;
+            _resizeHandleTl.PointerReleased += ResizeTl_MouseLeftButtonUp;
 
             // Place the overlay on the clamped ResultZone. Its Width and Height above were already
             // floored at MinZoneSize.
             Canvas.SetLeft(_zoneOverlay, ToLocalX(ResultZone.X));
             Canvas.SetTop(_zoneOverlay, ToLocalY(ResultZone.Y));
-            Panel.SetZIndex(_zoneOverlay, 20);
+            Canvas.SetZIndex(_zoneOverlay, 20);
 
             RootCanvas.Children.Add(_zoneOverlay);
             // Place the handles after the overlay has its position, because PositionResizeHandles
@@ -205,14 +209,13 @@ namespace lanneren
         private double ToLocalX(int screenX) => screenX - _availableBounds.X;
         private double ToLocalY(int screenY) => screenY - _availableBounds.Y;
 
-        private static System.Windows.Shapes.Rectangle CreateResizeHandle(System.Windows.Input.Cursor cursor) => new System.Windows.Shapes.Rectangle
+        private static Microsoft.UI.Xaml.Shapes.Rectangle CreateResizeHandle() => new Microsoft.UI.Xaml.Shapes.Rectangle
         {
             Width = 18,
             Height = 18,
-            Fill = new SolidColorBrush(Color.FromRgb(108, 190, 69)),
-            Stroke = System.Windows.Media.Brushes.White,
-            StrokeThickness = 2,
-            Cursor = cursor
+            Fill = new SolidColorBrush(ColorHelper.FromArgb(255, 108, 190, 69)),
+            Stroke = new SolidColorBrush(Colors.White),
+            StrokeThickness = 2
         };
 
         private Rect GetAvailableLocalRect() => new Rect(0, 0, _availableBounds.Width, _availableBounds.Height);
@@ -284,7 +287,7 @@ namespace lanneren
             {
                 Width = w,
                 Height = h,
-                Background = new SolidColorBrush(Color.FromArgb(170, 0, 0, 0)),
+                Background = new SolidColorBrush(ColorHelper.FromArgb(170, 0, 0, 0)),
                 IsHitTestVisible = false
             };
             Canvas.SetLeft(d, x);
@@ -292,7 +295,7 @@ namespace lanneren
             // Z-order: the taskbar hatch is at 5, the frame at 6, dimming at 15, the zone at 20
             // and the handles at 200. The dim strips and hatch are not hit-testable, so clicks
             // pass through to the zone.
-            Panel.SetZIndex(d, 15);
+            Canvas.SetZIndex(d, 15);
             RootCanvas.Children.Add(d);
             _dimPanels.Add(d);
         }
@@ -316,7 +319,7 @@ namespace lanneren
             // centred on the computed point.
             Canvas.SetLeft(_resizeHandleBr, brCx - 9);
             Canvas.SetTop(_resizeHandleBr, brCy - 9);
-            Panel.SetZIndex(_resizeHandleBr, 200);
+            Canvas.SetZIndex(_resizeHandleBr, 200);
 
             // The top-left handle mirrors the bottom-right one, using Min. On a zone 80 wide it is
             // centred at 22 and the bottom-right one at 58, so the two 18-px handles never overlap
@@ -325,26 +328,26 @@ namespace lanneren
             double tlCy = top + Math.Min(HandleInset, h - HandleInset);
             Canvas.SetLeft(_resizeHandleTl, tlCx - 9);
             Canvas.SetTop(_resizeHandleTl, tlCy - 9);
-            Panel.SetZIndex(_resizeHandleTl, 200);
+            Canvas.SetZIndex(_resizeHandleTl, 200);
         }
 
-        private void ZoneOverlay_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        private void ZoneOverlay_MouseLeftButtonDown(object sender, PointerRoutedEventArgs e)
         {
             _isDraggingZone = true;
-            _dragStart = e.GetPosition(RootCanvas);
+            _dragStart = e.GetCurrentPoint(RootCanvas).Position;
             _zoneStartLeft = Canvas.GetLeft(_zoneOverlay);
             _zoneStartTop = Canvas.GetTop(_zoneOverlay);
-            _zoneOverlay.CaptureMouse();
+            _zoneOverlay.CapturePointer(e.Pointer);
             // Mark the event handled and capture the mouse so the drag keeps receiving moves when
             // the cursor leaves the overlay.
             e.Handled = true;
         }
 
-        private void ZoneOverlay_MouseMove(object sender, MouseEventArgs e)
+        private void ZoneOverlay_MouseMove(object sender, PointerRoutedEventArgs e)
         {
             if (!_isDraggingZone)
                 return;
-            Point p = e.GetPosition(RootCanvas);
+            Point p = e.GetCurrentPoint(RootCanvas).Position;
             double dx = p.X - _dragStart.X;
             double dy = p.Y - _dragStart.Y;
             Rect av = GetAvailableLocalRect();
@@ -359,32 +362,32 @@ namespace lanneren
             UpdateDimOutsideZone();
         }
 
-        private void ZoneOverlay_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        private void ZoneOverlay_MouseLeftButtonUp(object sender, PointerRoutedEventArgs e)
         {
             _isDraggingZone = false;
-            _zoneOverlay.ReleaseMouseCapture();
+            _zoneOverlay.ReleasePointerCaptures();
             CommitOverlayToResult();
         }
 
-        private void ResizeBr_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        private void ResizeBr_MouseLeftButtonDown(object sender, PointerRoutedEventArgs e)
         {
             _isResizingBr = true;
-            _dragStart = e.GetPosition(RootCanvas);
+            _dragStart = e.GetCurrentPoint(RootCanvas).Position;
             _zoneStartLeft = Canvas.GetLeft(_zoneOverlay);
             _zoneStartTop = Canvas.GetTop(_zoneOverlay);
             _zoneStartWidth = _zoneOverlay.Width;
             _zoneStartHeight = _zoneOverlay.Height;
-            _resizeHandleBr.CaptureMouse();
+            _resizeHandleBr.CapturePointer(e.Pointer);
             // Handled stops the press on the handle from also starting a zone drag on the overlay
             // underneath.
             e.Handled = true;
         }
 
-        private void ResizeBr_MouseMove(object sender, MouseEventArgs e)
+        private void ResizeBr_MouseMove(object sender, PointerRoutedEventArgs e)
         {
             if (!_isResizingBr)
                 return;
-            Point p = e.GetPosition(RootCanvas);
+            Point p = e.GetCurrentPoint(RootCanvas).Position;
             double dx = p.X - _dragStart.X;
             double dy = p.Y - _dragStart.Y;
             Rect av = GetAvailableLocalRect();
@@ -401,30 +404,30 @@ namespace lanneren
             UpdateDimOutsideZone();
         }
 
-        private void ResizeBr_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        private void ResizeBr_MouseLeftButtonUp(object sender, PointerRoutedEventArgs e)
         {
             _isResizingBr = false;
-            _resizeHandleBr.ReleaseMouseCapture();
+            _resizeHandleBr.ReleasePointerCaptures();
             CommitOverlayToResult();
         }
 
-        private void ResizeTl_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        private void ResizeTl_MouseLeftButtonDown(object sender, PointerRoutedEventArgs e)
         {
             _isResizingTl = true;
-            _dragStart = e.GetPosition(RootCanvas);
+            _dragStart = e.GetCurrentPoint(RootCanvas).Position;
             _zoneStartLeft = Canvas.GetLeft(_zoneOverlay);
             _zoneStartTop = Canvas.GetTop(_zoneOverlay);
             _zoneStartWidth = _zoneOverlay.Width;
             _zoneStartHeight = _zoneOverlay.Height;
-            _resizeHandleTl.CaptureMouse();
+            _resizeHandleTl.CapturePointer(e.Pointer);
             e.Handled = true;
         }
 
-        private void ResizeTl_MouseMove(object sender, MouseEventArgs e)
+        private void ResizeTl_MouseMove(object sender, PointerRoutedEventArgs e)
         {
             if (!_isResizingTl)
                 return;
-            Point p = e.GetPosition(RootCanvas);
+            Point p = e.GetCurrentPoint(RootCanvas).Position;
             double dx = p.X - _dragStart.X;
             double dy = p.Y - _dragStart.Y;
             Rect av = GetAvailableLocalRect();
@@ -443,10 +446,10 @@ namespace lanneren
             UpdateDimOutsideZone();
         }
 
-        private void ResizeTl_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        private void ResizeTl_MouseLeftButtonUp(object sender, PointerRoutedEventArgs e)
         {
             _isResizingTl = false;
-            _resizeHandleTl.ReleaseMouseCapture();
+            _resizeHandleTl.ReleasePointerCaptures();
             CommitOverlayToResult();
         }
 
@@ -465,14 +468,14 @@ namespace lanneren
             Close();
         }
 
-        private void Window_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+        private void Window_KeyDown(object sender, KeyRoutedEventArgs e)
         {
-            if (e.Key == Key.Return)
+            if (e.Key == global::Windows.System.VirtualKey.Enter)
             {
                 Apply_Click(sender, e);
                 return;
             }
-            if (e.Key == Key.Escape)
+            if (e.Key == global::Windows.System.VirtualKey.Escape)
                 Cancel_Click(sender, e);
         }
     }
