@@ -27,10 +27,9 @@ using WinRT.Interop;
 using Windows.Win32.UI.Shell.Common;
 using lanneren.Core;
 using lanneren.Core.Compat;
-using lanneren.Core.Util;
 using lanneren.Domain.Tools;
 using lanneren.Services;
-using UIColor = Microsoft.UI.Color;
+using UIColor = Windows.UI.Color;
 
 namespace lanneren.Engine.Windows;
 
