@@ -9,7 +9,6 @@ using lanneren.Core;
 using lanneren.Core.Compat;
 using lanneren.Engine.Management;
 using lanneren.Services;
-using lanneren.ViewModels;
 using lanneren.Views;
 using WinRT.Interop;
 

@@ -19,7 +19,6 @@ using Microsoft.UI.Composition;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Navigation;
 using lanneren.Core;
-using lanneren.Contracts;
 using lanneren.Core.Compat;
 using lanneren.Services;
 using lanneren.Views;

@@ -14,10 +14,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Media;
 using lanneren.Core;
 using lanneren.Core.Compat;
-using lanneren.Core.UI.Brushes;
-using lanneren.Data;
-using lanneren.Controls;
-using lanneren.Runtime;
 using lanneren.Services;
 namespace lanneren.Engine.Windows;
 public sealed partial class OverlayMenuWindow : AppWindowBase

@@ -15,12 +15,9 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using Windows.Storage.Pickers;
 using lanneren.Core.Compat;
 using lanneren.Services;
-using lanneren.Helpers;
-using lanneren.Stability;
 using lanneren.Views;
 using WinRT.Interop;
 using Windows.UI;
-using lanneren.Engine.Native.Themes;
 using WinColor = Windows.UI.Color;
 
 namespace lanneren.Engine.Windows
