@@ -1,11 +1,8 @@
 using Microsoft.UI.Xaml;
 using lanneren.Core;
 using lanneren.Core.Compat;
-using lanneren.Core.Ui;
 using lanneren.Engine;
 using lanneren.Engine.Windows;
-using lanneren.Services.Setup;
-using lanneren.Views.Overlay;
 using System.Runtime.InteropServices;
 using Windows.Graphics;
 

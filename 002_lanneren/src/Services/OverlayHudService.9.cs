@@ -6,7 +6,6 @@ using System.Threading;
 using Microsoft.UI.Dispatching;
 using lanneren.Core;
 using lanneren.Core.Compat;
-using lanneren.Managers;
 
 namespace lanneren.Services;
 
