@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Security.Principal;
-using lanneren.Core.InstalledAppScanner;
+using lanneren.Core;
 
 namespace lanneren.Engine;
 

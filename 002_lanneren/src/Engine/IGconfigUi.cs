@@ -1,0 +1,23 @@
+using lanneren.Engine.Windows;
+
+namespace lanneren.Engine;
+
+/// <summary>
+/// The prompts the game config steps show (see <see cref="OptimizeMessageGconfigUi"/>).
+/// </summary>
+public interface IGconfigUi
+{
+    void Alert(string pl, string en, object? owner = null);
+
+    Task<Services.GConfigFolderPickResult> PickFoldersAsync(
+        string title,
+        string hint,
+        IList<Services.GConfigFolderChoice> folders,
+        object? owner = null);
+
+    Task<OptimizePromptChoice> ConfirmWriteMissingAsync(string configName, IList<string> missingPaths, object? owner = null);
+
+    Task<OptimizePromptChoice> ConfirmMissingCopyFromOldAsync(string configName, IList<string> missingPaths, object? owner = null);
+
+    Task<string?> AskProvideMissingFilePathAsync(string filename, string expectedPath, object? owner = null);
+}
