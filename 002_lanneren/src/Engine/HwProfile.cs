@@ -19,6 +19,9 @@ public sealed class HwProfile
     public bool IgpuOnly { get; private init; }
     public bool BootHdd { get; private init; }
 
+    /// <summary>A battery is present (laptop).</summary>
+    public bool OnBattery { get; private init; }
+
     /// <summary>8 GB or less (0 = unknown counts as not low).</summary>
     public bool LowRam => RamGb > 0 && RamGb <= 8;
 
@@ -41,6 +44,7 @@ public sealed class HwProfile
             RamGb = ramGb,
             IgpuOnly = gpus.Count > 0 && gpus.All(IsIntegrated),
             BootHdd = SystemDiskIsHdd(),
+            OnBattery = Query("SELECT Name FROM Win32_Battery", "Name").Count > 0,
         };
     }
 
