@@ -133,6 +133,9 @@ namespace lanneren.Services
             }
         }
 
+        /// <summary>Theme tokens of the three shell depths: the window background, the side rail and the raised bars.</summary>
+        public const string BgVoidKey = "SwBg", BgSurfaceKey = "SwPanel", BgRaisedKey = "SwCard";
+
         /// <summary>
         /// Opaque flavour of a token of the active theme, for surfaces that must block what is behind them.
         /// </summary>
