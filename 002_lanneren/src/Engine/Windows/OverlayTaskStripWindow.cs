@@ -11,6 +11,7 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using lanneren.Core;
 using lanneren.Core.Compat;
+using lanneren.Engine.Scale;
 
 namespace lanneren.Engine.Windows;
 
