@@ -14,7 +14,7 @@ namespace lanneren.Engine
     /// <summary>
     /// Managed HTTP client for the licensing API.
     /// </summary>
-    public sealed class SwApiClient
+    public sealed partial class SwApiClient
     {
         private readonly string[] _responsesSaved = new string[64];
         private readonly string[] _uniquePostData = new string[64];
