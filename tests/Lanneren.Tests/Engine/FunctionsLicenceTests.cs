@@ -9,6 +9,10 @@ namespace Lanneren.Tests.Engine;
 // setting points the API there): only an explicit yes passes.
 public class FunctionsLicenceTests
 {
+    // GetHwid stores its anchor in the user vault; other tests may leave it on a deleted folder.
+    public FunctionsLicenceTests() =>
+        lanneren.Engine.Management.UserDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-fn-").FullName);
+
     private static int FreePort()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
