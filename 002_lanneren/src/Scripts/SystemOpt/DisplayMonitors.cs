@@ -29,6 +29,8 @@ internal static class DisplayMonitors
         public int CurrentHz { get; set; }
         public int MaxHz { get; set; }
         public int Orientation { get; set; }           // DMDO_DEFAULT .. DMDO_270
+        public int NativeWidth { get; set; }           // largest mode the display lists; 0 = unknown
+        public int NativeHeight { get; set; }
         public List<int> HzOptions { get; set; } = new List<int>();
         public List<(int, int)> ResOptions { get; set; } = new List<(int, int)>();
         public string CurrentHzText => CurrentHz.ToString();
@@ -144,6 +146,8 @@ internal static class DisplayMonitors
                     m.HzOptions.Add(mode.dmDisplayFrequency);
             }
             m.HzOptions.Sort();
+            if (m.ResOptions.Count > 0)
+                (m.NativeWidth, m.NativeHeight) = m.ResOptions.OrderByDescending(r => (long)r.Item1 * r.Item2).First();
             m.MaxHz = m.HzOptions.Count > 0 ? m.HzOptions.Max() : m.CurrentHz;
             list.Add(m);
         }
