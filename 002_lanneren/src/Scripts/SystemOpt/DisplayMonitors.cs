@@ -24,6 +24,9 @@ internal static class DisplayMonitors
         public string Key { get; set; } = "";         // stable key: device + monitor id
         public string GdiName => Device;
         public bool Primary { get; set; }
+        public bool IsClone { get; set; }              // a further monitor on a source that shows another's desktop
+        public string CloneOf { get; set; } = "";      // name of the monitor it duplicates
+        public List<string> ClonedTo { get; set; } = new List<string>();   // names of monitors duplicating this one
         public int Width { get; set; }
         public int Height { get; set; }
         public int CurrentHz { get; set; }
@@ -150,6 +153,20 @@ internal static class DisplayMonitors
                 (m.NativeWidth, m.NativeHeight) = m.ResOptions.OrderByDescending(r => (long)r.Item1 * r.Item2).First();
             m.MaxHz = m.HzOptions.Count > 0 ? m.HzOptions.Max() : m.CurrentHz;
             list.Add(m);
+            // Further monitors on the same source (duplicate/clone mode) show the same desktop.
+            var more = NewDevice();
+            for (uint j = 1; EnumDisplayDevices(adapter.DeviceName, j, ref more, 0); j++, more = NewDevice())
+            {
+                if ((more.StateFlags & DISPLAY_DEVICE_ATTACHED_TO_DESKTOP) == 0) continue;
+                list.Add(new MonitorInfo
+                {
+                    Device = m.Device, Name = more.DeviceString, Gpu = m.Gpu, Key = m.Device + "|" + more.DeviceID,
+                    IsClone = true, CloneOf = m.Name, Width = m.Width, Height = m.Height, CurrentHz = m.CurrentHz,
+                    MaxHz = m.MaxHz, Orientation = m.Orientation, NativeWidth = m.NativeWidth, NativeHeight = m.NativeHeight,
+                    HzOptions = m.HzOptions, ResOptions = m.ResOptions,
+                });
+                m.ClonedTo.Add(more.DeviceString);
+            }
         }
         return list;
     }
