@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Microsoft.UI.Xaml;
 using lanneren.Core.Compat;
 using lanneren.Engine.Management;
-using lanneren.Helpers;
 using lanneren.Views;
 
 namespace lanneren.Services

@@ -9,7 +9,6 @@ using lanneren.Core.Compat;
 using Microsoft.UI.Xaml;
 using Windows.Networking.Connectivity;
 using lanneren.Engine;
-using lanneren.Engine.Utilities;
 using lanneren.Engine.Windows;
 using lanneren.Shell;
 using Timer = System.Timers.Timer;

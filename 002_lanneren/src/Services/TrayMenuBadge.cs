@@ -1,6 +1,5 @@
 using System.Security.Principal;
 using H.NotifyIcon;
-using lanneren.Controls;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Windows.UI;

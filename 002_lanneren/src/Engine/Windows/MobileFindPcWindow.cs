@@ -61,7 +61,7 @@ public sealed class MobileFindPcWindow : AppWindowBase
 
     public MobileFindPcWindow()
     {
-        UseToastChrome(standardWindowsTitleBar: false);
+        UseToastChrome(false);
 
         Title = MobileFindPc.TitleLabel();
         SetSize(ToastDipWidth, ToastDipHeight);
