@@ -110,6 +110,18 @@ namespace lanneren.Core
             StateChanged?.Invoke(null, EventArgs.Empty);
         }
 
+        public static void SetPinned(string id, bool pinned)
+        {
+            EnsureLoaded();
+            lock (Sync)
+            {
+                if (!(pinned ? _pinned.Add(id) : _pinned.Remove(id)))
+                    return;
+                SaveInternal();
+            }
+            StateChanged?.Invoke(null, EventArgs.Empty);
+        }
+
         public static void SetDisplayMode(CockpitTrayDisplayMode mode)
         {
             EnsureLoaded();
@@ -137,7 +149,7 @@ namespace lanneren.Core
             StateChanged?.Invoke(null, EventArgs.Empty);
         }
 
-        private static void EnsureLoaded()
+        public static void EnsureLoaded()
         {
             lock (Sync)
             {
