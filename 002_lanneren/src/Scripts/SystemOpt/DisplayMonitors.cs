@@ -22,6 +22,7 @@ internal static class DisplayMonitors
         public string Name { get; set; } = "";        // monitor description
         public string Gpu { get; set; } = "";         // adapter description
         public string Key { get; set; } = "";         // stable key: device + monitor id
+        public string Connector { get; set; } = "";   // HDMI, DisplayPort, DVI, VGA, Internal, Other; "" = unread
         public string GdiName => Device;
         public bool Primary { get; set; }
         public bool IsClone { get; set; }              // a further monitor on a source that shows another's desktop
@@ -117,6 +118,7 @@ internal static class DisplayMonitors
     {
         var list = new List<MonitorInfo>();
         if (!OperatingSystem.IsWindows()) return list;
+        var topo = DisplayTopology.Capture();
         var adapter = NewDevice();
         for (uint i = 0; EnumDisplayDevices(null, i, ref adapter, 0); i++, adapter = NewDevice())
         {
@@ -131,6 +133,7 @@ internal static class DisplayMonitors
                 Gpu = adapter.DeviceString,
                 Key = adapter.DeviceName + "|" + mon.DeviceID,
                 Primary = (adapter.StateFlags & DISPLAY_DEVICE_PRIMARY_DEVICE) != 0,
+                Connector = ConnectorOf(topo, adapter.DeviceName),
             };
             var cur = NewMode();
             if (EnumDisplaySettings(adapter.DeviceName, ENUM_CURRENT_SETTINGS, ref cur))
@@ -169,6 +172,24 @@ internal static class DisplayMonitors
             }
         }
         return list;
+    }
+
+    /// <summary>The output technology of the first target the GDI source drives (DISPLAYCONFIG_VIDEO_OUTPUT_TECHNOLOGY).</summary>
+    private static string ConnectorOf(DisplayTopology.Snapshot s, string gdi)
+    {
+        var scr = s == null ? null : DisplayTopology.Screens(s).FirstOrDefault(x => x.Gdi.Equals(gdi, StringComparison.OrdinalIgnoreCase));
+        if (scr == null || scr.Targets.Count == 0) return "";
+        var t = scr.Targets[0];
+        var p = s.Paths.FirstOrDefault(x => x.targetInfo.id == t.Id && x.targetInfo.adapterId.LowPart == t.AdapterLow && x.targetInfo.adapterId.HighPart == t.AdapterHigh);
+        return p.targetInfo.outputTechnology switch
+        {
+            0 => "VGA",
+            4 => "DVI",
+            5 => "HDMI",
+            10 or 18 => "DisplayPort",
+            6 or 11 or 13 or 0x80000000 => "Internal",
+            _ => "Other",
+        };
     }
 
     /// <summary>The same list as Read.</summary>
