@@ -7,7 +7,7 @@ public readonly record struct BenchStatus(
     double Frac,
     double Elapsed,
     double Total,
-    long? Errors);
+    long? Errors = null);
 
 /// <summary>The computed outcome of a benchmark. <see cref="Stopped"/> is the
 /// only field that says how the run ended.</summary>

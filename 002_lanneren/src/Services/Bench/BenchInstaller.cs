@@ -248,7 +248,7 @@ public static partial class BenchInstaller
     }
 
     /// <summary>Runs the Bench only if its files are exactly as the installed manifest recorded them.</summary>
-    public static async Task<string> VerifyForRunAsync(CancellationToken ct)
+    public static async Task<string> VerifyForRunAsync(CancellationToken ct = default)
     {
         BenchInstalled inst = Installed;
         if (inst == null || !File.Exists(Path.Combine(inst.Folder, inst.Exe))) return "missing";
