@@ -80,13 +80,12 @@ namespace lanneren.Engine
             if (Application.Current is not App app || !ApiCrypto.LicenseAccessGate.HasProCatalog(app))
                 return snap;
 
-            string url = await Task.Run(() => Functions.Get(Vars.registryKey, "ApiAddress")).ConfigureAwait(false);
+            string url = await Task.Run(() => Functions.Get(ApiAddress.RegistryKey, ApiAddress.ValueName)).ConfigureAwait(false);
             if (string.IsNullOrWhiteSpace(url))
                 return snap;
 
-            string login = DeviceIdentity.GetStableMachineId();
-            string pass = DeviceIdentity.CreateAntiCheatSignature();
-            string hash = LiteLoader.EffectiveHash;
+            var functions = new Functions();
+            string login = functions.mysqlapilogin(), pass = functions.mysqlapipass(), hash = functions.mysqlapihash();
 
             // Lists are fetched one after another with the same credentials; an exception from any
             // fetch ends the load with nothing returned.
@@ -98,13 +97,8 @@ namespace lanneren.Engine
             snap.ProcessToSuspendExcludes = await FetchAsync(url, "FetchExPSuspend", login, pass, hash).ConfigureAwait(false);
             snap.RamCleanExcludes = await FetchAsync(url, "FetchMemClnExclusion", login, pass, hash).ConfigureAwait(false);
 
-            var ramVar = ram.Engine.RamCleanStore.TryReadVars();
-            // Levels stored by the RAM cleaner win only when they are valid and non-blank;
-            // otherwise the built-in levels are used.
-            if (ramVar.ValidLevels && !string.IsNullOrWhiteSpace(ramVar.LevelsText))
-                snap.RamCleanLevelsRaw = ramVar.LevelsText;
-            else
-                snap.RamCleanLevelsRaw = Vars.Levels;
+            // The built-in levels for the RAM clean excludes.
+            snap.RamCleanLevelsRaw = BuiltInRamLevels();
 
             // Loaded is set only once every list has been fetched.
             snap.Loaded = true;

@@ -101,8 +101,8 @@ namespace lanneren.Engine
         /// delegate*&lt;void&gt; slot.
         /// </summary>
         static void CallInitProcessHelpers() => InitProcessHelpers();
-        static void CallInitResolveHelpers() => UIFamilyCodePageObjectReader();
-        static void CallInitSessionHelpers() => getCurrentlyExecutingTaskCountsetRng();
+        static void CallInitResolveHelpers() => InitResolveHelpers();
+        static void CallInitSessionHelpers() => InitSessionHelpers();
         static void CallInitLauncherHelpers() => InitLauncherHelpers();
         static void CallInitKnownGameHelpers() => InitKnownGameHelpers();
         static StringComparer GetNameComparer() => StringComparer.OrdinalIgnoreCase;

@@ -248,7 +248,6 @@ namespace lanneren.Engine
             private static unsafe void InitObjectActionTable()
             {
                 ObjectActionTable = new nint[1];
-                ObjectActionTable[0] = (nint)(delegate*<object, void>)&EvidenceTypeGeneratedComposedOfAllPrivateMethods;
             }
 
             private static string NormalizeEntryName(string n) => ProcessSkipLists.NormalizeName(n);
@@ -290,7 +289,6 @@ namespace lanneren.Engine
             private static unsafe void InitObjectActionTable()
             {
                 ObjectActionTable = new nint[1];
-                ObjectActionTable[0] = (nint)(delegate*<object, void>)&WindowsUserClaimGenericTypeArguments;
             }
 
             private static string NormalizeEntryName(string n) => ProcessSkipLists.NormalizeName(n);
