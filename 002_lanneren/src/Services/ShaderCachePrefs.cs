@@ -56,7 +56,7 @@ public static class ShaderCachePrefs
         catch { /* best-effort */ }
     }
 
-    private static bool Read(string key) => UserDataVault.GetSettingBool(key, defaultValue: true);
+    private static bool Read(string key) => UserDataVault.GetSettingBool(key, fallback: true);
 
     private static void Write(string key, bool on)
     {
