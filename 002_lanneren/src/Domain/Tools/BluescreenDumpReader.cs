@@ -4,7 +4,7 @@ using System.Globalization;
 
 namespace lanneren.Domain.Tools;
 
-internal static class BluescreenDumpReader
+internal static partial class BluescreenDumpReader
 {
     private const int MaxBytes = 48 * 1024 * 1024;
     /// <summary>

@@ -5,55 +5,55 @@ namespace lanneren.Domain.Tools;
 /// </summary>
 internal sealed record CrashHit
 {
-    public long Id { get; init; }
+    public long Id { get; set; }
 
     /// <summary>
     /// When it broke.
     /// </summary>
-    public DateTime When { get; init; }
+    public DateTime When { get; set; }
 
     /// <summary>
     /// Text fields default to empty rather than null, so display and grouping code need no null
     /// checks.
     /// </summary>
-    public string AppName { get; init; } = "";
+    public string AppName { get; set; } = "";
 
-    public string ExeName { get; init; } = "";
+    public string ExeName { get; set; } = "";
 
-    public string ExePath { get; init; } = "";
+    public string ExePath { get; set; } = "";
 
-    public string Version { get; init; } = "";
+    public string Version { get; set; } = "";
 
     /// <summary>
     /// The default "fault", like any unknown kind, lands in the crash group and counts as a program
     /// crash.
     /// </summary>
-    public string Kind { get; init; } = "fault";
+    public string Kind { get; set; } = "fault";
 
-    public string Code { get; init; } = "";
+    public string Code { get; set; } = "";
 
-    public string Module { get; init; } = "";
+    public string Module { get; set; } = "";
 
-    public string Offset { get; init; } = "";
+    public string Offset { get; set; } = "";
 
-    public string Pid { get; init; } = "";
+    public string Pid { get; set; } = "";
 
     public string Parameters { get; init; } = "";
 
-    public bool IsGame { get; init; }
+    public bool IsGame { get; set; }
 
-    public string Source { get; init; } = "";
+    public string Source { get; set; } = "";
 
-    public int EventId { get; init; }
+    public int EventId { get; set; }
 
-    public string Message { get; init; } = "";
+    public string Message { get; set; } = "";
 
     /// <summary>
     /// Starts at 1 so a hit that was never merged with others still counts once.
     /// </summary>
-    public int Repeat { get; init; } = 1;
+    public int Repeat { get; set; } = 1;
 
-    public bool IsCritical { get; init; }
+    public bool IsCritical { get; set; }
 
     /// <summary>
     /// Whether this hit is a Blue Screen.
