@@ -116,6 +116,10 @@ public class Computer : IComputer
     {
     }
 
+    public void Close()
+    {
+    }
+
     public void Accept(IVisitor visitor) => visitor.VisitComputer(this);
 
     public void Traverse(IVisitor visitor)

@@ -15,7 +15,7 @@ namespace lanneren.Core;
 /// library: power table limits and rails, PBO scalar, boost clock, and
 /// per-core curve margins.
 /// </summary>
-internal static class AmdPboReader
+internal static partial class AmdPboReader
 {
     private static readonly FieldInfo? SmuPawnField =
         typeof(RyzenSmu).GetField("_pawnIO", BindingFlags.Instance | BindingFlags.NonPublic);
