@@ -9,12 +9,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.UI.Xaml;
-using lanneren.Engine.Capture;
-using lanneren.Engine.Graphics;
-using lanneren.Engine.Hardware;
 using lanneren.Engine.Management;
-using lanneren.Engine.Memory;
-using lanneren.Engine.Overlay.Monitor;
 using lanneren.Services.Bench;
 
 namespace lanneren.Services.Config;
