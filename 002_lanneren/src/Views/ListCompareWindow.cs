@@ -27,7 +27,8 @@ namespace lanneren.Views
             // --- compose (everything WE own: builders, titles, buttons) ---
             var mineCol = new StackPanel { Spacing = 2 };
             var theirsCol = new StackPanel { Spacing = 2 };
-            var mineHead = Head(""), theirsHead = Head("");
+            var mineHead = Head("");
+            var theirsHead = Head("");
             Button addAll = null;
 
             // refresh() re-paints both columns, so the popup reflects a merge straight away.
