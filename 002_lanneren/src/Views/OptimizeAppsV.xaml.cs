@@ -16,7 +16,7 @@ using System.Windows;
 using Microsoft.Win32.TaskScheduler;
 using lanneren.Core;
 using lanneren.Core.Compat;
-using lanneren.Engine.SteamClientSettings;
+using static lanneren.Engine.SteamClientSettings;
 
 namespace lanneren.Views
 {
