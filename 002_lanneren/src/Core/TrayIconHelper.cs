@@ -132,7 +132,7 @@ public static class TrayIconHelper
         return File.Exists(iconPath) ? iconPath : null;
     }
 
-    private static string? GetShellIconCachePath(string appId)
+    internal static string? GetShellIconCachePath(string appId)
     {
         var normalizedAppId = NormalizeShellName(appId);
         if (string.IsNullOrEmpty(normalizedAppId))

@@ -74,6 +74,26 @@ public static class TrayShortcutIconHelper
         }
     }
 
+    /// <summary>
+    /// The icon for a shortcut of this kind: the chosen (or default) browser's for a URL, the shell
+    /// app's for a shell entry, else the icon of the file or folder the command names; null if none.
+    /// </summary>
+    public static string? TryResolveIconFromCommand(lanneren.Models.TrayShortcutCommandKind kind, string? storedCommand, string? displayValue, string? browserExecutable)
+    {
+        var value = string.IsNullOrWhiteSpace(displayValue)
+            ? lanneren.Models.TrayShortcutCommandHelper.GetDisplayValue(storedCommand ?? "", kind)
+            : displayValue.Trim();
+        switch (kind)
+        {
+            case lanneren.Models.TrayShortcutCommandKind.Url:
+                return TryCacheIconFromPath(browserExecutable) ?? TryGetDefaultUrlIconPath(value);
+            case lanneren.Models.TrayShortcutCommandKind.Shell:
+                return TrayIconHelper.GetAppIconPath(value);
+            default:
+                return TryCacheIconFromPath(value);
+        }
+    }
+
     private static string? TryGetCachedIconPath(string? path)
     {
         if (string.IsNullOrWhiteSpace(path))

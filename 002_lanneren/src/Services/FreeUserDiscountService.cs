@@ -16,4 +16,9 @@ public static class FreeUserDiscountService
     private const string UsageKey = "FreeUserUsageSeconds";
     private const string Step1ShownKey = "FreeUserAlert24HShown";
     private const string Step2ShownKey = "FreeUserAlert48HShown";
+
+    /// <summary>The shop page for a plan with the free-user coupon, in the app's language (pl or en).</summary>
+    public static string GetPurchaseUrl(string langCode, string plan)
+        => "https://lanneren.example/" + ((langCode ?? "").StartsWith("pl", StringComparison.OrdinalIgnoreCase) ? "pl/" : "")
+           + "pricing/?plan=" + Uri.EscapeDataString(plan ?? "") + "&coupon=" + Uri.EscapeDataString(CouponCode);
 }

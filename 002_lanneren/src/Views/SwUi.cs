@@ -49,12 +49,12 @@ namespace lanneren.Views
 
         // A setting row: icon box - title (+ optional hint) - right-aligned control, laid out in a three-column Grid.
         public static FrameworkElement Row(string iconPath, string title, string hint,
-                                           FrameworkElement control, bool warn)
+                                           FrameworkElement control, bool warn = false)
             => Row(new Viewbox { Width = 17, Height = 17, Child = Icon(iconPath, "SwIconBrush") }, title, hint, control, warn);
 
         // Same row, but with a caller-built icon element (e.g. a teal glyph FontIcon).
         public static FrameworkElement Row(FrameworkElement icon, string title, string hint,
-                                           FrameworkElement control, bool warn)
+                                           FrameworkElement control, bool warn = false)
         {
             // The Auto, Star, Auto columns keep the icon and control at their natural width. The
             // title and hint take the rest of the row, which pushes the control to the right edge.

@@ -31,7 +31,7 @@ namespace lanneren.Engine.Windows
         public RamCleanProgressWindow()
         {
             InitializeComponent();
-            UsePopupDialogChrome(useWideTitleBarInset: true);
+            UsePopupDialogChrome(true);
             SetTitleBar(TitleBar);
             SetSize(520, 470);
             CenterOnScreen();

@@ -200,7 +200,7 @@ namespace lanneren.Engine.Windows
             ObservableCollection<ITrayItem> loaded;
             try
             {
-                loaded = await Task.Run(TrayConfigManager.LoadConfiguration).ConfigureAwait(true);
+                loaded = await Task.Run(TrayConfigManager.Load).ConfigureAwait(true);
             }
             catch
             {
@@ -324,7 +324,7 @@ namespace lanneren.Engine.Windows
 
         private void SaveData()
         {
-            TrayConfigManager.SaveConfiguration(TrayItems);
+            TrayConfigManager.Save(TrayItems);
             // The status update is queued on the UI thread.
             _dispatcher.TryEnqueue(UpdateSaveStatusUi);
         }

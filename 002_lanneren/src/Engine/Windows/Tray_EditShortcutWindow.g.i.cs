@@ -133,7 +133,7 @@ namespace lanneren.Engine.Windows
             UrlBrowserModeCombo.ItemsSource = global::lanneren.Models.TrayShortcutCommandHelper.GetUrlBrowserModeOptions(_lang);
             UrlBrowserModeCombo.DisplayMemberPath = "Label";
 
-            UrlBrowserCombo.ItemsSource = global::lanneren.Core.InstalledBrowserHelper.GetInstalledBrowserOptions(_lang);
+            UrlBrowserCombo.ItemsSource = global::lanneren.Core.InstalledBrowserHelper.GetInstalledBrowserOptions();
             UrlBrowserCombo.DisplayMemberPath = "Label";
         }
 
@@ -225,7 +225,7 @@ namespace lanneren.Engine.Windows
             CommandValueLabel.Text = GetValueLabelForKind(kind);
 
             var showPickButton =
-                kind == global::lanneren.Models.TrayShortcutCommandKind.Exe ||
+                kind == global::lanneren.Models.TrayShortcutCommandKind.Executable ||
                 kind == global::lanneren.Models.TrayShortcutCommandKind.Folder;
 
             SelectPathButton.Visibility = showPickButton
