@@ -30,7 +30,7 @@ namespace lanneren.Core
         /// 15 s for its process. An updater already running counts as started. The updater asks for
         /// elevation itself.
         /// </summary>
-        public static async Task<(bool ok, string reason)> StartAndConfirmAsync(string arguments = "")
+        public static async Task<(bool ok, string text)> StartAndConfirmAsync(string arguments = "")
         {
             if (IsUpdaterRunning())
                 return (true, string.Empty);
