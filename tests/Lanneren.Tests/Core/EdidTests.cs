@@ -64,4 +64,10 @@ public class EdidTests
         Assert.Equal(6, EdidDocument.Parse(edid).CtaModes.Count);
         Assert.Null(EdidBuilder.WithMode(edid, AmdCustomDisplay.CvtRb(1920, 1080, 120)));
     }
+
+    [Fact]
+    public void An_edid_override_trial_is_refused_without_pro_before_anything_is_written()
+    {
+        Assert.Equal(EdidOverride.ErrPro, EdidOverride.TrialApply(@"DISPLAY\DEL4321&1&UID4352", BaseBlock(), 15));
+    }
 }
