@@ -185,6 +185,13 @@ public static class ProcessListIconHelper
         return path == null ? GetFallbackIcon() : LoadImageFromFile(path);
     }
 
+    /// <summary>
+    /// A list row for a process: the given icon, else the cached one, also taken from the running
+    /// process when <paramref name="userAdded"/> (a name the user picked from running processes).
+    /// </summary>
+    public static ProcessListEntryItem CreateEntry(string name, ImageSource? icon = null, bool userAdded = true)
+        => new ProcessListEntryItem { ProcessName = name, IconSource = icon ?? ResolveIcon(name, userAdded), IconOpacity = 1.0 };
+
     private static ImageSource LoadImageFromFile(string path)
     {
         return BitmapDecodeHelper.LoadFromFile(path, CacheIconPixels);

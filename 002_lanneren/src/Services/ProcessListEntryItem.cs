@@ -24,13 +24,13 @@ public sealed class ProcessListEntryItem : INotifyPropertyChanged
     private int _listIndex;
 
     /// <summary>
-    /// The setter is private and nothing in this type assigns it, so it keeps the default null
-    /// despite the non-nullable type.
+    /// Set by whoever builds the row (an object initialiser or ProcessListIconHelper.CreateEntry);
+    /// null until then despite the non-nullable type.
     /// </summary>
     public string ProcessName
     {
         get => _processName;
-        private set => SetField(ref _processName, value, nameof(ProcessName));
+        set => SetField(ref _processName, value, nameof(ProcessName));
     }
 
     public ImageSource? IconSource
