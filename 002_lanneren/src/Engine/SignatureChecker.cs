@@ -22,6 +22,23 @@ namespace lanneren.Engine
             catch { return false; }
         }
 
+        /// <summary>Empty when the file verifies and is signed by Microsoft; otherwise the reason it is not.</summary>
+        public static string WhyNotMicrosoft(string path)
+        {
+            if (!OperatingSystem.IsWindows()) return "no WinVerifyTrust";
+            if (string.IsNullOrEmpty(path) || !System.IO.File.Exists(path)) return "no file";
+            try
+            {
+#pragma warning disable SYSLIB0057
+                using var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
+#pragma warning restore SYSLIB0057
+                if (cert.GetNameInfo(X509NameType.SimpleName, false) is not { } cn || !cn.StartsWith("Microsoft ", StringComparison.Ordinal)
+                    || !cert.Subject.Contains("O=Microsoft Corporation", StringComparison.Ordinal)) return "signer " + cert.Subject;
+            }
+            catch (Exception) { return "unsigned"; }
+            return Verifies(path) ? "" : "does not verify";
+        }
+
         private static string Signer(string path)
         {
             if (string.IsNullOrEmpty(path)) return null;
