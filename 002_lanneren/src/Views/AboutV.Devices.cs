@@ -10,7 +10,7 @@ using Microsoft.UI.Xaml.Controls;
 using lanneren.Core;
 using lanneren.Services.Hardware;
 using static lanneren.Services.Hardware.DeviceInventory;
-using lanneren.Services.Hardware.DriverUpdates;
+using static lanneren.Services.Hardware.DriverUpdates;
 
 // About → dział PC: sterowniki i stan urządzeń (PnP).
 public sealed partial class AboutV

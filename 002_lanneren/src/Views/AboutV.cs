@@ -6,7 +6,7 @@ using System.Linq;
 using System.Threading;
 using lanneren.Core;
 using lanneren.Services.Hardware;
-using lanneren.Services.Hardware.DriverUpdates;
+using static lanneren.Services.Hardware.DriverUpdates;
 using lanneren.Scripts.SystemOpt;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;

@@ -19,7 +19,7 @@ using Microsoft.UI.Xaml.Automation;
 using lanneren.Core;
 using lanneren.Services;
 using lanneren.Services.Hardware;
-using lanneren.Services.Hardware.DeviceInventory;
+using static lanneren.Services.Hardware.DeviceInventory;
 using Windows.System;
 using Thickness = Microsoft.UI.Xaml.Thickness;
 using LibreHardwareMonitor.Hardware;
