@@ -6,10 +6,65 @@ namespace lanneren.Services;
 /// <summary>A friend's public profile from friends_profile_get: status text and avatar hash.</summary>
 internal sealed record FriendProfile(string? Status, string? Avatar);
 
-/// <summary>The friends state from the server (friends_sync): my profile, friends, requests, shares.
-/// Also holds the small JSON readers every friends reply is read with.</summary>
-internal sealed class FriendsSnapshot
+/// <summary>My side of the friends state: nick and code, privacy bits, badges, status and avatar.</summary>
+internal sealed record FriendsMe
 {
+    public string? Nick { get; init; }
+    public string Code { get; init; } = "";
+    public bool NeedsNick { get; init; }
+    public DateTime? NickNextAt { get; init; }
+    public int Privacy { get; init; }
+    public bool Banned { get; init; }
+    public bool Verified { get; init; }
+    public bool Og { get; init; }
+    public string? Status { get; init; }
+    public string? Avatar { get; init; }
+    public string? AvatarPending { get; init; }
+}
+
+/// <summary>A friend on my list: state is "ingame", "online", "tray" or "offline"; Game is the game being played.</summary>
+internal sealed record FriendEntry(string Pid, string Nick, string State, string Game, bool Verified, bool Pro, bool Og, bool Demo)
+{
+    /// <summary>The older pages name the friend's id Id.</summary>
+    public string Id => Pid;
+}
+
+/// <summary>Someone in an invite (either way) or on my block list.</summary>
+internal sealed record FriendPeer(string Id, string Nick, bool Demo, bool Verified)
+{
+    /// <summary>The friends window names the peer's id Pid.</summary>
+    public string Pid => Id;
+}
+
+/// <summary>A share sent to me (crosshair, settings, PRO profile, request).</summary>
+internal sealed record FriendShareInfo(string Id, string Kind, string Title, string Summary, FriendEntry Sender, string? AckedUtc);
+
+/// <summary>What may confirm a friends action on screen (the friends page while it is shown).</summary>
+internal interface IFriendsHost
+{
+    Task<bool> AskAsync(string text, string? primary, bool danger, string glyph);
+}
+
+/// <summary>The friends state from the server: my profile, friends, invites, blocks, shares, notifications.
+/// Also holds the small JSON readers every friends reply is read with.</summary>
+internal sealed partial class FriendsSnapshot
+{
+    public static IFriendsHost? Host { get; set; }
+
+    public FriendsMe Me { get; init; } = new();
+    public IReadOnlyList<FriendEntry> Friends { get; init; } = Array.Empty<FriendEntry>();
+    public IReadOnlyList<FriendPeer> Incoming { get; init; } = Array.Empty<FriendPeer>();
+    public IReadOnlyList<FriendPeer> Outgoing { get; init; } = Array.Empty<FriendPeer>();
+    public IReadOnlyList<FriendPeer> Blocked { get; init; } = Array.Empty<FriendPeer>();
+    public IReadOnlyList<FriendShareInfo> Shares { get; init; } = Array.Empty<FriendShareInfo>();
+    /// <summary>Server counter of shares; a change means the share list must be loaded again.</summary>
+    public int SharesNew { get; init; }
+    public IReadOnlyList<NotificationEntry> Notifications { get; init; } = Array.Empty<NotificationEntry>();
+    /// <summary>My invite link, empty when the server gave none.</summary>
+    public string? Invite { get; init; }
+    /// <summary>The last good state kept while the server cannot be reached.</summary>
+    public bool Stale { get; init; }
+
     public static string Str(JsonElement e, string name, string fallback = "") =>
         e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? fallback : fallback;
 
