@@ -14,6 +14,14 @@ public sealed class FriendsResult
     [JsonExtensionData]
     public Dictionary<string, JsonElement> Rest { get; set; } = new();
 
+    /// <summary>A failed reply made on this side (busy, no connection); a reason goes where the server puts it.</summary>
+    public static FriendsResult Fail(string error, string reason = "")
+    {
+        var r = new FriendsResult { ok = false, error = error };
+        if (reason.Length > 0) r.Rest["reason"] = JsonSerializer.SerializeToElement(reason);
+        return r;
+    }
+
     [JsonIgnore] public bool Ok => ok;
     [JsonIgnore] public string Error => error;
 

@@ -17,6 +17,10 @@ internal static class RequestsApi
         "EconomyAndMarketplace", "ComplexCommunitySimulation", "IntelligentBuilds"
     };
 
+    public static string Str(JsonElement e, string name) => FriendsSnapshot.Str(e, name);
+    public static int Int(JsonElement e, string name) => FriendsSnapshot.Int(e, name);
+    public static long Long(JsonElement e, string name) => (long)FriendsSnapshot.Num(e, name);
+
     private static Task<FriendsResult> Call(string path, Dictionary<string, string?> b)
         => FriendsApi.CallAsync(path, b);
 
