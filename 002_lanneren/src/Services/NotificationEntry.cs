@@ -8,5 +8,7 @@ internal sealed class NotificationEntry
     public string Kind { get; set; } = "";
     public Dictionary<string, string> Params { get; set; } = new();
     public bool Read { get; set; }
+    /// <summary>The link the entry opens (a site path); null when it has none.</summary>
+    public string? Href { get; set; }
     public DateTime CreatedUtc { get; set; }
 }
