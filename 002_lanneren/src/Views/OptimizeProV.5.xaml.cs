@@ -16,7 +16,7 @@ namespace lanneren.Views
         /// Throws if the key is absent from the application resources or the resource is not a
         /// Brush; the cast does not return null.
         /// </summary>
-        internal static Microsoft.UI.Xaml.Media.Brush B(string k) => (Microsoft.UI.Xaml.Media.Brush)Application.Current.Resources[k];
-        internal static string L(string k) => global::lanneren.Core.LangExtension.Get(k, null);
+        internal static Microsoft.UI.Xaml.Media.Brush Srbrush(string k) => (Microsoft.UI.Xaml.Media.Brush)Application.Current.Resources[k];
+        internal static string LangText(string k) => global::lanneren.Core.LangExtension.Get(k, null);
     }
 }

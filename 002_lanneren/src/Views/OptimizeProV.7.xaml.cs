@@ -18,7 +18,7 @@ public sealed partial class OptimizeProV : Microsoft.UI.Xaml.Controls.UserContro
     //   safe     = core 0 for background work, the rest shared
     //   improved = the given core group shared, the rest for the game
     // Returns null when the dialog is cancelled.
-    async Task<string> AskPerfVariantAsync(int n, List<int> core0, bool improvedOk)
+    async Task<string> AffinityVariantDialogAsync(int n, List<int> core0, bool improvedOk)
     {
         // Stays "safe" unless a tap picks another tile. So Apply without a tap returns "safe",
         // even when improved is disabled.

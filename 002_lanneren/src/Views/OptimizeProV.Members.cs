@@ -1,0 +1,9 @@
+namespace lanneren.Views;
+
+// The switch states OptimizeProV.2's handlers keep between clicks (read back from the PRO store by
+// ApplyPulledStateToToggles).
+public sealed partial class OptimizeProV
+{
+    private bool _explorerReloadOnOff;
+    private bool _kernelTImerOnOff;
+}
