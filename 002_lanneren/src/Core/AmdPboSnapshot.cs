@@ -26,7 +26,7 @@ namespace lanneren.Core
         public float? VddgIodV { get; set; }
         public float? VddgCcdV { get; set; }
 
-        public AmdCurveMargin[] Curve { get; set; } = Array.Empty<AmdCurveMargin>();
+        public IReadOnlyList<AmdCurveMargin> Curve { get; set; } = Array.Empty<AmdCurveMargin>();
         public float? Scalar { get; set; }
         public uint? BoostMhz { get; set; }
     }
