@@ -37,7 +37,7 @@ public sealed partial class DiskUsageWindow : AppWindowBase
         var cts = _filesCts = new CancellationTokenSource();
         // Read here on the calling thread, since the background task must not touch the editor
         // control.
-        var query = ExtEditor.Text;
+        var query = SearchBox.Text;
         _ = Task.Run(() =>
             DiskUsageScanner.LargestFiles(root, FilesTabCount, mask, query, cts.Token), cts.Token)
             .ContinueWith(t =>

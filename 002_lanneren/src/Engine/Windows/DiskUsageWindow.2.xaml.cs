@@ -472,7 +472,7 @@ public sealed partial class DiskUsageWindow : AppWindowBase
                 await scan;
                 await cache;
                 await render;
-                if (toSave != null) lanneren.Domain.Tools.ScanCache.Save(cacheDir, toSave);
+                if (toSave != null) DiskScanCache.Save(cacheDir, toSave, CancellationToken.None);
             }
             catch { }
         });

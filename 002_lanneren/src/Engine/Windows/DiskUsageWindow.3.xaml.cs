@@ -517,6 +517,6 @@ public sealed partial class DiskUsageWindow : AppWindowBase
         // The dirty flag is cleared before the save starts, so changes made during the save mark
         // the cache dirty again.
         _cacheDirty = false;
-        _cacheTask = Task.Run(() => DiskScanCache.SaveScan(result, dir));
+        _cacheTask = Task.Run(() => DiskScanCache.Save(dir, result, CancellationToken.None));
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.IO.Enumeration;
+using FileAttributes = System.IO.FileAttributes;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -154,7 +155,7 @@ public sealed partial class DiskUsageWindow
     /// <summary>
     /// Przechodzi do folderu i ustawia zaznaczenie na nim (albo na jego pozycji w nim).
     /// </summary>
-    void NavigateTo(DiskDir folder, DiskNode select, bool record = true, bool moveMap = true)
+    void NavigateTo(DiskDir folder, DiskNode select, bool record = true, bool moveMap = true, bool focusList = false)
     {
         // History is recorded only when the folder really changes, and any new navigation clears
         // the forward stack, as in a browser.
@@ -181,6 +182,7 @@ public sealed partial class DiskUsageWindow
         UpdateNavButtons();
         ShowList();
         UpdateDetails();
+        if (focusList) ItemsList.Focus(FocusState.Programmatic);
     }
 
     void Back_Click(object sender, RoutedEventArgs e) => GoBack();
@@ -349,12 +351,12 @@ public sealed partial class DiskUsageWindow
         DiskDir root = _result.Root;
         // The filter mask and search text are copied before Task.Run so the background work sees a
         // fixed snapshot even if the user keeps typing.
-        DiskNode[] mask = _filterMask;
+        bool[] mask = _filterMask;
         string query = _search;
         Task.Run(() =>
         {
             List<DiskNode> list = new();
-            DiskNode.CollectFiles(root, mask, list, cts.Token);
+            list.AddRange(DiskUsageScanner.LargestFiles(root, FilesTabCount, mask, null, cts.Token));
             if (query.Length > 0) list.RemoveAll(n => n.Name.IndexOf(query, StringComparison.CurrentCultureIgnoreCase) < 0);
             // The list is sorted largest first; ShowList sorts again by the user's chosen key.
             list.Sort((a, b) => b.Size.CompareTo(a.Size));
@@ -387,7 +389,7 @@ public sealed partial class DiskUsageWindow
         _liveCts = cts;
         ListLoading.IsActive = true;
         ListEmpty.Visibility = Visibility.Collapsed;
-        DiskExtTable exts = _result!.Exts;
+        DiskExtTable exts = _result!.ExtTable;
         List<DiskNode> items = await Task.Run(() => ReadLive(folder, exts), cts.Token);
         // After the await the window may be closed or a newer live read may have started; only the
         // latest read may write its items.

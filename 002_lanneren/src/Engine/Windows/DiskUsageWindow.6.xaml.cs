@@ -20,7 +20,7 @@ public sealed partial class DiskUsageWindow : lanneren.Core.Compat.AppWindowBase
         await _cacheTask.ConfigureAwait(true);
         ClearResult();
 
-        var info = await Task.Run(() => DiskScanCache.Load(target)).ConfigureAwait(true);
+        var info = await Task.Run(() => DiskScanCache.Peek(_cacheDir, target)).ConfigureAwait(true);
         // The epoch check drops this load if another scan started while the cache was read, so an
         // older target never overwrites a newer one.
         if (_closed || epoch != _loadEpoch) return;
@@ -36,7 +36,7 @@ public sealed partial class DiskUsageWindow : lanneren.Core.Compat.AppWindowBase
         DiskScanResult? cached = null;
         // A summary that fails to load is treated like a missing one and shown as a damaged or
         // outdated scan.
-        try { cached = await Task.Run(() => DiskScanResult.LoadSummary(target)).ConfigureAwait(true); }
+        try { cached = await Task.Run(() => DiskScanCache.Load(_cacheDir, target, CancellationToken.None)).ConfigureAwait(true); }
         catch (Exception) { }
         if (_closed) return;
         SetBusy(false);
@@ -95,7 +95,7 @@ public sealed partial class DiskUsageWindow : lanneren.Core.Compat.AppWindowBase
         // A folder that needs a live view is listed from disk; otherwise the scanned items are
         // used without bucket entries, which are not real paths.
         var picked = NeedsLive(dir)
-            ? await Task.Run(() => DiskScanResult.ListLive(dir, exts)).ConfigureAwait(true)
+            ? await Task.Run(() => ReadLive(dir, exts)).ConfigureAwait(true)
             : dir.Items.Where(n => n is not DiskBucket).ToList();
         if (_closed || _result == null) return;
         // Protected items are silently dropped here; unlike delete and move, emptying shows no
@@ -125,7 +125,7 @@ public sealed partial class DiskUsageWindow : lanneren.Core.Compat.AppWindowBase
         List<DiskNode> live;
         try
         {
-            live = await Task.Run(() => DiskScanResult.ListLive(folder, exts)).ConfigureAwait(true);
+            live = await Task.Run(() => ReadLive(folder, exts)).ConfigureAwait(true);
         }
         catch { live = folder.Items.ToList(); }
         ListLoading.IsActive = false;

@@ -341,7 +341,7 @@ public sealed partial class DiskUsageWindow
     }
 
     /// <summary>Changes the drawn folder, choosing an instant render or a zoom animation.</summary>
-    private void SetMapRoot(DiskDir root, bool animate)
+    private void SetMapRoot(DiskDir root, bool animate = true)
     {
         // The root is normalised before the comparison, so zooming to a transient folder that
         // resolves to the current root only refreshes the selection rectangle.
@@ -409,7 +409,7 @@ public sealed partial class DiskUsageWindow
         var onPath = sel != null && sel.IsUnder(_mapRoot) ? ChildOf(_mapRoot, sel) as DiskDir : null;
         onPath ??= _mapRoot.Items.OfType<DiskDir>().FirstOrDefault();
         // Collapse is applied before zooming, the same as for the wheel.
-        if (onPath != null) SetMapRoot(DiskTreemap.Collapse(onPath), animate: true);
+        if (onPath != null) SetMapRoot((DiskDir)DiskTreemap.Collapse(onPath), animate: true);
     }
     private void MapReset_Click(object sender, RoutedEventArgs e) { if (_result != null && !_animating) SetMapRoot(_result.Root, animate: true); }
 
@@ -427,7 +427,7 @@ public sealed partial class DiskUsageWindow
         if (hit == null) return;
         // Only a folder that is a direct child of the map root on the path to the hit is entered;
         // a hit on a file does nothing.
-        if (ChildOf(_mapRoot, hit) is DiskDir dir) SetMapRoot(DiskTreemap.Collapse(dir), animate: true);
+        if (ChildOf(_mapRoot, hit) is DiskDir dir) SetMapRoot((DiskDir)DiskTreemap.Collapse(dir), animate: true);
     }
 
     private void MapHost_SizeChanged(object sender, SizeChangedEventArgs e)
