@@ -271,8 +271,8 @@ namespace lanneren.Engine
         public Task<string> ListDevicesAsync(string login, string password)
             => ApiAsync("list_devices", ("username", login), ("password", password), ("hwid", GetHwid()));
 
-        public Task<string> ReplaceDeviceAsync(string login, string password, string deviceId)
-            => ApiAsync("replace_device", ("username", login), ("password", password), ("hwid", GetHwid()), ("device", deviceId));
+        public Task<string> ReplaceDeviceAsync(string login, string password, int deviceSlot)
+            => ApiAsync("replace_device", ("username", login), ("password", password), ("hwid", GetHwid()), ("device", deviceSlot.ToString(System.Globalization.CultureInfo.InvariantCulture)));
 
         public string RedeemLoginCode(string code) => Clean(Api("redeem_login_code", ("code", code), ("hwid", GetHwid())));
 
