@@ -358,13 +358,13 @@ public sealed partial class DiskUsageWindow : AppWindowBase
         long total = _result == null ? 0 : Math.Max(_result.Root.Size, 1);
         TypesList.ItemsSource = _typeGroups.Select(g =>
         {
-            var (r, gr, b) = DiskCategories.All[g.Category] is var c ? (c.R, c.G, c.B) : default;
+            var c = DiskCategories.All[g.Category];
             return new DuRow
             {
                 Name = g.Name,
                 Sub = T($"{g.Count:N0} plików", $"{g.Count:N0} files"),
                 Glyph = CategoryGlyphs[g.Category],
-                Swatch = new SolidColorBrush(global::Windows.UI.Color.FromArgb(255, r, gr, b)),
+                Swatch = new SolidColorBrush(global::Windows.UI.Color.FromArgb(255, c.R, c.G, c.B)),
                 Percent = Pct(g.Bytes, total),
                 SizeText = FormatBytes(g.Bytes),
             };
