@@ -1,0 +1,34 @@
+using lanneren.Services;
+using Xunit;
+
+namespace Lanneren.Tests.Core;
+
+public class TweakRulesTests
+{
+    [Fact]
+    public void Service_start_takes_the_given_names_or_all_stopped_ones_and_start_stopped_only_those_it_stopped()
+    {
+        var stopped = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "DiagTrack", "SysMain" };
+
+        Assert.Equal(new[] { "DiagTrack", "SysMain" }, ServiceSwitch.StartTargets(Array.Empty<string>(), stopped, onlyStopped: false).OrderBy(n => n));
+        Assert.Equal(new[] { "sysmain", "Spooler" }, ServiceSwitch.StartTargets(new[] { " sysmain ", "Spooler", "" }, stopped, onlyStopped: false));
+        Assert.Equal(new[] { "sysmain" }, ServiceSwitch.StartTargets(new[] { "sysmain", "Spooler" }, stopped, onlyStopped: true));
+    }
+
+    [Fact]
+    public void Avx_is_only_restored_when_the_boot_entry_sets_xsavedisable()
+    {
+        Assert.True(AvxInstructionTweaks.XsaveDisabled("identifier              {current}\r\nxsavedisable            1\r\n"));
+        Assert.False(AvxInstructionTweaks.XsaveDisabled("identifier              {current}\r\nxsavedisable            0\r\n"));
+        Assert.False(AvxInstructionTweaks.XsaveDisabled("identifier              {current}\r\nnx                      OptIn\r\n"));
+    }
+
+    [Fact]
+    public void Latency_settings_go_only_to_interfaces_with_an_address()
+    {
+        Assert.True(NetworkLatencyTweaks.IsConnected("192.168.1.20", null));
+        Assert.True(NetworkLatencyTweaks.IsConnected("0.0.0.0", new[] { "0.0.0.0", "10.0.0.5" }));
+        Assert.False(NetworkLatencyTweaks.IsConnected("0.0.0.0", new[] { "0.0.0.0" }));
+        Assert.False(NetworkLatencyTweaks.IsConnected(null, null));
+    }
+}
