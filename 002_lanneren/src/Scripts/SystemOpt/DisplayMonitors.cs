@@ -10,7 +10,7 @@ namespace lanneren.Scripts.SystemOpt;
 /// The attached displays as Windows reports them (EnumDisplayDevices / EnumDisplaySettings),
 /// and the mode and orientation changes made on them. Off Windows nothing is read.
 /// </summary>
-internal static class DisplayMonitors
+internal static partial class DisplayMonitors
 {
     /// <summary>One display target (adapter LUID + target id) as DisplayConfig names it.</summary>
     internal readonly record struct TargetRef(uint AdapterLow, int AdapterHigh, uint Id);
@@ -40,6 +40,20 @@ internal static class DisplayMonitors
         public string CurrentHzText => CurrentHz.ToString();
         public string MaxHzText => MaxHz.ToString();
         public bool BelowMax => MaxHz > 0 && CurrentHz < MaxHz;
+        public int ScalePercent { get; set; }          // 0 = unread
+        public List<int> ScaleOptions { get; set; } = new List<int>();
+        public int ScaleRecommended { get; set; }
+        public bool HdrSupported { get; set; }
+        public bool HdrOn { get; set; }
+        public int BitsPerColor { get; set; }          // 0 = unknown
+        public bool HasVrr { get; set; }
+        public string VrrKind { get; set; } = "";
+        public int VrrMinHz { get; set; }
+        public int VrrMaxHz { get; set; }
+        public double DiagonalInch { get; set; }       // 0 = unknown
+        public int Year { get; set; }                  // 0 = unknown
+        public int NativeMaxHz { get; set; }           // highest rate the EDID offers at the native size
+        public bool BelowNative => NativeWidth > 0 && (long)Width * Height < (long)NativeWidth * NativeHeight;
     }
 
     private const int ENUM_CURRENT_SETTINGS = -1;
@@ -155,6 +169,7 @@ internal static class DisplayMonitors
             if (m.ResOptions.Count > 0)
                 (m.NativeWidth, m.NativeHeight) = m.ResOptions.OrderByDescending(r => (long)r.Item1 * r.Item2).First();
             m.MaxHz = m.HzOptions.Count > 0 ? m.HzOptions.Max() : m.CurrentHz;
+            FillDetails(m, topo);
             list.Add(m);
             // Further monitors on the same source (duplicate/clone mode) show the same desktop.
             var more = NewDevice();
