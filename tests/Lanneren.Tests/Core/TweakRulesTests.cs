@@ -31,4 +31,14 @@ public class TweakRulesTests
         Assert.False(NetworkLatencyTweaks.IsConnected("0.0.0.0", new[] { "0.0.0.0" }));
         Assert.False(NetworkLatencyTweaks.IsConnected(null, null));
     }
+
+    [Fact]
+    public void Mouse_profile_comes_from_the_marker_while_applied_else_from_precision()
+    {
+        var other = new byte[] { 1, 2, 3 };
+        Assert.Equal(lanneren.Scripts.SystemOpt.MouseCurveProfile.HighDpi, lanneren.Scripts.SystemOpt.MouseOptimization.ProfileOf("HighDpi", false, other));
+        Assert.Equal(lanneren.Scripts.SystemOpt.MouseCurveProfile.Enhanced, lanneren.Scripts.SystemOpt.MouseOptimization.ProfileOf("0", true, other));
+        Assert.Equal(lanneren.Scripts.SystemOpt.MouseCurveProfile.WindowsLinear, lanneren.Scripts.SystemOpt.MouseOptimization.ProfileOf("", false, null));
+        Assert.Equal(lanneren.Scripts.SystemOpt.MouseCurveProfile.WindowsLinear, lanneren.Scripts.SystemOpt.MouseOptimization.ProfileOf("7", false, other));
+    }
 }

@@ -9,7 +9,7 @@ namespace lanneren.Scripts.SystemOpt;
 /// written as type-correct REG_BINARY curve blobs, with a marker value that records
 /// whether the optimization is applied.
 /// </summary>
-public static class MouseOptimization
+public static partial class MouseOptimization
 {
     /// <summary>
     /// Sensitivity values are on the 1..20 scale of the system pointer speed, with 10 as the
