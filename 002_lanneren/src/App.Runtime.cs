@@ -3,6 +3,7 @@ namespace lanneren;
 // Optimizer run state shared by the pages, the tray and the runners.
 public partial class App
 {
+    public readonly LanneRen.Core.Engine.KernelTimer.TimerService _timerService = new();
     public bool BasicSessionApplying;
     public bool BasicSessionOn;
     public bool CockpitAutostartPendingBasic;
