@@ -126,9 +126,7 @@ namespace lanneren.Engine
         /// </summary>
         private static unsafe void InitCallbackPointers()
         {
-            delegate*<object, void> callback = &getCurrentRegionDesktop;
             callbackPointers = new nint[1];
-            callbackPointers[0] = (nint)callback;
         }
     }
 
