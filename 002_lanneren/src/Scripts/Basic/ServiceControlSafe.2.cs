@@ -23,7 +23,7 @@ namespace lanneren.Scripts.Basic
             }
         }
 
-        private static bool IsForbiddenName(string serviceName)
+        internal static bool IsForbiddenName(string serviceName)
             => !string.IsNullOrWhiteSpace(serviceName) && NeverTouch.Contains(serviceName.Trim());
 
         /// <summary>Kernel and file-system drivers are never stopped.</summary>
