@@ -107,17 +107,18 @@ namespace lanneren.Engine.Management
         }
 
         /// <summary>Удаляет профиль по идентификатору, если удаление разрешено.</summary>
-        public static void Delete(string id)
+        public static bool Delete(string id)
         {
             // The default profile can never be deleted; blank ids are ignored rather than treated
             // as the default.
             if (string.IsNullOrWhiteSpace(id) || string.Equals(id, DefaultProfileId, StringComparison.Ordinal))
-                return;
+                return false;
 
             var profiles = GetAll()
                 .Where(profile => !string.Equals(profile.Id, id, StringComparison.Ordinal))
                 .ToList();
             SaveAll(profiles);
+            return true;
         }
 
         /// <summary>Записывает текущие настройки приложения в профиль по умолчанию.</summary>
@@ -168,7 +169,7 @@ namespace lanneren.Engine.Management
         }
 
         /// <summary>Нормализует имя процесса.</summary>
-        private static string NormalizeProcess(string? value)
+        public static string NormalizeProcess(string? value)
         {
             if (string.IsNullOrWhiteSpace(value))
                 return string.Empty;
