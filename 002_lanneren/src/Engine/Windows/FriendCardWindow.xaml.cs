@@ -12,7 +12,6 @@ using Microsoft.UI.Xaml.Media;
 using Windows.System;
 using lanneren.Core;
 using lanneren.Core.Compat;
-using lanneren.Core.Session;
 using lanneren.Engine.ApiCrypto;
 using lanneren.Engine.Management;
 using lanneren.Services;
