@@ -61,10 +61,6 @@ internal static class DeviceInventory
         return new Result<DriverEntry>(list, "WMI Win32_PnPSignedDriver");
     }
 
-    /// <summary>Language key of a Device Manager problem code (CM_PROB_*).</summary>
-    public static string ProblemKey(int code) => code switch
-    {
-        1 or 3 or 10 or 12 or 14 or 18 or 19 or 21 or 22 or 24 or 28 or 31 or 39 or 43 or 45 or 52 => "pc_dev_problem_" + code.ToString(CultureInfo.InvariantCulture),
-        _ => "pc_dev_problem",
-    };
+    /// <summary>Language key of a Device Manager problem code (CM_PROB_*); the callers give the plain text when the key is missing.</summary>
+    public static string ProblemKey(int code) => "pc_dev_problem_" + code.ToString(CultureInfo.InvariantCulture);
 }
