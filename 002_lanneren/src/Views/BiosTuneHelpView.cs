@@ -531,7 +531,7 @@ public sealed partial class BiosTuneHelpView : UserControl
     /// FirstOrDefault on a tuple list returns a default tuple with a null Label when the key is
     /// unknown, so the key itself is shown.
     /// </summary>
-    private static string Label(string key) => HwDumpFormat.ReferenceFields.FirstOrDefault(f => f.Key == key).Label ?? key;
+    private static string Label(string key) => HwDumpFormat.ReferenceFields.FirstOrDefault(f => f.Field == key).Label ?? key;
 
     private void RefreshPreview()
     {
@@ -599,7 +599,7 @@ public sealed partial class BiosTuneHelpView : UserControl
         _status.Text = T("bt_hd_ai_reading", "AI czyta zrzuty ekranu…");
         try
         {
-            var keys = HwDumpFormat.ReferenceFields.Select(f => f.Key).ToList();
+            var keys = HwDumpFormat.ReferenceFields.Select(f => f.Field).ToList();
             var result = await BiosPhotoReader.ReadJpegsAsync(_images.Select(i => i.Bytes).ToList(), keys).ConfigureAwait(true);
             int filled = 0;
             foreach (var v in result.Values)

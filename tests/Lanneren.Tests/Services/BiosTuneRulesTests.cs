@@ -62,3 +62,25 @@ public class BiosTuneRulesTests
         Assert.Equal(60, v.TestMinutes);
     }
 }
+
+public class BiosTuneCpuStageTests
+{
+    [Fact]
+    public void Stage_one_sets_amd_limits_scalar_1x_and_curve_optimizer_minus_10_then_minus_15()
+    {
+        var d = new BiosTuneDiagnosis { Platform = BiosTunePlatform.Am5Ddr5, Ppt = 1000, Tdc = 1000, Edc = 1000, Scalar = 10f };
+
+        var plan = BiosTuneRules.ForStep(1, d);
+
+        Assert.Equal(new[] { "pbo", "scalar", "co", "co" }, plan.Changes.Select(c => c.Menu));
+        Assert.Equal(new[] { "-10", "-15" }, plan.Changes.Where(c => c.Menu == "co").Select(c => c.Target));
+    }
+
+    [Fact]
+    public void Stage_one_keeps_a_curve_optimizer_already_at_minus_15_or_stronger()
+    {
+        var d = new BiosTuneDiagnosis { Platform = BiosTunePlatform.Am5Ddr5, Ppt = 142, Tdc = 110, Edc = 170, CoMax = -20 };
+
+        Assert.Empty(BiosTuneRules.ForStep(1, d).Changes);
+    }
+}

@@ -808,7 +808,7 @@ internal static class HwDumpCollector
         // A size of 0 means an empty slot and 0xFFFF an unknown size; neither counts as populated.
         populated = size != 0 && size != 0xFFFF;
         memoryType = B(b, p, 18, flen);
-        return FormattableString.Invariant(
+        return string.Create(System.Globalization.CultureInfo.InvariantCulture,
             $"t17 loc={S(strings, B(b, p, 16, flen))} bank={S(strings, B(b, p, 17, flen))} size={mb}MB type={memoryType} " +
             $"detail=0x{W(b, p, 19, flen):X} form={B(b, p, 14, flen)} width={W(b, p, 10, flen)}/{W(b, p, 8, flen)} " +
             $"speed={W(b, p, 21, flen)} cfg={W(b, p, 32, flen)} rank={B(b, p, 27, flen) & 0x0F} " +
