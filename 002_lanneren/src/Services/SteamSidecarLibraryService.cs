@@ -18,6 +18,11 @@ public sealed class PaywallMatchedGame : INotifyPropertyChanged
     public string name { get => _name; set => _name = value ?? ""; }
     public string ServerName { get => _serverName; set => _serverName = value ?? ""; }
     public string quality { get => _quality; set => _quality = value ?? ""; }
+    /// <summary>The catalogue entry it matched (PaywallCatalogMatchService); Name is <see cref="name"/>.</summary>
+    public string Id { get; set; } = "";
+    public string Name { get => name; set => name = value; }
+    public string ImageUrl { get; set; } = "";
+    public string BannerUrl { get; set; } = "";
     /// <summary>
     /// Only this property raises PropertyChanged, so the cover image can refresh after binding.
     /// Changes to the other properties are not announced to the UI.
