@@ -167,4 +167,7 @@ public sealed class LangExtension : Microsoft.UI.Xaml.Markup.MarkupExtension
         // control.
         return fallback ?? key;
     }
+
+    /// <summary>The key has a non-blank text in the language resources (not just the key or a fallback).</summary>
+    public static bool IsAvaliable(string key) => Get(key, "\0") != "\0";
 }
