@@ -9,6 +9,12 @@ public sealed class GameCatalogLiteEntry
     public string Logo { get; init; } = "";
     public string Image { get; init; } = "";
     public string OapiLink { get; init; } = "";
+    /// <summary>The catalogue id, the exe that marks it installed and its banner (PaywallCatalogMatchService, the Games page).</summary>
+    public string Id { get; init; } = "";
+    public string Exe { get; init; } = "";
+    public string BannerUrl { get; init; } = "";
+    [JsonIgnore]
+    public string ImageUrl { get => Image; init => Image = value; }
 }
 
 public sealed class GameCatalogLiteCacheLoadResult
