@@ -190,7 +190,6 @@ namespace lanneren.Engine
         private static unsafe void InitObjectActionTable()
         {
             ObjectActionTable = new nint[1];
-            ObjectActionTable[0] = (nint)(delegate*<object, void>)&ResourceReaderConfigTreeParser;
         }
     }
 }
