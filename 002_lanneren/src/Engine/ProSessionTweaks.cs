@@ -76,10 +76,13 @@ internal static class ProSessionTweaks
                 var parts = File.ReadAllText(MarkerPath).Trim().Split('|');
                 if (parts.Length == 3 && Guid.TryParse(parts[0], out var saved)
                     && uint.TryParse(parts[1], NumberStyles.None, CultureInfo.InvariantCulture, out uint oldAc)
-                    && uint.TryParse(parts[2], NumberStyles.None, CultureInfo.InvariantCulture, out uint oldDc)
-                    && Write(ref saved, Math.Min(oldAc, 100u), Math.Min(oldDc, 100u))
-                    && TryActiveScheme(out var current) && current == saved)
-                    PowerSetActiveScheme(IntPtr.Zero, ref current);
+                    && uint.TryParse(parts[2], NumberStyles.None, CultureInfo.InvariantCulture, out uint oldDc))
+                {
+                    // A failed write keeps the marker, so the next Exit or start tries again.
+                    if (!Write(ref saved, Math.Min(oldAc, 100u), Math.Min(oldDc, 100u))) return;
+                    if (TryActiveScheme(out var current) && current == saved)
+                        PowerSetActiveScheme(IntPtr.Zero, ref current);
+                }
                 File.Delete(MarkerPath);
             }
             catch (Exception ex)
