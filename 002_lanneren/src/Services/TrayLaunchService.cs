@@ -13,7 +13,7 @@ public static class TrayLaunchService
     /// An explicit runAsAdmin overrides the shortcut's own setting. Null or blank commands are
     /// ignored, and all launch failures are swallowed.
     /// </summary>
-    public static async Task LaunchShortcutAsync(TrayShortcut shortcut, TrayGroupWindowPlacement? groupPlacement, bool? runAsAdmin = null)
+    public static async Task LaunchShortcutAsync(TrayShortcut shortcut, TrayGroupWindowPlacement? groupPlacement = null, bool? runAsAdmin = null)
     {
         if (shortcut == null || string.IsNullOrWhiteSpace(shortcut.Command))
             return;
@@ -70,7 +70,14 @@ public static class TrayLaunchService
         }
     }
 
-    private static async Task RunGroupChildrenAsync(TrayGroup group, TrayGroupWindowPlacement? groupPlacement)
+    /// <summary>Starts the launch on the UI thread without waiting for it (phone macros call this off the UI thread).</summary>
+    public static void LaunchShortcutOnUi(TrayShortcut shortcut, TrayGroupWindowPlacement? groupPlacement)
+    {
+        if (shortcut == null) return;
+        lanneren.Core.Compat.UiDispatcher.BeginInvoke(() => _ = LaunchShortcutAsync(shortcut, groupPlacement));
+    }
+
+    internal static async Task RunGroupChildrenAsync(TrayGroup group, TrayGroupWindowPlacement? groupPlacement)
     {
         if (group.LaunchDelayMs > 0)
             await Task.Delay(group.LaunchDelayMs).ConfigureAwait(false);
