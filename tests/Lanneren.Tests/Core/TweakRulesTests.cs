@@ -41,4 +41,17 @@ public class TweakRulesTests
         Assert.Equal(lanneren.Scripts.SystemOpt.MouseCurveProfile.WindowsLinear, lanneren.Scripts.SystemOpt.MouseOptimization.ProfileOf("", false, null));
         Assert.Equal(lanneren.Scripts.SystemOpt.MouseCurveProfile.WindowsLinear, lanneren.Scripts.SystemOpt.MouseOptimization.ProfileOf("7", false, other));
     }
+
+    [Fact]
+    public void Hosts_entries_count_only_when_an_uncommented_line_maps_them()
+    {
+        var all = TelemetryHostsBlocker.Missing("");
+        var text = "127.0.0.1 localhost\r\n0.0.0.0 vortex.data.microsoft.com # blocked\r\n# 0.0.0.0 oca.telemetry.microsoft.com\r\n";
+
+        var missing = TelemetryHostsBlocker.Missing(text);
+
+        Assert.Equal(all.Count - 1, missing.Count);
+        Assert.DoesNotContain("vortex.data.microsoft.com", missing);
+        Assert.Contains("oca.telemetry.microsoft.com", missing);
+    }
 }
