@@ -57,7 +57,7 @@ internal static partial class EdidOverride
                 using (var runOnce = Registry.LocalMachine.CreateSubKey(RunOnceKey))
                     runOnce.SetValue(RunOnceName, "cmd.exe /c " + undo);
                 Process.Start(new ProcessStartInfo("cmd.exe",
-                    "/c timeout /t " + Math.Max(5, seconds) + " /nobreak >nul & reg query \"HKLM\\" + TrialKey + "\" /v Instance >nul 2>&1 && (" + undo
+                    "/c powershell.exe -NoProfile -NonInteractive -Command Start-Sleep -Seconds " + Math.Max(5, seconds) + " & reg query \"HKLM\\" + TrialKey + "\" /v Instance >nul 2>&1 && (" + undo
                     + " & reg delete \"HKLM\\" + TrialKey + "\" /f & reg delete \"HKLM\\" + RunOnceKey + "\" /v " + RunOnceName + " /f)")
                 { CreateNoWindow = true, UseShellExecute = false })?.Dispose();
             }
