@@ -1,7 +1,7 @@
 namespace lanneren.Core
 {
     // Boot-time GPU power and clock settings, saved to disk and reapplied through NVML.
-    internal static class GpuBootTune
+    internal static partial class GpuBootTune
     {
         /// <summary>
         /// Clock defaults to 0 when not supplied; Power, Core and Mem have no default.

@@ -151,6 +151,20 @@ namespace lanneren.Core
 
         public void SetPaused(bool paused) => _paused = paused;
 
+        /// <summary>A live view opened (true) or closed (false): keeps the background loop running or lets it end.</summary>
+        public void SetSensorFeedActive(bool active)
+        {
+            if (active) NotifyRequest();
+            else MarkIdle();
+        }
+
+        /// <summary>A forced pass in the background, so a view that just opened gets data at once.</summary>
+        public void RequestImmediateHardwareCollect()
+        {
+            _lastRequestTime = DateTime.UtcNow;
+            Task.Run(() => TryCollectOnce(true));
+        }
+
         /// <summary>Frees the performance counters while the app sits idle in the tray.</summary>
         public void ReleaseIdleResources()
         {
