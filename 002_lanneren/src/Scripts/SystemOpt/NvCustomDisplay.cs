@@ -7,7 +7,7 @@ namespace lanneren.Scripts.SystemOpt;
 /// P/Invoke wrapper around nvapi NV_CUSTOM_DISPLAY (custom display modes). Function
 /// pointers are resolved via nvapi_QueryInterface; try/save two-phase (apply then persist).
 /// </summary>
-internal static class NvCustomDisplay {
+internal static partial class NvCustomDisplay {
     public const int Ok = 0;
     public const int ErrNoLibrary = -2;
     public const int ErrNoDevice = -6;
