@@ -192,6 +192,38 @@ public static class ProcessListIconHelper
     public static ProcessListEntryItem CreateEntry(string name, ImageSource? icon = null, bool userAdded = true)
         => new ProcessListEntryItem { ProcessName = name, IconSource = icon ?? ResolveIcon(name, userAdded), IconOpacity = 1.0 };
 
+    /// <summary>
+    /// Gives rows without an icon (every row with <paramref name="forceRefresh"/>) their icon: paths are
+    /// looked up once per name off the UI thread, the images made on it; stops when
+    /// <paramref name="isClosed"/> says the list's window closed. Rows grouped by name share one lookup.
+    /// </summary>
+    public static async Task FillEntryIconsAsync(IEnumerable<ProcessListEntryItem> items, bool groupByName = false,
+        Func<bool>? isClosed = null, bool forceRefresh = false)
+    {
+        var rows = (items ?? Enumerable.Empty<ProcessListEntryItem>())
+            .Where(r => r != null && !string.IsNullOrWhiteSpace(r.ProcessName) && (forceRefresh || r.IconSource == null))
+            .ToList();
+        if (rows.Count == 0) return;
+        var paths = await Task.Run(() => rows.Select(r => r.ProcessName)
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(n => n, n => ResolveIconPath(n, tryRunningProcess: true), StringComparer.OrdinalIgnoreCase)).ConfigureAwait(false);
+        if (isClosed?.Invoke() == true) return;
+
+        void Apply()
+        {
+            foreach (var row in rows)
+            {
+                if (isClosed?.Invoke() == true) return;
+                var path = paths.TryGetValue(row.ProcessName, out var p) ? p : null;
+                row.IconSource = path == null ? GetFallbackIcon() : LoadImageFromFile(path);
+                row.IconOpacity = 1.0;
+            }
+        }
+
+        if (lanneren.Core.Compat.UiDispatcher.CheckAccess()) Apply();
+        else lanneren.Core.Compat.UiDispatcher.Invoke(Apply);
+    }
+
     private static ImageSource LoadImageFromFile(string path)
     {
         return BitmapDecodeHelper.LoadFromFile(path, CacheIconPixels);

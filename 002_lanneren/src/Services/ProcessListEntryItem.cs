@@ -60,10 +60,10 @@ public sealed class ProcessListEntryItem : INotifyPropertyChanged
     /// <summary>
     /// Human-readable PID indicator shown under the process name in the row.
     /// </summary>
-    public string PidInfoText
+    public string PIDInfoText
     {
         get => _pidInfoText;
-        set => SetField(ref _pidInfoText, value, nameof(PidInfoText));
+        set => SetField(ref _pidInfoText, value, nameof(PIDInfoText));
     }
 
     public bool IsSelected
@@ -85,6 +85,14 @@ public sealed class ProcessListEntryItem : INotifyPropertyChanged
     public int InstanceCount { get; set; }
 
     public int PrimaryPid { get; set; }
+
+    /// <summary>The process (first instance when rows are grouped by name) the process killer closes.</summary>
+    public int ProcessId { get; set; }
+
+    /// <summary>Close every instance of the name rather than the one process.</summary>
+    public bool KillByName { get; set; }
+
+    public double RamUsageMB { get; set; }
 
     public bool IsMonitorOnly { get; set; }
 
