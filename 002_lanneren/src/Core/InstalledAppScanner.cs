@@ -15,6 +15,8 @@ namespace lanneren.Core
         private static List<InstalledAppInfo>? _cachedApplications = null;
         private static DateTime _cacheTimestamp = DateTime.MinValue;
         private const int CacheDurationMinutes = 30;
+        /// <summary>Forgets the cached list so the next read scans again (after an uninstall).</summary>
+        public static void ClearCache() { _cachedApplications = null; _cacheTimestamp = DateTime.MinValue; }
 
         private const double NameSimilarityMin = 0.8;
         private static readonly string[] EditionFluffTokens = { "gold", "platinum", "complete", "edition", "mod", "hd", "g4ld" };

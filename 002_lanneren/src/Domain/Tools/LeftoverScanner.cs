@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace lanneren.Domain.Tools;
 
-public static class LeftoverScanner
+public static partial class LeftoverScanner
 {
 	private static bool TryFull(string path, out string full)
 	{
