@@ -57,4 +57,12 @@ public class ProListsTests
         using var self = System.Diagnostics.Process.GetCurrentProcess();
         Assert.Null(ProGameProcessResolver.ResolveSessionTarget(self));
     }
+
+    [Fact]
+    public void Stored_lists_keep_the_profile_suffix_that_duplicate_checks_strip()
+    {
+        var names = lanneren.Services.ProProcessListUi.ParseNames("Game.exe|1; game.exe|1\r\nspotify.exe;;  ");
+        Assert.Equal(new[] { "Game.exe|1", "spotify.exe" }, names);
+        Assert.Equal("Game.exe", lanneren.Services.ProProcessListUi.StripProfileSuffix(" Game.exe|1 "));
+    }
 }
