@@ -12,7 +12,7 @@ namespace lanneren.Engine;
 /// nothing changes until the user applies.
 /// Pure C# — no UI references.
 /// </summary>
-public static class ProHardwareAdvisor
+public static partial class ProHardwareAdvisor
 {
     // Threads below which we WARN that affinity (core pinning) is likely to hurt more than
     // help: with few threads, the exclude-OS / separate-adapter / AI-core slicing that makes
