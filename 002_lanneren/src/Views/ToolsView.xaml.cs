@@ -111,7 +111,7 @@ public sealed partial class ToolsView : UserControl
         {
             (Border card, RoutedEventHandler open)? tool = ShortcutTool(id);
             if (tool == null) continue;
-            Border card = tool.Value.Card;
+            Border card = tool.Value.card;
             // Tiles whose child is not a Grid, or that have no StackPanel tagged "act", get no
             // shortcut button. They are skipped without an error.
             if (!(card.Child is Grid grid)) continue;
