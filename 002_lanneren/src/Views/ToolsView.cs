@@ -55,8 +55,8 @@ namespace lanneren.Views
             // tasks are started without being awaited.
             switch (id)
             {
-                case "ram-cleaner": RamWindowAsync(); return true;
-                case "shader-cache": ShaderWindowAsync(); return true;
+                case "ram-cleaner": RamCleanPromptAsync(); return true;
+                case "shader-cache": StartShaderClean(); return true;
                 case "restore-point": RestoreWindowAsync(); return true;
                 case "dns": DnsWindowAsync(); return true;
                 default: return false;
