@@ -11,6 +11,7 @@ using Microsoft.UI.Xaml;
 using LanneRen.Core.Engine;
 using lanneren.Core;
 using lanneren.Engine;
+using RowState = lanneren.Services.SeekState;
 
 namespace lanneren.Services;
 
@@ -509,7 +510,7 @@ internal static partial class ProSeekRunner
                 SeekSysTweaks.SetGameMode(wantOn); // keep the winning state
                 // Gain is relative to the mean reference. Example: 110 fps against a reference of
                 // 100 gives 0.10.
-                picks.Add(new SeekPick { Group = "sys", Id = id, Title = cur.Title, Gain = after.Fps > 0 ? cur.Avg / after.Fps - 1 : 0 });
+                picks.Add(new SeekPick { Group = "sys", Id = id, Title = cur.Title, Gain = after.Avg > 0 ? cur.Avg / after.Avg - 1 : 0 });
                 return (cur, Last(id));
             }
             // The returned reference uses the new reading only when it produced frames; otherwise

@@ -175,7 +175,7 @@ namespace lanneren.Services
                 // The quiet level and the processor state are taken after each baseline settle
                 _quietRef = OtherCpuPercent(cts, 3);
                 _thermBase = Therm();
-                if (_thermBase.C > 0 || _thermBase.Mhz > 0) Trace($"baza: procesor {_thermBase.C:0} C, {_thermBase.Mhz:0} MHz");
+                if (_thermBase.Temp > 0 || _thermBase.Mhz > 0) Trace($"baza: procesor {_thermBase.Temp:0} C, {_thermBase.Mhz:0} MHz");
             }
             else
             {
@@ -268,14 +268,14 @@ namespace lanneren.Services
             return string.Join(", ", seen.OrderByDescending(p => p.Value).Take(3).Select(p => p.Key));
         }
 
-        private static void SetRef(System.Collections.Generic.List<SeekRow> rows, string id, SeekRow reference, bool isRef = false)
+        private static void SetRef(System.Collections.Generic.List<SeekRow> rows, string id, SeekRow reference, bool plottedRock = false)
         {
             lock (Gate)
             {
                 var r = rows.FirstOrDefault(x => x.Id == id); if (r == null) return;
                 // A reference that did not complete stores zeros, and RefRow then falls back to
                 // the baseline row.
-                r.RefId = reference.Id; r.RefAvg = reference.State == 2 ? reference.Avg : 0; r.RefLow = reference.State == 2 ? reference.Low : 0; r.IsRef = isRef; _view.Version++;
+                r.RefId = reference.Id; r.RefAvg = reference.State == 2 ? reference.Avg : 0; r.RefLow = reference.State == 2 ? reference.Low : 0; r.IsRef = plottedRock; _view.Version++;
             }
         }
 
@@ -338,7 +338,7 @@ namespace lanneren.Services
                 bool busy = row.State == 2 && _quietRef >= 0 && otherNow > System.Math.Max(_quietRef + 5, _quietRef * 2);
                 bool secondTry = attempt == 1;
                 var thermEnd = Therm();
-                Trace($"{id}: {row.Avg:0.0} fps, 1% {row.Low:0.0}, tlo {otherNow:0.0}% (baza {_quietRef:0.0}%), procesor {thermEnd.C:0} C {thermEnd.Mhz:0} MHz, ustawienie po: {(settled == null ? "ok" : settled + "; " + LiveState())}, podejscie {attempt + 1}");
+                Trace($"{id}: {row.Avg:0.0} fps, 1% {row.Low:0.0}, tlo {otherNow:0.0}% (baza {_quietRef:0.0}%), procesor {thermEnd.Temp:0} C {thermEnd.Mhz:0} MHz, ustawienie po: {(settled == null ? "ok" : settled + "; " + LiveState())}, podejscie {attempt + 1}");
                 if (row.State != 2 || (settled == null && !busy)) break; // clean sample, or failed measurement
                 // A busy second sample with a stable setting is kept, with a note that it is less
                 // certain.

@@ -11,6 +11,7 @@ using lanneren.Core;
 using lanneren.Engine;
 using lanneren.Engine.Management;
 using lanneren.Scripts.Basic;
+using MeasureState = lanneren.Services.SeekState;
 
 namespace lanneren.Services
 {
@@ -22,10 +23,10 @@ namespace lanneren.Services
         /// its reason. Avg and Low are zeroed so a skipped row cannot score, and Version is bumped
         /// so the view redraws.
         /// </summary>
-        private static SeekRow Fail(List<SeekRow> rows, string id, string detail, bool check = true)
+        private static SeekRow Fail(List<SeekRow> rows, string id, string detail, bool optOut = true)
         {
             lock (Gate) { var r = rows.First(row => row.Id == id); r.State = MeasureState.Skipped; r.Detail = detail;
-                if (check) { r.Check = CheckResult.NotWorking; r.CheckWhy = detail; }
+                if (optOut) { r.Check = CheckResult.NotWorking; r.CheckWhy = detail; }
                 r.Avg = r.Low = 0; _view!.Waiting = false; _view.Note = detail; _view.Version++; return r.Copy(); }
         }
 

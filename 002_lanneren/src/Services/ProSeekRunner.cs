@@ -295,7 +295,7 @@ internal static partial class ProSeekRunner
                 if (Beats(offRow2, RefOf(refS)))   // keep: leave this group OFF
                 {
                     picks.Add(new SeekPick { Group = "svc", Id = offId, Title = offRow2.Title,
-                        Gain = refS.fps > 0 ? offRow2.Avg / refS.fps - 1 : 0 });
+                        Gain = refS.Avg > 0 ? offRow2.Avg / refS.Avg - 1 : 0 });
                     SetUnit(unit, true);
                     WaitServicesQuiet(names, cts);
                     cur = offRow2;
@@ -331,7 +331,7 @@ internal static partial class ProSeekRunner
                     // does not decide the result.
                     var (c, f) = Alternate(rows, cts, baseRow, static () => { }, () => { });
                     var d = Get(rows, "final");
-                    if (c.fps > 0 && f.fps > 0) basicControl = RefOf(c);
+                    if (c.Avg > 0 && f.Avg > 0) basicControl = RefOf(c);
                     basicFinal = d.State == SeekState.Done ? d : baseRow;
                 }
                 // BeforeAtEnd shows whether the shown reference came from the alternating control
@@ -363,7 +363,7 @@ internal static partial class ProSeekRunner
             var proRow = Sample(rows, "pro", cts, baseRow, out var proP, null);
             // Measure PRO once more, then the state without PRO again, so both readings
             // sit close in time.
-            if (proRow.State == SeekState.Done && curP.fps > 0 && string.IsNullOrEmpty(Environment.GetEnvironmentVariable("SW_CFG_ABLATE")))
+            if (proRow.State == SeekState.Done && curP.Avg > 0 && string.IsNullOrEmpty(Environment.GetEnvironmentVariable("SW_CFG_ABLATE")))
             {
                 var noPro = cur;
                 Note(LangExtension.Get("seek_note_pro_ab", "Checking PRO against no PRO once more, one after the other, so time does not skew the result..."));
@@ -378,12 +378,12 @@ internal static partial class ProSeekRunner
                 // The PRO reference becomes the mean of the no PRO readings taken before and after
                 // PRO, so time drift affects both sides alike.
                 var fix = Mean(curP, psb);
-                if (fix.fps > 0)
+                if (fix.Avg > 0)
                 {
                     var rb = RefOf(fix); rb.Id = noPro.Id;
                     SetRef(rows, "pro", rb, false);
                 }
-                Trace($"pro na przemian: bez PRO {curP.fps:0.0} / {psb.fps:0.0} fps, z PRO {Get(rows, "pro").Avg:0.0} fps");
+                Trace($"pro na przemian: bez PRO {curP.Avg:0.0} / {psb.Avg:0.0} fps, z PRO {Get(rows, "pro").Avg:0.0} fps");
             }
             if (proRow.State == SeekState.Done) { cur = proRow; curP = proP; }
             // keep collects the PRO options kept so far; each group starts from it and adds its
@@ -440,7 +440,7 @@ internal static partial class ProSeekRunner
                 ApplyCfg(groupBase, group, cts, game, pid);
                 Sample(rows, refId, cts, baseRow, out var refPostP, Again(r0.Title));
                 // A failed second reference reading falls back to the first, giving zero drift.
-                if (refPostP.fps <= 0) refPostP = refP;
+                if (refPostP.Avg <= 0) refPostP = refP;
                 var refDrift = Drift(refP, refPostP);
                 _groupLowDrift = LowDrift(refP, refPostP);
                 SeekRow? winner = null; Cfg? winCfg = null; var winGain = 0d;
@@ -450,12 +450,12 @@ internal static partial class ProSeekRunner
                     // before and after the loop; with three options, n is 4 and the second uses 2
                     // / 4 of the way, so 100 and 96 fps give 98 fps.
                     var t = (double)order / n;
-                    var refS = (fps: refP.fps + (refPostP.fps - refP.fps) * t,
-                                fpsSd: refP.fpsSd + (refPostP.fpsSd - refP.fpsSd) * t);
+                    var refS = (Avg: refP.Avg + (refPostP.Avg - refP.Avg) * t,
+                                Low: refP.Low + (refPostP.Low - refP.Low) * t);
                     Judge(rows, row.Id, refId, refS, refDrift);
                     var r = Get(rows, row.Id);
                     if (r.State != SeekState.Done || !Beats(r, RefOf(refS))) continue;
-                    var gain = refS.fps > 0 ? r.Avg / refS.fps - 1 : 0;
+                    var gain = refS.Avg > 0 ? r.Avg / refS.Avg - 1 : 0;
                     // Among options that beat their reference, the one with the largest relative
                     // gain wins.
                     if (winner is null || gain > winGain) { winner = r; winCfg = after; winGain = gain; }
@@ -469,14 +469,14 @@ internal static partial class ProSeekRunner
                     Sample(rows, winner.Id, cts, baseRow, out _, Again(winner.Title));
                     ApplyCfg(groupBase, group, cts, game, pid);
                     Sample(rows, refId, cts, baseRow, out var refPost2, Again(r0.Title));
-                    if (refPost2.fps > 0)
+                    if (refPost2.Avg > 0)
                     {
                         var refMid = Mean(refPostP, refPost2);
                         Judge(rows, winner.Id, refId, refMid, Drift(refPostP, refPost2));
                         var rw = Get(rows, winner.Id);
                         // A winner that no longer beats the newer reference is dropped, and the
                         // group keeps its reference state.
-                        if (Beats(rw, RefOf(refMid))) winGain = refMid.fps > 0 ? rw.Avg / refMid.fps - 1 : 0; else winner = null;
+                        if (Beats(rw, RefOf(refMid))) winGain = refMid.Avg > 0 ? rw.Avg / refMid.Avg - 1 : 0; else winner = null;
                         refPostP = refPost2;
                     }
                 }
@@ -536,7 +536,7 @@ internal static partial class ProSeekRunner
                     () => ProTransitionSettle(cts),
                     () => ProTransitionSettle(cts));
                 finalRow = Get(rows, "final");
-                if (control.fps > 0) controlRow = RefOf(control);
+                if (control.Avg > 0) controlRow = RefOf(control);
             }
             // BeforeIsPro is cleared because the control here is the starting state, not the PRO
             // state.

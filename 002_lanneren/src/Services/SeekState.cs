@@ -3,7 +3,8 @@ namespace lanneren.Services;
 /// <summary>The states a seek row goes through (<see cref="SeekRow.State"/>).</summary>
 internal static class SeekState
 {
-    public const int Waiting = 0;
+    public const int Pending = 0;
+    public const int Waiting = Pending;
     public const int Running = 1;
     public const int Done = 2;
     public const int Skipped = 3;
