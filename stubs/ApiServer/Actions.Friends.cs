@@ -136,6 +136,28 @@ public sealed partial class ApiServer
             });
         });
 
+        // The whole friends state of the caller (FriendsSync's poll): me, friends, invites both
+        // ways, the count of shares sent to me. The stand-in keeps no presence, blocks or
+        // notifications, so friends read "offline" and those lists come back empty.
+        OnMember("friends_sync", (_, me) => Ok(new JsonObject
+        {
+            ["me"] = new JsonObject
+            {
+                ["nick"] = NullIfEmpty(me.Nick), ["code"] = me.Code, ["needs_nick"] = me.Nick.Length == 0,
+                ["privacy"] = int.TryParse(me.Privacy, out int privacy) ? privacy : 0,
+                ["status"] = LiveStatus(me), ["av"] = NullIfEmpty(me.Avatar),
+            },
+            ["friends"] = new JsonArray(me.Friends.Select(State.ByPid).OfType<Member>().Select(f => (JsonNode)new JsonObject
+            {
+                ["pid"] = f.Pid, ["nick"] = f.Nick, ["state"] = "offline", ["game"] = "",
+            }).ToArray()),
+            ["incoming"] = Peers(me.Invites.Select(State.ByPid).OfType<Member>()),
+            ["outgoing"] = Peers(State.Members.Values.Where(m => m.Invites.Contains(me.Pid))),
+            ["blocked"] = new JsonArray(),
+            ["shares_new"] = State.Shares.Count(s => s.To == me.Pid),
+            ["notifications"] = new JsonArray(),
+        }));
+
         OnMember("friends_report", (r, me) =>
         {
             State.Reports.Add((r["action"], new Dictionary<string, string>(r.Fields) { ["reporter"] = me.Pid }));
@@ -149,6 +171,9 @@ public sealed partial class ApiServer
 
     private static string? LiveStatus(Member member) =>
         member.Status.Length > 0 && (member.StatusExpires == 0 || member.StatusExpires > Now()) ? member.Status : null;
+
+    private static JsonArray Peers(IEnumerable<Member> members) =>
+        new(members.Select(m => (JsonNode)new JsonObject { ["id"] = m.Pid, ["nick"] = m.Nick }).ToArray());
 
     private static string? NullIfEmpty(string text) => text.Length > 0 ? text : null;
 }

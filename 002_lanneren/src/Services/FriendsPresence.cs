@@ -9,6 +9,6 @@ namespace lanneren.Services {
     internal static class FriendsLocalCache {
     }
 
-    internal static class NotificationFormat {
+    internal static partial class NotificationFormat {
     }
 }
