@@ -31,6 +31,7 @@ public sealed partial class ApiServer : IDisposable
         AddBenchActions();
         AddBiosActions();
         AddRequestsActions();
+        AddBoardActions();
     }
 
     /// <summary>The address to put in the app's ApiAddress setting.</summary>

@@ -80,6 +80,8 @@ public sealed class ApiState
 
     internal List<FriendRequest> Requests { get; } = new();
 
+    internal List<BoardItem> Board { get; } = new();
+
     private int _nextId;
 
     internal int NextId() => ++_nextId;

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 namespace lanneren.Services;
 
 /// <summary>Thin client for the friend-request workflow on top of FriendsApi.</summary>
-internal static class RequestsApi
+internal static partial class RequestsApi
 {
     public static readonly string[] Categories =
     {

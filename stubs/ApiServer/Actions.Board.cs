@@ -1,0 +1,124 @@
+using System.Text.Json.Nodes;
+
+namespace ApiServer;
+
+// The request board (RequestsApi's requests_* actions through FriendsApi): requests, votes,
+// follows and comments kept in State.Board. Nobody is on the team here: admin actions refuse.
+public sealed partial class ApiServer
+{
+    private void AddBoardActions()
+    {
+        OnMember("requests_list", (r, me) =>
+        {
+            IEnumerable<BoardItem> items = State.Board.Where(b => (r["cat"] is "" or "all" || b.Cat == r["cat"])
+                && (r["status"] is "" or "all" || b.Status == r["status"])
+                && (r["q"].Length == 0 || b.Title.Contains(r["q"], StringComparison.OrdinalIgnoreCase)));
+            items = r["sort"] == "new" ? items.OrderByDescending(b => b.Created) : items.OrderByDescending(b => b.Score).ThenByDescending(b => b.Created);
+            int offset = int.TryParse(r["offset"], out int o) ? Math.Max(0, o) : 0;
+            int limit = int.TryParse(r["limit"], out int l) ? Math.Clamp(l, 1, 100) : 30;
+            var list = items.ToList();
+            return Ok(new JsonObject
+            {
+                ["user"] = NullIfEmpty(me.Nick) ?? "", ["admin"] = 0,
+                ["items"] = new JsonArray(list.Skip(offset).Take(limit).Select(b => (JsonNode)Item(b, me)).ToArray()),
+                ["more"] = offset + limit < list.Count ? 1 : 0,
+            });
+        });
+
+        OnMember("requests_get", (r, me) => State.Board.FirstOrDefault(b => b.Id.ToString() == r["id"]) is { } item
+            ? Ok(new JsonObject
+            {
+                ["item"] = Item(item, me), ["following"] = item.Followers.Contains(me.Pid) ? 1 : 0,
+                ["comments"] = new JsonArray(item.Comments.Select(c => (JsonNode)new JsonObject
+                {
+                    ["id"] = c.Id, ["author"] = c.Author, ["body"] = c.Body, ["mine"] = c.Pid == me.Pid ? 1 : 0, ["created"] = c.Created,
+                }).ToArray()),
+            })
+            : Fail("not_found"));
+
+        OnMember("requests_create", (r, me) =>
+        {
+            string title = r["title"].Trim(), body = r["body"].Trim();
+            if (title.Length < 2) return Fail("bad_input", new JsonObject { ["field"] = "title" });
+            if (State.Board.FirstOrDefault(b => string.Equals(b.Title, title, StringComparison.OrdinalIgnoreCase)) is { } same)
+                return Fail("duplicate", new JsonObject { ["id"] = same.Id });
+            var item = new BoardItem(State.NextId(), r["cat"], title, body, me.Pid, me.Nick, Now());
+            item.Followers.Add(me.Pid);
+            State.Board.Add(item);
+            return Ok(new JsonObject { ["id"] = item.Id });
+        });
+
+        OnMember("requests_vote", (r, me) =>
+        {
+            if (State.Board.FirstOrDefault(b => b.Id.ToString() == r["id"]) is not { } item) return Fail("not_found");
+            if (!int.TryParse(r["dir"], out int dir) || dir is < -1 or > 1) return Fail("bad_input");
+            if (dir == 0) item.Votes.Remove(me.Pid);
+            else item.Votes[me.Pid] = dir;
+            return Ok(new JsonObject { ["score"] = item.Score, ["ups"] = item.Ups, ["downs"] = item.Downs, ["my"] = dir });
+        });
+
+        OnMember("requests_follow", (r, me) =>
+        {
+            if (State.Board.FirstOrDefault(b => b.Id.ToString() == r["id"]) is not { } item) return Fail("not_found");
+            if (r["follow"] == "1") item.Followers.Add(me.Pid);
+            else item.Followers.Remove(me.Pid);
+            return Ok();
+        });
+
+        OnMember("requests_comment", (r, me) =>
+        {
+            if (State.Board.FirstOrDefault(b => b.Id.ToString() == r["id"]) is not { } item) return Fail("not_found");
+            if (r["text"].Trim().Length < 2) return Fail("bad_input");
+            var comment = new BoardComment(State.NextId(), me.Pid, me.Nick, r["text"].Trim(), Now());
+            item.Comments.Add(comment);
+            item.Followers.Add(me.Pid);
+            return Ok(new JsonObject
+            {
+                ["comment"] = new JsonObject { ["id"] = comment.Id, ["author"] = comment.Author, ["body"] = comment.Body, ["mine"] = 1, ["created"] = comment.Created },
+            });
+        });
+
+        OnMember("requests_profile", (_, me) => Ok(new JsonObject { ["me"] = new JsonObject { ["display"] = me.Nick } }));
+
+        OnMember("requests_admin", (_, _) => Fail("forbidden"));
+    }
+
+    private static JsonObject Item(BoardItem b, Member me) => new()
+    {
+        ["id"] = b.Id, ["cat"] = b.Cat, ["title"] = b.Title, ["body"] = b.Body, ["author"] = b.Author, ["created"] = b.Created,
+        ["status"] = b.Status, ["score"] = b.Score, ["ups"] = b.Ups, ["downs"] = b.Downs,
+        ["my"] = b.Votes.TryGetValue(me.Pid, out int my) ? my : 0, ["comments"] = b.Comments.Count, ["mine"] = b.Pid == me.Pid ? 1 : 0,
+    };
+
+    /// <summary>A JSON reply {"ok":false,"error":code, ...}.</summary>
+    private static string Fail(string code, JsonObject fields)
+    {
+        var reply = new JsonObject { ["ok"] = false, ["error"] = code };
+        foreach (var (key, value) in fields.ToList())
+        {
+            fields.Remove(key);
+            reply[key] = value;
+        }
+        return reply.ToJsonString();
+    }
+}
+
+internal sealed class BoardItem(int id, string cat, string title, string body, string pid, string author, long created)
+{
+    public int Id { get; } = id;
+    public string Cat { get; } = cat;
+    public string Title { get; } = title;
+    public string Body { get; } = body;
+    public string Pid { get; } = pid;
+    public string Author { get; } = author;
+    public long Created { get; } = created;
+    public string Status { get; set; } = "new";
+    public Dictionary<string, int> Votes { get; } = new();
+    public HashSet<string> Followers { get; } = new();
+    public List<BoardComment> Comments { get; } = new();
+    public int Ups => Votes.Values.Count(v => v > 0);
+    public int Downs => Votes.Values.Count(v => v < 0);
+    public int Score => Ups - Downs;
+}
+
+internal sealed record BoardComment(int Id, string Pid, string Author, string Body, long Created);

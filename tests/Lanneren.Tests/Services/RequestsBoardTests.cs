@@ -1,0 +1,35 @@
+using lanneren.Engine;
+using lanneren.Engine.Management;
+using lanneren.Services;
+using Xunit;
+
+namespace Lanneren.Tests.Services;
+
+// The request-board client (RequestsApi's requests_* actions) against the stand-in API server on 127.0.0.1.
+public class RequestsBoardTests
+{
+    public RequestsBoardTests() => UserDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-rb-").FullName);
+
+    [Fact]
+    public async Task Created_request_is_listed_and_a_vote_comes_back_in_the_counts()
+    {
+        using var server = new ApiServer.ApiServer();
+        server.Start();
+        ApiAddress.Value = server.BaseAddress.ToString();
+        try
+        {
+            var created = await RequestsApi.CreateAsync("feature", "Dark tray menu", "Please add a dark tray menu.", null, null);
+            Assert.True(created.Ok, created.Error);
+            int id = RequestsApi.Int(created.Root, "id");
+
+            var list = await RequestsApi.ListAsync("feature", "new", "all", "", 0, 30);
+            var item = Assert.Single(list.Root.GetProperty("items").EnumerateArray());
+            Assert.Equal(id, RequestsApi.Int(item, "id"));
+            Assert.Equal(1, RequestsApi.Int(item, "mine"));
+
+            var vote = await RequestsApi.VoteAsync(id, 1);
+            Assert.Equal((1, 1, 1), (RequestsApi.Int(vote.Root, "score"), RequestsApi.Int(vote.Root, "ups"), RequestsApi.Int(vote.Root, "my")));
+        }
+        finally { ApiAddress.Value = ""; }
+    }
+}
