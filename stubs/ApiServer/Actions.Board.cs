@@ -71,6 +71,8 @@ public sealed partial class ApiServer
             if (r["text"].Trim().Length < 2) return Fail("bad_input");
             var comment = new BoardComment(State.NextId(), me.Pid, me.Nick, r["text"].Trim(), Now());
             item.Comments.Add(comment);
+            foreach (string pid in item.Followers.Where(f => f != me.Pid))
+                State.Inbox.Add(new InboxEntry(State.NextId(), pid, item.Id, "comment", me.Nick, "", item.Title, Now()));
             item.Followers.Add(me.Pid);
             return Ok(new JsonObject
             {
@@ -81,6 +83,33 @@ public sealed partial class ApiServer
         OnMember("requests_profile", (_, me) => Ok(new JsonObject { ["me"] = new JsonObject { ["display"] = me.Nick } }));
 
         OnMember("requests_admin", (_, _) => Fail("forbidden"));
+
+        // The inbox of the requests I follow (RequestsNotify): mark-read and ack take "ids" (comma separated).
+        OnMember("/api/requests/inbox", (_, me) => Ok(new JsonObject
+        {
+            ["items"] = new JsonArray(State.Inbox.Where(n => n.Pid == me.Pid).Select(n => (JsonNode)new JsonObject
+            {
+                ["id"] = n.Id, ["request_id"] = n.RequestId, ["kind"] = n.Kind, ["actor"] = n.Actor, ["extra"] = n.Extra,
+                ["title"] = n.Title, ["at"] = n.At, ["read"] = n.Read ? 1 : 0,
+            }).ToArray()),
+        }));
+        OnMember("/api/requests/mark-read", (r, me) =>
+        {
+            foreach (var n in Mine(r, me)) n.Read = true;
+            return Ok();
+        });
+        OnMember("/api/requests/ack", (r, me) =>
+        {
+            var gone = Mine(r, me).ToList();
+            State.Inbox.RemoveAll(gone.Contains);
+            return Ok();
+        });
+    }
+
+    private IEnumerable<InboxEntry> Mine(ApiRequest r, Member me)
+    {
+        var ids = r["ids"].Split(',', StringSplitOptions.RemoveEmptyEntries);
+        return State.Inbox.Where(n => n.Pid == me.Pid && ids.Contains(n.Id.ToString()));
     }
 
     private static JsonObject Item(BoardItem b, Member me) => new()
@@ -119,6 +148,19 @@ internal sealed class BoardItem(int id, string cat, string title, string body, s
     public int Ups => Votes.Values.Count(v => v > 0);
     public int Downs => Votes.Values.Count(v => v < 0);
     public int Score => Ups - Downs;
+}
+
+internal sealed class InboxEntry(int id, string pid, int requestId, string kind, string actor, string extra, string title, long at)
+{
+    public int Id { get; } = id;
+    public string Pid { get; } = pid;
+    public int RequestId { get; } = requestId;
+    public string Kind { get; } = kind;
+    public string Actor { get; } = actor;
+    public string Extra { get; } = extra;
+    public string Title { get; } = title;
+    public long At { get; } = at;
+    public bool Read { get; set; }
 }
 
 internal sealed record BoardComment(int Id, string Pid, string Author, string Body, long Created);

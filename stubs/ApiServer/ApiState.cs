@@ -82,6 +82,8 @@ public sealed class ApiState
 
     internal List<BoardItem> Board { get; } = new();
 
+    internal List<InboxEntry> Inbox { get; } = new();
+
     private int _nextId;
 
     internal int NextId() => ++_nextId;

@@ -32,4 +32,33 @@ public class RequestsBoardTests
         }
         finally { ApiAddress.Value = ""; }
     }
+
+    [Fact]
+    public async Task A_comment_on_a_request_I_follow_reaches_the_inbox_watcher_and_mark_read_clears_it()
+    {
+        UserDataVault.WriteUserDataJson("""{"username":"Ann","password":"x"}""");
+        using var server = new ApiServer.ApiServer();
+        server.Start();
+        ApiAddress.Value = server.BaseAddress.ToString();
+        try
+        {
+            int id = RequestsApi.Int((await RequestsApi.CreateAsync("bug", "Tray icon blinks", "The tray icon blinks after sleep.", null, null)).Root, "id");
+            // Another member (another uid) comments; the stand-in takes plain fields.
+            using var http = new HttpClient();
+            foreach (var form in new[] { ("friends_set_nick", "nick", "bob_2"), ("requests_comment", "text", "Same here.") })
+                await http.PostAsync(new Uri(server.BaseAddress, "api/friends.php"), new FormUrlEncodedContent(new Dictionary<string, string>
+                {
+                    ["action"] = form.Item1, ["uid"] = "other-uid", ["id"] = id.ToString(), [form.Item2] = form.Item3,
+                }));
+
+            await RequestsNotify.PollAsync();
+            var n = Assert.Single(RequestsNotify.Items);
+            Assert.Equal((id, "comment", 1), (n.RequestId, n.Kind, RequestsNotify.Unread));
+            Assert.Contains("bob_2", RequestsNotify.Text(n));
+
+            await RequestsNotify.MarkReadAsync();
+            Assert.Equal(0, RequestsNotify.Unread);
+        }
+        finally { ApiAddress.Value = ""; }
+    }
 }
