@@ -84,6 +84,13 @@ public sealed partial class ApiServer
 
         OnMember("requests_admin", (_, _) => Fail("forbidden"));
 
+        OnMember("requests_report", (r, me) =>
+        {
+            if (State.Board.FirstOrDefault(b => b.Id.ToString() == r["id"]) is { } item && item.Pid == me.Pid) return Fail("bad_input");
+            State.Reports.Add((r["action"], new Dictionary<string, string>(r.Fields) { ["reporter"] = me.Pid }));
+            return Ok();
+        });
+
         // The inbox of the requests I follow (RequestsNotify): mark-read and ack take "ids" (comma separated).
         OnMember("/api/requests/inbox", (_, me) => Ok(new JsonObject
         {

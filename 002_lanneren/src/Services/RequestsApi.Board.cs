@@ -61,6 +61,15 @@ internal static partial class RequestsApi
         return Board("requests_admin", all);
     }
 
+    /// <summary>Reports a request or a comment (type "request"/"comment"); probe and token answer a captcha the server asked for.</summary>
+    public static Task<FriendsResult> ReportAsync(string type, int id, string reason, string note, string? probe, string? token)
+    {
+        var fields = new Dictionary<string, string> { ["type"] = type ?? "", ["id"] = N(id), ["reason"] = reason ?? "", ["note"] = note ?? "" };
+        if (probe != null) fields["probe"] = probe;
+        if (token != null) fields["token"] = token;
+        return Board("requests_report", fields);
+    }
+
     public static string AppVersion() => Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "0.0.0.0";
 
     /// <summary>The last <paramref name="maxBytes"/> of the app's trace log, "" when there is none.</summary>
