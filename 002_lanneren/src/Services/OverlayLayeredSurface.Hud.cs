@@ -1,0 +1,273 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using lanneren.Engine.Windows;
+
+namespace lanneren.Services;
+
+// What the layered surfaces draw: the HUD boxes for a snapshot (measured by a fixed advance per
+// character so the layout is the same with or without a screen), the crosshair from the App
+// settings, and the off-screen previews the overlay cards show.
+internal sealed partial class OverlayLayeredSurface
+{
+    private const float Advance = 0.6f;      // character advance as a share of the font size
+    private const float KeyPad = 8f, KeyLine = 18f, KeysIntroSeconds = 8f;
+    private const float BoxH = 40f, BoxPad = 8f, BoxGap = 6f, LabelPx = 10f, ValuePx = 16f, GraphH = 30f;
+
+    internal sealed record HudBox(string Key, string Label, string Value, Rectangle Box);
+    internal sealed record HudLayout(List<HudBox> Boxes, Size Size, float Scale, float[] Frames);
+
+    private static List<HudBox> _hudBoxes = [];
+    private static bool _lastAdvanced = true;
+
+    /// <summary>
+    /// The HUD's size for a snapshot: one box per shown item, in rows no wider than maxW. An
+    /// empty size means nothing to show. The layout is kept for HudKeyAt and the next paint.
+    /// </summary>
+    public static Size MeasureHudSize(OverlayHudSnapshot snap, App? app, int maxW, bool advanced)
+    {
+        _lastAdvanced = advanced;
+        var layout = LayoutHud(snap, app, maxW, advanced);
+        _hudBoxes = layout.Boxes;
+        return layout.Size;
+    }
+
+    /// <summary>The key of the HUD box under a HUD-local point ("fps", "cpu", "hint", ...), "" off the boxes.</summary>
+    public static string HudKeyAt(int x, int y)
+    {
+        foreach (var b in _hudBoxes)
+            if (b.Box.Contains(x, y)) return b.Key;
+        return "";
+    }
+
+    /// <summary>
+    /// The shown items: the FPS boxes (fps, lows, frame time) only while frames are measured
+    /// (not FpsIdle), the sensor boxes by their App switch, the key hint when asked for; the frame
+    /// graph row only in the advanced (menu closed) view with two or more frame times.
+    /// </summary>
+    private static HudLayout LayoutHud(OverlayHudSnapshot snap, App? app, int maxW, bool advanced)
+    {
+        float s = Math.Clamp(app?.OverlayHudScale ?? 100, 70, 150) / 100f;
+        var items = new List<(string Key, string Label, string Value)>();
+        if (app is not null)
+        {
+            bool frames = !snap.FpsIdle;
+            if (frames && app.OverlayShowFps) items.Add(("fps", Or(snap.FpsLabel, "FPS"), snap.Fps));
+            if (frames && app.OverlayShowAvg) items.Add(("avg", Or(snap.OneLowLabel, "1% / 0.1%"), snap.OneLow + " / " + snap.PointOneLow));
+            if (frames && app.OverlayShowMs) items.Add(("ms", Or(snap.FrameMsLabel, "MS"), snap.FrameMs));
+            if (app.OverlayShowCpu) items.Add(("cpu", "CPU", Join(snap.Cpu, snap.CpuTemp, advanced && app.OverlayShowClocks ? snap.CpuClock : "-")));
+            if (app.OverlayShowGpu) items.Add(("gpu", "GPU", Join(snap.Gpu, snap.GpuTemp, advanced && app.OverlayShowClocks ? snap.GpuClock : "-")));
+            if (app.OverlayShowRam) items.Add(("ram", "RAM", Join(snap.RamLoad, snap.RamDelta, "-")));
+            if (app.OverlayShowHz) items.Add(("hz", "HZ", snap.Hz));
+            if (app.OverlayShowKeyHints && snap.FpsShortcut.Length > 0) items.Add(("hint", "KEYS", snap.FpsShortcut));
+        }
+
+        var boxes = new List<HudBox>();
+        int gap = (int)Math.Round(BoxGap * s), h = (int)Math.Round(BoxH * s);
+        int x = 0, y = 0, width = 0;
+        foreach (var (key, label, value) in items)
+        {
+            int w = (int)Math.Ceiling((Math.Max(label.Length * LabelPx, value.Length * ValuePx) * Advance + BoxPad * 2) * s);
+            // A box that does not fit beside the last one starts a new row.
+            if (x > 0 && x + w > maxW) { x = 0; y += h + gap; }
+            if (w > maxW) return new HudLayout([], Size.Empty, s, []);
+            boxes.Add(new HudBox(key, label, value, new Rectangle(x, y, w, h)));
+            width = Math.Max(width, x + w);
+            x += w + gap;
+        }
+        if (boxes.Count == 0) return new HudLayout(boxes, Size.Empty, s, []);
+        int height = y + h;
+        float[] graph = advanced && app is { OverlayShowFrameGraph: true } && snap.FrameTimes.Length > 1 ? snap.FrameTimes : [];
+        if (graph.Length > 0) height += gap + (int)Math.Round(GraphH * s);
+        return new HudLayout(boxes, new Size(width, height), s, graph);
+    }
+
+    private static string Or(string text, string fallback) => string.IsNullOrEmpty(text) ? fallback : text;
+
+    private static string Join(params string[] parts) =>
+        string.Join("  ", Array.FindAll(parts, p => !string.IsNullOrEmpty(p) && p != "-")) is { Length: > 0 } t ? t : "-";
+
+    private static void DrawHud(Graphics g, HudLayout layout, Color accent)
+    {
+        var theme = Theme();
+        float s = layout.Scale;
+        using var plate = new SolidBrush(OverlayHudTheme.Plate(theme));
+        using var edge = new Pen(OverlayHudTheme.Edge(theme));
+        using var ink = new SolidBrush(OverlayHudTheme.Ink(theme));
+        using var muted = new SolidBrush(OverlayHudTheme.Muted(theme));
+        using var hot = new SolidBrush(accent);
+        foreach (var b in layout.Boxes)
+        {
+            using var path = Round(new RectangleF(b.Box.X, b.Box.Y, b.Box.Width - 1, b.Box.Height - 1), 6 * s);
+            g.FillPath(plate, path);
+            g.DrawPath(edge, path);
+            g.DrawString(b.Label, Font(LabelPx * s, false), muted, b.Box.X + BoxPad * s * 0.75f, b.Box.Y + 2 * s);
+            g.DrawString(b.Value, Font(ValuePx * s, true), b.Key == "fps" ? hot : ink, b.Box.X + BoxPad * s * 0.75f, b.Box.Y + 15 * s);
+        }
+        if (layout.Frames.Length < 2) return;
+        // The frame-time line under the boxes, scaled to the slowest frame shown.
+        float top = layout.Size.Height - GraphH * s, gh = GraphH * s, gw = layout.Size.Width;
+        using (var path = Round(new RectangleF(0, top, gw - 1, gh - 1), 6 * s)) g.FillPath(plate, path);
+        float max = 1f;
+        foreach (var f in layout.Frames) max = Math.Max(max, f);
+        var pts = new PointF[layout.Frames.Length];
+        for (int i = 0; i < pts.Length; i++)
+            pts[i] = new PointF(4 + (gw - 8) * i / (pts.Length - 1), top + gh - 3 - (gh - 6) * layout.Frames[i] / max);
+        using var line = new Pen(accent, 1.5f * s);
+        g.DrawLines(line, pts);
+    }
+
+    /// <summary>The HUD as the style card shows it: a sample frame laid out no wider than px.</summary>
+    public static Bitmap RenderHudPreview(int px)
+    {
+        var sample = new OverlayHudSnapshot
+        {
+            SessionOn = true, Fps = "144", OneLow = "118", PointOneLow = "96", FrameMs = "6.9",
+            Cpu = "23%", CpuTemp = "61°", CpuClock = "4.6 GHz", Gpu = "87%", GpuTemp = "68°", GpuClock = "2.5 GHz",
+            RamLoad = "41%", Hz = "144",
+            FrameTimes = [6.8f, 7.1f, 6.9f, 7.4f, 6.6f, 9.2f, 6.9f, 7.0f, 6.8f, 7.2f],
+        };
+        var app = Microsoft.UI.Xaml.Application.Current as App;
+        var layout = LayoutHud(sample, app, Math.Max(1, px), true);
+        var bmp = new Bitmap(Math.Max(1, layout.Size.Width), Math.Max(1, layout.Size.Height), System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
+        using var g = Graphics.FromImage(bmp);
+        g.SmoothingMode = SmoothingMode.AntiAlias;
+        g.Clear(Color.Transparent);
+        DrawHud(g, layout, Accent());
+        return bmp;
+    }
+
+    /// <summary>The crosshair in a box×box bitmap, at the game scale XhGameHeight gives; shape
+    /// overrides the App's shape (the shape picker's tiles).</summary>
+    public static Bitmap RenderCrosshairPreview(int box, string? shape)
+    {
+        box = Math.Max(1, box);
+        var bmp = new Bitmap(box, box, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
+        using var g = Graphics.FromImage(bmp);
+        g.SmoothingMode = SmoothingMode.AntiAlias;
+        g.Clear(Color.Transparent);
+        DrawCrosshair(g, Microsoft.UI.Xaml.Application.Current as App, box, box, 1f, shape);
+        return bmp;
+    }
+
+    private static Bitmap? _cardImage;
+    private static string _cardImagePath = "";
+
+    /// <summary>The crosshair from the App settings around the middle of a w×h box, times scale.</summary>
+    private static void DrawCrosshair(Graphics g, App? app, int w, int h, float scale, string? shapeOverride)
+    {
+        string shape = OverlayPrefs.NormalizeShape(shapeOverride ?? app?.OverlayXhShape);
+        double res = OverlayXhExtra.ResScale && XhGameHeight > 0 ? Math.Max(1, XhGameHeight / 1080.0) : 1.0;
+        float k = scale * (float)res;
+        float size = (float)(app?.OverlayXhSize ?? 10) * k, gap = (app?.OverlayXhGap ?? 3) * k, thick = Math.Max(1, app?.OverlayXhThick ?? 2) * k;
+        int alpha = (int)Math.Round(Math.Clamp(app?.OverlayXhOpacity ?? 100, 0, 100) * 2.55);
+        Color color = Color.FromArgb(alpha, Hex(app?.OverlayXhColor, Color.FromArgb(0x2F, 0xEA, 0x15)));
+        g.SmoothingMode = SmoothingMode.AntiAlias;
+        var saved = g.Save();
+        g.TranslateTransform(w / 2f + (float)(app?.OverlayXhOffX ?? 0) * scale, h / 2f + (float)(app?.OverlayXhOffY ?? 0) * scale);
+        g.RotateTransform(app?.OverlayXhRot ?? 0);
+        g.ScaleTransform((float)OverlayXhExtra.StretchFactor, 1f);
+
+        if (shape is "png" or "custom")
+        {
+            var img = XhImage(shape == "custom" ? app?.OverlayXhCustom : app?.OverlayXhPng);
+            if (img != null)
+            {
+                float iw = shape == "custom" ? size : size * (float)((app?.OverlayXhPngScaleX ?? 100) / 100.0);
+                float ih = shape == "custom" || app?.OverlayXhPngKeep != false ? iw * img.Height / Math.Max(1, img.Width)
+                    : size * (float)((app?.OverlayXhPngScaleY ?? 100) / 100.0);
+                g.DrawImage(img, -iw / 2, -ih / 2, iw, ih);
+            }
+            g.Restore(saved);
+            return;
+        }
+
+        var path = new GraphicsPath();
+        var fill = new GraphicsPath();
+        void arm(float x1, float y1, float x2, float y2) { path.StartFigure(); path.AddLine(x1, y1, x2, y2); }
+        switch (shape)
+        {
+            case "dot":
+                fill.AddEllipse(-Math.Max(thick, size / 4), -Math.Max(thick, size / 4), Math.Max(thick, size / 4) * 2, Math.Max(thick, size / 4) * 2);
+                break;
+            case "circle" or "ring":
+                path.AddEllipse(-size, -size, size * 2, size * 2);
+                break;
+            case "square":
+                path.AddRectangle(new RectangleF(-size, -size, size * 2, size * 2));
+                break;
+            case "scope":
+                path.AddEllipse(-size * 1.3f, -size * 1.3f, size * 2.6f, size * 2.6f);
+                arm(-size * 1.3f, 0, -gap, 0); arm(gap, 0, size * 1.3f, 0); arm(0, -size * 1.3f, 0, -gap); arm(0, gap, 0, size * 1.3f);
+                break;
+            case "chevron":
+                arm(-size, gap + size * 0.7f, 0, gap); arm(0, gap, size, gap + size * 0.7f);
+                break;
+            case "triangle":
+                path.AddPolygon([new PointF(0, -size), new PointF(size * 0.87f, size * 0.5f), new PointF(-size * 0.87f, size * 0.5f)]);
+                break;
+            case "bracket":
+                float r = gap + size * 0.8f, l = size * 0.6f;
+                arm(-r, -r + l, -r, -r); arm(-r, -r, -r + l, -r); arm(r - l, -r, r, -r); arm(r, -r, r, -r + l);
+                arm(r, r - l, r, r); arm(r, r, r - l, r); arm(-r + l, r, -r, r); arm(-r, r, -r, r - l);
+                break;
+            case "valo":
+                foreach (var set in new[] { OverlayXhExtra.Inner, OverlayXhExtra.Outer })
+                {
+                    if (!set.Show) continue;
+                    using var p = new Pen(Color.FromArgb(alpha * set.Opacity / 100, color), set.Thick * k);
+                    float o = set.Offset * k;
+                    g.DrawLine(p, -o - set.Length * k, 0, -o, 0); g.DrawLine(p, o, 0, o + set.Length * k, 0);
+                    g.DrawLine(p, 0, o, 0, o + set.Vertical * k);
+                    if (set.Vertical > 0) g.DrawLine(p, 0, -o - set.Vertical * k, 0, -o);
+                }
+                break;
+            default: // cross, plus, quad, crossdot, t
+                arm(-gap - size, 0, -gap, 0); arm(gap, 0, gap + size, 0); arm(0, gap, 0, gap + size);
+                if (shape != "t") arm(0, -gap - size, 0, -gap);
+                break;
+        }
+        if (app?.OverlayXhOutline == true)
+        {
+            var ol = Color.FromArgb((int)Math.Round(Math.Clamp(app.OverlayXhOutlineOpac, 0, 100) * 2.55), Hex(app.OverlayXhOutlineColor, Color.Black));
+            using var olPen = new Pen(ol, thick + app.OverlayXhOutlineThick * 2 * k) { LineJoin = LineJoin.Round };
+            g.DrawPath(olPen, path);
+            using var olFill = new Pen(ol, app.OverlayXhOutlineThick * 2 * k);
+            g.DrawPath(olFill, fill);
+        }
+        using (var pen = new Pen(color, thick)) g.DrawPath(pen, path);
+        using (var brush = new SolidBrush(color)) g.FillPath(brush, fill);
+        if (app?.OverlayXhDot == true && shape != "dot")
+        {
+            float d = Math.Max(1, app.OverlayXhDotSize) * k;
+            using var dot = new SolidBrush(Color.FromArgb(alpha, Hex(app.OverlayXhDotColor, color)));
+            g.FillEllipse(dot, -d / 2, -d / 2, d, d);
+        }
+        path.Dispose();
+        fill.Dispose();
+        g.Restore(saved);
+    }
+
+    private static Color Hex(string? hex, Color fallback)
+    {
+        try { return string.IsNullOrWhiteSpace(hex) ? fallback : ColorTranslator.FromHtml(hex.Trim()); }
+        catch { return fallback; }
+    }
+
+    /// <summary>The crosshair image file, read once per path; a file that cannot be read draws nothing.</summary>
+    private static Bitmap? XhImage(string? path)
+    {
+        if (string.IsNullOrEmpty(path)) return null;
+        if (_cardImagePath == path && _cardImage != null) return _cardImage;
+        try
+        {
+            using var fromFile = new Bitmap(path);
+            _cardImage?.Dispose();
+            _cardImage = new Bitmap(fromFile);
+            _cardImagePath = path;
+            return _cardImage;
+        }
+        catch { return null; }
+    }
+}
