@@ -57,6 +57,9 @@ internal sealed class OverlayChipDrag
         Save(_keyY, Math.Clamp(fy, 0, 1));
     }
 
+    /// <summary>Keeps a chip at an absolute spot in the area (the HUD's lift out from under the menu).</summary>
+    public void Place(int x, int y, int gx, int gy, int gw, int gh, int w, int h) => Commit(x, y, gx, gy, gw, gh, w, h);
+
     public void Cancel() => Active = false;
 
     public void Reset() { Active = false; Save(_keyX, -1); Save(_keyY, -1); }

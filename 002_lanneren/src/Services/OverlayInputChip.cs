@@ -179,6 +179,10 @@ internal static class OverlayInputChip
     }
 
     /// <summary>Draws the keys box (keys, mouse or both) into a w x h area.</summary>
+    /// <summary>The HUD's call: the keys/mouse chip in its pane's chip style.</summary>
+    public static void Paint(Graphics g, OverlayInputView v, int w, int h, int scale, OverlayChipStyle style) =>
+        Draw(g, w, h, v, style.Accent, scale);
+
     public static void Draw(Graphics g, int w, int h, OverlayInputView v, Color accent, int scale)
     {
         g.SmoothingMode = SmoothingMode.AntiAlias;

@@ -394,6 +394,9 @@ internal sealed partial class OverlayLayeredSurface : IDisposable
         if (_hwnd != 0) SetWindowLongPtr(_hwnd, GWL_EXSTYLE, (nint)ExStyle());
     }
 
+    /// <summary>The accent of the App's overlay skin.</summary>
+    internal static Color CurrentAccent() => Accent();
+
     private static Color Accent() =>
         SkinAccent(OverlayPrefs.NormalizeSkin((Microsoft.UI.Xaml.Application.Current as App)?.OverlaySkin ?? ""));
 

@@ -121,6 +121,10 @@ internal static class OverlayMusicChip
         return new RectangleF(left, (InfoH * s) - cover - (3 * s), Math.Max(10, right - left), thickness);
     }
 
+    /// <summary>The HUD's call: w wide, as tall as the surface it paints, in the skin accent.</summary>
+    public static void Paint(Graphics g, OverlayMusicView view, int w, int scale) =>
+        Draw(g, w, (int)g.VisibleClipBounds.Height, view, OverlayLayeredSurface.CurrentAccent(), scale);
+
     public static void Draw(Graphics g, int w, int h, OverlayMusicView view, Color accent, int scale)
     {
         scale = Math.Clamp(scale, 70, 150);

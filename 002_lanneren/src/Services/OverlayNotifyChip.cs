@@ -28,6 +28,10 @@ internal static class OverlayNotifyChip
         return new((int)Math.Ceiling(W * f), (int)Math.Ceiling(H * f));
     }
 
+    /// <summary>The notice card as the HUD names it.</summary>
+    public static void DrawNotify(Graphics g, int w, int h, string title, string text, string tone, Color accent, int scale) =>
+        Draw(g, w, h, title, text, tone, accent, scale);
+
     public static void Draw(Graphics g, int w, int h, string title, string text, string tone, Color accent, int scale)
     {
         scale = Math.Clamp(scale, 70, 150);

@@ -34,6 +34,10 @@ internal static class OverlayThermalChip
         v.State + "|" + v.CpuLimit + "|" + v.GpuLimit + "|" + v.AlertText + "|" + v.LimitText + "|" +
         v.Edit + "|" + scale;
 
+    /// <summary>The HUD's call: the chip fills the surface it paints (its clip) in the skin accent.</summary>
+    public static void Paint(Graphics g, OverlayThermalView view, int scale) =>
+        Draw(g, (int)g.VisibleClipBounds.Width, (int)g.VisibleClipBounds.Height, view, OverlayLayeredSurface.CurrentAccent(), scale);
+
     public static void Draw(Graphics g, int w, int h, OverlayThermalView view, Color accent, int scale)
     {
         // Clamping before EnsureFonts keeps the font cache keyed to the scale that is actually
