@@ -13,7 +13,7 @@ internal sealed partial class OverlayLayeredSurface
 {
     private const float Advance = 0.6f;      // character advance as a share of the font size
     private const float KeyPad = 8f, KeyLine = 18f, KeysIntroSeconds = 8f;
-    private const float BoxH = 40f, BoxPad = 8f, BoxGap = 6f, LabelPx = 10f, ValuePx = 16f, GraphH = 30f;
+    private const float BoxH = 40f, BoxPad = 8f, LabelPx = 10f, ValuePx = 16f, GraphH = 30f;
 
     internal sealed record HudBox(string Key, string Label, string Value, Rectangle Box);
     internal sealed record HudLayout(List<HudBox> Boxes, Size Size, float Scale, float[] Frames);
@@ -64,7 +64,7 @@ internal sealed partial class OverlayLayeredSurface
         }
 
         var boxes = new List<HudBox>();
-        int gap = (int)Math.Round(BoxGap * s), h = (int)Math.Round(BoxH * s);
+        int gap = (int)Math.Round(OverlayLookPrefs.Gap * s), h = (int)Math.Round(BoxH * s);
         int x = 0, y = 0, width = 0;
         foreach (var (key, label, value) in items)
         {
@@ -99,7 +99,7 @@ internal sealed partial class OverlayLayeredSurface
         using var hot = new SolidBrush(accent);
         foreach (var b in layout.Boxes)
         {
-            using var path = Round(new RectangleF(b.Box.X, b.Box.Y, b.Box.Width - 1, b.Box.Height - 1), 6 * s);
+            using var path = Round(new RectangleF(b.Box.X, b.Box.Y, b.Box.Width - 1, b.Box.Height - 1), OverlayLookPrefs.Radius * s);
             g.FillPath(plate, path);
             g.DrawPath(edge, path);
             g.DrawString(b.Label, Font(LabelPx * s, false), muted, b.Box.X + BoxPad * s * 0.75f, b.Box.Y + 2 * s);
