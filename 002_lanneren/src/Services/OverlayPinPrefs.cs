@@ -153,6 +153,19 @@ namespace lanneren.Services
             if (notify) Changed?.Invoke();
         }
 
+        /// <summary>A pin's place keeper, for moves made outside its own drag (the HUD's lift out from under the menu).</summary>
+        public static (string Id, PinDrag Drag) Get(string id) => (id, new PinDrag(id));
+
+        internal sealed class PinDrag(string id)
+        {
+            /// <summary>Keeps the pin at an absolute spot, stored as its fraction of the free travel like a drag end.</summary>
+            public void Place(int x, int y, int gx, int gy, int gw, int gh, int w, int h) => Update(id, p =>
+            {
+                p.X = gw > w ? Math.Clamp((double)(x - gx) / (gw - w), 0, 1) : 0;
+                p.Y = gh > h ? Math.Clamp((double)(y - gy) / (gh - h), 0, 1) : 0;
+            });
+        }
+
         public static void Update(string id, Action<OverlayPin> change, bool notify = true)
         {
             OverlayPin pin = Find(id);
