@@ -7,7 +7,7 @@ namespace lanneren.Services
 {
     // Valorant-inspired two-line crosshair: an always-on tight X (center, like conventional)
     // plus a wider X + small vertical tick ring around it. Only used when the XH shape is "valo".
-    internal readonly record struct OverlayXhLines(bool Show, int Length, int Vertical, int Thick, int Offset, int Opacity);
+    internal record struct OverlayXhLines(bool Show, int Length, int Vertical, int Thick, int Offset, int Opacity);
 
     internal static class OverlayXhExtra
     {
