@@ -21,6 +21,7 @@ internal sealed partial class OverlayLayeredSurface : IDisposable
     private double _glide = 1.0;
     private Action? _click;
     private bool _eating;
+    private bool _pressed;
 
     public OverlayLayeredSurface(string name) => _name = name;
 
@@ -130,6 +131,8 @@ internal sealed partial class OverlayLayeredSurface : IDisposable
         if (GetCursorPos(out POINT p) && p.X >= X && p.X < X + Width && p.Y >= Y && p.Y < Y + Height)
         {
             nint below = WindowFromPoint(p);
+            // While it takes the clicks, the point finds the surface itself: nothing changed.
+            if (below == _hwnd) return;
             over = below != 0 && below != _hwnd && GetWindowThreadProcessId(below, out uint pid) != 0
                 && pid == (uint)Environment.ProcessId;
         }
@@ -470,6 +473,7 @@ internal sealed partial class OverlayLayeredSurface : IDisposable
                 SetCursor(LoadCursor(0, s.CursorId));
                 return 1;
             case WM_LBUTTONDOWN:
+                s._pressed = true;
                 SetCapture(hwnd);
                 s._click?.Invoke();
                 s.MouseInput?.Invoke(OverlayMouse.Down, p.X, p.Y, 0);
@@ -478,11 +482,13 @@ internal sealed partial class OverlayLayeredSurface : IDisposable
                 s.MouseInput?.Invoke(OverlayMouse.Move, p.X, p.Y, 0);
                 return 0;
             case WM_LBUTTONUP:
+                s._pressed = false;
                 ReleaseCapture();
                 s.MouseInput?.Invoke(OverlayMouse.Up, p.X, p.Y, 0);
                 return 0;
             case WM_CAPTURECHANGED:
-                if (lParam != hwnd) s.MouseInput?.Invoke(OverlayMouse.Lost, p.X, p.Y, 0);
+                // Lost only when the capture is taken during a press, not on our own release.
+                if (s._pressed && lParam != hwnd) { s._pressed = false; s.MouseInput?.Invoke(OverlayMouse.Lost, p.X, p.Y, 0); }
                 return 0;
             case WM_RBUTTONUP:
                 s.MouseInput?.Invoke(OverlayMouse.Right, p.X, p.Y, 0);
