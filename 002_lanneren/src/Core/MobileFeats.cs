@@ -25,13 +25,15 @@ internal sealed class MobileFeatDef
 /// </summary>
 internal static class MobileFeatSettings
 {
+    // The running app, or null where none is reachable (off Windows Application.Current throws).
+    static App? CurrentApp() { try { return Microsoft.UI.Xaml.Application.Current as App; } catch { return null; } }
     public static string Label(string key) => lang.ResourceManager.GetString(key, lang.Culture) ?? key;
     /// <summary>Raw switch state; true when there is no app or the key is unknown.</summary>
     public static bool Raw(string key)
     {
         // With no App instance every feat reads as on, and keys outside this switch also read as
         // on.
-        if (Microsoft.UI.Xaml.Application.Current is not App app) return true;
+        if (CurrentApp() is not App app) return true;
         return key switch
         {
             "shot"     => app.MobileShotEnabled,
@@ -81,7 +83,7 @@ internal static class MobileFeatSettings
         // The autostart switch counts only while the effective cam feat is on; with cam off this
         // is false whatever autostart holds.
         if (!On("cam")) return false;
-        return Microsoft.UI.Xaml.Application.Current is App app && app.MobileVcamAutostart;
+        return CurrentApp() is App app && app.MobileVcamAutostart;
     }
 
     /// <summary>Stop the backends whose feats are off.</summary>
@@ -107,7 +109,7 @@ internal static class MobileFeatSettings
         if (!WantVcamDriver()) return false;
         // Without an App instance the visibility setting cannot be read, so it counts as visible
         // once the driver is wanted.
-        if (Microsoft.UI.Xaml.Application.Current is not App app) return true;
+        if (CurrentApp() is not App app) return true;
         return app.MobileVcamWindowsVisible;
     }
 
@@ -132,7 +134,7 @@ internal static class MobileFeatSettings
     {
         // Without an App instance nothing is stored or stopped; unknown keys also fall through
         // with no effect.
-        if (Microsoft.UI.Xaml.Application.Current is not App app) return;
+        if (CurrentApp() is not App app) return;
         switch (key)
         {
             case "shot":     app.MobileShotEnabled = on;    app.SettingUse("MobileShotEnabled", on); break;

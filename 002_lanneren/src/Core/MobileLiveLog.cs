@@ -153,9 +153,9 @@ internal static class MobileLiveLog
     /// This is false whenever Application.Current is not App, so deep notes and file logging stay
     /// off then.
     /// </summary>
-    public static bool DeepEnabled => Application.Current is App a && a.MobileDeepLogs;
+    public static bool DeepEnabled { get { try { return Application.Current is App a && a.MobileDeepLogs; } catch { return false; } } }
 
-    public static bool FileEnabled => Application.Current is App a && a.MobileLogToFile;
+    public static bool FileEnabled { get { try { return Application.Current is App a && a.MobileLogToFile; } catch { return false; } } }
 
     /// <summary>
     /// The key is the connection Id as 32 hex digits. Without an Id the socket hash code is used,

@@ -5,7 +5,7 @@ namespace lanneren.Core;
 
 /// <summary>
 /// The rest of the phone server: live log rows, feat gates, the media gate (started and stopped
-/// with the server, its token handed out on media.hello), macros, optimisation options and Find My PC.
+/// with the server, its token handed out on media.hello) and Find My PC.
 /// </summary>
 public sealed partial class Mobile_server
 {
@@ -37,17 +37,9 @@ public sealed partial class Mobile_server
         {
             case "media.hello": result = MobileMediaGate.HelloPayload(data.Value<bool?>("rotate") ?? false); err = "media_off"; break;
             case "feat.state": result = MobileFeatSettings.Snapshot(); break;
-            case "macro.list": result = MobileMacroApi.ListForPhone(); break;
-            case "macro.run":
-                string? name = MobileMacroApi.Run(data.Value<string>("id") ?? "", out var macroErr);
-                result = name == null ? null : new JObject { ["name"] = name };
-                err = macroErr;
-                break;
-            case "opt.state": result = MobileOptApi.Snapshot(); break;
-            case "opt.set":
-                string? set = MobileOptApi.SetFlag(data.Value<string>("key") ?? "", data.Value<bool?>("on") ?? false, out var optErr);
-                result = set == null ? null : new JObject { ["key"] = set };
-                err = optErr;
+            case "macro.list": case "macro.run": case "opt.state": case "opt.set":
+                handled = false;
+                RouteApiOp(op, data, ref result, ref err, ref handled);
                 break;
             case "pc.find.start":
                 err = MobileFindPc.Start();
@@ -57,6 +49,9 @@ public sealed partial class Mobile_server
             default: handled = false; break;
         }
     }
+
+    // Macro and optimisation routes (Mobile_server.Apis.cs); unknown_op while that part is out of the build.
+    partial void RouteApiOp(string op, JObject data, ref JToken? result, ref string? err, ref bool handled);
 
     /// <summary>Find My PC state to every paired phone.</summary>
     public void PushFindState() =>
