@@ -270,6 +270,7 @@ internal static class RefreshRateFlow
     public readonly record struct Result(bool Saved, string? Message,
         bool IsError)
     {
+        public Result(bool Saved, string? Message = null) : this(Saved, Message, false) { }
         public static Result Busy => new(false, null, false);
     }
 

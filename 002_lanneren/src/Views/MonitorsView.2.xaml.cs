@@ -281,6 +281,7 @@ namespace lanneren.Views
 
         private void ErrorClose_Click(object sender, RoutedEventArgs e) => ErrorBar.Visibility = Visibility.Collapsed;
 
+#if MONITORSVIEW_OLDER_COPY // stays out: MonitorsView.7 holds the fuller copy
         private async Task RunAsync(string what, Func<Task<RefreshRateFlow.Result>> action)
         {
             try { await action(); }
@@ -289,6 +290,7 @@ namespace lanneren.Views
             // state.
             await RefreshAsync();     // the page must reflect the new state
         }
+#endif
 
         /// <summary> Rebuilds the tabs, the selected page and the layout gallery. </summary>
         private void Render()

@@ -8,6 +8,7 @@ using Windows.Graphics;
 using lanneren.Core;
 using lanneren.Scripts.SystemOpt;
 using static lanneren.Scripts.SystemOpt.DisplayTopology;
+using static lanneren.Scripts.SystemOpt.DisplayMonitors;
 using lanneren.Services;
 
 namespace lanneren.Views;
@@ -130,6 +131,7 @@ public sealed partial class MonitorsView : UserControl
             title, desc, btn);
     }
 
+#if MONITORSVIEW_OLDER_COPY // stays out: another generation (BootSequence, DisplayLayoutPlan exist nowhere); MonitorsView.6 holds the copy its callers use
     async Task RunLayoutAsync(string what, string description, Func<Snapshot, int> apply)
     {
         // The layout is captured before apply so its hash and snapshot describe the state to
@@ -199,6 +201,7 @@ public sealed partial class MonitorsView : UserControl
         // layout is now active.
         Refresh();
     }
+#endif
 
     static ComboBox Combo(string automationId)
     {

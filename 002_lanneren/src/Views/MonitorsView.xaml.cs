@@ -10,7 +10,7 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using lanneren.Core;
 using lanneren.Scripts.SystemOpt;
-using lanneren.Scripts.SystemOpt.DisplayTopology;
+using static lanneren.Scripts.SystemOpt.DisplayTopology;
 using lanneren.Services;
 
 namespace lanneren.Views;

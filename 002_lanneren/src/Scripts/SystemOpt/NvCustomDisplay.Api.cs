@@ -84,6 +84,34 @@ internal static partial class NvCustomDisplay {
         }
     }
 
+    /// <summary>Tries width x height at hz (CVT reduced blanking) on the display; Revert drops it, Save keeps it.</summary>
+    public static int Try(uint id, int width, int height, int hz) {
+        int rc = Init();
+        if (rc != Ok) return rc;
+        if (_try == null || _getTiming == null) return ErrNotSupported;
+        lock (Gate) {
+            var input = new NV_TIMING_INPUT { version = Version<NV_TIMING_INPUT>(1), width = (uint)width, height = (uint)height, rr = hz, type = TimingCvtRb };
+            int r = _getTiming(id, ref input, out var timing);
+            if (r != Ok) return r;
+            var custom = NewCustom();
+            custom.width = (uint)width; custom.height = (uint)height; custom.depth = 32;
+            custom.timing = timing;
+            uint target = id;
+            return _try(ref target, 1, ref custom);
+        }
+    }
+
+    /// <summary>Saves the mode last tried on the display, for this output and monitor only.</summary>
+    public static int Save(uint id) {
+        int rc = Init();
+        if (rc != Ok) return rc;
+        if (_save == null) return ErrNotSupported;
+        lock (Gate) {
+            uint target = id;
+            return _save(ref target, 1, 1, 1);
+        }
+    }
+
     /// <summary>The saved customs up to the end of the list; rc is Ok at the normal end.</summary>
     private static List<NV_CUSTOM_DISPLAY> Enumerate(uint id, out int rc) {
         var list = new List<NV_CUSTOM_DISPLAY>();
