@@ -36,7 +36,7 @@ internal static partial class DisplayMonitors
         public int NativeWidth { get; set; }           // largest mode the display lists; 0 = unknown
         public int NativeHeight { get; set; }
         public List<int> HzOptions { get; set; } = new List<int>();
-        public List<(int, int)> ResOptions { get; set; } = new List<(int, int)>();
+        public List<(int W, int H)> ResOptions { get; set; } = new List<(int W, int H)>();
         public string CurrentHzText => CurrentHz.ToString();
         public string MaxHzText => MaxHz.ToString();
         public bool BelowMax => MaxHz > 0 && CurrentHz < MaxHz;
@@ -54,6 +54,8 @@ internal static partial class DisplayMonitors
         public int Year { get; set; }                  // 0 = unknown
         public int NativeMaxHz { get; set; }           // highest rate the EDID offers at the native size
         public bool BelowNative => NativeWidth > 0 && (long)Width * Height < (long)NativeWidth * NativeHeight;
+        public TargetRef? Target { get; set; }         // its display path target; null = unread
+        public double RefreshHz { get; set; }          // exact current rate of that path (59.94); 0 = unread
     }
 
     private const int ENUM_CURRENT_SETTINGS = -1;
@@ -149,6 +151,7 @@ internal static partial class DisplayMonitors
                 Primary = (adapter.StateFlags & DISPLAY_DEVICE_PRIMARY_DEVICE) != 0,
                 Connector = ConnectorOf(topo, adapter.DeviceName),
             };
+            (m.Target, m.RefreshHz) = TargetOf(topo, adapter.DeviceName, 0);
             var cur = NewMode();
             if (EnumDisplaySettings(adapter.DeviceName, ENUM_CURRENT_SETTINGS, ref cur))
             {
@@ -183,6 +186,7 @@ internal static partial class DisplayMonitors
                     MaxHz = m.MaxHz, Orientation = m.Orientation, NativeWidth = m.NativeWidth, NativeHeight = m.NativeHeight,
                     HzOptions = m.HzOptions, ResOptions = m.ResOptions,
                 });
+                (list[^1].Target, list[^1].RefreshHz) = TargetOf(topo, adapter.DeviceName, (int)j);
                 m.ClonedTo.Add(more.DeviceString);
             }
         }
@@ -205,6 +209,16 @@ internal static partial class DisplayMonitors
             6 or 11 or 13 or 0x80000000 => "Internal",
             _ => "Other",
         };
+    }
+
+    /// <summary>The n-th target the GDI source drives and the exact refresh rate of its path; (null, 0) when unread.</summary>
+    private static (TargetRef?, double) TargetOf(DisplayTopology.Snapshot s, string gdi, int n)
+    {
+        var scr = s == null ? null : DisplayTopology.Screens(s).FirstOrDefault(x => x.Gdi.Equals(gdi, StringComparison.OrdinalIgnoreCase));
+        if (scr == null || scr.Targets.Count <= n) return (null, 0);
+        var t = scr.Targets[n];
+        var p = s.Paths.FirstOrDefault(x => x.targetInfo.id == t.Id && x.targetInfo.adapterId.LowPart == t.AdapterLow && x.targetInfo.adapterId.HighPart == t.AdapterHigh);
+        return (t, p.targetInfo.refreshDenominator == 0 ? 0 : (double)p.targetInfo.refreshNumerator / p.targetInfo.refreshDenominator);
     }
 
     /// <summary>The same list as Read.</summary>
