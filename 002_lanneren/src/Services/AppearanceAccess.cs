@@ -42,14 +42,16 @@ public static class AppearanceAccess
     public static void ShowUpsell(
         XamlRoot root,
         string previewTheme = null,
-        bool previewGlass = false)
+        bool previewGlass = false,
+        bool demoFriendly = true)
     {
         // Prefers the in-shell paywall with its preview; the dialog is only a fallback when no
         // main window resolves, and needs a XamlRoot.
         MainWindow mw = App.ResolveMainWindow();
         if (mw != null)
         {
-            mw.AppShell.ShowAppearancePaywall(previewTheme, previewGlass);
+            // demoFriendly: false opens the paywall without trying the theme/glass on the window.
+            mw.AppShell.ShowAppearancePaywall(demoFriendly ? previewTheme : null, demoFriendly && previewGlass);
             return;
         }
         if (root == null) return;

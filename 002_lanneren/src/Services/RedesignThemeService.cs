@@ -177,6 +177,8 @@ namespace lanneren.Services
             {
                 foreach (var candidate in All)
                     if (string.Equals(id, candidate, StringComparison.OrdinalIgnoreCase)) return candidate;
+                // Custom is not a tile in All, but a stored/picked "custom" stays custom.
+                if (string.Equals(id, Custom, StringComparison.OrdinalIgnoreCase)) return Custom;
             }
             return Onyx;
         }
