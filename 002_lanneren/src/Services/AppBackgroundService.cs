@@ -318,6 +318,38 @@ public static partial class AppBackgroundService
     }
 
     /// <summary>
+    /// The picker's files (SettingsV runs this off the UI thread): the first file that imports
+    /// wins; otherwise the last refusal is returned. ImportAsync runs on the UI thread, since its
+    /// refresh repaints the shell.
+    /// </summary>
+    public static async Task<AppBackgroundImportResult> ImportFromFiles(IEnumerable<string> paths)
+    {
+        var result = new AppBackgroundImportResult(AppBackgroundImportStatus.Failed, "");
+        foreach (var path in paths ?? [])
+        {
+            try
+            {
+                // A relative path would resolve against whatever the working folder is.
+                if (string.IsNullOrWhiteSpace(path) || !Path.IsPathFullyQualified(path))
+                { result = new(AppBackgroundImportStatus.ResultUnsafe, ""); continue; }
+                var info = new FileInfo(path);
+                if (!info.Exists || info.Length == 0) { result = new(AppBackgroundImportStatus.Invalid, ""); continue; }
+                if (info.Length > MaxSourceBytes) { result = new(AppBackgroundImportStatus.TooBig, ""); continue; }
+                var ok = false;
+                await ThreadHelper.RunOnUIAsync(async () => ok = await ImportAsync(path));
+                if (ok) { return new(AppBackgroundImportStatus.Success, ""); }
+                result = new(AppBackgroundImportStatus.Invalid, "");
+            }
+            catch (Exception ex)
+            {
+                CrashProbe.Line("AppBackground.ImportFromFiles: " + ex.Message);
+                result = new(AppBackgroundImportStatus.Failed, ex.Message);
+            }
+        }
+        return result;
+    }
+
+    /// <summary>
     /// Decode the source (capped to the screen's long side) and write it as
     /// the sharp JPEG. Callers hold FileGate (it is not reentrant).
     /// </summary>
