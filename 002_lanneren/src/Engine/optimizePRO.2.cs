@@ -66,7 +66,7 @@ namespace lanneren.Engine
                         fullscreenApp = IsProcessNameForegroundSmart(
                                 foregroundProcess.ProcessName,
                                 (foregroundHandle, foregroundPid),
-                                requireExactPid: true) &&
+                                sameDirFallback: false) &&
                             ProcessHasRealForegroundWindow(foregroundProcess, (foregroundHandle, foregroundPid));
                         if (fullscreenApp)
                         {
@@ -143,7 +143,7 @@ namespace lanneren.Engine
                     listMatch = IsProcessNameForegroundSmart(
                             fullScreenAppProcess.ProcessName,
                             (foregroundHandle, foregroundPid),
-                            requireExactPid: true) &&
+                            sameDirFallback: false) &&
                         IsRealVisibleAppWindow(foregroundHandle);
                     token.ThrowIfCancellationRequested();
                 }

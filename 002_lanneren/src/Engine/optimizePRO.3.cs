@@ -30,6 +30,7 @@ using lanneren.Core.Compat;
 using lanneren.Engine.Management;
 using lanneren.Engine.Windows;
 using lanneren.Services;
+using lanneren.Services.Interface;
 using lanneren.Services.Bench;
 
 namespace lanneren.Engine

@@ -279,5 +279,171 @@ namespace lanneren.Engine
             try { return process.PrivilegedProcessorTime.TotalSeconds; }
             catch { return 0; }
         }
+        // ── session switches ──
+
+        /// <summary>The fullscreen loop's switch: true enters a PRO session for FullScreenApp, false leaves it.</summary>
+        private Task AgresiveProcessCleanerFC(bool enter) =>
+            EnqueueProSessionTransition(wantEnter: enter, snapshotApp: enter ? FullScreenApp : string.Empty, testEpoch: -1, forceExit: false);
+
+        /// <summary>A live list switch: while a session runs, its suspend and background passes run again on the current lists.</summary>
+        private async Task AgresiveProcessCleanerFC()
+        {
+            if (!_proSessionActive) return;
+            var optimizepc = new OptimizePC();
+            await SuspendProcessesAsync(optimizepc).ConfigureAwait(false);
+            await ReduceRAMUsageOfBackgroundProcesses().ConfigureAwait(false);
+        }
+
+        /// <summary>The cleaner loop's tick: a running session picks up new list entries.</summary>
+        private void AgresiveProcessCleaner(CancellationToken token)
+        {
+            if (token.IsCancellationRequested || !_proSessionActive) return;
+            _ = AgresiveProcessCleanerFC();
+        }
+
+        private Task ReduceRAMUsageOfBackgroundProcesses() =>
+            ReduceRAMUsageOfBackgroundProcesses(SnapshotUserSuspendList());
+
+        /// <summary>With the optimizer off nothing of a session may stay: the flags drop and the session state is undone.</summary>
+        private void TurnOffOptimizer()
+        {
+            TriggerOptimizationOFF = true;
+            Interlocked.Increment(ref _optimizerLoopGeneration);
+            _testForceSession = false;
+            StopHardCpuGovernor();
+            RestoreProcessSettingsAndAffinity();
+            FullScreenApp = string.Empty;
+            LastKnownFullScrenApp = null;
+            NoFullscreenDetectIterations = 0;
+        }
+
+        /// <summary>Background processes leave their CPU sets and the hard pins are forgotten.</summary>
+        private void StopHardCpuGovernor()
+        {
+            try { if (ProCpuSets.Supported) ProCpuSets.ClearAll(); } catch { }
+            lock (_hardAffinityPids) _hardAffinityPids.Clear();
+            _hardAffinityGamePid = -1;
+        }
+
+        /// <summary>Session affinities back to what they were, suspended processes resumed, demoted ones back to normal priority.</summary>
+        private void RestoreProcessSettingsAndAffinity()
+        {
+            try { RestoreOriginalAffinitiesAsync().GetAwaiter().GetResult(); } catch { }
+            try { ResumeSuspendedProcessesAsync(new OptimizePC()).GetAwaiter().GetResult(); } catch { }
+            ResetCpuUsageCache();
+        }
+
+        /// <summary>Explorer is held on the last core while the game runs.</summary>
+        private static void ApplyExplorerCpuMask(int pid)
+        {
+            int cores = Math.Min(Environment.ProcessorCount, 63);
+            if (cores < 2) return;
+            TrySetProcessAffinity(pid, new IntPtr(1L << (cores - 1)));
+        }
+
+        /// <summary>Every core allowed again.</summary>
+        internal static void RestoreProcessAffinity(int pid)
+        {
+            int cores = Environment.ProcessorCount;
+            TrySetProcessAffinity(pid, new IntPtr(cores >= 64 ? -1L : (1L << cores) - 1L));
+        }
+
+        // ── foreground ──
+
+        /// <summary>A window covering its whole monitor without a caption counts as fullscreen.</summary>
+        private static bool IsProcessInFullScreenMode(Process process)
+        {
+            try
+            {
+                var hwnd = process.MainWindowHandle;
+                return hwnd != IntPtr.Zero && WindowCoversMonitorWithoutCaption(hwnd);
+            }
+            catch { return false; }
+        }
+
+        /// <summary>The pid of the foreground window when it is a real app window (not the shell); 0 otherwise.</summary>
+        private int ForegroundGamePid()
+        {
+            var (hwnd, pid) = GetForegroundInfo();
+            if (hwnd == IntPtr.Zero || pid <= 4 || !IsRealVisibleAppWindow(hwnd)) return 0;
+            using var p = GetProcessById(pid);
+            return p == null || IsWindowsShellImage(p) ? 0 : pid;
+        }
+
+        /// <summary>True when the window belongs to the process the session tracks (FullScreenApp holds its pid).</summary>
+        private bool ForegroundIsTrackedGame(IntPtr hwnd)
+        {
+            if (hwnd == IntPtr.Zero || !int.TryParse(FullScreenApp, out int tracked) || tracked <= 0) return false;
+            GetWindowThreadProcessId(hwnd, out int pid);
+            return pid == tracked;
+        }
+
+        /// <summary>Manual hold without a game in front: the session is forced for the foreground app, if any.</summary>
+        private bool TestForceAggressiveSession(bool on)
+        {
+            if (!on)
+            {
+                _testForceSession = false;
+                return EnqueueProSessionTransition(false, string.Empty, -1, forceExit: true) != null;
+            }
+            var (_, pid) = GetForegroundInfo();
+            return pid > 4 && HoldOnProcess(pid);
+        }
+
+        // ── suspend / kill ──
+
+        private static void SuspendProcess(string processName, OptimizePC optimizepc)
+        {
+            try { ProcessSuspender.SuspendAsync(processName).GetAwaiter().GetResult(); } catch { }
+        }
+
+        private static void ResumeProcessByName(string processName, OptimizePC optimizepc)
+        {
+            try { ProcessSuspender.ResumeProcess(processName); } catch { }
+        }
+
+        /// <summary>Ends every instance of the name (protected and anti-cheat names never).</summary>
+        private static void KillProcessOLD(string processName, OptimizePC optimizepc)
+        {
+            string n = NormalizeProcessName(processName);
+            if (n.Length == 0 || ProcessSkipLists.IsProtectedProcess(n) || ProcessSkipLists.IsNeverSuspend(n)) return;
+            try
+            {
+                foreach (var p in Process.GetProcessesByName(n))
+                {
+                    using (p)
+                    {
+                        try { p.Kill(); } catch { }
+                    }
+                }
+            }
+            catch { }
+        }
+    }
+
+    /// <summary>The app's own memory: working set emptied and the managed heap compacted.</summary>
+    internal static class Unloadmemory
+    {
+        public static void EmptyWorkingSet() => ProcessSuspender.TrimCurrentProcess();
+
+        public static void Compacting()
+        {
+            System.Runtime.GCSettings.LargeObjectHeapCompactionMode = System.Runtime.GCLargeObjectHeapCompactionMode.CompactOnce;
+            GC.Collect(GC.MaxGeneration, GCCollectionMode.Forced, blocking: true, compacting: true);
+        }
+    }
+
+    /// <summary>Processes whose rows keep their priority in the PRO process report.</summary>
+    internal static class ImportantProcesses
+    {
+        public static HashSet<string> Names()
+        {
+            var set = ProcessSkipLists.CloneCoreSkip();
+            ProcessSkipLists.AddNames(set, ProcessSkipLists.AntyCheat);
+            ProcessSkipLists.AddNames(set, ProcessSkipLists.Input);
+            ProcessSkipLists.AddNames(set, ProcessSkipLists.VoiceChat);
+            return set;
+        }
     }
 }
+
