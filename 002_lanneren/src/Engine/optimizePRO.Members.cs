@@ -390,6 +390,90 @@ namespace lanneren.Engine
             return pid > 4 && HoldOnProcess(pid);
         }
 
+        // ── session report and the live switches' actions ──
+
+        /// <summary>After entering: the RAM now available against the sample taken before, and the session flags.</summary>
+        private void CaptureTestMetricsAfterEnter()
+        {
+            var m = _testMetrics;
+            if (m == null) return;
+            m.SessionActive = _proSessionActive;
+            m.ExplorerKilled = _explorerKilledThisSession;
+            lock (SuspendedProcessesThisSession) m.SuspendedCount = SuspendedProcessesThisSession.Count;
+            if (_ramSampleBeforeEnter > 0 && OsMemoryInfo.TryRead(out _, out double availGb, out _))
+            {
+                m.HasRamSample = true;
+                m.RamAvailBeforeBytes = _ramSampleBeforeEnter;
+                m.RamAvailAfterBytes = (long)(availGb * 1024 * 1024 * 1024);
+            }
+        }
+
+        private ProSessionTestMetrics GetTestSessionMetrics() => _testMetrics;
+
+        /// <summary>Leaving fullscreen ends the session's Focus Assist (Do Not Disturb) again.</summary>
+        private static void ApplyFocusAssistOnFullscreenExit()
+        {
+            try { ProSessionEnhancements.RestoreSessionExit_FocusOnly(); } catch { }
+        }
+
+        private static int _startupFogBusted;
+
+        /// <summary>Once per run: CPU sets a crashed earlier session left on processes are taken off.</summary>
+        private static void ApplyStartupFogBusterFromSavedState()
+        {
+            if (Interlocked.Exchange(ref _startupFogBusted, 1) == 1) return;
+            try { ProCpuSets.Recover(); } catch { }
+        }
+
+        /// <summary>"HiddenApp": the app's window leaves the screen (the tray icon stays).</summary>
+        private static void InvisibleApp()
+        {
+            try
+            {
+                lanneren.Core.Compat.UiDispatcher.Enqueue(() =>
+                {
+                    try { (Application.Current as App)?.MainWindow?.AppWindow?.Hide(); } catch { }
+                });
+            }
+            catch (InvalidOperationException) { }
+        }
+
+        /// <summary>"KillExplorer": the shell is ended for the session; EnsureExplorerAliveAsync brings it back.</summary>
+        private async Task KillExplorerInstance_OLD(bool onlyDuringSession)
+        {
+            if (onlyDuringSession && !_proSessionActive) return;
+            await Task.Run(() =>
+            {
+                try
+                {
+                    foreach (var p in Process.GetProcessesByName("explorer"))
+                    {
+                        using (p)
+                        {
+                            if (!IsWindowsShellImage(p)) continue;
+                            try { p.Kill(); _explorerKilledThisSession = true; } catch { }
+                        }
+                    }
+                }
+                catch { }
+            }).ConfigureAwait(false);
+        }
+
+        /// <summary>Makes sure the temp folders the fixer cleans exist, so it never fails on a missing one.</summary>
+        private static void PreCheckForTempFolders()
+        {
+            foreach (var dir in new[] { Path.GetTempPath(), Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Temp") })
+            {
+                try { if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir); } catch { }
+            }
+        }
+
+        /// <summary>"cached_files_fixer": OptimizePC's temp clean.</summary>
+        private static void PowerfulTempFixerOLD()
+        {
+            try { new OptimizePC().TempClean(); } catch { }
+        }
+
         // ── suspend / kill ──
 
         private static void SuspendProcess(string processName, OptimizePC optimizepc)
