@@ -57,6 +57,29 @@ public static class ProcessListIconHelper
         return Path.Combine(GetIconsFolder(), $"{safe}.png");
     }
 
+    /// <summary>Caches the icon of a running process with this name (from its exe) while it still runs.</summary>
+    public static bool CacheIconFromRunningProcess(string processName)
+    {
+        var name = Path.GetFileNameWithoutExtension(processName?.Trim() ?? string.Empty);
+        if (name.Length == 0) return false;
+        try
+        {
+            foreach (var p in System.Diagnostics.Process.GetProcessesByName(name))
+            {
+                using (p)
+                {
+                    string path;
+                    try { path = p.MainModule?.FileName; } catch { continue; }
+                    if (TrySaveIconToCache(path, processName)) return true;
+                }
+            }
+        }
+        catch
+        {
+        }
+        return false;
+    }
+
     /// <summary>从 EXE 路径保存 PNG 到缓存。</summary>
     public static bool TrySaveIconToCache(string exePath, string processName)
     {
