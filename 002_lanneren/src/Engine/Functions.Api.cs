@@ -430,13 +430,13 @@ namespace lanneren.Engine
             => lanneren.Properties.Langs.lang.ResourceManager.GetString(key, lanneren.Properties.Langs.lang.Culture) ?? key;
 
         /// <summary>Opens an http(s) link in the default browser; anything else is refused.</summary>
-        public void OpenBrowserSafe(string url, TrayUrlBrowserMode mode = TrayUrlBrowserMode.ReuseTab, object owner = null)
+        public int? OpenBrowserSafe(string url, TrayUrlBrowserMode mode = TrayUrlBrowserMode.ReuseTab, object owner = null)
         {
             if (!Uri.TryCreate(url?.Trim(), UriKind.Absolute, out var uri)
                 || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
-                return;
-            try { Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true }); }
-            catch (Exception ex) { Debug.WriteLine("[OpenBrowserSafe] " + ex.Message); }
+                return null;
+            try { using Process p = Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true }); return p?.Id; }
+            catch (Exception ex) { Debug.WriteLine("[OpenBrowserSafe] " + ex.Message); return null; }
         }
     }
 }
