@@ -62,6 +62,11 @@ internal static class OverlayFriendsChip
         return sb.ToString();
     }
 
+    /// <summary>The HUD's call. The chip's opacity (alpha) is already the surface's own
+    /// (ResetOpacity), so the chip is drawn opaque here in the skin accent.</summary>
+    public static void Draw(Graphics g, OverlayFriendsView v, int w, int h, byte alpha, int scale) =>
+        Draw(g, w, h, v, OverlayLayeredSurface.CurrentAccent(), scale);
+
     public static void Draw(Graphics g, int w, int h, OverlayFriendsView v, Color accent, int scale)
     {
         scale = Math.Clamp(scale, 70, 150);

@@ -32,7 +32,7 @@ namespace lanneren.Services
             }
             foreach (var id in _pinImages.Keys.Where(id => !alive.Contains(id)).ToList())
             {
-                _pinImages[id].Bmp.Dispose();
+                _pinImages[id].Bitmap.Dispose();
                 _pinImages.Remove(id);
             }
         }
@@ -75,7 +75,7 @@ namespace lanneren.Services
             foreach (var p in _pins.Values) { try { p.Dispose(); } catch { } }
             _pins.Clear();
             _pinStamps.Clear();
-            foreach (var img in _pinImages.Values) img.Bmp.Dispose();
+            foreach (var img in _pinImages.Values) img.Bitmap.Dispose();
             _pinImages.Clear();
         }
 

@@ -260,7 +260,7 @@ public static partial class OverlayHudService
     private const int PinCursorNs = 32645;
     private static readonly Dictionary<string, OverlayLayeredSurface> _pins = [];
     private static readonly Dictionary<string, string> _pinStamps = [];
-    private static readonly Dictionary<string, (string, System.Drawing.Bitmap)> _pinImages = [];
+    private static readonly Dictionary<string, (string File, System.Drawing.Bitmap Bitmap)> _pinImages = [];
     private static readonly List<OverlayHotkey> _pinKeys = [];
     private static bool _pinsOn;
     private static bool _pinsHooked;
