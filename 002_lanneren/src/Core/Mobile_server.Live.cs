@@ -5,7 +5,7 @@ namespace lanneren.Core;
 
 /// <summary>
 /// The rest of the phone server: live log rows, feat gates, the media gate (started and stopped
-/// with the server, its token handed out on media.hello) and Find My PC.
+/// with the server, its token handed out on media.hello), the mic and camera pumps and Find My PC.
 /// </summary>
 public sealed partial class Mobile_server
 {
@@ -41,6 +41,19 @@ public sealed partial class Mobile_server
                 handled = false;
                 RouteApiOp(op, data, ref result, ref err, ref handled);
                 break;
+            // Phone mic into a PC output and the phone camera as a virtual camera (their feats gate them first).
+            case "mic.start":
+                err = MobileMicPump.StartAsync(data).GetAwaiter().GetResult();
+                result = err == null ? MobileMicPump.Snapshot() : null;
+                break;
+            case "mic.set": MobileMicPump.ApplyLive(data); result = MobileMicPump.Snapshot(); break;
+            case "mic.stop": MobileMicPump.Stop(); result = MobileMicPump.Snapshot(); break;
+            case "mic.level": result = MobileMicPump.Snapshot(); break;
+            case "cam.start":
+                err = MobileCamPump.StartCam();
+                result = err == null ? MobileCamPump.Snapshot() : null;
+                break;
+            case "cam.stop": MobileCamPump.StopCam(); result = MobileCamPump.Snapshot(); break;
             case "pc.find.start":
                 err = MobileFindPc.Start();
                 result = err == null ? MobileFindPc.Snapshot() : null;

@@ -49,10 +49,11 @@ public class MobileMediaGateTests
             var reply = await Ask(ws, hello);
             string token = (string)reply["data"]!["token"]!;
 
-            // Paired, feats on: the camera still needs a virtual camera device (none here) and the mic a started pump.
+            // Paired, feats on: the camera still needs a virtual camera device and the mic an output device (none here).
             var cam = await Post($"/m/{token}/cam");
             Assert.Equal(409, cam.Code);
             Assert.Contains("win10", cam.Body);
+            Assert.Equal("no_device", (string?)(await Ask(ws, new { function = "SWAPI", op = "mic.start", id = 2 }))["error"]);
             var mic = await Post($"/m/{token}/mic");
             Assert.Equal(409, mic.Code);
             Assert.Contains("mic_off", mic.Body);
