@@ -23,5 +23,9 @@ namespace lanneren.Core
                 return icon;
             return loc;
         }
+
+        /// <summary>A stored start command as the app panels show it: without its URL|/PATH|/SHELL| prefix.</summary>
+        public static string FormatStartCommandForUi(string command) =>
+            Models.TrayShortcutCommandHelper.GetDisplayValue(command, Models.TrayShortcutCommandHelper.DetectKind(command));
     }
 }

@@ -39,6 +39,8 @@ namespace lanneren.Models
         public string PackageFolder { get; set; } = "";
         /// <summary>Where the entry was found: "Registry", "Steam", "Epic Games", "GOG Galaxy", "UWP Store".</summary>
         public string SourceType { get; set; } = "Registry";
+        /// <summary>Command-line arguments for the app's start command (a macro made from it keeps them).</summary>
+        public string? Arguments { get; set; }
 
         public event PropertyChangedEventHandler? PropertyChanged;
 
