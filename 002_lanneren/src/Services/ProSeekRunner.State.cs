@@ -502,3 +502,139 @@ internal static partial class ProSeekRunner
     [DllImport("user32.dll")] private static extern bool SetForegroundWindow(IntPtr hWnd);
     [DllImport("kernel32.dll")] private static extern uint GetCurrentThreadId();
 }
+
+internal static partial class ProSeekRunner
+{
+    /// <summary>Options of the next run; <paramref name="seconds"/> is one step's sample length.</summary>
+    public static void UseSetup(int seconds, bool plan, bool svc, bool pro, bool prio, bool timer, bool focus,
+        bool cores, bool shell, bool suspend)
+    {
+        lock (Gate)
+        {
+            SampleSeconds = Math.Max(3, seconds);
+            _optPlan = plan; _optSvc = svc; _optPro = pro; _optPrio = prio; _optTimer = timer;
+            _optFocus = focus; _optCores = cores; _optShell = shell; _optSuspend = suspend;
+        }
+    }
+
+    /// <summary>The options the Configurator adds: Game Mode, minimum processor state, standby
+    /// cleanup and the full test (timer measured even where it cannot reach the game).</summary>
+    public static void UseExtras(bool gameMode, bool cpumin, bool standby, bool full)
+    {
+        lock (Gate) { _optGameMode = gameMode; _optCpuMin = cpumin; _optStandby = standby; _fullTest = full; }
+    }
+
+    /// <summary>A finished run to check on another arena, or null for a normal search.</summary>
+    public static void UseConfigurator(SeekView? check)
+    {
+        lock (Gate) _check = check;
+    }
+
+    /// <summary>Starts a run on the foreground game (<paramref name="source"/> null) or on the
+    /// given source; a run in progress is left alone.</summary>
+    public static void Start(ISeekSource? source = null)
+    {
+        CancellationTokenSource cts;
+        lock (Gate)
+        {
+            if (_cts != null) return;
+            _cts = cts = new CancellationTokenSource();
+            _source = source;
+            _reportPath = null;
+            _view = new SeekView { Phase = "run", Running = true, Version = _view.Version + 1 };
+        }
+        LiveClear();
+        int hold = HudMeasureHold.Arm();
+        var t = new Thread(() => Run(cts, hold)) { IsBackground = true, Name = "ProSeek" };
+        t.Start();
+    }
+
+    /// <summary>What the run changed in PRO, Basic and the power plan, captured before the run so a
+    /// crash can be undone (see <see cref="RecoverAfterCrash"/>).</summary>
+    public static (bool, bool, string) CaptureOrigin(App app)
+    {
+        var o = Origin.Capture(app);
+        return (o.ProOn, o.BasicOn, o.Plan);
+    }
+
+    /// <summary>Puts PRO, Basic, the power plan and the shell back after a run the app did not finish.</summary>
+    public static void RecoverAfterCrash(App app, bool proOn, bool basicOn, string plan)
+    {
+        var o = new Origin { ProOn = proOn, BasicOn = basicOn, Plan = plan ?? "", GameMode = SeekSysTweaks.CaptureGameMode() };
+        _basicPaused = basicOn && !app.optimize;
+        Rollback(app, o, null, "", 0);
+    }
+
+    /// <summary>Saves the last run's result ("profile", "new" or "basic") on a background thread;
+    /// the outcome text lands in <see cref="SeekView.Applied"/>.</summary>
+    public static void Apply(string mode) => ApplyFrom(Read(), mode);
+
+    /// <summary>Saves a finished run's result; false when no finished run or no app is there.</summary>
+    public static bool ApplyFrom(SeekView view, string mode)
+    {
+        if (view.Phase != "done" || Microsoft.UI.Xaml.Application.Current is not App app) return false;
+        var t = new Thread(() =>
+        {
+            string text;
+            try { text = ApplyCore(app, view, mode); }
+            catch (Exception ex) { text = ex.Message; CrashProbe.Line("[ProSeek] apply: " + ex.Message); }
+            lock (Gate) { _view.Applied = text; _view.Version++; }
+            RewriteHistory();
+        }) { IsBackground = true, Name = "ProSeekApply" };
+        t.Start();
+        return true;
+    }
+
+    /// <summary>Drops the shown result; the saved report stays in the history.</summary>
+    public static void Discard()
+    {
+        ReleaseMeasureHold();
+        lock (Gate) { if (_cts != null) return; _view = new SeekView { Version = _view.Version + 1 }; }
+    }
+
+    /// <summary>The suspend step is over: the chosen list is part of the result, and the measure
+    /// hold kept for it is released.</summary>
+    public static void SettleSuspend()
+    {
+        lock (Gate) { _view.SuspendGate = 2; _view.SuspendReady = false; _view.Version++; }
+        RewriteHistory();
+        ReleaseMeasureHold();
+    }
+
+    /// <summary>Releases the measure hold a finished run kept for the suspend step.</summary>
+    public static void ReleaseMeasureHold()
+    {
+        int hold;
+        lock (Gate) { hold = _suspendHold; _suspendHold = 0; }
+        if (hold != 0) HudMeasureHold.Release(hold);
+    }
+}
+
+internal static partial class ProSeekRunner
+{
+    /// <summary>The run as text: game, before and after, every row with its numbers and notes, the
+    /// kept options and the advice for this PC.</summary>
+    public static string BuildReport(SeekView view)
+    {
+        var cul = CultureInfo.CurrentCulture;
+        var sb = new System.Text.StringBuilder();
+        sb.AppendLine(Loc("seek_report_title", "FPS test") + ": " + (string.IsNullOrWhiteSpace(view.Game) ? "-" : view.Game));
+        if (view.BeforeAvg > 0 && view.AfterAvg > 0)
+            sb.AppendLine(string.Format(cul, Loc("seek_report_result", "Before {0:0} fps (1% low {1:0}), after {2:0} fps (1% low {3:0}), {4}."),
+                view.BeforeAvg, view.BeforeLow, view.AfterAvg, view.AfterLow, Pct((view.AfterAvg - view.BeforeAvg) / view.BeforeAvg * 100)));
+        sb.AppendLine();
+        foreach (var r in view.Rows)
+        {
+            var nums = r.State == SeekState.Done ? string.Format(cul, "{0:0.0} fps, 1% {1:0.0}", r.Avg, r.Low)
+                : r.State == SeekState.Skipped ? Loc("seek_report_skipped", "skipped") : "-";
+            sb.AppendLine($"{r.Title}: {nums}");
+            foreach (var line in new[] { r.Detail, r.Warn, r.Limits })
+                if (!string.IsNullOrWhiteSpace(line)) sb.AppendLine("    " + line);
+        }
+        sb.AppendLine();
+        if (view.Picks.Count > 0)
+            sb.AppendLine(Loc("seek_report_kept", "Kept") + ": " + string.Join(", ", view.Picks.Select(p => $"{p.Title} ({Pct(p.Gain * 100)})")));
+        AppendAdvice(sb, view, HwProfile.Current);
+        return sb.ToString();
+    }
+}
