@@ -25,4 +25,17 @@ public class SeekChoiceTests
 
         Assert.Equal(new[] { "cores-reserve" }, winners);
     }
+
+    [Fact]
+    public void A_winner_that_no_longer_beats_the_newer_reference_reading_is_marked_dropped()
+    {
+        var rows = new List<SeekRow> { new() { Id = "timer-on", Group = "timer", State = SeekState.Done, Avg = 103, Low = 60 } };
+
+        ProSeekRunner.Judge(rows, "timer-on", "timer-off", (100, 60), drift: 0);
+        Assert.False(rows[0].Dropped);
+        ProSeekRunner.Judge(rows, "timer-on", "timer-off", (102.5, 60), drift: 0.03);
+
+        Assert.True(rows[0].Dropped);
+        Assert.False(ProSeekRunner.Beats(rows[0], new SeekRow { State = SeekState.Done, Avg = 102.5, Low = 60 }));
+    }
 }
