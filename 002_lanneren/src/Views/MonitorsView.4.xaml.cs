@@ -107,14 +107,14 @@ public sealed partial class MonitorsView : UserControl
                 var sameAdapter = DisplayTopology.SameAdapter(target, leaderTarget);
                 var text = string.Format(LangExtension.Get("mon_mode_clone_with", "Duplicate {0}"), o.Name) + (sameAdapter ? "" : " " + LangExtension.Get("mon_mode_other_gpu", "(other graphics card)"));
                 Wire(text, string.Format(LangExtension.Get("mon_mode_desc_clone", "{0} duplicates {1}"), m.Name, o.Name),
-                    _ => DisplayTopology.CloneTo(target, leaderTarget), sameAdapter);
+                    s => DisplayTopology.CloneInto(s, target, leaderTarget), sameAdapter);
             }
             // "Only this monitor" and "duplicate on all" make sense only with at least two
             // monitors.
             if (_monitors.Count > 1)
                 Wire(LangExtension.Get("mon_mode_only", "Show only on this monitor"),
                     string.Format(LangExtension.Get("mon_mode_desc_only", "Only {0}"), m.Name),
-                    _ => DisplayTopology.UseOnly(target), true);
+                    s => DisplayTopology.OnlyTarget(s, target), true);
         }
         if (_monitors.Count > 1)
         {
