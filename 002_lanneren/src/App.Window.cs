@@ -32,6 +32,12 @@ public partial class App
 
     public static void ShowMainWindowFromTray(MainWindow window) => window?.ShowFromTray();
 
+    /// <summary>The tray side of the app that launchers use (hide to tray after a launch).</summary>
+    public static lanneren.Core.AppTrayHandle NotifyIcon { get; } = new();
+
+    /// <summary>The log of launch and add-on errors.</summary>
+    public lanneren.Core.GameConsoleLog gameConsoleLog { get; } = new();
+
     /// <summary>Brings the main window to the front.</summary>
     public static void ActivateWindow() => ResolveMainWindow()?.ShowFromTray();
 

@@ -101,4 +101,13 @@ public sealed partial class TrayGroupWindowPlacement
         bool fullMonitor = ZoneX == monitorX && ZoneY == monitorY && ZoneWidth == monitorWidth && ZoneHeight == monitorHeight;
         UseCustomZone = !fullMonitor;
     }
+
+    /// <summary>The running processes (id to main window handle), taken before a group launches.</summary>
+    public Dictionary<int, nint> CapturePidStates()
+    {
+        var states = new Dictionary<int, nint>();
+        foreach (var p in System.Diagnostics.Process.GetProcesses())
+            try { states[p.Id] = p.MainWindowHandle; } catch (InvalidOperationException) { }
+        return states;
+    }
 }
