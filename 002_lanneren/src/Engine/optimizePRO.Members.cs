@@ -503,6 +503,34 @@ namespace lanneren.Engine
             }
             catch { }
         }
+
+        // ── session network and the minimize mask ──
+        private const string NetProfileKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile";
+        private int? _netThrottleBefore;
+        private bool _netSessionApplied;
+
+        /// <summary>Session entry: multimedia network throttling off (NetworkThrottlingIndex 0xFFFFFFFF); the value before is kept for the restore.</summary>
+        private void ApplyNetworkSessionOptimizations(ProSessionEnterSnapshot snapshot)
+        {
+            if (snapshot == null || !OperatingSystem.IsWindows() || _netSessionApplied) return;
+            _netThrottleBefore = lanneren.Scripts.SystemOpt.SysOptReg.Dword(Microsoft.Win32.Registry.LocalMachine, NetProfileKey, "NetworkThrottlingIndex");
+            lanneren.Scripts.SystemOpt.SysOptReg.WriteDword(Microsoft.Win32.Registry.LocalMachine, NetProfileKey, "NetworkThrottlingIndex", unchecked((int)0xFFFFFFFF));
+            _netSessionApplied = true;
+        }
+
+        /// <summary>Session exit: NetworkThrottlingIndex back to the value before entry (removed when there was none).</summary>
+        private void ApplyNetworkSessionRestore()
+        {
+            if (!_netSessionApplied) return;
+            _netSessionApplied = false;
+            if (_netThrottleBefore is int before)
+                lanneren.Scripts.SystemOpt.SysOptReg.WriteDword(Microsoft.Win32.Registry.LocalMachine, NetProfileKey, "NetworkThrottlingIndex", before);
+            else
+                lanneren.Scripts.SystemOpt.SysOptReg.DeleteValue(Microsoft.Win32.Registry.LocalMachine, NetProfileKey, "NetworkThrottlingIndex");
+        }
+
+        /// <summary>Shows the minimize mask window (on the UI thread, see ShowMinimizeMaskLive).</summary>
+        private void ShowMinimizeMask() => new Windows.MinimizeMask().Activate();
     }
 
     /// <summary>The app's own memory: working set emptied and the managed heap compacted.</summary>
