@@ -3,7 +3,6 @@ using Microsoft.UI.Xaml;
 using lanneren.Core.Compat;
 using Microsoft.Win32;
 using lanneren.Core;
-using lanneren.Core.Interop;
 using lanneren.Engine;
 using lanneren.Engine.ApiCrypto;
 using lanneren.Engine.Windows;
@@ -16,7 +15,6 @@ using lanneren.Scripts.SystemOpt;
 using lanneren.Optimizations;
 using lanneren.Platform.NividaOptimization;
 using lanneren.Platform.Processes;
-using static lanneren.Core.Interop.IntPtrUtils;
 
 namespace lanneren.Services;
 
