@@ -15,30 +15,8 @@ public sealed partial class ProSettingsSnapshot
             ApplyTo4(app);
             return;
         }
-        app.explorer_exe = ExplorerExe;
-        app.optimize_pro_explorer_mask = ExplorerMask;
-        app.delay_10_sec = DelayEnabled;
-        app.delay_time_ms = DelayMs;
-        app.delay_idle_time_ms = DelayIdleMs;
-        app.suspend_list_onoff = SuspendList;
-        app.kill_list_onoff = KillList;
-        app.KillRelaunchAskToast = KillRelaunchAskToast ?? true;
-        app.ApiSuspendListOnOff = ApiSuspendList;
-        app.ApiKillListOnOff = ApiKillList;
-        app.ApiExcludeListOnOff = ApiExcludeList;
-        app.CustomDetectListPro = CustomDetect;
-        app.excludes_list_onoff = ExcludesList;
-        app.AfinityProOnOff = Affinity;
-        app.Ram_ussage_background_pro = RamBackground;
-        app.KernelTimer_High_Freq_onoff = KernelTimer;
-        app.KernelTimer_SkipList_onoff = KernelTimerSkipList;
-        app.FocusAssist_pro_onoff = FocusAssist;
-        app.GamePriority_pro_onoff = GamePriority;
-        app.GamePriority_pro_level = string.IsNullOrWhiteSpace(GamePriorityLevel) ? "Normal" : GamePriorityLevel;
-        app.MmcssGames_pro_onoff = MmcssGames;
-        app.MmcssGames_pro_level = string.IsNullOrWhiteSpace(MmcssLevel) ? "High" : MmcssLevel;
-        app.CpuMinState_pro_onoff = CpuMinState;
-        app.StandbyPurge_pro_onoff = StandbyPurge;
+        // A custom profile hands the app copies of its lists, so the snapshot stays as it is.
+        SetAppFields(app);
         app.suspend = CloneNames(SuspendProcesses);
         app.kill = CloneNames(KillProcesses);
         app.WindowedGameProcesses = CloneNames(WindowedGameProcesses);
@@ -51,6 +29,5 @@ public sealed partial class ProSettingsSnapshot
         app.CatalogKillSkipProcesses = CloneNames(CatalogKillSkipProcesses);
         app.CatalogExcludeSkipProcesses = CloneNames(CatalogExcludeSkipProcesses);
         app.CatalogRamSkipProcesses = CloneNames(CatalogRamSkipProcesses);
-        app.KillRelaunchJson = KillRelaunchJson;
     }
 }

@@ -176,6 +176,59 @@ public sealed partial class ProSettingsSnapshot
             return;
         }
 
+        SetAppFields(app);
+
+        // Vault keys must match the ones FromApp4 reads, including the capitalised "Windowed".
+        // Otherwise a list saved here would not be found on the next read.
+        WriteVaultList("suspend", SuspendProcesses);
+        WriteVaultList("kill", KillProcesses);
+        WriteVaultList("Windowed", WindowedGameProcesses);
+        WriteVaultList("exclude_processes", ExcludeProcesses);
+        WriteVaultList("kernel_timer_skip_processes", KernelTimerSkipProcesses);
+        WriteVaultList("ram_clean_skip_processes", RamCleanSkipProcesses);
+        WriteVaultList("game_priority_exclude_processes", GamePriorityExcludeProcesses);
+        WriteVaultList("affinity_exclude_processes", AffinityExcludeProcesses);
+        WriteVaultList("catalog_suspend_skip_processes", CatalogSuspendSkipProcesses);
+        WriteVaultList("catalog_kill_skip_processes", CatalogKillSkipProcesses);
+        WriteVaultList("catalog_exclude_skip_processes", CatalogExcludeSkipProcesses);
+        WriteVaultList("catalog_ram_skip_processes", CatalogRamSkipProcesses);
+        ProDataVault.SetList("kill_relaunch_snaps", KillRelaunchJson);
+
+        // Delay times and the two levels are not in this list because they are saved as strings
+        // further down.
+        app.SettingUse("explorer_exe", ExplorerExe);
+        app.SettingUse("optimize_pro_explorer_mask", ExplorerMask);
+        app.SettingUse("delay_10_sec", DelayEnabled);
+        app.SettingUse("suspend_list_onoff", SuspendList);
+        app.SettingUse("kill_list_onoff", KillList);
+        app.SettingUse("KillRelaunchAskToast", app.KillRelaunchAskToast);
+        app.SettingUse("ApiSuspendListOnOff", ApiSuspendList);
+        app.SettingUse("ApiKillListOnOff", ApiKillList);
+        app.SettingUse("ApiExcludeListOnOff", ApiExcludeList);
+        app.SettingUse("CustomDetectListPro", CustomDetect);
+        app.SettingUse("excludes_list_onoff", ExcludesList);
+        app.SettingUse("AfinityProOnOff", Affinity);
+        app.SettingUse("Ram_ussage_background_pro", RamBackground);
+        app.SettingUse("KernelTimer_High_Freq_onoff", KernelTimer);
+        app.SettingUse("KernelTimer_SkipList_onoff", KernelTimerSkipList);
+        app.SettingUse("FocusAssist_pro_onoff", FocusAssist);
+        app.SettingUse("GamePriority_pro_onoff", GamePriority);
+        app.SettingUse("MmcssGames_pro_onoff", MmcssGames);
+        app.SettingUse("CpuMinState_pro_onoff", CpuMinState);
+        app.SettingUse("StandbyPurge_pro_onoff", StandbyPurge);
+        // Saves the normalized app values rather than the raw snapshot strings, so a blank level
+        // is never persisted.
+        app.SettingStringSave("GamePriority_pro_level", app.GamePriority_pro_level);
+        app.SettingStringSave("MmcssGames_pro_level", app.MmcssGames_pro_level);
+        // ints are saved as their ToString() text, for example 500 is stored as "500". Whatever
+        // reads these settings back must parse that form.
+        app.SettingStringSave("delay_time_ms", app.delay_time_ms.ToString());
+        app.SettingStringSave("delay_idle_time_ms", app.delay_idle_time_ms.ToString());
+    }
+
+    /// <summary>The first stage of ApplyTo4: the App fields, with the snapshot's own lists.</summary>
+    private void SetAppFields(App app)
+    {
         // Blank levels are replaced before any assignment, so neither app nor the saved settings
         // ever receive an empty level. For example, "  " becomes "Normal" for game priority and
         // "High" for MMCSS.
@@ -236,52 +289,5 @@ public sealed partial class ProSettingsSnapshot
         app.CatalogExcludeSkipProcesses = CatalogExcludeSkipProcesses;
         app.CatalogRamSkipProcesses = CatalogRamSkipProcesses;
         app.KillRelaunchJson = KillRelaunchJson;
-
-        // Vault keys must match the ones FromApp4 reads, including the capitalised "Windowed".
-        // Otherwise a list saved here would not be found on the next read.
-        WriteVaultList("suspend", SuspendProcesses);
-        WriteVaultList("kill", KillProcesses);
-        WriteVaultList("Windowed", WindowedGameProcesses);
-        WriteVaultList("exclude_processes", ExcludeProcesses);
-        WriteVaultList("kernel_timer_skip_processes", KernelTimerSkipProcesses);
-        WriteVaultList("ram_clean_skip_processes", RamCleanSkipProcesses);
-        WriteVaultList("game_priority_exclude_processes", GamePriorityExcludeProcesses);
-        WriteVaultList("affinity_exclude_processes", AffinityExcludeProcesses);
-        WriteVaultList("catalog_suspend_skip_processes", CatalogSuspendSkipProcesses);
-        WriteVaultList("catalog_kill_skip_processes", CatalogKillSkipProcesses);
-        WriteVaultList("catalog_exclude_skip_processes", CatalogExcludeSkipProcesses);
-        WriteVaultList("catalog_ram_skip_processes", CatalogRamSkipProcesses);
-        ProDataVault.SetList("kill_relaunch_snaps", KillRelaunchJson);
-
-        // Delay times and the two levels are not in this list because they are saved as strings
-        // further down.
-        app.SettingUse("explorer_exe", ExplorerExe);
-        app.SettingUse("optimize_pro_explorer_mask", ExplorerMask);
-        app.SettingUse("delay_10_sec", DelayEnabled);
-        app.SettingUse("suspend_list_onoff", SuspendList);
-        app.SettingUse("kill_list_onoff", KillList);
-        app.SettingUse("KillRelaunchAskToast", app.KillRelaunchAskToast);
-        app.SettingUse("ApiSuspendListOnOff", ApiSuspendList);
-        app.SettingUse("ApiKillListOnOff", ApiKillList);
-        app.SettingUse("ApiExcludeListOnOff", ApiExcludeList);
-        app.SettingUse("CustomDetectListPro", CustomDetect);
-        app.SettingUse("excludes_list_onoff", ExcludesList);
-        app.SettingUse("AfinityProOnOff", Affinity);
-        app.SettingUse("Ram_ussage_background_pro", RamBackground);
-        app.SettingUse("KernelTimer_High_Freq_onoff", KernelTimer);
-        app.SettingUse("KernelTimer_SkipList_onoff", KernelTimerSkipList);
-        app.SettingUse("FocusAssist_pro_onoff", FocusAssist);
-        app.SettingUse("GamePriority_pro_onoff", GamePriority);
-        app.SettingUse("MmcssGames_pro_onoff", MmcssGames);
-        app.SettingUse("CpuMinState_pro_onoff", CpuMinState);
-        app.SettingUse("StandbyPurge_pro_onoff", StandbyPurge);
-        // Saves the normalized app values rather than the raw snapshot strings, so a blank level
-        // is never persisted.
-        app.SettingStringSave("GamePriority_pro_level", app.GamePriority_pro_level);
-        app.SettingStringSave("MmcssGames_pro_level", app.MmcssGames_pro_level);
-        // ints are saved as their ToString() text, for example 500 is stored as "500". Whatever
-        // reads these settings back must parse that form.
-        app.SettingStringSave("delay_time_ms", app.delay_time_ms.ToString());
-        app.SettingStringSave("delay_idle_time_ms", app.delay_idle_time_ms.ToString());
     }
 }
