@@ -34,18 +34,29 @@ namespace lanneren.Engine
         internal static Dictionary<string, ProcessSkipKind> ParseLevels(string raw)
         {
             var levels = new Dictionary<string, ProcessSkipKind>(StringComparer.OrdinalIgnoreCase);
+            // An empty or blank reply yields an empty map, never null.
+            if (string.IsNullOrWhiteSpace(raw))
+                return levels;
+
             foreach (var line in Parse(raw))
             {
                 int sep = line.IndexOf('|');
                 if (sep < 0)
                     sep = line.IndexOf(':');
+                // A separator at index 0 leaves no name, and a line with neither separator is
+                // skipped rather than treated as a bare name.
                 if (sep <= 0)
                     continue;
+                // Only text before the first separator is the name; "|" wins over ":" when both
+                // appear, so a level may itself contain ":".
                 string name = ProcessSkipLists.NormalizeName(line.Substring(0, sep).Trim());
                 if (string.IsNullOrWhiteSpace(name))
                     continue;
+                // A repeated name overwrites the earlier entry, so the last line for a process
+                // sets its level; names differ by case only count as one.
                 levels[name] = ProcessSkipLists.ParseSkipLevel(line.Substring(sep + 1).Trim());
             }
+
             return levels;
         }
 
