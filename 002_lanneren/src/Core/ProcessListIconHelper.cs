@@ -14,7 +14,7 @@ namespace lanneren.Core;
 /// <summary>
 /// 进程列表图标：优先使用缓存目录中的 PNG 小图；否则（可选）从运行中进程的 EXE 抽取图标并保存为 PNG；都不行则使用内置占位图标。
 /// </summary>
-public static class ProcessListIconHelper
+public static partial class ProcessListIconHelper
 {
     public const int CacheIconPixels = 32;
 
@@ -161,7 +161,7 @@ public static class ProcessListIconHelper
     }
 
     // 通过 QueryFullProcessImageNameW 读取进程的可执行文件完整路径。
-    private static string? TryGetProcessPath(int pid)
+    internal static string? TryGetProcessPath(int pid)
     {
         try
         {

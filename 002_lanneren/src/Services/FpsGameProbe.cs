@@ -9,7 +9,7 @@ internal enum FpsFindMode { Auto, ForceForeground }
 
 /// <summary>Finds the game to measure or draw over: window and process look-ups for the FPS
 /// session, the overlay and the RAM cleaner.</summary>
-internal static class FpsGameProbe
+internal static partial class FpsGameProbe
 {
     private static readonly object Sync = new();
     // pid -> exe name, for processes already seen; ForgetKnown drops it when the detect list changes.

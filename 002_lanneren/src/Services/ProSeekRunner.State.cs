@@ -232,7 +232,7 @@ internal static partial class ProSeekRunner
     private static extern bool GetLogicalProcessorInformation(IntPtr buffer, ref int length);
 
     /// <summary>The logical CPUs of physical core 0 (both threads with SMT).</summary>
-    private static List<int> Core0Threads()
+    internal static List<int> Core0Threads()
     {
         var list = new List<int>();
         try

@@ -8,7 +8,7 @@ namespace lanneren.Views
     /// One row of the sensor tree. Expansion and visibility changes notify both the row's bindings
     /// and all layout listeners.
     /// </summary>
-    public class HardwareMonitorNode : INotifyPropertyChanged
+    public partial class HardwareMonitorNode : INotifyPropertyChanged
     {
         /// <summary>
         /// This event is static, so every subscriber hears changes from every node in every tree.

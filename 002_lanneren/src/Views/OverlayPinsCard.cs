@@ -291,7 +291,7 @@ public sealed class OverlayPinsCard : UserControl, IComponentConnector
 				OverlayPinPrefs.Update(id, delegate(OverlayPin p)
 				{
 					p.Name = name.Text.Trim();
-				}, refresh: true);
+				}, notify: true);
 				e.Handled = true;
 			}
 		};
@@ -317,7 +317,7 @@ public sealed class OverlayPinsCard : UserControl, IComponentConnector
 			OverlayPinPrefs.Update(id, delegate(OverlayPin p)
 			{
 				p.Visible = !p.Visible;
-			}, refresh: true);
+			}, notify: true);
 		};
 		Grid.SetColumn(eyeBtn, 2);
 		top.Children.Add(eyeBtn);
@@ -484,7 +484,7 @@ public sealed class OverlayPinsCard : UserControl, IComponentConnector
 						p.SizeY = OverlayPinPrefs.SizeYFromAspect(p);
 					}
 					p.KeepAspect = on;
-				}, refresh: true);
+				}, notify: true);
 			}
 		};
 		size.ValueChanged += delegate(object _, RangeBaseValueChangedEventArgs e)
@@ -496,7 +496,7 @@ public sealed class OverlayPinsCard : UserControl, IComponentConnector
 				OverlayPinPrefs.Update(id, delegate(OverlayPin p)
 				{
 					p.Size = (int)e.NewValue;
-				}, refresh: true);
+				}, notify: true);
 			}
 		};
 		sizeY.ValueChanged += delegate(object _, RangeBaseValueChangedEventArgs e)
@@ -507,7 +507,7 @@ public sealed class OverlayPinsCard : UserControl, IComponentConnector
 				OverlayPinPrefs.Update(id, delegate(OverlayPin p)
 				{
 					p.SizeY = (int)e.NewValue;
-				}, refresh: true);
+				}, notify: true);
 			}
 		};
 		opacity.ValueChanged += delegate(object _, RangeBaseValueChangedEventArgs e)
@@ -518,7 +518,7 @@ public sealed class OverlayPinsCard : UserControl, IComponentConnector
 				OverlayPinPrefs.Update(id, delegate(OverlayPin p)
 				{
 					p.Opacity = (int)e.NewValue;
-				}, refresh: true);
+				}, notify: true);
 			}
 		};
 		row.Paint(pin);

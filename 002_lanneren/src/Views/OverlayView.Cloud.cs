@@ -494,7 +494,7 @@ namespace lanneren.Views
                 // size. The finally block always restores the saved value, even if the render
                 // throws, so the live overlay keeps its own height.
                 var saved = OverlayLayeredSurface.XhGameHeight;
-                OverlayLayeredSurface.XhGameHeight = 1080d;
+                OverlayLayeredSurface.XhGameHeight = 1080;
                 System.Drawing.Bitmap bitmap;
                 try
                 {

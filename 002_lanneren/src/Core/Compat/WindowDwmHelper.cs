@@ -12,7 +12,7 @@ namespace lanneren.Core.Compat;
 /// cloaking, owner, topmost and no-activate placement, click-through, layered alpha and island
 /// clipping. Every call is best effort: a window without a handle is left alone.
 /// </summary>
-public static class WindowDwmHelper
+public static partial class WindowDwmHelper
 {
     /// <summary>A rounded rectangle (physical pixels, window-relative) that stays visible when
     /// ClipIslands cuts the window down.</summary>

@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using Microsoft.UI;
 using lanneren.Core;
 using lanneren.Core.Compat;
+using lanneren.Engine.Scale;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
@@ -151,7 +152,7 @@ namespace lanneren.Engine.Windows
                         _gamePid = pid;
                         _gameExe = exe;
                         GameName.Text = title.Length > 0 ? title : exe;
-                        GameIcon.Source = ProcessListIconHelper.ResolveIcon(exe, remote: false);
+                        GameIcon.Source = ProcessListIconHelper.ResolveIcon(exe, false);
                         ToolTipService.SetToolTip(GameName, exe + ".exe");
                     }
                     PaintStatus(proOn, knownGame, gameOpt);
