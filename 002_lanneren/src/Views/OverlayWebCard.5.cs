@@ -228,7 +228,7 @@ public sealed partial class OverlayWebCard : UserControl
                 // Clearing cookies, site data or cache storage also drops the ProtectionSession
                 // state for this profile. A clear of other kinds leaves that state alone.
                 if ((kinds & (CoreWebView2BrowsingDataKinds.AllSite
-                    | CoreWebView2BrowsingDataKinds.CookiesAndOtherSiteData
+                    | CoreWebView2BrowsingDataKinds.Cookies
                     | CoreWebView2BrowsingDataKinds.CacheStorage)) != 0)
                     await ProtectionSession.Forget(profile, ours);
             }

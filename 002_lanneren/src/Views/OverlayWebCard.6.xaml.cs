@@ -143,7 +143,7 @@ public sealed partial class OverlayWebCard
         return button;
     }
 
-    private sealed class Tab
+    private sealed partial class Tab
     {
         public string Url = "";
         public string Mode = "live";

@@ -53,8 +53,8 @@ public sealed partial class OverlayWebCard : UserControl {
     /// Each pending permission prompt keeps its deferral, so the page's request stays open until
     /// the entry is resolved and removed from this list.
     /// </summary>
-    readonly List<(Tab tab, CoreWebView2PermissionRequestedEventArgs e, Windows.Foundation.Deferral d, string key)> _perms = [];
-    readonly List<(Tab tab, string url, string initiator, string key)> _launches = [];
+    readonly List<(Tab Tab, CoreWebView2PermissionRequestedEventArgs e, Windows.Foundation.Deferral d, string key)> _perms = [];
+    readonly List<(Tab Tab, string Url, string Scheme, string Origin)> _launches = [];
     readonly Border _crash = new() { Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Padding = new Thickness(24, 20, 24, 20), CornerRadius = new CornerRadius(12), MaxWidth = 460 };
     readonly TextBlock _error = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(16), Visibility = Visibility.Collapsed };
     // Tabs live in ONE strip the width of the card; as more show up the tabs
