@@ -69,7 +69,7 @@ namespace lanneren.Views {
             Show(System.Math.Clamp(saved.Active, 0, _tabs.Count - 1));
         }
 
-        private void OpenTab(string url, bool activate, string mode = "live") {
+        private int OpenTab(string url, bool activate, string mode = "live") {
             var tab = new Tab { Url = url, Title = url, Mode = mode, Owner = this,
                 Shared = lanneren.Services.OverlayWebPrefs.SharedTabs };
             BuildChip(tab);
@@ -82,6 +82,7 @@ namespace lanneren.Views {
                 if (url.Length == 0) _address.Focus(FocusState.Programmatic);
             }
             SaveSession();
+            return _tabs.IndexOf(tab);
         }
 
         // ── karty ─────────────────────────────────────────────────────────────────────
@@ -486,7 +487,7 @@ namespace lanneren.Views {
             switch (what) {
                 case "new": NewTab(); break;
                 case "reopen": ReopenTab(); break;
-                case "private": _ = lanneren.Engine.Windows.WebBrowserWindow.OpenPrivate(); break;
+                case "private": lanneren.Engine.Windows.WebBrowserWindow.OpenPrivate(); break;
                 case "f11": ToggleUserFull(); break;
                 case "tabsearch": _tabSearch.Flyout?.ShowAt(_tabSearch); break;
                 case "bar": lanneren.Services.OverlayWebPrefs.SetBar(_overlay, !lanneren.Services.OverlayWebPrefs.ShowBar(_overlay)); RefreshAll(); break;

@@ -166,10 +166,10 @@ public sealed partial class OverlayWebCard : UserControl
         if (nowMarked) StarFlyout(tab.Url);    // zapytaj w jakim folderze
     }
 
-    private void NewTab()
+    private Tab NewTab()
     {
         string home = OverlayWebPrefs.Home;
-        OpenTab(home.Length > 0 ? OverlayWebPrefs.Resolve(home) : "", true, "live");
+        return _tabs[OpenTab(home.Length > 0 ? OverlayWebPrefs.Resolve(home) : "", true, "live")];
     }
 
     private void StarFlyout(string url)
@@ -357,11 +357,11 @@ public sealed partial class OverlayWebCard : UserControl
         chip.ManipulationMode = ManipulationModes.TranslateX;   // przeciąganie w bok zmienia kolejność
         // Only the left button starts a drag. Right-click must stay free for the context flyout.
         chip.PointerPressed += (_, args) => { if (args.GetCurrentPoint(chip).Properties.IsLeftButtonPressed) chip.CapturePointer(args.Pointer); };
-        chip.PointerMoved += (_, args) => { if (chip.HasPointerCapture) MoveChip(chip, args.GetCurrentPoint(_barPanel).Position.X); };
+        chip.PointerMoved += (_, args) => { if (chip.PointerCaptures?.Count > 0) MoveChip(chip, args.GetCurrentPoint(_barPanel).Position.X); };
         // Only a drag that held capture until release is persisted. The order is read back from
         // OverlayWebPrefs.Marks() and limited to entries with a non-empty Id, then the bar is
         // rebuilt.
-        chip.PointerReleased += (_, _) => { if (chip.HasPointerCapture) { chip.ReleasePointerCaptures(); OverlayWebPrefs.Restwithout(OverlayWebPrefs.Marks().Select(x => x.Id ?? "").Where(y => y.Length > 0).ToList()); PaintBar(); } };
+        chip.PointerReleased += (_, _) => { if (chip.PointerCaptures?.Count > 0) { chip.ReleasePointerCaptures(); OverlayWebPrefs.Restwithout(OverlayWebPrefs.Marks().Select(x => x.Id ?? "").Where(y => y.Length > 0).ToList()); PaintBar(); } };
         // Losing capture without a release repaints from the stored order, which discards the
         // visual reorder.
         chip.PointerCaptureLost += (_, _) => PaintBar();        // anulowanie też oddaje porządek zachowany

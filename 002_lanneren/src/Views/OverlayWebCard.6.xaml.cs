@@ -150,7 +150,7 @@ public sealed partial class OverlayWebCard
         /// <summary>
         /// Keyed per source; each entry keeps a count, a running sum, an app name and a timestamp.
         /// </summary>
-        public readonly Dictionary<object, (int N, int Sum, string App, long At)> Fps = new();
+        public readonly Dictionary<object, (int Var, int Low, string Ms, long At)> Fps = new();
         public readonly List<CoreWebView2Frame> Frames = new();
         public string Title = "";
         public Microsoft.UI.Xaml.Controls.FontIcon ModeIcon;

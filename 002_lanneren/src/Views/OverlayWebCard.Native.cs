@@ -8,6 +8,9 @@ public sealed partial class OverlayWebCard
 {
     private const int GwlStyle = -16, GwlExStyle = -20;
     private const long WsChild = 0x40000000L, WsExLayered = 0x80000L, WsExTransparent = 0x20L;
+    // The 32-bit forms the picture-in-picture pass uses.
+    private const int GwlExstyle = -20, Transparent = 0x20;
+    private const uint LwaAlpha = 2;
 
     /// <summary>Subclass on the page's child windows while the pointer is hidden: WM_SETCURSOR gets no
     /// shape, everything else goes on unchanged.</summary>
@@ -27,6 +30,9 @@ public sealed partial class OverlayWebCard
     [DllImport("user32.dll")] private static extern bool SystemParametersInfo(uint action, uint param, nint data, uint winIni);
     [DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW")] private static extern nint GetWindowLongPtr(nint hwnd, int index);
     [DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW")] private static extern nint SetWindowLongPtr(nint hwnd, int index, nint value);
+    [DllImport("user32.dll")] private static extern int GetWindowLongW(nint hwnd, int index);
+    [DllImport("user32.dll")] private static extern int SetWindowLongW(nint hwnd, int index, int value);
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)] private static extern int GetWindowTextW(nint hwnd, System.Text.StringBuilder text, int max);
     [DllImport("user32.dll")] private static extern bool SetLayeredWindowAttributes(nint hwnd, uint key, byte alpha, uint flags);
     [DllImport("user32.dll")] private static extern uint GetWindowThreadProcessId(nint hwnd, out uint pid);
     [DllImport("user32.dll")] private static extern bool IsWindowVisible(nint hwnd);
@@ -45,4 +51,12 @@ public sealed partial class OverlayWebCard
     [DllImport("kernel32.dll")] private static extern bool CloseHandle(nint handle);
     [DllImport("kernel32.dll")] private static extern bool SetProcessInformation(nint process, int infoClass, ref PowerThrottling info, int size);
     [DllImport("psapi.dll")] private static extern bool GetProcessMemoryInfo(nint process, out MemoryCounters counters, uint size);
+
+    private static uint GetWindowPid(nint hwnd) { GetWindowThreadProcessId(hwnd, out uint pid); return pid; }
+
+    private static string GetWindowTitle(nint hwnd)
+    {
+        var text = new System.Text.StringBuilder(256);
+        return GetWindowTextW(hwnd, text, text.Capacity) > 0 ? text.ToString() : "";
+    }
 }

@@ -45,7 +45,7 @@ public sealed partial class OverlayWebCard
     bool _gone;
     /// <summary>A sleeping card has released its pages and skips shared-state pulls.</summary>
     bool _asleep;
-    Task<CoreWebView2Environment>? _env;
+    static Task<CoreWebView2Environment>? _env;
 
     Button _back, _forward, _reload, _star, _mute, _list, _ext, _game, _gear, _more, _tabSearch, _downloads;
     Button? _pipBtn, _mediaBtn, _addTab;
@@ -57,7 +57,7 @@ public sealed partial class OverlayWebCard
     Border? _extSection, _lookSection, _importSection, _privacySection;
     ComboBox? _importPick;
     StackPanel? _memoryList;
-    Style? _navStyle;
+    static Style? _navStyle;
     bool _settingsSide, _pinBarLoaded, _installing;
     int _lockNonce;
     string? _ctaStatus, _bgFile, _logoFile;
@@ -68,16 +68,18 @@ public sealed partial class OverlayWebCard
     readonly HashSet<string> _captureOrigins = new(StringComparer.OrdinalIgnoreCase);
     long _lastKeyAt;
     int _activeDownloads;
-    int _rebalancing;
-    long _usedAt = Environment.TickCount64;
-    DispatcherQueueTimer? _saverTimer;
+    static int _rebalancing;
+    static DateTime _usedAt = DateTime.UtcNow;
+    static DispatcherQueueTimer? _saverTimer;
 
     // Chrome states: pinned look, page fullscreen, the user's own fullscreen and what was last raised.
     bool _pinnedLook, _fullscreen, _userFull, _shownFull;
 
     // The pinned overlay holding the pointer: clip rect, hidden cursor, blanked system cursors,
     // the Esc watch that lets go, and the pointer motion queued for the page.
-    bool _holding, _cursorHidden, _blanked, _exitHooked, _escHooked, _ownsListener, _escWasDown;
+    bool _holding, _cursorHidden, _escHooked, _ownsListener, _escWasDown;
+    // System cursors are shared by the whole desktop, so their blanking state is too.
+    static bool _blanked, _exitHooked;
     long _escDownAt;
     RectInt _holdRect;
     DispatcherQueueTimer? _panic;

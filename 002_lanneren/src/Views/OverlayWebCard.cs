@@ -14,6 +14,7 @@ using lanneren.Core;
 using lanneren.Services;
 using Windows.System;
 using Windows.UI;
+using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
 
 namespace lanneren.Views;
 
@@ -53,7 +54,7 @@ public sealed partial class OverlayWebCard : UserControl {
     /// Each pending permission prompt keeps its deferral, so the page's request stays open until
     /// the entry is resolved and removed from this list.
     /// </summary>
-    readonly List<(Tab Tab, CoreWebView2PermissionRequestedEventArgs e, Windows.Foundation.Deferral d, string key)> _perms = [];
+    readonly List<(Tab Tab, CoreWebView2PermissionRequestedEventArgs Args, Windows.Foundation.Deferral d, string Origin)> _perms = [];
     readonly List<(Tab Tab, string Url, string Scheme, string Origin)> _launches = [];
     readonly Border _crash = new() { Visibility = Visibility.Collapsed, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Padding = new Thickness(24, 20, 24, 20), CornerRadius = new CornerRadius(12), MaxWidth = 460 };
     readonly TextBlock _error = new() { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(16), Visibility = Visibility.Collapsed };
@@ -79,7 +80,7 @@ public sealed partial class OverlayWebCard : UserControl {
     /// <summary>
     /// Recently closed tabs, read when Ctrl+Shift+T reopens one.
     /// </summary>
-    readonly List<(string title, string url)> _closed = new();
+    readonly List<(string Url, string Mode)> _closed = new();
     /// <summary>
     /// Timestamps of recent Esc presses, kept so repeated presses can be told apart from a single
     /// one.
@@ -92,7 +93,7 @@ public sealed partial class OverlayWebCard : UserControl {
     /// </summary>
     readonly HashSet<string> _fastSkip = new(StringComparer.Ordinal);
     internal string _mediaKey = "";
-    readonly List<Tab> _mediaAll = [];
+    List<Tab> _mediaAll = [];
     string _mediaAllKey = "";
     readonly Flyout _mediaFlyout = new();
     public OverlayWebCard(string windowId) {
