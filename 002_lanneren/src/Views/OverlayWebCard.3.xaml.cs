@@ -90,7 +90,7 @@ public sealed partial class OverlayWebCard : UserControl
                     // selection shows its first 32 characters with trailing spaces trimmed, plus
                     // "…". The search itself uses the full sel.
                     string shown = sel.Length > 32 ? sel[..32].TrimEnd() + "…" : sel;
-                    string engine = OverlayWebPrefs.Engines.First(x => x.Key == OverlayWebPrefs.Engine).Name;
+                    string engine = OverlayWebPrefs.Engines.First(x => x.id == OverlayWebPrefs.Engine).name;
                     // FirstOrDefault falls back to -1 when the menu has no command items, so
                     // anchor + 1 becomes 0 and the search entry goes to the top. Otherwise it goes
                     // right after the first command item.
@@ -181,7 +181,7 @@ public sealed partial class OverlayWebCard : UserControl
         AutomationProperties.SetAutomationId(folder, "WebStarFolder");
         var folders = OverlayWebPrefs.FolderPaths();
         folder.Items.Add(Lang.Get("overlay_web_mark_to_bar", "Bookmarks bar"));
-        foreach (var f in folders) { string label = f.Path; folder.Items.Add(label); }
+        foreach (var f in folders) { string label = f.title; folder.Items.Add(label); }
         folder.SelectedIndex = 0;
         folder.SelectionChanged += (_, _) =>
         {
@@ -189,7 +189,7 @@ public sealed partial class OverlayWebCard : UserControl
             // Example: SelectedIndex 2 gives folders[1], and SelectedIndex 0 gives -1, which
             // stores "".
             int idx = folder.SelectedIndex - 1;                 // 0: Pasek zakładek, potem foldery (uporządkowane)
-            OverlayWebPrefs.MarkFolder = idx < 0 ? "" : folders[idx].Id;
+            OverlayWebPrefs.MoveToFolder(url, idx < 0 ? "" : folders[idx].id);
             RefreshAll();                                       // chip od razu siedzi w wybranym miejscu
         };
         panel.Children.Add(folder);
@@ -404,14 +404,14 @@ public sealed partial class OverlayWebCard : UserControl
             // The label depends on whether the mark is already in the bar root. Either way the
             // action moves it to "".
             move.Items.Add(Item(current.Length == 0 ? "overlay_web_mark_to_bar" : "overlay_web_mark_bar_root", "\uE734", true,
-                () => { OverlayWebPrefs.MoveMark(url, ""); PaintBar(); }));
+                () => { OverlayWebPrefs.MoveToFolder(url, ""); PaintBar(); }));
             move.Items.Add(Item("overlay_web_mark_new_folder", "\uE710", true,
                 () => AskName(_barRow, "overlay_web_mark_folder_name", "", name => MoveMarkTo(url, OverlayWebPrefs.AddFolder(name)))));
             var folders = OverlayWebPrefs.FolderPaths();
             // The separator appears only when there is at least one folder to list.
             if (folders.Count > 0) move.Items.Add(new MenuFlyoutSeparator());
             foreach (var f in folders)
-                if (f.Id != at?.ParentId) move.Items.Add(Item(f.Path, "\uE8B7", true, () => MoveMarkTo(url, f.Id)));
+                if (f.id != at?.ParentId) move.Items.Add(Item(f.title, "\uE8B7", true, () => MoveMarkTo(url, f.id)));
         };
         menu.Items.Add(Item("overlay_web_mark_open_new", "\uE8A7", true, () => OpenTab(url, true)));
         menu.Items.Add(Item("overlay_web_mark_remove", "\uE74D", true, () => { OverlayWebPrefs.RemoveMark(url); PaintBar(); }));

@@ -212,10 +212,10 @@ public sealed partial class OverlayWebCard : UserControl
                 AutomationProperties.SetName(engine, LangExtension.Get("overlay_web_engine"));
                 foreach (var (_, lb, _) in OverlayWebPrefs.Engines) engine.Items.Add(lb);
                 // An engine id not in the list gives -1, leaving nothing selected.
-                engine.SelectedIndex = Array.FindIndex(OverlayWebPrefs.Engines, x => x.Id == OverlayWebPrefs.Engine);
+                engine.SelectedIndex = Array.FindIndex(OverlayWebPrefs.Engines, x => x.id == OverlayWebPrefs.Engine);
                 // The index is clamped so a -1 selection still maps to the first engine instead of
                 // throwing.
-                engine.SelectionChanged += (_, _) => { OverlayWebPrefs.Engine = OverlayWebPrefs.Engines[Math.Clamp(engine.SelectedIndex, 0, OverlayWebPrefs.Engines.Length - 1)].Id; SaveMarks(() => Fill(true), "overlay_engine", false); };
+                engine.SelectionChanged += (_, _) => { OverlayWebPrefs.Engine = OverlayWebPrefs.Engines[Math.Clamp(engine.SelectedIndex, 0, OverlayWebPrefs.Engines.Length - 1)].id; SaveMarks(() => Fill(true), "overlay_engine", false); };
                 root.Children.Add(Section("overlay_web_engine", engine));
                 break;
 

@@ -359,7 +359,7 @@ public sealed partial class OverlayWebCard : UserControl
         ToolTipService.SetToolTip(_downloads, tip);
     }
 
-    private FrameworkElement DownloadFolderRow(Flyout owner)
+    private FrameworkElement DownloadFolderRow(Flyout owner = null)
     {
         var current = OverlayWebPrefs.DownloadFolder;
         // An empty preference falls back to the profile's default download folder, or to the
@@ -377,7 +377,7 @@ public sealed partial class OverlayWebCard : UserControl
         choose.Click += async (_, _) =>
         {
             // The flyout is hidden first, so the picker is not hidden behind it.
-            owner.Hide();
+            owner?.Hide();
             try
             {
                 var picker = new FolderPicker();
@@ -401,7 +401,7 @@ public sealed partial class OverlayWebCard : UserControl
         var open = new Button { Content = LangExtension.Get("overlay_web_downloads_open"), Style = Res("SwGhostButton") as Style };
         open.Click += async (_, _) =>
         {
-            owner.Hide();
+            owner?.Hide();
             try { await Windows.System.Launcher.LaunchFolderPathAsync(current); }
             catch { }
         };
@@ -423,7 +423,7 @@ public sealed partial class OverlayWebCard : UserControl
         return null;
     }
 
-    private Button Link(OverlayWebPrefs.Entry e, Flyout owner)
+    private Button Link(OverlayWebPrefs.Entry e, Flyout owner = null)
     {
         // Site name over a host/path line, beside the icon.
         var blocks = new StackPanel();
@@ -454,7 +454,7 @@ public sealed partial class OverlayWebCard : UserControl
         AutomationProperties.SetName(b, e.Title.Length > 0 ? e.Title : e.Url);
         b.Click += (_, _) =>
         {
-            owner.Hide();
+            owner?.Hide();
             Navigate(e.Url);
         };
         return b;

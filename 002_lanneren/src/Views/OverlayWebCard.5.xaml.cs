@@ -35,7 +35,7 @@ namespace lanneren.Views
                 Foreground = Brush("SwMutedBrush"), HorizontalAlignment = HorizontalAlignment.Center });
             // First throws when no engine carries the stored Engine id, so the stored id has to
             // stay among Engines.
-            string engineName = OverlayWebPrefs.Engines.First(x => x.Id == OverlayWebPrefs.Engine).Name;
+            string engineName = OverlayWebPrefs.Engines.First(x => x.id == OverlayWebPrefs.Engine).name;
             var search = new TextBox { PlaceholderText = string.Format(
                     LangExtension.Get("overlay_web_start_search", "Search with {0} or type an address"), engineName),
                 BorderThickness = new Thickness(0), Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent),

@@ -427,7 +427,7 @@ public sealed partial class OverlayWebCard: UserControl {
 
 	/// Swaps the glyph on a button made by Icon. A null ink goes through
 	/// ClearValue so hover and pressed foregrounds keep winning afterwards.
-	private static void SetGlyph(Button button, string glyph, Brush ink) {
+	private static void SetGlyph(Button button, string glyph, Brush ink = null) {
 		if (button.Content is not FontIcon icon) return;
 		icon.Glyph = glyph;
 		if (ink is not null) icon.Foreground = ink;

@@ -116,7 +116,7 @@ namespace lanneren.Views
 
         private void RemoveFolderRow(string id) => ApplyMarksChange(() => OverlayWebPrefs.RemoveFolder(id));
 
-        private void MoveMarkTo(string url, int to) => ApplyMarksChange(() => OverlayWebPrefs.MoveMark(url, to));
+        private void MoveMarkTo(string url, string folderId) => ApplyMarksChange(() => OverlayWebPrefs.MoveToFolder(url, folderId));
 
         private void RemoveMarkRow(string url) => ApplyMarksChange(() => OverlayWebPrefs.RemoveMark(url));
 

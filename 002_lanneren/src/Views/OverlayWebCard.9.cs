@@ -230,7 +230,7 @@ namespace lanneren.Views
                 // Actions that work on the page are created disabled while the active tab has no
                 // CoreWebView2.
                 bool page = Active()?.View?.CoreWebView2 != null;    // przyciski działające na stronie: wyłączone bez niej
-                AddAction("\uE710", "overlay_web_new_tab", "Ctrl+T", true, NewTab, null, "WebMoreNewTab");
+                AddAction("\uE710", "overlay_web_new_tab", "Ctrl+T", true, () => NewTab(), null, "WebMoreNewTab");
                 AddAction("\uE727", "overlay_web_private_title", "Ctrl+Shift+N", true, WebBrowserWindow.OpenPrivate, null, "WebMorePrivate");   // nowe okno prywatne
                 AddMoreSeparator();
                 AddAction("\uE81C", "overlay_web_history", "", true, () => _list.Flyout?.ShowAt(_more), "history", "WebMoreHistory");

@@ -66,7 +66,7 @@ public sealed partial class OverlayWebCard
         {
             // An extension with no popup page falls back to its options page; with neither the
             // entry stays visible but disabled.
-            var popup = OverlayWebExtensions.PageUrl(x.Id)
+            var popup = OverlayWebExtensions.PageUrl(x.Id, false)
                 ?? OverlayWebExtensions.PageUrl(x.Id, options: true);
             var mi = new MenuFlyoutItem
             {
@@ -113,7 +113,7 @@ public sealed partial class OverlayWebCard
 
     private void ShowExtPopup(Button button, string extensionId)
     {
-        var url = OverlayWebExtensions.PageUrl(extensionId)
+        var url = OverlayWebExtensions.PageUrl(extensionId, false)
             ?? OverlayWebExtensions.PageUrl(extensionId, options: true);
         // Both lookups are repeated here rather than passed in, so a page that went away since the
         // menu was built just does nothing.

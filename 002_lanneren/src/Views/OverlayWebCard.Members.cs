@@ -287,10 +287,11 @@ public sealed partial class OverlayWebCard
         _chrome.InvalidateMeasure();
     }
 
-    private void RefreshSettings(FrameworkElement section)
+    /// <summary>The settings page is painted again and the asked-for section scrolled into view.</summary>
+    private void RefreshSettings(Func<FrameworkElement> section)
     {
         if (_settings.Visibility == Visibility.Visible) PaintSettings();
-        section.StartBringIntoView(new BringIntoViewOptions { AnimationDesired = false });
+        section()?.StartBringIntoView(new BringIntoViewOptions { AnimationDesired = false });
     }
 
     /// <summary>Extensions shown in the list: the ones with a name (the engine's own helpers have none).</summary>
