@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 namespace lanneren.Services;
 
 /// <summary>Browser window + shared state, in <c>overlay\web.dat</c> (DPAPI-encrypted — see below).</summary>
-internal static class OverlayWebPrefs
+internal static partial class OverlayWebPrefs
 {
     private const int CryptprotectUiForbidden = 1;
 
