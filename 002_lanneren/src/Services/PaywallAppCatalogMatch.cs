@@ -7,7 +7,7 @@ namespace lanneren.Services;
 /// Only ImagePath raises PropertyChanged; changes to the name, publisher or version fields after
 /// binding will not refresh the screen.
 /// </summary>
-public sealed class PaywallMatchedApp : INotifyPropertyChanged
+public sealed partial class PaywallMatchedApp : INotifyPropertyChanged
 {
     private string _imagePath;
 

@@ -46,7 +46,7 @@ public sealed class PaywallMatchedGame : INotifyPropertyChanged
     }
 }
 
-public sealed class PaywallCatalogMatch
+public sealed partial class PaywallCatalogMatch
 {
     /// <summary>
     /// Defaults to an empty array, so an unmatched catalog yields no games instead of null.

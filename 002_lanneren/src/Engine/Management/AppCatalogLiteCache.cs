@@ -9,7 +9,7 @@ namespace lanneren.Engine.Management
     /// <summary>
     /// Local encrypted JSON cache for installed-app catalog entries, stored in the vault directory.
     /// </summary>
-    public static class AppCatalogLiteCache
+    public static partial class AppCatalogLiteCache
     {
         /// <summary>
         /// Settable so the file name can be changed, but Initialize reads it only once to build the

@@ -10,7 +10,7 @@ namespace lanneren.Engine.Management;
 /// <summary>
 /// One installed application in the lite application catalog.
 /// </summary>
-public sealed class AppCatalogLiteEntry
+public sealed partial class AppCatalogLiteEntry
 {
     public string Name { get; set; }
     public string Id { get; set; }
@@ -22,7 +22,7 @@ public sealed class AppCatalogLiteEntry
     public string Origin { get; set; }
 }
 
-public sealed class AppCatalogLiteCacheLoadResult
+public sealed partial class AppCatalogLiteCacheLoadResult
 {
     /// <summary>
     /// Defaults to an empty array, not null, so callers can enumerate without a check.

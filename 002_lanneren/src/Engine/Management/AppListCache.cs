@@ -9,7 +9,7 @@ namespace lanneren.Engine.Management
     /// <summary>
     /// Local encrypted cache for the installed-program list, stored in the vault directory.
     /// </summary>
-    public static class AppListCache
+    public static partial class AppListCache
     {
         public static string VaultFileName = "applist.json";
         public static readonly TimeSpan DefaultMaxAge = TimeSpan.FromDays(7);

@@ -33,7 +33,7 @@ public sealed class GameCatalogLiteCacheLoadResult
         !HasGames || DateTime.UtcNow - CachedAtUtc > maxAge;
 }
 
-public static class GameCatalogLiteCache
+public static partial class GameCatalogLiteCache
 {
     public static string VaultFileName = EngineManagementRemoteAccount.ENGMGMT_SHARD_TITLE;
 

@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 
 namespace lanneren.Engine.Management;
 
-public static class GameListCache
+public static partial class GameListCache
 {
     public static string VaultFileName = "Games.swiz";
     /// <summary>
