@@ -26,7 +26,7 @@ namespace lanneren.Views
             bool ok;
             try
             {
-                ok = await _games.InstallModToGameAsync(game, mid, modGameName, (pct, msg) => progress.UpdateProgress(pct, msg));
+                ok = await _games.InstallModToGameAsync(game, mid.ToString(), modGameName, (pct, msg) => progress.UpdateProgress(pct, msg));
             }
             catch { ok = false; }
             finally

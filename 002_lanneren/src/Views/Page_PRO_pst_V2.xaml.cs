@@ -51,8 +51,8 @@ namespace lanneren.Views
         {
             this.InitializeComponent();
             PaywallOptionsPreview.ConfigureHandlers(
-                onPurchaseClick: () => upgradeLicensce_click(null, null),
-                onTrialClick: () => test_pro_click(null, null));
+                onUpgrade: () => upgradeLicensce_click(null, null),
+                onTrial: () => test_pro_click(null, null));
             PaywallOptionsPreview.SetKind(PaywallOptionsPreviewKind.Pro);
             if (Application.Current is App app)
             {
@@ -102,6 +102,9 @@ namespace lanneren.Views
         //test_pro
         private async void test_pro_click(object sender, RoutedEventArgs e)
         {
+            // The trial is the server's to grant (as the login window's trial button): unless it
+            // answers "OK", nothing is stamped and no trial message is shown.
+            if (await Task.Run(() => new lanneren.Engine.Functions().StartTrialFunc()) != "OK") return;
             // When the key does not exist, nothing is written and the trial is not granted, but
             // license detection still runs.
             using (var key = Registry.CurrentUser.OpenSubKey(@"Software\lanneren", true))

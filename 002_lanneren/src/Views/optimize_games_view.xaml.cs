@@ -242,7 +242,7 @@ public sealed partial class OptimizeGamesV : UserControl
 
     private void upgradeLicensce_click(object sender, RoutedEventArgs e)
     {
-        lanneren.Services.TrialUpsellService.OpenPurchase("games_view", forceTrialDialog: true);
+        lanneren.Services.TrialUpsellService.OpenPurchase("games_view", true);
     }
 
 
