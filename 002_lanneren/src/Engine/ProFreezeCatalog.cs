@@ -152,7 +152,7 @@ public static class ProFreezeCatalog
         if (name.IndexOf("error", StringComparison.OrdinalIgnoreCase) >= 0) return false;
         // Drops anything the shared skip rules classify, plus the local protected list of system,
         // game and anti-cheat processes.
-        if (ProcessSkipLists.ClassifyFreezeSkip(name) != ProcessSkipCategory.None) return false;
+        if (ProcessSkipLists.ClassifyFreezeSkip(name) != ProcessSkipKind.None) return false;
         return !NeverFreeze.Any(n => n.Equals(name, StringComparison.OrdinalIgnoreCase));
     }
 

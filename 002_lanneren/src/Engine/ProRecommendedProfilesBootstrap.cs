@@ -8,7 +8,7 @@ using lanneren.Engine.Management;
 namespace lanneren.Engine;
 
 /// <summary>Seeds recommended profiles (SW Sports Reel) from hardware advice and quiz answers.</summary>
-public static class ProRecommendedProfilesBootstrap
+public static partial class ProRecommendedProfilesBootstrap
 {
     private sealed class SeedDef
     {
@@ -61,9 +61,11 @@ public static class ProRecommendedProfilesBootstrap
             .ToList();
     }
 
-    public static ProRecommendedSeedResult SeedRecommended(ProQuizAnswers? quiz = null, Action<ProSettingsSnapshot>? adjust = null)
+    public static ProRecommendedSeedResult SeedRecommended(ProQuizAnswers? quiz = null, Action<ProSettingsSnapshot>? adjust = null) =>
+        Apply(ProHardwareAdvisor.Analyze(), quiz, adjust);
+
+    public static ProRecommendedSeedResult Apply(ProHardwareAdvice advice, ProQuizAnswers? quiz = null, Action<ProSettingsSnapshot>? adjust = null)
     {
-        var advice = ProHardwareAdvisor.Analyze();
         quiz ??= new ProQuizAnswers();
         var snapshot = ProHardwareAdvisor.BuildSnapshot(advice, quiz);
         adjust?.Invoke(snapshot);

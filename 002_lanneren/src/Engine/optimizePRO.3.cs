@@ -628,14 +628,14 @@ namespace lanneren.Engine
                     case "PreProbesMain":
                         await Task.Run(() =>
                         {
-                            lanneren.Engine.Services.ProbesService.ProbesMain();
+                            ProbesService.ProbesMain();
                             return Task.CompletedTask;
                         });
                         break;
                     case "PreCheckExeVauIm":
                         await Task.Run(() =>
                         {
-                            lanneren.Engine.Services.ProbesService.CutTheCheck();
+                            ProbesService.CutTheCheck();
                             return Task.CompletedTask;
                         });
                         break;

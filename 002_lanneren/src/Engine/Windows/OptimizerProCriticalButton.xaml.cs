@@ -195,7 +195,7 @@ public sealed partial class OptimizerProCriticalButton : AppWindowBase
             }
         }
 
-        OptimizeRunner.OptimizePro_Run(stopProcess: true, runofftask: false);
+        OptimizeRunner.OptimizePro_Run(true, false);
         SafeDismiss();
     }
 }
