@@ -190,7 +190,7 @@ namespace lanneren.Engine.Windows
         private void LoadSavedList()
         {
             string all = new optimizePRO().GetExcludesListAffinity();
-            ProProcessListUi.Fill(_savedMaster, all, withIcons: true, loadIconsAsync: false);
+            ProProcessListUi.Fill(_savedMaster, all, true, false);
             ApplyFilter(SearchSavedBox?.Text, _savedMaster, _saved);
         }
 
@@ -217,7 +217,7 @@ namespace lanneren.Engine.Windows
             if (!_savedMaster.Any(p => string.Equals(p.ProcessName, name, StringComparison.OrdinalIgnoreCase)))
             {
                 // The candidate's existing icon is reused instead of loading it again.
-                _savedMaster.Add(ProcessListIconHelper.CreateEntry(name, item.IconSource, withIcon: false));
+                _savedMaster.Add(ProcessListIconHelper.CreateEntry(name, item.IconSource));
                 ApplyFilter(SearchSavedBox?.Text, _savedMaster, _saved);
             }
         }
@@ -240,7 +240,7 @@ namespace lanneren.Engine.Windows
             {
                 // A removed exclusion goes back to the candidates even if that program is no
                 // longer running. It stays there until the next refresh rebuilds the list.
-                _candidatesMaster.Add(ProcessListIconHelper.CreateEntry(name, item.IconSource, withIcon: true));
+                _candidatesMaster.Add(ProcessListIconHelper.CreateEntry(name, item.IconSource));
                 ApplyFilter(SearchCandidatesBox?.Text, _candidatesMaster, _candidates);
             }
         }
@@ -263,7 +263,7 @@ namespace lanneren.Engine.Windows
 
             if (!_savedMaster.Any(p => string.Equals(p.ProcessName, processName, StringComparison.OrdinalIgnoreCase)))
             {
-                _savedMaster.Add(ProcessListIconHelper.CreateEntry(processName, null, withIcon: false));
+                _savedMaster.Add(ProcessListIconHelper.CreateEntry(processName, null));
                 ApplyFilter(SearchSavedBox?.Text, _savedMaster, _saved);
             }
 

@@ -637,7 +637,7 @@ public sealed partial class ProProcessListWindow : AppWindowBase
         // is added more than once.
         if (!_savedMaster.Any(p => string.Equals(p.ProcessName, name, StringComparison.OrdinalIgnoreCase)))
         {
-            var row = ProcessListIconHelper.CreateEntry(name, item.IconSource, monitorEnabled: false);
+            var row = ProcessListIconHelper.CreateEntry(name, item.IconSource);
             if (Mode == ProProcessListMode.RamCleanSkip)
                 row.IsCatalogOwned = false;
             StampRamSkipKinds(new[] { row });
@@ -672,7 +672,7 @@ public sealed partial class ProProcessListWindow : AppWindowBase
         // process monitor starts enabled, unlike new saved rows.
         if (!_candidatesMaster.Any(p => string.Equals(p.ProcessName, name, StringComparison.OrdinalIgnoreCase)))
         {
-            var entry = ProcessListIconHelper.CreateEntry(name, item.IconSource, monitorEnabled: true);
+            var entry = ProcessListIconHelper.CreateEntry(name, item.IconSource); entry.IsMonitorOnly = true;
             _candidatesMaster.Add(entry);
             StampCatalogKillReenable(_candidatesMaster);
             StampRamSkipKinds(new[] { entry });
@@ -702,7 +702,7 @@ public sealed partial class ProProcessListWindow : AppWindowBase
         // after the next LoadSavedList.
         if (!_savedMaster.Any(p => string.Equals(p.ProcessName, processName, StringComparison.OrdinalIgnoreCase)))
         {
-            _savedMaster.Add(ProcessListIconHelper.CreateEntry(processName, iconSource: null, monitorEnabled: false));
+            _savedMaster.Add(ProcessListIconHelper.CreateEntry(processName, null));
             StampCatalogKillReenable(_savedMaster);
             ApplyFilter(SearchSavedBox?.Text, _savedMaster, _saved);
         }

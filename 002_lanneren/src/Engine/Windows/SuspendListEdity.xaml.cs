@@ -56,7 +56,7 @@ namespace lanneren.Engine.Windows
         {
             Kind = kind;
             this.InitializeComponent();
-            this.UsePopupDialogChrome(modal: true);
+            this.UsePopupDialogChrome();
             this.SetTitleBar(TitleBar);
             // The close mode is wider, to make room for the After column and the relaunch controls
             // on each saved row.
