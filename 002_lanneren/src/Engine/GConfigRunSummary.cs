@@ -6,7 +6,7 @@ namespace lanneren.Engine;
 /// What one game-config run did (optimize, backup or restore of a game's config files): counts,
 /// the files it wrote and the problems to tell the user about.
 /// </summary>
-public sealed class GConfigRunSummary
+public sealed partial class GConfigRunSummary
 {
     private readonly List<string> _copiedFiles = new();
     private readonly List<string> _issues = new();

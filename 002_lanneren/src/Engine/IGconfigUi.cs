@@ -5,7 +5,7 @@ namespace lanneren.Engine;
 /// <summary>
 /// The prompts the game config steps show (see <see cref="OptimizeMessageGconfigUi"/>).
 /// </summary>
-public interface IGconfigUi
+public partial interface IGconfigUi
 {
     void Alert(string pl, string en, object? owner = null);
 

@@ -6,7 +6,7 @@ using lanneren.Engine.Windows;
 
 namespace lanneren.Engine;
 
-public sealed class OptimizeMessageGconfigUi : IGconfigUi
+public sealed partial class OptimizeMessageGconfigUi : IGconfigUi
 {
     public void Alert(string pl, string en, object? owner = null)
     {

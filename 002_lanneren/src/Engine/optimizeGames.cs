@@ -10,24 +10,16 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.UI.Xaml.Controls;
 using Newtonsoft.Json.Linq;
-using lanneren.Context;
-using lanneren.Data;
 using lanneren.Engine.Windows;
 using IOPath = System.IO.Path;
 using lanneren.Models;
 using lanneren.Services;
 using lanneren.Services.GConfig;
+using GConfig = lanneren.Services.GConfig;
 using lanneren.Services.GConfig.Games;
-using lanneren.Services.Vrc;
-using lanneren.Taskmanager;
-using ExpandGroup = lanneren.Services.GConfig.GConfigXmlTargetExpander.ExpandGroup;
 
 using Windows.UI;
 using Windows.UI.Popups;
-using lanneren.Views.OptimizeGames.FiveMGame;
-using lanneren.Views.OptimizeGames;
-using static lanneren.Helpers.PremiumHelper;
-using static lanneren.Helpers.ProfileApplicationHelper;
 using static lanneren.Services.GConfig.GConfigKeyHelpers;
 
 namespace lanneren.Engine
@@ -527,7 +519,7 @@ namespace lanneren.Engine
         /// Folder/file prep, cached profile matching, RunSteamGameCheck, path/move logic.
         /// Returns SkipItem when the item must not be installed; otherwise one or more targets (SaveSettings may fan out via FolderSelectPrime).
         /// </summary>
-        private async Task<(GConfigFolderPrep Prep, HashSet<string> CachedProfileKeys, bool? CachedWriteMissing)> PrepareOptimizeTargetsAsync(
+        private async Task<(GConfigFolderPrepResult Prep, HashSet<string> CachedProfileKeys, bool? CachedWriteMissing)> PrepareOptimizeTargetsAsync(
             GConfigResolvedItem item,
             OptimizeWindowProgress WINDOW,
             string lang,

@@ -6,7 +6,7 @@ namespace lanneren.Services;
 /// <summary>
 /// Selectable game folder row for the g_config picker (Steam and Non-Steam).
 /// </summary>
-public sealed class GConfigFolderChoice : INotifyPropertyChanged
+public sealed partial class GConfigFolderChoice : INotifyPropertyChanged
 {
     private bool _isSelected;
 

@@ -3,7 +3,7 @@ using Microsoft.UI.Dispatching;
 namespace lanneren.Services;
 
 /// <summary>Runs page work on a pool thread or on the main window's UI thread and waits for it.</summary>
-public static class ThreadHelper
+public static partial class ThreadHelper
 {
     public static Task RunOnBackgroundAsync(Action work) => Task.Run(work);
 
