@@ -7,7 +7,7 @@ namespace lanneren.Services;
 /// Telemetry hosts (PRO "TelemetryHosts"): the Windows diagnostic-data endpoints point at
 /// 0.0.0.0 in the hosts file; lines already there are not added twice.
 /// </summary>
-public static class TelemetryHostsBlocker
+public static partial class TelemetryHostsBlocker
 {
     private static readonly string[] Hosts =
     {
