@@ -3,6 +3,7 @@ using lanneren.Core.Compat;
 using lanneren.Services;
 using lanneren.Services.Bench;
 using lanneren.Services.Config;
+using LanneRen.Bench.Shared;
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
@@ -137,7 +138,7 @@ public sealed class ConfigRunWindow : AppWindowBase
     private ConfigRunWindow()
     {
         Content = Build();
-        UseToastChrome(acrylic: false);
+        UseToastChrome(false);
         if (AppWindow.Presenter is OverlappedPresenter p)
         {
             p.IsResizable = false;

@@ -198,7 +198,7 @@ public static class BenchController
             // Pro is already held by the user, so report it as on but not ours. Only holds marked
             // ours are released when the run ends.
             if (app.optimizeProApp?.ManualHold == true) return (true, false);   // left to the user
-            if (!await OverlayHudService.ApplyManualHoldAsync(enabled: true)) return (false, false);
+            if (!await OverlayHudService.ApplyManualHoldAsync(want: true)) return (false, false);
             // Wait up to 15 seconds for the mode to become active.
             var until = DateTime.UtcNow.AddSeconds(15);
             // Leaves the loop at the latest after 15 s even if the mode never turns active. The
@@ -212,7 +212,7 @@ public static class BenchController
 
     private static async Task LeaveProAsync()
     {
-        try { await OverlayHudService.ApplyManualHoldAsync(enabled: false).ConfigureAwait(false); }
+        try { await OverlayHudService.ApplyManualHoldAsync(want: false).ConfigureAwait(false); }
         catch (Exception e) { Debug.WriteLine("[BenchController] pro-off: " + e.Message); }
     }
 

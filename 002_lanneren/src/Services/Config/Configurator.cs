@@ -17,7 +17,7 @@ namespace lanneren.Services.Config;
 /// Kreator ustawień: pomiar na arenie benchmarku, szukanie najlepszych ustawień, historia wyników i ich zastosowanie.
 internal static class Configurator
 {
-    internal static readonly JsonSerializerOptions Json = new() { WriteIndented = true, DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull };
+    internal static readonly JsonSerializerOptions Json = new() { WriteIndented = true, IncludeFields = true, DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull };
     private static readonly object Gate = new();
     private static CancellationTokenSource? _cts;
     public static string? MinBench;
@@ -137,7 +137,7 @@ internal static class Configurator
                     try
                     {
                         Set("prep", L("cfg_note_restore"));
-                        var rp = Task.Run(() => Engine.Management.RestorePointManager.CreateRestorePoint());
+                        var rp = Task.Run(() => Engine.Management.RestorePointManager.CreateRestorePointDetailed() == Engine.Management.RestorePointManager.RestorePointResult.Created);
                         var rpStart = DateTime.UtcNow;
                         while (!rp.IsCompleted) { await Task.WhenAny(rp, Task.Delay(1000)).ConfigureAwait(false); if (!rp.IsCompleted) Set("prep", string.Format(CultureInfo.CurrentCulture, L("cfg_note_restore_t"), (int)(DateTime.UtcNow - rpStart).TotalSeconds)); }
                         opt.RestorePoint = rp.Result;
