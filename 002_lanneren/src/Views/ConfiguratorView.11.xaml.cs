@@ -94,20 +94,20 @@ public sealed partial class ConfiguratorView : UserControl
         // Applies the initial selected/unselected styling from the seeded pick before the dialog
         // is shown; taps restyle only after this.
         RestyleArenaTiles(tiles, pick);
-        col.Children.Add(CfgSectionHead(T("cfg_cov_arena"), "SwAccBrush", T("cfg_cov_arena_sub")));
+        col.Children.Add(Header(T("cfg_cov_arena"), "SwAccBrush", T("cfg_cov_arena_sub")));
         col.Children.Add(grid);
 
         // In-test rows in BOTH tiers. No "free / Pro" labels — a token on
         // consent screens is the opposite of the posture.
         var inTest = AdvItems.Where(x => pro || !x.Item4).ToList();
-        col.Children.Add(CfgSectionHead(T("cfg_cov_in"), "SwAccBrush",
+        col.Children.Add(Header(T("cfg_cov_in"), "SwAccBrush",
                                         Tf("cfg_cov_in_sub", inTest.Count)));
         var inWrap = new lanneren.Core.Compat.WrapPanel();
-        foreach (var (glyph, nameKey, _, _) in inTest) inWrap.Children.Add(CfgPill(glyph, T(nameKey), true, false));
+        foreach (var (glyph, nameKey, _, _) in inTest) inWrap.Children.Add(PillChip(glyph, T(nameKey), true, false));
         // The extra session pill appears only for Pro, and only when at least one Pro-flagged item
         // is actually listed.
         if (pro && inTest.Any(x => x.Item4))
-            inWrap.Children.Add(CfgPill("M12,3.5 L14.6,9 L20.5,9.6 L16,13.6 L17.3,19.5 L12,16.4 L6.7,19.5 L8,13.6 L3.5,9.6 L9.4,9 Z",
+            inWrap.Children.Add(PillChip("M12,3.5 L14.6,9 L20.5,9.6 L16,13.6 L17.3,19.5 L12,16.4 L6.7,19.5 L8,13.6 L3.5,9.6 L9.4,9 Z",
                                         T("cfg_cov_pro_session"), true, false));
         col.Children.Add(inWrap);
 
@@ -117,16 +117,16 @@ public sealed partial class ConfiguratorView : UserControl
         var canTest = AdvItems.Where(x => x.Item4 && !pro).ToList();
         if (canTest.Count > 0)
         {
-            col.Children.Add(CfgSectionHead(T("cfg_cov_can"), "SwMutedBrush",
+            col.Children.Add(Header(T("cfg_cov_can"), "SwMutedBrush",
                                             T(pro ? "cfg_cov_can_sub" : "cfg_cov_can_sub_free")));
             var canWrap = new lanneren.Core.Compat.WrapPanel();
             foreach (var (glyph, nameKey, _, ext) in canTest)
-                canWrap.Children.Add(CfgPill(glyph, T(nameKey), false, ext && !pro));
+                canWrap.Children.Add(PillChip(glyph, T(nameKey), false, ext && !pro));
             col.Children.Add(canWrap);
         }
 
         // NOT MEASURED — real observability limitations, never a quality judgement.
-        col.Children.Add(CfgSectionHead(T("cfg_cov_out"), "SwWarnBrush",
+        col.Children.Add(Header(T("cfg_cov_out"), "SwWarnBrush",
                                         T("cfg_cov_out_sub")));
         var outWrap = new StackPanel { Spacing = 6 };
         foreach (var (glyph, setKey) in NotMeasured)

@@ -17,7 +17,7 @@ public sealed partial class ConfiguratorView : UserControl
     {
         try
         {
-            var picks = await Task.Run(() => ReadPicks(d));
+            var picks = await Task.Run(() => CandidateSource(d)());
             _picks = picks;
             _pickOn.Clear();
             foreach (var g in _picks)
@@ -120,7 +120,7 @@ public sealed partial class ConfiguratorView : UserControl
     {
         if (_diag == null) return;
         if (!_answered && !await AskAsync(true)) return;
-        if (!await CoverageDialogAsync(_answers)) return;
+        if (!await EsportPickAsync(_answers)) return;
         if (!Configurator.Start(_diag, CopyOf(_answers)))
         {
             // A refused start is flagged and the start panel is rebuilt to show it; result state

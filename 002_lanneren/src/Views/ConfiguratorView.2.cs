@@ -129,12 +129,12 @@ namespace lanneren.Views
             panel.Children.Add(Metrics(items));
             panel.Children.Add(new ProgressBar
             {
-                Minimum = 0, Maximum = seconds, Value = s.Sec,
+                Minimum = 0, Maximum = seconds, Value = s.Second,
                 Height = 3, CornerRadius = new CornerRadius(2), Foreground = Res<Brush>("SwAccBrush"),
             });
             panel.Children.Add(new TextBlock
             {
-                Text = s.Sec == 0 ? T("cfg_hw_warming") : Tf("cfg_hw_left", Math.Max(0, seconds - s.Sec)),
+                Text = s.Second == 0 ? T("cfg_hw_warming") : Tf("cfg_hw_left", Math.Max(0, seconds - s.Second)),
                 FontSize = 11.5, Foreground = Res<Brush>("SwDimBrush"),
             });
             return panel;

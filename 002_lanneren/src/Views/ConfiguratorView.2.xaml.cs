@@ -125,7 +125,7 @@ public sealed partial class ConfiguratorView : UserControl
     private async Task DiagnoseAsync()
     {
         _diagBusy = true;
-        var d = await ConfigDiagnosis.DiagnoseAsync(AppDirs.ConfigBackupDir, AvConfig.ProcessNames);
+        var d = await Task.Run(ConfigDiagnosis.Run);
         _diag = d;
         _diagBusy = false;
         Refresh();

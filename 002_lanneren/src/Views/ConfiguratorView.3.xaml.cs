@@ -54,7 +54,7 @@ public sealed partial class ConfiguratorView : UserControl
             } } };
         AutomationProperties.SetAutomationId(go, "CfgStart");
         AutomationProperties.SetName(go, T("cfg_run_button"));
-        go.Click += async (_, _) => await RunChosenAsync();
+        go.Click += async (_, _) => await StartRunAsync();
         actions.Children.Add(go);
         actions.Children.Add(new TextBlock { Text = MetaText(d), Style = (Style)Resources["CfgCap"], VerticalAlignment = VerticalAlignment.Center, TextWrapping = TextWrapping.Wrap, MaxWidth = 330 });
         left.Children.Add(actions);

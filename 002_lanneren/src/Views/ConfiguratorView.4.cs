@@ -39,7 +39,7 @@ public sealed partial class ConfiguratorView : UserControl
             return;
         }
 
-        var card = Card(accent: true);
+        var card = Card(hi: true);
         var stack = new StackPanel { Spacing = 10 };
 
         double avgPct = v.BeforeAvg > 0 && v.AfterAvg > 0 ? (v.AfterAvg - v.BeforeAvg) / v.BeforeAvg * 100 : 0;
@@ -50,7 +50,7 @@ public sealed partial class ConfiguratorView : UserControl
         bool improved = v.PlanWins || v.Picks.Count > 0;
         // Pro answers were asked but didn't all run.
         // Say so here too, so the user reads "LanneRen found all it could" as qualified.
-        bool proLeft = ProSkipped(Classify(v)).Item1 > 0;
+        bool proLeft = ProSkipped(Classify(v, false)).Item1 > 0;
         // How many of the config's own settings got changed.
         var changes = Changes(v);
         int changed = changes.Count(c => c.Diff);
@@ -97,7 +97,7 @@ public sealed partial class ConfiguratorView : UserControl
                 TextWrapping = TextWrapping.Wrap,
             });
         }
-        stack.Children.Add(BetaNote("cfg_beta_note_result"));
+        stack.Children.Add(BetaNote("cfg_beta_note_result", 0));
 
         // Actions. Apply is offered only when there is something to apply.
         bool hasPro = ProNow() && v.Picks.Any(p => ProSeekRunner.IsProGroup(p.Group));
@@ -114,7 +114,7 @@ public sealed partial class ConfiguratorView : UserControl
                 Padding = new Thickness(20, 0, 20, 0),
             };
             AutomationProperties.SetAutomationId(apply, "CfgApply");
-            apply.Click += ApplyClick;
+            apply.Click += (_, _) => WaitApplyAsync(r, hasPro, apply, status);
             actions.Children.Add(apply);
             var discard = new Button { Content = T("cfg_discard"), Style = (Style)Resources["CfgSmallButton"] };
             discard.Click += (_, _) => HideResults();
@@ -126,13 +126,13 @@ public sealed partial class ConfiguratorView : UserControl
             var copy = new Button { Content = T("cfg_copy_report"), Style = (Style)Resources["CfgSmallButton"] };
             copy.Click += (_, _) =>
             {
-                var rep = r.Report();
+                var rep = r.View() != null ? r.Report : null;
                 // Nothing measured -> still put the raw steps on the clipboard, so a
                 // failed run isn't a dead end for a bug report.
                 string text = rep != null ? ConfigResultWriter.Text(r)
-                    : r.View() == null ? Shell.Json(r.Steps)
+                    : r.View() == null ? r.ViewJson
                     : ConfigResultWriter.Text(r, r.View());
-                try { Shell.ClipText(text); status.Text = T("cfg_copied_report"); }
+                try { if (!lanneren.Engine.Windows.OptimizeMessageWindow.TryCopyToClipboard(text)) throw new InvalidOperationException(); status.Text = T("cfg_copied_report"); }
                 catch { status.Text = T("cfg_copy_failed"); }
             };
             actions.Children.Add(copy);
@@ -153,11 +153,11 @@ public sealed partial class ConfiguratorView : UserControl
 
         // What the test itself did, what the launch setup actually did, and what the
         // last Auto pass saw.
-        var auto = Classify(v);
+        var auto = Classify(v, false);
         ResultPanel.Children.Add(OutcomeCard(r, v, auto));
 
         // How each option / round went -- the work log, in order.
-        ResultPanel.Children.Add(StepsCard(v));
+        ResultPanel.Children.Add(StepsCard(v, false));
 
         // The second step plus the "best settings" suggestions. Anchored to the result
         // so nobody has to scroll after a test to reach them.
@@ -165,7 +165,7 @@ public sealed partial class ConfiguratorView : UserControl
         if (two != null)
             ResultPanel.Children.Add(SecondCard(r, two));
         else if (r.Answers?.SecondMode == "skip" && string.IsNullOrEmpty(r.Note2))
-            ResultPanel.Children.Add(Banner(T("cfg_second_skipped")));
+            ResultPanel.Children.Add(Banner(T("cfg_second_skipped"), ""));
         else if (r.Note2.Length > 0)
         {
             var c2 = Card();

@@ -128,7 +128,7 @@ namespace lanneren.Views
         {
             // So the collapsed header says whether anything is already set differently
             // from the defaults, without expanding it to find that out.
-            int changed = AdvItems.Count(it => IsAdvChanged(a, it.Route));
+            int changed = AdvItems.Count(it => IsAdvChanged(a, it.prop));
             var btn = new Button
             {
                 Style = (Style)Resources["CfgSmallButton"],

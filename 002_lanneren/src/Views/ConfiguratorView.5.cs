@@ -18,7 +18,7 @@ public sealed partial class ConfiguratorView
 
     Border MoreCard(bool pro)
     {
-        var outer = Card(accent: true);
+        var outer = Card(hi: true);
         var col = new StackPanel { Spacing = 12 };
 
         var head = new Grid { ColumnSpacing = 16 };
@@ -232,7 +232,7 @@ public sealed partial class ConfiguratorView
         // purchase flow. Even the purchase path needs a resolved main window, and it stops
         // silently when none exists.
         go.Click += (_, _) => Safe(() => { var w = App.ResolveMainWindow(); if (w == null) return;
-            if (pro) w.AppShell.NavigateToDebloat(); else TrialUpsellService.OpenPurchase("configurator-extras", false); }, "ExtrasOpen");
+            if (pro) w.AppShell.NavigateToTools(); else TrialUpsellService.OpenPurchase("configurator-extras", false); }, "ExtrasOpen");
         col.Children.Add(go);
         card.Child = col;
         return card;

@@ -74,7 +74,7 @@ namespace lanneren.Views
             _lastSeekVersion = v.Version;
             RunPanel.Children.Clear();
 
-            var card = Card(active: true);
+            var card = Card(hi: true);
             var stack = new StackPanel { Spacing = 12 };
 
             string arena = Configurator.ArenaName(Configurator.Arena);
@@ -277,7 +277,7 @@ namespace lanneren.Views
 
         Border OutcomeCard(ConfigResult r, SeekView v, List<StepInfo> info)
         {
-            var card = Card(active: false);
+            var card = Card(hi: false);
             var stack = new StackPanel { Spacing = 14 };
             stack.Children.Add(new TextBlock { Text = T("cfg_out_title"), Style = (Style)Resources["CfgTitle"] });
 

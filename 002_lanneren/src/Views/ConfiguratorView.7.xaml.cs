@@ -21,6 +21,7 @@ public sealed partial class ConfiguratorView : UserControl
         static List<Change> Changes(SeekView v)
         {
             var L = new List<Change>();
+            void Row(string name, string now, string to) => L.Add(new Change(name, now, to, !string.Equals(now, to, StringComparison.Ordinal)));
             try
             {
                 var A = Microsoft.UI.Xaml.Application.Current as App;
@@ -31,9 +32,9 @@ public sealed partial class ConfiguratorView : UserControl
                     foreach (var (key, off) in new[] { ("telemetry", A.BasicSvcTelemetry), ("location", A.BasicSvcLocation),
                         ("search", A.BasicSvcSearch), ("xbox", A.TurnOfXbox) })
                     {
-                        var off2R = v.Rows.FirstOrDefault(r => r.Group == key && r.State == SeekRowState.On);
-                        var on2 = v.Rows.FirstOrDefault(r => r.Group == key && r.State == SeekRowState.Off);
-                        if (off2R?.State != SeekRowState.On || !(on2 != null && on2.State == SeekRowState.On)) continue;
+                        var off2R = v.Rows.FirstOrDefault(r => r.Group == key && r.State == SeekState.Done);
+                        var on2 = v.Rows.FirstOrDefault(r => r.Group == key && r.State == SeekState.Skipped);
+                        if (off2R?.State != SeekState.Done || !(on2 != null && on2.State == SeekState.Done)) continue;
                         bool turnOn = v.Picks.Any(p => p.Group == $"svc-{key}");
                         Row(T("seek_step_svc_" + key), T(off ? "cfg_chg_svc_off" : "cfg_chg_svc_on"),
                             T(turnOn ? "cfg_chg_svc_off" : "cfg_chg_svc_on"));
@@ -43,7 +44,7 @@ public sealed partial class ConfiguratorView : UserControl
                 {
                     var gmNow = SeekSysTweaks.ReadGameMode();
                     if (gmNow.HasValue)
-                        Row(T("cfg_chip_gamemode"), Onoff(gmNow.Value), Onoff(gmW.Id == "sys-gamemode-on"));
+                        Row(T("cfg_chip_gamemode"), OnOff(gmNow.Value), OnOff(gmW.Id == "sys-gamemode-on"));
                 }
                 if (Pro != null)
                     foreach (var p in ProSeekRunner.WithOffs(v).Where(x => ProSeekRunner.IsProGroup(x.Group)))
@@ -52,7 +53,7 @@ public sealed partial class ConfiguratorView : UserControl
                         {
                             case "timer": Row(T("cfg_chip_timer"), T(Pro.KernelTimer ? "cfg_chg_timer_on" : "cfg_chg_timer_off"),
                                 T(p.Id == "timer-on" ? "cfg_chg_timer_on" : "cfg_chg_timer_off")); break;
-                            case "focus": Row(T("cfg_chip_focus"), Onoff(Pro.FocusAssist), Onoff(p.Id == "focus-on")); break;
+                            case "focus": Row(T("cfg_chip_focus"), OnOff(Pro.FocusAssist), OnOff(p.Id == "focus-on")); break;
                             case "cores": Row(T("cfg_chip_cores"), Pro.Affinity ? CoresNow() : T(""),
                                 T("cfg_chg_" + p.Id.Replace('-', '_')));
                                 if (p.Id == "cores-reserve2" || (p.Id == "cores-saved" && SavedBgLimited()))
@@ -65,7 +66,7 @@ public sealed partial class ConfiguratorView : UserControl
                                 PrioName(p.Id == "prio-high" ? "High" : p.Id == "prio-above" ? "AboveNormal" : "Normal")); break;
                             case "cpumin": Row(T("cfg_chip_cpumin"), T(Pro.CpuMinState ? "cfg_chg_cpumin_on" : "cfg_chg_cpumin_off"),
                                 T(p.Id == "cpumin-on" ? "cfg_chg_cpumin_on" : "cfg_chg_cpumin_off")); break;
-                            case "standby": Row(T("cfg_chip_standby"), Onoff(Pro.StandbyPurge), Onoff(p.Id == "standby-on")); break;
+                            case "standby": Row(T("cfg_chip_standby"), OnOff(Pro.StandbyPurge), OnOff(p.Id == "standby-on")); break;
                         }
                     }
             }
@@ -82,8 +83,8 @@ public sealed partial class ConfiguratorView : UserControl
             try
             {
                 var rows = Classify(v, false);
-                var cur = rows.FirstOrDefault(i => i.Row.Id == "cores-reserve" && i.Row.State == SeekRowState.On);
-                var alt = rows.FirstOrDefault(i => i != cur && string.IsNullOrEmpty(i.Warn));
+                var cur = rows.FirstOrDefault(i => i.Row.Id == "cores-reserve" && i.Row.State == SeekState.Done);
+                var alt = rows.FirstOrDefault(i => i != cur && string.IsNullOrEmpty(i.Row.Warn));
                 if (cur == null) return none + " " + T("cfg_chg_cores_safe_na");
                 var now = Tf("cfg_res_gain_pair", Pct(cur.DAvg), Pct(cur.DLow));
                 return alt != null
