@@ -14,7 +14,7 @@ namespace lanneren.Core;
 /// <summary>
 /// 进程列表图标：优先使用缓存目录中的 PNG 小图；否则（可选）从运行中进程的 EXE 抽取图标并保存为 PNG；都不行则使用内置占位图标。
 /// </summary>
-public static class ProcessListIconHelper
+public static partial class ProcessListIconHelper
 {
     public const int CacheIconPixels = 32;
 

@@ -209,7 +209,7 @@ namespace lanneren.Engine
                 if (!UserDataVault.IsInitialized || !UserDataVault.UserDataJsonExists()) return Array.Empty<string>();
                 var o = JObject.Parse(UserDataVault.ReadUserDataJson() ?? "{}");
                 string user = (string)o["username"] ?? "";
-                string pass = (string)o["password"] ?? "";
+                string pass = Encryption.Decrypt((string)o["password"] ?? "");
                 return user.Length == 0 ? Array.Empty<string>() : new[] { user, pass };
             }
             catch (JsonException) { return Array.Empty<string>(); }

@@ -4,7 +4,7 @@ namespace lanneren.Models
     /// Holds one licence record. Every field is a plain string, including the generation date, so
     /// nothing here parses or checks its format.
     /// </summary>
-    public class LicenseDataPLL
+    public partial class LicenseDataPLL
     {
         /// <summary>
         /// 许可证ID

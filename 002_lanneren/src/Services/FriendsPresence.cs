@@ -1,5 +1,5 @@
 namespace lanneren.Services {
-    internal static class FriendsPresence {
+    internal static partial class FriendsPresence {
         /// <summary>
         /// Readonly record struct, so two values are equal when State and Game match.
         /// </summary>

@@ -1280,7 +1280,7 @@ public sealed partial class AccountV : Microsoft.UI.Xaml.Controls.UserControl
         }
         else
         {
-            AvatarRowValue.Text = FriendsListWindow.AvatarErrorText(res.Error, res.Root.Str("reason"));
+            AvatarRowValue.Text = FriendsListWindow.AvatarErrorText(res.Error, FriendsSnapshot.Str(res.Root, "reason"));
         }
     }
 
@@ -1307,7 +1307,7 @@ public sealed partial class AccountV : Microsoft.UI.Xaml.Controls.UserControl
             {
                 FriendsProfiles.SetMine(FriendsProfiles.Me with
                 {
-                    Avatar = res.Root.NullableStr("av") ?? ("preset:" + id),
+                    Avatar = FriendsSnapshot.NullableStr(res.Root, "av") ?? ("preset:" + id),
                     AvatarPending = null,
                 });
                 AvatarRowValue.Text = L("friendswin_avatar_preset_ok",
@@ -1315,7 +1315,7 @@ public sealed partial class AccountV : Microsoft.UI.Xaml.Controls.UserControl
             }
             else
             {
-                AvatarRowValue.Text = FriendsListWindow.AvatarErrorText(res.Error, res.Root.Str("reason"));
+                AvatarRowValue.Text = FriendsListWindow.AvatarErrorText(res.Error, FriendsSnapshot.Str(res.Root, "reason"));
             }
         }
         finally
@@ -1361,11 +1361,11 @@ public sealed partial class AccountV : Microsoft.UI.Xaml.Controls.UserControl
 
             if (!res.Ok)
             {
-                AvatarRowValue.Text = FriendsListWindow.AvatarErrorText(res.Error, res.Root.Str("reason"));
+                AvatarRowValue.Text = FriendsListWindow.AvatarErrorText(res.Error, FriendsSnapshot.Str(res.Root, "reason"));
                 return;
             }
 
-            var pending = res.Root.NullableStr("pending");
+            var pending = FriendsSnapshot.NullableStr(res.Root, "pending");
             // A pending value of "0" is normalised to null, so it is treated as no review pending.
             if (pending == "0")
             {
@@ -1375,7 +1375,7 @@ public sealed partial class AccountV : Microsoft.UI.Xaml.Controls.UserControl
             _profileBusy = false;
             FriendsProfiles.SetMine(FriendsProfiles.Me with
             {
-                Avatar = res.Root.NullableStr("av"),
+                Avatar = FriendsSnapshot.NullableStr(res.Root, "av"),
                 AvatarPending = pending,
             });
             if (pending != null)

@@ -162,7 +162,7 @@ public sealed partial class RequestsView : UserControl
     }
 
     private void InfoBanner_Click(object sender, RoutedEventArgs e)
-        => TrialUpsellService.OpenPurchase(_cat == "app" ? "app_vote" : "game_vote", upgrade: true);
+        => TrialUpsellService.OpenPurchase(_cat == "app" ? "app_vote" : "game_vote", arm: true);
 
     // =================== Filtry ===================
 
@@ -210,7 +210,7 @@ public sealed partial class RequestsView : UserControl
         }
         if (IsLegacyCat(cat) && !_hasPro)
         {
-            TrialUpsellService.OpenPurchase(cat == "app" ? "app_vote" : "game_vote", upgrade: true);
+            TrialUpsellService.OpenPurchase(cat == "app" ? "app_vote" : "game_vote", arm: true);
             return false;
         }
         return true;
@@ -273,24 +273,6 @@ public sealed partial class RequestsView : UserControl
         ToolTipService.SetToolTip(FollowBtn, L("req_follow_tip", "Powiadomienia o komentarzach, odpowiedziach zespołu i zmianie statusu."));
     }
 
-    private async void Follow_Click(object sender, RoutedEventArgs e)
-    {
-        // This button only follows; it does nothing while a follow is in flight or is already
-        // active.
-        if (_following || _followBusy || string.IsNullOrEmpty(_user) || _detail is null) return;
-        _followBusy = true;
-        try
-        {
-            await RequestsApi.FollowAsync(_detail.Id);
-            // The follow state is read back from the server rather than set locally.
-            var r = await RequestsApi.GetRequestAsync(_detail.Id);
-            ApplyFollow(r);
-            if (!string.IsNullOrEmpty(_followBanner)) await ShowMessageAsync(_followBanner);
-        }
-        catch { }
-        finally { _followBusy = false; }
-    }
-
     private void RenderDetailVotes()
     {
         if (_detail == null) return;
@@ -303,46 +285,6 @@ public sealed partial class RequestsView : UserControl
     private void DetailBack_Click(object sender, RoutedEventArgs e) => CloseOverlays();
 
     // =================== Komentarze ===================
-
-    private async void CommentSend_Click(object sender, RoutedEventArgs e)
-    {
-        if (!CanWrite(_cat) || _detail == null || _busy) return;
-        // The trimmed text is what is checked and sent; the raw text is kept so it can be restored
-        // in the box if sending fails.
-        string txt = CommentBox.Text.Trim(); var shown = CommentBox.Text;
-        if (txt.Length == 0)
-        {
-            await ShowMessageAsync(L("req_comment_empty", "Wpisz treść komentarza."));
-            return;
-        }
-        // Admins get a 5000-character limit, everyone else 2000, counted after trimming.
-        int limit = _admin ? 5000 : 2000;
-        if (txt.Length > limit)
-        {
-            await ShowMessageAsync(Lf("req_comment_long", "Komentarz jest za długi ({0} / {1} znaków).", txt.Length, limit));
-            return;
-        }
-        // Only an explicit false answer ("fix characters") rewrites the box and stops without
-        // sending; any other answer goes on to send.
-        if (txt.IndexOfAny(new[] { '<', '>', '&' }) >= 0 &&
-            await YesNoAsync(L("req_comment_tag_title", "Treść zawiera „<”. Zmieniamy je na inne symbole?"),
-                L("req_comment_tag_body", "Kod strony stroi te znaki w olbrzymie pod swojego umysłu. „Napraw znaki” zmienia je jedynie w komentarzu (sprawozdanie wysyłane normalnie). Po naprawie nie wklejaj więcej w jednym cięciu, bo znaki wklejone uderzają powrotem i komentarz zostaje nienaprawiony!"),
-                L("req_comment_tag_send", "Wyślij mimo to"), L("req_comment_tag_fix", "Napraw znaki")) == false)
-        { CommentBox.Text = RequestsApi.FixedBalloon(CommentBox.Text); return; }
-
-        string text = txt;
-        // _busy is shared with admin operations, so a comment cannot be sent while one of them
-        // runs.
-        _busy = true;
-        try
-        {
-            BusyRing.IsActive = true;
-            var r = await RequestsApi.SendCommentAsync(_detail.Id, text);
-            ApplyCommentResult(r);
-        }
-        catch { CommentBox.Text = shown; }
-        finally { BusyRing.IsActive = false; _busy = false; }
-    }
 
     private async void CommentHide_Click(object sender, RoutedEventArgs e)
     {
@@ -400,7 +342,7 @@ public sealed partial class RequestsView : UserControl
             menu.Items.Add(MenuItem(card.Hidden ? L("req_admin_unhide", "Przywróć") : L("req_admin_hide", "Ukryj zgłoszenie"), card.Hidden ? "\uE7B3" : "\uED1A", () => AdminOpAsync("request-hide", card.Id, null), false));
             // "Copy log" is offered only on bug reports and falls back to the description when
             // there is no log.
-            if (card.Cat == "bug") menu.Items.Add(MenuItem(L("req_copy_log", "Kopiuj log"), "\uE8C8", () => CopyText(card.HasLog ? card.Log : card.Description), false));
+            if (card.Cat == "bug") menu.Items.Add(MenuItem(L("req_copy_log", "Kopiuj log"), "\uE8C8", () => _ = CopyProbeLog(card.Id), false));
             menu.Items.Add(new MenuFlyoutSeparator());
         }
         menu.Items.Add(MenuItem(L("req_ctx_copy_link", "Kopiuj link"), "\uE71B", () => CopyText(LinkOf(card.Id)), false));
@@ -486,7 +428,7 @@ public sealed partial class RequestsView : UserControl
         _busy = true;
         try
         {
-            await ResolveUI.RequestsOpAsync(op, id, extra);
+            await RequestsOpAsync(op, id, extra);
         }
         catch (Exception ex)
         {

@@ -100,7 +100,7 @@ namespace lanneren.Views
                     var ans = await CaptchaPrompt.AskAsync(res2.Root, captchaSent || cerr == "captcha_invalid");
                     // Cancelling the captcha drops the report with no message.
                     if (ans == null) return;
-                    probe = ans.Value.Probe; token = ans.Value.Token;
+                    probe = ans.Value.code; token = ans.Value.token;
                     captchaSent = true;
                     continue;
                 }

@@ -332,11 +332,10 @@ public sealed class WebBrowserWindow : AppWindowBase
             }
 
             if (_f11 is not null) return;
-            _f11 = new OverlayHotkey("LanneRen.WebF11", 0x57F1, 0x4000, 0x7A); // F11, no repeat
-            _f11.Pressed += () => _card.KeyF11();
+            _f11 = OverlayHotkey.Start("LanneRen.WebF11", 0x57F1, 0x4000, 0x7A, () => DispatcherQueue.TryEnqueue(() => _card.KeyF11())); // F11, no repeat
             // If registration fails, the hotkey object is dropped, and the next activation tries
             // again.
-            if (!_f11.Start())
+            if (!_f11.Registered)
             {
                 _f11.Dispose();
                 _f11 = null;

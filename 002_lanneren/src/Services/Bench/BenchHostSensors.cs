@@ -7,9 +7,9 @@ namespace lanneren.Services.Bench;
 /// One read of the CPU's temperature, average core clock and package power from the hardware
 /// snapshot (HardwareDataCollector). A value that was not read is 0.
 /// </summary>
-internal static class BenchHostSensors
+internal static partial class BenchHostSensors
 {
-    internal readonly record struct Sample(float CpuTemp, float CpuMhz, float CpuW);
+    internal readonly partial record struct Sample(float CpuTemp, float CpuMhz, float CpuW);
 
     public static Sample Read()
     {

@@ -524,7 +524,7 @@ public static class McpAppTools
             int match = names.FindIndex(t => string.Equals(t, wanted, StringComparison.OrdinalIgnoreCase));
             if (match < 0 && int.TryParse(wanted, out int numeric) && numeric >= 0 && numeric < names.Count) match = numeric;
             if (match < 0) return $"Unknown choice. Pick one of: {string.Join(", ", names)}";
-            drop.SetSelectedIndex(match, fireChanged: true);
+            drop.SetSelectedIndex(match, raise: true);
             return null;
         }
 

@@ -135,7 +135,7 @@ namespace lanneren.Services.Mcp
                 var approved = await McpConfirm.AskAsync(
                     (pol ? "AI chce zmienić listę PRO „" : "AI wants to change the PRO list \"") + id + (pol ? "”: " : "\": ")
                     + changes,
-                    dangerous: false).ConfigureAwait(true);
+                    always: false).ConfigureAwait(true);
                 if (!approved)
                 {
                     return Error("The user declined the change.");
