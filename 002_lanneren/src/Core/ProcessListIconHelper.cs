@@ -161,7 +161,7 @@ public static partial class ProcessListIconHelper
     }
 
     // 通过 QueryFullProcessImageNameW 读取进程的可执行文件完整路径。
-    private static string? TryGetProcessPath(int pid)
+    internal static string? TryGetProcessPath(int pid)
     {
         try
         {
