@@ -6,7 +6,7 @@ namespace lanneren.Services;
 /// Static holder for the cached administrator-rights answer and its check bookkeeping, shared
 /// process-wide.
 /// </summary>
-internal static class AdminView
+internal static partial class AdminView
 {
     internal static event Action Changed;
     static bool _flag;

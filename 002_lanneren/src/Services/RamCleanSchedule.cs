@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Threading;
 using lanneren.Engine.Management;
-using lanneren.Engine.Monitoring;
 using lanneren.Scripts.SystemOpt;
 
 namespace lanneren.Services

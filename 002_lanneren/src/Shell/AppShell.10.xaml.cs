@@ -249,7 +249,7 @@ namespace lanneren.Shell
                         MenuShow(filtered[i]);
                     UserDataVault.AddServerAlertsQueue(filtered.Skip(1).ToList());
                 }
-                catch (Exception ex) { CrashProbe.Caught("AppShell", ex); }
+                catch (Exception ex) { CrashProbe.Fail("AppShell", ex); }
             }
         }
 

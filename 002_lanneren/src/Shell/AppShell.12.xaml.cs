@@ -57,7 +57,7 @@ namespace lanneren.Shell
                     return await McpAppTools.HighlightAsync(step.Focus);
                 }
 
-                var note = apply ? await ApplySupportChange(step) : null;
+                var note = apply ? await CompleteSupportStepAsync(step) : null;
                 // Once a change is applied, navigation is skipped unless ShowChanges is on and no
                 // note came back; endtask always continues.
                 if (apply && (note != null || !McpAppTools.ShowChanges) && step.Focus != "endtask")

@@ -56,8 +56,8 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
         {
             // Changed may fire off the UI thread; the handler queues its work on the dispatcher
             // when one exists.
-            if (DispatcherQueue != null) DispatcherQueue.TryEnqueue(SyncHomeFlags);
-            else SyncHomeFlags();
+            if (DispatcherQueue != null) DispatcherQueue.TryEnqueue(OnSeenNewChanged);
+            else OnSeenNewChanged();
         };
         lanneren.Services.SupportInbox.Changed += () =>
         {
@@ -65,7 +65,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
             else SyncNavProBadges();
         };
         // Support-tab How-To runs the shared cockpit pipeline on this window (#462).
-        lanneren.Services.SupportGuide.Handler = RunSupportGuide;
+        lanneren.Services.SupportGuide.Handler = SupportGuideAsync;
         // My own FriendId loads in the background; the top-right badges fill in once it lands.
         lanneren.Services.FriendsSync.Changed += () =>
         {
@@ -417,7 +417,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
         if (FooterMenuHeader != null) FooterMenuHeader.Text = name;
     }
 
-    private void InitRefreshBanner() => Loaded += OnRefreshBannerLoaded;
+    private void InitRefreshBanner() => Loaded += RefreshBarHost_Loaded;
 
     /// <summary>
     /// The key includes resolution and top refresh rate, so a dismissal applies to one mode only.
@@ -634,7 +634,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
     {
         try
         {
-            var s = lanneren.Core.Settings.Load();
+            var s = UpdateBannerPrefs.Load();
             // When PingMonitor is not 1, the banner is hidden and no update check runs.
             if (s.PingMonitor != 1) { ShowAllert("hide", ""); return; }
             // Single shared check path; an unchanged session answers from the cache without a new HTTP

@@ -433,7 +433,7 @@ namespace lanneren.Shell
                 // Marks the paywall as seen before opening the purchase flow, so it is not shown
                 // again on the next start.
                 AppearanceSetup.PersistPaywallSeen();
-                TrialUpsellService.OpenPurchase("appearance", experiment: true);
+                TrialUpsellService.OpenPurchase("appearance", arm: true);
                 if (AppearanceSetupOverlay != null)
                     AppearanceSetupOverlay.Visibility = Visibility.Collapsed;
                 return;

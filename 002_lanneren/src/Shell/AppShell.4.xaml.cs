@@ -184,7 +184,7 @@ namespace lanneren.Shell
         {
             if (target is null) return;
             ToolTipService.SetToolTip(target, text);
-            HintToolTip.ApplyHoverDelay(target);
+            HintToolTip.ApplyHoverDelay(target, 350);
         }
 
         private static void SetFooterImage(Image? image, string relativePath)
@@ -335,8 +335,8 @@ namespace lanneren.Shell
                 try
                 {
                     ShellReadinessGate.OnNavSectionChanged(null);
-                    if (_navPanels.TryGetValue(Menu_Counters, out var el) && el is OptimizeMobileV mv)
-                        mv.OpenFocusFeat(key);
+                    if (_navPanels.TryGetValue(Menu_Counters, out var el) && el is MobileApp mv)
+                        mv.FocusFeat(key);
                 }
                 catch { }
             }
@@ -400,7 +400,7 @@ namespace lanneren.Shell
             // after the selection has built it.
             if (_navPanels.TryGetValue(Menu_OptimizeGames, out var el) && el is OptimizeGamesV gv)
             {
-                gv.OpenGameFromSuggestion(id, name, exe, imagePath, functions, pathNeed, pathNeedSteam);
+                gv.OpenGameFromSuggestion(id, name, exe, imagePath, functions, pathNeed, pathNeedSteam, "");
                 return;
             }
 
@@ -408,7 +408,7 @@ namespace lanneren.Shell
             DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () =>
             {
                 if (_navPanels.TryGetValue(Menu_OptimizeGames, out var el2) && el2 is OptimizeGamesV gv2)
-                    gv2.OpenGameFromSuggestion(id, name, exe, imagePath, functions, pathNeed, pathNeedSteam);
+                    gv2.OpenGameFromSuggestion(id, name, exe, imagePath, functions, pathNeed, pathNeedSteam, "");
             });
         }
 
@@ -449,9 +449,9 @@ namespace lanneren.Shell
             // centre-snap case.
             PutShellBack(true);
 
-            DispatcherQueue.TryEnqueue(nxi);
+            DispatcherQueue.TryEnqueue(() => PutShellBack(true));
 
-            DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, nxj);
+            DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () => PutShellBack(true));
 
             if (_shellTimer is null) _shellTimer = DispatcherQueue.CreateTimer();
             _shellTimer.Interval = TimeSpan.FromMilliseconds(80);

@@ -188,7 +188,7 @@ namespace lanneren.Shell
             }
             else if (isFirstOpen && radioButton != Menu_Overlay)
             {
-                BlurAcrylicRefreshHelper.ScheduleStartupRefresh(panel);
+                BlurAcrylicRefreshHelper.ScheduleStartupRefresh((FrameworkElement)panel);
             }
 
             UpdatePageTitle(radioButton);
@@ -378,7 +378,7 @@ namespace lanneren.Shell
             // even if showing it fails.
             if (TrialUpsellService.IsLt24hPromptShown()) return;
             TrialUpsellService.MarkLt24hPromptShown();
-            ShowTrialUpsellPrompt(Engine.Windows.TrialUpsellPromptKind.LessThan24h, remaining);
+            ShowTrialUpsellPrompt(TrialUpsellPromptKind.LessThan24h, remaining);
         }
 
         private void MaybeShowWinbackPrompt()
@@ -388,8 +388,8 @@ namespace lanneren.Shell
             // non-final kind that is shown.
             TrialActivityTracker.MarkWinbackShown(isFinal);
             ShowTrialUpsellPrompt(isFinal
-                ? Engine.Windows.TrialUpsellPromptKind.WinbackFinal
-                : Engine.Windows.TrialUpsellPromptKind.Winback);
+                ? TrialUpsellPromptKind.Winback
+                : TrialUpsellPromptKind.WinbackNoCoupon);
         }
 
         private void RestartSystem_CLICK(object sender, RoutedEventArgs e)

@@ -311,15 +311,12 @@ namespace lanneren.Shell
 				// has had a chance to load the page.
 				DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, () =>
 				{
-					var entries = GamePage.CatalogEntriesFor(hit.NavName);
-					// Only the first catalog entry for the page becomes the navigation context; if
-					// there are none, nothing is set.
-					if (entries.Count > 0)
-						GameOptions.NavigationContext = entries[0].Title;
+					// The hit's catalog entry opens on its page (OpenCatalogFromSearch).
+					OpenCatalogFromSearch(hit);
 				});
 			}
 			else if (!string.IsNullOrWhiteSpace(hit.Highlight))
-				DispatcherQueue.TryEnqueue(() => GameOptions.Highlight = hit.Highlight);
+				DispatcherQueue.TryEnqueue(() => PulseSearchTarget(hit.NavName, hit.Highlight!));
 		}
 
 	}

@@ -470,7 +470,7 @@ public sealed partial class AppShell : UserControl
         FillTourDots(_tourIndex, _tourSteps.Count);
         ApplyTourCharacter(step);
 
-        var row = EnumNavRadios().FirstOrDefault(r => EnumTourNavTag(r) == step.NavTag);
+        var row = EnumNavRadios().FirstOrDefault(r => r.Name == step.NavName);
         if (row is not null)
         {
             // Setting IsChecked on a radio that is already checked does not raise a change, so the
@@ -490,7 +490,7 @@ public sealed partial class AppShell : UserControl
             {
                 if (epoch != _searchHighlightEpoch || _tourSteps is null)
                     return;
-                HighlightSearchTarget(step.Highlight!, step.Panel);
+                PulseSearchTarget(step.NavName, step.Highlight!);
             });
         }
     }

@@ -6,7 +6,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media.Animation;
 using lanneren.Services;
-using lanneren.Scripts.SystemOpt.DisplayMonitors;
+using static lanneren.Scripts.SystemOpt.DisplayMonitors;
 using Windows.Foundation;
 
 namespace lanneren.Shell;
