@@ -51,3 +51,25 @@ internal static partial class OverlayWebPrefs
     /// <summary>A window id handed to a new window is "open" (unclaimed) until a card has loaded it.</summary>
     public static bool IsIdOpen(string id) => !lanneren.Views.OverlayWebCard.Open.Any(c => c.WindowId == id);
 }
+
+internal static partial class OverlayWebPrefs
+{
+    /// <summary>The permissions a site holds in the shared profile that differ from asking.</summary>
+    public static async Task<List<(Microsoft.Web.WebView2.Core.CoreWebView2PermissionKind kind, Microsoft.Web.WebView2.Core.CoreWebView2PermissionState state)>> SitePermissions(string site)
+    {
+        var profile = lanneren.Views.OverlayWebCard.SharedProfile;
+        if (profile == null) return [];
+        var all = await profile.GetNonDefaultPermissionSettingsAsync();
+        return all.Where(p => string.Equals(p.PermissionOrigin.TrimEnd('/'), site.TrimEnd('/'), StringComparison.OrdinalIgnoreCase))
+            .Select(p => (p.PermissionKind, p.PermissionState)).ToList();
+    }
+
+    /// <summary>Puts one permission of a site back to asking; false when no engine runs.</summary>
+    public static async Task<bool> ClearSitePermission(string site, Microsoft.Web.WebView2.Core.CoreWebView2PermissionKind kind)
+    {
+        var profile = lanneren.Views.OverlayWebCard.SharedProfile;
+        if (profile == null) return false;
+        await profile.SetPermissionStateAsync(kind, site, Microsoft.Web.WebView2.Core.CoreWebView2PermissionState.Default);
+        return true;
+    }
+}

@@ -211,7 +211,7 @@ public sealed partial class OverlayWebCard : UserControl
         return b;
     }
 
-    private static Button Wipe(string key, CoreWebView2BrowsingDataKinds kinds, bool ours)
+    private static Button Wipe(string key, CoreWebView2BrowsingDataKinds kinds, bool ours = true, bool noticeOnly = false)
     {
         var button = new Button
         { Content = LangExtension.Get(key), HorizontalAlignment = HorizontalAlignment.Stretch,

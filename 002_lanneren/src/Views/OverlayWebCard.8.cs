@@ -195,7 +195,8 @@ namespace lanneren.Views
             OverlayWebTheme.Data work = OverlayWebTheme.Copy(OverlayWebTheme.Current);
             StackPanel editor = new StackPanel { Spacing = 8 };
             Action later = null;
-            FillThemeTiles();
+            var themeEditor = new ThemeEditor { work = work, owner = this, tiles = tiles, editor = editor };
+            themeEditor.FillTiles();
             look.Children.Add(new TextBlock
             {
                 Text = LangExtension.Get("overlay_web_theme_edit", "Customize"),
@@ -204,7 +205,7 @@ namespace lanneren.Views
                 Foreground = Brush("SwFgBrush"),
                 Margin = new Thickness(0, 4, 0, 0)
             });
-            FillThemeEditor();
+            themeEditor.FillEditor();
             look.Children.Add(editor);
 
             string[] schemes = { "auto", "dark", "light" };

@@ -139,3 +139,99 @@ public sealed partial class OverlayWebCard
         return card;
     }
 }
+
+public sealed partial class OverlayWebCard
+{
+    /// <summary>The profile every non-private card shares (null before any engine has started).</summary>
+    internal static CoreWebView2Profile? SharedProfile => AnyCore()?.Profile;
+
+    /// <summary>Saved start-page settings (home, engine) show on the start page at once.</summary>
+    private void Fill(bool force)
+    {
+        if (force || _start.Visibility == Visibility.Visible) PaintStart();
+    }
+
+    /// <summary>Shows something in this card: "url" goes to the tab already on that address, or
+    /// opens it in a new tab.</summary>
+    private void Show(string what, string arg)
+    {
+        if (what != "url" || string.IsNullOrEmpty(arg)) return;
+        int i = _tabs.FindIndex(t => string.Equals(t.Url.TrimEnd('/'), arg.TrimEnd('/'), StringComparison.OrdinalIgnoreCase));
+        if (i >= 0) Show(i); else OpenTab(arg, true);
+    }
+
+    /// <summary>Forgets the sites allowed to lock the pointer; the page in front lets go of a lock
+    /// it holds now.</summary>
+    private async Task ClearSitePerms(CoreWebView2 core)
+    {
+        OverlayWebPrefs.ClearLockSites();
+        foreach (var t in _tabs)
+        {
+            if (t.Locked) ReleaseLock(t);
+            t.LockGranted = false;
+        }
+        try { await core.ExecuteScriptAsync("document.exitPointerLock && document.exitPointerLock()"); } catch { }
+    }
+}
+
+public sealed partial class OverlayWebCard
+{
+    /// <summary>Layout sizes the settings rows share.</summary>
+    private static class SettingsWindow
+    {
+        public const double ControlMinWidth = 260;
+    }
+
+    /// <summary>Where a search typed on the start page goes: an address as typed, anything else a
+    /// search with the given engine.</summary>
+    private sealed record ChatTarget(string Uri)
+    {
+        public static ChatTarget? Resolve(string text, string engine)
+        {
+            var t = (text ?? "").Trim();
+            if (t.Length == 0) return null;
+            if (System.Uri.TryCreate(t, UriKind.Absolute, out var abs) && abs.Scheme is "http" or "https") return new(abs.AbsoluteUri);
+            if (!t.Contains(' ') && t.Contains('.') && System.Uri.TryCreate("https://" + t, UriKind.Absolute, out var guess)) return new(guess.AbsoluteUri);
+            var format = OverlayWebPrefs.Engines.FirstOrDefault(e => e.id == engine).url ?? OverlayWebPrefs.Engines[0].url;
+            return new(string.Format(format, System.Uri.EscapeDataString(t)));
+        }
+    }
+
+    /// <summary>The pinned toolbar entries changed: this card's pinned row shows them.</summary>
+    private void FillNotesCard() => PaintPinned();
+
+    /// <summary>Moves the extensions' own settings over from the Chrome profile that holds most of
+    /// them; the answer is the line the settings page shows.</summary>
+    private static async Task<string> ImportExtSettingsAsync()
+    {
+        try
+        {
+            var plan = await Task.Run(OverlayWebExtensions.FindChromeSettings);
+            if (plan == null) return LangExtension.Get("overlay_web_ext_chrome_none", "No Chrome profile holds settings of these extensions.");
+            int copied = await Task.Run(() => OverlayWebExtensions.CopyChromeSettings(plan));
+            return string.Format(LangExtension.Get("overlay_web_ext_chrome_done", "Settings of {0} extensions moved from {1}."), copied, plan.Source.Name);
+        }
+        catch (Exception e) { return e.Message; }
+    }
+
+    /// <summary>Asks first, then moves the extension settings over and shows how it went.</summary>
+    private async void PromptSettingsImport()
+    {
+        if (XamlRoot == null) return;
+        var ask = new ContentDialog
+        {
+            XamlRoot = XamlRoot,
+            Title = LangExtension.Get("overlay_web_ext_chrome", "Move settings from Chrome"),
+            Content = LangExtension.Get("overlay_web_ext_chrome_ask", "The extensions' current settings are kept in a backup copy first."),
+            PrimaryButtonText = LangExtension.Get("overlay_web_ext_chrome_go", "Move"),
+            CloseButtonText = LangExtension.Get("overlay_web_cancel", "Cancel"),
+        };
+        if (await ask.ShowAsync() != ContentDialogResult.Primary) return;
+        var result = await ImportExtSettingsAsync();
+        if (Content is not Panel root) return;
+        var tip = new TeachingTip { Subtitle = result, IsLightDismissEnabled = true, PreferredPlacement = TeachingTipPlacementMode.Bottom };
+        tip.Closed += (_, _) => root.Children.Remove(tip);
+        root.Children.Add(tip);
+        tip.IsOpen = true;
+    }
+}
