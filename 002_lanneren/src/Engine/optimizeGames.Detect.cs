@@ -74,36 +74,75 @@ public partial class optimizeGames
         return folder;
     }
 
+    private const string IfeoKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Image File Execution Options\";
+
+    /// <summary>CpuPriorityClass values of Windows' per-exe PerfOptions, with the labels the pages show.</summary>
+    private static readonly (string Level, int Value, string Label, ProcessPriorityClass Class)[] PriorityLevels =
+    {
+        ("idle", 1, "Idle", ProcessPriorityClass.Idle),
+        ("normal", 2, "Normal", ProcessPriorityClass.Normal),
+        ("high", 3, "High", ProcessPriorityClass.High),
+        ("belownormal", 5, "Below normal", ProcessPriorityClass.BelowNormal),
+        ("abovenormal", 6, "Above normal", ProcessPriorityClass.AboveNormal),
+    };
+
     /// <summary>
-    /// Sets the CPU priority of every running process of <paramref name="exe"/> ("realtime", "high",
-    /// "abovenormal", "normal", "belownormal", "idle"); true when at least one process took it.
+    /// Makes Windows start <paramref name="exe"/> with CPU priority <paramref name="level"/>
+    /// ("abovenormal", "high", ...; "normal" removes the setting) through its Image File Execution
+    /// Options, and gives its running processes that priority now. True when the setting was written.
     /// </summary>
     public bool Priority(string level, string exe)
     {
-        if (string.IsNullOrWhiteSpace(exe)) return false;
-        ProcessPriorityClass priority;
-        switch ((level ?? "").Trim().ToLowerInvariant())
+        var name = Path.GetFileName((exe ?? "").Trim().Trim('"'));
+        var wanted = PriorityLevels.FirstOrDefault(p => p.Level == (level ?? "").Trim().ToLowerInvariant());
+        if (name.Length == 0 || wanted.Level == null || !OperatingSystem.IsWindows()) return false;
+        if (!name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) name += ".exe";
+        try
         {
-            case "realtime": priority = ProcessPriorityClass.RealTime; break;
-            case "high": priority = ProcessPriorityClass.High; break;
-            case "abovenormal": priority = ProcessPriorityClass.AboveNormal; break;
-            case "belownormal": priority = ProcessPriorityClass.BelowNormal; break;
-            case "idle": priority = ProcessPriorityClass.Idle; break;
-            case "normal": priority = ProcessPriorityClass.Normal; break;
-            default: return false;
+            if (wanted.Level == "normal")
+            {
+                using var exeKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(IfeoKey + name, true);
+                if (exeKey?.OpenSubKey("PerfOptions") != null) exeKey.DeleteSubKeyTree("PerfOptions");
+            }
+            else
+            {
+                using var perf = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(IfeoKey + name + @"\PerfOptions");
+                perf.SetValue("CpuPriorityClass", wanted.Value, Microsoft.Win32.RegistryValueKind.DWord);
+            }
         }
-        var name = Path.GetFileNameWithoutExtension(exe.Trim().Trim('"'));
-        bool any = false;
-        foreach (var p in Process.GetProcessesByName(name))
+        catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException or IOException)
+        {
+            return false;
+        }
+        foreach (var p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(name)))
         {
             using (p)
             {
-                try { p.PriorityClass = priority; any = true; }
+                try { p.PriorityClass = wanted.Class; }
                 catch (Exception) { }
             }
         }
-        return any;
+        return true;
     }
+
+    /// <summary>The start priority Windows keeps for <paramref name="exe"/> (label "Normal" when none).</summary>
+    public Task<PriorityApp> GetPriorityApp(string exe) => Task.Run(() =>
+    {
+        var name = Path.GetFileName((exe ?? "").Trim().Trim('"'));
+        if (!name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) name += ".exe";
+        var label = "Normal";
+        if (OperatingSystem.IsWindows())
+        {
+            try
+            {
+                using var perf = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(IfeoKey + name + @"\PerfOptions");
+                if (perf?.GetValue("CpuPriorityClass") is int value)
+                    label = PriorityLevels.FirstOrDefault(p => p.Value == value).Label ?? "Normal";
+            }
+            catch (Exception ex) when (ex is UnauthorizedAccessException or System.Security.SecurityException or IOException) { }
+        }
+        return new PriorityApp { Exe = name, Priority = label };
+    });
 
     /// <summary>Notes that <paramref name="gameId"/> was optimized now (the "last optimized" list).</summary>
     public void LastOptimieUpdate(string gameId)

@@ -5,7 +5,7 @@ using lanneren.Engine;
 
 namespace lanneren.Services
 {
-    public static class Cs2ConfigHealService
+    public static partial class Cs2ConfigHealService
     {
         private static nint[] functionTable;
 

@@ -12,7 +12,7 @@ using lanneren.Models;
 namespace lanneren.Services;
 
 /// <summary>Matches games from the public catalog against installed titles.</summary>
-public static class PaywallAppCatalogMatchService
+public static partial class PaywallAppCatalogMatchService
 {
     /// <summary>No heavy work on the UI thread — catalog + disk I/O off-thread first.</summary>
     public static async Task<PaywallAppCatalogMatch> BuildMatchResultAsync(

@@ -25,3 +25,13 @@ public static partial class PaywallCatalogMatchService
     private static bool IsInstalledOnPc(string path) =>
         !string.IsNullOrWhiteSpace(path) && !string.Equals(path.Trim(), "no", StringComparison.OrdinalIgnoreCase);
 }
+
+/// <summary>The names the apps page calls the match and the icon warm-up by.</summary>
+public static partial class PaywallAppCatalogMatchService
+{
+    public static Task<PaywallAppCatalogMatch> ScanAsync(App? app, CancellationToken cancellationToken) =>
+        BuildMatchResultAsync(app, cancellationToken);
+
+    public static Task LoadImagePathsAsync(IEnumerable<PaywallMatchedApp> apps, string mainFolder) =>
+        WarmIconsForMatchedAppsAsync(apps, mainFolder);
+}
