@@ -21,9 +21,7 @@ public partial class optimizeGames
     {
         [JsonPropertyName("game_name")]
         public string Name { get; set; }
-        [JsonPropertyName("addon_name")]
         public string AddonName { get; set; }
-        [JsonPropertyName("game_id")]
         public string GameId { get; set; }
     }
 
@@ -157,7 +155,7 @@ public partial class optimizeGames
     public bool BackupEgzist(string gameId, string gameOrApp)
     {
         if (string.IsNullOrWhiteSpace(gameId)) return false;
-        var folder = Services.GConfig.GConfigAppPaths.ResolveBackupFolder(gameId, null);
+        var folder = Services.GConfig.GConfigAppPaths.ResolveBackupFolder(gameId, gameOrApp == "app" ? null : OptimizeSettingsFile.GetLine(gameId).Resolved?.GameId);
         try { return Directory.Exists(folder) && Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories).Any(); }
         catch (Exception) { return false; }
     }
@@ -211,7 +209,7 @@ public partial class optimizeGames
 
     /// <summary>
     /// The game's names to look for: its own, then the addon names the API's list gives it
-    /// (App.addon_gamenames_list, a JSON array of {"game_name", "addon_name"}).
+    /// (App.addon_gamenames_list, a JSON array of {"game_name", "AddonName"} rows).
     /// </summary>
     private static List<string> NamesToLookFor(string gameName)
     {

@@ -321,7 +321,7 @@ public partial class optimizeGames
         if (action == "installmod") InstallModToGame(gameid, modid, GameNameToFindFolder, null);
         else if (action == "backupfolder")
         {
-            var folder = GConfigAppPaths.ResolveBackupFolder(gameid, null);
+            var folder = GConfigAppPaths.ResolveBackupFolder(gameid, OptimizeSettingsFile.GetLine(gameid).Resolved?.GameId);
             Directory.CreateDirectory(folder);
             if (OperatingSystem.IsWindows()) Process.Start(new ProcessStartInfo("explorer.exe", folder) { UseShellExecute = true });
         }

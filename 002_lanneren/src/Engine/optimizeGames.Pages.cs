@@ -99,4 +99,18 @@ public partial class optimizeGames
         Directory.CreateDirectory(Path.GetDirectoryName(target)!);
         File.WriteAllText(target, text ?? "");
     });
+    /// <summary>The config files of the game on this PC (the page lists them again after a FiveM file install).</summary>
+    public Task<List<string>> ListCfgFilesBorders(Services.GameCardItem game) => Task.Run(() =>
+    {
+        var files = new List<string>();
+        var row = OptimizeSettingsFile.GetLine(game?.Id ?? "").Resolved;
+        foreach (var item in GConfigLib.Instance.InstallList(row?.SteamGameId?.ToString()))
+            foreach (var cfg in item.Cfgs ?? new List<GConfigCfg>())
+            {
+                var folder = KnownFolderPaths.Expand(cfg.Path);
+                if (Directory.Exists(folder))
+                    files.AddRange(Directory.GetFiles(folder, string.IsNullOrWhiteSpace(item.Filter) ? "*" : item.Filter));
+            }
+        return files;
+    });
 }

@@ -499,7 +499,7 @@ namespace lanneren.Engine
             if (gameid.Contains("modded")) RequestGameOptiLogWindowRefresh();
 
             var summary = runLog;
-            return GConfigRestorePopupHelper.AppendRedirectNoticeToWorkDone(workdone, summary.BackupProfileRedirectedFromBackupFolder, summary.BackupProfileRedirectedFromBackupSlot);
+            return GConfigRunStatus.From(action, summary, GConfigRestorePopupHelper.AppendRedirectNoticeToWorkDone(workdone, summary.BackupProfileRedirectedFromBackupFolder, summary.BackupProfileRedirectedFromBackupSlot));
         }
 
         private static bool IsWildcard(string filename)

@@ -74,4 +74,13 @@ public class GameConfigRunTests
         var (kept, _) = GConfigMultiFolderTargetPicker.MergeBackupAndDynamicPathsIntoLocalPaths("", "", new optimizeGames.OptimizeSetting { LocalPaths = @"D:\g" });
         Assert.Equal("MultipleChoice", kept);
     }
+
+    [Fact]
+    public void A_run_answers_done_only_when_a_target_was_handled_and_a_cancelled_pick_wins()
+    {
+        Assert.Equal("ConfigOptimized", GConfigRunStatus.From("optimize", new GConfigRunSummary(), "01"));
+        Assert.Equal("ConfigFailed", GConfigRunStatus.From("restore", new GConfigRunSummary(), "0"));
+        Assert.StartsWith("BackupDone" + Environment.NewLine, GConfigRunStatus.From("backup", new GConfigRunSummary(), "1" + Environment.NewLine + "notice"));
+        Assert.Equal("FolderPickCancelled", GConfigRunStatus.From("optimize", new GConfigRunSummary { Canceled = true }, "1"));
+    }
 }

@@ -489,3 +489,25 @@ internal static class GConfigMultiPathsResolver
         return reply.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
     }
 }
+
+/// <summary>
+/// The answer the pages and GameOptimizeSession read from a run: "FolderPickCancelled" when the
+/// user cancelled the folder pick, "BackupDone"/"BackupFailed" for a backup, else
+/// "ConfigOptimized"/"ConfigFailed"; a run counts as done when a target was handled ("1" in the
+/// work-done marks). A notice after the marks (first line) follows the answer.
+/// </summary>
+internal static class GConfigRunStatus
+{
+    public static string From(string action, GConfigRunSummary runLog, string workdone)
+    {
+        var text = workdone ?? "";
+        var cut = text.IndexOf(Environment.NewLine, StringComparison.Ordinal);
+        var marks = cut < 0 ? text : text[..cut];
+        var notice = cut < 0 ? "" : text[cut..];
+        bool done = marks.Contains('1');
+        string answer = runLog?.Canceled == true ? "FolderPickCancelled"
+            : string.Equals(action, "backup", StringComparison.OrdinalIgnoreCase) ? (done ? "BackupDone" : "BackupFailed")
+            : done ? "ConfigOptimized" : "ConfigFailed";
+        return answer + notice;
+    }
+}
