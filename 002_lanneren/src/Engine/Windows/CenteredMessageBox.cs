@@ -6,23 +6,28 @@ namespace lanneren.Engine.Windows;
 public static class CenteredMessageBox
 {
     /// <summary>
-    /// Shows <paramref name="text"/> with two buttons; Primary for the first. Without a main window
-    /// (no XamlRoot) nothing is shown and the answer is None.
+    /// Shows <paramref name="text"/> with two buttons on the UI thread (callers may be on a worker);
+    /// Primary for the first. Without a main window (no XamlRoot) nothing is shown and the answer is None.
     /// </summary>
     public static async Task<ContentDialogResult> Show(string title, string text, string primary, string secondary)
     {
-        var root = App.ResolveMainWindow()?.Content?.XamlRoot;
-        if (root == null) return ContentDialogResult.None;
-        var dialog = new ContentDialog
+        var result = ContentDialogResult.None;
+        await Services.ThreadHelper.RunOnUIAsync(async () =>
         {
-            Title = title ?? "",
-            Content = text ?? "",
-            PrimaryButtonText = primary ?? "",
-            SecondaryButtonText = secondary ?? "",
-            DefaultButton = ContentDialogButton.Primary,
-            XamlRoot = root,
-        };
-        return await dialog.ShowAsync();
+            var root = App.ResolveMainWindow()?.Content?.XamlRoot;
+            if (root == null) return;
+            var dialog = new ContentDialog
+            {
+                Title = title ?? "",
+                Content = text ?? "",
+                PrimaryButtonText = primary ?? "",
+                SecondaryButtonText = secondary ?? "",
+                DefaultButton = ContentDialogButton.Primary,
+                XamlRoot = root,
+            };
+            result = await dialog.ShowAsync();
+        }).ConfigureAwait(false);
+        return result;
     }
 
     /// <summary>An information dialog with one button.</summary>
