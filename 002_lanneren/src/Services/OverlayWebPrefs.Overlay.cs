@@ -73,3 +73,44 @@ internal static partial class OverlayWebPrefs
         return true;
     }
 }
+
+internal static partial class OverlayWebPrefs
+{
+    public sealed partial class Entry
+    {
+        /// <summary>Where a looked-up bookmark sits: the folder's id (null at the bar's top level)
+        /// and its title ("" at the top level). Filled by MarkEntry, never stored.</summary>
+        [Newtonsoft.Json.JsonIgnore] public string? ParentId;
+        [Newtonsoft.Json.JsonIgnore] public string Location = "";
+    }
+
+    /// <summary>The bookmark for an address (a copy) with the folder it sits in; null when the
+    /// address is not bookmarked.</summary>
+    public static Entry? MarkEntry(string url)
+    {
+        lock (Gate)
+        {
+            var s = Load();
+            return Find(s.Marks, null, "") ?? Find(s.Other, null, "");
+        }
+
+        Entry? Find(IEnumerable<Entry> nodes, string? parentId, string location)
+        {
+            foreach (var e in nodes)
+            {
+                if (e.IsFolder)
+                {
+                    if (Find(e.Items!, e.Id, e.Title) is { } inner) return inner;
+                }
+                else if (string.Equals(e.Url, url, StringComparison.OrdinalIgnoreCase))
+                {
+                    var hit = Clone(e);
+                    hit.ParentId = parentId;
+                    hit.Location = location;
+                    return hit;
+                }
+            }
+            return null;
+        }
+    }
+}

@@ -347,7 +347,7 @@ internal static partial class OverlayWebPrefs
     public sealed class MarkFolder { public string Name = ""; public List<Entry> Marks = new(); }
 
     /// <summary>A history or bookmark row; with <see cref="Items"/> set it is a folder.</summary>
-    public sealed class Entry
+    public sealed partial class Entry
     {
         public string Url = "";
         public string Title = "";

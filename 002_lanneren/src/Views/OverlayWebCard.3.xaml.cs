@@ -400,7 +400,7 @@ public sealed partial class OverlayWebCard : UserControl
             move.Items.Clear();
             OverlayWebPrefs.Entry? at = OverlayWebPrefs.MarkEntry(url);
             // A URL not found as a mark falls back to the current default folder, MarkFolder.
-            string current = at?.Location ?? OverlayWebPrefs.MarkFolder;
+            string current = at?.Location ?? "";
             // The label depends on whether the mark is already in the bar root. Either way the
             // action moves it to "".
             move.Items.Add(Item(current.Length == 0 ? "overlay_web_mark_to_bar" : "overlay_web_mark_bar_root", "\uE734", true,

@@ -302,19 +302,15 @@ public sealed partial class OverlayWebCard : UserControl
     {
         try
         {
-            if (!OverlayWebFastDownload.Enabled) return;
+            if (!OverlayWebPrefs.FastDownload) return;
             var url = e.DownloadOperation.Uri;
-            if (!OverlayWebFastDownload.Eligible(url)) return;
+            if (!url.StartsWith("http", StringComparison.OrdinalIgnoreCase)) return;
             var path = e.ResultFilePath;
             // An unknown size becomes -1 before it is handed to the fast path.
             long total = e.DownloadOperation.TotalBytesToReceive is { } size ? (long)size : -1;
             var cookies = await core.CookieManager.GetCookiesAsync(url);
-            var request = new OverlayWebFastDownload.Request
-            {
-                Url = url,
-                TargetPath = path,
-                CookieHeader = string.Join("; ", cookies.Select(c => c.Name + "=" + c.Value))
-            };
+            var request = new OverlayWebFastDownload.Request(url,
+                string.Join("; ", cookies.Select(c => c.Name + "=" + c.Value)), core.Settings.UserAgent, core.Source);
             // Cancelling the engine's download hands the file to the fast path. Any exception
             // above leaves Cancel unset, so the engine keeps the download.
             e.Cancel = true;
@@ -337,7 +333,7 @@ public sealed partial class OverlayWebCard : UserControl
         PaintDownloads();
         try
         {
-            await OverlayWebFastDownload.RunAsync(request, total);
+            await OverlayWebFastDownload.DownloadAsync(request, path, total, _ => { }, CancellationToken.None);
         }
         catch { }
         finally

@@ -316,8 +316,8 @@ public sealed partial class OverlayWebCard: UserControl {
 			int i = anchorBox.SelectedIndex;
 			// "auto" is stored as null, and the current KeepAspect setting is passed through
 			// unchanged.
-			OverlayWebPrefs.SetWindow(_id,
-				i <= 0 ? null : anchors[i], OverlayWebPrefs.Window(_id).KeepAspect);
+			OverlayWebPrefs.SetScaleAnchor(_id,
+				i <= 0 ? null : anchors[i]);
 		};
 		slider.ValueChanged += (_, _) => {
 			paint();

@@ -37,7 +37,7 @@ namespace lanneren.Views
 
             var pick = new ComboBox { Width = 260 };
             foreach (var s in sources)
-                pick.Items.Add(s.Name + " (" + (Enum.TryParse(s.Browser, out Browsers b) ? b.ToString() : s.Browser) + ")");
+                pick.Items.Add(s.Name + " (" + s.Key + ")");
             pick.SelectedIndex = 0;
 
             // rozszerzenia do wyboru (Chrome Web Store) - zwykła instalacja, z pytaniem o uprawnienia dla każdego

@@ -235,3 +235,12 @@ public sealed partial class OverlayWebCard
         tip.IsOpen = true;
     }
 }
+
+public sealed partial class OverlayWebCard
+{
+    /// <summary>Desktop and Start shortcuts that open the browser window (the taskbar pin is then one click).</summary>
+    private static class OverlayWebTaskbarPin
+    {
+        public static bool CreateShortcuts() => ToolShortcut.CreateBrowserShortcuts(LangExtension.Get("overlay_web_window_title", "Browser"));
+    }
+}
