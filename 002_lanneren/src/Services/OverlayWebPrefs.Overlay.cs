@@ -114,3 +114,45 @@ internal static partial class OverlayWebPrefs
         }
     }
 }
+
+internal static partial class OverlayWebPrefs
+{
+    private sealed partial class State
+    {
+        /// <summary>The start page's service shortcuts (null in files written before they existed).</summary>
+        public List<Entry>? Shortcuts;
+    }
+
+    /// <summary>The bookmark shelf (the bar's tree) as stored; change it through ChangeLibrary.</summary>
+    public static List<Entry> Library { get { lock (Gate) return Load().Marks; } }
+
+    /// <summary>The start page's service shortcuts as stored; change them through ChangeShortcuts.</summary>
+    public static List<Entry> Shortcuts { get { lock (Gate) return Load().Shortcuts ??= []; } }
+
+    public static void ChangeLibrary(Action<List<Entry>> change) { lock (Gate) { change(Load().Marks); Save(); } }
+
+    public static void ChangeShortcuts(Action<List<Entry>> change) { lock (Gate) { var s = Load(); change(s.Shortcuts ??= []); Save(); } }
+
+    /// <summary>Position of the entry with this folder id or address; -1 when absent.</summary>
+    public static int IndexOf(List<Entry> list, string idOrUrl) =>
+        list.FindIndex(e => e.Id == idOrUrl || (!e.IsFolder && string.Equals(e.Url, idOrUrl, StringComparison.OrdinalIgnoreCase)));
+
+    /// <summary>Stores the bar in the order of these ids (a dragged chip); entries without an id
+    /// keep their place after them.</summary>
+    public static void Restwithout(List<string> ids)
+    {
+        lock (Gate)
+        {
+            var s = Load();
+            var ordered = s.Marks.Where(e => e.Id != null && ids.Contains(e.Id)).OrderBy(e => ids.IndexOf(e.Id!)).ToList();
+            ordered.AddRange(s.Marks.Where(e => e.Id == null || !ids.Contains(e.Id)));
+            s.Marks.Clear();
+            s.Marks.AddRange(ordered);
+            Save();
+        }
+    }
+
+    /// <summary>The bookmarks the list popup shows, folders opened out; the popup scrolls, so the
+    /// anchor's height does not cut the list.</summary>
+    public static List<Entry> ShortcutsAbove(double anchorHeight) => Flatten(Marks());
+}

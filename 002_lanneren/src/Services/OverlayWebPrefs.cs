@@ -313,7 +313,7 @@ internal static partial class OverlayWebPrefs
     /// </summary>
     private static readonly byte[] Entropy = System.Text.Encoding.UTF8.GetBytes("LanneRen.OverlayWeb.v1");
 
-    private sealed class State
+    private sealed partial class State
     {
         public Dictionary<string, Win> Windows = new();
         public List<Entry> History = new();

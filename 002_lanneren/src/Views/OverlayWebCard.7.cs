@@ -92,12 +92,12 @@ public sealed partial class OverlayWebCard
         Grid.SetColumn(go, 1);
         grid.Children.Add(go);
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 2, VerticalAlignment = VerticalAlignment.Center };
-        var prev = Icon("\uE892", "overlay_web_media_prev", (_, _) => Media("prev"), 32, 13);
+        var prev = Icon("\uE892", "overlay_web_media_prev", (_, _) => SendMedia(tab, "prev"), 32, 13);
         prev.IsEnabled = m.HasPrev;
         var toggle = Icon(m.Playing ? "\uE769" : "\uE768", m.Playing ? "overlay_web_media_pause" : "overlay_web_media_play",
-            (_, _) => Media(m.Playing ? "pause" : "play"), 34, 14);
+            (_, _) => SendMedia(tab, m.Playing ? "pause" : "play"), 34, 14);
         AutomationProperties.SetAutomationId(toggle, "WebMediaToggle");
-        var next = Icon("\uE893", "overlay_web_media_next", (_, _) => Media("next"), 32, 13);
+        var next = Icon("\uE893", "overlay_web_media_next", (_, _) => SendMedia(tab, "next"), 32, 13);
         next.IsEnabled = m.HasNext;
         var slider = new Slider { Minimum = 0, Maximum = 100, Value = tab.MediaVolume, Width = 80,
             VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 0, 0) };
@@ -108,7 +108,7 @@ public sealed partial class OverlayWebCard
             var skip = new Button { Content = lanneren.Core.LangExtension.Get("overlay_web_media_skip", "Skip ad"), Style = Res("SwGhostButton") as Style,
                 Padding = new Thickness(10, 4, 10, 4), Margin = new Thickness(0, 0, 6, 0) };
             AutomationProperties.SetAutomationId(skip, "WebMediaSkip");
-            skip.Click += (_, _) => Media("skip");
+            skip.Click += (_, _) => SendMedia(tab, "skip");
             buttons.Children.Add(skip);
         }
         foreach (var b in new UIElement[] { prev, toggle, next, slider }) buttons.Children.Add(b);
@@ -122,7 +122,7 @@ public sealed partial class OverlayWebCard
             {
                 // Searches by media Id across the owning card's tabs, so "+N" moves to whichever
                 // tab now reports this player, which may not be the tab this row was built for.
-                if (Bridge.Locate(m) is (var o, _) && o._tabs.FirstOrDefault(t => t.Media.Any(n => n.Id == m.Id)) is { } other)
+                if (Bridge.Locate(m) is (var o, _) && o._tabs.FirstOrDefault(t => t.Media == m) is { } other)
                     o.Spotlight(other);
                 else Show("url", tab.Url);
             };

@@ -244,3 +244,50 @@ public sealed partial class OverlayWebCard
         public static bool CreateShortcuts() => ToolShortcut.CreateBrowserShortcuts(LangExtension.Get("overlay_web_window_title", "Browser"));
     }
 }
+
+public sealed partial class OverlayWebCard
+{
+    /// <summary>Changes the bookmark shelf, stores it and repaints every card's bar and shelf.</summary>
+    private void MutateShelf(Action<System.Collections.Generic.List<OverlayWebPrefs.Entry>> change)
+    {
+        OverlayWebPrefs.ChangeLibrary(change);
+        RefreshAll();
+    }
+
+    /// <summary>Changes the start page's service shortcuts, stores them and repaints.</summary>
+    private void MutateShortcuts(Action<System.Collections.Generic.List<OverlayWebPrefs.Entry>> change)
+    {
+        OverlayWebPrefs.ChangeShortcuts(change);
+        RefreshAll();
+    }
+}
+
+public sealed partial class OverlayWebCard
+{
+    /// <summary>The engine every card shares, for views outside a card (extension pop-ups).</summary>
+    internal static Task<CoreWebView2Environment> SharedEnvironment() => Env();
+}
+
+public sealed partial class OverlayWebCard
+{
+    /// <summary>Finds which card and page a player row belongs to, across all open cards.</summary>
+    private static class Bridge
+    {
+        public static (OverlayWebCard Card, string Url)? Locate(MediaInfo m)
+        {
+            foreach (var c in Open.Where(c => !c._gone))
+                if (c._tabs.FirstOrDefault(t => t.Media == m) is { } t)
+                    return (c, t.Url.TrimEnd('/'));
+            return null;
+        }
+    }
+
+    /// <summary>Brings a tab of this card to the front (from a player row of any card).</summary>
+    private void Spotlight(Tab tab)
+    {
+        int i = _tabs.IndexOf(tab);
+        if (i < 0) return;
+        if (_asleep) Wake();
+        Show(i);
+    }
+}
