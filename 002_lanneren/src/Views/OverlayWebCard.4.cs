@@ -187,9 +187,7 @@ public sealed partial class OverlayWebCard
     {
       // Firefox profiles are read through a snapshot with an 8 second limit; other engines use the
       // shared bookmark reader.
-      var (bookmarks, folderList) = source.Firefox
-        ? OverlayWebFirefox.Snapshot(source.Path, TimeSpan.FromSeconds(8))
-        : OverlayWebImport.Bookmarks(source);
+      var (bookmarks, folderList) = OverlayWebImport.Bookmarks(source);
       bookmarked = OverlayWebPrefs.ImportMarks(bookmarks, folderList);
       // folders counts the source's folder list, not how many folders ImportMarks actually
       // created.
@@ -200,21 +198,19 @@ public sealed partial class OverlayWebCard
     {
       // renamed counts renamed entries reported by the reader and added holds the entries handed
       // on to the history import.
-      var (added, renamed) = source.Firefox
-        ? OverlayWebFirefox.PlacesSnapshot(source.Path, TimeSpan.FromSeconds(8))
-        : OverlayWebHistory.History(source.Path, source.Engine);
+      var (added, renamed) = (OverlayWebImport.History(source), 0);
       names = renamed;
-      info = OverlayWebHistory.Import(added);
+      info = OverlayWebPrefs.ImportHistory(added);
     }
 
     var imported = 0;
     // Extensions are imported on every run, whatever the bookmark and history flags say; a run
     // with both false imports only extensions.
-    foreach (var (id, version, local) in await OverlayWebImport.ExtensionsAsync(source))
+    foreach (var found in source.Firefox ? new List<OverlayWebImport.Found>() : OverlayWebImport.Extensions(source))
     {
       // A failed install of one extension is counted as missing and the loop continues with the
       // rest.
-      if (!OverlayWeb.Install(id, version, Path.GetTempPath(), local, out _)) missing++;
+      if (await OverlayWeb.InstallAsync(found.StoreId) is not OverlayExtInstall.Installed) missing++;
       else imported++;
     }
 
@@ -458,7 +454,7 @@ public sealed partial class OverlayWebCard
       // Items are rebuilt on every opening so state such as _private is read fresh.
       panel.Children.Clear();
       Item(panel, "\uE737", "overlay_web_more_private",
-        () => OverlayWebPrivacy.OpenWindow(() => null, $"--profiles-dir=\"{OverlayWeb.RootDir}\"", FixedHeight(Height)));
+        () => lanneren.Engine.Windows.WebBrowserWindow.OpenPrivate());
       Item(panel, "\uE81C", "overlay_web_more_history", OpenHistory);
       // This item gets a null action.
       Item(panel, "\uE791", "overlay_web_more_downloads", null);

@@ -131,7 +131,7 @@ public sealed partial class OverlayWebCard : UserControl
             // Which marks appear depends on the current address anchor height, so this must run at
             // open time when `ActualHeight` is laid out.
             var marks = OverlayWebPrefs.ShortcutsAbove(_addrAnchor.ActualHeight);
-            for (int i = 0; i < marks.Count; i++) panel.Children.Add(MarkRow(marks[i], i, marks.Count, flyout));
+            for (int i = 0; i < marks.Count; i++) panel.Children.Add(MarkRow(marks[i], i, marks.Count));
             // With no marks, a hint is shown so the popup is never blank.
             if (panel.Children.Count == 0) panel.Children.Add(Hint(LangExtension.Get("overlay_web_bar_empty", "Nothing here yet")));
         };

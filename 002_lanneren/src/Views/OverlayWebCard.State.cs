@@ -86,6 +86,9 @@ public sealed partial class OverlayWebCard
     long _moveX, _moveY;
     int _moveQueued;
 
+    /// <summary>Closes the window hosting the card (set by the pane that hosts it).</summary>
+    Action? _closeHost;
+
     static WinEventProc? _pipProc;
     static nint _pipHook;
 

@@ -218,6 +218,7 @@ public sealed partial class OverlayWebCard : UserControl
     }
     internal void AttachPaneChrome(Action close)
     {
+        _closeHost = close;
         _tabsRow.Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent);
         _tabsRow.ManipulationMode = ManipulationModes.TranslateX | ManipulationModes.TranslateY;
         // A new leading column holds the logo, so every existing child moves one column right to
