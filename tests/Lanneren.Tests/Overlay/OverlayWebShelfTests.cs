@@ -1,0 +1,33 @@
+using lanneren.Services;
+using Xunit;
+
+namespace Lanneren.Tests.Overlay;
+
+public class OverlayWebShelfTests
+{
+    private static OverlayWebPrefs.Entry Mark(string url) => new() { Url = url, Title = url };
+
+    // A folder row counts the bookmarks inside nested folders, not the folders themselves.
+    [Fact]
+    public void Flatten_opens_nested_folders_and_leaves_folders_out()
+    {
+        var inner = new OverlayWebPrefs.Entry { Id = "f2", Title = "inner", Items = [Mark("https://b"), Mark("https://c")] };
+        var outer = new List<OverlayWebPrefs.Entry> { Mark("https://a"), inner, new() { Id = "f3", Title = "empty", Items = [] } };
+
+        var flat = OverlayWebPrefs.Flatten(outer);
+
+        Assert.Equal(["https://a", "https://b", "https://c"], flat.Select(e => e.Url));
+    }
+
+    // The shelf finds a folder by id and a bookmark by address in any case; a folder is never
+    // matched by its (empty) address.
+    [Fact]
+    public void IndexOf_matches_folder_ids_and_addresses_but_not_folder_urls()
+    {
+        var list = new List<OverlayWebPrefs.Entry> { new() { Id = "f1", Items = [] }, Mark("https://Site.example/") };
+
+        Assert.Equal(0, OverlayWebPrefs.IndexOf(list, "f1"));
+        Assert.Equal(1, OverlayWebPrefs.IndexOf(list, "https://site.example/"));
+        Assert.Equal(-1, OverlayWebPrefs.IndexOf(list, ""));
+    }
+}
