@@ -12,7 +12,7 @@ namespace lanneren.Engine;
 /// SteamVR read/write); callers must cast each entry back to the exact signature it was stored
 /// with, since nint erases the type.
 /// </summary>
-public unsafe class AppStartTruSmooth
+public unsafe partial class AppStartTruSmooth
 {
     public AppStartTruSmooth()
     {

@@ -3,7 +3,7 @@ using System.Globalization;
 
 namespace lanneren.Engine
 {
-    public static class CatalogNewFlag
+    public static partial class CatalogNewFlag
     {
         public const int ActiveDays = 7;
 

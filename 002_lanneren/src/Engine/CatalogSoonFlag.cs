@@ -1,6 +1,6 @@
 namespace lanneren.Engine
 {
-    public static class CatalogSoonFlag
+    public static partial class CatalogSoonFlag
     {
         /// <summary>
         /// Must keep its exact spelling, including the accented letter.

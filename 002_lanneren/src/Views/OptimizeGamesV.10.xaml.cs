@@ -67,7 +67,7 @@ private async void PickStartMonitor()
     var tcs = new TaskCompletionSource<string>();
     // Closing the picker window completes the task. A null result becomes empty, which counts as
     // cancelled and leaves the monitor setting unchanged.
-    picker.Closed += (_, _) => tcs.TrySetResult(picker.Result ?? "");
+    picker.Closed += (_, _) => tcs.TrySetResult(picker.SelectedMonitor ?? "");
     picker.ActivatePainted();
     var chosen = await tcs.Task;
     if (!string.IsNullOrWhiteSpace(chosen)) _startMonitor.SetMonitorStart(_selected.Name ?? "", chosen);

@@ -378,9 +378,9 @@ public sealed partial class OptimizeGamesV
         ApplyFunctionTokens(item, token);
 
         UpdateOfflineGamesBanner();
-        FindStartingCommandAsync(item.Name ?? "", item.Exe ?? "", token);
+        _ = LoadStartCommandAsync(item.Name ?? "", item.Exe ?? "", token);
         SetGameHeroBannerAsync(item, token);
-        LoadOptimizeDateAsync(item.Id ?? "");
+        _ = RefreshOptimizeUpdateDateAsync(item.Id ?? "");
         CheckIfBackupAsync(item.Id ?? "");
     }
 
@@ -496,11 +496,11 @@ public sealed partial class OptimizeGamesV
             {
                 case "priority":
                     SetVis(ChoosePriority_con, true);
-                    LoadPriorityAsync(token);
+                    _ = RefreshCurrentPriorityAsync(token);
                     break;
                 case "startupcommands":
                     SetVis(func_startupcommands, true);
-                    LoadStartingCommandsAsync(item.Id ?? "", token);
+                    _ = RefreshStartupCommandsPreviewAsync(item.Id ?? "", token);
                     break;
                 // Minecraft replaces the main optimize and backup actions with its own version
                 // panel.

@@ -35,7 +35,7 @@ public sealed partial class OptimizeGamesV : UserControl
             await new Addons().StartApp(_selected.Name ?? "", _selected.Exe ?? "", _startCommand).ConfigureAwait(continueOnCapturedContext: true);
             // Runs only after StartApp completes without throwing, so a failed launch is not
             // recorded as the last game run.
-            Management.TempDataVault.RememberLastRunGame(_selected.Id ?? "", _selected.Name ?? "", _selected.Exe ?? "", _startCommand);
+            lanneren.Engine.Management.TempDataVault.RememberLastRunGame(_selected.Id ?? "", _selected.Name ?? "", _selected.Exe ?? "", _startCommand);
         }
         finally
         {

@@ -749,7 +749,7 @@ public sealed partial class OptimizeGamesV : UserControl
         _games.Priority(level, _selected.Exe);
     }
 
-    private void GetPr_click(object sender, RoutedEventArgs e) => LoadPriorityAsync(_detailLoadCts?.Token ?? CancellationToken.None);
+    private void GetPr_click(object sender, RoutedEventArgs e) => _ = RefreshCurrentPriorityAsync(_detailLoadCts?.Token ?? CancellationToken.None);
 
     private async void CopyStartupCommands_Click(object sender, RoutedEventArgs e)
     {
@@ -1167,7 +1167,7 @@ public sealed partial class OptimizeGamesV : UserControl
         // Only the game whose Id equals the CS2 manifest directory id owns this editor; other
         // selections never save here.
         if (CS2_config_file_data == null || _selected?.Id != Cs2RepoManifest.GameDirectoryId) return;
-        await _games.SaveCs2AutoexecAsync(CS2_config_file_data.Text ?? "");
+        await _games.SaveCs2AutoexecAsync(Cs2EditorText());
 
         // Increment before starting the countdown so any pending ShowCs2Saved from a previous
         // keystroke is invalidated before the new one is scheduled.

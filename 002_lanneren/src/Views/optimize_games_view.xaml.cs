@@ -455,7 +455,7 @@ public sealed partial class OptimizeGamesV : UserControl
         // The animated path runs asynchronously and is not awaited. The snap path applies the
         // final state synchronously, which the constructor and the tier clear depend on.
         if (!animate) { SnapGamesPane(dashboard); return; }
-        _ = ShowGamesPaneAsync(dashboard);
+        _ = AnimateDetailPaneAsync(dashboard);
     }
 
     /// <summary>Switches between dashboard and game detail immediately, without animation.</summary>
