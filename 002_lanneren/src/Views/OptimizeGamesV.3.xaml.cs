@@ -519,7 +519,7 @@ namespace lanneren.Views
                 if (hasPending)
                     LodBiasApplyBtn.ClearValue(Microsoft.UI.Xaml.Controls.Control.ForegroundProperty);
                 else
-                    LodBiasApplyBtn.Foreground = new SolidColorBrush(Colors.White);
+                    LodBiasApplyBtn.Foreground = new SolidColorBrush(Microsoft.UI.Colors.White);
             }
 
             if (LodBiasOffBtn != null)
@@ -853,8 +853,8 @@ namespace lanneren.Views
                 var heroImg = SelectedGameHeroImage;
                 if (heroImg == null)
                     return;
-                await ApplyHeroSource(
-                    new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri(url))).ConfigureAwait(true);
+                ApplyHeroSource(
+                    new Microsoft.UI.Xaml.Media.Imaging.BitmapImage(new Uri(url)));
             }
             catch (Exception ex)
             {

@@ -894,7 +894,7 @@ public sealed partial class OptimizeGamesV : UserControl
                     string cleanPrefix = text.Split(':')[0].Trim();
                     if (cleanPrefix == saved)
                     {
-                        Choose_start_monitor.SetSelectedIndex(i);
+                        Choose_start_monitor.SetSelectedIndex(i, raise: true);
                         return;
                     }
                 }

@@ -249,3 +249,98 @@ namespace lanneren.Views
         }
     }
 }
+
+namespace lanneren.Views
+{
+    public sealed partial class OptimizeGamesV
+    {
+        /// <summary>FiveM add-on keys the user picked by hand (kept over a re-read of the list).</summary>
+        private readonly HashSet<string> _fivemManualSelection = new(StringComparer.OrdinalIgnoreCase);
+        /// <summary>FiveM add-on keys found installed by the last read.</summary>
+        private readonly HashSet<string> _fivemInstalledKeys = new(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>Remembers the loader ids of a Minecraft version (FindCachedMcLoaders reads them).</summary>
+        private void CacheMcLoaders(string version, McLoaderIds? ids)
+        {
+            if (string.IsNullOrWhiteSpace(version) || ids == null) return;
+            lock (_mcLoaderCacheLock) _mcLoaderCache[version.Trim()] = ids;
+        }
+    }
+
+    /// <summary>The games page's debug lines into the trace log.</summary>
+    internal static class Logger
+    {
+        public static void Log(string message) => LiveTraceLog.Write(message);
+    }
+
+    internal static class LogRepository
+    {
+        public static void Append(string category, string message) => LiveTraceLog.Log(category, message);
+    }
+
+    /// <summary>Marks a G-Config run: while it runs, RiskPolicy blocks a second read/write.</summary>
+    internal static class ConfigProgressEngine
+    {
+        public static void Start() => RiskPolicy.RunBlocked = true;
+
+        public static void Stop() => RiskPolicy.RunBlocked = false;
+    }
+}
+
+namespace lanneren.Views
+{
+    public sealed partial class OptimizeGamesV
+    {
+        /// <summary>
+        /// One G-Config run for the game of this run (_global_variable) through the engine, with
+        /// its progress window (made on the UI thread); the result goes into the summary and the
+        /// status line.
+        /// </summary>
+        private async Task RunGConfigAsync(string action, string startStatus, System.Diagnostics.Stopwatch sw, int hb,
+            Action<string> status, string? restoreSessionId, GConfigRunSummary summary, IReadOnlyList<string>? removeOnlyPaths)
+        {
+            var item = _global_variable;
+            if (item == null || string.IsNullOrWhiteSpace(item.Id)) return;
+            summary.GameId = item.Id ?? "";
+            summary.Action = action ?? "";
+            summary.GameOrApp = "game";
+
+            lanneren.Engine.Windows.OptimizeWindowProgress? progress = null;
+            var shown = new TaskCompletionSource();
+            if (!DispatcherQueue.TryEnqueue(() =>
+                {
+                    try
+                    {
+                        progress = new lanneren.Engine.Windows.OptimizeWindowProgress();
+                        progress.ShowProgress(item.Name ?? "", 10, startStatus);
+                    }
+                    catch { progress = null; }
+                    finally { shown.TrySetResult(); }
+                }))
+                shown.TrySetResult();
+            await shown.Task.ConfigureAwait(false);
+            if (progress == null) return;
+
+            try
+            {
+                status(startStatus);
+                string result = await _games.GConfigAsync(item.Id ?? "", action ?? "", "game", item.Name ?? "",
+                    item.PathNeed == "1", item.PathNeedSteam == "1", progress, restoreSessionId, removeOnlyPaths).ConfigureAwait(false) ?? "";
+                status(result.Length > 0 ? result : startStatus);
+            }
+            finally
+            {
+                var done = progress;
+                DispatcherQueue.TryEnqueue(() => { try { done.Close(); } catch { } });
+            }
+        }
+    }
+}
+
+namespace lanneren.Views
+{
+    public sealed partial class OptimizeGamesV
+    {
+        private readonly GamesPaywallCounter _paywall = new();
+    }
+}
