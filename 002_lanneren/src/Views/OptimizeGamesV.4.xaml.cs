@@ -980,7 +980,7 @@ public sealed partial class OptimizeGamesV : UserControl
                         startStatus,
                         sw,
                         hb,
-                        s => _ = UiDispatcher.BeginInvoke(() => SetActionStatus(s)),
+                        s => UiDispatcher.BeginInvoke(() => SetActionStatus(s)),
                         restoreSessionId,
                         _configRunSummary,
                         removeOnlyPaths);
@@ -1041,7 +1041,7 @@ public sealed partial class OptimizeGamesV : UserControl
                     _selected,
                     _isPl,
                     this,
-                    (s, m) => _ = UiDispatcher.BeginInvoke(() => SetActionStatus(s)));
+                    (s, m) => UiDispatcher.BeginInvoke(() => SetActionStatus(s)));
             }
             catch
             {
@@ -1226,7 +1226,7 @@ public sealed partial class OptimizeGamesV : UserControl
     private async void ShowCs2Saved(int gen)
     {
         await Task.Delay(1000);
-        _ = UiDispatcher.BeginInvoke(() =>
+        UiDispatcher.BeginInvoke(() =>
         {
             if (gen != _cs2SaveStatusGeneration || Cs2SaveStatus == null)
                 return;

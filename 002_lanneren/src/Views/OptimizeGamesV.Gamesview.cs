@@ -344,3 +344,25 @@ namespace lanneren.Views
         private readonly GamesPaywallCounter _paywall = new();
     }
 }
+
+namespace lanneren.Views
+{
+    public sealed partial class OptimizeGamesV
+    {
+        /// <summary>How many FiveM choices are on (selected / installed) across the groups.</summary>
+        private static int GetFiveMSelectionCount(IEnumerable<FiveMModGroup> groups)
+            => groups.Sum(g => g.Options.Count(o => o.Installed && !o.IsHiddenAsAdditionalOption));
+
+        /// <summary>Turns every FiveM choice off and forgets the hand-made selection.</summary>
+        private void clearFiveMSelections(IEnumerable<FiveMModGroup> groups)
+        {
+            foreach (var o in groups.SelectMany(g => g.Options)) o.Installed = false;
+            _fivemManualSelection.Clear();
+        }
+
+        private static void SetFiveMToggleState(FiveMSetting option, bool on)
+        {
+            if (option != null) option.Installed = on;
+        }
+    }
+}
