@@ -45,7 +45,7 @@ public sealed partial class OptimizeGamesV : UserControl
     private int _lodBiasModeIndex = 1;
     private int _lodBiasAppliedMode = -1;
     string _selectedMcCategory = "";
-    readonly List<string> _mcVersions = new();
+    List<string> _mcVersions = new();
     readonly List<string> _mcCategoryOrder = new();
     readonly Dictionary<string, List<string>> _mcVersionsByCategory = new(StringComparer.OrdinalIgnoreCase);
     // Cached loader ids per concrete MC version.
