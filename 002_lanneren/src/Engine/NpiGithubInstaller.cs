@@ -12,7 +12,7 @@ using Microsoft.UI.Xaml;
 
 namespace lanneren.Engine;
 
-internal static class NpiGithubInstaller
+internal static partial class NpiGithubInstaller
 {
     internal sealed class Release
     {
