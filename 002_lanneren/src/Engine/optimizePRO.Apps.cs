@@ -88,7 +88,7 @@ namespace lanneren.Engine
             if (catalogTargets == null || catalogTargets.Count == 0) return 0;
             string key = kill ? ProDataVault.ListKeys.AddonKillProcessList : ProDataVault.ListKeys.AddonSuspendProcessList;
             var names = ProProcessListUi.ParseNames(ReadProList(key));
-            int dropped = names.RemoveAll(n => ProcessSkipLists.IsSkipped(catalogTargets, n));
+            int dropped = names.RemoveAll(n => catalogTargets.Contains(NormalizeProcessName(n)));
             if (dropped > 0) ProDataVault.SetList(key, string.Join(";", names));
             return dropped;
         }

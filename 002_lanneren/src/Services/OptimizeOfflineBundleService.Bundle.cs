@@ -1,3 +1,4 @@
+using System.Globalization;
 using Newtonsoft.Json.Linq;
 using lanneren.Engine.Management;
 
@@ -56,7 +57,7 @@ namespace lanneren.Services
             bool B(string key) => o[key] != null && (o[key].Type == JTokenType.Boolean ? (bool)o[key] : S(key) == "1" || string.Equals(S(key), "true", StringComparison.OrdinalIgnoreCase));
             var b = new UserDataVault.OptimizeOfflineBundle
             {
-                ValidUntilUtc = S("valid_until"),
+                ValidUntilUtc = WireToIsoUtc(S("valid_until")),
                 SealValidUntil = S("valid_until"),
                 BoundHwid = S("hwid"),
                 BasicEnabled = B("basic"),
@@ -73,6 +74,12 @@ namespace lanneren.Services
             UserDataVault.SaveOptimizeOfflineBundle(b);
             return true;
         }
+
+        /// <summary>valid_until as the vault keeps it (ISO UTC): the wire sends unix seconds (also taken as text as it is).</summary>
+        private static string WireToIsoUtc(string wire) =>
+            long.TryParse(wire, NumberStyles.Integer, CultureInfo.InvariantCulture, out long unix) && unix >= 0 && unix <= 253402300799L
+                ? DateTimeOffset.FromUnixTimeSeconds(unix).UtcDateTime.ToString("o", CultureInfo.InvariantCulture)
+                : wire;
 
         /// <summary>A PRO switch that ends a running session: no new refresh starts, a running one is waited for, and the debounce starts over.</summary>
         [Obsolete("PRO switch hook kept for OptimizeRunner")]
