@@ -221,7 +221,7 @@ namespace lanneren.Views
             // Overlay block reasons on Rec_* (Win10 blocked panels).
             ApplyHardwareRecommendationsUi(_cachedHardwareAdvice ?? LanneRenService.GetCachedSystemOptimizeAdvice());
             _ = RefreshHardwareRecommendationsAsync();
-            Notify.Make("LanneRen", Langs.lang.optimize_msg, 1, "ok");
+            NotificationWindow.Show(Properties.Langs.lang.optimize_msg, NotificationWindowTypes.green);
 
             return intentApplied;
         }
@@ -358,7 +358,7 @@ namespace lanneren.Views
             // HAGS is locked only when its reason equals the unsupported text; other HAGS reasons
             // are shown but leave the switch usable.
             OverlayRegistryBlock(Rec_Hags, OptimizeHags, hagsReason,
-                string.Equals(hagsReason, Langs.lang.sysopt_reg_hags_unsupported, StringComparison.Ordinal));
+                string.Equals(hagsReason, Properties.Langs.lang.sysopt_reg_hags_unsupported, StringComparison.Ordinal));
             // VBS reasons are shown only; the toggle is never locked here.
             OverlayRegistryBlock(Rec_Vbs, OptimizeVbs, SystemOptiApplyGuard.VbsBlockReason(), false);
             OverlayRegistryBlock(Rec_Recall, OptimizeRecall, SystemOptiApplyGuard.RecallBlockReason(), true);

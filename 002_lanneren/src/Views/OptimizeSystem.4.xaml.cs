@@ -189,8 +189,8 @@ public sealed partial class OptimizeSystem : UserControl
         // false.
         var desiredPrecision = _cachedHardwareAdvice?.MousePrecision ?? false;
         RunToggle(OptimizeMouse,
-            apply: on => { if (on) MouseOptimization.Optimize(desiredSpeed, desiredPrecision); else MouseOptimization.Optimize(false); },
-            sync: v => OptimizeMouseBool = v);
+            work: on => { if (on) MouseOptimization.Optimize(desiredSpeed, desiredPrecision); else MouseOptimization.Optimize(false); },
+            setFlag: v => OptimizeMouseBool = v);
     }
 
 
@@ -201,7 +201,7 @@ public sealed partial class OptimizeSystem : UserControl
         UpdateExtraPanelsVisibility();
         RelayoutOptSysCards();
         RunToggle(OptimizeExplorer,
-            apply: on =>
+            work: on =>
             {
                 OptimizeExplorerWork(on);
                 // Live Explorer options are read back only after switching on. They are handed to
@@ -210,7 +210,7 @@ public sealed partial class OptimizeSystem : UserControl
                 var live = ExplorerOptimization.ReadOptions();
                 UiDispatcher.BeginInvoke(() => _cachedExplorerOptions = live);
             },
-            sync: v => OptimizeExplorerBool = v);
+            setFlag: v => OptimizeExplorerBool = v);
     }
 
     private void OptimizeHags_Click(object sender, RoutedEventArgs e) => RunToggle(OptimizeHags, OptimizeHagsWork, v => OptimizeHagsBool = v);
@@ -292,7 +292,7 @@ private void ToggleTelemetryExtraFromLabel(CheckBox box)
         // if it flips at the same moment. The work runs off the UI thread, and its task is not
         // awaited.
         desired.Telemetry = true;
-        _ = Task.Run(() => TelemetryOpt.ApplyExtras(desired));
+        _ = Task.Run(() => SystemOptiHealService.ApplyTelemetryDesired(desired));
     }
 
     private void ToggleExplorerExtraFromLabel(CheckBox box)

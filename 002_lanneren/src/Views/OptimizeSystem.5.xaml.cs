@@ -89,7 +89,7 @@ namespace lanneren.Views
                 {
                     error = ex;
                     CrashProbe.Line(tag + " work fail: " + ex.GetType().Name + " | " + ex.Message);
-                    AppDiagLog.Error("OptimizeSystem " + control.Name, ex);
+                    CrashProbe.Fail("OptimizeSystem " + control.Name, ex);
                 }
 
                 // RecForToggle only compares references, so calling it off the UI thread does not

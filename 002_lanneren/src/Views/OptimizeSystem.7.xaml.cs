@@ -152,30 +152,30 @@ public sealed partial class OptimizeSystem : UserControl
         // All checks run on the calling thread and only read state, except the mouse restore
         // below; only the text update is sent to the UI thread.
         var opt = new optimizePRO();
-        bool tel   = opt.BlockTelemetryHosts("check", 1);
-        bool priv  = opt.FixPrivacySettings("check", 1);
-        bool ui    = opt.UserInterface("check", 1);
+        bool tel   = opt.BlockTelemetryHosts("check", 1) == "enabled";
+        bool priv  = opt.FixPrivacySettings("check", 1) == "enabled";
+        bool ui    = opt.UserInterface("check", 1) == "enabled";
 
-        bool wu     = opt.WindowsUpdateOpti("check");
-        bool ram    = opt.Regedit_LowerRamUsage("check");
-        bool drv    = opt.Regedit_AutomaticDrivers("check");
-        bool fs     = opt.RedEdit_FastStartup("check");
-        bool dvr    = opt.RedEdit_GameDVR("check");
-        bool gm     = opt.RedEdit_GameMode("check");
-        bool recall = lanneren.Scripts.SystemOpt.RecallSnapshotsOptimization.Check();
-        bool widgets = lanneren.Scripts.SystemOpt.WidgetsNewsOptimization.Check();
+        bool wu     = opt.WindowsUpdateOpti("check") == "enabled";
+        bool ram    = opt.Regedit_LowerRamUsage("check") == "enabled";
+        bool drv    = opt.Regedit_AutomaticDrivers("check") == "enabled";
+        bool fs     = opt.RedEdit_FastStartup("check") == "enabled";
+        bool dvr    = opt.RedEdit_GameDVR("check") == "enabled";
+        bool gm     = opt.RedEdit_GameMode("check") == "enabled";
+        bool recall = lanneren.Scripts.SystemOpt.RecallSnapshotsOptimization.Check() == "enabled";
+        bool widgets = lanneren.Scripts.SystemOpt.WidgetsNewsOptimization.Check() == "enabled";
         bool copilot = lanneren.Scripts.SystemOpt.CopilotTaskbarOptimization.Check();
-        bool searchHi = lanneren.Scripts.SystemOpt.SearchHighlightsOptimization.Check();
+        bool searchHi = lanneren.Scripts.SystemOpt.SearchHighlightsOptimization.Check() == "enabled";
         var menuDelay = lanneren.Scripts.SystemOpt.MenuShowDelayOptimization.Check();
         bool startRec = lanneren.Scripts.SystemOpt.StartRecommendationsOptimization.Check();
-        bool delivery = lanneren.Scripts.SystemOpt.DeliveryOptimizationP2P.Check();
-        bool net   = opt.RedEdit_TransferLimit("check");
-        bool mouse = opt.MouseOptimize("check");
-        bool keyboard = opt.KeyboardOptimize("check");
-        bool explorer = opt.ExplorerOptimize("check");
-        bool hags = opt.HagsOptimize("check");
-        bool usb = opt.UsbSelectiveSuspend("check");
-        bool vbs = opt.VbsMemoryIntegrity("check");
+        bool delivery = lanneren.Scripts.SystemOpt.DeliveryOptimizationP2P.Check() == "enabled";
+        bool net   = opt.RedEdit_TransferLimit("check") == "enabled";
+        bool mouse = opt.MouseOptimize("check") == "enabled";
+        bool keyboard = opt.KeyboardOptimize("check") == "enabled";
+        bool explorer = opt.ExplorerOptimize("check") == "enabled";
+        bool hags = opt.HagsOptimize("check") == "enabled";
+        bool usb = opt.UsbSelectiveSuspend("check") == "enabled";
+        bool vbs = opt.VbsMemoryIntegrity("check") == "enabled";
         var mouseState = MouseOptimization.Read();
         // A saved mouse profile is reapplied only when the vault is initialised, mouse
         // optimisation is wanted, extras were saved, the curve name parses, and the live curve
@@ -202,64 +202,64 @@ public sealed partial class OptimizeSystem : UserControl
         // Текст рекомендаций никогда не создаётся в тихом фоновом потоке.
         UiDispatcher.Invoke(() =>
         {
-            SetRecText(UnfilTermProgressAnchor, net, net
+            SetRecText(Rec_TransferInternet, net, net
                 ? "риск обратной связи (фоновые процессы меньше отклика сети), отключает авто-выравнивание ОС, норму возьми с pingcheck.example"
                 : "безопасный базовый минимум");
 
-            SetRecText(Unfil, ui, ui
+            SetRecText(Rec_UserInterface, ui, ui
                    ? "Анимации оболочки Windows; риск: откат размытия / анимации в проводнике, отключение уменьшает отклик интерфейса"
                    : "убрать фоновые анимации проводника и уменьшить отклик интерфейса");
 
-            SetRecText(Correct, tel, tel
+            SetRecText(Rec_Telemetry, tel, tel
                 ? "удержать телеметрию выключенной; риск: откат БД телеметрии и её заданий, вернуть можно кнопкой"
                 : "ограничить телеметрию; иначе отправка диагностики и фоновые задачи");
 
-            SetRecText(FileChang, priv, priv
+            SetRecText(Rec_Privacy, priv, priv
                 ? "удержать приватность выключенной; риск: откат к стандартной модели данных, историй и устройств, вернуть кнопкой"
                 : "ограничить передачу данных и записи активности; риск: откат config-файлов / возможное влияние на фоновые задачи WebWP");
 
-            SetRecText(NoLimit, mouse, mouse
+            SetRecText(Rec_MouseOptimize, mouse, mouse
                 ? "отключён профиль указателя; риск: возврат рывков указателя и точности, изменений yPos/SmoothYPos/CurveProfile и связанных записей реестра, возможен пропуск отдельных защищённых записей"
                 : "оптимизация не применена; будут заданы мышь.reg: DWORD yPos, MouseSpeed, MouseThreshold1, MouseThreshold2, SmoothMouseXCurve, SmoothMouseYCurve; пользовательские записи сохраняются, отдельные защищённые записи могут быть пропущены с отчётом");
 
-            SetRecText(ButStop, keyboard, keyboard
+            SetRecText(Rec_KeyboardOptimize, keyboard, keyboard
                 ? "отключена; риск: ожидание дополнительных символов вернётся (ты ощущал как торможения); отключению НЕ подлежит (натив foxrun: low-latency keyboard) - включи снова"
                 : "принимать текстовые символы без задержки ожидания повтора (меньше торможения при наборе)");
 
             // The verdict colour follows explorer, but the choice of reason text follows
             // explorerOpts, so the two can disagree.
-            SetRecText(NoLimit2, explorer, explorerOpts
+            SetRecText(Rec_ExplorerOptimize, explorer, explorerOpts.CompactView
                 ? "вернуть расширения файлов и скрытую папку системного диска; риск: привычные имена без расширений / стандартная видимость системных папок"
                 : "быстрые имена и скрытые папки загрузки делают файловые операции быстрее при больших папках");
 
-            SetRecText(FileChang2, hags, hags
+            SetRecText(Rec_Hags, hags, hags
                 ? "выключить планирование GPU; риск: возврат привычного планирования GPU"
                 : "включить аппаратное планирование графической памяти; риск: GPU 10 серии на Windows 10 может вызвать проблемы стабильности, компьютер может перезагрузиться");
 
             // This tile always shows "enable" advice, whatever the checked state.
-            SetRecText(ButStop2, true, "ограничить тропинг (вендоринг) одобренного режима игры");
+            SetRecText(Rec_GameDVR, true, "ограничить тропинг (вендоринг) одобренного режима игры");
 
-            SetRecText(NoLimit3, usb, usb
+            SetRecText(Rec_UsbSuspend, usb, usb
                 ? "отменить отключение выборочной приостановки USB ESS; риск: возврат энергосберегающего поведения USB, которое некоторые мыши/гарнитуры проверили"
                 : "не трогать выборочную приостановку USB; Windows сначала и назовёт USB-мышь, из-за которой не заходит в 0 ГТц");
 
-            SetRecText(FileChang3, vbs, vbs
+            SetRecText(Rec_Vbs, vbs, vbs
                 ? "отменить отключение VBS и Core isolation; VBS выполняет проверку целостности в контейнере Windows и усиливает защиту системы"
                 : "отключить VBS и Core isolation; Microsoft использует VBS как аппаратную защиту: запросы проверяет гипервизор, оболочка и процессы ядра выполняются в защищённом контейнере Windows. Попробуйте и сравните в своей игре; обход сбоев - через кнопку сеанса, не через постоянную настройку.");
 
             // The second argument is 0 for every tile that uses SetRecommendation_KM2; the
             // null-conditional call skips a tile that is not present.
-            PrivTransfer?.SetRecommendation_KM2(wu, 0,
+            SetRecText(Rec_WindowsUpdate, wu,
                  "обновление Windows загружает файлы в фоне; сейчас выключено то, что обычно предлагает оставить включённым");
-            curcurrounds?.SetRecommendation_KM2(ram, 0,
+            SetRecText(Rec_LowerRam, ram,
                  "сейчас активна настройка реестра stq pro для памяти");
-            Informarion?.SetRecommendation_KM2(drv, 0,
+            SetRecText(Rec_Drivers, drv,
                  "интеллектуальная автоматизация драйверов");
 
-            RequestBtnycustom?.SetRecommendation_KM2(fs, 0,
+            SetRecText(Rec_FastStartup, fs,
                  "быстрый старт ускоряет повторный вход, но в части систем статичный вход работает лучше; проверьте обычный вход, кнопка сеанса вернёт последний вариант");
 
-            AppsLineLdc?.SetRecommendation_KM2(gm, 0,
+            SetRecText(Rec_GameMode, gm,
                  "принудительно выделяет программам приоритет CPU и GPU; в 8.1 и ниже это может мешать получению приоритетов, а на Windows 10+ работает автоматически");
         });
     }

@@ -233,7 +233,7 @@ public sealed partial class OptimizeSystem : UserControl
             progress.Update(94, pl ? "Profil NVIDIA pod FPS" : "NVIDIA FPS profile");
             // This step is awaited directly instead of through RunStepAsync, so only the label at
             // 94 marks it on the progress bar.
-            await FpsGainFloor.EnsureAppliedAsync(immediate: false).ConfigureAwait(true);
+            await FpsGainFloor.EnsureAppliedAsync().ConfigureAwait(true);
 
             if (advice.Hags)
             {
@@ -241,13 +241,13 @@ public sealed partial class OptimizeSystem : UserControl
                 // logged and the package still finishes. The steps above have no such wrapper, so
                 // their exceptions go straight to the finally block.
                 await progress.RunStepAsync(96, pl ? "Ustawiam HAGS (wymaga restartu)" : "Setting HAGS (reboot required)", () =>
-                    TryOptimizeAllStep(() => OptimizeHagsWork(persistPartial: true))).ConfigureAwait(true);
+                    TryOptimizeAllStep(() => OptimizeHagsWork(true))).ConfigureAwait(true);
             }
 
             if (advice.VbsDisable)
             {
                 await progress.RunStepAsync(98, pl ? "Memory Integrity (wymaga restartu)" : "Memory Integrity (reboot required)", () =>
-                    TryOptimizeAllStep(() => OptimizeVbsWork(persistPartial: true))).ConfigureAwait(true);
+                    TryOptimizeAllStep(() => OptimizeVbsWork(true))).ConfigureAwait(true);
             }
 
             progress.Update(100, pl ? "Gotowe" : "Done");
@@ -291,7 +291,7 @@ public sealed partial class OptimizeSystem : UserControl
         }
         catch (System.Exception ex)
         {
-            lanneren.Core.Compat.Log.Exception(ex, "OptimizeAllStep");
+            CrashProbe.Fail("OptimizeAllStep", ex);
         }
     }
     #endregion
@@ -319,13 +319,13 @@ public sealed partial class OptimizeSystem : UserControl
                 tel.RedEdit_FastStartup("check");
                 tel.RedEdit_GameDVR("check");
                 tel.RedEdit_GameMode("check");
-                bool recallSnapshots = lanneren.Scripts.SystemOpt.RecallSnapshotsOptimization.Check();
-                bool widgetsNews = lanneren.Scripts.SystemOpt.WidgetsNewsOptimization.Check();
+                bool recallSnapshots = lanneren.Scripts.SystemOpt.RecallSnapshotsOptimization.Check() == "enabled";
+                bool widgetsNews = lanneren.Scripts.SystemOpt.WidgetsNewsOptimization.Check() == "enabled";
                 bool copilotTaskbar = lanneren.Scripts.SystemOpt.CopilotTaskbarOptimization.Check();
-                bool searchHighlights = lanneren.Scripts.SystemOpt.SearchHighlightsOptimization.Check();
-                bool menuShowDelay = lanneren.Scripts.SystemOpt.MenuShowDelayOptimization.Check();
+                bool searchHighlights = lanneren.Scripts.SystemOpt.SearchHighlightsOptimization.Check() == "enabled";
+                bool menuShowDelay = lanneren.Scripts.SystemOpt.MenuShowDelayOptimization.Check() == "enabled";
                 bool startRecommendations = lanneren.Scripts.SystemOpt.StartRecommendationsOptimization.Check();
-                bool deliveryOpti = lanneren.Scripts.SystemOpt.DeliveryOptimizationP2P.Check();
+                bool deliveryOpti = lanneren.Scripts.SystemOpt.DeliveryOptimizationP2P.Check() == "enabled";
                 tel.RedEdit_TransferLimit("check");
                 tel.MouseOptimize("check");
                 tel.KeyboardOptimize("check");
@@ -364,13 +364,13 @@ public sealed partial class OptimizeSystem : UserControl
                 {
                     ApplyMouseStateToUi(mouseState);
                     ApplyExplorerStateToUi(explorerOpts);
-                    SetToggleState(recallSnapshotsOptimize_ToggleSwitch, recallSnapshots);
-                    SetToggleState(widgetsNewsOptimize_ToggleSwitch, widgetsNews);
-                    SetToggleState(copilotTaskbarOptimize_ToggleSwitch, copilotTaskbar);
-                    SetToggleState(searchHighlightsOptimize_ToggleSwitch, searchHighlights);
-                    SetToggleState(menuShowDelayOptimize_ToggleSwitch, menuShowDelay);
-                    SetToggleState(startRecommendationsOptimize_ToggleSwitch, startRecommendations);
-                    SetToggleState(deliveryOptimize_ToggleSwitch, deliveryOpti);
+                    SetToggleState(OptimizeRecall, recallSnapshots);
+                    SetToggleState(OptimizeWidgets, widgetsNews);
+                    SetToggleState(OptimizeCopilotButton, copilotTaskbar);
+                    SetToggleState(OptimizeSearchHighlights, searchHighlights);
+                    SetToggleState(OptimizeMenuDelay, menuShowDelay);
+                    SetToggleState(OptimizeStartRec, startRecommendations);
+                    SetToggleState(OptimizeDeliveryOpt, deliveryOpti);
                 });
             }).ConfigureAwait(true);
 

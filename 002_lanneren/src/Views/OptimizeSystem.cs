@@ -192,7 +192,7 @@ namespace lanneren.Views
             LogBox.Text = string.Empty;
             try
             {
-                await AppRemovalPro.RemoveUnnecessaryApps((line, _) =>
+                await Scripts.Pro.AppRemovalPro.RemoveUnnecessaryApps((line, _) =>
                 {
                     UiDispatcher.BeginInvoke(() =>
                     {

@@ -401,7 +401,7 @@ public sealed partial class SettingsV
         if (result.GpuNextStart)
             lines.Add(P("setprof_res_gpu", "Strojenie GPU zadziała przy następnym starcie aplikacji."));
         if (result.LanguageChanged)
-            lines.Add(Langs.lang.settings_share_import_lang_restart);
+            lines.Add(Properties.Langs.lang.settings_share_import_lang_restart);
         // All notes are joined into one line because they are shown in a single message window.
         return string.Join(" ", lines);
     }
