@@ -435,7 +435,7 @@ namespace lanneren.Views
         }
 
         private void upgradeLicensce_click(object sender, RoutedEventArgs e)
-            => TrialUpsellService.OpenPurchase("system_view", refreshLicense: true);
+            => TrialUpsellService.OpenPurchase("system_view");
 
         private async void test_pro_click(object sender, RoutedEventArgs e)
         {
@@ -538,7 +538,7 @@ namespace lanneren.Views
 
         private async void Remove_Unnecessary_apps_Click(object sender, RoutedEventArgs e)
         {
-            await Debloat.Windows11DebloatHelper.RemoveAsync();
+            await Task.Run(() => Services.Debloat.WindowsDebloatService.ApplyWindowsOnlyDebloat());
         }
 
         private void CreateRestorePointLabel_Click(object sender, Microsoft.UI.Xaml.Input.TappedRoutedEventArgs e)

@@ -463,7 +463,7 @@ namespace lanneren.Views
             // The snapshot is taken on the UI thread before RunToggle, so OptimizeTelemetry uses
             // the sub-check states from the moment of the click.
             var desired = CaptureUiDesired();
-            RunToggle(BlockTelemetryandSomeAdds, v => OptimizeTelemetry(v, desired), v => OptimizeTelemetryBool = v, false);
+            RunToggle(BlockTelemetryandSomeAdds, v => OptimizeTelemetry(v, desired), v => OptimizeBlockTelemetryandSomeAddsBool = v, false);
         }
 
         private void UserInterface_Click(object sender, RoutedEventArgs e) =>

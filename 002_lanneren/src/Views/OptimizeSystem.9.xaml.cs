@@ -176,19 +176,19 @@ public sealed partial class OptimizeSystem : UserControl
                 optimizePRO opti = new optimizePRO();
                 opti.RedEdit_GameMode("enable");
                 opti.RedEdit_TransferLimit("enable");
-                RecallSnapshotsOptimization.Apply(enable: true);
-                WidgetsNewsOptimization.Apply(enable: true);
+                RecallSnapshotsOptimization.Apply();
+                WidgetsNewsOptimization.Apply();
                 CopilotTaskbarOptimization.Apply(enable: true);
-                SearchHighlightsOptimization.Apply(enable: true);
+                SearchHighlightsOptimization.Apply();
                 MenuShowDelayOptimization.Apply(enable: true);
                 StartRecommendationsOptimization.Apply(enable: true);
-                DeliveryOptimizationP2P.Apply(enable: true);
+                DeliveryOptimizationP2P.Apply();
             }).ConfigureAwait(true);
 
             await progress.RunStepAsync(90, pl ? "Optymalizuję mysz / klawiaturę / Explorer" : "Optimizing mouse / keyboard / Explorer", () =>
             {
                 optimizePRO opti = new optimizePRO();
-                opti.MouseOptimize("enable", mouseSpeed);
+                opti.MouseOptimize("enable");
                 opti.KeyboardOptimize("enable");
                 opti.ExplorerOptimize("enable");
                 // One click restores the recommended precise-pointer profile;
@@ -291,7 +291,7 @@ public sealed partial class OptimizeSystem : UserControl
         }
         catch (System.Exception ex)
         {
-            CrashProbe.Fail("OptimizeAllStep", ex);
+            lanneren.Core.CrashProbe.Fail("OptimizeAllStep", ex);
         }
     }
     #endregion

@@ -67,5 +67,46 @@ namespace lanneren.Views
         private static void OptimizeTransferPrivacySettings(bool on) => OptimizeTransferWork(on);
 
         private static void OptimizeUsbSuspendWork(bool on) => OptimizeUsbWork(on);
+        // The Explorer options read back after the step was switched on (OptimizeExplorer_Click).
+        private ExplorerOptimizeOptions _cachedExplorerOptions;
+
+        /// <summary>
+        /// Reads every optimizePRO step's state off the UI thread ("check" only changes nothing),
+        /// then sets the page's switches and their flags from it without running their work.
+        /// </summary>
+        private async Task LoadOptimizeSystemTogglesAsync()
+        {
+            var state = await Task.Run(() =>
+            {
+                var opt = new lanneren.Engine.optimizePRO();
+                static bool On(string answer) => answer == "enabled";
+                return new[]
+                {
+                    On(opt.FixPrivacySettings("check", 1)), On(opt.BlockTelemetryHosts("check", 1)), On(opt.UserInterface("check", 1)),
+                    On(opt.WindowsUpdateOpti("check")), On(opt.Regedit_LowerRamUsage("check")), On(opt.Regedit_AutomaticDrivers("check")),
+                    On(opt.RedEdit_FastStartup("check")), On(opt.RedEdit_GameMode("check")), On(opt.RedEdit_GameDVR("check")),
+                    On(opt.RedEdit_TransferLimit("check")), On(opt.MouseOptimize("check")), On(opt.KeyboardOptimize("check")),
+                    On(opt.ExplorerOptimize("check")), On(opt.HagsOptimize("check")), On(opt.UsbSelectiveSuspend("check")),
+                    On(opt.VbsMemoryIntegrity("check")),
+                };
+            }).ConfigureAwait(true);
+
+            SetToggleState(FixPrivacySettings, OptimizePrivacySettingsBool = state[0]);
+            SetToggleState(BlockTelemetryandSomeAdds, OptimizeBlockTelemetryandSomeAddsBool = state[1]);
+            SetToggleState(UserInterface, OptimizeUserInterfaceBool = state[2]);
+            SetToggleState(WindowsUpdate, OptimizeWindowsUpdateBool = state[3]);
+            SetToggleState(LowerRamUsage, OptimizeLowerRamUsageBool = state[4]);
+            SetToggleState(AutomaticDriversFinder, OptimizeAutomaticDriversFinderBool = state[5]);
+            SetToggleState(FastStartup, OptimizeFastStartupBool = state[6]);
+            SetToggleState(OptimizeGameMode, OptimizeOptimizeGameModeBool = state[7]);
+            SetToggleState(OptimizeGameDVR, OptimizeOptimizeGameDVRBool = state[8]);
+            SetToggleState(OptimizeTransferInternet, OptimizeOptimizeTransferInternetBool = state[9]);
+            SetToggleState(OptimizeMouse, OptimizeMouseBool = state[10]);
+            SetToggleState(OptimizeKeyboard, OptimizeKeyboardBool = state[11]);
+            SetToggleState(OptimizeExplorer, OptimizeExplorerBool = state[12]);
+            SetToggleState(OptimizeHags, OptimizeHagsBool = state[13]);
+            SetToggleState(OptimizeUsbSuspend, OptimizeUsbSuspendBool = state[14]);
+            SetToggleState(OptimizeVbs, OptimizeVbsBool = state[15]);
+        }
     }
 }

@@ -136,7 +136,7 @@ namespace lanneren.Views
 
                     var isLaptop = hardwareAdvice.IsLaptop;
                     bool igpu = hardwareAdvice.HasIntegratedGraphics;
-                    bool dgpu = hardwareAdvice.HasDiscreteGraphics;
+                    bool dgpu = hardwareAdvice.HasDiscreteGpu;
                     var laptop = isLaptop;
 
                     // The iGPU name and registry read run off the UI thread; only their results

@@ -155,12 +155,12 @@ public sealed partial class SettingsV : Microsoft.UI.Xaml.Controls.UserControl
             // Preview colours are looked up again for every tile on each repaint, so tiles follow
             // palette changes raised by RedesignThemeService.Changed.
             var colors = RedesignThemeService.PreviewColors(tile.Id);
-            tile.Bg.Color = colors.BackgroundColor;
-            tile.Panel.Color = colors.PanelColor;
-            tile.Card.Color = colors.CardColor;
-            tile.Acc.Color = colors.AccentColor;
-            tile.Fg.Color = colors.ForegroundColor;
-            tile.Muted.Color = colors.MutedColor;
+            tile.Bg.Color = colors.bg;
+            tile.Panel.Color = colors.panel;
+            tile.Card.Color = colors.card;
+            tile.Acc.Color = colors.accent;
+            tile.Fg.Color = colors.fg;
+            tile.Muted.Color = colors.muted;
             PaintThemeTile(tile);
         }
     }

@@ -341,8 +341,8 @@ public sealed partial class SettingsV
         }
         // Saving runs off the UI thread. The confirmation uses Normalize so it shows the name as
         // stored, not as typed.
-        await Task.Run(() => SettingsProfileStore.Save(name.Text, chosen));
-        ShowProfileMessage(string.Format(P("setprof_saved", "Zapisano profil „{0}”."), SettingsProfileStore.Normalize(name.Text)));
+        await Task.Run(() => SettingsProfileStore.Create(name.Text, chosen));
+        ShowProfileMessage(string.Format(P("setprof_saved", "Zapisano profil „{0}”."), SettingsProfileStore.CleanName(name.Text)));
         RebuildProfiles();
         }
         catch (Exception ex) { CrashProbe.Fail("SettingsV.ProfileNew_Click", ex); }
@@ -358,7 +358,7 @@ public sealed partial class SettingsV
         RebuildProfiles();
         try
         {
-            var result = await Task.Run(() => SettingsProfileStore.Switch(id));
+            var result = await SettingsProfileStore.ApplyAsync(id);
             // The name is looked up after the switch completes. If the profile is gone by then,
             // the message uses an empty name.
             var target = SettingsProfileStore.FindById(id);
@@ -415,7 +415,7 @@ public sealed partial class SettingsV
         RebuildProfiles();
         try
         {
-            var summary = await Task.Run(() => SettingsProfileStore.UpdateFromCurrent(id));
+            var summary = await Task.Run(() => SettingsProfileStore.UpdateFromCurrent(id) ? SettingsProfileStore.FindById(id) : null);
             // A null summary means the Id no longer matches any profile. Prefs are still reloaded
             // afterwards.
             if (summary == null) ShowProfileMessage(P("setprof_gone", "Nie znaleziono profilu. Odśwież stronę."));
@@ -448,7 +448,7 @@ public sealed partial class SettingsV
 
         // A null result means the rename succeeded. ErrNameTaken gets its own message; any other
         // error is reported as a missing name. The list is rebuilt in every case.
-        var error = SettingsProfileStore.Rename(id, name.Text);
+        var error = SettingsProfileStore.Rename(id, name.Text) ? null : "invalid";
         if (error != null)
             ShowProfileMessage(error == SettingsProfileStore.ErrNameTaken
                 ? P("setprof_name_taken", "Masz już profil o takiej nazwie. Wybierz inną.")

@@ -20,7 +20,7 @@ namespace lanneren.Engine.Management
     // they call it. Applying writes the EXACT same values importing that share
     // code would write, so it is identical to pasting a code, just with local
     // profiles instead of clipboard strings.
-    public static class SettingsProfileStore
+    public static partial class SettingsProfileStore
     {
         // ============================================================================
         //  STORAGE — JSON in LocalAppData, same discipline as the rest of the app.
