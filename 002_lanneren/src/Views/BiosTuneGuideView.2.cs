@@ -315,17 +315,17 @@ namespace lanneren.Views
                 {
                     // The context includes earlier runs from the session, which may be null when
                     // there is no session.
-                    var ctx = BiosTuneAi.Context(d, plan, micro, _session?.Runs, AssetLanguage.LanguageCode());
+                    var ctx = BiosTuneAi.BuildPrompt(d, plan, micro, _session!, "");
                     var system =
                         $"{ctx}\n\nTo jest kontekst przygotowany przez autorski asystent BIOS Tune dla jednego etapu. " +
                         "Odpowiadaj po polsku, krótko i konkretnie, w formacie: 1) co robią te ustawienia, niezależnie od raportowanej pamięci DIMM; 2) czy proponowane wartości są bezpieczne w tej konfiguracji; 3) na co uważać podczas testu. " +
                         $"Dodatkowe pytanie użytkownika: {(string.IsNullOrWhiteSpace(_aiQuestions) ? "brak" : _aiQuestions.Trim())}";
                     // A low temperature of 0.4 keeps answers steadier. The view's cancellation
                     // token ends the request if the view's work is cancelled.
-                    var raw = await OllamaClient.AssistantCompleteStreamAsync(OllamaProbe.Url, system, null, 0.4, _cts.Token);
+                    var reply = await BiosTuneAi.AskAsync(system); var raw = reply.Ok ? reply.Text : throw new InvalidOperationException(reply.Error);
                     // Thinking sections are removed before display. An answer that is empty after
                     // that counts as an error.
-                    _aiAnswer = OllamaClient.StripThinking(raw).Trim();
+                    _aiAnswer = raw.Trim();
                     if (string.IsNullOrWhiteSpace(_aiAnswer)) _aiError = T("bt_g_ai_empty", "AI nie zwróciło odpowiedzi. Spróbuj jeszcze raz.");
                 }
                 catch (Exception ex) { _aiError = ex.Message; }

@@ -173,7 +173,7 @@ namespace lanneren.Views
             // aborted state survives a restart.
             _session!.Status = "aborted";
             _session.FinishedUtc = DateTime.UtcNow;
-            Log(_session.Step, "aborted");
+            Log(_session.Step, "aborted", "");
             Save();
             Render();
         }

@@ -86,7 +86,7 @@ public sealed partial class BiosTuneGuideView : UserControl {
 			string expectedKey;
 			// The `?? [1]` fallback means OpenAsync always receives a non-null package, even when
 			// PhonePkg returns null; expectedKey is still whatever PhonePkg set.
-			BiosPhoneLink.OpenResult result = await BiosPhoneLink.OpenAsync(this._session.Id, this.PhonePkg(out expectedKey) ?? [1]);
+			BiosPhoneLink.OpenResult result = await BiosPhoneLink.OpenAsync(this._session.Id, this.PhonePkg(out expectedKey) ?? new[] { 1 });
 			if (!result.Ok) {
 				string mess;
 				switch (result.Error) {

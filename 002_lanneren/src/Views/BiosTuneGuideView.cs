@@ -46,11 +46,11 @@ public sealed partial class BiosTuneGuideView
             string msg = diag == null ? T("bt_g_intro_wait", "Czekam na odczyt zestawu.")
                 : !diag.Supported ? T("bt_g_intro_platform3", "Prowadzenie działa dla AMD AM5 + DDR5, AM4 (Ryzen 3000/5000) + DDR4 i Intela 12.-14. gen (komputery stacjonarne, płyty pozwalające stroić pamięć). Możesz obejrzeć przebieg demo.")
                 : T("bt_g_intro_timings", "Bez odczytu timingów (PawnIO) nie mogę sprawdzić, czy zmiany weszły. Możesz obejrzeć przebieg demo.");
-            stack.Children.Add(Banner(msg, warn: true, err: false, ok: false));
+            stack.Children.Add(Banner(msg, warn: true, bad: false, ok: false));
         }
         if (diag?.Platform == BiosTunePlatform.Intel && diag.Supported)
-            stack.Children.Add(Banner(T("bt_intel_prelim_banner", "Intel: wersja wstępna. Odczyt sprawdziliśmy na zrzutach od użytkowników, ale jeszcze nie na żywym komputerze z Intelem. Część nazw opcji w BIOS-ie jest „do sprawdzenia”. Idź wolniej niż zwykle i zapisuj profil przed każdą zmianą."), warn: true, err: false, ok: false));
-        stack.Children.Add(Banner(T("bt_g_gate_advice", "Podpowiedzi konfiguratora to tylko propozycje, nie gwarancja, że zadziałają na Twoim zestawie. Najlepiej skonsultuj plan z kimś, kto zna się na strojeniu pamięci i procesora. Jeśli zmieniasz sam, robisz to na własną odpowiedzialność."), warn: true, err: false, ok: false));
+            stack.Children.Add(Banner(T("bt_intel_prelim_banner", "Intel: wersja wstępna. Odczyt sprawdziliśmy na zrzutach od użytkowników, ale jeszcze nie na żywym komputerze z Intelem. Część nazw opcji w BIOS-ie jest „do sprawdzenia”. Idź wolniej niż zwykle i zapisuj profil przed każdą zmianą."), warn: true, bad: false, ok: false));
+        stack.Children.Add(Banner(T("bt_g_gate_advice", "Podpowiedzi konfiguratora to tylko propozycje, nie gwarancja, że zadziałają na Twoim zestawie. Najlepiej skonsultuj plan z kimś, kto zna się na strojeniu pamięci i procesora. Jeśli zmieniasz sam, robisz to na własną odpowiedzialność."), warn: true, bad: false, ok: false));
         stack.Children.Add(PhotoResetCard());
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         var btn = Button(T("bt_g_start", "Zacznij"), true, "BtGuideStart");
@@ -89,7 +89,7 @@ public sealed partial class BiosTuneGuideView
         // changes the screen.
         back.Click += (_, _) => { _session!.Status = "active"; Save(); Render(); };
         var abort = Button(T("bt_g_abort", "Przerwij optymalizację"), false, "BtGuideAbort2");
-        abort.Click += async (_, _) => await Abort();
+        abort.Click += async (_, _) => await AbortAsync();
         buttons.Children.Add(back);
         buttons.Children.Add(abort);
         stack.Children.Add(buttons);
@@ -134,16 +134,16 @@ public sealed partial class BiosTuneGuideView
         grid.Children.Add(statusText);
         // In demo the pause button is labelled as ending the demo, and abort is not offered at
         // all.
-        var pause = Button(_session.Demo ? T("bt_g_demo_end", "Zakończ demo") : T("bt_g_later", "Dokończ później"), false, "BtGuideLater", soft: true);
-        pause.Click += async (_, _) => await Pause();
+        var pause = Button(_session.Demo ? T("bt_g_demo_end", "Zakończ demo") : T("bt_g_later", "Dokończ później"), false, "BtGuideLater", small: true);
+        pause.Click += async (_, _) => await PauseAsync();
         Grid.SetColumn(pause, 2);
         grid.Children.Add(pause);
         if (!_session.Demo)
         {
-            var abort = Button(T("bt_g_abort", "Przerwij optymalizację"), false, "BtGuideAbort", soft: true);
+            var abort = Button(T("bt_g_abort", "Przerwij optymalizację"), false, "BtGuideAbort", small: true);
             // Abort is tinted with the risk colour to set it apart from the soft pause button.
             abort.Foreground = new SolidColorBrush(RiskFg);
-            abort.Click += async (_, _) => await Abort();
+            abort.Click += async (_, _) => await AbortAsync();
             Grid.SetColumn(abort, 3);
             grid.Children.Add(abort);
         }
@@ -169,7 +169,7 @@ public sealed partial class BiosTuneGuideView
             int n = i + 1;
             // Only the newest entry for each step decides its colour, so a fail followed by a pass
             // shows as done.
-            var last = _session!.Log.LastOrDefault(e => e.Step == n);
+            var last = _session!.Log.LastOrDefault(e => e.Number == n);
             bool cur = n == _session.Step;
             // A step counts as done when its latest log entry is a pass, or when it lies before
             // the current step and has no log entry at all. A later "skip" entry shows grey only
@@ -218,10 +218,10 @@ public sealed partial class BiosTuneGuideView
             : T("bt_g_gate_lead", "Zmiany w BIOS-ie (EXPO, timingi, napięcia, FCLK) wychodzą poza specyfikację producenta. Niestabilna pamięć może uszkodzić pliki zapisywane w trakcie testów, a za wysokie napięcia mogą skrócić życie procesora i modułów. AMD i producenci nie odpowiadają za takie szkody.")));
         // Same preliminary-support banner as on the intro, repeated because the gate can be
         // reached again when returning to a session.
-        if (intel) stack.Children.Add(Banner(T("bt_intel_prelim_banner", "Intel: wersja wstępna. Odczyt sprawdziliśmy na zrzutach od użytkowników, ale jeszcze nie na żywym komputerze z Intelem. Część nazw opcji w BIOS-ie jest „do sprawdzenia”. Idź wolniej niż zwykle i zapisuj profil przed każdą zmianą."), warn: true, err: false, ok: false));
-        stack.Children.Add(Banner(T("bt_g_gate_advice", "Podpowiedzi konfiguratora to tylko propozycje, nie gwarancja, że zadziałają na Twoim zestawie. Najlepiej skonsultuj plan z kimś, kto zna się na strojeniu pamięci i procesora. Jeśli zmieniasz sam, robisz to na własną odpowiedzialność."), warn: true, err: false, ok: false));
+        if (intel) stack.Children.Add(Banner(T("bt_intel_prelim_banner", "Intel: wersja wstępna. Odczyt sprawdziliśmy na zrzutach od użytkowników, ale jeszcze nie na żywym komputerze z Intelem. Część nazw opcji w BIOS-ie jest „do sprawdzenia”. Idź wolniej niż zwykle i zapisuj profil przed każdą zmianą."), warn: true, bad: false, ok: false));
+        stack.Children.Add(Banner(T("bt_g_gate_advice", "Podpowiedzi konfiguratora to tylko propozycje, nie gwarancja, że zadziałają na Twoim zestawie. Najlepiej skonsultuj plan z kimś, kto zna się na strojeniu pamięci i procesora. Jeśli zmieniasz sam, robisz to na własną odpowiedzialność."), warn: true, bad: false, ok: false));
         stack.Children.Add(PhotoResetCard());
-        stack.Children.Add(Banner(T("bt_g_gate_beta2", "Konfigurator jest w wersji beta. Przebieg sesji (odczyty, wpisane wartości, wyniki testów) zapisuję na tym komputerze, widzisz go w Historii. Na serwer LanneRen wysyłam go tylko wtedy, gdy się na to zgodzisz (ostatnie pole, nieobowiązkowe). Zgodę zmienisz w każdej chwili w Ustawieniach."), warn: false, err: false, ok: false));
+        stack.Children.Add(Banner(T("bt_g_gate_beta2", "Konfigurator jest w wersji beta. Przebieg sesji (odczyty, wpisane wartości, wyniki testów) zapisuję na tym komputerze, widzisz go w Historii. Na serwer LanneRen wysyłam go tylko wtedy, gdy się na to zgodzisz (ostatnie pole, nieobowiązkowe). Zgodę zmienisz w każdej chwili w Ustawieniach."), warn: false, bad: false, ok: false));
         stack.Children.Add(Check(T("bt_g_gate_1", "Rozumiem ryzyko i biorę za nie odpowiedzialność."), "BtGate1", v => _gate1 = v, _gate1));
         stack.Children.Add(Check(T("bt_g_gate_2b", "Mam na telefonie (albo na kartce) zdjęcie instrukcji resetu BIOS-u dla mojej płyty i zapisałem obecne ustawienia w profilu BIOS-u."), "BtGate2", v => _gate2 = v, _gate2));
         stack.Children.Add(Check(T("bt_g_gate_3", "Mam kopię ważnych plików i zamknąłem programy z niezapisaną pracą."), "BtGate3", v => _gate3 = v, _gate3));
@@ -291,7 +291,7 @@ public sealed partial class BiosTuneGuideView
             Text = T("bt_g_bitlocker", "Szyfrowanie dysku (BitLocker albo „Szyfrowanie urządzenia” w Windows 11 Home): zmiana TPM, Secure Boot albo aktualizacja BIOS-u może sprawić, że Windows poprosi o klucz odzyskiwania. Zapisz go przed zmianami: konto Microsoft → Urządzenia → Klucze odzyskiwania BitLocker, albo Panel sterowania → Szyfrowanie dysków funkcją BitLocker → Utwórz kopię zapasową klucza."),
             FontSize = 13, Foreground = Res("SwFgBrush", Colors.White), TextWrapping = TextWrapping.Wrap, LineHeight = 19,
         });
-        var reset = Button(T("bt_trouble_show", "Pokaż, jak zresetować BIOS"), true, "BtGatePhotoReset", soft: true);
+        var reset = Button(T("bt_trouble_show", "Pokaż, jak zresetować BIOS"), true, "BtGatePhotoReset", small: true);
         reset.Click += (_, _) => BiosResetWindow.ShowFor(Diag?.Board ?? "");
         stack.Children.Add(reset);
         card.Child = stack;

@@ -25,7 +25,7 @@ public sealed partial class BiosTuneGuideView
         // diagnosis, plan and micro are null and only the go-back card appears.
         var diag = Diag;
         var plan = diag == null ? null : Plan(_session.Step);
-        var card = Card(hero: true);
+        var card = Card(hi: true);
         var stack = new StackPanel { Spacing = 12 };
         stack.Children.Add(Caps(string.Format(System.Globalization.CultureInfo.CurrentCulture,
             T("bt_g_attempt2", "ETAP {0} · PRÓBA {1} Z 2"), _session.Step, _session.Attempt)));
@@ -109,7 +109,7 @@ public sealed partial class BiosTuneGuideView
     private void RenderSummary()
     {
         var session = _session;
-        var card = Card(hero: true);
+        var card = Card(hi: true);
         var stack = new StackPanel { Spacing = 10 };
         stack.Children.Add(H1(T(session.Status == "aborted" ? "bt_g_sum_aborted" : "bt_g_sum_done",
                                 session.Status == "aborted" ? "Optymalizacja przerwana" : "Koniec przebiegu")));
@@ -149,7 +149,7 @@ public sealed partial class BiosTuneGuideView
         var diag = demo ? (_demoDiag ??= DemoDiagnosis()) : _diag;
         // A real run resumes at the first stage not yet marked Done, or at 1 when all are done or
         // there is no diagnosis. The demo always starts at stage 5.
-        var startStep = demo ? 5 : (diag?.Steps.FirstOrDefault(s => s.State != BiosTuneState.Done)?.Number ?? 1);
+        var startStep = demo ? 5 : (diag?.Steps.FirstOrDefault(s => s.State != BiosTuneStepState.Done)?.Number ?? 1);
         _gate1 = _gate2 = _gate3 = false;
         // Log upload is never enabled for demo sessions.
         _gate4 = !demo && BiosTuneStore.LoadSettings().LogUpload;
@@ -258,7 +258,7 @@ public sealed partial class BiosTuneGuideView
     /// <summary>Zanim coś przyspieszamy, mamy stabilną bazę. Inaczej nie wiadomo, co powoduje błędy.</summary>
     private void RenderBaselineFail()
     {
-        var card = Card(hero: true);
+        var card = Card(hi: true);
         var stack = new StackPanel { Spacing = 12 };
         stack.Children.Add(Caps(T("bt_g_base_caps", "KROK 0 · ZANIM COKOLWIEK ZMIENIMY")));
         stack.Children.Add(H1(T("bt_g_base_fail_title", "Obecne ustawienia nie są stabilne")));

@@ -17,7 +17,7 @@ using LanneRen.Bench.Shared;
 
 namespace lanneren.Services.Bench;
 
-public static class BenchController
+public static partial class BenchController
 {
     /// <summary>Running benchmark, or null.</summary>
     public static BenchWorker? Worker { get; private set; }

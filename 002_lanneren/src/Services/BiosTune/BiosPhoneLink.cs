@@ -14,7 +14,7 @@ namespace lanneren.Services.BiosTune
     /// phone shows, opens, updates and closes the server room, keeps it alive with a heartbeat
     /// and reads the phone's events back.
     /// </summary>
-    internal static class BiosPhoneLink
+    internal static partial class BiosPhoneLink
     {
         /// <summary>Raw JSON goes over gzip Base64.</summary>
         public static string Pack(object pkg)

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace lanneren.Services.BiosTune;
 
 /// <summary>Pojedynczy krok mikro-strojenia z listą zmian.</summary>
-internal sealed class BiosTuneMicroStep
+internal sealed partial class BiosTuneMicroStep
 {
     public int Index { get; init; }
     public int Count { get; init; }
