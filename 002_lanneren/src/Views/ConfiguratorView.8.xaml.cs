@@ -69,7 +69,7 @@ public sealed partial class ConfiguratorView : UserControl
         var later = new Button { Content = T("cfg_pro_later"), Style = (Style)Resources["CfgSmallButton"] };
         // The flag is set before Refresh so the rebuilt view can take the dismissal into account.
         // This handler is not wrapped in Safe.
-        later.Click += (_, _) => { SettingsService.Current.ConfiguratorProDismissed = true; Refresh(); };
+        later.Click += (_, _) => { (Application.Current as App)?.SettingUse("ConfiguratorProDismissed", true); Refresh(); };
         actions.Children.Add(later);
         stack.Children.Add(actions);
         card.Child = stack;

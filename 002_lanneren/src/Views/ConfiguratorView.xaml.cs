@@ -42,11 +42,7 @@ public sealed partial class ConfiguratorView : UserControl
         _biosBusy = true;
         try
         {
-            var guide = await Task.Run(() => Scripts.SystemOpt.BiosGuide.Collect());
-            if (guide.Ok)
-                guide.M.IsRunning = name => System.IO.File.Exists(System.IO.Path.Combine(
-                    Environment.GetFolderPath(Environment.SpecialFolder.Windows), @"System32\drivers", name + ".sys"));
-            _bios = guide.Ok ? await BiosGuideHard.ApplyHardwareAsync(guide) : guide;
+            _bios = await Task.Run(Scripts.SystemOpt.BiosGuideSnapshot.Capture);
         }
         catch { }
         _biosBusy = false;

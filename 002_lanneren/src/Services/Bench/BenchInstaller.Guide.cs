@@ -1,0 +1,33 @@
+using System;
+using System.Globalization;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace lanneren.Services.Bench;
+
+/// <summary>Install state for a simple progress line: what happens, a detail (MB done of total) and
+/// the fraction done (null while it is not known).</summary>
+public sealed record BenchDownloadStatus(string Text, string Detail, double? Fraction);
+
+public static partial class BenchInstaller
+{
+    /// <summary>
+    /// Makes sure a runnable Bench is installed: keeps the installed one when it is current and
+    /// verifies, otherwise fetches the manifest and installs it. True when a runnable copy is there.
+    /// </summary>
+    public static async Task<bool> EnsureAsync(IProgress<BenchDownloadStatus>? report = null, CancellationToken ct = default)
+    {
+        var have = Installed;
+        var m = await FetchManifestAsync(ct).ConfigureAwait(false);
+        if (have != null && (m == null || !IsNewer(m, have)) && await VerifyForRunAsync(ct).ConfigureAwait(false) == null) return true;
+        if (m == null) return false;
+        var progress = new Progress<BenchDownloadProgress>(p => report?.Report(new BenchDownloadStatus(
+            p.Stage is "download" or "retry" ? L("bench_progress_download") : "",
+            p.Total > 0 ? (p.Done / 1048576.0).ToString("0", CultureInfo.CurrentCulture) + " / " + (p.Total / 1048576.0).ToString("0", CultureInfo.CurrentCulture) + " MB" : "",
+            p.Total > 0 ? (double)p.Done / p.Total : null)));
+        await InstallAsync(m, progress, ct).ConfigureAwait(false);
+        return Installed != null && await VerifyForRunAsync(ct).ConfigureAwait(false) == null;
+    }
+
+    private static string L(string key) => lanneren.Core.LangExtension.Get(key, null);
+}
