@@ -1,6 +1,6 @@
 namespace lanneren.Services;
 
-internal static class FriendsCardBuilder
+internal static partial class FriendsCardBuilder
 {
     /// <summary>
     /// Caps the card at ten games.

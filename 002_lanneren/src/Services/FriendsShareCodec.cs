@@ -8,7 +8,7 @@ namespace lanneren.Services;
 /// <summary>
 /// Builds export strings for WIZ crosshair code and PRO settings snapshot.
 /// </summary>
-internal static class FriendsShareCodec
+internal static partial class FriendsShareCodec
 {
     public const string KindXh = "xh";
     public const string KindSettings = "settings";

@@ -168,7 +168,7 @@ namespace lanneren.Engine.Windows
                 Child = new TextBlock { Text = "PRO", Style = (Style)Application.Current.Resources["SwBadgeProText"] },
             });
 
-            var (stateLabel, stateBrush) = FriendsListWindow.StateText(f.State);
+            var (stateLabel, stateBrush) = FriendsListWindow.StateText(f.State, f.Game);
             StateText.Text = stateLabel;
             StateText.Foreground = stateBrush;
 
