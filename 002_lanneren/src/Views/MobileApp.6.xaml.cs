@@ -9,7 +9,6 @@ using lanneren.Core;
 using lanneren.Engine;
 using lanneren.Engine.Management;
 using static lanneren.Core.MobileIconsCore;
-using static lanneren.AppData;
 using Windows.ApplicationModel.DataTransfer;
 using Microsoft.UI.Xaml;
 using CommunityToolkit.WinUI.Media;
@@ -131,7 +130,7 @@ namespace lanneren.Views
             SyncPairServerHint(on);
             // Field values are copied into locals before Task.Run so the background work reads a
             // stable snapshot, not fields that change on the UI thread.
-            string wantIp = _pairIp, userPick = _pairIpUser;
+            string wantIp = _pairIp, userPick = _pairIpUser ? _pairIp : "";
             string user = Environment.UserName;
 
             string ip;
@@ -142,7 +141,7 @@ namespace lanneren.Views
             {
                 var baked = await System.Threading.Tasks.Task.Run(() =>
                 {
-                    var ips = MobileLanInfo.GetAllIpv4Candidates();
+                    var ips = MobileLanInfo.ListV4ForPhone();
                     var lan = ips.FirstOrDefault(c => !MobileLanInfo.IsHostOnly(c));
                     string pick = userPick;
                     // A previously shown IP is kept only if it is still among the current

@@ -58,7 +58,7 @@ namespace lanneren.Views
             {
                 // ConfigureAwait(true) keeps the continuation on the UI thread, which the refresh
                 // and the message window below need.
-                await MobileVbCable.InstallAsync(progress).ConfigureAwait(true);
+                await MobileVbCable.InstallAsync(progress, CancellationToken.None).ConfigureAwait(true);
                 RefreshVbCableUi();
                 new OptimizeMessageWindow(FeatLabel("mobile_vbcable_reboot"), FeatLabel("mobile_vbcable_title"), null, 520, 280).ActivatePainted();
             }
