@@ -96,6 +96,15 @@ public sealed partial class MainWindow
         return Task.CompletedTask;
     }
 
+    /// <summary>Starts or stops the phone server from the tray.</summary>
+    public async Task ToggleMobileServerFromTrayAsync()
+    {
+        var server = AppInstance?._mobileServer;
+        if (server == null) return;
+        if (server.CheckServerStatus()) server.StopServer();
+        else await server.StartServerAsync();
+    }
+
     private static System.Drawing.Icon LoadAppIcon()
     {
         try

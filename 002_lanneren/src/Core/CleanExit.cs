@@ -16,7 +16,7 @@ using lanneren.Engine.IPC;
 
 namespace lanneren.Core
    {
-   internal static class ToolShortcut
+   internal static partial class ToolShortcut
       {
       public static string Arg = "--tool";
       public static readonly System.Collections.Generic.IReadOnlySet<string> Ids

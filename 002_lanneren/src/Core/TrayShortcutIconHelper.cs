@@ -94,7 +94,7 @@ public static class TrayShortcutIconHelper
         }
     }
 
-    private static string? TryGetCachedIconPath(string? path)
+    internal static string? TryGetCachedIconPath(string? path)
     {
         if (string.IsNullOrWhiteSpace(path))
             return null;

@@ -28,7 +28,7 @@ public static class TrayContextMenuBuilder
         if (app is null)
             return;
 
-        var items = TrayConfigManager.LoadConfiguration();
+        var items = TrayConfigManager.Load();
 
         foreach (var item in items)
         {
@@ -41,7 +41,7 @@ public static class TrayContextMenuBuilder
 
         var pro = app.HasProCatalogAccess();
         var cockpit = CockpitTrayPinManager
-            .GetPinnedActionsForTray(pro)
+            .GetPinnedActions(pro)
             .Where(a => a.Id != "clear_ram")
             .ToList();
         if (cockpit.Count > 0)
@@ -100,7 +100,7 @@ public static class TrayContextMenuBuilder
             if (group.MenuBehavior == TrayGroupMenuBehavior.SubMenu && group.Children.Count > 0)
             {
                 var subIcon = TrayMenuUiHelper.IconForMenu(group.EffectiveIconPath, GroupFallback(group));
-                panel.Children.Add(TrayContextMenuRowFactory.CreateItemRow(
+                panel.Children.Add(TrayContextMenuRowFactory.CreateMenuRow(
                     group.Name,
                     subIcon,
                     TrayContextMenuRowFactory.DefaultTextColor(),
@@ -112,7 +112,7 @@ public static class TrayContextMenuBuilder
             else
             {
                 var icon = TrayMenuUiHelper.IconForMenu(group.EffectiveIconPath, GroupFallback(group));
-                panel.Children.Add(TrayContextMenuRowFactory.CreateItemRow(
+                panel.Children.Add(TrayContextMenuRowFactory.CreateMenuRow(
                     group.Name,
                     icon,
                     TrayContextMenuRowFactory.DefaultTextColor(),
@@ -129,7 +129,7 @@ public static class TrayContextMenuBuilder
         if (item is TrayShortcut shortcut)
         {
             var icon = TrayMenuUiHelper.IconForMenu(shortcut.EffectiveIconPath, "menu-icons/tray_shortcut_default.png");
-            panel.Children.Add(TrayContextMenuRowFactory.CreateItemRow(
+            panel.Children.Add(TrayContextMenuRowFactory.CreateMenuRow(
                 shortcut.Name,
                 icon,
                 TrayContextMenuRowFactory.DefaultTextColor(),
@@ -196,7 +196,7 @@ public static class TrayContextMenuBuilder
     }
 
     private static Border MenuAction(string text, Func<Task> onClick)
-        => TrayContextMenuRowFactory.CreateItemRow(text, null, TrayContextMenuRowFactory.DefaultTextColor(), TrayMenuRowKind.Item, onClick);
+        => TrayContextMenuRowFactory.CreateMenuRow(text, null, TrayContextMenuRowFactory.DefaultTextColor(), TrayMenuRowKind.Item, onClick);
 
     private static Task OpenConfiguratorAsync()
     {
@@ -231,7 +231,7 @@ public static class TrayContextMenuBuilder
             return;
 
         subPanel.Children.Add(TrayContextMenuRowFactory.CreateSeparator());
-        subPanel.Children.Add(TrayContextMenuRowFactory.CreateItemRow(
+        subPanel.Children.Add(TrayContextMenuRowFactory.CreateMenuRow(
             lang.tray_group_run_all,
             null,
             TrayContextMenuRowFactory.DefaultTextColor(),
@@ -250,7 +250,7 @@ public static class TrayContextMenuBuilder
             string.IsNullOrWhiteSpace(imgPath) ? command : imgPath,
             "menu-icons/dashboard.png");
 
-        return TrayContextMenuRowFactory.CreateItemRow(
+        return TrayContextMenuRowFactory.CreateMenuRow(
             name,
             icon,
             TrayContextMenuRowFactory.DefaultTextColor(),
@@ -283,7 +283,7 @@ public static class TrayContextMenuBuilder
         TrayContextMenuWindow window,
         List<CockpitTrayAction> pinned)
     {
-        return TrayContextMenuRowFactory.CreateItemRow(
+        return TrayContextMenuRowFactory.CreateMenuRow(
             lang.TraySectionCockpit,
             TrayMenuUiHelper.CreateAppxIcon("menu-icons/mintray.png", 15),
             TrayContextMenuRowFactory.DefaultTextColor(),
@@ -305,7 +305,7 @@ public static class TrayContextMenuBuilder
 
     private static Border CreateCockpitRow(MainWindow host, CockpitTrayAction action, TrayContextMenuWindow? window = null)
     {
-        return TrayContextMenuRowFactory.CreateItemRow(
+        return TrayContextMenuRowFactory.CreateMenuRow(
             action.GetTitle(),
             TrayMenuUiHelper.TryCreateIcon(action.IconPath, 15),
             TrayContextMenuRowFactory.DefaultTextColor(),
@@ -316,7 +316,7 @@ public static class TrayContextMenuBuilder
 
     private static Border CreateRamCleanRow(MainWindow host, TrayContextMenuWindow window)
     {
-        return TrayContextMenuRowFactory.CreateItemRow(
+        return TrayContextMenuRowFactory.CreateMenuRow(
             lang.ClearRam_Btn,
             TrayMenuUiHelper.CreateAppxIcon("new_ui/ramClean.png", 15),
             TrayContextMenuRowFactory.DefaultTextColor(),
@@ -329,7 +329,7 @@ public static class TrayContextMenuBuilder
 
     private static Border CreateShowRow(MainWindow host, TrayContextMenuWindow window)
     {
-        return TrayContextMenuRowFactory.CreateItemRow(
+        return TrayContextMenuRowFactory.CreateMenuRow(
             lang.Show,
             TrayMenuUiHelper.CreateAppxIcon("menu-icons/show32x32.png", 15),
             TrayContextMenuRowFactory.DefaultTextColor(),
@@ -351,7 +351,7 @@ public static class TrayContextMenuBuilder
             Color.FromArgb(34, 61, 220, 151),
             Color.FromArgb(102, 61, 220, 151));
 
-        return TrayContextMenuRowFactory.CreateItemRow(
+        return TrayContextMenuRowFactory.CreateMenuRow(
             LangExtension.Get("tray_browser", "Browser"),
             new FontIcon
             {
@@ -379,7 +379,7 @@ public static class TrayContextMenuBuilder
         if (incoming > 0)
             label += $" ({incoming})";
 
-        return TrayContextMenuRowFactory.CreateItemRow(
+        return TrayContextMenuRowFactory.CreateMenuRow(
             label,
             TrayMenuUiHelper.CreateAppxIcon("user.png", 15),
             TrayContextMenuRowFactory.DefaultTextColor(),
@@ -395,7 +395,7 @@ public static class TrayContextMenuBuilder
     private static Border CreateOptimizeBasicRow(MainWindow host, TrayContextMenuWindow window)
     {
         var sink = new TrayRowColorSink();
-        return TrayContextMenuRowFactory.CreateItemRow(
+        return TrayContextMenuRowFactory.CreateMenuRow(
             lang.OptimizeBasic,
             TrayMenuUiHelper.CreateAppxIcon("menu-icons/rocket32x32.png", 15),
             TrayContextMenuRowFactory.OnOffColor(host.AppInstance?.optimize ?? false),
@@ -419,7 +419,7 @@ public static class TrayContextMenuBuilder
     private static Border CreateOptimizeProRow(MainWindow host, TrayContextMenuWindow window)
     {
         var sink = new TrayRowColorSink();
-        return TrayContextMenuRowFactory.CreateItemRow(
+        return TrayContextMenuRowFactory.CreateMenuRow(
             lang.OptimizePro,
             TrayMenuUiHelper.CreateAppxIcon("menu-icons/optimizepro32x32.png", 15),
             TrayContextMenuRowFactory.OnOffColor(host.AppInstance?.optimizePro ?? false),
@@ -443,7 +443,7 @@ public static class TrayContextMenuBuilder
     private static Border CreateOverlayRow(MainWindow host, TrayContextMenuWindow window)
     {
         var sink = new TrayRowColorSink();
-        return TrayContextMenuRowFactory.CreateItemRow(
+        return TrayContextMenuRowFactory.CreateMenuRow(
             LangExtension.Get("nav_overlay", "Overlay"),
             TrayMenuUiHelper.CreateAppxIcon("overlay/fps.png", 15),
             TrayContextMenuRowFactory.OnOffColor(host.AppInstance?.OverlayHudEnabled ?? false),
@@ -465,7 +465,7 @@ public static class TrayContextMenuBuilder
     private static Border CreateMobileServerRow(MainWindow host, TrayContextMenuWindow window)
     {
         var sink = new TrayRowColorSink();
-        return TrayContextMenuRowFactory.CreateItemRow(
+        return TrayContextMenuRowFactory.CreateMenuRow(
             lang.MobileBtnServer,
             TrayMenuUiHelper.CreateAppxIcon("menu-icons/mobileserwer32x32.png", 15),
             TrayContextMenuRowFactory.OnOffColor(host.AppInstance?._mobileServer?.CheckServerStatus() ?? false),
@@ -524,7 +524,7 @@ public static class TrayContextMenuBuilder
             var on = isOn();
             void Add(string text, Color color, Func<Task> onClick)
             {
-                panel.Children.Add(TrayContextMenuRowFactory.CreateItemRow(
+                panel.Children.Add(TrayContextMenuRowFactory.CreateMenuRow(
                     text,
                     null,
                     color,
@@ -566,7 +566,7 @@ public static class TrayContextMenuBuilder
 
     private static Border CreateMiniStatusRow(MainWindow host, App app, TrayContextMenuWindow window)
     {
-        return TrayContextMenuRowFactory.CreateItemRow(
+        return TrayContextMenuRowFactory.CreateMenuRow(
             lang.TrayMiniStatusMenu,
             TrayMenuUiHelper.CreateAppxIcon("menu-icons/tray_toast_progress.png", 15),
             TrayContextMenuRowFactory.OnOffColor(app.TrayOptimizeProgressPopup),
@@ -586,7 +586,7 @@ public static class TrayContextMenuBuilder
 
     private static Border CreateExitRow(MainWindow host, TrayContextMenuWindow window)
     {
-        return TrayContextMenuRowFactory.CreateItemRow(
+        return TrayContextMenuRowFactory.CreateMenuRow(
             lang.Exit,
             TrayMenuUiHelper.CreateAppxIcon("menu-icons/exit32x32.png", 15),
             TrayContextMenuRowFactory.DefaultTextColor(),

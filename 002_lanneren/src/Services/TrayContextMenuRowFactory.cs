@@ -12,7 +12,7 @@ using Microsoft.UI.Xaml.Media;
 
 namespace lanneren.Services
 {
-    internal static class TrayContextMenuRowFactory
+    internal static partial class TrayContextMenuRowFactory
     {
         // 팔레트/배지는 테마 토큰(App.xaml)에서 읽는다. 토큰이 없으면 기본값.
         static Color ResColor(string key, Color fallback)

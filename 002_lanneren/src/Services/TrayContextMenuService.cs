@@ -31,6 +31,7 @@ internal static class TrayContextMenuService
             TrayMenuOutsideClickHook.Disarm();
         };
         _root.ShowAt(host.TrayIconControl);
+        TrayMenuOutsideClickHook.Arm(host.DispatcherQueue);
 
         // Warmup ends after the queued low-priority work runs, letting the menu finish showing
         // first; without a queue it ends at once.

@@ -256,7 +256,7 @@ public sealed partial class ToolsView : UserControl
         var index = list.Children.IndexOf(row);
         list.Children.Remove(row);
         var grid = (Grid)row.Child;
-        PlaceActions(grid, top: true);            // w karcie akcje z górnego rzędu
+        PlaceActions(grid, false);            // w karcie akcje z górnego rzędu
         var border = row.BorderThickness;
         row.BorderThickness = new Thickness(0);
         var tileTip = ToolTipService.GetToolTip(tile);
@@ -328,7 +328,7 @@ public sealed partial class ToolsView : UserControl
             grid.BorderBrush = null;
             grid.BorderThickness = default;
             Microsoft.UI.Xaml.Controls.ToolTipService.SetToolTip(grid, null);
-            PlaceActions(grid, top: false);
+            PlaceActions(grid, _toolsCols == 1);
             foreach (var (t, ml) in clipped) t.MaxLines = ml;
             if (icon is not null)
             {

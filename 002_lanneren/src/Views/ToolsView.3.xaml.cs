@@ -63,6 +63,7 @@ namespace lanneren.Views
 
         private void TempClean_Click(object sender, RoutedEventArgs e) => TempCleanAsync();
 
+#if TOOLS_PROGRESSWINDOW_GENERATION // stays out: older generation of the temp clean (ProgressWindow + OptimizePC.TempClean); ToolsView.11 OnTempClean runs TempCleanSession (see ToolsView.Members)
         private async Task TempCleanAsync()
         {
             var progress = new ProgressWindow();
@@ -77,6 +78,7 @@ namespace lanneren.Views
             await Task.Delay(3000);
             progress.Close();
         }
+#endif
 
         // ---- Shader cache ----------------------------------------------
 
@@ -304,6 +306,7 @@ namespace lanneren.Views
             SetDnsCurrentDisplay(current);
         }
 
+#if TOOLS_PROGRESSWINDOW_GENERATION // stays out: older generation of the system repair (OptimizationLock, FixOptimizePC, Serilog log move); ToolsView.8 FixSystemBTN_Click runs SystemFixSession (see ToolsView.Members)
         private async void FixSystem_Click(object sender, RoutedEventArgs e)
         {
             var hold = lanneren.Services.Optimization.OptimizationLock.TryHold(
@@ -353,6 +356,7 @@ namespace lanneren.Views
                 _ = dlg.ShowAsync();
             }
         }
+#endif
 
         private void RestorePoint_open_settings(object sender, RoutedEventArgs e)
             => Engine.Management.RestorePoint.RestorePointSettingOpen();

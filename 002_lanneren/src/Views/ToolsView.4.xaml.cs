@@ -80,7 +80,7 @@ namespace lanneren.Views
 
         async void ShowToolUpsell(string source, string titlePl, string bodyPl, string titleEn, string bodyEn)
         {
-            await new PaywallOptionsPreviewPanel().ShowWebAsync(this.XamlRoot, source, titlePl, bodyPl, titleEn, bodyEn);
+            StartAiToolOffer(source, titlePl, titleEn, bodyPl, bodyEn);
         }
     }
 }

@@ -57,7 +57,7 @@ public sealed partial class ToolsView
             var off = HiberSwitch.IsOn;
             // Setting and re-reading are separate awaits so the tile is refreshed even when the
             // set reports failure; the notice is shown only after the switch is usable again.
-            ok = await Task.Run(() => SpaceTweaks.SetHibernation(off));
+            ok = await Task.Run(() => SpaceTweaks.SetHibernation(off, out _));
             var (on, bytes) = await Task.Run(() => (SpaceTweaks.HibernationOn(), SpaceTweaks.HiberBytes()));
             ShowHiber(on, bytes);
         }
