@@ -14,7 +14,7 @@ namespace lanneren.Services;
 //
 // A mode is applied, the user is shown what changed, and it is kept only if
 // the user answers. No answer in 15 seconds puts the old values back.
-internal static class RefreshRateFlow
+internal static partial class RefreshRateFlow
 {
     private const int ConfirmSeconds = 15;
 

@@ -43,8 +43,10 @@ namespace lanneren.Views
         /// <c>HardwareInfoGroup</c> in AboutV.xaml.</remarks>
         public sealed class HardwareInfoRow
         {
-            public string Label { get; }
-            public string Value { get; }
+            public string Label { get; init; }
+            public string Value { get; init; }
+
+            public HardwareInfoRow() : this("", "") { }
 
             public HardwareInfoRow(string label, string value)
             {
@@ -56,7 +58,11 @@ namespace lanneren.Views
         public sealed class HardwareInfoGroup
         {
             public string Heading { get; }
+            public string Title { get; init; } = "";
+            public string Kind { get; init; } = "";
             public ObservableCollection<HardwareInfoRow> Rows { get; } = new();
+
+            public HardwareInfoGroup() : this("") { }
 
             public HardwareInfoGroup(string heading)
             {

@@ -118,7 +118,7 @@ namespace lanneren.Views
                     // with no shared edge; the dictionary copy tests connectivity without touching
                     // the live positions.
                     if (!_screens.Any(s => s.Gdi != gdi && Overlaps(c.x, c.y, w, h,
-                            _layoutPos[s.Gdi].x, _layoutPos[s.Gdi].y, s.Width, s.Height))
+                            _layoutPos[s.Gdi].X, _layoutPos[s.Gdi].Y, s.Width, s.Height))
                         && Connected(new Dictionary<string, (int, int)>(_layoutPos, StringComparer.OrdinalIgnoreCase) { [gdi] = c }))
                         return c;
                 }
@@ -185,7 +185,7 @@ namespace lanneren.Views
 
         private List<DisplayTopology.Screen> _screens = new List<DisplayTopology.Screen>();
         // gdi → top-left in desktop pixels
-        private readonly Dictionary<string, (int x, int y)> _layoutPos = new(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, (int X, int Y)> _layoutPos = new(StringComparer.OrdinalIgnoreCase);
         private double _layoutScale = 1;                 // desktop pixels → canvas pixels
         private List<DisplayMonitors.MonitorInfo> _monitors = new List<DisplayMonitors.MonitorInfo>();   // one per attached display
         private readonly List<AutoHeightUniformGrid> _tileGrids = new List<AutoHeightUniformGrid>();
@@ -212,6 +212,7 @@ namespace lanneren.Views
             });
         }
 
+#if MONITORSVIEW_PROBE_GENERATION // stays out: another generation of the refresh (RefreshRateFlow.Timed/Probe, DisplayTopology.ProbeLayout, _displayTopology, _topoChoices, PatchModeFromTopology); MonitorsView.7 ReadAsync reads the built DisplayMonitors/DisplayTopology (see MonitorsView.Members)
         /// <summary>
         /// Re-reads the attached displays and their layout, keeps the selected page by
         /// device name, then redraws.
@@ -253,6 +254,7 @@ namespace lanneren.Views
                           RefreshRateFlow.ExceptionText(ex));
             }
         }
+#endif
 
         /// <summary> Shows the error bar with a title and details and hides the info bar. </summary>
         private void ShowError(string title, string details)
@@ -390,25 +392,28 @@ namespace lanneren.Views
                 MonitorPage.Children.Add(Hero(m));
 
                 MonitorPage.Children.Add(SwUi.Section(LangExtension.Get("mon_section_picture", "Picture")));
+                // The rows of the built generation (MonitorsView.3/.4), in the order its
+                // MonitorRows closure (MonitorsView.5) lists them.
+                var rows = new MonitorRows { m = m, view = this };
                 if (m.IsClone)
                 {
-                    AddSafe(() => ClonePanel(m));
-                    AddSafe(() => ResolutionSection(CloneDisplay(), true, MirrorAdvertised(m)));
-                    AddSafe(() => CloneRefreshSection(CloneDisplay()));
+                    AddSafe(rows.BuildCloneRow);
+                    AddSafe(rows.BuildDisplayModeRow);
+                    AddSafe(rows.BuildHdrRow);
                 }
                 else
                 {
-                    AddSafe(() => ScaleSection(m));
-                    AddSafe(() => ResolutionSection(m, true, null));
-                    AddSafe(() => RefreshSection(m));
-                    AddSafe(() => ColorSection(m));
-                    AddSafe(() => OrientationSection(m));
-                    AddSafe(() => Settings3dSection(m));
-                    AddSafe(() => HyperVrrSection(m));
-                    AddSafe(() => AdvancedSection(m));
+                    AddSafe(rows.BuildRefreshRow);
+                    AddSafe(rows.BuildOcRow);
+                    AddSafe(rows.BuildEdidRow);
+                    AddSafe(rows.BuildResolutionRow);
+                    AddSafe(rows.BuildScaleRow);
+                    AddSafe(rows.BuildOrientationRow);
+                    AddSafe(rows.BuildDisplayModeRowAlt);
+                    AddSafe(rows.BuildHdrRowAlt);
                 }
                 MonitorPage.Children.Add(SwUi.Section(LangExtension.Get("mon_section_info", "Information")));
-                AddSafe(() => InfoSection(m));
+                AddSafe(rows.BuildInfoTiles);
                 if (m.HasVrr)
                     MonitorPage.Children.Add(new TextBlock
                     {
@@ -437,7 +442,7 @@ namespace lanneren.Views
                 CrashProbe.Fail("Monitors row", ex);
                 MonitorPage.Children.Add(SwUi.Row("M3,3 H10 V5 H5 V10 H3 Z M14,3 H21 V10 H19 V5 H14 Z M3,14 H5 V19 H10 V21 H3 Z M19,14 H21 V21 H14 V19 H19 Z",
                     LangExtension.Get("mon_err_row", "Error"),
-                    RefreshRateFlow.ExceptionText(ex), error: true));
+                    RefreshRateFlow.ExceptionText(ex), null, true));
             }
         }
     }

@@ -172,7 +172,7 @@ public sealed partial class MonitorsView : UserControl
         };
         // The editor opens with no monitor preselected, whichever row was clicked. The button
         // label changes with the PRO state, but the click handler does not.
-        open.Click += async (s, e) => await MonitorOcFlow.ShowEditorAsync(XamlRoot, null);
+        open.Click += (s, e) => new lanneren.Engine.Windows.EdidEditorWindow(m).ActivatePainted();
 
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
         actions.Children.Add(badge);
@@ -229,8 +229,8 @@ public sealed partial class MonitorsView : UserControl
 
         if (pro)
         {
-            AddAction("mon_oc_auto", "Search automatically", () => MonitorOcFlow.FindAsync(m));
-            AddAction("mon_oc_manual", "Enter Hz and test", () => MonitorOcFlow.TestCustomAsync(m));
+            AddAction("mon_oc_auto", "Search automatically", () => MonitorOcFlow.AutoAsync(m, XamlRoot, DispatcherQueue));
+            AddAction("mon_oc_manual", "Enter Hz and test", () => MonitorOcFlow.ManualAsync(m, XamlRoot, DispatcherQueue));
         }
         else
         {
@@ -309,7 +309,7 @@ public sealed partial class MonitorsView : UserControl
                 Style = Application.Current.Resources["SwBtn2"] as Style,
                 Tag = "ms-settings:display"
             };
-            open.Click += Link_Click;
+            open.Click += Primary_Click;
             string fallback = m.ScalePercent > 0 ? m.ScalePercent + "%" : "-";
             return SwUi.Row("M3,20 L9,4 H11 L17,20 H14.8 L13.3,16 H6.7 L5.2,20 Z M7.5,14 H12.5 L10,7.2 Z M17,9 H22 V11 H17 Z M18.5,7.5 H20.5 V12.5 H18.5 Z",
                             title, string.Format(LangExtension.Get("mon_scale_hint_fallback", "{0}"), fallback), open);

@@ -46,9 +46,9 @@ public sealed partial class MonitorsView : UserControl
         // one with the same device name within 1 pixel on each axis, so (1920,0) against (1921,0)
         // still matches.
         var changed = screens.Count != _screens.Count
-            || !screens.All(f => _screens.Any(p => p.DeviceName == f.DeviceName
-                && Math.Abs(p.Position.X - f.Position.X) <= 1
-                && Math.Abs(p.Position.Y - f.Position.Y) <= 1));
+            || !screens.All(f => _screens.Any(p => p.Gdi == f.Gdi
+                && Math.Abs(p.X - f.X) <= 1
+                && Math.Abs(p.Y - f.Y) <= 1));
         _screens = screens;
         // Edits are also dropped when their count no longer matches the screen count, even if the
         // screens themselves did not move.
@@ -149,6 +149,7 @@ public sealed partial class MonitorsView : UserControl
         }
     }
 
+#if MONITORSVIEW_APPLYFLOW_GENERATION // stays out: another generation of the topology change (DisplayTopology.Apply/NullSnapshot, DisplayChangeConfirmDialog, RefreshRateFlow.ResolveChange/TryRevert, a 4-part Result); nothing calls it, MonitorsView.6 RunLayoutAsync is the built path
     // Applies a DisplayTopology change through RunAsync: when Windows wants confirmation
     // the change is undone once the countdown ends, "keep" keeps it.
     private async Task TopologyAsync(string description, Func<DisplayTopology.Snapshot, int> apply, string what)
@@ -203,4 +204,5 @@ public sealed partial class MonitorsView : UserControl
             return Task.FromResult(new RefreshRateFlow.Result(null, false, false, r.Keep ? null : r.Note));
         }));
     }
+#endif
 }

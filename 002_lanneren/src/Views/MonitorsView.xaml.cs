@@ -186,6 +186,7 @@ public sealed partial class MonitorsView : UserControl
         return row;
     }
 
+#if MONITORSVIEW_PLANNER_GENERATION // stays out: another generation of the layout apply (DisplayTopologyInspector/Planner/ApplyFlow, StatusHint, LanguageManager, RefreshRateFlow.BeginCancel/FinishAsync); the built one goes through MonitorsView.6 RunLayoutAsync (see MonitorsView.Members)
     private async Task ApplyLayoutAsync()
     {
         var lang = LanguageManager.Instance;
@@ -224,6 +225,7 @@ public sealed partial class MonitorsView : UserControl
         StatusHint.Show(StatusHintLevel.Success, "mon_layout_title", "Monitor layout", rlAppliedFmt, string.Format(result.PositionText));
         _ = RefreshRateFlow.FinishAsync(null);
     }
+#endif
 
   #endregion
 
