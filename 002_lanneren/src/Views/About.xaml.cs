@@ -512,9 +512,9 @@ public sealed partial class AboutV : UserControl, INotifyPropertyChanged, ITrayR
                     if (sensor.SensorType == SensorType.Load)
                     {
                         if (string.Equals(sensorName, "Memory", StringComparison.OrdinalIgnoreCase))
-                            frame.RamLoad = ClampPercent(sensor.Value.Value);
+                            frame.RamLoad = (float)ClampPercent(sensor.Value.Value);
                         else if (sensorName.IndexOf("used", StringComparison.OrdinalIgnoreCase) >= 0)
-                            frame.RamLoad = ClampPercent(sensor.Value.Value);
+                            frame.RamLoad = (float)ClampPercent(sensor.Value.Value);
                         continue;
                     }
 
@@ -524,9 +524,9 @@ public sealed partial class AboutV : UserControl, INotifyPropertyChanged, ITrayR
                         // 1024, so the numbers that reach FormatGb come out as about 1024 times
                         // the true size. The > 1024 guard drops small readings.
                         if (sensorName.Equals("Memory Used", StringComparison.OrdinalIgnoreCase) && sensor.Value.Value > 1024f)
-                            frame.RamUsed = FormatGb((ulong)(sensor.Value.Value * 1024f * 1024f));
+                            frame.RamUsed = sensor.Value.Value;
                         else if (sensorName.Equals("Memory Available", StringComparison.OrdinalIgnoreCase) && sensor.Value.Value > 1024f)
-                            frame.RamAvail = FormatGb((ulong)(sensor.Value.Value * 1024f * 1024f));
+                            frame.RamAvail = sensor.Value.Value;
                         continue;
                     }
 
@@ -625,7 +625,7 @@ public sealed partial class AboutV : UserControl, INotifyPropertyChanged, ITrayR
         CpuTempSourceMode mode;
         string cpuPick;
         CpuTemperatureResolver.ReadModeFromApp(out mode, out cpuPick);
-        List<CpuTempCandidate> tailRows = CpuTemperatureResolver.CollectFromSnapshot(hardware);
+        List<CpuTempSample> tailRows = CpuTemperatureResolver.CollectFromSnapshot(hardware);
         // The CPU temperature and its hint are set only when the resolver succeeds. Otherwise the
         // frame keeps null, and ApplyLiveFrame will show that.
         if (CpuTemperatureResolver.TryResolve(tailRows, mode, cpuPick, out CpuTempResolveResult cpuAtail))

@@ -516,7 +516,7 @@ public sealed partial class AboutV: UserControl, System.ComponentModel.INotifyPr
             await Task.Delay(350);
         }
 
-        Log.TempLog("RefreshSensorsAsync: exhausted retries, combo still empty");
+        CrashProbe.Line("RefreshSensorsAsync: exhausted retries, combo still empty");
     }
     // Informational hardware inventory (system, CPU, GPU, RAM, disks, network, board, BIOS, volumes)
     // for the hardware info panel.
@@ -537,9 +537,9 @@ public sealed partial class AboutV: UserControl, System.ComponentModel.INotifyPr
         {
             // The panel is cleared and refilled in one dispatcher callback, so it never shows a
             // mix of old and new groups.
-            HardwareInfoPanel.Clear();
-            foreach (var group in groups)
-                HardwareInfoPanel.Add(group);
+            _hardwareInfoAllGroups.Clear();
+            _hardwareInfoAllGroups.AddRange(groups);
+            ApplyHardwareInfoFilter();
         });
     });
 

@@ -95,6 +95,7 @@ namespace lanneren.Views
             IReadOnlyList<AboutSensorSearchRow> SearchRows,
             long Revision);
 
+#if ABOUT_LHM_COMPUTER_GENERATION // stays out: older generation of the About card readers that nothing calls (LHM Computer walk, SensorDataService, LibreHardwareMonitorUpdateVisitor, AboutEnabledStateCache, the live RAM SPD provider, Core.SystemStats); the built page reads HardwareDataCollector snapshots (About.xaml.cs, AboutV.SensorTree)
         /// <summary>Uptime and process count are computed from system counters only (no LibreHardwareMonitor).</summary>
         private void ComputeSystemStatsQuickValues()
         {
@@ -289,6 +290,7 @@ namespace lanneren.Views
             _liveRamProvider.StartSubscription();
             RefreshAndSubscribeRamSection();
         }
+#endif
 
         // --- Layout: hardware monitor, spec sheet and live RAM / GPU / CPU cards ---
 

@@ -75,7 +75,7 @@ public sealed partial class AboutV : UserControl, INotifyPropertyChanged, ITrayR
         {
             // The install runs on a worker thread; ConfigureAwait(true) brings the continuation
             // back to the UI thread, which the status fields and rendering below need.
-            var res = await Task.Run(() => DriverUpdates.InstallFromWindowsUpdate(w.UpdateId, w.Title)).ConfigureAwait(true);
+            var res = await Task.Run(() => DriverUpdates.Install(w.UpdateId)).ConfigureAwait(true);
             _wuStatus = w.Title + ": " + res.Message; _wuStatusError = !res.Ok;
             PcInfoLog.Add("drivers", "Windows Update install " + w.Title + ": " + res.Message, !res.Ok);
             if (res.Ok)
@@ -204,7 +204,7 @@ public sealed partial class AboutV : UserControl, INotifyPropertyChanged, ITrayR
     {
         try
         {
-            var layout = await Task.Run(ConfigRamSlots.Read).ConfigureAwait(true);
+            var layout = await Task.Run(lanneren.Services.Config.ConfigRamSlots.Read).ConfigureAwait(true);
             if (this.RamBoardHost == null) return;
             while (this.RamBoardHost.Children.Count > 1) this.RamBoardHost.Children.RemoveAt(1);
             // With no slot data the whole board is hidden rather than shown empty.

@@ -33,7 +33,7 @@ public sealed partial class AboutV
             Button OpenBtn = new Button { Content = LangExtension.Get("pc_dev_open", "Device Manager"), Style = SwUi.StyleOf("SwBtn2") };
             OpenBtn.Click += (_, _) => Launch("devmgmt.msc", "devices");
             Button RefreshBtn = new() { Content = LangExtension.Get("pc_refresh", "Refresh"), Style = SwUi.StyleOf("SwBtn2") };
-            RefreshBtn.Click += async (_, _) => await EnumerateDevicesAsync();
+            RefreshBtn.Click += async (_, _) => await LoadDevicesAsync();
 
             PcPaneDevices.Children.Add(SwUi.Hero(
                 new Viewbox { Width = 26, Height = 26,
@@ -52,7 +52,7 @@ public sealed partial class AboutV
             {
                 PcPaneDevices.Children.Add(SwUi.Row(SwUi.Glyph("\uE7BA", "SwWarnBrush", 16),
                     LangExtension.Get("pc_dev_none", "No data"), LangExtension.Get("pc_dev_none_hint", "See Log"),
-                    LogButton(), compact: true));
+                    LogButton()));
                 return;
             }
 
@@ -61,7 +61,7 @@ public sealed partial class AboutV
             // are no problem devices.
             if (bad.Count == 0)
                 PcPaneDevices.Children.Add(SwUi.Row(SwUi.Glyph("\uE73E", "SwAccHiBrush", 16),
-                    LangExtension.Get("pc_dev_all_ok", "No problems"), LangExtension.Get("pc_dev_all_ok_hint", "")));
+                    LangExtension.Get("pc_dev_all_ok", "No problems"), LangExtension.Get("pc_dev_all_ok_hint", ""), null));
             foreach (var d in bad)
             {
                 string hint = string.Format(LangExtension.Get(DeviceInventory.ProblemKey(d.Problem), "Problem {0}"),
@@ -69,7 +69,7 @@ public sealed partial class AboutV
                 PcPaneDevices.Children.Add(SwUi.Row(
                     SwUi.Glyph(ClassGlyph(d.ClassKey), "SwIconBrush", 16),
                     d.Name, hint + "  ·  " + d.ClassName,
-                    CopyIdButton(d.InstanceId), compact: true));
+                    CopyIdButton(d.InstanceId)));
             }
 
             if (disabled.Count > 0)
@@ -79,7 +79,7 @@ public sealed partial class AboutV
                     txt.Children.Add(new TextBlock { Text = d.Name + "  ·  " + d.ClassName,
                         Style = SwUi.StyleOf("SwSetRowHint"), IsTextSelectionEnabled = true });
                 PcPaneDevices.Children.Add(Group("\uE7E8", LangExtension.Get("pc_dev_disabled", "Disabled"),
-                    disabled.Count, false, txt, hint: LangExtension.Get("pc_dev_disabled_hint", "")));
+                    disabled.Count, false, txt, false, hint: LangExtension.Get("pc_dev_disabled_hint", "")));
             }
 
             PcPaneDevices.Children.Add(SwUi.Section(LangExtension.Get("pc_dev_all", "All devices")));
@@ -95,7 +95,7 @@ public sealed partial class AboutV
             // adds an error row.
             Services.Hardware.PcInfoLog.Add("ui", "Menedżer urządzeń: " + ex.Message, true);
             PcPaneDevices.Children.Add(SwUi.Row(SwUi.Glyph("\uE7BA", "SwWarnBrush", 16),
-                LangExtension.Get("pc_err_view", "Error"), ex.Message, LogButton(), compact: true));
+                LangExtension.Get("pc_err_view", "Error"), ex.Message, LogButton()));
         }
     }
 
@@ -158,10 +158,9 @@ public sealed partial class AboutV
     {
         PcPaneDrivers.Children.Clear();
         PcPaneDrivers.Children.Add(SwUi.Row(
-            SwUi.Glyph(SwUi.ActionGlyph("system_update"), "SwAccBrush", 18),
+            SwUi.Glyph("\uE777", "SwAccBrush", 18),
             LangExtension.Get("pc_drv_load", "Loading drivers..."),
-            LangExtension.Get("pc_drv_load_hint", "Windows is checking the current driver inventory."),
-            compact: true));
+            LangExtension.Get("pc_drv_load_hint", "Windows is checking the current driver inventory.")));
 
         // The inventory is built on a worker thread so the UI thread does not block during
         // enumeration.
@@ -182,6 +181,7 @@ public sealed partial class AboutV
         return AgeYears(d.Date) >= (IsRealGpu(d) ? 1 : 3);
     }
 
+#if ABOUT_WU_PROBE_GENERATION // stays out: older generation of the Windows Update search (WindowsUpdateDrivers.Probe, ShellPrefs, a status object in _wu); nothing calls it, AboutV.9 SearchWindowsUpdateDriversAsync searches through DriverUpdates
     // ========================= Windows Update: szukanie i instalacja =========================
     // Przycisk „Wyszukaj” w dziale Sterowniki.
     private async System.Threading.Tasks.Task SearchWindowsUpdateAsync()
@@ -196,11 +196,11 @@ public sealed partial class AboutV
         _wu.Searching = false; _wu.Status = updates; _wu.Error = error;
         RenderDriversIfVisible();
     }
+#endif
 
     // Instalacja pojedynczego wybranego sterownika (jego UpdateId).
     private async System.Threading.Tasks.Task InstallWindowsUpdateAsync(WuDriver w) =>
-        await ASetup.RepairDriversAsync([w.UpdateId], PcPaneDrivers,
-            ok => { _wuInstalling = null; ASetup.RefreshInstalledVersions(SelectedProfileProductIds()); SchedulePcPane(); });
+        await InstallWu(w);
 
     /// <summary>Odświeża zakładkę sterowników, jeśli jest aktywna (np. po szukaniu / wyszukaniu).</summary>
     private void RenderDriversIfVisible()
@@ -228,7 +228,7 @@ public sealed partial class AboutV
     // Opis urządzenia dla pozycji WU: nazwa dopasowanego urządzenia, a bez niej sprzętowy ID pozycji.
     private string DeviceFor(WuDriver w) =>
         _devices?.Items.FirstOrDefault(
-            d => w.HardwarePnpIds.Any(id => d.HardwareIds.Contains(id, StringComparer.OrdinalIgnoreCase)))
+            d => d.HardwareIds.Contains(w.HardwareId, StringComparer.OrdinalIgnoreCase))
             ?.Name ?? w.HardwareId;
 
     // Wspólny przycisk „Zainstaluj” wiersza WU.
@@ -248,10 +248,7 @@ public sealed partial class AboutV
         // The automation id carries the UpdateId, so every WU row gets its own id and UI tests can
         // pick out one driver's button.
         AutomationProperties.SetAutomationId(b, "PcWuInstall_" + w.UpdateId);
-        b.Click += async (_, _) => await ASetup.RepairDriversAsync([w.UpdateId], PcPaneDrivers, ok =>
-        {
-            _wuInstalling = null; ASetup.RefreshInstalledVersions(SelectedProfileProductIds()); SchedulePcPane();
-        });
+        b.Click += async (_, _) => await InstallWu(w);
         return b;
     }
 }

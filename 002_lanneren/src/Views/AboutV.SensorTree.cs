@@ -19,6 +19,7 @@ using Windows.Media.Ocr;
 using Windows.Storage.Streams;
 using WinRT.Interop;
 using lanneren.Properties;
+using Langs = lanneren.Properties.Langs;
 
 namespace lanneren.Views
 {

@@ -107,6 +107,7 @@ namespace lanneren.Views
 
         public static void NotifyTreeLayoutChanged()
         {
+            if (_layoutSuspended > 0) { _layoutPending = true; return; }
             TreeLayoutChanged?.Invoke();
         }
 

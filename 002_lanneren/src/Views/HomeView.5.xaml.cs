@@ -6,6 +6,7 @@ using Microsoft.UI.Xaml.Media;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using lanneren.Properties;
+using Langs = lanneren.Properties.Langs;
 using System;
 using Windows.ApplicationModel.DataTransfer;
 using static System.Net.Mime.MediaTypeNames;

@@ -6,7 +6,7 @@ namespace lanneren.Views
     /// Memory-slot item whose temperature text is bound by the view, which refreshes only when it
     /// hears a change.
     /// </summary>
-    public class RamSlotDisplay : INotifyPropertyChanged
+    public partial class RamSlotDisplay : INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged; string _temperatureText;
         public string TemperatureText

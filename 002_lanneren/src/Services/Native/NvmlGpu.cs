@@ -9,7 +9,7 @@ namespace lanneren.Core;
 /// <summary>NVIDIA cards through NVML (nvml.dll, shipped with the driver). Every call reports
 /// "not available" (Ok false, nothing filled) when the library or a card is missing, so a PC
 /// without an NVIDIA driver reads the same as one where NVML fails.</summary>
-public static class NvmlGpu
+public static partial class NvmlGpu
 {
     /// <summary>Tuning state of one card: power limit (W), clock offsets (MHz), fan, clock limit.</summary>
     public struct Tune
