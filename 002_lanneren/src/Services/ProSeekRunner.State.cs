@@ -430,7 +430,7 @@ internal static partial class ProSeekRunner
 
     /// <summary>The picks plus, for every PRO group that was measured without a winner, its
     /// reference (first) row, so the profile gets that option off.</summary>
-    private static List<SeekPick> WithOffs(SeekView view)
+    internal static List<SeekPick> WithOffs(SeekView view)
     {
         var list = view.Picks.ToList();
         foreach (var g in ProGroups)
