@@ -97,7 +97,10 @@ public sealed partial class OverlayWebCard : UserControl
             CrashProbe.Line("OverlayWeb: env start");
             var env = await Limit(Env(), "env");
             CrashProbe.Line("OverlayWeb: env ok " + env.BrowserVersionString);
-            Task Init() => view.EnsureCoreWebView2Async(env).AsTask();
+            // A private card's pages keep nothing in the shared profile (InPrivate controller).
+            var controller = env.CreateCoreWebView2ControllerOptions();
+            controller.IsInPrivateModeEnabled = (tab.Owner ?? this)._private;
+            Task Init() => view.EnsureCoreWebView2Async(env, controller).AsTask();
             bool shell = false;
             // The first engine start may borrow the Explorer shell; later starts reuse the running
             // browser process and skip it.

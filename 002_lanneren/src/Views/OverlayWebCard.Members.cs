@@ -22,14 +22,14 @@ public sealed partial class OverlayWebCard
 
     // ---- engine ----------------------------------------------------------------------------
 
-    /// <summary>One engine for every card: the profile lives under the overlay folder, with
+    /// <summary>One engine for every card: the profile lives in OverlayWebPrefs.ProfileFolder, with
     /// extensions enabled. A failed start clears _env so the next call tries again.</summary>
     private static Task<CoreWebView2Environment> Env()
     {
         if (_env is { IsFaulted: false, IsCanceled: false }) return _env;
         var options = new CoreWebView2EnvironmentOptions { AreBrowserExtensionsEnabled = true };
-        var folder = System.IO.Path.Combine(OverlayWebPrefs.Folder, "web-profile");
-        _env = CoreWebView2Environment.CreateWithOptionsAsync(null, folder, options).AsTask();
+        // The profile folder the extension and import code read (its engine data sits in EBWebView).
+        _env = CoreWebView2Environment.CreateWithOptionsAsync(null, OverlayWebPrefs.ProfileFolder, options).AsTask();
         _usedAt = DateTime.UtcNow;
         return _env;
     }
