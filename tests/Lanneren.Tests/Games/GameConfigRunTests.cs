@@ -82,5 +82,6 @@ public class GameConfigRunTests
         Assert.Equal("ConfigFailed", GConfigRunStatus.From("restore", new GConfigRunSummary(), "0"));
         Assert.StartsWith("BackupDone" + Environment.NewLine, GConfigRunStatus.From("backup", new GConfigRunSummary(), "1" + Environment.NewLine + "notice"));
         Assert.Equal("FolderPickCancelled", GConfigRunStatus.From("optimize", new GConfigRunSummary { Canceled = true }, "1"));
+        Assert.Equal("ConfigFailed", GConfigRunStatus.From("removefiles", new GConfigRunSummary(), "11"));
     }
 }

@@ -494,7 +494,8 @@ internal static class GConfigMultiPathsResolver
 /// The answer the pages and GameOptimizeSession read from a run: "FolderPickCancelled" when the
 /// user cancelled the folder pick, "BackupDone"/"BackupFailed" for a backup, else
 /// "ConfigOptimized"/"ConfigFailed"; a run counts as done when a target was handled ("1" in the
-/// work-done marks). A notice after the marks (first line) follows the answer.
+/// work-done marks). This run writes nothing for other actions (inspect, removefiles), so they
+/// answer "InspectError"/"ConfigFailed". A notice after the marks (first line) follows the answer.
 /// </summary>
 internal static class GConfigRunStatus
 {
@@ -506,6 +507,7 @@ internal static class GConfigRunStatus
         var notice = cut < 0 ? "" : text[cut..];
         bool done = marks.Contains('1');
         string answer = runLog?.Canceled == true ? "FolderPickCancelled"
+            : !GConfigApplicationProfile.IsWriteRestoreAction(action) ? (string.Equals(action, "inspect", StringComparison.OrdinalIgnoreCase) ? "InspectError" : "ConfigFailed")
             : string.Equals(action, "backup", StringComparison.OrdinalIgnoreCase) ? (done ? "BackupDone" : "BackupFailed")
             : done ? "ConfigOptimized" : "ConfigFailed";
         return answer + notice;
