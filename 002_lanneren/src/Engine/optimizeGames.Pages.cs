@@ -100,17 +100,43 @@ public partial class optimizeGames
         File.WriteAllText(target, text ?? "");
     });
     /// <summary>The config files of the game on this PC (the page lists them again after a FiveM file install).</summary>
-    public Task<List<string>> ListCfgFilesBorders(Services.GameCardItem game) => Task.Run(() =>
+    public Task<List<string>> ListCfgFilesBorders(Services.GameCardItem game) => Task.Run(() => ListConfigFiles(game?.Id ?? ""));
+
+    /// <summary>The files the game's config items name that are on this PC.</summary>
+    internal static List<string> ListConfigFiles(string gameId)
     {
         var files = new List<string>();
-        var row = OptimizeSettingsFile.GetLine(game?.Id ?? "").Resolved;
+        var row = OptimizeSettingsFile.GetLine(gameId).Resolved;
         foreach (var item in GConfigLib.Instance.InstallList(row?.SteamGameId?.ToString()))
             foreach (var cfg in item.Cfgs ?? new List<GConfigCfg>())
             {
                 var folder = KnownFolderPaths.Expand(cfg.Path);
                 if (Directory.Exists(folder))
-                    files.AddRange(Directory.GetFiles(folder, string.IsNullOrWhiteSpace(item.Filter) ? "*" : item.Filter));
+                    files.AddRange(Directory.GetFiles(folder, string.IsNullOrWhiteSpace(item.Filter) ? "*" : item.Filter, SearchOption.AllDirectories));
+                else if (File.Exists(folder))
+                    files.Add(folder);
             }
-        return files;
-    });
+        return files.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+    }
+
+    /// <summary>
+    /// "inspect": the game's config files, "InspectDone" then one "path|1" line a file
+    /// ("InspectError" when there are none). "removefiles": deletes the listed files that are among
+    /// them (other paths are left alone); "ConfigOptimized" when every one asked for is gone.
+    /// </summary>
+    private static string InspectOrRemoveConfigFiles(string gameId, string action, IReadOnlyList<string> removeOnlyPaths)
+    {
+        var targets = ListConfigFiles(gameId);
+        if (action == "inspect")
+            return targets.Count == 0 ? "InspectError" : "InspectDone\n" + string.Join("\n", targets.Select(t => t + "|1"));
+        var allowed = new HashSet<string>(targets, StringComparer.OrdinalIgnoreCase);
+        bool ok = true;
+        foreach (var path in removeOnlyPaths ?? Array.Empty<string>())
+        {
+            if (!allowed.Contains(path ?? "")) continue;
+            try { File.Delete(path); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { ok = false; }
+        }
+        return ok ? "ConfigOptimized" : "ConfigFailed";
+    }
 }

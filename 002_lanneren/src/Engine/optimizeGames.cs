@@ -53,6 +53,8 @@ namespace lanneren.Engine
         /// </summary>
         public async Task<string> GConfigAsync(string gameid, string action, string gameorapp, string gamenameTOfindFolder, bool pathneed, bool pathneed_steam, OptimizeWindowProgress WINDOW = null, string restoreSessionId = null, IReadOnlyList<string> removeOnlyPaths = null)
         {
+            if (action == "inspect" || action == "removefiles")
+                return await Task.Run(() => InspectOrRemoveConfigFiles(gameid, action, removeOnlyPaths));
             return await Task.Run(() => GConfigAsyncCore(gameid, action, gameorapp, gamenameTOfindFolder, pathneed, pathneed_steam, WINDOW, restoreSessionId, removeOnlyPaths));
         }
 

@@ -494,8 +494,8 @@ internal static class GConfigMultiPathsResolver
 /// The answer the pages and GameOptimizeSession read from a run: "FolderPickCancelled" when the
 /// user cancelled the folder pick, "BackupDone"/"BackupFailed" for a backup, else
 /// "ConfigOptimized"/"ConfigFailed"; a run counts as done when a target was handled ("1" in the
-/// work-done marks). This run writes nothing for other actions (inspect, removefiles), so they
-/// answer "InspectError"/"ConfigFailed". A notice after the marks (first line) follows the answer.
+/// work-done marks). This run writes nothing for other actions (inspect and removefiles have their
+/// own step, optimizeGames.InspectOrRemoveConfigFiles), so they answer "InspectError"/"ConfigFailed". A notice after the marks (first line) follows the answer.
 /// </summary>
 internal static class GConfigRunStatus
 {
