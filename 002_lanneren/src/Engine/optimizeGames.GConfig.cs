@@ -113,7 +113,25 @@ public partial class optimizeGames
                 string.Equals(r.GameId, key, StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(r.GameId, "G" + key, StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(r.GameNameReadable, key.Replace("_", " "), StringComparison.OrdinalIgnoreCase));
+            if (row != null) FillSteamApp(row);
             return (row, row);
+        }
+
+        /// <summary>
+        /// The Steam app id and folder of the row's game when Steam has it installed (its app
+        /// manifests), else the app id the known-titles list gives; the config items are keyed by it.
+        /// </summary>
+        private static void FillSteamApp(GameAliasEntry row)
+        {
+            var key = NameKey(row.GameNameReadable);
+            var steam = SteamAppFinder.GetSteamInstalledGames().FirstOrDefault(g => NameKey(g.DisplayName) == key);
+            if (steam != null && int.TryParse(steam.RegistryKeyName?.Replace("steam:", ""), out var installedId))
+            {
+                row.SteamGameId = installedId;
+                row.SteamPath_Data = steam.InstallLocation ?? "";
+            }
+            else if (SteamAppIdInstallProbe.TryResolveAppIds(row.GameNameReadable, out var ids) && ids.Count > 0 && int.TryParse(ids[0], out var knownId))
+                row.SteamGameId = knownId;
         }
 
         public static (GameAliasEntry MatchedRow, GameAliasEntry Resolved) GetLineWithLine(string idOrName) => GetLine(idOrName);
