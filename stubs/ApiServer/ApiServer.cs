@@ -32,6 +32,7 @@ public sealed partial class ApiServer : IDisposable
         AddBiosActions();
         AddRequestsActions();
         AddBoardActions();
+        AddGamesActions();
     }
 
     /// <summary>The address to put in the app's ApiAddress setting.</summary>

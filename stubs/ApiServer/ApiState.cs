@@ -7,7 +7,7 @@ namespace ApiServer;
 /// version, notices) and read back what the app sent. Members (friends, bench, BIOS, requests)
 /// are created on the first call that names their uid.
 /// </summary>
-public sealed class ApiState
+public sealed partial class ApiState
 {
     private readonly Dictionary<string, string> _accounts = new(StringComparer.Ordinal);
 

@@ -37,8 +37,9 @@ internal static class GConfigKeyHelpers
 }
 
 /// <summary>
-/// The config items of each game, saved by the server sync as &lt;data&gt;\gconfig\&lt;key&gt;.json
-/// (a JSON array of {"filter": "...", "cfgs": [{"path": "..."}]}); no file gives no items.
+/// The config items of each game: a JSON array of {"filter": "...", "cfgs": [{"path": "..."}]},
+/// asked from the API once (action get_game_config with the Steam app id) and kept as
+/// &lt;data&gt;\gconfig\&lt;key&gt;.json; no answer and no file give no items.
 /// </summary>
 internal sealed class GConfigLib
 {
@@ -46,17 +47,41 @@ internal sealed class GConfigLib
 
     public static string Folder => Path.Combine(AppPaths.Data, "gconfig");
 
+    private static readonly JsonSerializerOptions Options = new() { PropertyNameCaseInsensitive = true };
+
     public List<ConfigItem> InstallList(string key)
     {
         if (string.IsNullOrWhiteSpace(key)) return new List<ConfigItem>();
         var file = Path.Combine(Folder, Path.GetFileName(key) + ".json");
-        if (!File.Exists(file)) return new List<ConfigItem>();
-        try
+        if (!File.Exists(file))
         {
-            return JsonSerializer.Deserialize<List<ConfigItem>>(File.ReadAllText(file),
-                new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) ?? new List<ConfigItem>();
+            var items = Parse(Fetch(key));
+            if (items.Count == 0) return items;
+            Directory.CreateDirectory(Folder);
+            File.WriteAllText(file, JsonSerializer.Serialize(items));
+            return items;
         }
+        return Parse(File.ReadAllText(file));
+    }
+
+    private static List<ConfigItem> Parse(string json)
+    {
+        if (string.IsNullOrWhiteSpace(json) || !json.TrimStart().StartsWith("[", StringComparison.Ordinal)) return new List<ConfigItem>();
+        try { return JsonSerializer.Deserialize<List<ConfigItem>>(json, Options)?.Where(i => i != null).ToList() ?? new List<ConfigItem>(); }
         catch (JsonException) { return new List<ConfigItem>(); }
+    }
+
+    private static string Fetch(string key)
+    {
+        var f = new Functions();
+        return f.PostRequest(f.mysqlapiurl(), new Dictionary<string, string>
+        {
+            { "action", "get_game_config" },
+            { "api_user", f.mysqlapilogin() },
+            { "api_password", f.mysqlapipass() },
+            { "secret_code", f.mysqlapihash() },
+            { "steamid", key },
+        });
     }
 }
 
