@@ -136,7 +136,7 @@ namespace lanneren.Views
 
                     var isLaptop = hardwareAdvice.IsLaptop;
                     bool igpu = hardwareAdvice.HasIntegratedGraphics;
-                    bool dgpu = hardwareAdvice.HasDiscreteGraphics;
+                    bool dgpu = hardwareAdvice.HasDiscreteGpu;
                     var laptop = isLaptop;
 
                     // The iGPU name and registry read run off the UI thread; only their results
@@ -192,7 +192,7 @@ namespace lanneren.Views
             LogBox.Text = string.Empty;
             try
             {
-                await AppRemovalPro.RemoveUnnecessaryApps((line, _) =>
+                await Scripts.Pro.AppRemovalPro.RemoveUnnecessaryApps((line, _) =>
                 {
                     UiDispatcher.BeginInvoke(() =>
                     {
