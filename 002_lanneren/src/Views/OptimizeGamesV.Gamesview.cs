@@ -267,10 +267,12 @@ namespace lanneren.Views
         }
     }
 
-    /// <summary>The games page's debug lines into the trace log.</summary>
+    /// <summary>The views' debug and error lines into the trace log (games page: Log; support page: Error).</summary>
     internal static class Logger
     {
         public static void Log(string message) => LiveTraceLog.Write(message);
+
+        public static void Error(Exception ex) => LiveTraceLog.Log("error", ex.GetType().Name + ": " + ex.Message);
     }
 
     internal static class LogRepository
