@@ -368,3 +368,34 @@ namespace lanneren.Views
         }
     }
 }
+
+namespace lanneren.Views
+{
+    public sealed partial class OptimizeGamesV
+    {
+        /// <summary>The app's install folder (FiveM add-on data sits in it or in its scripts folder).</summary>
+        private string _appDir => AppCurrent?.mainfolderofapp ?? AppPaths.Root;
+
+        private string _scriptsDir => Path.Combine(_appDir, "scripts");
+
+        /// <summary>The name of the game the page has open.</summary>
+        private string? Gname => _selected?.Name;
+
+        /// <summary>A FiveM choice's label: its description, else its key with '_' as spaces.</summary>
+        private static string ApplyFiveMDataLabel(string key, string description)
+            => !string.IsNullOrWhiteSpace(description) ? description.Trim() : (key ?? "").Replace('_', ' ').Trim();
+    }
+
+    /// <summary>The remove-optimizations button texts of the CS2/FiveM mod lists.</summary>
+    internal static class CS2OptimizeLabels
+    {
+        public static string RemoveAny(int count)
+        {
+            bool pl = lanneren.Core.LangExtension.Get("About_3", "").StartsWith("Aktualna", StringComparison.Ordinal);
+            if (count <= 0) return pl ? "Brak optymalizacji do usunięcia" : "No optimizations to remove";
+            return count == 1
+                ? (pl ? "Usuń optymalizację" : "Remove the optimization")
+                : (pl ? $"Usuń optymalizacje ({count})" : $"Remove optimizations ({count})");
+        }
+    }
+}
