@@ -93,6 +93,47 @@ namespace lanneren.Engine
             return dropped;
         }
 
+        // ── list defaults the editors seed once ──
+        /// <summary>
+        /// The first time the RAM-clean skip editor opens, its list gets the voice chat and
+        /// capture programs (a trimmed working set stutters a call or a recording); later opens
+        /// leave the user's list, even an emptied one, alone.
+        /// </summary>
+        public void EnsureRamCleanSkipDefaults() =>
+            SeedOnce(ProDataVault.ListKeys.RamCleanSkipList, "ram_clean_skip_seeded", ProcessSkipLists.VoiceChat.Concat(ProcessSkipLists.StreamCapture));
+
+        /// <summary>The same for the kernel-timer skip list: voice chat and capture programs keep the default timer.</summary>
+        public void EnsureKernelTimerSkipDefaults() =>
+            SeedOnce(ProDataVault.ListKeys.KernelTimerSkipList, "kernel_timer_skip_seeded", ProcessSkipLists.VoiceChat.Concat(ProcessSkipLists.StreamCapture));
+
+        private static void SeedOnce(string key, string seededFlagKey, IEnumerable<string> names)
+        {
+            if (ProDataVault.GetList(seededFlagKey) == "1") return;
+            foreach (var n in names) AppendCatalogSkip(key, n);
+            ProDataVault.SetList(seededFlagKey, "1");
+        }
+
+        // ── Windows 11 classic context menu ──
+        private const string ClassicMenuKey = @"Software\Classes\CLSID\{86ca1aa0-34aa-4e8b-a509-50c905bae2a2}";
+
+        /// <summary>
+        /// Windows 11's classic right-click menu (the empty InprocServer32 default of that CLSID
+        /// under HKCU): "check" reads, "enable" sets it, "disable" removes the key; answers the state
+        /// after it ("enabled"/"disabled"). Explorer shows the change after it restarts.
+        /// </summary>
+        public string ClassicRightCLickWin11(string todo) => LiveStep(todo,
+            () =>
+            {
+                using var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(ClassicMenuKey + "\\InprocServer32");
+                return k != null && (k.GetValue("") as string) == "";
+            },
+            () =>
+            {
+                using var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(ClassicMenuKey + "\\InprocServer32");
+                k?.SetValue("", "");
+            },
+            () => Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(ClassicMenuKey, throwOnMissingSubKey: false));
+
         /// <summary>Starts (on) or stops (off) the fullscreen optimizer loop without waiting for it.</summary>
         public void FullScreenOptimizer(bool on)
         {

@@ -408,7 +408,7 @@ namespace lanneren.Engine
             }
         }
 
-        private ProSessionTestMetrics GetTestSessionMetrics() => _testMetrics;
+        internal ProSessionTestMetrics GetTestSessionMetrics() => _testMetrics;
 
         /// <summary>Leaving fullscreen ends the session's Focus Assist (Do Not Disturb) again.</summary>
         private static void ApplyFocusAssistOnFullscreenExit()
