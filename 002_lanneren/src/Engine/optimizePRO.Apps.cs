@@ -134,6 +134,27 @@ namespace lanneren.Engine
             },
             () => Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(ClassicMenuKey, throwOnMissingSubKey: false));
 
+        /// <summary>The test window's text: one line per PRO option switched on for the session ("" when none).</summary>
+        public string BuildTestSessionOptionsReport(bool pl)
+        {
+            var lines = new List<string>();
+            void On(bool on, string plText, string enText) { if (on) lines.Add("• " + (pl ? plText : enText)); }
+            On(FullScreenAppONOFFsuspend_list_onoff, "Wstrzymywanie procesów z listy", "Suspend list");
+            On(FullScreenAppONOFFkill_list_onoff, "Zamykanie procesów z listy", "Kill list");
+            On(FullScreenAppONOFFapi_suspend, "Wstrzymywanie z katalogu", "Catalog suspend");
+            On(FullScreenAppONOFFapi_kill, "Zamykanie z katalogu", "Catalog kill");
+            On(FullScreenAppONOFFapi_exclude, "Wykluczenia z katalogu", "Catalog excludes");
+            On(FullScreenAppONOFFexcludes_list_onoff, "Lista wykluczeń", "Excludes list");
+            On(FullScreenAppONOFFCustomDetectListPro, "Własna lista wykrywania", "Custom detect list");
+            On(FullScreenAppONOFFafinity_pro_onoff, "Podział rdzeni (affinity)", "Core split (affinity)");
+            On(FullScreenAppONOFFram_reduce_bg, "Czyszczenie RAM w tle", "Background RAM cleaning");
+            On(FullSCreenAppONOFFkerneltimer, "Precyzyjny timer jądra", "Kernel timer");
+            On(FullScreenAppONOFFexplorer_exe, "Zamykanie Eksploratora", "Explorer closed");
+            On(FullScreenAppONOFFexplorer_mask, "Maska Eksploratora", "Explorer mask");
+            On(FullScreenAppONOFFdelay10sec, "Opóźnienie startu", "Start delay");
+            return string.Join(Environment.NewLine, lines);
+        }
+
         /// <summary>Starts (on) or stops (off) the fullscreen optimizer loop without waiting for it.</summary>
         public void FullScreenOptimizer(bool on)
         {
