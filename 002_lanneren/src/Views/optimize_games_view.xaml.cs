@@ -45,7 +45,7 @@ public sealed partial class OptimizeGamesV : UserControl
     private int _lodBiasModeIndex = 1;
     private int _lodBiasAppliedMode = -1;
     string _selectedMcCategory = "";
-    readonly List<string> _mcVersions = new();
+    List<string> _mcVersions = new();
     readonly List<string> _mcCategoryOrder = new();
     readonly Dictionary<string, List<string>> _mcVersionsByCategory = new(StringComparer.OrdinalIgnoreCase);
     // Cached loader ids per concrete MC version.
@@ -455,7 +455,7 @@ public sealed partial class OptimizeGamesV : UserControl
         // The animated path runs asynchronously and is not awaited. The snap path applies the
         // final state synchronously, which the constructor and the tier clear depend on.
         if (!animate) { SnapGamesPane(dashboard); return; }
-        _ = ShowGamesPaneAsync(dashboard);
+        _ = AnimateDetailPaneAsync(dashboard);
     }
 
     /// <summary>Switches between dashboard and game detail immediately, without animation.</summary>
