@@ -10,7 +10,7 @@ namespace lanneren.Core;
 /// Per-GPU OC profiles. Holds up to 8 entries per card; saving a profile with the same
 /// name for the same GPU replaces it, and the oldest entries are dropped beyond the limit.
 /// </summary>
-internal static class GpuOcProfiles
+internal static partial class GpuOcProfiles
 {
     public const int MaxPerGpu = 8;
 
