@@ -155,6 +155,17 @@ namespace lanneren.Engine
             return string.Join(Environment.NewLine, lines);
         }
 
+        /// <summary>
+        /// The mask's "show interface now": the shell comes back at once. A pending Explorer restore
+        /// wait is cancelled and Explorer is made sure to run (started when it was closed for the
+        /// session) with its cores given back.
+        /// </summary>
+        public void ForceTurnOffCleanter()
+        {
+            _explorerRestoreCts?.Cancel();
+            _ = EnsureExplorerAliveAsync(CancellationToken.None, Volatile.Read(ref _optimizerLoopGeneration), hideMask: false);
+        }
+
         /// <summary>Starts (on) or stops (off) the fullscreen optimizer loop without waiting for it.</summary>
         public void FullScreenOptimizer(bool on)
         {

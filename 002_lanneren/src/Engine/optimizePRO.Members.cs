@@ -379,7 +379,7 @@ namespace lanneren.Engine
         }
 
         /// <summary>Manual hold without a game in front: the session is forced for the foreground app, if any.</summary>
-        private bool TestForceAggressiveSession(bool on)
+        internal bool TestForceAggressiveSession(bool on)
         {
             if (!on)
             {
