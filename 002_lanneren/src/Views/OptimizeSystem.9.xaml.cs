@@ -219,7 +219,7 @@ public sealed partial class OptimizeSystem : UserControl
                     deliveryOpti: false,
                     mouseExtrasSaved: false,
                     explorerOptionsSaved: false,
-                    sourceVersion: lanneren.Core.BuildInfo.AppVersion);
+                    sourceVersion: RequestsApi.AppVersion());
             }).ConfigureAwait(true);
 
             // HAGS, VBS and this USB step write only to the vault written above, so the vault

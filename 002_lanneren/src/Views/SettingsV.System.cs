@@ -10,17 +10,16 @@ namespace lanneren.Views;
 // Settings page members its parts call under other names or that only their callers name.
 public sealed partial class SettingsV
 {
-    /// <summary>One bar of a theme tile's miniature: full width, or widthFactor of a 60 px line.</summary>
-    private static Border MiniLine(Brush brush, double height = 3, double widthFactor = 1)
-        => new Border
-        {
-            Background = brush,
-            Height = height,
-            CornerRadius = new CornerRadius(height / 2),
-            Margin = new Thickness(4, 0, 4, 0),
-            HorizontalAlignment = widthFactor >= 1 ? HorizontalAlignment.Stretch : HorizontalAlignment.Left,
-            Width = widthFactor >= 1 ? double.NaN : 60 * widthFactor,
-        };
+    /// <summary>One bar of a theme tile's miniature (the structure pill; a share of its 64 px).</summary>
+    private static Microsoft.UI.Xaml.Shapes.Rectangle MiniLine(Brush brush, double height = 3, double share = 0.2)
+        => MakeStructurePill(brush, height, share);
+
+    private bool _applyingCockpitPreset;
+
+    private void QueueLicenseUiRefresh() => OnLicenseStateChanged(this, System.EventArgs.Empty);
+
+    /// <summary>A Basic step changed state: the guardian's quarantine line follows it.</summary>
+    private void OnOptimizeStepUi(object sender, System.EventArgs e) => DispatcherQueue.TryEnqueue(SyncGuardianQuarantine);
 
     private Task PaintBadgePreviewAsync(int mode) => RefreshBadgePreviewAsync(mode);
 
@@ -36,4 +35,16 @@ public sealed partial class SettingsV
         var (panel, boxes) = SectionPicker((IEnumerable<string>)sections, ticked, lockProWithoutPro: !enableMissing);
         return (panel, boxes.Select(b => new PickerRow(b.box, b.id)).ToList());
     }
+
+    /// <summary>A confirmation before a step that replaces settings: true only for the primary button.</summary>
+    private async Task<bool> ConfirmEditBlockerDialog(string body, string title, string primary = null)
+    {
+        var dialog = Dialog(title, new TextBlock { Text = body, TextWrapping = TextWrapping.Wrap, MaxWidth = 460 },
+            primary ?? P("setauto_continue", "Kontynuuj"));
+        // Enter must not confirm a step that replaces settings.
+        dialog.DefaultButton = ContentDialogButton.None;
+        return await dialog.ShowAsync() == ContentDialogResult.Primary;
+    }
+
+    private void InfoDialog(string text) => ShowProfileMessage(text);
 }

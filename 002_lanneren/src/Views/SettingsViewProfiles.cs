@@ -465,8 +465,7 @@ public sealed partial class SettingsV
         if (profile == null) return;
 
         string text = string.Format(P("setprof_delete_q", "Usunąć profil „{0}”? Ustawienia, które z niego zastosowano, pozostaną."), profile.Name);
-        var confirmed = await new OptimizeYesNoWindow(text, P("setprof_delete", "Usuń"))
-                              .ActivatePainted();
+        var confirmed = await ConfirmEditBlockerDialog(text, P("setprof_delete", "Usuń"), P("setprof_delete", "Usuń"));
         if (!confirmed) return;
 
         // Deleting removes only the stored profile. Settings already applied from it stay in
