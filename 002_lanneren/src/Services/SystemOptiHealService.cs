@@ -1,7 +1,6 @@
 using System;
 using Microsoft.Win32;
 using lanneren.Core;
-using lanneren.Engine;
 using lanneren.Engine.Management;
 using lanneren.Scripts.SystemOpt;
 
@@ -24,9 +23,9 @@ namespace lanneren.Services
             if (reason != null) throw new InvalidOperationException(reason);
         }
 
-        public static void ApplyPrivacy(bool on) => new optimizePRO().FixPrivacySettings(Todo(on), 1);
+        public static void ApplyPrivacy(bool on) => SystemOptiSteps.FixPrivacySettings(Todo(on));
 
-        public static void ApplyTelemetry(bool on) => new optimizePRO().BlockTelemetryHosts(Todo(on), 1);
+        public static void ApplyTelemetry(bool on) => SystemOptiSteps.BlockTelemetryHosts(Todo(on));
 
         /// <summary>Telemetry with its saved parts: policy, HOSTS block and scheduled tasks, each as chosen.</summary>
         public static void ApplyTelemetryDesired(SystemOptiVault.SystemOptiDesired desired)
@@ -41,21 +40,21 @@ namespace lanneren.Services
             if (desired.TelemetryTasks) Privacy.PrivacySchedulerAndTelemetryTasks.DisableTaskGroupOne();
         }
 
-        public static void ApplyUserInterface(bool on) => new optimizePRO().UserInterface(Todo(on), 1);
+        public static void ApplyUserInterface(bool on) => SystemOptiSteps.UserInterface(Todo(on));
 
-        public static void ApplyWindowsUpdate(bool on) => new optimizePRO().WindowsUpdateOpti(Todo(on));
+        public static void ApplyWindowsUpdate(bool on) => SystemOptiSteps.WindowsUpdateOpti(Todo(on));
 
-        public static void ApplyLowerRam(bool on) => new optimizePRO().Regedit_LowerRamUsage(Todo(on));
+        public static void ApplyLowerRam(bool on) => SystemOptiSteps.Regedit_LowerRamUsage(Todo(on));
 
-        public static void ApplyDrivers(bool on) => new optimizePRO().Regedit_AutomaticDrivers(Todo(on));
+        public static void ApplyDrivers(bool on) => SystemOptiSteps.Regedit_AutomaticDrivers(Todo(on));
 
-        public static void ApplyFastStartup(bool on) => new optimizePRO().RedEdit_FastStartup(Todo(on));
+        public static void ApplyFastStartup(bool on) => SystemOptiSteps.RedEdit_FastStartup(Todo(on));
 
-        public static void ApplyGameMode(bool on) => new optimizePRO().RedEdit_GameMode(Todo(on));
+        public static void ApplyGameMode(bool on) => SystemOptiSteps.RedEdit_GameMode(Todo(on));
 
-        public static void ApplyGameDvr(bool on) => new optimizePRO().RedEdit_GameDVR(Todo(on));
+        public static void ApplyGameDvr(bool on) => SystemOptiSteps.RedEdit_GameDVR(Todo(on));
 
-        public static void ApplyTransfer(bool on) => new optimizePRO().RedEdit_TransferLimit(Todo(on));
+        public static void ApplyTransfer(bool on) => SystemOptiSteps.RedEdit_TransferLimit(Todo(on));
 
         public static void ApplyRecall(bool on)
         {
@@ -84,24 +83,24 @@ namespace lanneren.Services
             if (on) DeliveryOptimizationP2P.Apply(); else DeliveryOptimizationP2P.RestoreWindows();
         }
 
-        public static void ApplyMouse(bool on) => new optimizePRO().MouseOptimize(Todo(on));
+        public static void ApplyMouse(bool on) => SystemOptiSteps.MouseOptimize(Todo(on));
 
-        public static void ApplyKeyboard(bool on) => new optimizePRO().KeyboardOptimize(Todo(on));
+        public static void ApplyKeyboard(bool on) => SystemOptiSteps.KeyboardOptimize(Todo(on));
 
-        public static void ApplyExplorer(bool on) => new optimizePRO().ExplorerOptimize(Todo(on));
+        public static void ApplyExplorer(bool on) => SystemOptiSteps.ExplorerOptimize(Todo(on));
 
-        public static void ApplyUsb(bool on) => new optimizePRO().UsbSelectiveSuspend(Todo(on));
+        public static void ApplyUsb(bool on) => SystemOptiSteps.UsbSelectiveSuspend(Todo(on));
 
         public static void ApplyHags(bool on)
         {
             Guard(on, SystemOptiApplyGuard.HagsBlockReason);
-            new optimizePRO().HagsOptimize(Todo(on));
+            SystemOptiSteps.HagsOptimize(Todo(on));
         }
 
         public static void ApplyVbs(bool on)
         {
             Guard(on, SystemOptiApplyGuard.VbsBlockReason);
-            new optimizePRO().VbsMemoryIntegrity(Todo(on));
+            SystemOptiSteps.VbsMemoryIntegrity(Todo(on));
         }
 
         /// <summary>"build.UBR" of the running Windows (e.g. "26100.2605"); "" when it cannot be read.</summary>
@@ -132,7 +131,6 @@ namespace lanneren.Services
                     || SystemOptiVault.IsWatchdogPaused)
                     return 0;
                 var want = SystemOptiVault.GetDesired();
-                var opt = new optimizePRO();
                 int healed = 0;
                 void Heal(string name, bool wanted, Func<bool> isOn, Action apply)
                 {
@@ -151,30 +149,30 @@ namespace lanneren.Services
                 }
                 static bool On(string state) => state == "enabled";
 
-                Heal("privacy", want.Privacy, () => On(opt.FixPrivacySettings("check", 1)), () => ApplyPrivacy(true));
-                Heal("telemetry", want.Telemetry, () => On(opt.BlockTelemetryHosts("check", 1)), () => ApplyTelemetryDesired(want));
-                Heal("ui", want.UserInterface, () => On(opt.UserInterface("check", 1)), () => ApplyUserInterface(true));
-                Heal("wu", want.WindowsUpdate, () => On(opt.WindowsUpdateOpti("check")), () => ApplyWindowsUpdate(true));
-                Heal("ram", want.LowerRam, () => On(opt.Regedit_LowerRamUsage("check")), () => ApplyLowerRam(true));
-                Heal("drivers", want.BlockAutoDrivers, () => On(opt.Regedit_AutomaticDrivers("check")), () => ApplyDrivers(true));
-                Heal("faststartup", want.FastStartup, () => On(opt.RedEdit_FastStartup("check")), () => ApplyFastStartup(true));
-                Heal("gamemode", want.GameMode, () => On(opt.RedEdit_GameMode("check")), () => ApplyGameMode(true));
-                Heal("gamedvr", want.GameDvrOff, () => On(opt.RedEdit_GameDVR("check")), () => ApplyGameDvr(true));
+                Heal("privacy", want.Privacy, () => On(SystemOptiSteps.FixPrivacySettings("check")), () => ApplyPrivacy(true));
+                Heal("telemetry", want.Telemetry, () => On(SystemOptiSteps.BlockTelemetryHosts("check")), () => ApplyTelemetryDesired(want));
+                Heal("ui", want.UserInterface, () => On(SystemOptiSteps.UserInterface("check")), () => ApplyUserInterface(true));
+                Heal("wu", want.WindowsUpdate, () => On(SystemOptiSteps.WindowsUpdateOpti("check")), () => ApplyWindowsUpdate(true));
+                Heal("ram", want.LowerRam, () => On(SystemOptiSteps.Regedit_LowerRamUsage("check")), () => ApplyLowerRam(true));
+                Heal("drivers", want.BlockAutoDrivers, () => On(SystemOptiSteps.Regedit_AutomaticDrivers("check")), () => ApplyDrivers(true));
+                Heal("faststartup", want.FastStartup, () => On(SystemOptiSteps.RedEdit_FastStartup("check")), () => ApplyFastStartup(true));
+                Heal("gamemode", want.GameMode, () => On(SystemOptiSteps.RedEdit_GameMode("check")), () => ApplyGameMode(true));
+                Heal("gamedvr", want.GameDvrOff, () => On(SystemOptiSteps.RedEdit_GameDVR("check")), () => ApplyGameDvr(true));
                 Heal("recall", want.RecallOff && RecallSnapshotsOptimization.IsPresent(), RecallSnapshotsOptimization.IsApplied, () => ApplyRecall(true));
                 Heal("widgets", want.WidgetsOff, WidgetsNewsOptimization.IsApplied, () => ApplyWidgets(true));
                 Heal("copilot", want.CopilotButtonOff && CopilotTaskbarOptimization.IsPresent(), CopilotTaskbarOptimization.IsApplied, () => ApplyCopilotButton(true));
                 Heal("search", want.SearchHighlightsOff, SearchHighlightsOptimization.IsApplied, () => ApplySearchHighlights(true));
                 Heal("delivery", want.DeliveryOptOff, DeliveryOptimizationP2P.IsApplied, () => ApplyDeliveryOpt(true));
-                Heal("transfer", want.RemoveTransferLimit, () => On(opt.RedEdit_TransferLimit("check")), () => ApplyTransfer(true));
-                Heal("mouse", want.MouseOptimize, () => On(opt.MouseOptimize("check")), () =>
+                Heal("transfer", want.RemoveTransferLimit, () => On(SystemOptiSteps.RedEdit_TransferLimit("check")), () => ApplyTransfer(true));
+                Heal("mouse", want.MouseOptimize, () => On(SystemOptiSteps.MouseOptimize("check")), () =>
                 {
                     if (want.MouseExtrasSaved && Enum.TryParse<MouseCurveProfile>(want.MouseCurve, out var mp))
                         MouseOptimization.Apply(mp, want.MouseSpeed > 0 ? want.MouseSpeed : 10, want.MousePrecision);
                     else ApplyMouse(true);
                 });
-                Heal("keyboard", want.KeyboardOptimize, () => On(opt.KeyboardOptimize("check")), () => ApplyKeyboard(true));
-                Heal("explorer", want.ExplorerOptimize, () => On(opt.ExplorerOptimize("check")), () => ApplyExplorer(true));
-                Heal("usb", want.UsbSelectiveSuspend, () => On(opt.UsbSelectiveSuspend("check")), () => ApplyUsb(true));
+                Heal("keyboard", want.KeyboardOptimize, () => On(SystemOptiSteps.KeyboardOptimize("check")), () => ApplyKeyboard(true));
+                Heal("explorer", want.ExplorerOptimize, () => On(SystemOptiSteps.ExplorerOptimize("check")), () => ApplyExplorer(true));
+                Heal("usb", want.UsbSelectiveSuspend, () => On(SystemOptiSteps.UsbSelectiveSuspend("check")), () => ApplyUsb(true));
                 // HAGS and VBS need a restart and are left to the page, where the user sees that.
 
                 var build = ReadWindowsBuildId();
