@@ -749,7 +749,7 @@ public sealed partial class OptimizeGamesV : UserControl
         _games.Priority(level, _selected.Exe);
     }
 
-    private void GetPr_click(object sender, RoutedEventArgs e) => LoadPriorityAsync(_detailLoadCts?.Token ?? CancellationToken.None);
+    private void GetPr_click(object sender, RoutedEventArgs e) => _ = RefreshCurrentPriorityAsync(_detailLoadCts?.Token ?? CancellationToken.None);
 
     private async void CopyStartupCommands_Click(object sender, RoutedEventArgs e)
     {
@@ -894,7 +894,7 @@ public sealed partial class OptimizeGamesV : UserControl
                     string cleanPrefix = text.Split(':')[0].Trim();
                     if (cleanPrefix == saved)
                     {
-                        Choose_start_monitor.SetSelectedIndex(i);
+                        Choose_start_monitor.SetSelectedIndex(i, raise: true);
                         return;
                     }
                 }
@@ -980,7 +980,7 @@ public sealed partial class OptimizeGamesV : UserControl
                         startStatus,
                         sw,
                         hb,
-                        s => _ = UiDispatcher.BeginInvoke(() => SetActionStatus(s)),
+                        s => UiDispatcher.BeginInvoke(() => SetActionStatus(s)),
                         restoreSessionId,
                         _configRunSummary,
                         removeOnlyPaths);
@@ -1041,7 +1041,7 @@ public sealed partial class OptimizeGamesV : UserControl
                     _selected,
                     _isPl,
                     this,
-                    (s, m) => _ = UiDispatcher.BeginInvoke(() => SetActionStatus(s)));
+                    (s, m) => UiDispatcher.BeginInvoke(() => SetActionStatus(s)));
             }
             catch
             {
@@ -1167,7 +1167,7 @@ public sealed partial class OptimizeGamesV : UserControl
         // Only the game whose Id equals the CS2 manifest directory id owns this editor; other
         // selections never save here.
         if (CS2_config_file_data == null || _selected?.Id != Cs2RepoManifest.GameDirectoryId) return;
-        await _games.SaveCs2AutoexecAsync(CS2_config_file_data.Text ?? "");
+        await _games.SaveCs2AutoexecAsync(Cs2EditorText());
 
         // Increment before starting the countdown so any pending ShowCs2Saved from a previous
         // keystroke is invalidated before the new one is scheduled.
@@ -1226,7 +1226,7 @@ public sealed partial class OptimizeGamesV : UserControl
     private async void ShowCs2Saved(int gen)
     {
         await Task.Delay(1000);
-        _ = UiDispatcher.BeginInvoke(() =>
+        UiDispatcher.BeginInvoke(() =>
         {
             if (gen != _cs2SaveStatusGeneration || Cs2SaveStatus == null)
                 return;
