@@ -35,6 +35,7 @@ public sealed partial class ConfiguratorView : UserControl
         {
             // Settings are rebuilt only when the prompt returns true, so a declined prompt leaves
             // the current cards as they are.
+            AStep = 0;
             if (await AskAsync(false))
                 BuildSettings();
         }

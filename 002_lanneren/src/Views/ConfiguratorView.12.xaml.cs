@@ -119,6 +119,7 @@ public sealed partial class ConfiguratorView : UserControl
     private async Task StartRunAsync()
     {
         if (_diag == null) return;
+        AStep = 0;
         if (!_answered && !await AskAsync(true)) return;
         if (!await EsportPickAsync(_answers)) return;
         if (!Configurator.Start(_diag, CopyOf(_answers)))
