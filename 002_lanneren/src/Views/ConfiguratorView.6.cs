@@ -372,7 +372,7 @@ public sealed partial class ConfiguratorView : UserControl
         {
             foreach (var item in AdvItems.Where(x => x.Item4 == pro))
             {
-                string key = item.Item1, icon = item.Item2, test = item.Item3;
+                string key = item.Item2, icon = item.Item1, test = item.Item3;
                 var (card, iconHost, title, mark) = makeCard(item);
                 void Refresh()
                 {

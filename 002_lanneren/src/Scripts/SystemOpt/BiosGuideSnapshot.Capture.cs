@@ -35,7 +35,9 @@ public static partial class BiosGuideSnapshot
         rows.Add(Row("bios", "", string.Join(" · ", new[] { biosVer, date }.Where(x => x.Length > 0)), BiosGuideStatus.Green));
 
         var pkg = BiosGuideWindowsReads.ReadCpuPackage();
-        rows.Add(new BiosGuideRow { Id = "cpu", Name = L("bios_row_cpu"), Current = pkg.Name ?? "", Recommended = pkg.Detail ?? "",
+        // "name · detail": the BIOS page and the diagnosis split the CPU text at the first middle dot.
+        rows.Add(new BiosGuideRow { Id = "cpu", Name = L("bios_row_cpu"),
+            Current = string.Join(" · ", new[] { pkg.Name ?? "", pkg.Detail ?? "" }.Where(x => x.Length > 0)),
             Status = string.IsNullOrEmpty(pkg.Name) ? BiosGuideStatus.Unread : BiosGuideStatus.Green });
 
         AmdUmcTimings? umc = null;

@@ -22,8 +22,9 @@ internal sealed partial class BiosTuneDiagnosis
     {
         r ??= new BiosGuideReport();
         string Cur(string id) => r.Rows.FirstOrDefault(x => x.Id == id && x.Status != BiosGuideStatus.Unread)?.Current ?? "";
-        string cpu = Cur("cpu"), board = Cur("board"), bios = Cur("bios");
-        string cpuMeta = r.Rows.FirstOrDefault(x => x.Id == "cpu")?.Recommended ?? "";
+        string cpu = Cur("cpu"), board = Cur("board"), bios = Cur("bios"), cpuMeta = "";
+        int dot = cpu.IndexOf('·');
+        if (dot > 0) { cpuMeta = cpu[(dot + 1)..].Trim(); cpu = cpu[..dot].Trim(); }
         AmdUmcTimings? umc = r.Umc;
         RamIdentityReport? ram = r.Ram;
         AmdPboSnapshot? pbo = r.Pbo;
