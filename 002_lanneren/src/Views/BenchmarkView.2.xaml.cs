@@ -79,7 +79,7 @@ public sealed partial class BenchmarkView : UserControl
         var grid = new Grid { ColumnSpacing = 8, RowSpacing = 8 };
         // Keeps the RankParts order but only those parts the row actually has, so r.Parts[part]
         // below cannot miss.
-        var parts = RankParts.Where(p => r.Parts.ContainsKey(p.Part)).ToList();
+        var parts = RankParts.Where(p => r.Parts.ContainsKey(p.Key)).ToList();
         // Up to 4 columns. With a single part there is 1 column, and the Max(1, …) keeps cols from
         // being zero, which would break the modulo when there are no parts.
         int cols = Math.Min(4, Math.Max(1, parts.Count));
