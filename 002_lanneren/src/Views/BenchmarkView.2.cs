@@ -22,7 +22,7 @@ namespace lanneren.Views {
                 var logged = lanneren.Services.Bench.BenchRanking.LoggedIn;
                 RankLoginCard.Visibility = logged ? Visibility.Collapsed : Visibility.Visible;
                 RankBody.Visibility = logged ? Visibility.Visible : Visibility.Collapsed;
-                if (logged) _ = LoadRankingAsync();
+                if (logged) _ = LoadRankAsync();
             } catch (Exception) { }
         }
 
@@ -44,7 +44,7 @@ namespace lanneren.Views {
         private void SearchTick(Microsoft.UI.Dispatching.DispatcherQueueTimer t, object o) {
             // A new query starts from the first page, since the old page number may not exist in
             // the filtered result.
-            t.Stop(); _rankPage = "1"; _ = LoadRankingAsync();
+            t.Stop(); _rankPage = "1"; _ = LoadRankAsync();
         }
 
         /// <summary>Remember suite/board/mine between visits.</summary>
@@ -63,13 +63,13 @@ namespace lanneren.Views {
                 lanneren.Services.Bench.BenchRanking.Local.Save();
                 // Any option change restarts from page 1, as the page count of the new view may
                 // differ.
-                _rankPage = "1"; _ = LoadRankingAsync();
+                _rankPage = "1"; _ = LoadRankAsync();
             } catch (Exception ex) { lanneren.Engine.Trace.App("ranking", ex); }
         }
 
         /// <summary>Open a page of the board; "me" opens the one with my entry.</summary>
         private void GoRankPage(string page) {
-            _rankPage = page; _ = LoadRankingAsync();
+            _rankPage = page; _ = LoadRankAsync();
             // Scrolls to the top without animation so the new page is read from its first entry.
             RankingScroll.ChangeView(null, 0, null, true);
         }

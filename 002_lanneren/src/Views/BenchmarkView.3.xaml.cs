@@ -181,7 +181,7 @@ public sealed partial class BenchmarkView : UserControl
     /// <summary>
     /// Ustawienia rankingu: co się wysyła i jak się przedstawiasz.
     /// </summary>
-    private void ShowSettings() => _ = RefreshSettingsAsync();
+    private void ShowSettings() => BuildPrefBox();
 
     private void ApplyPref(BenchRankPref p)
     {

@@ -91,8 +91,8 @@ public sealed partial class BenchmarkView : UserControl
         }
         else if (!stopped && PartScore(row) is { } p)
         {
-            ResultLabel.Text = p.label.ToUpper(Cul);
-            ResultBig.Text = Pts(p.score);
+            ResultLabel.Text = p.Cat.ToUpper(Cul);
+            ResultBig.Text = Pts(p.Score);
         }
         else
         {
@@ -246,7 +246,7 @@ public sealed partial class BenchmarkView : UserControl
     private void FillCompare(BenchHistoryRow row)
     {
         // The compared score follows the headline rule: the overall score, or else the part score.
-        int? score = row.Overall ?? PartScore(row)?.score;
+        int? score = row.Overall ?? PartScore(row)?.Score;
         // Stopped or untrusted runs are never compared, and they are never picked as the baseline
         // either.
         if (score is not int now || !string.IsNullOrEmpty(row.Stopped) || row.Untrusted.Length > 0) return;
@@ -258,7 +258,7 @@ public sealed partial class BenchmarkView : UserControl
         if (prev is null) { ResultCompare.Text = T("compare_first"); return; }
         // The filter above guarantees prev is not stopped, so it has an overall or a part score,
         // provided PartScore gives one whenever Overall is null.
-        int before = prev.Overall ?? PartScore(prev)!.Value.score;
+        int before = prev.Overall ?? PartScore(prev)!.Value.Score;
         // The change is a percentage of the older score: 1000 to 1050 gives +5.0. A zero baseline
         // reports 0.
         double delta = before > 0 ? (now - before) * 100.0 / before : 0;

@@ -60,4 +60,33 @@ public sealed partial class BenchmarkView
         Background = Res<Brush>(background), VerticalAlignment = VerticalAlignment.Center,
         Child = Icon(data, size * 0.5, foreground, 1.8),
     };
+
+    /// <summary>A pager button: opens that page of the board; the current page is highlighted, a disabled arrow does nothing.</summary>
+    Button PageButton(string text, string page, bool enabled, bool current, string? name)
+    {
+        var b = new Button
+        {
+            Content = text, IsEnabled = enabled, MinWidth = 34, Padding = new Thickness(8, 4, 8, 4), Margin = new Thickness(2, 0, 2, 0),
+            Style = Res<Style>(current ? "SwAccentButton" : "SwGhostButton"),
+        };
+        if (!string.IsNullOrEmpty(name)) Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(b, name);
+        b.Click += (_, _) => { if (!current) GoRankPage(page); };
+        return b;
+    }
+    /// <summary>Makes an installed version the one that runs, then redraws the versions card and the page.</summary>
+    async System.Threading.Tasks.Task UseVersionAsync(string version)
+    {
+        bool ok = await System.Threading.Tasks.Task.Run(() => BenchInstaller.SetActive(version));
+        if (!ok) ShowInstallError(T("install_failed"), danger: true);
+        BuildVersionsCard();
+        Refresh();
+    }
+
+    /// <summary>Removes one installed version (the last one means a full uninstall), then redraws.</summary>
+    void RemoveVersion(BenchInstalled v)
+    {
+        BenchInstaller.RemoveVersion(v.Version);
+        BuildVersionsCard();
+        Refresh();
+    }
 }
