@@ -201,7 +201,7 @@ public sealed partial class BenchmarkView : UserControl
                     _checking = false;
                     if (result == null)
                     {
-                        ShowInstallError(T("ver_err"), retryable: true);
+                        ShowInstallError(T("ver_err"), danger: true);
                         // When the chosen version cannot be fetched, the manifest falls back to
                         // the latest one so Install still has a target.
                         _manifest = _latest;

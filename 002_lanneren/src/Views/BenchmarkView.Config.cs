@@ -89,4 +89,21 @@ public sealed partial class BenchmarkView
         BuildVersionsCard();
         Refresh();
     }
+    /// <summary>A number from the record in the given format ("0.000" for volts).</summary>
+    static string Num(JsonNode? n, string format)
+        => n is JsonValue v && v.TryGetValue<double>(out var d) ? d.ToString(format, CultureInfo.InvariantCulture) : Num(n);
+
+    /// <summary>An opaque colour from its red, green and blue parts.</summary>
+    static Windows.UI.Color Color(byte r, byte g, byte b) => Windows.UI.Color.FromArgb(255, r, g, b);
+
+    /// <summary>PRO access right now.</summary>
+    static bool IsPro()
+    {
+        try { return (Application.Current as App)?.HasProCatalogAccess() == true; }
+        catch { return false; }
+    }
+
+    /// <summary>The RAM profile a stress run used, as a caption suffix; empty when it had none.</summary>
+    static string ProfileLabel(BenchHistoryRow r)
+        => string.IsNullOrEmpty(r.Profile) ? "" : "  ·  " + lanneren.Core.LangExtension.Get("bench_profile_" + r.Profile, r.Profile);
 }

@@ -256,7 +256,7 @@ public sealed partial class BenchmarkView : UserControl
                 RankBoard.Items.Add(new ComboBoxItem { Content = key.Get(), Tag = g + "|" + sub });
             // A stored board that no longer appears in RankBoards gives -1, so the picker falls
             // back to the first board.
-            var sel = Array.FindIndex(RankBoards, b => b.G == local.Game && b.Sub == local.Sub);
+            var sel = Array.FindIndex(RankBoards, b => b.CatId + "|" + b.Board == local.Board);
             RankBoard.SelectedIndex = Math.Max(0, sel);
             RankMine.IsChecked = local.Mine;
             SetSuites(new[] { "1.0" }, "1.0");

@@ -8,7 +8,7 @@ namespace lanneren.Services.Bench;
 /// manifest.json of a Bench add-on version: the zip to fetch, its size and SHA-256, the program
 /// inside it, every file with its SHA-256, and the versions that can be installed.
 /// </summary>
-public sealed class BenchManifest
+public sealed partial class BenchManifest
 {
     public int Proto { get; set; }
     public string Version { get; set; } = "";
