@@ -43,8 +43,10 @@ namespace lanneren.Views
         /// <c>HardwareInfoGroup</c> in AboutV.xaml.</remarks>
         public sealed class HardwareInfoRow
         {
-            public string Label { get; }
-            public string Value { get; }
+            public string Label { get; init; }
+            public string Value { get; init; }
+
+            public HardwareInfoRow() : this("", "") { }
 
             public HardwareInfoRow(string label, string value)
             {
@@ -56,7 +58,11 @@ namespace lanneren.Views
         public sealed class HardwareInfoGroup
         {
             public string Heading { get; }
+            public string Title { get; init; } = "";
+            public string Kind { get; init; } = "";
             public ObservableCollection<HardwareInfoRow> Rows { get; } = new();
+
+            public HardwareInfoGroup() : this("") { }
 
             public HardwareInfoGroup(string heading)
             {
@@ -89,6 +95,7 @@ namespace lanneren.Views
             IReadOnlyList<AboutSensorSearchRow> SearchRows,
             long Revision);
 
+#if ABOUT_LHM_COMPUTER_GENERATION // stays out: older generation of the About card readers that nothing calls (LHM Computer walk, SensorDataService, LibreHardwareMonitorUpdateVisitor, AboutEnabledStateCache, the live RAM SPD provider, Core.SystemStats); the built page reads HardwareDataCollector snapshots (About.xaml.cs, AboutV.SensorTree)
         /// <summary>Uptime and process count are computed from system counters only (no LibreHardwareMonitor).</summary>
         private void ComputeSystemStatsQuickValues()
         {
@@ -283,6 +290,7 @@ namespace lanneren.Views
             _liveRamProvider.StartSubscription();
             RefreshAndSubscribeRamSection();
         }
+#endif
 
         // --- Layout: hardware monitor, spec sheet and live RAM / GPU / CPU cards ---
 
