@@ -365,10 +365,10 @@ public sealed partial class FriendsView : UserControl
 		SelCustomBox.Visibility = string.IsNullOrWhiteSpace(prof?.Status) ? Visibility.Collapsed : Visibility.Visible;
 		// akcje: czat (wkrótce) / wyślij (udostępnij…) / pełna karta / Więcej (usuń, zablokuj, zgłoś)
 		SelActions.Children.Clear();
-		var chatBtn = Button(L("friendsview_chat", "Czat"), primary: false, secondary: false, action: null,
-			glyph: "\uE8BD", iconTip: L("friendsview_chat_soon_tip", "Czat ze znajomymi - wkrótce"));
+		var chatBtn = Button(L("friendsview_chat", "Czat"), accent: false, enabled: true, click: null,
+			glyph: "\uE8BD", tip: L("friendsview_chat_soon_tip", "Czat ze znajomymi - wkrótce"));
 		SelActions.Children.Add(chatBtn);
-		var sendBtn = Button(L("friends_send", "Wyślij…"), primary: false, secondary: true, action: null, glyph: "\uE724");
+		var sendBtn = Button(L("friends_send", "Wyślij…"), accent: false, enabled: true, click: null, glyph: "\uE724");
 		sendBtn.Flyout = BuildSendMenu(f);
 		SelActions.Children.Add(sendBtn);
 		SelActions.Children.Add(Button(L("friendsview_card_window", "Pełna karta"), false, true, async () =>
@@ -377,7 +377,7 @@ public sealed partial class FriendsView : UserControl
 			catch { }
 			await System.Threading.Tasks.Task.CompletedTask;
 		}, glyph: "\uE77B"));
-		var moreBtn = Button("", false, secondary: true, action: null, glyph: "\uE712", iconTip: L("friends_more", "Więcej"));
+		var moreBtn = Button("", false, enabled: true, click: null, glyph: "\uE712", tip: L("friends_more", "Więcej"));
 		var more = new MenuFlyout();
 		var del = new MenuFlyoutItem { Text = L("friends_remove", "Usuń ze znajomych") };
 		// The notice is shown at once without waiting for RemoveAsync, so it appears even if the
@@ -395,7 +395,7 @@ public sealed partial class FriendsView : UserControl
 		// report.
 		more.Items.Insert(0, plan);
 		// Plan data is loaded each time the menu opens rather than when the card is built.
-		more.Opening += (_, _) => FriendsPlanInvite.LoadInto(plan, f.Pid);
+		more.Opening += (_, _) => FriendsPlanInvite.Sync(plan, f.Pid);
 		moreBtn.Flyout = more;
 		SelActions.Children.Add(moreBtn);
 		// The body is loaded once per selected friend; re-renders from sync changes keep the

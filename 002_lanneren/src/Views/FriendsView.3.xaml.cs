@@ -108,43 +108,6 @@ namespace lanneren.Views
             }
         }
 
-        /// <summary>
-        /// Loads the pending shares and, only when the visible list matches the count that
-        /// triggered the load, claims them once per count. forCount is the share count the caller
-        /// expects; 0 never claims.
-        /// </summary>
-        private async Task LoadSharesAsync(int forCount)
-        {
-            // Each call takes a new sequence number. A reply that comes back after a newer call
-            // has started is dropped, so an older, slower response cannot overwrite a newer list.
-            var my = ++_shareLoadSeq;
-            var list = await FriendsApi.ListSharesAsync();
-            if (my != _shareLoadSeq) return; // was stale
-            if (list == null)
-            {
-                _shares.Clear();
-                RenderShares();
-                // Resetting to -1 means the next non-empty load with any count is treated as
-                // unclaimed, so it can claim again once shares come back.
-                _shownClaimedCount = -1;
-                return;
-            }
-            _shares.Clear();
-            _shares.AddRange(list);
-            RenderShares();
-            // Claims only while the page is visible, when the loaded list has exactly the count
-            // the caller expected, and when that count is above zero and not already claimed. For
-            // example, with forCount 3 and 3 shares loaded, it claims once and stores 3. A second
-            // load with 3 does nothing; a later load with 4 claims again.
-            if (Visibility == Visibility.Visible && _shares.Count == forCount && forCount > 0 && _shownClaimedCount != forCount)
-            {
-                _shownClaimedCount = forCount;
-                // Fire-and-forget: the result is not awaited, so a failed claim does not block or
-                // alter the rendered list.
-                _ = FriendsApi.ClaimSharesAsync();
-            }
-        }
-
         // ---------- helpers
 
         private static string Nick(string nick) => string.IsNullOrWhiteSpace(nick) ? L("friends_no_nick", "(bez nicku)") : nick;
@@ -451,7 +414,7 @@ namespace lanneren.Views
                 ["share_pro"]    = (FindName("PrPro") as CheckBox)?.IsChecked == true ? "1" : "0",
             }, L("friends_privacy_saved", "Ustawienia prywatności zapisane."));
             // Redraws from the current snapshot, which may be null before the first sync.
-            if (r.Ok) RenderPrivacy(FriendsSync.Current?.Privacy);
+            if (r.Ok && FriendsSync.Current is { } cur) RenderPrivacy(cur);
         }
     }
 }
