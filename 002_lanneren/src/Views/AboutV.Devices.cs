@@ -129,7 +129,7 @@ public sealed partial class AboutV
             // devs[0] is safe here because GroupBy never yields an empty group. The icon comes
             // from the first device of the class after sorting by name.
             host.Children.Add(Group(ClassGlyph(devs[0].ClassKey), grp.Key, devs.Count,
-                devs.Any(d => d.HasProblem), txt, q.Length > 0));
+                devs.Any(d => d.HasProblem), txt, q.Length > 0, ""));
         }
     }
 
@@ -160,7 +160,7 @@ public sealed partial class AboutV
         PcPaneDrivers.Children.Add(SwUi.Row(
             SwUi.Glyph("\uE777", "SwAccBrush", 18),
             LangExtension.Get("pc_drv_load", "Loading drivers..."),
-            LangExtension.Get("pc_drv_load_hint", "Windows is checking the current driver inventory.")));
+            LangExtension.Get("pc_drv_load_hint", "Windows is checking the current driver inventory."), null));
 
         // The inventory is built on a worker thread so the UI thread does not block during
         // enumeration.
