@@ -139,7 +139,7 @@ namespace lanneren.Views
             PaintCockpitDot(_optimizeBasicStatus, app.optimize);
 
             // The pro dot is lit only when both a pro license and the pro flag are present.
-            bool proOn = OptimizeRunner.HasProLicense() && app.optimizePro;
+            bool proOn = app.HasProLicense() && app.optimizePro;
             PaintCockpitDot(_optimizeProStatus, proOn);
 
             UpdateAutostartBadge(_optimizeBasicAutostartBadge, app.AutostartOptimize);

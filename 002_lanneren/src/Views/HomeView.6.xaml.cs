@@ -19,6 +19,7 @@ namespace lanneren.Views
 {
     public sealed partial class HomeView : UserControl
     {
+#if HOME_UNCALLED_GENERATION // stays out: nothing calls it (older PowerShell check through PowerShellHost; HomeView.3 CheckPowershellAsync is the one Loaded runs)
         private async System.Threading.Tasks.Task UpdatePowershellIndicatorAsync()
         {
             bool ok = false;
@@ -45,6 +46,7 @@ namespace lanneren.Views
             // Any exception leaves ok false, so failures show the missing-PowerShell warning.
             if (PowershellNotFound != null) PowershellNotFound.Visibility = ok ? Visibility.Collapsed : Visibility.Visible;
         }
+#endif
 
         /// <summary>Reintento automático al volver a esta pestaña.</summary>
         private async void OnHomeVisibilityChanged(object sender, DependencyPropertyChangedEventArgs e)

@@ -63,7 +63,7 @@ namespace lanneren.Views
             if (ClearRamBTN != null) ClearRamBTN.IsEnabled = false;
             try
             {
-                await RamCleanSession.RunAsync(force: false, window: App.ResolveMainWindow());
+                await RamCleanSession.RunAsync(false, App.ResolveMainWindow());
                 // Only trial users have the clean recorded for the trial tracker.
                 if (a.trialbool) TrialActivityTracker.RecordRamClean();
             }
@@ -372,6 +372,7 @@ namespace lanneren.Views
             }
         }
 
+#if HOME_UNCALLED_GENERATION // stays out: nothing calls it (older cover loader, ResolveGameCoverPath/ResolveGameIconPath exist nowhere; HomeView.cs FillCoverBannerAsync paints the covers)
         private static async Task LoadGameCardArtAsync(GameCardItem game, FrameworkElement cover)
         {
             try
@@ -402,6 +403,7 @@ namespace lanneren.Views
             {
             }
         }
+#endif
 
         private async void GameCardLaunch_Click(object sender, RoutedEventArgs e)
         {

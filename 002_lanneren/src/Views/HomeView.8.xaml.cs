@@ -188,10 +188,10 @@ public sealed partial class HomeView : UserControl
     }
     private async void ProOptimize_Click(object sender, RoutedEventArgs e)
     {
-        await OptimizeRunner.OptimizePro_Run(null);
+        await OptimizeRunner.OptimizePro_Run(!((Application.Current as App)?.optimizePro ?? false));
     }
     private async void CockpitProOptimize_Click(object sender, RoutedEventArgs e)
     {
-        await OptimizeRunner.OptimizePro_Run(null);
+        await OptimizeRunner.OptimizePro_Run(!((Application.Current as App)?.optimizePro ?? false));
     }
 }

@@ -28,6 +28,7 @@ namespace lanneren.Views
             return result.Ok;
         }
 
+#if HOME_UNCALLED_GENERATION // stays out: nothing calls it (older actions window, CockpitHealthActionsWindow exists nowhere)
         async void OpenRecommendedActionsAsync()
         {
             var mainWin = App.ResolveMainWindow();
@@ -60,6 +61,7 @@ namespace lanneren.Views
                     PcHealthRunBtn.IsEnabled = true;
             }
         }
+#endif
 
         async Task<bool> TryRunRecommendedProAsync()
         {
@@ -176,6 +178,7 @@ namespace lanneren.Views
             }
         }
 
+#if HOME_UNCALLED_GENERATION // stays out: nothing calls it (Loaded runs Home.xaml.cs UpdateCfgStripAsync); it reads another generation of the Configurator result (ConfigResult.AtUtc, Pct)
         async Task RefreshConfigStripAsync()
         {
             try
@@ -221,5 +224,6 @@ namespace lanneren.Views
             {
             }
         }
+#endif
     }
 }
