@@ -527,6 +527,7 @@ namespace lanneren.Views
             App.ResolveMainWindow()?.AppShell.NavigateToOptimizeGames();
         }
 
+#if HOME_RECOMMENDATION_GENERATION // stays out: the recommended-actions run whose other half exists nowhere (RecommendationLauncher incl. a silent support send, AppStateStore, ActiveService, OptimizeRunner.RunOptimizeAsync/RunOptimizeProAsync/RunReversalAsync/ResolveRun, HostCfg/FailGameCfg, App._deviceConfig, BuildRankedRecommendations/PaintRecommendedChips); no live path of the page calls it
         private async void RunRecommended_Click(object sender, RoutedEventArgs e)
         {
             // Reuses the chips already shown; rebuilds and repaints the ranking only when none
@@ -545,7 +546,9 @@ namespace lanneren.Views
 
             await ExecuteRecommendedAsync(picked);
         }
+#endif
 
+#if HOME_RECOMMENDATION_GENERATION // stays out: the recommended-actions run whose other half exists nowhere (RecommendationLauncher incl. a silent support send, AppStateStore, ActiveService, OptimizeRunner.RunOptimizeAsync/RunOptimizeProAsync/RunReversalAsync/ResolveRun, HostCfg/FailGameCfg, App._deviceConfig, BuildRankedRecommendations/PaintRecommendedChips); no live path of the page calls it
         private async Task ExecuteRecommendedAsync(IReadOnlyList<CockpitHealthAction> picked)
         {
             bool ok = false;
@@ -630,7 +633,9 @@ namespace lanneren.Views
                 }
             }
         }
+#endif
 
+#if HOME_RECOMMENDATION_GENERATION // stays out: the recommended-actions run whose other half exists nowhere (RecommendationLauncher incl. a silent support send, AppStateStore, ActiveService, OptimizeRunner.RunOptimizeAsync/RunOptimizeProAsync/RunReversalAsync/ResolveRun, HostCfg/FailGameCfg, App._deviceConfig, BuildRankedRecommendations/PaintRecommendedChips); no live path of the page calls it
         private async Task<bool> RunRecommendedGameOptimizeAsync(CockpitHealthAction action)
         {
             var match = ResolveRecommendedGame(action);
@@ -646,6 +651,7 @@ namespace lanneren.Views
             AppStateStore.ApplyActive(result.ActiveState);
             return result.IsSuccess;
         }
+#endif
 
         private static bool HasProCatalogNow()
         {
@@ -654,6 +660,7 @@ namespace lanneren.Views
             return false;
         }
 
+#if HOME_RECOMMENDATION_GENERATION // stays out: the recommended-actions run whose other half exists nowhere (RecommendationLauncher incl. a silent support send, AppStateStore, ActiveService, OptimizeRunner.RunOptimizeAsync/RunOptimizeProAsync/RunReversalAsync/ResolveRun, HostCfg/FailGameCfg, App._deviceConfig, BuildRankedRecommendations/PaintRecommendedChips); no live path of the page calls it
         private static async Task<bool> RunRecommendedBasicAsync()
         {
             // Returns false when no device config is loaded.
@@ -661,13 +668,16 @@ namespace lanneren.Views
                 return false;
             return await OptimizeRunner.RunOptimizeAsync(HostCfg(), preferHyperV: OptimizeRunner.ResolveRun());
         }
+#endif
 
+#if HOME_RECOMMENDATION_GENERATION // stays out: the recommended-actions run whose other half exists nowhere (RecommendationLauncher incl. a silent support send, AppStateStore, ActiveService, OptimizeRunner.RunOptimizeAsync/RunOptimizeProAsync/RunReversalAsync/ResolveRun, HostCfg/FailGameCfg, App._deviceConfig, BuildRankedRecommendations/PaintRecommendedChips); no live path of the page calls it
         private static async Task<bool> RunRecommendedProAsync()
         {
             if (Application.Current is not App app || app._deviceConfig == null)
                 return false;
             return await OptimizeRunner.RunOptimizeProAsync(HostCfg(), preferHyperV: OptimizeRunner.ResolveRun());
         }
+#endif
 
         private static void EnableRecommendedAutostart(bool pro)
         {

@@ -214,12 +214,14 @@ public sealed partial class HomeView : UserControl
         }
     }
 
+#if HOME_RUNTASK_GENERATION // stays out: another generation of the cockpit buttons (OptimizeRunner.RuntTask/RunMode/EnableBasicToggleFromMainAsync, MobileServerRunner, _iconProService exist nowhere); HomeView.8 QuickOptimize_Click/ProOptimize_Click/ToggleMobileServer*_Click run the built OptimizeRunner and phone server
     private async void OptimizeBasicToggleMenu_Click(object sender, RoutedEventArgs e)
     {
         await OptimizeRunner.EnableBasicToggleFromMainAsync(OptimizeBasicAutostartToggle, refreshHealth: false);
         RefreshHealthIfFlagsChanged();
         UpdateCockpitStatusUi();
     }
+#endif
 
     private void OptimizeBasicAutostartMenu_Click(object sender, RoutedEventArgs e)
     {
@@ -241,6 +243,7 @@ public sealed partial class HomeView : UserControl
         NavigateFromCockpit(MenuTarget.OptimizeBasic);
     }
 
+#if HOME_RUNTASK_GENERATION // stays out: another generation of the cockpit buttons (OptimizeRunner.RuntTask/RunMode/EnableBasicToggleFromMainAsync, MobileServerRunner, _iconProService exist nowhere); HomeView.8 QuickOptimize_Click/ProOptimize_Click/ToggleMobileServer*_Click run the built OptimizeRunner and phone server
     private async void OptimizeBasic_click(object sender, RoutedEventArgs e)
     {
         var tsk = new OptimizeRunner.RuntTask(this);
@@ -248,6 +251,7 @@ public sealed partial class HomeView : UserControl
         RunCompanionIfNeeded(OptimizeRunner.IsOptimizeActive());
         RefreshHealthIfFlagsChanged();
     }
+#endif
 
     private void OptimizeProAutostartMenu_Opened(object sender, object e)
     {
@@ -264,12 +268,14 @@ public sealed partial class HomeView : UserControl
         }
     }
 
+#if HOME_RUNTASK_GENERATION // stays out: another generation of the cockpit buttons (OptimizeRunner.RuntTask/RunMode/EnableBasicToggleFromMainAsync, MobileServerRunner, _iconProService exist nowhere); HomeView.8 QuickOptimize_Click/ProOptimize_Click/ToggleMobileServer*_Click run the built OptimizeRunner and phone server
     private async void OptimizeProToggleMenu_Click(object sender, RoutedEventArgs e)
     {
         await OptimizeRunner.EnableProToggleFromMainAsync(OptimizeProAutostartToggle, refreshHealth: false);
         RefreshHealthIfFlagsChanged();
         UpdateCockpitStatusUi();
     }
+#endif
 
     private void OptimizeProAutostartMenu_Click(object sender, RoutedEventArgs e)
     {
@@ -289,6 +295,7 @@ public sealed partial class HomeView : UserControl
         NavigateFromCockpit(MenuTarget.OptimizePro);
     }
 
+#if HOME_RUNTASK_GENERATION // stays out: another generation of the cockpit buttons (OptimizeRunner.RuntTask/RunMode/EnableBasicToggleFromMainAsync, MobileServerRunner, _iconProService exist nowhere); HomeView.8 QuickOptimize_Click/ProOptimize_Click/ToggleMobileServer*_Click run the built OptimizeRunner and phone server
     private async void OptimizePro_click(object sender, RoutedEventArgs e)
     {
         if (Application.Current is not App app || !app.HasProLicense())
@@ -325,6 +332,7 @@ public sealed partial class HomeView : UserControl
         UpdateCockpitStatusUi();
         RefreshHealthIfFlagsChanged();
     }
+#endif
 
     private void HomeProUpsellBuy_Click(object sender, RoutedEventArgs e)
     {
@@ -395,12 +403,14 @@ public sealed partial class HomeView : UserControl
         }
     }
 
+#if HOME_RUNTASK_GENERATION // stays out: another generation of the cockpit buttons (OptimizeRunner.RuntTask/RunMode/EnableBasicToggleFromMainAsync, MobileServerRunner, _iconProService exist nowhere); HomeView.8 QuickOptimize_Click/ProOptimize_Click/ToggleMobileServer*_Click run the built OptimizeRunner and phone server
     private async void MobileServerToggleMenu_Click(object sender, RoutedEventArgs e)
     {
         await MobileServerRunner.EnableMobileToggleFromMainAsync(this, MobileServerAutostartToggle, refreshHealth: false);
         RefreshHealthIfFlagsChanged();
         UpdateCockpitStatusUi();
     }
+#endif
 
     private void MobileServerAutostartMenu_Click(object sender, RoutedEventArgs e)
     {
@@ -420,11 +430,13 @@ public sealed partial class HomeView : UserControl
         NavigateFromCockpit(MenuTarget.Mobile);
     }
 
+#if HOME_RUNTASK_GENERATION // stays out: another generation of the cockpit buttons (OptimizeRunner.RuntTask/RunMode/EnableBasicToggleFromMainAsync, MobileServerRunner, _iconProService exist nowhere); HomeView.8 QuickOptimize_Click/ProOptimize_Click/ToggleMobileServer*_Click run the built OptimizeRunner and phone server
     private async void MobileServer_click(object sender, RoutedEventArgs e)
     {
         var result = await _iconProService.OpenMobileServer();
         RefreshHealthIfFlagsChanged();
     }
+#endif
 
     private void CockpitAppAutostart_click(object sender, RoutedEventArgs e)
     {
@@ -731,6 +743,7 @@ public sealed partial class HomeView : UserControl
         }
     }
 
+#if HOME_RAMSERVICE_GENERATION // stays out: another generation of the cockpit RAM clean (RamCleaner.CleanRamNow/RamCleanResult, _ramMemoryService, FakeStatus, ShowHomeRamDone exist nowhere); HomeView.7 BoostRamButton_Click runs RamCleanSession
     private async void CleanRam_Click(object sender, RoutedEventArgs e)
     {
         StopRamAnimation();
@@ -752,6 +765,7 @@ public sealed partial class HomeView : UserControl
             ShowHomeRamDone(result);
         });
     }
+#endif
 
     private void ProRequired_Click(object sender, PointerRoutedEventArgs e)
     {

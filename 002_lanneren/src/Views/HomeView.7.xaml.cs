@@ -23,6 +23,7 @@ namespace lanneren.Views
 {
     public sealed partial class HomeView : UserControl
     {
+#if HOME_COORDINATOR_GENERATION // stays out: another generation of the cockpit cleaning (TempCleanCoordinator, TempCleanProvider, GpuDriverCache, ProLockMenu/ProLockAlert, NavigationService/DiagnosticsView, MiniInfoDialog, HomeActionTile, RamSnapshotFlyout exist nowhere); the built cockpit runs TempCleanSession/ShaderCacheSession (see HomeView.Members)
         private void Cockpit_ActionsList_ItemClick(object sender, ItemClickEventArgs e)
         {
             // A pair holds one or two tiles; each tile that maps to an action runs in order, first
@@ -36,7 +37,9 @@ namespace lanneren.Views
                 if (second != null) ExecuteHomeAction(second);
             }
         }
+#endif
 
+#if HOME_COORDINATOR_GENERATION // stays out: another generation of the cockpit cleaning (TempCleanCoordinator, TempCleanProvider, GpuDriverCache, ProLockMenu/ProLockAlert, NavigationService/DiagnosticsView, MiniInfoDialog, HomeActionTile, RamSnapshotFlyout exist nowhere); the built cockpit runs TempCleanSession/ShaderCacheSession (see HomeView.Members)
         private async void RamUsedFooter_Tapped(object sender, TappedRoutedEventArgs e)
         {
             try
@@ -48,6 +51,7 @@ namespace lanneren.Views
                 // RAM flyout should never crash the Home view.
             }
         }
+#endif
 
         private async void BoostRamButton_Click(object sender, RoutedEventArgs e)
         {
@@ -82,6 +86,7 @@ namespace lanneren.Views
         private async void RunTempClean_Click(object sender, RoutedEventArgs e) =>
             await RunTempCleanAsync();
 
+#if HOME_COORDINATOR_GENERATION // stays out: another generation of the cockpit cleaning (TempCleanCoordinator, TempCleanProvider, GpuDriverCache, ProLockMenu/ProLockAlert, NavigationService/DiagnosticsView, MiniInfoDialog, HomeActionTile, RamSnapshotFlyout exist nowhere); the built cockpit runs TempCleanSession/ShaderCacheSession (see HomeView.Members)
         private async void CleanTempMenu_Opening(object sender, object e)
         {
             if (CleanTempMenu == null || CleanTempMenu.Items.Count == 0) return;
@@ -105,7 +110,9 @@ namespace lanneren.Views
             if (ProLockMenu.IsWired(CleanTempMenu)) return;
             ProLockMenu.WireProLockedSubItems(CleanTempMenu, window?.MainHost?.XamlRoot);
         }
+#endif
 
+#if HOME_COORDINATOR_GENERATION // stays out: another generation of the cockpit cleaning (TempCleanCoordinator, TempCleanProvider, GpuDriverCache, ProLockMenu/ProLockAlert, NavigationService/DiagnosticsView, MiniInfoDialog, HomeActionTile, RamSnapshotFlyout exist nowhere); the built cockpit runs TempCleanSession/ShaderCacheSession (see HomeView.Members)
         private async Task RunTempCleanAsync()
         {
             var scope = CurrentTempCleanScope();
@@ -250,12 +257,14 @@ namespace lanneren.Views
                 }
             }
         }
+#endif
 
         private void ScanHomeBTN_Click(object sender, RoutedEventArgs e)
         { }
 
         // ---------------- runners ----------------
 
+#if HOME_COORDINATOR_GENERATION // stays out: another generation of the cockpit cleaning (TempCleanCoordinator, TempCleanProvider, GpuDriverCache, ProLockMenu/ProLockAlert, NavigationService/DiagnosticsView, MiniInfoDialog, HomeActionTile, RamSnapshotFlyout exist nowhere); the built cockpit runs TempCleanSession/ShaderCacheSession (see HomeView.Members)
         private async Task RunShaderCleanAsync()
         {
             // When no shader target exists the buttons are never disabled and the driver cache is
@@ -279,7 +288,9 @@ namespace lanneren.Views
             if (clearShaderBtn != null) clearShaderBtn.IsEnabled = true;
             if (RunShaderCleanBtn != null) RunShaderCleanBtn.IsEnabled = true;
         }
+#endif
 
+#if HOME_RECOMMENDATION_GENERATION // stays out: the recommended-actions run whose other half exists nowhere (RecommendationLauncher incl. a silent support send, AppStateStore, ActiveService, OptimizeRunner.RunOptimizeAsync/RunOptimizeProAsync/RunReversalAsync/ResolveRun, HostCfg/FailGameCfg, App._deviceConfig, BuildRankedRecommendations/PaintRecommendedChips); no live path of the page calls it
         private async Task RunCockpitHealthActionsAsync(IReadOnlyList<CockpitHealthAction> picked)
         {
             var shell = App.ResolveMainWindow()?.AppShell;
@@ -371,6 +382,7 @@ namespace lanneren.Views
                 _ = RefreshHealthAsync();
             }
         }
+#endif
 
 #if HOME_UNCALLED_GENERATION // stays out: nothing calls it (older cover loader, ResolveGameCoverPath/ResolveGameIconPath exist nowhere; HomeView.cs FillCoverBannerAsync paints the covers)
         private static async Task LoadGameCardArtAsync(GameCardItem game, FrameworkElement cover)
