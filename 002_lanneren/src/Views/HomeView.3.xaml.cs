@@ -29,7 +29,7 @@ public sealed partial class HomeView : UserControl
     private async Task CheckPowershellAsync()
     {
         // The flag stops overlapping probes when the check is triggered again before it finishes.
-        if (_powershellChecking || AppServices.Current is not App app) return;
+        if (_powershellChecking || Application.Current is not App app) return;
         _powershellChecking = true;
         try
         {
@@ -42,7 +42,7 @@ public sealed partial class HomeView : UserControl
             }
             catch (Exception ex)
             {
-                AppDiagLog.Exception("Home.PwshCheck", ex);
+                lanneren.Core.CrashProbe.Fail("Home.PwshCheck", ex);
                 // A failed probe is treated as installed, so Home shows no upsell and no change is
                 // forced.
                 installed = true;    // probe failed: stay quiet (next launch re-checks)
@@ -592,6 +592,7 @@ public sealed partial class HomeView : UserControl
         return false;
     }
 
+#if HOME_SCRIPTSCAN_GENERATION // stays out: its launch-path scan half exists nowhere (InstalledGameProcessScan and its risk-games PowerShell script, Powerscript, DataVaultPaths, HomeStatusLogPoll, GameVaultRunStore); HomeView.Members resolves from the scanned exe alone
     /// <summary>
     /// Fills in a launch path for found games that have no recorded launch
     /// command, so their cards can still start the game.
@@ -656,6 +657,7 @@ public sealed partial class HomeView : UserControl
             known[key] = exe;
         }
     }
+#endif
 
     private static string FoundKey(GameCardItem game)
     {

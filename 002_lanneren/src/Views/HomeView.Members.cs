@@ -1,4 +1,12 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media.Imaging;
+using lanneren.Models;
 using lanneren.Services;
 
 namespace lanneren.Views;
@@ -15,4 +23,67 @@ public sealed partial class HomeView
     /// <summary>The shader cache clean of the ticked caches, with its progress window.</summary>
     private Task RunShaderCleanAsync() =>
         ShaderCacheSession.RunAsync(App.ResolveMainWindow(), ReadShaderCacheTargets());
+
+    /// <summary>Rank of a found game by its latest launch: the smallest recent index matching its id, name or exe stem; unmatched games rank last.</summary>
+    private static int ScanOrderRecentRank(GameCardItem game, Dictionary<string, int> byId,
+        Dictionary<string, int> byName, Dictionary<string, int> byExe, int index)
+    {
+        int best = int.MaxValue;
+        if (!string.IsNullOrEmpty(game.Id) && byId.TryGetValue(game.Id, out var r)) best = Math.Min(best, r);
+        if (!string.IsNullOrEmpty(game.Name) && byName.TryGetValue(game.Name, out r)) best = Math.Min(best, r);
+        var stem = ExeToken(game.Exe);
+        if (stem.Length > 0 && byExe.TryGetValue(stem, out r)) best = Math.Min(best, r);
+        return best;
+    }
+
+    /// <summary>Found games with no recorded launch command get their scanned exe as the command, when it exists on disk.</summary>
+    private static Task ResolveMissingLaunchAsync(List<GameCardItem> found, Dictionary<string, string> known) => Task.Run(() =>
+    {
+        foreach (var game in found)
+        {
+            var key = FoundKey(game);
+            if (key.Length == 0 || LookupLaunch(known, game).Length > 0) continue;
+            if (!string.IsNullOrWhiteSpace(game.Exe) && File.Exists(game.Exe))
+                lock (known) known[key] = game.Exe;
+        }
+    });
+
+    /// <summary>The cover plate shows the card's own banner, image or icon (a file or an address), the first one there is.</summary>
+    private static Task FillCoverBannerAsync(FrameworkElement cover, GameCardItem game)
+    {
+        if (cover.Tag is not Image image) return Task.CompletedTask;
+        foreach (var candidate in new[] { game.BannerPath, game.ImagePath, game.IconPath })
+        {
+            if (string.IsNullOrWhiteSpace(candidate)) continue;
+            Uri? uri = null;
+            if (candidate.Contains("://", StringComparison.Ordinal)) Uri.TryCreate(candidate, UriKind.Absolute, out uri);
+            else if (File.Exists(candidate)) uri = new Uri(Path.GetFullPath(candidate));
+            if (uri == null) continue;
+            image.Source = new BitmapImage(uri);
+            break;
+        }
+        return Task.CompletedTask;
+    }
+
+    /// <summary>The card's Start chip: runs the launch command in its Tag (exe, URL or shell command).</summary>
+    private async void FoundLaunch_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is not Button { Tag: string launch } || string.IsNullOrWhiteSpace(launch)) return;
+        await TrayLaunchService.LaunchShortcutAsync(new TrayShortcut { Name = launch, Command = launch });
+    }
+
+    /// <summary>Finds an installed PowerShell 7 (pwsh.exe) in its install folders or on the PATH.</summary>
+    private static class PowerShellPrereqRouter
+    {
+        public static Task<bool> FindPowerShell7Async()
+        {
+            var candidates = new List<string>();
+            foreach (var root in new[] { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
+                                         Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) })
+                if (!string.IsNullOrEmpty(root)) candidates.Add(Path.Combine(root, "PowerShell", "7", "pwsh.exe"));
+            foreach (var dir in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries))
+                candidates.Add(Path.Combine(dir.Trim('"'), "pwsh.exe"));
+            return Task.FromResult(candidates.Any(File.Exists));
+        }
+    }
 }

@@ -183,6 +183,7 @@ public sealed partial class HomeView : UserControl
         return _chipTemplate;
     }
 
+#if HOME_COVERSERVICE_GENERATION // stays out: its cover-art half exists nowhere (CockpitServices, SteamCoverBanner, GameExecutableResolver/Icon, HomeGameArtwork, GameApplication, GameLaunchCommand); HomeView.Members paints the card's own art and launches through TrayLaunchService
     private async void FoundLaunch_Click(object sender, RoutedEventArgs e)
     {
         // Only a Button whose Tag is a string can launch. Any other sender does nothing.
@@ -195,6 +196,7 @@ public sealed partial class HomeView : UserControl
         if (ok)
             CockpitServices.QueueRefresh();
     }
+#endif
 
     // Moves the cover card for this game to the front of the strip (newest
     // launch / manual add first) — no rebuild, so plates stay loaded.
@@ -243,6 +245,7 @@ public sealed partial class HomeView : UserControl
     // executable's own icon. The resolving call also reads `store_url`, so it
     // refreshes the detail modal's SteamHost / badge / CTA when that row landed
     // after the card rendered.
+#if HOME_COVERSERVICE_GENERATION // stays out: its cover-art half exists nowhere (CockpitServices, SteamCoverBanner, GameExecutableResolver/Icon, HomeGameArtwork, GameApplication, GameLaunchCommand); HomeView.Members paints the card's own art and launches through TrayLaunchService
     private static async Task FillCoverBannerAsync(FrameworkElement cover, GameCardItem game)
     {
         if (cover.Tag is not Image image)
@@ -303,6 +306,7 @@ public sealed partial class HomeView : UserControl
             if (src is not null) image.Source = src;
         }, DispatcherQueuePriority.Low);
     }
+#endif
 
     private static T FindParent<T>(DependencyObject child) where T : DependencyObject
     {
