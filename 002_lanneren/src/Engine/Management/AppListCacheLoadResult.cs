@@ -2,7 +2,7 @@ using System;
 
 namespace lanneren.Engine.Management
 {
-    public sealed class AppListCacheLoadResult
+    public sealed partial class AppListCacheLoadResult
     {
         public string[] Apps { get; set; } = Array.Empty<string>();
 

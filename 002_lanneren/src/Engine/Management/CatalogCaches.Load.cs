@@ -53,3 +53,9 @@ public sealed partial class AppCatalogLiteEntry
     public string ImageUrl { get; set; }
     public string BannerUrl { get; set; }
 }
+
+public sealed partial class AppListCacheLoadResult
+{
+    /// <summary>The opposite of IsFresh: no apps, or older than <paramref name="maxAge"/>.</summary>
+    public bool IsStale(TimeSpan maxAge) => !IsFresh(maxAge);
+}
