@@ -16,5 +16,12 @@ namespace lanneren.Engine
             string root = (Microsoft.UI.Xaml.Application.Current as App)?.mainfolderofapp ?? lanneren.Core.AppPaths.Root;
             return GConfigBackupRestoreWindow.LoadSessions(root, "game", gameId);
         }
+
+        /// <summary>
+        /// One Minecraft request of the games page (versions, loader ids, mod packs) to the API:
+        /// its trimmed reply, empty when offline.
+        /// </summary>
+        public async Task<string> MinecraftApiAsync(string action, params (string Key, string Value)[] fields)
+            => Clean(await ApiAsync(action, fields).ConfigureAwait(false));
     }
 }
