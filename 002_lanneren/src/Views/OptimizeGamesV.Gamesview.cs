@@ -399,3 +399,19 @@ namespace lanneren.Views
         }
     }
 }
+
+namespace lanneren.Views
+{
+    public sealed partial class OptimizeGamesV
+    {
+        /// <summary>The text as one file name: characters a file name cannot hold become '_'.</summary>
+        private static string SafeFileSystemNameSegment(string? text)
+        {
+            var chars = (text ?? "").Trim().ToCharArray();
+            var invalid = Path.GetInvalidFileNameChars();
+            for (int i = 0; i < chars.Length; i++)
+                if (Array.IndexOf(invalid, chars[i]) >= 0) chars[i] = '_';
+            return new string(chars);
+        }
+    }
+}
