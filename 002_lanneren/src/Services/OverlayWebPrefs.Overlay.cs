@@ -73,3 +73,86 @@ internal static partial class OverlayWebPrefs
         return true;
     }
 }
+
+internal static partial class OverlayWebPrefs
+{
+    public sealed partial class Entry
+    {
+        /// <summary>Where a looked-up bookmark sits: the folder's id (null at the bar's top level)
+        /// and its title ("" at the top level). Filled by MarkEntry, never stored.</summary>
+        [Newtonsoft.Json.JsonIgnore] public string? ParentId;
+        [Newtonsoft.Json.JsonIgnore] public string Location = "";
+    }
+
+    /// <summary>The bookmark for an address (a copy) with the folder it sits in; null when the
+    /// address is not bookmarked.</summary>
+    public static Entry? MarkEntry(string url)
+    {
+        lock (Gate)
+        {
+            var s = Load();
+            return Find(s.Marks, null, "") ?? Find(s.Other, null, "");
+        }
+
+        Entry? Find(IEnumerable<Entry> nodes, string? parentId, string location)
+        {
+            foreach (var e in nodes)
+            {
+                if (e.IsFolder)
+                {
+                    if (Find(e.Items!, e.Id, e.Title) is { } inner) return inner;
+                }
+                else if (string.Equals(e.Url, url, StringComparison.OrdinalIgnoreCase))
+                {
+                    var hit = Clone(e);
+                    hit.ParentId = parentId;
+                    hit.Location = location;
+                    return hit;
+                }
+            }
+            return null;
+        }
+    }
+}
+
+internal static partial class OverlayWebPrefs
+{
+    private sealed partial class State
+    {
+        /// <summary>The start page's service shortcuts (null in files written before they existed).</summary>
+        public List<Entry>? Shortcuts;
+    }
+
+    /// <summary>The bookmark shelf (the bar's tree) as stored; change it through ChangeLibrary.</summary>
+    public static List<Entry> Library { get { lock (Gate) return Load().Marks; } }
+
+    /// <summary>The start page's service shortcuts as stored; change them through ChangeShortcuts.</summary>
+    public static List<Entry> Shortcuts { get { lock (Gate) return Load().Shortcuts ??= []; } }
+
+    public static void ChangeLibrary(Action<List<Entry>> change) { lock (Gate) { change(Load().Marks); Save(); } }
+
+    public static void ChangeShortcuts(Action<List<Entry>> change) { lock (Gate) { var s = Load(); change(s.Shortcuts ??= []); Save(); } }
+
+    /// <summary>Position of the entry with this folder id or address; -1 when absent.</summary>
+    public static int IndexOf(List<Entry> list, string idOrUrl) =>
+        list.FindIndex(e => e.Id == idOrUrl || (!e.IsFolder && string.Equals(e.Url, idOrUrl, StringComparison.OrdinalIgnoreCase)));
+
+    /// <summary>Stores the bar in the order of these ids (a dragged chip); entries without an id
+    /// keep their place after them.</summary>
+    public static void Restwithout(List<string> ids)
+    {
+        lock (Gate)
+        {
+            var s = Load();
+            var ordered = s.Marks.Where(e => e.Id != null && ids.Contains(e.Id)).OrderBy(e => ids.IndexOf(e.Id!)).ToList();
+            ordered.AddRange(s.Marks.Where(e => e.Id == null || !ids.Contains(e.Id)));
+            s.Marks.Clear();
+            s.Marks.AddRange(ordered);
+            Save();
+        }
+    }
+
+    /// <summary>The bookmarks the list popup shows, folders opened out; the popup scrolls, so the
+    /// anchor's height does not cut the list.</summary>
+    public static List<Entry> ShortcutsAbove(double anchorHeight) => Flatten(Marks());
+}

@@ -7,6 +7,7 @@ namespace lanneren.Views
 {
     public sealed partial class HomeView : UserControl
     {
+#if HOME_RECOMMENDATION_GENERATION // stays out: the recommended-actions run whose other half exists nowhere (RecommendationLauncher incl. a silent support send, AppStateStore, ActiveService, OptimizeRunner.RunOptimizeAsync/RunOptimizeProAsync/RunReversalAsync/ResolveRun, HostCfg/FailGameCfg, App._deviceConfig, BuildRankedRecommendations/PaintRecommendedChips); no live path of the page calls it
         async System.Threading.Tasks.Task<bool> TryRunRecommendedGameAsync(global::lanneren.Services.CockpitHealthAction action)
         {
             // Returns false without running anything when no Pro catalog is available, so callers
@@ -27,7 +28,9 @@ namespace lanneren.Views
 
             return result.Ok;
         }
+#endif
 
+#if HOME_UNCALLED_GENERATION // stays out: nothing calls it (older actions window, CockpitHealthActionsWindow exists nowhere)
         async void OpenRecommendedActionsAsync()
         {
             var mainWin = App.ResolveMainWindow();
@@ -60,6 +63,7 @@ namespace lanneren.Views
                     PcHealthRunBtn.IsEnabled = true;
             }
         }
+#endif
 
         async Task<bool> TryRunRecommendedProAsync()
         {
@@ -176,6 +180,7 @@ namespace lanneren.Views
             }
         }
 
+#if HOME_UNCALLED_GENERATION // stays out: nothing calls it (Loaded runs Home.xaml.cs UpdateCfgStripAsync); it reads another generation of the Configurator result (ConfigResult.AtUtc, Pct)
         async Task RefreshConfigStripAsync()
         {
             try
@@ -221,5 +226,6 @@ namespace lanneren.Views
             {
             }
         }
+#endif
     }
 }
