@@ -89,7 +89,7 @@ public sealed partial class BenchmarkView : UserControl
             // With several versions installed, only the active version is removed; otherwise the
             // whole install is uninstalled.
             if (rmVer != null && lanneren.Services.Bench.BenchInstaller.AllInstalled().Count > 1)
-                await Task.Run(() => lanneren.Services.Bench.BenchInstaller.UninstallVersion(rmVer));
+                await Task.Run(() => lanneren.Services.Bench.BenchInstaller.RemoveVersion(rmVer));
             else await Task.Run(lanneren.Services.Bench.BenchInstaller.Uninstall);
             Refresh();
         } catch { }

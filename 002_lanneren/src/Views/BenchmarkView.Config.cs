@@ -106,4 +106,25 @@ public sealed partial class BenchmarkView
     /// <summary>The RAM profile a stress run used, as a caption suffix; empty when it had none.</summary>
     static string ProfileLabel(BenchHistoryRow r)
         => string.IsNullOrEmpty(r.Profile) ? "" : "  ·  " + lanneren.Core.LangExtension.Get("bench_profile_" + r.Profile, r.Profile);
+    /// <summary>The result card's settings box: one labelled line per setting the run recorded; hidden when there are none.</summary>
+    void FillSettings(BenchHistoryRow row)
+    {
+        var rows = SettingsRows(row);
+        ResultSettings.Visibility = rows.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+        var grid = new Grid { ColumnSpacing = 12, RowSpacing = 4 };
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        for (int i = 0; i < rows.Count; i++)
+        {
+            grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            var label = new TextBlock { Text = rows[i].Item1, FontSize = 12, Foreground = Res<Brush>("SwDimBrush") };
+            var value = new TextBlock { Text = rows[i].Item2, FontSize = 12, Foreground = Res<Brush>("SwFgBrush"), TextWrapping = TextWrapping.Wrap };
+            Grid.SetRow(label, i);
+            Grid.SetRow(value, i);
+            Grid.SetColumn(value, 1);
+            grid.Children.Add(label);
+            grid.Children.Add(value);
+        }
+        ResultSettings.Child = grid;
+    }
 }
