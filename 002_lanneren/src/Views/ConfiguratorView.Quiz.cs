@@ -11,7 +11,7 @@ using lanneren.Services.Config;
 
 namespace lanneren.Views;
 
-// The guided questions before a first run (AskAsync walks them): four steps in the start panel,
+// The guided questions before a first run (AskAsync walks them): four steps shown in place of the start panel,
 // each with its questions from Questions(), a step header, back / next, and a short slide between.
 public sealed partial class ConfiguratorView
 {
@@ -22,6 +22,7 @@ public sealed partial class ConfiguratorView
     /// <summary>The user's answer to the step on screen: "next", "back" (or a test result).</summary>
     private TaskCompletionSource<string> _evt = new();
     private StackPanel? _quizBody;
+    private Border? _quizCard;
     private TextBlock? _quizHead, _quizEstimate;
     private StackPanel? _quizNav;
 
@@ -44,17 +45,20 @@ public sealed partial class ConfiguratorView
     /// <summary>Shows the question frame in the start panel with the step's title and position.</summary>
     private void ProgressHdr(string label, int step)
     {
-        if (_quizHead == null || !StartPanel.Children.Contains(_quizHead.Parent as UIElement))
+        if (_quizCard == null || !QuizPanel.Children.Contains(_quizCard))
         {
             if (TabMain.IsChecked != true) TabMain.IsChecked = true;
-            StartPanel.Children.Clear();
+            QuizPanel.Children.Clear();
+            _quizBody = null;
             _quizHead = new TextBlock { FontFamily = Res<FontFamily>("SwFontBold"), FontSize = 20, Foreground = Res<Brush>("SwFgBrush"), TextWrapping = TextWrapping.Wrap };
             _quizEstimate = new TextBlock { Style = (Style)Resources["CfgCap"], TextWrapping = TextWrapping.Wrap };
             _quizNav = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
-            var card = Card(true);
-            card.Child = new StackPanel { Spacing = 14, Children = { _quizHead, _quizEstimate, Panel, _quizNav } };
-            StartPanel.Children.Add(card);
+            _quizCard = Card(true);
+            _quizCard.Child = new StackPanel { Spacing = 14, Children = { _quizHead, _quizEstimate, Panel, _quizNav } };
+            QuizPanel.Children.Add(_quizCard);
         }
+        StartPanel.Visibility = Visibility.Collapsed;
+        QuizPanel.Visibility = Visibility.Visible;
         _quizHead!.Text = label + "  ·  " + (step + 1).ToString(Cul) + "/4";
         BuildStep();
     }
@@ -68,7 +72,7 @@ public sealed partial class ConfiguratorView
     /// <summary>Redraws the current question step; outside the questions it redraws the settings list.</summary>
     private void BuildStep()
     {
-        if (_quizBody == null || _quizHead == null || !StartPanel.Children.Contains(_quizHead.Parent as UIElement))
+        if (_quizBody == null || _quizCard == null || !QuizPanel.Children.Contains(_quizCard))
         {
             if (SettingsScroll.Visibility == Visibility.Visible) BuildSettings();
             return;
@@ -116,8 +120,12 @@ public sealed partial class ConfiguratorView
         if (AStep >= 3 && _evt.Task.IsCompleted && _evt.Task.Result == "next")
         {
             _answered = true;
+            _quizCard = null;
             _quizHead = null;
             _quizBody = null;
+            QuizPanel.Children.Clear();
+            QuizPanel.Visibility = Visibility.Collapsed;
+            StartPanel.Visibility = Visibility.Visible;
             BuildStart();
         }
     }
