@@ -8,7 +8,7 @@ public static partial class BenchController
     public static async Task RunAsync(int minutes)
     {
         var err = await StartAsync("stress-ram", minutes);
-        if (err != null) { LastError ??= err; return; }
+        if (err != null) { LastError = err; return; }
         while (Running) await Task.Delay(500);
     }
 }
