@@ -93,6 +93,79 @@ namespace lanneren.Engine
             return dropped;
         }
 
+        // ── list defaults the editors seed once ──
+        /// <summary>
+        /// The first time the RAM-clean skip editor opens, its list gets the voice chat and
+        /// capture programs (a trimmed working set stutters a call or a recording); later opens
+        /// leave the user's list, even an emptied one, alone.
+        /// </summary>
+        public void EnsureRamCleanSkipDefaults() =>
+            SeedOnce(ProDataVault.ListKeys.RamCleanSkipList, "ram_clean_skip_seeded", ProcessSkipLists.VoiceChat.Concat(ProcessSkipLists.StreamCapture));
+
+        /// <summary>The same for the kernel-timer skip list: voice chat and capture programs keep the default timer.</summary>
+        public void EnsureKernelTimerSkipDefaults() =>
+            SeedOnce(ProDataVault.ListKeys.KernelTimerSkipList, "kernel_timer_skip_seeded", ProcessSkipLists.VoiceChat.Concat(ProcessSkipLists.StreamCapture));
+
+        private static void SeedOnce(string key, string seededFlagKey, IEnumerable<string> names)
+        {
+            if (ProDataVault.GetList(seededFlagKey) == "1") return;
+            foreach (var n in names) AppendCatalogSkip(key, n);
+            ProDataVault.SetList(seededFlagKey, "1");
+        }
+
+        // ── Windows 11 classic context menu ──
+        private const string ClassicMenuKey = @"Software\Classes\CLSID\{86ca1aa0-34aa-4e8b-a509-50c905bae2a2}";
+
+        /// <summary>
+        /// Windows 11's classic right-click menu (the empty InprocServer32 default of that CLSID
+        /// under HKCU): "check" reads, "enable" sets it, "disable" removes the key; answers the state
+        /// after it ("enabled"/"disabled"). Explorer shows the change after it restarts.
+        /// </summary>
+        public string ClassicRightCLickWin11(string todo) => LiveStep(todo,
+            () =>
+            {
+                using var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(ClassicMenuKey + "\\InprocServer32");
+                return k != null && (k.GetValue("") as string) == "";
+            },
+            () =>
+            {
+                using var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(ClassicMenuKey + "\\InprocServer32");
+                k?.SetValue("", "");
+            },
+            () => Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(ClassicMenuKey, throwOnMissingSubKey: false));
+
+        /// <summary>The test window's text: one line per PRO option switched on for the session ("" when none).</summary>
+        public string BuildTestSessionOptionsReport(bool pl)
+        {
+            var lines = new List<string>();
+            void On(bool on, string plText, string enText) { if (on) lines.Add("• " + (pl ? plText : enText)); }
+            On(FullScreenAppONOFFsuspend_list_onoff, "Wstrzymywanie procesów z listy", "Suspend list");
+            On(FullScreenAppONOFFkill_list_onoff, "Zamykanie procesów z listy", "Kill list");
+            On(FullScreenAppONOFFapi_suspend, "Wstrzymywanie z katalogu", "Catalog suspend");
+            On(FullScreenAppONOFFapi_kill, "Zamykanie z katalogu", "Catalog kill");
+            On(FullScreenAppONOFFapi_exclude, "Wykluczenia z katalogu", "Catalog excludes");
+            On(FullScreenAppONOFFexcludes_list_onoff, "Lista wykluczeń", "Excludes list");
+            On(FullScreenAppONOFFCustomDetectListPro, "Własna lista wykrywania", "Custom detect list");
+            On(FullScreenAppONOFFafinity_pro_onoff, "Podział rdzeni (affinity)", "Core split (affinity)");
+            On(FullScreenAppONOFFram_reduce_bg, "Czyszczenie RAM w tle", "Background RAM cleaning");
+            On(FullSCreenAppONOFFkerneltimer, "Precyzyjny timer jądra", "Kernel timer");
+            On(FullScreenAppONOFFexplorer_exe, "Zamykanie Eksploratora", "Explorer closed");
+            On(FullScreenAppONOFFexplorer_mask, "Maska Eksploratora", "Explorer mask");
+            On(FullScreenAppONOFFdelay10sec, "Opóźnienie startu", "Start delay");
+            return string.Join(Environment.NewLine, lines);
+        }
+
+        /// <summary>
+        /// The mask's "show interface now": the shell comes back at once. A pending Explorer restore
+        /// wait is cancelled and Explorer is made sure to run (started when it was closed for the
+        /// session) with its cores given back.
+        /// </summary>
+        public void ForceTurnOffCleanter()
+        {
+            _explorerRestoreCts?.Cancel();
+            _ = EnsureExplorerAliveAsync(CancellationToken.None, Volatile.Read(ref _optimizerLoopGeneration), hideMask: false);
+        }
+
         /// <summary>Starts (on) or stops (off) the fullscreen optimizer loop without waiting for it.</summary>
         public void FullScreenOptimizer(bool on)
         {

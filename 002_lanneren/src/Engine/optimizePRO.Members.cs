@@ -379,7 +379,7 @@ namespace lanneren.Engine
         }
 
         /// <summary>Manual hold without a game in front: the session is forced for the foreground app, if any.</summary>
-        private bool TestForceAggressiveSession(bool on)
+        internal bool TestForceAggressiveSession(bool on)
         {
             if (!on)
             {
@@ -408,7 +408,7 @@ namespace lanneren.Engine
             }
         }
 
-        private ProSessionTestMetrics GetTestSessionMetrics() => _testMetrics;
+        internal ProSessionTestMetrics GetTestSessionMetrics() => _testMetrics;
 
         /// <summary>Leaving fullscreen ends the session's Focus Assist (Do Not Disturb) again.</summary>
         private static void ApplyFocusAssistOnFullscreenExit()

@@ -267,10 +267,12 @@ namespace lanneren.Views
         }
     }
 
-    /// <summary>The games page's debug lines into the trace log.</summary>
+    /// <summary>The views' debug and error lines into the trace log (games page: Log; support page: Error).</summary>
     internal static class Logger
     {
         public static void Log(string message) => LiveTraceLog.Write(message);
+
+        public static void Error(Exception ex) => LiveTraceLog.Log("error", ex.GetType().Name + ": " + ex.Message);
     }
 
     internal static class LogRepository
@@ -363,6 +365,37 @@ namespace lanneren.Views
         private static void SetFiveMToggleState(FiveMSetting option, bool on)
         {
             if (option != null) option.Installed = on;
+        }
+    }
+}
+
+namespace lanneren.Views
+{
+    public sealed partial class OptimizeGamesV
+    {
+        /// <summary>The app's install folder (FiveM add-on data sits in it or in its scripts folder).</summary>
+        private string _appDir => AppCurrent?.mainfolderofapp ?? AppPaths.Root;
+
+        private string _scriptsDir => Path.Combine(_appDir, "scripts");
+
+        /// <summary>The name of the game the page has open.</summary>
+        private string? Gname => _selected?.Name;
+
+        /// <summary>A FiveM choice's label: its description, else its key with '_' as spaces.</summary>
+        private static string ApplyFiveMDataLabel(string key, string description)
+            => !string.IsNullOrWhiteSpace(description) ? description.Trim() : (key ?? "").Replace('_', ' ').Trim();
+    }
+
+    /// <summary>The remove-optimizations button texts of the CS2/FiveM mod lists.</summary>
+    internal static class CS2OptimizeLabels
+    {
+        public static string RemoveAny(int count)
+        {
+            bool pl = lanneren.Core.LangExtension.Get("About_3", "").StartsWith("Aktualna", StringComparison.Ordinal);
+            if (count <= 0) return pl ? "Brak optymalizacji do usunięcia" : "No optimizations to remove";
+            return count == 1
+                ? (pl ? "Usuń optymalizację" : "Remove the optimization")
+                : (pl ? $"Usuń optymalizacje ({count})" : $"Remove optimizations ({count})");
         }
     }
 }
