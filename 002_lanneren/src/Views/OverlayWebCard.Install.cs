@@ -306,25 +306,6 @@ public sealed partial class OverlayWebCard
         foreach (var c in Path.GetInvalidFileNameChars()) name = name.Replace(c, '_');
         return name.Length > 80 ? name[..80] : name;
     }
-
-    // ---- the chat's read tool ------------------------------------------------------------
-
-    /// <summary>The chat's `browser_read`: the visible text of a tab (0 = the active one), when the
-    /// page may be read at all.</summary>
-    internal static async Task<JObject> AgentReadAsync(string window, int tab)
-    {
-        var c = AgentCard(window);
-        if (c == null) return AgentError("No browser window open.");
-        var index = tab <= 0 ? c._active : tab - 1;
-        if (index < 0 || index >= c._tabs.Count) return AgentError($"No tab {tab}. Call browser_tabs.");
-        var t = c._tabs[index];
-        if (!AgentMayRead(t.Url)) return AgentError("This page may not be read (sign-in, payment or private page).");
-        if (t.View?.CoreWebView2 is not { } core) return AgentError("The tab is asleep. Activate it first.");
-        var json = await core.ExecuteScriptAsync("document.body ? document.body.innerText : ''");
-        var text = JToken.Parse(json).ToString();
-        if (text.Length > 20000) text = text[..20000] + " …";
-        return new JObject { ["ok"] = true, ["window"] = c._id, ["tab"] = index + 1, ["url"] = t.Url, ["title"] = t.Title, ["text"] = text };
-    }
 }
 
 public sealed partial class OverlayWebCard
