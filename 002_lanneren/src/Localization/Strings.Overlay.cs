@@ -7,7 +7,7 @@ namespace lanneren;
 /// fallback shown when the table has no entry. Other parts add their own keys in their own
 /// Strings.*.cs partial.
 /// </summary>
-public static partial class Strings
+internal static partial class Strings
 {
     // Overlay paywall: the paid modules (name, description) and the web-overlay features.
     public static string OvPayMod_Settings => LangExtension.Get("OvPayMod_Settings", "Overlay settings");
