@@ -85,10 +85,13 @@ namespace lanneren.Views
             foreach (var g in items) list.Add(g);
         }
 
-        /// <summary>Catalog cards for stored ids (or names), in the stored order; unknown ones are skipped.</summary>
+        /// <summary>
+        /// Catalog cards for stored ids or names (a line "id|name|date" counts by its id), in the
+        /// stored order; unknown ones are skipped.
+        /// </summary>
         private IEnumerable<GameCardItem> FindCatalogGames(IEnumerable<string> idsOrNames)
         {
-            foreach (var key in idsOrNames.Select(k => (k ?? "").Trim()).Where(k => k.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase))
+            foreach (var key in idsOrNames.Select(k => (k ?? "").Split('|')[0].Trim()).Where(k => k.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 var g = _allGames.FirstOrDefault(x => string.Equals(x.Id, key, StringComparison.OrdinalIgnoreCase))
                         ?? _allGames.FirstOrDefault(x => Matches(x, key));
@@ -412,6 +415,23 @@ namespace lanneren.Views
             for (int i = 0; i < chars.Length; i++)
                 if (Array.IndexOf(invalid, chars[i]) >= 0) chars[i] = '_';
             return new string(chars);
+        }
+    }
+}
+
+namespace lanneren.Views
+{
+    public sealed partial class OptimizeGamesV
+    {
+        /// <summary>
+        /// The key a FiveM choice is stored under among the installed keys: the group key alone for
+        /// the group's own choice, else "group\u001Fchoice".
+        /// </summary>
+        private static string GetFiveMOptionInstallKey(FiveMModGroup group, FiveMSetting option)
+        {
+            string g = group?.GroupKey ?? "";
+            string o = option?.OptionKey ?? "";
+            return o.Length == 0 || string.Equals(o, g, StringComparison.OrdinalIgnoreCase) ? g : g + "\u001F" + o;
         }
     }
 }
