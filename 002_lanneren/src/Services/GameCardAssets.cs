@@ -180,4 +180,38 @@ namespace lanneren.Services
         {
         }
     }
+
+    public enum GameImageLoadState
+    {
+        Missing,
+        Ready,
+        Canceled,
+    }
+
+    /// <summary>What the hero cover lookup found: a local file for the cover, or why there is none.</summary>
+    public sealed class GameCoverResult
+    {
+        public GameImageLoadState State { get; init; }
+        public string? DisplaySource { get; init; }
+        public string? ResolvedSource { get; init; }
+        public string? FileSource { get; init; }
+    }
+
+    /// <summary>The games page's hero cover: the large cover, else the small one, as a local file (downloaded into the image cache when remote).</summary>
+    public static class GameCoverPool
+    {
+        public static async Task<GameCoverResult> ApplyAndLoadHeroAsync(
+            Microsoft.UI.Xaml.Controls.Image target, string? name, string? lowUrl, string? highUrl, string? heroKey,
+            bool steamClickerHeroNativeEnabled, string? logPrefix, string? consentRequiredReason, CancellationToken cancellationToken)
+        {
+            foreach (var src in new[] { highUrl, lowUrl })
+            {
+                if (cancellationToken.IsCancellationRequested) return new GameCoverResult { State = GameImageLoadState.Canceled };
+                string? file = await GameCardAssetLoader.LocalFileAsync(src).ConfigureAwait(false);
+                if (file != null)
+                    return new GameCoverResult { State = GameImageLoadState.Ready, DisplaySource = file, ResolvedSource = src, FileSource = file };
+            }
+            return new GameCoverResult { State = GameImageLoadState.Missing };
+        }
+    }
 }

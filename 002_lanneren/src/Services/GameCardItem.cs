@@ -10,7 +10,7 @@ namespace lanneren.Services;
 /// Only the three image paths and OptKind raise PropertyChanged. The other properties are meant to
 /// be set before binding, and later changes to them do not refresh the UI.
 /// </summary>
-public sealed class GameCardItem : System.ComponentModel.INotifyPropertyChanged
+public sealed partial class GameCardItem : System.ComponentModel.INotifyPropertyChanged
 {
     private string _imagePath;
     private string _bannerPath;
