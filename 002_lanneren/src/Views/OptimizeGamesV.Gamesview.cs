@@ -435,3 +435,17 @@ namespace lanneren.Views
         }
     }
 }
+
+namespace lanneren.Views
+{
+    /// <summary>The older install-path code's folder picker: the picked folder, "" when cancelled.</summary>
+    internal static class FolderPickerHelper
+    {
+        public static async Task<string> PickFolderAsync()
+        {
+            var (ok, path) = await lanneren.Core.FolderBrowserDialogHelper.PickFolderAsync(
+                lanneren.Core.LangExtension.Get("choose_folder", "Choose the game folder")).ConfigureAwait(true);
+            return ok ? path ?? "" : "";
+        }
+    }
+}
