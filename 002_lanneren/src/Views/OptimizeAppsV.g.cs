@@ -160,7 +160,7 @@ namespace lanneren.Views
 
             if (pick.Action == "snapshot")
             {
-                string result = await RunAppGConfigAsync("snapshot", IsPl() ? "Tworzenie backupu configu" : "Creating config backup", IsPl() ? "Backup utworzony" : "Backup created").ConfigureAwait(true);
+                string result = await ProgressBackupOrRestoreAppAsync(IsPl() ? "Tworzenie backupu configu" : "Creating config backup", "snapshot", IsPl() ? "Backup utworzony" : "Backup created").ConfigureAwait(true);
                 if (result.StartsWith("BackupDone", StringComparison.OrdinalIgnoreCase))
                 {
                     string folder = result.Contains('|') ? result.Split('|')[1] : "";
@@ -177,7 +177,7 @@ namespace lanneren.Views
 
             if (pick.Action == "restore" && !string.IsNullOrWhiteSpace(pick.SessionId))
             {
-                string result = await RunAppGConfigAsync("backup", IsPl() ? "Przywracanie configu z backupu" : "Restoring config from backup", IsPl() ? "Config przywrócony" : "Config restored", pick.SessionId).ConfigureAwait(true);
+                string result = await ProgressBackupOrRestoreAppAsync(IsPl() ? "Przywracanie configu z backupu" : "Restoring config from backup", "backup", IsPl() ? "Config przywrócony" : "Config restored", pick.SessionId).ConfigureAwait(true);
                 if (result.StartsWith("BackupDone", StringComparison.OrdinalIgnoreCase))
                 {
                     string restored = lanneren.Services.GConfig.GConfigBackupCatalog.FormatSessionTitle(
@@ -193,52 +193,6 @@ namespace lanneren.Views
                     OptimizeMessageWindow.ShowOnUi(IsPl() ? "Nie udało się przywrócić wybranego backupu." : "Could not restore the selected backup.");
                 }
                 await RefreshInstallFolderAndBackupUiAsync().ConfigureAwait(true);
-            }
-        }
-
-        [global::System.Runtime.CompilerServices.MethodImplAttribute(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        private async Task RefreshAppInstallDetectionAsync(CancellationToken token, string name)
-        {
-            var installedNameString = name;
-            string folderText = string.Equals(AppCurrent?.language, "pl-PL", StringComparison.OrdinalIgnoreCase) ? "nie znaleziono" : "Not found";
-
-            try
-            {
-                await System.Threading.Tasks.Task.Run(() =>
-                {
-                    try
-                    {
-                        if (!token.IsCancellationRequested)
-                        {
-                            bool pl = string.Equals(AppCurrent?.language, "pl-PL", StringComparison.OrdinalIgnoreCase);
-                            var (installInfo, _) = lanneren.Services.Apps.AppStateService.GetAppInfo(_items, _origins, _selected);
-                            (installedNameString, folderText) = lanneren.Services.Apps.AppStateService.FormatInstallInfo(installInfo, name, pl);
-                        }
-                    }
-                    catch { }
-                }, token).ConfigureAwait(true);
-            }
-            catch (OperationCanceledException)
-            {
-                return;
-            }
-            catch { }
-
-            if (token.IsCancellationRequested) return;
-
-            if (InstalledName != null)
-            {
-                string nameText = installedNameString ?? "";
-                if (nameText.Contains('|')) nameText = nameText.Split('|')[1];
-                if (nameText.Length == 0 || nameText.Equals("yes", StringComparison.OrdinalIgnoreCase) || nameText.Equals("no", StringComparison.OrdinalIgnoreCase)) nameText = name;
-                InstalledName.Text = nameText;
-                InstalledName.Visibility = Visibility.Visible;
-            }
-
-            if (InstallFolder != null)
-            {
-                InstallFolder.Text = folderText;
-                InstallFolder.Visibility = Visibility.Visible;
             }
         }
     }
