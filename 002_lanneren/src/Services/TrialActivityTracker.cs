@@ -80,7 +80,7 @@ public static partial class TrialActivityTracker
 /// <summary>
 /// Trial gating for the PRO trial offer.
 /// </summary>
-public static class TrialUiHelper
+public static partial class TrialUiHelper
 {
     /// <summary>
     /// Whether the PRO trial may be offered.

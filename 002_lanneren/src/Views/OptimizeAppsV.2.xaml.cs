@@ -325,7 +325,7 @@ namespace lanneren.Views
         }
 
         private void upgradeLicensce_click(object sender, RoutedEventArgs e)
-            => TrialUpsellService.OpenPurchase("apps_view", manualDismissBypassCooldown: true);
+            => TrialUpsellService.OpenPurchase("apps_view", true);
 
         private async void test_pro_click(object sender, RoutedEventArgs e)
         {
@@ -411,7 +411,7 @@ namespace lanneren.Views
 
             if (_isProLicense)
             {
-                if (!wasPro) LoadAppsCatalogAsync(clearSelection: false);
+                if (!wasPro) _ = LoadAppsCatalogAsync(false);
             }
             else
             {
@@ -438,7 +438,7 @@ namespace lanneren.Views
         }
 
         private void ShowSuggestionListTrial_Click(object sender, RoutedEventArgs e)
-            => TrialUpsellService.OpenPurchase("app_vote", manualDismissBypassCooldown: true);
+            => TrialUpsellService.OpenPurchase("app_vote", true);
 
         private void ShowSuggestionList_Click(object sender, RoutedEventArgs e)
             => lanneren.Engine.Windows.RequestsWindow.Open("app");

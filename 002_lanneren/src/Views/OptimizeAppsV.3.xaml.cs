@@ -108,6 +108,7 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
         if (_allApps.Count > 0 && !forceRefresh)
             return;
 
+        await LoadAppListAndCheckAsync(forceRefresh);
         await FillAppSidebarIconsAsync();
     }
 
@@ -525,7 +526,7 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
             else if (raw.Equals("instructions", StringComparison.OrdinalIgnoreCase))
             {
                 func_instruction.Visibility = Visibility.Visible;
-                _ = LoadInstructionsAppAsync(id, ct);
+                _ = RunTweakerFixByIdAsync(id, ct);
             }
         }
 
@@ -539,7 +540,7 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
             _ = RefreshInstallFolderAndBackupUiAsync();
             _ = CheckIfAppInstalledAsync(name, ct);
         }
-        _ = ResolveAppStartCommandAsync(name, exe, func, ct);
+        _ = DefaultExe2PathAsync(exe, name, func, ct);
 
         // Show the on-disk icon at once; the async loader below may replace it with a better image
         // later.

@@ -114,30 +114,6 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
         }, token);
     }
 
-    async Task ResolveAppStartCommandAsync(string appName, string exe, string? functions, CancellationToken token)
-    {
-        if (_selected is not { } app || !SameApp(app.Name, appName) || token.IsCancellationRequested)
-            return;
-
-        // A non-zero lookup generation means a local product scan has completed, so the resolver
-        // is allowed to use it.
-        bool fromProduct = InstalledAppScanner.LocalLookupGeneration > 0;
-        string? resolved = await InstalledAppScanner.TryResolveStartCommandAsync(appName, exe, functions, fromProduct, token)
-            .ConfigureAwait(false);
-
-        if (token.IsCancellationRequested) return;
-
-        RunUi(() =>
-        {
-            // Checked again after the await, which resumed off the UI thread; a different selected
-            // app must not get this command.
-            if (token.IsCancellationRequested || _selected is null || !SameApp(_selected.Name, appName))
-                return;
-
-            ApplyStartCommandUi(resolved ?? "");
-        });
-    }
-
     void ApplyStartCommandUi(string command)
     {
         if (StartCommandLabel is null || StartCommandText is null) return;
@@ -158,13 +134,6 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
         // The full raw command goes into the tooltip, since the visible text is the formatted
         // form.
         ToolTipService.SetToolTip(StartCommandText, command);
-    }
-
-    async Task LoadInstructionsAppAsync(string id, CancellationToken token)
-    {
-        SetPolishInstructions(id, await AppInstructions.GetAsync(id, token));
-        if (token.IsCancellationRequested) return;
-        instruction.Text = AddInstruction.TextFile(AppCurrent.Instructions);
     }
 
     async Task LoadAppPriorityAsync(CancellationToken token)
@@ -221,7 +190,7 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
 
         AppsListDataSimple? item = ParseAppLine("steam|Steam|pack://application:,,,/Images/addon_apps/steam.png|steam.exe|steam;steam_overlay=0;steam_gpu=0;steam_h264=0;steam_shaderbg=0;steam_downloads=0|0");
         if (item is null) return;
-        item.OnClick = () => SelectApp(item);
+        item.OnClick = () => ShowApplicationConfirm(item);
         _allApps.Add(item);
         // Appended to both lists: _allApps is what the duplicate lookup above searches, so a later
         // call finds this entry and returns early instead of adding Steam again.
@@ -434,7 +403,7 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
             // falls back to 0. The index is bounds-checked against the item count.
             if (ll == "1" || ll.Equals("on", StringComparison.OrdinalIgnoreCase)) idx = 1;
             else if (ll == "2" || ll.Equals("ultra", StringComparison.OrdinalIgnoreCase)) idx = 2;
-            if (idx < NvidiaCp_LlmMode.ItemCount) NvidiaCp_LlmMode.SetSelectedIndex(idx, updateInteractionPhase: false);
+            if (idx < NvidiaCp_LlmMode.ItemCount) NvidiaCp_LlmMode.SetSelectedIndex(idx, raise: false);
         }
     }
 

@@ -109,7 +109,7 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
         string app_start;
         try
         {
-            app_start = await Task.Run(() => lanneren.Engine.Core.InstallPathResolver.ResolveStartExecutableOrCommand(exe, appName, functions), token).ConfigureAwait(true);
+            app_start = await Task.Run(() => InstallPathResolver.ResolveStartExecutableOrCommand(exe, appName, functions), token).ConfigureAwait(true);
         }
         catch (OperationCanceledException)
         {
@@ -195,86 +195,4 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
         await RefreshInstallFolderAndBackupUiAsync().ConfigureAwait(true);
     }
 
-    private async Task LoadPaywallMatchedAppsAsync()
-    {
-        if (PaywallMatchedAppsList == null) return;
-
-        try
-        {
-            PaywallMatchedAppsDock.Visibility = Visibility.Visible;
-            PaywallAppsLoading.Visibility = Visibility.Visible;
-            _paywallSpinnerStoryboard?.Begin();
-            PaywallNoFoundAppsText.Visibility = Visibility.Collapsed;
-            PaywallMatchedAppsList.Visibility = Visibility.Collapsed;
-            _paywallMatchedApps.Clear();
-
-            var app = (App)Application.Current;
-            // No cancellation token is passed, so the scan always runs to the end.
-            var match = await PaywallAppCatalogMatchService.ScanAsync(app, default).ConfigureAwait(true);
-
-            PaywallAppsLoading.Visibility = Visibility.Collapsed;
-            _paywallSpinnerStoryboard?.Stop();
-
-            // With no matches the whole dock is hidden, not only the list.
-            if (match.MatchedApps == null || match.MatchedApps.Count == 0)
-            {
-                PaywallMatchedAppsDock.Visibility = Visibility.Collapsed;
-                PaywallMatchedAppsList.Visibility = Visibility.Collapsed;
-                return;
-            }
-
-            var unlockText = lang.ResourceManager.GetString("apps_unlock_pro") ?? "";
-            foreach (var matchedApp in match.MatchedApps)
-            {
-                matchedApp.UnlockText = unlockText;
-                _paywallMatchedApps.Add(matchedApp);
-            }
-
-            PaywallMatchedAppsList.Visibility = Visibility.Visible;
-            PaywallViewportScrollHelper.Attach(PaywallMatchedAppsDock, PaywallAppsScroll, "AppContentScroll");
-            // Not awaited: images load after the list is already shown.
-            PaywallAppCatalogMatchService.LoadImagePathsAsync(match.MatchedApps, app.mainfolderofapp);
-        }
-        catch
-        {
-            PaywallAppsLoading.Visibility = Visibility.Collapsed;
-            _paywallSpinnerStoryboard?.Stop();
-            PaywallMatchedAppsDock.Visibility = Visibility.Collapsed;
-            PaywallMatchedAppsList.Visibility = Visibility.Collapsed;
-            _paywallMatchedApps.Clear();
-        }
-    }
-
-    private async Task LoadAppHeroImageAsync(string id, CancellationToken token)
-    {
-        string imagePath = "";
-        try
-        {
-            if (!string.IsNullOrWhiteSpace(id))
-                imagePath = await Task.Run(() => ResolveAppHeroImagePath(id), token).ConfigureAwait(true);
-        }
-        catch (OperationCanceledException)
-        {
-            return;
-        }
-
-        // The selection may have changed while the path was resolved; an image for an app that is
-        // no longer selected must not replace the current hero.
-        if (token.IsCancellationRequested || !string.Equals(_selected?.Id, id, StringComparison.OrdinalIgnoreCase))
-            return;
-
-        if (string.IsNullOrWhiteSpace(imagePath) || !File.Exists(imagePath))
-        {
-            ApplyAppHeroSource(null);
-            return;
-        }
-
-        var image = await BitmapDecodeHelper.LoadFromFileCopiedAsync(imagePath, 480).ConfigureAwait(true);
-
-        // Checked again because decoding is awaited too, and the selection can change during it.
-        if (token.IsCancellationRequested || !string.Equals(_selected?.Id, id, StringComparison.OrdinalIgnoreCase))
-            return;
-
-        if (image != null) ApplyAppHeroSource(image);
-    }
 }

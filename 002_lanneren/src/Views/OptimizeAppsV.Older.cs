@@ -565,4 +565,182 @@ public sealed partial class OptimizeAppsV
             InstallFolder.Visibility = Visibility.Visible;
         }
     }
+
+    // from OptimizeApp.xaml.cs
+    private async Task ApplyExistingPriorityAsync(CancellationToken token)
+    {
+        var exe = _selected?.Exe ?? "";
+        if (string.IsNullOrWhiteSpace(exe))
+            return;
+
+        string priorityReg = "";
+        try
+        {
+            priorityReg = await Task.Run(() => RegistryHelper.GetAppProcessPriority(exe), token).ConfigureAwait(true);
+        }
+        catch (OperationCanceledException) { return; }
+        catch { return; }
+
+        if (token.IsCancellationRequested || ChoosePriority is null) return;
+
+        // Setting the index from saved state must not trigger a save back to the registry; the
+        // flag is cleared in finally even if selection throws.
+        _suppressPrioritySave = true;
+        try
+        {
+            // Maps the saved text to a selector index: containing "High" gives 2, "Above" gives 1,
+            // and anything else, including empty, gives 0.
+            int index = priorityReg.Contains("High", StringComparison.OrdinalIgnoreCase) ? 2 :
+                priorityReg.Contains("Above", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
+            ChoosePriority.SetSelectedIndex(index, false);
+        }
+        finally
+        {
+            _suppressPrioritySave = false;
+        }
+    }
+
+    private async Task ApplyAppHeroIconAsync(AppsListDataSimple app, CancellationToken token)
+    {
+        if (app is null || string.IsNullOrWhiteSpace(app.Id))
+            return;
+        var main = AppCurrent?.mainfolderofapp ?? AppPaths.Root;
+        string? path = "";
+        try
+        {
+            path = await Task.Run(() => RemoteImageHelper.EnsureAppIconOnDiskAsync(main, app.Id!), token).ConfigureAwait(true);
+        }
+        catch (OperationCanceledException) { return; }
+
+        // The selection may have changed during the download; the result is dropped unless this
+        // app is still selected.
+        if (token.IsCancellationRequested || !ReferenceEquals(_selected, app))
+            return;
+        if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
+            return;
+        var src = await BitmapDecodeHelper.LoadFromFileCopiedAsync(path, 48).ConfigureAwait(true);
+        // Checked again because decoding awaits too, and a newer selection must not get this icon.
+        if (token.IsCancellationRequested || !ReferenceEquals(_selected, app))
+            return;
+        if (src is not null)
+            ApplyAppHeroIconSource(src);
+    }
+
+    // from OptimizeAppsV.4.xaml.cs
+    async Task LoadInstructionsAppAsync(string id, CancellationToken token)
+    {
+        SetPolishInstructions(id, await AppInstructions.GetAsync(id, token));
+        if (token.IsCancellationRequested) return;
+        instruction.Text = AddInstruction.TextFile(AppCurrent.Instructions);
+    }
+
+    // from OptimizeAppsV.4.xaml.cs
+    async Task ResolveAppStartCommandAsync(string appName, string exe, string? functions, CancellationToken token)
+    {
+        if (_selected is not { } app || !SameApp(app.Name, appName) || token.IsCancellationRequested)
+            return;
+
+        // A non-zero lookup generation means a local product scan has completed, so the resolver
+        // is allowed to use it.
+        bool fromProduct = InstalledAppScanner.LocalLookupGeneration > 0;
+        string? resolved = await InstalledAppScanner.TryResolveStartCommandAsync(appName, exe, functions, fromProduct, token)
+            .ConfigureAwait(false);
+
+        if (token.IsCancellationRequested) return;
+
+        RunUi(() =>
+        {
+            // Checked again after the await, which resumed off the UI thread; a different selected
+            // app must not get this command.
+            if (token.IsCancellationRequested || _selected is null || !SameApp(_selected.Name, appName))
+                return;
+
+            ApplyStartCommandUi(resolved ?? "");
+        });
+    }
+
+    // from OptimizeAppsV.7.xaml.cs
+    private async Task LoadPaywallMatchedAppsAsync()
+    {
+        if (PaywallMatchedAppsList == null) return;
+
+        try
+        {
+            PaywallMatchedAppsDock.Visibility = Visibility.Visible;
+            PaywallAppsLoading.Visibility = Visibility.Visible;
+            _paywallSpinnerStoryboard?.Begin();
+            PaywallNoFoundAppsText.Visibility = Visibility.Collapsed;
+            PaywallMatchedAppsList.Visibility = Visibility.Collapsed;
+            _paywallMatchedApps.Clear();
+
+            var app = (App)Application.Current;
+            // No cancellation token is passed, so the scan always runs to the end.
+            var match = await PaywallAppCatalogMatchService.ScanAsync(app, default).ConfigureAwait(true);
+
+            PaywallAppsLoading.Visibility = Visibility.Collapsed;
+            _paywallSpinnerStoryboard?.Stop();
+
+            // With no matches the whole dock is hidden, not only the list.
+            if (match.MatchedApps == null || match.MatchedApps.Count == 0)
+            {
+                PaywallMatchedAppsDock.Visibility = Visibility.Collapsed;
+                PaywallMatchedAppsList.Visibility = Visibility.Collapsed;
+                return;
+            }
+
+            var unlockText = lang.ResourceManager.GetString("apps_unlock_pro") ?? "";
+            foreach (var matchedApp in match.MatchedApps)
+            {
+                matchedApp.UnlockText = unlockText;
+                _paywallMatchedApps.Add(matchedApp);
+            }
+
+            PaywallMatchedAppsList.Visibility = Visibility.Visible;
+            PaywallViewportScrollHelper.Attach(PaywallMatchedAppsDock, PaywallAppsScroll, "AppContentScroll");
+            // Not awaited: images load after the list is already shown.
+            PaywallAppCatalogMatchService.LoadImagePathsAsync(match.MatchedApps, app.mainfolderofapp);
+        }
+        catch
+        {
+            PaywallAppsLoading.Visibility = Visibility.Collapsed;
+            _paywallSpinnerStoryboard?.Stop();
+            PaywallMatchedAppsDock.Visibility = Visibility.Collapsed;
+            PaywallMatchedAppsList.Visibility = Visibility.Collapsed;
+            _paywallMatchedApps.Clear();
+        }
+    }
+
+    // from OptimizeAppsV.7.xaml.cs
+    private async Task LoadAppHeroImageAsync(string id, CancellationToken token)
+    {
+        string imagePath = "";
+        try
+        {
+            if (!string.IsNullOrWhiteSpace(id))
+                imagePath = await Task.Run(() => ResolveAppHeroImagePath(id), token).ConfigureAwait(true);
+        }
+        catch (OperationCanceledException)
+        {
+            return;
+        }
+
+        // The selection may have changed while the path was resolved; an image for an app that is
+        // no longer selected must not replace the current hero.
+        if (token.IsCancellationRequested || !string.Equals(_selected?.Id, id, StringComparison.OrdinalIgnoreCase))
+            return;
+
+        if (string.IsNullOrWhiteSpace(imagePath) || !File.Exists(imagePath))
+        {
+            ApplyAppHeroSource(null);
+            return;
+        }
+
+        var image = await BitmapDecodeHelper.LoadFromFileCopiedAsync(imagePath, 480).ConfigureAwait(true);
+
+        // Checked again because decoding is awaited too, and the selection can change during it.
+        if (token.IsCancellationRequested || !string.Equals(_selected?.Id, id, StringComparison.OrdinalIgnoreCase))
+            return;
+
+        if (image != null) ApplyAppHeroSource(image);
+    }
 }
