@@ -474,15 +474,16 @@ namespace lanneren.Engine.Management
         /// <summary>
         /// A friends' checklist: a JSON object of key → value (text, switch, number) or key → list
         /// of items. Each entry goes through ApplyOne / ApplyList (replace); keys that cannot be
-        /// applied are listed as skipped. Runs off the calling thread.
+        /// applied are listed as skipped. Runs on the calling thread (ApplyOne reloads the app's
+        /// settings, which belongs to the UI thread).
         /// </summary>
-        public static Task<ChecklistResult> ApplyAsync(string json) => Task.Run(() =>
+        public static Task<ChecklistResult> ApplyAsync(string json)
         {
             var result = new ChecklistResult();
             JObject root;
             try { root = JsonConvert.DeserializeObject<JObject>(json ?? "", JsonSettings); }
-            catch (JsonException) { return result; }
-            if (root == null) return result;
+            catch (JsonException) { return Task.FromResult(result); }
+            if (root == null) return Task.FromResult(result);
             foreach (var p in root.Properties())
             {
                 bool ok = p.Value is JArray arr
@@ -492,8 +493,8 @@ namespace lanneren.Engine.Management
                 if (ok) result.Applied++;
                 else result.Skipped.Add(p.Name);
             }
-            return result;
-        });
+            return Task.FromResult(result);
+        }
 
         /// <summary>
         /// Settings reset: the Basic, app and look lines leave the store (the language stays), so
