@@ -78,7 +78,7 @@ public sealed partial class SettingsV : UserControl
             // showing; a zero handle is passed when no main window is found.
             WinRT.Interop.InitializeWithWindow.Initialize(picker, ResolveHwnd());
             picker.SuggestedStartLocation = PickerLocationId.DocumentsLibrary;
-            picker.SuggestedFileName = LanneRenBranding.SettingsBackupFolder(Program.BackupBrand);
+            picker.SuggestedFileName = LanneRenBranding.SettingsBackupFolder(LanneRenBranding.BackupBrand);
             picker.FileTypeChoices.Add(LangExtension.Get("settings_data_file_type", "(LanneRen)"), new List<string> { ".json" });
             var file = await picker.PickSaveFileAsync();
             if (file is null) return;

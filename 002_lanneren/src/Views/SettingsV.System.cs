@@ -47,4 +47,17 @@ public sealed partial class SettingsV
     }
 
     private void InfoDialog(string text) => ShowProfileMessage(text);
+
+    /// <summary>After pins were changed as a set, the pin boxes show the stored pins again.</summary>
+    private void CockpitPresetRefresh()
+    {
+        if (CockpitTrayPinsPanel == null) return;
+        _updatingCockpitPins = true;
+        try
+        {
+            foreach (var box in CockpitTrayPinsPanel.Children.OfType<CheckBox>())
+                if (box.Tag is string id) box.IsChecked = lanneren.Core.CockpitTrayPinManager.IsPinned(id);
+        }
+        finally { _updatingCockpitPins = false; }
+    }
 }

@@ -365,9 +365,9 @@ public sealed partial class SettingsV
             ShowProfileMessage(SwitchResultText(target?.Name ?? "", result));
 
             // Żeby menu tray i pin nie pokazywały starego wyboru, dopóki ktoś nie ruszy strony.
-            _prefs = App.GetPrefs();
-            CockpitTrayCategoryMenu.LoadPins();
-            ApplyModulePrefs();
+            AppCurrent?.ReadSettings();
+            RefreshCockpitTrayPins();
+            SettingLoad(this, new RoutedEventArgs());
         }
         catch (Exception ex) { CrashProbe.Fail("SettingsV.ProfileSwitch_Click", ex); }
         finally
@@ -421,9 +421,9 @@ public sealed partial class SettingsV
             if (summary == null) ShowProfileMessage(P("setprof_gone", "Nie znaleziono profilu. Odśwież stronę."));
             else
                 ShowProfileMessage(string.Format(P("setprof_updated", "Profil „{0}” ma teraz bieżące ustawienia."), summary.Name));
-            _prefs = App.GetPrefs();
-            CockpitTrayCategoryMenu.LoadPins();
-            ApplyModulePrefs();
+            AppCurrent?.ReadSettings();
+            RefreshCockpitTrayPins();
+            SettingLoad(this, new RoutedEventArgs());
         }
         catch (Exception ex) { CrashProbe.Fail("SettingsV.ProfileUpdateAsync", ex); }
         finally
