@@ -33,6 +33,7 @@ public sealed partial class ApiServer : IDisposable
         AddRequestsActions();
         AddBoardActions();
         AddGamesActions();
+        AddSupportActions();
     }
 
     /// <summary>The address to put in the app's ApiAddress setting.</summary>

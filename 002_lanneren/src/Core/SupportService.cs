@@ -75,7 +75,8 @@ internal static class SupportService
     internal static async Task<ChatReply> AskChatAsync(string question, IReadOnlyList<ChatTurn> history, ChatStream stream, CancellationToken token)
     {
         token.ThrowIfCancellationRequested();
-        string packed = await SupportAppBridge.PackAsync(question).ConfigureAwait(false);
+        bool mcp = McpEnabled();
+        string packed = mcp ? await SupportAppBridge.PackAsync(question).ConfigureAwait(false) : question;
         var turns = new List<object>();
         foreach (var turn in history)
         {
@@ -100,7 +101,7 @@ internal static class SupportService
                 if (role != "user" && content.Length > 0) last = content;
             }
         string text = SupportGuide.Visible(last, out _);
-        text = SupportAppBridge.McpEnabled ? SupportGuide.Present(text) : SupportGuide.KnowledgeOnly(text);
+        text = mcp ? SupportGuide.Present(text) : SupportGuide.KnowledgeOnly(text);
         bool needs = root.TryGetProperty("needsSupport", out var ns) && ns.ValueKind == JsonValueKind.True;
         return new ChatReply(text, needs);
     }
@@ -191,6 +192,17 @@ internal static class SupportService
         return doc.RootElement.Clone();
     }
 
-    private static string Locale() =>
-        ((Microsoft.UI.Xaml.Application.Current as App)?.language ?? "").StartsWith("en", StringComparison.OrdinalIgnoreCase) ? "en" : "pl";
+    // Application.Current throws where no WinUI app runs (off Windows); then the chat goes without the
+    // app state (as with the MCP switch off) and in Polish, LangExtension's default.
+    private static bool McpEnabled()
+    {
+        try { return SupportAppBridge.McpEnabled; }
+        catch (Exception) { return false; }
+    }
+
+    private static string Locale()
+    {
+        try { return ((Microsoft.UI.Xaml.Application.Current as App)?.language ?? "").StartsWith("en", StringComparison.OrdinalIgnoreCase) ? "en" : "pl"; }
+        catch (Exception) { return "pl"; }
+    }
 }
