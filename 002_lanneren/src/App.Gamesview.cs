@@ -92,3 +92,29 @@ public sealed class GameChooseSetting
     public int? LodBiasMode { get; init; }
     public int? LodBiasNpiIndex { get; init; }
 }
+
+public partial class App
+{
+    /// <summary>The CS2 network rate the games page read last ("" before it read one).</summary>
+    internal static string CachedCs2Hz { get; set; } = "";
+
+    public static string GetCachedHz() => CachedCs2Hz;
+
+    /// <summary>While on, the paywall shows the Minecraft loader status (the games page's Minecraft install).</summary>
+    public bool PaywallMinecraftLoaderStatusPreview { get; private set; }
+
+    public void SetPaywallMinecraftLoaderStatusPreview(bool on) => PaywallMinecraftLoaderStatusPreview = on;
+
+    /// <summary>
+    /// The add-on optimize steps installed (OptimizeStepId, Revision): kept as "id|revision" lines
+    /// in the setting "InstalledOptimizeSteps". The cache flag is the caller's; the setting is read each time.
+    /// </summary>
+    public List<InstalledOptimizeStep> GetInstalledOptimizeSteps(bool useCache)
+        => SettingStringRead("InstalledOptimizeSteps", "")
+            .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Select(l => l.Split('|'))
+            .Select(p => new InstalledOptimizeStep(p[0], p.Length > 1 ? p[1] : ""))
+            .ToList();
+}
+
+public sealed record InstalledOptimizeStep(string OptimizeStepId, string Revision);

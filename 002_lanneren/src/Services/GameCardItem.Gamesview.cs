@@ -14,3 +14,9 @@ public sealed partial class GameCardItem
     /// <summary>Where the game is installed (the installed-games scan keeps it in Date).</summary>
     public string InstallPath => Date;
 }
+
+public sealed partial class GameCardItem
+{
+    /// <summary>The card's action flags (the config run checks e.g. "WithFilesToCopy"): the catalog's token list.</summary>
+    public string Buttons => Functions;
+}

@@ -24,6 +24,7 @@ namespace lanneren.Views
         /// </summary>
         private async Task LoadGamesCatalogAsync(bool forceRefresh = false)
         {
+            LeftPanelC.Page = this;
             if (!_isProLicense || _gamesCatalogBusy) return;
             if (_allGames.Count > 0 && !forceRefresh) return;
             _gamesCatalogBusy = true;
@@ -380,6 +381,9 @@ namespace lanneren.Views
         private string _appDir => AppCurrent?.mainfolderofapp ?? AppPaths.Root;
 
         private string _scriptsDir => Path.Combine(_appDir, "scripts");
+
+        /// <summary>The id of the game the page has open (the older install-path code's notify id).</summary>
+        internal string SelectedGameId => _selected?.Id ?? "";
 
         /// <summary>The name of the game the page has open.</summary>
         private string? Gname => _selected?.Name;
