@@ -132,34 +132,13 @@ namespace lanneren.Views
     }
 
     /// <summary>
-    /// The registry places a game's LOD bias may sit in. No list of them is in the sources, so the
-    /// list is whatever the user keeps in Data\lodbias_registry.txt (one "HKCU|HKLM\subkey|value|gameid"
-    /// line each); without the file there is none and the saved per-game state alone counts.
+    /// The registry places a game's LOD bias may sit in. No list of them is in the sources (the
+    /// LOD bias is written through the NVIDIA profile files), so there is none and the saved
+    /// per-game state alone counts.
     /// </summary>
     internal static class RegistrySearchListProvider
     {
-        public static List<LodBiasRegistryEntry> LoadEffectiveList()
-        {
-            var list = new List<LodBiasRegistryEntry>();
-            string file = Path.Combine(lanneren.Core.AppPaths.Data, "lodbias_registry.txt");
-            if (!File.Exists(file)) return list;
-            foreach (var line in File.ReadAllLines(file))
-            {
-                var p = line.Split('|');
-                if (p.Length < 4) continue;
-                int slash = p[0].IndexOf('\\');
-                if (slash <= 0) continue;
-                string hive = p[0].Substring(0, slash);
-                list.Add(new LodBiasRegistryEntry
-                {
-                    Root = hive.Equals("HKLM", StringComparison.OrdinalIgnoreCase) ? Registry.LocalMachine : Registry.CurrentUser,
-                    SubKey = p[0].Substring(slash + 1),
-                    ValueName = p[1].Trim(),
-                    GameId = p[3].Trim(),
-                });
-            }
-            return list;
-        }
+        public static List<LodBiasRegistryEntry> LoadEffectiveList() => new();
     }
 
     internal static class LodBiasRegistryLocator
