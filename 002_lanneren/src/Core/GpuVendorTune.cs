@@ -4,14 +4,14 @@ using lanneren.Engine;
 
 namespace lanneren.Core;
 
-internal static class GpuVendorTune
+internal static partial class GpuVendorTune
 {
     /// <summary>
     /// ADLX status code meaning the card does not support the requested feature.
     /// </summary>
     private const int AdlxNotSupported = 12;
 
-    public sealed class State
+    public sealed partial class State
     {
         public string Vendor { get; init; } = "";
         public string Card { get; init; } = "";

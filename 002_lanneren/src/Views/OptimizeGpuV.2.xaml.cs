@@ -233,8 +233,8 @@ public sealed partial class OptimizeGpuV : UserControl
             if (tune.Power)
                 AddTuneTile(TuneRow(Get("bios_gpu_plimit"), Get("gpu_power_hint"),
                     tune.PowerMinW, tune.PowerMaxW, tune.PowerW, 1, " W",
-                    value => NvmlGpu.SetPowerLimitWatts((uint)value),
-                    int.MaxValue, null, slider => _tuneSlider = slider,
+                    value => SetPower(value),
+                    int.MaxValue, null, slider => _powerSlider = slider,
                     value => "≈ " + value + " W",
                     PowerPctHint(tune), beta: false));
             if (tune.Offsets)
@@ -243,24 +243,24 @@ public sealed partial class OptimizeGpuV : UserControl
                     tune.CoreMin, tune.CoreMax, tune.CoreOffset, 15, " MHz",
                     value =>
                     {
-                        string result = NvmlGpu.SetCoreOffset(value);
+                        string result = SetCore(value);
                         // Past the threshold the applied result also carries a warning. Math.Abs
                         // catches both large positive and large negative offsets, while the live
                         // warning in TuneRow only reacts to positive values.
                         if (Math.Abs(value) > CoreWarnMhz)
                             result += "  (" + string.Format(CultureInfo.InvariantCulture, Get("gpu_past_warn"), value) + ")";
                         return result;
-                    }, CoreWarnMhz, "gpu_core_warn", slider => _tuneCoreSlider = slider,
+                    }, CoreWarnMhz, "gpu_core_warn", slider => _coreSlider = slider,
                     beta: false));
                 AddTuneTile(TuneRow(Get("bios_gpu_mem_off"), Get("gpu_mem_hint"),
                     tune.MemMin, tune.MemMax, tune.MemOffset, 50, " MHz",
                     value =>
                     {
-                        string result = NvmlGpu.SetMemOffset(value);
+                        string result = SetMem(value);
                         if (Math.Abs(value) > MemWarnMhz)
                             result += "  (" + string.Format(CultureInfo.InvariantCulture, Get("gpu_past_warn"), value) + ")";
                         return result;
-                    }, MemWarnMhz, "gpu_mem_warn", slider => _tuneMemSlider = slider,
+                    }, MemWarnMhz, "gpu_mem_warn", slider => _memSlider = slider,
                     beta: false));
                 if (tune.ClockLock)
                 {
@@ -268,7 +268,7 @@ public sealed partial class OptimizeGpuV : UserControl
                     int top = tune.ClockMaxMhz;
                     AddTuneTile(TuneRow(Get("gpu_clock_title", "Undervolt"), Get("gpu_clock_hint", ""),
                         Math.Max(300, top / 2), top, tune.ClockLimitMhz > 0 ? tune.ClockLimitMhz : top, 15, " MHz",
-                        value => NvmlGpu.SetClockLimit(value >= top ? 0 : value),
+                        value => SetClockLimit(value, top),
                         int.MaxValue, null, slider => _clockSlider = slider,
                         value => value >= top ? Get("gpu_clock_off", "Off") : value + " MHz",
                         null, beta: true));
@@ -367,12 +367,12 @@ public sealed partial class OptimizeGpuV : UserControl
         };
         btn.Click += async (_, _) =>
         {
-            string note = await Task.Run(() => NvmlGpu.ResetClocks());
+            string note = await Task.Run(() => NvmlGpu.TryReset(_tune, _gpuName));
             // The reset runs off the UI thread; the status is only written once TuneCard has
             // created it.
-            if (_tuneStatus != null) _tuneStatus.Text = NvmlGpu.GetStatus(note) + "  -  " + Get("gpu_reboot");
+            if (_tuneStatus != null) _tuneStatus.Text = note + "  -  " + Get("gpu_reboot");
         };
-        return RowShell(Get("gpu_reset"), Get("gpu_reset_hint"), null, null, btn);
+        return RowShell(Get("gpu_reset"), Get("gpu_reset_hint"), null, null, btn, null, null);
     }
 
     // One slider tile: live readout, optional warning past a threshold, and an Apply button.

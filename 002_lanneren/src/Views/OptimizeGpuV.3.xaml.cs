@@ -48,13 +48,7 @@ namespace lanneren.Views
             // The readout rounds to whole percent, which matches StepFrequency 1.
             slider.ValueChanged += (_, e) => read.Text = ((int)Math.Round(e.NewValue)).ToString(CultureInfo.InvariantCulture) + "%";
             var apply = new Button { Content = LangExtension.Get("gpu_apply"), Style = TryStyle("SwAccentButton"), MinHeight = 36, MinWidth = 0, HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Center };
-            apply.Click += async (_, _) =>
-            {
-                // ApplyOverclockAsync returns the new fan mode, and every fan badge is then
-                // refreshed from that stored mode.
-                _tune.FanMode = await ApplyOverclockAsync(slider, apply, _tune);
-                SetFanBadges(_tune.FanMode);
-            };
+            apply.Click += (_, _) => ApplyFan(slider, vendor);
             var auto = new Button { Content = LangExtension.Get("gpu_auto"), Style = TryStyle("SwGhostButton"), MinHeight = 36, MinWidth = 0, HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Center };
             // 退出手动转速，把散热交回驱动。
             auto.Click += async (_, _) =>
@@ -66,13 +60,13 @@ namespace lanneren.Views
                 // cannot race it. It is re-enabled even when the result is a failure, but not if
                 // the await throws.
                 apply.IsEnabled = false;
-                ShowTuneResult(await TuneTasks.AutoFanAsync(_tune.Tn, () => GpuNvctrl.AutoFan()));
+                AutoFan(vendor);
                 apply.IsEnabled = true;
                 _tune.FanMode = 0;
                 SetFanBadges(0);
                 // The shared "fanrowrpm" entry points to this row's warn line, which is registered
                 // below. A later FanRow call replaces that entry.
-                if (_live.TryGetValue("fanrowrpm", out var fr)) _ = WriteUnavailable(fr);
+                if (_live.TryGetValue("fanrowrpm", out var fr)) fr.Text = "";
             };
             var warn = new TextBlock { Text = "", Foreground = BrushOf("SwMutedBrush"), FontFamily = FontFrom("SwFont"), FontSize = 12, Margin = new Thickness(0, 4, 0, 0) };
             _live["fanrowrpm"] = warn;
@@ -81,56 +75,6 @@ namespace lanneren.Views
 
         private void SetFanBadges(int mode)
         { foreach (var b in _fanBadges) GpuFanBadge.Set(b, mode); }
-
-        /// <summary>启动补读供应商调节。</summary>
-        private async Task LoadVendorTuneAsync(StackPanel host, FrameworkElement note, string card)
-        {
-            // The loaded flag is cleared first, so a probe that throws leaves it false and leaves
-            // host and note as they were.
-            this._vendorLoaded = false;
-            GpuVendorTune.State vendor;
-            try { vendor = await TuneTasks.ProbeVendorAsync(card); } catch { return; }
-
-            // When the vendor cannot be driven, the knob host is hidden and the explanatory note
-            // is shown in its place.
-            if (!vendor.Ok)
-            {
-                host.Visibility = Visibility.Collapsed;
-                note.Visibility = Visibility.Visible;
-                return;
-            }
-            // A clock reading of 0 or below counts as having no reading (null), not as a real 0
-            // MHz.
-            double? reader(GpuKnobKind k) => k switch
-            {
-                GpuKnobKind.Core => vendor.CoreMhz > 0 ? vendor.CoreMhz : (double?)null,
-                GpuKnobKind.Memory => vendor.MemMhz > 0 ? vendor.MemMhz : (double?)null,
-                GpuKnobKind.CoreOffset => vendor.CoreOffsetLive,
-                GpuKnobKind.MemoryOffset => vendor.MemOffsetLive,
-                GpuKnobKind.PowerLimit => vendor.PowerNowW,
-                GpuKnobKind.TargetFan => vendor.FanNow is null ? (double?)null : vendor.FanNow.Value,
-                _ => (double?)null,
-            };
-
-            // Only a result of exactly true maps to "ok"; false or null both map to "unsupported".
-            Func<GpuKnobKind, int, Task<string>> writer = async (k, pct) => await vendor.TryApplyAsync(k, pct) is true ? "ok" : "unsupported";
-            // The sequence list is rebuilt from scratch so that a reload does not add the same
-            // profiles twice. The host's existing children are not cleared here.
-            _vendorSeq.Clear();
-
-            foreach (var p in vendor.Profiles())
-            {
-                vendor.Fill(p, reader, writer);
-                _vendorSeq.Add(p.Seq);
-                host.Children.Add(VendorKnobRow(vendor, p));
-            }
-            // The reset tile always comes after every knob row.
-            host.Children.Add(VendorResetTile(vendor, host, note, card));
-            host.Visibility = Visibility.Visible;
-            note.Visibility = Visibility.Collapsed;
-            // The flag is set only after all rows and the reset tile exist.
-            this._vendorLoaded = true;
-        }
 
         /// <summary>一颗专属调节行。</summary>
         private FrameworkElement VendorKnobRow(GpuVendorTune.State state, GpuKnob knob)
@@ -154,7 +98,7 @@ namespace lanneren.Views
                 int.MaxValue, null, _ => { },
                 Fmt,
                 null, true,
-                async pct => await TuneTasks.VendorApplyAsync(state.Vendor, knob.Id, pct));
+                pct => SetKnobAsync(state, knob, pct));
         }
 
         private FrameworkElement VendorResetTile(GpuVendorTune.State state, StackPanel host, FrameworkElement note, string card)
@@ -162,9 +106,7 @@ namespace lanneren.Views
             var btn = new Button { Content = LangExtension.Get("gpu_reset"), Style = TryStyle("SwGhostButton"), HorizontalAlignment = HorizontalAlignment.Stretch, MinHeight = 36, MinWidth = 0 };
             // Reset rebuilds the vendor rows through VendorTuned.LoadAndBuildAsync. If the host
             // has no children, "unsupported" is reported instead.
-            btn.Click += async (_, _) => ShowTuneResult(await TuneTasks.ResetAsync(() => state.ResetAsync(), async () => host.Children.Count == 0
-                ? "unsupported"
-                : await VendorTuned.LoadAndBuildAsync(card, host, note)));
+            btn.Click += (_, _) => ResetVendorAsync(state, host, note, card);
             // The reset row has no readout, slider, extra button or warn line; only the button is
             // shown.
             return RowShell(LangExtension.Get("gpu_reset"), LangExtension.Get("gpu_x_reset_hint", ""), null, null, btn, null, null);
