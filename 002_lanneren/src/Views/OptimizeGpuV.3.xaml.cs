@@ -51,7 +51,7 @@ namespace lanneren.Views
             apply.Click += (_, _) => ApplyFan(slider, vendor);
             var auto = new Button { Content = LangExtension.Get("gpu_auto"), Style = TryStyle("SwGhostButton"), MinHeight = 36, MinWidth = 0, HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Center };
             // 退出手动转速，把散热交回驱动。
-            auto.Click += async (_, _) =>
+            auto.Click += (_, _) =>
             {
                 // FanMode is set to 0 both before and after the await, so the mode reads as auto
                 // while the call is running and again after it returns, whatever it ended as.
