@@ -365,13 +365,8 @@ public sealed partial class OptimizeGpuV : UserControl
             Content = Get("gpu_reset"), Style = TryStyle("SwGhostButton"),
             HorizontalAlignment = HorizontalAlignment.Stretch, MinHeight = 36, MinWidth = 0
         };
-        btn.Click += async (_, _) =>
-        {
-            string note = await Task.Run(() => NvmlGpu.TryReset(_tune, _gpuName));
-            // The reset runs off the UI thread; the status is only written once TuneCard has
-            // created it.
-            if (_tuneStatus != null) _tuneStatus.Text = note + "  -  " + Get("gpu_reboot");
-        };
+        // The reset (confirm, NvmlGpu.TryReset, sliders and boot tune back to stock) is Enable_Click.
+        btn.Click += Enable_Click;
         return RowShell(Get("gpu_reset"), Get("gpu_reset_hint"), null, null, btn, null, null);
     }
 
