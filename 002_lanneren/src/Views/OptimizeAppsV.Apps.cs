@@ -87,3 +87,10 @@ public sealed partial class OptimizeAppsV
     private StatusToolTip? MainToolTip =>
         _mainToolTip ??= RefreshAppsCatalogBtn is null ? null : new StatusToolTip(RefreshAppsCatalogBtn);
 }
+
+public sealed partial class OptimizeAppsV
+{
+    // After a catalogue refresh and rescan, the sidebar icons are filled in again on the UI thread.
+    private void StartConvert() =>
+        DispatcherQueue?.TryEnqueue(() => _ = FillAppSidebarIconsAsync());
+}
