@@ -1,9 +1,12 @@
-// Older generation of OptimizeAppsV's members, moved here from OptimizeAppsV.2.xaml.cs and OptimizeAppsV.4.xaml.cs.
+// Older generations of OptimizeAppsV's members, moved here from OptimizeAppsV.2/.4/.7.xaml.cs, OptimizeAppsV.g.cs and OptimizeApp.xaml.cs.
 // They drive the same buttons as the built generation (AMD: OptimizeAppsV.g.cs ApplyAmdCpBtn_Click/AmdCpBackupBtn_Click/
 // AmdCpRestoreBtn_Click; NVIDIA: OptimizeAppsV.Nvidia.cs NvidiaCp*Click; optimize: OptimizeAppsV.6.xaml.cs InvokeApp_Click;
 // config backup: OptimizeAppsV.g.cs GConfigBackupAsync; start: OptimizeAppsPage.xaml.cs AppStart_Click) through helpers of
 // the earlier app (win, L, MessagesSmooth, GStore, NvidiaUpdate, _config, FolderEdit, Log.LogInfo, ShowToast ...) that the
 // built generation replaced. This file stays out of the build (lanneren.csproj exclude list).
+// The built generation's counterparts: CheckIfAppInstalledAsync, LoadAppPriorityAsync, LoadAppHeroIconAsync/SetAppHeroBannerAsync,
+// RunTweakerFixByIdAsync (instructions), DefaultExe2PathAsync (start command), RefreshPaywallDetectedAppsAsync,
+// ProgressBackupOrRestoreAppAsync (config run), BackupFolder_Click/OpenExeFileInExF (install folder set/reset).
 using H.NotifyIcon;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
