@@ -5,7 +5,7 @@ using System.Linq;
 
 namespace lanneren.Core
 {
-    public class HardwareReader
+    public partial class HardwareReader
     {
         private readonly Computer _computer;
 

@@ -198,7 +198,7 @@ namespace lanneren.Views
                 OptimizeDeliveryOptWork(p.OptimizeDeliveryOptBool);
                 OptimizeTransferPrivacySettings(p.OptimizeTransferInternetBool);
                 if (OptimizeMouse != null)
-                    OptimizeMouseWork(p.OptimizeMouseBool);
+                    OptimizeMouseWork(p.OptimizeMouseBool, desired.MouseSpeed, desired.MousePrecision);
                 if (OptimizeKeyboard != null)
                     OptimizeKeyboardWork(p.OptimizeKeyboardBool);
                 if (OptimizeExplorer != null)
