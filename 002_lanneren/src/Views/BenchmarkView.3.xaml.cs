@@ -246,57 +246,10 @@ public sealed partial class BenchmarkView : UserControl
             l.Save();
             // Each click restarts a single 600 ms one-shot timer, so a burst of toggles leads to
             // one server save. The handler is removed before it is added, so it never fires twice.
-            if (_prefTimer == null) _prefTimer = DispatcherQueue.CreateTimer();
-            _prefTimer.Stop();
-            _prefTimer.Interval = TimeSpan.FromMilliseconds(600);
-            _prefTimer.IsRepeating = false;
-            _prefTimer.Tick -= PrefTick;
-            _prefTimer.Tick += PrefTick;
-            _prefTimer.Start();
+            QueuePref();
             PrefStatus.Text = T("pref_saving");
         }
         catch (Exception) { }
-    }
-
-    private async void PrefTick(DispatcherQueueTimer t, object o)
-    {
-        try
-        {
-            // A false result means the server save failed and the choice will sync later; the
-            // local copy is already stored.
-            PrefStatus.Text = await BenchRanking.SaveLocalAsync() ? T("pref_saved") : T("pref_sync_later");
-        }
-        catch (Exception ex) { FileLog.Write("Bench.PrefTick: " + ex.Message); }
-    }
-
-    private async void PrefDelete_Click(object sender, RoutedEventArgs e)
-    {
-        try
-        {
-            // The button stays disabled after a confirm or a cancel; only the status text is
-            // reset.
-            PrefDelete.IsEnabled = false;
-            PrefStatus.Text = T("pref_deleting");
-            var dlg = await BenchDialogs.ConfirmAsync(this, T("pref_delete"), T("pref_delete_msg"), T("confirm"));
-            if (dlg != ContentDialogResult.Primary)
-            {
-                PrefStatus.Text = "";
-                return;
-            }
-            bool done = await BenchRanking.ForgetAsync();
-            PrefStatus.Text = done ? Tf("pref_deleted", BenchRanking.Local.Anon) : T("rank_unavailable");
-            // The ranking is rebuilt only if it has been shown before and is in bench mode, or has
-            // no status yet, so it drops the deleted identity and avatar.
-            if (done && RankingStack.Children.Count > 0 && BenchRanking.Status?.Mode is "bench" or null)
-            {
-                _myAvatar = "";
-                _rankReady = false;
-                ResetRankPager();
-                BuildRankingControls();
-                ShowRanking();
-            }
-        }
-        catch (Exception ex) { FileLog.Write("Bench.PrefDelete: " + ex.Message); }
     }
 
     private static string ErrText(string err) => err switch

@@ -191,20 +191,6 @@ namespace lanneren.Views
             _verSync = false;
         }
 
-        // Downloading an older version sets it active — the deliberate full-suite choice; the next run is
-        // always marked as deviating, and it no longer compares with runs of the newer version
-        async void InstallVersion_Changed(object sender, SelectionChangedEventArgs e)
-        {
-            // Events raised during the refill are ignored, as are items without a version tag.
-            if (_verSync || InstallVersion.SelectedItem is not ComboBoxItem { Tag: BenchVersionRef v }) return;
-            _manifest = _latest is not null ? BenchInstaller.ResolveSelection(v.Version, _latest) : v;
-            Refresh();
-            // A download only starts when none is running and the chosen version differs from the
-            // active one, so picking the active version just updates the card.
-            if (_installCts is null && _manifest is not null && _manifest.Version != BenchInstaller.Installed?.Version)
-                await InstallAsync(_manifest);
-        }
-
         // Back to the install card's install path, showing the newest version again
         void ChangeVersion_Click(object sender, RoutedEventArgs e)
         {
@@ -342,48 +328,6 @@ namespace lanneren.Views
             tb.Visibility = Visibility.Visible;
         }
 
-        // Download + verify + extract the full benchmark suite. Also the update path: the install
-        // card is shown in update mode when an installed version is no longer the newest.
-        async void InstallButton_Click(object sender, RoutedEventArgs e)
-        {
-            if (_manifest is null) return;
-            _chooseVersion = false;
-            // _manifest is copied first because the selector and Refresh can change it during the
-            // await.
-            var m = _manifest;          // the version selection picks what gets installed
-            _installCts = new CancellationTokenSource();
-            var ct = _installCts.Token;
-            InstallButton.IsEnabled = false;
-            InstallActions.Visibility = Visibility.Collapsed;
-            InstallProgressPanel.Visibility = Visibility.Visible;
-            var prog = new Progress<BenchInstaller.InstallProgress>(p => { InstallPhase.Text = p.Text; InstallBar.Value = p.Fraction * 100; });
-            try
-            {
-                await BenchInstaller.InstallAsync(m, prog, ct);
-                // Arena build where this update unlocks more modes? Say so — otherwise the newly exposed
-                // Arena / Arena 2 cards look identical to before and the update seems pointless.
-                bool arenaUnlocked = BenchInstaller.UpdateUnlocks(m);
-                _showUpdate = false;
-                // After the install the card returns to the newest version, so the selector and
-                // the size match the online state again.
-                _manifest = _latest;        // show the chosen suite as installed
-                Refresh();
-                if (arenaUnlocked) ShowInstallError(T("upd_done_arena"), danger: false);
-                else await TryNotifyAsync();
-            }
-            catch (OperationCanceledException) { ShowInstallError(T("aborted")); }
-            catch (Exception ex) { AppLogger.Warn("Bench.Install", ex); ShowInstallError(T("install_failed")); }
-            finally
-            {
-                // Clearing the token in finally unlocks the version selector and makes the Cancel
-                // button close the card, whether the install succeeded, was cancelled or failed.
-                _installCts = null;
-                InstallCancelButton.Visibility = Visibility.Collapsed;
-                InstallActions.Visibility = Visibility.Visible;
-                Refresh();
-            }
-        }
-
         void InstallCancel_Click(object sender, RoutedEventArgs e)
         {
             // While an install is running, Cancel stops it; the OperationCanceledException then
@@ -396,106 +340,6 @@ namespace lanneren.Views
                 _manifest = _latest;
                 Refresh();
             }
-        }
-
-        // Manual re-check ("Check for updates") — bypasses the once-per-session guard. The local
-        // scan is cheap and shows immediately; if the suite folder then turns out to be stale the
-        // second pass (network) switches on.
-        async void CheckUpdate_Click(object sender, RoutedEventArgs e)
-        {
-            try
-            {
-                // The version known before the re-check is kept so that, if it is held locally, it
-                // can be made active after the scan.
-                var latest = _latest;
-                _checked = false;
-                _checking = true;
-                CheckUpdateButton.IsEnabled = false;
-                Refresh();
-                await CheckManifestAsync(false);
-                bool rescan = !_scanned;    // local-only copy had to be replaced by the precise one
-                // The precise scan only runs on the first manual check; later clicks reuse the
-                // result.
-                if (rescan) { _scanned = true; await Task.Run(() => BenchInstaller.ScanInstalled()); }
-                if (latest is not null && BenchInstaller.AllInstalled().Any(x => x.Version == latest.Version))
-                    BenchInstaller.SetActive(latest.Version);
-                Refresh();
-            }
-            catch (Exception ex) { AppLogger.Warn("Bench.Check", ex); }
-        }
-
-        // Confirm the Remove flyout — the checkbox decides about the runs
-        async void Remove_Click(object sender, RoutedEventArgs e)
-        {
-            try
-            {
-                var inst = BenchInstaller.Installed;
-                if (inst is null) return;
-                RemoveFlyout.Hide();
-                bool keepRuns = RemoveKeepRuns.IsChecked != true;
-                var runsDir = BenchReports.RunsDir;
-                bool hasRuns = System.IO.Directory.Exists(runsDir) && System.IO.Directory.GetFiles(runsDir, "run-*.json").Length > 0;
-                int removed = keepRuns && hasRuns ? 0 : 0;
-                if (!keepRuns && hasRuns)
-                {
-                    // Deleting run files only happens when the box is ticked; with no runs present
-                    // nothing is deleted and removed stays 0.
-                    ShowInstallError(T("run_detail_working"), danger: false);
-                    // Each file is deleted on its own and a failing delete is skipped, so one
-                    // locked run does not stop the rest; removed counts only the files actually
-                    // deleted.
-                    await Task.Run(() => { foreach (var f in System.IO.Directory.GetFiles(runsDir, "run-*.json")) { try { System.IO.File.Delete(f); removed++; } catch { } } });
-                }
-                // Whether the removed version was active has to be read before Remove, because
-                // afterwards the installed list no longer holds it.
-                var active = BenchInstaller.IsActive(inst);
-                BenchInstaller.Remove(inst);       // a kept version survives as the new active; otherwise the old suite is moved aside
-                var rest = BenchInstaller.AllInstalled().FirstOrDefault();
-                // Another held version that is newer than the removed one, while the removed one
-                // was not active, brings back the install card aimed at that version; otherwise
-                // the page returns to its normal layout.
-                if (rest is not null && !active && BenchInstaller.IsNewer(rest, inst))
-                { _manifest = rest; _firstRun = true; _checked = false; ShowInstallCard(rest.Major >= BenchInstaller.SuiteMajor); }
-                else { _manifest = _latest; _firstRun = false; _showUpdate = false; _miniPageDone = false; ShowPage(); }  // installed → mini page if unviewed, download checked in background
-                if (!keepRuns) AppLogger.Info(Tf("bench_removed_runs", removed));
-            }
-            catch (Exception ex) { AppLogger.Warn("Bench.Remove", ex); }
-        }
-
-        // Start a benchmark. Without a confirmed cost the flyout asks the configurator right away.
-        async void Mode_Click(object sender, RoutedEventArgs e)
-        {
-            try
-            {
-                if (GateMode(sender) is not { } mode) return;
-                // Stress tests are optional — with seconds left on the button they can't be dismissed.
-                // Once threshold is reached (minutes) it's a change of mind, not a misclick.
-                if (mode.StartsWith("stress") && BenchController.Minutes == null
-                    && BenchController.LastStatus is { Total: > 0, Elapsed: > 12 } s
-                    && s.Frac >= (BenchController.StressCancelMinFrac() ?? 1))
-                { await ConfirmStressAsync(); return; }
-                if (BenchCostService.CachedMachine is not null)     // already shown — replay the known costs
-                    AppLogger.Info(Tf("bench_scan_cached", BenchReports.SystemInfo.ResolveGpu()));
-                await BenchCostService.EnsureAsync();
-                if (sender is Button b && b.Tag is string tag) BenchPartsFlyout.SetTime(mode, tag, BenchCostService.For(mode));
-                else
-                {
-                    foreach (var child in ToolPanel.Children.OfType<Button>())
-                    {
-                        // Without a tagged sender, the tool button whose mode matches supplies the
-                        // tag; the first match wins.
-                        if (child.Tag is not string t || !BenchModes.TryGetValue(t, out var ms) || ms.mode != mode) continue;
-                        BenchPartsFlyout.SetTime(mode, t, BenchCostService.For(mode));
-                        break;
-                    }
-                }
-                ModeError.Visibility = Visibility.Collapsed;
-                await BenchPartsFlyout.ShowAsync(sender as FrameworkElement);
-                // A start from the flyout that fails leaves the controller idle, so only then is
-                // the page repainted.
-                if (BenchPartsFlyout.LastStarted && !BenchController.Running) Refresh();   // flyout start idles on failure — keep the page in sync
-            }
-            catch (Exception ex) { AppLogger.Warn("Bench.Mode", ex); }
         }
 
         // The actual launch: clears status, starts, and repaints the page into its running layout.

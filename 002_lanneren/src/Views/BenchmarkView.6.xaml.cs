@@ -76,17 +76,6 @@ public sealed partial class BenchmarkView
             ResultErrors.Children.Add(new TextBlock { Text = l, FontSize = 11.5, TextWrapping = TextWrapping.Wrap, Foreground = Res<Brush>("SwMutedBrush") });
     }
 
-    private async void Repeat_Click(object sender, RoutedEventArgs e)
-    {
-        // Capture the mode before stopping, because stopping the running test may reset _mode. It
-        // is restored afterwards so the repeat runs in the same mode as the shown result.
-        string mode = _mode;
-        if (am.IsRunning) { await am.StopAndJoinAsync(); }
-        _mode = mode;
-        var s = CurrentRunSettings();
-        Start((int)s.Minutes, (int)s.Temp, s.CoresOn);
-    }
-
     /// <summary>
     /// A part score exists only when the row's mode matches its part field. Any other mode, or a
     /// null part value, yields null so the caller falls back to a text label.
@@ -116,29 +105,6 @@ public sealed partial class BenchmarkView
             "hint" => id,
             _ => l
         };
-    }
-
-    private async void How_Click(object sender, RoutedEventArgs e)
-    {
-        var panel = new StackPanel { Spacing = 8 };
-        string[] steps = [T("how_1"), T("how_2_v2"), T("how_2b"), T("how_3"), T("how_4"), T("how_4b"), T("how_5"), T("how_6")];
-        for (int i = 0; i < steps.Length; i++)
-        {
-            var row = new Grid { ColumnSpacing = 8 };
-            row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            // A fixed 18×18 badge with radius 9 makes a circle. The step number is 1-based.
-            var num = new Border { Width = 18, Height = 18, CornerRadius = new CornerRadius(9), Background = Res<Brush>("SwAcc"), VerticalAlignment = VerticalAlignment.Top };
-            num.Child = new TextBlock { Text = (i + 1).ToString(), FontSize = 11, FontWeight = Microsoft.UI.Text.FontWeights.Bold, Foreground = Res<Brush>("SwAccText"), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-            row.Children.Add(num);
-            var tb = new TextBlock { Text = steps[i], FontSize = 12.5, TextWrapping = TextWrapping.Wrap, Foreground = Res<Brush>("SwMutedBrush") };
-            Grid.SetColumn(tb, 1);
-            row.Children.Add(tb);
-            panel.Children.Add(row);
-        }
-        var head = Res<Brush>("SwHeadBrush");
-        var dlg = new Views.SettingsViews.PopupOverlay { Title = T("how_title"), TitleBrush = head, Content = panel, ExpectedDialogHeight = 580 };
-        await dlg.ShowAsync();
     }
 
     private void CloseResult_Click(object sender, RoutedEventArgs e) => BenchController.ClearResult();

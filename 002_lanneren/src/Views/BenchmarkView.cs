@@ -269,46 +269,6 @@ public sealed partial class BenchmarkView : UserControl
         catch (Exception) { }
     }
 
-    async void ResultRankSend_Click(object sender, RoutedEventArgs e)
-    {
-        // Sending needs a stored row, a signed-in session and "rank.enabled" set to exactly
-        // "true"; any other value, including a missing one that falls back to "false", leaves the
-        // click doing nothing.
-        if (_lastRow is not BenchHistoryRow row || FileAuth.Current is null || BenchRanking.Get("rank.enabled", "false") != "true") return;
-        // The button stays disabled until the finally block re-enables it, so a second click
-        // cannot post the same run twice while the first request is in flight.
-        ResultRankSend.IsEnabled = false;
-        // Settings ride along only when enabled AND recorded in the host's Independent mode.
-        var show = Preferences.OptionEnabled(BenchRanking.Get("rank.settings", "off")) && row.Mode != "collector" && !TopBar.IndependentMode;
-        try
-        {
-            // The stored run JSON is parsed again and nested whole under "run"; malformed JSON
-            // throws here and ends up in the catch as a plain failure. The version falls back to
-            // an empty string when the assembly has none.
-            var body = new JsonObject { ["v"] = BenchRanking.Get("rank.suite", "1.0"), ["app"] = Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "", ["admin"] = Elevation.RunningAsAdmin, ["run"] = JsonNode.Parse(row.Json) };
-            body["show_settings"] = show;
-            var r = await FileWebClient.SendAsync(HttpMethod.Post, "https://lanneren.example/api/ranking", body.ToJsonString(), FileAuth.Current, 25);
-            var ok = r.Ok;
-            var json = r.Json;
-            var url = json?["url"]?.GetValue<string>() ?? "https://lanneren.example/rankings";
-            // A claim or school step wins over the success path only when the reply also carries a
-            // non-empty claim link; without one, a flagged but successful reply is reported as
-            // recorded.
-            if (ok && json is not null && (json["needs_claim"]?.GetValue<bool>() == true || json["needs_school"]?.GetValue<bool>() == true) && !string.IsNullOrEmpty(claimUrl(json)))
-                window.Navigate("account", T("rank_needs_claim"), T("rank_needs_claim_text"), claimUrl(json));
-            else if (ok)
-            {
-                FillResult(); ResultRankNote.Visibility = Visibility.Visible;
-                err(ResultRankNote, T("rank_recorded"), false, url: url);
-                // Carry the network picture along — the ranking stores the PC number either way.
-                if (TopBar.IndependentMode) _ = WebRankingSubJson<object>("/perf", FileAuth.Current);
-                window.AddClosable(ToastHost.Show(this, T("rank_sent_title"), T("rank_sent_hint"), tone: Tone.Ok, actionLabel: "rank_view", url: url));
-            } else err(ResultRankNote, msg(json, T("rank_fail")));
-        }
-        catch (Exception) { err(ResultRankNote, T("rank_fail")); }
-        finally { ResultRankSend.IsEnabled = true; }
-    }
-
     void SetSuites(IReadOnlyList<string> suites, string selected)
     {
         // An identical list with the same selection returns early, so the picker is not cleared

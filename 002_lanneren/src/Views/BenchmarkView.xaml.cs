@@ -15,33 +15,6 @@ namespace lanneren.Views;
 public sealed partial class BenchmarkView : UserControl
 {
     /// <summary>
-    /// Single-component test cards, shown in this order.
-    /// </summary>
-    static readonly CardSpec[] Singles =
-    [
-        new(BenchTask.Cpu, "CPU", "Сложные операции с простыми числами.", Symbols.General),
-        new(BenchTask.Memory, "RAM", "Быстрое выделение памяти, запись и чтение.", Symbols.Memory),
-        new(BenchTask.Gpu, "GPU", "Трафарет, фигуры, размытие и полупрозрачный слой.", Symbols.Graphics),
-    ];
-    /// <summary>
-    /// Stress cards for disk, network and driver latency.
-    /// </summary>
-    static readonly CardSpec[] Stresses =
-    [
-        new(BenchTask.Disk, "Диск", "Быстро записывает, перечитывает и проверяет временный файл. В файлы реальных данных не пишется.", Symbols.Storage),
-        new(BenchTask.Network, "Сеть", "Выгружает и скачивает данные по встроенным адресам lanneren, без лишнего.", Symbols.Connected),
-        new(BenchTask.Dpc, "DPC", "Короткие события драйверов в ядре. Резкие скачки показывают лаги мыши и игр.", Symbols.History),
-    ];
-    /// <summary>
-    /// Longer arena tests; each one picks its own durations from ArenaDurations.
-    /// </summary>
-    static readonly CardSpec[] Arenas =
-    [
-        new(BenchTask.RamArena, "RAM арена", "Каждый этап сам выбирает нужный объём, чтение, запись, копирование, latency, случайные и последовательные шаблоны.", Symbols.Memory),
-        new(BenchTask.WindowsStability, "Стабильность Windows", "Короткая пачка входов, чистка памяти через NtSetSystemInformation, SetWorkingSetSize, обычные аллокации, стабильность и GC.", Symbols.Diagnostic),
-    ];
-
-    /// <summary>
     /// Arena runs use their own shorter set of durations; Value is in seconds and the middle entry
     /// is the standard length.
     /// </summary>

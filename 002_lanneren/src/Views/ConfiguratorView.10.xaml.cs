@@ -43,18 +43,4 @@ public sealed partial class ConfiguratorView : UserControl
         {
         }
     }
-
-    /// <summary>
-    /// Same async void pattern: test failures are caught here so they never reach the UI thread.
-    /// </summary>
-    private async void OnTest()
-    {
-        try
-        {
-            await StartTestAsync();
-        }
-        catch (Exception)
-        {
-        }
-    }
 }
