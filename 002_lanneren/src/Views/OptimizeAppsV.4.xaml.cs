@@ -114,30 +114,6 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
         }, token);
     }
 
-    async Task ResolveAppStartCommandAsync(string appName, string exe, string? functions, CancellationToken token)
-    {
-        if (_selected is not { } app || !SameApp(app.Name, appName) || token.IsCancellationRequested)
-            return;
-
-        // A non-zero lookup generation means a local product scan has completed, so the resolver
-        // is allowed to use it.
-        bool fromProduct = InstalledAppScanner.LocalLookupGeneration > 0;
-        string? resolved = await InstalledAppScanner.TryResolveStartCommandAsync(appName, exe, functions, fromProduct, token)
-            .ConfigureAwait(false);
-
-        if (token.IsCancellationRequested) return;
-
-        RunUi(() =>
-        {
-            // Checked again after the await, which resumed off the UI thread; a different selected
-            // app must not get this command.
-            if (token.IsCancellationRequested || _selected is null || !SameApp(_selected.Name, appName))
-                return;
-
-            ApplyStartCommandUi(resolved ?? "");
-        });
-    }
-
     void ApplyStartCommandUi(string command)
     {
         if (StartCommandLabel is null || StartCommandText is null) return;
@@ -158,13 +134,6 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
         // The full raw command goes into the tooltip, since the visible text is the formatted
         // form.
         ToolTipService.SetToolTip(StartCommandText, command);
-    }
-
-    async Task LoadInstructionsAppAsync(string id, CancellationToken token)
-    {
-        SetPolishInstructions(id, await AppInstructions.GetAsync(id, token));
-        if (token.IsCancellationRequested) return;
-        instruction.Text = AddInstruction.TextFile(AppCurrent.Instructions);
     }
 
     async Task LoadAppPriorityAsync(CancellationToken token)
@@ -202,76 +171,6 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
     void OpenFolder_Click(object sender, RoutedEventArgs e) =>
         ExplorerFolder.TryOpen(InstallFolder?.Text ?? "");
 
-    async void SetPath_Click(object sender, RoutedEventArgs e)
-    {
-        FolderPicker picker = new()
-        {
-            ViewMode = PickerViewMode.List,
-            SuggestedStartLocation = PickerLocationId.Downloads,
-        };
-        picker.FileTypeFilter.Clear();
-        picker.FileTypeFilter.Add("*");
-        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(Start.win));
-
-        StorageFolder f = await picker.PickSingleFolderAsync();
-        if (f is null) return;
-
-        string path = f.Path;
-        InstallFolder.Text = path;
-        if (AppCurrent.isDarklegacy) await _darkLegacy?.AddPath(path);
-        if (AppCurrent.isRetroelec) await _elec?.AddPath(path, _selected.Id);
-        if (AppCurrent.isEmulator) await _emul?.AddPath(path, _selected.Id);
-        await AppCurrent.Folder(path);
-        OpenFolder.IsEnabled = true;
-        ResetPath.Visibility = Visibility.Collapsed;
-        SetBackup();
-        Log("path user app", path);
-    }
-
-    async void ResetPath_Click(object sender, RoutedEventArgs e)
-    {
-        if (string.IsNullOrWhiteSpace(InstallFolder.Text)) return;
-
-        // The per-mode registry calls run before the confirmation, so they still run if the user
-        // then cancels.
-        if (AppCurrent.isDarklegacy) await _darkLegacy?.Registry();
-        if (AppCurrent.isRetroelec) await _elec?.Registry();
-        if (AppCurrent.isEmulator) await _emul?.Registry();
-        string title = L.Lan == "pl" ? "Reset ścieżki instalacji" : "Reset app path";
-        string message = L.Lan == "pl"
-            ? "Czy na pewno chcesz wyczyścić ścieżkę instalacji? LanneRen zapomni, że ta aplikacja jest zainstalowana w tym folderze i odblokuje wszystkie funkcje."
-            : "Are you sure you want to clear the install path? LanneRen will forget this app is installed there and unlock all tools.";
-        // Anything other than the primary button, including closing the dialog, cancels the reset.
-        // The "don't ask again" option is offered except in Darklegacy mode.
-        if (await MessagesSmooth.ShowConfirm(win, title, message, "OK", Lang.Get("cancel"), !AppCurrent.isDarklegacy, Lang.Get("dont_ask_again"), MessagesSmooth.GetMessageType("app_reset_path_confirm")) != ContentDialogResult.Primary) return;
-
-        try
-        {
-            await AppCurrent.Folder("");
-            InstallFolder.Text = "";
-            OpenFolder.IsEnabled = false;
-            ResetPath.Visibility = Visibility.Visible;
-            BackupFolderBtn.Visibility = Visibility.Collapsed;
-            BackupConfigBtn.Visibility = Visibility.Collapsed;
-            StatusApp.Text = "";
-            AfterOptimization.Visibility = Visibility.Collapsed;
-            AppPriority.Visibility = Visibility.Collapsed;
-            Log("path app", "Path cleared OK");
-        }
-        catch (Exception ex) { Log("path app", ex.Message); }
-        finally
-        {
-            // Runs even after an exception: a non-empty path box means the clear did not take
-            // effect, so the user is told to restart the process. The app selection page is
-            // reopened in every case.
-            if (InstallFolder.Text.Length > 0)
-                await MessagesSmooth.ShowInfo(win, "Uninstall", L.Lan == "pl"
-                    ? "Nie udało się wyczyścić ścieżki. Rozpocznij proces od nowa."
-                    : "Not cleared. Please start again.", Lang.Get("ok"));
-            await OpenAppPleaseSelectAppAsync(win);
-        }
-    }
-
     // ─────────────────────────── Steam client ───────────────────────────
 
     // Adds a Steam entry to the app list when Steam is installed and no entry exists yet.
@@ -291,7 +190,7 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
 
         AppsListDataSimple? item = ParseAppLine("steam|Steam|pack://application:,,,/Images/addon_apps/steam.png|steam.exe|steam;steam_overlay=0;steam_gpu=0;steam_h264=0;steam_shaderbg=0;steam_downloads=0|0");
         if (item is null) return;
-        item.OnClick = () => SelectApp(item);
+        item.OnClick = () => ShowApplicationConfirm(item);
         _allApps.Add(item);
         // Appended to both lists: _allApps is what the duplicate lookup above searches, so a later
         // call finds this entry and returns early instead of adding Steam again.
@@ -415,50 +314,6 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
 
     // ─────────────────────────── Optimize / Backup ───────────────────────────
 
-    async void OptimizeButton_click(object sender, RoutedEventArgs e)
-    {
-        if (_config is null) return;
-
-        // Only selections 1 to 3 continue; any other value means the remote choice was dismissed.
-        int remoteSel = PrepareBatchRemote();
-        if (remoteSel != 1 && remoteSel != 2 && remoteSel != 3)
-            return;
-
-        // Selection 3 switches on the all-apps download only for the duration of the optimize run
-        // and switches it off afterwards.
-        if (remoteSel == 3)
-            GamingAppOfferCaches.EnsureAllAppsDownloadForOptimize(true);
-
-        AppConfigRunResult r = await _config.OptimizeCurrent(_batchRemotePahLines);
-
-        switch (remoteSel)
-        {
-            case 1: GamingAppCaches.ResetGamingSessionCaches(); break;
-            case 2: GamingAppCaches.InvalidateAll(); GamingAppOfferCaches.InvalidateAll(); break;
-        }
-
-        if (remoteSel == 3)
-            GamingAppOfferCaches.EnsureAllAppsDownloadForOptimize(false);
-
-        int skippedSvg = r.SkippedCount;
-        string sid = r.SessionId;
-        bool pickCancelled = r.PickCancelled;
-        bool ok = r.Succeeded;
-
-        // The app view is refreshed even when the file pick was cancelled, so the UI reflects
-        // whatever the run changed.
-        await RefreshAppAfterOptimizeAsync();
-        if (pickCancelled) return;
-
-        if (skippedSvg > 0)
-            Log("optimize app", IsPl() ? $"Pominięte SVG (brak pliku lub brak w remote, bo już w sidebarze): {skippedSvg}" : $"Skipped SVG (file missing or already on sidebar): {skippedSvg}");
-
-        if (!ok)
-            win.DispatcherQueue.TryEnqueue(() =>
-                MessagesSmooth.ShowInfo(win, "lanneren",
-                    IsPl() ? "Optymalizacja nie dokończyła configu. Uruchom aplikację choć raz i spróbuj ponownie." : "Config optimize did not finish. Launch the app once, then try again.", Lang.Get("ok")));
-    }
-
     void ShowGConfigRunSummary(bool pickCancelled, bool ok, GConfigRunSummary? sum)
     {
         if (pickCancelled) return;
@@ -474,84 +329,6 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
             OptimizeMessageWindow.ShowOnUi(IsPl() ? "Optymalizacja nie dokończyła configu. Uruchom aplikację choć raz i spróbuj ponownie." : "Config optimize did not finish. Launch the app once, then try again.", null, null, null);
     }
 
-    async void BackupConfigBtn_Click(object sender, RoutedEventArgs e)
-    {
-        if (_config is null) return;
-
-        int remoteSel = PrepareBatchRemote();
-        if (remoteSel != 1 && remoteSel != 2 && remoteSel != 3)
-            return;
-
-        if (remoteSel == 3)
-            GamingAppOfferCaches.EnsureAllAppsDownloadForOptimize(true);
-
-        AppConfigRunResult r = await _config.BackupCurrent(_batchRemotePahLines);
-
-        switch (remoteSel)
-        {
-            case 1: GamingAppCaches.ResetGamingSessionCaches(); break;
-            case 2: GamingAppCaches.InvalidateAll(); GamingAppOfferCaches.InvalidateAll(); break;
-        }
-        if (remoteSel == 3)
-            GamingAppOfferCaches.EnsureAllAppsDownloadForOptimize(false);
-
-        int skippedSvg = r.SkippedCount;
-        string sid = r.SessionId;
-        bool pickCancelled = r.PickCancelled;
-        bool ok = r.Succeeded;
-
-        await RefreshAppAfterOptimizeAsync();
-        if (pickCancelled) return;
-
-        if (skippedSvg > 0)
-            Log("backup app", IsPl() ? $"Pominięte SVG (brak pliku lub brak w remote, bo już w sidebarze): {skippedSvg}" : $"Skipped SVG (file missing or already on sidebar): {skippedSvg}");
-
-        if (!ok)
-            win.DispatcherQueue.TryEnqueue(() =>
-                MessagesSmooth.ShowInfo(win, "lanneren", IsPl() ? "Backup nie dokończony. Uruchom aplikację i zainstaluj ponownie." : "Backup did not finish. Open the app then try again."));
-    }
-
-    async Task<string> RunAppGConfigAsync(string action, string startStatus, string doneStatus, string? restoreSessionId = null)
-    {
-        if (_config is null) return "-";
-
-        // Remote users are blocked for up to 30000 ms while the config runs and released once it
-        // finishes.
-        bool use = FolderEdit.BlockRemoteUsers(true, 30000);
-
-        await Task.Run(() =>
-        {
-            if (DispatcherQueue is null)
-                win.StatusBar.Text = startStatus;
-            else
-                DispatcherQueue.TryEnqueue(() => win.StatusBar.Text = startStatus);
-        });
-
-        AppConfigRunResult r = await _config.RunForCurrent(action, restoreSessionId);
-        string sid = r.SessionId;
-
-        await Task.Run(() =>
-        {
-            if (DispatcherQueue is null)
-            {
-                AfterOptimization.Visibility = Visibility.Visible;
-                win.StatusBar.Text = doneStatus;
-            }
-            else
-            {
-                DispatcherQueue.TryEnqueue(() =>
-                {
-                    AfterOptimization.Visibility = Visibility.Visible;
-                    win.StatusBar.Text = doneStatus;
-                });
-            }
-
-            FolderEdit.BlockRemoteUsers(false, 500);
-        });
-
-        return sid;
-    }
-
     void BackupFolderBtn_Click(object sender, RoutedEventArgs e)
     {
         string root = Path.Combine(AppCurrent?.mainfolderofapp ?? "", "backup", "apps");
@@ -560,48 +337,6 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
         // folder to open.
         if (!Directory.Exists(path)) Directory.CreateDirectory(path);
         ExplorerFolder.TryOpen(path);
-    }
-
-    async void StartApp_Button_click(object sender, RoutedEventArgs e)
-    {
-        if (_selected is null) return;
-
-        BackupConfigBtn.Visibility = Visibility.Collapsed;
-        AfterOptimization.Visibility = Visibility.Collapsed;
-        AppPriority.Visibility = Visibility.Collapsed;
-        StatusApp.Text = "";
-
-        StartApp(_selected.Id);
-        // One second is allowed for the process to show up before it is checked; Paramount apps
-        // get a further four seconds because they start slower.
-        await Task.Delay(1000);
-
-        bool started = ProcessOfAppId.IsRunning(_selected.Id);
-        if (!started && AppCurrent.isParamount)
-        {
-            await Task.Delay(4000);
-            started = ProcessOfAppId.IsRunning(_selected.Id);
-        }
-
-        if (started)
-        {
-            win.StatusBar.Text = "Verified";
-            Log("start app", _selected.Id + " started OK");
-            return;
-        }
-
-        // When the start cannot be verified, the install folder is opened so the user can launch
-        // the app by hand.
-        if (Directory.Exists(InstallFolder?.Text))
-        {
-            ExplorerFolder.TryOpen(InstallFolder.Text);
-            Log("start folder", InstallFolder.Text);
-        }
-
-        if (App.GetIcon(_selected.Id) is { } icon)
-            TrayIcon.Icon = new System.Drawing.Icon(icon);
-        win.StatusBar.Text = "No response";
-        Log("start app", _selected.Id + " start failed");
     }
 
     void GetPr_click(object sender, RoutedEventArgs e) =>
@@ -668,7 +403,7 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
             // falls back to 0. The index is bounds-checked against the item count.
             if (ll == "1" || ll.Equals("on", StringComparison.OrdinalIgnoreCase)) idx = 1;
             else if (ll == "2" || ll.Equals("ultra", StringComparison.OrdinalIgnoreCase)) idx = 2;
-            if (idx < NvidiaCp_LlmMode.ItemCount) NvidiaCp_LlmMode.SetSelectedIndex(idx, updateInteractionPhase: false);
+            if (idx < NvidiaCp_LlmMode.ItemCount) NvidiaCp_LlmMode.SetSelectedIndex(idx, raise: false);
         }
     }
 
@@ -695,133 +430,4 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
         };
     }
 
-    async void NvidiaCp_Apply_Click(object sender, RoutedEventArgs e)
-    {
-        await EnsureProfilePreparedAndOpenedForScriptAsync(win);
-        // Every Nvidia action proceeds only once profile switching is active and run by owner 1;
-        // otherwise the panel is just refreshed.
-        if (!GStore.ProfileSwitching || GStore.ProfileRunWho != 1)
-        {
-            await RefreshNvidiaCpUiAsync();
-            return;
-        }
-
-        EnsureProfilesListed();
-
-        string? appName = _selected?.Name;
-        if (string.IsNullOrWhiteSpace(appName))
-        {
-            await RefreshNvidiaCpUiAsync();
-            return;
-        }
-
-        // Interlocked keeps the batch id unique across overlapping async clicks; each click
-        // compares its own id against the field after every await.
-        int batch = Interlocked.Increment(ref _nvidiaCpGConfigBatchId);
-        _nvidiaCpBackupBusy = true;
-        NvidiaCp_Cancel.Visibility = Visibility.Visible;
-        try
-        {
-            string raw = NvidiaCp_Functions.Text ?? "";
-            if (NvidiaCp_UseDefinition.IsChecked == true)
-                raw = NvidiaProfile.PrepareTextboxApplyRaw(raw);
-            // An empty textbox, or one emptied by definition preparation, falls back to the cached
-            // catalog functions.
-            if (string.IsNullOrWhiteSpace(raw))
-                raw = _nvidiaCpFunctionsCache ?? "";
-
-            NvidiaUpdate.GConfigResult result = await NvidiaUpdate.ApplyGConfigFilterAsync(appName!, new NvidiaUpdate.GConfigApplyOptions
-            {
-                UseCustomText = NvidiaCp_UseDefinition.IsChecked == true,
-                RawText = raw,
-                IncludeVelocity = NvidiaCp_OptVelocity is null || NvidiaCp_OptVelocity.IsChecked == true,
-                IncludeGDeviceGeneral = NvidiaCp_OptGDeviceGeneral is null || NvidiaCp_OptGDeviceGeneral.IsChecked == true,
-            });
-
-            // A newer Apply click has taken over this batch id; returning here leaves its status
-            // and busy flag alone. The finally block also clears the busy flag only when the ids
-            // still match.
-            if (batch != _nvidiaCpGConfigBatchId) return;
-
-            if (result.Cancelled) return;
-
-            if (!result.Ok)
-            {
-                await Task.Run(() => DispatcherQueue.TryEnqueue(() => win.StatusBar.Text = L.Lan == "pl" ? "GConfig: niepowodzenie" : "GConfig: failed"));
-                return;
-            }
-
-            await RefreshNvidiaCpUiAsync();
-            // The UI is repainted from the text that was actually applied, not from the catalog
-            // cache.
-            ApplyNvidiaCpOptionsFromApi(raw);
-            await Task.Run(() => DispatcherQueue.TryEnqueue(() => win.StatusBar.Text = L.Lan == "pl" ? "GConfig: przygotowany przez WSP" : "GConfig prepared by WSP"));
-
-            bool restart = await MessagesSmooth.ShowConfirm(
-                win,
-                L.Lan == "pl" ? "Restart CP" : "Restart CP",
-                L.Lan == "pl" ? "Ustawienia NCP zostały przygotowane. Czy zrestartować Panel sterowania NVIDIA?" : "NCP settings are prepared. Restart NVIDIA Control Panel process?",
-                L.Lan == "pl" ? "Tak" : "Yes",
-                L.Lan == "pl" ? "Nie" : "No",
-                false,
-                Lang.Get("dont_ask_again"),
-                MessagesSmooth.GetMessageType("nvidia_cp_restart_after_prepare"));
-
-            if (restart)
-            {
-                try
-                {
-                    // The restart batch file is written into the WSP folder, so that folder must
-                    // exist first.
-                    Directory.CreateDirectory(Paths.WpsRoot);
-                    NvidiaCp.RestartBlockingFromBatFile(NvidiaControlPanel.WriteRestartNvidiaCpBatAlwaysInWspDir());
-                    await Task.Run(() => DispatcherQueue.TryEnqueue(() => win.StatusBar.Text = L.Lan == "pl" ? "NCP zrestartowane" : "NCP restarted"));
-                }
-                catch (Exception ex)
-                {
-                    ErrorLog.Write("NvidiaCpV.Apply.RestartCp", ex);
-                    await MessagesSmooth.ShowError(win, L.Lan == "pl" ? "Restart CP" : "Restart CP", ex.Message, MessagesSmooth.GetMessageType("nvidia_cp_restart_error"));
-                }
-            }
-        }
-        catch (Exception ex)
-        {
-            ErrorLog.Write("NvidiaCpV.Apply.GConfig", ex);
-            RunUi(() => win.StatusBar.Text = ex.Message);
-        }
-        finally
-        {
-            NvidiaCp_Cancel.Visibility = Visibility.Collapsed;
-            if (batch == _nvidiaCpGConfigBatchId)
-                _nvidiaCpBackupBusy = false;
-        }
-    }
-
-    async void NvidiaCp_Backup_Click(object sender, RoutedEventArgs e)
-    {
-        await EnsureProfilePreparedAndOpenedForScriptAsync(win);
-        if (!GStore.ProfileSwitching || GStore.ProfileRunWho != 1)
-        {
-            await RefreshNvidiaCpUiAsync();
-            return;
-        }
-
-        EnsureProfilesListed();
-
-        await ExportCurrentProfileAsync();
-    }
-
-    async void NvidiaCp_Restore_Click(object sender, RoutedEventArgs e)
-    {
-        await EnsureProfilePreparedAndOpenedForScriptAsync(win);
-        if (!GStore.ProfileSwitching || GStore.ProfileRunWho != 1)
-        {
-            await RefreshNvidiaCpUiAsync();
-            return;
-        }
-
-        EnsureProfilesListed();
-
-        await RestoreCurrentProfileAsync();
-    }
 }
