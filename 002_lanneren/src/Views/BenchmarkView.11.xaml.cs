@@ -281,10 +281,10 @@ public sealed partial class BenchmarkView : UserControl
             {
                 // Without own parts from the server, parts come from the first local history row
                 // for this environment, limited to the keys in RankParts.
-                BenchHistoryRow last = BenchVault.All().FirstOrDefault((BenchHistoryRow h) => h.Env == mb[1]);
+                BenchHistoryRow last = BenchVault.All().FirstOrDefault((BenchHistoryRow h) => h.Mode == mb[0]);
                 if (last != null)
                 {
-                    parts = RankParts.Where(p => last.Parts.ContainsKey(p.Item1)).ToDictionary(p => p.Item1, p => last.Parts[p.Item1]);
+                    parts = RankParts.Where(p => last.Parts.Any(x => x.Id == p.Item1)).ToDictionary(p => p.Item1, p => last.Parts.First(x => x.Id == p.Item1).Score);
                 }
             }
 

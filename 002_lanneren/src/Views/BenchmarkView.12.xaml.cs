@@ -124,9 +124,9 @@ public sealed partial class BenchmarkView : UserControl
         // licence and the local setting.
         string err = await lanneren.Services.Bench.BenchController.StartAsync(mode, minutes,
             mode == "stress-ram" ? SelectedRamProfile() : null,
-            include: IsPro() && lanneren.Services.Bench.BenchRanking.Local.UsePro,
-            requeryArena: lanneren.Services.Bench.BenchController.IsArena(mode),
-            selfMon: lanneren.Services.Config.ConfigMonitor.AppMonitorId());
+            usePro: IsPro() && lanneren.Services.Bench.BenchRanking.Local.UsePro,
+            arenaSummary: lanneren.Services.Bench.BenchController.IsArena(mode),
+            monitor: lanneren.Services.Config.ConfigMonitor.AppMonitorId());
         if (err != null) ShowInstallError(ErrorText(err), true);
         Refresh();   // Buttons auf aktiven Zustand aktualisieren
     }

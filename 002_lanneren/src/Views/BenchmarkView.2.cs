@@ -64,7 +64,7 @@ namespace lanneren.Views {
                 // Any option change restarts from page 1, as the page count of the new view may
                 // differ.
                 _rankPage = "1"; _ = LoadRankAsync();
-            } catch (Exception ex) { lanneren.Engine.Trace.App("ranking", ex); }
+            } catch (Exception ex) { lanneren.Core.LiveTraceLog.Log("ranking", ex.Message); }
         }
 
         /// <summary>Open a page of the board; "me" opens the one with my entry.</summary>

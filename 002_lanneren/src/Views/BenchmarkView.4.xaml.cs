@@ -154,7 +154,7 @@ namespace lanneren.Views
                 _manifest = _latest;
                 _showUpdate = true;
                 Refresh();
-                InstallButton_Click(InstallButton, new RoutedEventArgs());
+                OnInstallClick(InstallButton, new RoutedEventArgs());
             }
             catch (Exception) { }
         }

@@ -186,11 +186,11 @@ public sealed partial class BenchmarkView
             var show = new Button { Content = T("show"), Style = (Style)Resources["BenchSmallButton"] };
             // Each handler captures its own row r, because the foreach variable is fresh per
             // iteration in C#.
-            show.Click += (_, _) => BenchController.SelectRun(r);
+            show.Click += (_, _) => BenchController.Show(r);
             var del = new Button { Content = T("delete"), Style = (Style)Resources["BenchSmallButton"] };
             // Deletion only updates persistence. The list is not rebuilt here, so refreshing
             // depends on whatever reacts to the history change.
-            del.Click += (_, _) => Persistence.Bench.DeleteRun(Wiz(), r);
+            del.Click += (_, _) => BenchVault.Remove(r.Id);
             act.Children.Add(show); act.Children.Add(del);
             Grid.SetColumn(act, 3);
             g.Children.Add(act);

@@ -412,6 +412,8 @@ public static partial class BenchController
                 Version = BenchInstaller.Installed?.Version ?? "",
                 // Set when the figures come from a suite other than the installed one.
                 Untrusted = r.Untrusted,
+                WinBuild = Environment.OSVersion.Version.Build.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                NruleVersion = LanneRen.Bench.Score.BenchSuite.Version,
             };
 
             if (kind == "bench")

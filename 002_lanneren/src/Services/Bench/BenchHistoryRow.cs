@@ -1,7 +1,7 @@
 namespace lanneren.Services.Bench;
 
 /// One entry of the local benchmark history.
-public sealed class BenchHistoryRow
+public sealed partial class BenchHistoryRow
 {
     /// <summary>
     /// Every field has a default, so a row missing some values still loads with empty strings,
