@@ -12,7 +12,7 @@ namespace lanneren.Engine.Windows;
 // okrag ze zdjeciem profilowym - albo pierwsza litera nicka na
 // jednolitym kole, gdy zdjecia nie ma. wokol kolka ramka w podanym kolorze.
 // </summary>
-internal static class FriendAvatar
+internal static partial class FriendAvatar
 {
     /// <summary>
     /// hash zaczynajacy sie od tego to nie plik na serwerze, tylko wbudowany
