@@ -177,6 +177,9 @@ public sealed partial class SupportV
         if (SendReplyBtn != null) SendReplyBtn.Visibility = Visibility.Visible;
     }
 
+    /// <summary>The new-ticket form's send button (OnSendTicket checks the fields and posts the ticket).</summary>
+    private void SendTicket_Click(object sender, RoutedEventArgs e) => OnSendTicket();
+
     private void SetConnection(string text)
     {
         if (TicketLinkStatus != null) TicketLinkStatus.Text = text;
