@@ -121,7 +121,7 @@ namespace lanneren.Engine
         /// under HKCU): "check" reads, "enable" sets it, "disable" removes the key; answers the state
         /// after it ("enabled"/"disabled"). Explorer shows the change after it restarts.
         /// </summary>
-        public string ClassicRightCLickWin11(string todo) => LiveStep(todo,
+        public string ClassicRightCLickWin11(string todo) => SystemOptiSteps.LiveStep(todo,
             () =>
             {
                 using var k = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(ClassicMenuKey + "\\InprocServer32");
