@@ -141,135 +141,6 @@ namespace lanneren.Views
                 Enabled = _amdChecks.TryGetValue(o.Key, out var cb) && cb.IsEnabled && cb.IsChecked == true
             }).ToList();
 
-        private async void AmdCp_Apply_Click(object sender, RoutedEventArgs e)
-        {
-            // The shared busy flag makes Apply, Backup and Restore mutually exclusive. A click
-            // while any of them runs is ignored.
-            if (_optimizeBusy) return;
-            bool any = CollectAmdCpOptionsFromUi().Any(o => o.Enabled);
-            _optimizeBusy = true;
-            AmdCpApplyBtn.IsEnabled = false;
-            AmdCpBackupBtn.IsEnabled = false;
-            AmdCpRestoreBtn.IsEnabled = false;
-            OptimizeProgress.IsActive = true;
-            OptimizeProgress.Visibility = Visibility.Visible;
-            using var progressCts = new CancellationTokenSource();
-            var progressTask = RunFeatureProgressAsync(progressCts.Token);
-            try
-            {
-                bool ok = await ApplyAmdCpFromUiAsync();
-                await OptimizeBeautyProgress.StopAsync();
-                ShowToast(ok, ok ? OptimizeSuccessMsg()
-                    : AmdText("Nie udało się ustawić opcji AMD — zob. logi (Amd Profile).",
-                              "Failed to apply AMD options — check logs (Amd Profile)."));
-                await Task.Delay(1600);
-            }
-            catch (Exception ex)
-            {
-                Log.LogInfo("amd_panel_apply_ui_error", ex);
-                await OptimizeBeautyProgress.StopAsync();
-                ShowToast(false, AmdText("Nie udało się ustawić opcji AMD — zob. logi (Amd Profile).",
-                                         "Failed to apply AMD options — check logs (Amd Profile)."));
-                await Task.Delay(1600);
-            }
-            finally
-            {
-                // The progress loop is cancelled and awaited before the busy flag is cleared. The
-                // await swallows the cancellation exception, so the finally block can't throw. The
-                // status refresh comes last so the Restore button reflects a backup that Apply may
-                // have created.
-                progressCts.Cancel();
-                try { await progressTask; } catch { }
-                _optimizeBusy = false;
-                UpdateActionButtons();
-                await RefreshAmdCpStatusAsync();
-            }
-        }
-
-        private async void AmdCp_Backup_Click(object sender, RoutedEventArgs e)
-        {
-            if (_optimizeBusy) return;
-            _optimizeBusy = true;
-            AmdCpApplyBtn.IsEnabled = false;
-            AmdCpBackupBtn.IsEnabled = false;
-            AmdCpRestoreBtn.IsEnabled = false;
-            OptimizeProgress.IsActive = true;
-            OptimizeProgress.Visibility = Visibility.Visible;
-            try
-            {
-                bool ok = await AmdSoftwarePanel.BackupCurrentSettingsAsync();
-                ShowToast(ok, ok ? AmdText("Zapisano kopię aktualnych ustawień AMD.", "Current AMD settings saved.")
-                    : AmdText("Nie udało się zapisać kopii ustawień.", "Failed to save the settings backup."));
-                await Task.Delay(1600);
-            }
-            catch (Exception ex)
-            {
-                Log.LogInfo("amd_panel_backup_ui_error", ex);
-                ShowToast(false, AmdText("Nie udało się zapisać kopii ustawień.", "Failed to save the settings backup."));
-                await Task.Delay(1600);
-            }
-            finally
-            {
-                _optimizeBusy = false;
-                UpdateActionButtons();
-            }
-        }
-
-        private async void AmdCp_Restore_Click(object sender, RoutedEventArgs e)
-        {
-            if (_optimizeBusy) return;
-            _optimizeBusy = true;
-            AmdCpApplyBtn.IsEnabled = false;
-            AmdCpBackupBtn.IsEnabled = false;
-            AmdCpRestoreBtn.IsEnabled = false;
-            OptimizeProgress.IsActive = true;
-            OptimizeProgress.Visibility = Visibility.Visible;
-            try
-            {
-                bool ok = await AmdSoftwarePanel.RestorePreviousSettingsAsync();
-                await OptimizeBeautyProgress.StopAsync();
-                if (ok)
-                {
-                    // After a successful restore, the checkboxes are rebuilt from freshly read
-                    // functions so the UI shows the restored state. A null result is treated as an
-                    // empty string.
-                    _amdOptions = AmdSoftwarePanel.ParseOptionsFromFunctions(await PcHardware.GetFunctionsAsync("amdcp") ?? "");
-                    _amdChecks.Clear();
-                    AmdCpOptions.Children.Clear();
-                    foreach (var o in _amdOptions)
-                    {
-                        var cb = new CheckBox
-                        {
-                            Content = AmdOptionLabel(o.Key),
-                            IsChecked = o.Enabled,
-                            Margin = new Thickness(0, 0, 12, 7),
-                            Foreground = (Brush)Microsoft.UI.Xaml.Application.Current.Resources["SwFgBrush"]
-                        };
-                        _amdChecks[o.Key] = cb;
-                        AmdCpOptions.Children.Add(cb);
-                    }
-                }
-                // A false result from restore is reported as "no backup yet". Exceptions get a
-                // separate message in the catch block below.
-                ShowToast(ok, ok ? AmdText("Przywrócono poprzednie ustawienia AMD.", "Previous AMD settings restored.")
-                    : AmdText("Brak kopii — najpierw zastosuj tweak raz.", "No backup yet — apply the tweak once first."));
-                await Task.Delay(1600);
-            }
-            catch (Exception ex)
-            {
-                Log.LogInfo("amd_panel_restore_ui_error", ex);
-                await OptimizeBeautyProgress.StopAsync();
-                ShowToast(false, AmdText("Nie udało się przywrócić ustawień.", "Failed to restore the settings."));
-                await Task.Delay(1600);
-            }
-            finally
-            {
-                _optimizeBusy = false;
-                UpdateActionButtons();
-                await RefreshAmdCpStatusAsync();
-            }
-        }
-
         private readonly ObservableCollection<AppsListDataSimple> _apps = new();
         private readonly ObservableCollection<AppsListDataSimple> _newlyAdded = new();
         private readonly ObservableCollection<AppFoundData> _foundOnPc = new();
@@ -454,7 +325,7 @@ namespace lanneren.Views
         }
 
         private void upgradeLicensce_click(object sender, RoutedEventArgs e)
-            => TrialUpsellService.OpenPurchase("apps_view", manualDismissBypassCooldown: true);
+            => TrialUpsellService.OpenPurchase("apps_view", true);
 
         private async void test_pro_click(object sender, RoutedEventArgs e)
         {
@@ -540,7 +411,7 @@ namespace lanneren.Views
 
             if (_isProLicense)
             {
-                if (!wasPro) LoadAppsCatalogAsync(clearSelection: false);
+                if (!wasPro) _ = LoadAppsCatalogAsync(false);
             }
             else
             {
@@ -567,7 +438,7 @@ namespace lanneren.Views
         }
 
         private void ShowSuggestionListTrial_Click(object sender, RoutedEventArgs e)
-            => TrialUpsellService.OpenPurchase("app_vote", manualDismissBypassCooldown: true);
+            => TrialUpsellService.OpenPurchase("app_vote", true);
 
         private void ShowSuggestionList_Click(object sender, RoutedEventArgs e)
             => lanneren.Engine.Windows.RequestsWindow.Open("app");

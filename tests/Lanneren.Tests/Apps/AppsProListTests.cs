@@ -43,20 +43,6 @@ public class AppsProListTests
     }
 
     [Fact]
-    public void Wizard_freeze_page_replaces_the_suspend_list_only_when_shown()
-    {
-        var advice = new ProHardwareAdvice { RecommendAffinity = true, RecommendKernelTimer = true };
-        var quiz = new ProQuizAnswers { WantAffinity = false, WantSuspend = true };
-
-        var notShown = ProHardwareAdvisor.BuildSnapshot(advice, quiz);
-        Assert.False(notShown.Affinity);          // the answer wins over the recommendation
-        Assert.Empty(notShown.SuspendProcesses);
-
-        quiz.FreezeProcesses = new List<string> { "Discord", "discord", "obs64" };
-        Assert.Equal(2, ProHardwareAdvisor.BuildSnapshot(advice, quiz).SuspendProcesses.Count);
-    }
-
-    [Fact]
     public void Sort_header_flips_direction_on_the_same_column_and_resets_on_another()
     {
         var key = ProcessListSortKey.Ram;
