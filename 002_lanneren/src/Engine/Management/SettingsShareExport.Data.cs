@@ -80,6 +80,8 @@ namespace lanneren.Engine.Management
                 FloatParseHandling = FloatParseHandling.Double,
                 NullValueHandling = NullValueHandling.Ignore,
                 MaxDepth = 64,
+                // the document's keys as its readers name them (SettingsProfileStore.SameState reads "seal")
+                ContractResolver = new Newtonsoft.Json.Serialization.CamelCasePropertyNamesContractResolver(),
             };
         }
 
