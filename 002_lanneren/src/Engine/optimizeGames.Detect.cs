@@ -160,21 +160,6 @@ public partial class optimizeGames
         catch (Exception) { return false; }
     }
 
-    /// <summary>Whether a GPU of this PC is an NVIDIA one.</summary>
-    public bool CheckIFGpuIsNvidia()
-    {
-        if (!OperatingSystem.IsWindows()) return false;
-        try
-        {
-            using var searcher = new System.Management.ManagementObjectSearcher("SELECT Name FROM Win32_VideoController");
-            foreach (var o in searcher.Get())
-                using (o)
-                    if (GpuDisplayPicker.IsNvidia(o["Name"]?.ToString() ?? "")) return true;
-        }
-        catch (Exception ex) { Console.WriteLine("GPU query failed: " + ex.Message); }
-        return false;
-    }
-
     /// <summary>The date the server last changed this game's optimization (the raw answer).</summary>
     public string GetOptimizeUpdateDate(string gameId) => new Functions().CheckOptimizeUpdateDate(gameId);
 

@@ -118,7 +118,7 @@ namespace lanneren.Views
         private async Task LoadSettingsAsync(string id)
         {
             bool eligible = false;
-            try { eligible = await Task.Run(() => _games.CheckIFGpuIsNvidia()).ConfigureAwait(true); } catch { }
+            try { eligible = await Task.Run(NvidiaControlPanel.IsNvidiaGpu).ConfigureAwait(true); } catch { }
 
             SetVis(func_lodbias, eligible);
             if (!eligible || ChooseNPIversion == null) return;

@@ -70,7 +70,7 @@ namespace lanneren.Views
         {
             // Unlike the other wrappers there is no catch here, so exceptions from the lookup
             // reach the caller.
-            return _games.CheckIFGpuIsNvidia();
+            return NvidiaControlPanel.IsNvidiaGpu();
         }
 
         /// <summary>
