@@ -96,8 +96,8 @@ internal static class SupportService
         if (root.TryGetProperty("messages", out var messages) && messages.ValueKind == JsonValueKind.Array)
             foreach (var message in messages.EnumerateArray())
             {
-                string role = Str(message, "role");
-                string content = Str(message, "content");
+                string role = FriendsSnapshot.Str(message, "role");
+                string content = FriendsSnapshot.Str(message, "content");
                 if (role != "user" && content.Length > 0) last = content;
             }
         string text = SupportGuide.Visible(last, out _);
@@ -128,7 +128,7 @@ internal static class SupportService
         using var doc = await PostAsync("support_ticket_list", null).ConfigureAwait(false);
         if (doc == null) return (Array.Empty<JsonElement>(), LangExtension.Get("support_offline"));
         var root = doc.RootElement;
-        if (!IsOk(root)) return (Array.Empty<JsonElement>(), ErrorText(Str(root, "error")));
+        if (!IsOk(root)) return (Array.Empty<JsonElement>(), ErrorText(FriendsSnapshot.Str(root, "error")));
         if (!root.TryGetProperty("tickets", out var tickets) || tickets.ValueKind != JsonValueKind.Array)
             return (Array.Empty<JsonElement>(), "");
         return (tickets.EnumerateArray().Select(t => t.Clone()).ToList(), "");
@@ -140,7 +140,7 @@ internal static class SupportService
         using var doc = await PostAsync("support_ticket_get", f => f["ticket_id"] = id).ConfigureAwait(false);
         if (doc == null) return (null, LangExtension.Get("support_offline"));
         var root = doc.RootElement;
-        if (!IsOk(root)) return (null, ErrorText(Str(root, "error")));
+        if (!IsOk(root)) return (null, ErrorText(FriendsSnapshot.Str(root, "error")));
         if (root.TryGetProperty("ticket", out var ticket) && ticket.ValueKind == JsonValueKind.Object) return (ticket.Clone(), "");
         return (root.Clone(), "");
     }
@@ -163,7 +163,7 @@ internal static class SupportService
         }).ConfigureAwait(false);
         if (doc == null) return (null, LangExtension.Get("support_offline"));
         var root = doc.RootElement;
-        if (!IsOk(root)) return (null, ErrorText(Str(root, "error")));
+        if (!IsOk(root)) return (null, ErrorText(FriendsSnapshot.Str(root, "error")));
         return (root.Clone(), "");
     }
 
@@ -181,10 +181,7 @@ internal static class SupportService
 
     /// <summary>"ok" true and no error code.</summary>
     private static bool IsOk(JsonElement root) =>
-        root.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.True && Str(root, "error").Length == 0;
-
-    private static string Str(JsonElement row, string name) =>
-        row.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
+        root.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.True && FriendsSnapshot.Str(root, "error").Length == 0;
 
     private static JsonElement Empty()
     {
