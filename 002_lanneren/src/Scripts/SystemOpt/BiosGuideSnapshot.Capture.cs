@@ -87,7 +87,7 @@ public static partial class BiosGuideSnapshot
                 rows.Add(Row("fan" + (f++).ToString(CultureInfo.InvariantCulture), fan.Name,
                     rpm.ToString(CultureInfo.InvariantCulture) + " RPM" + (fan.Pwm is { } pwm ? " · " + pwm.ToString(CultureInfo.InvariantCulture) + " %" : ""), BiosGuideStatus.Green));
 
-        int? secure = ReadDword(@"SYSTEM\CurrentControlSet\Control\SecureBoot\State", "UEFISecureBootEnabled");
+        int? secure = SysOptReg.Dword(Registry.LocalMachine, @"SYSTEM\CurrentControlSet\Control\SecureBoot\State", "UEFISecureBootEnabled");
         rows.Add(Row("secure", L("bios_row_secure"), secure == null ? "" : OnOff(secure == 1), secure == null ? BiosGuideStatus.Unread : secure == 1 ? BiosGuideStatus.Green : BiosGuideStatus.Yellow));
         bool? virt = ReadVirtualization();
         rows.Add(Row("virt", "SVM / VT-x", virt == null ? "" : OnOff(virt.Value), virt == null ? BiosGuideStatus.Unread : virt.Value ? BiosGuideStatus.Green : BiosGuideStatus.Yellow));
@@ -148,12 +148,6 @@ public static partial class BiosGuideSnapshot
         }
         catch { }
         return ("", "");
-    }
-
-    private static int? ReadDword(string path, string name)
-    {
-        try { using var k = Registry.LocalMachine.OpenSubKey(path); return k?.GetValue(name) is int v ? v : null; }
-        catch { return null; }
     }
 
     /// <summary>Firmware virtualization (SVM / VT-x) as Windows reports it; null when unknown.</summary>

@@ -24,10 +24,10 @@ internal static class ConfigPrecheck
         if (d.Laptop)
             tips.Add(new PcTip(L("cfg_d_machine"), L(d.OnBattery ? "cfg_on_battery" : "cfg_on_ac"), L("cfg_on_ac"), L("cfg_q_ac_hint"),
                 d.OnBattery ? TipLevel.Change : TipLevel.Ok));
-        bool? gameMode = ReadDword(Registry.CurrentUser, @"Software\Microsoft\GameBar", "AutoGameModeEnabled") is int gm ? gm != 0 : null;
+        bool? gameMode = SysOptReg.Dword(Registry.CurrentUser, @"Software\Microsoft\GameBar", "AutoGameModeEnabled") is int gm ? gm != 0 : null;
         tips.Add(new PcTip(L("cfg_chip_gamemode"), gameMode == null ? "-" : L(gameMode.Value ? "cfg_chg_on" : "cfg_chg_off"), L("cfg_chg_on"), "",
             gameMode == null ? TipLevel.Unknown : gameMode.Value ? TipLevel.Ok : TipLevel.Test));
-        int? hags = ReadDword(Registry.LocalMachine, @"SYSTEM\CurrentControlSet\Control\GraphicsDrivers", "HwSchMode");
+        int? hags = SysOptReg.Dword(Registry.LocalMachine, @"SYSTEM\CurrentControlSet\Control\GraphicsDrivers", "HwSchMode");
         tips.Add(new PcTip("HAGS", hags == null ? "-" : L(hags == 2 ? "cfg_chg_on" : "cfg_chg_off"), L("cfg_chg_on"), "",
             hags == null ? TipLevel.Missing : hags == 2 ? TipLevel.Ok : TipLevel.Consider));
         if (d.RamGb > 0)
@@ -78,10 +78,4 @@ internal static class ConfigPrecheck
     private static List<string> PauseList()
         => (ProDataVault.GetList(PauseKey) ?? "").Split(new[] { ';', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
             .Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
-
-    private static int? ReadDword(RegistryKey root, string path, string name)
-    {
-        try { using var k = root.OpenSubKey(path); return k?.GetValue(name) is int v ? v : null; }
-        catch { return null; }
-    }
 }
