@@ -373,7 +373,6 @@ public partial class optimizeGames
     // ---- NVIDIA Profile Inspector (LOD bias profiles) ----
 
     private static string NpiFolder => Path.Combine(AppPaths.Root, "NPI");
-    private static string NpiExe => Path.Combine(NpiFolder, "nvidiaProfileInspector.exe");
 
     /// <summary>
     /// Imports the game's LOD bias profile (NPI\&lt;gameid&gt;_&lt;LOD&gt;.nip, saved by the profile update)
@@ -385,17 +384,7 @@ public partial class optimizeGames
         var profile = Path.Combine(NpiFolder, $"{gameid}_{LOD}.nip");
         if (!File.Exists(profile)) return false;
         progressWindow?.UpdateProgress(50, exe);
-        return RunNPISilent($"-silentImport \"{profile}\"", 30000);
-    }
-
-    /// <summary>Runs the profile inspector without its window; true when it ends with exit code 0 in time.</summary>
-    private bool RunNPISilent(string arguments, int timeoutMs)
-    {
-        if (!OperatingSystem.IsWindows() || !File.Exists(NpiExe)) return false;
-        using var p = Process.Start(new ProcessStartInfo(NpiExe, arguments) { UseShellExecute = false, CreateNoWindow = true });
-        if (p == null) return false;
-        if (!p.WaitForExit(timeoutMs)) { try { p.Kill(); } catch (InvalidOperationException) { } return false; }
-        return p.ExitCode == 0;
+        return NvidiaNpi.RunSilent($"-silentImport \"{profile}\"", 30000);
     }
 
     /// <summary>True when the saved profile set is of version <paramref name="npiVersion"/>.</summary>

@@ -884,7 +884,7 @@ namespace lanneren.Engine
         /// </summary>
         private async Task<bool> RunNpiSilentAsync(string arguments, int timeoutMs = 30000)
         {
-            return await Task.Run(() => RunNPISilent(arguments, timeoutMs));
+            return await Task.Run(() => NvidiaNpi.RunSilent(arguments, timeoutMs));
         }
 
         /// <summary>
