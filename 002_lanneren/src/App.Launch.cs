@@ -30,6 +30,9 @@ public partial class App
             AppStartup.GuardSingleInstance(flags.LaunchedFromTask, BootAsAdmin);
         else
             AppStartup.TryBecomePrimaryWithRetry();
+        // The launcher hop (not from the task, not admin) hands over to the elevation task's instance.
+        if (!flags.LaunchedFromTask && !BootAsAdmin && !flags.Elevated && flags.LanguageRestartFromPid <= 0 && RunAsTask() && await AppStartup.WaitForElevatedPeerAsync())
+            AppStartup.ActivateExistingAndExit();
         AppWindowIpc.EnsureEarlyListener();
         CrashPending.MarkAlive();
         OpenStores();
