@@ -41,6 +41,8 @@ public sealed partial class MainWindow : Window
             return;
         }
         DisposeTray();
+        // The window is closed for good (tray Exit, MCP quit, or no tray): the app leaves through ExitManager.
+        ExitManager.ExitWithLog(0, "Main window closed.", true);
     }
 
     /// <summary>Hides the window; the app keeps running in the tray.</summary>

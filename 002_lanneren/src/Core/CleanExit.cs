@@ -342,11 +342,14 @@ namespace lanneren.Core
       {
       private static string TempFolder => AppPaths.Temp;
       private static string LogFilePath => Path.Combine(TempFolder, "lanneren_exit.log");
+      private static int _exiting;
 
       // Flushes user data, marks the exit as clean, stops background services
       // and the window IPC, asks the main window to close, then exits the process.
       public static void ExitWithLog(int exitCode, string message, bool savelog = true)
       {
+         // A call made while exiting (the main window's Closed handler, reached through RequestForceExit) leaves it to the first.
+         if (Interlocked.Exchange(ref _exiting, 1) != 0) return;
          // Flush any debounced user-data write before tearing down.
          try { lanneren.Engine.Management.UserDataVault.Flush(); } catch { }
          // This call is outside any try block, so an exception here skips the remaining steps,
