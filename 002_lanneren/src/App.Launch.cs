@@ -36,6 +36,7 @@ public partial class App
         AppWindowIpc.EnsureEarlyListener();
         CrashPending.MarkAlive();
         OpenStores();
+        language = ReadLangFile(); // the stored UI language (a -newlang restart comes back in it)
 
         if (!await StartupPipeline.EnsureEulaAcceptedStandaloneAsync())
         {
