@@ -49,6 +49,8 @@ public partial class App
         window.Activated += MainWindow_FirstActivated;
         if (!StartupHideToTray || !systemTray)
             window.Activate();
+        else // started hidden in the tray: no Activated comes, yet a peer's ping must find this shell ready (not kill it)
+            MainWindow_FirstActivated(window, null);
         await StartupPipeline.RunAfterLaunchAsync(window);
     }
 
