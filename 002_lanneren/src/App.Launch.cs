@@ -30,9 +30,13 @@ public partial class App
             AppStartup.GuardSingleInstance(flags.LaunchedFromTask, BootAsAdmin);
         else
             AppStartup.TryBecomePrimaryWithRetry();
+        // The launcher hop (not from the task, not admin) hands over to the elevation task's instance.
+        if (!flags.LaunchedFromTask && !BootAsAdmin && !flags.Elevated && flags.LanguageRestartFromPid <= 0 && RunAsTask() && await AppStartup.WaitForElevatedPeerAsync())
+            AppStartup.ActivateExistingAndExit();
         AppWindowIpc.EnsureEarlyListener();
         CrashPending.MarkAlive();
         OpenStores();
+        language = ReadLangFile(); // the stored UI language (a -newlang restart comes back in it)
 
         if (!await StartupPipeline.EnsureEulaAcceptedStandaloneAsync())
         {
@@ -45,6 +49,8 @@ public partial class App
         window.Activated += MainWindow_FirstActivated;
         if (!StartupHideToTray || !systemTray)
             window.Activate();
+        else // started hidden in the tray: no Activated comes, yet a peer's ping must find this shell ready (not kill it)
+            MainWindow_FirstActivated(window, null);
         await StartupPipeline.RunAfterLaunchAsync(window);
     }
 
