@@ -151,14 +151,9 @@ namespace lanneren.Views
     {
         public static bool TryReadInt32(RegistryKey root, string subKey, string valueName, out int value)
         {
-            value = 0;
-            try
-            {
-                using var key = root.OpenSubKey(subKey);
-                if (key?.GetValue(valueName) is int i) { value = i; return true; }
-                return key?.GetValue(valueName) is string s && int.TryParse(s, out value);
-            }
-            catch { return false; }
+            int? read = lanneren.Scripts.SystemOpt.SysOptReg.Dword(root, subKey, valueName);
+            value = read ?? 0;
+            return read.HasValue;
         }
     }
 
