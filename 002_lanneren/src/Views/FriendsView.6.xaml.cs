@@ -137,7 +137,7 @@ namespace lanneren.Views
         {
             if (!await LoginTrialWarnDialog.ConfirmIfNeededAsync().ConfigureAwait(true)) return;
             var win = new LoginWindow();
-            win.Closed += Auth_Changed;
+            win.Closed += HostWindow_Event;
             win.Activate();
         }
 

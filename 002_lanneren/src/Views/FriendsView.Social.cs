@@ -71,7 +71,4 @@ public sealed partial class FriendsView : UserControl
         _sideFilter.Length == 0
         || (nick ?? "").Contains(_sideFilter, StringComparison.CurrentCultureIgnoreCase)
         || (pid ?? "").Contains(_sideFilter, StringComparison.OrdinalIgnoreCase);
-
-    /// <summary>The login window closed: the friends state follows the account.</summary>
-    private void Auth_Changed(object sender, WindowEventArgs e) => FriendsSync.RequestNow();
 }
