@@ -62,6 +62,16 @@ public sealed partial class OptimizeGpuV : UserControl
                 new Setter(Border.PaddingProperty, new Thickness(20)),
             }
         };
+        Resources["SystemRowDesc"] = new Style(typeof(TextBlock))
+        {
+            Setters =
+            {
+                new Setter(TextBlock.ForegroundProperty, BrushOf("SwMutedBrush")),
+                new Setter(TextBlock.FontFamilyProperty, FontFrom("SwFont")),
+                new Setter(TextBlock.FontSizeProperty, 12d),
+                new Setter(TextBlock.TextWrappingProperty, TextWrapping.Wrap),
+            }
+        };
 
         ContentShift = new TranslateTransform();
         GpuContentRoot = new StackPanel { Spacing = 16, RenderTransform = ContentShift };
