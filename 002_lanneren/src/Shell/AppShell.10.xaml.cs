@@ -261,7 +261,7 @@ namespace lanneren.Shell
                 return;
 
             LoginWindow loginWindow = new LoginWindow();
-            loginWindow.Closed += Closed_RegWindow;
+            loginWindow.Closed += OnWindowClosed;
             loginWindow.Activate();
         }
     }

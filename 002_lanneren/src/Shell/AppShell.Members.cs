@@ -58,13 +58,6 @@ public sealed partial class AppShell
     private void MenuShow(Alert alert) =>
         new Alerts(new List<Alert> { alert }, _hostWindow).Activate();
 
-    /// <summary>The login window closed: the footer shows the new account state.</summary>
-    private void Closed_RegWindow(object sender, WindowEventArgs args)
-    {
-        if (sender is Window closed) closed.Closed -= Closed_RegWindow;
-        RefreshFooterStatusUi();
-    }
-
     /// <summary>
     /// The trial prompt: a dialog whose button opens the plans page. Nothing is started or
     /// extended here.

@@ -544,14 +544,14 @@ namespace lanneren.Views
         private void ProProfilesManage_Click(object sender, RoutedEventArgs e)
         {
             var w = new lanneren.Engine.Windows.ProProfilesWindow();
-            w.Closed += (_, _) => RefreshProUiFromStore();
+            w.Closed += OnRelatedWindowClosed;
             w.ActivatePainted();
         }
 
         private void ProHardwareRecommended_Click(object sender, RoutedEventArgs e)
         {
             var w = new lanneren.Engine.Windows.ProHardwareRecommendedWizard();
-            w.Closed += (_, _) => RefreshProUiFromStore();
+            w.Closed += OnRelatedWindowEvent;
             w.ActivatePainted();
         }
 
