@@ -342,7 +342,7 @@ namespace lanneren.Views
             // Only the minimum length is checked locally; every other nick rule is left to the
             // server and reported through its error code.
             if (nick.Length < 3) { ShowNotice(L("friends_err_nick_invalid", "Ten nick jest niedozwolony (3-24 znaki: litery, cyfry, _ . -).")); return; }
-            var r = await RunAsync("set_nick", null, new Dictionary<string, string> { ["nick"] = nick },
+            var r = await RunAsync("friends_set_nick", null, new Dictionary<string, string> { ["nick"] = nick },
                 L("friends_nick_saved", "Nick zapisany."));
             // The box is cleared only on success, so a rejected nick stays editable.
             if (r.Ok) NickBox.Text = "";
@@ -387,12 +387,12 @@ namespace lanneren.Views
             // A code is one unambiguous token (no spaces); a nick may contain spaces.
             if (target.Contains(' '))
             {
-                r = await RunAsync("invite_nick", null, new Dictionary<string, string> { ["nick"] = target },
+                r = await RunAsync("friends_add", null, new Dictionary<string, string> { ["nick"] = target },
                     L("friends_invite_sent", "Zaproszenie wysłane."));
             }
             else
             {
-                r = await RunAsync("invite", null, new Dictionary<string, string> { ["code"] = target },
+                r = await RunAsync("friends_add", null, new Dictionary<string, string> { ["code"] = target },
                     L("friends_invite_sent", "Zaproszenie wysłane."));
             }
             // The input is kept on failure so the user can correct it.
