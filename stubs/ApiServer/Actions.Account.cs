@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 
 namespace ApiServer;
 
-// Sign-in, licence, catalogues, updater and the small reports (SwApiClient, Functions,
+// Sign-in, licence, trial and device seats, catalogues, updater and the small reports (SwApiClient, Functions,
 // LegacyMysqlApi, StartupPipeline, UpdaterLaunchHelper, SecurityNoticeGate, SensCalcData,
 // MonitorOcReporter, ProFreezeCatalog, BetaFeedback).
 public sealed partial class ApiServer
@@ -15,6 +15,24 @@ public sealed partial class ApiServer
         // The licence check always refuses: the lowest of the four tiers the client knows (the
         // one it falls back to itself), whoever asks.
         _actions["check_LicenseType"] = _ => "0easyoptimizer.4.0.s";
+        // Licence, trial, partner, payment and device seats refuse likewise: no licence is active,
+        // no trial starts, nothing is paid, and an account has no device seat to take or swap.
+        _actions["check_license_status"] = _ => "inactive";
+        _actions["next_payment"] = _ => "No data";
+        _actions["check_trial"] = _ => "none";
+        _actions["check_trial_start"] = _ => "";
+        _actions["trial_ip_ban_check"] = _ => "none";
+        _actions["start_trial"] = _ => "Trial not available";
+        _actions["partner_license"] = _ => "None";
+        _actions["partner_name"] = _ => "";
+        _actions["check_hwid_set_login"] = _ => "Error";
+        _actions["list_devices"] = _ => new JsonObject { ["limit"] = 0, ["devices"] = new JsonArray() }.ToJsonString();
+        _actions["replace_device"] = _ => "Error";
+        _actions["redeem_login_code"] = r => State.RedeemLoginCode(r["code"].Trim()) ?? "invalid";
+        _actions["free_api_login"] = r => Record(r);
+        _actions["client_stamp"] = r => Record(r);
+        _actions["online_heartbeat"] = r => Record(r);
+        _actions["get_current_date"] = _ => DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", System.Globalization.CultureInfo.InvariantCulture);
 
         _actions["get_games_lite"] = _ => new JsonArray(State.GamesLite.Select(g => (JsonNode)g.DeepClone()).ToArray()).ToJsonString();
         _actions["get_apps_lite"] = _ => new JsonArray(State.AppsLite.Select(a => (JsonNode)a.DeepClone()).ToArray()).ToJsonString();

@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 
 namespace ApiServer;
 
-// Benchmark ranking (BenchRanking): preferences, submitted runs, the board, deletion.
+// Benchmark ranking (BenchRanking): preferences, submitted runs, the board, deletion, avatars.
 public sealed partial class ApiServer
 {
     private const int BenchPageSize = 50;
@@ -54,6 +54,12 @@ public sealed partial class ApiServer
         });
 
         OnMember("bench_delete", (_, me) => Ok(new JsonObject { ["deleted"] = State.Bench.RemoveAll(e => e.Pid == me.Pid) }));
+
+        // The avatar picture of a board row's "av" hash, from a member who shows it on the board.
+        OnMember("bench_avatar", (r, _) => State.Members.Values
+            .FirstOrDefault(m => m.BenchPref["show_avatar"] == "1" && m.AvatarImages.ContainsKey(r["hash"])) is { } owner
+            ? Ok(new JsonObject { ["img"] = Convert.ToBase64String(owner.AvatarImages[r["hash"]]) })
+            : Fail("not_found"));
     }
 
     /// <summary>The runs of one mode and suite, best overall score first, filtered by a query on name and hardware.</summary>
@@ -76,6 +82,7 @@ public sealed partial class ApiServer
             ["ram_desc"] = entry.Hardware["ram"]?.ToString() ?? "", ["board"] = entry.Hardware["board"]?.ToString() ?? "",
             ["ram_kit"] = entry.Hardware["ram_kit"]?.ToString() ?? "", ["ram_ic"] = entry.Hardware["ram_ic"]?.ToString() ?? "",
             ["ver"] = entry.Version, ["at"] = entry.At,
+            ["av"] = State.ByPid(entry.Pid) is { } owner && owner.BenchPref["show_avatar"] == "1" ? owner.Avatar : "",
         };
         foreach (var (part, value) in entry.Scores)
             if (value is JsonValue v && v.TryGetValue(out double d)) row[part] = (int)Math.Round(d);

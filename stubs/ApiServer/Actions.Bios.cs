@@ -2,10 +2,11 @@ using System.Text.Json.Nodes;
 
 namespace ApiServer;
 
-// BIOS tuning (BiosTuneRuleData, BiosNotice) and HW dumps (HwDumpClient).
+// BIOS tuning (BiosTuneRuleData, BiosNotice, BiosPhoneLink, BiosPhotoReader) and HW dumps (HwDumpClient).
 public sealed partial class ApiServer
 {
     private const int MaxDumpImages = 3;
+    private const int PhoneRoomSeconds = 2 * 60 * 60;
 
     private void AddBiosActions()
     {
@@ -54,6 +55,48 @@ public sealed partial class ApiServer
             return Ok();
         });
 
+        // The phone room of a tuning session (BiosPhoneLink): the PC opens it with a package, keeps it
+        // updated and reads back what the phone posted (State.PhoneEvent). The phone page is not served
+        // here: the link names it on this machine.
+        OnMember("biosphone_open", (r, me) =>
+        {
+            if (r["session"].Length == 0 || r["pkg"].Length == 0) return Fail("bad_request");
+            var room = new PhoneRoom(me.Pid, r["pkg"], Now() + PhoneRoomSeconds);
+            State.PhoneRooms[r["session"]] = room;
+            return Ok(new JsonObject { ["url"] = "https://" + BaseAddress.Authority + "/phone/" + Uri.EscapeDataString(r["session"]), ["expires"] = room.Expires });
+        });
+        OnMember("biosphone_update", (r, me) =>
+        {
+            if (OwnRoom(r, me) is not { IsOpen: true } room) return Fail("not_found");
+            room.Package = r["pkg"];
+            return Ok();
+        });
+        OnMember("biosphone_ping", (r, me) => OwnRoom(r, me) is { } room ? Ok(new JsonObject { ["open"] = room.IsOpen ? 1 : 0 }) : Fail("not_found"));
+        OnMember("biosphone_pull", (r, me) =>
+        {
+            if (OwnRoom(r, me) is not { } room) return Fail("not_found");
+            int after = int.TryParse(r["after"], out int a) ? a : 0;
+            return Ok(new JsonObject
+            {
+                ["status"] = room.Status, ["posted"] = me.BiosLogs.ContainsKey(r["session"].ToLowerInvariant()),
+                ["events"] = new JsonArray(room.Events.Where(e => e.Id > after).Select(e => (JsonNode)new JsonObject
+                {
+                    ["id"] = e.Id, ["kind"] = e.Kind, ["key"] = e.Key, ["text"] = e.Text,
+                }).ToArray()),
+            });
+        });
+        OnMember("biosphone_close", (r, me) =>
+        {
+            if (OwnRoom(r, me) is not { } room) return Fail("not_found");
+            if (room.Status == "open") room.Status = "interrupted";
+            return Ok();
+        });
+
+        // Reading values off BIOS photos needs a vision model, which the stand-in has not: it says so,
+        // with the day's AI messages left (shared with the support chat).
+        OnMember("bios_photo_read", (r, _) => r["img"].Length == 0 ? Fail("bad_request")
+            : Fail("not_configured", new JsonObject { ["remaining"] = SupportRemaining(r) }));
+
         OnMember("hwdump_config", (_, _) => Ok(new JsonObject
         {
             ["enabled"] = State.HwDumpEnabled ? 1 : 0, ["wanted"] = State.HwDumpEnabled ? 1 : 0, ["consent_ver"] = State.HwDumpConsentVersion,
@@ -92,4 +135,7 @@ public sealed partial class ApiServer
             return removed > 0 ? Ok() : Fail("not_found");
         });
     }
+
+    private PhoneRoom? OwnRoom(ApiRequest r, Member me) =>
+        State.PhoneRooms.TryGetValue(r["session"], out var room) && room.Owner == me.Pid ? room : null;
 }

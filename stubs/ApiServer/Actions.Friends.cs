@@ -24,7 +24,7 @@ public sealed partial class ApiServer
             Member? other = r["code"].Length > 0
                 ? State.Members.Values.FirstOrDefault(m => string.Equals(m.Code, r["code"].Trim(), StringComparison.OrdinalIgnoreCase))
                 : State.Members.Values.FirstOrDefault(m => m.Nick.Length > 0 && string.Equals(m.Nick, r["nick"].Trim(), StringComparison.OrdinalIgnoreCase));
-            if (other == null) return Fail("not_found");
+            if (other == null || other.Blocked.Contains(me.Pid)) return Fail("not_found");
             if (other == me) return Fail("self");
             if (me.Nick.Length == 0) return Fail("need_nick");
             if (me.Friends.Contains(other.Pid) || other.Invites.Contains(me.Pid)) return Fail("already");
@@ -32,9 +32,11 @@ public sealed partial class ApiServer
             {
                 me.Friends.Add(other.Pid);
                 other.Friends.Add(me.Pid);
+                Notify(other, "friend_accepted", me);
                 return Ok(new JsonObject { ["state"] = "accepted" });
             }
             other.Invites.Add(me.Pid);
+            Notify(other, "friend_invite", me);
             return Ok(new JsonObject { ["state"] = "sent" });
         });
 
@@ -46,6 +48,7 @@ public sealed partial class ApiServer
             {
                 me.Friends.Add(other.Pid);
                 other.Friends.Add(me.Pid);
+                Notify(other, "friend_accepted", me);
             }
             return Ok();
         });
@@ -119,6 +122,7 @@ public sealed partial class ApiServer
             if (to == null || !me.Friends.Contains(to.Pid)) return Fail("not_found");
             var share = new Share(State.NextId(), me.Pid, to.Pid, r["kind"], r["title"], r["summary"], r["payload"], Now());
             State.Shares.Add(share);
+            Notify(to, "share_received", me);
             return Ok(new JsonObject { ["id"] = share.Id });
         });
 
@@ -137,8 +141,8 @@ public sealed partial class ApiServer
         });
 
         // The whole friends state of the caller (FriendsSync's poll): me, friends, invites both
-        // ways, the count of shares sent to me. The stand-in keeps no presence, blocks or
-        // notifications, so friends read "offline" and those lists come back empty.
+        // ways, blocks, the count of new shares sent to me, my notifications. The stand-in keeps
+        // no presence, so friends read "offline".
         OnMember("friends_sync", (_, me) => Ok(new JsonObject
         {
             ["me"] = new JsonObject
@@ -153,9 +157,12 @@ public sealed partial class ApiServer
             }).ToArray()),
             ["incoming"] = Peers(me.Invites.Select(State.ByPid).OfType<Member>()),
             ["outgoing"] = Peers(State.Members.Values.Where(m => m.Invites.Contains(me.Pid))),
-            ["blocked"] = new JsonArray(),
-            ["shares_new"] = State.Shares.Count(s => s.To == me.Pid),
-            ["notifications"] = new JsonArray(),
+            ["blocked"] = Peers(me.Blocked.Select(State.ByPid).OfType<Member>()),
+            ["shares_new"] = State.Shares.Count(s => s.To == me.Pid && s.Ack.Length == 0),
+            ["notifications"] = new JsonArray(me.Notices.Select(n => (JsonNode)new JsonObject
+            {
+                ["id"] = n.Id.ToString(), ["kind"] = n.Kind, ["params"] = n.Params.DeepClone(), ["read"] = n.Read, ["at"] = n.At,
+            }).ToArray()),
         }));
 
         OnMember("friends_report", (r, me) =>
@@ -164,6 +171,10 @@ public sealed partial class ApiServer
             return Ok();
         });
     }
+
+    /// <summary>A notification for <paramref name="to"/> about what <paramref name="from"/> did; <paramref name="text"/> is its line where the kind has none.</summary>
+    private void Notify(Member to, string kind, Member from, string text = "") =>
+        to.Notices.Add(new Notice(State.NextId(), kind, new JsonObject { ["nick"] = from.Nick, ["text"] = text }, Now()));
 
     /// <summary>Adds an action of a member: the request must name a uid.</summary>
     private void OnMember(string action, Func<ApiRequest, Member, string> handler) =>

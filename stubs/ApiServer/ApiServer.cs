@@ -28,12 +28,14 @@ public sealed partial class ApiServer : IDisposable
         _listener.Prefixes.Add(BaseAddress.ToString());
         AddAccountActions();
         AddFriendsActions();
+        AddFriendsExtrasActions();
         AddBenchActions();
         AddBiosActions();
         AddRequestsActions();
         AddBoardActions();
         AddGamesActions();
         AddSupportActions();
+        AddCatalogueActions();
     }
 
     /// <summary>The address to put in the app's ApiAddress setting.</summary>

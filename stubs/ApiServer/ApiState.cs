@@ -51,7 +51,8 @@ public sealed partial class ApiState
     /// <summary>Beta questions (beta_questions), as JSON objects {id, q, type, ...}.</summary>
     public List<JsonObject> BetaQuestions { get; } = new();
 
-    /// <summary>What the app reported: monitor_oc_report, beta_feedback_submit, friends_report.</summary>
+    /// <summary>What the app reported: monitor_oc_report, beta_feedback_submit, friends_report, client_stamp,
+    /// online_heartbeat, free_api_login.</summary>
     public List<(string Action, IReadOnlyDictionary<string, string> Fields)> Reports { get; } = new();
 
     /// <summary>HW dump collection switch and consent version (hwdump_config).</summary>
@@ -111,7 +112,7 @@ internal sealed class Member
     }
 
     public string Pid { get; }
-    public string Code { get; }
+    public string Code { get; set; }
     public string Nick { get; set; } = "";
     public string Status { get; set; } = "";
     public long StatusExpires { get; set; }
@@ -120,6 +121,9 @@ internal sealed class Member
     public Dictionary<string, byte[]> AvatarImages { get; } = new();
     public HashSet<string> Friends { get; } = new();
     public HashSet<string> Invites { get; } = new();
+    public HashSet<string> Blocked { get; } = new();
+    public List<Notice> Notices { get; } = new();
+    public bool BiosShare { get; set; }
     public Dictionary<string, string> BenchPref { get; } = new()
     {
         ["submit"] = "0", ["show_nick"] = "0", ["show_bios"] = "0", ["show_spec"] = "0",
@@ -131,7 +135,17 @@ internal sealed class Member
 
 internal sealed record BiosLog(string Log, string Status, string Platform, long At);
 
-internal sealed record Share(int Id, string From, string To, string Kind, string Title, string Summary, string Payload, long At);
+internal sealed record Share(int Id, string From, string To, string Kind, string Title, string Summary, string Payload, long At)
+{
+    /// <summary>What the receiver made of it ("imported", "declined"); "" while new.</summary>
+    public string Ack { get; set; } = "";
+}
+
+/// <summary>A notification of a member (friends_sync's "notifications").</summary>
+internal sealed record Notice(int Id, string Kind, JsonObject Params, long At)
+{
+    public bool Read { get; set; }
+}
 
 internal sealed record BenchEntry(string Pid, string RunId, string Mode, string Suite, string Version, JsonObject Scores, JsonObject Hardware, long At);
 
