@@ -37,6 +37,9 @@ public partial class App
         CrashPending.MarkAlive();
         OpenStores();
         language = ReadLangFile(); // the stored UI language (a -newlang restart comes back in it)
+        // The window and its tray icon are made before StartupPipeline reads the settings: these two decide them.
+        systemTray = lanneren.Engine.Management.UserDataVault.GetSettingBool("systemTR", false);
+        startMinimized = lanneren.Engine.Management.UserDataVault.GetSettingBool("startMinimized", false);
 
         if (!await StartupPipeline.EnsureEulaAcceptedStandaloneAsync())
         {

@@ -5,8 +5,8 @@ using lanneren.Services;
 namespace lanneren;
 
 // The tray icon of the main window (H.NotifyIcon's TaskbarIcon). Left click brings the window
-// back, right click opens the app's own tray menu (TrayContextMenuService). Kept out of the build
-// until the TaskbarIcon stand-in and the tray services build.
+// back, right click opens the app's own tray menu (TrayContextMenuService). It is shown when the
+// "systemTR" setting is on (read before the window is made).
 public sealed partial class MainWindow
 {
     private System.Drawing.Icon _trayBaseIcon;
