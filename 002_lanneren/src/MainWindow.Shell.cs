@@ -2,7 +2,7 @@ using lanneren.Shell;
 
 namespace lanneren;
 
-// The shell inside the main window. Kept out of the build until Shell/AppShell builds.
+// The shell inside the main window: it draws the title bar and its own minimise, maximise and exit buttons.
 public sealed partial class MainWindow
 {
     public AppShell AppShell { get; private set; }
@@ -11,6 +11,11 @@ public sealed partial class MainWindow
     {
         AppShell = new AppShell();
         MainHost.Children.Add(AppShell);
+        AppShell.AttachWindow(this);
+        lanneren.Core.Compat.AppWindowBase.HideSystemCaption(this);
+        lanneren.Core.Compat.TitleBarDrag.Attach(this, AppShell.TitleBarRegion, true);
+        // A tool link leaves the window minimised behind the tool it opened.
+        lanneren.Core.DeepLink.MinimizeHostWindow = () => (AppWindow?.Presenter as Microsoft.UI.Windowing.OverlappedPresenter)?.Minimize();
     }
 
     /// <summary>Refreshes the footer chips (admin, licence, account) of the shell.</summary>
