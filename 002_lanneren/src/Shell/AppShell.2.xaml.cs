@@ -98,7 +98,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
         lanneren.Core.DeepLink.Requested += target =>
             DispatcherQueue?.TryEnqueue(() =>
             {
-                var radio = FindNavRadio(target);
+                var radio = FindDeepLinkRadio(target);
                 if (radio is not null) NavigateTo(radio);
                 else Microsoft.UI.Xaml.Window.Current?.Activate();
                 if (lanneren.Core.DeepLink.ShouldMinimizeAfterHandle(target))
@@ -126,7 +126,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
                 DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low,
                     () =>
                     {
-                        var radio = FindNavRadio(pending);
+                        var radio = FindDeepLinkRadio(pending);
                         if (radio is not null) NavigateTo(radio);
                     });
             }

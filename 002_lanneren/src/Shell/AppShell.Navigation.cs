@@ -11,6 +11,10 @@ public sealed partial class AppShell : UserControl
             ? null
             : EnumNavRadios().FirstOrDefault(r => string.Equals(r.Name, navName.Trim(), StringComparison.OrdinalIgnoreCase));
 
+    /// <summary>The sidebar radio of a lanneren:// route: its page through DeepLink.Pages ("settings" opens Menu_Settings), else the radio so named.</summary>
+    private RadioButton? FindDeepLinkRadio(string route) =>
+        FindNavRadio(lanneren.Core.DeepLink.Pages.TryGetValue(lanneren.Core.DeepLink.PageOf(route), out var navName) ? navName : route);
+
     /// <summary>
     /// Opens the radio's page the way a click does. Checking an already checked radio raises no
     /// Checked event, so its page is shown directly.
