@@ -14,6 +14,8 @@ public partial class App
         CrashProbe.Hook();
         CrashPending.CapturePreviousRun();
         CrashPending.Hook();
+        // Services and pages hand work to the UI thread through UiDispatcher.
+        lanneren.Core.Compat.UiDispatcher.Initialize(Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread());
 
         string[] argv = Environment.GetCommandLineArgs().Skip(1).ToArray();
         var flags = AppStartup.ParseArgs(argv);
@@ -98,16 +100,18 @@ public partial class App
 
     public void RestartApplication() => RestartApplication("");
 
-    /// <summary>Runs the autostart optimizations the settings ask for, after the UI is up.</summary>
+    /// <summary>Runs the autostart optimizations and starts the phone server as the settings ask, after the UI is up.</summary>
     public async Task RunAutostartOptimizationsAfterUiAsync()
     {
         bool basic = AutostartOptimize;
         bool pro = autostartoptimizepro && HasProCatalogAccess();
-        if (!basic && !pro) return;
+        bool mobile = AutostartMobileAppBool;
+        if (!basic && !pro && !mobile) return;
         Boot.OptimizeAppStartupOngoing = true;
         CockpitAutostartSessionActive = true;
         CockpitAutostartPendingBasic = basic;
         CockpitAutostartPendingPro = pro;
+        CockpitAutostartPendingMobile = mobile;
         NotifyOptimizeStepUiChanged();
         try
         {
@@ -131,6 +135,12 @@ public partial class App
         }
         finally
         {
+            // The phone server comes last in the cockpit's autostart queue, and starts even when Pro failed.
+            if (mobile)
+            {
+                CockpitAutostartPendingMobile = false;
+                await SetMobileServerEnabledAsync(true).ConfigureAwait(false);
+            }
             CockpitAutostartSessionActive = false;
             NotifyOptimizeStepUiChanged();
         }

@@ -168,6 +168,12 @@ public static partial class StartupPipeline
             app.NotifyLicenseUiChanged();
             app.StartLicenseRefreshTimer();
             AppSessionTimers.Start();
+            // The FPS counter and its hotkeys, the saved overlay (its hotkeys and the OBS browser source; it
+            // moves to the UI thread itself) and the saved window zones (hooked on the UI thread).
+            FpsSessionService.Start();
+            FpsSessionService.BindHotkey();
+            OverlayHudService.Start();
+            shellWindow.DispatcherQueue.TryEnqueue(Zones.ZoneEngine.Start);
             RamCleanSchedule.ArmFromSettings();
             if (app.StartupHideToTray)
                 TrayIdleService.Enter();
