@@ -215,9 +215,18 @@ namespace lanneren.Engine
             catch (JsonException) { return Array.Empty<string>(); }
         }
 
-        /// <summary>Only the reply "Authentication pass" signs in.</summary>
+        /// <summary>
+        /// Only the reply "Authentication pass" signs in (the login window, the saved login at start, the session
+        /// check); the account's credentials are then kept in App.Username/App.Password for the calls that send them.
+        /// </summary>
         public async Task<bool> CheckLoginAsync(string username, string password)
-            => Clean(await ApiAsync("check_login", ("username", username), ("password", password)).ConfigureAwait(false)) == "Authentication pass";
+        {
+            if (Clean(await ApiAsync("check_login", ("username", username), ("password", password)).ConfigureAwait(false)) != "Authentication pass")
+                return false;
+            App.Username = username;
+            App.Password = password;
+            return true;
+        }
 
         /// <summary>"OK" when the account's HWID is this machine's (or, with <paramref name="setIfEmpty"/>, was set to it); else the server's reply.</summary>
         public async Task<string> CheckHwidSetLoginAsync(string username, string password, bool setIfEmpty)
@@ -257,6 +266,7 @@ namespace lanneren.Engine
         {
             if (app == null) return Task.CompletedTask;
             try { UserDataVault.ClearCredentials(); } catch (Exception) { }
+            App.Username = App.Password = null;
             app.username = "";
             app.IsLoggedIn = false;
             app.license_type = "basic";

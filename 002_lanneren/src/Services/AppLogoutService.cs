@@ -21,6 +21,7 @@ namespace lanneren.Services
             app.optimizePro = false;
             // Each clearing step swallows its own failure so the logout still finishes.
             try { UserDataVault.ClearCredentials(); } catch { }
+            App.Username = App.Password = null;
             app.username = "";
             app.IsLoggedIn = false;
             app.license_type = "basic";

@@ -120,6 +120,7 @@ public static partial class StartupPipeline
                 {
                     app.IsLoggedIn = false;
                     app.username = "";
+                    App.Username = App.Password = null;
                     app.StartupContinuedOffline = false;
                     app.SetStartupBlockReason("Timeout logowania (90 s) - kontynuacja jako gość.",
                         "Login timeout (90 s) - continuing as guest.");
@@ -133,6 +134,7 @@ public static partial class StartupPipeline
             {
                 app.IsLoggedIn = false;
                 app.username = "";
+                App.Username = App.Password = null;
             }
 
             app.NotifyLicenseUiChanged();

@@ -546,6 +546,7 @@ namespace lanneren.Engine.Windows
         private static void FailLoginSession()
         {
             if (Application.Current is not App app) return;
+            App.Username = App.Password = null;
             app.username = "";
             app.IsLoggedIn = false;
             app.license_type = app is { trialbool: true, tb: "tr" } ? "pro" : "basic";
