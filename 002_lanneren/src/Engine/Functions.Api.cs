@@ -341,11 +341,20 @@ namespace lanneren.Engine
 
         public string TrialIpBanCheck() => Clean(Api("trial_ip_ban_check", ("hwid", GetHwid())));
 
-        /// <summary>The paywall button: opens the plans page.</summary>
-        public Task BTNTrial()
+        /// <summary>
+        /// The trial check: a trial the server reports active for this machine goes on (tb "tr", trialbool); nothing
+        /// starts or grants one here. Without one, <paramref name="openPlans"/> opens the plans page.
+        /// </summary>
+        public async Task BTNTrial(bool openPlans = false)
         {
-            OpenBrowserSafe(SiteUrl + "/pricing");
-            return Task.CompletedTask;
+            bool active = await Task.Run(CheckTrialFileResponse).ConfigureAwait(false) == "active";
+            if (active && Microsoft.UI.Xaml.Application.Current is App app)
+            {
+                app.tb = "tr";
+                app.trialbool = true;
+            }
+            else if (!active && openPlans)
+                OpenBrowserSafe(SiteUrl + "/pricing");
         }
 
         // ---- partner licence ----

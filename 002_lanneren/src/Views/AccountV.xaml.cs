@@ -980,7 +980,7 @@ public sealed partial class AccountV : Microsoft.UI.Xaml.Controls.UserControl
         try
         {
             // Trial errors are ignored, and the account is reloaded either way.
-            await new Functions().BTNTrial().ConfigureAwait(true);
+            await new Functions().BTNTrial(openPlans: true).ConfigureAwait(true);
         }
         catch
         {
