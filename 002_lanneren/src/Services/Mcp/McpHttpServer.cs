@@ -240,8 +240,10 @@ public static class McpHttpServer
                 return RpcResult(id, new JObject { ["tools"] = ToolList() });
             case "tools/call":
             {
-                var r = await CallToolAsync(p.Value<string>("name") ?? "",
-                    p["arguments"] as JObject ?? new JObject()).ConfigureAwait(false);
+                JObject r;
+                // A tool that throws is answered like an unknown tool: a result with its message and isError.
+                try { r = await CallToolAsync(p.Value<string>("name") ?? "", p["arguments"] as JObject ?? new JObject()).ConfigureAwait(false); }
+                catch (Exception ex) { r = new JObject { ["ok"] = false, ["error"] = ex.Message }; }
                 // Only an explicit "ok": false marks the call as an error. A result without "ok",
                 // or with a non-boolean value, counts as success.
                 bool isError = r.Value<bool?>("ok") == false;
