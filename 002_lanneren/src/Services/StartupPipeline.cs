@@ -120,6 +120,7 @@ public static partial class StartupPipeline
                 {
                     app.IsLoggedIn = false;
                     app.username = "";
+                    App.Username = App.Password = null;
                     app.StartupContinuedOffline = false;
                     app.SetStartupBlockReason("Timeout logowania (90 s) - kontynuacja jako gość.",
                         "Login timeout (90 s) - continuing as guest.");
@@ -133,6 +134,7 @@ public static partial class StartupPipeline
             {
                 app.IsLoggedIn = false;
                 app.username = "";
+                App.Username = App.Password = null;
             }
 
             app.NotifyLicenseUiChanged();
@@ -168,6 +170,12 @@ public static partial class StartupPipeline
             app.NotifyLicenseUiChanged();
             app.StartLicenseRefreshTimer();
             AppSessionTimers.Start();
+            // The FPS counter and its hotkeys, the saved overlay (its hotkeys and the OBS browser source; it
+            // moves to the UI thread itself) and the saved window zones (hooked on the UI thread).
+            FpsSessionService.Start();
+            FpsSessionService.BindHotkey();
+            OverlayHudService.Start();
+            shellWindow.DispatcherQueue.TryEnqueue(Zones.ZoneEngine.Start);
             RamCleanSchedule.ArmFromSettings();
             if (app.StartupHideToTray)
                 TrayIdleService.Enter();
