@@ -11,7 +11,8 @@ public sealed partial class ApiServer
     {
         _actions["check_username"] = r => State.HasAccount(r["username"]) ? "User found" : "User not found";
         _actions["check_login"] = r => State.SignsIn(r["username"], r["password"]) ? "Authentication pass" : "Authentication failed";
-        _actions["its_ok"] = r => State.SignsIn(r["username"], r["password"]) ? "its_ok: ok" : "its_ok: denied";
+        // The start probes reachability before any sign-in: a guest is answered, a named account only with its password.
+        _actions["its_ok"] = r => r["username"].Length == 0 || State.SignsIn(r["username"], r["password"]) ? "its_ok: ok" : "its_ok: denied";
         // The licence check always refuses: the lowest of the four tiers the client knows (the
         // one it falls back to itself), whoever asks.
         _actions["check_LicenseType"] = _ => "0easyoptimizer.4.0.s";

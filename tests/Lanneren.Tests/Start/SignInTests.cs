@@ -19,8 +19,10 @@ public class SignInTests
             Assert.False(await new Functions().CheckLoginAsync("ann", "wrong"));
             Assert.True(await new Functions().CheckLoginAsync("ann", "pw1"));
 
-            // its_ok carries the signed-in account; the server accepts it only with the right password.
+            // The session's calls carry the signed-in account.
             Assert.True(await new SwApiClient().ItsOkAsync(1, 0));
+            await new Functions().OnlineHeartbeatAsync();
+            Assert.Contains(server.State.Reports, r => r.Action == "online_heartbeat" && r.Fields["username"] == "ann");
         }
         finally
         {
