@@ -196,10 +196,10 @@ public sealed partial class BenchmarkView
             g.Children.Add(act);
 
             var card = new Border { Style = Res<Style>("SwCard"), Padding = new Thickness(14, 10, 12, 10), Child = g };
-            // Hover swaps the card border brush, and leaving restores SwTileBorder, which is
+            // Hover swaps the card border brush, and leaving restores SwTileBorderBrush, which is
             // assumed to match the SwCard default.
             card.PointerEntered += (_, _) => card.BorderBrush = Res<Brush>("SwAccBrush");
-            card.PointerExited += (_, _) => card.BorderBrush = Res<Brush>("SwTileBorder");
+            card.PointerExited += (_, _) => card.BorderBrush = Res<Brush>("SwTileBorderBrush");
             HistoryList.Children.Add(card);
         }
     }
