@@ -149,6 +149,8 @@ public static partial class StartupPipeline
             app.SetStartupLoadStep(2, "Odczyt ustawień...", "Reading settings...", "SW.startup.settings");
             app.ReadSettings();
             await app.UseFunctionFromSettings().ConfigureAwait(false);
+            // The stored theme and glass (the free look without PRO access) replace the XAML defaults.
+            EnqueueShell(shellWindow, _ => AppearanceAccess.ApplyStored(app));
 
             // The setting is read after ReadSettings. Hiding to tray is done both here and again
             // after the autostart work, so a shell shown in between is hidden once more.
