@@ -493,7 +493,7 @@ public sealed partial class AboutV: UserControl, System.ComponentModel.INotifyPr
         // combo is waited on before any hardware reopen.
         for (var attempt = 1; attempt <= 6; attempt++)
         {
-            if (CpuTempSourceCombo != null && CpuTempSourceCombo.Items.Count == 0)
+            if (CpuTempSourceSensorCombo != null && CpuTempSourceSensorCombo.Items.Count == 0)
             {
                 await Task.Delay(350);
                 continue;
@@ -510,7 +510,7 @@ public sealed partial class AboutV: UserControl, System.ComponentModel.INotifyPr
 
             // Success means the temperature source combo has items. A prepared tree alone is not
             // enough.
-            if (CpuTempSourceCombo != null && CpuTempSourceCombo.Items.Count > 0)
+            if (CpuTempSourceSensorCombo != null && CpuTempSourceSensorCombo.Items.Count > 0)
                 return;
 
             await Task.Delay(350);

@@ -47,6 +47,14 @@ public sealed partial class OptimizeGpuV : UserControl
         public volatile int TotalMs = GpuLoadProbe.MaxSeconds * 1000;
     }
 
+    private TranslateTransform ContentShift;
+    private StackPanel GpuContentRoot, GpuSkeleton, GpuReadyHost, GpuProBody, NotInLicenseBasic, PaywallHeroActions;
+    private Border GpuErrorBanner;
+    private Grid LicensePro, PaywallHeroGrid;
+    private SwPageLoader GpuLoadingPanel;
+    private TextBlock GpuErrorText, GpuDeviceName;
+    private Button GpuRereadBtn, TestPro;
+
     // Mise en page de la page GPU : corps Pro (bandeau d'erreur, squelette, résultats), chargeur,
     // erreur + relecture, nom du GPU, puis l'accroche payante et ses actions.
     public void InitializeComponent()

@@ -32,7 +32,7 @@ using WinRT;
 namespace lanneren.Views;
 
 [WinRTRuntimeClassName("Microsoft.UI.Xaml.IUIElementOverrides")]
-public sealed class OverlayPinsCard : UserControl, IComponentConnector
+public sealed partial class OverlayPinsCard : UserControl, IComponentConnector
 {
 	private sealed class PinRow
 	{
@@ -104,54 +104,6 @@ public sealed class OverlayPinsCard : UserControl, IComponentConnector
 	private string _listen;
 
 	private string _layout = "";
-
-	[GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2608")]
-	private StackPanel OptionsHost;
-
-	[GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2608")]
-	private Button PresetBindBtn;
-
-	[GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2608")]
-	private Button PresetClearBtn;
-
-	[GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2608")]
-	private Button ToggleBindBtn;
-
-	[GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2608")]
-	private Button ToggleClearBtn;
-
-	[GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2608")]
-	private WrapPanel PresetChips;
-
-	[GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2608")]
-	private TextBlock PresetLive;
-
-	[GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2608")]
-	private TextBox PresetName;
-
-	[GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2608")]
-	private TextBlock StatusText;
-
-	[GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2608")]
-	private StackPanel PinRows;
-
-	[GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2608")]
-	private Border EmptyBox;
-
-	[GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2608")]
-	private Button AddBtn;
-
-	[GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2608")]
-	private Button PasteBtn;
-
-	[GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2608")]
-	private TextBlock CountText;
-
-	[GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2608")]
-	private ToggleSwitch PinsSwitch;
-
-	[GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2608")]
-	private bool _contentLoaded;
 
 	public OverlayPinsCard()
 	{
@@ -850,94 +802,5 @@ public sealed class OverlayPinsCard : UserControl, IComponentConnector
 			e.Handled = true;
 			EndListen();
 		}
-	}
-
-	[DebuggerNonUserCode]
-	[GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2608")]
-	public void InitializeComponent()
-	{
-		if (!_contentLoaded)
-		{
-			_contentLoaded = true;
-			Uri resourceLocator = new Uri("ms-appx:///Views/Overlay/OverlayPinsCard.xaml");
-			Application.LoadComponent(this, resourceLocator, ComponentResourceLocation.Application);
-		}
-	}
-
-	[DebuggerNonUserCode]
-	[GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2608")]
-	public void Connect(int connectionId, object target)
-	{
-		switch (connectionId)
-		{
-		case 2:
-			OptionsHost = target.As<StackPanel>();
-			break;
-		case 3:
-			PresetBindBtn = target.As<Button>();
-			PresetBindBtn.Click += Bind_Click;
-			PresetBindBtn.KeyDown += Bind_KeyDown;
-			PresetBindBtn.LostFocus += Bind_LostFocus;
-			break;
-		case 4:
-			PresetClearBtn = target.As<Button>();
-			PresetClearBtn.Click += Clear_Click;
-			break;
-		case 5:
-			ToggleBindBtn = target.As<Button>();
-			ToggleBindBtn.Click += Bind_Click;
-			ToggleBindBtn.KeyDown += Bind_KeyDown;
-			ToggleBindBtn.LostFocus += Bind_LostFocus;
-			break;
-		case 6:
-			ToggleClearBtn = target.As<Button>();
-			ToggleClearBtn.Click += Clear_Click;
-			break;
-		case 7:
-			PresetChips = target.As<WrapPanel>();
-			break;
-		case 8:
-			PresetLive = target.As<TextBlock>();
-			break;
-		case 9:
-			PresetName = target.As<TextBox>();
-			PresetName.KeyDown += PresetName_KeyDown;
-			break;
-		case 10:
-			target.As<Button>().Click += SavePreset_Click;
-			break;
-		case 11:
-			StatusText = target.As<TextBlock>();
-			break;
-		case 12:
-			PinRows = target.As<StackPanel>();
-			break;
-		case 13:
-			EmptyBox = target.As<Border>();
-			break;
-		case 14:
-			AddBtn = target.As<Button>();
-			AddBtn.Click += Add_Click;
-			break;
-		case 15:
-			PasteBtn = target.As<Button>();
-			PasteBtn.Click += Paste_Click;
-			break;
-		case 16:
-			CountText = target.As<TextBlock>();
-			break;
-		case 17:
-			PinsSwitch = target.As<ToggleSwitch>();
-			PinsSwitch.Toggled += Pins_Toggled;
-			break;
-		}
-		_contentLoaded = true;
-	}
-
-	[DebuggerNonUserCode]
-	[GeneratedCode("Microsoft.UI.Xaml.Markup.Compiler", " 3.0.0.2608")]
-	public IComponentConnector GetBindingConnector(int connectionId, object target)
-	{
-		return null;
 	}
 }
