@@ -4,8 +4,8 @@ using System.Runtime.CompilerServices;
 namespace lanneren.Models
 {
     /// <summary>
-    /// Only IconPath raises change notifications; changes to the other properties are not pushed to
-    /// bound views.
+    /// Only IconPath (with HasIcon and NoIconVisibility, which follow it) raises change notifications;
+    /// changes to the other properties are not pushed to bound views.
     /// </summary>
     public class InstalledAppInfo : INotifyPropertyChanged
     {
@@ -29,8 +29,13 @@ namespace lanneren.Models
                 }
                 _iconPath = value;
                 OnPropertyChanged(nameof(IconPath));
+                OnPropertyChanged(nameof(HasIcon));
+                OnPropertyChanged(nameof(NoIconVisibility));
             }
         }
+
+        public bool HasIcon => !string.IsNullOrEmpty(_iconPath);
+        public Microsoft.UI.Xaml.Visibility NoIconVisibility => HasIcon ? Microsoft.UI.Xaml.Visibility.Collapsed : Microsoft.UI.Xaml.Visibility.Visible;
 
         public string RegistryKeyName { get; set; }
         public nint IconHandle { get; set; }

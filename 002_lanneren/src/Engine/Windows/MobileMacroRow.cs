@@ -3,6 +3,7 @@ namespace lanneren.Engine.Windows;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Media;
 using lanneren.Models;
 
 /// <summary>
@@ -46,6 +47,21 @@ public sealed class MobileMacroRow : INotifyPropertyChanged
     /// </summary>
     public Visibility ExtraInfoVisibility => string.IsNullOrWhiteSpace(ExtraInfo) ? Visibility.Collapsed : Visibility.Visible;
     public Visibility AdminVisibility => RunAsAdmin ? Visibility.Visible : Visibility.Collapsed;
+
+    // What the window's row templates bind: a 30px row, the Depth indent, the square glyph where the row has no
+    // icon (groups), the kind tag where there is a label, the row menu on real rows only.
+    public double Height => 30;
+    public double IndentWidth => Depth * 20;
+    public Visibility NameNormalVisibility => string.IsNullOrEmpty(IconPath) ? Visibility.Visible : Visibility.Collapsed;
+    public Visibility TagVisibility => string.IsNullOrEmpty(KindLabel) ? Visibility.Collapsed : Visibility.Visible;
+    public bool ShowButtons => !IsPlaceholder;
+    public Brush TextBrush => Res("TextFillColorPrimaryBrush");
+    public Brush SubTextBrush => Res("TextFillColorSecondaryBrush");
+    public Brush TagBrush => Res("ControlFillColorSecondaryBrush");
+    public Brush TagBorderBrush => Res("ControlStrokeColorDefaultBrush");
+    public Brush TagTextBrush => Res("TextFillColorSecondaryBrush");
+
+    private static Brush Res(string key) => (Brush)Application.Current.Resources[key];
 
     private DropPosition _dropHint;
     public DropPosition DropHint
