@@ -70,6 +70,17 @@ public sealed partial class OptimizeGpuV : UserControl
                 new Setter(Border.PaddingProperty, new Thickness(20)),
             }
         };
+        // IdentityCard's meta line reads this key from the page's own dictionary too (OptimizeBiosV's style).
+        Resources["SystemRowDesc"] = new Style(typeof(TextBlock))
+        {
+            Setters =
+            {
+                new Setter(TextBlock.ForegroundProperty, BrushOf("SwMutedBrush")),
+                new Setter(TextBlock.FontFamilyProperty, FontFrom("SwFont")),
+                new Setter(TextBlock.FontSizeProperty, 12.0),
+                new Setter(TextBlock.TextWrappingProperty, TextWrapping.Wrap),
+            }
+        };
 
         ContentShift = new TranslateTransform();
         GpuContentRoot = new StackPanel { Spacing = 16, RenderTransform = ContentShift };
