@@ -17,7 +17,8 @@ public partial class App
     public bool loadingBASIC;
     public bool loadingMobile;
     public bool loadingPRO;
-    public bool optimize;
+    /// <summary>Basic's on/off state under the name the pages, the tray and the Configurator read; the runner writes BasicSessionOn.</summary>
+    public bool optimize { get => BasicSessionOn; set => BasicSessionOn = value; }
     public int optimizeBasicStepPercent;
     public string optimizeBasicStepText = "";
     public string optimizeMobileStepText = "";
