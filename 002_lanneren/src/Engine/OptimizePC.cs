@@ -394,6 +394,24 @@ namespace lanneren.Engine
         /// <summary>True: stops and disables the Xbox services; false: back to manual start.</summary>
         public Task XboxOptimizeServices(bool optimize) => Task.Run(() => SetServices(XboxServices, optimize));
 
+        /// <summary>
+        /// One of Basic's service steps, on the BasicOptiCatalog group its name gives ("telemetry",
+        /// "location", "remote", "search"), through ServiceTweaks as the live option switch does:
+        /// on stops the group's services, off starts again the ones a stop there stopped.
+        /// </summary>
+        public Task BasicServiceStep(string group, bool on)
+        {
+            var (stop, start) = BasicServicePlan(group, on);
+            return on ? Services.ServiceTweaks.StopSelectedAsync(stop) : Services.ServiceTweaks.StartStoppedAsync(start);
+        }
+
+        /// <summary>The services a Basic service step stops and the ones it starts again.</summary>
+        internal static (IReadOnlyList<string> Stop, IReadOnlyList<string> Start) BasicServicePlan(string group, bool on)
+        {
+            var names = BasicOptiCatalog.Group(group);
+            return on ? (names, Array.Empty<string>()) : (Array.Empty<string>(), names);
+        }
+
         private void SetServices((string Name, string Start)[] services, bool optimize)
         {
             if (!OperatingSystem.IsWindows()) return;

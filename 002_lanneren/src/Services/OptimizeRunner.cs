@@ -165,15 +165,15 @@ public static partial class OptimizeRunner
 
                 if (app.BasicSvcTelemetry)
                     await RunBasicOptionStepAsync("Optymalizacja telemetrii / diagnostyki", "Telemetry / diagnostics optimization", true,
-                        () => optimizePc.OptimizeWindowsServices(true)).ConfigureAwait(false);
+                        () => optimizePc.BasicServiceStep("telemetry", true)).ConfigureAwait(false);
 
                 if (app.BasicSvcLocation)
                     await RunBasicOptionStepAsync("Wyłączanie lokalizacji i usług klienta", "Disabling location and client services", true,
-                        () => optimizePc.OptimizeWindowsServices(false)).ConfigureAwait(false);
+                        () => optimizePc.BasicServiceStep("location", true)).ConfigureAwait(false);
 
                 if (app.BasicSvcRemote)
                     await RunBasicOptionStepAsync("Zarządzane usługi (Netflix, Steam, Google, Discord…)", "Managed services (Netflix, Steam, Google, Discord…)", true,
-                        () => optimizePc.XboxOptimizeServices(true)).ConfigureAwait(false);
+                        () => optimizePc.BasicServiceStep("remote", true)).ConfigureAwait(false);
 
                 if (app.BasicSvcNetwork)
                 {
@@ -184,7 +184,7 @@ public static partial class OptimizeRunner
 
                 if (app.BasicSvcSearch)
                     await RunBasicOptionStepAsync("Zatrzymywanie Windows Search (+ Defrag)", "Stopping Windows Search (+ Defrag)", true,
-                        () => optimizePc.OptimizeWindowsServices(false)).ConfigureAwait(false);
+                        () => optimizePc.BasicServiceStep("search", true)).ConfigureAwait(false);
 
                 if (app.BasicDisablePowerSaving)
                     await RunBasicOptionStepAsync("Ultimate Performance + USB 0% (zapas CPU dla gry)", "Ultimate Performance + USB 0% (CPU headroom for game)", true,
@@ -209,7 +209,7 @@ public static partial class OptimizeRunner
                 if (HasAnyBasicServiceGroup(app))
                 {
                     await RunBasicOptionStepAsync("Zatrzymywanie Windows Search", "Stopping Windows Search", true,
-                        () => optimizePc.OptimizeWindowsServices(false)).ConfigureAwait(false);
+                        () => optimizePc.BasicServiceStep("search", true)).ConfigureAwait(false);
                 }
 
                 AppLog.Info("Basic ON — done");
@@ -224,13 +224,13 @@ public static partial class OptimizeRunner
                 // Turning off restores every group unconditionally, not only the ones enabled at
                 // start, so flags changed while on cannot leave settings applied.
                 await RunBasicOptionStepAsync("Wyłączanie Windows Search", "Disabling Windows Search", false,
-                    () => optimizePc.OptimizeWindowsServices(false)).ConfigureAwait(false);
+                    () => optimizePc.BasicServiceStep("search", false)).ConfigureAwait(false);
                 await RunBasicOptionStepAsync("Przywracanie telemetrii / diagnostyki", "Restoring telemetry / diagnostics", false,
-                    () => optimizePc.OptimizeWindowsServices(true)).ConfigureAwait(false);
+                    () => optimizePc.BasicServiceStep("telemetry", false)).ConfigureAwait(false);
                 await RunBasicOptionStepAsync("Przywracanie lokalizacji i usług klienta", "Restoring location and client services", false,
-                    () => optimizePc.OptimizeWindowsServices(true)).ConfigureAwait(false);
+                    () => optimizePc.BasicServiceStep("location", false)).ConfigureAwait(false);
                 await RunBasicOptionStepAsync("Przywracanie zarządzanych usług (Netflix, Steam, Google, Discord…)", "Restoring managed services (Netflix, Steam, Google, Discord…)", false,
-                    () => optimizePc.XboxOptimizeServices(false)).ConfigureAwait(false);
+                    () => optimizePc.BasicServiceStep("remote", false)).ConfigureAwait(false);
                 await RunBasicOptionStepAsync("Przywracanie domyślnego planu zasilania + USB / sen dysków", "Restoring default power plan + USB / disk sleep", false,
                     () => optimizePc.PowerPlanChange(false)).ConfigureAwait(false);
                 await RunBasicOptionStepAsync("Przywracanie raportów systemowych", "Restoring system reports", false,

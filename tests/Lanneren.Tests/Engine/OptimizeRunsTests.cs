@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using lanneren;
+using lanneren.Engine;
 using lanneren.Services;
 using Xunit;
 
@@ -21,5 +22,22 @@ public class OptimizeRunsTests
 
         app.BasicSessionOn = false;
         Assert.False(ProSeekRunner.CaptureOrigin(app).Item2);
+    }
+
+    [Fact]
+    public void A_Basic_service_step_on_stops_the_services_its_name_gives_and_off_starts_them_again()
+    {
+        var telemetryOn = OptimizePC.BasicServicePlan("telemetry", true);
+        Assert.Contains("DiagTrack", telemetryOn.Stop);
+        Assert.Empty(telemetryOn.Start);
+        var telemetryOff = OptimizePC.BasicServicePlan("telemetry", false);
+        Assert.Contains("DiagTrack", telemetryOff.Start);
+        Assert.Empty(telemetryOff.Stop);
+
+        // "Managed services (Netflix, Steam, Google, Discord…)" is the updaters' group, not Xbox.
+        var managed = OptimizePC.BasicServicePlan("remote", true).Stop;
+        Assert.Contains("gupdate", managed);
+        Assert.DoesNotContain(managed, n => n.StartsWith("Xb", StringComparison.OrdinalIgnoreCase));
+        Assert.Equal(new[] { "WSearch" }, OptimizePC.BasicServicePlan("search", true).Stop);
     }
 }
