@@ -180,11 +180,11 @@ public sealed partial class HomeView : UserControl
     }
     private async void QuickOptimize_Click(object sender, RoutedEventArgs e)
     {
-        await OptimizeRunner.OptimizeBasic_Run(null);
+        await OptimizeRunner.OptimizeBasic_Run(!((Application.Current as App)?.optimize ?? false));
     }
     private async void CockpitQuickOptimize_Click(object sender, RoutedEventArgs e)
     {
-        await OptimizeRunner.OptimizeBasic_Run(null);
+        await OptimizeRunner.OptimizeBasic_Run(!((Application.Current as App)?.optimize ?? false));
     }
     private async void ProOptimize_Click(object sender, RoutedEventArgs e)
     {
