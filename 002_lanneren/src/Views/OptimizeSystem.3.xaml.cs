@@ -171,51 +171,67 @@ namespace lanneren.Views
             var desired = CaptureUiDesired();
             bool intentApplied = false;
 
-            // Runs off the UI thread, so only the captured profile p and the snapshot desired are
-            // read as input; toggle values set above are not read back except for the null checks
-            // on the optional toggles.
+            // The steps run off the UI thread, so only the captured profile p and the snapshot desired
+            // are read as input; toggle values set above are not read back, the optional toggles are
+            // only checked for null here. Each step runs on its own: one that throws (Windows blocks
+            // it) is logged and reported on its switch, as RunToggle does, and the rest still run.
+            var steps = new List<(ToggleSwitch? Control, Action Work)>
+            {
+                (FixPrivacySettings, () => OptimizePrivacySettings(p.OptimizePrivacySettingsBool)),
+                (BlockTelemetryandSomeAdds, () => OptimizeTelemetry(p.OptimizeTelemetryBool, desired)),
+                (UserInterface, () => OptimizeUserInterface(p.OptimizeUserInterfaceBool)),
+                (WindowsUpdate, () => OptimizeWindowsUpdate(p.OptimizeWindowsUpdateBool)),
+                (LowerRamUsage, () => OptimizeLowerRam(p.OptimizeLowerRamUsageBool)),
+                (AutomaticDriversFinder, () => OptimizeDrivers(p.OptimizeAutomaticDriversFinderBool)),
+                (FastStartup, () => OptimizeFastStartup(p.OptimizeFastStartupBool)),
+                (OptimizeGameMode, () => OptimizeGameModeWork(p.OptimizeOptimizeGameModeBool)),
+                (null, OptimizeGamingRespectDgpu),
+                (OptimizeGameDVR, () => OptimizeGameDvrWork(p.OptimizeOptimizeGameDVRBool)),
+                (OptimizeRecall, () => OptimizeRecallWork(p.OptimizeRecallBool)),
+                (OptimizeWidgets, () => OptimizeWidgetsWork(p.OptimizeWidgetsBool)),
+                (OptimizeCopilotButton, () => OptimizeCopilotButtonWork(p.OptimizeCopilotButtonBool)),
+                (OptimizeSearchHighlights, () => OptimizeSearchHighlightsWork(p.OptimizeSearchHighlightsBool)),
+                (OptimizeMenuDelay, () => OptimizeMenuDelayWork(p.OptimizeMenuDelayBool)),
+                (OptimizeStartRec, () => OptimizeStartRecWork(p.OptimizeStartRecBool)),
+                (OptimizeDeliveryOpt, () => OptimizeDeliveryOptWork(p.OptimizeDeliveryOptBool)),
+                (OptimizeTransferInternet, () => OptimizeTransferPrivacySettings(p.OptimizeTransferInternetBool)),
+            };
+            if (OptimizeMouse != null)
+                steps.Add((OptimizeMouse, () => OptimizeMouseWork(p.OptimizeMouseBool, desired.MouseSpeed, desired.MousePrecision)));
+            if (OptimizeKeyboard != null)
+                steps.Add((OptimizeKeyboard, () => OptimizeKeyboardWork(p.OptimizeKeyboardBool)));
+            if (OptimizeExplorer != null)
+                steps.Add((OptimizeExplorer, () => OptimizeExplorerWork(p.OptimizeExplorerBool)));
+            if (OptimizeHags != null)
+                steps.Add((OptimizeHags, () => OptimizeHagsWork(p.OptimizeHagsBool)));
+            if (OptimizeUsbSuspend != null)
+                steps.Add((OptimizeUsbSuspend, () => OptimizeUsbSuspendWork(p.OptimizeUsbSuspendBool)));
+            if (OptimizeVbs != null)
+                steps.Add((OptimizeVbs, () => OptimizeVbsWork(p.OptimizeVbsBool)));
+            // Always applied with true, independent of any profile flag.
+            steps.Add((null, () => OptimizeDispPrivacySettings(true)));
+
             await Task.Run(delegate
             {
                 // Apply the chosen toggles, but never create a SystemOpti intent
                 // if the watchdog is already paused for a manual restore.
                 intentApplied = !SystemOptiVault.IsWatchdogPaused && SystemOptiVault.AutoHeal;
-                OptimizePrivacySettings(p.OptimizePrivacySettingsBool);
-                OptimizeTelemetry(p.OptimizeTelemetryBool, desired);
-                OptimizeUserInterface(p.OptimizeUserInterfaceBool);
-                OptimizeWindowsUpdate(p.OptimizeWindowsUpdateBool);
-                OptimizeLowerRam(p.OptimizeLowerRamUsageBool);
-                OptimizeDrivers(p.OptimizeAutomaticDriversFinderBool);
-                OptimizeFastStartup(p.OptimizeFastStartupBool);
-                OptimizeGameModeWork(p.OptimizeOptimizeGameModeBool);
-                OptimizeGamingRespectDgpu();
-                OptimizeGameDvrWork(p.OptimizeOptimizeGameDVRBool);
-                OptimizeRecallWork(p.OptimizeRecallBool);
-                OptimizeWidgetsWork(p.OptimizeWidgetsBool);
-                OptimizeCopilotButtonWork(p.OptimizeCopilotButtonBool);
-                OptimizeSearchHighlightsWork(p.OptimizeSearchHighlightsBool);
-                OptimizeMenuDelayWork(p.OptimizeMenuDelayBool);
-                OptimizeStartRecWork(p.OptimizeStartRecBool);
-                OptimizeDeliveryOptWork(p.OptimizeDeliveryOptBool);
-                OptimizeTransferPrivacySettings(p.OptimizeTransferInternetBool);
-                if (OptimizeMouse != null)
-                    OptimizeMouseWork(p.OptimizeMouseBool, desired.MouseSpeed, desired.MousePrecision);
-                if (OptimizeKeyboard != null)
-                    OptimizeKeyboardWork(p.OptimizeKeyboardBool);
-                if (OptimizeExplorer != null)
-                    OptimizeExplorerWork(p.OptimizeExplorerBool);
-                if (OptimizeHags != null)
-                    OptimizeHagsWork(p.OptimizeHagsBool);
-                if (OptimizeUsbSuspend != null)
-                    OptimizeUsbSuspendWork(p.OptimizeUsbSuspendBool);
-                if (OptimizeVbs != null)
-                    OptimizeVbsWork(p.OptimizeVbsBool);
-                // Always applied with true, independent of any profile flag.
-                OptimizeDispPrivacySettings(true);
+                var failed = OptimizeAllBatch.Run(steps);
 
                 // ui
                 this.DispatcherQueue.TryEnqueue(delegate
                 {
                 SetControlsEnabled(true);
+                foreach (var (control, error) in failed)
+                {
+                    // As RunToggle: the switch goes back under the sync guard, so the UI matches
+                    // the unchanged system, and its recommendation line tells why.
+                    if (control == null) continue;
+                    _syncingToggles = true;
+                    control.IsOn = !control.IsOn;
+                    _syncingToggles = false;
+                    ShowApplyFailure(RecForToggle(control), error.Message);
+                }
                 });
             });
             // Overlay block reasons on Rec_* (Win10 blocked panels).
@@ -224,6 +240,29 @@ namespace lanneren.Views
             NotificationWindow.Show(Properties.Langs.lang.optimize_msg, NotificationWindowTypes.green);
 
             return intentApplied;
+        }
+
+        /// <summary>Optimize-all's steps, each run on its own.</summary>
+        internal static class OptimizeAllBatch
+        {
+            /// <summary>
+            /// Runs every step in order; a step that throws is logged (CrashProbe, as RunToggle logs a
+            /// toggle) and returned with its key, and the next step still runs.
+            /// </summary>
+            internal static List<(T Key, Exception Error)> Run<T>(IEnumerable<(T Key, Action Work)> steps)
+            {
+                var failed = new List<(T, Exception)>();
+                foreach (var (key, work) in steps)
+                {
+                    try { work(); }
+                    catch (Exception ex)
+                    {
+                        CrashProbe.Fail("OptimizeSystem optimize-all", ex);
+                        failed.Add((key, ex));
+                    }
+                }
+                return failed;
+            }
         }
 
         private async void UpdateView_loaded(object sender, RoutedEventArgs e)

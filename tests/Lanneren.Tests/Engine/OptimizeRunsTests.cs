@@ -2,6 +2,7 @@ using System.Runtime.CompilerServices;
 using lanneren;
 using lanneren.Engine;
 using lanneren.Services;
+using lanneren.Views;
 using Xunit;
 
 namespace Lanneren.Tests.Engine;
@@ -39,5 +40,22 @@ public class OptimizeRunsTests
         Assert.Contains("gupdate", managed);
         Assert.DoesNotContain(managed, n => n.StartsWith("Xb", StringComparison.OrdinalIgnoreCase));
         Assert.Equal(new[] { "WSearch" }, OptimizePC.BasicServicePlan("search", true).Stop);
+    }
+
+    [Fact]
+    public void Optimize_all_runs_every_step_and_returns_the_ones_Windows_blocked()
+    {
+        var ran = new List<int>();
+        var blocked = new UnauthorizedAccessException("Windows blocked HKLM");
+
+        var failed = OptimizeSystem.OptimizeAllBatch.Run(new (int, Action)[]
+        {
+            (1, () => ran.Add(1)),
+            (2, () => { ran.Add(2); throw blocked; }),
+            (3, () => ran.Add(3)),
+        });
+
+        Assert.Equal(new[] { 1, 2, 3 }, ran);
+        Assert.Equal((2, (Exception)blocked), Assert.Single(failed));
     }
 }
