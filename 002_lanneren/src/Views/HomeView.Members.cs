@@ -36,17 +36,31 @@ public sealed partial class HomeView
         return best;
     }
 
-    /// <summary>Found games with no recorded launch command get their scanned exe as the command, when it exists on disk.</summary>
-    private static Task ResolveMissingLaunchAsync(List<GameCardItem> found, Dictionary<string, string> known) => Task.Run(() =>
+    /// <summary>
+    /// Found games with no recorded launch command get their scanned exe as the command, when it
+    /// exists on disk; the card's Start chip then carries it and shows, as BuildFoundCover sets it.
+    /// </summary>
+    private async Task ResolveMissingLaunchAsync(List<GameCardItem> found, Dictionary<string, string> known)
     {
-        foreach (var game in found)
+        var resolved = await Task.Run(() =>
         {
-            var key = FoundKey(game);
-            if (key.Length == 0 || LookupLaunch(known, game).Length > 0) continue;
-            if (!string.IsNullOrWhiteSpace(game.Exe) && File.Exists(game.Exe))
-                lock (known) known[key] = game.Exe;
+            var list = new List<(string Key, string Exe)>();
+            foreach (var game in found)
+            {
+                var key = FoundKey(game);
+                if (key.Length == 0 || LookupLaunch(known, game).Length > 0) continue;
+                if (!string.IsNullOrWhiteSpace(game.Exe) && File.Exists(game.Exe))
+                    list.Add((key, game.Exe));
+            }
+            return list;
+        }).ConfigureAwait(true);
+        foreach (var (key, exe) in resolved)
+        {
+            if (!_foundLaunch.TryGetValue(key, out var start)) continue;
+            start.Tag = exe;
+            start.Visibility = IsLaunchCommand(exe) ? Visibility.Visible : Visibility.Collapsed;
         }
-    });
+    }
 
     /// <summary>The cover plate shows the card's own banner, image or icon (a file or an address), the first one there is.</summary>
     private static Task FillCoverBannerAsync(FrameworkElement cover, GameCardItem game)
