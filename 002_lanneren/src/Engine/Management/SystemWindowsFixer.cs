@@ -37,10 +37,11 @@ namespace lanneren.Engine.Management
             public bool RunServiceFix()
             {
                 // svc is inserted into the command unquoted, so it must be a plain service name
-                // without spaces.
+                // without spaces. A service that already runs counts as started (net start would
+                // fail on it).
                 return RunCommandAsAdmin(
                     $"title LanneRen - service {svc} && " +
-                    $"sc config {svc} start= auto && net start {svc} && " +
+                    $"sc config {svc} start= auto && (sc query {svc} | findstr RUNNING >nul || net start {svc}) && " +
                     "echo. && echo LanneRen: service step finished.", true);
             }
 
