@@ -89,8 +89,9 @@ public static partial class LeftoverScanner
 
 	/// <summary>
 	/// Deletes the given hits: files and folders only strictly below the program, data and Start Menu
-	/// folders (never those folders themselves or a protected name), registry keys only two levels or
-	/// more below the hive. Each refusal or error is a failure with its reason.
+	/// folders (never those folders themselves or a protected name) or in a trusted install folder the
+	/// scan found, registry keys only two levels or more below the hive. Each refusal or error is a
+	/// failure with its reason.
 	/// </summary>
 	public static LeftoverDeleteResult Delete(IReadOnlyList<LeftoverHit> hits)
 	{
@@ -98,6 +99,8 @@ public static partial class LeftoverScanner
 		var roots = new FullRootSet { roots = new HashSet<string>(StringComparer.OrdinalIgnoreCase) };
 		foreach (var r in DataRoots().Concat(ShortcutRoots())) AddFullRoot(r, ref roots);
 		state.folders.AddRange(roots.roots);
+		foreach (var hit in hits)
+			if (hit.Kind == LeftoverKind.Folder && hit.TrustedInstall && TryFull(hit.Path, out var install)) state.folders.Add(install);
 		int deleted = 0;
 		foreach (var hit in hits)
 		{
@@ -114,7 +117,7 @@ public static partial class LeftoverScanner
 					deleted++;
 					continue;
 				}
-				if (!TryFull(hit.Path, out var full) || state.folders.Contains(full, StringComparer.OrdinalIgnoreCase)
+				if (!TryFull(hit.Path, out var full) || roots.roots.Contains(full)
 					|| !IsUnderAllowedOrInstall(full, ref state) || AppUninstallNames.IsProtectedName(Path.GetFileName(full)))
 				{
 					AddFailure(hit, "protected", false, ref state);
