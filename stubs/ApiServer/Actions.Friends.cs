@@ -140,6 +140,17 @@ public sealed partial class ApiServer
             });
         });
 
+        // The shares sent to me that I have not answered (FriendsView's loader, on a new shares_new):
+        // id as a string, the sender as "peer".
+        OnMember("friends_share_list", (r, me) => r["box"] != "in" ? Fail("bad_request") : Ok(new JsonObject
+        {
+            ["shares"] = new JsonArray(State.Shares.Where(s => s.To == me.Pid && s.Ack.Length == 0).Select(s => (JsonNode)new JsonObject
+            {
+                ["id"] = s.Id.ToString(), ["kind"] = s.Kind, ["title"] = s.Title, ["summary"] = s.Summary,
+                ["peer"] = new JsonObject { ["pid"] = s.From, ["nick"] = State.ByPid(s.From)?.Nick },
+            }).ToArray()),
+        }));
+
         // The whole friends state of the caller (FriendsSync's poll): me, friends, invites both
         // ways, blocks, the count of new shares sent to me, my notifications. The stand-in keeps
         // no presence, so friends read "offline".

@@ -36,16 +36,13 @@ internal sealed record FriendPeer(string Id, string Nick, bool Demo, bool Verifi
     public string Pid => Id;
 }
 
-/// <summary>A share sent to me (crosshair, settings, PRO profile, request).</summary>
-internal sealed record FriendShareInfo(string Id, string Kind, string Title, string Summary, FriendEntry Sender, string? AckedUtc);
-
 /// <summary>What may confirm a friends action on screen (the friends page while it is shown).</summary>
 internal interface IFriendsHost
 {
     Task<bool> AskAsync(string text, string? primary, bool danger, string glyph);
 }
 
-/// <summary>The friends state from the server: my profile, friends, invites, blocks, shares, notifications.
+/// <summary>The friends state from the server: my profile, friends, invites, blocks, the count of new shares, notifications.
 /// Also holds the small JSON readers every friends reply is read with.</summary>
 internal sealed partial class FriendsSnapshot
 {
@@ -56,7 +53,6 @@ internal sealed partial class FriendsSnapshot
     public IReadOnlyList<FriendPeer> Incoming { get; init; } = Array.Empty<FriendPeer>();
     public IReadOnlyList<FriendPeer> Outgoing { get; init; } = Array.Empty<FriendPeer>();
     public IReadOnlyList<FriendPeer> Blocked { get; init; } = Array.Empty<FriendPeer>();
-    public IReadOnlyList<FriendShareInfo> Shares { get; init; } = Array.Empty<FriendShareInfo>();
     /// <summary>Server counter of shares; a change means the share list must be loaded again.</summary>
     public int SharesNew { get; init; }
     public IReadOnlyList<NotificationEntry> Notifications { get; init; } = Array.Empty<NotificationEntry>();

@@ -170,7 +170,7 @@ internal static partial class FriendsSync
 
     private static FriendsSnapshot Stale(FriendsSnapshot s) => new()
     {
-        Me = s.Me, Friends = s.Friends, Incoming = s.Incoming, Outgoing = s.Outgoing, Blocked = s.Blocked, Shares = s.Shares,
+        Me = s.Me, Friends = s.Friends, Incoming = s.Incoming, Outgoing = s.Outgoing, Blocked = s.Blocked,
         SharesNew = s.SharesNew, Notifications = s.Notifications, Invite = s.Invite, Stale = true,
     };
 

@@ -131,6 +131,33 @@ namespace lanneren.Views
         }
 
         // Incoming shares; rendering happens on the UI thread.
+        private async Task LoadSharesAsync(int forCount)
+        {
+            // The count is recorded before the request starts.
+            _sharesLoadedFor = forCount;
+            var res = await FriendsApi.CallAsync("friends_share_list", new Dictionary<string, string> { ["box"] = "in" });
+            var list = new List<ShareItem>();
+            if (res.Ok && res.Root.TryGetProperty("shares", out var arr) && arr.ValueKind == JsonValueKind.Array)
+            {
+                foreach (var item in arr.EnumerateArray())
+                {
+                    // A missing peer leaves a default element, which the Str and NullableStr
+                    // helpers receive as they are.
+                    item.TryGetProperty("peer", out var peer);
+                    list.Add(new ShareItem(
+                        FriendsSnapshot.Str(item, "id"),
+                        FriendsSnapshot.Str(item, "kind"),
+                        FriendsSnapshot.Str(item, "title"),
+                        FriendsSnapshot.Str(item, "summary"),
+                        FriendsSnapshot.Str(peer, "pid"),
+                        Nick(FriendsSnapshot.NullableStr(peer, "nick"))));
+                }
+            }
+            _shares = list;
+            // The continuation may not be on the UI thread, so rendering is queued to the
+            // dispatcher; with no dispatcher nothing is rendered.
+            DispatcherQueue?.TryEnqueue(RenderShares);
+        }
 
         private async void Card_Click(object sender, RoutedEventArgs e) => await ShowMyCardAsync();
         private async void AuthGateAsync()

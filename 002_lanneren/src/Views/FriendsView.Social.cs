@@ -55,17 +55,6 @@ public sealed partial class FriendsView : UserControl
 
     private Task HandleDeclineShareAsync(ShareItem s) => AckAsync(s.Id, "declined");
 
-    /// <summary>The shares waiting for me, from the friends state (forCount = its SharesNew, so an unchanged count redraws only).</summary>
-    private Task LoadSharesAsync(int forCount)
-    {
-        _sharesLoadedFor = forCount;
-        _shares.Clear();
-        foreach (var s in FriendsSync.Current?.Shares ?? Array.Empty<FriendShareInfo>())
-            _shares.Add(new ShareItem(s.Id, s.Kind, s.Title, s.Summary, s.Sender.Pid, s.Sender.Nick));
-        RenderShares();
-        return Task.CompletedTask;
-    }
-
     /// <summary>The side search: a friend matches by nick or id, any case; an empty search matches all.</summary>
     private bool Like(string nick, string pid) =>
         _sideFilter.Length == 0
