@@ -474,7 +474,7 @@ public sealed partial class HomeView : UserControl
 
     private async void CleanTemp_Click(object sender, RoutedEventArgs e)
     {
-        await RunTempCleanAsync();
+        await RunClearTempAsync();
     }
 
     private async Task HideTempDoneAfterDelayAsync()
@@ -490,7 +490,7 @@ public sealed partial class HomeView : UserControl
 
     private async void CleanShaderCache_Click(object sender, RoutedEventArgs e)
     {
-        await RunShaderCleanAsync();
+        await RunClearShaderCacheAsync();
     }
 
     private void ApplyShaderCachePrefs()

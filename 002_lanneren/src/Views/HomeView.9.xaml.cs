@@ -109,7 +109,7 @@ namespace lanneren.Views
                 // but the finally block still hides the progress bar and re-enables the button.
                 if (Status_shader_done != null) Status_shader_done.Visibility = Visibility.Visible;
                 // Fire-and-forget: the done marker hides later without blocking this method.
-                HideShaderDoneAfterDelayAsync();
+                HideShaderDoneStatusLaterAsync();
                 RefreshHealthAsync();
             }
             finally
@@ -142,7 +142,7 @@ namespace lanneren.Views
                     .ConfigureAwait(true);
 
                 if (Status_temp_done != null) Status_temp_done.Visibility = Visibility.Visible;
-                HideTempDoneAfterDelayAsync();
+                HideTempDoneStatusLaterAsync();
                 RefreshHealthAsync();
             }
             finally

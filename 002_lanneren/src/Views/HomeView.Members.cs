@@ -11,19 +11,9 @@ using lanneren.Services;
 
 namespace lanneren.Views;
 
-// The cockpit's members its parts call that none of them holds (the built generation of the
-// cleaning: the sessions the tray and the Tools page run too).
+// The cockpit's members its parts call that none of them holds.
 public sealed partial class HomeView
 {
-    /// <summary>The temp clean of the ticked folders (AppData, Windows, Prefetch), with its progress window.</summary>
-    private Task RunTempCleanAsync() =>
-        TempCleanSession.RunAsync(CleanTemp_AppData?.IsChecked == true, CleanTemp_Windows?.IsChecked == true,
-            CleanTemp_Prefetch?.IsChecked == true, App.ResolveMainWindow());
-
-    /// <summary>The shader cache clean of the ticked caches, with its progress window.</summary>
-    private Task RunShaderCleanAsync() =>
-        ShaderCacheSession.RunAsync(App.ResolveMainWindow(), ReadShaderCacheTargets());
-
     /// <summary>Rank of a found game by its latest launch: the smallest recent index matching its id, name or exe stem; unmatched games rank last.</summary>
     private static int ScanOrderRecentRank(GameCardItem game, Dictionary<string, int> byId,
         Dictionary<string, int> byName, Dictionary<string, int> byExe, int index)
