@@ -290,7 +290,6 @@ namespace lanneren.Views
         }
 #endif
 
-#if HOME_RECOMMENDATION_GENERATION // stays out: the recommended-actions run whose other half exists nowhere (RecommendationLauncher incl. a silent support send, AppStateStore, ActiveService, OptimizeRunner.RunOptimizeAsync/RunOptimizeProAsync/RunReversalAsync/ResolveRun, HostCfg/FailGameCfg, App._deviceConfig, BuildRankedRecommendations/PaintRecommendedChips); no live path of the page calls it
         private async Task RunCockpitHealthActionsAsync(IReadOnlyList<CockpitHealthAction> picked)
         {
             var shell = App.ResolveMainWindow()?.AppShell;
@@ -334,22 +333,22 @@ namespace lanneren.Views
                                 // are ticked first to make the run cover AppData and Windows.
                                 if (CleanTemp_AppData != null) CleanTemp_AppData.IsChecked = true;
                                 if (CleanTemp_Windows != null) CleanTemp_Windows.IsChecked = true;
-                                await RunTempCleanAsync();
+                                await RunClearTempAsync();
                                 break;
                             case CockpitHealthActionKind.Shader:
-                                await RunShaderCleanAsync();
+                                await RunClearShaderCacheAsync();
                                 break;
                             case CockpitHealthActionKind.Basic:
-                                succeeded = await RunRecommendedBasicAsync();
+                                succeeded = await EnsureOptimizedAsync();
                                 break;
                             case CockpitHealthActionKind.Pro:
-                                succeeded = await RunRecommendedProAsync();
+                                succeeded = await TryRunRecommendedProAsync();
                                 break;
                             case CockpitHealthActionKind.System:
                                 succeeded = await OptimizeSystem.RunFromCockpitAsync();
                                 break;
                             case CockpitHealthActionKind.Games:
-                                succeeded = await RunRecommendedGameOptimizeAsync(action);
+                                succeeded = await TryRunRecommendedGameAsync(action);
                                 break;
                         }
                     }
@@ -382,7 +381,6 @@ namespace lanneren.Views
                 _ = RefreshHealthAsync();
             }
         }
-#endif
 
 #if HOME_UNCALLED_GENERATION // stays out: nothing calls it (older cover loader, ResolveGameCoverPath/ResolveGameIconPath exist nowhere; HomeView.cs FillCoverBannerAsync paints the covers)
         private static async Task LoadGameCardArtAsync(GameCardItem game, FrameworkElement cover)

@@ -7,7 +7,6 @@ namespace lanneren.Views
 {
     public sealed partial class HomeView : UserControl
     {
-#if HOME_RECOMMENDATION_GENERATION // stays out: the recommended-actions run whose other half exists nowhere (RecommendationLauncher incl. a silent support send, AppStateStore, ActiveService, OptimizeRunner.RunOptimizeAsync/RunOptimizeProAsync/RunReversalAsync/ResolveRun, HostCfg/FailGameCfg, App._deviceConfig, BuildRankedRecommendations/PaintRecommendedChips); no live path of the page calls it
         async System.Threading.Tasks.Task<bool> TryRunRecommendedGameAsync(global::lanneren.Services.CockpitHealthAction action)
         {
             // Returns false without running anything when no Pro catalog is available, so callers
@@ -28,7 +27,6 @@ namespace lanneren.Views
 
             return result.Ok;
         }
-#endif
 
 #if HOME_UNCALLED_GENERATION // stays out: nothing calls it (older actions window, CockpitHealthActionsWindow exists nowhere)
         async void OpenRecommendedActionsAsync()

@@ -14,6 +14,17 @@ namespace lanneren.Views;
 // The cockpit's members its parts call that none of them holds.
 public sealed partial class HomeView
 {
+    /// <summary>
+    /// The health card's Run: the report's rows that start ticked (CockpitHealthService.Build) go
+    /// through the shell's health run, one step after another; never while a run is going on.
+    /// </summary>
+    private async void PcHealthRun_Click(object sender, RoutedEventArgs e)
+    {
+        var picked = _health?.Actions.Where(a => a.DefaultChecked).ToList();
+        if (picked is not { Count: > 0 } || App.ResolveMainWindow()?.AppShell is not { HealthRunActive: false }) return;
+        await RunCockpitHealthActionsAsync(picked);
+    }
+
     /// <summary>Rank of a found game by its latest launch: the smallest recent index matching its id, name or exe stem; unmatched games rank last.</summary>
     private static int ScanOrderRecentRank(GameCardItem game, Dictionary<string, int> byId,
         Dictionary<string, int> byName, Dictionary<string, int> byExe, int index)
