@@ -178,7 +178,6 @@ namespace lanneren.Views
             }
         }
 
-#if HOME_UNCALLED_GENERATION // stays out: nothing calls it (Loaded runs Home.xaml.cs UpdateCfgStripAsync); it reads another generation of the Configurator result (ConfigResult.AtUtc, Pct)
         async Task RefreshConfigStripAsync()
         {
             try
@@ -224,6 +223,9 @@ namespace lanneren.Views
             {
             }
         }
-#endif
+
+        /// <summary>A percentage with its sign and one decimal, e.g. 20 gives "+20.0%".</summary>
+        static string Pct(double value, System.Globalization.CultureInfo culture) =>
+            value.ToString("+0.0;-0.0;0.0", culture) + "%";
     }
 }

@@ -104,7 +104,7 @@ public sealed partial class HomeView : UserControl
         lanneren.Services.RedesignThemeService.Changed += OnCockpitThemeChanged;
         CheckPowershellAsync();
         LoadFoundGamesAsync();
-        UpdateCfgStripAsync();
+        RefreshConfigStripAsync();
         EnsureFoundTimer();
         RefreshHealthAsync();
         RefreshFpsTile();
