@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media.Imaging;
-using lanneren.Models;
 using lanneren.Services;
 
 namespace lanneren.Views;
@@ -78,13 +77,6 @@ public sealed partial class HomeView
             break;
         }
         return Task.CompletedTask;
-    }
-
-    /// <summary>The card's Start chip: runs the launch command in its Tag (exe, URL or shell command).</summary>
-    private async void FoundLaunch_Click(object sender, RoutedEventArgs e)
-    {
-        if (sender is not Button { Tag: string launch } || string.IsNullOrWhiteSpace(launch)) return;
-        await TrayLaunchService.LaunchShortcutAsync(new TrayShortcut { Name = launch, Command = launch });
     }
 
     /// <summary>Finds an installed PowerShell 7 (pwsh.exe) in its install folders or on the PATH.</summary>

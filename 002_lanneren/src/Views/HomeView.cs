@@ -84,11 +84,11 @@ public sealed partial class HomeView : UserControl
         show.Click += HomeFoundGame_Click;
         var start = FoundChip(LangExtension.Get("start_game"), accent: false);
         start.DataContext = game;
-        // The chip's Tag carries the launch command for FoundLaunch_Click. A null launch becomes
+        // The chip's Tag carries the launch command for GameCardLaunch_Click. A null launch becomes
         // "", and the chip is hidden when IsLaunchCommand rejects it.
         start.Tag = launch ?? "";
         start.Visibility = IsLaunchCommand(launch) ? Visibility.Visible : Visibility.Collapsed;
-        start.Click += FoundLaunch_Click;
+        start.Click += GameCardLaunch_Click;
         var key = FoundKey(game);
         if (key.Length > 0) _foundLaunch[key] = start;
 
@@ -183,7 +183,7 @@ public sealed partial class HomeView : UserControl
         return _chipTemplate;
     }
 
-#if HOME_COVERSERVICE_GENERATION // stays out: its cover-art half exists nowhere (CockpitServices, SteamCoverBanner, GameExecutableResolver/Icon, HomeGameArtwork, GameApplication, GameLaunchCommand); HomeView.Members paints the card's own art and launches through TrayLaunchService
+#if HOME_COVERSERVICE_GENERATION // stays out: its cover-art half exists nowhere (CockpitServices, SteamCoverBanner, GameExecutableResolver/Icon, HomeGameArtwork, GameApplication, GameLaunchCommand); HomeView.Members paints the card's own art and the Start chip runs HomeView.7 GameCardLaunch_Click
     private async void FoundLaunch_Click(object sender, RoutedEventArgs e)
     {
         // Only a Button whose Tag is a string can launch. Any other sender does nothing.
@@ -245,7 +245,7 @@ public sealed partial class HomeView : UserControl
     // executable's own icon. The resolving call also reads `store_url`, so it
     // refreshes the detail modal's SteamHost / badge / CTA when that row landed
     // after the card rendered.
-#if HOME_COVERSERVICE_GENERATION // stays out: its cover-art half exists nowhere (CockpitServices, SteamCoverBanner, GameExecutableResolver/Icon, HomeGameArtwork, GameApplication, GameLaunchCommand); HomeView.Members paints the card's own art and launches through TrayLaunchService
+#if HOME_COVERSERVICE_GENERATION // stays out: its cover-art half exists nowhere (CockpitServices, SteamCoverBanner, GameExecutableResolver/Icon, HomeGameArtwork, GameApplication, GameLaunchCommand); HomeView.Members paints the card's own art and the Start chip runs HomeView.7 GameCardLaunch_Click
     private static async Task FillCoverBannerAsync(FrameworkElement cover, GameCardItem game)
     {
         if (cover.Tag is not Image image)
