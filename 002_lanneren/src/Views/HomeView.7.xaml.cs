@@ -23,7 +23,7 @@ namespace lanneren.Views
 {
     public sealed partial class HomeView : UserControl
     {
-#if HOME_COORDINATOR_GENERATION // stays out: another generation of the cockpit cleaning (TempCleanCoordinator, TempCleanProvider, GpuDriverCache, ProLockMenu/ProLockAlert, NavigationService/DiagnosticsView, MiniInfoDialog, HomeActionTile, RamSnapshotFlyout exist nowhere); the built cockpit runs TempCleanSession/ShaderCacheSession (see HomeView.Members)
+#if HOME_COORDINATOR_GENERATION // stays out: another generation of the cockpit cleaning (TempCleanCoordinator, TempCleanProvider, GpuDriverCache, ProLockMenu/ProLockAlert, NavigationService/DiagnosticsView, MiniInfoDialog, HomeActionTile, RamSnapshotFlyout exist nowhere); the built cockpit runs TempCleanSession/ShaderCacheSession (HomeView.9 RunClearTempAsync/RunClearShaderCacheAsync)
         private void Cockpit_ActionsList_ItemClick(object sender, ItemClickEventArgs e)
         {
             // A pair holds one or two tiles; each tile that maps to an action runs in order, first
@@ -39,7 +39,7 @@ namespace lanneren.Views
         }
 #endif
 
-#if HOME_COORDINATOR_GENERATION // stays out: another generation of the cockpit cleaning (TempCleanCoordinator, TempCleanProvider, GpuDriverCache, ProLockMenu/ProLockAlert, NavigationService/DiagnosticsView, MiniInfoDialog, HomeActionTile, RamSnapshotFlyout exist nowhere); the built cockpit runs TempCleanSession/ShaderCacheSession (see HomeView.Members)
+#if HOME_COORDINATOR_GENERATION // stays out: another generation of the cockpit cleaning (TempCleanCoordinator, TempCleanProvider, GpuDriverCache, ProLockMenu/ProLockAlert, NavigationService/DiagnosticsView, MiniInfoDialog, HomeActionTile, RamSnapshotFlyout exist nowhere); the built cockpit runs TempCleanSession/ShaderCacheSession (HomeView.9 RunClearTempAsync/RunClearShaderCacheAsync)
         private async void RamUsedFooter_Tapped(object sender, TappedRoutedEventArgs e)
         {
             try
@@ -81,12 +81,12 @@ namespace lanneren.Views
             UpdateCockpitStatusUi();
 
         private async void RunShaderClean_Click(object sender, RoutedEventArgs e) =>
-            await RunShaderCleanAsync();
+            await RunClearShaderCacheAsync();
 
         private async void RunTempClean_Click(object sender, RoutedEventArgs e) =>
-            await RunTempCleanAsync();
+            await RunClearTempAsync();
 
-#if HOME_COORDINATOR_GENERATION // stays out: another generation of the cockpit cleaning (TempCleanCoordinator, TempCleanProvider, GpuDriverCache, ProLockMenu/ProLockAlert, NavigationService/DiagnosticsView, MiniInfoDialog, HomeActionTile, RamSnapshotFlyout exist nowhere); the built cockpit runs TempCleanSession/ShaderCacheSession (see HomeView.Members)
+#if HOME_COORDINATOR_GENERATION // stays out: another generation of the cockpit cleaning (TempCleanCoordinator, TempCleanProvider, GpuDriverCache, ProLockMenu/ProLockAlert, NavigationService/DiagnosticsView, MiniInfoDialog, HomeActionTile, RamSnapshotFlyout exist nowhere); the built cockpit runs TempCleanSession/ShaderCacheSession (HomeView.9 RunClearTempAsync/RunClearShaderCacheAsync)
         private async void CleanTempMenu_Opening(object sender, object e)
         {
             if (CleanTempMenu == null || CleanTempMenu.Items.Count == 0) return;
@@ -112,7 +112,7 @@ namespace lanneren.Views
         }
 #endif
 
-#if HOME_COORDINATOR_GENERATION // stays out: another generation of the cockpit cleaning (TempCleanCoordinator, TempCleanProvider, GpuDriverCache, ProLockMenu/ProLockAlert, NavigationService/DiagnosticsView, MiniInfoDialog, HomeActionTile, RamSnapshotFlyout exist nowhere); the built cockpit runs TempCleanSession/ShaderCacheSession (see HomeView.Members)
+#if HOME_COORDINATOR_GENERATION // stays out: another generation of the cockpit cleaning (TempCleanCoordinator, TempCleanProvider, GpuDriverCache, ProLockMenu/ProLockAlert, NavigationService/DiagnosticsView, MiniInfoDialog, HomeActionTile, RamSnapshotFlyout exist nowhere); the built cockpit runs TempCleanSession/ShaderCacheSession (HomeView.9 RunClearTempAsync/RunClearShaderCacheAsync)
         private async Task RunTempCleanAsync()
         {
             var scope = CurrentTempCleanScope();
@@ -264,7 +264,7 @@ namespace lanneren.Views
 
         // ---------------- runners ----------------
 
-#if HOME_COORDINATOR_GENERATION // stays out: another generation of the cockpit cleaning (TempCleanCoordinator, TempCleanProvider, GpuDriverCache, ProLockMenu/ProLockAlert, NavigationService/DiagnosticsView, MiniInfoDialog, HomeActionTile, RamSnapshotFlyout exist nowhere); the built cockpit runs TempCleanSession/ShaderCacheSession (see HomeView.Members)
+#if HOME_COORDINATOR_GENERATION // stays out: another generation of the cockpit cleaning (TempCleanCoordinator, TempCleanProvider, GpuDriverCache, ProLockMenu/ProLockAlert, NavigationService/DiagnosticsView, MiniInfoDialog, HomeActionTile, RamSnapshotFlyout exist nowhere); the built cockpit runs TempCleanSession/ShaderCacheSession (HomeView.9 RunClearTempAsync/RunClearShaderCacheAsync)
         private async Task RunShaderCleanAsync()
         {
             // When no shader target exists the buttons are never disabled and the driver cache is
@@ -290,7 +290,6 @@ namespace lanneren.Views
         }
 #endif
 
-#if HOME_RECOMMENDATION_GENERATION // stays out: the recommended-actions run whose other half exists nowhere (RecommendationLauncher incl. a silent support send, AppStateStore, ActiveService, OptimizeRunner.RunOptimizeAsync/RunOptimizeProAsync/RunReversalAsync/ResolveRun, HostCfg/FailGameCfg, App._deviceConfig, BuildRankedRecommendations/PaintRecommendedChips); no live path of the page calls it
         private async Task RunCockpitHealthActionsAsync(IReadOnlyList<CockpitHealthAction> picked)
         {
             var shell = App.ResolveMainWindow()?.AppShell;
@@ -334,22 +333,22 @@ namespace lanneren.Views
                                 // are ticked first to make the run cover AppData and Windows.
                                 if (CleanTemp_AppData != null) CleanTemp_AppData.IsChecked = true;
                                 if (CleanTemp_Windows != null) CleanTemp_Windows.IsChecked = true;
-                                await RunTempCleanAsync();
+                                await RunClearTempAsync();
                                 break;
                             case CockpitHealthActionKind.Shader:
-                                await RunShaderCleanAsync();
+                                await RunClearShaderCacheAsync();
                                 break;
                             case CockpitHealthActionKind.Basic:
-                                succeeded = await RunRecommendedBasicAsync();
+                                succeeded = await EnsureOptimizedAsync();
                                 break;
                             case CockpitHealthActionKind.Pro:
-                                succeeded = await RunRecommendedProAsync();
+                                succeeded = await TryRunRecommendedProAsync();
                                 break;
                             case CockpitHealthActionKind.System:
                                 succeeded = await OptimizeSystem.RunFromCockpitAsync();
                                 break;
                             case CockpitHealthActionKind.Games:
-                                succeeded = await RunRecommendedGameOptimizeAsync(action);
+                                succeeded = await TryRunRecommendedGameAsync(action);
                                 break;
                         }
                     }
@@ -382,7 +381,6 @@ namespace lanneren.Views
                 _ = RefreshHealthAsync();
             }
         }
-#endif
 
 #if HOME_UNCALLED_GENERATION // stays out: nothing calls it (older cover loader, ResolveGameCoverPath/ResolveGameIconPath exist nowhere; HomeView.cs FillCoverBannerAsync paints the covers)
         private static async Task LoadGameCardArtAsync(GameCardItem game, FrameworkElement cover)

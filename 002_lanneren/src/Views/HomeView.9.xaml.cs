@@ -7,7 +7,6 @@ namespace lanneren.Views
 {
     public sealed partial class HomeView : UserControl
     {
-#if HOME_RECOMMENDATION_GENERATION // stays out: the recommended-actions run whose other half exists nowhere (RecommendationLauncher incl. a silent support send, AppStateStore, ActiveService, OptimizeRunner.RunOptimizeAsync/RunOptimizeProAsync/RunReversalAsync/ResolveRun, HostCfg/FailGameCfg, App._deviceConfig, BuildRankedRecommendations/PaintRecommendedChips); no live path of the page calls it
         async System.Threading.Tasks.Task<bool> TryRunRecommendedGameAsync(global::lanneren.Services.CockpitHealthAction action)
         {
             // Returns false without running anything when no Pro catalog is available, so callers
@@ -28,7 +27,6 @@ namespace lanneren.Views
 
             return result.Ok;
         }
-#endif
 
 #if HOME_UNCALLED_GENERATION // stays out: nothing calls it (older actions window, CockpitHealthActionsWindow exists nowhere)
         async void OpenRecommendedActionsAsync()
@@ -109,7 +107,7 @@ namespace lanneren.Views
                 // but the finally block still hides the progress bar and re-enables the button.
                 if (Status_shader_done != null) Status_shader_done.Visibility = Visibility.Visible;
                 // Fire-and-forget: the done marker hides later without blocking this method.
-                HideShaderDoneAfterDelayAsync();
+                HideShaderDoneStatusLaterAsync();
                 RefreshHealthAsync();
             }
             finally
@@ -142,7 +140,7 @@ namespace lanneren.Views
                     .ConfigureAwait(true);
 
                 if (Status_temp_done != null) Status_temp_done.Visibility = Visibility.Visible;
-                HideTempDoneAfterDelayAsync();
+                HideTempDoneStatusLaterAsync();
                 RefreshHealthAsync();
             }
             finally
@@ -180,7 +178,6 @@ namespace lanneren.Views
             }
         }
 
-#if HOME_UNCALLED_GENERATION // stays out: nothing calls it (Loaded runs Home.xaml.cs UpdateCfgStripAsync); it reads another generation of the Configurator result (ConfigResult.AtUtc, Pct)
         async Task RefreshConfigStripAsync()
         {
             try
@@ -226,6 +223,9 @@ namespace lanneren.Views
             {
             }
         }
-#endif
+
+        /// <summary>A percentage with its sign and one decimal, e.g. 20 gives "+20.0%".</summary>
+        static string Pct(double value, System.Globalization.CultureInfo culture) =>
+            value.ToString("+0.0;-0.0;0.0", culture) + "%";
     }
 }

@@ -6,23 +6,23 @@ using System.Threading.Tasks;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media.Imaging;
-using lanneren.Models;
 using lanneren.Services;
 
 namespace lanneren.Views;
 
-// The cockpit's members its parts call that none of them holds (the built generation of the
-// cleaning: the sessions the tray and the Tools page run too).
+// The cockpit's members its parts call that none of them holds.
 public sealed partial class HomeView
 {
-    /// <summary>The temp clean of the ticked folders (AppData, Windows, Prefetch), with its progress window.</summary>
-    private Task RunTempCleanAsync() =>
-        TempCleanSession.RunAsync(CleanTemp_AppData?.IsChecked == true, CleanTemp_Windows?.IsChecked == true,
-            CleanTemp_Prefetch?.IsChecked == true, App.ResolveMainWindow());
-
-    /// <summary>The shader cache clean of the ticked caches, with its progress window.</summary>
-    private Task RunShaderCleanAsync() =>
-        ShaderCacheSession.RunAsync(App.ResolveMainWindow(), ReadShaderCacheTargets());
+    /// <summary>
+    /// The health card's Run: the report's rows that start ticked (CockpitHealthService.Build) go
+    /// through the shell's health run, one step after another; never while a run is going on.
+    /// </summary>
+    private async void PcHealthRun_Click(object sender, RoutedEventArgs e)
+    {
+        var picked = _health?.Actions.Where(a => a.DefaultChecked).ToList();
+        if (picked is not { Count: > 0 } || App.ResolveMainWindow()?.AppShell is not { HealthRunActive: false }) return;
+        await RunCockpitHealthActionsAsync(picked);
+    }
 
     /// <summary>Rank of a found game by its latest launch: the smallest recent index matching its id, name or exe stem; unmatched games rank last.</summary>
     private static int ScanOrderRecentRank(GameCardItem game, Dictionary<string, int> byId,
@@ -77,13 +77,6 @@ public sealed partial class HomeView
             break;
         }
         return Task.CompletedTask;
-    }
-
-    /// <summary>The card's Start chip: runs the launch command in its Tag (exe, URL or shell command).</summary>
-    private async void FoundLaunch_Click(object sender, RoutedEventArgs e)
-    {
-        if (sender is not Button { Tag: string launch } || string.IsNullOrWhiteSpace(launch)) return;
-        await TrayLaunchService.LaunchShortcutAsync(new TrayShortcut { Name = launch, Command = launch });
     }
 
     /// <summary>Finds an installed PowerShell 7 (pwsh.exe) in its install folders or on the PATH.</summary>
