@@ -13,8 +13,8 @@ public class CrosshairShareCodeTests
     private static void InVault(Action body)
     {
         string folder = Path.Combine(Path.GetTempPath(), "lanneren-xh-" + Guid.NewGuid().ToString("N"));
-        try { UserDataVault.Initialize(folder); body(); }
-        finally { try { Directory.Delete(folder, true); } catch (IOException) { } }
+        UserDataVault.Initialize(folder);
+        body();
     }
 
     [Fact]

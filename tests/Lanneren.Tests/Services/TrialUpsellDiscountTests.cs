@@ -11,21 +11,14 @@ public class TrialUpsellDiscountTests
     public void Recap_comes_at_24h_and_the_coupon_at_48h_each_once()
     {
         string folder = Path.Combine(Path.GetTempPath(), "lanneren-upsell-" + Guid.NewGuid().ToString("N"));
-        try
-        {
-            UserDataVault.Initialize(folder);
-            FreeUserDiscountService.AddUsageTick(FreeUserDiscountService.ThresholdStep1Seconds - 60);
-            Assert.Equal(FreeDiscountAlertStep.None, FreeUserDiscountService.GetPendingAlertStep());
-            FreeUserDiscountService.AddUsageTick(60);
-            Assert.Equal(FreeDiscountAlertStep.RecapNoCoupon, FreeUserDiscountService.GetPendingAlertStep());
-            FreeUserDiscountService.MarkStep1Shown();
-            Assert.False(FreeUserDiscountService.ShouldShowAutoAlert());
-            FreeUserDiscountService.AddUsageTick(FreeUserDiscountService.ThresholdStep1Seconds);
-            Assert.Equal(FreeDiscountAlertStep.CouponOffer, FreeUserDiscountService.GetPendingAlertStep());
-        }
-        finally
-        {
-            try { Directory.Delete(folder, true); } catch (IOException) { }
-        }
+        UserDataVault.Initialize(folder);
+        FreeUserDiscountService.AddUsageTick(FreeUserDiscountService.ThresholdStep1Seconds - 60);
+        Assert.Equal(FreeDiscountAlertStep.None, FreeUserDiscountService.GetPendingAlertStep());
+        FreeUserDiscountService.AddUsageTick(60);
+        Assert.Equal(FreeDiscountAlertStep.RecapNoCoupon, FreeUserDiscountService.GetPendingAlertStep());
+        FreeUserDiscountService.MarkStep1Shown();
+        Assert.False(FreeUserDiscountService.ShouldShowAutoAlert());
+        FreeUserDiscountService.AddUsageTick(FreeUserDiscountService.ThresholdStep1Seconds);
+        Assert.Equal(FreeDiscountAlertStep.CouponOffer, FreeUserDiscountService.GetPendingAlertStep());
     }
 }

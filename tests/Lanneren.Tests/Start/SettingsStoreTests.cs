@@ -12,22 +12,15 @@ public class SettingsStoreTests
     {
         string folder = Path.Combine(Path.GetTempPath(), "lanneren-start-" + Guid.NewGuid().ToString("N"));
         var app = (App)RuntimeHelpers.GetUninitializedObject(typeof(App));
-        try
-        {
-            UserDataVault.Initialize(folder);
-            app.SettingStringSave("MmcssGames_pro_level", "high");
-            app.SettingUse("OverlayHudEnabled", true);
-            UserDataVault.Flush();
+        UserDataVault.Initialize(folder);
+        app.SettingStringSave("MmcssGames_pro_level", "high");
+        app.SettingUse("OverlayHudEnabled", true);
+        UserDataVault.Flush();
 
-            UserDataVault.Initialize(folder);
+        UserDataVault.Initialize(folder);
 
-            Assert.Equal("high", app.SettingStringRead("MmcssGames_pro_level", "normal"));
-            Assert.Equal("true", app.SettingGet("OverlayHudEnabled"));
-            Assert.Equal("normal", app.SettingStringRead("NeverWritten", "normal"));
-        }
-        finally
-        {
-            try { Directory.Delete(folder, true); } catch (IOException) { }
-        }
+        Assert.Equal("high", app.SettingStringRead("MmcssGames_pro_level", "normal"));
+        Assert.Equal("true", app.SettingGet("OverlayHudEnabled"));
+        Assert.Equal("normal", app.SettingStringRead("NeverWritten", "normal"));
     }
 }

@@ -12,18 +12,11 @@ public class TrialWinbackTests
     private static bool PendingAfter(double daysSinceExpiry, int tier, out bool withCoupon)
     {
         string folder = Path.Combine(Path.GetTempPath(), "lanneren-optviews-" + Guid.NewGuid().ToString("N"));
-        try
-        {
-            UserDataVault.Initialize(folder);
-            UserDataVault.UpsertSettingValue("trial_expired_utc",
-                DateTime.UtcNow.AddDays(-daysSinceExpiry).ToString("O", CultureInfo.InvariantCulture));
-            UserDataVault.UpsertSettingValue("trial_winback_tier", tier.ToString(CultureInfo.InvariantCulture));
-            return TrialActivityTracker.TryGetPendingWinback(out withCoupon);
-        }
-        finally
-        {
-            try { Directory.Delete(folder, true); } catch (IOException) { }
-        }
+        UserDataVault.Initialize(folder);
+        UserDataVault.UpsertSettingValue("trial_expired_utc",
+            DateTime.UtcNow.AddDays(-daysSinceExpiry).ToString("O", CultureInfo.InvariantCulture));
+        UserDataVault.UpsertSettingValue("trial_winback_tier", tier.ToString(CultureInfo.InvariantCulture));
+        return TrialActivityTracker.TryGetPendingWinback(out withCoupon);
     }
 
     [Fact]
