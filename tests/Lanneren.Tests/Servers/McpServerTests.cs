@@ -66,6 +66,15 @@ public class McpServerTests : IDisposable
     }
 
     [Fact]
+    public async Task A_tool_that_throws_is_answered_as_an_error_result()
+    {
+        // Off Windows the page list throws inside the tool (no WinUI shell to read).
+        var r = await CallAsync("list_pages");
+        Assert.True((bool)r["isError"]!);
+        Assert.False(string.IsNullOrEmpty((string?)r["structuredContent"]!["error"]));
+    }
+
+    [Fact]
     public async Task Refuses_a_missing_or_wrong_token_a_foreign_host_and_another_path()
     {
         const string body = "{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"ping\"}";
