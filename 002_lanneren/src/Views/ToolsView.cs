@@ -17,7 +17,7 @@ namespace lanneren.Views
     /// </summary>
     public sealed partial class ToolsView : UserControl
     {
-        private bool _shortcutButtons = true;
+        private bool _shortcutButtons;
         private bool _tweakSync, _tweaksLoading;
 
         private const double TileWidth = 138, TileHeight = 134;
