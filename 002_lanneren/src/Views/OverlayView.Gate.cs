@@ -4,12 +4,15 @@ namespace lanneren.Views;
 
 public sealed partial class OverlayView
 {
-    // Without PRO the pay page replaces the module tabs; the modules come back as soon as access does.
+    // Without PRO the pay page (its preview and, where a trial can be offered, the trial button) replaces
+    // the module tabs; the modules come back as soon as access does.
     private void ApplyProGate(bool pro)
     {
         if (OverlayPaywall != null) OverlayPaywall.Visibility = pro ? Visibility.Collapsed : Visibility.Visible;
         if (OverlayTabs != null) OverlayTabs.Visibility = pro ? Visibility.Visible : Visibility.Collapsed;
-        if (!pro) FillPayModules();
+        if (OverlayPaywallTrial != null)
+            OverlayPaywallTrial.Visibility = !pro && Application.Current is App app && Services.TrialUiHelper.CanOfferTrial(app) ? Visibility.Visible : Visibility.Collapsed;
+        if (!pro) ShowPayPreview();
     }
 
     // The pay dialog's trial button: the app's own trial check (Functions.BTNTrial), then the gate
