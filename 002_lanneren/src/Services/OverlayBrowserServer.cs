@@ -8,7 +8,9 @@ namespace lanneren.Services;
 
 /// <summary>
 /// Browser source of the overlay (OBS "Browser" source): serves the index, /overlay and
-/// /overlay/{module} pages from <see cref="OverlayBrowserPage"/> and their /ws WebSocket on
+/// /overlay/{module} pages from <see cref="OverlayBrowserPage"/> and their /ws WebSocket, which
+/// carries the overlay surfaces' frames, moves, alpha and hides (OverlayLayeredSurface) to the
+/// sources of their module, on
 /// <see cref="OverlayBrowserPrefs.Port"/>. Loopback only unless <see cref="OverlayBrowserLan"/>
 /// is on; a LAN device then needs the access key (?k= or cookie k).
 /// </summary>
@@ -19,7 +21,9 @@ internal static class OverlayBrowserServer
     private static CancellationTokenSource? _cts;
     private static int _port;
     private static bool _lan;
-    private static readonly List<WebSocket> Clients = new();
+    private static readonly List<Client> Clients = new();
+    // The last frame of each surface, so a source that connects later starts with what is on screen.
+    private static readonly Dictionary<string, Shot> Shots = new();
     private static (int X, int Y, int W, int H) _stage = (0, 0, 1920, 1080);
 
     public static bool IsRunning { get; private set; }
@@ -34,7 +38,14 @@ internal static class OverlayBrowserServer
         bool lan = OverlayBrowserLan.Ready;
         lock (Sync)
         {
-            if (IsRunning && want && port == _port && lan == _lan) return;
+            if (IsRunning && want && port == _port && lan == _lan)
+            {
+                // A module whose source went off leaves the pages.
+                string[] off;
+                lock (Clients) off = Shots.Where(s => !OverlayBrowserPrefs.Serves(s.Value.Module)).Select(s => s.Key).ToArray();
+                foreach (var id in off) Hide(id);
+                return;
+            }
             StopCore();
             if (want)
             {
@@ -71,8 +82,9 @@ internal static class OverlayBrowserServer
         IsRunning = false;
         lock (Clients)
         {
-            foreach (var ws in Clients) { try { ws.Abort(); } catch { } }
+            foreach (var c in Clients) { try { c.Ws.Abort(); } catch { } }
             Clients.Clear();
+            Shots.Clear();
         }
     }
 
@@ -87,13 +99,72 @@ internal static class OverlayBrowserServer
     private static string StageJson() =>
         $"{{\"t\":\"stage\",\"x\":{_stage.X},\"y\":{_stage.Y},\"w\":{_stage.W},\"h\":{_stage.H}}}";
 
-    private static void Broadcast(string json)
+    /// <summary>A surface's new frame (PNG) at its desktop spot and alpha, for the sources of its module.</summary>
+    public static void Frame(string id, string module, int x, int y, int w, int h, byte alpha, byte[] png)
     {
-        WebSocket[] all;
+        var shot = new Shot(module, x, y, w, h, alpha, Convert.ToBase64String(png));
+        lock (Clients) { if (!IsRunning) return; Shots[id] = shot; }
+        Broadcast(shot.Json(id), module);
+    }
+
+    public static void Move(string id, int x, int y) =>
+        Update(id, s => s with { X = x, Y = y }, s => $"{{\"t\":\"move\",\"id\":{Str(id)},\"x\":{x},\"y\":{y}}}");
+
+    public static void Alpha(string id, byte alpha) =>
+        Update(id, s => s with { A = alpha }, s => $"{{\"t\":\"alpha\",\"id\":{Str(id)},\"a\":{alpha}}}");
+
+    public static void Hide(string id)
+    {
+        Shot? shot;
+        lock (Clients) { if (Shots.Remove(id, out var s)) shot = s; else return; }
+        Broadcast($"{{\"t\":\"hide\",\"id\":{Str(id)}}}", shot.Module);
+    }
+
+    private static void Update(string id, Func<Shot, Shot> change, Func<Shot, string> json)
+    {
+        Shot next;
+        lock (Clients)
+        {
+            if (!Shots.TryGetValue(id, out var shot)) return;
+            next = change(shot);
+            if (next == shot) return;
+            Shots[id] = next;
+        }
+        Broadcast(json(next), next.Module);
+    }
+
+    private static string Str(string s) => System.Text.Json.JsonSerializer.Serialize(s);
+
+    private sealed record Shot(string Module, int X, int Y, int W, int H, byte A, string Png)
+    {
+        public string Json(string id) =>
+            $"{{\"t\":\"frame\",\"id\":{Str(id)},\"m\":{Str(Module)},\"x\":{X},\"y\":{Y},\"w\":{W},\"h\":{H},\"a\":{A},\"png\":\"{Png}\"}}";
+    }
+
+    /// <summary>A connected source: its module (null: all) and a gate so its sends go out one at a time.</summary>
+    private sealed class Client(WebSocket ws, string? module)
+    {
+        public WebSocket Ws { get; } = ws;
+        public string? Module { get; } = module;
+        public SemaphoreSlim Gate { get; } = new(1, 1);
+    }
+
+    private static void Broadcast(string json, string? module = null)
+    {
+        Client[] all;
         lock (Clients) all = Clients.ToArray();
         var bytes = Encoding.UTF8.GetBytes(json);
-        foreach (var ws in all)
-            _ = ws.SendAsync(bytes, WebSocketMessageType.Text, true, CancellationToken.None);
+        foreach (var c in all)
+            if (module == null || c.Module == null || c.Module == module)
+                _ = SendAsync(c, bytes, CancellationToken.None);
+    }
+
+    private static async Task SendAsync(Client c, byte[] bytes, CancellationToken ct)
+    {
+        await c.Gate.WaitAsync(ct).ConfigureAwait(false);
+        try { await c.Ws.SendAsync(bytes, WebSocketMessageType.Text, true, ct).ConfigureAwait(false); }
+        catch { /* the source went away */ }
+        finally { c.Gate.Release(); }
     }
 
     private static async Task AcceptLoop(TcpListener listener, CancellationToken ct)
@@ -122,7 +193,7 @@ internal static class OverlayBrowserServer
                 { await WriteAsync(stream, 403, "text/plain; charset=utf-8", "Forbidden").ConfigureAwait(false); return; }
 
                 if (path == "/ws" && headers.GetValueOrDefault("upgrade", "").Equals("websocket", StringComparison.OrdinalIgnoreCase))
-                { await ServeSocketAsync(stream, headers.GetValueOrDefault("sec-websocket-key", ""), ct).ConfigureAwait(false); return; }
+                { await ServeSocketAsync(stream, headers.GetValueOrDefault("sec-websocket-key", ""), query.GetValueOrDefault("m"), ct).ConfigureAwait(false); return; }
 
                 string? page = path switch
                 {
@@ -155,22 +226,30 @@ internal static class OverlayBrowserServer
         return OverlayBrowserLan.KeyMatches(key);
     }
 
-    private static async Task ServeSocketAsync(NetworkStream stream, string key, CancellationToken ct)
+    private static async Task ServeSocketAsync(NetworkStream stream, string key, string? module, CancellationToken ct)
     {
         string accept = Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
         await stream.WriteAsync(Encoding.ASCII.GetBytes(
             "HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\n" +
             $"Sec-WebSocket-Accept: {accept}\r\n\r\n"), ct).ConfigureAwait(false);
         using var ws = WebSocket.CreateFromStream(stream, true, null, TimeSpan.FromSeconds(30));
-        lock (Clients) Clients.Add(ws);
+        var client = new Client(ws, OverlayBrowserPrefs.IsModule(module ?? "") ? module : null);
+        string[] start;
+        lock (Clients)
+        {
+            Clients.Add(client);
+            start = Shots.Where(s => client.Module == null || s.Value.Module == client.Module)
+                .Select(s => s.Value.Json(s.Key)).Prepend(StageJson()).ToArray();
+        }
         try
         {
-            await ws.SendAsync(Encoding.UTF8.GetBytes(StageJson()), WebSocketMessageType.Text, true, ct).ConfigureAwait(false);
+            foreach (var json in start)
+                await SendAsync(client, Encoding.UTF8.GetBytes(json), ct).ConfigureAwait(false);
             var buf = new byte[1024];
             while (ws.State == WebSocketState.Open)
                 if ((await ws.ReceiveAsync(buf, ct).ConfigureAwait(false)).MessageType == WebSocketMessageType.Close) break;
         }
-        finally { lock (Clients) Clients.Remove(ws); }
+        finally { lock (Clients) Clients.Remove(client); }
     }
 
     private static async Task<(string path, Dictionary<string, string> query, Dictionary<string, string> headers)?> ReadHeadAsync(NetworkStream stream)

@@ -15,6 +15,9 @@ namespace lanneren.Services;
 internal sealed partial class OverlayLayeredSurface : IDisposable
 {
     private readonly string _name;
+    // The browser source module this surface feeds (OverlayBrowserPrefs.ModuleOf); null: none.
+    private readonly string? _module;
+    private bool _webOnly;
     private nint _hwnd;
     private Bitmap? _frame;
     private byte _opacity = 255;
@@ -23,7 +26,11 @@ internal sealed partial class OverlayLayeredSurface : IDisposable
     private bool _eating;
     private bool _pressed;
 
-    public OverlayLayeredSurface(string name) => _name = name;
+    public OverlayLayeredSurface(string name)
+    {
+        _name = name;
+        _module = OverlayBrowserPrefs.ModuleOf(name);
+    }
 
     public nint Hwnd => _hwnd;
     public int X { get; private set; }
@@ -41,7 +48,7 @@ internal sealed partial class OverlayLayeredSurface : IDisposable
     public Action<OverlayMouse, int, int, int>? MouseInput { get; set; }
     /// <summary>A right click at a screen point (the dim layer's modules menu).</summary>
     public Action<int, int>? OnRightClick { get; set; }
-    /// <summary>The music chip shows the browser's media only.</summary>
+    /// <summary>Wanted for the browser source only: the frames go there and the window stays hidden in game.</summary>
     public bool BrowserOnlyNow { get; set; }
 
     /// <summary>False while the followed game has the focus and no menu is open: the surfaces then
@@ -68,18 +75,21 @@ internal sealed partial class OverlayLayeredSurface : IDisposable
         if (resized) { _frame?.Dispose(); _frame = null; }
         if (IsShown && !resized && _hwnd != 0)
             SetWindowPos(_hwnd, 0, X, Y, 0, 0, SWP_NOSIZE | SWP_NOZORDER | SWP_NOACTIVATE);
+        OverlayBrowserServer.Move(_name, X, Y);
     }
 
     public void MoveTo(int x, int y)
     {
         X = x; Y = y;
         if (_hwnd != 0) SetWindowPos(_hwnd, 0, X, Y, 0, 0, SWP_NOSIZE | SWP_NOZORDER | SWP_NOACTIVATE);
+        OverlayBrowserServer.Move(_name, X, Y);
     }
 
     /// <summary>Books a move for a batched DeferWindowPos: the new spot is kept and the handle returned.</summary>
     public nint StageMove(int x, int y)
     {
         X = x; Y = y;
+        OverlayBrowserServer.Move(_name, X, Y);
         return IsShown ? _hwnd : 0;
     }
 
@@ -90,6 +100,7 @@ internal sealed partial class OverlayLayeredSurface : IDisposable
         if (!IsShown || _hwnd == 0 || (dx == 0 && dy == 0)) return false;
         X += dx; Y += dy;
         hwnd = _hwnd; x = X; y = Y;
+        OverlayBrowserServer.Move(_name, X, Y);
         return true;
     }
 
@@ -97,6 +108,7 @@ internal sealed partial class OverlayLayeredSurface : IDisposable
     {
         if (_hwnd != 0 && IsShown) ShowWindow(_hwnd, SW_HIDE);
         IsShown = false;
+        OverlayBrowserServer.Hide(_name);
     }
 
     public void Dispose()
@@ -344,12 +356,24 @@ internal sealed partial class OverlayLayeredSurface : IDisposable
         EnsureWindow();
         if (_hwnd == 0) return;
         Commit();
-        if (!IsShown)
+        // A module the browser source serves gets the frame there; one kept out of the game
+        // (browser only) leaves its window hidden.
+        bool webOnly = BrowserOnlyNow || OverlayBrowserPrefs.HidesInGame(_module);
+        if (!IsShown || webOnly != _webOnly)
         {
-            SetWindowPos(_hwnd, HWND_TOPMOST, X, Y, Width, Height, SWP_NOACTIVATE | SWP_SHOWWINDOW);
+            SetWindowPos(_hwnd, HWND_TOPMOST, X, Y, Width, Height, SWP_NOACTIVATE | (webOnly ? SWP_HIDEWINDOW : SWP_SHOWWINDOW));
             IsShown = true;
+            _webOnly = webOnly;
+        }
+        if (OverlayBrowserServer.IsRunning && OverlayBrowserPrefs.Serves(_module))
+        {
+            using var png = new System.IO.MemoryStream();
+            bmp.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+            OverlayBrowserServer.Frame(_name, _module!, X, Y, Width, Height, Alpha(), png.ToArray());
         }
     }
+
+    private byte Alpha() => (byte)Math.Round(_opacity * _glide);
 
     /// <summary>Hands the current frame to the layered window at the current spot and alpha.</summary>
     private void Commit()
@@ -367,9 +391,10 @@ internal sealed partial class OverlayLayeredSurface : IDisposable
             var blend = new BLENDFUNCTION
             {
                 BlendOp = 0, BlendFlags = 0, AlphaFormat = 1, // AC_SRC_OVER, AC_SRC_ALPHA
-                SourceConstantAlpha = (byte)Math.Round(_opacity * _glide),
+                SourceConstantAlpha = Alpha(),
             };
             UpdateLayeredWindow(_hwnd, screen, ref dst, ref size, mem, ref src, 0, ref blend, ULW_ALPHA);
+            OverlayBrowserServer.Alpha(_name, Alpha());
         }
         finally
         {
@@ -522,7 +547,7 @@ internal sealed partial class OverlayLayeredSurface : IDisposable
     private const uint WS_EX_LAYERED = 0x00080000, WS_EX_TRANSPARENT = 0x00000020, WS_EX_TOPMOST = 0x00000008,
         WS_EX_TOOLWINDOW = 0x00000080, WS_EX_NOACTIVATE = 0x08000000;
     private const int GWL_EXSTYLE = -20, GWLP_HWNDPARENT = -8, SW_HIDE = 0, ULW_ALPHA = 2, MA_NOACTIVATE = 3;
-    private const uint SWP_NOSIZE = 0x1, SWP_NOMOVE = 0x2, SWP_NOZORDER = 0x4, SWP_NOACTIVATE = 0x10, SWP_SHOWWINDOW = 0x40;
+    private const uint SWP_NOSIZE = 0x1, SWP_NOMOVE = 0x2, SWP_NOZORDER = 0x4, SWP_NOACTIVATE = 0x10, SWP_SHOWWINDOW = 0x40, SWP_HIDEWINDOW = 0x80;
     private static readonly nint HWND_TOPMOST = -1;
     private const uint WM_MOUSEACTIVATE = 0x21, WM_SETCURSOR = 0x20, WM_MOUSEMOVE = 0x200, WM_LBUTTONDOWN = 0x201,
         WM_LBUTTONUP = 0x202, WM_RBUTTONUP = 0x205, WM_MOUSEWHEEL = 0x20A, WM_CAPTURECHANGED = 0x215;
