@@ -50,12 +50,14 @@ public sealed partial class MainWindow : Window
     {
         BootLog("hide to tray");
         AppWindow?.Hide();
+        lanneren.Services.TrayIdleService.Enter();
     }
 
     /// <summary>Brings the window back from the tray and to the front.</summary>
     public void ShowFromTray()
     {
         BootLog("show from tray");
+        lanneren.Services.TrayIdleService.Leave();
         AppWindow?.Show();
         Activate();
     }
