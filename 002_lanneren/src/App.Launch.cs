@@ -66,6 +66,7 @@ public partial class App
         lanneren.Engine.Management.UserDataVault.Initialize(data);
         lanneren.Engine.Management.TrayDataVault.Initialize(data);
         lanneren.Engine.Management.ProDataVault.Initialize(AppPaths.Pro);
+        lanneren.Engine.Management.TempDataVault.Initialize(data);
         lanneren.Engine.Management.MobileMacroVault.Initialize(data);
         lanneren.Engine.Management.FpsSessionVault.Initialize(data);
         lanneren.Engine.Management.SystemOptiVault.Initialize(data);
