@@ -199,23 +199,23 @@ public sealed partial class ProSettingsSnapshot
         app.SettingUse("explorer_exe", ExplorerExe);
         app.SettingUse("optimize_pro_explorer_mask", ExplorerMask);
         app.SettingUse("delay_10_sec", DelayEnabled);
-        app.SettingUse("suspend_list_onoff", SuspendList);
-        app.SettingUse("kill_list_onoff", KillList);
+        app.SettingUse("suspendprocesslist", SuspendList);
+        app.SettingUse("killprocesslist", KillList);
         app.SettingUse("KillRelaunchAskToast", app.KillRelaunchAskToast);
-        app.SettingUse("ApiSuspendListOnOff", ApiSuspendList);
-        app.SettingUse("ApiKillListOnOff", ApiKillList);
-        app.SettingUse("ApiExcludeListOnOff", ApiExcludeList);
+        app.SettingUse("ApiSuspendList", ApiSuspendList);
+        app.SettingUse("ApiKillList", ApiKillList);
+        app.SettingUse("ApiExcludeList", ApiExcludeList);
         app.SettingUse("CustomDetectListPro", CustomDetect);
-        app.SettingUse("excludes_list_onoff", ExcludesList);
-        app.SettingUse("AfinityProOnOff", Affinity);
-        app.SettingUse("Ram_ussage_background_pro", RamBackground);
-        app.SettingUse("KernelTimer_High_Freq_onoff", KernelTimer);
-        app.SettingUse("KernelTimer_SkipList_onoff", KernelTimerSkipList);
-        app.SettingUse("FocusAssist_pro_onoff", FocusAssist);
-        app.SettingUse("GamePriority_pro_onoff", GamePriority);
-        app.SettingUse("MmcssGames_pro_onoff", MmcssGames);
-        app.SettingUse("CpuMinState_pro_onoff", CpuMinState);
-        app.SettingUse("StandbyPurge_pro_onoff", StandbyPurge);
+        app.SettingUse("excludeslist", ExcludesList);
+        app.SettingUse("Afinity_pro", Affinity);
+        app.SettingUse("ram_ussage_background", RamBackground);
+        app.SettingUse("KernelTimer_High_Freq", KernelTimer);
+        app.SettingUse("KernelTimer_SkipList", KernelTimerSkipList);
+        app.SettingUse("FocusAssist_pro", FocusAssist);
+        app.SettingUse("GamePriority_pro", GamePriority);
+        app.SettingUse("MmcssGames_pro", MmcssGames);
+        app.SettingUse("CpuMinState_pro", CpuMinState);
+        app.SettingUse("StandbyPurge_pro", StandbyPurge);
         // Saves the normalized app values rather than the raw snapshot strings, so a blank level
         // is never persisted.
         app.SettingStringSave("GamePriority_pro_level", app.GamePriority_pro_level);
