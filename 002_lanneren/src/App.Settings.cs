@@ -4,14 +4,25 @@ namespace lanneren;
 
 // The settings API the pages call. All values live in the one settings store the code uses
 // everywhere: UserDataVault's key=value settings lines (AppSettingsLoader and OverlayPrefs read the
-// same lines back into App at startup). The App field itself is set by the caller.
+// same lines back into App at startup). A bool setting also goes into its App field as the
+// loader puts it there (the UI toggle path); a setting that a running optimization applies live
+// is handed on to LiveOptionApply. A string setting's App field is set by the caller.
 public partial class App
 {
-    /// <summary>Stores a bool setting ("true"/"false").</summary>
-    public void SettingUse(string key, bool enabled) => UserDataVault.UpsertSettingBool(key, enabled);
+    /// <summary>Stores a bool setting ("true"/"false"), puts it into App and applies it live.</summary>
+    public void SettingUse(string key, bool enabled)
+    {
+        UserDataVault.UpsertSettingBool(key, enabled);
+        lanneren.Services.AppSettingsLoader.ApplyBoolSetting(this, key, enabled);
+        lanneren.Services.LiveOptionApply.OnSetting(key);
+    }
 
-    /// <summary>Stores a string setting.</summary>
-    public void SettingStringSave(string key, string value) => UserDataVault.UpsertSettingValue(key, value ?? "");
+    /// <summary>Stores a string setting and applies it live.</summary>
+    public void SettingStringSave(string key, string value)
+    {
+        UserDataVault.UpsertSettingValue(key, value ?? "");
+        lanneren.Services.LiveOptionApply.OnSetting(key);
+    }
 
     /// <summary>A stored string setting, or fallback when it is missing or blank.</summary>
     public string SettingStringRead(string key, string fallback)
