@@ -360,7 +360,7 @@ namespace lanneren.Views
         private async void Afinity_pro_Click(object sender, RoutedEventArgs e)
         {
             _affinityProOnOff = Afinity_pro_new.IsOn;
-            PersistProBool("afinity_pro", _affinityProOnOff);
+            PersistProBool("Afinity_pro", _affinityProOnOff);
 
             if (_affinityProOnOff)
             {
@@ -376,7 +376,7 @@ namespace lanneren.Views
         private async void KernelTimer_High_Freq_Click(object sender, RoutedEventArgs e)
         {
             _kernelTImerOnOff = KernelTimer_High_Freq.IsOn;
-            PersistProBool("kernel_timer_high_freq", _kernelTImerOnOff);
+            PersistProBool("KernelTimer_High_Freq", _kernelTImerOnOff);
 
             if (_kernelTImerOnOff)
             {
@@ -706,7 +706,7 @@ namespace lanneren.Views
                 return;
             _mmcssGamesProOnOff = MmcssGames_pro_new.IsOn;
             SetOptionSubPanelVisible(MmcssGames_OptionsPanel, _mmcssGamesProOnOff, true);
-            PersistProBool("MMCSSGames_pro", _mmcssGamesProOnOff);
+            PersistProBool("MmcssGames_pro", _mmcssGamesProOnOff);
         }
 
         private void CpuMinState_pro_Click(object sender, RoutedEventArgs e)
