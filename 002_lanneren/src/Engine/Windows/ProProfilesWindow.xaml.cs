@@ -250,7 +250,7 @@ public sealed partial class ProProfilesWindow : AppWindowBase
     {
         string raw;
         // Any read failure just leaves the suggestions empty, so the dialog still opens.
-        try { raw = ProDataVault.GetList("last_detected_fullscreen_process_list") ?? string.Empty; }
+        try { raw = ProDataVault.GetList(ProDataVault.ListKeys.LastDetectedFullscreenProcessList) ?? string.Empty; }
         catch (Exception) { return Enumerable.Empty<string>(); }
         // The stored list is ';'-separated, oldest first; reversing before Distinct keeps each
         // game's newest position. With "a;b;a" the result is a, b.
