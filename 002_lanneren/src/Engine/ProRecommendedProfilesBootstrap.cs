@@ -80,7 +80,7 @@ public static partial class ProRecommendedProfilesBootstrap
         var selected = Seeds
             .Where(def => quiz.SelectedSeedIds.Any(id => id.Equals(def.Id, StringComparison.OrdinalIgnoreCase)))
             .ToList();
-        var windowed = ProSettingsSnapshot.SplitList(ProDataVault.GetList("WindowedGames"));
+        var windowed = ProSettingsSnapshot.SplitList(ProDataVault.GetList("Windowed"));
 
         foreach (var def in selected)
         {
