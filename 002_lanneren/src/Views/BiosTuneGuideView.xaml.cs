@@ -401,7 +401,7 @@ public sealed partial class BiosTuneGuideView : UserControl
         // The button is drawn as primary only while no QR code exists yet.
         var make = Button(_phoneBusy ? T("bt_g_phone_busy", "Tworzę kod...") : (PhoneLive && _phoneQr != null ? T("bt_g_phone_new", "Nowy kod") : T("bt_g_phone_make", "Pokaż kod QR")), _phoneQr == null, "BtPhoneQr");
         make.IsEnabled = !_phoneBusy;
-        make.Click += (_, _) => _ = PhoneOpenAsync(plan, micro, d);
+        make.Click += (_, _) => _ = StartPhoneLink();
         row.Children.Add(make);
         if (PhoneLive)
         {
