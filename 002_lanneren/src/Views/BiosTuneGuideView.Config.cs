@@ -7,13 +7,10 @@ using lanneren.Services.BiosTune;
 
 namespace lanneren.Views;
 
-// The guide's own members its parts call: withdrawing the log consent, the decide screen's
-// loosen / go-back choice, and the verify screen's handlers.
+// The guide's own members its parts call: the decide screen's loosen / go-back choice, and the
+// verify screen's handlers.
 public sealed partial class BiosTuneGuideView
 {
-    /// <summary>Consent taken back: the server drops this install's uploaded sessions.</summary>
-    private static Task WithdrawLogConsentAsync() => BiosTuneLogUpload.WithdrawAsync();
-
     /// <summary>
     /// The decide screen's choice. With a change and a new value: one step looser on the same
     /// micro-step (the attempt counts up, the step is shown again). Without: back to the last good

@@ -240,7 +240,7 @@ public sealed partial class BiosTuneGuideView
                 // This withdrawal runs only when upload was on before and the user has now
                 // unticked it. It is fire-and-forget, so the screen moves on without waiting. Demo
                 // sessions never touch the stored upload setting.
-                if (changed && !_gate4) _ = WithdrawLogConsentAsync();
+                if (changed && !_gate4) _ = WithdrawLogUploadAsync();
             }
             Log(0, "gate", "accepted · log_upload " + (_gate4 ? "on" : "off"));
             // On first acceptance the session goes to the baseline test of current settings. If
