@@ -170,9 +170,8 @@ public sealed partial class MonitorsView : UserControl
             Visibility = Core.SeenNew.Has("mon-edid") ? Visibility.Collapsed : Visibility.Visible,
             Child = new TextBlock { Text = LangExtension.Get("nav_badge_new", "NEW"), Style = SwUi.StyleOf("SwNavNewText") }
         };
-        // The editor opens with no monitor preselected, whichever row was clicked. The button
-        // label changes with the PRO state, but the click handler does not.
-        open.Click += (s, e) => new lanneren.Engine.Windows.EdidEditorWindow(m).ActivatePainted();
+        // Without PRO the click opens the purchase page; with it, the editor for this row's monitor.
+        open.Click += new EdidAction { newBadge = badge, m = m, view = this }.OnClick;
 
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
         actions.Children.Add(badge);
