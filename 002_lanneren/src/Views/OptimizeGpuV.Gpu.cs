@@ -88,9 +88,15 @@ public sealed partial class OptimizeGpuV : UserControl
         _ = ReadAsync();
     }
 
-    // No trial is started here: the button opens the plans page, as Upgrade does.
-    private void TestPro_Click(object sender, RoutedEventArgs e)
-        => Services.TrialUpsellService.OpenPurchase("gpu_view", true);
+    // The trial button (shown while a trial can be offered): asks the server for the trial, then
+    // the gate is applied again and the card is read once PRO access came with it.
+    private async void TestPro_Click(object sender, RoutedEventArgs e)
+    {
+        try { await new lanneren.Engine.Functions().BTNTrial(); }
+        catch { }
+        ApplyLicenseGateUi();
+        if (_isProLicense && !_viewReady) _ = ReadAsync();
+    }
 
     private static Style? ContentDialogStyle()
         => Application.Current?.Resources.TryGetValue("DefaultContentDialogStyle", out var s) == true ? s as Style : null;
