@@ -475,7 +475,7 @@ internal static partial class ProSeekRunner
     {
         foreach (var s in view.Picks.Where(p => p.Group == "svc"))
             foreach (var spec in SpecsOf(s.Id))
-                if (spec.Stop) { app.TurnOfXbox = true; app.SettingUse("TurnOfXbox", true); }
+                if (spec.Stop) { app.TurnOfXbox = true; app.SettingUse("xboxServiceOff", true); }
     }
 }
 
