@@ -201,18 +201,18 @@ namespace lanneren.Engine
 
         // ---- login ----
 
-        /// <summary>The saved user name and password, or an empty array.</summary>
+        /// <summary>The saved user name and password (callers read [0] and [1]); two empty strings when none is saved.</summary>
         public string[] GetLoginData()
         {
             try
             {
-                if (!UserDataVault.IsInitialized || !UserDataVault.UserDataJsonExists()) return Array.Empty<string>();
+                if (!UserDataVault.IsInitialized || !UserDataVault.UserDataJsonExists()) return new[] { "", "" };
                 var o = JObject.Parse(UserDataVault.ReadUserDataJson() ?? "{}");
                 string user = (string)o["username"] ?? "";
                 string pass = Encryption.Decrypt((string)o["password"] ?? "");
-                return user.Length == 0 ? Array.Empty<string>() : new[] { user, pass };
+                return user.Length == 0 ? new[] { "", "" } : new[] { user, pass };
             }
-            catch (JsonException) { return Array.Empty<string>(); }
+            catch (JsonException) { return new[] { "", "" }; }
         }
 
         /// <summary>

@@ -48,7 +48,7 @@ internal static partial class RequestsNotify
         {
             if (NotifyCenter.InGame()) { next = InGameRecheck; return; }
             next = MainShown() ? VisibleEvery : TrayEvery;
-            if (new SwApiClient().GetLoginData().Length == 0 || DateTime.UtcNow - _lastListUtc < FreshEnough) return;
+            if (new SwApiClient().GetLoginData()[0].Length == 0 || DateTime.UtcNow - _lastListUtc < FreshEnough) return;
             int epoch = Volatile.Read(ref _epoch);
             FriendsResult r = await RequestsApi.RequestInboxAsync().ConfigureAwait(false);
             if (!r.Ok || epoch != Volatile.Read(ref _epoch)) return;
