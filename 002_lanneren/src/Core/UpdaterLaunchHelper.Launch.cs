@@ -26,44 +26,11 @@ namespace lanneren.Core
         }
 
         /// <summary>
-        /// Starts the updater with the given arguments ("--verify" checks the files) and waits up to
-        /// 15 s for its process. An updater already running counts as started. The updater asks for
-        /// elevation itself.
+        /// Starts the updater with the given arguments ("--verify" checks the files) and waits for its
+        /// process: EnsureUpdaterRunningAsync, which downloads the updater first when it is missing.
         /// </summary>
         public static async Task<(bool ok, string text)> StartAndConfirmAsync(string arguments = "")
-        {
-            if (IsUpdaterRunning())
-                return (true, string.Empty);
-
-            string exePath = GetUpdaterPath();
-            if (!File.Exists(exePath))
-                return (false, UpdaterExe + " not found");
-
-            try
-            {
-                using var started = Process.Start(new ProcessStartInfo
-                {
-                    FileName = exePath,
-                    WorkingDirectory = Path.GetDirectoryName(exePath) ?? string.Empty,
-                    Arguments = arguments ?? string.Empty,
-                    UseShellExecute = true
-                });
-                if (started is null)
-                    return (false, "Updater did not start");
-
-                for (int i = 0; i < 30; i++)
-                {
-                    if (IsUpdaterRunning()) return (true, string.Empty);
-                    if (started.HasExited) return (false, "Updater exited with code " + started.ExitCode);
-                    await Task.Delay(500).ConfigureAwait(false);
-                }
-                return (false, "Updater did not stay running");
-            }
-            catch (Exception ex)
-            {
-                return (false, ex.Message);
-            }
-        }
+            => await EnsureUpdaterRunningAsync(arguments).ConfigureAwait(false);
 
         /// <summary>FileVersion of a program file, or null when it is missing or has none.</summary>
         private static string? GetInstalledFileVersion(string path)
