@@ -18,9 +18,10 @@ public sealed partial class Mobile_server
                 break;
             case "opt.state": result = MobileOptApi.Snapshot(); break;
             case "opt.set":
-                string? set = MobileOptApi.SetFlag(data.Value<string>("key") ?? "", data.Value<bool?>("on") ?? false, out var optErr);
-                result = set == null ? null : new JObject { ["key"] = set };
-                err = optErr;
+                // SetFlag answers null when the switch was set, else an error code.
+                string key = data.Value<string>("key") ?? "";
+                err = MobileOptApi.SetFlag(key, data.Value<bool?>("on") ?? false, out _);
+                result = err == null ? new JObject { ["key"] = key } : null;
                 break;
             default: handled = false; break;
         }
