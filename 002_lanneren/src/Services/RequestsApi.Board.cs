@@ -12,6 +12,9 @@ internal static partial class RequestsApi
 {
     private static string N(int value) => value.ToString(CultureInfo.InvariantCulture);
 
+    /// <summary>The board's categories, as RequestsWindow names them (Categories above are the friend-request workflow's).</summary>
+    public static readonly string[] BoardCategories = { "game", "app", "feature", "bug", "other" };
+
     private static Task<FriendsResult> Board(string action, Dictionary<string, string> fields)
     {
         fields["lang"] = FriendsApi.Lang();

@@ -27,7 +27,7 @@ public sealed partial class RequestsView : UserControl
         foreach (var s in new[] { "new", "planned", "progress", "done", "rejected" })
             AdminStatusTabs.Children.Add(Seg("ReqAdminStatus", s, StatusLabel(s)));
         AdminCatTabs.Children.Clear();
-        foreach (var c in RequestsApi.Categories) AdminCatTabs.Children.Add(Seg("ReqAdminCat", c, CatLabel(c)));
+        foreach (var c in RequestsApi.BoardCategories) AdminCatTabs.Children.Add(Seg("ReqAdminCat", c, CatLabel(c)));
     }
 
     private void RebuildCatalog()
@@ -333,7 +333,7 @@ public sealed partial class RequestsView : UserControl
                 st.Items.Add(MenuItem(StatusLabel(s) + (card.Status == s ? "  ✓" : ""), "\uE73E", () => AdminOpAsync("request-status", card.Id, new() { ["status"] = s }), false));
             menu.Items.Add(st);
             var cat = new MenuFlyoutSubItem { Text = L("req_ctx_category", "Zmień kategorię"), Icon = new FontIcon { Glyph = "\uE8EC" } };
-            foreach (var c in RequestsApi.Categories)
+            foreach (var c in RequestsApi.BoardCategories)
                 cat.Items.Add(MenuItem(CatLabel(c) + (card.Cat == c ? "  ✓" : ""), "\uE8EC", () => AdminOpAsync("request-category", card.Id, new() { ["category"] = c }), false));
             menu.Items.Add(cat);
             // The pin action sends no value; the same operation is sent whether pinning or

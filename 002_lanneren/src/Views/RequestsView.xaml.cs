@@ -171,7 +171,7 @@ namespace lanneren.Views
             // stored value is consumed either way.
             category ??= _initialCategory; _initialCategory = null;
             // Unknown categories fall back to loading the current tab instead of selecting.
-            if (!string.IsNullOrEmpty(category) && Array.IndexOf(RequestsApi.Categories, category) >= 0)
+            if (!string.IsNullOrEmpty(category) && Array.IndexOf(RequestsApi.BoardCategories, category) >= 0)
                 SelectCategory(category);
             else LoadAsync();
             TryOpenPending();
@@ -194,7 +194,7 @@ namespace lanneren.Views
         private void SelectCategory(string category)
         {
             // Empty or unknown categories map to "all".
-            string cat = string.IsNullOrEmpty(category) || Array.IndexOf(RequestsApi.Categories, category) < 0
+            string cat = string.IsNullOrEmpty(category) || Array.IndexOf(RequestsApi.BoardCategories, category) < 0
                 ? "all" : category;
             CloseOverlays();
             var tab = CatTabs.Children.OfType<RadioButton>().FirstOrDefault(b => (b.Tag as string) == cat);
@@ -222,7 +222,7 @@ namespace lanneren.Views
                     // The "all" tab shows the sum over every known category, e.g. 3 feature and 2
                     // bug gives 5.
                     int n = cat == "all"
-                        ? RequestsApi.Categories.Sum(k => RequestsApi.Int(c, k))
+                        ? RequestsApi.BoardCategories.Sum(k => RequestsApi.Int(c, k))
                         : RequestsApi.Int(c, cat);
                     // Zero counts are hidden rather than shown as "0".
                     if (n > 0) label += "  " + n.ToString(CultureInfo.InvariantCulture);
@@ -261,7 +261,7 @@ namespace lanneren.Views
         private void BuildComposeCategories()
         {
             ComposeCats.Children.Clear();
-            foreach (string c in RequestsApi.Categories)
+            foreach (string c in RequestsApi.BoardCategories)
             {
                 string cat = c;
                 var btn = Seg("ReqComposeCat", cat, CatLabel(cat));
