@@ -408,7 +408,7 @@ namespace lanneren.Views
         /// </summary>
         private async void Ram_ussage_background_click(object sender, RoutedEventArgs e)
         {
-            _ramUsageBackground = BtnStandbyPurge_ramPanel_new.IsOn;
+            _ramUsageBackground = Ram_ussage_background_new.IsOn;
             if (!_proSettingsReady || _syncingProToggles)
                 return;
             PersistProBool("ram_ussage_background", _ramUsageBackground);
