@@ -376,7 +376,7 @@ namespace lanneren.Views
         {
             // Marked handled so Enter does not also reach other handlers, then it reuses the Add
             // button path.
-            if (e.Key == Windows.System.VirtualKey.Enter) { e.Handled = true; Add_Click(sender, new RoutedEventArgs()); }
+            if (e.Key == Windows.System.VirtualKey.Enter) { e.Handled = true; AddButton_Click(sender, new RoutedEventArgs()); }
         }
 
         private async void Add_Click(object sender, RoutedEventArgs e)
