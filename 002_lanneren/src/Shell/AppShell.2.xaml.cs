@@ -49,6 +49,8 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
     public AppShell()
     {
         this.InitializeComponent();
+        // The footer account menu's "Sign out" signs the app out to a guest.
+        FooterMenuLogout.Click += (_, _) => ApplyGuestLogout();
         // The handler also sees wheel events that children have already handled, so tooltips close
         // on any scroll.
         AddHandler(UIElement.PointerWheelChangedEvent, new Microsoft.UI.Xaml.Input.PointerEventHandler((_, _) => CloseOpenToolTips()), true);
