@@ -17,4 +17,6 @@ internal static class AppPages
     public const string Activity = "Menu_Fps";
     public const string MobileSetup = "Menu_Counters";
     public const string Settings = "Menu_Settings";
+    public const string Requests = "Menu_Requests";
+    public const string Friends = "Menu_Friends";
 }

@@ -29,6 +29,11 @@ internal static partial class DeepLink
             ["activity"] = AppPages.Activity,
             ["mobile"] = AppPages.MobileSetup,
             ["settings"] = AppPages.Settings,
+            ["tools"] = AppPages.ToolLoadout,
+            ["requests"] = AppPages.Requests,
+            ["friends"] = AppPages.Friends,
+            ["pro"] = AppPages.GameMode,
+            ["pro_gamezone"] = AppPages.GameMode,
         };
 
     /// <summary>

@@ -100,9 +100,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
         lanneren.Core.DeepLink.Requested += target =>
             DispatcherQueue?.TryEnqueue(() =>
             {
-                var radio = FindDeepLinkRadio(target);
-                if (radio is not null) NavigateTo(radio);
-                else Microsoft.UI.Xaml.Window.Current?.Activate();
+                NavigateToDeepLink(target);
                 if (lanneren.Core.DeepLink.ShouldMinimizeAfterHandle(target))
                     lanneren.Core.DeepLink.MinimizeHostWindow?.Invoke();
             });
@@ -126,11 +124,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
             {
                 // Below the initial nav posts: the landing link wins (#333).
                 DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low,
-                    () =>
-                    {
-                        var radio = FindDeepLinkRadio(pending);
-                        if (radio is not null) NavigateTo(radio);
-                    });
+                    () => NavigateToDeepLink(pending));
             }
         };
 

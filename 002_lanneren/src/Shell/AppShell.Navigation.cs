@@ -25,6 +25,14 @@ public sealed partial class AppShell : UserControl
         else radio.IsChecked = true;
     }
 
-    /// <summary>Opens a normalized lanneren:// route the way a link click does.</summary>
-    internal void NavigateToDeepLink(string route) => OpenDeepLink(route);
+    /// <summary>
+    /// Opens a normalized lanneren:// route the way a link click does: a page of DeepLink.Pages
+    /// (tools/&lt;id&gt;, requests/&lt;id&gt;, pro, friends/&lt;pid&gt;) through OpenDeepLink, else the sidebar radio so named.
+    /// </summary>
+    internal void NavigateToDeepLink(string route)
+    {
+        if (lanneren.Core.DeepLink.Pages.ContainsKey(lanneren.Core.DeepLink.PageOf(route))) OpenDeepLink(route);
+        else if (FindDeepLinkRadio(route) is { } radio) NavigateTo(radio);
+        else Microsoft.UI.Xaml.Window.Current?.Activate();
+    }
 }
