@@ -82,7 +82,11 @@ public sealed partial class ApiServer
 
         OnMember("requests_profile", (_, me) => Ok(new JsonObject { ["me"] = new JsonObject { ["display"] = me.Nick } }));
 
-        OnMember("requests_admin", (_, _) => Fail("forbidden"));
+        OnMember("requests_admin", (r, _) =>
+        {
+            State.Reports.Add((r["action"], new Dictionary<string, string>(r.Fields)));
+            return Fail("forbidden");
+        });
 
         OnMember("requests_report", (r, me) =>
         {

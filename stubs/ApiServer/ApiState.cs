@@ -52,7 +52,7 @@ public sealed partial class ApiState
     public List<JsonObject> BetaQuestions { get; } = new();
 
     /// <summary>What the app reported: monitor_oc_report, beta_feedback_submit, friends_report, client_stamp,
-    /// online_heartbeat, free_api_login.</summary>
+    /// online_heartbeat, free_api_login, requests_admin (refused).</summary>
     public List<(string Action, IReadOnlyDictionary<string, string> Fields)> Reports { get; } = new();
 
     /// <summary>HW dump collection switch and consent version (hwdump_config).</summary>

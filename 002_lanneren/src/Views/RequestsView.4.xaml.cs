@@ -24,7 +24,7 @@ namespace lanneren.Views
 {
     public sealed partial class RequestsView : UserControl
     {
-        // Szablon karty zgłoszenia: treść, notatka, meta, odznaki autora, komentarze,
+        // Szablon karty zgłoszenia: tytuł, treść, notatka, meta, odznaki autora, komentarze,
         // kategoria/status/przypięte/ukryte/w aplikacji oraz wynik głosowania.
         private const string CardTemplateXaml = """
             <DataTemplate xmlns="http://schemas.microsoft.com/winfx/2006/xaml/presentation">
@@ -34,6 +34,7 @@ namespace lanneren.Views
                   <ColumnDefinition Width="Auto"/>
                 </Grid.ColumnDefinitions>
                 <StackPanel Spacing="4">
+                  <TextBlock Text="{Binding Title, Mode=OneTime}" TextWrapping="Wrap"/>
                   <TextBlock Text="{Binding Body, Mode=OneTime}" Visibility="{Binding BodyVisibility, Mode=OneTime}" TextWrapping="Wrap"/>
                   <Border Visibility="{Binding NoteVisibility, Mode=OneWay}">
                     <TextBlock TextWrapping="Wrap"><Run Text="{Binding Note, Mode=OneWay}"/></TextBlock>

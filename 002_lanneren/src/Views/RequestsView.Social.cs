@@ -52,6 +52,7 @@ public sealed partial class RequestsView : UserControl
             case "request-category": return AdminOpItem("category", id, new() { ["cat"] = Get("category") });
             case "request-pin": return AdminOpItem("pin", id, new());
             case "request-hide": return AdminOpItem(_items.FirstOrDefault(x => x.Id == id)?.Hidden == true ? "unhide" : "hide", id, new());
+            case "request-unhide": return AdminOpItem("unhide", id, new());
             case "request-delete": return AdminOpItem("delete", id, new());
             case "requests-block": return AdminOpItem("ban", id, new() { ["type"] = Get("target") == "publisher" ? "request" : "comment" });
             default: return AdminOpItem(op, id, extra ?? new());

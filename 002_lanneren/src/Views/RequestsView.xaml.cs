@@ -62,6 +62,14 @@ namespace lanneren.Views
             this.InitializeComponent();
             RequestsList.ItemsSource = _items;
             SimilarList.ItemsSource = _similar;
+            RequestsList.ItemTemplate = SimilarList.ItemTemplate = CreateCardTemplate();
+            // The template cannot name a handler, so each card row carries its request for the right-tap menu.
+            RequestsList.ContainerContentChanging += (_, a) =>
+            {
+                a.ItemContainer.Tag = a.Item;
+                a.ItemContainer.RightTapped -= Card_RightTapped;
+                a.ItemContainer.RightTapped += Card_RightTapped;
+            };
             CatalogList.ItemsSource = _catalogMatches;
             CommentsList.ItemsSource = _comments;
             // Typing restarts the 350 ms timer; the list reloads only after a pause, and only if

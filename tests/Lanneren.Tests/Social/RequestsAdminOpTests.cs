@@ -1,0 +1,32 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using lanneren.Engine;
+using lanneren.Engine.Management;
+using lanneren.Views;
+using Xunit;
+
+namespace Lanneren.Tests.Social;
+
+// The Requests page's team actions reach the board under the board's op names (stand-in API server on 127.0.0.1).
+public class RequestsAdminOpTests
+{
+    [Fact]
+    public async Task Unhide_sends_the_boards_unhide_op()
+    {
+        UserDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-rop-").FullName);
+        using var server = new ApiServer.ApiServer();
+        server.Start();
+        ApiAddress.Value = server.BaseAddress.ToString();
+        try
+        {
+            var view = (RequestsView)RuntimeHelpers.GetUninitializedObject(typeof(RequestsView));
+            var op = typeof(RequestsView).GetMethod("RequestsOpAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
+
+            await (Task)op.Invoke(view, new object?[] { "request-unhide", 7, null })!;
+
+            var sent = Assert.Single(server.State.Reports, r => r.Action == "requests_admin").Fields;
+            Assert.Equal(("unhide", "7"), (sent["op"], sent["id"]));
+        }
+        finally { ApiAddress.Value = ""; }
+    }
+}
