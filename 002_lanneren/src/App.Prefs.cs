@@ -8,8 +8,6 @@ public partial class App
     public bool ApiExcludeListOnOff;
     public bool ApiKillListOnOff;
     public bool ApiSuspendListOnOff;
-    public bool BasicDisablePowerSaving;
-    public bool BasicMemoryCompression;
     public bool BasicNetBoost;
     public bool BasicNetGamePriority;
     public bool BasicNetIntModOff;
@@ -21,7 +19,6 @@ public partial class App
     public bool BasicSvcReports;
     public bool BasicSvcSearch;
     public bool BasicSvcTelemetry;
-    public bool BasicSvcTemp;
     public List<string> CatalogExcludeSkipProcesses = new();
     public List<string> CatalogKillSkipProcesses = new();
     public List<string> CatalogRamSkipProcesses = new();

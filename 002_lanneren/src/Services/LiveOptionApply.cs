@@ -89,7 +89,7 @@ internal static class LiveOptionApply
         }
     }
 
-    private static async Task ApplyKeyAsync(App app, string key)
+    internal static async Task ApplyKeyAsync(App app, string key)
     {
         var pc = new OptimizePC();
 
@@ -199,7 +199,7 @@ internal static class LiveOptionApply
         }
     }
 
-    private static (string Title, string StatusName, bool Enabled) Describe(App app, string key)
+    internal static (string Title, string StatusName, bool Enabled) Describe(App app, string key)
     {
         switch (key)
         {

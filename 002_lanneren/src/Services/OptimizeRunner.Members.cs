@@ -22,6 +22,11 @@ public static partial class OptimizeRunner
     /// <summary>Switches Pro on or off, not forced: the start-up block and the licence gate apply.</summary>
     public static Task OptimizePro_Run(bool run) => OptimizePro_Run(false, run);
 
+    /// <summary>The Basic page's own switches Basic on applies, by the keys the page saves them under: the ones it has on.</summary>
+    internal static List<string> BasicOptionKeysOn(App app) =>
+        new[] { "xboxServiceOff", "ChangePowerPlan", "FlipOptimizeEnabled", "BasicNetBoost", "MemoryCompression", "CleanTempOnBasic" }
+            .Where(key => LiveOptionApply.Describe(app, key).Enabled).ToList();
+
     /// <summary>Pro UI marks left from a session whose engine is gone are cleared.</summary>
     private static void ClearStaleProUiFlags(App app)
     {

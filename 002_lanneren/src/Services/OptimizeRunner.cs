@@ -176,41 +176,27 @@ public static partial class OptimizeRunner
                         () => optimizePc.BasicServiceStep("remote", true)).ConfigureAwait(false);
 
                 if (app.BasicSvcNetwork)
-                {
-                    var netOpt = NetworkBoostSaveLoad.LoadOrDefault();
-                    await RunBasicOptionStepAsync("Optymalizacja TCP i wyłączanie Nagle", "TCP optimization and Nagle off", true,
-                        async () => await Task.Run(() => BasicNetworkBoost.Apply(netOpt)).ConfigureAwait(false)).ConfigureAwait(false);
-                }
+                    await RunBasicOptionStepAsync("Wyłączanie usług sieciowych", "Disabling network services", true,
+                        () => optimizePc.BasicServiceStep("network", true)).ConfigureAwait(false);
 
                 if (app.BasicSvcSearch)
                     await RunBasicOptionStepAsync("Zatrzymywanie Windows Search (+ Defrag)", "Stopping Windows Search (+ Defrag)", true,
                         () => optimizePc.BasicServiceStep("search", true)).ConfigureAwait(false);
 
-                if (app.BasicDisablePowerSaving)
-                    await RunBasicOptionStepAsync("Ultimate Performance + USB 0% (zapas CPU dla gry)", "Ultimate Performance + USB 0% (CPU headroom for game)", true,
-                        () => optimizePc.PowerPlanChange(true)).ConfigureAwait(false);
-
-                if (app.BasicMemoryCompression)
-                    await RunBasicOptionStepAsync("Memory Compression OFF (reboot to finish)", "Memory Compression OFF (reboot to finish)", true,
-                        async () => await MemoryCompressionGuard.ApplyAsync(true).ConfigureAwait(false)).ConfigureAwait(false);
+                // The page's own switches, each as LiveOptionApply applies it when switched during a session.
+                foreach (var key in BasicOptionKeysOn(app))
+                {
+                    var (pl, en, _) = LiveOptionApply.Describe(app, key);
+                    await RunBasicOptionStepAsync(pl, en, true, () => LiveOptionApply.ApplyKeyAsync(app, key)).ConfigureAwait(false);
+                }
 
                 // This step runs on every Basic start, whatever option flags are set.
                 await RunBasicOptionStepAsync("Tuning kolejki sieci NVIDIA (MPO+PTN)", "NVIDIA network queue tuning (MPO+PTN)", true,
                     () => FpsGainFloor.EnsureAppliedAsync()).ConfigureAwait(false);
 
-                if (app.BasicSvcTemp)
-                await RunBasicOptionStepAsync("Czyszczenie plików tymczasowych", "Cleaning temporary files", true,
-                    () => Task.Run(optimizePc.OptimizeTempFiles)).ConfigureAwait(false);
-
                 if (app.BasicSvcReports)
                     await RunBasicOptionStepAsync("Wyłączanie raportów systemowych", "Disabling system reports", true,
                         () => optimizePc.OptimizeScheduledTasks(true)).ConfigureAwait(false);
-
-                if (HasAnyBasicServiceGroup(app))
-                {
-                    await RunBasicOptionStepAsync("Zatrzymywanie Windows Search", "Stopping Windows Search", true,
-                        () => optimizePc.BasicServiceStep("search", true)).ConfigureAwait(false);
-                }
 
                 AppLog.Info("Basic ON — done");
                 NvidiaSessionProfile.Reapply();
@@ -231,6 +217,10 @@ public static partial class OptimizeRunner
                     () => optimizePc.BasicServiceStep("location", false)).ConfigureAwait(false);
                 await RunBasicOptionStepAsync("Przywracanie zarządzanych usług (Netflix, Steam, Google, Discord…)", "Restoring managed services (Netflix, Steam, Google, Discord…)", false,
                     () => optimizePc.BasicServiceStep("remote", false)).ConfigureAwait(false);
+                await RunBasicOptionStepAsync("Przywracanie usług sieciowych", "Restoring network services", false,
+                    () => optimizePc.BasicServiceStep("network", false)).ConfigureAwait(false);
+                await RunBasicOptionStepAsync("Przywracanie usług Xbox", "Restoring Xbox services", false,
+                    () => optimizePc.XboxOptimizeServices(false)).ConfigureAwait(false);
                 await RunBasicOptionStepAsync("Przywracanie domyślnego planu zasilania + USB / sen dysków", "Restoring default power plan + USB / disk sleep", false,
                     () => optimizePc.PowerPlanChange(false)).ConfigureAwait(false);
                 await RunBasicOptionStepAsync("Przywracanie raportów systemowych", "Restoring system reports", false,
