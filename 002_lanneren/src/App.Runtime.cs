@@ -14,9 +14,11 @@ public partial class App
     public bool OptimizeStepsIndeterminate;
     public bool Test_Optimize_Probtn_show;
     public bool fsopt;
-    public bool loadingBASIC;
+    /// <summary>Basic's run-busy state under the name Home, the Basic page and LiveOptionApply read; the runner writes IsBasicBusy.</summary>
+    public bool loadingBASIC { get => IsBasicBusy; set => IsBasicBusy = value; }
     public bool loadingMobile;
-    public bool loadingPRO;
+    /// <summary>The PRO run's loading flag (proOptimizeStepIsLoading, which the runner writes) under the name its readers use.</summary>
+    public bool loadingPRO { get => proOptimizeStepIsLoading; set => proOptimizeStepIsLoading = value; }
     /// <summary>Basic's on/off state under the name the pages, the tray and the Configurator read; the runner writes BasicSessionOn.</summary>
     public bool optimize { get => BasicSessionOn; set => BasicSessionOn = value; }
     public int optimizeBasicStepPercent;

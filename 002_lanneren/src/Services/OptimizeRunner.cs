@@ -249,6 +249,9 @@ public static partial class OptimizeRunner
             app.OptimizeStepsIndeterminate = true;
             
             Interlocked.Exchange(ref _basicRunInFlight, 0);
+            // A switch queued while this run went on: the session restarts for the newest request.
+            if ((Volatile.Read(ref _wantOn) != 0) != shouldStart)
+                _ = OptimizeBasic_RunCore(null, debounce: false);
         }
     }
 

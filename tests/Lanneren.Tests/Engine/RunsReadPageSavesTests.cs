@@ -25,4 +25,19 @@ public class RunsReadPageSavesTests
         Assert.Contains("ChangePowerPlan", keys);
         Assert.DoesNotContain("MemoryCompression", keys);
     }
+
+    [Fact]
+    public void The_run_busy_state_the_runner_sets_is_what_Home_and_the_pages_read()
+    {
+        var app = NewApp();
+
+        app.IsBasicBusy = true;
+        app.proOptimizeStepIsLoading = true;
+        Assert.True(app.loadingBASIC);
+        Assert.True(app.loadingPRO);
+
+        app.ClearCockpitBusyFlags();
+        Assert.False(app.IsBasicBusy);
+        Assert.False(app.proOptimizeStepIsLoading);
+    }
 }
