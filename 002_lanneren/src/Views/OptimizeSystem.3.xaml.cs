@@ -116,14 +116,16 @@ namespace lanneren.Views
             PersistDesiredFromUi(intent);
         }
 
-        /// <summary>Run optimize all from Hub boot.</summary>
-        public static Task<bool> RunFromCockpitAsync()
+        /// <summary>Run optimize all from Hub boot; its result is saved as the Optimize all button saves it.</summary>
+        public static async Task<bool> RunFromCockpitAsync()
         {
             // A fresh page instance is built just to reuse the apply logic; its toggles carry no
             // user edits, so every value comes from the active profile read inside
             // RunOptimizeAllAsync.
             var page = new OptimizeSystem();
-            return page.RunOptimizeAllAsync();
+            var intent = await page.RunOptimizeAllAsync();
+            page.PersistDesiredFromUi(intent);
+            return intent;
         }
 
         public async Task<bool> RunOptimizeAllAsync()
@@ -136,6 +138,9 @@ namespace lanneren.Views
             // Controls stay disabled for the whole batch so clicks cannot start a second toggle
             // run; they are re-enabled only from the queued UI callback at the end of the worker.
             SetControlsEnabled(false);
+            // The "create a restore point before optimizing" box; a failed point does not stop the tweaks.
+            if (CreateRestorePointOnOptimizeCheckBox?.IsChecked == true)
+                await Task.Run(() => RestorePointManager.CreateRestorePointDetailed());
 
             // Apply selections from profile safely on UI
             FixPrivacySettings.IsOn = p.OptimizePrivacySettingsBool;

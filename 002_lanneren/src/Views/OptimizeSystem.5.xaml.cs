@@ -130,6 +130,10 @@ namespace lanneren.Views
                         _syncingToggles = false;
                         ShowApplyFailure(rec, detail);
                     }
+                    // The choice is saved per setting (intent kept as it is), so the start-up heal
+                    // re-applies what the page now shows.
+                    if (ok)
+                        PersistDesiredFromUi(Engine.Management.SystemOptiVault.HasIntent);
                     CrashProbe.Line(tag + " done ok=" + ok);
                 });
             });
