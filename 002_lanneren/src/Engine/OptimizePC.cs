@@ -438,13 +438,14 @@ namespace lanneren.Engine
                 Run($"schtasks /Change /TN \"{task}\" {(optimize ? "/Disable" : "/Enable")}");
         });
 
-        /// <summary>Deletes what can be deleted in the user's and Windows' temp folders; files in use stay.</summary>
-        public void OptimizeTempFiles()
+        /// <summary>Basic's temp clean: the temp folders its page picked (CleanTempTargets, user / Windows temp).</summary>
+        public void OptimizeTempFiles() => CleanTempFolders(Management.BasicTempTargets.Parse(
+            Management.UserDataVault.IsInitialized ? Management.UserDataVault.GetSettingValue("CleanTempTargets") : null));
+
+        /// <summary>Deletes what can be deleted in the given temp folders (BasicTempTargets ids); files in use stay.</summary>
+        private static void CleanTempFolders(IEnumerable<string> targets)
         {
-            var folders = new List<string> { Path.GetTempPath() };
-            if (OperatingSystem.IsWindows())
-                folders.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "Temp"));
-            foreach (var folder in folders.Where(Directory.Exists).Distinct(StringComparer.OrdinalIgnoreCase))
+            foreach (var folder in targets.Select(Management.BasicTempTargets.Folder).Where(Directory.Exists).Distinct(StringComparer.OrdinalIgnoreCase))
             {
                 foreach (var file in SafeEnumerate(() => Directory.EnumerateFiles(folder)))
                     try { File.Delete(file); } catch (IOException) { } catch (UnauthorizedAccessException) { }
@@ -456,7 +457,7 @@ namespace lanneren.Engine
         /// <summary>The Tools page's temp clean: temp folders and the DNS cache.</summary>
         public void TempClean()
         {
-            OptimizeTempFiles();
+            CleanTempFolders(Management.BasicTempTargets.All);
             Run("ipconfig /flushdns");
         }
 

@@ -27,7 +27,7 @@ public sealed class RamCleanProgress
 }
 
 /// <summary>Frees physical memory: trims the working set of every process it may open (except the
-/// names to skip, e.g. a running game) and then purges the standby list. Off Windows, or without
+/// names to skip, e.g. a running game) and then, with Home's standby box ticked, purges the standby list. Off Windows, or without
 /// the rights, it frees nothing and says so with a zero result.</summary>
 public static class RamCleaner
 {
@@ -77,7 +77,8 @@ public static class RamCleaner
             finally { p.Dispose(); }
             if (progress != null && ++i % 16 == 0) Report(progress, total, availBefore, name);
         }
-        PurgeStandby();
+        if (Microsoft.UI.Xaml.Application.Current is App { RamCleanStandby: true })
+            PurgeStandby();
         TryMemory(out _, out long availAfter);
         Report(progress, total, availBefore);
         CrashProbe.Line("RAM clean trimmed=" + trimmed + " freed=" + Math.Max(0, availAfter - availBefore));

@@ -1,12 +1,13 @@
 using System.Runtime.CompilerServices;
 using lanneren;
+using lanneren.Engine;
 using lanneren.Engine.Management;
 using lanneren.Services;
 using Xunit;
 
 namespace Lanneren.Tests.Engine;
 
-// Issue 23: the Basic run reads what the Basic page saves; the run-busy state is one.
+// Issue 23: the Basic run reads what the Basic page saves; the run-busy state is one; Basic's temp clean cleans the folders its page picked.
 public class RunsReadPageSavesTests
 {
     // The WinUI Application cannot be constructed off Windows; these rules only read and write its state.
@@ -39,5 +40,36 @@ public class RunsReadPageSavesTests
         app.ClearCockpitBusyFlags();
         Assert.False(app.IsBasicBusy);
         Assert.False(app.proOptimizeStepIsLoading);
+    }
+
+    [Fact]
+    public void Basic_temp_clean_cleans_only_the_temp_folders_the_page_picked()
+    {
+        var root = Directory.CreateTempSubdirectory("lanneren-temptargets-").FullName;
+        var userTemp = Directory.CreateDirectory(Path.Combine(root, "user")).FullName;
+        var windowsTemp = Directory.CreateDirectory(Path.Combine(root, "win", "Temp")).FullName;
+        File.WriteAllText(Path.Combine(userTemp, "keep.tmp"), "");
+        File.WriteAllText(Path.Combine(windowsTemp, "old.tmp"), "");
+        var tmpdir = Environment.GetEnvironmentVariable("TMPDIR");
+        var systemRoot = Environment.GetEnvironmentVariable("SystemRoot");
+        try
+        {
+            Environment.SetEnvironmentVariable("TMPDIR", userTemp);
+            Environment.SetEnvironmentVariable("SystemRoot", Path.Combine(root, "win"));
+            Assert.StartsWith(userTemp, Path.GetTempPath());
+            UserDataVault.Initialize(Path.Combine(root, "vault"));
+            UserDataVault.UpsertSettingValue("CleanTempTargets", BasicTempTargets.Join(new[] { "windows" }));
+
+            new OptimizePC().OptimizeTempFiles();
+
+            Assert.True(File.Exists(Path.Combine(userTemp, "keep.tmp")));
+            Assert.False(File.Exists(Path.Combine(windowsTemp, "old.tmp")));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("TMPDIR", tmpdir);
+            Environment.SetEnvironmentVariable("SystemRoot", systemRoot);
+            Directory.Delete(root, true);
+        }
     }
 }
