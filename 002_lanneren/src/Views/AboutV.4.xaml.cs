@@ -166,13 +166,13 @@ public sealed partial class AboutV : UserControl, INotifyPropertyChanged, lanner
         Content = about_pc_root;
 
         // Tab bar with "new" badges
-        PcTab_Overview = new RadioButton { GroupName = "PcTabs", Content = "Overview", IsChecked = true };
-        PcTab_Specs = new RadioButton { GroupName = "PcTabs", Content = "Specs" };
-        PcTab_Sensors = new RadioButton { GroupName = "PcTabs", Content = "Sensors" };
-        PcTab_Devices = new RadioButton { GroupName = "PcTabs", Content = "Devices" };
-        PcTab_Drivers = new RadioButton { GroupName = "PcTabs", Content = "Drivers" };
-        PcTab_Log = new RadioButton { GroupName = "PcTabs", Content = "Log" };
-        PcTab_Info = new RadioButton { GroupName = "PcTabs", Content = "Info" };
+        PcTab_Overview = new RadioButton { GroupName = "PcTabs", Content = "Overview", Tag = "0", IsChecked = true };
+        PcTab_Specs = new RadioButton { GroupName = "PcTabs", Content = "Specs", Tag = "1" };
+        PcTab_Sensors = new RadioButton { GroupName = "PcTabs", Content = "Sensors", Tag = "2" };
+        PcTab_Devices = new RadioButton { GroupName = "PcTabs", Content = "Devices", Tag = "3" };
+        PcTab_Drivers = new RadioButton { GroupName = "PcTabs", Content = "Drivers", Tag = "4" };
+        PcTab_Log = new RadioButton { GroupName = "PcTabs", Content = "Log", Tag = "5" };
+        PcTab_Info = new RadioButton { GroupName = "PcTabs", Content = "Info", Tag = "6" };
         PcTab_Overview.Checked += PcTab_Checked;
         PcTab_Specs.Checked += PcTab_Checked;
         PcTab_Sensors.Checked += PcTab_Checked;
@@ -197,6 +197,8 @@ public sealed partial class AboutV : UserControl, INotifyPropertyChanged, lanner
 
         // Refresh interval with countdown arc
         RefreshIntervalCombo = new ComboBox();
+        foreach (var ms in new[] { 1000, 2000, 4500, 10000 })
+            RefreshIntervalCombo.Items.Add(new ComboBoxItem { Content = (ms / 1000.0).ToString("0.#", System.Globalization.CultureInfo.CurrentCulture) + " s", Tag = ms.ToString(System.Globalization.CultureInfo.InvariantCulture) });
         RefreshIntervalCombo.SelectionChanged += RefreshIntervalCombo_SelectionChanged;
         RefreshCountdownArc = new Microsoft.UI.Xaml.Shapes.Path { StrokeThickness = 2, Stroke = new SolidColorBrush(Colors.Gray) };
         RefreshCountdownHost = new Grid();
@@ -334,12 +336,12 @@ public sealed partial class AboutV : UserControl, INotifyPropertyChanged, lanner
         sensorToolbar.Children.Add(collapseAll);
         sensorToolbar.Children.Add(exportCsv);
 
-        SensorHwFilter_All = new RadioButton { GroupName = "SensorHwFilter", IsChecked = true };
-        SensorHwFilter_Cpu = new RadioButton { GroupName = "SensorHwFilter" };
-        SensorHwFilter_Gpu = new RadioButton { GroupName = "SensorHwFilter" };
-        SensorHwFilter_Ram = new RadioButton { GroupName = "SensorHwFilter" };
-        SensorHwFilter_Disks = new RadioButton { GroupName = "SensorHwFilter" };
-        SensorHwFilter_Network = new RadioButton { GroupName = "SensorHwFilter" };
+        SensorHwFilter_All = new RadioButton { GroupName = "SensorHwFilter", Tag = "all", IsChecked = true };
+        SensorHwFilter_Cpu = new RadioButton { GroupName = "SensorHwFilter", Tag = "cpu" };
+        SensorHwFilter_Gpu = new RadioButton { GroupName = "SensorHwFilter", Tag = "gpu" };
+        SensorHwFilter_Ram = new RadioButton { GroupName = "SensorHwFilter", Tag = "memory" };
+        SensorHwFilter_Disks = new RadioButton { GroupName = "SensorHwFilter", Tag = "storage" };
+        SensorHwFilter_Network = new RadioButton { GroupName = "SensorHwFilter", Tag = "network" };
         SensorHwFilter_All.Checked += SensorHwFilter_Checked;
         SensorHwFilter_Cpu.Checked += SensorHwFilter_Checked;
         SensorHwFilter_Gpu.Checked += SensorHwFilter_Checked;
@@ -355,6 +357,9 @@ public sealed partial class AboutV : UserControl, INotifyPropertyChanged, lanner
         filterRow.Children.Add(SensorHwFilter_Network);
 
         CpuTempSourceModeCombo = new ComboBox();
+        foreach (var (mode, label) in new[] { ("Auto", lanneren.Properties.Langs.lang.CpuTempSourceAuto), ("MaxCores", lanneren.Properties.Langs.lang.CpuTempSourceMaxCores),
+                     ("AvgCores", lanneren.Properties.Langs.lang.CpuTempSourceAvgCores), ("Sensor", lanneren.Properties.Langs.lang.CpuTempSourceSensor) })
+            CpuTempSourceModeCombo.Items.Add(new ComboBoxItem { Content = label, Tag = mode });
         CpuTempSourceModeCombo.SelectionChanged += CpuTempSourceModeCombo_SelectionChanged;
         CpuTempSourceSensorCombo = new ComboBox();
         CpuTempSourceSensorCombo.SelectionChanged += CpuTempSourceSensorCombo_SelectionChanged;
@@ -363,7 +368,17 @@ public sealed partial class AboutV : UserControl, INotifyPropertyChanged, lanner
         tempSourceRow.Children.Add(CpuTempSourceSensorCombo);
 
         SensorTreeHeader = new Grid();
-        SensorTreeItems = new ListView();
+        SensorTreeItems = new ListView
+        {
+            ItemsSource = FlatSensorRows,
+            ItemTemplate = (DataTemplate)Microsoft.UI.Xaml.Markup.XamlReader.Load(
+                "<DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:local='using:lanneren.Views'><local:SensorTreeRow/></DataTemplate>")
+        };
+        // Each row shows the node its container holds.
+        SensorTreeItems.ContainerContentChanging += (_, args) =>
+        {
+            if (args.ItemContainer.ContentTemplateRoot is SensorTreeRow row) row.Node = args.Item as HardwareMonitorNode;
+        };
         SensorTreeContainer = new Border { Child = SensorTreeItems };
         SensorTreeLoading = new StackPanel();
 
