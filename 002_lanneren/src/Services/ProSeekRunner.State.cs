@@ -106,7 +106,7 @@ internal static partial class ProSeekRunner
     /// <summary>Makes the row the current step and shows what is being changed.</summary>
     private static void Arm(List<SeekRow> rows, string id, string note)
     {
-        lock (Gate) { _view.Index = rows.FindIndex(r => r.Id == id); _view.Applied = note; _view.Note = note; _view.Version++; }
+        lock (Gate) { _view.Index = rows.FindIndex(r => r.Id == id); _view.Note = note; _view.Version++; }
         LiveLog(note);
     }
 

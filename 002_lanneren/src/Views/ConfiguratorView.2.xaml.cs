@@ -108,7 +108,7 @@ public sealed partial class ConfiguratorView : UserControl
             var saved = Configurator.LoadAnswers();
             _answered = saved != null;
             if (saved != null) _answers = saved;
-            if (_diag == null && !_diagBusy) _ = DiagnoseAsync();
+            if (_diag == null && !_diagBusy) _ = RunDiagnosisAsync();
             Refresh();
         }
         catch (Exception) { }

@@ -186,7 +186,7 @@ public sealed partial class ConfiguratorView : UserControl
         // "Want the next level?" always closes a run, for Free and Pro alike; Free
         // also gets the Pro card under it.
         ResultPanel.Children.Add(MoreCard(r.Pro || ProNow()));
-        if (!r.Pro && !ProNow()) ResultPanel.Children.Add(ProCard());
+        if (!r.Pro && !ProNow() && !lanneren.Engine.Management.UserDataVault.GetSettingBool("ConfiguratorProDismissed", false)) ResultPanel.Children.Add(ProCard());
     }
 
     private static Border MetricTile(string name, string means, double pct, double before, double after, bool any)

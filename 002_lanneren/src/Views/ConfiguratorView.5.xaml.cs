@@ -141,7 +141,8 @@ public sealed partial class ConfiguratorView : UserControl
         SuggestBackground = a.SuggestBackground, Precise = a.Precise, Length = a.Length,
         GfxLevel = a.GfxLevel, Second = a.Second,
         EsportArena = a.EsportArena, Scope = a.Scope, FreeUser = a.FreeUser,
-        Tests = new List<string>(a.Tests), RestorePoint = a.RestorePoint
+        Tests = new List<string>(a.Tests), RestorePoint = a.RestorePoint,
+        Allow = new Dictionary<string, bool>(a.Allow)
     };
 
     private FrameworkElement RestoreToggle()

@@ -69,7 +69,7 @@ public sealed partial class ConfiguratorView : UserControl
         var later = new Button { Content = T("cfg_pro_later"), Style = (Style)Resources["CfgSmallButton"] };
         // The flag is set before Refresh so the rebuilt view can take the dismissal into account.
         // This handler is not wrapped in Safe.
-        later.Click += (_, _) => { (Application.Current as App)?.SettingUse("ConfiguratorProDismissed", true); Refresh(); };
+        later.Click += (_, _) => { (Application.Current as App)?.SettingUse("ConfiguratorProDismissed", true); ResultPanel.Children.Clear(); Refresh(); };
         actions.Children.Add(later);
         stack.Children.Add(actions);
         card.Child = stack;
@@ -80,9 +80,9 @@ public sealed partial class ConfiguratorView : UserControl
     {
         var button = new Button { Content = T("cfg_new_test"), Style = (Style)Resources["CfgSmallButton"] };
         // The shown result is cleared before Refresh so the redraw does not show the old run.
-        // DiagnoseAsync is not awaited, so Safe only sees exceptions thrown before its first
+        // RunDiagnosisAsync is not awaited, so Safe only sees exceptions thrown before its first
         // await.
-        button.Click += (_, _) => Safe(() => { _showResult = false; _shown = null; ResultPanel.Children.Clear(); Refresh(); DiagnoseAsync(); }, "NewTest");
+        button.Click += (_, _) => Safe(() => { _showResult = false; _shown = null; ResultPanel.Children.Clear(); Refresh(); RunDiagnosisAsync(); }, "NewTest");
         return button;
     }
 

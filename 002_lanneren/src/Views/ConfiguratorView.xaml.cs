@@ -51,6 +51,7 @@ public sealed partial class ConfiguratorView : UserControl
 
     private async Task PrecheckAsync(ConfigDiagnosis d)
     {
+        await LoadPicksAsync(d);
         StartPanel.Children.Add(Section(T("cfg_pre_title"), T("cfg_pre_text")));
         StartPanel.Children.Add(PauseCard(d));
 
