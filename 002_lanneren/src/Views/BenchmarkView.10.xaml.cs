@@ -19,6 +19,8 @@ namespace lanneren.Views;
 
 public sealed partial class BenchmarkView : UserControl
 {
+    private void CheckUpdateButton_Click(object sender, RoutedEventArgs e) => _ = CheckManifestAsync(false);
+
     /// <summary>
     /// Checks for the latest package; when silent, no status or error is shown, but the page still
     /// refreshes before and after the check.

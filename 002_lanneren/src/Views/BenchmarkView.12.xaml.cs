@@ -131,6 +131,8 @@ public sealed partial class BenchmarkView : UserControl
         Refresh();   // Buttons auf aktiven Zustand aktualisieren
     }
 
+    private void RepeatButton_Click(object sender, RoutedEventArgs e) => RerunLast();
+
     private async void RerunLast()
     {
         try {

@@ -188,9 +188,8 @@ public sealed partial class BenchmarkView
             // iteration in C#.
             show.Click += (_, _) => BenchController.Show(r);
             var del = new Button { Content = T("delete"), Style = (Style)Resources["BenchSmallButton"] };
-            // Deletion only updates persistence. The list is not rebuilt here, so refreshing
-            // depends on whatever reacts to the history change.
-            del.Click += (_, _) => BenchVault.Remove(r.Id);
+            // Nothing else reacts to a removal, so the list is rebuilt here.
+            del.Click += (_, _) => { BenchVault.Remove(r.Id); BuildHistory(); };
             act.Children.Add(show); act.Children.Add(del);
             Grid.SetColumn(act, 3);
             g.Children.Add(act);

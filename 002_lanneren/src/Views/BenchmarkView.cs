@@ -139,13 +139,12 @@ public sealed partial class BenchmarkView : UserControl
     // The chip currently checked — "all" when none is (between rebuilds).
     string HistoryCat => HistoryFilter.Children.OfType<RadioButton>().FirstOrDefault(r => r.IsChecked == true)?.Tag as string ?? "all";
 
-    // Which filter chip a run belongs to.
+    // Which filter chip a run belongs to: the arenas under "arena", a stress run under the part it
+    // loads, any other run under its mode (a quick run only under "all").
     static string Category(BenchHistoryRow r)
     {
-        if (r.Kind == "stress") return "stress";
-        // Everything that is not a stress run and not quick mode, including an unknown or empty
-        // mode, is filed under "single".
-        return r.Mode == "quick" ? "quick" : "single";
+        if (BenchController.IsArena(r.Mode)) return "arena";
+        return r.Mode.StartsWith("stress-", StringComparison.Ordinal) ? r.Mode["stress-".Length..] : r.Mode;
     }
 
     // The number a run sorts by: its overall score, else the weakest per-part score, else pass/fail.
