@@ -222,7 +222,7 @@ public sealed partial class MonitorsView : UserControl
         void AddAction(string key, string fallback, Func<Task<Services.RefreshRateFlow.Result>> run)
         {
             var action = new MenuFlyoutItem { Text = LangExtension.Get(key, fallback) };
-            action.Click += async (_, _) => await run();
+            action.Click += async (_, _) => await RunAsync(title, run);
             menu.Items.Add(action);
         }
 
@@ -290,7 +290,7 @@ public sealed partial class MonitorsView : UserControl
             if (!combo.IsLoaded || combo.SelectedItem is not ComboBoxItem it || it.Tag is not int idx) return;
             var (w, h) = options[idx];
             if (w == m.Width && h == m.Height) return;
-            await Services.RefreshRateFlow.ApplyResolutionAsync(m, w, h, XamlRoot, ResolveFlyout());
+            await RunAsync(title, () => Services.RefreshRateFlow.ApplyResolutionAsync(m, w, h, XamlRoot, ResolveFlyout()));
         };
         return SwUi.Row("M3,3 H10 V5 H5 V10 H3 Z M14,3 H21 V10 H19 V5 H14 Z M3,14 H5 V19 H10 V21 H3 Z M19,14 H21 V21 H14 V19 H19 Z", title, hint, combo, m.BelowNative);
     }
@@ -332,7 +332,7 @@ public sealed partial class MonitorsView : UserControl
         {
             if (!combo.IsLoaded || combo.SelectedItem is not ComboBoxItem it || it.Tag is not int pct) return;
             if (pct == m.ScalePercent) return;
-            await Services.RefreshRateFlow.ApplyScaleAsync(m, pct, XamlRoot, ResolveFlyout());
+            await RunAsync(title, () => Services.RefreshRateFlow.ApplyScaleAsync(m, pct, XamlRoot, ResolveFlyout()));
         };
         return SwUi.Row("M3,20 L9,4 H11 L17,20 H14.8 L13.3,16 H6.7 L5.2,20 Z M7.5,14 H12.5 L10,7.2 Z M17,9 H22 V11 H17 Z M18.5,7.5 H20.5 V12.5 H18.5 Z",
                         title, LangExtension.Get("mon_scale_sub", "Size of text and apps"), combo);
@@ -353,7 +353,7 @@ public sealed partial class MonitorsView : UserControl
         {
             if (!combo.IsLoaded || combo.SelectedItem is not ComboBoxItem it || it.Tag is not int idx) return;
             if (idx == m.Orientation) return;
-            await Services.RefreshRateFlow.ApplyOrientationAsync(m, idx, XamlRoot, ResolveFlyout());
+            await RunAsync(title, () => Services.RefreshRateFlow.ApplyOrientationAsync(m, idx, XamlRoot, ResolveFlyout()));
         };
         return SwUi.Row("M4,9 H14 V21 H4 Z M6,11 V19 H12 V11 Z M15,3 A6,6 0 0 1 21,9 H23 L20,12.5 L17,9 H19 A4,4 0 0 0 15,5 Z",
                         title, LangExtension.Get("mon_orient_hint", ""), combo);
