@@ -356,8 +356,7 @@ public sealed partial class DiskUsageWindow
         Task.Run(() =>
         {
             List<DiskNode> list = new();
-            list.AddRange(DiskUsageScanner.LargestFiles(root, FilesTabCount, mask, null, cts.Token));
-            if (query.Length > 0) list.RemoveAll(n => n.Name.IndexOf(query, StringComparison.CurrentCultureIgnoreCase) < 0);
+            list.AddRange(DiskUsageScanner.LargestFiles(root, FilesTabCount, mask, query, cts.Token));
             // The list is sorted largest first; ShowList sorts again by the user's chosen key.
             list.Sort((a, b) => b.Size.CompareTo(a.Size));
             return list;
