@@ -121,7 +121,14 @@ internal static class ZoneEngine
             if (!GetMonitorInfo(mon, ref mi)) return;
             var work = new ZoneRect(mi.rcWork.Left, mi.rcWork.Top, mi.rcWork.Right - mi.rcWork.Left, mi.rcWork.Bottom - mi.rcWork.Top);
             var full = new ZoneRect(mi.rcMonitor.Left, mi.rcMonitor.Top, mi.rcMonitor.Right - mi.rcMonitor.Left, mi.rcMonitor.Bottom - mi.rcMonitor.Top);
-            var layout = ZoneSettings.LayoutFor(_data, InstanceOf(mi.szDevice), full.H > full.W);
+            string monitor = InstanceOf(mi.szDevice);
+            var layout = ZoneSettings.LayoutFor(_data, monitor, full.H > full.W);
+            // A layout digit held now switches the monitor to the layout that holds it, and it stays on that monitor.
+            if (LayoutKey(_data, Down) is { } picked && picked.Id != layout.Id)
+            {
+                layout = picked;
+                if (monitor != null) { _data.Monitors[monitor] = picked.Id; ZoneSettings.Update(d => d.Monitors[monitor] = picked.Id); }
+            }
             _zones = layout.Compute(work, layout.Spacing ?? _data.Spacing);
             _zone = ZoneLayout.ZoneAt(_zones, pt.X, pt.Y);
             string stamp = mi.szDevice + "|" + layout.Id + "|" + _zone;
@@ -137,10 +144,21 @@ internal static class ZoneEngine
         }
     }
 
+    /// <summary>The layout whose digit is held: top-row digits for LayoutKeys "top", numpad digits for "numpad", either for "any".</summary>
+    internal static ZoneLayout LayoutKey(ZoneSettings.Data d, Func<int, bool> down)
+    {
+        for (int digit = 0; digit <= 9; digit++)
+            if (((d.LayoutKeys is "top" or "any" && down(0x30 + digit)) || (d.LayoutKeys is "numpad" or "any" && down(0x60 + digit)))
+                && ZoneSettings.LayoutByDigit(d, digit) is { } layout)
+                return layout;
+        return null;
+    }
+
+    private static bool Down(int vk) => (GetAsyncKeyState(vk) & 0x8000) != 0;
+
     /// <summary>The drag key decides: held means snap; in "always" mode Shift means a free move.</summary>
     private static bool Wanted(string mode)
     {
-        static bool Down(int vk) => (GetAsyncKeyState(vk) & 0x8000) != 0;
         return mode switch
         {
             "always" => !Down(0x10),
