@@ -16,13 +16,13 @@ public class OverlayShapeMenuTests
     public void A_shape_without_a_size_collapses_only_the_size_slider_and_its_box(string xaml)
     {
         string root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "lanneren.sln"))) root = Path.GetDirectoryName(root)!;
+        while (!File.Exists(Path.Combine(root, "lanneren.sln"))) root = Path.GetDirectoryName(root);
         var slider = XDocument.Load(Path.Combine(root, xaml)).Descendants()
-            .Single(e => (string?)e.Attribute(X + "Name") == "SizeSlider");
+            .Single(e => (string)e.Attribute(X + "Name") == "SizeSlider");
 
-        var collapsed = OverlayPrefs.UiForShape("valo").Size ? [] : slider.Parent!.DescendantsAndSelf();
+        var collapsed = OverlayPrefs.UiForShape("valo").Size ? [] : slider.Parent.DescendantsAndSelf();
 
         Assert.Equal(new[] { "SizeBox", "SizeSlider" },
-            collapsed.Select(e => (string?)e.Attribute(X + "Name")).OfType<string>().Order());
+            collapsed.Select(e => (string)e.Attribute(X + "Name")).OfType<string>().Order());
     }
 }
