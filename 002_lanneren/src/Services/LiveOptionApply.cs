@@ -34,6 +34,16 @@ internal static class LiveOptionApply
         "excludeslist", "ApiExcludeList", "KillRelaunchAskToast",
     };
 
+    // The engine's live switch knows the options by its own labels: a setting key goes in under the label
+    // of the same option. A key no label names reaches no case and applies at the next run.
+    private static readonly Dictionary<string, string> ProLabels = new(StringComparer.Ordinal)
+    {
+        ["Afinity_pro"] = "AfinityProOnOff", ["cpu_cores"] = "AfinityProOnOff", ["ram_ussage_background"] = "api_delimited_BAckground",
+        ["suspendprocesslist"] = "api_suspend_onpro", ["ApiSuspendList"] = "api_suspend_onpro",
+        ["killprocesslist"] = "api_killonpro", ["ApiKillList"] = "api_killonpro",
+        ["excludeslist"] = "onlyapi_exclude", ["ApiExcludeList"] = "onlyapi_exclude",
+    };
+
     public static void OnSetting(string key)
     {
         try
@@ -53,7 +63,7 @@ internal static class LiveOptionApply
                 _ = BasicAsync(app, key);
 
             if (ProKeys.Contains(key) && app.optimizePro)
-                app.optimizeProApp?.ApplyOptionLive(key);
+                app.optimizeProApp?.ApplyOptionLive(ProLabels.GetValueOrDefault(key, key));
         }
         catch
         {
