@@ -546,6 +546,13 @@ namespace lanneren.Engine
                 // The snapshot fixes the session settings at entry, so changes to the live
                 // settings during the session do not alter this run.
                 var snapshot = lanneren.Engine.Management.ProSessionRuntime.OnEnter();
+                // The session flags the passes below read take the switches the PRO page saved.
+                var settings = ProSessionRuntime.CurrentOrApp();
+                FullScreenAppONOFFafinity_pro_onoff = settings.Affinity;
+                FullScreenAppONOFFexcludes_list_onoff = settings.ExcludesList;
+                FullScreenAppONOFFkill_list_onoff = snapshot.KillProcessONOFF;
+                FullScreenAppONOFFCustomDetectListPro = settings.CustomDetect;
+                FullScreenAppONOFFdelay10sec = settings.DelayEnabled;
 
                 // Kill and relaunch tracking is reset before any kill, so names from an earlier
                 // session are not relaunched or skipped by mistake.

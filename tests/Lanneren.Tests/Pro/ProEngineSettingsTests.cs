@@ -44,4 +44,21 @@ public class ProEngineSettingsTests
             Assert.Contains(labels[key], cases);
         }
     }
+
+    [Fact]
+    public async Task A_session_entered_with_the_exclusions_switch_on_has_its_flag_set()
+    {
+        var pro = Pro();
+        ProSessionRuntime.Activate(new ProSettingsSnapshot { ExcludesList = true, Affinity = true });
+        try
+        {
+            await (Task)typeof(optimizePRO).GetMethod("KernelTimer_ON", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(pro, null)!;
+            Assert.True(pro.FullScreenAppONOFFexcludes_list_onoff);
+            Assert.True(pro.FullScreenAppONOFFafinity_pro_onoff);
+        }
+        finally
+        {
+            typeof(ProSessionRuntime).GetProperty(nameof(ProSessionRuntime.Active))!.SetValue(null, null);
+        }
+    }
 }
