@@ -46,14 +46,14 @@ namespace lanneren.Core
         /// </summary>
         private static readonly Dictionary<string, string> ListIds = new(StringComparer.Ordinal)
         {
-            ["suspend"] = "addon_suspend_process_list",
-            ["kill"] = "addon_kill_process_list",
-            ["detect"] = "last_detected_not_fullscreen_process_list_to_work_on_pro",
-            ["exclude"] = "excludes_fullscreen_process_list",
-            ["kernelSkip"] = "kernel_timer_skip_list",
-            ["ramCleanSkip"] = "ram_clean_skip_list",
-            ["gamePriorityExclude"] = "game_priority_exclude_list",
-            ["affinityExclude"] = "affinity_excludes"
+            ["suspend"] = ProDataVault.ListKeys.AddonSuspendProcessList,
+            ["kill"] = ProDataVault.ListKeys.AddonKillProcessList,
+            ["detect"] = ProDataVault.ListKeys.ProNotFullscreenProcessList,
+            ["exclude"] = ProDataVault.ListKeys.ExcludesFullscreenProcessList,
+            ["kernelSkip"] = ProDataVault.ListKeys.KernelTimerSkipList,
+            ["ramCleanSkip"] = ProDataVault.ListKeys.RamCleanSkipList,
+            ["gamePriorityExclude"] = ProDataVault.ListKeys.GamePriorityExcludeList,
+            ["affinityExclude"] = ProDataVault.ListKeys.AffinityExcludes
         };
 
         /// <summary>

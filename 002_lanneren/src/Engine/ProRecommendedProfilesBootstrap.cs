@@ -80,7 +80,7 @@ public static partial class ProRecommendedProfilesBootstrap
         var selected = Seeds
             .Where(def => quiz.SelectedSeedIds.Any(id => id.Equals(def.Id, StringComparison.OrdinalIgnoreCase)))
             .ToList();
-        var windowed = ProSettingsSnapshot.SplitList(ProDataVault.GetList("Windowed"));
+        var windowed = ProSettingsSnapshot.SplitList(ProDataVault.GetList(ProDataVault.ListKeys.ProNotFullscreenProcessList));
 
         foreach (var def in selected)
         {

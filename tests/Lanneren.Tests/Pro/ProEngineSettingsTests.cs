@@ -61,4 +61,16 @@ public class ProEngineSettingsTests
             typeof(ProSessionRuntime).GetProperty(nameof(ProSessionRuntime.Active))!.SetValue(null, null);
         }
     }
+
+    [Fact]
+    public void An_MCP_list_edit_is_what_the_engine_reads_and_the_phone_shows()
+    {
+        var lists = ((string Id, string Key, string What)[])typeof(McpProLists)
+            .GetField("Lists", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+
+        ProDataVault.SetList(lists.Single(l => l.Id == "exclude").Key, "vlc;");
+
+        Assert.Equal(new[] { "vlc" }, ProProcessListUi.ParseNames(Pro().GetExcludesList()));
+        Assert.Equal("vlc", (string?)MobileOptApi.ListBundle("exclude")["saved"]![0]);
+    }
 }

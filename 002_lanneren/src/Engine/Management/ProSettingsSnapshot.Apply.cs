@@ -5,7 +5,8 @@ public sealed partial class ProSettingsSnapshot
     /// <summary>
     /// Puts this profile's settings into the app. For the default profile (<paramref name="isDefault"/>,
     /// callers also name it <paramref name="persist"/>) they are also saved as the app's settings and
-    /// lists (ApplyTo4); a custom profile only changes the running app, so the saved default stays.
+    /// lists (ApplyTo4); a custom profile changes the running app and puts its lists where the engine
+    /// reads them, so the saved default settings stay.
     /// </summary>
     public void ApplyToApp(App app, bool isDefault = false, bool persist = false)
     {
@@ -17,6 +18,7 @@ public sealed partial class ProSettingsSnapshot
         }
         // A custom profile hands the app copies of its lists, so the snapshot stays as it is.
         SetAppFields(app);
+        WriteVaultLists();
         app.suspend = CloneNames(SuspendProcesses);
         app.kill = CloneNames(KillProcesses);
         app.WindowedGameProcesses = CloneNames(WindowedGameProcesses);

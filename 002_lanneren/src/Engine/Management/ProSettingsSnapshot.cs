@@ -177,22 +177,7 @@ public sealed partial class ProSettingsSnapshot
         }
 
         SetAppFields(app);
-
-        // Vault keys must match the ones FromApp4 reads, including the capitalised "Windowed".
-        // Otherwise a list saved here would not be found on the next read.
-        WriteVaultList("suspend", SuspendProcesses);
-        WriteVaultList("kill", KillProcesses);
-        WriteVaultList("Windowed", WindowedGameProcesses);
-        WriteVaultList("exclude_processes", ExcludeProcesses);
-        WriteVaultList("kernel_timer_skip_processes", KernelTimerSkipProcesses);
-        WriteVaultList("ram_clean_skip_processes", RamCleanSkipProcesses);
-        WriteVaultList("game_priority_exclude_processes", GamePriorityExcludeProcesses);
-        WriteVaultList("affinity_exclude_processes", AffinityExcludeProcesses);
-        WriteVaultList("catalog_suspend_skip_processes", CatalogSuspendSkipProcesses);
-        WriteVaultList("catalog_kill_skip_processes", CatalogKillSkipProcesses);
-        WriteVaultList("catalog_exclude_skip_processes", CatalogExcludeSkipProcesses);
-        WriteVaultList("catalog_ram_skip_processes", CatalogRamSkipProcesses);
-        ProDataVault.SetList("kill_relaunch_snaps", KillRelaunchJson);
+        WriteVaultLists();
 
         // Delay times and the two levels are not in this list because they are saved as strings
         // further down.
@@ -224,6 +209,26 @@ public sealed partial class ProSettingsSnapshot
         // reads these settings back must parse that form.
         app.SettingStringSave("delay_time_ms", app.delay_time_ms.ToString());
         app.SettingStringSave("delay_idle_time_ms", app.delay_idle_time_ms.ToString());
+    }
+
+    /// <summary>The second stage of ApplyTo4: the lists into ProDataVault, under the keys the engine reads.</summary>
+    private void WriteVaultLists()
+    {
+        // Vault keys must match the ones FromApp4 reads, including the capitalised "Windowed".
+        // Otherwise a list saved here would not be found on the next read.
+        WriteVaultList("suspend", SuspendProcesses);
+        WriteVaultList("kill", KillProcesses);
+        WriteVaultList("Windowed", WindowedGameProcesses);
+        WriteVaultList("exclude_processes", ExcludeProcesses);
+        WriteVaultList("kernel_timer_skip_processes", KernelTimerSkipProcesses);
+        WriteVaultList("ram_clean_skip_processes", RamCleanSkipProcesses);
+        WriteVaultList("game_priority_exclude_processes", GamePriorityExcludeProcesses);
+        WriteVaultList("affinity_exclude_processes", AffinityExcludeProcesses);
+        WriteVaultList("catalog_suspend_skip_processes", CatalogSuspendSkipProcesses);
+        WriteVaultList("catalog_kill_skip_processes", CatalogKillSkipProcesses);
+        WriteVaultList("catalog_exclude_skip_processes", CatalogExcludeSkipProcesses);
+        WriteVaultList("catalog_ram_skip_processes", CatalogRamSkipProcesses);
+        ProDataVault.SetList("kill_relaunch_snaps", KillRelaunchJson);
     }
 
     /// <summary>The first stage of ApplyTo4: the App fields, with the snapshot's own lists.</summary>

@@ -200,7 +200,7 @@ namespace lanneren.Engine.Management
         private static Func<string, bool> OneOf(string[] keys) => k => keys.Contains(k, StringComparer.OrdinalIgnoreCase);
 
         private static List<string> ReadList(string key)
-            => (ProDataVault.GetList(key) ?? "").Split(new[] { ';', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
+            => (ProDataVault.GetList(ProSettingsSnapshot.VaultKeys[key]) ?? "").Split(new[] { ';', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(s => s.Trim()).Where(s => s.Length > 0).ToList();
 
         private static List<string> CleanItems(IEnumerable<string> items)
@@ -213,7 +213,7 @@ namespace lanneren.Engine.Management
             var list = merge ? ReadList(key) : new List<string>();
             foreach (var item in CleanItems(items))
                 if (!list.Contains(item, StringComparer.OrdinalIgnoreCase)) list.Add(item);
-            ProDataVault.SetList(key, string.Join(";", list));
+            ProDataVault.SetList(ProSettingsSnapshot.VaultKeys[key], string.Join(";", list));
         }
 
         private static App CurrentApp => Microsoft.UI.Xaml.Application.Current as App;

@@ -13,7 +13,7 @@ namespace lanneren.Services.Config;
 /// </summary>
 internal static class ConfigPrecheck
 {
-    private const string PauseKey = "suspend";
+    private static string PauseKey => ProDataVault.ListKeys.AddonSuspendProcessList;
 
     private static string L(string key) => lanneren.Core.LangExtension.Get(key, null);
 

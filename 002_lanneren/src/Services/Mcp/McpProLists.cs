@@ -19,14 +19,14 @@ namespace lanneren.Services.Mcp
         // id, where stored, what it does (for get_* and error messages)
         private static readonly (string Id, string Key, string What)[] Lists =
         {
-            ("suspend",           "addon_suspend_process_list",    "Frozen (suspended) while a PRO game session runs, resumed when it ends. Background apps that eat CPU or disk."),
-            ("kill",              "addon_kill_process_list",       "Closed when a PRO game session starts (the app can start them again afterwards). Only things the user does not need while gaming."),
-            ("detect",            "last_detected_not_fullscreen_process_list_to_work_on_pro",     "Programs PRO treats as a game even in a window (not fullscreen). A name ending in |1 is matched by its folder (games with ghost windows); keep that suffix."),
-            ("exclude",           "excludes_fullscreen_process_list",    "Fullscreen programs PRO must ignore (not a game: video player, browser fullscreen...)."),
-            ("kernelSkip",        "kernel_timer_skip_list",             "Skipped by the high-frequency kernel timer."),
-            ("ramCleanSkip",      "ram_clean_skip_list",   "Never trimmed by RAM cleaning."),
-            ("gamePriorityExclude", "game_priority_exclude_list", "Games or processes whose priority PRO must not raise."),
-            ("affinityExclude",   "affinity_excludes", "Not moved off the game's CPU cores by the core (affinity) option."),
+            ("suspend",           ProDataVault.ListKeys.AddonSuspendProcessList,    "Frozen (suspended) while a PRO game session runs, resumed when it ends. Background apps that eat CPU or disk."),
+            ("kill",              ProDataVault.ListKeys.AddonKillProcessList,       "Closed when a PRO game session starts (the app can start them again afterwards). Only things the user does not need while gaming."),
+            ("detect",            ProDataVault.ListKeys.ProNotFullscreenProcessList,     "Programs PRO treats as a game even in a window (not fullscreen). A name ending in |1 is matched by its folder (games with ghost windows); keep that suffix."),
+            ("exclude",           ProDataVault.ListKeys.ExcludesFullscreenProcessList,    "Fullscreen programs PRO must ignore (not a game: video player, browser fullscreen...)."),
+            ("kernelSkip",        ProDataVault.ListKeys.KernelTimerSkipList,             "Skipped by the high-frequency kernel timer."),
+            ("ramCleanSkip",      ProDataVault.ListKeys.RamCleanSkipList,   "Never trimmed by RAM cleaning."),
+            ("gamePriorityExclude", ProDataVault.ListKeys.GamePriorityExcludeList, "Games or processes whose priority PRO must not raise."),
+            ("affinityExclude",   ProDataVault.ListKeys.AffinityExcludes, "Not moved off the game's CPU cores by the core (affinity) option."),
         };
 
         private static List<string> Saved(string id) =>
