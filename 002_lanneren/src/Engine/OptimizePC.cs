@@ -36,16 +36,12 @@ namespace lanneren.Engine
             "208.67.222.222", "208.67.220.220", "94.140.14.14", "94.140.15.15", "76.76.2.0", "185.228.168.9",
         };
 
-        /// <summary>Service groups: name and the start type Windows ships it with.</summary>
-        private static readonly (string Name, string Start)[] WindowsServices =
+        /// <summary>The start type Windows ships a BasicOptiCatalog service with; one not named here starts on demand.</summary>
+        private static readonly Dictionary<string, string> ShippedStart = new(StringComparer.OrdinalIgnoreCase)
         {
-            ("DiagTrack", "auto"), ("dmwappushservice", "demand"), ("lfsvc", "demand"), ("MapsBroker", "delayed-auto"),
-            ("WerSvc", "demand"), ("WSearch", "delayed-auto"), ("SysMain", "auto"),
-        };
-
-        private static readonly (string Name, string Start)[] XboxServices =
-        {
-            ("XblAuthManager", "demand"), ("XblGameSave", "demand"), ("XboxGipSvc", "demand"), ("XboxNetApiSvc", "demand"),
+            ["DiagTrack"] = "auto", ["PcaSvc"] = "auto", ["MapsBroker"] = "delayed-auto", ["RemoteRegistry"] = "disabled",
+            ["RemoteAccess"] = "disabled", ["gupdate"] = "delayed-auto", ["edgeupdate"] = "delayed-auto", ["iphlpsvc"] = "auto",
+            ["NetTcpPortSharing"] = "disabled", ["WSearch"] = "delayed-auto",
         };
 
         private static readonly string[] ReportTasks =
@@ -388,11 +384,32 @@ namespace lanneren.Engine
 
         // ---- services, tasks, temp, Defender ----
 
-        /// <summary>True: stops and disables the Windows service group; false: puts back each service's default start.</summary>
-        public Task OptimizeWindowsServices(bool optimize) => Task.Run(() => SetServices(WindowsServices, optimize));
+        /// <summary>True: stops and disables the Basic catalogue's Windows groups whose Basic option is on; false: puts back each of their services' default start.</summary>
+        public Task OptimizeWindowsServices(bool optimize) => Task.Run(() => SetServices(CatalogServices(Application.Current as App, false, optimize), optimize));
 
-        /// <summary>True: stops and disables the Xbox services; false: back to manual start.</summary>
-        public Task XboxOptimizeServices(bool optimize) => Task.Run(() => SetServices(XboxServices, optimize));
+        /// <summary>True: stops and disables the Xbox group when Basic's Xbox option is on; false: back to manual start.</summary>
+        public Task XboxOptimizeServices(bool optimize) => Task.Run(() => SetServices(CatalogServices(Application.Current as App, true, optimize), optimize));
+
+        /// <summary>
+        /// The services of the catalogue's Windows (or Xbox) groups with their default start; to disable
+        /// (optimize), only the groups whose Basic option is on.
+        /// </summary>
+        internal static (string Name, string Start)[] CatalogServices(App app, bool xbox, bool optimize) =>
+            BasicOptiCatalog.Tasks()
+                .Where(g => (g.Item1 == "xbox") == xbox && (!optimize || BasicGroupOn(app, g.Item1)))
+                .SelectMany(g => g.Item2)
+                .Select(n => (n, ShippedStart.GetValueOrDefault(n, "demand")))
+                .ToArray();
+
+        private static bool BasicGroupOn(App app, string group) => app is not null && group switch
+        {
+            "telemetry" => app.BasicSvcTelemetry,
+            "location" => app.BasicSvcLocation,
+            "remote" => app.BasicSvcRemote,
+            "network" => app.BasicSvcNetwork,
+            "search" => app.BasicSvcSearch,
+            _ => app.TurnOfXbox,
+        };
 
         /// <summary>
         /// One of Basic's service steps, on the BasicOptiCatalog group its name gives ("telemetry",
@@ -425,7 +442,7 @@ namespace lanneren.Engine
                 else
                 {
                     Run($"sc config {name} start= {start}");
-                    if (start != "demand") Run($"sc start {name}");
+                    if (start.EndsWith("auto")) Run($"sc start {name}");
                 }
             }
         }

@@ -73,4 +73,14 @@ public class ProEngineSettingsTests
         Assert.Equal(new[] { "vlc" }, ProProcessListUi.ParseNames(Pro().GetExcludesList()));
         Assert.Equal("vlc", (string?)MobileOptApi.ListBundle("exclude")["saved"]![0]);
     }
+
+    [Fact]
+    public void The_services_a_Configurator_rollback_disables_are_Basic_enabled_groups()
+    {
+        var app = NewApp();
+        app.BasicSvcTelemetry = true;
+
+        Assert.Equal(BasicOptiCatalog.Group("telemetry"), OptimizePC.CatalogServices(app, xbox: false, optimize: true).Select(s => s.Name));
+        Assert.Empty(OptimizePC.CatalogServices(app, xbox: true, optimize: true));
+    }
 }
