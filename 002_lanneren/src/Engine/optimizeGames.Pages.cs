@@ -89,16 +89,6 @@ public partial class optimizeGames
         return string.IsNullOrWhiteSpace(root) || !Directory.Exists(root) ? "" : Path.Combine(root, "game", "csgo", "cfg", "autoexec.cfg");
     }
 
-    /// <summary>Writes the page's autoexec text into CS2 and keeps it as the baseline.</summary>
-    public Task SaveCs2AutoexecAsync(string text) => Task.Run(() =>
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(Cs2AutoexecBaseline)!);
-        File.WriteAllText(Cs2AutoexecBaseline, text ?? "");
-        var target = Cs2AutoexecPath();
-        if (target.Length == 0) return;
-        Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-        File.WriteAllText(target, text ?? "");
-    });
     /// <summary>The config files of the game on this PC (the page lists them again after a FiveM file install).</summary>
     public Task<List<string>> ListCfgFilesBorders(Services.GameCardItem game) => Task.Run(() => ListConfigFiles(game?.Id ?? ""));
 
@@ -121,7 +111,7 @@ public partial class optimizeGames
 
     /// <summary>
     /// "inspect": the game's config files, "InspectDone" then one "path|1" line a file
-    /// ("InspectError" when there are none). "removefiles": deletes the listed files that are among
+    /// ("InspectError" when there are none). "removefiles" (and the page's "reset-files"): deletes the listed files that are among
     /// them (other paths are left alone); "ConfigOptimized" when every one asked for is gone.
     /// </summary>
     private static string InspectOrRemoveConfigFiles(string gameId, string action, IReadOnlyList<string> removeOnlyPaths)

@@ -534,6 +534,7 @@ public sealed partial class OptimizeGamesV
                     break;
                 case "cs2":
                     SetVis(func_cs2_custom_config, true);
+                    _ = LoadCs2ConfigAsync(item.Name ?? "");
                     break;
                 case "lodbias":
                     LoadLodBiasAsync(item.Id ?? "");
@@ -543,6 +544,10 @@ public sealed partial class OptimizeGamesV
 
         if (showTruApp)
             SetVis(func_startuptruapp, true);
+        if (chooseMonitor)
+            LoadMonitorCombo(item.Name ?? "");
+        if (chooseMonitor || tokens.Contains("startupcommands"))
+            LoadChooseLocIn(item);
         // Runs for every game, with or without tokens, passing the monitor and SteamVR flags
         // gathered above.
         LoadInstallStateAsync(item.Name ?? "", chooseMonitor, closeSteamVr);

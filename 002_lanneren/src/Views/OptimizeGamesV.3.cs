@@ -201,7 +201,8 @@ namespace lanneren.Views
             // A refresh cancelled after the read finished must not overwrite the UI.
             if (token.IsCancellationRequested) return;
             if (CurrentPr != null) CurrentPr.Text = string.IsNullOrWhiteSpace(result) ? "..." : result;
-            if (ChoosePriority != null) ChoosePriority.SelectedIndex = result.Contains("High", StringComparison.OrdinalIgnoreCase) ? 2 : result.Contains("Above", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
+            // Set without raising SelectionChanged, so showing the read priority never writes it back.
+            if (ChoosePriority != null) ChoosePriority.SetSelectedIndex(result.Contains("High", StringComparison.OrdinalIgnoreCase) ? 2 : result.Contains("Above", StringComparison.OrdinalIgnoreCase) ? 1 : 0, raise: false);
         }
 
         private async Task RefreshStartupCommandsPreviewAsync(string gameId, CancellationToken token)

@@ -561,6 +561,8 @@ public sealed partial class OptimizeGamesV : UserControl
         }
     }
 
+    private void ResetPathSteam_Click(object sender, RoutedEventArgs e) => ResetPath_Click(sender, e);
+
     private void OpenFolder_Click(object sender, RoutedEventArgs e) =>
         ExplorerFolder.TryOpen(InstallFolder?.Text ?? _selected?.Date ?? "");
 
@@ -625,28 +627,7 @@ public sealed partial class OptimizeGamesV : UserControl
         return count;
     }
 
-    private async void Start_Button_click(object sender, RoutedEventArgs e)
-    {
-        if (!App.BootAsAdmin)
-        {
-            PermissionSaysYouShouldntDoThis();
-            return;
-        }
-
-        if (_selected == null) return;
-        // Here a true result from OptimizeConfirmRisk aborts, the opposite sense of
-        // RiskPolicy.Confirm in the other handlers.
-        if (RiskPolicy.OptimizeConfirmRisk(RiskPolicy.Mode.Write, this, restorePointCreated: false))
-            return;
-
-        bool ok = await RunGConfigWithProgressAsync("config", ConfigT("Status.Config.Optimize"), "") != null;
-        if (!ok)
-        {
-            OptimizeMessageWindow.ShowOnUi(IsPl()
-                ? "Optymalizacja nie doko\u0144czy\u0142a configu. Uruchom gr\u0119 cho\u0107 raz, zmie\u0144 co\u015b w opcjach i spr\u00f3buj ponownie."
-                : "Config optimize did not finish. Launch the game once, change a setting, then try again.");
-        }
-    }
+    private void Start_Button_click(object sender, RoutedEventArgs e) => StartSelectedGame();
 
     private async void RemoveConfigFiles_Click(object sender, RoutedEventArgs e)
     {
@@ -702,9 +683,9 @@ public sealed partial class OptimizeGamesV : UserControl
 
     private void BackupFolderBtn_Click(object sender, RoutedEventArgs e)
     {
-        // With no app folder or selection, the path falls back to relative segments; the folder is
-        // created so Explorer always has something to open.
-        string backupDir = Path.Combine(AppCurrent?.mainfolderofapp ?? "", "backup", _selected?.Id ?? "");
+        // The folder the config run writes the backups to (Backup\Games\<id>); it is created so
+        // Explorer always has something to open.
+        string backupDir = lanneren.Services.GConfig.GConfigAppPaths.ResolveBackupFolder(_selected?.Id ?? "", null);
         if (!Directory.Exists(backupDir))
             Directory.CreateDirectory(backupDir);
         ExplorerFolder.TryOpen(backupDir);
@@ -870,6 +851,16 @@ public sealed partial class OptimizeGamesV : UserControl
                 ? $"Nie udało się zapisać ekranu: {ex.Message}"
                 : $"Failed to save monitor setting: {ex.Message}");
         }
+    }
+
+    /// <summary>The game's config files on this PC: the places startup commands and the start monitor are written to.</summary>
+    private async void LoadChooseLocIn(GameCardItem game)
+    {
+        if (ChooseLocIn == null) return;
+        List<string> files = await _games.ListCfgFilesBorders(game);
+        ChooseLocIn.ClearItems();
+        foreach (string file in files)
+            ChooseLocIn.AddItem(file);
     }
 
     private void LoadMonitorCombo(string gameName)
@@ -1162,12 +1153,12 @@ public sealed partial class OptimizeGamesV : UserControl
     private async void CS2_config_file_data_TextChanged(object sender, RoutedEventArgs e)
     {
         // _loadingCs2 suppresses saves while the editor text is filled programmatically, so
-        // loading a game never writes its autoexec back.
+        // loading a game never writes its config back.
         if (_loadingCs2 || _selected == null) return;
         // Only the game whose Id equals the CS2 manifest directory id owns this editor; other
-        // selections never save here.
-        if (CS2_config_file_data == null || _selected?.Id != Cs2RepoManifest.GameDirectoryId) return;
-        await _games.SaveCs2AutoexecAsync(Cs2EditorText());
+        // selections never save here. The text goes back to the file the editor was loaded from.
+        if (CS2_config_file_data == null || _selected?.Id != Cs2RepoManifest.GameDirectoryId || string.IsNullOrEmpty(_lastCfgPath)) return;
+        await File.WriteAllTextAsync(_lastCfgPath, Cs2EditorText().Replace("\r", "\r\n"));
 
         // Increment before starting the countdown so any pending ShowCs2Saved from a previous
         // keystroke is invalidated before the new one is scheduled.

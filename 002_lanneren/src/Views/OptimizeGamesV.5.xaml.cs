@@ -121,6 +121,7 @@ namespace lanneren.Views
         {
             if (CS2_config_file_data == null) return;
             SetCs2Status(IsPl() ? "Wczytuję konfigurację..." : "Loading configuration...");
+            _loadingCs2 = true;
             try
             {
                 string gameFolder = null;
@@ -149,6 +150,7 @@ namespace lanneren.Views
                 SetCs2Status(IsPl() ? "Aktualizuję autostart i odczyt kolejek..." : "Updating autostart and queue reader...");
                 string content = await Task.Run(() => EnsureCs2UserConfig(userCfg, autoexec));
                 ApplyCs2EditorText(content);
+                _lastCfgPath = userCfg;
 
                 SetCs2Status(IsPl() ? "Przygotowuję podgląd…" : "Preparing preview…");
                 byte[] png = await Task.Run(() =>
@@ -196,6 +198,10 @@ namespace lanneren.Views
             catch (Exception ex)
             {
                 SetCs2Status((IsPl() ? "Błąd: " : "Error: ") + ex.Message);
+            }
+            finally
+            {
+                _loadingCs2 = false;
             }
         }
 
@@ -714,9 +720,8 @@ namespace lanneren.Views
                 _neoForgeId = ids.NeoForgeId;
                 _fabricId = ids.FabricId;
             }
-            // Rebuilds the tiles, which resets the selection to the default loader before base_ is
-            // read.
-            ApplyMcLoaderTiles(ids);
+            // The user's chosen tile is mapped again to the loader ids just read, so the choice is kept.
+            if (_selectedMcModBaseTile != null) SelectMinecraftModBase(_selectedMcModBaseTile);
 
             string base_ = (_selectedMcModBaseTile?.Tag as string) ?? "";
             McLoaderIds readyIds = new McLoaderIds
