@@ -53,8 +53,9 @@ namespace lanneren.Engine
         /// </summary>
         public async Task<string> GConfigAsync(string gameid, string action, string gameorapp, string gamenameTOfindFolder, bool pathneed, bool pathneed_steam, OptimizeWindowProgress WINDOW = null, string restoreSessionId = null, IReadOnlyList<string> removeOnlyPaths = null)
         {
-            if (action == "inspect" || action == "removefiles")
+            if (action == "inspect" || action == "removefiles" || action == "reset-files")
                 return await Task.Run(() => InspectOrRemoveConfigFiles(gameid, action, removeOnlyPaths));
+            if (action == "snapshot") action = "backup";
             return await Task.Run(() => GConfigAsyncCore(gameid, action, gameorapp, gamenameTOfindFolder, pathneed, pathneed_steam, WINDOW, restoreSessionId, removeOnlyPaths));
         }
 
@@ -416,8 +417,9 @@ namespace lanneren.Engine
                                         if (!string.IsNullOrWhiteSpace(copy_to_path))
                                         {
                                             copy_to_path += @"\";
-                                            GConfigService.CopyFilesRecursively(copy_from_path, copy_to_path, item.Filter, copy_destBackup,
+                                            var copied = GConfigService.CopyFilesRecursively(copy_from_path, copy_to_path, item.Filter, copy_destBackup,
                                                 progress: WINDOW?.progress.GetProgressReporter());
+                                            if (action == "backup") foreach (var c in copied) runLog.AddCopiedFile(c);
                                             if (copy_destBackup != null) runLog.ChangeCount++;
                                         }
                                         else
@@ -495,6 +497,9 @@ namespace lanneren.Engine
             // The exit code must be saved before LastGConfigRun is published so the UI reads a
             // matching pair.
             Shared.set_setting("gconfig_last_exit.txt", app_settings_path, lastExit.ToString());
+            // The run's backup copies are listed in the catalog the restore prompt reads.
+            if (action == "backup" && runLog.CopiedFiles.Count > 0)
+                GConfigBackupCatalog.RegisterBackupFiles(GConfigBackupRestoreWindow.EntityBackupDir(mainfolderofapp, gameorapp, gameid), gameorapp, gameid, gamenameTOfindFolder_originalString, runLog.CopiedFiles);
 
             LastGConfigRun = runLog;
 

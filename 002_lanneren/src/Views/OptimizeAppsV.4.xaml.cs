@@ -331,10 +331,9 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
 
     void BackupFolderBtn_Click(object sender, RoutedEventArgs e)
     {
-        string root = Path.Combine(AppCurrent?.mainfolderofapp ?? "", "backup", "apps");
-        string path = Path.Combine(root, _selected?.Id ?? "");
-        // CreateDirectory also builds the missing "backup\apps" parents, so Explorer always has a
-        // folder to open.
+        // The folder the config run writes the backups to (Backup\Games\<id>).
+        string path = lanneren.Services.GConfig.GConfigAppPaths.ResolveBackupFolder(_selected?.Id ?? "", null);
+        // CreateDirectory also builds the missing parents, so Explorer always has a folder to open.
         if (!Directory.Exists(path)) Directory.CreateDirectory(path);
         ExplorerFolder.TryOpen(path);
     }

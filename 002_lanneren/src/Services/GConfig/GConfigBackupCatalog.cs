@@ -119,6 +119,21 @@ public static partial class GConfigBackupCatalog
         };
     }
 
+    /// <summary>
+    /// Lists one run's backup copies in the entity's catalog as a new session (the restore prompt
+    /// shows it): each copy under its file name. Gives the session.
+    /// </summary>
+    public static GConfigBackupSession RegisterBackupFiles(string entityBackupDir, string gameOrApp, string gameId, string displayName, IEnumerable<string> backupFiles)
+    {
+        var catalog = LoadOrCreate(entityBackupDir, gameOrApp, gameId, displayName);
+        using var ctx = new GConfigBackupContext("backup", DefaultLabel(""));
+        foreach (var file in backupFiles)
+            ctx.Session.Files.Add(new GConfigBackupFileEntry { ConfigName = Path.GetFileName(file), BackupFileName = Path.GetFileName(file) });
+        catalog.Sessions.Add(ctx.Session);
+        Save(entityBackupDir, catalog);
+        return ctx.Session;
+    }
+
     public static void Save(string entityBackupDir, GConfigBackupCatalogDoc catalog)
     {
         // Creates the folder first so the first save for a new entity does not throw.

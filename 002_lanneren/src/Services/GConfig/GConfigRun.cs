@@ -250,12 +250,13 @@ internal static class GConfigService
     /// <summary>
     /// Copies the files under <paramref name="from"/> that match <paramref name="filter"/> into
     /// <paramref name="to"/>, keeping sub-folders; a target file it replaces is first kept in
-    /// <paramref name="destBackup"/> when one is given.
+    /// <paramref name="destBackup"/> when one is given. Gives the files it wrote.
     /// </summary>
-    public static void CopyFilesRecursively(string from, string to, string filter, string destBackup, IProgress<string> progress = null)
+    public static List<string> CopyFilesRecursively(string from, string to, string filter, string destBackup, IProgress<string> progress = null)
     {
+        var written = new List<string>();
         from = (from ?? "").TrimEnd('\\', '/');
-        if (!Directory.Exists(from)) return;
+        if (!Directory.Exists(from)) return written;
         foreach (var file in Directory.GetFiles(from, string.IsNullOrWhiteSpace(filter) ? "*" : filter, SearchOption.AllDirectories))
         {
             var rel = Path.GetRelativePath(from, file);
@@ -264,8 +265,10 @@ internal static class GConfigService
                 TryCopyFileIfChanged(target, Path.Combine(destBackup, rel), true);
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             File.Copy(file, target, true);
+            written.Add(target);
             progress?.Report(target);
         }
+        return written;
     }
 
     public static void CopyFilesRecursively(string from, string to, string filter) => CopyFilesRecursively(from, to, filter, null);
