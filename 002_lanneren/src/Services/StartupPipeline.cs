@@ -280,6 +280,7 @@ public static partial class StartupPipeline
             }
             _ = Task.Run(() => SystemOptiHealService.TryHealOnStartup());
             _ = Task.Run(() => Cs2ConfigHealService.TryHealOnStartup());
+            _ = Task.Run(() => lanneren.Views.OptimizeGpuV.ApplyBootTune());
             _ = Task.Run(() => Configurator.RecoverIfNeeded());
         }
     }

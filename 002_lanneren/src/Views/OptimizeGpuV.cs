@@ -135,19 +135,31 @@ namespace lanneren.Views
         }
 
         // Pushes every present slider to the driver and returns the worst result.
-        private string ApplySliders()
+        private string ApplySliders() => ApplyCurve(_gpuName,
+            _powerSlider == null ? null : SliderValue(_powerSlider),
+            _coreSlider == null ? null : SliderValue(_coreSlider),
+            _memSlider == null ? null : SliderValue(_memSlider),
+            _clockSlider == null ? null : ClockValue());
+
+        // Writes each value given to the card; a missing one (no slider for it) is left alone.
+        private static string ApplyCurve(string gpu, int? power, int? core, int? mem, int? clock)
         {
             // Starts at "ok" and only gets worse, so with no sliders present the result is "ok".
             var worst = "ok";
-            if (_powerSlider != null) Lift(NvmlGpu.TrySetPower(SliderValue(_powerSlider), _gpuName));
-            if (_coreSlider != null) Lift(NvmlGpu.TrySetCore(SliderValue(_coreSlider), _gpuName));
-            if (_memSlider != null) Lift(NvmlGpu.TrySetMem(SliderValue(_memSlider), _gpuName));
+            if (power != null) Lift(NvmlGpu.TrySetPower(power.Value, gpu));
+            if (core != null) Lift(NvmlGpu.TrySetCore(core.Value, gpu));
+            if (mem != null) Lift(NvmlGpu.TrySetMem(mem.Value, gpu));
             // Clock is always written explicitly on this path.
-            if (_clockSlider != null) Lift(NvmlGpu.TrySetClockLimit(ClockValue(), _gpuName));
+            if (clock != null) Lift(NvmlGpu.TrySetClockLimit(clock.Value, gpu));
             return worst;
 
             void Lift(string r) { worst = Core.GpuMath.Worst(worst, r); }
         }
+
+        /// <summary>At start: the saved logon curve, when it is switched on, goes onto its card ("" when none is on).</summary>
+        internal static string ApplyBootTune() => GpuBootTune.Read() is { On: true } s
+            ? ApplyCurve(s.Gpu, s.Power > 0 ? s.Power : null, s.Core, s.Mem, s.Clock)
+            : "";
 
         // === Profiles ===========================================================================
         // A curve that passed the load probe, remembered per card so one click can put it back.
