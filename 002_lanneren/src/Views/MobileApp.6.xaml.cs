@@ -128,10 +128,9 @@ namespace lanneren.Views
             // Falls back to port 55691 when no server exists or its port is not set yet.
             int port = server != null && server.TCP_PORT > 0 ? server.TCP_PORT : 55691;
             SyncPairServerHint(on);
-            // Field values are copied into locals before Task.Run so the background work reads a
-            // stable snapshot, not fields that change on the UI thread.
-            string wantIp = _pairIp, userPick = _pairIpUser ? _pairIp : "";
-            string user = Environment.UserName;
+            // The page's values are copied into the pairing context before Task.Run so the
+            // background work reads a stable snapshot, not fields that change on the UI thread.
+            var ctx = new PairContext { wantIp = _pairIp, userPick = _pairIpUser, port = port, user = Environment.UserName, on = on, server = server, page = this };
 
             string ip;
             List<MobileLanInfo.Addr> lanIps;
@@ -139,32 +138,13 @@ namespace lanneren.Views
             byte[] qrPng;
             try
             {
-                var baked = await System.Threading.Tasks.Task.Run(() =>
-                {
-                    var ips = MobileLanInfo.ListV4ForPhone();
-                    var lan = ips.FirstOrDefault(c => !MobileLanInfo.IsHostOnly(c));
-                    string pick = userPick;
-                    // A previously shown IP is kept only if it is still among the current
-                    // candidates; otherwise the user's pick stands.
-                    if (!string.IsNullOrWhiteSpace(wantIp))
-                        pick = ips.FirstOrDefault(c => string.Equals(c.Ip, wantIp, StringComparison.OrdinalIgnoreCase))?.Ip ?? pick;
-                    // Order of choice: kept or user-picked IP, then the first address that is not
-                    // host-only, then any address; with no candidates the IP, payload and QR are
-                    // all empty.
-                    string useIp = !string.IsNullOrWhiteSpace(pick) ? pick
-                        : lan?.Ip ?? ips.FirstOrDefault()?.Ip ?? "";
-                    var list = ips.ToList();
-                    // IP and user name are URI-escaped so characters such as spaces or '&' in the
-                    // name cannot break the query string.
-                    string pl = string.IsNullOrEmpty(useIp) ? ""
-                        : ($"lanneren://pair?v=1&ip={Uri.EscapeDataString(useIp)}&port={port}&user={Uri.EscapeDataString(user)}");
-                    var png = string.IsNullOrEmpty(pl) ? new byte[0] : MobileIconsCore.GetQrPng(pl, 10, 3, 0x2E5FCF, 0x000000);
-                    return (list, useIp, pl, png);
-                }).ConfigureAwait(true);
-                lanIps = baked.list;
-                ip = baked.useIp;
-                payload = baked.pl;
-                qrPng = baked.png;
+                // The QR carries the server's discovery format with the pairing ticket
+                // (MobileLanInfo.Payload), which the server accepts in place of the PIN.
+                var baked = await System.Threading.Tasks.Task.Run(ctx.BuildPairData).ConfigureAwait(true);
+                lanIps = baked.Item1;
+                ip = baked.Item2;
+                payload = baked.Item3;
+                qrPng = baked.Item4;
             }
             catch { return; }
 
