@@ -18,10 +18,27 @@ public sealed partial class Mobile_server
                 break;
             case "opt.state": result = MobileOptApi.Snapshot(); break;
             case "opt.set":
-                // SetFlag answers null when the switch was set, else an error code.
+                // SetFlag and SetString answer null when the option was set, else an error code.
                 string key = data.Value<string>("key") ?? "";
-                err = MobileOptApi.SetFlag(key, data.Value<bool?>("on") ?? false, out _);
+                err = MobileOptApi.IsStringOptKey(key)
+                    ? MobileOptApi.SetString(key, data.Value<string>("value") ?? "", out _)
+                    : MobileOptApi.SetFlag(key, data.Value<bool?>("on") ?? false, out _);
                 result = err == null ? new JObject { ["key"] = key } : null;
+                break;
+            // One PRO process list: opt.get its saved names and candidates, opt.candidates the
+            // candidates alone, opt.list replaces its names.
+            case "opt.get": result = MobileOptApi.ListBundle(data.Value<string>("list") ?? ""); break;
+            case "opt.candidates":
+                result = new JObject { ["list"] = data.Value<string>("list") ?? "", ["candidates"] = MobileOptApi.ListBundle(data.Value<string>("list") ?? "")["candidates"] };
+                break;
+            case "opt.list":
+                string list = data.Value<string>("list") ?? "";
+                err = MobileOptApi.WriteList(list, data["names"]?.Values<string>() ?? Enumerable.Empty<string>(), out _);
+                result = err == null ? MobileOptApi.ListBundle(list) : null;
+                break;
+            case "opt.profile":
+                err = MobileOptApi.SelectProfile(data.Value<string>("id") ?? "", out _);
+                result = err == null ? MobileOptApi.Snapshot() : null;
                 break;
             default: handled = false; break;
         }

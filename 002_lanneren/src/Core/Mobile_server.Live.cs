@@ -38,6 +38,7 @@ public sealed partial class Mobile_server
             case "media.hello": result = MobileMediaGate.HelloPayload(data.Value<bool?>("rotate") ?? false); err = "media_off"; break;
             case "feat.state": result = MobileFeatSettings.Snapshot(); break;
             case "macro.list": case "macro.run": case "opt.state": case "opt.set":
+            case "opt.candidates": case "opt.get": case "opt.list": case "opt.profile":
                 handled = false;
                 RouteApiOp(op, data, ref result, ref err, ref handled);
                 break;
