@@ -30,6 +30,11 @@ public sealed partial class ApiServer
         _actions["list_devices"] = _ => new JsonObject { ["limit"] = 0, ["devices"] = new JsonArray() }.ToJsonString();
         _actions["replace_device"] = _ => "Error";
         _actions["redeem_login_code"] = r => State.RedeemLoginCode(r["code"].Trim()) ?? "invalid";
+        // The browser/QR sign-in: a session for the app's secret, its state, and once an account is
+        // confirmed for it (State.ConfirmAutoLogin) that account's login, handed out once.
+        _actions["autologin_start"] = r => r["hash_al"].Length == 0 ? "error" : State.OpenAutoLogin(r["hash_al"]);
+        _actions["autologin_status"] = r => State.AutoLoginStatus(r["session"], r["hash_al"]);
+        _actions["autologin_credentials"] = r => State.TakeAutoLogin(r["session"], r["hash_al"]) ?? "invalid";
         _actions["free_api_login"] = r => Record(r);
         _actions["client_stamp"] = r => Record(r);
         _actions["online_heartbeat"] = r => Record(r);

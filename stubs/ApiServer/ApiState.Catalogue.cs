@@ -5,7 +5,7 @@ namespace ApiServer;
 /// <summary>
 /// What the app only reads (release, changelog, alerts, Minecraft and app catalogues, PRO process
 /// lists), empty until the host or a test adds it, and the server's own side of the support tickets,
-/// sign-in codes and the BIOS phone rooms.
+/// sign-in codes and sessions and the BIOS phone rooms.
 /// </summary>
 public sealed partial class ApiState
 {
@@ -47,6 +47,31 @@ public sealed partial class ApiState
     /// <summary>"username|password" of the code's account, once; null for an unknown or used code.</summary>
     internal string? RedeemLoginCode(string code) =>
         _loginCodes.Remove(code, out var username) && _accounts.TryGetValue(username, out var password) ? username + "|" + password : null;
+
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<string, (string Secret, string User)> _autoLogins = new(StringComparer.Ordinal);
+
+    /// <summary>Opens a browser/QR sign-in session for the app's secret (autologin_start); its id.</summary>
+    internal string OpenAutoLogin(string secret)
+    {
+        string id = Convert.ToHexString(System.Security.Cryptography.RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
+        _autoLogins[id] = (secret, "");
+        return id;
+    }
+
+    /// <summary>What the session's sign-in page does once someone signs in there: the account added with
+    /// AddAccount is confirmed for the open session; false for an unknown or confirmed session or account.</summary>
+    public bool ConfirmAutoLogin(string session, string username) =>
+        _accounts.ContainsKey(username) && _autoLogins.TryGetValue(session, out var s) && s.User.Length == 0
+        && _autoLogins.TryUpdate(session, (s.Secret, username), s);
+
+    /// <summary>"ready" once an account is confirmed, "waiting" before; "expired" for an unknown session or another secret.</summary>
+    internal string AutoLoginStatus(string session, string secret) =>
+        !_autoLogins.TryGetValue(session, out var s) || s.Secret != secret ? "expired" : s.User.Length > 0 ? "ready" : "waiting";
+
+    /// <summary>"username|password" of the confirmed account, once; null before the confirmation or for another secret.</summary>
+    internal string? TakeAutoLogin(string session, string secret) =>
+        _autoLogins.TryGetValue(session, out var s) && s.Secret == secret && s.User.Length > 0 && _autoLogins.TryRemove(session, out _)
+        && _accounts.TryGetValue(s.User, out var password) ? s.User + "|" + password : null;
 
     internal Dictionary<string, string> Captchas { get; } = new(StringComparer.Ordinal);
 

@@ -286,12 +286,68 @@ namespace lanneren.Engine
 
         public string RedeemLoginCode(string code) => Clean(Api("redeem_login_code", ("code", code), ("hwid", GetHwid())));
 
-        /// <summary>Makes the browser sign-in link for this machine and opens it when asked.</summary>
+        // ---- automatic (browser / QR) login ----
+
+        /// <summary>The secret of the running sign-in session (it never goes into the link) and its poll.</summary>
+        private static string _hashAL = "";
+        private static System.Timers.Timer _autologinchecker;
+        private string mysqlid = "";
+        private int timeout;
+
+        /// <summary>
+        /// Opens a sign-in session for this machine on the server, makes its link (LastAutoLoginUrl, for the
+        /// browser and the QR), opens it when asked and polls the session each second for three minutes.
+        /// </summary>
         public void AutoLogin(string lang, bool openBrowser)
         {
-            string url = SiteUrl + "/autologin?lang=" + Uri.EscapeDataString(lang ?? "en") + "&hwid=" + Uri.EscapeDataString(GetHwid());
-            LastAutoLoginUrl = ApiAddress.Resolve(url);
+            var old = _autologinchecker;
+            _autologinchecker = null;
+            old?.Stop();
+            old?.Dispose();
+            LastAutoLoginUrl = "";
+            _hashAL = Guid.NewGuid().ToString("N");
+            if (!TryParseAutoLoginSessionId(Clean(Api("autologin_start", ("hash_al", _hashAL), ("hwid", GetHwid()))), out mysqlid))
+            {
+                lanneren.Views.NotificationWindow.Show(lanneren.Properties.Langs.lang.AutoLogin_SessionFailed, lanneren.Views.NotificationWindowTypes.red);
+                return;
+            }
+            LastAutoLoginUrl = lanneren.Services.TrialUpsellService.GetDesktopAutologinUrl(lang, mysqlid, GetHwid(), null);
             if (openBrowser) OpenBrowserSafe(LastAutoLoginUrl);
+            timeout = 180;
+            var checker = new System.Timers.Timer(1000) { AutoReset = false };
+            checker.Elapsed += CheckAutoLoginStatus;
+            _autologinchecker = checker;
+            checker.Start();
+        }
+
+        /// <summary>The server's session id: hex digits only.</summary>
+        private static bool TryParseAutoLoginSessionId(string reply, out string id)
+        {
+            id = reply.Length >= 16 && reply.All(Uri.IsHexDigit) ? reply : "";
+            return id.Length > 0;
+        }
+
+        /// <summary>One poll of the session; a newer session or the end of the wait stops it.</summary>
+        private void CheckAutoLoginStatus(object sender, System.Timers.ElapsedEventArgs e)
+        {
+            var checker = (System.Timers.Timer)sender;
+            if (checker != _autologinchecker) return;
+            string status = Clean(Api("autologin_status", ("hash_al", _hashAL), ("session", mysqlid)));
+            if (status == "ready") AutoLoginPasswordGenerateSucces();
+            else if (status != "expired" && --timeout > 0 && checker == _autologinchecker) checker.Start();
+        }
+
+        /// <summary>
+        /// Takes the confirmed account's "login|password" once and stores it as the login window stores a
+        /// sign-in (the password encrypted); autologinbool then tells the window to sign in with it.
+        /// </summary>
+        private void AutoLoginPasswordGenerateSucces()
+        {
+            string reply = Clean(Api("autologin_credentials", ("hash_al", _hashAL), ("session", mysqlid)));
+            int sep = reply.IndexOf('|');
+            if (sep <= 0) return;
+            UserDataVault.WriteUserDataJson("{\"username\":\"" + reply.Substring(0, sep) + "\",\"password\":\"" + Encrypt(reply.Substring(sep + 1)) + "\"}");
+            if (Microsoft.UI.Xaml.Application.Current is App app) app.autologinbool = true;
         }
 
         // ---- trial ----
