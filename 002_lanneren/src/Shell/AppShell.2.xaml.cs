@@ -583,6 +583,8 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
 
     public async System.Threading.Tasks.Task CheckAndShowAlertsIfNeeded()
     {
+        // The server's alerts (the Alerts window) come with the start's other prompts.
+        _ = CheckServerAlertsAsync();
         // ConfigureAwait(false) may continue off the UI thread; ShowAllert moves the row update
         // back onto it.
         var result = await lanneren.Services.IDDSDCheck.CheckIfCanUseAsync(skipResourceCheck: true).ConfigureAwait(false);
