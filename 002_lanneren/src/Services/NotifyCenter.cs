@@ -3,8 +3,9 @@ using lanneren.Core;
 namespace lanneren.Services;
 
 /// <summary>Where a notification goes (NotifyPrefs): nowhere under do-not-disturb or with its source
-/// off, the counter only while a game is in front unless the in-game setting asks for a toast, else
-/// a toast. A force of true shows it whatever the source setting says, false never.</summary>
+/// off, while a game is in front the counter only, the overlay (the toast when it cannot show) or a
+/// toast as the in-game setting asks, else a toast; its sound plays unless muted in game. A force of
+/// true shows it whatever the source setting says, false never.</summary>
 internal static class NotifyCenter
 {
     /// <summary>A fullscreen game (or other fullscreen app) is in front.</summary>
@@ -14,10 +15,19 @@ internal static class NotifyCenter
     {
         if (item == null || force == false) return;
         if (force != true && (NotifyPrefs.DoNotDisturb || !NotifyPrefs.SourceOn(item.Source))) return;
+        bool inGame = InGame();
         // In game: 0 counter only, 1 the overlay (its chip draws the counter), 2 a toast.
-        if (InGame() ? NotifyPrefs.InGame != 2 : NotifyPrefs.Style == 2) return;
+        if (inGame ? NotifyPrefs.InGame == 0 : NotifyPrefs.Style == 2) return;
         LiveTraceLog.Log("notify", item.Source + ": " + item.Title);
-        FriendsToast.Show(item.Title, item.Text);
+        if (!inGame || !NotifyPrefs.MuteInGame) NotifySound.Preview(NotifyPrefs.Sound, NotifyPrefs.Volume);
+        Show(item, inGame && NotifyPrefs.InGame == 1);
+    }
+
+    /// <summary>The overlay's box when asked for, the toast when it cannot show one.</summary>
+    private static void Show(NotifyItem item, bool overlay)
+    {
+        if (!overlay || !OverlayHudService.ShowNotification(item.Title, item.Text, item.Tone))
+            FriendsToast.Show(item.Title, item.Text);
     }
 
     /// <summary>The settings page's "show a sample" button: one sample item in the chosen style.</summary>
@@ -25,6 +35,6 @@ internal static class NotifyCenter
     {
         var item = new NotifyItem(NotifyPrefs.Source.Friends, LangExtension.Get("notify_sample_btn", "Przykład"),
             LangExtension.Get("notify_ov_sample", "Tak będzie wyglądać powiadomienie."), "info", App.ActivateWindow);
-        if (inGame || NotifyPrefs.Style != 2) FriendsToast.Show(item.Title, item.Text);
+        if (inGame || NotifyPrefs.Style != 2) Show(item, inGame);
     }
 }
