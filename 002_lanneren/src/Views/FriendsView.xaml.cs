@@ -45,7 +45,7 @@ public sealed partial class FriendsView : UserControl
         FriendsGameCatalog.Loaded += OnSyncChanged;
         FriendsGameCatalog.EnsureLoaded();
         _ = FriendsProfiles.RefreshAsync();
-        _ = RefreshMyPresenceAsync();
+        _ = RefreshMeStateAsync();
     }
 
     /// <summary>Wyłącz modul spolecznosci: tylko od-subskrybuj.</summary>
