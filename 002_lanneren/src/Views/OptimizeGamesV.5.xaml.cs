@@ -149,6 +149,8 @@ namespace lanneren.Views
                 string autoexec = Path.Combine(cfgFolder, "autoexec.cfg");
                 SetCs2Status(IsPl() ? "Aktualizuję autostart i odczyt kolejek..." : "Updating autostart and queue reader...");
                 string content = await Task.Run(() => EnsureCs2UserConfig(userCfg, autoexec));
+                // The hooked autoexec is the baseline the start-up heal writes back after a game update.
+                await Task.Run(() => { Directory.CreateDirectory(Path.GetDirectoryName(optimizeGames.Cs2AutoexecBaseline)!); File.Copy(autoexec, optimizeGames.Cs2AutoexecBaseline, true); });
                 ApplyCs2EditorText(content);
                 _lastCfgPath = userCfg;
 

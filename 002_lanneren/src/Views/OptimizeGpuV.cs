@@ -156,8 +156,8 @@ namespace lanneren.Views
             void Lift(string r) { worst = Core.GpuMath.Worst(worst, r); }
         }
 
-        /// <summary>At start: the saved logon curve, when it is switched on, goes onto its card ("" when none is on).</summary>
-        internal static string ApplyBootTune() => GpuBootTune.Read() is { On: true } s
+        /// <summary>At start: the saved logon curve, when it is switched on and the licence opens the page, goes onto its card ("" otherwise).</summary>
+        internal static string ApplyBootTune() => AppCurrent?.HasProCatalogAccess() == true && GpuBootTune.Read() is { On: true } s
             ? ApplyCurve(s.Gpu, s.Power > 0 ? s.Power : null, s.Core, s.Mem, s.Clock)
             : "";
 

@@ -24,7 +24,7 @@ public class PhoneOptionOpsTests
         UserDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-opt-").FullName);
         UserDataVault.UpsertSettingValue("LanneRenMobilePIN", "4821");
         ProDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-opt-pro-").FullName);
-        ProDataVault.SetList("addon_kill_process_list", "game.exe;tool.exe;");
+        ProDataVault.SetList(ProDataVault.ListKeys.AddonKillProcessList, "game.exe;tool.exe;");
         var server = new Mobile_server();
         await server.StartServerAsync();
         try
