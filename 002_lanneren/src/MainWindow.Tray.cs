@@ -30,6 +30,14 @@ public sealed partial class MainWindow
         BootLog("tray icon created");
     }
 
+    /// <summary>Shows or removes the tray icon at once (the Settings switch).</summary>
+    public void ShowTrayIcon(bool on)
+    {
+        if (TrayIconControl == null) return;
+        TrayIconControl.Visibility = on ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
+        if (on) TrayIconControl.ForceCreate(false);
+    }
+
     partial void DisposeTray()
     {
         _badgePreview?.Stop();

@@ -33,7 +33,7 @@ public sealed partial class MainWindow : Window
 
     private void MainWindow_Closed(object sender, WindowEventArgs args)
     {
-        if (!_forceExit && AppInstance?.systemTray == true)
+        if (!_forceExit && InTray(AppInstance))
         {
             // Closing with the tray icon on keeps the app running in the tray.
             args.Handled = true;
@@ -45,13 +45,21 @@ public sealed partial class MainWindow : Window
         ExitManager.ExitWithLog(0, "Main window closed.", true);
     }
 
-    /// <summary>Hides the window; the app keeps running in the tray.</summary>
+    /// <summary>Hides the window; the app keeps running in the tray. With the tray off (no icon to come back by) it is minimised.</summary>
     public void RequestHideToTray()
     {
         BootLog("hide to tray");
+        if (!InTray(AppInstance))
+        {
+            (AppWindow?.Presenter as Microsoft.UI.Windowing.OverlappedPresenter)?.Minimize();
+            return;
+        }
         AppWindow?.Hide();
         lanneren.Services.TrayIdleService.Enter();
     }
+
+    /// <summary>Closing and hiding go to the tray only while the tray icon is on; else a close ends the app and a hide minimises.</summary>
+    internal static bool InTray(App app) => app?.systemTray == true;
 
     /// <summary>Brings the window back from the tray and to the front.</summary>
     public void ShowFromTray()

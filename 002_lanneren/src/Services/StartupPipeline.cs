@@ -179,7 +179,7 @@ public static partial class StartupPipeline
             OverlayHudService.Start();
             shellWindow.DispatcherQueue.TryEnqueue(Zones.ZoneEngine.Start);
             RamCleanSchedule.ArmFromSettings();
-            if (app.StartupHideToTray)
+            if (app.StartupHideToTray && MainWindow.InTray(app))
                 TrayIdleService.Enter();
             try
             {
@@ -705,6 +705,12 @@ public static partial class StartupPipeline
 
     private static void HideShell(Window shellWindow)
     {
+        // With the tray off there is no icon to bring the shell back by: it is minimised instead.
+        if (!MainWindow.InTray(Application.Current as App))
+        {
+            shellWindow.DispatcherQueue.TryEnqueue(() => (shellWindow.AppWindow?.Presenter as Microsoft.UI.Windowing.OverlappedPresenter)?.Minimize());
+            return;
+        }
         if (shellWindow.DispatcherQueue.HasThreadAccess)
         {
             WindowAppWindow.TryHide(shellWindow);

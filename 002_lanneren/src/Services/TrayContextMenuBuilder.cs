@@ -573,9 +573,10 @@ public static class TrayContextMenuBuilder
             TrayMenuRowKind.Item,
             onClick: () =>
             {
-                // This flips only the in-memory flag, and the menu stays open so the indicator
-                // shows the new value.
+                // Flipped and saved as the Settings switch does; the menu stays open so the
+                // indicator shows the new value.
                 app.TrayOptimizeProgressPopup = !app.TrayOptimizeProgressPopup;
+                app.SettingUse("TrayOptimizeProgressPopup", app.TrayOptimizeProgressPopup);
                 return Task.CompletedTask;
             },
             hasPowerMenu: true,

@@ -357,12 +357,7 @@ namespace lanneren.Shell
 
         private void btnTopExit_Click(object sender, RoutedEventArgs e)
         {
-            // On the main window, the exit button hides the app to the tray instead of closing it.
-            if (_hostWindow is MainWindow mainWindow)
-            {
-                mainWindow.RequestHideToTray();
-                return;
-            }
+            // The main window's Closed decides: to the tray while its icon is on, else the app exits.
             _hostWindow?.Close();
         }
 

@@ -220,6 +220,7 @@ public sealed partial class SettingsV : UserControl
         if (_syncing || AppCurrent is null) return;
         AppCurrent.systemTray = SystemTray.IsOn;
         AppCurrent.SettingUse("systemTR", SystemTray.IsOn);
+        App.ResolveMainWindow()?.ShowTrayIcon(SystemTray.IsOn);
     }
 
     private void BtnTrayOptimizeProgressPopup_btn(object sender, RoutedEventArgs e)
