@@ -1,11 +1,14 @@
 using System;
+using System.IO;
 using System.Linq;
+using lanneren.Core;
 
 namespace lanneren.Engine.Management
 {
     // The Settings page's backup buttons: restore an automatic backup (after taking a "restore"
-    // backup of the current state) and the settings reset (after a "reset" backup, the Basic, app
-    // and look settings go back to their defaults). Both answer null, or the error text to show.
+    // backup of the current state) and the settings reset (after a "reset" backup, the configuration
+    // files and the Profile folder go, and the Basic, app and look settings go back to their defaults).
+    // Both answer null, or the error text to show.
     public static partial class SettingsProfileStore
     {
         public const int NameMax = MaxNameLength;
@@ -24,9 +27,24 @@ namespace lanneren.Engine.Management
 
         public static string ResetAll()
         {
-            if (AutoSnapshot(false, "reset") is null) return "backup_failed";
+            if (AutoSnapshot(false, "reset") is null)
+                return LangExtension.Get("setauto_reset_fail", "Nie udało się zapisać kopii, więc nic nie zresetowano.");
+            DeleteConfiguration(AppPaths.Data);
             SettingsShareExport.ResetBasicAppLook();
             return null;
+        }
+
+        // The two configuration files the reset warning (setauto_reset_warn) keeps.
+        static readonly string[] ResetKeeps = { "Wolumen.txt", "Zagadnienia.txt" };
+
+        // What the reset warning names: the configuration files (the folder's .txt settings, but the two
+        // kept) and the whole Profile folder are deleted; the defaults are made anew at the restart.
+        internal static void DeleteConfiguration(string folder)
+        {
+            foreach (var file in Directory.GetFiles(folder, "*.txt"))
+                if (!ResetKeeps.Contains(Path.GetFileName(file), StringComparer.OrdinalIgnoreCase)) File.Delete(file);
+            var profileFolder = Path.Combine(folder, "Profile");
+            if (Directory.Exists(profileFolder)) Directory.Delete(profileFolder, true);
         }
     }
 }
