@@ -208,9 +208,10 @@ public static partial class OptimizeRunner
                 if (OptimizeTelemetrySaveLoad.LastActionWasOverclockOn())
                     OptimizeTelemetrySaveLoad.ResetBaselineCounter();
                 // Turning off restores every group unconditionally, not only the ones enabled at
-                // start, so flags changed while on cannot leave settings applied.
+                // start, so flags changed while on cannot leave settings applied (the Search
+                // switch turned on during the session throttles the indexer: SearchIndexerTweak).
                 await RunBasicOptionStepAsync("Wyłączanie Windows Search", "Disabling Windows Search", false,
-                    () => optimizePc.BasicServiceStep("search", false)).ConfigureAwait(false);
+                    () => { SearchIndexerTweak.Restore(); return optimizePc.BasicServiceStep("search", false); }).ConfigureAwait(false);
                 await RunBasicOptionStepAsync("Przywracanie telemetrii / diagnostyki", "Restoring telemetry / diagnostics", false,
                     () => optimizePc.BasicServiceStep("telemetry", false)).ConfigureAwait(false);
                 await RunBasicOptionStepAsync("Przywracanie lokalizacji i usług klienta", "Restoring location and client services", false,

@@ -293,6 +293,7 @@ private void ToggleTelemetryExtraFromLabel(CheckBox box)
         // awaited.
         desired.Telemetry = true;
         _ = Task.Run(() => SystemOptiHealService.ApplyTelemetryDesired(desired));
+        PersistDesiredFromUi(SystemOptiVault.HasIntent);
     }
 
     private void ToggleExplorerExtraFromLabel(CheckBox box)

@@ -32,6 +32,8 @@ namespace lanneren.Views
             // here.
             _ = System.Threading.Tasks.Task.Run(() =>
                 lanneren.Scripts.SystemOpt.MouseOptimization.RefreshIfOptimized(profile, speed, precision));
+            // Saved as a switch is (RunToggle), so the page's load does not put the old curve back.
+            PersistDesiredFromUi(Engine.Management.SystemOptiVault.HasIntent);
         }
 
         private void ApplyExplorerExtrasFromUi()
@@ -46,6 +48,7 @@ namespace lanneren.Views
 
             _ = System.Threading.Tasks.Task.Run(() =>
                 lanneren.Scripts.SystemOpt.ExplorerOptimization.RefreshIfOptimized(options));
+            PersistDesiredFromUi(Engine.Management.SystemOptiVault.HasIntent);
         }
 
         /// <summary>
