@@ -95,8 +95,8 @@ public sealed partial class OptimizeGpuV : UserControl
         GpuProBody.Children.Add(GpuReadyHost);
         LicensePro = new Grid();
         LicensePro.Children.Add(GpuProBody);
+        GpuContentRoot.Children.Add(LicensePro);
         NotInLicenseBasic = new StackPanel();
-        NotInLicenseBasic.Children.Add(LicensePro);
         GpuContentRoot.Children.Add(NotInLicenseBasic);
 
         GpuLoadingPanel = new SwPageLoader();
@@ -138,7 +138,7 @@ public sealed partial class OptimizeGpuV : UserControl
         PaywallHeroActions.Children.Add(upgrade);
         PaywallHeroActions.Children.Add(TestPro);
         PaywallHeroGrid.Children.Add(PaywallHeroActions);
-        GpuContentRoot.Children.Add(PaywallHeroGrid);
+        NotInLicenseBasic.Children.Add(PaywallHeroGrid);
 
         Content = GpuContentRoot;
     }
