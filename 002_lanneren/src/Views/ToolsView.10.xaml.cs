@@ -208,7 +208,7 @@ public sealed partial class ToolsView : UserControl
         // state does not run Enable or Disable again.
         if (_tweakSync) return;
         MarkToolSeen("tool-reserve");
-        bool want = ReserveSwitch.IsOn;
+        bool want = FeatureOn(ReserveSwitch.IsOn);
         bool ok = false;
         bool inUse = false;
         try

@@ -27,12 +27,12 @@ public sealed partial class ToolsView
         try
         {
             MarkToolSeen("tool-fth");
-            var off = FthSwitch.IsOn;
+            var want = FeatureOn(FthSwitch.IsOn);
             // The change and the re-read run off the UI thread; the tile is then drawn from what
             // the system reports after the change, not from the switch position.
             var (on, list) = await Task.Run(() =>
             {
-                FaultTolerantHeap.Set(off);
+                FaultTolerantHeap.Set(want);
                 return (FaultTolerantHeap.IsOn(), FaultTolerantHeap.Listed());
             });
             ShowFth(on, list);
@@ -54,10 +54,10 @@ public sealed partial class ToolsView
         try
         {
             MarkToolSeen("tool-hiber");
-            var off = HiberSwitch.IsOn;
+            var want = FeatureOn(HiberSwitch.IsOn);
             // Setting and re-reading are separate awaits so the tile is refreshed even when the
             // set reports failure; the notice is shown only after the switch is usable again.
-            ok = await Task.Run(() => SpaceTweaks.SetHibernation(off, out _));
+            ok = await Task.Run(() => SpaceTweaks.SetHibernation(want, out _));
             var (on, bytes) = await Task.Run(() => (SpaceTweaks.HibernationOn(), SpaceTweaks.HiberBytes()));
             ShowHiber(on, bytes);
         }

@@ -191,28 +191,7 @@ public sealed partial class ToolsView : UserControl
         }
         catch (Exception) { }
         // Started without awaiting, so page setup is not held up by the slower checks.
-        _ = RefreshSystemTweaksAsync();
-    }
-
-    async Task RefreshSystemTweaksAsync()
-    {
-        // Does nothing until the tool bundle is ready; the switches then keep whatever state they
-        // last had.
-        if (!ToolsBundle.IsPrepared) return;
-        // This check runs on the UI thread, while the file size, reserved storage and FTH checks
-        // below run on the thread pool.
-        bool hiberOn = WindowsTweaks.IsHibernationOn();
-        _hiberActionOn = !hiberOn;
-        long gb = await Task.Run(WindowsTweaks.HiberfilBytes);
-        ShowHiber(hiberOn, gb);
-
-        bool reserveOff = await Task.Run(WindowsTweaks.IsReservedStorageOff);
-        _reserveActionOn = !reserveOff;
-        ShowReserved(reserveOff);
-
-        string[] listed = await Task.Run(WindowsTweaks.FthListedApps);
-        _fthActionOn = listed.Length > 0;
-        ShowFth(!WindowsTweaks.FthIsOff(), listed);
+        _ = RefreshToolTilesAsync();
     }
 
     void ShowHiber(bool on, long bytes)
@@ -227,36 +206,6 @@ public sealed partial class ToolsView : UserControl
         // The switch is on when hibernation is off, and it is set through SetTweakSwitch so the
         // Toggled handler does not run a script.
         SetTweakSwitch(HiberSwitch, !on);
-    }
-
-    async void HiberSwitch_Toggled(object sender, RoutedEventArgs e)
-    {
-        // Ignores toggles made by code (_tweakSync) and toggles made while the "done" notice is
-        // open.
-        if (_tweakSync || HiberDone.IsOpen) return;
-        if (HiberSwitch.IsOn == _hiberActionOn) return;
-        // The switch stays disabled during the admin run, so a second toggle cannot start another
-        // script.
-        HiberSwitch.IsEnabled = false;
-        bool ok = await ToolAdminRunner.RunAsync(ModeString(Get("Turn_hibernate_off", _hiberActionOn ? "Turn off" : "Turn on")) + " " + Get("Disable_hibernation", "Turn off hibernation"),
-                                                 ToolsBundle.Path(ToolsBundle.HibernateScript), "-Restore " + (_hiberActionOn ? "0" : "1"));
-        HiberSwitch.IsEnabled = true;
-        // The action flag only flips on success. The refresh that follows resets the switch to the
-        // real system state either way.
-        if (ok) _hiberActionOn = !_hiberActionOn;
-        await RefreshSystemTweaksAsync();
-    }
-
-    async void ReserveSwitch_Toggled(object sender, RoutedEventArgs e)
-    {
-        if (_tweakSync || ReserveDone.IsOpen) return;
-        if (ReserveSwitch.IsOn == _reserveActionOn) return;
-        ReserveSwitch.IsEnabled = false;
-        bool ok = await ToolAdminRunner.RunAsync(ModeString(Get("reserve_storage_turn", _reserveActionOn ? "Turn off" : "Turn on")) + " " + Get("reserve_storage", "Turn off Windows reserved storage"),
-                                                 ToolsBundle.Path(ToolsBundle.NoReservedScript), _reserveActionOn ? "-Restore" : "");
-        ReserveSwitch.IsEnabled = true;
-        if (ok) _reserveActionOn = !_reserveActionOn;
-        await RefreshReserveAsync();
     }
 
     void CustomOsCheck_Click(object sender, RoutedEventArgs e) => CustomOsCheckAsync();
@@ -335,23 +284,6 @@ public sealed partial class ToolsView : UserControl
         SetTweakSwitch(FthSwitch, !on);
     }
 
-    async void FthSwitch_Toggled(object sender, RoutedEventArgs e)
-    {
-        if (_tweakSync || FthDone.IsOpen) return;
-        if (FthSwitch.IsOn == _fthActionOn) return;
-        FthSwitch.IsEnabled = false;
-        bool ok = await ToolAdminRunner.RunAsync(
-            ModeString(Get("Turn_fth_off", _fthActionOn ? "Turn off" : "Turn on")) + " " + Get("Disable_fth", "Turn off Fault Tolerant Heap"),
-            ToolsBundle.Path(ToolsBundle.FthFixScript),
-            _fthActionOn ? ManagedRestore("FTH") : "");
-        FthSwitch.IsEnabled = true;
-        if (ok) _fthActionOn = !_fthActionOn;
-        // After a failed run the description drops the list of slowed apps, because an empty array
-        // is passed.
-        string[] listed = ok ? await Task.Run(WindowsTweaks.FthListedApps) : Array.Empty<string>();
-        ShowFth(!WindowsTweaks.FthIsOff(), listed);
-    }
-
     // "Clean Windows" checklist
     void ShowCleanWinItems(List<(CleanWindowsPack.Item item, bool on)> items)
     {
@@ -359,7 +291,7 @@ public sealed partial class ToolsView : UserControl
         Style chk = Application.Current.Resources.TryGetValue("SwChk", out object obj) ? obj as Style : null;
         foreach ((CleanWindowsPack.Item item, bool on) in items)
         {
-            // The Tag holds the item id, which is what Apply sends to the script.
+            // The Tag holds the item id, the key Apply hands to CleanWindowsPack.Apply.
             var row = new CheckBox { Content = Pl ? item.Pl : item.En, Tag = item.Id, IsChecked = on, Margin = new Thickness(0, 0, 20, 0) };
             if (chk != null) row.Style = chk;
             AutomationProperties.SetAutomationId(row, "ToolsCleanWin_" + item.Id);
@@ -369,17 +301,14 @@ public sealed partial class ToolsView : UserControl
 
     async void CleanWinApply_Click(object sender, RoutedEventArgs e)
     {
-        if (!ToolsBundle.IsPrepared) return;
-        // Ticked ids are sent as one quoted, comma-separated value, for example "a,b". Nothing
-        // ticked gives a notice and runs nothing.
-        var picked = CleanWinItems.Children.OfType<CheckBox>().Where(c => c.IsChecked == true).Select(c => c.Tag as string).ToArray();
-        if (picked.Length == 0) { Notify(T("Nic nie zaznaczono.", "Nothing is ticked.")); return; }
+        // Every row goes to CleanWindowsPack.Apply by its id: ticked turns the item on, unticked
+        // undoes it. Nothing ticked gives a notice and runs nothing.
+        var wanted = CleanWinItems.Children.OfType<CheckBox>().ToDictionary(c => (string)c.Tag, c => c.IsChecked == true);
+        if (!wanted.ContainsValue(true)) { Notify(T("Nic nie zaznaczono.", "Nothing is ticked.")); return; }
         CleanWinApplyBtn.IsEnabled = false;
-        bool ok = await ToolAdminRunner.RunAsync(Get("cw_run", "Apply the Windows tweaks"), ToolsBundle.Path(ToolsBundle.ToolsScript), "-Action cw-apply -Input \"" + string.Join(',', picked) + "\"",
-                                                 CorePath("wdel.ps1"));
+        await Task.Run(() => CleanWindowsPack.Apply(wanted));
         CleanWinApplyBtn.IsEnabled = true;
-        // Only success is shown. A failed run just re-enables the button.
-        if (ok) CleanWinDone.IsOpen = true;
+        CleanWinDone.IsOpen = true;
     }
 
     // "New" markers on the system tweak cards.
