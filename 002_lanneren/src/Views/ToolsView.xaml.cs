@@ -191,7 +191,7 @@ public sealed partial class ToolsView : UserControl
         }
         catch (Exception) { }
         // Started without awaiting, so page setup is not held up by the slower checks.
-        _ = RefreshSystemTweaksAsync();
+        _ = RefreshToolTilesAsync();
     }
 
     async Task RefreshSystemTweaksAsync()
@@ -359,7 +359,7 @@ public sealed partial class ToolsView : UserControl
         Style chk = Application.Current.Resources.TryGetValue("SwChk", out object obj) ? obj as Style : null;
         foreach ((CleanWindowsPack.Item item, bool on) in items)
         {
-            // The Tag holds the item id, which is what Apply sends to the script.
+            // The Tag holds the item id, the key Apply hands to CleanWindowsPack.Apply.
             var row = new CheckBox { Content = Pl ? item.Pl : item.En, Tag = item.Id, IsChecked = on, Margin = new Thickness(0, 0, 20, 0) };
             if (chk != null) row.Style = chk;
             AutomationProperties.SetAutomationId(row, "ToolsCleanWin_" + item.Id);
@@ -369,17 +369,14 @@ public sealed partial class ToolsView : UserControl
 
     async void CleanWinApply_Click(object sender, RoutedEventArgs e)
     {
-        if (!ToolsBundle.IsPrepared) return;
-        // Ticked ids are sent as one quoted, comma-separated value, for example "a,b". Nothing
-        // ticked gives a notice and runs nothing.
-        var picked = CleanWinItems.Children.OfType<CheckBox>().Where(c => c.IsChecked == true).Select(c => c.Tag as string).ToArray();
-        if (picked.Length == 0) { Notify(T("Nic nie zaznaczono.", "Nothing is ticked.")); return; }
+        // Every row goes to CleanWindowsPack.Apply by its id: ticked turns the item on, unticked
+        // undoes it. Nothing ticked gives a notice and runs nothing.
+        var wanted = CleanWinItems.Children.OfType<CheckBox>().ToDictionary(c => (string)c.Tag, c => c.IsChecked == true);
+        if (!wanted.ContainsValue(true)) { Notify(T("Nic nie zaznaczono.", "Nothing is ticked.")); return; }
         CleanWinApplyBtn.IsEnabled = false;
-        bool ok = await ToolAdminRunner.RunAsync(Get("cw_run", "Apply the Windows tweaks"), ToolsBundle.Path(ToolsBundle.ToolsScript), "-Action cw-apply -Input \"" + string.Join(',', picked) + "\"",
-                                                 CorePath("wdel.ps1"));
+        await Task.Run(() => CleanWindowsPack.Apply(wanted));
         CleanWinApplyBtn.IsEnabled = true;
-        // Only success is shown. A failed run just re-enables the button.
-        if (ok) CleanWinDone.IsOpen = true;
+        CleanWinDone.IsOpen = true;
     }
 
     // "New" markers on the system tweak cards.
