@@ -23,6 +23,7 @@ internal static class ZoneEngine
     private static ZoneSettings.Data _data;
     private static List<ZoneRect> _zones;
     private static int _zone = -1;
+    private static int _picked = -1;
     private static string _shown = "";
     private static IntPtr _overlay;
 
@@ -95,6 +96,7 @@ internal static class ZoneEngine
         var zones = _zones;
         _drag = IntPtr.Zero;
         _zone = -1;
+        _picked = -1;
         _zones = null;
         _shown = "";
         if (_overlay != IntPtr.Zero) ShowWindow(_overlay, 0);
@@ -130,7 +132,9 @@ internal static class ZoneEngine
                 if (monitor != null) { _data.Monitors[monitor] = picked.Id; ZoneSettings.Update(d => d.Monitors[monitor] = picked.Id); }
             }
             _zones = layout.Compute(work, layout.Spacing ?? _data.Spacing);
-            _zone = ZoneLayout.ZoneAt(_zones, pt.X, pt.Y);
+            // A zone digit pressed during the drag picks that zone (numbered from 1), wherever the window is dropped.
+            if (ZoneKey(_data, Down) is int n and > 0) _picked = n - 1;
+            _zone = _picked >= 0 && _picked < _zones.Count ? _picked : ZoneLayout.ZoneAt(_zones, pt.X, pt.Y);
             string stamp = mi.szDevice + "|" + layout.Id + "|" + _zone;
             if (stamp == _shown) return;
             _shown = stamp;
@@ -152,6 +156,15 @@ internal static class ZoneEngine
                 && ZoneSettings.LayoutByDigit(d, digit) is { } layout)
                 return layout;
         return null;
+    }
+
+    /// <summary>The zone digit held (1-9, 0 for none): top-row digits for ZoneKeys "top", numpad digits for "numpad".</summary>
+    internal static int ZoneKey(ZoneSettings.Data d, Func<int, bool> down)
+    {
+        for (int digit = 1; digit <= 9; digit++)
+            if ((d.ZoneKeys is "top" or "any" && down(0x30 + digit)) || (d.ZoneKeys is "numpad" or "any" && down(0x60 + digit)))
+                return digit;
+        return 0;
     }
 
     private static bool Down(int vk) => (GetAsyncKeyState(vk) & 0x8000) != 0;
