@@ -309,7 +309,6 @@ public sealed partial class RequestsView : UserControl
             return;
         await AdminOpAsync(hide ? "request-hide" : "request-unhide", id, null);
         _items.Clear();
-        RequestsList.ItemsSource = null;
         _offset = 0;
         await LoadAsync(append: false);
     }
