@@ -19,7 +19,7 @@ public sealed partial class ApiServer
             var list = items.ToList();
             return Ok(new JsonObject
             {
-                ["user"] = NullIfEmpty(me.Nick) ?? "", ["admin"] = 0,
+                ["user"] = BoardName(me), ["admin"] = 0, ["me"] = BoardMe(me),
                 ["items"] = new JsonArray(list.Skip(offset).Take(limit).Select(b => (JsonNode)Item(b, me)).ToArray()),
                 ["more"] = offset + limit < list.Count ? 1 : 0,
             });
@@ -28,7 +28,7 @@ public sealed partial class ApiServer
         OnMember("requests_get", (r, me) => State.Board.FirstOrDefault(b => b.Id.ToString() == r["id"]) is { } item
             ? Ok(new JsonObject
             {
-                ["item"] = Item(item, me), ["following"] = item.Followers.Contains(me.Pid) ? 1 : 0,
+                ["item"] = Item(item, me), ["following"] = item.Followers.Contains(me.Pid) ? 1 : 0, ["user"] = BoardName(me), ["me"] = BoardMe(me),
                 ["comments"] = new JsonArray(item.Comments.Select(c => (JsonNode)new JsonObject
                 {
                     ["id"] = c.Id, ["author"] = c.Author, ["body"] = c.Body, ["mine"] = c.Pid == me.Pid ? 1 : 0, ["created"] = c.Created,
@@ -42,7 +42,7 @@ public sealed partial class ApiServer
             if (title.Length < 2) return Fail("bad_input", new JsonObject { ["field"] = "title" });
             if (State.Board.FirstOrDefault(b => string.Equals(b.Title, title, StringComparison.OrdinalIgnoreCase)) is { } same)
                 return Fail("duplicate", new JsonObject { ["id"] = same.Id });
-            var item = new BoardItem(State.NextId(), r["cat"], title, body, me.Pid, me.Nick, Now());
+            var item = new BoardItem(State.NextId(), r["cat"], title, body, me.Pid, BoardName(me), Now());
             item.Followers.Add(me.Pid);
             State.Board.Add(item);
             return Ok(new JsonObject { ["id"] = item.Id });
@@ -69,10 +69,10 @@ public sealed partial class ApiServer
         {
             if (State.Board.FirstOrDefault(b => b.Id.ToString() == r["id"]) is not { } item) return Fail("not_found");
             if (r["text"].Trim().Length < 2) return Fail("bad_input");
-            var comment = new BoardComment(State.NextId(), me.Pid, me.Nick, r["text"].Trim(), Now());
+            var comment = new BoardComment(State.NextId(), me.Pid, BoardName(me), r["text"].Trim(), Now());
             item.Comments.Add(comment);
             foreach (string pid in item.Followers.Where(f => f != me.Pid))
-                State.Inbox.Add(new InboxEntry(State.NextId(), pid, item.Id, "comment", me.Nick, "", item.Title, Now()));
+                State.Inbox.Add(new InboxEntry(State.NextId(), pid, item.Id, "comment", BoardName(me), "", item.Title, Now()));
             item.Followers.Add(me.Pid);
             return Ok(new JsonObject
             {
@@ -80,7 +80,12 @@ public sealed partial class ApiServer
             });
         });
 
-        OnMember("requests_profile", (_, me) => Ok(new JsonObject { ["me"] = new JsonObject { ["display"] = me.Nick } }));
+        // My board identity; "anon" (the page's anonymity box) sets whether my nick is hidden.
+        OnMember("requests_profile", (r, me) =>
+        {
+            if (r["anon"] is "0" or "1") me.BoardAnon = r["anon"] == "1";
+            return Ok(new JsonObject { ["me"] = BoardMe(me) });
+        });
 
         OnMember("requests_admin", (r, _) =>
         {
@@ -116,6 +121,11 @@ public sealed partial class ApiServer
             return Ok();
         });
     }
+
+    /// <summary>The name the board shows for me: my nick, or "user" and my id without a nick or when I hide it.</summary>
+    private static string BoardName(Member me) => me.Nick.Length > 0 && !me.BoardAnon ? me.Nick : "user" + me.Pid;
+
+    private static JsonObject BoardMe(Member me) => new() { ["nick"] = me.Nick, ["display"] = BoardName(me), ["anon"] = me.BoardAnon ? 1 : 0 };
 
     private IEnumerable<InboxEntry> Mine(ApiRequest r, Member me)
     {

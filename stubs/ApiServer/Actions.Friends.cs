@@ -22,10 +22,12 @@ public sealed partial class ApiServer
         OnMember("friends_add", (r, me) =>
         {
             Member? other = r["code"].Length > 0
-                ? State.Members.Values.FirstOrDefault(m => string.Equals(m.Code, r["code"].Trim(), StringComparison.OrdinalIgnoreCase))
+                ? State.Members.Values.FirstOrDefault(m => string.Equals(m.Code, CodeOf(r["code"]), StringComparison.OrdinalIgnoreCase))
                 : State.Members.Values.FirstOrDefault(m => m.Nick.Length > 0 && string.Equals(m.Nick, r["nick"].Trim(), StringComparison.OrdinalIgnoreCase));
             if (other == null || other.Blocked.Contains(me.Pid)) return Fail("not_found");
             if (other == me) return Fail("self");
+            // Privacy bit 32: the member takes no invites (the friends page's and tray window's switch).
+            if (int.TryParse(other.Privacy, out int privacy) && (privacy & 32) != 0 && !me.Invites.Contains(other.Pid)) return Fail("invites_off");
             if (me.Nick.Length == 0) return Fail("need_nick");
             if (me.Friends.Contains(other.Pid) || other.Invites.Contains(me.Pid)) return Fail("already");
             if (me.Invites.Remove(other.Pid))
@@ -98,7 +100,7 @@ public sealed partial class ApiServer
                 me.AvatarImages[hash] = image;
                 me.Avatar = hash;
             }
-            else if (r["preset"].Length > 0) me.Avatar = r["preset"];
+            else if (r["preset"].Length > 0) me.Avatar = "preset:" + r["preset"];   // FriendAvatar.PresetPrefix: the app draws it from its official set
             else return Fail("bad_request");
             return Ok(new JsonObject { ["av"] = me.Avatar });
         });
@@ -169,6 +171,7 @@ public sealed partial class ApiServer
             ["incoming"] = Peers(me.Invites.Select(State.ByPid).OfType<Member>()),
             ["outgoing"] = Peers(State.Members.Values.Where(m => m.Invites.Contains(me.Pid))),
             ["blocked"] = Peers(me.Blocked.Select(State.ByPid).OfType<Member>()),
+            ["invite"] = new Uri(BaseAddress, "f/" + me.Code).ToString(),
             ["shares_new"] = State.Shares.Count(s => s.To == me.Pid && s.Ack.Length == 0),
             ["notifications"] = new JsonArray(me.Notices.Select(n => (JsonNode)new JsonObject
             {
@@ -190,6 +193,17 @@ public sealed partial class ApiServer
     /// <summary>Adds an action of a member: the request must name a uid.</summary>
     private void OnMember(string action, Func<ApiRequest, Member, string> handler) =>
         _actions[action] = r => r["uid"].Length == 0 ? Fail("auth") : handler(r, State.Member(r["uid"]));
+
+    /// <summary>A friend code as the app sends it (FriendsView's and the tray window's add box): the code, "sw"-prefixed
+    /// and grouped by a space or hyphen, or an invite link ending in /f/code.</summary>
+    private static string CodeOf(string text)
+    {
+        string code = text.Trim();
+        int link = code.LastIndexOf("/f/", StringComparison.OrdinalIgnoreCase);
+        if (link >= 0) code = code[(link + 3)..].TrimEnd('/');
+        code = string.Concat(code.Where(c => c is not (' ' or '-')));
+        return code.Length == 10 && code.StartsWith("sw", StringComparison.OrdinalIgnoreCase) ? code[2..] : code;
+    }
 
     private static string? LiveStatus(Member member) =>
         member.Status.Length > 0 && (member.StatusExpires == 0 || member.StatusExpires > Now()) ? member.Status : null;

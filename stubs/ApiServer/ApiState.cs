@@ -124,6 +124,8 @@ internal sealed class Member
     public HashSet<string> Blocked { get; } = new();
     public List<Notice> Notices { get; } = new();
     public bool BiosShare { get; set; }
+    /// <summary>The request board shows me without my nick (requests_profile "anon").</summary>
+    public bool BoardAnon { get; set; }
     public Dictionary<string, string> BenchPref { get; } = new()
     {
         ["submit"] = "0", ["show_nick"] = "0", ["show_bios"] = "0", ["show_spec"] = "0",
