@@ -29,6 +29,8 @@ public sealed partial class ApiServer
             ? Ok(new JsonObject
             {
                 ["item"] = Item(item, me), ["following"] = item.Followers.Contains(me.Pid) ? 1 : 0, ["user"] = BoardName(me), ["me"] = BoardMe(me),
+                // A bug report's attachment (the compose form's diagnostics box): its size only, the log is the team's.
+                ["attach"] = item.AppVer.Length + item.Diag.Length > 0 ? new JsonObject { ["version"] = item.AppVer, ["probe_len"] = item.Diag.Length } : null,
                 ["comments"] = new JsonArray(item.Comments.Select(c => (JsonNode)new JsonObject
                 {
                     ["id"] = c.Id, ["author"] = c.Author, ["body"] = c.Body, ["mine"] = c.Pid == me.Pid ? 1 : 0, ["created"] = c.Created,
@@ -42,7 +44,7 @@ public sealed partial class ApiServer
             if (title.Length < 2) return Fail("bad_input", new JsonObject { ["field"] = "title" });
             if (State.Board.FirstOrDefault(b => string.Equals(b.Title, title, StringComparison.OrdinalIgnoreCase)) is { } same)
                 return Fail("duplicate", new JsonObject { ["id"] = same.Id });
-            var item = new BoardItem(State.NextId(), r["cat"], title, body, me.Pid, BoardName(me), Now());
+            var item = new BoardItem(State.NextId(), r["cat"], title, body, me.Pid, BoardName(me), Now()) { AppVer = r["app_ver"], Diag = r["diag"] };
             item.Followers.Add(me.Pid);
             State.Board.Add(item);
             return Ok(new JsonObject { ["id"] = item.Id });
@@ -163,6 +165,8 @@ internal sealed class BoardItem(int id, string cat, string title, string body, s
     public string Author { get; } = author;
     public long Created { get; } = created;
     public string Status { get; set; } = "new";
+    public string AppVer { get; init; } = "";
+    public string Diag { get; init; } = "";
     public Dictionary<string, int> Votes { get; } = new();
     public HashSet<string> Followers { get; } = new();
     public List<BoardComment> Comments { get; } = new();

@@ -75,4 +75,13 @@ public class FriendsAddAvatarBoardTests
         list = await RequestsApi.ListAsync("all", "hot", "all", "", 0, 30);
         Assert.Equal(("ann_1", 0), (RequestsApi.Str(list.Root.GetProperty("me"), "display"), RequestsApi.Int(list.Root.GetProperty("me"), "anon")));
     });
+
+    [Fact]
+    public Task A_bug_report_with_diagnostics_shows_its_attachment_in_the_detail() => WithServerAsync(async (_, _) =>
+    {
+        var created = await RequestsApi.CreateAsync("bug", "Tray icon blinks", "The tray icon blinks after sleep.", "1.2.3.4", "log line");
+        var detail = await RequestsApi.GetAsync(RequestsApi.Int(created.Root, "id"));
+        var attach = detail.Root.GetProperty("attach");
+        Assert.Equal(("1.2.3.4", 8), (RequestsApi.Str(attach, "version"), RequestsApi.Int(attach, "probe_len")));
+    });
 }
