@@ -77,7 +77,8 @@ public partial class App
     public List<string> kill = new();
     public bool kill_list_onoff;
     public bool optimize_pro_explorer_mask;
-    public bool optimizeagressivepro;
+    /// <summary>The aggressive PRO session is on: the engine's own session state (optimizePRO.SessionActive).</summary>
+    public bool optimizeagressivepro => optimizeProApp?.SessionActive == true;
     public int ppVirtualNumber347thVersion;
     public List<string> suspend = new();
     public bool suspend_list_onoff;

@@ -27,7 +27,8 @@ public partial class App
     public bool optimizePro;
     public int optimizeProStepPercent;
     public string optimizeProStepText = "";
-    public bool optimize_pro_fc;
+    /// <summary>The PRO fullscreen session (AgresiveProcessCleanerFC) is on, under the name the engine's live switch reads.</summary>
+    public bool optimize_pro_fc => optimizeagressivepro;
     public bool optimize_tab;
     public bool proOptimizeStepIsDone;
     public bool proOptimizeStepIsLoading;

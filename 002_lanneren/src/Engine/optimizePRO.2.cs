@@ -464,8 +464,6 @@ namespace lanneren.Engine
                     }
                     else
                     {
-                        if (!optimizeSTATUS)
-                            return;
                         if (app == null || !app.optimizePro || !CanRunProSessionFromApp())
                             return;
                         // An enter is dropped when the target changed or a newer test epoch
@@ -520,6 +518,9 @@ namespace lanneren.Engine
                 return;
             }
 
+            // The session is on for this app from here: the scan loop, SessionOn and the app's readers see it.
+            optimizeSTATUS = _proSessionActive = true;
+            LastKnownFullScrenApp = targetApp;
             await KernelTimer_ON().ConfigureAwait(false);
 
             try
@@ -530,6 +531,9 @@ namespace lanneren.Engine
         }
         private async Task ExitProSessionAsync()
         {
+            optimizeSTATUS = _proSessionActive = false;
+            LastKnownFullScrenApp = string.Empty;
+            Volatile.Write(ref _lastProSessionExitTick, Environment.TickCount);
             await KernelTimer_OFF();
 
             try

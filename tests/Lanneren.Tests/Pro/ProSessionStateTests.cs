@@ -1,0 +1,44 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using lanneren;
+using lanneren.Engine;
+using lanneren.Engine.Management;
+using Xunit;
+
+namespace Lanneren.Tests.Pro;
+
+// The PRO session's on/off state: what the engine, the app's readers and the live switch see once a session is entered.
+public class ProSessionStateTests
+{
+    private static Task Call(optimizePRO pro, string name, params object[] args) =>
+        (Task)typeof(optimizePRO).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(pro, args)!;
+
+    [Fact]
+    public async Task An_entered_session_is_on_for_its_app_and_the_app_readers_until_it_is_left()
+    {
+        // optimizePRO's constructor needs a running App; the session path uses neither.
+        var pro = (optimizePRO)RuntimeHelpers.GetUninitializedObject(typeof(optimizePRO));
+        typeof(optimizePRO).GetField("SuspendedProcessesThisSession", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .SetValue(pro, new HashSet<string>(StringComparer.OrdinalIgnoreCase));
+        var app = (App)RuntimeHelpers.GetUninitializedObject(typeof(App));
+        app.optimizeProApp = pro;
+        int pid = Environment.ProcessId;
+        pro.FullScreenApp = pid.ToString();
+        ProSessionRuntime.Activate(new ProSettingsSnapshot { KillList = false });
+        try
+        {
+            await Call(pro, "EnterProSessionAsync", pid.ToString());
+            Assert.True(pro.SessionOn(pid));
+            Assert.True(app.optimizeagressivepro);
+            Assert.True(app.optimize_pro_fc);
+
+            await Call(pro, "ExitProSessionAsync");
+            Assert.False(pro.SessionActive);
+            Assert.False(app.optimizeagressivepro);
+        }
+        finally
+        {
+            typeof(ProSessionRuntime).GetProperty(nameof(ProSessionRuntime.Active))!.SetValue(null, null);
+        }
+    }
+}
