@@ -375,8 +375,8 @@ public sealed partial class MonitorsView : UserControl
             IsEnabled = !Services.RefreshRateFlow.IsApplying
         };
         AutomationProperties.SetAutomationId(toggle, "MonHdr_" + DeviceId(m));
-        // The toggle is passed to the apply call along with the new state.
-        toggle.Toggled += async (s, e) => await Services.RefreshRateFlow.ApplyHdrAsync(m, toggle.IsOn, XamlRoot, toggle);
+        // The toggle is passed to the apply call along with the new state; RunAsync shows its result and re-reads the page.
+        toggle.Toggled += async (s, e) => await RunAsync("HDR", () => Services.RefreshRateFlow.ApplyHdrAsync(m, toggle.IsOn, XamlRoot, toggle));
         string state = LangExtension.Get(m.HdrOn ? "mon_hdr_on" : "mon_hdr_off", m.HdrOn ? "On" : "Off");
         return SwUi.Row("M12,7 A5,5 0 1 1 11.99,7 Z M11,1 H13 V4.5 H11 Z M11,19.5 H13 V23 H11 Z M1,11 H4.5 V13 H1 Z M19.5,11 H23 V13 H19.5 Z",
                         "HDR", state + (bits.Length > 0 ? ". " + bits + "." : "."), toggle);
