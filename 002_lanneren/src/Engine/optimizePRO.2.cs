@@ -557,6 +557,12 @@ namespace lanneren.Engine
                 FullScreenAppONOFFkill_list_onoff = snapshot.KillProcessONOFF;
                 FullScreenAppONOFFCustomDetectListPro = settings.CustomDetect;
                 FullScreenAppONOFFdelay10sec = settings.DelayEnabled;
+                // The test window's report of the session's options reads these.
+                FullScreenAppONOFFsuspend_list_onoff = settings.SuspendList;
+                FullScreenAppONOFFram_reduce_bg = snapshot.Kill_Processes_That_Use_Too_much_RAM_And_CPU;
+                FullScreenAppONOFFexplorer_exe = snapshot.Hide_Explorer;
+                FullScreenAppONOFFexplorer_mask = snapshot.AutoTuneON;
+                FullSCreenAppONOFFkerneltimer = settings.KernelTimer;
 
                 // Kill and relaunch tracking is reset before any kill, so names from an earlier
                 // session are not relaunched or skipped by mistake.

@@ -41,4 +41,22 @@ public class ProSessionStateTests
             typeof(ProSessionRuntime).GetProperty(nameof(ProSessionRuntime.Active))!.SetValue(null, null);
         }
     }
+
+    [Fact]
+    public async Task The_test_window_report_names_the_suspend_list_and_explorer_mask_a_session_entered_with()
+    {
+        var pro = (optimizePRO)RuntimeHelpers.GetUninitializedObject(typeof(optimizePRO));
+        ProSessionRuntime.Activate(new ProSettingsSnapshot { KillList = false, SuspendList = true, ExplorerMask = true });
+        try
+        {
+            await Call(pro, "KernelTimer_ON");
+            var report = pro.BuildTestSessionOptionsReport(false);
+            Assert.Contains("Suspend list", report);
+            Assert.Contains("Explorer mask", report);
+        }
+        finally
+        {
+            typeof(ProSessionRuntime).GetProperty(nameof(ProSessionRuntime.Active))!.SetValue(null, null);
+        }
+    }
 }
