@@ -205,10 +205,10 @@ public sealed partial class ProSettingsSnapshot
         // is never persisted.
         app.SettingStringSave("GamePriority_pro_level", app.GamePriority_pro_level);
         app.SettingStringSave("MmcssGames_pro_level", app.MmcssGames_pro_level);
-        // ints are saved as their ToString() text, for example 500 is stored as "500". Whatever
-        // reads these settings back must parse that form.
-        app.SettingStringSave("delay_time_ms", app.delay_time_ms.ToString());
-        app.SettingStringSave("delay_idle_time_ms", app.delay_idle_time_ms.ToString());
+        // ints are saved as their ToString() text, for example 500 is stored as "500", under the
+        // keys the page saves and the settings loader reads.
+        app.SettingStringSave("delay_time", app.delay_time_ms.ToString());
+        app.SettingStringSave("delay_idle_time", app.delay_idle_time_ms.ToString());
     }
 
     /// <summary>The second stage of ApplyTo4: the lists into ProDataVault, under the keys the engine reads.</summary>
