@@ -65,6 +65,8 @@ namespace lanneren.Views
             }
         }
 
+        private void Btn_test_optimize_pro_Click(object sender, RoutedEventArgs e) => RunTestOptimizeProAsync();
+
         /// <summary>Run All on OptimizePro: engine test window + real apply sequence.</summary>
         private async void RunTestOptimizeProAsync()
         {
