@@ -155,7 +155,7 @@ public partial class optimizeGames
     public bool BackupEgzist(string gameId, string gameOrApp)
     {
         if (string.IsNullOrWhiteSpace(gameId)) return false;
-        var folder = Services.GConfig.GConfigAppPaths.ResolveBackupFolder(gameId, gameOrApp == "app" ? null : OptimizeSettingsFile.GetLine(gameId).Resolved?.GameId);
+        var folder = Services.GConfig.GConfigAppPaths.ResolveBackupFolder(gameId, null, gameOrApp);
         try { return Directory.Exists(folder) && Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories).Any(); }
         catch (Exception) { return false; }
     }

@@ -56,6 +56,12 @@ namespace lanneren.Engine
             if (action == "inspect" || action == "removefiles" || action == "reset-files")
                 return await Task.Run(() => InspectOrRemoveConfigFiles(gameid, action, removeOnlyPaths));
             if (action == "snapshot") action = "backup";
+            // The restore prompt's pick (a backup run with a session id) puts that session's backup back.
+            if (action == "backup" && !string.IsNullOrWhiteSpace(restoreSessionId))
+            {
+                var restored = await Task.Run(() => GConfigAsyncCore(gameid, "restore", gameorapp, gamenameTOfindFolder, pathneed, pathneed_steam, WINDOW, restoreSessionId, removeOnlyPaths));
+                return restored.StartsWith("ConfigOptimized", StringComparison.Ordinal) ? "BackupDone|" + restoreSessionId : "BackupFailed";
+            }
             return await Task.Run(() => GConfigAsyncCore(gameid, action, gameorapp, gamenameTOfindFolder, pathneed, pathneed_steam, WINDOW, restoreSessionId, removeOnlyPaths));
         }
 
@@ -113,7 +119,7 @@ namespace lanneren.Engine
                 runLog.TrueGameId = aliasRow?.GameId;
                 try
                 {
-                    backupfolder = GConfigAppPaths.ResolveBackupFolder(gameid, aliasRow?.GameId);
+                    backupfolder = GConfigAppPaths.ResolveBackupFolder(gameid, aliasRow?.GameId, gameorapp);
                     Directoryhandler.CreateBackupfolder(backupfolder);
 
                     if (action == "backup")
@@ -413,7 +419,8 @@ namespace lanneren.Engine
                                         var (copy_to_path, copy_from_path, copy_destBackup) = GConfigCopyPathResolver.ComposePair(
                                             fullpath, game.ExeName, backupfolder,
                                             sourceExists: p => Directory.Exists(p) || File.Exists(p),
-                                            backupSlot: action == "backup" ? resolvedBackupConfigNr : default(int?));
+                                            backupSlot: action == "backup" ? resolvedBackupConfigNr : default(int?),
+                                            restoreSlot: action is "restore" or "reset" ? GConfigBackupCatalog.SessionProfile(GConfigBackupRestoreWindow.EntityBackupDir(mainfolderofapp, gameorapp, gameid), gameorapp, gameid, restoreSessionId) : null);
                                         if (!string.IsNullOrWhiteSpace(copy_to_path))
                                         {
                                             copy_to_path += @"\";
@@ -499,7 +506,7 @@ namespace lanneren.Engine
             Shared.set_setting("gconfig_last_exit.txt", app_settings_path, lastExit.ToString());
             // The run's backup copies are listed in the catalog the restore prompt reads.
             if (action == "backup" && runLog.CopiedFiles.Count > 0)
-                GConfigBackupCatalog.RegisterBackupFiles(GConfigBackupRestoreWindow.EntityBackupDir(mainfolderofapp, gameorapp, gameid), gameorapp, gameid, gamenameTOfindFolder_originalString, runLog.CopiedFiles);
+                GConfigBackupCatalog.RegisterBackupFiles(GConfigBackupRestoreWindow.EntityBackupDir(mainfolderofapp, gameorapp, gameid), gameorapp, gameid, gamenameTOfindFolder_originalString, runLog.CopiedFiles, resolvedBackupConfigNr);
 
             LastGConfigRun = runLog;
 

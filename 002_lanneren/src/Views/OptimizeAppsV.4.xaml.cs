@@ -331,8 +331,8 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
 
     void BackupFolderBtn_Click(object sender, RoutedEventArgs e)
     {
-        // The folder the config run writes the backups to (Backup\Games\<id>).
-        string path = lanneren.Services.GConfig.GConfigAppPaths.ResolveBackupFolder(_selected?.Id ?? "", null);
+        // The folder the config run writes the app's backups to (Backup\Apps\<id>).
+        string path = lanneren.Services.GConfig.GConfigAppPaths.ResolveBackupFolder(_selected?.Id ?? "", null, "app");
         // CreateDirectory also builds the missing parents, so Explorer always has a folder to open.
         if (!Directory.Exists(path)) Directory.CreateDirectory(path);
         ExplorerFolder.TryOpen(path);

@@ -72,7 +72,7 @@ public sealed partial class OptimizeGamesV : UserControl
         // with "BackupDone" the removal is skipped entirely.
         if (confirm.BackupBeforeRemove)
         {
-            var backupOut = await RunGConfigWithProgressAsync(
+            var backupOut = await RunGameWithWindowProgressAsync(
                 "snapshot",
                 IsPl() ? "Tworzenie backupu przed usunięciem" : "Creating backup before removal",
                 IsPl() ? "Backup utworzony" : "Backup created",
@@ -87,7 +87,7 @@ public sealed partial class OptimizeGamesV : UserControl
         // Only paths the preview marked as existing are passed, so removal never touches files the
         // user did not see listed; an empty list still runs the removal step.
         var existingFull = GConfigRemovePreview.ExistingOnly(previewRows).Select(t => t.FullPath).Where(p => !string.IsNullOrWhiteSpace(p)).ToList();
-        var result = await RunGConfigWithProgressAsync(
+        var result = await RunGameWithWindowProgressAsync(
             "removefiles",
             IsPl() ? "Usuwanie plików config" : "Removing config files",
             IsPl() ? "Pliki config usunięte" : "Config files removed",

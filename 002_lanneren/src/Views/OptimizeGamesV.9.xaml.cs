@@ -148,10 +148,12 @@ namespace lanneren.Views
             if (result.Cancelled) return;
             if (result.Action == "snapshot")
             {
-                var snapOutput = await RunGConfigWithProgressAsync(
+                var snapOutput = await RunGameWithWindowProgressAsync(
                     "snapshot",
                     IsPl() ? "Tworzenie backupu configu" : "Creating config backup",
-                    IsPl() ? "Backup utworzony" : "Backup created");
+                    IsPl() ? "Backup utworzony" : "Backup created",
+                    null,
+                    null);
 
                 if (snapOutput.StartsWith("BackupDone", StringComparison.OrdinalIgnoreCase))
                 {
@@ -171,11 +173,12 @@ namespace lanneren.Views
             }
             else if (result.Action == "restore" && !string.IsNullOrWhiteSpace(result.SessionId))
             {
-                string output = await RunGConfigWithProgressAsync(
+                string output = await RunGameWithWindowProgressAsync(
                     "backup",
                     IsPl() ? "Przywracanie configu z backupu" : "Restoring config from backup",
                     IsPl() ? "Config przywrócony" : "Config restored",
-                    result.SessionId);
+                    result.SessionId,
+                    null);
 
                 // Restore output is null-checked before StartsWith, unlike the snapshot branch.
                 if (!string.IsNullOrWhiteSpace(output) && output.StartsWith("BackupDone", StringComparison.OrdinalIgnoreCase))

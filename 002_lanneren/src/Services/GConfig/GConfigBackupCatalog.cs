@@ -121,17 +121,28 @@ public static partial class GConfigBackupCatalog
 
     /// <summary>
     /// Lists one run's backup copies in the entity's catalog as a new session (the restore prompt
-    /// shows it): each copy under its file name. Gives the session.
+    /// shows it): each copy under its file name, and the backup profile they went to. Gives the session.
     /// </summary>
-    public static GConfigBackupSession RegisterBackupFiles(string entityBackupDir, string gameOrApp, string gameId, string displayName, IEnumerable<string> backupFiles)
+    public static GConfigBackupSession RegisterBackupFiles(string entityBackupDir, string gameOrApp, string gameId, string displayName, IEnumerable<string> backupFiles, int profile = 0)
     {
         var catalog = LoadOrCreate(entityBackupDir, gameOrApp, gameId, displayName);
         using var ctx = new GConfigBackupContext("backup", DefaultLabel(""));
+        ctx.Session.Profile = profile;
         foreach (var file in backupFiles)
             ctx.Session.Files.Add(new GConfigBackupFileEntry { ConfigName = Path.GetFileName(file), BackupFileName = Path.GetFileName(file) });
         catalog.Sessions.Add(ctx.Session);
         Save(entityBackupDir, catalog);
         return ctx.Session;
+    }
+
+    /// <summary>The backup profile of session <paramref name="sessionId"/> (the newest session's when none is named); null when it has none.</summary>
+    public static int? SessionProfile(string entityBackupDir, string gameOrApp, string gameId, string sessionId)
+    {
+        var session = (TryLoad(entityBackupDir, gameOrApp, gameId)?.Sessions ?? new List<GConfigBackupSession>())
+            .Where(s => string.IsNullOrWhiteSpace(sessionId) || s.Id == sessionId)
+            .OrderByDescending(s => s.Id, StringComparer.Ordinal)
+            .FirstOrDefault();
+        return session?.Profile > 0 ? session.Profile : null;
     }
 
     public static void Save(string entityBackupDir, GConfigBackupCatalogDoc catalog)

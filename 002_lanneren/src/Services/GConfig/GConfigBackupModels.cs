@@ -16,6 +16,8 @@ public sealed class GConfigBackupSession
     public string CreatedUtc { get; set; } = "";
     public string Source { get; set; } = "";
     public string Label { get; set; } = "";
+    /// <summary>The backup profile (numbered folder in the entity's backup folder) the copies went to; 0 when not known.</summary>
+    public int Profile { get; set; }
     public List<GConfigBackupFileEntry> Files { get; set; } = new();
 }
 

@@ -12,7 +12,7 @@ namespace lanneren.Services.GConfig;
 // The steps of one game config run (optimizeGames.GConfigAsync): where backups live, which config
 // items a game has, which folders they go to, and the backup / restore copies.
 
-/// <summary>The backup root: &lt;app&gt;\Backup, one folder a game under Games.</summary>
+/// <summary>The backup root: &lt;app&gt;\Backup, one folder a game under Games (an app under Apps).</summary>
 internal static class Directoryhandler
 {
     public static string Get_MainBackup_Folder => Path.Combine(AppPaths.Root, "Backup");
@@ -25,9 +25,12 @@ internal static class Directoryhandler
 
 internal static class GConfigAppPaths
 {
-    /// <summary>The game's backup folder, named by its own row id when the row has one.</summary>
-    public static string ResolveBackupFolder(string gameId, string trueGameId) =>
-        Path.Combine(Directoryhandler.Get_MainBackup_Folder, "Games", string.IsNullOrWhiteSpace(trueGameId) ? gameId ?? "" : trueGameId);
+    /// <summary>
+    /// The backup folder of a game (Backup\Games\&lt;id&gt;) or app (Backup\Apps\&lt;id&gt;), named by the id the
+    /// pages and the backup catalog use (not the settings row's "G"-prefixed id).
+    /// </summary>
+    public static string ResolveBackupFolder(string gameId, string trueGameId, string gameOrApp = "game") =>
+        Path.Combine(Directoryhandler.Get_MainBackup_Folder, gameOrApp == "app" ? "Apps" : "Games", gameId ?? "");
 }
 
 internal static class GConfigKeyHelpers
@@ -326,7 +329,7 @@ internal static class GConfigProfileChecks
 
 internal static class GConfigApplicationProfile
 {
-    private static readonly string[] WriteActions = { "optimize", "restore", "backup", "set" };
+    private static readonly string[] WriteActions = { "optimize", "restore", "backup", "set", "reset" };
 
     /// <summary>Runs that write files (the others only look).</summary>
     public static bool IsWriteRestoreAction(string action) => WriteActions.Contains((action ?? "").ToLowerInvariant());
@@ -348,15 +351,16 @@ internal static class GConfigCopyPathResolver
 
     /// <summary>
     /// (to, from, keep-current folder) of one copy: a backup (a slot given) copies the game's folder
-    /// into the slot's folder; a restore copies the backup into the game's folder and keeps the files
-    /// it replaces under "_current". An empty "to" means the source is missing.
+    /// into the slot's folder; a restore copies the backup (the restore slot's folder when one is
+    /// given) into the game's folder and keeps the files it replaces under "_current". An empty
+    /// "to" means the source is missing.
     /// </summary>
     public static (string To, string From, string DestBackup) ComposePair(string fullpath, string exeName, string backupFolder,
-        Func<string, bool> sourceExists, int? backupSlot)
+        Func<string, bool> sourceExists, int? backupSlot, int? restoreSlot = null)
     {
         var (to, from, keep) = backupSlot.HasValue
             ? (Path.Combine(backupFolder ?? "", backupSlot.Value.ToString()), fullpath, (string)null)
-            : (fullpath, backupFolder, Path.Combine(backupFolder ?? "", "_current"));
+            : (fullpath, restoreSlot.HasValue ? Path.Combine(backupFolder ?? "", restoreSlot.Value.ToString()) : backupFolder, Path.Combine(backupFolder ?? "", "_current"));
         return sourceExists != null && sourceExists(from ?? "") ? (to, from, keep) : ("", from ?? "", null);
     }
 
