@@ -186,11 +186,10 @@ public partial class optimizeGames
     public static void ReleaseTrayCaches()
     {
         InstalledAppScanner.ClearCache();
-        lock (AliasSync) { _aliasCache = null; }
+        lock (AliasSync) { _gameNameAliasesCache = null; }
     }
 
     private static readonly object AliasSync = new();
-    private static Dictionary<string, List<string>> _aliasCache;
 
     /// <summary>
     /// The game's names to look for: its own, then the addon names the API's list gives it
@@ -199,12 +198,18 @@ public partial class optimizeGames
     private static List<string> NamesToLookFor(string gameName)
     {
         var names = new List<string> { gameName };
-        Dictionary<string, List<string>> cache;
+        if (LoadAliasesIfNeeded().TryGetValue(gameName, out var aliases)) names.AddRange(aliases);
+        return names;
+    }
+
+    /// <summary>The addon-names cache (game name → its addon names), read from the API's list once; the config run reads it too.</summary>
+    private static Dictionary<string, List<string>> LoadAliasesIfNeeded()
+    {
         lock (AliasSync)
         {
-            if (_aliasCache == null)
+            if (_gameNameAliasesCache == null)
             {
-                _aliasCache = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+                var cache = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
                 var json = (Application.Current as App)?.addon_gamenames_list;
                 if (!string.IsNullOrWhiteSpace(json))
                 {
@@ -215,17 +220,16 @@ public partial class optimizeGames
                         foreach (var row in rows ?? new List<GameAliasEntry>())
                         {
                             if (row == null || string.IsNullOrWhiteSpace(row.Name) || string.IsNullOrWhiteSpace(row.AddonName)) continue;
-                            if (!_aliasCache.TryGetValue(row.Name, out var list)) _aliasCache[row.Name] = list = new List<string>();
+                            if (!cache.TryGetValue(row.Name, out var list)) cache[row.Name] = list = new List<string>();
                             list.Add(row.AddonName);
                         }
                     }
                     catch (System.Text.Json.JsonException) { }
                 }
+                _gameNameAliasesCache = cache;
             }
-            cache = _aliasCache;
+            return _gameNameAliasesCache;
         }
-        if (cache.TryGetValue(gameName, out var aliases)) names.AddRange(aliases);
-        return names;
     }
 
     /// <summary>Lower-case letters and digits only, so "Counter-Strike 2" and "counter strike 2" match.</summary>

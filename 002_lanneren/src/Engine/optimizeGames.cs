@@ -105,6 +105,7 @@ namespace lanneren.Engine
             // first segment is used with spaces turned into underscores, e.g. "Grand Theft Auto"
             // becomes "Grand_Theft_Auto". The cache is dereferenced without a null check, so it
             // must be loaded before this runs.
+            LoadAliasesIfNeeded();
             gamename = _gameNameAliasesCache.TryGetValue(gameid, out var an) && an.Count > 0
                 ? an[0]
                 : Regex.Split(OptimizeSettingsFile.GetLine(gameid).Item1?.GameNameReadable ?? "", @"\z\n")[0].Replace(" ", "_");
