@@ -374,7 +374,7 @@ namespace lanneren.Views
                 return;
             if (section != "cockpit_tray_pins")
                 return;
-            _ = FocusCockpitTrayPinsAsync();
+            _ = FocusTrayPinsSectionAsync();
         }
 
         private async Task FocusCockpitTrayPinsAsync()
