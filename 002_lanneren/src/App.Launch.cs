@@ -42,6 +42,8 @@ public partial class App
         // The window and its tray icon are made before StartupPipeline reads the settings: these two decide them.
         systemTray = lanneren.Engine.Management.UserDataVault.GetSettingBool("systemTR", false);
         startMinimized = lanneren.Engine.Management.UserDataVault.GetSettingBool("startMinimized", false);
+        // The shell restores the saved sidebar collapse when it loads, before StartupPipeline reads the settings.
+        NavCollapsed = lanneren.Engine.Management.UserDataVault.GetSettingBool("NavCollapsed", false);
 
         if (!await StartupPipeline.EnsureEulaAcceptedStandaloneAsync())
         {

@@ -149,6 +149,8 @@ public static partial class StartupPipeline
             app.SetStartupLoadStep(2, "Odczyt ustawień...", "Reading settings...", "SW.startup.settings");
             app.ReadSettings();
             await app.UseFunctionFromSettings().ConfigureAwait(false);
+            // Settings > Backup lists a copy of the settings taken at each start (skipped when unchanged).
+            _ = Task.Run(() => SettingsProfileStore.AutoSnapshot(true, "start"));
             // The stored theme and glass (the free look without PRO access) replace the XAML defaults.
             EnqueueShell(shellWindow, _ => AppearanceAccess.ApplyStored(app));
 

@@ -367,6 +367,15 @@ namespace lanneren.Shell
 
         private void BuyNow_trial_click(object sender, RoutedEventArgs e) => TrialUpsellService.OpenPurchase("shell", true);
 
+        // The update banner's button: starts the updater as the update window's button does and leaves for it.
+        private async void AllertAction_Click(object sender, RoutedEventArgs e)
+        {
+            var (ok, text) = await UpdaterLaunchHelper.StartAndConfirmAsync("").ConfigureAwait(true);
+            if (!ok) { ShowAllert("info", LangExtension.Get("update_check_updater_fail", "Updater did not start.") + " " + text); return; }
+            if (Application.Current is App app) app.UpdaterProcessStarted = true;
+            Application.Current?.Exit();
+        }
+
         private void MaybeShowLt24hPrompt(TimeSpan remaining)
         {
             // The prompt is marked as shown before it is displayed, so it appears at most once
