@@ -145,6 +145,8 @@ public sealed partial class SettingsV : UserControl
         if (_syncing || AppCurrent is null) return;
         var want = Autostart.IsOn;
         var ok = AppCurrent.AutoStartChange(want);
+        // The page reads the switch back from app.autostart on its next load (as the cockpit's autostart step sets it).
+        if (ok) AppCurrent.autostart = want;
         // A failed autostart change always resets the switch to off, even when the request was to
         // turn autostart off.
         if (!ok)
