@@ -320,6 +320,12 @@ public static partial class OverlayHudService
             }
             _started = true;
         }
+        // A login, logout or licence refresh after the start re-applies the HUD through SyncFromLicense.
+        if (!_licenceHooked && Microsoft.UI.Xaml.Application.Current is App app)
+        {
+            _licenceHooked = true;
+            app.LicenseUiChanged += (_, _) => SyncFromLicense();
+        }
         ApplyEnabled();
     }
 

@@ -114,6 +114,7 @@ public static partial class OverlayHudService
     /// <summary> The pane that should sit on top, or null to put the menu bar back on top.</summary>
     private static string _frontPane;
     private static bool _modulesHooked;
+    private static bool _licenceHooked;
     private static TrayDisplayHelper.MonitorInfo? _autoMonitor;
     // Screen-space rect the dim surface is currently bounding.
     private static int _dimX, _dimY, _dimW, _dimH;
