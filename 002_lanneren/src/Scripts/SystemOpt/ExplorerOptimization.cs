@@ -97,7 +97,7 @@ namespace lanneren.Scripts.SystemOpt
             SetMarker(true);
             // The new state is re-read from the registry after writing instead of assumed, so the
             // record shows what actually stuck.
-            TweakSnapshot.Record("ExplorerOptimize.restore", state, "marker=" + (HasMarker() ? "1" : "0") + " compact=" + ReadOptions().CompactView + " alt=" + ReadOptions().AltTabWindowsOnly + " full=" + ReadOptions().FullPath + " hide=" + ReadOptions().HideQuickAccessRecent);
+            TweakSnapshot.Record("ExplorerOptimize", state, "marker=" + (HasMarker() ? "1" : "0") + " compact=" + ReadOptions().CompactView + " alt=" + ReadOptions().AltTabWindowsOnly + " full=" + ReadOptions().FullPath + " hide=" + ReadOptions().HideQuickAccessRecent);
         }
 
         public static bool RestoreDefaults()
@@ -116,13 +116,11 @@ namespace lanneren.Scripts.SystemOpt
                     advanced.SetValue("ShowRecent", 1, RegistryValueKind.DWord);
                 }
             }
-            // Removes the whole marker key, not just the value; the false argument means a missing
-            // key raises no error.
-            Registry.CurrentUser.DeleteSubKeyTree(MarkerKeyPath, false);
+            SysOptReg.DeleteValue(Registry.CurrentUser, MarkerKeyPath, MarkerValueName);
             Registry.SetValue(@"HKEY_CURRENT_USER\" + ExplorerPath, "EnableAutoTray", 1, RegistryValueKind.DWord);
             // The new state is written as fixed zeros, not re-read, even though ShowRecent was
             // just set to 1.
-            TweakSnapshot.Record("ExplorerOptimize", state, "marker=0 compact=0 alt=0 full=0 hide=0");
+            TweakSnapshot.Record("ExplorerOptimize.restore", state, "marker=0 compact=0 alt=0 full=0 hide=0");
             return true;
         }
     }
