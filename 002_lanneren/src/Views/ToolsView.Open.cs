@@ -5,7 +5,8 @@ using lanneren.Engine.Windows;
 namespace lanneren.Views
 {
     // The tool tiles that open a window of their own (ShortcutTool maps the desktop-shortcut ids to them).
-    // Each window checks PRO access itself (DenyWithoutPro), so the tiles only open it.
+    // Each window checks PRO access itself (DenyWithoutPro); without PRO the crash log and uninstaller
+    // tiles open their paywall window instead.
     public sealed partial class ToolsView : UserControl
     {
         private void DiskUsageTool_Click(object sender, RoutedEventArgs e) =>
@@ -15,12 +16,14 @@ namespace lanneren.Views
         {
             // Opening the tool marks it as seen, and the badge is refreshed right away.
             MarkToolSeen("tool-crash");
+            if (Application.Current is not App app || !app.HasProCatalogAccess()) { new CrashLogPaywallWindow().ActivatePainted(); return; }
             new CrashLogWindow().ActivatePainted();
         }
 
         private void UninstallTool_Click(object sender, RoutedEventArgs e)
         {
             MarkToolSeen("tool-uninstall");
+            if (Application.Current is not App app || !app.HasProCatalogAccess()) { new UninstallPaywallWindow().ActivatePainted(); return; }
             new AppUninstallerWindow().ActivatePainted();
         }
 
