@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text;
+using lanneren.Engine.Windows;
 
 namespace lanneren.Core;
 
@@ -72,13 +73,19 @@ internal static class StartupDebugLog
     }
 
     /// <summary>
-    /// Asked before exiting from the tray. With the debug hooks on, the log is kept as a report
-    /// first. True: go on and exit.
+    /// Asked before exiting from the tray. With the debug hooks on, StartupDebugSendWindow asks
+    /// whether to keep the log (with the user's notes) as a report; Cancel stays. True: go on and exit.
     /// </summary>
     public static async Task<bool> ConfirmExitAndMaybeUploadAsync()
     {
         if (!IsUiEnabled) return true;
-        await UploadAsync("").ConfigureAwait(true);
-        return true;
+        var done = new TaskCompletionSource<(StartupDebugSendChoice, string)>();
+        var w = new StartupDebugSendWindow();
+        w.Completed += c => done.TrySetResult((c, w.UserNotes));
+        w.Closed += (_, _) => done.TrySetResult((StartupDebugSendChoice.Cancelled, ""));
+        w.ActivatePainted();
+        var (choice, notes) = await done.Task.ConfigureAwait(true);
+        if (choice == StartupDebugSendChoice.Send) await UploadAsync(notes).ConfigureAwait(true);
+        return choice != StartupDebugSendChoice.Cancelled;
     }
 }
