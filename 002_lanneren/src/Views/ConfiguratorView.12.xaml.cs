@@ -26,7 +26,7 @@ public sealed partial class ConfiguratorView : UserControl
         catch (Exception)
         {
         }
-        if (d.Pro && _bios == null && !_biosBusy) LoadBiosAsync();
+        if (d.Pro && _bios == null && !_biosBusy) _ = LoadBiosGuideAsync();
     }
 
     private async Task RunHeatAsync(ConfigDiagnosis d, HeatPart part)
