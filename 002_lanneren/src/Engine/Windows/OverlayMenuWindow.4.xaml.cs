@@ -292,13 +292,13 @@ public sealed partial class OverlayMenuWindow : AppWindowBase
             SeekStepNo.Text = "";
             SeekStep.Text = v.Phase switch
             {
-                "fail" => Core.LangExtension.Get("seek_error_title", "Finder stopped"),
+                "error" => Core.LangExtension.Get("seek_error_title", "Finder stopped"),
                 "done" => Core.LangExtension.Get("seek_done", "Test finished"),
                 "stop" => Core.LangExtension.Get("seek_stopped", "Stopped. Previous settings are back."),
                 _ => Core.LangExtension.Get("seek_idle", "Ready")
             };
             // Only a failure carries a note worth showing here.
-            SeekNote.Text = v.Phase == "fail" ? v.Note : "";
+            SeekNote.Text = v.Phase == "error" ? v.Note : "";
         }
 
         // Result or hint.
@@ -306,7 +306,7 @@ public sealed partial class OverlayMenuWindow : AppWindowBase
         {
             "need" => Core.LangExtension.Get("seek_need", "Enter the game first. FPS measurement has to see frames."),
             "stop" => Core.LangExtension.Get("seek_stopped", "Stopped. Previous settings are back."),
-            "fail" => string.Format(Core.LangExtension.Get("seek_error", "Finder stopped: {0}"), string.IsNullOrWhiteSpace(v.Note) ? "-" : v.Note),
+            "error" => string.Format(Core.LangExtension.Get("seek_error", "Finder stopped: {0}"), string.IsNullOrWhiteSpace(v.Note) ? "-" : v.Note),
             "done" when v.SuspendGate == 1 && !v.SuspendReady =>
                 Core.LangExtension.Get("seek_suspend_restoring", "Putting the previous settings back. The suspend list opens next."),
             "done" when v.SuspendGate == 1 => Core.LangExtension.Get("seek_suspend_before_summary", "Finish the suspend list. The summary shows after you confirm or skip."),
@@ -319,7 +319,7 @@ public sealed partial class OverlayMenuWindow : AppWindowBase
 
         // While running, the button keeps the plain label even though it is disabled.
         SeekStartBtn.Content = running ? Core.LangExtension.Get("seek_start", "Search")
-            : v.Phase is "done" or "stop" or "fail" ? Core.LangExtension.Get("seek_again", "Search again")
+            : v.Phase is "done" or "stop" or "error" ? Core.LangExtension.Get("seek_again", "Search again")
             : Core.LangExtension.Get("seek_start", "Search");
         SeekStartBtn.IsEnabled = !running;
         SeekStopBtn.IsEnabled = running;
@@ -328,10 +328,10 @@ public sealed partial class OverlayMenuWindow : AppWindowBase
         SeekBody.Visibility = running || done ? Visibility.Collapsed : Visibility.Visible;
         SeekSetup.Visibility = running ? Visibility.Collapsed : Visibility.Visible;
         // The live card stays after a failure or stop so the last numbers remain visible.
-        SeekLiveCard.Visibility = running || v.Phase is "fail" or "stop" ? Visibility.Visible : Visibility.Collapsed;
+        SeekLiveCard.Visibility = running || v.Phase is "error" or "stop" ? Visibility.Visible : Visibility.Collapsed;
         // One jump after the run stops, and only then, so scrolling stays free
         // while measuring.
-        if (!running && !_seekSetupBrought && v.Phase is "done" or "stop" or "fail")
+        if (!running && !_seekSetupBrought && v.Phase is "done" or "stop" or "error")
         {
             _seekSetupBrought = true;
             SeekSetup.StartBringIntoView(new Microsoft.UI.Xaml.BringIntoViewOptions { VerticalAlignmentRatio = 1.0, AnimationDesired = true });
@@ -368,7 +368,7 @@ public sealed partial class OverlayMenuWindow : AppWindowBase
         // Pointer hand-off happens once, only after the run has ended in the snapshot and in the
         // runner itself, and with no suspend step pending.
         if (!running && !ProSeekRunner.IsRunning
-            && v.Phase is "done" or "stop" or "fail" && !waitingSuspend && !_seekFocusHanded)
+            && v.Phase is "done" or "stop" or "error" && !waitingSuspend && !_seekFocusHanded)
         {
             _seekFocusHanded = true;
             ClaimSeekPointer();

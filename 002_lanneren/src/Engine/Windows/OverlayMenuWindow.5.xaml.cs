@@ -216,7 +216,7 @@ public sealed partial class OverlayMenuWindow : AppWindowBase
         SeekNotes.Text = string.Join(" ", notes);
 
         bool canApplyGame = v.Picks.Any(p => p.Group is "prio" or "timer" or "focus" or "cores" or "shell" or "suspend");
-        bool canApplyBasic = v.PlanWins || v.Picks.Any(p => p.Group == "svc");
+        bool canApplyBasic = v.PlanWins || v.Picks.Any(p => p.Group is "svc" or "sys");
         SeekApplyProfileBtn.Content = canApplyBasic
             ? LangExtension.Get("seek_apply_profile_plan", "Save in current PRO profile + Basic options")
             : LangExtension.Get("seek_apply_profile", "Save in current PRO profile");
@@ -247,6 +247,7 @@ public sealed partial class OverlayMenuWindow : AppWindowBase
                 SeekOptPlan.IsChecked == true, SeekOptSvc.IsChecked == true, SeekOptPro.IsChecked == true,
                 SeekOptPrio.IsChecked == true, SeekOptTimer.IsChecked == true, SeekOptFocus.IsChecked == true,
                 SeekOptCores.IsChecked == true, SeekOptShell.IsChecked == true, SeekOptSuspend.IsChecked == true);
+            ProSeekRunner.UseExtras(true, true, true, false);
             ProSeekRunner.Start();
             OverlayHudService.PrepareSeekRun();
             _seekVersion = -1;
