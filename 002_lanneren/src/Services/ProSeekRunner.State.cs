@@ -573,6 +573,7 @@ internal static partial class ProSeekRunner
     public static bool ApplyFrom(SeekView view, string mode)
     {
         if (view.Phase != "done" || Microsoft.UI.Xaml.Application.Current is not App app) return false;
+        lock (Gate) { _view.Applied = ""; _view.Version++; }
         var t = new Thread(() =>
         {
             string text;
