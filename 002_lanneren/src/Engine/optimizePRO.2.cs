@@ -519,8 +519,12 @@ namespace lanneren.Engine
             }
 
             // The session is on for this app from here: the scan loop, SessionOn and the app's readers see it.
+            // An enter while on (a hold moved to another app) goes on under the new title in the history.
+            bool retarget = optimizeSTATUS;
             optimizeSTATUS = _proSessionActive = true;
             LastKnownFullScrenApp = targetApp;
+            if (retarget) ProHistoryRetarget();
+            else try { lanneren.Engine.Session.ProSessionHistory.Begin(SessionGameName); } catch { }
             await KernelTimer_ON().ConfigureAwait(false);
 
             try
@@ -531,6 +535,13 @@ namespace lanneren.Engine
         }
         private async Task ExitProSessionAsync()
         {
+            // A session that was on ends in the history with its metrics, which the stats toast shows when switched on.
+            if (optimizeSTATUS)
+            {
+                var metrics = ProHistorySnapshot();
+                ProHistoryEnd(metrics);
+                try { if ((Application.Current as App)?.ProSessionStatsToast == true) ProSessionStatsToast.Offer(metrics); } catch { }
+            }
             optimizeSTATUS = _proSessionActive = false;
             LastKnownFullScrenApp = string.Empty;
             Volatile.Write(ref _lastProSessionExitTick, Environment.TickCount);

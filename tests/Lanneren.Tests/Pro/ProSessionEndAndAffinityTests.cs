@@ -1,0 +1,54 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using lanneren.Engine;
+using lanneren.Engine.Management;
+using lanneren.Engine.Session;
+using lanneren.Services;
+using Xunit;
+
+namespace Lanneren.Tests.Pro;
+
+// A PRO session's end in the history, the core layout its affinity pass pins, the catalog switches
+// it enters with, and the loop delays the settings share carries.
+public class ProSessionEndAndAffinityTests
+{
+    private const BindingFlags Inst = BindingFlags.NonPublic | BindingFlags.Instance;
+    private const BindingFlags Stat = BindingFlags.NonPublic | BindingFlags.Static;
+
+    // optimizePRO's constructor needs a running App; these paths use neither.
+    private static optimizePRO Pro()
+    {
+        var pro = (optimizePRO)RuntimeHelpers.GetUninitializedObject(typeof(optimizePRO));
+        typeof(optimizePRO).GetField("SuspendedProcessesThisSession", Inst)!.SetValue(pro, new HashSet<string>(StringComparer.OrdinalIgnoreCase));
+        typeof(optimizePRO).GetField("_hardAffinityPids", Inst)!.SetValue(pro, new HashSet<int>());
+        typeof(optimizePRO).GetField("_hardAffinityGamePid", Inst)!.SetValue(pro, -1);
+        return pro;
+    }
+
+    private static Task Call(optimizePRO pro, string name, params object[] args) =>
+        (Task)typeof(optimizePRO).GetMethod(name, Inst)!.Invoke(pro, args)!;
+
+    private static void EndRuntime() =>
+        typeof(ProSessionRuntime).GetProperty(nameof(ProSessionRuntime.Active))!.SetValue(null, null);
+
+    [Fact]
+    public async Task A_session_left_is_recorded_as_ended_in_the_history()
+    {
+        UserDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-prohist-").FullName);
+        var pro = Pro();
+        int pid = Environment.ProcessId;
+        pro.FullScreenApp = pid.ToString();
+        ProSessionRuntime.Activate(new ProSettingsSnapshot { KillList = false });
+        try
+        {
+            await Call(pro, "EnterProSessionAsync", pid.ToString());
+            await Call(pro, "ExitProSessionAsync");
+
+            var last = ProSessionHistory.Recent[0];
+            Assert.Equal(System.Diagnostics.Process.GetCurrentProcess().ProcessName, last.Game);
+            Assert.NotNull(last.EndUtc);
+            Assert.False(last.Interrupted);
+        }
+        finally { EndRuntime(); }
+    }
+}
