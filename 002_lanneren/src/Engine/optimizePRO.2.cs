@@ -786,8 +786,8 @@ namespace lanneren.Engine
                         if (ApplyAffinityToProcess(
                                 pid,
                                 isActive,
-                                skipGame: isActive,
-                                skipBackground: !isActive,
+                                skipGame: !isActive,
+                                skipBackground: isActive,
                                 gameCpuMaskN,
                                 allCpuMask,
                                 allCpuMask,

@@ -39,11 +39,25 @@ namespace lanneren.Engine
         /// <summary>Restore also sends healed processes to idle priority; off unless set.</summary>
         private bool GhostHealIdle;
 
-        /// <summary>The game's cores in order; null = every core (no core layout is stored).</summary>
-        private List<int> GetHardOsOrder() => null;
+        /// <summary>The game's cores in the core layout the PRO page stores; null = every core (no core layout is stored).</summary>
+        private List<int> GetHardOsOrder() => StoredCores(game: true);
 
         /// <summary>The cores background processes are held on; none while no core layout is stored.</summary>
-        private IReadOnlyList<int> GetBackgroundHardCores() => Array.Empty<int>();
+        private IReadOnlyList<int> GetBackgroundHardCores() => (IReadOnlyList<int>)StoredCores(game: false) ?? Array.Empty<int>();
+
+        /// <summary>One list of the stored core layout (UserDataVault's cpu cores); null when none is stored or it holds every core.</summary>
+        private static List<int> StoredCores(bool game)
+        {
+            try
+            {
+                string json = UserDataVault.ReadCpuCoresJson();
+                if (string.IsNullOrWhiteSpace(json)) return null;
+                var layout = System.Text.Json.JsonSerializer.Deserialize<Elements.CpuCoreSettings>(json);
+                var cores = game ? layout?.GameCores : layout?.BackgroundCores;
+                return cores == null || Enumerable.Range(0, Environment.ProcessorCount).All(cores.Contains) ? null : cores;
+            }
+            catch { return null; }
+        }
 
         private Task EnqueueProSessionTransition(bool wantEnter, string snapshotApp, int testEpoch, bool forceExit) =>
             RunQueuedProSessionTransitionAsync(wantEnter, snapshotApp, testEpoch, forceExit);

@@ -51,4 +51,29 @@ public class ProSessionEndAndAffinityTests
         }
         finally { EndRuntime(); }
     }
+
+    [Fact]
+    public async Task The_affinity_pass_pins_the_game_to_the_cores_the_page_stored()
+    {
+        UserDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-procores-").FullName);
+        UserDataVault.WriteCpuCoresJson("{\"GameCores\":[1],\"BackgroundCores\":[0]}");
+        var pro = Pro();
+        pro.FullScreenAppONOFFafinity_pro_onoff = true;
+        int pid = Environment.ProcessId;
+        // The seek runner's trace notes the mask each affinity call gives its game pid.
+        var seek = typeof(ProSeekRunner);
+        seek.GetField("_cts", Stat)!.SetValue(null, new CancellationTokenSource());
+        seek.GetField("_gamePid", Stat)!.SetValue(null, pid);
+        seek.GetField("_ourMask", Stat)!.SetValue(null, -1L);
+        try
+        {
+            await Call(pro, "SetAffinityForAllProcessesExceptActiveAsync", new OptimizePC(), pid.ToString());
+            Assert.Equal(0x2L, (long)seek.GetField("_ourMask", Stat)!.GetValue(null)!);
+        }
+        finally
+        {
+            seek.GetField("_cts", Stat)!.SetValue(null, null);
+            seek.GetField("_gamePid", Stat)!.SetValue(null, 0);
+        }
+    }
 }
