@@ -568,6 +568,11 @@ namespace lanneren.Engine
                 FullScreenAppONOFFkill_list_onoff = snapshot.KillProcessONOFF;
                 FullScreenAppONOFFCustomDetectListPro = settings.CustomDetect;
                 FullScreenAppONOFFdelay10sec = settings.DelayEnabled;
+                // The catalog switches and the relaunch ask (on until the page saves them) follow the page too.
+                FullScreenAppONOFFapi_suspend = settings.ApiSuspendList;
+                FullScreenAppONOFFapi_kill = settings.ApiKillList;
+                FullScreenAppONOFFapi_exclude = settings.ApiExcludeList;
+                FullScreenAppONOFFkill_relaunch_ask = settings.KillRelaunchAskToast ?? true;
                 // The test window's report of the session's options reads these.
                 FullScreenAppONOFFsuspend_list_onoff = settings.SuspendList;
                 FullScreenAppONOFFram_reduce_bg = snapshot.Kill_Processes_That_Use_Too_much_RAM_And_CPU;

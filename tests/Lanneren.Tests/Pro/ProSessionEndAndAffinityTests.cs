@@ -76,4 +76,22 @@ public class ProSessionEndAndAffinityTests
             seek.GetField("_gamePid", Stat)!.SetValue(null, 0);
         }
     }
+
+    [Fact]
+    public async Task A_session_takes_the_catalog_switches_and_relaunch_ask_the_page_saved()
+    {
+        var pro = Pro();
+        // The constructor starts them on.
+        pro.FullScreenAppONOFFapi_suspend = pro.FullScreenAppONOFFapi_exclude = pro.FullScreenAppONOFFkill_relaunch_ask = true;
+        ProSessionRuntime.Activate(new ProSettingsSnapshot { KillList = false, ApiKillList = true, KillRelaunchAskToast = false });
+        try
+        {
+            await Call(pro, "KernelTimer_ON");
+            Assert.False(pro.FullScreenAppONOFFapi_suspend);
+            Assert.True(pro.FullScreenAppONOFFapi_kill);
+            Assert.False(pro.FullScreenAppONOFFapi_exclude);
+            Assert.False(pro.FullScreenAppONOFFkill_relaunch_ask);
+        }
+        finally { EndRuntime(); }
+    }
 }
