@@ -94,4 +94,16 @@ public class ProSessionEndAndAffinityTests
         }
         finally { EndRuntime(); }
     }
+
+    [Fact]
+    public void A_shared_pro_section_carries_the_idle_loop_delay_the_loader_reads()
+    {
+        UserDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-proshare-").FullName);
+        UserDataVault.SetSettingsLines(new[] { "delay_time=1500", "delay_idle_time=4000" });
+
+        var addon = SettingsShareExport.Build(new[] { "pro" }).Payload["pro"]!["addon"]!;
+
+        Assert.Equal("1500", (string?)addon["delay_time"]);
+        Assert.Equal("4000", (string?)addon["delay_idle_time"]);
+    }
 }

@@ -64,7 +64,7 @@ namespace lanneren.Engine.Management
                 "GamePriority_AutoOnLaunch", "MmcssGames_pro", "CpuMinState_pro", "StandbyPurge_pro", "RamCleanStandby", "ProSessionStatsToast",
                 "ProDetectVoice",
             };
-            ProAddonKeys = new[] { "delay_time", "delay_time_ms", "GamePriority_pro_level", "MmcssGames_pro_level" };
+            ProAddonKeys = new[] { "delay_time", "delay_idle_time", "GamePriority_pro_level", "MmcssGames_pro_level" };
             // The Pro vault lists (ProSettingsSnapshot's names), items joined by ';'.
             ProListKeys = new[]
             {
