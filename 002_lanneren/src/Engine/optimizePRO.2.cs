@@ -519,8 +519,12 @@ namespace lanneren.Engine
             }
 
             // The session is on for this app from here: the scan loop, SessionOn and the app's readers see it.
+            // An enter while on (a hold moved to another app) goes on under the new title in the history.
+            bool retarget = optimizeSTATUS;
             optimizeSTATUS = _proSessionActive = true;
             LastKnownFullScrenApp = targetApp;
+            if (retarget) ProHistoryRetarget();
+            else try { lanneren.Engine.Session.ProSessionHistory.Begin(SessionGameName); } catch { }
             await KernelTimer_ON().ConfigureAwait(false);
 
             try
@@ -531,6 +535,13 @@ namespace lanneren.Engine
         }
         private async Task ExitProSessionAsync()
         {
+            // A session that was on ends in the history with its metrics, which the stats toast shows when switched on.
+            if (optimizeSTATUS)
+            {
+                var metrics = ProHistorySnapshot();
+                ProHistoryEnd(metrics);
+                try { if ((Application.Current as App)?.ProSessionStatsToast == true) ProSessionStatsToast.Offer(metrics); } catch { }
+            }
             optimizeSTATUS = _proSessionActive = false;
             LastKnownFullScrenApp = string.Empty;
             Volatile.Write(ref _lastProSessionExitTick, Environment.TickCount);
@@ -557,6 +568,11 @@ namespace lanneren.Engine
                 FullScreenAppONOFFkill_list_onoff = snapshot.KillProcessONOFF;
                 FullScreenAppONOFFCustomDetectListPro = settings.CustomDetect;
                 FullScreenAppONOFFdelay10sec = settings.DelayEnabled;
+                // The catalog switches and the relaunch ask (on until the page saves them) follow the page too.
+                FullScreenAppONOFFapi_suspend = settings.ApiSuspendList;
+                FullScreenAppONOFFapi_kill = settings.ApiKillList;
+                FullScreenAppONOFFapi_exclude = settings.ApiExcludeList;
+                FullScreenAppONOFFkill_relaunch_ask = settings.KillRelaunchAskToast ?? true;
                 // The test window's report of the session's options reads these.
                 FullScreenAppONOFFsuspend_list_onoff = settings.SuspendList;
                 FullScreenAppONOFFram_reduce_bg = snapshot.Kill_Processes_That_Use_Too_much_RAM_And_CPU;
@@ -775,8 +791,8 @@ namespace lanneren.Engine
                         if (ApplyAffinityToProcess(
                                 pid,
                                 isActive,
-                                skipGame: isActive,
-                                skipBackground: !isActive,
+                                skipGame: !isActive,
+                                skipBackground: isActive,
                                 gameCpuMaskN,
                                 allCpuMask,
                                 allCpuMask,

@@ -1,0 +1,109 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using lanneren.Engine;
+using lanneren.Engine.Management;
+using lanneren.Engine.Session;
+using lanneren.Services;
+using Xunit;
+
+namespace Lanneren.Tests.Pro;
+
+// A PRO session's end in the history, the core layout its affinity pass pins, the catalog switches
+// it enters with, and the loop delays the settings share carries.
+public class ProSessionEndAndAffinityTests
+{
+    private const BindingFlags Inst = BindingFlags.NonPublic | BindingFlags.Instance;
+    private const BindingFlags Stat = BindingFlags.NonPublic | BindingFlags.Static;
+
+    // optimizePRO's constructor needs a running App; these paths use neither.
+    private static optimizePRO Pro()
+    {
+        var pro = (optimizePRO)RuntimeHelpers.GetUninitializedObject(typeof(optimizePRO));
+        typeof(optimizePRO).GetField("SuspendedProcessesThisSession", Inst)!.SetValue(pro, new HashSet<string>(StringComparer.OrdinalIgnoreCase));
+        typeof(optimizePRO).GetField("_hardAffinityPids", Inst)!.SetValue(pro, new HashSet<int>());
+        typeof(optimizePRO).GetField("_hardAffinityGamePid", Inst)!.SetValue(pro, -1);
+        return pro;
+    }
+
+    private static Task Call(optimizePRO pro, string name, params object[] args) =>
+        (Task)typeof(optimizePRO).GetMethod(name, Inst)!.Invoke(pro, args)!;
+
+    private static void EndRuntime() =>
+        typeof(ProSessionRuntime).GetProperty(nameof(ProSessionRuntime.Active))!.SetValue(null, null);
+
+    [Fact]
+    public async Task A_session_left_is_recorded_as_ended_in_the_history()
+    {
+        UserDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-prohist-").FullName);
+        var pro = Pro();
+        int pid = Environment.ProcessId;
+        pro.FullScreenApp = pid.ToString();
+        ProSessionRuntime.Activate(new ProSettingsSnapshot { KillList = false });
+        try
+        {
+            await Call(pro, "EnterProSessionAsync", pid.ToString());
+            await Call(pro, "ExitProSessionAsync");
+
+            var last = ProSessionHistory.Recent[0];
+            Assert.Equal(System.Diagnostics.Process.GetCurrentProcess().ProcessName, last.Game);
+            Assert.NotNull(last.EndUtc);
+            Assert.False(last.Interrupted);
+        }
+        finally { EndRuntime(); }
+    }
+
+    [Fact]
+    public async Task The_affinity_pass_pins_the_game_to_the_cores_the_page_stored()
+    {
+        UserDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-procores-").FullName);
+        UserDataVault.WriteCpuCoresJson("{\"GameCores\":[1],\"BackgroundCores\":[0]}");
+        var pro = Pro();
+        pro.FullScreenAppONOFFafinity_pro_onoff = true;
+        int pid = Environment.ProcessId;
+        // The seek runner's trace notes the mask each affinity call gives its game pid.
+        var seek = typeof(ProSeekRunner);
+        seek.GetField("_cts", Stat)!.SetValue(null, new CancellationTokenSource());
+        seek.GetField("_gamePid", Stat)!.SetValue(null, pid);
+        seek.GetField("_ourMask", Stat)!.SetValue(null, -1L);
+        try
+        {
+            await Call(pro, "SetAffinityForAllProcessesExceptActiveAsync", new OptimizePC(), pid.ToString());
+            Assert.Equal(0x2L, (long)seek.GetField("_ourMask", Stat)!.GetValue(null)!);
+        }
+        finally
+        {
+            seek.GetField("_cts", Stat)!.SetValue(null, null);
+            seek.GetField("_gamePid", Stat)!.SetValue(null, 0);
+        }
+    }
+
+    [Fact]
+    public async Task A_session_takes_the_catalog_switches_and_relaunch_ask_the_page_saved()
+    {
+        var pro = Pro();
+        // The constructor starts them on.
+        pro.FullScreenAppONOFFapi_suspend = pro.FullScreenAppONOFFapi_exclude = pro.FullScreenAppONOFFkill_relaunch_ask = true;
+        ProSessionRuntime.Activate(new ProSettingsSnapshot { KillList = false, ApiKillList = true, KillRelaunchAskToast = false });
+        try
+        {
+            await Call(pro, "KernelTimer_ON");
+            Assert.False(pro.FullScreenAppONOFFapi_suspend);
+            Assert.True(pro.FullScreenAppONOFFapi_kill);
+            Assert.False(pro.FullScreenAppONOFFapi_exclude);
+            Assert.False(pro.FullScreenAppONOFFkill_relaunch_ask);
+        }
+        finally { EndRuntime(); }
+    }
+
+    [Fact]
+    public void A_shared_pro_section_carries_the_idle_loop_delay_the_loader_reads()
+    {
+        UserDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-proshare-").FullName);
+        UserDataVault.SetSettingsLines(new[] { "delay_time=1500", "delay_idle_time=4000" });
+
+        var addon = SettingsShareExport.Build(new[] { "pro" }).Payload["pro"]!["addon"]!;
+
+        Assert.Equal("1500", (string?)addon["delay_time"]);
+        Assert.Equal("4000", (string?)addon["delay_idle_time"]);
+    }
+}
