@@ -138,8 +138,9 @@ namespace lanneren.Views
 
             PaintCockpitDot(_optimizeBasicStatus, app.optimize);
 
-            // The pro dot is lit only when both a pro license and the pro flag are present.
-            bool proOn = app.HasProLicense() && app.optimizePro;
+            // The pro dot is lit only when the licence allows a Pro session (paid, trial or partner)
+            // and the pro flag is set.
+            bool proOn = OptimizeRunner.CanRunProSession() && app.optimizePro;
             PaintCockpitDot(_optimizeProStatus, proOn);
 
             UpdateAutostartBadge(_optimizeBasicAutostartBadge, app.AutostartOptimize);

@@ -30,7 +30,7 @@ public sealed partial class HomeView : UserControl
         bool o = app.optimize;
         // Pro only counts as on when a licence is present, so a stale optimizePro flag without a
         // licence compares as off.
-        bool op = app.HasProLicense() && app.optimizePro;
+        bool op = OptimizeRunner.CanRunProSession() && app.optimizePro;
         if (o == _lastHealthBasic && op == _lastHealthPro) { return; }
         // Applies the cached cockpit result right away. The async refresh then re-queries the
         // cockpit and applies the report a second time.
@@ -44,7 +44,7 @@ public sealed partial class HomeView : UserControl
         if (app == null) { return; }
         bool hasPro = app.HasProCatalogAccess();
         bool basic = app.optimize;
-        bool pro = app.HasProLicense() && app.optimizePro;
+        bool pro = OptimizeRunner.CanRunProSession() && app.optimizePro;
         bool hasIntent = false;
         try
         {
