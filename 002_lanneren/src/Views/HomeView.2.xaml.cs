@@ -230,12 +230,12 @@ public sealed partial class HomeView : UserControl
             return;
         }
 
-        // The setting is persisted before the in-memory flag is set. UpdateCockpitStatusUi then
-        // reads the new value.
+        // The setting is persisted before the in-memory flag is set. The autostart event then
+        // repaints the cockpit and the pages' autostart switches from the new value.
         bool on = toggle.IsChecked;
         app.SettingUse("optimizeautostart", on);
         app.AutostartOptimize = on;
-        UpdateCockpitStatusUi();
+        app.NotifyAutostartUiChanged();
     }
 
     private void OptimizeBasicAutostartShowMore_Click(object sender, RoutedEventArgs e)
@@ -287,7 +287,7 @@ public sealed partial class HomeView : UserControl
         bool on = toggle.IsChecked;
         app.SettingUse("optimizeproautostart", on);
         app.autostartoptimizepro = on;
-        UpdateCockpitStatusUi();
+        app.NotifyAutostartUiChanged();
     }
 
     private void OptimizeProAutostartShowMore_Click(object sender, RoutedEventArgs e)
@@ -422,7 +422,7 @@ public sealed partial class HomeView : UserControl
         bool on = toggle.IsChecked;
         app.SettingUse("AutostartMobileServer", on);
         app.AutostartMobileAppBool = on;
-        UpdateCockpitStatusUi();
+        app.NotifyAutostartUiChanged();
     }
 
     private void MobileServerAutostartShowMore_Click(object sender, RoutedEventArgs e)
