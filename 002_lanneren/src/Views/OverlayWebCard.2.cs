@@ -307,8 +307,8 @@ namespace lanneren.Views {
                         return;
                     }
                 }
-                if (e.GetCurrentPoint(null).Position is { } cursor)
-                    Detach(tab, (int)cursor.X, (int)cursor.Y);
+                if (ScreenPoint(e.GetCurrentPoint(null).Position, out var cx, out var cy))
+                    Detach(tab, cx, cy);
             };
             chip.PointerReleased += (_, e) => {
                 if (_drag != tab) {
@@ -317,7 +317,7 @@ namespace lanneren.Views {
                 }
                 var rails = chip.CapturePointer(null);
                 var point = e.GetCurrentPoint(null).Position;
-                if (_dragging || Outside(point)) Detach(tab, (int)point.X, (int)point.Y);
+                if ((_dragging || Outside(point)) && ScreenPoint(point, out var sx, out var sy)) Detach(tab, sx, sy);
                 _ = rails;
                 EndDrag(tab);
             };
