@@ -104,7 +104,8 @@ public sealed partial class OverlayWebCard : UserControl
             bool shell = false;
             // The first engine start may borrow the Explorer shell; later starts reuse the running
             // browser process and skip it.
-            if (AnyCore() is null) shell = await ExplorerShell.BorrowAsync(Init);
+            bool first = AnyCore() is null;
+            if (first) shell = await ExplorerShell.BorrowAsync(Init);
             else await Init();
             if (shell) _shellNote.Visibility = Visibility.Visible;
             // ERROR_NOT_FOUND without a running shell
@@ -112,6 +113,8 @@ public sealed partial class OverlayWebCard : UserControl
                 throw new InvalidOperationException(LangExtension.Get("overlay_web_no_shell", "The browser needs Windows Explorer to start."));
             CrashProbe.Line($"OverlayWeb: core {(view.CoreWebView2 is not null ? "ok" : "null")} loaded={view.IsLoaded} size={(int)view.ActualWidth}x{(int)view.ActualHeight}");
             if (view.CoreWebView2 is null) throw new InvalidOperationException("WebView2: silnik nie powstał");
+            // The engine's start finishes the extension removals the engine refused earlier.
+            if (first) _ = FinishPendingExtensionsAsync(view.CoreWebView2);
         }
         catch (Exception x)
         {
@@ -151,9 +154,9 @@ public sealed partial class OverlayWebCard : UserControl
         {
             path = e.ResultFilePath;
             long engine = op.TotalBytesToReceive is var n && n > 0 ? n : -1;
-            // Unknown sizes (-1) are probed too, since the server may report a length the engine
-            // lacked; known sizes under 8 MB skip the probe.
-            if (engine < 0 || engine >= FastMin)
+            // With the fast download switch on, unknown sizes (-1) are probed too, since the server
+            // may report a length the engine lacked; known sizes under 8 MB skip the probe.
+            if (OverlayWebPrefs.FastDownload && (engine < 0 || engine >= FastMin))
             {
                 req = new OverlayWebFastDownload.Request(op.Uri, null, core.Settings.UserAgent, core.Source);
                 size = await OverlayWebFastDownload.ProbeAsync(req, CancellationToken.None);

@@ -386,6 +386,8 @@ public sealed partial class OverlayWebCard : UserControl
                 // A cancelled pick returns null and keeps the current folder.
                 if (folder == null) return;
                 OverlayWebPrefs.DownloadFolder = folder.Path;
+                // The engine saves its downloads to the profile's folder.
+                if (AnyCore() is { } core) core.Profile.DefaultDownloadFolderPath = folder.Path;
                 // The open button's closure reads current, so updating it makes Open launch the
                 // newly chosen folder.
                 current = folder.Path;

@@ -282,10 +282,11 @@ public sealed partial class OverlayWebCard
     static Task EngineIdle()
     {
         var now = DateTime.UtcNow;
-        // Active downloads or a locked tab keep the engine alive and restart the idle clock. The
-        // same happens when no environment exists, so the timer does not run while the engine is
-        // down.
-        if (Open.Any(c => !c._gone && (c._activeDownloads > 0 || c._tabs.Any(t => t.Locked))) || _env is null)
+        // Active downloads, a locked tab or a tab kept awake (shown, playing, capturing...) keep the
+        // engine alive and restart the idle clock. The same happens when no environment exists, so
+        // the timer does not run while the engine is down.
+        if (Open.Any(c => !c._gone && (c._activeDownloads > 0 || c._tabs.Any(t => t.Locked
+            || t.View?.CoreWebView2 is { } core && c.KeepAwake(t, core)))) || _env is null)
         { _usedAt = now; return Task.CompletedTask; }
         if (!OverlayWebPrefs.EngineIdleOff || now - _usedAt < EngineIdleAfter) return Task.CompletedTask;
         var slept = 0;

@@ -66,6 +66,7 @@ public sealed partial class OverlayWebCard
         string level = OverlayWebPrefs.Saver;
         foreach (var c in Open.Where(c => !c._gone).ToList()) c.SaverPass(game, level);
         try { await SyncEco(game); } catch { }
+        try { await TrimMemory(); } catch { }
         await EngineIdle();
     }
 
@@ -104,6 +105,7 @@ public sealed partial class OverlayWebCard
         var core = view.CoreWebView2;
         ApplyTracking(core);
         ApplyScheme(core);
+        if (OverlayWebPrefs.DownloadFolder is { Length: > 0 } folder) try { core.Profile.DefaultDownloadFolderPath = folder; } catch { }
         ApplyLimit(tab);
         ApplyTabHandling(tab);
         if (tab.WiredBy.Add(this)) WireEvents(tab, view, core);
