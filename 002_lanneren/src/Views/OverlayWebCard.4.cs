@@ -456,15 +456,14 @@ public sealed partial class OverlayWebCard
       Item(panel, "\uE737", "overlay_web_more_private",
         () => lanneren.Engine.Windows.WebBrowserWindow.OpenPrivate());
       Item(panel, "\uE81C", "overlay_web_more_history", OpenHistory);
-      // This item gets a null action.
-      Item(panel, "\uE791", "overlay_web_more_downloads", null);
+      Item(panel, "\uE791", "overlay_web_more_downloads", ToggleDownloads);
       Item(panel, "\uEA86", "overlay_web_more_extensions", OpenExtensions);
       Item(panel, "\uE948", "overlay_web_more_cookies", OpenCookies);
       Item(panel, "\uE8B1", "overlay_web_more_archive", Archive);
       Item(panel, "\uE8A5", "overlay_web_more_export", () => { var (line, open) = Export(); Tip(line, open); });
       Item(panel, "\uE7B8", "overlay_web_more_print", () => _view?.ExecuteScriptAsync("window.print()"));
       Item(panel, "\uE774", "overlay_web_more_saveas", SaveAs);
-      Item(panel, "\uE71B", "overlay_web_more_find", () => { OverlayWebTabs.OpenFind(null); LayoutBars(); });
+      Item(panel, "\uE71B", "overlay_web_more_find", () => { OverlayWebTabs.OpenFind(this); LayoutBars(); });
       // In private mode this slot closes the window instead of opening settings.
       Item(panel, "\uE8E5", _private ? "overlay_web_close" : "overlay_web_more_settings", _private ? Close : OpenSettings);
       Item(panel, "\uE946", "overlay_web_more_about", () => OverlayWeb.About());

@@ -216,6 +216,8 @@ public sealed partial class OverlayWebCard : UserControl
         _chrome.RowDefinitions[0].Height = new GridLength(0);
         return _tabsRow;
     }
+    // A desktop window keeps its own title bar and hands on only its close.
+    internal Action CloseHost { set => _closeHost = value; }
     internal void AttachPaneChrome(Action close)
     {
         _closeHost = close;

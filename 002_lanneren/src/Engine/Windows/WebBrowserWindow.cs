@@ -224,7 +224,7 @@ public sealed class WebBrowserWindow : AppWindowBase
     private WebBrowserWindow(string id, int? x, int? y)
     {
         _id = id;
-        _card = new OverlayWebCard(id);
+        _card = new OverlayWebCard(id) { CloseHost = Close };
         var bar = TitleBar(_card.TakeTabBar());
         var root = new Grid
         {
