@@ -434,7 +434,7 @@ public sealed partial class OverlayWebCard
     };
   }
 
-  /// <summary>The overlay's flyout menu: new window, history, downloads, extensions, settings.</summary>
+  /// <summary>The overlay's flyout menu: new tab and window, the pinnable toolbar entries, page commands, settings.</summary>
   private Flyout MoreMenu()
   {
     var panel = new StackPanel { Spacing = 0, Width = 320 };
@@ -449,23 +449,16 @@ public sealed partial class OverlayWebCard
       FlyoutPresenterStyle = style,
       Placement = Microsoft.UI.Xaml.Controls.Primitives.FlyoutPlacementMode.BottomEdgeAlignedRight,
     };
+    // The pinnable entries (WireMoreFlyout: the toolbar's pins that PaintNav reads), then the
+    // page commands and the window's own items below them.
+    WireMoreFlyout(flyout, panel);
     flyout.Opening += (_, _) =>
     {
-      // Items are rebuilt on every opening so state such as _private is read fresh.
-      panel.Children.Clear();
-      Item(panel, "\uE737", "overlay_web_more_private",
-        () => lanneren.Engine.Windows.WebBrowserWindow.OpenPrivate());
-      Item(panel, "\uE81C", "overlay_web_more_history", OpenHistory);
-      Item(panel, "\uE791", "overlay_web_more_downloads", ToggleDownloads);
-      Item(panel, "\uEA86", "overlay_web_more_extensions", OpenExtensions);
       Item(panel, "\uE948", "overlay_web_more_cookies", OpenCookies);
       Item(panel, "\uE8B1", "overlay_web_more_archive", Archive);
       Item(panel, "\uE8A5", "overlay_web_more_export", () => { var (line, open) = Export(); Tip(line, open); });
-      Item(panel, "\uE7B8", "overlay_web_more_print", () => _view?.ExecuteScriptAsync("window.print()"));
       Item(panel, "\uE774", "overlay_web_more_saveas", SaveAs);
-      Item(panel, "\uE71B", "overlay_web_more_find", () => { OverlayWebTabs.OpenFind(this); LayoutBars(); });
-      // In private mode this slot closes the window instead of opening settings.
-      Item(panel, "\uE8E5", _private ? "overlay_web_close" : "overlay_web_more_settings", _private ? Close : OpenSettings);
+      if (_private) Item(panel, "\uE8E5", "overlay_web_close", Close);
       Item(panel, "\uE946", "overlay_web_more_about", () => OverlayWeb.About());
     };
     return flyout;

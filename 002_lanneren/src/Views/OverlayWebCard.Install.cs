@@ -17,7 +17,7 @@ namespace lanneren.Views;
 
 // The extension install flow of the settings page on top of OverlayWebExtensions (store id or
 // local package -> prepared -> consent -> added), the pickers for local packages, and the More
-// menu's page commands (history, extensions, cookies, archive, export, save as, find, close).
+// menu's page commands (cookies, archive, export, save as, close).
 public sealed partial class OverlayWebCard
 {
     private enum PickerMode { File, Folder }
@@ -137,12 +137,6 @@ public sealed partial class OverlayWebCard
         }
     }
 
-    private static class OverlayWebTabs
-    {
-        /// <summary>Opens the find bar of the given card, or of the card last used.</summary>
-        public static void OpenFind(OverlayWebCard? card) => (card ?? Open.LastOrDefault(c => !c._gone))?.OpenFind();
-    }
-
     /// <summary>Consent card: title, text, what the package asks for, and the button that adds it anyway.</summary>
     private static FrameworkElement Consent(string title, string text, UIElement permissions, string addText, Action add)
     {
@@ -217,10 +211,6 @@ public sealed partial class OverlayWebCard
         button.Click += (_, _) => { _more.Flyout?.Hide(); act?.Invoke(); };
         panel.Children.Add(button);
     }
-
-    private void OpenHistory() => _list.Flyout?.ShowAt(_list.Visibility == Visibility.Visible ? _list : _more);
-
-    private void OpenExtensions() => OpenSettingsAt("ext", () => _extSection, -1);
 
     private void OpenCookies() => OpenSettingsAt("privacy", () => _privacySection);
 

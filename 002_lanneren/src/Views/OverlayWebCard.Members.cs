@@ -281,14 +281,6 @@ public sealed partial class OverlayWebCard
         Navigate(url);
     }
 
-    /// <summary>Bars were shown or hidden (find, bookmarks, permission): they repaint their rows.</summary>
-    private void LayoutBars()
-    {
-        PaintBar();
-        PaintPerm();
-        _chrome.InvalidateMeasure();
-    }
-
     /// <summary>The settings page is painted again and the asked-for section scrolled into view.</summary>
     private void RefreshSettings(Func<FrameworkElement> section)
     {

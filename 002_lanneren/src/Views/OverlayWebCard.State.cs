@@ -92,8 +92,6 @@ public sealed partial class OverlayWebCard
     static WinEventProc? _pipProc;
     static nint _pipHook;
 
-    /// <summary>The active tab's view (print and other page commands act on it).</summary>
-    WebView2? _view => Active()?.View;
     /// <summary>The address box: the shortcut shelf opens below it.</summary>
     FrameworkElement _addrAnchor => _address;
 }
