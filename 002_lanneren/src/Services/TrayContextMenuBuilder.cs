@@ -498,6 +498,8 @@ public static class TrayContextMenuBuilder
 
         app.SettingUse(key, on);
         assign(app);
+        // The pages' autostart switches and the cockpit repaint from the new value.
+        app.NotifyAutostartUiChanged();
     }
 
     /// <summary>

@@ -120,16 +120,19 @@ namespace lanneren.Shell
                     // the current session and the next launch see the same value.
                     app.SettingUse("optimizeautostart", wantOn);
                     app.AutostartOptimize = wantOn;
+                    app.NotifyAutostartUiChanged();
                     return null;
 
                 case "autostart_pro":
                     app.SettingUse("optimizeproautostart", wantOn);
                     app.autostartoptimizepro = wantOn;
+                    app.NotifyAutostartUiChanged();
                     return null;
 
                 case "autostart_mobile":
                     app.SettingUse("AutostartMobileServer", wantOn);
                     app.AutostartMobileAppBool = wantOn;
+                    app.NotifyAutostartUiChanged();
                     return null;
             }
 
