@@ -201,7 +201,7 @@ public sealed partial class BiosTuneGuideView : UserControl
         {
             if (_testNote.Length > 0) stack.Children.Add(Banner(_testNote, true, false, false));
             var go = Button(T("bt_g_dl_btn", "Pobierz narzędzie testów"), true, "BtToolDownload", false);
-            go.Click += async (_, _) => await InstallToolAsync();
+            go.Click += DownloadTool_Click;
             stack.Children.Add(go);
         }
         card.Child = stack;

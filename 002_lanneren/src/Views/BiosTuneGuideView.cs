@@ -89,7 +89,7 @@ public sealed partial class BiosTuneGuideView
         // changes the screen.
         back.Click += (_, _) => { _session!.Status = "active"; Save(); Render(); };
         var abort = Button(T("bt_g_abort", "Przerwij optymalizację"), false, "BtGuideAbort2");
-        abort.Click += async (_, _) => await AbortAsync();
+        abort.Click += AbortClick;
         buttons.Children.Add(back);
         buttons.Children.Add(abort);
         stack.Children.Add(buttons);
@@ -135,7 +135,7 @@ public sealed partial class BiosTuneGuideView
         // In demo the pause button is labelled as ending the demo, and abort is not offered at
         // all.
         var pause = Button(_session.Demo ? T("bt_g_demo_end", "Zakończ demo") : T("bt_g_later", "Dokończ później"), false, "BtGuideLater", small: true);
-        pause.Click += async (_, _) => await PauseAsync();
+        pause.Click += BackClick;
         Grid.SetColumn(pause, 2);
         grid.Children.Add(pause);
         if (!_session.Demo)
@@ -143,7 +143,7 @@ public sealed partial class BiosTuneGuideView
             var abort = Button(T("bt_g_abort", "Przerwij optymalizację"), false, "BtGuideAbort", small: true);
             // Abort is tinted with the risk colour to set it apart from the soft pause button.
             abort.Foreground = new SolidColorBrush(RiskFg);
-            abort.Click += async (_, _) => await AbortAsync();
+            abort.Click += AbortClick;
             Grid.SetColumn(abort, 3);
             grid.Children.Add(abort);
         }
