@@ -265,7 +265,7 @@ namespace lanneren.Views
             {
                 // The panel is closed first, so the next micro-step does not open with it.
                 _panel = "";
-                Log(_session.Step, "saved", _betterReason.Trim(), CurrentChanges(), null, null, null, null,
+                Log(_session.Step, "better", _betterReason.Trim(), CurrentChanges(), null, null, null, null,
                     string.Join("; ", _betterValues.Select(kv => kv.Key + "=" + kv.Value)));
                 NextMicro(true);
             };
