@@ -378,7 +378,7 @@ public sealed partial class BiosTuneGuideView : UserControl
         {
             s.Children.Add(Banner(T("bt_g_phone_login", "Konfigurator na telefonie wymaga konta LanneRen (także przy trialu). Zaloguj się albo załóż darmowe konto: trial zostaje."), true, false, false));
             var ln = Button(T("bt_g_phone_login_btn", "Zaloguj się"), true, "BtPhoneLogin");
-            ln.Click += (_, _) => RereadRequested?.Invoke(this, EventArgs.Empty);
+            ln.Click += LoginHandler();
             var lr = WrapButtons();
             lr.Children.Add(ln);
             s.Children.Add(lr);
@@ -406,9 +406,7 @@ public sealed partial class BiosTuneGuideView : UserControl
         if (PhoneLive)
         {
             var stop = Button(T("bt_g_phone_stop", "Odłącz telefon"), false, "BtPhoneStop");
-            // Clearing the synced key makes the next live phone session receive the package again
-            // even when the content is unchanged.
-            stop.Click += (_, _) => { BiosPhoneLink.Stop(); _phoneQr = null; _phoneUrl = ""; _phoneError = ""; _phoneSyncedKey = ""; Render(); };
+            stop.Click += PhoneCloseHandler();
             row.Children.Add(stop);
         }
         s.Children.Add(row);
