@@ -50,7 +50,7 @@ public static partial class BiosGuideSnapshot
                 Hint = string.Join(" · ", new[]
                 {
                     umc.FrequencyMt > 0 ? Inv(umc.FrequencyMt) + " MT/s" : "",
-                    "tRC " + umc.RC, "tRFC " + umc.RFC, "tREFI " + umc.REFI, "tRRDS " + umc.RRDS, "tRRDL " + umc.RRDL,
+                    "tRC " + umc.RC, "tRFC " + umc.RFC, "tREFI " + umc.REFI, "tRRD_S " + umc.RRDS, "tRRD_L " + umc.RRDL,
                     "tFAW " + umc.FAW, "tWR " + umc.WR, "tCWL " + umc.CWL, "CR " + (umc.Cmd2T == 0 ? "1T" : "2T"),
                 }.Where(x => x.Length > 0)),
             });
