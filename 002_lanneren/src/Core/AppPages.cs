@@ -10,6 +10,7 @@ internal static class AppPages
     public const string Gaming = "Menu_OptimizeGames";
     public const string Device = "Menu_About";
     public const string System = "Menu_OptimizeSystem";
+    public const string Bios = "Menu_OptimizeBios";
     public const string Optimize = "Menu_OptimizeStatus";
     public const string GameMode = "Menu_OptimizePro";
     public const string ToolLoadout = "Menu_Tools";

@@ -20,6 +20,7 @@ internal static partial class DeepLink
             ["gaming"] = AppPages.Gaming,
             ["devicemode"] = AppPages.Device,
             ["system"] = AppPages.System,
+            ["bios"] = AppPages.Bios,
             ["apply"] = AppPages.Optimize,
             ["optimize"] = AppPages.Optimize,
             ["game"] = AppPages.GameMode,
