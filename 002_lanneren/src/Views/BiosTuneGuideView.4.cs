@@ -201,7 +201,7 @@ public sealed partial class BiosTuneGuideView : UserControl
         {
             if (_testNote.Length > 0) stack.Children.Add(Banner(_testNote, true, false, false));
             var go = Button(T("bt_g_dl_btn", "Pobierz narzędzie testów"), true, "BtToolDownload", false);
-            go.Click += async (_, _) => await InstallToolAsync();
+            go.Click += DownloadTool_Click;
             stack.Children.Add(go);
         }
         card.Child = stack;
@@ -306,7 +306,7 @@ public sealed partial class BiosTuneGuideView : UserControl
         _session!.TestStartedUtc = startedUtc;
         Save();
         _testNote = "";
-        await lanneren.Services.Bench.BenchController.RunAsync(minutes);
+        await lanneren.Services.Bench.BenchController.RunAsync(minutes, ExpectedMode);
         _runWatch?.Stop();
         // A timeout is reported only through _runTimedOut, set by the watch timer before it calls
         // Stop, so it stands in for an error when the bench itself recorded none.
