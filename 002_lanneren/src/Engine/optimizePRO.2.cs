@@ -522,8 +522,12 @@ namespace lanneren.Engine
 
             // "Games on the dedicated GPU" (System page): Windows keeps that preference per game exe, so it is
             // written for the game this session runs for.
-            if ((Application.Current as App)?.GamesOnDgpu == true && lanneren.Scripts.SystemOpt.DisplayGpuTweaks.IsHybridGpu())
-                lanneren.Scripts.SystemOpt.DisplayGpuTweaks.PreferHighPerformance(exe);
+            try
+            {
+                if ((Application.Current as App)?.GamesOnDgpu == true && lanneren.Scripts.SystemOpt.DisplayGpuTweaks.IsHybridGpu())
+                    lanneren.Scripts.SystemOpt.DisplayGpuTweaks.PreferHighPerformance(exe);
+            }
+            catch { }
 
             // The session is on for this app from here: the scan loop, SessionOn and the app's readers see it.
             // An enter while on (a hold moved to another app) goes on under the new title in the history.
