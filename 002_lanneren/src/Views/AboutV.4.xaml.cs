@@ -260,6 +260,7 @@ public sealed partial class AboutV : UserControl, INotifyPropertyChanged, lanner
         GPU_Company = new TextBlock();
         GPU_Drivers = new TextBlock();
         GpuClockLiveText = new TextBlock();
+        GpuClockLiveText.SetBinding(TextBlock.TextProperty, OneWayBinding(nameof(GpuCoreClock)));
         Ram_capacity = new TextBlock();
         Ram_speed = new TextBlock();
         Ram_timings = new TextBlock();
@@ -281,6 +282,7 @@ public sealed partial class AboutV : UserControl, INotifyPropertyChanged, lanner
         var ramMoreInline = new Button();
         ramMoreInline.Click += RamMore_Click;
         RamClockLiveText = new TextBlock();
+        RamClockLiveText.SetBinding(TextBlock.TextProperty, OneWayBinding(nameof(RamCurrentMhz)));
         RamBoardHost = new StackPanel();
         RamMoreBtn = new Button();
         RamMoreBtn.Click += RamMore_Click;
@@ -290,6 +292,7 @@ public sealed partial class AboutV : UserControl, INotifyPropertyChanged, lanner
         cores = new TextBlock();
         threads = new TextBlock();
         CpuClockLiveText = new TextBlock();
+        CpuClockLiveText.SetBinding(TextBlock.TextProperty, OneWayBinding(nameof(CpuClock)));
         PCName = new TextBlock();
         SpecOs = new TextBlock();
         SpecBoard = new TextBlock();
