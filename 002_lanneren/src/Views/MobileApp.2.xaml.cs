@@ -288,7 +288,7 @@ namespace lanneren.Views
             if (gen != _tabGen) return;
             if (IsFeatTab(tab) && _activeFeatGroup != null)
                 EnsureFeat(_activeFeatGroup);
-            if (tab == MobileSubTab.Mic) RefreshVbCableUi();
+            if (tab == MobileSubTab.Mic) { RefreshVbCableUi(); _ = FillMicOutAsync(); }
             if (tab == MobileSubTab.Cam) RefreshVcamUi();
             else StopVcamPreview();
             if (tab == MobileSubTab.Files) FilesBoard?.Reload();

@@ -140,6 +140,7 @@ public sealed partial class MobileApp : UserControl
             };
             PinCodeInput.Visibility = PinCode_New.IsOn ? Visibility.Visible : Visibility.Collapsed;
             SyncPairPinReadout();
+            _ = LoadMobileOptimizeToggleStateAsync();
         }
         finally
         {
