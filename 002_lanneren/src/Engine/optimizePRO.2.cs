@@ -575,14 +575,12 @@ namespace lanneren.Engine
                 // The session flags the passes below read take the switches the PRO page saved.
                 var settings = ProSessionRuntime.CurrentOrApp();
                 FullScreenAppONOFFafinity_pro_onoff = settings.Affinity;
-                FullScreenAppONOFFexcludes_list_onoff = settings.ExcludesList;
+                SetDetectionFlags(settings);
                 FullScreenAppONOFFkill_list_onoff = snapshot.KillProcessONOFF;
-                FullScreenAppONOFFCustomDetectListPro = settings.CustomDetect;
                 FullScreenAppONOFFdelay10sec = settings.DelayEnabled;
                 // The catalog switches and the relaunch ask (on until the page saves them) follow the page too.
                 FullScreenAppONOFFapi_suspend = settings.ApiSuspendList;
                 FullScreenAppONOFFapi_kill = settings.ApiKillList;
-                FullScreenAppONOFFapi_exclude = settings.ApiExcludeList;
                 FullScreenAppONOFFkill_relaunch_ask = settings.KillRelaunchAskToast ?? true;
                 // The test window's report of the session's options reads these.
                 FullScreenAppONOFFsuspend_list_onoff = settings.SuspendList;
@@ -672,6 +670,15 @@ namespace lanneren.Engine
             {
                 App.LogErrorForProGod(ex, nameof(KernelTimer_ON));
             }
+        }
+
+        /// <summary>The switches FullScreenAppChecker finds a session with (custom detect list, excludes list,
+        /// catalog excludes), from the PRO page's settings: set where the scan loop starts and at session entry.</summary>
+        private void SetDetectionFlags(ProSettingsSnapshot settings)
+        {
+            FullScreenAppONOFFCustomDetectListPro = settings.CustomDetect;
+            FullScreenAppONOFFexcludes_list_onoff = settings.ExcludesList;
+            FullScreenAppONOFFapi_exclude = settings.ApiExcludeList;
         }
 
         private static void ApplyFocusAssistIfEnabled()

@@ -263,6 +263,10 @@ namespace lanneren.Engine
         private Task StartOptimizerTask()
         {
             ApplyStartupFogBusterFromSavedState();
+            // The loop finds sessions from its start: in the fullscreen mode (which a manual hold also sets)
+            // and with the PRO page's detection switches, not only after a first session set them.
+            FullScreenAppONOFF = true;
+            SetDetectionFlags(Management.ProSessionRuntime.CurrentOrApp());
             _optimizerTask = Task.Factory.StartNew(() =>
                 {
                     Trace.WriteLine("lanneren lifecycle started");
