@@ -329,6 +329,8 @@ namespace lanneren.Engine
             // Invalidate pending session transitions before we re-run detection.
             System.Threading.Interlocked.Increment(ref _testSessionEpoch);
             _testForceSession = false;
+            // The HUD's manual PRO card and light follow a hold ended here (module off, seek end, PRO off).
+            OverlayHudService.RaiseManualHold();
             FullScreenApp = string.Empty;
 
             // Re-run fullscreen detection instead of leaving the session directly.

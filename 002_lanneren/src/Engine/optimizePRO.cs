@@ -304,6 +304,10 @@ namespace lanneren.Engine
                 return;
             try
             {
+                // PRO off ends a manual hold and leaves a running session through the session's own exit (history
+                // entry ended, stats toast, kernel timer off), as the scan loop does when the switch goes off.
+                SetManualHold(false);
+                await AgresiveProcessCleanerFC(false).ConfigureAwait(false);
                 await _restoreLock.WaitAsync().ConfigureAwait(false);
                 try
                 {

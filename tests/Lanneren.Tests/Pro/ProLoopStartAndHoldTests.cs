@@ -2,11 +2,13 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using lanneren.Engine;
 using lanneren.Engine.Management;
+using lanneren.Services;
 using Xunit;
 
 namespace Lanneren.Tests.Pro;
 
-// The PRO engine's scan loop finds sessions from its start with the page's detection switches.
+// The PRO engine's scan loop finds sessions from its start with the page's detection switches, and a manual
+// hold the engine ends reaches the HUD.
 public class ProLoopStartAndHoldTests
 {
     private const BindingFlags Inst = BindingFlags.NonPublic | BindingFlags.Instance;
@@ -51,5 +53,23 @@ public class ProLoopStartAndHoldTests
             for (int i = 0; i < 200 && !(bool)Field("isTaskRunning").GetValue(pro)!; i++) await Task.Delay(10);
             Field("isTaskRunning").SetValue(pro, false);
         }
+    }
+
+    [Fact]
+    public void A_manual_hold_the_engine_ends_is_told_to_the_HUD()
+    {
+        var pro = Pro();
+        Field("_testForceSession").SetValue(pro, true);
+        int told = 0;
+        Action onHold = () => told++;
+        OverlayHudService.ManualHoldChanged += onHold;
+        try
+        {
+            pro.SetManualHold(false);
+
+            Assert.False(pro.ManualHold);
+            Assert.Equal(1, told);
+        }
+        finally { OverlayHudService.ManualHoldChanged -= onHold; }
     }
 }
