@@ -819,7 +819,9 @@ public static partial class OverlayHudService
 		queue.TryEnqueue(() => RequestManualHold(want));
 	}
 
-	private static void HoldWait_Tick(DispatcherQueueTimer sender, object args) => _ = FinishHoldRequest();
+	// The quiet click runs the request through FinishManualHoldAsync: a click landing while an apply runs is
+	// applied after it (the last answer wins), and the card and light are told once the pending flag clears.
+	private static void HoldWait_Tick(DispatcherQueueTimer sender, object args) => _ = FinishManualHoldAsync();
 
 	/// <summary>Task shell for the hold request - fire-and-forget from the callers; clears
 	/// the pending flag when the request concludes.</summary>
