@@ -584,7 +584,7 @@ namespace lanneren.Engine
                 FullScreenAppONOFFapi_suspend = settings.ApiSuspendList;
                 FullScreenAppONOFFapi_kill = settings.ApiKillList;
                 FullScreenAppONOFFkill_relaunch_ask = settings.KillRelaunchAskToast ?? true;
-                // The test window's report of the session's options reads these.
+                // The suspend pass reads the suspend list switch; the test window's report of the session's options reads these.
                 FullScreenAppONOFFsuspend_list_onoff = settings.SuspendList;
                 FullScreenAppONOFFram_reduce_bg = snapshot.Kill_Processes_That_Use_Too_much_RAM_And_CPU;
                 FullScreenAppONOFFexplorer_exe = snapshot.Hide_Explorer;
@@ -1085,7 +1085,8 @@ namespace lanneren.Engine
         }
         private async Task SuspendProcessesAsync(OptimizePC optimizepc)
         {
-            if (!FullScreenAppONOFF)
+            // The user's list is paused only with the PRO page's suspend list switch on (SuspendProcessLIST_new).
+            if (!FullScreenAppONOFF || !FullScreenAppONOFFsuspend_list_onoff)
                 return;
 
             var processesToSuspend = SnapshotUserSuspendList();

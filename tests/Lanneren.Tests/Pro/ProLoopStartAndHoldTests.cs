@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using lanneren.Engine;
@@ -7,8 +8,8 @@ using Xunit;
 
 namespace Lanneren.Tests.Pro;
 
-// The PRO engine's scan loop finds sessions from its start with the page's detection switches, and a manual
-// hold the engine ends reaches the HUD.
+// The PRO engine's scan loop finds sessions from its start with the page's detection switches in the fullscreen
+// mode, whose suspend pass follows the page's suspend list switch, and a manual hold the engine ends reaches the HUD.
 public class ProLoopStartAndHoldTests
 {
     private const BindingFlags Inst = BindingFlags.NonPublic | BindingFlags.Instance;
@@ -53,6 +54,23 @@ public class ProLoopStartAndHoldTests
             for (int i = 0; i < 200 && !(bool)Field("isTaskRunning").GetValue(pro)!; i++) await Task.Delay(10);
             Field("isTaskRunning").SetValue(pro, false);
         }
+    }
+
+    [Fact]
+    public async Task The_suspend_pass_leaves_the_user_list_alone_with_the_page_suspend_list_switch_off()
+    {
+        UserDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-prosuspend-").FullName);
+        using var listed = Process.Start(OperatingSystem.IsWindows() ? "ping" : "sleep", OperatingSystem.IsWindows() ? "-n 30 127.0.0.1" : "30")!;
+        ProDataVault.SetList(ProDataVault.ListKeys.AddonSuspendProcessList, listed.ProcessName);
+        var pro = Pro();
+        Field("SuspendedProcessesThisSession").SetValue(pro, new HashSet<string>(StringComparer.OrdinalIgnoreCase));
+        pro.FullScreenAppONOFF = true;
+        try
+        {
+            await Call(pro, "SuspendProcessesAsync", new OptimizePC());
+            Assert.Empty((HashSet<string>)Field("SuspendedProcessesThisSession").GetValue(pro)!);
+        }
+        finally { listed.Kill(); }
     }
 
     [Fact]
