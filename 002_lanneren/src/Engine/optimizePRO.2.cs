@@ -329,6 +329,8 @@ namespace lanneren.Engine
             // Invalidate pending session transitions before we re-run detection.
             System.Threading.Interlocked.Increment(ref _testSessionEpoch);
             _testForceSession = false;
+            // The HUD's manual PRO card and light follow a hold ended here (module off, seek end, PRO off).
+            OverlayHudService.RaiseManualHold();
             FullScreenApp = string.Empty;
 
             // Re-run fullscreen detection instead of leaving the session directly.
@@ -575,16 +577,14 @@ namespace lanneren.Engine
                 // The session flags the passes below read take the switches the PRO page saved.
                 var settings = ProSessionRuntime.CurrentOrApp();
                 FullScreenAppONOFFafinity_pro_onoff = settings.Affinity;
-                FullScreenAppONOFFexcludes_list_onoff = settings.ExcludesList;
+                SetDetectionFlags(settings);
                 FullScreenAppONOFFkill_list_onoff = snapshot.KillProcessONOFF;
-                FullScreenAppONOFFCustomDetectListPro = settings.CustomDetect;
                 FullScreenAppONOFFdelay10sec = settings.DelayEnabled;
                 // The catalog switches and the relaunch ask (on until the page saves them) follow the page too.
                 FullScreenAppONOFFapi_suspend = settings.ApiSuspendList;
                 FullScreenAppONOFFapi_kill = settings.ApiKillList;
-                FullScreenAppONOFFapi_exclude = settings.ApiExcludeList;
                 FullScreenAppONOFFkill_relaunch_ask = settings.KillRelaunchAskToast ?? true;
-                // The test window's report of the session's options reads these.
+                // The suspend pass reads the suspend list switch; the test window's report of the session's options reads these.
                 FullScreenAppONOFFsuspend_list_onoff = settings.SuspendList;
                 FullScreenAppONOFFram_reduce_bg = snapshot.Kill_Processes_That_Use_Too_much_RAM_And_CPU;
                 FullScreenAppONOFFexplorer_exe = snapshot.Hide_Explorer;
@@ -672,6 +672,15 @@ namespace lanneren.Engine
             {
                 App.LogErrorForProGod(ex, nameof(KernelTimer_ON));
             }
+        }
+
+        /// <summary>The switches FullScreenAppChecker finds a session with (custom detect list, excludes list,
+        /// catalog excludes), from the PRO page's settings: set where the scan loop starts and at session entry.</summary>
+        private void SetDetectionFlags(ProSettingsSnapshot settings)
+        {
+            FullScreenAppONOFFCustomDetectListPro = settings.CustomDetect;
+            FullScreenAppONOFFexcludes_list_onoff = settings.ExcludesList;
+            FullScreenAppONOFFapi_exclude = settings.ApiExcludeList;
         }
 
         private static void ApplyFocusAssistIfEnabled()
@@ -1076,7 +1085,8 @@ namespace lanneren.Engine
         }
         private async Task SuspendProcessesAsync(OptimizePC optimizepc)
         {
-            if (!FullScreenAppONOFF)
+            // The user's list is paused only with the PRO page's suspend list switch on (SuspendProcessLIST_new).
+            if (!FullScreenAppONOFF || !FullScreenAppONOFFsuspend_list_onoff)
                 return;
 
             var processesToSuspend = SnapshotUserSuspendList();

@@ -263,6 +263,10 @@ namespace lanneren.Engine
         private Task StartOptimizerTask()
         {
             ApplyStartupFogBusterFromSavedState();
+            // The loop finds sessions from its start: in the fullscreen mode (which a manual hold also sets)
+            // and with the PRO page's detection switches, not only after a first session set them.
+            FullScreenAppONOFF = true;
+            SetDetectionFlags(Management.ProSessionRuntime.CurrentOrApp());
             _optimizerTask = Task.Factory.StartNew(() =>
                 {
                     Trace.WriteLine("lanneren lifecycle started");
@@ -300,6 +304,10 @@ namespace lanneren.Engine
                 return;
             try
             {
+                // PRO off ends a manual hold and leaves a running session through the session's own exit (history
+                // entry ended, stats toast, kernel timer off), as the scan loop does when the switch goes off.
+                SetManualHold(false);
+                await AgresiveProcessCleanerFC(false).ConfigureAwait(false);
                 await _restoreLock.WaitAsync().ConfigureAwait(false);
                 try
                 {
