@@ -5,7 +5,8 @@ namespace lanneren.Core;
 
 /// <summary>
 /// The rest of the phone server: live log rows, feat gates, the media gate (started and stopped
-/// with the server, its token handed out on media.hello), the mic and camera pumps and Find My PC.
+/// with the server, its token handed out on media.hello), the near-tray notice of a file received
+/// from the phone, the mic and camera pumps and Find My PC.
 /// </summary>
 public sealed partial class Mobile_server
 {
@@ -13,12 +14,14 @@ public sealed partial class Mobile_server
     {
         MobileMediaGate.Start();
         MobileLiveLog.ServerOn();
+        MobileFileApi.InboxReady += MobileFileNotice.ShowInbox;
     }
 
     partial void OnStopped()
     {
         MobileMediaGate.Stop();
         MobileLiveLog.ServerOff();
+        MobileFileApi.InboxReady -= MobileFileNotice.ShowInbox;
     }
 
     partial void OnPhoneOpened(IWebSocketConnection socket) => MobileLiveLog.PhoneOpened(socket, false);
