@@ -174,6 +174,8 @@ public static partial class StartupPipeline
             app.NotifyLicenseUiChanged();
             app.StartLicenseRefreshTimer();
             AppSessionTimers.Start();
+            // The lock/unlock watch that quiets the FPS tick, the PRO loop and the display watch while the session is locked.
+            WindowsSessionGate.EnsureHooked();
             // The FPS counter and its hotkeys, the saved overlay (its hotkeys and the OBS browser source; it
             // moves to the UI thread itself) and the saved window zones (hooked on the UI thread).
             FpsSessionService.Start();
