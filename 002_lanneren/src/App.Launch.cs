@@ -53,6 +53,7 @@ public partial class App
 
         var window = new MainWindow();
         MainWindow = window;
+        WindowGlassService.Attach(window); // the see-through switch (Settings > Appearance) acts on this window
         window.Activated += MainWindow_FirstActivated;
         if (!StartupHideToTray || !systemTray)
             window.Activate();
