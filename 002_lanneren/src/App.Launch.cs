@@ -53,7 +53,6 @@ public partial class App
 
         var window = new MainWindow();
         MainWindow = window;
-        WindowGlassService.Attach(window); // the see-through switch (Settings > Appearance) acts on this window
         window.Activated += MainWindow_FirstActivated;
         if (!StartupHideToTray || !systemTray)
             window.Activate();
