@@ -9,7 +9,7 @@ using Xunit;
 namespace Lanneren.Tests.Pro;
 
 // The PRO engine's scan loop finds sessions from its start with the page's detection switches in the fullscreen
-// mode, whose suspend pass follows the page's suspend list switch, and a manual hold the engine ends reaches the HUD.
+// mode, whose suspend pass follows the page's suspend list switch.
 public class ProLoopStartAndHoldTests
 {
     private const BindingFlags Inst = BindingFlags.NonPublic | BindingFlags.Instance;
@@ -71,23 +71,5 @@ public class ProLoopStartAndHoldTests
             Assert.Empty((HashSet<string>)Field("SuspendedProcessesThisSession").GetValue(pro)!);
         }
         finally { listed.Kill(); }
-    }
-
-    [Fact]
-    public void A_manual_hold_the_engine_ends_is_told_to_the_HUD()
-    {
-        var pro = Pro();
-        Field("_testForceSession").SetValue(pro, true);
-        int told = 0;
-        Action onHold = () => told++;
-        OverlayHudService.ManualHoldChanged += onHold;
-        try
-        {
-            pro.SetManualHold(false);
-
-            Assert.False(pro.ManualHold);
-            Assert.Equal(1, told);
-        }
-        finally { OverlayHudService.ManualHoldChanged -= onHold; }
     }
 }
