@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using lanneren.Engine;
@@ -9,7 +10,8 @@ using Xunit;
 namespace Lanneren.Tests.Pro;
 
 // A PRO session's end in the history, the core layout its affinity pass pins, the catalog switches
-// it enters with, and the loop delays the settings share carries.
+// it enters with, the loop delays the settings share carries, the detection switches and fullscreen mode
+// the scan loop starts with, and the suspend pass following the page's suspend list switch.
 public class ProSessionEndAndAffinityTests
 {
     private const BindingFlags Inst = BindingFlags.NonPublic | BindingFlags.Instance;
@@ -22,8 +24,14 @@ public class ProSessionEndAndAffinityTests
         typeof(optimizePRO).GetField("SuspendedProcessesThisSession", Inst)!.SetValue(pro, new HashSet<string>(StringComparer.OrdinalIgnoreCase));
         typeof(optimizePRO).GetField("_hardAffinityPids", Inst)!.SetValue(pro, new HashSet<int>());
         typeof(optimizePRO).GetField("_hardAffinityGamePid", Inst)!.SetValue(pro, -1);
+        // The field initializers the scan loop and the session queue use.
+        foreach (var name in new[] { "_proSessionTransitionSync", "_killRelaunchSync", "_killedThisSession", "_catalogRelaunchCommand", "_deferredRelaunch" })
+            Field(name).SetValue(pro, Activator.CreateInstance(Field(name).FieldType));
+        Field("_proSessionTransitionQueue").SetValue(pro, Task.CompletedTask);
         return pro;
     }
+
+    private static FieldInfo Field(string name) => typeof(optimizePRO).GetField(name, Inst)!;
 
     private static Task Call(optimizePRO pro, string name, params object[] args) =>
         (Task)typeof(optimizePRO).GetMethod(name, Inst)!.Invoke(pro, args)!;
@@ -105,5 +113,46 @@ public class ProSessionEndAndAffinityTests
 
         Assert.Equal("1500", (string?)addon["delay_time"]);
         Assert.Equal("4000", (string?)addon["delay_idle_time"]);
+    }
+
+    [Fact]
+    public async Task The_scan_loop_starts_with_the_detection_switches_and_the_fullscreen_mode()
+    {
+        var pro = Pro();
+        pro.FullScreenAppONOFFapi_exclude = true; // the constructor starts it on
+        ProSessionRuntime.Activate(new ProSettingsSnapshot { CustomDetect = true, ExcludesList = true, ApiExcludeList = false });
+        try
+        {
+            await Call(pro, "StartOptimizerTask");
+
+            Assert.True(pro.FullScreenAppONOFFCustomDetectListPro);
+            Assert.True(pro.FullScreenAppONOFFexcludes_list_onoff);
+            Assert.False(pro.FullScreenAppONOFFapi_exclude);
+            Assert.True(pro.FullScreenAppONOFF);
+        }
+        finally
+        {
+            EndRuntime();
+            // The loop sets its running flag as it starts; it is cleared once it has, so the loop ends.
+            for (int i = 0; i < 200 && !(bool)Field("isTaskRunning").GetValue(pro)!; i++) await Task.Delay(10);
+            Field("isTaskRunning").SetValue(pro, false);
+        }
+    }
+
+    [Fact]
+    public async Task The_suspend_pass_leaves_the_user_list_alone_with_the_page_suspend_list_switch_off()
+    {
+        UserDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-prosuspend-").FullName);
+        using var listed = Process.Start(OperatingSystem.IsWindows() ? "ping" : "sleep", OperatingSystem.IsWindows() ? "-n 30 127.0.0.1" : "30")!;
+        ProDataVault.SetList(ProDataVault.ListKeys.AddonSuspendProcessList, listed.ProcessName);
+        var pro = Pro();
+        Field("SuspendedProcessesThisSession").SetValue(pro, new HashSet<string>(StringComparer.OrdinalIgnoreCase));
+        pro.FullScreenAppONOFF = true;
+        try
+        {
+            await Call(pro, "SuspendProcessesAsync", new OptimizePC());
+            Assert.Empty((HashSet<string>)Field("SuspendedProcessesThisSession").GetValue(pro)!);
+        }
+        finally { listed.Kill(); }
     }
 }
