@@ -242,9 +242,10 @@ namespace lanneren.Shell
 			// Pages not listed in DeepLink.Pages are ignored. Any pending inbox-card hop is set
 			// only after this check passes.
 			if (!DeepLink.Pages.TryGetValue(page, out navName)) return;
-			// Optional inbox-card hop.
+			// Optional inbox-card hop. A friends page already built only renders on a sync change,
+			// so a forced sync hands it the card.
 			var cardPid = DeepLink.CardPidOf(target);
-			if (cardPid != null) FriendsView.PendingCardPid = cardPid;
+			if (cardPid != null) { FriendsView.PendingCardPid = cardPid; FriendsSync.RequestNow(); }
 			bool pro = page == "pro";
 			if (page == "requests")
 			{
