@@ -405,12 +405,7 @@ public sealed partial class OptimizeGpuV : UserControl
         // The slider is handed out before any handler runs, so the caller's field always points at
         // the live slider of this build.
         keep(slider);
-        slider.ValueChanged += (_, _) =>
-        {
-            int v = SliderValue(slider);
-            read.Text = show(v);
-            warn.Visibility = v > warnAbove ? Visibility.Visible : Visibility.Collapsed;
-        };
+        slider.ValueChanged += (_, e) => SliderRow_Changed(read, show, warn, warnAbove, e);
 
         var btn = new Button
         {
