@@ -111,6 +111,17 @@ public static partial class NvmlGpu
         }
         if (nvmlDeviceGetFanSpeed(dev, out uint fan) == 0) { t.Fan = true; t.FanPercent = (int)fan; }
         if (nvmlDeviceGetMaxClockInfo(dev, 0, out uint maxCore) == 0) t.ClockMaxMhz = (int)maxCore;
+        try
+        {
+            // Clock offsets and their range (R510+ drivers; an older one lacks the entry points).
+            if (nvmlDeviceGetGpcClkVfOffset(dev, out int co) == 0 && nvmlDeviceGetMemClkVfOffset(dev, out int mo) == 0
+                && nvmlDeviceGetGpcClkMinMaxVfOffset(dev, out int cMin, out int cMax) == 0 && nvmlDeviceGetMemClkMinMaxVfOffset(dev, out int mMin, out int mMax) == 0)
+            {
+                t.Offsets = true;
+                t.CoreOffset = co; t.MemOffset = mo; t.CoreMin = cMin; t.CoreMax = cMax; t.MemMin = mMin; t.MemMax = mMax;
+            }
+        }
+        catch (EntryPointNotFoundException) { }
         t.Available = t.Power || t.Fan;
         return new Snapshot { Ok = true, Index = index, Name = Name(dev), Metrics = rows, Tune = t };
     }
@@ -173,6 +184,10 @@ public static partial class NvmlGpu
     [DllImport(Dll)] private static extern int nvmlDeviceGetPowerManagementDefaultLimit(IntPtr device, out uint milliwatts);
     [DllImport(Dll)] private static extern int nvmlDeviceGetPowerManagementLimitConstraints(IntPtr device, out uint min, out uint max);
     [DllImport(Dll)] private static extern int nvmlDeviceGetFanSpeed(IntPtr device, out uint percent);
+    [DllImport(Dll)] private static extern int nvmlDeviceGetGpcClkVfOffset(IntPtr device, out int offset);
+    [DllImport(Dll)] private static extern int nvmlDeviceGetMemClkVfOffset(IntPtr device, out int offset);
+    [DllImport(Dll)] private static extern int nvmlDeviceGetGpcClkMinMaxVfOffset(IntPtr device, out int min, out int max);
+    [DllImport(Dll)] private static extern int nvmlDeviceGetMemClkMinMaxVfOffset(IntPtr device, out int min, out int max);
     [DllImport(Dll)] private static extern int nvmlDeviceGetMemoryInfo(IntPtr device, out MemoryInfo info);
     [DllImport(Dll)] private static extern int nvmlDeviceGetProcessUtilization(IntPtr device, [Out] ProcessUtilizationSample[] samples, ref uint count, ulong lastSeenTimeStamp);
 }
