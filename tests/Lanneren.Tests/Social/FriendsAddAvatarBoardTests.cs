@@ -8,7 +8,9 @@ namespace Lanneren.Tests.Social;
 
 // The social calls the friends page, the tray friends window and the Requests page post, answered by the
 // stand-in API server: adding a friend by the invite link the sync hands out (and the "no invites" privacy
-// bit), a preset avatar as the avatar builder reads it, and the board identity the anonymity box sets.
+// bit), a preset avatar as the avatar builder reads it, the board identity the anonymity box sets, and the
+// friends page's share list (friends_sync's shares_new, then friends_share_list box "in": id, kind, title,
+// summary and peer.pid/nick).
 public class FriendsAddAvatarBoardTests
 {
     private static async Task WithServerAsync(Func<ApiServer.ApiServer, Func<(string, string)[], Task<JsonNode>>, Task> body)
@@ -83,5 +85,27 @@ public class FriendsAddAvatarBoardTests
         var detail = await RequestsApi.GetAsync(RequestsApi.Int(created.Root, "id"));
         var attach = detail.Root.GetProperty("attach");
         Assert.Equal(("1.2.3.4", 8), (RequestsApi.Str(attach, "version"), RequestsApi.Int(attach, "probe_len")));
+    });
+
+    [Fact]
+    public Task A_share_a_friend_sent_is_counted_by_the_sync_and_listed_with_its_sender() => WithServerAsync(async (_, bob) =>
+    {
+        Assert.True((await FriendsApi.CallAsync("friends_set_nick", new() { ["nick"] = "ann_1" })).Ok);
+        await bob(new[] { ("action", "friends_set_nick"), ("nick", "bob_2") });
+        await bob(new[] { ("action", "friends_add"), ("nick", "ann_1") });
+        Assert.True((await FriendsApi.CallAsync("friends_add", new() { ["nick"] = "bob_2" })).Ok);
+        string annPid = (string)(await bob(new[] { ("action", "friends_sync") }))["friends"]![0]!["pid"]!;
+        await bob(new[] { ("action", "friends_share_send"), ("to", annPid), ("kind", "xh"), ("title", "Dot"), ("summary", "green"), ("payload", "x") });
+
+        await FriendsSync.PollAsync();
+        Assert.Equal(1, FriendsSync.Current?.SharesNew);
+
+        var r = await FriendsApi.CallAsync("friends_share_list", new() { ["box"] = "in" });
+        Assert.True(r.Ok, r.Error);
+        var share = Assert.Single(r.Root.GetProperty("shares").EnumerateArray());
+        Assert.NotEqual("", FriendsSnapshot.Str(share, "id"));
+        Assert.Equal(("xh", "Dot", "green"), (FriendsSnapshot.Str(share, "kind"), FriendsSnapshot.Str(share, "title"), FriendsSnapshot.Str(share, "summary")));
+        Assert.Equal("bob_2", FriendsSnapshot.NullableStr(share.GetProperty("peer"), "nick"));
+        Assert.Equal(FriendsSync.Current!.Friends.Single().Pid, FriendsSnapshot.Str(share.GetProperty("peer"), "pid"));
     });
 }
