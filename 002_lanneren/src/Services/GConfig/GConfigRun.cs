@@ -27,10 +27,10 @@ internal static class GConfigAppPaths
 {
     /// <summary>
     /// The backup folder of a game (Backup\Games\&lt;id&gt;) or app (Backup\Apps\&lt;id&gt;), named by the id the
-    /// pages and the backup catalog use (not the settings row's "G"-prefixed id).
+    /// pages and the backup catalog use (not the settings row's "G"-prefixed id): the catalog's own folder rule.
     /// </summary>
     public static string ResolveBackupFolder(string gameId, string trueGameId, string gameOrApp = "game") =>
-        Path.Combine(Directoryhandler.Get_MainBackup_Folder, gameOrApp == "app" ? "Apps" : "Games", gameId ?? "");
+        GConfigBackupRestoreWindow.EntityBackupDir(AppPaths.Root, gameOrApp, gameId);
 }
 
 internal static class GConfigKeyHelpers
