@@ -208,7 +208,7 @@ public sealed partial class ToolsView : UserControl
         // state does not run Enable or Disable again.
         if (_tweakSync) return;
         MarkToolSeen("tool-reserve");
-        bool want = !ReserveSwitch.IsOn; // the switch reads "Turn off": on wants reserved storage off
+        bool want = FeatureOn(ReserveSwitch.IsOn);
         bool ok = false;
         bool inUse = false;
         try

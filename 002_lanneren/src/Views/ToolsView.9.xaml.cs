@@ -27,7 +27,7 @@ public sealed partial class ToolsView
         try
         {
             MarkToolSeen("tool-fth");
-            var want = !FthSwitch.IsOn; // the switch reads "Turn off" (ShowFth): on wants FTH off
+            var want = FeatureOn(FthSwitch.IsOn);
             // The change and the re-read run off the UI thread; the tile is then drawn from what
             // the system reports after the change, not from the switch position.
             var (on, list) = await Task.Run(() =>
@@ -54,7 +54,7 @@ public sealed partial class ToolsView
         try
         {
             MarkToolSeen("tool-hiber");
-            var want = !HiberSwitch.IsOn; // the switch reads "Turn off" (ShowHiber): on wants hibernation off
+            var want = FeatureOn(HiberSwitch.IsOn);
             // Setting and re-reading are separate awaits so the tile is refreshed even when the
             // set reports failure; the notice is shown only after the switch is usable again.
             ok = await Task.Run(() => SpaceTweaks.SetHibernation(want, out _));

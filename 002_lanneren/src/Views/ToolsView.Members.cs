@@ -69,15 +69,6 @@ namespace lanneren.Views
             return f;
         }
 
-        /// <summary>The action word of an admin run's title (its debug-log name).</summary>
-        private static string ModeString(string mode) => (mode ?? "").Trim();
-
-        /// <summary>The script argument that restores the state the script saved under key.</summary>
-        private static string ManagedRestore(string key) => "-Restore -Key " + key;
-
-        /// <summary>A helper file the tools scripts need, in the tools bundle folder.</summary>
-        private static string CorePath(string file) => ToolsBundle.Path(file);
-
         /// <summary>Reserved storage through DISM (SpaceTweaks); "in use" is the last change's refusal reason.</summary>
         private static class ReserveStorage
         {

@@ -2,16 +2,14 @@ using Microsoft.UI.Xaml.Controls;
 
 namespace lanneren.Views
 {
-    // The system-tweak switches' state the page reads and writes (hibernation, reserved storage, FTH).
+    // The system-tweak switches (hibernation, reserved storage, FTH).
     public sealed partial class ToolsView : UserControl
     {
-        // What the next toggle does: true turns the feature off (the switch shows "off" as on).
-        private bool _hiberActionOn, _reserveActionOn, _fthActionOn;
-
         /// <summary>The localized text for key, or fallback.</summary>
         private static string Get(string key, string fallback) => Core.LangExtension.Get(key, fallback);
 
-        /// <summary>The reserved-storage switch is on when reserved storage is off.</summary>
-        private void ShowReserved(bool off) => SetTweakSwitch(ReserveSwitch, off);
+        /// <summary>The state a tweak switch asks for: the switches read "Turn off …" (ShowHiber, ShowFth,
+        /// RefreshReserveAsync), so a switch that is on wants the feature off.</summary>
+        private static bool FeatureOn(bool switchOn) => !switchOn;
     }
 }
