@@ -418,7 +418,10 @@ namespace Updater_LanneRen {
             }
             if (!ok) {
                 ShowRepairButtons();
+                return;
             }
+            await Task.Delay(1200);
+            StartLanneRenAndExit();
         }
 
         private static string NormalizeVersion(string? version) => (version ?? string.Empty).Trim().Trim('"');
