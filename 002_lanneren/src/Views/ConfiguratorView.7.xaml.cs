@@ -32,10 +32,10 @@ public sealed partial class ConfiguratorView : UserControl
                     foreach (var (key, off) in new[] { ("telemetry", A.BasicSvcTelemetry), ("location", A.BasicSvcLocation),
                         ("search", A.BasicSvcSearch), ("xbox", A.TurnOfXbox) })
                     {
-                        var off2R = v.Rows.FirstOrDefault(r => r.Group == key && r.State == SeekState.Done);
-                        var on2 = v.Rows.FirstOrDefault(r => r.Group == key && r.State == SeekState.Skipped);
-                        if (off2R?.State != SeekState.Done || !(on2 != null && on2.State == SeekState.Done)) continue;
-                        bool turnOn = v.Picks.Any(p => p.Group == $"svc-{key}");
+                        // The runner measures every Basic service group as one unit (svc-all-off/-on).
+                        var (off2R, on2) = SeekRows(v.Rows, "all");
+                        if (off2R?.State != SeekState.Done || on2?.State != SeekState.Done) continue;
+                        bool turnOn = PickFor(v.Picks, off2R) != null;
                         Row(T("seek_step_svc_" + key), T(off ? "cfg_chg_svc_off" : "cfg_chg_svc_on"),
                             T(turnOn ? "cfg_chg_svc_off" : "cfg_chg_svc_on"));
                     }
