@@ -469,13 +469,14 @@ internal static partial class ProSeekRunner
             if (!s.SuspendProcesses.Contains(n, StringComparer.OrdinalIgnoreCase)) s.SuspendProcesses.Add(n);
     }
 
-    /// <summary>Saves the kept service choice in Basic: the Windows groups are always part of Basic;
-    /// the Xbox group has its own switch, which a kept "off" row turns on.</summary>
+    /// <summary>Saves the kept service choice in Basic: Basic's run stops a group only while its switch
+    /// is on, so a kept "off" row turns on the switch of every group it measured (BasicSvc&lt;Group&gt;;
+    /// the Xbox group's is xboxServiceOff).</summary>
     private static void SaveServiceFlags(App app, SeekView view)
     {
         foreach (var s in view.Picks.Where(p => p.Group == "svc"))
             foreach (var spec in SpecsOf(s.Id))
-                if (spec.Stop) { app.TurnOfXbox = true; app.SettingUse("xboxServiceOff", true); }
+                app.SettingUse(spec.Stop ? "xboxServiceOff" : "BasicSvc" + char.ToUpperInvariant(spec.Group[0]) + spec.Group[1..], true);
     }
 }
 

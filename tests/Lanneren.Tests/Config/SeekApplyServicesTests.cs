@@ -7,12 +7,12 @@ using Xunit;
 
 namespace Lanneren.Tests.Config;
 
-// A configurator run that kept "background services off" saves the Xbox switch of Basic; the next
-// start reads it back from the settings store.
+// A configurator run that kept "background services off" saves the Basic switch of every measured
+// service group (Basic's run stops a group only while its switch is on); the next start reads them back.
 public class SeekApplyServicesTests
 {
     [Fact]
-    public void A_kept_services_off_pick_turns_the_Xbox_switch_on_after_a_restart()
+    public void A_kept_services_off_pick_turns_every_group_switch_on_after_a_restart()
     {
         UserDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-seeksvc-").FullName);
         var view = new SeekView();
@@ -23,5 +23,6 @@ public class SeekApplyServicesTests
         var next = (App)RuntimeHelpers.GetUninitializedObject(typeof(App));
         AppSettingsLoader.LoadFromVault(next);
         Assert.True(next.TurnOfXbox);
+        Assert.True(next.BasicSvcTelemetry && next.BasicSvcLocation && next.BasicSvcRemote && next.BasicSvcNetwork && next.BasicSvcSearch);
     }
 }
