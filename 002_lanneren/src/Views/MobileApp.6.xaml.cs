@@ -151,6 +151,9 @@ namespace lanneren.Views
             if (gen != _pairRefreshGen) return;
             _pairIp = ip;
             _pairPayload = payload;
+            // The error box under the QR: the live log's last error, or the discovery note while
+            // the server runs without its UDP answerer.
+            ctx.ShowPairError();
 
             if (lanIps.Count == 0)
             {
@@ -225,6 +228,7 @@ namespace lanneren.Views
                 SetPairQr(null);
                 _pairQrShown = "";
                 MobileLiveLog.NoteError("QR", $"{ex.GetType().Name}: {ex.Message}");
+                ctx.ShowPairError();
                 ShowPairHint("");
             }
         }
