@@ -244,12 +244,12 @@ public sealed partial class AboutV : UserControl, INotifyPropertyChanged, lanner
         paneHost.Children.Add(PcPaneOverview);
 
         // Specs
-        HardwareInfoSearchBox = new TextBox();
+        HardwareInfoSearchBox = new TextBox { PlaceholderText = lanneren.Properties.Langs.lang.Search };
         HardwareInfoSearchBox.TextChanged += HardwareInfoSearchBox_TextChanged;
-        HardwareInfoSearchEverythingLabel = new TextBlock();
+        HardwareInfoSearchEverythingLabel = LangText(lanneren.Properties.Langs.lang.About_SearchEverything);
         HardwareInfoSearchModeSwitch = new ToggleSwitch();
         HardwareInfoSearchModeSwitch.Toggled += SearchByCategories_Toggled;
-        HardwareInfoSearchCategoriesLabel = new TextBlock();
+        HardwareInfoSearchCategoriesLabel = LangText(lanneren.Properties.Langs.lang.About_SearchCategories);
         var specsSearchRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         specsSearchRow.Children.Add(HardwareInfoSearchBox);
         specsSearchRow.Children.Add(HardwareInfoSearchEverythingLabel);
@@ -315,18 +315,19 @@ public sealed partial class AboutV : UserControl, INotifyPropertyChanged, lanner
         PcPaneSpecs = new StackPanel { Spacing = 8, Visibility = Visibility.Collapsed };
         PcPaneSpecs.Children.Add(specsSearchRow);
         PcPaneSpecs.Children.Add(SystemSpecsPanel);
+        PcPaneSpecs.Children.Add(BuildAboutHardwareLayout());
         paneHost.Children.Add(PcPaneSpecs);
 
         // Sensors
-        SensorSearchBox = new TextBox();
+        SensorSearchBox = new TextBox { PlaceholderText = lanneren.Properties.Langs.lang.Search };
         SensorSearchBox.TextChanged += SensorSearchBox_TextChanged;
-        SensorSearchEverythingLabel = new TextBlock();
+        SensorSearchEverythingLabel = LangText(lanneren.Properties.Langs.lang.About_SearchEverything);
         SensorSearchModeSwitch = new ToggleSwitch();
         SensorSearchModeSwitch.Toggled += SearchByCategories_Toggled;
-        SensorSearchCategoriesLabel = new TextBlock();
-        var expandAll = new Button();
+        SensorSearchCategoriesLabel = LangText(lanneren.Properties.Langs.lang.About_SearchCategories);
+        var expandAll = LangButton(lanneren.Properties.Langs.lang.AboutSensorExpandAll);
         expandAll.Click += SensorExpandAll_Click;
-        var collapseAll = new Button();
+        var collapseAll = LangButton(lanneren.Properties.Langs.lang.AboutSensorCollapseAll);
         collapseAll.Click += SensorCollapseAll_Click;
         var exportCsv = new Button();
         exportCsv.Click += SensorExportCsv_Click;

@@ -319,10 +319,16 @@ namespace lanneren.Views
             return text;
         }
 
-        private ItemsControl BoundItems(string path)
+        /// <summary>
+        /// Each item shows through the given template body; without a template the list would show
+        /// the item's type name.
+        /// </summary>
+        private ItemsControl BoundItems(string path, string itemXaml)
         {
             var items = new ItemsControl();
             items.SetBinding(ItemsControl.ItemsSourceProperty, OneWayBinding(path));
+            items.ItemTemplate = (DataTemplate)Microsoft.UI.Xaml.Markup.XamlReader.Load(
+                "<DataTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation'>" + itemXaml + "</DataTemplate>");
             return items;
         }
 
@@ -366,37 +372,19 @@ namespace lanneren.Views
         }
 
         /// <summary>
-        /// The page is built in code as nested stacks: sensors, specs, then the RAM, GPU and CPU
-        /// cards. Some bound values appear more than once, and every copy follows the same
-        /// property.
+        /// The Specs pane's spec sheet (the groups its search filters), then the RAM, GPU and CPU
+        /// cards, as nested stacks. Some bound values appear more than once, and every copy
+        /// follows the same property. The sensor list with its search, filters and temperature
+        /// source, and the spec search row, are the Sensors and Specs panes' own named controls.
         /// </summary>
         private StackPanel BuildAboutHardwareLayout()
         {
-            var sensors = Section(
-                LangText(lang.HardwareMonitorAbout),
-                LangText(lang.PawnIO_About_Title),
-                LangText(lang.PawnIO_About_Description),
-                WithToolTip(new TextBox { PlaceholderText = lang.Search }, lang.Search),
-                BoundItems(nameof(FlatSensorRows)),
-                LangText(lang.SensorTreeLoadingText),
-                LangText(lang.About_SearchEverything),
-                LangText(lang.About_SearchCategories),
-                LangText(lang.AvailableSensorsLabel),
-                LangButton(lang.AboutSensorExpandAll),
-                LangButton(lang.AboutSensorCollapseAll),
-                new RadioButton { Content = lang.CpuTempSourceAuto },
-                new RadioButton { Content = lang.CpuTempSourceMaxCores },
-                new RadioButton { Content = lang.CpuTempSourceAvgCores },
-                new RadioButton { Content = lang.CpuTempSourceSensor },
-                LangText(lang.CpuTempSourceLabel),
-                BoundText(nameof(CpuTempSourceHint)));
-
             var specs = Section(
                 LangText(lang.Addon_specs),
-                BoundItems(nameof(HardwareInfoGroups)),
-                WithToolTip(new Button(), lang.Search),
-                LangText(lang.About_SearchEverything),
-                LangText(lang.About_SearchCategories),
+                BoundItems(nameof(HardwareInfoGroups),
+                    "<StackPanel Spacing='2'><TextBlock Text='{Binding Title}' FontWeight='SemiBold'/><ItemsControl ItemsSource='{Binding Rows}'><ItemsControl.ItemTemplate><DataTemplate>"
+                    + "<StackPanel Orientation='Horizontal' Spacing='8'><TextBlock Text='{Binding Label}' Opacity='0.7'/><TextBlock Text='{Binding Value}' TextWrapping='Wrap'/></StackPanel>"
+                    + "</DataTemplate></ItemsControl.ItemTemplate></ItemsControl></StackPanel>"),
                 LangText(lang.SpecHeader),
                 LangText(lang.About),
                 LangText(lang.GetInfoFromSystem));
@@ -415,7 +403,9 @@ namespace lanneren.Views
                 LangText(lang.RamUsageLabel),
                 BoundLoadBar(nameof(RamUsagePercent)),
                 BoundText(nameof(RamUsageText)),
-                BoundItems(nameof(RamSlots)),
+                BoundItems(nameof(RamSlots),
+                    "<StackPanel Orientation='Horizontal' Spacing='8' ToolTipService.ToolTip='{Binding TooltipText}'><TextBlock Text='{Binding SlotNumberText}'/>"
+                    + "<TextBlock Text='{Binding DisplayGb}'/><TextBlock Text='{Binding DisplayMhz}'/><TextBlock Text='{Binding TemperatureText}'/></StackPanel>"),
                 LangText(lang.DeclaredMemoryLabel),
                 BoundText(nameof(DeclaredMemoryText)),
                 LangText(lang.DeclaredMemoryTooltip),
@@ -450,13 +440,18 @@ namespace lanneren.Views
             var cpu = Section(
                 BoundText(nameof(CpuName)),
                 BoundSparkline(nameof(CpuUsageHistoryValues)),
-                BoundSparkline(null),
+                BoundSparkline(nameof(CpuTempHistoryValues)),
                 LangText(lang.AboutCardDetailsHeader),
                 LangText(lang.TempLabel),
+                BoundText(nameof(CpuTemp)),
                 BoundText(nameof(CpuTempSourceHint)),
-                BoundSparkline(null));
+                BoundSparkline(nameof(CpuTempHistoryValues)),
+                LangText(lang.CpuUsageLabel),
+                BoundLoadBar(nameof(CpuLoad)),
+                LangText(lang.SystemProcessesLabel),
+                BoundText(nameof(SystemProcessCountText)));
 
-            return Section(sensors, specs, ram, gpu, cpu);
+            return Section(specs, ram, gpu, cpu);
         }
     }
 }
