@@ -85,8 +85,9 @@ public partial class optimizeGames
     /// </summary>
     internal static class OptimizeSettingsFile
     {
-        public static List<GameAliasEntry> AllRows()
+        public static List<GameAliasEntry> AllRows(string gameOrApp = "game")
         {
+            if (gameOrApp == "app") return AppRows();
             var lines = (Application.Current as App)?.gamelist;
             if (lines == null || lines.Length == 0) lines = lanneren.Engine.Management.GameListCache.TryLoad().Games;
             var rows = new List<GameAliasEntry>();
@@ -105,11 +106,22 @@ public partial class optimizeGames
             return rows;
         }
 
-        /// <summary>The row of a game by id ("68" or "G68") or by name; (null, null) when there is none.</summary>
-        public static (GameAliasEntry MatchedRow, GameAliasEntry Resolved) GetLine(string idOrName, InstalledGameFolders games = null)
+        /// <summary>
+        /// The apps' rows, read from the apps catalogue the Apps page lists (App.appslist, as FindGame reads it):
+        /// one "id|name|image|exe|function|pathneed" line an app; the row's GameId is the app's id.
+        /// </summary>
+        private static List<GameAliasEntry> AppRows() =>
+            ((Application.Current as App)?.appslist ?? Array.Empty<string>())
+                .Select(line => (line ?? "").Split('|').Select(p => p.Trim().Trim('"')).ToArray())
+                .Where(p => p.Length > 1 && p[0].Length > 0 && p[1].Length > 0)
+                .Select(p => new GameAliasEntry { GameId = p[0], Name = p[1], GameNameReadable = p[1], ExeName = p.Length > 3 ? p[3] : "" })
+                .ToList();
+
+        /// <summary>The row of a game by id ("68" or "G68") or by name, or of an app (its catalogue id or name) for an app's run; (null, null) when there is none.</summary>
+        public static (GameAliasEntry MatchedRow, GameAliasEntry Resolved) GetLine(string idOrName, InstalledGameFolders games = null, string gameOrApp = "game")
         {
             var key = (idOrName ?? "").Trim();
-            var row = AllRows().FirstOrDefault(r =>
+            var row = AllRows(gameOrApp).FirstOrDefault(r =>
                 string.Equals(r.GameId, key, StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(r.GameId, "G" + key, StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(r.GameNameReadable, key.Replace("_", " "), StringComparison.OrdinalIgnoreCase));
@@ -134,7 +146,7 @@ public partial class optimizeGames
                 row.SteamGameId = knownId;
         }
 
-        public static (GameAliasEntry MatchedRow, GameAliasEntry Resolved) GetLineWithLine(string idOrName) => GetLine(idOrName);
+        public static (GameAliasEntry MatchedRow, GameAliasEntry Resolved) GetLineWithLine(string idOrName, string gameOrApp = "game") => GetLine(idOrName, null, gameOrApp);
 
         /// <summary>The row as it applies on this platform (the rows hold one platform's fields already).</summary>
         public static GameAliasEntry FilterByPlatform(GameAliasEntry row, string gameId, string appName) => row;

@@ -108,11 +108,11 @@ namespace lanneren.Engine
             LoadAliasesIfNeeded();
             gamename = _gameNameAliasesCache.TryGetValue(gameid, out var an) && an.Count > 0
                 ? an[0]
-                : Regex.Split(OptimizeSettingsFile.GetLine(gameid).Item1?.GameNameReadable ?? "", @"\z\n")[0].Replace(" ", "_");
+                : Regex.Split(OptimizeSettingsFile.GetLine(gameid, gameOrApp: gameorapp).Item1?.GameNameReadable ?? "", @"\z\n")[0].Replace(" ", "_");
 
             arg = "";
             arg_backup = "";
-            var (game, resolved) = OptimizeSettingsFile.GetLineWithLine(gameid);
+            var (game, resolved) = OptimizeSettingsFile.GetLineWithLine(gameid, gameorapp);
             aliasRow = resolved;
             {
                 var app = OptimizeSettingsFile.FilterByPlatform(game, gameid, get_app_name());
