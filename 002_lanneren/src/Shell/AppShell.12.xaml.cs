@@ -44,7 +44,7 @@ namespace lanneren.Shell
                     var tool = step.Focus;
                     // Strips a 5-character prefix; a value of "shortcut" is passed as true,
                     // anything else as false.
-                    return await McpToolAsync(tool.Substring(5, tool.Length - 5),
+                    return await McpOpenToolsShortcutAsync(tool.Substring(5, tool.Length - 5),
                         step.Value == "shortcut");
                 }
 

@@ -19,8 +19,8 @@ namespace lanneren.Shell;
 public sealed partial class AppShell
 {
     /// <summary>
-    /// Arguments of the MCP tool call being run ("page", "name"), keyed by name. The tool ids
-    /// SupportGuide and McpStatusTools pass carry none, so lookups then find nothing.
+    /// Arguments of the MCP tool call being run ("page", "name"), keyed by name. Nothing fills
+    /// them yet, so lookups find nothing.
     /// </summary>
     private readonly Dictionary<string, string> _pendingToolArgs = new(StringComparer.Ordinal);
 

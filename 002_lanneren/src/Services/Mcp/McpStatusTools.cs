@@ -165,7 +165,7 @@ public static class McpStatusTools
         if (shell is null) return Error("The LanneRen window is not ready.");
         if (shortcut && !await McpConfirm.AskAsync((SupportGuide.Polish() ? "Skrót na pulpicie: " : "Desktop shortcut: ") + SupportGuide.ToolName(id, SupportGuide.Polish())).ConfigureAwait(true))
             return Error("The user declined the change.");
-        return await shell.McpToolAsync(id, shortcut).ConfigureAwait(true);
+        return await shell.McpOpenToolsShortcutAsync(id, shortcut).ConfigureAwait(true);
     });
 
     // One step of the agent's browser in the viewer: open a page, read a tab, or a tab operation.
