@@ -11,7 +11,8 @@ public sealed partial class ApiServer
         OnMember("requests_list", (r, me) =>
         {
             IEnumerable<BoardItem> items = State.Board.Where(b => (r["cat"] is "" or "all" || b.Cat == r["cat"])
-                && (r["status"] is "" or "all" || b.Status == r["status"])
+                // "open" (the page's first filter) is every request not yet done or rejected.
+                && (r["status"] is "" or "all" || b.Status == r["status"] || r["status"] == "open" && b.Status is not ("done" or "rejected"))
                 && (r["q"].Length == 0 || b.Title.Contains(r["q"], StringComparison.OrdinalIgnoreCase)));
             items = r["sort"] == "new" ? items.OrderByDescending(b => b.Created) : items.OrderByDescending(b => b.Score).ThenByDescending(b => b.Created);
             int offset = int.TryParse(r["offset"], out int o) ? Math.Max(0, o) : 0;
