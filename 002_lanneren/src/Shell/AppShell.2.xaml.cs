@@ -92,8 +92,11 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
                 var radio = FindNavRadio(navName);
                 if (radio is null) return;
                 NavigateTo(radio);
-                if (!string.IsNullOrWhiteSpace(highlight))
-                    FocusElementByName(ContentHost, highlight);
+                if (string.IsNullOrWhiteSpace(highlight)) return;
+                // A category pane (the bell's SetCat_Notify) shows through its tab, as a search hit's does.
+                if (_navPanels.TryGetValue(radio, out var page) && page is FrameworkElement root && FindElementByNameDeep(root, highlight) is { } target)
+                    RevealOptiCategory(root, target);
+                FocusElementByName(ContentHost, highlight);
             });
 
         // A lanneren:// link to a portal page switches the shell to that page in place (#324).
