@@ -144,9 +144,9 @@ public sealed partial class MonitorsView : UserControl
             // IsLoaded check keeps that initial selection from applying a rate before the combo is
             // on screen.
             if (!combo.IsLoaded || combo.SelectedItem is not ComboBoxItem it) return;
-            // Only the "Highest" entry carries -1 as its tag. Any tag that is not an int falls
-            // back to the maximum rate instead of throwing.
-            int hz = it.Tag is int value ? value : m.MaxHz;
+            // Only the "Highest" entry carries -1 as its tag; it, and any tag that is not an int,
+            // stands for the maximum rate.
+            int hz = it.Tag is int value && value != -1 ? value : m.MaxHz;
             // Choosing the rate already in use does nothing. This check also makes "Highest" a
             // no-op when the monitor already runs at its maximum.
             if (hz == m.CurrentHz) return;
