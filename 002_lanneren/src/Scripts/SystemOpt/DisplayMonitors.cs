@@ -237,7 +237,7 @@ internal static partial class DisplayMonitors
     }
 
     /// <summary>
-    /// Switches a device to width x height at hz (0 for width/height keeps the current size).
+    /// Switches a device to width x height at hz (0 for width/height keeps the current size, 0 for hz the current rate).
     /// Returns the DISP_CHANGE code (0 = done) or ErrNoMode.
     /// </summary>
     public static int ApplyMode(string device, int width, int height, int hz, bool persist)
@@ -250,7 +250,7 @@ internal static partial class DisplayMonitors
             dm.dmPelsWidth = width;
             dm.dmPelsHeight = height;
         }
-        dm.dmDisplayFrequency = hz;
+        if (hz > 0) dm.dmDisplayFrequency = hz;
         dm.dmFields = DM_PELSWIDTH | DM_PELSHEIGHT | DM_DISPLAYFREQUENCY;
         return ChangeDisplaySettingsEx(device, ref dm, IntPtr.Zero, persist ? CDS_UPDATEREGISTRY : 0, IntPtr.Zero);
     }
