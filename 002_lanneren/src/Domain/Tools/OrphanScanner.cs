@@ -22,7 +22,7 @@ internal static class OrphanScanner
         var roots = LeftoverScanner.DataRoots().ToList();
         for (int i = 0; i < roots.Count; i++)
         {
-            pulse("orphans", roots[i], 0.1 + 0.7 * i / Math.Max(1, roots.Count));
+            pulse("folder", roots[i], 0.1 + 0.7 * i / Math.Max(1, roots.Count));
             foreach (var dir in LeftoverScanner.SafeDirs(roots[i]))
             {
                 var name = Path.GetFileName(dir);
@@ -32,7 +32,7 @@ internal static class OrphanScanner
                 // other way round), or that holds an install folder, belongs to something installed.
                 if (names.Any(n => n.Contains(clean, StringComparison.OrdinalIgnoreCase) || clean.Contains(n, StringComparison.OrdinalIgnoreCase))) continue;
                 if (folders.Any(f => f.StartsWith(dir, StringComparison.OrdinalIgnoreCase))) continue;
-                hits.Add(new LeftoverHit { Kind = LeftoverKind.Folder, Path = dir, Title = name, Note = roots[i], Modified = Modified(dir), DefaultSelected = false });
+                hits.Add(new LeftoverHit { Kind = LeftoverKind.Folder, Path = dir, Title = name, Note = "orphan|" + roots[i], Modified = Modified(dir), DefaultSelected = false });
             }
         }
         return hits;
@@ -56,7 +56,7 @@ internal static class OrphanScanner
                     try { target = (string)shell!.CreateShortcut(lnk).TargetPath; } catch { continue; }
                     // Shortcuts to shell items have no file target and are left alone.
                     if (string.IsNullOrWhiteSpace(target) || !Path.IsPathFullyQualified(target) || File.Exists(target) || Directory.Exists(target)) continue;
-                    hits.Add(new LeftoverHit { Kind = LeftoverKind.Shortcut, Path = lnk, Title = Path.GetFileNameWithoutExtension(lnk), Note = target, Modified = Modified(lnk), DefaultSelected = false });
+                    hits.Add(new LeftoverHit { Kind = LeftoverKind.Shortcut, Path = lnk, Title = Path.GetFileNameWithoutExtension(lnk), Note = "missing|" + target, Modified = Modified(lnk), DefaultSelected = false });
                 }
             }
         }
@@ -75,7 +75,7 @@ internal static class OrphanScanner
             bool exeGone = exe.Length > 0 && Path.IsPathFullyQualified(exe) && !File.Exists(exe);
             bool folderGone = t.InstallFolder.Length > 0 && !Directory.Exists(t.InstallFolder);
             if (!(exeGone || (exe.Length == 0 && folderGone))) continue;
-            hits.Add(new LeftoverHit { Kind = LeftoverKind.Registry, RegistryHive = t.RegistryHive, RegistrySubKey = t.RegistrySubKey, Title = t.DisplayName, Note = exeGone ? exe : t.InstallFolder, DefaultSelected = false });
+            hits.Add(new LeftoverHit { Kind = LeftoverKind.Registry, RegistryHive = t.RegistryHive, RegistrySubKey = t.RegistrySubKey, Title = t.DisplayName, Note = "brokenentry|" + (exeGone ? exe : t.InstallFolder), DefaultSelected = false });
         }
         return hits;
     }
