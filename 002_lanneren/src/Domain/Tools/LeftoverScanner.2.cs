@@ -59,7 +59,7 @@ public static partial class LeftoverScanner
 		bool publisherUsable = !AppUninstallNames.IsGenericPublisher(app.Publisher);
 		for (int i = 0; i < roots.Count; i++)
 		{
-			pulse("folders", roots[i], 0.15 + 0.55 * i / roots.Count);
+			pulse("folder", roots[i], 0.15 + 0.55 * i / roots.Count);
 			foreach (var dir in SafeDirs(roots[i]))
 			{
 				var folder = Path.GetFileName(dir);
@@ -70,7 +70,7 @@ public static partial class LeftoverScanner
 			}
 		}
 
-		pulse("registry", app.DisplayName, 0.75);
+		pulse("regleft", app.DisplayName, 0.75);
 		AddKey(hits, app.RegistryHive, app.RegistrySubKey, app.DisplayName, true);
 		foreach (var hive in new[] { "HKCU", "HKLM" })
 		{
