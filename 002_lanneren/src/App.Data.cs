@@ -8,14 +8,11 @@ public partial class App
     public string GPUInfo = "";
     public List<string> InstalledProgramsDataList = new();
     public bool InstalledProgramsData_loaded;
-    public string Instructions = "";
     public bool IsBackupForTheseGame;
     public string RAMInfo = "";
     public string addon_gamenames_list = "";
     public string[] appslist;
     public string[] gamelist;
-    public bool isEmulator;
-    public bool isRetroelec;
     public string listofapivermc = "";
     public string mainfolderofapp = lanneren.Core.AppPaths.Root;
     public string mainfolderofappdata = lanneren.Core.AppPaths.Data;

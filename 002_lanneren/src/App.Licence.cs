@@ -2,13 +2,6 @@ using lanneren.Models;
 
 namespace lanneren;
 
-/// <summary>Features that the free plan locks behind a Pro licence.</summary>
-public enum ProductFeature
-{
-    BasicOptimizer,
-    BrowserCleanup,
-}
-
 // Licence state of the running app. The login, licence and trial code (LoginWindow, StartupPipeline,
 // AppSessionTimers, Functions) set these fields; everything here only reads them. Nothing is granted
 // by default: a fresh App is logged out, on the basic type, with no trial and no partner licence.
@@ -64,13 +57,9 @@ public partial class App
     public string license_tier = "";
     public bool license_admin;
     public string nextPayment = "";
-    public bool isParamount;
 
     /// <summary>The partner licence record; null when none was found.</summary>
     public static LicenseDataPLL PartnerLic;
-
-    /// <summary>A game configuration bought on its own (set by the catalogue code).</summary>
-    public static bool GameConfigOwned;
 
     /// <summary>The current app is on a trial (time-limited or partner).</summary>
     public static bool IsTrial => Current is App app && (app.trialbool || app.trialPartner);
@@ -95,10 +84,6 @@ public partial class App
     /// <summary>A paid Pro licence on a logged-in account (no trial, no partner licence).</summary>
     public bool HasProLicense() =>
         IsLoggedIn && IsProLicenseType(license_type) && !trialbool && !trialPartner;
-
-    /// <summary>Every ProductFeature is a Pro feature: access follows HasProCatalogAccess.</summary>
-    public static bool HasFeatureAccess(ProductFeature feature) =>
-        Current is App app && app.HasProCatalogAccess();
 
     public void NotifyLicenseUiChanged() => LicenseUiChanged?.Invoke(this, EventArgs.Empty);
 }

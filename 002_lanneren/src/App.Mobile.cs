@@ -7,7 +7,6 @@ namespace lanneren;
 public partial class App
 {
     public bool AutostartMobileAppBool;
-    public bool MobileCamFeature;
     public int MobileCamPreviewFps;
     public bool MobileCamPreviewShow;
     public bool MobileCamSmooth;
@@ -39,10 +38,6 @@ public partial class App
     public bool MobileVcamWindowsVisible;
     public bool PINCODEMobileAppBool;
     public string[] PIN_CODE;
-    public bool TvFolderSyncMobileCanPush;
-    public string TvTransport = "";
-    public bool mobilePanelActive;
-    public bool LiveWindowsMirror;
 
     /// <summary>The phone companion's server; made with the App, started by the Mobile page, Home or the autostart.</summary>
     public Mobile_server? _mobileServer = new();

@@ -1,12 +1,9 @@
-using Microsoft.UI.Xaml;
-
 namespace lanneren;
 
 // Theme, language and layout preferences.
 public partial class App
 {
     public bool NavCollapsed;
-    public ApplicationTheme SystemTheme;
     public string UiTheme = "onyx";
     public string UiThemeCustomAcc = "";
     public string UiThemeCustomBg = "";
@@ -14,7 +11,6 @@ public partial class App
     public string UiThemeCustomFg = "";
     public string UiThemeCustomIcon = "";
     public bool UiWindowGlass;
-    public bool isDarklegacy;
     public string language = "en-GB";
 
     /// <summary>Raised after the UI language changed.</summary>
