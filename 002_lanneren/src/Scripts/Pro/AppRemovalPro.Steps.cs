@@ -6,7 +6,7 @@ using lanneren.Scripts.SystemOpt;
 namespace lanneren.Scripts.Pro;
 
 /// <summary>
-/// The steps around the per-app removal: the candidate count, the Content Delivery Manager
+/// The steps around the per-app removal: the Content Delivery Manager
 /// switches, the suggested-app entries, the consumer-features policy that keeps Windows from
 /// installing them again, the provisioned-package script and the log.
 /// </summary>
@@ -14,20 +14,6 @@ public static partial class AppRemovalPro
 {
     private const string SuggestedApps = @"Software\Microsoft\Windows\CurrentVersion\ContentDeliveryManager\SuggestedApps";
     private const string CloudContent = @"SOFTWARE\Policies\Microsoft\Windows\CloudContent";
-
-    /// <summary>How many listed apps are installed, so the caller can size its progress; 0 when the list cannot be read.</summary>
-    public static int CountAppsToTryToRemove()
-    {
-        try
-        {
-            var installed = GetInstalledAppxPackagesAsync().GetAwaiter().GetResult();
-            return AppsToRemove.Count(installed.Contains);
-        }
-        catch (Exception)
-        {
-            return 0;
-        }
-    }
 
     /// <summary>Writes each named switch as a DWORD, 1 when enabled, 0 when not.</summary>
     private static void SequenceMatchesTypeMask(RegistryKey key, IEnumerable<string> names, bool enabled)

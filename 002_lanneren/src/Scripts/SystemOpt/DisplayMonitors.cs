@@ -224,9 +224,6 @@ internal static partial class DisplayMonitors
     /// <summary>The same list as Read.</summary>
     public static List<MonitorInfo> GetMonitors() => Read();
 
-    /// <summary>Sets a monitor's refresh rate at its current size and keeps it; the DISP_CHANGE code (0 = done).</summary>
-    public static int SetRefreshRate(MonitorInfo m, int hz) => ApplyMode(m.Device, 0, 0, hz, true);
-
     /// <summary>Width, height and refresh rate now on screen for a GDI device; zeros when unread.</summary>
     public static (int, int, int) CurrentMode(string device)
     {
