@@ -79,15 +79,4 @@ public sealed partial class MainWindow : Window
 
     /// <summary>Writes one startup/tray line to the live trace.</summary>
     public static void BootLog(string message) => LiveTraceLog.Log("boot", message);
-
-    /// <summary>
-    /// An Unloaded that is no real removal: the element is still in the live tree, or the main
-    /// window is only hidden in the tray. Image clean-up skips those.
-    /// </summary>
-    public static bool IsSpuriousTabUnload(FrameworkElement element)
-    {
-        if (element == null) return false;
-        if (element.IsLoaded) return true;
-        return Instance?.AppWindow is { IsVisible: false };
-    }
 }

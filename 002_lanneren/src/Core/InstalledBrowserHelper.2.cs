@@ -6,8 +6,7 @@ using lanneren.Models;
 namespace lanneren.Core
 {
     /// <summary>
-    /// Browser names, the command line that opens a URL in a new tab or a new window, and opening
-    /// a URL with fallbacks.
+    /// Browser names and the command line that opens a URL in a new tab or a new window.
     /// </summary>
     public static partial class InstalledBrowserHelper
     {
@@ -43,32 +42,6 @@ namespace lanneren.Core
             {
             }
             return Path.GetFileNameWithoutExtension(executablePath ?? string.Empty);
-        }
-
-        /// <summary>
-        /// Opens the URL in the chosen browser, else in the default browser, else through the
-        /// shell. Returns the started browser's process id, 0 when the shell took the URL, null
-        /// when nothing opened it.
-        /// </summary>
-        public static int? TryLaunchUrlWithFallbacks(string url, TrayUrlBrowserMode mode, string? customBrowserPath)
-        {
-            if (string.IsNullOrWhiteSpace(url)) return null;
-
-            int? pid = TryLaunchUrl(url, mode, customBrowserPath);
-            if (pid != null) return pid;
-
-            pid = TryLaunchUrl(url, mode, TryGetDefaultBrowserExecutable());
-            if (pid != null) return pid;
-
-            try
-            {
-                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
-                return 0;
-            }
-            catch
-            {
-            }
-            return TryRundllUrl(url) ? 0 : null;
         }
     }
 }

@@ -10,8 +10,6 @@ internal static class TrayIconWarmup
 {
     private static int _showing;
 
-    public static bool IsShowing => Volatile.Read(ref _showing) == 1;
-
     public static void BeginShow(DispatcherQueue queue)
     {
         Interlocked.Exchange(ref _showing, 1);

@@ -83,38 +83,5 @@ namespace lanneren.Core
             {
             }
         }
-
-        /// <summary>
-        /// Removes the *.swold backups an update swap leaves and loose *.bak files at the top of
-        /// the folder, as the updater's own cleanup does; nothing is touched while an update
-        /// journal (_swupdate_txn) is open, since its recovery needs the backups.
-        /// </summary>
-        public static void ScrubUpdateBackups(string directory)
-        {
-            if (string.IsNullOrWhiteSpace(directory) || !Directory.Exists(directory)) return;
-            if (Directory.Exists(Path.Combine(directory, "_swupdate_txn"))) return;
-            try
-            {
-                foreach (var f in Directory.GetFiles(directory, "*.swold", SearchOption.AllDirectories))
-                    TryDelete(f);
-                foreach (var f in Directory.GetFiles(directory, "*.bak", SearchOption.TopDirectoryOnly))
-                    TryDelete(f);
-            }
-            catch
-            {
-            }
-        }
-
-        private static void TryDelete(string path)
-        {
-            try
-            {
-                File.SetAttributes(path, FileAttributes.Normal);
-                File.Delete(path);
-            }
-            catch
-            {
-            }
-        }
     }
 }

@@ -71,10 +71,6 @@ namespace lanneren.Engine
             return "";
         }
 
-        public static Task<bool> BackupCurrentSettingsAsync() => BackupAsync();
-
-        public static Task<bool> RestorePreviousSettingsAsync() => RestoreAsync();
-
         /// <summary>One "script" run for the ticked options; options whose key or value would break the quoting are left out.</summary>
         public static string BuildApplyArgs(IEnumerable<Option> options)
         {

@@ -11,7 +11,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -498,11 +497,6 @@ namespace lanneren.Engine
         public string[] GetAppsWithTimeout(int timeoutMs) => GetAppsWithTimeoutAsync(timeoutMs).ConfigureAwait(false).GetAwaiter().GetResult();
 
         // ---- UI helpers ----
-
-        public static string BTN_State_ToString(ToggleButton button) => button?.IsChecked == true ? "On" : "Off";
-
-        public static string GetLocalizedStringResource(string key)
-            => lanneren.Properties.Langs.lang.ResourceManager.GetString(key, lanneren.Properties.Langs.lang.Culture) ?? key;
 
         /// <summary>Opens an http(s) link in the default browser; anything else is refused.</summary>
         public int? OpenBrowserSafe(string url, TrayUrlBrowserMode mode = TrayUrlBrowserMode.ReuseTab, object owner = null)

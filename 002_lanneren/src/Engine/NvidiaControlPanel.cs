@@ -68,15 +68,6 @@ public sealed class NvidiaControlPanel
     private static IEnumerable<string> Tokens(string functions) =>
         (functions ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 
-    /// <summary>A .bat in the app folder that restarts the NVIDIA Control Panel (ends nvcplui so it reopens with the new profile); its path.</summary>
-    public static string WriteRestartNvidiaCpBatAlwaysInWspDir()
-    {
-        Directory.CreateDirectory(Dir);
-        string path = Path.Combine(Dir, "restart-nvcp.bat");
-        File.WriteAllText(path, "@echo off\r\ntaskkill /f /im nvcplui.exe >nul 2>&1\r\nexit /b 0\r\n");
-        return path;
-    }
-
     /// <summary>Writes the preset's settings ("off" ones left out) to the driver (stand-in: current.json). npiVersion names the Profile Inspector build the real write would use.</summary>
     public Task<bool> ApplyPresetAsync(PresetOptions options, string? npiVersion) => Task.Run(() =>
     {

@@ -9,8 +9,6 @@ namespace lanneren.Services;
 // The other kinds of share (PRO profile, settings, request) and taking a received crosshair or PRO profile in.
 internal static partial class FriendsShareCodec
 {
-    public const string KindProProfile = KindPro;
-
     /// <summary>A PRO profile: its name and settings ({"name", "settings"}); the processes it is bound to stay here.</summary>
     public static Outgoing ProProfile(ProSettingsProfile profile)
     {

@@ -34,8 +34,6 @@ public static class RamCleaner
     /// <summary>One clean with nothing reported on the way.</summary>
     public static Task<RamCleanResult> Clean(IEnumerable<string> skipNames = null) => Task.Run(() => Run(skipNames, null));
 
-    public static RamCleanResult CleanRamNow() => Run(null, null);
-
     public static Task<RamCleanResult> CleanWithProgress(IEnumerable<string> skipNames = null, IProgress<RamCleanProgress> progress = null)
         => Task.Run(() => Run(skipNames, progress));
 

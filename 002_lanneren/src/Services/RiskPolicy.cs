@@ -24,9 +24,6 @@ namespace lanneren.Services
         /// <summary>May the action go ahead: no read or write starts while a run is in progress.</summary>
         public static bool Confirm(Mode mode, string? gameName, object? owner, bool restorePointCreated) => !RunBlocked;
 
-        /// <summary>Inverse sense for the config optimize button: true means "stop here".</summary>
-        public static bool OptimizeConfirmRisk(Mode mode, object? owner, bool restorePointCreated) => RunBlocked;
-
         /// <summary>
         /// The LOD bias writes go to the NVIDIA driver profile; they are blocked while a G-Config
         /// run is in progress (the page then shows its blocked notice).

@@ -18,13 +18,6 @@ public static partial class TrialUpsellService
     /// <summary>The site the account pages live on; the ApiAddress setting points it at a server.</summary>
     private const string SiteBaseUrl = "https://lanneren.example/";
 
-    /// <summary>Set once the trial-expired screen was shown in this run.</summary>
-    public static bool TrialExpiredUiShownThisSession
-    {
-        get => flagValue;
-        set => flagValue = value;
-    }
-
     /// <summary>Only "pl…" tags count as Polish; blank falls back to the app's language.</summary>
     public static bool IsPolish(string lang) => AppLanguage.IsPolish(string.IsNullOrWhiteSpace(lang) ? ResolveAppLanguage() : lang);
 
@@ -102,19 +95,6 @@ public static partial class TrialUpsellService
     {
         OpenPurchase("home_trial", false);
         return Task.CompletedTask;
-    }
-
-    /// <summary>"Continue as free" after the trial: the app drops to the basic type, the trial marked as used.</summary>
-    public static void ApplyContinueAsFreeState()
-    {
-        if (Microsoft.UI.Xaml.Application.Current is App app)
-        {
-            app.trialbool = false;
-            app.tb = "";
-            app.license_type = "basic";
-            app.trial_timer_status = "0";
-        }
-        UserDataVault.WriteTestIni("1");
     }
 
     public static int GetOptimizeSuccessCount()

@@ -21,7 +21,6 @@ namespace lanneren.Engine.Management
             public string Core { get; set; }
             public string Source { get; set; }
             public List<string> Candidates { get; set; } = new List<string>();
-            public bool UsedOnApi { get; set; }
         }
 
         private static Anchor Load()
@@ -42,15 +41,6 @@ namespace lanneren.Engine.Management
             a.Core = core;
             a.Source = source;
             a.Candidates = (candidates ?? Enumerable.Empty<string>()).Where(c => !string.IsNullOrWhiteSpace(c)).Select(c => c.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-            Save(a);
-        }
-
-        public static void MarkUsedOnApi(string hwid)
-        {
-            if (string.IsNullOrWhiteSpace(hwid)) return;
-            var a = Load();
-            if (!string.Equals(a.Hwid, hwid.Trim(), StringComparison.OrdinalIgnoreCase)) a.Hwid = hwid.Trim();
-            a.UsedOnApi = true;
             Save(a);
         }
 

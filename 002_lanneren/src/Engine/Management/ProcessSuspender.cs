@@ -24,9 +24,6 @@ namespace lanneren.Engine.Management
 
         private static readonly HashSet<string> Tracked = new(StringComparer.OrdinalIgnoreCase);
 
-        /// <summary>Number of process names suspended and not resumed yet.</summary>
-        public static int SuspendedSessionCount { get { lock (Tracked) return Tracked.Count; } }
-
         /// <summary>"C:\x\Foo.exe ", "\"foo.EXE\"" and "foo" all give "foo"; null gives "".</summary>
         public static string NormalizeProcessName(string name)
         {
@@ -36,13 +33,6 @@ namespace lanneren.Engine.Management
             if (slash >= 0) n = n.Substring(slash + 1);
             if (n.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) n = n.Substring(0, n.Length - 4);
             return n.Trim();
-        }
-
-        public static bool IsAppRunning(string name)
-        {
-            var procs = Process.GetProcessesByName(NormalizeProcessName(name));
-            try { return procs.Length > 0; }
-            finally { foreach (var p in procs) p.Dispose(); }
         }
 
         public static Task SuspendAsync(string name) => Task.Run(() =>
@@ -82,18 +72,6 @@ namespace lanneren.Engine.Management
             List<string> names;
             lock (Tracked) names = Tracked.ToList();
             foreach (var n in names) ResumeProcess(n);
-        }
-
-        public static void TrimWorkingSet(string name)
-        {
-            foreach (var p in Process.GetProcessesByName(NormalizeProcessName(name)))
-            {
-                using (p)
-                {
-                    try { EmptyWorkingSet(p.Handle); }
-                    catch (Exception) { }
-                }
-            }
         }
 
         public static void TrimCurrentProcess()

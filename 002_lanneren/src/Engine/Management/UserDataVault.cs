@@ -147,10 +147,8 @@ namespace lanneren.Engine.Management
         {
             public const string CpuCores = "CpuCores.json";
             public const string TestIni = "test.ini";
-            public const string PllIni = "pll.ini";
             public const string UserData = "UserData.json";
             public const string UpdaterVersion = "UpdaterVersion";
-            public const string SteamPath = "SteamPath";
             public const string MobileFilesFolder = "MobileFilesFolder";
             public const string MobileFilesTempFolder = "MobileFilesTempFolder";
             public const string AlertsSkipped = "AlertsSkipped";
@@ -176,10 +174,6 @@ namespace lanneren.Engine.Management
         public static string ReadTestIni() => GetEntry(EntryKeys.TestIni);
         public static void WriteTestIni(string content) => SetEntry(EntryKeys.TestIni, content);
 
-        public static bool PllIniExists() => HasEntry(EntryKeys.PllIni);
-        public static string ReadPllIni() => GetEntry(EntryKeys.PllIni) ?? "";
-        public static void WritePllIni(string content) => SetEntry(EntryKeys.PllIni, content);
-
         /// <summary>Saved login (user name and password JSON).</summary>
         public static bool UserDataJsonExists() => HasEntry(EntryKeys.UserData);
         public static string ReadUserDataJson() => GetEntry(EntryKeys.UserData);
@@ -193,10 +187,6 @@ namespace lanneren.Engine.Management
         }
         public static string GetUpdaterVersion() => GetEntry(EntryKeys.UpdaterVersion) ?? DefaultUpdaterVersion;
         public static void SetUpdaterVersion(string version) => SetEntry(EntryKeys.UpdaterVersion, version);
-
-        public static string GetSteamPath() => GetEntry(EntryKeys.SteamPath) ?? "";
-        public static void SetSteamPath(string path) => SetEntry(EntryKeys.SteamPath, path);
-        public static void ClearSteamPath() => RemoveEntry(EntryKeys.SteamPath);
 
         public static string GetMobileFilesFolder() => GetEntry(EntryKeys.MobileFilesFolder) ?? "";
         public static void SetMobileFilesFolder(string folder) => SetEntry(EntryKeys.MobileFilesFolder, folder);

@@ -61,17 +61,4 @@ public static class WindowScalingHelper
             root.Height = double.NaN;
         }
     }
-
-    /// <summary>Keeps <paramref name="content"/> no wider than the scroll viewer's viewport.</summary>
-    public static void AttachScrollContentWidthClamp(ScrollViewer scroll, FrameworkElement content)
-    {
-        if (scroll == null || content == null) return;
-        void Clamp()
-        {
-            if (scroll.ViewportWidth > 0) content.MaxWidth = scroll.ViewportWidth;
-        }
-        scroll.SizeChanged += (_, _) => Clamp();
-        scroll.ViewChanged += (_, _) => Clamp();
-        Clamp();
-    }
 }
