@@ -1,7 +1,6 @@
 // Stands in for LibreHardwareMonitorLib (the hardware sensor library, not served by NuGet here):
 // the LibreHardwareMonitor.Hardware types and members the app calls. It has no hardware drivers,
-// so an opened Computer lists no hardware and no sensor ever gives a reading. IVisitor and
-// Accept/Traverse are the library's walk over the tree, for the app's update visitor.
+// so an opened Computer lists no hardware and no sensor ever gives a reading.
 namespace LibreHardwareMonitor.Hardware;
 
 public enum HardwareType
@@ -56,20 +55,7 @@ public class Identifier
     public override string ToString() => _path;
 }
 
-public interface IVisitor
-{
-    void VisitComputer(IComputer computer);
-    void VisitHardware(IHardware hardware);
-    void VisitSensor(ISensor sensor);
-}
-
-public interface IElement
-{
-    void Accept(IVisitor visitor);
-    void Traverse(IVisitor visitor);
-}
-
-public interface ISensor : IElement
+public interface ISensor
 {
     Identifier Identifier { get; }
     string Name { get; }
@@ -79,7 +65,7 @@ public interface ISensor : IElement
     float? Max { get; }
 }
 
-public interface IHardware : IElement
+public interface IHardware
 {
     HardwareType HardwareType { get; }
     Identifier Identifier { get; }
@@ -89,16 +75,11 @@ public interface IHardware : IElement
     void Update();
 }
 
-public interface IComputer : IElement
-{
-    IList<IHardware> Hardware { get; }
-}
-
 /// <summary>
 /// The machine's hardware, by the groups switched on. This stand-in carries no device drivers:
 /// Open finds nothing, on Windows or elsewhere, so Hardware stays empty.
 /// </summary>
-public class Computer : IComputer
+public class Computer
 {
     private readonly List<IHardware> _hardware = new();
 
@@ -118,13 +99,5 @@ public class Computer : IComputer
 
     public void Close()
     {
-    }
-
-    public void Accept(IVisitor visitor) => visitor.VisitComputer(this);
-
-    public void Traverse(IVisitor visitor)
-    {
-        foreach (IHardware hardware in _hardware)
-            hardware.Accept(visitor);
     }
 }
