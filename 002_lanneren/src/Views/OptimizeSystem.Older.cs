@@ -23,6 +23,34 @@ namespace lanneren.Views
 {
     public sealed partial class OptimizeSystem : UserControl
     {
+        // The per-app removal over Scripts/Pro/AppRemovalPro (out of the build with it): the page's
+        // RemoveAppsBTN runs Remove_Unnecessary_apps_Click (WindowsDebloatService) instead.
+        async void RemoveAppsBTN_Click(object sender, RoutedEventArgs e)
+        {
+            // Disabled for the whole removal so it cannot start twice; re-enabled after success or
+            // failure.
+            RemoveAppsBTN.IsEnabled = false;
+            Stacklog.Visibility = Visibility.Visible;
+            LogBox.Text = string.Empty;
+            try
+            {
+                await Scripts.Pro.AppRemovalPro.RemoveUnnecessaryApps((line, _) =>
+                {
+                    UiDispatcher.BeginInvoke(() =>
+                    {
+                        // Progress lines may arrive off the UI thread, so each append is
+                        // marshalled through the dispatcher.
+                        LogBox.Text += line + Environment.NewLine;
+                    });
+                }, 0);
+            }
+            catch (Exception ex)
+            {
+                LogBox.Text += ex.Message + Environment.NewLine;
+            }
+            RemoveAppsBTN.IsEnabled = true;
+        }
+
         async Task RefreshCachedHardwareAdviceAsync(CancellationToken cancellationToken)
         {
             // Checked before and after the await so a cancelled refresh neither waits on analysis

@@ -52,32 +52,6 @@ namespace lanneren.Views
             await RunOptimizeAllAsync();
         }
 
-        async void RemoveAppsBTN_Click(object sender, RoutedEventArgs e)
-        {
-            // Disabled for the whole removal so it cannot start twice; re-enabled after success or
-            // failure.
-            RemoveAppsBTN.IsEnabled = false;
-            Stacklog.Visibility = Visibility.Visible;
-            LogBox.Text = string.Empty;
-            try
-            {
-                await Scripts.Pro.AppRemovalPro.RemoveUnnecessaryApps((line, _) =>
-                {
-                    UiDispatcher.BeginInvoke(() =>
-                    {
-                        // Progress lines may arrive off the UI thread, so each append is
-                        // marshalled through the dispatcher.
-                        LogBox.Text += line + Environment.NewLine;
-                    });
-                }, 0);
-            }
-            catch (Exception ex)
-            {
-                LogBox.Text += ex.Message + Environment.NewLine;
-            }
-            RemoveAppsBTN.IsEnabled = true;
-        }
-
         async void CreateRestorePointBTN_Click(object sender, RoutedEventArgs e)
         {
             // Creating the restore point runs on a worker thread so the progress bar stays
