@@ -73,6 +73,7 @@ public partial class App
         lanneren.Engine.Management.FpsSessionVault.Initialize(data);
         lanneren.Engine.Management.SystemOptiVault.Initialize(data);
         lanneren.Engine.Management.AppListCache.Initialize(data);
+        lanneren.Engine.Management.GameListCache.Initialize(data);
         lanneren.Engine.Management.GameCatalogLiteCache.Initialize(data);
         lanneren.Engine.Management.AppCatalogLiteCache.Initialize(data);
     }

@@ -81,6 +81,18 @@ public static partial class GameListCache
         }
     }
 
+    /// <summary>Points the cache at its vault file in the data folder's vault directory, as AppListCache's.</summary>
+    public static void Initialize(string dataFolder)
+    {
+        lock (Sync)
+        {
+            _dataFolder = dataFolder;
+            _vaultPath = Path.Combine(dataFolder, "vault", VaultFileName);
+            Directory.CreateDirectory(Path.GetDirectoryName(_vaultPath)!);
+            _initialized = true;
+        }
+    }
+
     /// <summary>
     /// Both public methods throw until initialization has set the vault path.
     /// </summary>
