@@ -55,7 +55,8 @@ namespace lanneren.Views
                 UpdateCatalogSearchUi();
 
                 Refill(_newlyAddedGames, _allGames.Where(g => g.IsNew));
-                Refill(_lastDoneGames, FindCatalogGames(SafeGetLastOptimizedGamesIDs()).Take(7));
+                // The log keeps the newest last; the list shows the newest first, as RememberLastDone adds them.
+                Refill(_lastDoneGames, FindCatalogGames(Enumerable.Reverse(SafeGetLastOptimizedGamesIDs())).Take(7));
                 Refill(_lastUpdatedGames, FindCatalogGames(SafeLastUpdatedGamesOptimizations()));
                 ApplyGameOptStatus();
                 RefreshSelectedGameFromCatalog();
