@@ -518,6 +518,7 @@ public sealed partial class OptimizeGamesV
                 case "fivem":
                     SetVis(func_mods_loading, true);
                     LoadFiveMAsync();
+                    _ = PopulateFiveMButtonsAsync();
                     break;
                 case "startuptruapp_options":
                     showTruApp = true;
