@@ -537,8 +537,10 @@ public sealed partial class OptimizeGamesV
                     SetVis(func_cs2_custom_config, true);
                     _ = LoadCs2ConfigAsync(item.Name ?? "");
                     break;
+                // The NVIDIA check, NPI versions and labels first; the game's LOD state after them.
                 case "lodbias":
-                    LoadLodBiasAsync(item.Id ?? "");
+                    _ = LoadSettingsAsync(item.Id ?? "").ContinueWith(_ => LoadLodBiasAsync(item.Id ?? ""),
+                        TaskScheduler.FromCurrentSynchronizationContext());
                     break;
             }
         }
