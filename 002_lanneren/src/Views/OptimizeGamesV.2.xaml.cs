@@ -549,6 +549,15 @@ public sealed partial class OptimizeGamesV
             SetVis(func_startuptruapp, true);
         if (chooseMonitor)
             LoadMonitorCombo(item.Name ?? "");
+        SetVis(Choose_Monitor_cont, chooseMonitor);
+        SetVis(Close_steamvr_afterstart_cont, closeSteamVr);
+        if (closeSteamVr && SteamVR_close != null)
+        {
+            // The stored choice is shown without writing it back as a user change.
+            _suppressSteamVrSave = true;
+            try { SteamVR_close.IsOn = _startMonitor.CheckSteamVRStart(item.Name ?? "") != "0"; }
+            finally { _suppressSteamVrSave = false; }
+        }
         if (chooseMonitor || tokens.Contains("startupcommands"))
             LoadChooseLocIn(item);
         // Runs for every game, with or without tokens, passing the monitor and SteamVR flags
