@@ -826,7 +826,7 @@ namespace lanneren.Views
                     steamClickerHeroNativeEnabled: false,
                     logPrefix: "[OptimizeGames][Hero]",
                     consentRequiredReason: null,
-                    cancellationToken: token).ConfigureAwait(false);
+                    cancellationToken: token).ConfigureAwait(true);
 
                 // The display source is preferred, then the resolved source, then the file source.
                 // Any state other than Ready sets no banner.
