@@ -229,6 +229,9 @@ namespace lanneren.Views
                 if (toggleSwitch != null)
                     toggleSwitch.IsOn = toggleState;
             });
+
+            // The page's backup buttons and status chip follow the game's backups.
+            await LoadBackupInfoNewAsync(id);
         }
 
         /// <summary>
