@@ -518,6 +518,7 @@ public sealed partial class OptimizeGamesV
                 case "fivem":
                     SetVis(func_mods_loading, true);
                     LoadFiveMAsync();
+                    _ = PopulateFiveMButtonsAsync();
                     break;
                 case "startuptruapp_options":
                     showTruApp = true;
@@ -536,8 +537,10 @@ public sealed partial class OptimizeGamesV
                     SetVis(func_cs2_custom_config, true);
                     _ = LoadCs2ConfigAsync(item.Name ?? "");
                     break;
+                // The NVIDIA check, NPI versions and labels first; the game's LOD state after them.
                 case "lodbias":
-                    LoadLodBiasAsync(item.Id ?? "");
+                    _ = LoadSettingsAsync(item.Id ?? "").ContinueWith(_ => LoadLodBiasAsync(item.Id ?? ""),
+                        TaskScheduler.FromCurrentSynchronizationContext());
                     break;
             }
         }
@@ -546,6 +549,15 @@ public sealed partial class OptimizeGamesV
             SetVis(func_startuptruapp, true);
         if (chooseMonitor)
             LoadMonitorCombo(item.Name ?? "");
+        SetVis(Choose_Monitor_cont, chooseMonitor);
+        SetVis(Close_steamvr_afterstart_cont, closeSteamVr);
+        if (closeSteamVr && SteamVR_close != null)
+        {
+            // The stored choice is shown without writing it back as a user change.
+            _suppressSteamVrSave = true;
+            try { SteamVR_close.IsOn = _startMonitor.CheckSteamVRStart(item.Name ?? "") != "0"; }
+            finally { _suppressSteamVrSave = false; }
+        }
         if (chooseMonitor || tokens.Contains("startupcommands"))
             LoadChooseLocIn(item);
         // Runs for every game, with or without tokens, passing the monitor and SteamVR flags

@@ -229,6 +229,9 @@ namespace lanneren.Views
                 if (toggleSwitch != null)
                     toggleSwitch.IsOn = toggleState;
             });
+
+            // The page's backup buttons and status chip follow the game's backups.
+            await LoadBackupInfoNewAsync(id);
         }
 
         /// <summary>
@@ -826,7 +829,7 @@ namespace lanneren.Views
                     steamClickerHeroNativeEnabled: false,
                     logPrefix: "[OptimizeGames][Hero]",
                     consentRequiredReason: null,
-                    cancellationToken: token).ConfigureAwait(false);
+                    cancellationToken: token).ConfigureAwait(true);
 
                 // The display source is preferred, then the resolved source, then the file source.
                 // Any state other than Ready sets no banner.
