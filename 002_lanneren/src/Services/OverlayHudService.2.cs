@@ -510,6 +510,8 @@ public static partial class OverlayHudService
 
     static void ApplyPresetHotkey(string id)
     {
+        // The hotkey fires on its own thread; the apply and the pages' AppliedFromHotkey handlers run on the UI thread.
+        if (!UiDispatcher.TryCheckAccess()) { UiDispatcher.Enqueue(() => ApplyPresetHotkey(id), null); return; }
         var app = Microsoft.UI.Xaml.Application.Current as App;
         if (app == null || !IsPro() || !app.OverlayCrosshair) return;
         if (!OverlayXhPresetStore.TryApply(app, id)) return;
