@@ -180,6 +180,15 @@ namespace lanneren.Views
 		private void OnZonesChanged() =>
 			DispatcherQueue.TryEnqueue(SyncZonesSwitch);
 
+		// The user's flip turns zones on or off as the Zones window's switch does; a sync from the settings is skipped.
+		private void ZonesSwitch_Toggled(object sender, RoutedEventArgs e)
+		{
+			if (_zonesSyncing) return;
+			bool on = ZonesSwitch.IsOn;
+			lanneren.Services.Zones.ZoneSettings.Update(d => d.Enabled = on);
+			lanneren.Services.Zones.ZoneEngine.Start();
+		}
+
 		private void SyncZonesSwitch()
 		{
 			if (ZonesSwitch == null) return;
