@@ -35,6 +35,8 @@ internal static class ZoneEngine
             bool on = ZoneSettings.Snapshot().Enabled;
             if (on && _hook == IntPtr.Zero)
             {
+                // The overlay takes the app theme's colours (and follows theme changes) without the Zones window opened first.
+                ZoneTheme.Capture();
                 _proc ??= OnWinEvent;
                 _hook = SetWinEventHook(EventMoveSizeStart, EventMoveSizeEnd, IntPtr.Zero, _proc, 0, 0, OutOfContext | SkipOwnProcess);
                 CrashProbe.Line("Zones engine on hook=" + (_hook != IntPtr.Zero));
