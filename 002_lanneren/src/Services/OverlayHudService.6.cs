@@ -388,6 +388,7 @@ public static partial class OverlayHudService
     {
         _xh?.ForgetImage();
         _xhPreview?.ForgetImage();
+        OverlayLayeredSurface.ForgetCardImage();
     }
 
     /// <summary>

@@ -320,7 +320,10 @@ internal sealed partial class OverlayLayeredSurface : IDisposable
     }
 
     /// <summary>Drops the cached crosshair image so the next paint reads the file again.</summary>
-    public void ForgetImage()
+    public void ForgetImage() => ForgetCardImage();
+
+    /// <summary>The cache is shared with the page previews, which draw with no surface up.</summary>
+    public static void ForgetCardImage()
     {
         _cardImage?.Dispose();
         _cardImage = null;
