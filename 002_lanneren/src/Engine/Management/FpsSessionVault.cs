@@ -185,7 +185,7 @@ namespace lanneren.Engine.Management
                     foreach (var b in background)
                     {
                         if (b == null || string.IsNullOrWhiteSpace(b.Name) || b.CpuPercent < 2f) continue;
-                        bg.Add(new FpsBgUse {Name = b.Name, CpuPercent = b.CpuPercent});
+                        bg.Add(new FpsBgUse {Name = b.Name, CpuPercent = b.CpuPercent, CpuAvg = b.CpuAvg, RamMb = b.RamMb, GpuPercent = b.GpuPercent});
                         if (bg.Count >= 6) break;
                     }
                 }
