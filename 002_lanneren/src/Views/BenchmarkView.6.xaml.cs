@@ -185,8 +185,8 @@ public sealed partial class BenchmarkView
             var act = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, VerticalAlignment = VerticalAlignment.Center };
             var show = new Button { Content = T("show"), Style = (Style)Resources["BenchSmallButton"] };
             // Each handler captures its own row r, because the foreach variable is fresh per
-            // iteration in C#.
-            show.Click += (_, _) => BenchController.Show(r);
+            // iteration in C#. The result card sits on the tests tab, which is brought up with it.
+            show.Click += (_, _) => { BenchController.Show(r); TabTests.IsChecked = true; };
             var del = new Button { Content = T("delete"), Style = (Style)Resources["BenchSmallButton"] };
             // Nothing else reacts to a removal, so the list is rebuilt here.
             del.Click += (_, _) => { BenchVault.Remove(r.Id); BuildHistory(); };
