@@ -253,7 +253,7 @@ public sealed partial class BenchmarkView : UserControl
         // A baseline must match kind, mode, suite, Pro, profile, hardware, Windows build and rule
         // version, so that only like-for-like runs are compared. FirstOrDefault takes the first
         // match in the order BenchVault.All returns them.
-        BenchHistoryRow? prev = BenchVault.All().FirstOrDefault(r => r.Id != row.Id && r.Kind == row.Kind && r.Mode == row.Mode && r.Suite == row.Suite && r.Pro == row.Pro && r.Profile == row.Profile && string.IsNullOrEmpty(r.Stopped) && r.Untrusted.Length == 0 && r.Cpu == row.Cpu && r.Ram == row.Ram && r.Gpu == row.Gpu && r.WinBuild == row.WinBuild && r.NruleVersion == row.NruleVersion);
+        BenchHistoryRow? prev = BenchVault.All().FirstOrDefault(r => r.Id != row.Id && r.Kind == row.Kind && r.Mode == row.Mode && r.Suite == row.Suite && r.Pro == row.Pro && r.Profile == row.Profile && string.IsNullOrEmpty(r.Stopped) && r.Untrusted.Length == 0 && r.Cpu == row.Cpu && BenchRanking.RamDesc(r) == BenchRanking.RamDesc(row) && r.Gpu == row.Gpu && r.WinBuild == row.WinBuild && r.NruleVersion == row.NruleVersion);
         ResultCompare.Visibility = Visibility.Visible;
         if (prev is null) { ResultCompare.Text = T("compare_first"); return; }
         // The filter above guarantees prev is not stopped, so it has an overall or a part score,
