@@ -25,7 +25,8 @@ public sealed partial class ApiServer
                 return Fail("bad_run");
             State.Bench.RemoveAll(e => e.Pid == me.Pid && e.RunId == runId);
             var entry = new BenchEntry(me.Pid, runId, run["mode"]?.ToString() ?? "", run["suite"]?.ToString() ?? "",
-                run["ver"]?.ToString() ?? "", run["score"] as JsonObject ?? new JsonObject(), run["hw"] as JsonObject ?? new JsonObject(), Now());
+                run["ver"]?.ToString() ?? "", run["score"] as JsonObject ?? new JsonObject(), run["hw"] as JsonObject ?? new JsonObject(), Now(),
+                run["raw"] as JsonObject, r["bios"].Length > 0 ? JsonNode.Parse(r["bios"]) as JsonObject : null);
             State.Bench.Add(entry);
             var board = Board(entry.Mode, entry.Suite, "");
             return Ok(new JsonObject { ["rank"] = board.IndexOf(entry) + 1, ["total"] = board.Count });
@@ -33,17 +34,25 @@ public sealed partial class ApiServer
 
         OnMember("bench_top", (r, me) =>
         {
-            var board = Board(r["mode"], r["suite"], r["q"].Trim());
+            // No suite asked (the page until the member picks one): the suite of the mode's newest run, named in the reply.
+            string suite = r["suite"].Length > 0 ? r["suite"]
+                : State.Bench.Where(e => e.Mode == r["mode"]).OrderByDescending(e => e.At).Select(e => e.Suite).FirstOrDefault() ?? "";
+            // "Mine" (mine_cpu/mine_gpu): only runs on the member's own processor and graphics card.
+            var board = Board(r["mode"], suite, r["q"].Trim())
+                .Where(e => (r["mine_cpu"].Length == 0 || e.Hardware["cpu"]?.ToString() == r["mine_cpu"])
+                            && (r["mine_gpu"].Length == 0 || e.Hardware["gpu"]?.ToString() == r["mine_gpu"])).ToList();
             int pages = Math.Max(1, (board.Count + BenchPageSize - 1) / BenchPageSize);
-            int page = Math.Clamp(int.TryParse(r["page"], out int p) ? p : 1, 1, pages);
+            int mine = board.FindIndex(e => e.Pid == me.Pid);
+            // Page "me" (the ranking's jump to my entry) is the page that holds the member's run.
+            int page = r["page"] == "me" && mine >= 0 ? mine / BenchPageSize + 1
+                : Math.Clamp(int.TryParse(r["page"], out int p) ? p : 1, 1, pages);
             var rows = new JsonArray(board.Skip((page - 1) * BenchPageSize).Take(BenchPageSize)
                 .Select(e => (JsonNode)Row(e, board.IndexOf(e) + 1, me)).ToArray());
             var reply = new JsonObject
             {
-                ["rows"] = rows, ["total"] = board.Count, ["page"] = page, ["pages"] = pages, ["suite"] = r["suite"],
+                ["rows"] = rows, ["total"] = board.Count, ["page"] = page, ["pages"] = pages, ["suite"] = suite,
                 ["suites"] = new JsonArray(State.Bench.Select(e => e.Suite).Where(s => s.Length > 0).Distinct().Select(s => (JsonNode)s).ToArray()),
             };
-            int mine = board.FindIndex(e => e.Pid == me.Pid);
             if (mine >= 0)
                 reply["me"] = new JsonObject
                 {
@@ -84,6 +93,9 @@ public sealed partial class ApiServer
             ["ver"] = entry.Version, ["at"] = entry.At,
             ["av"] = State.ByPid(entry.Pid) is { } owner && owner.BenchPref["show_avatar"] == "1" ? owner.Avatar : "",
         };
+        // The raw figures and the BIOS snapshot the run was sent with, as far as its owner shows them.
+        if (entry.Raw is { } raw && State.ByPid(entry.Pid)?.BenchPref["show_raw"] == "1") row["raw"] = raw.DeepClone();
+        if (entry.Bios is { } bios && State.ByPid(entry.Pid)?.BenchPref["show_bios"] == "1") row["bios"] = bios.DeepClone();
         foreach (var (part, value) in entry.Scores)
             if (value is JsonValue v && v.TryGetValue(out double d)) row[part] = (int)Math.Round(d);
         return row;

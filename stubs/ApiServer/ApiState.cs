@@ -149,7 +149,8 @@ internal sealed record Notice(int Id, string Kind, JsonObject Params, long At)
     public bool Read { get; set; }
 }
 
-internal sealed record BenchEntry(string Pid, string RunId, string Mode, string Suite, string Version, JsonObject Scores, JsonObject Hardware, long At);
+internal sealed record BenchEntry(string Pid, string RunId, string Mode, string Suite, string Version, JsonObject Scores, JsonObject Hardware, long At,
+    JsonObject? Raw = null, JsonObject? Bios = null);
 
 internal sealed class HwDump
 {
