@@ -279,6 +279,8 @@ namespace lanneren.Views {
             // match.
             grid.Tapped += (_, __) => {
                 var open = det.Visibility != Visibility.Visible;
+                // The details (part scores against mine, PC, raw figures, BIOS) are built on first open.
+                if (open && det.Children.Count == 0) FillRankDetails(det, r, suite, mine);
                 det.Visibility = open ? Visibility.Visible : Visibility.Collapsed;
                 chev.Text = (open ? T("rank_details_hide") : T("rank_details")) + "  ▾";
             };
