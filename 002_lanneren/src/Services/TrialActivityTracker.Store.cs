@@ -5,16 +5,16 @@ using lanneren.Engine.Management;
 namespace lanneren.Services;
 
 // The store half of TrialActivityTracker: its counters and stamps are lines of the user data
-// vault's settings (UserDataVault), read and written by key.
+// vault's settings (UserDataVault), read and written by key. The games count is the trial's
+// optimize-success count, which the games page records (TrialUpsellService, only during a trial).
 public static partial class TrialActivityTracker
 {
     private static string KeyProSessions => "trial_pro_sessions";
-    private static string KeyGameOptimizes => "trial_game_optimizes";
     private static string KeyRamCleans => "trial_ram_cleans";
 
     private static int GetProSessions() => GetInt(KeyProSessions);
 
-    private static int GetGameOptimizes() => GetInt(KeyGameOptimizes);
+    private static int GetGameOptimizes() => TrialUpsellService.GetOptimizeSuccessCount();
 
     private static int GetRamCleans() => GetInt(KeyRamCleans);
 
