@@ -381,15 +381,15 @@ namespace lanneren.Engine
             return reply.Length == 0 ? "none" : reply;
         }
 
-        /// <summary>Time left of a trial from the last licence snapshot; false without a trial snapshot.</summary>
+        /// <summary>
+        /// Time left of a trial from the last licence snapshot, measured on the trusted time
+        /// (LicenseOfflineGuard: server time of the last sync plus the time since); false without a trial
+        /// snapshot or trusted time.
+        /// </summary>
         public bool TryGetTrialRemaining(out TimeSpan left, bool allowOffline = true)
         {
             left = TimeSpan.Zero;
-            if (!UserDataVault.IsInitialized || !UserDataVault.TryLoadLicenseSnapshot(out var snap) || !snap.IsTrial) return false;
-            if (!TryParseUtc(snap.TrialEndUtc, out var end)) return false;
-            left = end - DateTime.UtcNow;
-            if (left < TimeSpan.Zero) left = TimeSpan.Zero;
-            return true;
+            return UserDataVault.IsInitialized && lanneren.Services.LicenseOfflineGuard.TryGetOfflineTrialRemaining(out left);
         }
 
         /// <summary>Asks the server to start this machine's trial; its reply ("OK" when started).</summary>
