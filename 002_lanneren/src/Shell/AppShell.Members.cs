@@ -84,7 +84,7 @@ public sealed partial class AppShell
         try
         {
             if (await dialog.ShowAsync() == ContentDialogResult.Primary)
-                TrialUpsellService.OpenPurchase("trial_prompt_" + kind, kind != TrialUpsellPromptKind.LessThan24h);
+                TrialUpsellService.OpenPurchase("trial_prompt_" + kind, kind != TrialUpsellPromptKind.Winback);
         }
         catch (Exception ex) { CrashProbe.Fail("TrialUpsellPrompt", ex); }
     }
