@@ -690,12 +690,14 @@ namespace lanneren.Views
                 if (app.autostartoptimizepro)
                     return;
                 app.SettingUse("optimizeproautostart", true);
+                app.NotifyAutostartUiChanged();
                 return;
             }
 
             if (app.AutostartOptimize)
                 return;
             app.SettingUse("optimizeautostart", true);
+            app.NotifyAutostartUiChanged();
         }
 
         private GameCardItem? ResolveRecommendedGame(CockpitHealthAction action)
