@@ -68,6 +68,7 @@ public sealed partial class HomeView : UserControl
         ApplyShaderCachePrefs();
         Unloaded += HomeView_Unloaded;
         RegisterPropertyChangedCallback(VisibilityProperty, OnHomeVisibilityChanged);
+        RegisterPropertyChangedCallback(VisibilityProperty, (s, _) => OnHomeVisibilityChanged(s, (DependencyPropertyChangedEventArgs)null!));
     }
 
     private void HomeView_Loaded(object sender, RoutedEventArgs e)
