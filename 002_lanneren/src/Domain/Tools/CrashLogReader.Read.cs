@@ -141,12 +141,7 @@ internal static partial class CrashLogReader
         var exe = FileName(At(0));
         var path = CleanPath(At(hang ? 5 : 10));
         if (path.Length == 0) path = LastExePath(data);
-        var hit = new CrashHit();
-        var rid = ev.RecordId;
-        hit.Id = rid.HasValue ? rid.GetValueOrDefault() : HitKey(exe, ev.TimeCreated);
-        hit.When = When(ev);
-        hit.AppName = Display(exe);
-        hit.ExeName = exe;
+        var hit = NewHit(ev, exe);
         hit.ExePath = path;
         hit.Version = At(1);
         hit.Kind = hang ? "hang" : "fault";
@@ -157,8 +152,6 @@ internal static partial class CrashLogReader
             hit.Offset = At(7);
         }
         hit.Pid = At(hang ? 2 : 8);
-        hit.Source = ev.ProviderName ?? "";
-        hit.EventId = ev.Id;
         hit.IsGame = LooksLikeGame(path);
         return hit;
     }
@@ -172,17 +165,10 @@ internal static partial class CrashLogReader
         var info = LineValue(text, "Exception Info:");
         var colon = info.IndexOf(':');
         var code = colon > 0 ? info.Substring(0, colon).Trim() : info.Trim();
-        var hit = new CrashHit();
-        var rid = ev.RecordId;
-        hit.Id = rid.HasValue ? rid.GetValueOrDefault() : HitKey(exe, ev.TimeCreated);
-        hit.When = When(ev);
-        hit.AppName = Display(exe);
-        hit.ExeName = exe;
+        var hit = NewHit(ev, exe);
         hit.ExePath = path;
         hit.Kind = "dotnet";
         hit.Code = code.Contains(' ') ? "" : code;
-        hit.Source = ev.ProviderName ?? "";
-        hit.EventId = ev.Id;
         hit.Message = Clip(text);
         hit.IsGame = LooksLikeGame(path);
         return hit;
@@ -201,20 +187,27 @@ internal static partial class CrashLogReader
         var exe = FileName(DataAt(1, ref d));
         if (exe.Length == 0) return null;
         var clr = name.Equals("CLR20r3", StringComparison.OrdinalIgnoreCase);
+        var hit = NewHit(ev, exe);
+        hit.Kind = name.Contains("Hang", StringComparison.OrdinalIgnoreCase) ? "hang" : clr ? "dotnet" : "fault";
+        var code = DataAt(clr ? 9 : 7, ref d);
+        hit.Code = code.Length == 0 || clr ? code : NormalizeCode(code);
+        hit.Message = Clip(SafeDescription(ev));
+        hit.Version = DataAt(2, ref d);
+        hit.Module = FileName(DataAt(4, ref d));
+        return hit;
+    }
+
+    /// <summary>A program hit of the event: its id, time, program name and source.</summary>
+    private static CrashHit NewHit(EventRecord ev, string exe)
+    {
         var hit = new CrashHit();
         var rid = ev.RecordId;
         hit.Id = rid.HasValue ? rid.GetValueOrDefault() : HitKey(exe, ev.TimeCreated);
         hit.When = When(ev);
         hit.AppName = Display(exe);
         hit.ExeName = exe;
-        hit.Kind = name.Contains("Hang", StringComparison.OrdinalIgnoreCase) ? "hang" : clr ? "dotnet" : "fault";
-        var code = DataAt(clr ? 9 : 7, ref d);
-        hit.Code = code.Length == 0 || clr ? code : NormalizeCode(code);
         hit.Source = ev.ProviderName ?? "";
         hit.EventId = ev.Id;
-        hit.Message = Clip(SafeDescription(ev));
-        hit.Version = DataAt(2, ref d);
-        hit.Module = FileName(DataAt(4, ref d));
         return hit;
     }
 
