@@ -38,18 +38,10 @@ namespace lanneren.Core
 
         /// <summary>Writes a shortcut to target; false when it could not be saved.</summary>
         public static bool TryCreateFileShortcut(string linkPath, string target, string arguments, string iconPath, string description)
-            => TrySave(linkPath, link =>
-            {
-                link.SetPath(target);
-                link.SetArguments(arguments ?? "");
-                var dir = Path.GetDirectoryName(target);
-                if (!string.IsNullOrEmpty(dir)) link.SetWorkingDirectory(dir);
-                if (!string.IsNullOrEmpty(iconPath)) link.SetIconLocation(iconPath, 0);
-                if (!string.IsNullOrEmpty(description)) link.SetDescription(description);
-            }, null);
+            => TryCreateShortcutWithAppId(linkPath, target, arguments, iconPath, description, null);
 
-        /// <summary>Writes a shortcut that also carries an AppUserModelID (its own taskbar group).</summary>
-        internal static bool TryCreateShortcutWithAppId(string linkPath, string target, string arguments, string iconPath, string description, string appId)
+        /// <summary>Writes a shortcut that also carries an AppUserModelID (its own taskbar group) when appId is set.</summary>
+        internal static bool TryCreateShortcutWithAppId(string linkPath, string target, string arguments, string iconPath, string description, string? appId)
             => TrySave(linkPath, link =>
             {
                 link.SetPath(target);
