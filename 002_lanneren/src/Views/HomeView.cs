@@ -50,9 +50,9 @@ public sealed partial class HomeView : UserControl
         var accent = (Brush)Application.Current.Resources["SwAccBrush"];
         var warn = (Brush)Application.Current.Resources["SwWarnBrush"];
         var dim = (Brush)Application.Current.Resources["SwDimBrush"];
-        // Not optimized yet (None, or Never as GameOptResolver gives it) shows the dim colour and
-        // Stale the warning colour. Every other kind shows the accent colour.
-        Brush dotFill = kind is GameOptKind.None or GameOptKind.Never ? dim
+        // None shows the dim colour and Stale the warning colour. Every other kind shows the
+        // accent colour.
+        Brush dotFill = kind == GameOptKind.None ? dim
             : kind == GameOptKind.Stale ? warn : accent;
         var badge = new Border
         {
