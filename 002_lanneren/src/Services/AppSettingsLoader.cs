@@ -521,6 +521,7 @@ public static class AppSettingsLoader
             // Clamped to 0..60. For example, 90 becomes 60 and -5 becomes 0.
             TryReadAddonInt(line, "MobileCamPreviewFps", v => app.MobileCamPreviewFps = Math.Clamp(v, 0, 60));
             TryReadAddonInt(line, "delay_idle_time", v => app.delay_idle_time_ms = v);
+            TryReadAddonInt(line, "LodBias_NPI_Version", v => app.LodBias_NPI_Version = Math.Max(0, v));
             // The older unprefixed power-plan keys write the same Fast fields as the Fast-prefixed
             // keys. Whichever line comes later in the file wins.
             TryReadAddonInt(line, "PowerPlanMonitorTimeout", v => app.PowerPlanFastMonitorTimeoutMin = Math.Max(0, v));
