@@ -13,10 +13,11 @@ namespace lanneren.Engine
     /// </summary>
     public static partial class SystemOptimizeHardwareAdvisor
     {
-        /// <summary>Advice from the hardware the app collected; without an App, from <see cref="Analyze()"/>.</summary>
+        /// <summary>Advice from the hardware the app collected; without an App or its CPU info (nothing
+        /// collected yet), from <see cref="Analyze()"/>.</summary>
         public static SystemOptimizeAdvice AnalyzeFromApp()
         {
-            if (Microsoft.UI.Xaml.Application.Current is not App app)
+            if (Microsoft.UI.Xaml.Application.Current is not App app || string.IsNullOrWhiteSpace(app.CPUInfo))
                 return Analyze();
             TryParseRamGb(app.RAMInfo, out int ramGb);
             return Analyze(ramGb, app.CPUInfo ?? "", app.GPUInfo ?? "", app.RAMInfo ?? "");
