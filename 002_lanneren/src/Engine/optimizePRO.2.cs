@@ -667,6 +667,15 @@ namespace lanneren.Engine
                     await Task.Delay(120, CancellationToken.None).ConfigureAwait(false);
                     try { await SetAffinityForAllProcessesExceptActiveAsync(optimizepc, snapshot.FullScreenAppPid.ToString()).ConfigureAwait(false); } catch { }
                 }
+
+                // The PRO page's session tweaks (the exit undoes them): the game's priority unless it is on the
+                // priority exclusions, the MMCSS games profile, the minimum CPU state and the standby purge.
+                var game = SessionGameName;
+                if (settings.GamePriority && !settings.GamePriorityExcludeProcesses.Any(x => string.Equals(Path.GetFileNameWithoutExtension(x), game, StringComparison.OrdinalIgnoreCase)))
+                    ProSessionEnhancements.ApplySessionEnter_PriorityOnly(game, ProSessionEnhancements.ParsePriorityLevel(settings.GamePriorityLevel));
+                if (settings.MmcssGames)
+                    ProSessionEnhancements.ApplySessionEnter_MmcssOnly();
+                ProSessionTweaks.Enter(settings.CpuMinState, settings.StandbyPurge);
             }
             catch (Exception ex)
             {
@@ -712,6 +721,7 @@ namespace lanneren.Engine
                 try { Unloadmemory.EmptyWorkingSet(); Unloadmemory.Compacting(); } catch { }
 
                 try { ProSessionEnhancements.RestoreAfterSession(); } catch { }
+                ProSessionTweaks.Exit();
             }
 
             ApplyFocusAssistOnFullscreenExit();
