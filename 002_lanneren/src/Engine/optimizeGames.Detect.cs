@@ -46,8 +46,8 @@ public partial class optimizeGames
 
     /// <summary>
     /// The install folder of the installed program named <paramref name="gamaename"/> ("" when none).
-    /// An Epic install (its folder under "Epic Games") sets <paramref name="isEpicGame"/> and gives
-    /// the folder name as <paramref name="epicAppId"/>; a GOG one gives its registry key as
+    /// An Epic install (its launcher link, or its folder under "Epic Games") sets <paramref name="isEpicGame"/> and gives
+    /// the link's app slug or the folder name as <paramref name="epicAppId"/>; a GOG one gives its registry key as
     /// <paramref name="gogGameId"/>. Without <paramref name="allowLocalAppDataGuess"/>, a folder
     /// under the user's local AppData is not taken.
     /// </summary>
@@ -62,7 +62,13 @@ public partial class optimizeGames
         if (!allowLocalAppDataGuess &&
             folder.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), StringComparison.OrdinalIgnoreCase))
             return "";
-        if (folder.Contains("Epic Games", StringComparison.OrdinalIgnoreCase))
+        // The scan keeps an Epic title's launcher link in place of its folder; its app id is the link's slug.
+        if (EpicGamesHelper.TryParseAppSlug(folder, out var slug))
+        {
+            isEpicGame = true;
+            epicAppId = slug;
+        }
+        else if (folder.Contains("Epic Games", StringComparison.OrdinalIgnoreCase))
         {
             isEpicGame = true;
             epicAppId = Path.GetFileName(folder.TrimEnd('\\', '/'));

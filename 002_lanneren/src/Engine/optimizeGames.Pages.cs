@@ -41,14 +41,6 @@ public partial class optimizeGames
 
     public bool BackupExists(string id, string name) => BackupEgzist(id, "app");
 
-    /// <summary>The command that starts the installed game ("" when it is not found).</summary>
-    public string GetStartCommand(string gameName, string exeName, CancellationToken token)
-    {
-        token.ThrowIfCancellationRequested();
-        var app = FindInstalledApp(gameName, exeName);
-        return app == null ? "" : InstalledAppScanner.ResolveLaunchCommand(app) ?? "";
-    }
-
     /// <summary>GOG Galaxy's command that starts the game ("" without Galaxy or a GOG install).</summary>
     public string FindGogGalaxylaunchCommand(string gameName)
     {

@@ -135,7 +135,7 @@ private async Task LoadStartCommandAsync(string gameName, string exeName, Cancel
     {
         // Passing the token to Task.Run as well means a cancel that comes before the work starts
         // throws OperationCanceledException and skips the call.
-        command = await Task.Run(() => _games.GetStartCommand(gameName, exeName, token), token);
+        command = await Task.Run(() => ResolveGameStartCommand(gameName, exeName, token), token);
     }
     catch (OperationCanceledException)
     {
@@ -146,7 +146,7 @@ private async Task LoadStartCommandAsync(string gameName, string exeName, Cancel
         command = "";
     }
 
-    // The task may be cancelled after GetStartCommand has already returned, so the token is
+    // The task may be cancelled after ResolveGameStartCommand has already returned, so the token is
     // checked again before the result is applied to the UI.
     if (token.IsCancellationRequested) return;
     // The selection can change while the command loads. A result for a game that is no longer
