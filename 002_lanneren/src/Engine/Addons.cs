@@ -64,9 +64,11 @@ public partial class Addons
                         break;
                 }
 
-                // This runs without being awaited, so StartApp returns while the SteamVR handoff
-                // is still pending. Any failure is logged inside the method.
-                _ = Task.Run(() => CloseSteamVRAfterstart());
+                // Only when the games page's "close SteamVR after start" is on for this entry. This
+                // runs without being awaited, so StartApp returns while the SteamVR handoff is
+                // still pending. Any failure is logged inside the method.
+                if (appStartTruSmooth.CheckSteamVRStart(gameName) == "1")
+                    _ = Task.Run(() => CloseSteamVRAfterstart());
                 break;
             default:
                 try
@@ -115,6 +117,11 @@ public partial class Addons
 
                                 ResolveLaunchParts(startcommand, launchArguments, exe, out string resolvedFileName, out string? resolvedArguments);
                                 await RunAndCloseNewExplorers(startcommand, launchArguments, exe, runAsAdmin);
+
+                                // The start monitor the games page keeps for this game gets its windows.
+                                string startMonitor = appStartTruSmooth.CheckMonitorStart(gameName);
+                                if (!string.IsNullOrWhiteSpace(startMonitor))
+                                    _ = MoveWindowToMonitor(startMonitor, exe);
 
                                 // After explorer opens, set up a clean static placement if configured.
                                 // We bypass FileSystemWatcher entirely here — it misses new PIDs from
