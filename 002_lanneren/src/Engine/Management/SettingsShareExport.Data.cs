@@ -383,6 +383,9 @@ namespace lanneren.Engine.Management
                 case "tray":
                     if (part.Value<string>("config") is string config) TrayDataVault.SetTrayConfigJson(config);
                     if (part.Value<string>("pins") is string pins) TrayDataVault.SetCockpitTrayPinsJson(pins);
+                    // The tray layout and the cockpit pins are read again from the store they were just written to.
+                    Core.TrayConfigManager.InvalidateCache();
+                    Core.CockpitTrayPinManager.ReconcileDefaultizedPins();
                     break;
                 case "zones":
                     if (part.Value<string>("json") is string zones && !ZoneSettings.ImportJson(zones, addAsNew))
