@@ -210,8 +210,8 @@ namespace lanneren.Engine.Management
                 // Share text differs on every export because of its nonce, so the seal plus a deep
                 // compare of Extras decides sameness. An Export that is empty or does not parse
                 // throws here, and that counts as "not the same".
-                return JObject.Parse(a.Export).Value<string>("seal")
-                    == JObject.Parse(b.Export).Value<string>("seal")
+                return JObject.Parse(a.Export).GetValue("seal", StringComparison.OrdinalIgnoreCase)?.ToString()
+                    == JObject.Parse(b.Export).GetValue("seal", StringComparison.OrdinalIgnoreCase)?.ToString()
                     && JToken.DeepEquals(a.Extras, b.Extras);
             }
             catch { return false; }
