@@ -109,7 +109,18 @@ public static partial class NvmlGpu
             if (nvmlDeviceGetPowerManagementDefaultLimit(dev, out uint def) == 0) t.PowerDefaultW = (int)(def / 1000);
             if (nvmlDeviceGetPowerManagementLimitConstraints(dev, out uint min, out uint max) == 0) { t.PowerMinW = (int)(min / 1000); t.PowerMaxW = (int)(max / 1000); }
         }
-        if (nvmlDeviceGetFanSpeed(dev, out uint fan) == 0) { t.Fan = true; t.FanPercent = (int)fan; }
+        if (nvmlDeviceGetFanSpeed(dev, out uint fan) == 0)
+        {
+            t.Fan = true; t.FanPercent = (int)fan;
+            try
+            {
+                // First fan's control policy (0 auto, 1 manual: what TrySetFanAuto/TrySetFan leave) and speed in RPM (newer drivers only).
+                if (nvmlDeviceGetFanControlPolicy_v2(dev, 0, out uint policy) == 0) t.FanMode = (int)policy;
+                var rpm = new FanSpeedInfo { version = FanSpeedInfoV1, fan = 0 };
+                if (nvmlDeviceGetFanSpeedRPM(dev, ref rpm) == 0) t.FanRpm = (int)rpm.speed;
+            }
+            catch (EntryPointNotFoundException) { }
+        }
         if (nvmlDeviceGetMaxClockInfo(dev, 0, out uint maxCore) == 0) t.ClockMaxMhz = (int)maxCore;
         try
         {
@@ -166,6 +177,8 @@ public static partial class NvmlGpu
 
     [StructLayout(LayoutKind.Sequential)] private struct Utilization { public uint gpu, memory; }
     [StructLayout(LayoutKind.Sequential)] private struct MemoryInfo { public ulong total, free, used; }
+    [StructLayout(LayoutKind.Sequential)] private struct FanSpeedInfo { public uint version, fan, speed; }
+    private const uint FanSpeedInfoV1 = 12u | (1u << 24); // NVML_STRUCT_VERSION(FanSpeedInfo, 1): struct size | version << 24
     [StructLayout(LayoutKind.Sequential)]
     private struct ProcessUtilizationSample { public uint pid; public ulong timeStamp; public uint smUtil, memUtil, encUtil, decUtil; }
 
@@ -184,6 +197,8 @@ public static partial class NvmlGpu
     [DllImport(Dll)] private static extern int nvmlDeviceGetPowerManagementDefaultLimit(IntPtr device, out uint milliwatts);
     [DllImport(Dll)] private static extern int nvmlDeviceGetPowerManagementLimitConstraints(IntPtr device, out uint min, out uint max);
     [DllImport(Dll)] private static extern int nvmlDeviceGetFanSpeed(IntPtr device, out uint percent);
+    [DllImport(Dll)] private static extern int nvmlDeviceGetFanControlPolicy_v2(IntPtr device, uint fan, out uint policy);
+    [DllImport(Dll)] private static extern int nvmlDeviceGetFanSpeedRPM(IntPtr device, ref FanSpeedInfo fanSpeed);
     [DllImport(Dll)] private static extern int nvmlDeviceGetGpcClkVfOffset(IntPtr device, out int offset);
     [DllImport(Dll)] private static extern int nvmlDeviceGetMemClkVfOffset(IntPtr device, out int offset);
     [DllImport(Dll)] private static extern int nvmlDeviceGetGpcClkMinMaxVfOffset(IntPtr device, out int min, out int max);
