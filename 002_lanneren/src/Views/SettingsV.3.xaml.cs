@@ -109,6 +109,8 @@ public sealed partial class SettingsV : UserControl
                 // The same file path is read a second time by the profile importer, which reports
                 // into the status text block when one is present.
                 ProfilesImport.ExportScheme.ImportFile(file.Path, FindName("SettingsDataStatus") as TextBlock);
+                // The Profiles tab builds its list once, so it is rebuilt to show the added profile.
+                RebuildProfiles();
                 return;
             }
             if (FindName("SettingsDataStatus") is TextBlock status)
