@@ -139,7 +139,8 @@ namespace lanneren.Core
             if (!trimmed.StartsWith("[", StringComparison.Ordinal))
             {
                 var jObj = JObject.Parse(json);
-                var format = jObj.Value<int?>("format");
+                // SerializeLean writes the tag as "Format", so it is matched in any case.
+                var format = jObj.GetValue("format", StringComparison.OrdinalIgnoreCase)?.Value<int?>();
                 // A missing or non-numeric "format" gives null, and null >= 2 is false, so such
                 // objects are read as legacy data.
                 if (format >= 2)
