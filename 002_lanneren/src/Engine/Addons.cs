@@ -29,7 +29,8 @@ public partial class Addons
 
     public async Task StartApp(string gameName, string exeFileName, string startcommand, bool runAsAdmin = false, TrayGroupWindowPlacement? groupWindowPlacement = null, string? launchArguments = null, TrayUrlBrowserMode urlBrowserMode = TrayUrlBrowserMode.ReuseTab, string? urlBrowserExecutable = null)
     {
-        // This set of group PIDs is captured before any launch, but nothing below reads it.
+        // The processes running before any launch: the placement context below moves only windows of
+        // processes not in this set.
         HashSet<int>? knownGroupProcessIds = groupWindowPlacement?.CapturePidStates().Keys.ToHashSet();
 
         //Actual StartApp Here
@@ -128,7 +129,7 @@ public partial class Addons
                                 // apps like VS Code because it only watches known PIDs, not new ones.
                                 if (groupWindowPlacement is not null)
                                 {
-                                    lanneren.Core.TrayGroupPlacementContext.Current = new lanneren.Core.TrayGroupPlacementContext(groupWindowPlacement, preExistingPids);
+                                    lanneren.Core.TrayGroupPlacementContext.Current = new lanneren.Core.TrayGroupPlacementContext(groupWindowPlacement, knownGroupProcessIds);
                                     // The placement context stays live for
                                     // securePlacementTimeoutMs; only windows that appear in that
                                     // span are placed. Current is then disposed and cleared so a
