@@ -45,13 +45,19 @@ public static class TrayLaunchService
         // A command that cannot be parsed as a path falls back to the shortcut name.
         try { exeName = System.IO.Path.GetFileName(cmd); } catch { exeName = shortcut.Name ?? string.Empty; }
 
+        // Stored URL and folder commands (URL|, PATH|) go to StartApp's own openers by its keys, the
+        // URL one with the shortcut's browser mode; other commands start as they stand.
+        var kind = TrayShortcutCommandHelper.DetectKind(cmd);
+        var startExe = kind == TrayShortcutCommandKind.Url ? "OPEN_URL" : kind == TrayShortcutCommandKind.Folder ? "OPEN_FOLDER" : exeName;
+        var startCmd = kind is TrayShortcutCommandKind.Url or TrayShortcutCommandKind.Folder ? TrayShortcutCommandHelper.GetDisplayValue(cmd, kind) : cmd;
+
         try
         {
             var addons = new Engine.Addons();
             await addons.StartApp(
                 shortcut.Name ?? exeName,
-                exeName,
-                cmd,
+                startExe,
+                startCmd,
                 runAsAdmin ?? shortcut.RunAsAdmin,
                 placement,
                 shortcut.Arguments,
