@@ -98,6 +98,11 @@ public partial class Addons
                         case "shell:appsFolder":
                             await HandleShellCommand(startcommand, runAsAdmin);
                             break;
+                        // A stored SHELL| command (tray shortcut editor, the games page's Minecraft/Riot
+                        // entries) names a Start/Apps-folder app: it starts as shell:appsFolder\<value>.
+                        case var _ when TrayShortcutCommandHelper.DetectKind(startcommand) == TrayShortcutCommandKind.Shell:
+                            await JustRunAppShell(TrayShortcutCommandHelper.GetDisplayValue(startcommand, TrayShortcutCommandKind.Shell));
+                            break;
                         default:
                             {
 
