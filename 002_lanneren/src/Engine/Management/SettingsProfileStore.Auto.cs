@@ -21,7 +21,7 @@ namespace lanneren.Engine.Management
             if (backup is null || FindById(backup.Id) is null) return "missing";
             AutoSnapshot(true, "restore");
             // The "restore" backup rolls the oldest one off a full list; when that is the chosen one it goes back for its apply.
-            lock (Sync) if (!Load().Profiles.Contains(backup)) Load().Profiles.Insert(0, backup);
+            lock (Sync) if (FindById(backup.Id) is null) Load().Profiles.Insert(0, backup);
             // Run on the pool: ApplyAsync resumes on the calling context, which would wait on itself here.
             var result = System.Threading.Tasks.Task.Run(() => ApplyAsync(backup.Id)).GetAwaiter().GetResult();
             return result.Ok ? null : (string.IsNullOrEmpty(result.Error) ? "failed" : result.Error);
