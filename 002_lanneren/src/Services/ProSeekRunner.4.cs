@@ -274,8 +274,8 @@ namespace lanneren.Services
                 sb.AppendLine("- " + LangExtension.Get("seek_advice_hitch",
                     "1% low sits well under the average. Look at hitches: Focus Assist, background services and the suspend list."));
 
-            // Both None and Stale kinds lead to the same advice.
-            if (GameOptResolver.TryForExe(view.Game, out var kind) && kind is GameOptKind.None or GameOptKind.Stale)
+            // Both Never and Stale kinds lead to the same advice.
+            if (GameOptResolver.TryForExe(view.Game, out var kind) && kind is GameOptKind.Never or GameOptKind.Stale)
                 sb.AppendLine("- " + LangExtension.Get("seek_advice_gameopt",
                     "Game optimization for this game is missing or old. Leave the game and run it from the game library."));
             // If nothing has been added since the heading, the heading is still the last line in

@@ -50,9 +50,9 @@ public sealed partial class HomeView : UserControl
         var accent = (Brush)Application.Current.Resources["SwAccBrush"];
         var warn = (Brush)Application.Current.Resources["SwWarnBrush"];
         var dim = (Brush)Application.Current.Resources["SwDimBrush"];
-        // None shows the dim colour and Stale the warning colour. Every other kind shows the
+        // Never shows the dim colour and Stale the warning colour. Every other kind shows the
         // accent colour.
-        Brush dotFill = kind == GameOptKind.None ? dim
+        Brush dotFill = kind == GameOptKind.Never ? dim
             : kind == GameOptKind.Stale ? warn : accent;
         var badge = new Border
         {

@@ -73,7 +73,7 @@ namespace lanneren.Services.Mcp
                     bool installed = found.ContainsKey(e.Id);
                     var opt = games ? GameOptResolver.Resolve(e.Id) : GameOptKind.None;
                     if (filter == "installed" && !installed) continue;
-                    if (filter == "optimized" && opt == GameOptKind.None) continue;
+                    if (filter == "optimized" && opt is GameOptKind.None or GameOptKind.Never) continue;
                     // knownInstalled is null for rows outside the scanned set, which Row turns
                     // into a JSON null rather than a false "not installed".
                     outList.Add(Row(e, games, installed, (needAll || toScan.Contains(e)) ? installed : (bool?)null, opt));
