@@ -110,8 +110,8 @@ public partial class Addons
                                 // reliably detect brand-new windows (e.g. multiple VS Code instances).
                                 HashSet<int>? preExistingPids = null;
                                 // The pre-launch PID snapshot is taken only for ".exe" entries;
-                                // for any other target preExistingPids stays null and the
-                                // placement context gets no baseline.
+                                // for any other target preExistingPids stays null. The placement
+                                // context below takes knownGroupProcessIds, the snapshot of every process.
                                 if (exeFileName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
                                 {
                                     var procName = System.IO.Path.GetFileNameWithoutExtension(exeFileName);
@@ -126,7 +126,8 @@ public partial class Addons
 
                                 // The start monitor the games page keeps for this game gets its windows.
                                 string startMonitor = appStartTruSmooth.CheckMonitorStart(gameName);
-                                if (!string.IsNullOrWhiteSpace(startMonitor))
+                                // "no" marks a game with no saved monitor, as the page reads it.
+                                if (!string.IsNullOrWhiteSpace(startMonitor) && startMonitor != "no")
                                     _ = MoveWindowToMonitor(startMonitor, exe);
 
                                 // After explorer opens, set up a clean static placement if configured.
