@@ -13,7 +13,8 @@ public class GameListCacheStoreTests
     [Fact]
     public void Saved_catalog_lines_are_read_back_by_the_page_lookup()
     {
-        GameListCache.Initialize(Directory.CreateTempSubdirectory("lanneren-gamelist-").FullName);
+        // The app's start opens its stores (App.OpenStores) before any page loads the catalog.
+        typeof(lanneren.App).GetMethod("OpenStores", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null);
         GameListCache.SaveGameTitles(new[] { "7|Counter-Strike 2|img.png|cs2.exe|priority;cs2|0|1" });
         var lookup = typeof(OptimizeGamesV).GetMethod("TryParseCatalogGame", BindingFlags.NonPublic | BindingFlags.Static)!;
 

@@ -11,7 +11,8 @@ namespace Lanneren.Tests.Pro;
 
 // A PRO session's end in the history, the core layout its affinity pass pins, the catalog switches
 // it enters with, the loop delays the settings share carries, the detection switches and fullscreen mode
-// the scan loop starts with, and the suspend pass following the page's suspend list switch.
+// the scan loop starts with, the suspend pass following the page's suspend list switch, and the page's
+// session tweaks (game priority) a session enters with.
 public class ProSessionEndAndAffinityTests
 {
     private const BindingFlags Inst = BindingFlags.NonPublic | BindingFlags.Instance;
@@ -25,7 +26,7 @@ public class ProSessionEndAndAffinityTests
         typeof(optimizePRO).GetField("_hardAffinityPids", Inst)!.SetValue(pro, new HashSet<int>());
         typeof(optimizePRO).GetField("_hardAffinityGamePid", Inst)!.SetValue(pro, -1);
         // The field initializers the scan loop and the session queue use.
-        foreach (var name in new[] { "_proSessionTransitionSync", "_killRelaunchSync", "_killedThisSession", "_catalogRelaunchCommand", "_deferredRelaunch" })
+        foreach (var name in new[] { "_proSessionTransitionSync", "_killRelaunchSync", "_killedThisSession", "_userKilledThisSession", "_catalogRelaunchCommand", "_deferredRelaunch" })
             Field(name).SetValue(pro, Activator.CreateInstance(Field(name).FieldType));
         Field("_proSessionTransitionQueue").SetValue(pro, Task.CompletedTask);
         return pro;
@@ -154,5 +155,33 @@ public class ProSessionEndAndAffinityTests
             Assert.Empty((HashSet<string>)Field("SuspendedProcessesThisSession").GetValue(pro)!);
         }
         finally { listed.Kill(); }
+    }
+
+    [Fact]
+    public async Task An_entered_session_gives_the_game_the_priority_the_page_saved()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        UserDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-proprio-").FullName);
+        // A stand-in game under a name no other process has, so the priority step finds only it.
+        var exe = Path.Combine(Path.GetTempPath(), "lnrg" + Random.Shared.Next(100000, 999999));
+        File.Copy("/bin/sleep", exe, true);
+        File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        using var game = Process.Start(exe, "30")!;
+        var pro = Pro();
+        pro.FullScreenApp = game.Id.ToString();
+        ProSessionRuntime.Activate(new ProSettingsSnapshot { KillList = false, GamePriority = true, GamePriorityLevel = "BelowNormal" });
+        try
+        {
+            await Call(pro, "EnterProSessionAsync", game.Id.ToString());
+            game.Refresh();
+            Assert.Equal(ProcessPriorityClass.BelowNormal, game.PriorityClass);
+        }
+        finally
+        {
+            await Call(pro, "ExitProSessionAsync");
+            EndRuntime();
+            game.Kill();
+            File.Delete(exe);
+        }
     }
 }
