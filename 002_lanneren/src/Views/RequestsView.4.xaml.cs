@@ -27,7 +27,7 @@ namespace lanneren.Views
         // Szablon karty zgłoszenia: tytuł, treść, notatka, meta, odznaki autora, komentarze,
         // kategoria/status/przypięte/ukryte/w aplikacji oraz wynik głosowania.
         private const string CardTemplateXaml = """
-            <DataTemplate xmlns="http://schemas.microsoft.com/winfx/2006/xaml/presentation">
+            <DataTemplate xmlns="http://schemas.microsoft.com/winfx/2006/xaml/presentation" xmlns:x="http://schemas.microsoft.com/winfx/2006/xaml">
               <Grid ColumnSpacing="12">
                 <Grid.ColumnDefinitions>
                   <ColumnDefinition Width="*"/>
@@ -57,9 +57,9 @@ namespace lanneren.Views
                   </StackPanel>
                 </StackPanel>
                 <StackPanel Grid.Column="1" VerticalAlignment="Center">
-                  <FontIcon Foreground="{Binding UpBrush, Mode=OneWay}"/>
+                  <Button x:Name="VoteUpBtn" Tag="{Binding}"><FontIcon Foreground="{Binding UpBrush, Mode=OneWay}"/></Button>
                   <TextBlock Text="{Binding ScoreText, Mode=OneWay}" Foreground="{Binding ScoreBrush, Mode=OneWay}" HorizontalAlignment="Center"/>
-                  <FontIcon Foreground="{Binding DownBrush, Mode=OneWay}"/>
+                  <Button x:Name="VoteDownBtn" Tag="{Binding}"><FontIcon Foreground="{Binding DownBrush, Mode=OneWay}"/></Button>
                 </StackPanel>
               </Grid>
             </DataTemplate>

@@ -70,6 +70,15 @@ namespace lanneren.Views
                 a.ItemContainer.RightTapped -= Card_RightTapped;
                 a.ItemContainer.RightTapped += Card_RightTapped;
             };
+            // Nor can it name the vote handlers: a realized card's arrow buttons (Tag = its card) get them here.
+            void WireVotes(ListViewBase _, ContainerContentChangingEventArgs a)
+            {
+                if (a.ItemContainer.ContentTemplateRoot is not FrameworkElement root) return;
+                if (root.FindName("VoteUpBtn") is Button up) { up.Click -= VoteUp_Click; up.Click += VoteUp_Click; }
+                if (root.FindName("VoteDownBtn") is Button down) { down.Click -= VoteDown_Click; down.Click += VoteDown_Click; }
+            }
+            RequestsList.ContainerContentChanging += WireVotes;
+            SimilarList.ContainerContentChanging += WireVotes;
             CatalogList.ItemsSource = _catalogMatches;
             CommentsList.ItemsSource = _comments;
             // Typing restarts the 350 ms timer; the list reloads only after a pause, and only if
