@@ -106,21 +106,6 @@ public partial class Addons
                         default:
                             {
 
-                                // Capture pre-existing process IDs BEFORE launching so we can
-                                // reliably detect brand-new windows (e.g. multiple VS Code instances).
-                                HashSet<int>? preExistingPids = null;
-                                // The pre-launch PID snapshot is taken only for ".exe" entries;
-                                // for any other target preExistingPids stays null. The placement
-                                // context below takes knownGroupProcessIds, the snapshot of every process.
-                                if (exeFileName.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
-                                {
-                                    var procName = System.IO.Path.GetFileNameWithoutExtension(exeFileName);
-                                    // A failure while listing processes is swallowed, leaving the
-                                    // snapshot null rather than stopping the launch.
-                                    try { preExistingPids = System.Diagnostics.Process.GetProcessesByName(procName).Select(p => p.Id).ToHashSet(); }
-                                    catch { }
-                                }
-
                                 ResolveLaunchParts(startcommand, launchArguments, exe, out string resolvedFileName, out string? resolvedArguments);
                                 await RunAndCloseNewExplorers(startcommand, launchArguments, exe, runAsAdmin);
 
