@@ -49,10 +49,10 @@ public partial class App
     public bool MemoryCompression;
     public string MmcssGames_pro_level = "";
     public bool MmcssGames_pro_onoff;
-    public int PowerPlanBasicDiskTimeoutMin;
-    public int PowerPlanBasicMonitorTimeoutMin;
+    public int PowerPlanBasicDiskTimeoutMin = 20;
+    public int PowerPlanBasicMonitorTimeoutMin = 10;
     public string PowerPlanBasicName = "";
-    public int PowerPlanBasicSleepTimeoutMin;
+    public int PowerPlanBasicSleepTimeoutMin = 30;
     public bool PowerPlanChange;
     public string PowerPlanFastDesc = "";
     public int PowerPlanFastDiskTimeoutMin;

@@ -142,7 +142,9 @@ namespace lanneren.Views
             if (CreateRestorePointOnOptimizeCheckBox?.IsChecked == true)
                 await Task.Run(() => RestorePointManager.CreateRestorePointDetailed());
 
-            // Apply selections from profile safely on UI
+            // Apply selections from profile safely on UI, under the guard so Toggled does not run
+            // RunToggle for a step beside the batch.
+            _syncingToggles = true;
             FixPrivacySettings.IsOn = p.OptimizePrivacySettingsBool;
             BlockTelemetryandSomeAdds.IsOn = p.OptimizeTelemetryBool;
             UserInterface.IsOn = p.OptimizeUserInterfaceBool;
@@ -166,6 +168,7 @@ namespace lanneren.Views
             if (OptimizeHags != null) OptimizeHags.IsOn = p.OptimizeHagsBool;
             if (OptimizeUsbSuspend != null) OptimizeUsbSuspend.IsOn = p.OptimizeUsbSuspendBool;
             if (OptimizeVbs != null) OptimizeVbs.IsOn = p.OptimizeVbsBool;
+            _syncingToggles = false;
             ApplyMouseExtrasFromSettings(p);
             ApplyExplorerExtrasFromSettings(p);
             ApplyTelemetryExtrasFromSettings(p);

@@ -8,6 +8,7 @@ using Xunit;
 namespace Lanneren.Tests.Engine;
 
 // Issue 23: the Basic run reads what the Basic page saves; the run-busy state is one; Basic's temp clean cleans the folders its page picked.
+// Issue 38: Basic off with no saved power panel uses the page's plan timeouts.
 public class RunsReadPageSavesTests
 {
     // The WinUI Application cannot be constructed off Windows; these rules only read and write its state.
@@ -40,6 +41,17 @@ public class RunsReadPageSavesTests
         app.ClearCockpitBusyFlags();
         Assert.False(app.IsBasicBusy);
         Assert.False(app.proOptimizeStepIsLoading);
+    }
+
+    [Fact]
+    public void Basic_off_with_no_saved_power_panel_writes_the_pages_timeouts()
+    {
+        // The App's field defaults are set by its constructor before the WinUI base, which fails off Windows.
+        var app = NewApp();
+        Assert.ThrowsAny<Exception>(() => typeof(App).GetConstructor(Type.EmptyTypes)!.Invoke(app, null));
+
+        // Basic off's PowerPlanChange(false) writes these (minutes) into the Basic plan: the page's 10/30/20, not 0 (never).
+        Assert.Equal((10, 30, 20), (app.PowerPlanBasicMonitorTimeoutMin, app.PowerPlanBasicSleepTimeoutMin, app.PowerPlanBasicDiskTimeoutMin));
     }
 
     [Fact]
