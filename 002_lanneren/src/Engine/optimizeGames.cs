@@ -421,7 +421,7 @@ namespace lanneren.Engine
                                             fullpath, game.ExeName, backupfolder,
                                             sourceExists: p => Directory.Exists(p) || File.Exists(p),
                                             backupSlot: action == "backup" ? resolvedBackupConfigNr : default(int?),
-                                            restoreSlot: action is "restore" or "reset" ? GConfigBackupCatalog.SessionProfile(GConfigBackupRestoreWindow.EntityBackupDir(mainfolderofapp, gameorapp, gameid), gameorapp, gameid, restoreSessionId) : null);
+                                            restoreSlot: action != "backup" ? GConfigBackupCatalog.SessionProfile(GConfigBackupRestoreWindow.EntityBackupDir(mainfolderofapp, gameorapp, gameid), gameorapp, gameid, restoreSessionId) : null);
                                         if (!string.IsNullOrWhiteSpace(copy_to_path))
                                         {
                                             copy_to_path += @"\";

@@ -65,6 +65,18 @@ public class GameConfigRunTests
     }
 
     [Fact]
+    public async Task Two_backups_of_a_game_on_one_day_go_to_two_profiles()
+    {
+        string dir = Directory.CreateTempSubdirectory("lanneren-games-").FullName;
+        var ui = new OptimizeMessageGconfigUi();
+
+        int first = await ui.EnsureUniqueBackupProfileAsync(null, "english", dir, 1, GConfigKeyHelpers.ResolveBackupSlotLabel("730"), "cs2", "1");
+        int second = await ui.EnsureUniqueBackupProfileAsync(null, "english", dir, 1, GConfigKeyHelpers.ResolveBackupSlotLabel("730"), "cs2", "1");
+
+        Assert.Equal((1, 2), (first, second));
+    }
+
+    [Fact]
     public void A_platform_without_a_settings_row_is_asked_first_and_paths_are_kept_once()
     {
         var (filter, paths) = GConfigMultiFolderTargetPicker.MergeBackupAndDynamicPathsIntoLocalPaths(@"C:\a;C:\b", @"c:\A", null);

@@ -35,8 +35,8 @@ internal static class GConfigAppPaths
 
 internal static class GConfigKeyHelpers
 {
-    /// <summary>One backup profile a game a day: "&lt;id&gt;_yyyy-MM-dd".</summary>
-    public static string ResolveBackupSlotLabel(string gameId) => $"{gameId}_{DateTime.Now:yyyy-MM-dd}";
+    /// <summary>One backup profile a run: "&lt;id&gt;_yyyy-MM-dd_HH-mm-ss.fffffff".</summary>
+    public static string ResolveBackupSlotLabel(string gameId) => $"{gameId}_{DateTime.Now:yyyy-MM-dd_HH-mm-ss.fffffff}";
 }
 
 /// <summary>
