@@ -121,7 +121,7 @@ public static partial class NvmlGpu
             }
             catch (EntryPointNotFoundException) { }
         }
-        if (nvmlDeviceGetMaxClockInfo(dev, 0, out uint maxCore) == 0) t.ClockMaxMhz = (int)maxCore;
+        if (nvmlDeviceGetMaxClockInfo(dev, 0, out uint maxCore) == 0) { t.ClockLock = true; t.ClockMaxMhz = (int)maxCore; }
         try
         {
             // Clock offsets and their range (R510+ drivers; an older one lacks the entry points).
