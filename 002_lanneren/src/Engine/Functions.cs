@@ -114,8 +114,8 @@ namespace lanneren.Engine
             try
             {
                 var content = new System.Net.Http.FormUrlEncodedContent(values);
-                var response = await client.PostAsync(ApiAddress.Resolve(url), content);
-                var responseString = await response.Content.ReadAsStringAsync();
+                var response = await client.PostAsync(ApiAddress.Resolve(url), content).ConfigureAwait(false);
+                var responseString = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 return responseString;
             }
             catch

@@ -37,4 +37,30 @@ public class AutoLoginTests
         }
         finally { ApiAddress.Value = ""; }
     }
+
+    // The login window calls AutoLogin on its UI thread and blocks it until the request ends, so the request must not
+    // wait for that thread. This context runs posted work only on its own thread, which is blocked, as the UI thread is.
+    [Fact]
+    public void The_sign_in_request_completes_when_called_sync_under_a_single_thread_context()
+    {
+        using var server = new ApiServer.ApiServer();
+        server.Start();
+        ApiAddress.Value = server.BaseAddress.ToString();
+        try
+        {
+            var call = Task.Factory.StartNew(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new BlockedThreadContext());
+                new Functions().AutoLogin("en", openBrowser: false);
+            }, TaskCreationOptions.LongRunning);
+            Assert.True(call.Wait(TimeSpan.FromSeconds(20)));
+            Assert.Equal(server.BaseAddress.Authority, new Uri(Functions.LastAutoLoginUrl).Authority);
+        }
+        finally { ApiAddress.Value = ""; }
+    }
+
+    private sealed class BlockedThreadContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) { }
+    }
 }
