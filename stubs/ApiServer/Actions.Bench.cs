@@ -28,15 +28,17 @@ public sealed partial class ApiServer
                 run["ver"]?.ToString() ?? "", run["score"] as JsonObject ?? new JsonObject(), run["hw"] as JsonObject ?? new JsonObject(), Now(),
                 run["raw"] as JsonObject, r["bios"].Length > 0 ? JsonNode.Parse(r["bios"]) as JsonObject : null);
             State.Bench.Add(entry);
+            // The run's rank on the board of its mode ("quick" ranks by overall).
             var board = Board(entry.Mode, entry.Suite, "");
             return Ok(new JsonObject { ["rank"] = board.IndexOf(entry) + 1, ["total"] = board.Count });
         });
 
         OnMember("bench_top", (r, me) =>
         {
-            // No suite asked (the page until the member picks one): the suite of the mode's newest run, named in the reply.
+            // The board the page names ("mode": its id in BenchmarkView.RankBoards). No suite asked (the page until the member
+            // picks one): the suite of the newest run on that board, named in the reply.
             string suite = r["suite"].Length > 0 ? r["suite"]
-                : State.Bench.Where(e => e.Mode == r["mode"]).OrderByDescending(e => e.At).Select(e => e.Suite).FirstOrDefault() ?? "";
+                : State.Bench.Where(e => Score(e, r["mode"]) != null).OrderByDescending(e => e.At).Select(e => e.Suite).FirstOrDefault() ?? "";
             // "Mine" (mine_cpu/mine_gpu): only runs on the member's own processor and graphics card.
             var board = Board(r["mode"], suite, r["q"].Trim())
                 .Where(e => (r["mine_cpu"].Length == 0 || e.Hardware["cpu"]?.ToString() == r["mine_cpu"])
@@ -47,7 +49,7 @@ public sealed partial class ApiServer
             int page = r["page"] == "me" && mine >= 0 ? mine / BenchPageSize + 1
                 : Math.Clamp(int.TryParse(r["page"], out int p) ? p : 1, 1, pages);
             var rows = new JsonArray(board.Skip((page - 1) * BenchPageSize).Take(BenchPageSize)
-                .Select(e => (JsonNode)Row(e, board.IndexOf(e) + 1, me)).ToArray());
+                .Select(e => (JsonNode)Row(e, board.IndexOf(e) + 1, me, r["mode"])).ToArray());
             var reply = new JsonObject
             {
                 ["rows"] = rows, ["total"] = board.Count, ["page"] = page, ["pages"] = pages, ["suite"] = suite,
@@ -56,8 +58,8 @@ public sealed partial class ApiServer
             if (mine >= 0)
                 reply["me"] = new JsonObject
                 {
-                    ["rank"] = mine + 1, ["score"] = Score(board[mine]), ["page"] = mine / BenchPageSize + 1,
-                    ["row"] = Row(board[mine], mine + 1, me),
+                    ["rank"] = mine + 1, ["score"] = Score(board[mine], r["mode"]), ["page"] = mine / BenchPageSize + 1,
+                    ["row"] = Row(board[mine], mine + 1, me, r["mode"]),
                 };
             return Ok(reply);
         });
@@ -71,22 +73,31 @@ public sealed partial class ApiServer
             : Fail("not_found"));
     }
 
-    /// <summary>The runs of one mode and suite, best overall score first, filtered by a query on name and hardware.</summary>
-    private List<BenchEntry> Board(string mode, string suite, string query) =>
+    /// <summary>The runs of one suite that hold the board's score, best first, filtered by a query on the shown name and hardware.</summary>
+    private List<BenchEntry> Board(string board, string suite, string query) =>
         State.Bench
-            .Where(e => e.Mode == mode && e.Suite == suite)
+            .Where(e => Score(e, board) != null && e.Suite == suite)
             .Where(e => query.Length == 0 || Nick(e.Pid).Contains(query, StringComparison.OrdinalIgnoreCase)
                         || e.Hardware.ToJsonString().Contains(query, StringComparison.OrdinalIgnoreCase))
-            .OrderByDescending(Score).ThenBy(e => e.At).ToList();
+            .OrderByDescending(e => Score(e, board)).ThenBy(e => e.At).ToList();
 
-    private static int Score(BenchEntry entry) =>
-        entry.Scores["overall"] is JsonValue v && v.TryGetValue(out double d) ? (int)Math.Round(d) : 0;
-
-    private JsonObject Row(BenchEntry entry, int rank, Member me)
+    /// <summary>The score key a board ranks by: the page's boards (BenchmarkView.RankBoards) and a quick run's mode; any other name is a score key itself.</summary>
+    private static readonly Dictionary<string, string> BoardScores = new()
     {
+        ["quick"] = "overall", ["ram-hardware"] = "ram", ["memory-core"] = "ram", ["memory-arena"] = "esport", ["cpu-hardware"] = "cpuall",
+        ["cpu"] = "cpu1t", ["cpu-arena"] = "gamecpu", ["gpu"] = "gpu3d", ["gpu-arena"] = "arena",
+    };
+
+    /// <summary>The run's score on the board; null when the run has none.</summary>
+    private static int? Score(BenchEntry entry, string board) =>
+        entry.Scores[BoardScores.GetValueOrDefault(board, board)] is JsonValue v && v.TryGetValue(out double d) ? (int)Math.Round(d) : null;
+
+    private JsonObject Row(BenchEntry entry, int rank, Member me, string board)
+    {
+        string name = Nick(entry.Pid);
         var row = new JsonObject
         {
-            ["rank"] = rank, ["name"] = Nick(entry.Pid), ["me"] = entry.Pid == me.Pid ? 1 : 0, ["score"] = Score(entry),
+            ["rank"] = rank, ["name"] = name, ["anon"] = name == "#" + entry.Pid ? 1 : 0, ["me"] = entry.Pid == me.Pid ? 1 : 0, ["score"] = Score(entry, board),
             ["cpu"] = entry.Hardware["cpu"]?.ToString() ?? "", ["gpu"] = entry.Hardware["gpu"]?.ToString() ?? "",
             ["ram_desc"] = entry.Hardware["ram"]?.ToString() ?? "", ["board"] = entry.Hardware["board"]?.ToString() ?? "",
             ["ram_kit"] = entry.Hardware["ram_kit"]?.ToString() ?? "", ["ram_ic"] = entry.Hardware["ram_ic"]?.ToString() ?? "",
@@ -101,5 +112,6 @@ public sealed partial class ApiServer
         return row;
     }
 
-    private string Nick(string pid) => State.ByPid(pid) is { Nick.Length: > 0 } m ? m.Nick : "#" + pid;
+    /// <summary>The name a board row shows: the nick of a member who shows it (bench_pref show_nick), else the anonymous name bench_pref names.</summary>
+    private string Nick(string pid) => State.ByPid(pid) is { Nick.Length: > 0 } m && m.BenchPref["show_nick"] == "1" ? m.Nick : "#" + pid;
 }

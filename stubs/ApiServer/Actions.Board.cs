@@ -6,14 +6,16 @@ namespace ApiServer;
 // follows and comments kept in State.Board. Nobody is on the team here: admin actions refuse.
 public sealed partial class ApiServer
 {
+    private const int RequestsPerDay = 5;
+
     private void AddBoardActions()
     {
         OnMember("requests_list", (r, me) =>
         {
-            IEnumerable<BoardItem> items = State.Board.Where(b => (r["cat"] is "" or "all" || b.Cat == r["cat"])
-                // "open" (the page's first filter) is every request not yet done or rejected.
-                && (r["status"] is "" or "all" || b.Status == r["status"] || r["status"] == "open" && b.Status is not ("done" or "rejected"))
-                && (r["q"].Length == 0 || b.Title.Contains(r["q"], StringComparison.OrdinalIgnoreCase)));
+            // "open" (the page's first filter) is every request not yet done or rejected.
+            var matching = State.Board.Where(b => (r["status"] is "" or "all" || b.Status == r["status"] || r["status"] == "open" && b.Status is not ("done" or "rejected"))
+                && (r["q"].Length == 0 || b.Title.Contains(r["q"], StringComparison.OrdinalIgnoreCase))).ToList();
+            IEnumerable<BoardItem> items = matching.Where(b => r["cat"] is "" or "all" || b.Cat == r["cat"]);
             items = r["sort"] == "new" ? items.OrderByDescending(b => b.Created) : items.OrderByDescending(b => b.Score).ThenByDescending(b => b.Created);
             int offset = int.TryParse(r["offset"], out int o) ? Math.Max(0, o) : 0;
             int limit = int.TryParse(r["limit"], out int l) ? Math.Clamp(l, 1, 100) : 30;
@@ -22,7 +24,9 @@ public sealed partial class ApiServer
             {
                 ["user"] = BoardName(me), ["admin"] = 0, ["me"] = BoardMe(me),
                 ["items"] = new JsonArray(list.Skip(offset).Take(limit).Select(b => (JsonNode)Item(b, me)).ToArray()),
-                ["more"] = offset + limit < list.Count ? 1 : 0,
+                ["more"] = offset + limit < list.Count ? 1 : 0, ["left"] = RequestsLeft(me),
+                // The category tabs' counts, under the same status and search.
+                ["counts"] = new JsonObject(matching.GroupBy(b => b.Cat).Select(g => KeyValuePair.Create(g.Key, (JsonNode?)g.Count()))),
             });
         });
 
@@ -41,6 +45,9 @@ public sealed partial class ApiServer
 
         OnMember("requests_create", (r, me) =>
         {
+            // Game and app requests are PRO, and no member here is paid.
+            if (r["cat"] is "game" or "app") return Fail("need_pro");
+            if (RequestsLeft(me) == 0) return Fail("limit");
             string title = r["title"].Trim(), body = r["body"].Trim();
             if (title.Length < 2) return Fail("bad_input", new JsonObject { ["field"] = "title" });
             if (State.Board.FirstOrDefault(b => string.Equals(b.Title, title, StringComparison.OrdinalIgnoreCase)) is { } same)
@@ -54,6 +61,7 @@ public sealed partial class ApiServer
         OnMember("requests_vote", (r, me) =>
         {
             if (State.Board.FirstOrDefault(b => b.Id.ToString() == r["id"]) is not { } item) return Fail("not_found");
+            if (item.Cat is "game" or "app") return Fail("need_pro");
             if (!int.TryParse(r["dir"], out int dir) || dir is < -1 or > 1) return Fail("bad_input");
             if (dir == 0) item.Votes.Remove(me.Pid);
             else item.Votes[me.Pid] = dir;
@@ -124,6 +132,9 @@ public sealed partial class ApiServer
             return Ok();
         });
     }
+
+    /// <summary>How many more requests I may add today: a day's limit less what I added in the last 24 hours.</summary>
+    private int RequestsLeft(Member me) => Math.Max(0, RequestsPerDay - State.Board.Count(b => b.Pid == me.Pid && b.Created > Now() - 86400));
 
     /// <summary>The name the board shows for me: my nick, or "user" and my id without a nick or when I hide it.</summary>
     private static string BoardName(Member me) => me.Nick.Length > 0 && !me.BoardAnon ? me.Nick : "user" + me.Pid;
