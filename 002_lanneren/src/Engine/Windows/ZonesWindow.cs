@@ -658,6 +658,8 @@ public sealed partial class ZonesWindow : AppWindowBase
             // Selecting the value that is already set neither writes nor rebuilds.
             if (combo.SelectedItem is not ComboBoxItem { Tag: string v } || v == current) return;
             ZoneSettings.Update(d => apply(d, v));
+            // The engine takes the new global layout keys.
+            ZoneEngine.Start();
             DispatcherQueue.TryEnqueue(Render);
         };
         return combo;

@@ -26,13 +26,20 @@ internal static class ZoneEngine
     private static int _picked = -1;
     private static string _shown = "";
     private static IntPtr _overlay;
+    private static IntPtr _mouseHook;
+    private static MouseProc _mouseProc;
+    private static int _wheel;
+    private static readonly List<OverlayHotkey> _global = new();
+    private static string _globalMode = "off";
 
-    /// <summary>Hooks window drags when zones are on and unhooks when they are off.</summary>
+    /// <summary>Hooks window drags (and registers the global layout keys) when zones are on; undoes both when they are off.</summary>
     public static void Start()
     {
         try
         {
-            bool on = ZoneSettings.Snapshot().Enabled;
+            var s = ZoneSettings.Snapshot();
+            bool on = s.Enabled;
+            GlobalKeys(on ? s.GlobalLayoutKeys : "off");
             if (on && _hook == IntPtr.Zero)
             {
                 // The overlay takes the app theme's colours (and follows theme changes) without the Zones window opened first.
@@ -88,11 +95,16 @@ internal static class ZoneEngine
             _timer.Tick += (_, _) => Track();
         }
         _timer.Start();
+        // The wheel switches layouts during the drag (WheelLayouts); the hook sees it while another program moves its window.
+        if (_data.WheelLayouts) _mouseHook = SetWindowsHookEx(14, _mouseProc ??= OnMouse, GetModuleHandle(null), 0);
     }
 
     private static void EndDrag(bool snap)
     {
         _timer?.Stop();
+        if (_mouseHook != IntPtr.Zero) UnhookWindowsHookEx(_mouseHook);
+        _mouseHook = IntPtr.Zero;
+        _wheel = 0;
         IntPtr hwnd = _drag;
         int zone = _zone;
         var zones = _zones;
@@ -117,6 +129,7 @@ internal static class ZoneEngine
             {
                 _zone = -1;
                 _shown = "";
+                _wheel = 0;
                 if (_overlay != IntPtr.Zero) ShowWindow(_overlay, 0);
                 return;
             }
@@ -127,8 +140,10 @@ internal static class ZoneEngine
             var full = new ZoneRect(mi.rcMonitor.Left, mi.rcMonitor.Top, mi.rcMonitor.Right - mi.rcMonitor.Left, mi.rcMonitor.Bottom - mi.rcMonitor.Top);
             string monitor = InstanceOf(mi.szDevice);
             var layout = ZoneSettings.LayoutFor(_data, monitor, full.H > full.W);
-            // A layout digit held now switches the monitor to the layout that holds it, and it stays on that monitor.
-            if (LayoutKey(_data, Down) is { } picked && picked.Id != layout.Id)
+            // A layout digit held now, or a wheel turn, switches the monitor to that layout, and it stays on that monitor.
+            int turned = _wheel;
+            _wheel = 0;
+            if ((LayoutKey(_data, Down) ?? Wheeled(_data, layout, turned)) is { } picked && picked.Id != layout.Id)
             {
                 layout = picked;
                 if (monitor != null) { _data.Monitors[monitor] = picked.Id; ZoneSettings.Update(d => d.Monitors[monitor] = picked.Id); }
@@ -167,6 +182,50 @@ internal static class ZoneEngine
             if ((d.ZoneKeys is "top" or "any" && down(0x30 + digit)) || (d.ZoneKeys is "numpad" or "any" && down(0x60 + digit)))
                 return digit;
         return 0;
+    }
+
+    /// <summary>The layout the wheel turned to (WheelLayouts on): per notch the next layout in the list, or the previous one for
+    /// a notch up, round the list; null without a turn.</summary>
+    internal static ZoneLayout Wheeled(ZoneSettings.Data d, ZoneLayout current, int notches)
+    {
+        if (notches == 0 || !d.WheelLayouts) return null;
+        int n = d.Layouts.Count, i = d.Layouts.FindIndex(l => l.Id == current.Id);
+        return d.Layouts[((i + notches) % n + n) % n];
+    }
+
+    /// <summary>A global layout key: the layout that holds the digit goes onto the monitor (no monitor, or a digit no layout holds, changes nothing).</summary>
+    internal static void LayoutHotkey(ZoneSettings.Data d, string monitor, int digit)
+    {
+        if (monitor != null && ZoneSettings.LayoutByDigit(d, digit) is { } layout) d.Monitors[monitor] = layout.Id;
+    }
+
+    /// <summary>Registers the global layout keys, GlobalLayoutKeys' modifiers + a top-row digit, for the mode given ("off": none).</summary>
+    private static void GlobalKeys(string mode)
+    {
+        if (mode == _globalMode) return;
+        _globalMode = mode;
+        _global.ForEach(k => k.Dispose());
+        _global.Clear();
+        uint mods = OverlayHotkeyCombo.ModCtrl | OverlayHotkeyCombo.ModAlt | (mode == "ctrl+win+alt" ? OverlayHotkeyCombo.ModWin : OverlayHotkeyCombo.ModShift);
+        for (int digit = 0; digit <= 9 && mode != "off"; digit++)
+        {
+            int n = digit;
+            _global.Add(OverlayHotkey.Start("Zones layout " + n, 0x5A30 + n, mods, (uint)(0x30 + n),
+                () => { string monitor = MonitorUnderCursor(); ZoneSettings.Update(d => LayoutHotkey(d, monitor, n)); }));
+        }
+    }
+
+    private static string MonitorUnderCursor()
+    {
+        var mi = new MONITORINFOEX { cbSize = Marshal.SizeOf<MONITORINFOEX>() };
+        return GetCursorPos(out POINT pt) && GetMonitorInfo(MonitorFromPoint(pt, 2), ref mi) ? InstanceOf(mi.szDevice) : null;
+    }
+
+    /// <summary>WM_MOUSEWHEEL during a drag: the turn is the high word of mouseData (after the POINT); a notch down counts +1, up -1.</summary>
+    private static IntPtr OnMouse(int code, IntPtr msg, IntPtr info)
+    {
+        if (code >= 0 && msg.ToInt32() == 0x020A) _wheel += Marshal.ReadInt32(info, 8) >> 16 > 0 ? -1 : 1;
+        return CallNextHookEx(_mouseHook, code, msg, info);
     }
 
     private static bool Down(int vk) => (GetAsyncKeyState(vk) & 0x8000) != 0;
@@ -264,6 +323,7 @@ internal static class ZoneEngine
         }
     }
 
+    private delegate IntPtr MouseProc(int code, IntPtr msg, IntPtr info);
     private delegate void WinEventProc(IntPtr hook, uint ev, IntPtr hwnd, int idObject, int idChild, uint thread, uint time);
 
     [StructLayout(LayoutKind.Sequential)] private struct POINT { public int X, Y; }
@@ -291,6 +351,10 @@ internal static class ZoneEngine
 
     [DllImport("user32.dll")] private static extern IntPtr SetWinEventHook(uint min, uint max, IntPtr module, WinEventProc proc, uint pid, uint thread, uint flags);
     [DllImport("user32.dll")] private static extern bool UnhookWinEvent(IntPtr hook);
+    [DllImport("user32.dll")] private static extern IntPtr SetWindowsHookEx(int id, MouseProc proc, IntPtr module, uint thread);
+    [DllImport("user32.dll")] private static extern bool UnhookWindowsHookEx(IntPtr hook);
+    [DllImport("user32.dll")] private static extern IntPtr CallNextHookEx(IntPtr hook, int code, IntPtr msg, IntPtr info);
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] private static extern IntPtr GetModuleHandle(string name);
     [DllImport("user32.dll")] private static extern bool GetCursorPos(out POINT pt);
     [DllImport("user32.dll")] private static extern short GetAsyncKeyState(int vk);
     [DllImport("user32.dll")] private static extern IntPtr MonitorFromPoint(POINT pt, uint flags);

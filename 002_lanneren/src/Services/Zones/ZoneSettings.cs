@@ -127,6 +127,8 @@ internal static class ZoneSettings
         string layoutRange = DigitRange(d.LayoutKeys, true);
         if (layoutRange != null)
             layoutParts.Add(layoutRange);
+        if (d.WheelLayouts)
+            layoutParts.Add(L("zones_hint_wheel", "wheel"));
         if (layoutParts.Count > 0)
             parts.Add(string.Format(L("zones_hint_layout", "{0}: layout"), string.Join(" / ", layoutParts)));
 
