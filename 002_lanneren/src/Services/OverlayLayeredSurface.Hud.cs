@@ -177,7 +177,16 @@ internal sealed partial class OverlayLayeredSurface
                 float iw = shape == "custom" ? size : size * (float)((app?.OverlayXhPngScaleX ?? 100) / 100.0);
                 float ih = shape == "custom" || app?.OverlayXhPngKeep != false ? iw * img.Height / Math.Max(1, img.Width)
                     : size * (float)((app?.OverlayXhPngScaleY ?? 100) / 100.0);
-                g.DrawImage(img, -iw / 2, -ih / 2, iw, ih);
+                // The image's shadow is the image itself, shifted and faded to the shadow's strength.
+                foreach (var (dx, dy, tint, _) in XhPasses(app, k, 255))
+                {
+                    using var fade = new System.Drawing.Imaging.ImageAttributes();
+                    fade.SetColorMatrix(new System.Drawing.Imaging.ColorMatrix { Matrix33 = (tint?.A ?? 255) / 255f });
+                    g.TranslateTransform(dx, dy, MatrixOrder.Append);
+                    g.DrawImage(img, new[] { new PointF(-iw / 2, -ih / 2), new PointF(iw / 2, -ih / 2), new PointF(-iw / 2, ih / 2) },
+                        new RectangleF(0, 0, img.Width, img.Height), GraphicsUnit.Pixel, fade);
+                    g.TranslateTransform(-dx, -dy, MatrixOrder.Append);
+                }
             }
             g.Restore(saved);
             return;
@@ -185,7 +194,13 @@ internal sealed partial class OverlayLayeredSurface
 
         var path = new GraphicsPath();
         var fill = new GraphicsPath();
-        void arm(float x1, float y1, float x2, float y2) { path.StartFigure(); path.AddLine(x1, y1, x2, y2); }
+        // Each arm from its end nearer the middle to its outer end, for the two-tone colouring.
+        var arms = new List<(PointF In, PointF Out)>();
+        void arm(float x1, float y1, float x2, float y2)
+        {
+            path.StartFigure(); path.AddLine(x1, y1, x2, y2);
+            arms.Add(Math.Abs(x1) + Math.Abs(y1) <= Math.Abs(x2) + Math.Abs(y2) ? (new(x1, y1), new(x2, y2)) : (new(x2, y2), new(x1, y1)));
+        }
         switch (shape)
         {
             case "dot":
@@ -228,25 +243,65 @@ internal sealed partial class OverlayLayeredSurface
                 if (shape != "t") arm(0, -gap - size, 0, -gap);
                 break;
         }
-        if (app?.OverlayXhOutline == true)
+        LineCap cap = app?.OverlayXhRoundLines == true ? LineCap.Round : LineCap.Flat;
+        // Two-tone (shapes that offer it): each arm fades into the second colour toward its outer end,
+        // or (tips) its outer 40 % is in that colour.
+        int tone = OverlayPrefs.UiForShape(shape).Tone ? OverlayXhExtra.TwoTone : OverlayXhExtra.TwoToneOff;
+        Color color2 = Color.FromArgb(alpha, Hex(OverlayXhExtra.Color2, Color.White));
+        foreach (var (dx, dy, tint, grow) in XhPasses(app, k, alpha))
         {
-            var ol = Color.FromArgb((int)Math.Round(Math.Clamp(app.OverlayXhOutlineOpac, 0, 100) * 2.55), Hex(app.OverlayXhOutlineColor, Color.Black));
-            using var olPen = new Pen(ol, thick + app.OverlayXhOutlineThick * 2 * k) { LineJoin = LineJoin.Round };
-            g.DrawPath(olPen, path);
-            using var olFill = new Pen(ol, app.OverlayXhOutlineThick * 2 * k);
-            g.DrawPath(olFill, fill);
-        }
-        using (var pen = new Pen(color, thick)) g.DrawPath(pen, path);
-        using (var brush = new SolidBrush(color)) g.FillPath(brush, fill);
-        if (app?.OverlayXhDot == true && shape != "dot")
-        {
-            float d = Math.Max(1, app.OverlayXhDotSize) * k;
-            using var dot = new SolidBrush(Color.FromArgb(alpha, Hex(app.OverlayXhDotColor, color)));
-            g.FillEllipse(dot, -d / 2, -d / 2, d, d);
+            g.TranslateTransform(dx, dy, MatrixOrder.Append);
+            if (tint == null && app?.OverlayXhOutline == true)
+            {
+                var ol = Color.FromArgb((int)Math.Round(Math.Clamp(app.OverlayXhOutlineOpac, 0, 100) * 2.55), Hex(app.OverlayXhOutlineColor, Color.Black));
+                using var olPen = new Pen(ol, thick + app.OverlayXhOutlineThick * 2 * k) { LineJoin = LineJoin.Round, StartCap = cap, EndCap = cap };
+                g.DrawPath(olPen, path);
+                using var olFill = new Pen(ol, app.OverlayXhOutlineThick * 2 * k);
+                g.DrawPath(olFill, fill);
+            }
+            using (var pen = new Pen(tint ?? color, thick + grow) { StartCap = cap, EndCap = cap }) g.DrawPath(pen, path);
+            using (var brush = new SolidBrush(tint ?? color)) g.FillPath(brush, fill);
+            foreach (var (a, b) in tint == null && tone != OverlayXhExtra.TwoToneOff ? arms : [])
+            {
+                if (a == b) continue;
+                bool tips = tone == OverlayXhExtra.TwoToneTips;
+                using Brush toned = tips ? new SolidBrush(color2) : new LinearGradientBrush(a, b, Color.FromArgb(0, color2), color2) { WrapMode = WrapMode.TileFlipX };
+                using var tonePen = new Pen(toned, thick) { EndCap = cap };
+                g.DrawLine(tonePen, tips ? new PointF(a.X + (b.X - a.X) * 0.6f, a.Y + (b.Y - a.Y) * 0.6f) : a, b);
+            }
+            if (app?.OverlayXhDot == true && shape != "dot")
+            {
+                float d = Math.Max(1, app.OverlayXhDotSize) * k;
+                using var dot = new SolidBrush(tint ?? Color.FromArgb(alpha, Hex(app.OverlayXhDotColor, color)));
+                // Round dot below 45 % roundness: a square whose corners are rounded by that share of half its side
+                // (FillRoundedRectangle takes the corner's ellipse size); else a circle.
+                float corner = d * app.OverlayXhRoundPct / 100f;
+                if (!app.OverlayXhRoundDot || app.OverlayXhRoundPct >= 45) g.FillEllipse(dot, -d / 2, -d / 2, d, d);
+                else if (corner > 0) g.FillRoundedRectangle(dot, new RectangleF(-d / 2, -d / 2, d, d), new SizeF(corner, corner));
+                else g.FillRectangle(dot, -d / 2, -d / 2, d, d);
+            }
+            g.TranslateTransform(-dx, -dy, MatrixOrder.Append);
         }
         path.Dispose();
         fill.Dispose();
         g.Restore(saved);
+    }
+
+    /// <summary>The passes the crosshair is drawn in, first to last. With the shadow pref on: the
+    /// shadow at ShadowShift's offset, black at its strength times the crosshair's alpha, spread
+    /// over blur + 1 passes that each widen the strokes by 2 px per blur step; then the crosshair
+    /// itself (no tint).</summary>
+    internal static List<(float Dx, float Dy, Color? Tint, float Grow)> XhPasses(App? app, float k, int alpha)
+    {
+        var passes = new List<(float Dx, float Dy, Color? Tint, float Grow)>();
+        if (app?.OverlayXhShadow == true)
+        {
+            OverlayPrefs.ShadowShift(app, out int ox, out int oy, out int blur, out int opac);
+            for (int i = blur; i >= 0; i--)
+                passes.Add((ox * k, oy * k, Color.FromArgb(alpha * opac / 100 / (blur + 1), Color.Black), i * 2 * k));
+        }
+        passes.Add((0, 0, null, 0));
+        return passes;
     }
 
     private static Color Hex(string? hex, Color fallback)
