@@ -170,7 +170,7 @@ namespace lanneren.Engine
         private async Task EnableKernelTimerAsync()
         {
             // High precision is enabled only for a full-screen process that passes this check.
-            if (!ShouldEnableKernelTimerForProcess(FullScreenApp)) return;
+            if (!ShouldEnableKernelTimerForProcess(SessionGameName)) return;
             try
             {
                 ((App)Application.Current)._timerService.EnableHighPrecision();

@@ -538,6 +538,8 @@ namespace lanneren.Engine
             LastKnownFullScrenApp = targetApp;
             if (retarget) ProHistoryRetarget();
             else try { lanneren.Engine.Session.ProSessionHistory.Begin(SessionGameName); } catch { }
+            // A game listed in a custom PRO profile runs with that profile's settings (the exit ends it).
+            try { var profile = ProSettingsProfileStore.ResolveForProcess(SessionGameName); if (!profile.IsDefault) ProSessionRuntime.Activate(profile.Settings); } catch { }
             await KernelTimer_ON().ConfigureAwait(false);
 
             try
@@ -559,6 +561,7 @@ namespace lanneren.Engine
             LastKnownFullScrenApp = string.Empty;
             Volatile.Write(ref _lastProSessionExitTick, Environment.TickCount);
             await KernelTimer_OFF();
+            ProSessionRuntime.Activate(null);
 
             try
             {
@@ -580,6 +583,8 @@ namespace lanneren.Engine
                 SetDetectionFlags(settings);
                 FullScreenAppONOFFkill_list_onoff = snapshot.KillProcessONOFF;
                 FullScreenAppONOFFdelay10sec = settings.DelayEnabled;
+                // The scan loop's delay in the session: the saved one, else the engine's default.
+                delayInterval = settings.DelayMs > 0 ? settings.DelayMs : defaultInterval;
                 // The catalog switches and the relaunch ask (on until the page saves them) follow the page too.
                 FullScreenAppONOFFapi_suspend = settings.ApiSuspendList;
                 FullScreenAppONOFFapi_kill = settings.ApiKillList;
@@ -590,6 +595,8 @@ namespace lanneren.Engine
                 FullScreenAppONOFFexplorer_exe = snapshot.Hide_Explorer;
                 FullScreenAppONOFFexplorer_mask = snapshot.AutoTuneON;
                 FullSCreenAppONOFFkerneltimer = settings.KernelTimer;
+                // The high-precision timer with the kernel timer switch on, unless the game is on its skip list.
+                await EnableKernelTimerAsync();
 
                 // Kill and relaunch tracking is reset before any kill, so names from an earlier
                 // session are not relaunched or skipped by mistake.
@@ -722,6 +729,7 @@ namespace lanneren.Engine
 
                 try { ProSessionEnhancements.RestoreAfterSession(); } catch { }
                 ProSessionTweaks.Exit();
+                await DisableKernelTimerAsync();
             }
 
             ApplyFocusAssistOnFullscreenExit();

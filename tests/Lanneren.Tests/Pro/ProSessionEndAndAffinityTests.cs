@@ -12,7 +12,7 @@ namespace Lanneren.Tests.Pro;
 // A PRO session's end in the history, the core layout its affinity pass pins, the catalog switches
 // it enters with, the loop delays the settings share carries, the detection switches and fullscreen mode
 // the scan loop starts with, the suspend pass following the page's suspend list switch, and the page's
-// session tweaks (game priority) a session enters with.
+// session tweaks (game priority) a session enters with, its loop delay and MMCSS level, and a custom profile's settings.
 public class ProSessionEndAndAffinityTests
 {
     private const BindingFlags Inst = BindingFlags.NonPublic | BindingFlags.Instance;
@@ -182,6 +182,61 @@ public class ProSessionEndAndAffinityTests
             EndRuntime();
             game.Kill();
             File.Delete(exe);
+        }
+    }
+
+    [Fact]
+    public async Task A_session_loops_at_the_saved_delay_and_its_mmcss_level_names_a_profile_by_strength()
+    {
+        ProDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-prodelay-").FullName);
+        ProDataVault.SetSettingsProfiles(new List<ProSettingsProfile> { new() { Id = "default", Name = "Default", IsDefault = true } });
+        var pro = Pro();
+        int pid = Environment.ProcessId;
+        ProSessionRuntime.Activate(new ProSettingsSnapshot { KillList = false, DelayEnabled = true, DelayMs = 5000, MmcssLevel = "Aggressive" });
+        var resolve = typeof(ProSessionEnhancements).GetMethod("ResolveMmcssProfile", Stat)!;
+        int LoopDelay() => (int)typeof(optimizePRO).GetMethod("CurrentLoopDelayMs", Inst)!.Invoke(pro, null)!;
+        string Profile(string level) => ((ValueTuple<string, int, int, string, string>)resolve.Invoke(null, new object[] { level })!).Item1;
+        try
+        {
+            await Call(pro, "EnterProSessionAsync", pid.ToString());
+            Assert.Equal(5000, LoopDelay());
+            Assert.Equal("AudioProduction", Profile(ProSessionRuntime.CurrentOrApp().MmcssLevel));
+            Assert.Equal(new[] { "MediaPlayback", "Pro", "Pro" }, new[] { "Mild", "Balanced", "" }.Select(Profile));
+
+            // No delay saved: the engine's default, not a Thread.Sleep(0) loop.
+            ProSessionRuntime.Activate(new ProSettingsSnapshot { KillList = false, DelayEnabled = true, DelayMs = 0 });
+            await Call(pro, "EnterProSessionAsync", pid.ToString());
+            Assert.Equal(2000, LoopDelay());
+        }
+        finally
+        {
+            await Call(pro, "ExitProSessionAsync");
+            EndRuntime();
+        }
+    }
+
+    [Fact]
+    public async Task A_game_in_a_custom_profile_runs_with_that_profile_and_the_exit_ends_it()
+    {
+        ProDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-proprofile-").FullName);
+        ProDataVault.SetSettingsProfiles(new List<ProSettingsProfile>
+        {
+            new() { Id = "default", Name = "Default", IsDefault = true },
+            new() { Id = "game", Name = "Game", ProcessNames = { Process.GetCurrentProcess().ProcessName }, Settings = new ProSettingsSnapshot { KillList = false, ApiKillList = true } }
+        });
+        var pro = Pro();
+        int pid = Environment.ProcessId;
+        try
+        {
+            await Call(pro, "EnterProSessionAsync", pid.ToString());
+            Assert.True(pro.FullScreenAppONOFFapi_kill);
+            await Call(pro, "ExitProSessionAsync");
+            Assert.Null(ProSessionRuntime.Active);
+        }
+        finally
+        {
+            EndRuntime();
+            ProDataVault.SetSettingsProfiles(new List<ProSettingsProfile> { new() { Id = "default", Name = "Default", IsDefault = true } });
         }
     }
 }
