@@ -153,14 +153,15 @@ public sealed partial class ToolsView : UserControl
     {
         (Border card, RoutedEventHandler open)? tool = ShortcutTool(id);
         if (tool == null) return;
-        // Every tool handler gets ToolsTileKiller as its sender, whichever tile the tool belongs
-        // to.
-        if (IsLoaded) { tool.Value.open(ToolsTileKiller, new RoutedEventArgs()); return; }
+        // A tool with an options window (TryShowActionWindow: RAM, shader cache, restore point,
+        // DNS) opens it, and nothing runs before the user confirms there; any other tool handler
+        // gets ToolsTileKiller as its sender, whichever tile the tool belongs to.
+        if (IsLoaded) { if (!TryShowActionWindow(id)) tool.Value.open(ToolsTileKiller, new RoutedEventArgs()); return; }
         // Before the page loads, tile handlers may touch controls that are not ready yet. The
         // handler removes itself on first run, so the tool opens once even if Loaded fires again.
         Loaded += ToolShortcutOpenOnce;
         void ToolShortcutOpenOnce(object _, RoutedEventArgs __)
-        { Loaded -= ToolShortcutOpenOnce; tool.Value.open(ToolsTileKiller, new RoutedEventArgs()); }
+        { Loaded -= ToolShortcutOpenOnce; if (!TryShowActionWindow(id)) tool.Value.open(ToolsTileKiller, new RoutedEventArgs()); }
     }
 
     // System tweaks: hibernation, reserved storage, repair after a custom OS, Fault Tolerant Heap, Clean Windows.
