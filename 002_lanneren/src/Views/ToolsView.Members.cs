@@ -27,7 +27,7 @@ namespace lanneren.Views
         /// <summary>The temp tile's click runs the temp clean of ToolsView.11 (TempCleanSession).</summary>
         private Task TempCleanAsync() => OnTempClean(this, new RoutedEventArgs());
 
-        /// <summary>The system-files tile runs the same repair as the fix card (SystemFixSession).</summary>
+        /// <summary>The fix tile's button (FixSystemBTN) runs the repair with the ticked options (SystemFixSession).</summary>
         private void FixSystem_Click(object sender, RoutedEventArgs e) => FixSystemBTN_Click(sender, e);
 
         /// <summary>A progress window started from the page stays with the main window (owner), above the dashboard.</summary>
