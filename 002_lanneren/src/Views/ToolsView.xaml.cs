@@ -303,9 +303,11 @@ public sealed partial class ToolsView : UserControl
     async void CleanWinApply_Click(object sender, RoutedEventArgs e)
     {
         // Every row goes to CleanWindowsPack.Apply by its id: ticked turns the item on, unticked
-        // undoes it. Nothing ticked gives a notice and runs nothing.
+        // undoes it. When no row differs from the item's current state, a notice is shown and
+        // nothing runs.
         var wanted = CleanWinItems.Children.OfType<CheckBox>().ToDictionary(c => (string)c.Tag, c => c.IsChecked == true);
-        if (!wanted.ContainsValue(true)) { Notify(T("Nic nie zaznaczono.", "Nothing is ticked.")); return; }
+        if (!CleanWindowsPack.Items.Any(i => wanted.TryGetValue(i.Id, out bool on) && CleanWindowsPack.IsOnSafe(i) != on))
+        { Notify(T("Nic do zmiany.", "Nothing to change.")); return; }
         CleanWinApplyBtn.IsEnabled = false;
         await Task.Run(() => CleanWindowsPack.Apply(wanted));
         CleanWinApplyBtn.IsEnabled = true;
