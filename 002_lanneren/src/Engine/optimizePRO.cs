@@ -266,7 +266,10 @@ namespace lanneren.Engine
             // The loop finds sessions from its start: in the fullscreen mode (which a manual hold also sets)
             // and with the PRO page's detection switches, not only after a first session set them.
             FullScreenAppONOFF = true;
-            SetDetectionFlags(Management.ProSessionRuntime.CurrentOrApp());
+            var settings = Management.ProSessionRuntime.CurrentOrApp();
+            SetDetectionFlags(settings);
+            // The idle scan waits the delay the PRO page saved, not the one the engine was built with.
+            idleInterval = settings.DelayIdleMs;
             _optimizerTask = Task.Factory.StartNew(() =>
                 {
                     Trace.WriteLine("lanneren lifecycle started");

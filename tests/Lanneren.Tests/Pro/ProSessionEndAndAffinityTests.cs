@@ -11,7 +11,7 @@ namespace Lanneren.Tests.Pro;
 
 // A PRO session's end in the history, the core layout its affinity pass pins, the catalog switches
 // it enters with, the loop delays the settings share carries, the detection switches and fullscreen mode
-// the scan loop starts with, the suspend pass following the page's suspend list switch, and the page's
+// the scan loop starts with (and its idle delay), the suspend pass following the page's suspend list switch, and the page's
 // session tweaks (game priority) a session enters with, its loop delay and MMCSS level, and a custom profile's settings.
 public class ProSessionEndAndAffinityTests
 {
@@ -117,11 +117,11 @@ public class ProSessionEndAndAffinityTests
     }
 
     [Fact]
-    public async Task The_scan_loop_starts_with_the_detection_switches_and_the_fullscreen_mode()
+    public async Task The_scan_loop_starts_with_the_detection_switches_the_fullscreen_mode_and_the_idle_delay()
     {
         var pro = Pro();
         pro.FullScreenAppONOFFapi_exclude = true; // the constructor starts it on
-        ProSessionRuntime.Activate(new ProSettingsSnapshot { CustomDetect = true, ExcludesList = true, ApiExcludeList = false });
+        ProSessionRuntime.Activate(new ProSettingsSnapshot { CustomDetect = true, ExcludesList = true, ApiExcludeList = false, DelayIdleMs = 8000 });
         try
         {
             await Call(pro, "StartOptimizerTask");
@@ -130,6 +130,8 @@ public class ProSessionEndAndAffinityTests
             Assert.True(pro.FullScreenAppONOFFexcludes_list_onoff);
             Assert.False(pro.FullScreenAppONOFFapi_exclude);
             Assert.True(pro.FullScreenAppONOFF);
+            // Between sessions the loop waits the saved idle delay (the engine was built with none).
+            Assert.Equal(8000, (int)typeof(optimizePRO).GetMethod("CurrentLoopDelayMs", Inst)!.Invoke(pro, null)!);
         }
         finally
         {
