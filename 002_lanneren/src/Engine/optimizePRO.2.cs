@@ -538,6 +538,8 @@ namespace lanneren.Engine
             LastKnownFullScrenApp = targetApp;
             if (retarget) ProHistoryRetarget();
             else try { lanneren.Engine.Session.ProSessionHistory.Begin(SessionGameName); } catch { }
+            // The spoken cue of the PRO page's voice switch: a session starts (a retarget goes on quietly).
+            if (!retarget) ProSessionVoice("pro-on");
             // A game listed in a custom PRO profile runs with that profile's settings (the exit ends it).
             try { var profile = ProSettingsProfileStore.ResolveForProcess(SessionGameName); if (!profile.IsDefault) ProSessionRuntime.Activate(profile.Settings); } catch { }
             await KernelTimer_ON().ConfigureAwait(false);
@@ -555,6 +557,7 @@ namespace lanneren.Engine
             {
                 var metrics = ProHistorySnapshot();
                 ProHistoryEnd(metrics);
+                ProSessionVoice("pro-off");
                 try { if ((Application.Current as App)?.ProSessionStatsToast == true) ProSessionStatsToast.Offer(metrics); } catch { }
             }
             optimizeSTATUS = _proSessionActive = false;
