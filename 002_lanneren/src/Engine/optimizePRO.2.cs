@@ -538,6 +538,8 @@ namespace lanneren.Engine
             LastKnownFullScrenApp = targetApp;
             if (retarget) ProHistoryRetarget();
             else try { lanneren.Engine.Session.ProSessionHistory.Begin(SessionGameName); } catch { }
+            // The memory available before the session's passes, which its RAM tile compares with the sample at the exit.
+            if (!retarget) try { _ramSampleBeforeEnter = ProSessionTestMetrics.GetAvailablePhysicalBytes(); } catch { }
             // The spoken cue of the PRO page's voice switch: a session starts (a retarget goes on quietly).
             if (!retarget) ProSessionVoice("pro-on");
             // A game listed in a custom PRO profile runs with that profile's settings (the exit ends it).
