@@ -296,11 +296,12 @@ internal static partial class ProSeekRunner
         try { UserDataVault.UpsertSettingValue("SeekCoresGame", string.Join(",", game)); } catch { }
     }
 
-    /// <summary>Places the game on <paramref name="game"/> CPUs (all when null). The background
-    /// CPUs (<paramref name="rest"/>) are the PRO session's to apply; they are traced only.</summary>
+    /// <summary>Places the game on <paramref name="game"/> CPUs and the other processes on <paramref name="rest"/>
+    /// (all when null) through the PRO engine's SeekSetAffinity; without the engine only the game is placed.</summary>
     private static void Affinity(int pid, List<int>? game, List<int>? rest)
     {
         if (pid <= 0) return;
+        if ((Microsoft.UI.Xaml.Application.Current as App)?.optimizeProApp is { } pro) { pro.SeekSetAffinity(pid, game, rest); return; }
         int n = Math.Min(Environment.ProcessorCount, 64);
         long full = n >= 64 ? -1L : (1L << n) - 1L;
         long mask = game is null || game.Count == 0 ? full : game.Where(c => c < 64).Aggregate(0L, (m, c) => m | (1L << c));
