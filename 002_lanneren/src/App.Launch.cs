@@ -154,6 +154,14 @@ public partial class App
     /// <summary>Applies the settings just read that change the running app.</summary>
     public Task UseFunctionFromSettings()
     {
+        // A logon autostart set up earlier follows this exe (a broken task is rebuilt) and an older Run value moves onto the task.
+        try
+        {
+            string exe = TaskSchedulerHelper.GetNativeExecutablePath();
+            if (TaskSchedulerHelper.LogonAutostartTaskExists()) TaskSchedulerHelper.EnsureLogonAutostartHealthy(exe);
+            else TaskSchedulerHelper.MigrateLegacyRegistryAutostart(exe);
+        }
+        catch { }
         autostart = CheckAutoStart();
         // The local MCP server starts with the app when the setting is on (as SettingsV starts it).
         if (McpServerEnabled) lanneren.Services.Mcp.McpHttpServer.Start();
