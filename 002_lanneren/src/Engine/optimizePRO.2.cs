@@ -644,7 +644,11 @@ namespace lanneren.Engine
                     await RestoreOriginalAffinitiesAsync();
 
                 if (snapshot.Kill_Processes_That_Use_Too_much_RAM_And_CPU)
+                {
                     await ReduceRAMUsageOfBackgroundProcesses(SnapshotUserSuspendList());
+                    // The RAM clean of the same switch passes over the game and the page's RAM clean skip list.
+                    await CleanRamAsync(new[] { SessionGameName });
+                }
 
                 await Task.Run(() =>
                 {
