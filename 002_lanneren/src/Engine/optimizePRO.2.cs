@@ -538,6 +538,10 @@ namespace lanneren.Engine
             LastKnownFullScrenApp = targetApp;
             if (retarget) ProHistoryRetarget();
             else try { lanneren.Engine.Session.ProSessionHistory.Begin(SessionGameName); } catch { }
+            // The memory available before the session's passes, which its RAM tile compares with the sample at the exit.
+            if (!retarget) try { _ramSampleBeforeEnter = ProSessionTestMetrics.GetAvailablePhysicalBytes(); } catch { }
+            // The spoken cue of the PRO page's voice switch: a session starts (a retarget goes on quietly).
+            if (!retarget) ProSessionVoice("pro-on");
             // A game listed in a custom PRO profile runs with that profile's settings (the exit ends it).
             try { var profile = ProSettingsProfileStore.ResolveForProcess(SessionGameName); if (!profile.IsDefault) ProSessionRuntime.Activate(profile.Settings); } catch { }
             await KernelTimer_ON().ConfigureAwait(false);
@@ -555,6 +559,7 @@ namespace lanneren.Engine
             {
                 var metrics = ProHistorySnapshot();
                 ProHistoryEnd(metrics);
+                ProSessionVoice("pro-off");
                 try { if ((Application.Current as App)?.ProSessionStatsToast == true) ProSessionStatsToast.Offer(metrics); } catch { }
             }
             optimizeSTATUS = _proSessionActive = false;
@@ -639,7 +644,11 @@ namespace lanneren.Engine
                     await RestoreOriginalAffinitiesAsync();
 
                 if (snapshot.Kill_Processes_That_Use_Too_much_RAM_And_CPU)
+                {
                     await ReduceRAMUsageOfBackgroundProcesses(SnapshotUserSuspendList());
+                    // The RAM clean of the same switch passes over the game and the page's RAM clean skip list.
+                    await CleanRamAsync(new[] { SessionGameName });
+                }
 
                 await Task.Run(() =>
                 {
