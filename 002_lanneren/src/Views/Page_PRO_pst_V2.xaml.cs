@@ -530,15 +530,14 @@ namespace lanneren.Views
             };
 
             var result = await ThemesDispatcher.ShowContentDialogReliableAsync(dialog);
-            // Help opens the hardware guidance page and counts as refusal, so the caller turns the
-            // switch back off.
+            // Help opens the hardware guidance page and counts as refusal.
             if (result == ContentDialogResult.Secondary)
-            {
                 _ = MainWindow.Instance?.NavigateToDeepLinkPublic("pro_gamezone");
-                return false;
-            }
-            // Only the primary button enables the option; Close or dismissing the dialog declines.
-            return result == ContentDialogResult.Primary;
+            // Only the primary button enables the option; Help, Close or dismissing the dialog
+            // declines, and the switch goes back off without running its handler.
+            if (result == ContentDialogResult.Primary) return true;
+            RevertProCheck(box);
+            return false;
         }
 
         private void ProProfilesManage_Click(object sender, RoutedEventArgs e)
