@@ -349,6 +349,8 @@ namespace lanneren.Views
             InitializeComponent();
             ApplySystemTopicCopy();
             ApplyStartRecCopy();
+            ApplyMenuDelayCopy();
+            ApplyRecallTitle();
 
             SyncSystemNew();
 
