@@ -364,6 +364,7 @@ public sealed partial class OptimizeSystem : UserControl
                 {
                     ApplyMouseStateToUi(mouseState);
                     ApplyExplorerStateToUi(explorerOpts);
+                    BindTelemetryExtras();
                     SetToggleState(OptimizeRecall, recallSnapshots);
                     SetToggleState(OptimizeWidgets, widgetsNews);
                     SetToggleState(OptimizeCopilotButton, copilotTaskbar);
