@@ -64,9 +64,9 @@ public sealed partial class AboutV
         PublishComputerLoad(_openedRoots!, _openedNodes!, null!, _openedTempSamples ?? new List<CpuTempSample>());
     }
 
-    /// <summary>The inventory list (system, CPU, disks ...) loads after the live cards, at low priority.</summary>
+    /// <summary>The page's full load (specs, overview, sensor tree, inventory list) runs after the live cards, at low priority.</summary>
     private void ScheduleBackgroundHardwareLoad() =>
-        DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () => _ = LoadHardwareInfoAsync());
+        DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () => _ = OpenAboutAsync());
 
     /// <summary>The hero's OS / board / BIOS line, read once in the background when the hero first draws.</summary>
     private async Task LoadBackgroundAsync()
