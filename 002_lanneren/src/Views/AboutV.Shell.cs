@@ -68,7 +68,7 @@ public sealed partial class AboutV
     private void ScheduleBackgroundHardwareLoad() =>
         DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () => _ = OpenAboutAsync());
 
-    /// <summary>The hero's OS / board / BIOS line, read once in the background when the hero first draws.</summary>
+    /// <summary>The hero's OS / board / BIOS line, then its devices, monitors and drivers (chips and quick tiles), read once in the background when the hero first draws.</summary>
     private async Task LoadBackgroundAsync()
     {
         try
@@ -79,6 +79,7 @@ public sealed partial class AboutV
                 _heroLines = lines;
                 UpdatePcHero();
             }
+            await LoadMonitorsAsync().ConfigureAwait(true);
         }
         catch (Exception ex) { PcInfoLog.Add("ui", "Hero: " + ex.Message, true); }
     }
