@@ -64,11 +64,11 @@ public sealed partial class AboutV
         PublishComputerLoad(_openedRoots!, _openedNodes!, null!, _openedTempSamples ?? new List<CpuTempSample>());
     }
 
-    /// <summary>The inventory list (system, CPU, disks ...) loads after the live cards, at low priority.</summary>
+    /// <summary>The page's full load (specs, overview, sensor tree, inventory list) runs after the live cards, at low priority.</summary>
     private void ScheduleBackgroundHardwareLoad() =>
-        DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () => _ = LoadHardwareInfoAsync());
+        DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () => _ = OpenAboutAsync());
 
-    /// <summary>The hero's OS / board / BIOS line, read once in the background when the hero first draws.</summary>
+    /// <summary>The hero's OS / board / BIOS line, then its devices, monitors and drivers (chips and quick tiles), read once in the background when the hero first draws.</summary>
     private async Task LoadBackgroundAsync()
     {
         try
@@ -79,6 +79,7 @@ public sealed partial class AboutV
                 _heroLines = lines;
                 UpdatePcHero();
             }
+            await LoadMonitorsAsync().ConfigureAwait(true);
         }
         catch (Exception ex) { PcInfoLog.Add("ui", "Hero: " + ex.Message, true); }
     }
