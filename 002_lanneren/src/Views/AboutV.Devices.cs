@@ -164,9 +164,9 @@ public sealed partial class AboutV
 
         // The inventory is built on a worker thread so the UI thread does not block during
         // enumeration.
-        _devices = await System.Threading.Tasks.Task.Run(DeviceInventory.Installed);
+        _drivers = await System.Threading.Tasks.Task.Run(DeviceInventory.ReadDrivers);
         // The drivers view is redrawn only when tab 4 is the active tab. If another tab is active,
-        // _devices is still refreshed for later use.
+        // _drivers is still refreshed for later use.
         if (_pcTab == 4) RenderDrivers();
     }
 
