@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Text.RegularExpressions;
 using lanneren.Properties.Langs;
 using Xunit;
 
@@ -20,5 +21,21 @@ public class LangTests
         var pl = CultureInfo.GetCultureInfo("pl");
         Assert.Equal("Polski", lang.ResourceManager.GetString("Polish", pl));
         Assert.Equal("PC could use a refresh", lang.ResourceManager.GetString("cockpit_health_25", pl));
+    }
+
+    // CollapsibleSection titles its toggle with the keys its callers hand it; a key in no lang
+    // file shows as the raw key (the Polish satellite's own set is read, without the English parent).
+    [Fact]
+    public void Every_key_handed_to_CollapsibleSection_has_english_and_polish_text()
+    {
+        string root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "lanneren.sln"))) root = Path.GetDirectoryName(root);
+        var keys = Directory.GetFiles(Path.Combine(root, "002_lanneren", "src"), "*.cs", SearchOption.AllDirectories)
+            .SelectMany(f => Regex.Matches(File.ReadAllText(f), @"CollapsibleSection\.Attach\(([^;]*)\);"))
+            .SelectMany(m => Regex.Matches(m.Groups[1].Value, "\"(\\w+)\"").Select(k => k.Groups[1].Value)).ToList();
+        var pl = lang.ResourceManager.GetResourceSet(CultureInfo.GetCultureInfo("pl"), true, false);
+
+        Assert.NotEmpty(keys);
+        Assert.All(keys, k => Assert.False(lang.ResourceManager.GetString(k, CultureInfo.InvariantCulture) is null || pl.GetString(k) is null, k));
     }
 }
