@@ -271,9 +271,8 @@ namespace lanneren.Engine
         //refresh shortcut
         public void RefreshShortcutOnly()
         {
-            var app = Application.Current as App;
-            if (app?.OptimizerCancellationTokenSource == null ||
-                app.OptimizerCancellationTokenSource.IsCancellationRequested)
+            // Only while the scan loop runs (PRO on); the check runs as the loop's own, with no token.
+            if (!isTaskRunning)
                 return;
 
             // If a check is already running the refresh is skipped instead of waiting, so the
@@ -283,7 +282,7 @@ namespace lanneren.Engine
 
             try
             {
-                ExecuteFullscreenCheck(app.OptimizerCancellationTokenSource.Token);
+                ExecuteFullscreenCheck(CancellationToken.None);
             }
             catch (OperationCanceledException)
             {
