@@ -7,7 +7,7 @@ using lanneren.Engine.Management;
 
 namespace lanneren.Engine;
 
-/// <summary>Seeds recommended profiles (SW Sports Reel) from hardware advice and quiz answers.</summary>
+/// <summary>Seeds recommended profiles (SW Sports Reel and the wizard's games) from hardware advice and quiz answers.</summary>
 public static partial class ProRecommendedProfilesBootstrap
 {
     private sealed class SeedDef
@@ -18,7 +18,7 @@ public static partial class ProRecommendedProfilesBootstrap
         public string[] DetectRunning = [];
     }
 
-    // Sports / streaming seed.
+    // Sports / streaming seed, then the game seeds.
     private static readonly SeedDef[] Seeds =
     [
         new()
@@ -28,6 +28,12 @@ public static partial class ProRecommendedProfilesBootstrap
             Processes = ["obs64"],
             DetectRunning = ["obs64"],
         },
+        // The wizard's game seeds (its game boxes' ids and labels), with the game processes the freeze catalog never freezes.
+        new() { Id = "rec_cs2", Name = "CS2", Processes = ["cs2"], DetectRunning = ["cs2"] },
+        new() { Id = "rec_valorant", Name = "Valorant", Processes = ["VALORANT-Win64-Shipping"], DetectRunning = ["VALORANT-Win64-Shipping"] },
+        new() { Id = "rec_fortnite", Name = "Fortnite", Processes = ["FortniteClient-Win64-Shipping"], DetectRunning = ["FortniteClient-Win64-Shipping"] },
+        new() { Id = "rec_lol", Name = "LoL", Processes = ["League of Legends"], DetectRunning = ["League of Legends"] },
+        new() { Id = "rec_dota2", Name = "Dota 2", Processes = ["dota2"], DetectRunning = ["dota2"] },
     ];
 
     public static List<string> GetSeedIds()
