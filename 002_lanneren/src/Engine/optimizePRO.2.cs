@@ -642,6 +642,8 @@ namespace lanneren.Engine
                 if (snapshot.AutoTuneON)
                     await RestoreOriginalAffinitiesAsync();
 
+                // The session stats show their RAM tile for a session this switch cleans RAM in.
+                _testMetrics.RamBackgroundClean = snapshot.Kill_Processes_That_Use_Too_much_RAM_And_CPU;
                 if (snapshot.Kill_Processes_That_Use_Too_much_RAM_And_CPU)
                 {
                     await ReduceRAMUsageOfBackgroundProcesses(SnapshotUserSuspendList());
@@ -790,7 +792,8 @@ namespace lanneren.Engine
 
             // Cores outside 0..62 are dropped so the shift never reaches the sign bit. Example:
             // cores {2,3,5} give 0b101100 = 0x2C.
-            var gameCpuMask = (GetHardOsOrder() ?? Enumerable.Range(0, cpuCores).ToList())
+            var gameCores = GetHardOsOrder();
+            var gameCpuMask = (gameCores ?? Enumerable.Range(0, cpuCores).ToList())
                 .Aggregate(0L, (mask, core) => core is >= 0 and < 63 ? mask | (1L << core) : mask);
             // An empty or all-out-of-range core list yields 0, which is not a usable affinity
             // mask, so every core is allowed instead.
@@ -809,6 +812,13 @@ namespace lanneren.Engine
 
             Process[] procs;
             var bgCores = GetBackgroundHardCores();
+            // The session stats' CPU tile: the stored core layout this pass pins (none stored leaves every core free).
+            if (gameCores != null || bgCores.Count > 0)
+            {
+                _testMetrics.AffinityApplied = true;
+                _testMetrics.GameCores = (gameCores ?? Enumerable.Range(0, cpuCores).ToList()).OrderBy(c => c).ToList();
+                _testMetrics.BackgroundCores = (bgCores.Count > 0 ? bgCores : Enumerable.Range(0, cpuCores).ToList()).OrderBy(c => c).ToList();
+            }
             await Task.Run(() =>
             {
                 try { procs = Process.GetProcesses(); } catch { return; }
@@ -982,6 +992,8 @@ namespace lanneren.Engine
 
             long maskCalc = cpuCores >= 64 ? -1L : (1L << cpuCores) - 1L;
             var allCpuMask = new IntPtr(maskCalc);
+            // The pins go, and with them the session stats' CPU tile.
+            _testMetrics.AffinityApplied = false;
             // When any hard or CPU-set regime was used, every process is widened back to all
             // cores, not only tracked ones, so pins missed by tracking are still undone.
             bool healIdle = GhostHealIdle || HardOSRegime || CpuSetsActive;

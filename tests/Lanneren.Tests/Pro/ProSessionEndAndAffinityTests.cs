@@ -12,7 +12,7 @@ namespace Lanneren.Tests.Pro;
 // A PRO session's end in the history, the core layout its affinity pass pins, the catalog switches
 // it enters with, the loop delays the settings share carries, the detection switches and fullscreen mode
 // the scan loop starts with (and its idle delay), the suspend pass following the page's suspend list switch, and the page's
-// session tweaks (game priority) a session enters with, its loop delay and MMCSS level, and a custom profile's settings.
+// session tweaks (game priority) a session enters with, its loop delay and MMCSS level, a custom profile's settings, and the stats tiles it ends with.
 public class ProSessionEndAndAffinityTests
 {
     private const BindingFlags Inst = BindingFlags.NonPublic | BindingFlags.Instance;
@@ -25,8 +25,8 @@ public class ProSessionEndAndAffinityTests
         typeof(optimizePRO).GetField("SuspendedProcessesThisSession", Inst)!.SetValue(pro, new HashSet<string>(StringComparer.OrdinalIgnoreCase));
         typeof(optimizePRO).GetField("_hardAffinityPids", Inst)!.SetValue(pro, new HashSet<int>());
         typeof(optimizePRO).GetField("_hardAffinityGamePid", Inst)!.SetValue(pro, -1);
-        // The field initializers the scan loop and the session queue use.
-        foreach (var name in new[] { "_proSessionTransitionSync", "_killRelaunchSync", "_killedThisSession", "_userKilledThisSession", "_catalogRelaunchCommand", "_deferredRelaunch" })
+        // The field initializers the scan loop, the session queue and the session stats use.
+        foreach (var name in new[] { "_testMetrics", "_proSessionTransitionSync", "_killRelaunchSync", "_killedThisSession", "_userKilledThisSession", "_catalogRelaunchCommand", "_deferredRelaunch" })
             Field(name).SetValue(pro, Activator.CreateInstance(Field(name).FieldType));
         Field("_proSessionTransitionQueue").SetValue(pro, Task.CompletedTask);
         return pro;
@@ -83,6 +83,29 @@ public class ProSessionEndAndAffinityTests
         {
             seek.GetField("_cts", Stat)!.SetValue(null, null);
             seek.GetField("_gamePid", Stat)!.SetValue(null, 0);
+        }
+    }
+
+    [Fact]
+    public async Task A_session_ends_with_the_cpu_tile_of_the_stored_cores_and_the_ram_clean_of_its_switch()
+    {
+        UserDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-protiles-").FullName);
+        UserDataVault.WriteCpuCoresJson("{\"GameCores\":[1],\"BackgroundCores\":[0]}");
+        var pro = Pro();
+        int pid = Environment.ProcessId;
+        ProSessionRuntime.Activate(new ProSettingsSnapshot { KillList = false, Affinity = true, RamBackground = true });
+        try
+        {
+            await Call(pro, "EnterProSessionAsync", pid.ToString());
+            // The metrics the exit hands the history and the stats toast.
+            var stats = (ProSessionTestMetrics)typeof(optimizePRO).GetMethod("ProHistorySnapshot", Inst)!.Invoke(pro, null)!;
+            Assert.True(stats.RamBackgroundClean);
+            Assert.Contains(stats.EnumerateTiles(false), t => t.Title == "CPU" && t.Value == "game 1" && t.Hint == "bg 0");
+        }
+        finally
+        {
+            await Call(pro, "ExitProSessionAsync");
+            EndRuntime();
         }
     }
 
