@@ -498,12 +498,17 @@ namespace lanneren.Engine
 
         // ---- UI helpers ----
 
-        /// <summary>Opens an http(s) link in the default browser; anything else is refused.</summary>
+        /// <summary>Opens an http(s) link in the browser a URL shortcut names (its third argument) with the
+        /// shortcut's mode, a new window in the default browser, else through the default browser;
+        /// anything else is refused.</summary>
         public int? OpenBrowserSafe(string url, TrayUrlBrowserMode mode = TrayUrlBrowserMode.ReuseTab, object owner = null)
         {
             if (!Uri.TryCreate(url?.Trim(), UriKind.Absolute, out var uri)
                 || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
                 return null;
+            string browser = owner as string is { Length: > 0 } chosen ? chosen
+                : mode == TrayUrlBrowserMode.NewWindow ? lanneren.Core.InstalledBrowserHelper.TryGetDefaultBrowserExecutable() : null;
+            if (lanneren.Core.InstalledBrowserHelper.TryLaunchUrl(uri.AbsoluteUri, mode, browser) is int pid) return pid;
             try { using Process p = Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true }); return p?.Id; }
             catch (Exception ex) { Debug.WriteLine("[OpenBrowserSafe] " + ex.Message); return null; }
         }

@@ -1,3 +1,4 @@
+using lanneren.Engine;
 using lanneren.Models;
 using Xunit;
 
@@ -27,5 +28,22 @@ public class TrayShortcutCommandTests
         Assert.Equal(string.Empty, TrayShortcutCommandHelper.BuildStoredCommand(TrayShortcutCommandKind.Shell, "   "));
         Assert.True(TrayShortcutCommandHelper.IsPlaceholderValue(TrayShortcutCommandKind.Url, "HTTPS://EXAMPLE.COM"));
         Assert.False(TrayShortcutCommandHelper.IsPlaceholderValue(TrayShortcutCommandKind.Steam, "steam://run/<GAME_ID>"));
+    }
+
+    // A URL shortcut set to a browser and "new window" opens the link in that browser's new window
+    // (StartApp's OPEN_URL hands the shortcut's mode and browser to OpenBrowserSafe; StartApp itself needs WinUI).
+    [Fact]
+    public void A_url_shortcut_opens_in_its_chosen_browser_with_its_mode()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        string dir = Directory.CreateTempSubdirectory("lanneren-browser-").FullName;
+        string browser = Path.Combine(dir, "firefox"), args = Path.Combine(dir, "args.txt");
+        File.WriteAllText(browser, $"#!/bin/sh\necho \"$@\" > '{args}'\n");
+        File.SetUnixFileMode(browser, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+        Assert.NotNull(new Functions().OpenBrowserSafe("https://example.org/a", TrayUrlBrowserMode.NewWindow, browser));
+
+        for (int i = 0; i < 50 && (!File.Exists(args) || new FileInfo(args).Length == 0); i++) Thread.Sleep(100);
+        Assert.Equal("-new-window https://example.org/a", File.ReadAllText(args).Trim());
     }
 }
