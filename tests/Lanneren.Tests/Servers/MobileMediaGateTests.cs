@@ -1,4 +1,5 @@
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Text;
 using lanneren.Core;
@@ -61,5 +62,33 @@ public class MobileMediaGateTests
         }
         finally { server.StopServer(); }
         Assert.False(MobileMediaGate.IsRunning);
+    }
+
+    // Phone camera datagrams on the gate's UDP port reach the decoder only behind the session token.
+    [Fact]
+    public async Task Udp_camera_datagrams_without_the_token_are_dropped()
+    {
+        UserDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-media-").FullName);
+        UserDataVault.UpsertSettingValue("LanneRenMobilePIN", "4821");
+        var feeds = typeof(MobileCamPump).GetField("_avcFeeds", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        var server = new Mobile_server();
+        await server.StartServerAsync();
+        try
+        {
+            using var ws = new ClientWebSocket();
+            await ws.ConnectAsync(new Uri($"ws://127.0.0.1:{server.TCP_PORT}/"), default);
+            await Ask(ws, new { function = "PASSWORD", value = "4821" });
+            var token = Convert.FromHexString((string)(await Ask(ws, new { function = "SWAPI", op = "media.hello", id = 1 }))["data"]!["token"]!);
+            byte[] nal = { 0, 0, 0, 1, 0x67, 0x42, 0, 0x1F };
+            using var udp = new UdpClient();
+            int before = (int)feeds.GetValue(null)!;
+
+            await udp.SendAsync(nal, nal.Length, "127.0.0.1", MobileMediaGate.Port);
+            await udp.SendAsync(token.Concat(nal).ToArray(), token.Length + nal.Length, "127.0.0.1", MobileMediaGate.Port);
+            for (int i = 0; i < 50 && (int)feeds.GetValue(null)! == before; i++) await Task.Delay(100);
+            await Task.Delay(200);
+            Assert.Equal(before + 1, (int)feeds.GetValue(null)!);
+        }
+        finally { server.StopServer(); }
     }
 }
