@@ -114,7 +114,7 @@ namespace lanneren.Core
                 EnsureOpenLocked();
                 Computer c = _computer;
                 if (!IsLhmAvailable || c?.Hardware == null) return;
-                WalkOpenHardware(c.Hardware, hw => hw.Update());
+                WalkOpenHardware(c.Hardware, hw => { NvidiaPowerFeed.BeforeUpdate(hw); hw.Update(); NvidiaPowerFeed.AfterUpdate(hw); });
                 List<LhmHardwareSnap> snap = HardwareSnapshot.Capture(c.Hardware);
                 lock (_snapLock) _hardwareSnap = snap;
                 _latestJson = BuildJson(snap);
