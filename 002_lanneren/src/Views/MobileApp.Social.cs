@@ -54,6 +54,7 @@ public sealed partial class MobileApp : UserControl
         if (app == null) return;
         app.MobileVcamWaitImg = path ?? "";
         app.SettingStringSave("MobileVcamWaitImg", app.MobileVcamWaitImg);
+        MobileCamPump.RefreshWaitFrame();
         RefreshVcamUi();
     }
 
