@@ -124,8 +124,10 @@ public sealed partial class OverlayWebCard
             tab.Url = core.Source ?? "";
             if (IsActive(tab) && _address.FocusState == FocusState.Unfocused) _address.Text = tab.Url;
             SaveSession();
+            // History: the visit now, its title once the page gives it; a private card keeps none.
+            if (!(tab.Owner ?? this)._private) OverlayWebPrefs.AddHistory(tab.Url, core.DocumentTitle ?? "");
         };
-        core.DocumentTitleChanged += (_, _) => { tab.Title = core.DocumentTitle ?? ""; PaintLabel(tab); };
+        core.DocumentTitleChanged += (_, _) => { tab.Title = core.DocumentTitle ?? ""; PaintLabel(tab); if (!(tab.Owner ?? this)._private) OverlayWebPrefs.TitleHistory(tab.Url, tab.Title); };
         core.NavigationStarting += (_, _) => { if (IsActive(tab)) PaintNav(); };
         core.NavigationCompleted += (_, _) => { PaintLabel(tab); if (IsActive(tab)) PaintNav(); };
         core.IsDocumentPlayingAudioChanged += (_, _) => { PaintLabel(tab); DispatcherQueue.TryEnqueue(PaintMedia); };
