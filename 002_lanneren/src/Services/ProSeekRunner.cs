@@ -329,7 +329,7 @@ internal static partial class ProSeekRunner
                 {
                     // Starting and kept states are measured alternately, so a warm-up in one run
                     // does not decide the result.
-                    var (c, f) = Alternate(rows, cts, baseRow, static () => { }, () => { });
+                    var (c, f) = Alternate(rows, cts, baseRow, () => ApplyKeptBasic(planWins, basePlan, picks, cts), () => ApplyBaseBasic(basePlan, picks, cts));
                     var d = Get(rows, "final");
                     if (c.Avg > 0 && f.Avg > 0) basicControl = RefOf(c);
                     basicFinal = d.State == SeekState.Done ? d : baseRow;
