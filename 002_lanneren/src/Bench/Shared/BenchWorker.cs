@@ -13,7 +13,7 @@ namespace LanneRen.Bench.Shared;
 /// Runs the Bench suite program as a child process and turns what it writes on standard output
 /// into events. The suite writes one JSON object a line:
 /// {"type":"status","text","frac","elapsed","total","errors"}, {"type":"loop",...BenchLoop fields},
-/// {"type":"result","kind","path","stopped"}; any other line goes to Log. Writing "stop" to its
+/// {"type":"result","kind","path","stopped","untrusted"}; any other line goes to Log. Writing "stop" to its
 /// standard input asks it to end; the run budget (seconds) is the hard limit.
 /// </summary>
 public sealed class BenchWorker : IDisposable
@@ -130,7 +130,7 @@ public sealed class BenchWorker : IDisposable
                 var path = Str(o, "path");
                 string data = "";
                 try { if (path.Length > 0 && File.Exists(path)) data = File.ReadAllText(path); } catch (IOException) { }
-                Result?.Invoke(new BenchResultMsg(Str(o, "kind"), data, path, Str(o, "stopped"), null));
+                Result?.Invoke(new BenchResultMsg(Str(o, "kind"), data, path, Str(o, "stopped"), Str(o, "untrusted")));
                 break;
             default:
                 Append(line);
