@@ -77,6 +77,14 @@ internal sealed partial class OverlayLayeredSurface
             x += w + gap;
         }
         if (boxes.Count == 0) return new HudLayout(boxes, Size.Empty, s, []);
+        // The HUD style's text alignment: a row narrower than the widest moves by its share of the room it leaves.
+        float share = OverlayHudStyle.AlignShare(OverlayHudStyle.Current.TextAlign);
+        for (int i = 0; i < boxes.Count; i++)
+        {
+            var r = boxes[i].Box;
+            int right = boxes.FindLast(o => o.Box.Y == r.Y)!.Box.Right;
+            boxes[i] = boxes[i] with { Box = r with { X = r.X + (int)Math.Round((width - right) * share) } };
+        }
         int height = y + h;
         float[] graph = advanced && app is { OverlayShowFrameGraph: true } && snap.FrameTimes.Length > 1 ? snap.FrameTimes : [];
         if (graph.Length > 0) height += gap + (int)Math.Round(GraphH * s);
@@ -90,32 +98,64 @@ internal sealed partial class OverlayLayeredSurface
 
     private static void DrawHud(Graphics g, HudLayout layout, Color accent)
     {
-        var theme = Theme();
-        float s = layout.Scale;
-        using var plate = new SolidBrush(OverlayHudTheme.Plate(theme));
-        using var edge = new Pen(OverlayHudTheme.Edge(theme));
-        using var ink = new SolidBrush(OverlayHudTheme.Ink(theme));
-        using var muted = new SolidBrush(OverlayHudTheme.Muted(theme));
-        using var hot = new SolidBrush(accent);
+        var style = OverlayHudStyle.Current;
+        var inks = HudInks(style, Theme(), accent, layout.Scale);
+        float s = layout.Scale, share = OverlayHudStyle.AlignShare(style.TileAlign);
+        string family = OverlayHudStyle.FontFamily(style);
+        using var plate = new SolidBrush(inks.Plate ?? Color.Transparent);
+        void text(string t, Font font, Color ink, float x, float y)
+        {
+            foreach (var (dx, dy, tint) in inks.Passes)
+            {
+                using var brush = new SolidBrush(tint ?? ink);
+                g.DrawString(t, font, brush, x + dx, y + dy);
+            }
+        }
         foreach (var b in layout.Boxes)
         {
             using var path = Round(new RectangleF(b.Box.X, b.Box.Y, b.Box.Width - 1, b.Box.Height - 1), OverlayLookPrefs.Radius * s);
-            g.FillPath(plate, path);
-            g.DrawPath(edge, path);
-            g.DrawString(b.Label, Font(LabelPx * s, false), muted, b.Box.X + BoxPad * s * 0.75f, b.Box.Y + 2 * s);
-            g.DrawString(b.Value, Font(ValuePx * s, true), b.Key == "fps" ? hot : ink, b.Box.X + BoxPad * s * 0.75f, b.Box.Y + 15 * s);
+            if (inks.Plate != null) g.FillPath(plate, path);
+            if (inks.Edge is { } edge) using (var pen = new Pen(edge)) g.DrawPath(pen, path);
+            // Tile alignment: each text takes the style's share of the room its box leaves it (same advance as the layout).
+            float pad = BoxPad * s * 0.75f, room = b.Box.Width - 2 * pad;
+            text(b.Label, Font(LabelPx * s, false, family), inks.Label,
+                b.Box.X + pad + Math.Max(0, room - b.Label.Length * LabelPx * s * Advance) * share, b.Box.Y + 2 * s);
+            text(b.Value, Font(ValuePx * s, true, family), b.Key == "fps" ? inks.Accent : inks.Value,
+                b.Box.X + pad + Math.Max(0, room - b.Value.Length * ValuePx * s * Advance) * share, b.Box.Y + 15 * s);
         }
         if (layout.Frames.Length < 2) return;
         // The frame-time line under the boxes, scaled to the slowest frame shown.
         float top = layout.Size.Height - GraphH * s, gh = GraphH * s, gw = layout.Size.Width;
-        using (var path = Round(new RectangleF(0, top, gw - 1, gh - 1), 6 * s)) g.FillPath(plate, path);
+        if (inks.Plate != null) using (var path = Round(new RectangleF(0, top, gw - 1, gh - 1), 6 * s)) g.FillPath(plate, path);
         float max = 1f;
         foreach (var f in layout.Frames) max = Math.Max(max, f);
         var pts = new PointF[layout.Frames.Length];
         for (int i = 0; i < pts.Length; i++)
             pts[i] = new PointF(4 + (gw - 8) * i / (pts.Length - 1), top + gh - 3 - (gh - 6) * layout.Frames[i] / max);
-        using var line = new Pen(accent, 1.5f * s);
+        using var line = new Pen(inks.Accent, 1.5f * s);
         g.DrawLines(line, pts);
+    }
+
+    /// <summary>What the saved HUD style makes of the skin's look: the plate at its opacity in its ink (null: none
+    /// drawn), the edge (null: none; the accent ink's, when one is set), the value, label and accent inks ("" takes the
+    /// skin's), and the passes each text is drawn in, first to last: EffectiveFx's black ring (outline) or shifted copy
+    /// (shadow), then the text itself (no tint).</summary>
+    internal static (Color? Plate, Color? Edge, Color Value, Color Label, Color Accent, List<(float Dx, float Dy, Color? Tint)> Passes)
+        HudInks(OverlayHudStyle.Look look, OverlayHudTheme theme, Color accent, float s)
+    {
+        static Color ink(string hex, Color skin) => OverlayHudStyle.TryInk(hex, out var c) ? c : skin;
+        Color hot = ink(look.AccentInk, accent), rim = Color.FromArgb(220, 8, 8, 10);
+        var passes = new List<(float Dx, float Dy, Color? Tint)>();
+        if (OverlayHudStyle.EffectiveFx(look) == "outline")
+            foreach (var (dx, dy) in new[] { (-1, -1), (0, -1), (1, -1), (-1, 0), (1, 0), (-1, 1), (0, 1), (1, 1) })
+                passes.Add((dx * s, dy * s, rim));
+        else if (OverlayHudStyle.EffectiveFx(look) == "shadow")
+            passes.Add((1.5f * s, 1.5f * s, rim));
+        passes.Add((0, 0, null));
+        return (look.Plate && look.PlateAlpha > 0
+                ? Color.FromArgb((int)Math.Round(look.PlateAlpha * 2.55), ink(look.PlateInk, OverlayHudTheme.Plate(theme))) : null,
+            look.Plate && look.Edge ? (look.AccentInk.Length > 0 ? Color.FromArgb(56, hot) : OverlayHudTheme.Edge(theme)) : null,
+            ink(look.ValueInk, OverlayHudTheme.Ink(theme)), ink(look.LabelInk, OverlayHudTheme.Muted(theme)), hot, passes);
     }
 
     /// <summary>The HUD as the style card shows it: a sample frame laid out no wider than px.</summary>

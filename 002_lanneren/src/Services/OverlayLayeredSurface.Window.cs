@@ -434,13 +434,14 @@ internal sealed partial class OverlayLayeredSurface : IDisposable
     private static OverlayHudTheme Theme() =>
         OverlayHudTheme.Find(OverlayPrefs.NormalizeSkin((Microsoft.UI.Xaml.Application.Current as App)?.OverlaySkin ?? ""));
 
-    private static readonly Dictionary<(float, bool), Font> Fonts = [];
+    private static readonly Dictionary<(float, bool, string), Font> Fonts = [];
 
-    private static Font Font(float px, bool bold)
+    /// <summary>A cached font; family "" is the surface's own Segoe UI (the HUD style's "no family override").</summary>
+    private static Font Font(float px, bool bold, string family = "")
     {
-        var key = (MathF.Round(px, 1), bold);
+        var key = (MathF.Round(px, 1), bold, family);
         if (!Fonts.TryGetValue(key, out var f))
-            Fonts[key] = f = new Font("Segoe UI", Math.Max(6f, key.Item1), bold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Pixel);
+            Fonts[key] = f = new Font(family.Length > 0 ? family : "Segoe UI", Math.Max(6f, key.Item1), bold ? FontStyle.Bold : FontStyle.Regular, GraphicsUnit.Pixel);
         return f;
     }
 

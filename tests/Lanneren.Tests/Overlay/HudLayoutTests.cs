@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.Runtime.CompilerServices;
 using lanneren;
 using lanneren.Engine.Windows;
@@ -22,5 +23,31 @@ public class HudLayoutTests
         var idle = OverlayLayeredSurface.MeasureHudSize(new OverlayHudSnapshot { FpsIdle = true, Cpu = "23%" }, app, 1000, advanced: true);
         Assert.True(idle.Width < live.Width);
         Assert.Equal("cpu", OverlayLayeredSurface.HudKeyAt(2, 2));
+    }
+
+    [Fact]
+    public void TheSavedStyleSetsPlateInksAndTextEffect()
+    {
+        var theme = OverlayHudTheme.Find("onyx");
+        var skin = Color.FromArgb(255, 1, 2, 3);
+        OverlayHudStyle.Look Preset(string id) => OverlayHudStyle.WithPreset(OverlayHudStyle.Defaults, OverlayHudStyle.Presets.First(p => p.Id == id).Value);
+
+        // The default look is the skin's own: its plate and edge, its inks, no text effect.
+        var d = OverlayLayeredSurface.HudInks(OverlayHudStyle.Defaults, theme, skin, 2f);
+        Assert.Equal((OverlayHudTheme.Plate(theme), OverlayHudTheme.Edge(theme), OverlayHudTheme.Ink(theme), skin),
+            (d.Plate, d.Edge, d.Value, d.Accent));
+        Assert.Single(d.Passes);
+
+        var contrast = OverlayLayeredSurface.HudInks(Preset("contrast"), theme, skin, 2f);
+        Assert.Equal((Color.FromArgb(255, 0, 0, 0), (Color?)null, Color.FromArgb(255, 255, 255, 255)), (contrast.Plate, contrast.Edge, contrast.Value));
+
+        // esport: no plate, outlined text (a ring of 8 dark passes at 1 px times scale, then the text), its own accent.
+        var esport = OverlayLayeredSurface.HudInks(Preset("esport"), theme, skin, 2f);
+        Assert.Equal(((Color?)null, (Color?)null, Color.FromArgb(255, 0xFF, 0xD2, 0x4D)), (esport.Plate, esport.Edge, esport.Accent));
+        Assert.Equal(9, esport.Passes.Count);
+        Assert.Equal((-2f, -2f), (esport.Passes[0].Dx, esport.Passes[0].Dy));
+        Assert.Null(esport.Passes[^1].Tint);
+
+        Assert.Equal(2, OverlayLayeredSurface.HudInks(Preset("glass"), theme, skin, 2f).Passes.Count);
     }
 }
