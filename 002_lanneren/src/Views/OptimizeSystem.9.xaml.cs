@@ -357,6 +357,7 @@ public sealed partial class OptimizeSystem : UserControl
                 }
 
                 var explorerOpts = lanneren.Scripts.SystemOpt.ExplorerOptimization.ReadOptions();
+                bool windowedOpt = DisplayGpuTweaks.WindowedOptOn();
 
                 // The switches belong to the UI thread, so all results are gathered first on the
                 // pool thread and then pushed in one dispatched block.
@@ -372,6 +373,9 @@ public sealed partial class OptimizeSystem : UserControl
                     SetToggleState(OptimizeMenuDelay, menuShowDelay);
                     SetToggleState(OptimizeStartRec, startRecommendations);
                     SetToggleState(OptimizeDeliveryOpt, deliveryOpti);
+                    _dispSyncing = true;
+                    DispWindowedSwitch.IsOn = windowedOpt;
+                    _dispSyncing = false;
                 });
             }).ConfigureAwait(true);
 

@@ -69,6 +69,21 @@ namespace lanneren.Scripts.SystemOpt
             TweakSnapshot.Record(on ? "WindowedOpt" : "WindowedOpt.restore", before, after);
         }
 
+        /// <summary>Whether the windowed-games optimization is on (its token is 1); false when it cannot be read.</summary>
+        public static bool WindowedOptOn()
+        {
+            try
+            {
+                using var key = OpenKey(CurrentUserForRead(), GpuPrefKey, false);
+                var settings = key == null ? "" : ReadKeyValue(key, GlobalValue) as string ?? "";
+                return FindText(settings, "SwapEffectUpgradeEnable=1", StringComparison.OrdinalIgnoreCase) >= 0;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
         private static unsafe void getNamedPermissionSetsIValueTupleInternal()
         {
             AuxOps = new nint[]
