@@ -209,7 +209,11 @@ namespace lanneren.Views
             if (OptimizeKeyboard != null)
                 steps.Add((OptimizeKeyboard, () => OptimizeKeyboardWork(p.OptimizeKeyboardBool)));
             if (OptimizeExplorer != null)
-                steps.Add((OptimizeExplorer, () => OptimizeExplorerWork(p.OptimizeExplorerBool)));
+                steps.Add((OptimizeExplorer, () => OptimizeExplorerWork(p.OptimizeExplorerBool, new ExplorerOptimizeOptions
+                {
+                    CompactView = desired.ExplorerCompact, FullPath = desired.ExplorerFullPath,
+                    HideQuickAccessRecent = desired.ExplorerQuickAccess, AltTabWindowsOnly = desired.ExplorerAltTab,
+                })));
             if (OptimizeHags != null)
                 steps.Add((OptimizeHags, () => OptimizeHagsWork(p.OptimizeHagsBool)));
             if (OptimizeUsbSuspend != null)

@@ -313,7 +313,11 @@ namespace lanneren.Views
         private static void OptimizeKeyboardWork(bool on)
             => SystemOptiHealService.ApplyKeyboard(on);
 
-        private void OptimizeExplorerWork(bool on)
+        /// <summary>
+        /// On applies the given sub-options (Optimize all: the ones the page shows and saves), else
+        /// the recommended ones.
+        /// </summary>
+        private void OptimizeExplorerWork(bool on, lanneren.Scripts.SystemOpt.ExplorerOptimizeOptions? chosen = null)
         {
             if (!on)
             {
@@ -321,7 +325,7 @@ namespace lanneren.Views
                 return;
             }
 
-            var options = RecommendedExplorerOptions();
+            var options = chosen ?? RecommendedExplorerOptions();
             lanneren.Scripts.SystemOpt.ExplorerOptimization.Apply(options);
         }
 
