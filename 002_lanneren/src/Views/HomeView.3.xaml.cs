@@ -105,6 +105,9 @@ public sealed partial class HomeView : UserControl
         _ramUpsellTimer?.Stop();
         if (HomeClearRamUpsellPanel is not null)
             HomeClearRamUpsellPanel.Visibility = Visibility.Collapsed;
+        // The Pro upsell the brief clear-RAM upsell stood in for comes back.
+        if (HomeProUpsellPanel is not null)
+            HomeProUpsellPanel.Visibility = Visibility.Visible;
     }
 
     private void NavigateFromCockpit(MenuTarget target)
