@@ -171,7 +171,16 @@ namespace lanneren.Services
                     else ApplyMouse(true);
                 });
                 Heal("keyboard", want.KeyboardOptimize, () => On(SystemOptiSteps.KeyboardOptimize("check")), () => ApplyKeyboard(true));
-                Heal("explorer", want.ExplorerOptimize, () => On(SystemOptiSteps.ExplorerOptimize("check")), () => ApplyExplorer(true));
+                Heal("explorer", want.ExplorerOptimize, () => On(SystemOptiSteps.ExplorerOptimize("check")), () =>
+                {
+                    if (want.ExplorerExtrasSaved)
+                        ExplorerOptimization.Apply(new ExplorerOptimizeOptions
+                        {
+                            CompactView = want.ExplorerCompact, FullPath = want.ExplorerFullPath,
+                            HideQuickAccessRecent = want.ExplorerQuickAccess, AltTabWindowsOnly = want.ExplorerAltTab,
+                        });
+                    else ApplyExplorer(true);
+                });
                 Heal("usb", want.UsbSelectiveSuspend, () => On(SystemOptiSteps.UsbSelectiveSuspend("check")), () => ApplyUsb(true));
                 // HAGS and VBS need a restart and are left to the page, where the user sees that.
 
