@@ -386,6 +386,7 @@ public sealed partial class HomeView : UserControl
         // Writes the inverted setting first. ApplyEnabled then acts on the stored value.
         app.SettingUse("OverlayHudEnabled", !app.OverlayHudEnabled);
         OverlayHudService.ApplyEnabled();
+        UpdateCockpitStatusUi();
     }
 
     private void MobileServerAutostartMenu_Opened(object sender, object e)
