@@ -112,7 +112,7 @@ public static partial class OptimizeRunner
         // files and reports alone do not count, so enabling only those turns the session back off.
         if (desiredOn && !HasAnyBasicServiceGroup(app))
         {
-            app.BasicSessionOn = false;
+            desiredOn = app.BasicSessionOn = false;
             AppLog.Info("Basic cancelled — no service group was saved");
         }
 
