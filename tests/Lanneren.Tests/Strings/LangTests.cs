@@ -38,4 +38,15 @@ public class LangTests
         Assert.NotEmpty(keys);
         Assert.All(keys, k => Assert.False(lang.ResourceManager.GetString(k, CultureInfo.InvariantCulture) is null || pl.GetString(k) is null, k));
     }
+
+    // The Home RAM clean schedule box labels every choice with RamCleanSchedule.LabelKey; a key in no
+    // lang file shows as the raw key.
+    [Fact]
+    public void Every_ram_clean_schedule_choice_has_english_and_polish_label()
+    {
+        var pl = lang.ResourceManager.GetResourceSet(CultureInfo.GetCultureInfo("pl"), true, false);
+
+        Assert.All(lanneren.Services.RamCleanSchedule.Choices.Select(lanneren.Services.RamCleanSchedule.LabelKey),
+            k => Assert.False(lang.ResourceManager.GetString(k, CultureInfo.InvariantCulture) is null || pl.GetString(k) is null, k));
+    }
 }
