@@ -35,13 +35,14 @@ public sealed partial class Mobile_server
 
     public event EventHandler? RunningStateChanged;
 
-    /// <summary>PIN the phone must send: the one set on the Mobile page, else one made at start.</summary>
+    /// <summary>PIN the phone must send: the one set on the Mobile page while its PIN switch is on, else one made at start.</summary>
     public string DisplayPin
     {
         get
         {
-            // The same store App.MobilePin writes.
-            string set = UserDataVault.IsInitialized ? UserDataVault.GetSettingValue("LanneRenMobilePIN") ?? "" : "";
+            // The same store App.MobilePin and the page's PIN switch (PINCodeMobileAppBool) write.
+            string set = UserDataVault.IsInitialized && UserDataVault.GetSettingBool("PINCodeMobileAppBool", false)
+                ? UserDataVault.GetSettingValue("LanneRenMobilePIN") ?? "" : "";
             return set.Length == 4 && set.All(char.IsAsciiDigit) ? set : _generatedPin;
         }
     }

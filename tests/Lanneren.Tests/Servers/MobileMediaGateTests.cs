@@ -30,6 +30,7 @@ public class MobileMediaGateTests
     {
         UserDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-media-").FullName);
         UserDataVault.UpsertSettingValue("LanneRenMobilePIN", "4821");
+        UserDataVault.UpsertSettingBool("PINCodeMobileAppBool", true);
         var server = new Mobile_server();
         await server.StartServerAsync();
         try

@@ -18,7 +18,7 @@ public class MobileServerTests
     }
 
     [Fact]
-    public async Task Phone_pairs_with_the_pin_only_and_then_lists_files()
+    public async Task Phone_pairs_with_the_pin_only_while_the_pin_switch_is_on_and_then_lists_files()
     {
         UserDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-mobile-").FullName);
         UserDataVault.UpsertSettingValue("LanneRenMobilePIN", "4821");
@@ -32,6 +32,9 @@ public class MobileServerTests
 
             var list = new { function = "SWAPI", op = "file.list", id = 1 };
             Assert.Equal("auth", (string?)(await Ask(ws, list))["error"]);
+            // The Mobile page's PIN switch is off: its stored PIN does not pair.
+            Assert.Equal("bad", (string?)(await Ask(ws, new { function = "PASSWORD", value = "4821" }))["value"]);
+            UserDataVault.UpsertSettingBool("PINCodeMobileAppBool", true);
             Assert.Equal("bad", (string?)(await Ask(ws, new { function = "PASSWORD", value = "4822" }))["value"]);
             Assert.Equal("ok", (string?)(await Ask(ws, new { function = "PASSWORD", value = "4821" }))["value"]);
 
@@ -50,6 +53,7 @@ public class MobileServerTests
     {
         UserDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-opt-").FullName);
         UserDataVault.UpsertSettingValue("LanneRenMobilePIN", "4821");
+        UserDataVault.UpsertSettingBool("PINCodeMobileAppBool", true);
         ProDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-opt-pro-").FullName);
         ProDataVault.SetList(ProDataVault.ListKeys.AddonKillProcessList, "game.exe;tool.exe;");
         var server = new Mobile_server();
