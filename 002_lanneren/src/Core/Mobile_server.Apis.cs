@@ -18,9 +18,13 @@ public sealed partial class Mobile_server
                 break;
             case "opt.state": result = MobileOptApi.Snapshot(); break;
             case "opt.set":
-                // SetFlag and SetString answer null when the option was set, else an error code.
+                // SetFlag, SetString and SetDelayMs answer null when the option was set, else an error code.
+                // The PRO loop delay (opt.state's delayMs) goes under its setting key, the milliseconds as value
+                // (none: 2000, the delay opt.state reports while none is stored).
                 string key = data.Value<string>("key") ?? "";
-                err = MobileOptApi.IsStringOptKey(key)
+                err = key == "delay_time"
+                    ? MobileOptApi.SetDelayMs(int.TryParse(data.Value<string>("value"), out int ms) ? ms : 2000, out _)
+                    : MobileOptApi.IsStringOptKey(key)
                     ? MobileOptApi.SetString(key, data.Value<string>("value") ?? "", out _)
                     : MobileOptApi.SetFlag(key, data.Value<bool?>("on") ?? false, out _);
                 result = err == null ? new JObject { ["key"] = key } : null;
