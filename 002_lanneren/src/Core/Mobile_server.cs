@@ -19,7 +19,8 @@ namespace lanneren.Core;
 /// <c>{"function":"SWAPI","op":"file.list","id":1,"data":{...}}</c>, answered with
 /// <c>{"function":"SWAPI","op":"file.list","id":1,"ok":true,"data":{...}}</c> or
 /// <c>"ok":false,"error":"..."</c>. The PC pushes option changes as
-/// <c>{"function":"OptimizePro","value":"ON"|"OFF"}</c>. A UDP datagram "swfind" on the same port is
+/// <c>{"function":"OptimizePro","value":"ON"|"OFF"}</c>; a paired phone sends the same to switch Basic or PRO
+/// (<c>"value":"check"</c> reads it) and gets the state back. A UDP datagram "swfind" on the same port is
 /// answered with the pairing payload of <see cref="MobileLanInfo"/>.
 /// </summary>
 public sealed partial class Mobile_server
@@ -150,6 +151,18 @@ public sealed partial class Mobile_server
             return new JObject { ["function"] = "PASSWORD", ["value"] = ok ? "ok" : "bad" };
         }
 
+        // The phone's optimisation switches, answered in the shape the PC pushes them (SendOptionChangeONOFF).
+        if (function is "OptimizeBasic" or "OptimizePro")
+        {
+            var state = new JObject { ["function"] = function };
+            if (!(_authed.TryGetValue(id, out bool paired) && paired)) return Fail(state, "auth");
+            string value = msg.Value<string>("value") ?? "";
+            if (!MobileFeatSettings.AllowPipe(function, value)) return Fail(state, "feat_off");
+            MobileLiveLog.NoteOp(function, value);
+            state["value"] = SwitchOptimize(function == "OptimizePro", value) ? "ON" : "OFF";
+            return state;
+        }
+
         string op = msg.Value<string>("op") ?? "";
         var reply = new JObject { ["function"] = "SWAPI", ["op"] = op, ["id"] = msg["id"]?.DeepClone() };
         var data = msg["data"] as JObject ?? new JObject();
@@ -197,6 +210,23 @@ public sealed partial class Mobile_server
         reply["ok"] = true;
         reply["data"] = result;
         return reply;
+    }
+
+    /// <summary>
+    /// ON/OFF switches Basic or PRO as the tray does (PRO only with its licence or trial); any other
+    /// value ("check") only reads it. Answers the state the switch goes to.
+    /// </summary>
+    private static bool SwitchOptimize(bool pro, string value)
+    {
+        App? app;
+        try { app = Microsoft.UI.Xaml.Application.Current as App; } catch { app = null; }
+        if (app == null) return false;
+        bool on = pro ? app.optimizePro : app.optimize;
+        bool want = string.Equals(value, "ON", StringComparison.OrdinalIgnoreCase);
+        if (want == on || (!want && !string.Equals(value, "OFF", StringComparison.OrdinalIgnoreCase))) return on;
+        if (pro && !app.HasProCatalogAccess()) return on;
+        _ = pro ? lanneren.Services.OptimizeRunner.OptimizePro_Run(true, want) : lanneren.Services.OptimizeRunner.OptimizeBasic_Run(want);
+        return want;
     }
 
     private static JObject Fail(JObject reply, string error)

@@ -74,4 +74,25 @@ public class MobileServerTests
         }
         finally { server.StopServer(); }
     }
+
+    // The phone's optimisation switch (the pipe call the PC pushes as {"function":"OptimizeBasic","value":"ON"|"OFF"}).
+    [Fact]
+    public async Task A_paired_phone_reads_the_basic_optimisation_switch()
+    {
+        UserDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-optsw-").FullName);
+        var server = new Mobile_server();
+        await server.StartServerAsync();
+        try
+        {
+            using var ws = new ClientWebSocket();
+            await ws.ConnectAsync(new Uri($"ws://127.0.0.1:{server.TCP_PORT}/"), default);
+            var check = new { function = "OptimizeBasic", value = "check" };
+            Assert.Equal("auth", (string?)(await Ask(ws, check))["error"]);
+            Assert.Equal("ok", (string?)(await Ask(ws, new { function = "PASSWORD", ticket = server.PairTicket }))["value"]);
+            var reply = await Ask(ws, check);
+            Assert.Equal("OptimizeBasic", (string?)reply["function"]);
+            Assert.Equal("OFF", (string?)reply["value"]);
+        }
+        finally { server.StopServer(); }
+    }
 }
