@@ -40,6 +40,8 @@ public sealed partial class Mobile_server
         {
             case "media.hello": result = MobileMediaGate.HelloPayload(data.Value<bool?>("rotate") ?? false); err = "media_off"; break;
             case "feat.state": result = MobileFeatSettings.Snapshot(); break;
+            // A feat the phone found off: the PC window comes up on that feat's switch.
+            case "feat.highlight": MobileFeatHighlight.Show(data.Value<string>("key") ?? ""); result = new JObject(); break;
             case "macro.list": case "macro.run": case "opt.state": case "opt.set":
             case "opt.candidates": case "opt.get": case "opt.list": case "opt.profile":
                 handled = false;
