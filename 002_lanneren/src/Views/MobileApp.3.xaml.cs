@@ -223,37 +223,27 @@ namespace lanneren.Views
 
         private void PinBox1_TextChanged(object sender, TextChangedEventArgs e)
         {
-            if (PinBox1.Text.Length == 1)
-            {
-                PinBox2.Focus(FocusState.Programmatic);
-                // Boxes 1 to 3 forward their digit (index 0 to 2) and move focus on only when they
-                // hold exactly one character.
-                AppCurrent?.MobilePin(0, PinBox1.Text);
-            }
+            // Boxes 1 to 3 move focus on only when they hold a digit; each box forwards its text
+            // (index 0 to 2), so an emptied box clears its digit of the stored PIN.
+            if (PinBox1.Text.Length == 1) PinBox2.Focus(FocusState.Programmatic);
+            AppCurrent?.MobilePin(0, PinBox1.Text);
             SyncPairPinReadout();
         }
         private void PinBox2_TextChanged(object sender, TextChangedEventArgs e)
         {
-            if (PinBox2.Text.Length == 1)
-            {
-                PinBox3.Focus(FocusState.Programmatic);
-                AppCurrent?.MobilePin(1, PinBox2.Text);
-            }
+            if (PinBox2.Text.Length == 1) PinBox3.Focus(FocusState.Programmatic);
+            AppCurrent?.MobilePin(1, PinBox2.Text);
             SyncPairPinReadout();
         }
         private void PinBox3_TextChanged(object sender, TextChangedEventArgs e)
         {
-            if (PinBox3.Text.Length == 1)
-            {
-                PinBox4.Focus(FocusState.Programmatic);
-                AppCurrent?.MobilePin(2, PinBox3.Text);
-            }
+            if (PinBox3.Text.Length == 1) PinBox4.Focus(FocusState.Programmatic);
+            AppCurrent?.MobilePin(2, PinBox3.Text);
             SyncPairPinReadout();
         }
         private void PinBox4_TextChanged(object sender, TextChangedEventArgs e)
         {
-            // The last box always forwards its text, even when empty, and has no box to move focus
-            // to.
+            // The last box has no box to move focus to.
             AppCurrent?.MobilePin(3, PinBox4.Text);
             SyncPairPinReadout();
         }
