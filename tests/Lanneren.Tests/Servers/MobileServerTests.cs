@@ -18,7 +18,7 @@ public class MobileServerTests
     }
 
     [Fact]
-    public async Task Phone_pairs_with_the_pin_only_and_then_lists_files()
+    public async Task Phone_pairs_with_the_pin_only_while_the_pin_switch_is_on_and_then_lists_files()
     {
         UserDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-mobile-").FullName);
         UserDataVault.UpsertSettingValue("LanneRenMobilePIN", "4821");
@@ -32,6 +32,9 @@ public class MobileServerTests
 
             var list = new { function = "SWAPI", op = "file.list", id = 1 };
             Assert.Equal("auth", (string?)(await Ask(ws, list))["error"]);
+            // The Mobile page's PIN switch is off: its stored PIN does not pair.
+            Assert.Equal("bad", (string?)(await Ask(ws, new { function = "PASSWORD", value = "4821" }))["value"]);
+            UserDataVault.UpsertSettingBool("PINCodeMobileAppBool", true);
             Assert.Equal("bad", (string?)(await Ask(ws, new { function = "PASSWORD", value = "4822" }))["value"]);
             Assert.Equal("ok", (string?)(await Ask(ws, new { function = "PASSWORD", value = "4821" }))["value"]);
 
@@ -50,6 +53,7 @@ public class MobileServerTests
     {
         UserDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-opt-").FullName);
         UserDataVault.UpsertSettingValue("LanneRenMobilePIN", "4821");
+        UserDataVault.UpsertSettingBool("PINCodeMobileAppBool", true);
         ProDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-opt-pro-").FullName);
         ProDataVault.SetList(ProDataVault.ListKeys.AddonKillProcessList, "game.exe;tool.exe;");
         var server = new Mobile_server();
@@ -67,6 +71,27 @@ public class MobileServerTests
             var candidates = await Ask(ws, new { function = "SWAPI", op = "opt.candidates", id = 2, data = new { list = "nope" } });
             Assert.True((bool?)candidates["ok"], candidates.ToString());
             Assert.Empty(candidates["data"]!["candidates"]!);
+        }
+        finally { server.StopServer(); }
+    }
+
+    // The phone's optimisation switch (the pipe call the PC pushes as {"function":"OptimizeBasic","value":"ON"|"OFF"}).
+    [Fact]
+    public async Task A_paired_phone_reads_the_basic_optimisation_switch()
+    {
+        UserDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-optsw-").FullName);
+        var server = new Mobile_server();
+        await server.StartServerAsync();
+        try
+        {
+            using var ws = new ClientWebSocket();
+            await ws.ConnectAsync(new Uri($"ws://127.0.0.1:{server.TCP_PORT}/"), default);
+            var check = new { function = "OptimizeBasic", value = "check" };
+            Assert.Equal("auth", (string?)(await Ask(ws, check))["error"]);
+            Assert.Equal("ok", (string?)(await Ask(ws, new { function = "PASSWORD", ticket = server.PairTicket }))["value"]);
+            var reply = await Ask(ws, check);
+            Assert.Equal("OptimizeBasic", (string?)reply["function"]);
+            Assert.Equal("OFF", (string?)reply["value"]);
         }
         finally { server.StopServer(); }
     }
