@@ -48,9 +48,6 @@ internal static partial class GpuPowerRegistry
         _ => Array.Empty<Row>(),
     };
 
-    /// <summary>Writes the row and gives the status text shown under the switches.</summary>
-    public static string Apply(string gpuName, Row row, bool on) => Set(gpuName, row, on);
-
     /// <summary>"ok", "miss" (no display-class key names this adapter) or "fail".</summary>
     public static string Set(string gpuName, Row row, bool on)
     {

@@ -48,15 +48,8 @@ public sealed partial class OptimizeGpuV : UserControl
                 IsOn = on, OnContent = "", OffContent = "",
                 MinWidth = 0, VerticalAlignment = VerticalAlignment.Center
             };
-            sw.Toggled += (_, _) =>
-            {
-                string result = "";
-                // Any error from the apply is shown as status text; the reboot note is added in
-                // both cases because the change only takes effect after a restart.
-                try { result = GpuPowerRegistry.Apply(gpuName, copy, sw.IsOn); }
-                catch (Exception e) { result = e.Message; }
-                status.Text = result + " - " + Get("gpu_reg_reboot");
-            };
+            // The write, its status text, the restart mark and the switch put back after a failed write.
+            sw.Toggled += (_, _) => RegistryRow_Toggled(gpuName, status, copy, sw);
 
             var labelStack = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             var head = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
