@@ -414,7 +414,11 @@ public sealed partial class OptimizeGpuV : UserControl
             // thread so the driver call does not block the UI thread. The status text is set after
             // the await, back on the UI thread.
             string result = applyAsync != null ? await applyAsync(v) : await Task.Run(() => apply(v));
-            if (_tuneStatus != null) _tuneStatus.Text = result;
+            // The driver answers a code ("ok", "admin", ...), which ShowTuneResult words; the
+            // warning the core and memory rows add after the code stays behind those words.
+            int cut = result.IndexOf(' ');
+            ShowTuneResult(cut < 0 ? result : result[..cut]);
+            if (cut >= 0 && _tuneStatus != null) _tuneStatus.Text += result[cut..];
         };
         return RowShell(label, hint, read, slider, btn, null, warn, null, beta);
     }
