@@ -93,13 +93,15 @@ public sealed partial class BiosTuneGuideView : UserControl
 
     /// <summary>
     /// Wejście na kartę: świeża diagnoza (albo poprzednia, gdy nie ma nowej),
-    /// aktywna sesja z magazynu i pełny render widoku.
+    /// aktywna (albo wstrzymana) sesja z magazynu i pełny render widoku.
     /// </summary>
     internal void Enter(BiosTuneDiagnosis d)
     {
         // A null argument keeps the diagnosis already held.
         _diag = d ?? _diag;
-        _session ??= BiosTuneStore.ActiveSession();
+        // A paused session does not come back at start, but the guide shows it, so it can be resumed.
+        _session ??= BiosTuneStore.ActiveSession()
+            ?? BiosTuneStore.LoadSessions().FirstOrDefault(x => !x.Demo && x.Status == "paused");
         Render();
         _ = CheckEndedOnServerAsync();
         _ = BiosTuneRuleData.RefreshAsync();
