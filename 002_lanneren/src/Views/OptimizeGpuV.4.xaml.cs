@@ -55,8 +55,8 @@ public sealed partial class OptimizeGpuV : UserControl
     private TextBlock GpuErrorText, GpuDeviceName;
     private Button GpuRereadBtn, TestPro;
 
-    // Mise en page de la page GPU : corps Pro (bandeau d'erreur, squelette, résultats), chargeur,
-    // erreur + relecture, nom du GPU, puis l'accroche payante et ses actions.
+    // Mise en page de la page GPU : corps Pro (bandeau d'erreur avec son texte et la relecture,
+    // squelette, résultats), chargeur, nom du GPU, puis l'accroche payante et ses actions.
     public void InitializeComponent()
     {
         Resources["SystemCard"] = new Style(typeof(Border))
@@ -86,7 +86,7 @@ public sealed partial class OptimizeGpuV : UserControl
         GpuContentRoot = new StackPanel { Spacing = 16, RenderTransform = ContentShift };
         GpuContentRoot.Loaded += Gpu_Loaded;
 
-        GpuErrorBanner = new Border();
+        GpuErrorBanner = new Border { Visibility = Visibility.Collapsed };
         GpuSkeleton = new StackPanel();
         GpuReadyHost = new StackPanel();
         GpuProBody = new StackPanel { Spacing = 16 };
@@ -103,12 +103,12 @@ public sealed partial class OptimizeGpuV : UserControl
         GpuContentRoot.Children.Add(GpuLoadingPanel);
 
         GpuErrorText = new TextBlock { Foreground = BrushOf("SwMutedBrush"), FontFamily = FontFrom("SwFont"), FontSize = 13, TextWrapping = TextWrapping.Wrap };
-        GpuRereadBtn = new Button();
+        GpuRereadBtn = new Button { Content = lanneren.Properties.Langs.lang.TryAgain };
         GpuRereadBtn.Click += GpuReread_Click;
         var errorRow = new StackPanel { Spacing = 8 };
         errorRow.Children.Add(GpuErrorText);
         errorRow.Children.Add(GpuRereadBtn);
-        GpuContentRoot.Children.Add(errorRow);
+        GpuErrorBanner.Child = errorRow;
 
         GpuDeviceName = new TextBlock { Foreground = BrushOf("SwFgBrush"), FontFamily = FontFrom("SwFontBold"), FontSize = 20, VerticalAlignment = VerticalAlignment.Center };
         var header = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
