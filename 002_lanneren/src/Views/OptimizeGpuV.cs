@@ -94,9 +94,10 @@ namespace lanneren.Views
         // driver's readback becomes eligible for 'apply at logon'; everything else disables it.
         private async Task RunBootTestAsync(Button test)
         {
-            // Re-entry guard: a second click while a test runs, or a click before the sliders and
-            // status exist, does nothing.
-            if (_bootTesting || _powerSlider == null || _coreSlider == null || _memSlider == null || _tuneStatus == null) return;
+            // Re-entry guard: a second click while a test runs, or a click before the offset sliders
+            // and status exist, does nothing. A card without a power limit has no power slider and
+            // tests without one, as the curve it saves (power -1) and its match allow.
+            if (_bootTesting || _coreSlider == null || _memSlider == null || _tuneStatus == null) return;
             _bootTesting = true;
             test.IsEnabled = false;
             _tuneStatus.Text = LangExtension.Get("gpu_boot_testing");
