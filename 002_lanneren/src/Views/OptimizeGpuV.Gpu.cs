@@ -23,6 +23,8 @@ public sealed partial class OptimizeGpuV : UserControl
         var core = SliderValue(_coreSlider!);
         var mem = SliderValue(_memSlider!);
         var testedClock = ClockValue();
+        // What the card runs before the test, put back when the test fails.
+        var fallback = NvmlGpu.TryReadNamed(testedGpu);
         _passPeak = default;
         string applied = ApplySliders();
         if (applied != "ok")
@@ -42,6 +44,13 @@ public sealed partial class OptimizeGpuV : UserControl
         // The card was switched away or the probe did not hold: nothing is saved.
         if (outcome != "ok" || !string.Equals(testedGpu, _gpuName, StringComparison.Ordinal))
         {
+            // The untested curve does not stay on the card: the values read before the test go back.
+            if (fallback.Ok)
+            {
+                if (fallback.Tune.Offsets) { NvmlGpu.TrySetCore(fallback.Tune.CoreOffset, testedGpu); NvmlGpu.TrySetMem(fallback.Tune.MemOffset, testedGpu); }
+                if (fallback.Tune.Power) NvmlGpu.TrySetPower(fallback.Tune.PowerW, testedGpu);
+                if (fallback.Tune.ClockLock) NvmlGpu.TrySetClockLimit(fallback.Tune.ClockLimitMhz, testedGpu);
+            }
             _tuneStatus.Text = string.Format(CultureInfo.CurrentCulture, LangExtension.Get("gpu_boot_fail"), outcome, "");
             _tuneStatus.Foreground = BrushOf("SwWarnBrush");
             GpuBootTune.SetOn(false);
