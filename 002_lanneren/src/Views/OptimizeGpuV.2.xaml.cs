@@ -48,15 +48,8 @@ public sealed partial class OptimizeGpuV : UserControl
                 IsOn = on, OnContent = "", OffContent = "",
                 MinWidth = 0, VerticalAlignment = VerticalAlignment.Center
             };
-            sw.Toggled += (_, _) =>
-            {
-                string result = "";
-                // Any error from the apply is shown as status text; the reboot note is added in
-                // both cases because the change only takes effect after a restart.
-                try { result = GpuPowerRegistry.Apply(gpuName, copy, sw.IsOn); }
-                catch (Exception e) { result = e.Message; }
-                status.Text = result + " - " + Get("gpu_reg_reboot");
-            };
+            // The write, its status text, the restart mark and the switch put back after a failed write.
+            sw.Toggled += (_, _) => RegistryRow_Toggled(gpuName, status, copy, sw);
 
             var labelStack = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
             var head = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
@@ -421,7 +414,11 @@ public sealed partial class OptimizeGpuV : UserControl
             // thread so the driver call does not block the UI thread. The status text is set after
             // the await, back on the UI thread.
             string result = applyAsync != null ? await applyAsync(v) : await Task.Run(() => apply(v));
-            if (_tuneStatus != null) _tuneStatus.Text = result;
+            // The driver answers a code ("ok", "admin", ...), which ShowTuneResult words; the
+            // warning the core and memory rows add after the code stays behind those words.
+            int cut = result.IndexOf(' ');
+            ShowTuneResult(cut < 0 ? result : result[..cut]);
+            if (cut >= 0 && _tuneStatus != null) _tuneStatus.Text += result[cut..];
         };
         return RowShell(label, hint, read, slider, btn, null, warn, null, beta);
     }
