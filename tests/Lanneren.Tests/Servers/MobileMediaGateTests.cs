@@ -71,6 +71,7 @@ public class MobileMediaGateTests
     {
         UserDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-media-").FullName);
         UserDataVault.UpsertSettingValue("LanneRenMobilePIN", "4821");
+        UserDataVault.UpsertSettingBool("PINCodeMobileAppBool", true);
         var feeds = typeof(MobileCamPump).GetField("_avcFeeds", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
         var server = new Mobile_server();
         await server.StartServerAsync();
