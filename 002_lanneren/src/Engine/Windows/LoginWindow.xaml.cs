@@ -474,6 +474,8 @@ namespace lanneren.Engine.Windows
             var check_typ_lic = await functions.CheckLicenseStatusAsync();
             if (!check_typ_lic)
             {
+                HideAutoLoginUi(restoreLoginPanel: true);
+                LoginError.Text = LICENSEerror.Text;
                 FailLoginSession();
                 return;
             }
