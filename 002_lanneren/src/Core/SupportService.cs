@@ -28,7 +28,7 @@ internal enum TicketReplyMethod
 
 /// <summary>
 /// The support page's calls to the app's API, in the form BiosTuneAi already posts the chat in:
-/// a form post of "action" (+ "locale", the install's uid and the saved user name) to the API
+/// a form post of "action" (+ "locale", the saved account's uid and user name) to the API
 /// host, where the ApiAddress setting points it at a server; the reply is JSON with "ok" and
 /// "error" (daily_limit, rate_limited, captcha_invalid, reply_wait, closed, ...).
 /// </summary>

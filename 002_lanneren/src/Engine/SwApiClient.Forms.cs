@@ -16,15 +16,18 @@ namespace lanneren.Engine
         /// <summary>The saved user name and password (kept by Functions), or an empty array.</summary>
         public string[] GetLoginData() => new Functions().GetLoginData();
 
-        /// <summary>This install's uid for the friends calls: made once, then kept in the settings store; null before the store is open.</summary>
+        /// <summary>The uid of the saved account (the guest's without one) for the friends calls: made once, then kept in the
+        /// settings store; null before the store is open.</summary>
         public Task<string> GetUidOrEstablishAsync()
         {
             if (!UserDataVault.IsInitialized) return Task.FromResult<string>(null);
-            string uid = UserDataVault.GetSettingValue(UidSetting);
+            string account = GetLoginData()[0].Trim().ToLowerInvariant();
+            string setting = account.Length == 0 ? UidSetting : UidSetting + ":" + account;
+            string uid = UserDataVault.GetSettingValue(setting);
             if (string.IsNullOrWhiteSpace(uid))
             {
                 uid = Guid.NewGuid().ToString("N");
-                UserDataVault.UpsertSettingValue(UidSetting, uid);
+                UserDataVault.UpsertSettingValue(setting, uid);
             }
             return Task.FromResult(uid);
         }

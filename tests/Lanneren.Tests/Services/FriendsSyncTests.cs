@@ -47,6 +47,24 @@ public class FriendsSyncTests
         Assert.Equal(1, changed);
     }
 
+    // Signing out and in with another account on this PC: the friends page and the tray window read that account's state.
+    [Fact]
+    public async Task Another_account_signed_in_on_this_PC_gets_its_own_friends_state()
+    {
+        using var server = await ServerWithInviteAsync();
+        try
+        {
+            UserDataVault.WriteUserDataJson("""{"username":"Bob","password":"y"}""");
+            await FriendsSync.PollAsync();
+            Assert.Equal((null, true, 0), (FriendsSync.Current?.Me.Nick, FriendsSync.Current!.Me.NeedsNick, FriendsSync.Current.Incoming.Count));
+
+            UserDataVault.WriteUserDataJson("""{"username":"Ann","password":"x"}""");
+            await FriendsSync.PollAsync();
+            Assert.Equal("ann_1", FriendsSync.Current?.Me.Nick);
+        }
+        finally { ApiAddress.Value = ""; }
+    }
+
     [Fact]
     public async Task Server_gone_says_unavailable_and_keeps_the_last_good_state_as_stale()
     {
