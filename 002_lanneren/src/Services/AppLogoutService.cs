@@ -31,6 +31,7 @@ namespace lanneren.Services
             app.trialPartner = false;
             app.tb = "";
             app.ClearCockpitBusyFlags();
+            FriendsProfiles.Reset();
 
             // app.hwid is left untouched above, so the basic stamp uses the current machine id.
             try { LicenseOfflineGuard.StampLicenseType("basic", false, app.hwid); } catch { }
