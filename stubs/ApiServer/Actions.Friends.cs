@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 
 namespace ApiServer;
@@ -93,14 +92,9 @@ public sealed partial class ApiServer
 
         OnMember("friends_avatar_set", (r, me) =>
         {
-            if (r["img"].Length > 0)
-            {
-                byte[] image = Convert.FromBase64String(r["img"]);
-                string hash = Convert.ToHexString(SHA256.HashData(image))[..24].ToLowerInvariant();
-                me.AvatarImages[hash] = image;
-                me.Avatar = hash;
-            }
-            else if (r["preset"].Length > 0) me.Avatar = "preset:" + r["preset"];   // FriendAvatar.PresetPrefix: the app draws it from its official set
+            // An own photo is a PRO feature (the app's avatar menu offers it to paid PRO only); no member is paid.
+            if (r["img"].Length > 0) return Fail("need_pro");
+            if (r["preset"].Length > 0) me.Avatar = "preset:" + r["preset"];   // FriendAvatar.PresetPrefix: the app draws it from its official set
             else return Fail("bad_request");
             return Ok(new JsonObject { ["av"] = me.Avatar });
         });
