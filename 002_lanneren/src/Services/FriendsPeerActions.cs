@@ -2,14 +2,22 @@ using System.Threading.Tasks;
 
 namespace lanneren.Services;
 
-/// <summary>Remove, block and report one person on the friends server; true when the server took it.</summary>
+/// <summary>Remove, block and report one person on the friends server; true when the server took it. Each then asks for a
+/// friends sync, as the page's own actions do, so the lists show what the server did.</summary>
 internal sealed class FriendsPeerActions
 {
-    public async Task<bool> RemoveAsync(string pid) => (await FriendsApi.ByPid("friends_remove", pid)).Ok;
+    public Task<bool> RemoveAsync(string pid) => RunAsync("friends_remove", pid);
 
-    public async Task<bool> BlockAsync(string pid) => (await FriendsApi.ByPid("friends_block", pid)).Ok;
+    public Task<bool> BlockAsync(string pid) => RunAsync("friends_block", pid);
 
-    public async Task<bool> ReportAsync(string pid) => (await FriendsApi.ByPid("friends_report", pid)).Ok;
+    public Task<bool> ReportAsync(string pid) => RunAsync("friends_report", pid);
+
+    private static async Task<bool> RunAsync(string action, string pid)
+    {
+        bool ok = (await FriendsApi.ByPid(action, pid)).Ok;
+        FriendsSync.RequestNow();
+        return ok;
+    }
 }
 
 /// <summary>Friends changes reach the account's page through the next friends sync of a signed-in account.</summary>
