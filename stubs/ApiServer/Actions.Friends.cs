@@ -14,6 +14,9 @@ public sealed partial class ApiServer
                 return Fail("nick_invalid");
             if (State.Members.Values.Any(m => m != me && string.Equals(m.Nick, nick, StringComparison.OrdinalIgnoreCase)))
                 return Fail("nick_taken");
+            bool caseOnly = string.Equals(me.Nick, nick, StringComparison.OrdinalIgnoreCase);
+            if (!caseOnly && me.NickNextAt > Now()) return Fail("nick_cooldown");
+            if (!caseOnly) me.NickNextAt = Now() + 30 * 86400;
             me.Nick = nick;
             return Ok(new JsonObject { ["nick"] = nick });
         });
@@ -154,7 +157,7 @@ public sealed partial class ApiServer
         {
             ["me"] = new JsonObject
             {
-                ["nick"] = NullIfEmpty(me.Nick), ["code"] = me.Code, ["needs_nick"] = me.Nick.Length == 0,
+                ["nick"] = NullIfEmpty(me.Nick), ["code"] = me.Code, ["needs_nick"] = me.Nick.Length == 0, ["nick_next_at"] = me.NickNextAt,
                 ["privacy"] = int.TryParse(me.Privacy, out int privacy) ? privacy : 0,
                 ["status"] = LiveStatus(me), ["av"] = NullIfEmpty(me.Avatar),
             },

@@ -114,6 +114,8 @@ internal sealed class Member
     public string Pid { get; }
     public string Code { get; set; }
     public string Nick { get; set; } = "";
+    /// <summary>When the nick may change again (unix seconds; 0 before the first nick): once per 30 days, its case any time.</summary>
+    public long NickNextAt { get; set; }
     public string Status { get; set; } = "";
     public long StatusExpires { get; set; }
     public string Privacy { get; set; } = "";
