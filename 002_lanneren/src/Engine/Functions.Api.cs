@@ -260,20 +260,8 @@ namespace lanneren.Engine
             app.license_type = type;
         }
 
-        /// <summary>Signs the app out to a guest: no saved login, basic type, no trial or partner licence.</summary>
-        private static Task ApplyGuestLogoutAsync(App app)
-        {
-            if (app == null) return Task.CompletedTask;
-            try { UserDataVault.ClearCredentials(); } catch (Exception) { }
-            App.Username = App.Password = null;
-            app.username = "";
-            app.IsLoggedIn = false;
-            app.license_type = "basic";
-            app.trialbool = false;
-            app.trialPartner = false;
-            app.tb = "";
-            return Task.CompletedTask;
-        }
+        /// <summary>Signs the running app out to a guest, as the account page's sign-out does (AppLogoutService).</summary>
+        private static Task ApplyGuestLogoutAsync(App app) => lanneren.Services.AppLogoutService.ApplyGuestLogoutAsync();
 
         public async Task FreeApiLoginAsync() => await ApiAsync("free_api_login", ("hwid", GetHwid())).ConfigureAwait(false);
 
