@@ -454,7 +454,7 @@ public sealed partial class FriendsView : UserControl
 		PrivBiosPawn.Visibility = PawnIoInstaller.IsInstalled() ? Visibility.Collapsed : Visibility.Visible;
 		// The BIOS share state is fetched at most once per view instance; the ShareChanged event
 		// then triggers another render.
-		if (FriendsBios.Share < 0 && !_biosShareAsked)
+		if (!_biosShareAsked)
 		{
 			_biosShareAsked = true;
 			_ = FriendsBios.RefreshShareAsync();
