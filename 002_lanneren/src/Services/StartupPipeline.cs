@@ -504,11 +504,21 @@ public static partial class StartupPipeline
     private static async Task ShowLoginWindowAsync(Window owner)
     {
         var tcs = new TaskCompletionSource();
-        var login = new LoginWindow();
-        login.Closed += (_, _) => tcs.TrySetResult();
-        login.Activate();
-        if (Application.Current is App app && app.autologinbool)
-            login.StartAutoLoginFromExternal();
+        // The pipeline runs off the UI thread here: the window is made on the owner's thread, as the update window is.
+        void Show()
+        {
+            try
+            {
+                var login = new LoginWindow();
+                login.Closed += (_, _) => tcs.TrySetResult();
+                login.Activate();
+                if (Application.Current is App app && app.autologinbool)
+                    login.StartAutoLoginFromExternal();
+            }
+            catch (Exception) { tcs.TrySetResult(); }
+        }
+        if (owner.DispatcherQueue.HasThreadAccess) Show();
+        else if (!owner.DispatcherQueue.TryEnqueue(Show)) return;
         await tcs.Task.ConfigureAwait(false);
     }
 
