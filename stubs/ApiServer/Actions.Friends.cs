@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 
 namespace ApiServer;
@@ -15,6 +14,9 @@ public sealed partial class ApiServer
                 return Fail("nick_invalid");
             if (State.Members.Values.Any(m => m != me && string.Equals(m.Nick, nick, StringComparison.OrdinalIgnoreCase)))
                 return Fail("nick_taken");
+            bool caseOnly = string.Equals(me.Nick, nick, StringComparison.OrdinalIgnoreCase);
+            if (!caseOnly && me.NickNextAt > Now()) return Fail("nick_cooldown");
+            if (!caseOnly) me.NickNextAt = Now() + 30 * 86400;
             me.Nick = nick;
             return Ok(new JsonObject { ["nick"] = nick });
         });
@@ -93,14 +95,9 @@ public sealed partial class ApiServer
 
         OnMember("friends_avatar_set", (r, me) =>
         {
-            if (r["img"].Length > 0)
-            {
-                byte[] image = Convert.FromBase64String(r["img"]);
-                string hash = Convert.ToHexString(SHA256.HashData(image))[..24].ToLowerInvariant();
-                me.AvatarImages[hash] = image;
-                me.Avatar = hash;
-            }
-            else if (r["preset"].Length > 0) me.Avatar = "preset:" + r["preset"];   // FriendAvatar.PresetPrefix: the app draws it from its official set
+            // An own photo is a PRO feature (the app's avatar menu offers it to paid PRO only); no member is paid.
+            if (r["img"].Length > 0) return Fail("need_pro");
+            if (r["preset"].Length > 0) me.Avatar = "preset:" + r["preset"];   // FriendAvatar.PresetPrefix: the app draws it from its official set
             else return Fail("bad_request");
             return Ok(new JsonObject { ["av"] = me.Avatar });
         });
@@ -160,7 +157,7 @@ public sealed partial class ApiServer
         {
             ["me"] = new JsonObject
             {
-                ["nick"] = NullIfEmpty(me.Nick), ["code"] = me.Code, ["needs_nick"] = me.Nick.Length == 0,
+                ["nick"] = NullIfEmpty(me.Nick), ["code"] = me.Code, ["needs_nick"] = me.Nick.Length == 0, ["nick_next_at"] = me.NickNextAt,
                 ["privacy"] = int.TryParse(me.Privacy, out int privacy) ? privacy : 0,
                 ["status"] = LiveStatus(me), ["av"] = NullIfEmpty(me.Avatar),
             },
