@@ -34,7 +34,7 @@ public partial class App
     public bool FocusAssist_pro_onoff;
     public List<string> GamePriorityExcludeProcesses = new();
     public bool GamePriority_AutoOnLaunch;
-    public string GamePriority_pro_level = "";
+    public string GamePriority_pro_level = "AboveNormal";
     public bool GamePriority_pro_onoff;
     public bool GamesOnDgpu = true;
     public int HardwareRefreshIntervalMs = 4500;
