@@ -36,6 +36,7 @@ public sealed partial class OptimizeProV : Microsoft.UI.Xaml.Controls.UserContro
         {
             AppCurrent.MmcssGames_pro_level = level;
             AppCurrent.SettingStringSave(nameof(App.MmcssGames_pro_level), level);
+            SyncActiveEditProfileFromApp();
         }
     }
 
