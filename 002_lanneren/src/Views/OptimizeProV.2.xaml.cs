@@ -411,6 +411,7 @@ namespace lanneren.Views
             _ramUsageBackground = Ram_ussage_background_new.IsOn;
             if (!_proSettingsReady || _syncingProToggles)
                 return;
+            SetOptionSubPanelVisible(RamCleanSkipList_Panel, _ramUsageBackground, true);
             PersistProBool("ram_ussage_background", _ramUsageBackground);
 
             if (_ramUsageBackground)
