@@ -300,12 +300,23 @@ public sealed partial class ProProfilesWindow : AppWindowBase
             LangExtension.Get("pro_profiles_delete_yes"),
             () =>
             {
+                // Asked before the delete: afterwards the active id of a missing profile already
+                // reads as the default's.
+                bool wasActive = ProSettingsProfileStore.GetActiveEditProfileId()
+                    .Equals(id, StringComparison.OrdinalIgnoreCase);
                 if (!ProSettingsProfileStore.Delete(id)) return;
                 // If the deleted profile was the active edit one, the active id falls back to the
-                // default so it never points at a missing profile.
-                if (ProSettingsProfileStore.GetActiveEditProfileId()
-                    .Equals(id, StringComparison.OrdinalIgnoreCase))
+                // default so it never points at a missing profile, and the app takes the default's
+                // settings back from the deleted profile's.
+                if (wasActive)
+                {
                     ProSettingsProfileStore.SetActiveEditProfileId(ProSettingsProfileStore.DefaultId);
+                    if (Application.Current is App app)
+                    {
+                        ProSettingsProfileStore.GetDefault().Settings.ApplyToApp(app, isDefault: true);
+                        app.NotifyOptimizeStepUiChanged();
+                    }
+                }
                 ReloadProfiles(ProSettingsProfileStore.DefaultId);
                 ShowStatus(LangExtension.Get("pro_profiles_deleted"));
             });
