@@ -235,12 +235,12 @@ namespace lanneren.Views
         }
 
         /// <summary>
-        /// Delay changes are ignored while optimization is on, so the delay of a live session
-        /// cannot change mid-run.
+        /// A change while optimization is on is saved for the next session: a session takes its
+        /// delay at entry, so the delay of a live session does not change mid-run.
         /// </summary>
         private void ComboDelayTimePro_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (_syncingProToggles || !_proSettingsReady || _optimizePro)
+            if (_syncingProToggles || !_proSettingsReady)
                 return;
             if (ComboDelayTimePro.SelectedItem is not ComboBoxItem item)
                 return;
@@ -284,7 +284,7 @@ namespace lanneren.Views
 
         private void ComboDelayIdlePro_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (_syncingProToggles || !_proSettingsReady || _optimizePro)
+            if (_syncingProToggles || !_proSettingsReady)
                 return;
             if (ComboDelayIdlePro.SelectedItem is not ComboBoxItem)
                 return;
