@@ -271,8 +271,9 @@ namespace lanneren.Engine
         //refresh shortcut
         public void RefreshShortcutOnly()
         {
-            // Only while the scan loop runs (PRO on); the check runs as the loop's own, with no token.
-            if (!isTaskRunning)
+            var app = Application.Current as App;
+            if (app?.OptimizerCancellationTokenSource == null ||
+                app.OptimizerCancellationTokenSource.IsCancellationRequested)
                 return;
 
             // If a check is already running the refresh is skipped instead of waiting, so the
@@ -282,7 +283,7 @@ namespace lanneren.Engine
 
             try
             {
-                ExecuteFullscreenCheck(CancellationToken.None);
+                ExecuteFullscreenCheck(app.OptimizerCancellationTokenSource.Token);
             }
             catch (OperationCanceledException)
             {
