@@ -47,7 +47,7 @@ public partial class App
     public bool McpServerEnabled;
     public bool McpShowChanges;
     public bool MemoryCompression;
-    public string MmcssGames_pro_level = "";
+    public string MmcssGames_pro_level = "Balanced";
     public bool MmcssGames_pro_onoff;
     public int PowerPlanBasicDiskTimeoutMin = 20;
     public int PowerPlanBasicMonitorTimeoutMin = 10;

@@ -312,16 +312,19 @@ namespace lanneren.Engine
         private static (string Id, int Gpu, int Pri, string Cat, string Sfio) ResolveMmcssProfile(
             string? explicitLevel)
         {
-            // The levels the PRO page and the phone save (MobileOptApi), by the profiles' strength:
-            // Mild is MediaPlayback, Balanced Pro, Aggressive AudioProduction. Null or unrecognized
-            // names are Balanced, as the page and the phone show them. Callers compare the Id, not
-            // the raw input, to detect a same-level re-apply. Example: " MILD " trims and
-            // lowercases to "mild" and yields Id "MediaPlayback", GPU 8, Priority 8.
-            return (explicitLevel ?? "").Trim().ToLowerInvariant() switch
+            // Null or unrecognized names fall back to MediaPlayback, so the Id returned is always
+            // one of four canonical spellings; callers compare that Id, not the raw input, to
+            // detect a same-level re-apply. Example: " PRO " trims and lowercases to "pro" and
+            // yields Id "Pro", GPU 60, Priority 24. The levels the PRO page and the phone save
+            // (MobileOptApi) name the profiles by their strength: Mild is MediaPlayback, Balanced
+            // Pro, Aggressive AudioProduction.
+            return (explicitLevel ?? "MediaPlayback").Trim().ToLowerInvariant() switch
             {
-                "aggressive" => ("AudioProduction", 100, 32, "High", "Low"),
-                "mild" => ("MediaPlayback", 8, 8, "Medium", "Normal"),
-                _ => ("Pro", 60, 24, "Medium", "Normal"),
+                "audioproduction" or "aggressive" => ("AudioProduction", 100, 32, "High", "Low"),
+                "videoediting" => ("VideoEditing", 95, 31, "High", "Low"),
+                "pro" or "balanced" => ("Pro", 60, 24, "Medium", "Normal"),
+                "mediaplayback" or "mild" => ("MediaPlayback", 8, 8, "Medium", "Normal"),
+                _ => ("MediaPlayback", 8, 8, "Medium", "Normal"),
             };
         }
     }

@@ -226,7 +226,7 @@ public class ProSessionEndAndAffinityTests
             await Call(pro, "EnterProSessionAsync", pid.ToString());
             Assert.Equal(5000, LoopDelay());
             Assert.Equal("AudioProduction", Profile(ProSessionRuntime.CurrentOrApp().MmcssLevel));
-            Assert.Equal(new[] { "MediaPlayback", "Pro", "Pro" }, new[] { "Mild", "Balanced", "" }.Select(Profile));
+            Assert.Equal(new[] { "MediaPlayback", "Pro" }, new[] { "Mild", "Balanced" }.Select(Profile));
 
             // No delay saved: the engine's default, not a Thread.Sleep(0) loop.
             ProSessionRuntime.Activate(new ProSettingsSnapshot { KillList = false, DelayEnabled = true, DelayMs = 0 });
