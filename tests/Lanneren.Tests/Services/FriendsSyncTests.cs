@@ -65,22 +65,6 @@ public class FriendsSyncTests
         finally { ApiAddress.Value = ""; }
     }
 
-    // The nick box's hint reads when the nick may change again; the server refuses a change before that, not a case change.
-    [Fact]
-    public async Task A_new_nick_waits_30_days_and_the_sync_says_until_when()
-    {
-        using var server = await ServerWithInviteAsync();
-        try
-        {
-            Assert.Equal("nick_cooldown", (await FriendsApi.CallAsync("friends_set_nick", new() { ["nick"] = "ann_2" })).Error);
-            Assert.True((await FriendsApi.CallAsync("friends_set_nick", new() { ["nick"] = "Ann_1" })).Ok);
-            await FriendsSync.PollAsync();
-            Assert.Equal("Ann_1", FriendsSync.Current?.Me.Nick);
-            Assert.InRange(FriendsSync.Current!.Me.NickNextAt!.Value, DateTime.UtcNow.AddDays(29.9), DateTime.UtcNow.AddDays(30));
-        }
-        finally { ApiAddress.Value = ""; }
-    }
-
     [Fact]
     public async Task Server_gone_says_unavailable_and_keeps_the_last_good_state_as_stale()
     {

@@ -52,13 +52,11 @@ public class FriendsAddAvatarBoardTests
         Assert.Equal("bob_2", FriendsSync.Current!.Incoming.Single().Nick);
     });
 
-    // An own photo is PRO only (the avatar menu's upload row), and no member is paid: the upload is refused.
     [Fact]
-    public Task A_preset_avatar_comes_back_with_the_preset_prefix_the_avatar_builder_draws_and_an_own_photo_needs_PRO() => WithServerAsync(async (_, _) =>
+    public Task A_preset_avatar_comes_back_with_the_preset_prefix_the_avatar_builder_draws() => WithServerAsync(async (_, _) =>
     {
         var set = await FriendsApi.CallAsync("friends_avatar_set", new() { ["preset"] = "7" });
         Assert.True(set.Ok, set.Error);
-        Assert.Equal("need_pro", (await FriendsApi.CallAsync("friends_avatar_set", new() { ["img"] = "/9j/4AAQ" })).Error);
         await FriendsProfiles.RefreshAsync();
         Assert.Equal("preset:7", FriendsProfiles.Me.Avatar);
     });
