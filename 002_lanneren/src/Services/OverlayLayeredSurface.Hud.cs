@@ -42,11 +42,12 @@ internal sealed partial class OverlayLayeredSurface
     }
 
     /// <summary>
-    /// The shown items: the FPS boxes (fps, lows, frame time) only while frames are measured
+    /// The shown items: the FPS boxes (fps, the 1% / 0.1% lows by the HUD style's low switches, the
+    /// average, frame time) only while frames are measured
     /// (not FpsIdle), the sensor boxes by their App switch, the key hint when asked for; the frame
     /// graph row only in the advanced (menu closed) view with two or more frame times.
     /// </summary>
-    private static HudLayout LayoutHud(OverlayHudSnapshot snap, App? app, int maxW, bool advanced)
+    internal static HudLayout LayoutHud(OverlayHudSnapshot snap, App? app, int maxW, bool advanced)
     {
         float s = Math.Clamp(app?.OverlayHudScale ?? 100, 70, 150) / 100f;
         var items = new List<(string Key, string Label, string Value)>();
@@ -54,7 +55,10 @@ internal sealed partial class OverlayLayeredSurface
         {
             bool frames = !snap.FpsIdle;
             if (frames && app.OverlayShowFps) items.Add(("fps", Or(snap.FpsLabel, "FPS"), snap.Fps));
-            if (frames && app.OverlayShowAvg) items.Add(("avg", Or(snap.OneLowLabel, "1% / 0.1%"), snap.OneLow + " / " + snap.PointOneLow));
+            var look = OverlayHudStyle.Current;
+            if (frames && look.ShowLow) items.Add(("low", Or(snap.OneLowLabel, "1% LOW"), snap.OneLow));
+            if (frames && look.ShowLow01) items.Add(("low01", Or(snap.PointOneLowLabel, "0.1% LOW"), snap.PointOneLow));
+            if (frames && app.OverlayShowAvg) items.Add(("avg", Or(snap.AvgLabel, "AVG"), snap.Avg));
             if (frames && app.OverlayShowMs) items.Add(("ms", Or(snap.FrameMsLabel, "MS"), snap.FrameMs));
             if (app.OverlayShowCpu) items.Add(("cpu", "CPU", Join(snap.Cpu, snap.CpuTemp, advanced && app.OverlayShowClocks ? snap.CpuClock : "-")));
             if (app.OverlayShowGpu) items.Add(("gpu", "GPU", Join(snap.Gpu, snap.GpuTemp, advanced && app.OverlayShowClocks ? snap.GpuClock : "-")));
@@ -163,7 +167,7 @@ internal sealed partial class OverlayLayeredSurface
     {
         var sample = new OverlayHudSnapshot
         {
-            SessionOn = true, Fps = "144", OneLow = "118", PointOneLow = "96", FrameMs = "6.9",
+            SessionOn = true, Fps = "144", OneLow = "118", PointOneLow = "96", Avg = "139", FrameMs = "6.9",
             Cpu = "23%", CpuTemp = "61°", CpuClock = "4.6 GHz", Gpu = "87%", GpuTemp = "68°", GpuClock = "2.5 GHz",
             RamLoad = "41%", Hz = "144",
             FrameTimes = [6.8f, 7.1f, 6.9f, 7.4f, 6.6f, 9.2f, 6.9f, 7.0f, 6.8f, 7.2f],

@@ -26,6 +26,21 @@ public class HudLayoutTests
     }
 
     [Fact]
+    public void AverageSwitchShowsTheAverageAndTheLowSwitchesTheLows()
+    {
+        var app = (App)RuntimeHelpers.GetUninitializedObject(typeof(App));
+        app.OverlayShowAvg = true;
+        var snap = new OverlayHudSnapshot { Avg = "139", AvgLabel = "avg  30 s", OneLow = "118", PointOneLow = "96" };
+
+        var boxes = OverlayLayeredSurface.LayoutHud(snap, app, 2000, advanced: true).Boxes;
+        var avg = Assert.Single(boxes, b => b.Key == "avg");
+        Assert.Equal(("avg  30 s", "139"), (avg.Label, avg.Value));
+        var look = OverlayHudStyle.Current;
+        Assert.Equal(look.ShowLow, boxes.Any(b => b.Key == "low" && b.Value == "118"));
+        Assert.Equal(look.ShowLow01, boxes.Any(b => b.Key == "low01" && b.Value == "96"));
+    }
+
+    [Fact]
     public void TheSavedStyleSetsPlateInksAndTextEffect()
     {
         var theme = OverlayHudTheme.Find("onyx");
