@@ -51,11 +51,11 @@ internal sealed partial class OverlayLayeredSurface
     {
         float s = Math.Clamp(app?.OverlayHudScale ?? 100, 70, 150) / 100f;
         var items = new List<(string Key, string Label, string Value)>();
+        var look = OverlayHudStyle.Current;
         if (app is not null)
         {
             bool frames = !snap.FpsIdle;
             if (frames && app.OverlayShowFps) items.Add(("fps", Or(snap.FpsLabel, "FPS"), snap.Fps));
-            var look = OverlayHudStyle.Current;
             if (frames && look.ShowLow) items.Add(("low", Or(snap.OneLowLabel, "1% LOW"), snap.OneLow));
             if (frames && look.ShowLow01) items.Add(("low01", Or(snap.PointOneLowLabel, "0.1% LOW"), snap.PointOneLow));
             if (frames && app.OverlayShowAvg) items.Add(("avg", Or(snap.AvgLabel, "AVG"), snap.Avg));
@@ -72,9 +72,9 @@ internal sealed partial class OverlayLayeredSurface
         int x = 0, y = 0, width = 0;
         foreach (var (key, label, value) in items)
         {
-            int w = (int)Math.Ceiling((Math.Max(label.Length * LabelPx, value.Length * ValuePx) * Advance + BoxPad * 2) * s);
-            // A box that does not fit beside the last one starts a new row.
-            if (x > 0 && x + w > maxW) { x = 0; y += h + gap; }
+            int w = (int)Math.Ceiling((Math.Max(look.Labels ? label.Length * LabelPx : 0, value.Length * ValuePx) * Advance + BoxPad * 2) * s);
+            // A box that does not fit beside the last one starts a new row; in the style's column layout every box does.
+            if (x > 0 && (x + w > maxW || look.Vertical)) { x = 0; y += h + gap; }
             if (w > maxW) return new HudLayout([], Size.Empty, s, []);
             boxes.Add(new HudBox(key, label, value, new Rectangle(x, y, w, h)));
             width = Math.Max(width, x + w);
@@ -122,7 +122,7 @@ internal sealed partial class OverlayLayeredSurface
             if (inks.Edge is { } edge) using (var pen = new Pen(edge)) g.DrawPath(pen, path);
             // Tile alignment: each text takes the style's share of the room its box leaves it (same advance as the layout).
             float pad = BoxPad * s * 0.75f, room = b.Box.Width - 2 * pad;
-            text(b.Label, Font(LabelPx * s, false, family), inks.Label,
+            if (style.Labels) text(b.Label, Font(LabelPx * s, false, family), inks.Label,
                 b.Box.X + pad + Math.Max(0, room - b.Label.Length * LabelPx * s * Advance) * share, b.Box.Y + 2 * s);
             text(b.Value, Font(ValuePx * s, true, family), b.Key == "fps" ? inks.Accent : inks.Value,
                 b.Box.X + pad + Math.Max(0, room - b.Value.Length * ValuePx * s * Advance) * share, b.Box.Y + 15 * s);
