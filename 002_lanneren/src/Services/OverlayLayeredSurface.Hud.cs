@@ -126,6 +126,14 @@ internal sealed partial class OverlayLayeredSurface
                 b.Box.X + pad + Math.Max(0, room - b.Label.Length * LabelPx * s * Advance) * share, b.Box.Y + 2 * s);
             text(b.Value, Font(ValuePx * s, true, family), b.Key == "fps" ? inks.Accent : inks.Value,
                 b.Box.X + pad + Math.Max(0, room - b.Value.Length * ValuePx * s * Advance) * share, b.Box.Y + 15 * s);
+            // The chart switch's line along the box's foot: the box's own history (kept only while the switch is on).
+            var chart = OverlayChartHistory.Copy(b.Key);
+            if (chart.Length < 2) continue;
+            float peak = Math.Max(1f, chart.Max()), foot = b.Box.Bottom - 2 * s;
+            var dots = new PointF[chart.Length];
+            for (int i = 0; i < dots.Length; i++)
+                dots[i] = new PointF(b.Box.X + pad + room * i / (dots.Length - 1), foot - 7 * s * chart[i] / peak);
+            using (var pen = new Pen(Color.FromArgb(160, inks.Accent), s)) g.DrawLines(pen, dots);
         }
         if (layout.Frames.Length < 2) return;
         // The frame-time line under the boxes, scaled to the slowest frame shown.
