@@ -248,6 +248,8 @@ namespace lanneren.Views
             // Only the transition to Visible matters. Hiding the page leaves the current tab
             // untouched.
             if (Visibility != Visibility.Visible) return;
+            // Loaded runs once for this kept page; what the tray, Home or the in-game menu changed meanwhile is read again.
+            Bind();
             // This restores the remembered pane, which is "set" on first show.
             ShowOverlayTab(_overlayPane);
         }
@@ -258,6 +260,11 @@ namespace lanneren.Views
             // Without an App instance or Pro access, the click does nothing.
             if (Application.Current is not App app || !app.HasProCatalogAccess()) return;
             OverlayHudService.OpenSeek();
+            // OpenSeek switches the overlay on when it is off; the switch and chip follow, as in ShowNow_Click.
+            _syncing = true;
+            EnableSwitch.IsOn = app.OverlayHudEnabled;
+            _syncing = false;
+            PaintEnableChip();
         }
 
         // Otwiera folder historii Seek.
