@@ -215,7 +215,7 @@ public sealed partial class OverlayMenuWindow : AppWindowBase
         notes.Add(LangExtension.Get("seek_note_mmcss", "MMCSS and the other Basic options (services, memory compression, flip mode) only take effect after a game or PC restart, so they are not measured live."));
         SeekNotes.Text = string.Join(" ", notes);
 
-        bool canApplyGame = v.Picks.Any(p => p.Group is "prio" or "timer" or "focus" or "cores" or "shell" or "suspend");
+        bool canApplyGame = v.Picks.Any(p => ProSeekRunner.IsProGroup(p.Group) || p.Group == "suspend");
         bool canApplyBasic = v.PlanWins || v.Picks.Any(p => p.Group is "svc" or "sys");
         SeekApplyProfileBtn.Content = canApplyBasic
             ? LangExtension.Get("seek_apply_profile_plan", "Save in current PRO profile + Basic options")
