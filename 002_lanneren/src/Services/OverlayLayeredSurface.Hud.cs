@@ -58,8 +58,9 @@ internal sealed partial class OverlayLayeredSurface
             if (frames && app.OverlayShowFps) items.Add(("fps", Or(snap.FpsLabel, "FPS"), snap.Fps));
             if (frames && look.ShowLow) items.Add(("low", Or(snap.OneLowLabel, "1% LOW"), snap.OneLow));
             if (frames && look.ShowLow01) items.Add(("low01", Or(snap.PointOneLowLabel, "0.1% LOW"), snap.PointOneLow));
-            if (frames && app.OverlayShowAvg) items.Add(("avg", Or(snap.AvgLabel, "AVG"), snap.Avg));
-            if (frames && app.OverlayShowMs) items.Add(("ms", Or(snap.FrameMsLabel, "MS"), snap.FrameMs));
+            // The average and the frame time follow the FPS switch, as BuildSnapshot fills them only with it.
+            if (frames && app.OverlayShowFps && app.OverlayShowAvg) items.Add(("avg", Or(snap.AvgLabel, "AVG"), snap.Avg));
+            if (frames && app.OverlayShowFps && app.OverlayShowMs) items.Add(("ms", Or(snap.FrameMsLabel, "MS"), snap.FrameMs));
             if (app.OverlayShowCpu) items.Add(("cpu", "CPU", Join(snap.Cpu, snap.CpuTemp, advanced && app.OverlayShowClocks ? snap.CpuClock : "-")));
             if (app.OverlayShowGpu) items.Add(("gpu", "GPU", Join(snap.Gpu, snap.GpuTemp, advanced && app.OverlayShowClocks ? snap.GpuClock : "-")));
             if (app.OverlayShowRam) items.Add(("ram", "RAM", Join(snap.RamLoad, snap.RamDelta, "-")));

@@ -26,12 +26,18 @@ public class HudLayoutTests
     }
 
     [Fact]
-    public void AverageSwitchShowsTheAverageAndTheLowSwitchesTheLows()
+    public void AverageSwitchShowsTheAverageWithFpsAndTheLowSwitchesTheLows()
     {
         var app = (App)RuntimeHelpers.GetUninitializedObject(typeof(App));
         app.OverlayShowAvg = true;
+        app.OverlayShowMs = true;
         var snap = new OverlayHudSnapshot { Avg = "139", AvgLabel = "avg  30 s", OneLow = "118", PointOneLow = "96" };
 
+        // With the FPS switch off the average and the frame time (which follow it) show no box.
+        var noFps = OverlayLayeredSurface.LayoutHud(snap, app, 2000, advanced: true).Boxes;
+        Assert.DoesNotContain(noFps, b => b.Key is "avg" or "ms");
+
+        app.OverlayShowFps = true;
         var boxes = OverlayLayeredSurface.LayoutHud(snap, app, 2000, advanced: true).Boxes;
         var avg = Assert.Single(boxes, b => b.Key == "avg");
         Assert.Equal(("avg  30 s", "139"), (avg.Label, avg.Value));
