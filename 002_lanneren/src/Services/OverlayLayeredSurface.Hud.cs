@@ -42,20 +42,25 @@ internal sealed partial class OverlayLayeredSurface
     }
 
     /// <summary>
-    /// The shown items: the FPS boxes (fps, lows, frame time) only while frames are measured
+    /// The shown items: the FPS boxes (fps, the 1% / 0.1% lows by the HUD style's low switches, the
+    /// average, frame time) only while frames are measured
     /// (not FpsIdle), the sensor boxes by their App switch, the key hint when asked for; the frame
     /// graph row only in the advanced (menu closed) view with two or more frame times.
     /// </summary>
-    private static HudLayout LayoutHud(OverlayHudSnapshot snap, App? app, int maxW, bool advanced)
+    internal static HudLayout LayoutHud(OverlayHudSnapshot snap, App? app, int maxW, bool advanced)
     {
         float s = Math.Clamp(app?.OverlayHudScale ?? 100, 70, 150) / 100f;
         var items = new List<(string Key, string Label, string Value)>();
+        var look = OverlayHudStyle.Current;
         if (app is not null)
         {
             bool frames = !snap.FpsIdle;
             if (frames && app.OverlayShowFps) items.Add(("fps", Or(snap.FpsLabel, "FPS"), snap.Fps));
-            if (frames && app.OverlayShowAvg) items.Add(("avg", Or(snap.OneLowLabel, "1% / 0.1%"), snap.OneLow + " / " + snap.PointOneLow));
-            if (frames && app.OverlayShowMs) items.Add(("ms", Or(snap.FrameMsLabel, "MS"), snap.FrameMs));
+            if (frames && look.ShowLow) items.Add(("low", Or(snap.OneLowLabel, "1% LOW"), snap.OneLow));
+            if (frames && look.ShowLow01) items.Add(("low01", Or(snap.PointOneLowLabel, "0.1% LOW"), snap.PointOneLow));
+            // The average and the frame time follow the FPS switch, as BuildSnapshot fills them only with it.
+            if (frames && app.OverlayShowFps && app.OverlayShowAvg) items.Add(("avg", Or(snap.AvgLabel, "AVG"), snap.Avg));
+            if (frames && app.OverlayShowFps && app.OverlayShowMs) items.Add(("ms", Or(snap.FrameMsLabel, "MS"), snap.FrameMs));
             if (app.OverlayShowCpu) items.Add(("cpu", "CPU", Join(snap.Cpu, snap.CpuTemp, advanced && app.OverlayShowClocks ? snap.CpuClock : "-")));
             if (app.OverlayShowGpu) items.Add(("gpu", "GPU", Join(snap.Gpu, snap.GpuTemp, advanced && app.OverlayShowClocks ? snap.GpuClock : "-")));
             if (app.OverlayShowRam) items.Add(("ram", "RAM", Join(snap.RamLoad, snap.RamDelta, "-")));
@@ -68,9 +73,9 @@ internal sealed partial class OverlayLayeredSurface
         int x = 0, y = 0, width = 0;
         foreach (var (key, label, value) in items)
         {
-            int w = (int)Math.Ceiling((Math.Max(label.Length * LabelPx, value.Length * ValuePx) * Advance + BoxPad * 2) * s);
-            // A box that does not fit beside the last one starts a new row.
-            if (x > 0 && x + w > maxW) { x = 0; y += h + gap; }
+            int w = (int)Math.Ceiling((Math.Max(look.Labels ? label.Length * LabelPx : 0, value.Length * ValuePx) * Advance + BoxPad * 2) * s);
+            // A box that does not fit beside the last one starts a new row; in the style's column layout every box does.
+            if (x > 0 && (x + w > maxW || look.Vertical)) { x = 0; y += h + gap; }
             if (w > maxW) return new HudLayout([], Size.Empty, s, []);
             boxes.Add(new HudBox(key, label, value, new Rectangle(x, y, w, h)));
             width = Math.Max(width, x + w);
@@ -118,10 +123,18 @@ internal sealed partial class OverlayLayeredSurface
             if (inks.Edge is { } edge) using (var pen = new Pen(edge)) g.DrawPath(pen, path);
             // Tile alignment: each text takes the style's share of the room its box leaves it (same advance as the layout).
             float pad = BoxPad * s * 0.75f, room = b.Box.Width - 2 * pad;
-            text(b.Label, Font(LabelPx * s, false, family), inks.Label,
+            if (style.Labels) text(b.Label, Font(LabelPx * s, false, family), inks.Label,
                 b.Box.X + pad + Math.Max(0, room - b.Label.Length * LabelPx * s * Advance) * share, b.Box.Y + 2 * s);
             text(b.Value, Font(ValuePx * s, true, family), b.Key == "fps" ? inks.Accent : inks.Value,
                 b.Box.X + pad + Math.Max(0, room - b.Value.Length * ValuePx * s * Advance) * share, b.Box.Y + 15 * s);
+            // The chart switch's line along the box's foot: the box's own history (kept only while the switch is on).
+            var chart = OverlayChartHistory.Copy(b.Key);
+            if (chart.Length < 2) continue;
+            float peak = Math.Max(1f, chart.Max()), foot = b.Box.Bottom - 2 * s;
+            var dots = new PointF[chart.Length];
+            for (int i = 0; i < dots.Length; i++)
+                dots[i] = new PointF(b.Box.X + pad + room * i / (dots.Length - 1), foot - 7 * s * chart[i] / peak);
+            using (var pen = new Pen(Color.FromArgb(160, inks.Accent), s)) g.DrawLines(pen, dots);
         }
         if (layout.Frames.Length < 2) return;
         // The frame-time line under the boxes, scaled to the slowest frame shown.
@@ -163,7 +176,7 @@ internal sealed partial class OverlayLayeredSurface
     {
         var sample = new OverlayHudSnapshot
         {
-            SessionOn = true, Fps = "144", OneLow = "118", PointOneLow = "96", FrameMs = "6.9",
+            SessionOn = true, Fps = "144", OneLow = "118", PointOneLow = "96", Avg = "139", FrameMs = "6.9",
             Cpu = "23%", CpuTemp = "61°", CpuClock = "4.6 GHz", Gpu = "87%", GpuTemp = "68°", GpuClock = "2.5 GHz",
             RamLoad = "41%", Hz = "144",
             FrameTimes = [6.8f, 7.1f, 6.9f, 7.4f, 6.6f, 9.2f, 6.9f, 7.0f, 6.8f, 7.2f],

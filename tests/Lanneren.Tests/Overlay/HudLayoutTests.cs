@@ -26,6 +26,27 @@ public class HudLayoutTests
     }
 
     [Fact]
+    public void AverageSwitchShowsTheAverageWithFpsAndTheLowSwitchesTheLows()
+    {
+        var app = (App)RuntimeHelpers.GetUninitializedObject(typeof(App));
+        app.OverlayShowAvg = true;
+        app.OverlayShowMs = true;
+        var snap = new OverlayHudSnapshot { Avg = "139", AvgLabel = "avg  30 s", OneLow = "118", PointOneLow = "96" };
+
+        // With the FPS switch off the average and the frame time (which follow it) show no box.
+        var noFps = OverlayLayeredSurface.LayoutHud(snap, app, 2000, advanced: true).Boxes;
+        Assert.DoesNotContain(noFps, b => b.Key is "avg" or "ms");
+
+        app.OverlayShowFps = true;
+        var boxes = OverlayLayeredSurface.LayoutHud(snap, app, 2000, advanced: true).Boxes;
+        var avg = Assert.Single(boxes, b => b.Key == "avg");
+        Assert.Equal(("avg  30 s", "139"), (avg.Label, avg.Value));
+        var look = OverlayHudStyle.Current;
+        Assert.Equal(look.ShowLow, boxes.Any(b => b.Key == "low" && b.Value == "118"));
+        Assert.Equal(look.ShowLow01, boxes.Any(b => b.Key == "low01" && b.Value == "96"));
+    }
+
+    [Fact]
     public void TheSavedStyleSetsPlateInksAndTextEffect()
     {
         var theme = OverlayHudTheme.Find("onyx");
