@@ -68,7 +68,8 @@ public partial class Addons
 
     /// <summary>
     /// Starts a command through the shell: the raw command as it stands when it is a protocol or an
-    /// existing path, else the split command, else the fallback (an exe name) with the arguments.
+    /// existing path, else the split command (a quoted file keeps its quotes, so it splits at the
+    /// closing one), else the fallback (an exe name) with the arguments.
     /// </summary>
     internal static void LaunchExecutable(string? commandOrPath, string? arguments, bool runAsAdmin, string? resolvedFileName, string? combinedFallback)
     {
@@ -78,7 +79,7 @@ public partial class Addons
         if (raw.Length > 0 && (IsProtocolOrUrlLaunch(raw) || File.Exists(raw) || Directory.Exists(raw)))
             file = raw;
         else if (raw.Length > 0)
-            SplitLaunchCommand(CombineCommandParts(raw, args), out file, out args);
+            SplitLaunchCommand(CombineCommandParts(commandOrPath!.Trim(), args), out file, out args);
         else if (!string.IsNullOrWhiteSpace(resolvedFileName))
             file = resolvedFileName.Trim().Trim('"');
         else

@@ -26,4 +26,20 @@ public class AddonsLaunchSplitTests
         Assert.Null(args);
         Assert.False(Addons.IsProtocolOrUrlLaunch(@"C:\Games\a.exe"));
     }
+
+    // The games page's GOG start command ("<GalaxyClient.exe>" /command=runGame /gameId=<id>), as
+    // StartApp hands it on: the quoted program starts with the arguments after it.
+    [Fact]
+    public async Task Quoted_program_with_arguments_starts_with_them()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        string prog = Path.Combine(Directory.CreateTempSubdirectory("lanneren launch ").FullName, "Galaxy Client");
+        File.WriteAllText(prog, "#!/bin/sh\necho \"$@\" > \"$0.tmp\" && mv \"$0.tmp\" \"$0.args\"\n");
+        File.SetUnixFileMode(prog, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+        await Addons.RunAndCloseNewExplorers($"\"{prog}\" /command=runGame /gameId=7", null, "game.exe");
+        for (int i = 0; i < 50 && !File.Exists(prog + ".args"); i++) await Task.Delay(100);
+
+        Assert.Equal("/command=runGame /gameId=7", File.ReadAllText(prog + ".args").Trim());
+    }
 }
