@@ -334,6 +334,15 @@ namespace lanneren.Views
                 string result = await _games.GConfigAsync(item.Id ?? "", action ?? "", "game", item.Name ?? "",
                     item.PathNeed == "1", item.PathNeedSteam == "1", progress, restoreSessionId, removeOnlyPaths).ConfigureAwait(false) ?? "";
                 status(result.Length > 0 ? result : startStatus);
+                // The engine's account of this run (its issues and counts, a cancelled folder pick) is the run's summary.
+                if (result.Length > 0 && _games.LastGConfigRun is { } run && run.Action == action)
+                {
+                    foreach (var issue in run.Issues) summary.Add(issue);
+                    summary.ChangeCount = run.ChangeCount;
+                    summary.RestoredCount = run.RestoredCount;
+                    summary.NoInternetForBackup = run.NoInternetForBackup;
+                    summary.Canceled = run.Canceled;
+                }
             }
             finally
             {
