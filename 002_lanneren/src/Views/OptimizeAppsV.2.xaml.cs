@@ -459,6 +459,7 @@ namespace lanneren.Views
             }
 
             PaywallMatchedAppsSkeletonPanel.Visibility = Visibility.Visible;
+            _paywallSpinnerStoryboard?.Begin();
             PaywallMatchedAppsPanel.Visibility = Visibility.Collapsed;
             PaywallMatchedAppsEmpty.Visibility = Visibility.Collapsed;
             LocalizePaywallAppsToggleHints();
@@ -475,6 +476,7 @@ namespace lanneren.Views
                     ? PaywallAppsScanService.FormatMatchedCount(_paywallMatchedApps.Count)
                     : Langs.lang.paywall_apps_detected_none;
                 PaywallMatchedAppsSkeletonPanel.Visibility = Visibility.Collapsed;
+                _paywallSpinnerStoryboard?.Stop();
                 PaywallMatchedAppsPanel.Visibility = hasApps ? Visibility.Visible : Visibility.Collapsed;
                 PaywallMatchedAppsEmpty.Visibility = hasApps ? Visibility.Collapsed : Visibility.Visible;
                 UpdatePaywallAppsDockChrome();
@@ -484,6 +486,7 @@ namespace lanneren.Views
                 _paywallMatchedApps.Clear();
                 PaywallMatchedAppsCountText.Text = Langs.lang.paywall_apps_detected_none;
                 PaywallMatchedAppsSkeletonPanel.Visibility = Visibility.Collapsed;
+                _paywallSpinnerStoryboard?.Stop();
                 PaywallMatchedAppsPanel.Visibility = Visibility.Collapsed;
                 PaywallMatchedAppsEmpty.Visibility = Visibility.Visible;
             }
