@@ -410,6 +410,12 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
             selected.PathNeed = pathneed;
             selected.IsComingSoon = CatalogSoonFlag.Has(func);
         }
+        else
+        {
+            // A caller that names only the app (the header search) gets the catalogue entry's functions and exe.
+            if (string.IsNullOrWhiteSpace(func)) func = selected.Function ?? "";
+            if (string.IsNullOrWhiteSpace(exe)) exe = selected.Exe ?? "";
+        }
         _selected = selected;
         // Cancel loads started for the previously opened app so their late results cannot land on
         // this page; every async call below shares the new token.
