@@ -39,7 +39,8 @@ internal static class SupportService
 
     private static readonly SwApiClient Api = new();
 
-    internal sealed record ChatReply(string Reply, bool NeedsSupport);
+    /// <summary>Step is the reply's action (a change to confirm or a page to show), with the MCP switch on only.</summary>
+    internal sealed record ChatReply(string Reply, bool NeedsSupport, SupportGuideStep? Step = null);
 
     /// <summary>Posts one action; null when the API gives no JSON answer (offline, "error", bad text).</summary>
     internal static async Task<JsonDocument> PostAsync(string action, Action<Dictionary<string, string>> fill)
@@ -100,10 +101,19 @@ internal static class SupportService
                 string content = FriendsSnapshot.Str(message, "content");
                 if (role != "user" && content.Length > 0) last = content;
             }
-        string text = SupportGuide.Visible(last, out _);
+        string text = SupportGuide.Visible(last, out var step);
         text = mcp ? SupportGuide.Present(text) : SupportGuide.KnowledgeOnly(text);
         bool needs = root.TryGetProperty("needsSupport", out var ns) && ns.ValueKind == JsonValueKind.True;
-        return new ChatReply(text, needs);
+        // The step as SupportV.PaintThread reads a reply's: normalized against the whole reply, and a Pro change
+        // without a licence gives the licence note instead of a card that goes nowhere.
+        SupportGuideStep? guide = mcp && step is { } s ? SupportGuide.Normalize(s, last) : null;
+        if (guide is { Do: "set" } g && SupportGuide.NeedsPro(g.Focus) && !SupportGuide.HasPro())
+        {
+            if (!text.Contains(SupportGuide.LicenseReply(), StringComparison.Ordinal))
+                text = string.IsNullOrWhiteSpace(text) ? SupportGuide.LicenseReply() : text.TrimEnd() + "\n\n" + SupportGuide.LicenseReply();
+            guide = null;
+        }
+        return new ChatReply(text, needs, guide);
     }
 
     /// <summary>Starts a new chat thread on the server (the page has already dropped its own turns).</summary>

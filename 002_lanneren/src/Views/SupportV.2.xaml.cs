@@ -260,6 +260,7 @@ public sealed partial class SupportV : UserControl
                 // screen. Only chrome remains.
                 _activeBubble = null;
                 DropQuickPrompts();
+                PlaceGuideStep(result.Step);
                 if (followWith != null) ChatLog?.Children.Add(followWith());
                 if (result.NeedsSupport && Tabs != null)
                 {
@@ -285,6 +286,7 @@ public sealed partial class SupportV : UserControl
             else
             {
                 ChatLog?.Children.Add(Bubble(_history[^1].Eden, false, true));
+                PlaceGuideStep(result.Step);
                 if (followWith != null) ChatLog?.Children.Add(followWith());
                 if (result.NeedsSupport && Tabs != null)
                 {

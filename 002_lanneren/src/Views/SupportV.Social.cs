@@ -72,6 +72,20 @@ public sealed partial class SupportV
         return card;
     }
 
+    /// <summary>
+    /// The newest reply's step, as PaintThread places one: a change gets its confirm card under the reply (once per
+    /// proposal, by the same stamp), anything else (a page or control to show) runs at once.
+    /// </summary>
+    private void PlaceGuideStep(SupportGuideStep? pending)
+    {
+        if (pending is not { } step) return;
+        string stamp = step.Do + "|" + step.Nav + "|" + step.Focus + "|" + step.Value;
+        if (string.Equals(stamp, _guideStamp, StringComparison.Ordinal)) return;
+        if (step.Do == "set") { ChatLog?.Children.Add(ConfirmCard(step, stamp)); return; }
+        _guideStamp = stamp;
+        SupportGuide.Ask(step);
+    }
+
     // ---- the page's own API calls (ticket form, chat reset, status) ----
 
     private static Task<JsonDocument> PostAsync(string action, Action<Dictionary<string, string>> fill) =>
