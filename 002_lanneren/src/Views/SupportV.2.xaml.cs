@@ -661,17 +661,22 @@ public sealed partial class SupportV : UserControl
             // error value is not shown here.
             if (root == null) return;
 
+            // Read before the cooldown, which asks whether this ticket (not the one open before) is closed.
+            _ticketClosed = J(root.Value, "status") == "closed";
+            // Remember who ended it: only then does a reply re-open it.
+            _closedByTechnician = _ticketClosed && J(root.Value, "closedBy") == "tech";
+
             // A cooldown left on the shared screen from another ticket is some
             // other conversation's clock—apply this ticket's state from zero.
             ClearReplyWait();
             ApplyReplyWait(root.Value);
 
-            _ticketClosed = J(root.Value, "status") == "closed";
-            // Remember who ended it: only then does a reply re-open it.
-            _closedByTechnician = _ticketClosed && J(root.Value, "closedBy") == "tech";
-
             var canReply = !_ticketClosed || _closedByTechnician;
             if (SendReplyBtn != null) SendReplyBtn.Visibility = canReply ? Visibility.Visible : Visibility.Collapsed;
+            // The reply box goes with its send button (New ticket and a closed ticket hide both).
+            if (ReplyBoxWrap != null) ReplyBoxWrap.Visibility = canReply ? Visibility.Visible : Visibility.Collapsed;
+            // Another ticket's line (closed, auto reply, a failed send) does not stay under this one.
+            SetReplyError("");
             if (ReplyBox != null) ReplyBox.PlaceholderText = LangExtension.Get(_ticketClosed ? (canReply ? "support_start_reopen" : "support_thread_closed") : "support_reply_placeholder");
             if (!canReply && ReplyError != null) { ReplyError.Text = ClosedTicketText(); ReplyError.Visibility = Visibility.Visible; }
 
