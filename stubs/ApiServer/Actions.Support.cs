@@ -11,6 +11,9 @@ public sealed partial class ApiServer
     private const int SupportDailyLimit = 3;
     private readonly Dictionary<string, List<(string Role, string Content)>> _supportThreads = new(StringComparer.Ordinal);
 
+    /// <summary>Chat messages asked per uid and day: a new thread (support_chat_reset) does not give the day's messages back.</summary>
+    private readonly Dictionary<string, int> _supportAsked = new(StringComparer.Ordinal);
+
     private void AddSupportActions()
     {
         _actions["support_chat_send"] = r =>
@@ -18,8 +21,9 @@ public sealed partial class ApiServer
             string uid = SupportOwner(r);
             if (r["chat_text"].Trim().Length == 0) return Fail("bad_request");
             if (!_supportThreads.TryGetValue(uid, out var thread)) _supportThreads[uid] = thread = new();
-            int asked = thread.Count(t => t.Role == "user");
+            int asked = SupportDailyLimit - SupportRemaining(r);
             if (asked >= SupportDailyLimit) return Fail("daily_limit");
+            _supportAsked[SupportDay(r)] = asked + 1;
             thread.Add(("user", r["chat_text"]));
             thread.Add(("assistant", "Stand-in answer " + (asked + 1) + ": " + r["chat_text"].Split('\n')[0]));
             return SupportThread(thread, SupportDailyLimit - asked - 1);
@@ -27,7 +31,7 @@ public sealed partial class ApiServer
         _actions["support_chat_reset"] = r =>
         {
             _supportThreads.Remove(SupportOwner(r));
-            return SupportThread(new(), SupportDailyLimit);
+            return SupportThread(new(), SupportRemaining(r));
         };
         _actions["support_chat_status"] = r => Ok(new JsonObject { ["dailyLimit"] = SupportDailyLimit, ["remaining"] = SupportRemaining(r) });
 
@@ -81,8 +85,9 @@ public sealed partial class ApiServer
     private Ticket? OwnTicket(ApiRequest r) => State.Tickets.FirstOrDefault(t => t.Id.ToString() == r["ticket_id"] && t.Owner == SupportOwner(r));
 
     /// <summary>The day's AI messages left (the chat's and the BIOS photo reader's).</summary>
-    private int SupportRemaining(ApiRequest r) =>
-        SupportDailyLimit - (_supportThreads.TryGetValue(SupportOwner(r), out var thread) ? thread.Count(t => t.Role == "user") : 0);
+    private int SupportRemaining(ApiRequest r) => SupportDailyLimit - _supportAsked.GetValueOrDefault(SupportDay(r));
+
+    private static string SupportDay(ApiRequest r) => SupportOwner(r) + "|" + DateTime.UtcNow.ToString("yyyy-MM-dd");
 
     /// <summary>3x5 pixel digits 0-9, rows top first, three bits a row.</summary>
     private static readonly int[] Digits = { 0x7B6F, 0x2C97, 0x73E7, 0x73CF, 0x5BC9, 0x79CF, 0x79EF, 0x7249, 0x7BEF, 0x7BCF };
