@@ -312,6 +312,8 @@ public sealed partial class SupportV : UserControl
             _chatCts = null;
             _chatStream = null;
             SetComposerBusy(false, "support_chat_online");
+            // The day's limit line follows the message just spent (a spent limit gives no reply, only this line says why).
+            _ = RefreshStatusAsync();
         }
     }
 
