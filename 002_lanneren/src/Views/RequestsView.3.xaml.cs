@@ -51,10 +51,12 @@ namespace lanneren.Views
             var first = ComposeCats.Children.OfType<RadioButton>().FirstOrDefault(b => b.Tag is string t && t == cat);
             if (first != null)
             {
-                // Setting IsChecked to true on a button that is already checked raises no Checked
-                // event, so the category is applied directly in that case.
-                if (first.IsChecked == true) ApplyComposeCategory();
-                else first.IsChecked = true;
+                // Checking applies the category only when it is not the current one (the button's Checked returns
+                // for _composeCat, and a button already checked raises none), so the current one, "feature" on
+                // the first open, is applied directly.
+                bool current = cat == _composeCat;
+                first.IsChecked = true;
+                if (current) ApplyComposeCategory();
             }
             // Admins have no daily limit, so the remaining-count line is left empty for them.
             ComposeLeft.Text = _admin ? "" : Lf("req_left_today", "Dziś możesz dodać jeszcze: {0}", _left);
