@@ -64,7 +64,7 @@ public sealed partial class ApiServer
                     ["id"] = t.Id, ["code"] = t.Code, ["subject"] = t.Subject, ["status"] = "open", ["author"] = "user",
                     ["messages"] = new JsonArray(t.Messages.Select(m => (JsonNode)new JsonObject
                     {
-                        ["id"] = m.Id, ["author"] = m.Author, ["authorName"] = m.AuthorName, ["body"] = m.Body, ["created"] = m.Created,
+                        ["id"] = m.Id, ["author"] = m.Author, ["authorName"] = m.AuthorName, ["body"] = m.Body, ["created"] = DateTimeOffset.FromUnixTimeSeconds(m.Created).ToString("yyyy-MM-dd HH:mm"),
                     }).ToArray()),
                 },
             })
