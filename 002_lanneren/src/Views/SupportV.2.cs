@@ -225,6 +225,8 @@ namespace lanneren.Views
                 }
                 PaintGuard(doc.RootElement);
                 PaintThread(doc.RootElement, false);
+                // The thread is new, so the earlier turns no longer go with the next question (BuildChatHistory).
+                _history.Clear();
             }
             finally { _busy = false; }
         }
