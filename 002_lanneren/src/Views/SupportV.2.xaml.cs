@@ -260,6 +260,7 @@ public sealed partial class SupportV : UserControl
                 // screen. Only chrome remains.
                 _activeBubble = null;
                 DropQuickPrompts();
+                PlaceGuideStep(result.Step);
                 if (followWith != null) ChatLog?.Children.Add(followWith());
                 if (result.NeedsSupport && Tabs != null)
                 {
@@ -285,6 +286,7 @@ public sealed partial class SupportV : UserControl
             else
             {
                 ChatLog?.Children.Add(Bubble(_history[^1].Eden, false, true));
+                PlaceGuideStep(result.Step);
                 if (followWith != null) ChatLog?.Children.Add(followWith());
                 if (result.NeedsSupport && Tabs != null)
                 {
@@ -310,6 +312,8 @@ public sealed partial class SupportV : UserControl
             _chatCts = null;
             _chatStream = null;
             SetComposerBusy(false, "support_chat_online");
+            // The day's limit line follows the message just spent (a spent limit gives no reply, only this line says why).
+            _ = RefreshStatusAsync();
         }
     }
 
@@ -659,17 +663,22 @@ public sealed partial class SupportV : UserControl
             // error value is not shown here.
             if (root == null) return;
 
+            // Read before the cooldown, which asks whether this ticket (not the one open before) is closed.
+            _ticketClosed = J(root.Value, "status") == "closed";
+            // Remember who ended it: only then does a reply re-open it.
+            _closedByTechnician = _ticketClosed && J(root.Value, "closedBy") == "tech";
+
             // A cooldown left on the shared screen from another ticket is some
             // other conversation's clock—apply this ticket's state from zero.
             ClearReplyWait();
             ApplyReplyWait(root.Value);
 
-            _ticketClosed = J(root.Value, "status") == "closed";
-            // Remember who ended it: only then does a reply re-open it.
-            _closedByTechnician = _ticketClosed && J(root.Value, "closedBy") == "tech";
-
             var canReply = !_ticketClosed || _closedByTechnician;
             if (SendReplyBtn != null) SendReplyBtn.Visibility = canReply ? Visibility.Visible : Visibility.Collapsed;
+            // The reply box goes with its send button (New ticket and a closed ticket hide both).
+            if (ReplyBoxWrap != null) ReplyBoxWrap.Visibility = canReply ? Visibility.Visible : Visibility.Collapsed;
+            // Another ticket's line (closed, auto reply, a failed send) does not stay under this one.
+            SetReplyError("");
             if (ReplyBox != null) ReplyBox.PlaceholderText = LangExtension.Get(_ticketClosed ? (canReply ? "support_start_reopen" : "support_thread_closed") : "support_reply_placeholder");
             if (!canReply && ReplyError != null) { ReplyError.Text = ClosedTicketText(); ReplyError.Visibility = Visibility.Visible; }
 
