@@ -336,7 +336,7 @@ namespace lanneren.Views
         {
             try
             {
-                bool on = await Task.Run(() => AppCurrent?.autostart == true || AppCurrent?.RunAsTask() == true);
+                bool on = await Task.Run(() => AppCurrent?.autostart == true || AppCurrent?.CheckAutoStart() == true);
                 // The await may resume off the UI thread, so the switch is set back on the
                 // dispatcher.
                 DispatcherQueue.TryEnqueue(() =>
