@@ -215,6 +215,8 @@ namespace lanneren.Views
 
             app.LicenseUiChanged += (_, _) => QueueLicenseUiRefresh();
             app.OptimizeStepUiChanged += OnOptimizeStepUi;
+            // Windows autostart changed elsewhere (Home's cockpit, the support guide) or at the start: the page reads its values again.
+            app.AutostartUiChanged += OnSettingsChanged;
 
             RegisterPropertyChangedCallback(UIElement.VisibilityProperty, OnSettingsVisibilityChanged);
             HookAppearance();
