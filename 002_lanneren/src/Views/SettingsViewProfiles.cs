@@ -366,6 +366,8 @@ public sealed partial class SettingsV
 
             // Żeby menu tray i pin nie pokazywały starego wyboru, dopóki ktoś nie ruszy strony.
             AppCurrent?.ReadSettings();
+            // The pages that hold PRO settings (PRO page, list editors) read them again, as the page's other switch form does.
+            AppCurrent?.NotifyProSettingsUiChanged();
             // The switched look reaches the window as the start hands the stored look on (the tiles show it below).
             if (result.Applied.Contains("look")) lanneren.Services.AppearanceAccess.ApplyStored(AppCurrent);
             RefreshCockpitTrayPins();
