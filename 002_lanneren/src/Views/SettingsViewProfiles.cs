@@ -341,7 +341,8 @@ public sealed partial class SettingsV
         }
         // Saving runs off the UI thread. The confirmation uses Normalize so it shows the name as
         // stored, not as typed.
-        await Task.Run(() => SettingsProfileStore.Create(name.Text, chosen));
+        string typed = name.Text; // read here: a text box can be read on the UI thread only
+        await Task.Run(() => SettingsProfileStore.Create(typed, chosen));
         ShowProfileMessage(string.Format(P("setprof_saved", "Zapisano profil „{0}”."), SettingsProfileStore.CleanName(name.Text)));
         RebuildProfiles();
         }
