@@ -215,6 +215,8 @@ namespace lanneren.Views
 
             app.LicenseUiChanged += (_, _) => QueueLicenseUiRefresh();
             app.OptimizeStepUiChanged += OnOptimizeStepUi;
+            // Windows autostart changed elsewhere (Home's cockpit, the support guide) or at the start: the page reads its values again.
+            app.AutostartUiChanged += OnSettingsChanged;
 
             RegisterPropertyChangedCallback(UIElement.VisibilityProperty, OnSettingsVisibilityChanged);
             HookAppearance();
@@ -336,7 +338,7 @@ namespace lanneren.Views
         {
             try
             {
-                bool on = await Task.Run(() => AppCurrent?.autostart == true || AppCurrent?.RunAsTask() == true);
+                bool on = await Task.Run(() => AppCurrent?.autostart == true || AppCurrent?.CheckAutoStart() == true);
                 // The await may resume off the UI thread, so the switch is set back on the
                 // dispatcher.
                 DispatcherQueue.TryEnqueue(() =>

@@ -341,7 +341,8 @@ public sealed partial class SettingsV
         }
         // Saving runs off the UI thread. The confirmation uses Normalize so it shows the name as
         // stored, not as typed.
-        await Task.Run(() => SettingsProfileStore.Create(name.Text, chosen));
+        string typed = name.Text; // read here: a text box can be read on the UI thread only
+        await Task.Run(() => SettingsProfileStore.Create(typed, chosen));
         ShowProfileMessage(string.Format(P("setprof_saved", "Zapisano profil „{0}”."), SettingsProfileStore.CleanName(name.Text)));
         RebuildProfiles();
         }
@@ -366,6 +367,8 @@ public sealed partial class SettingsV
 
             // Żeby menu tray i pin nie pokazywały starego wyboru, dopóki ktoś nie ruszy strony.
             AppCurrent?.ReadSettings();
+            // The pages that hold PRO settings (PRO page, list editors) read them again, as the page's other switch form does.
+            AppCurrent?.NotifyProSettingsUiChanged();
             // The switched look reaches the window as the start hands the stored look on (the tiles show it below).
             if (result.Applied.Contains("look")) lanneren.Services.AppearanceAccess.ApplyStored(AppCurrent);
             RefreshCockpitTrayPins();
