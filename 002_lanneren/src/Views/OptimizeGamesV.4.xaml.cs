@@ -498,8 +498,8 @@ public sealed partial class OptimizeGamesV : UserControl
             if (checkbox) lanneren.Core.ConfigHolder.SuppressRisk = true;
         }
 
-        // A null return from the progress runner means canceled; any other return counts as
-        // success.
+        // A null return from the progress runner means canceled or failed; any other return counts
+        // as success.
         bool resetOk = await RunGConfigWithProgressAsync(
             "reset",
             _selected.Buttons?.ToString()?.Contains("WriteConfigIntoGame", StringComparison.OrdinalIgnoreCase) == true
@@ -957,6 +957,8 @@ public sealed partial class OptimizeGamesV : UserControl
         int hb = 0;
         CancellationTokenSource? flowCts = CancellationTokenSource.CreateLinkedTokenSource(_detailLoadCts?.Token ?? CancellationToken.None);
         _configRunSummary = new GConfigRunSummary();
+        string result = "";
+        bool done = false;
         try
         {
             await Task.Run(async () =>
@@ -966,7 +968,7 @@ public sealed partial class OptimizeGamesV : UserControl
                 _global_variable = _selected;
                 try
                 {
-                    await RunGConfigAsync(
+                    result = await RunGConfigAsync(
                         action,
                         startStatus,
                         sw,
@@ -1025,7 +1027,10 @@ public sealed partial class OptimizeGamesV : UserControl
                 await AwaitUiDispatcherYieldAsync().ConfigureAwait(true);
             }
 
-            SetActionStatus(doneStatus);
+            // Only an answer starting with ConfigOptimized or BackupDone is done (as the main optimize
+            // reads it); ConfigFailed, BackupFailed, InspectError or no answer show the failure.
+            done = result.StartsWith("ConfigOptimized", StringComparison.OrdinalIgnoreCase) || result.StartsWith("BackupDone", StringComparison.OrdinalIgnoreCase);
+            SetActionStatus(done ? doneStatus : _configRunSummary.Canceled ? (_isPl ? "Anulowano." : "Canceled.") : (_isPl ? "Nie udało się" : "Failed"));
             try
             {
                 ModeratorScanInlineHost.ScheduleIfEnabled(
@@ -1095,9 +1100,9 @@ public sealed partial class OptimizeGamesV : UserControl
                 _activeRestoreSessionId = null;
             }
         }
-        // Success is signalled by returning doneStatus, which may be empty; callers test only for
-        // null.
-        return _configRunSummary.Canceled ? null : doneStatus;
+        // Success is signalled by returning doneStatus, which may be empty; a cancel or a failure
+        // returns null; callers test only for null.
+        return done ? doneStatus : null;
     }
 
     private void NPI_Version_Save_Setting(object sender, EventArgs e)

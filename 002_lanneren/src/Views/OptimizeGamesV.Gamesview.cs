@@ -301,13 +301,13 @@ namespace lanneren.Views
         /// <summary>
         /// One G-Config run for the game of this run (_global_variable) through the engine, with
         /// its progress window (made on the UI thread); the result goes into the summary and the
-        /// status line.
+        /// status line, and is returned (empty when nothing ran).
         /// </summary>
-        private async Task RunGConfigAsync(string action, string startStatus, System.Diagnostics.Stopwatch sw, int hb,
+        private async Task<string> RunGConfigAsync(string action, string startStatus, System.Diagnostics.Stopwatch sw, int hb,
             Action<string> status, string? restoreSessionId, GConfigRunSummary summary, IReadOnlyList<string>? removeOnlyPaths)
         {
             var item = _global_variable;
-            if (item == null || string.IsNullOrWhiteSpace(item.Id)) return;
+            if (item == null || string.IsNullOrWhiteSpace(item.Id)) return "";
             summary.GameId = item.Id ?? "";
             summary.Action = action ?? "";
             summary.GameOrApp = "game";
@@ -326,7 +326,7 @@ namespace lanneren.Views
                 }))
                 shown.TrySetResult();
             await shown.Task.ConfigureAwait(false);
-            if (progress == null) return;
+            if (progress == null) return "";
 
             try
             {
@@ -343,6 +343,7 @@ namespace lanneren.Views
                     summary.NoInternetForBackup = run.NoInternetForBackup;
                     summary.Canceled = run.Canceled;
                 }
+                return result;
             }
             finally
             {
