@@ -159,8 +159,10 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
             {
                 apps = await Task.Run(() => new Functions().GetApps()).ConfigureAwait(true);
                 if (catalogGen != _appsCatalogGen) return;
-                // A failed cache write does not stop the list from loading.
+                // A failed cache write does not stop the list from loading; an empty answer (offline,
+                // timeout) is not saved and the cached list is shown, whatever its age.
                 try { AppListCache.Save(apps); } catch { }
+                if (apps.Length == 0) apps = AppListCache.TryLoad().Apps;
             }
 
             if (catalogGen != _appsCatalogGen) return;

@@ -93,7 +93,7 @@ namespace lanneren.Engine.Management
         }
 
         /// <summary>
-        /// Null skips the write, but an empty list still replaces the file with an empty cache.
+        /// Null or an all-blank list skips the write, so an earlier good cache survives (as GameListCache's).
         /// </summary>
         public static void Save(IEnumerable<string>? apps)
         {
@@ -117,6 +117,8 @@ namespace lanneren.Engine.Management
                             .Where(a => !string.IsNullOrWhiteSpace(a))
                             .ToArray()
                     };
+                    if (blob.Apps.Length == 0)
+                        return;
 
                     var json = JsonConvert.SerializeObject(blob);
                     File.WriteAllText(path, Encryption.Encrypt(json));
