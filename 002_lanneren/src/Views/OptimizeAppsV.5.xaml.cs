@@ -26,14 +26,14 @@ namespace lanneren.Views;
 public sealed partial class OptimizeAppsV
 {
     /// <summary>
-    /// Rebuilds the numbered instruction list for the item with this id, in the language taken from
-    /// lang_letter. A cancelled token leaves the current list untouched.
+    /// Rebuilds the numbered instruction list for the item with this id, in the app's language (its
+    /// language setting, App.language). A cancelled token leaves the current list untouched.
     /// </summary>
     private async Task RunTweakerFixByIdAsync(string id, CancellationToken token)
     {
         if (Instruction_List == null) return;
 
-        var dlLang = lang_letter?.Text ?? "";
+        var dlLang = AppCurrent?.language ?? "";
 
         string[] instructions;
         try
