@@ -406,6 +406,7 @@ public sealed partial class OptimizeGamesV
         SetVis(func_lodbias, false);
         SetVis(func_minecraft, false);
         SetVis(ChoosePriority_con, false);
+        SetVis(func_priority, false);
         SetVis(func_cs2_custom_config, false);
         SetVis(func_gamemods, false);
         SetVis(func_game_not_installed, false);
@@ -496,6 +497,7 @@ public sealed partial class OptimizeGamesV
             {
                 case "priority":
                     SetVis(ChoosePriority_con, true);
+                    SetVis(func_priority, true);
                     _ = RefreshCurrentPriorityAsync(token);
                     break;
                 case "startupcommands":
