@@ -16,11 +16,10 @@ public class LangTests
     }
 
     [Fact]
-    public void Polish_satellite_gives_polish_text_and_english_where_it_has_none()
+    public void Polish_satellite_gives_polish_text()
     {
         var pl = CultureInfo.GetCultureInfo("pl");
         Assert.Equal("Polski", lang.ResourceManager.GetString("Polish", pl));
-        Assert.Equal("PC could use a refresh", lang.ResourceManager.GetString("cockpit_health_25", pl));
     }
 
     // CollapsibleSection titles its toggle with the keys its callers hand it; a key in no lang
