@@ -30,8 +30,7 @@ public sealed partial class AboutV
         ResumeLiveIfStillVisible();
     }
 
-    private static Visibility NewDotVisibility(string key) =>
-        SeenNew.Pending(key) ? Visibility.Visible : Visibility.Collapsed;
+    private static Visibility NewDotVisibility(string key) => fab(key);
 
     /// <summary>The page is on screen (loaded, visible, in a window).</summary>
     private bool LooksKeyboardVisuallyActive() =>
