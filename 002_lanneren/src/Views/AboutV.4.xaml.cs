@@ -219,7 +219,8 @@ public sealed partial class AboutV : UserControl, INotifyPropertyChanged, lanner
         about_pc_root.Children.Add(AboutLoadHost);
 
         // Driver banner
-        AboutPawnIoBtn = new Button();
+        AboutPawnIoBtn = new Button { Content = lanneren.Properties.Langs.lang.PawnIO_About_Title };
+        ToolTipService.SetToolTip(AboutPawnIoBtn, lanneren.Properties.Langs.lang.PawnIO_About_Description);
         AboutPawnIoBtn.Click += AboutPawnIo_Click;
         AboutPawnIoBanner = new Border { Child = AboutPawnIoBtn, Visibility = Visibility.Collapsed };
         about_pc_root.Children.Add(AboutPawnIoBanner);
@@ -329,7 +330,7 @@ public sealed partial class AboutV : UserControl, INotifyPropertyChanged, lanner
         expandAll.Click += SensorExpandAll_Click;
         var collapseAll = LangButton(lanneren.Properties.Langs.lang.AboutSensorCollapseAll);
         collapseAll.Click += SensorCollapseAll_Click;
-        var exportCsv = new Button();
+        var exportCsv = new Button { Content = LangExtension.Get("pc_export_csv_title", "Export CSV") };
         exportCsv.Click += SensorExportCsv_Click;
         var sensorToolbar = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         sensorToolbar.Children.Add(SensorSearchBox);
