@@ -27,7 +27,7 @@ public sealed class RamCleanProgress
 }
 
 /// <summary>Frees physical memory: trims the working set of every process it may open (except the
-/// names to skip, e.g. a running game) and then, with Home's standby box ticked, purges the standby list. Off Windows, or without
+/// names to skip, e.g. a running game, and the user's RAM-clean skip list) and then, with Home's standby box ticked, purges the standby list. Off Windows, or without
 /// the rights, it frees nothing and says so with a zero result.</summary>
 public static class RamCleaner
 {
@@ -54,9 +54,9 @@ public static class RamCleaner
         if (!OperatingSystem.IsWindows() || !TryMemory(out long total, out long availBefore))
             return new RamCleanResult();
         var skip = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        if (skipNames != null)
-            foreach (var n in skipNames)
-                if (!string.IsNullOrWhiteSpace(n)) skip.Add(System.IO.Path.GetFileNameWithoutExtension(n.Trim()));
+        // The user's skip list (Tools/Home "Skip list" editor) is left alone by every clean.
+        foreach (var n in (skipNames ?? Array.Empty<string>()).Concat(ProProcessListUi.ParseNames(lanneren.Engine.Management.ProDataVault.GetList(lanneren.Engine.Management.ProDataVault.ListKeys.RamCleanSkipList))))
+            if (!string.IsNullOrWhiteSpace(n)) skip.Add(System.IO.Path.GetFileNameWithoutExtension(n.Trim()));
         int self = Environment.ProcessId, trimmed = 0, i = 0;
         var procs = Process.GetProcesses();
         foreach (var p in procs)
