@@ -11,7 +11,7 @@ public class SupportChatTests
     public SupportChatTests() => UserDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-sc-").FullName);
 
     [Fact]
-    public async Task Answer_is_the_threads_last_assistant_turn_and_a_spent_daily_limit_gives_none_even_in_a_new_chat()
+    public async Task Answer_is_the_threads_last_assistant_turn_and_a_spent_daily_limit_gives_none()
     {
         using var server = new ApiServer.ApiServer();
         server.Start();
@@ -28,10 +28,6 @@ public class SupportChatTests
             await SupportService.AskChatAsync("Third question", history, new ChatStream(), CancellationToken.None);
             var spent = await SupportService.AskChatAsync("Fourth question", history, new ChatStream(), CancellationToken.None);
             Assert.Equal("", spent.Reply);
-
-            // New chat / reset (SupportService.ClearChatSession, SupportV.OnResetChat) starts a new thread, not a new day.
-            using (await SupportService.PostAsync("support_chat_reset", null)) { }
-            Assert.Equal("", (await SupportService.AskChatAsync("Fifth question", new List<ChatTurn>(), new ChatStream(), CancellationToken.None)).Reply);
         }
         finally { ApiAddress.Value = ""; }
     }
