@@ -126,8 +126,8 @@ public sealed partial class UpdateWindow : AppWindowBase
                 return;
             }
 
-            // Unlike the visible check, a malformed or "Error" reply never launches the updater
-            // here; the probe simply gives up.
+            // Unlike the visible check, a malformed reply never launches the updater here; the
+            // probe simply gives up.
             if (string.IsNullOrWhiteSpace(server) || server == "Error" || parts.Length != 4)
                 return;
 
@@ -270,9 +270,18 @@ public sealed partial class UpdateWindow : AppWindowBase
 
         string local = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version?.ToString() ?? "0.0.0.0";
 
-        // The server step is marked Done even when all retries still failed to give four parts;
-        // the string is still compared with the local version below, and any mismatch is treated
-        // as an available update.
+        // A server that gave no version ("Error" or empty) after every retry is no update: the
+        // server step fails and Retry comes back, as on the no-network path. Any other mismatch
+        // is treated as an available update.
+        if (string.IsNullOrWhiteSpace(server) || server == "Error")
+        {
+            SetStep(DotServer, LabelServer, StepState.Error);
+            SetBusy(false);
+            SetStatus(lanneren.Core.LangExtension.Get("update_check_server_fail", "The server did not give a version. Try again."), lanneren.Properties.Langs.lang.update_check_server);
+            ShowButtons(retry: true, update: false);
+            _checkStarted = false;
+            return;
+        }
         SetStep(DotServer, LabelServer, StepState.Done);
         SetStep(DotCompare, LabelCompare, StepState.Active);
         SetStatus(string.Format(lanneren.Properties.Langs.lang.update_check_version_server, server), server);
