@@ -164,8 +164,8 @@ internal static partial class FriendsSync
                 Localize("notif_title", "Powiadomienia"), GetToastText(note), GetTone(note), App.ActivateWindow), null);
 
         if (GetSharesNewForToast(now) > GetSharesNewForBadge(before))
-            PostNotification(CreateNotifyItem(NotifyPrefs.Source.Shares, Localize("friends_share_from", "Nowe udostępnienie"),
-                Localize("friends_share_open", "Znajomy coś Ci wysłał."), "good", App.ActivateWindow), null);
+            PostNotification(CreateNotifyItem(NotifyPrefs.Source.Shares, Localize("friends_share_toast_title", "Nowe udostępnienie"),
+                Localize("friends_share_toast_body", "Znajomy coś Ci wysłał."), "good", App.ActivateWindow), null);
     }
 
     private static FriendsSnapshot Stale(FriendsSnapshot s) => new()
