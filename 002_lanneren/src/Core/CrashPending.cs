@@ -186,9 +186,11 @@ internal static class CrashPending
 
         // The lock and peer-kill marker are removed only after both reads above. That order lets
         // WasKilledByPeer still see the marker. MarkAlive is then expected to write a fresh lock.
+        // The lock of a live instance stays: a second start that only hands over to it must not
+        // take away what tells that instance's crash apart from a clean exit.
         try
         {
-            if (File.Exists(SessionPath))
+            if (File.Exists(SessionPath) && IsStaleSessionLock(File.ReadAllText(SessionPath)))
             {
                 File.Delete(SessionPath);
             }
@@ -241,7 +243,8 @@ internal static class CrashPending
         {
             try
             {
-                if (File.Exists(SessionPath))
+                // Only this process's lock (or a dead run's) goes; a live peer's stays.
+                if (File.Exists(SessionPath) && IsStaleSessionLock(File.ReadAllText(SessionPath)))
                 {
                     File.Delete(SessionPath);
                 }
