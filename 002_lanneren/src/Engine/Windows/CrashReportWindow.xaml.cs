@@ -93,7 +93,8 @@ namespace lanneren.Engine.Windows
             // window.
             if (_finished) { SafeDismiss(); return; }
             _finished = true;
-            SafeDismiss();
+            // Closed (not only hidden) so ShowAsync returns and the start goes on past the prompt.
+            Close();
         }
         /// <summary>
         /// Lookup tries the current culture, then the default resources, and finally shows the key
