@@ -69,8 +69,4 @@ public partial class App
         timer.Tick += (_, _) => { tip.IsOpen = false; panel.Children.Remove(tip); };
         timer.Start();
     }
-
-    /// <summary>The running app and its window, as older pages name them (winuiapp.m_window).</summary>
-    public static App winuiapp => Current;
-    public Window m_window => MainWindow;
 }

@@ -43,7 +43,7 @@ public sealed partial class ApiServer
             if (!solved) return Fail("captcha_invalid", new JsonObject { ["captcha"] = NewCaptcha() });
             string email = r["user_email"].Trim(), subject = r["subject"].Trim(), body = r["body"].Trim();
             if (!email.Contains('@') || subject.Length < 3 || body.Length < 10) return Fail("bad_request");
-            var ticket = new Ticket(State.NextId(), Convert.ToHexString(RandomNumberGenerator.GetBytes(3)), SupportOwner(r), email, subject);
+            var ticket = new Ticket(State.NextId(), Convert.ToHexString(RandomNumberGenerator.GetBytes(3)), SupportOwner(r), subject);
             ticket.Messages.Add(new TicketMessage(State.NextId(), "user", r["username"], body, Now()));
             State.Tickets.Add(ticket);
             return Ok(new JsonObject { ["id"] = ticket.Id, ["code"] = ticket.Code });

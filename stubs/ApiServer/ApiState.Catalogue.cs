@@ -103,12 +103,11 @@ public sealed partial class ApiState
     }
 }
 
-internal sealed class Ticket(int id, string code, string owner, string email, string subject)
+internal sealed class Ticket(int id, string code, string owner, string subject)
 {
     public int Id { get; } = id;
     public string Code { get; } = code;
     public string Owner { get; } = owner;
-    public string Email { get; } = email;
     public string Subject { get; } = subject;
     public List<TicketMessage> Messages { get; } = new();
 }

@@ -86,8 +86,5 @@ namespace lanneren.Core
 
         /// <summary>System.AppUserModel.ID.</summary>
         public static PROPERTYKEY AppUserModelId => new PROPERTYKEY { fmtid = new Guid("9F4C2855-9F79-4B39-A8D0-E1D42DE1D5F3"), pid = 5 };
-
-        [DllImport("shell32.dll", CharSet = CharSet.Unicode, PreserveSig = false)]
-        public static extern void SetCurrentProcessExplicitAppUserModelID(string appId);
     }
 }

@@ -14,10 +14,4 @@ public partial interface IGconfigUi
         string hint,
         IList<Services.GConfigFolderChoice> folders,
         object? owner = null);
-
-    Task<OptimizePromptChoice> ConfirmWriteMissingAsync(string configName, IList<string> missingPaths, object? owner = null);
-
-    Task<OptimizePromptChoice> ConfirmMissingCopyFromOldAsync(string configName, IList<string> missingPaths, object? owner = null);
-
-    Task<string?> AskProvideMissingFilePathAsync(string filename, string expectedPath, object? owner = null);
 }

@@ -245,8 +245,6 @@ public partial class optimizeGames
 
     public async Task<bool> RemoveFivemMod(string fileName) => await RemoveFivemModIfExists(fileName);
 
-    public async Task CheckFolderFivem() => await CheckFolderFivemBool();
-
     public async Task<bool> CheckFolderFivemBool() => await CheckFiveMAsync();
 
     /// <summary>The FiveM mods folder, made when FiveM is there ("" without FiveM).</summary>

@@ -113,8 +113,6 @@ namespace lanneren.Views
     {
         private static int _paused;
 
-        public static bool IsCollectingPaused => Volatile.Read(ref _paused) > 0;
-
         public static void PauseCollectingCommands() => Interlocked.Increment(ref _paused);
 
         public static void ResumeCollectingCommands()

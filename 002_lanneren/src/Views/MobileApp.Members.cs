@@ -216,18 +216,4 @@ public sealed partial class MobileApp : UserControl
 				page.OnFeatToggled(key, sw);
 			}
 		}
-
-		[StructLayout(LayoutKind.Auto)]
-		private partial struct AudioOutLoadMachine
-		{
-			public int state;
-
-			public AsyncTaskMethodBuilder builder;
-
-			public MobileApp page;
-
-			private ConfiguredTaskAwaitable<IReadOnlyList<MobileAudioOutDev>>.ConfiguredTaskAwaiter devicesAwaiter;
-
-			private ConfiguredTaskAwaitable.ConfiguredTaskAwaiter awaiter;
-		}
 }

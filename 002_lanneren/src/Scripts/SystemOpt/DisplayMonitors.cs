@@ -68,7 +68,6 @@ internal static partial class DisplayMonitors
     private const int DM_DISPLAYFREQUENCY = 0x400000;
     private const int DM_DISPLAYORIENTATION = 0x80;
     private const int CDS_UPDATEREGISTRY = 0x1;
-    private const int DISP_CHANGE_SUCCESSFUL = 0;
     public const int ErrNoMode = -100;
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
