@@ -230,11 +230,12 @@ public sealed partial class OptimizeGamesV : UserControl
         // cancel a slow download part way through.
         using var client = new HttpClient { Timeout = TimeSpan.FromHours(1) };
         await using var stream = await client.GetStreamAsync(url);
-        // FileMode.Create means a failed copy leaves a partial file behind, and the exists check
-        // above then treats that file as installed.
-        await using var fs = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.None);
-
-        await stream.CopyToAsync(fs);
+        // The bytes go to a ".part" file that takes the mod's name only once complete, so a failed
+        // or aborted download is never taken for an installed mod by the exists check above.
+        var tmp = filePath + ".part";
+        await using (var fs = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
+            await stream.CopyToAsync(fs);
+        File.Move(tmp, filePath, overwrite: true);
         return true;
     }
 
