@@ -43,7 +43,7 @@ public static class OptimizeTour
         // A null highlight shows the section without marking any control.
         steps.Add(S("tour_bios", "Menu_OptimizeBios", null));
         steps.Add(S("tour_gpu", "Menu_OptimizeGpu", null));
-        steps.Add(S("tour_fps", "Menu_Fps", "MeasureSwitch"));
+        steps.Add(S("tour_fps", "Menu_Fps", "LiveTitle"));
         steps.Add(S("tour_overlay", "Menu_Overlay", "EnableSwitch"));
         steps.Add(S("tour_tools", "Menu_Tools", "ToolsTileFix"));
         steps.Add(S("tour_pc", "Menu_About", "SystemSpecsPanel"));
