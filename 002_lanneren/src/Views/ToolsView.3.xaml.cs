@@ -307,11 +307,11 @@ namespace lanneren.Views
         }
 
         // Restores Windows DNS to automatic.
-        private void DNS_Reset_Click(object sender, RoutedEventArgs e)
+        private async void DNS_Reset_Click(object sender, RoutedEventArgs e)
         {
-            // This runs synchronously on the UI thread, and the returned text becomes the status
-            // line.
-            string current = new OptimizePC().DNSOptimize("reset");
+            // The netsh/ipconfig calls run off the UI thread, and the returned text becomes the
+            // status line.
+            string current = await Task.Run(() => new OptimizePC().DNSOptimize("reset"));
             SetDnsCurrentDisplay(current);
         }
 
