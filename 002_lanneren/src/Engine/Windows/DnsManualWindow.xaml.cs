@@ -50,7 +50,7 @@ public sealed partial class DnsManualWindow : AppWindowBase
     /// Only a successful apply closes the dialog; on failure it stays open with the message shown
     /// so the user can correct the input.
     /// </summary>
-    private async void Apply_Click(object sender, RoutedEventArgs e)
+    private void Apply_Click(object sender, RoutedEventArgs e)
     {
         var optimizer = new OptimizePC();
         // Null text becomes an empty string, so the check always receives trimmed, non-null
@@ -58,9 +58,7 @@ public sealed partial class DnsManualWindow : AppWindowBase
         var primary = PrimaryDnsTextBox.Text?.Trim() ?? string.Empty;
         var secondary = SecondaryDnsTextBox.Text?.Trim() ?? string.Empty;
 
-        string appliedDns = string.Empty, errorMessage = string.Empty;
-        // netsh and ipconfig run off the UI thread, so the window does not freeze while they work.
-        if (await Task.Run(() => optimizer.TryApplyManualDns(primary, secondary, out appliedDns, out errorMessage)))
+        if (optimizer.TryApplyManualDns(primary, secondary, out var appliedDns, out var errorMessage))
         {
             AppliedDns = appliedDns;
             ErrorText.Text = string.Empty;

@@ -188,7 +188,7 @@ public sealed partial class DnsPingWindow : lanneren.Core.Compat.AppWindowBase
         }
     }
 
-    private async void ResetDns_Click(object sender, RoutedEventArgs e)
+    private void ResetDns_Click(object sender, RoutedEventArgs e)
     {
         if (_isScanning)
         {
@@ -196,7 +196,7 @@ public sealed partial class DnsPingWindow : lanneren.Core.Compat.AppWindowBase
         }
 
         var optimizePc = new OptimizePC();
-        await Task.Run(() => optimizePc.DNSOptimize("reset"));
+        optimizePc.DNSOptimize("reset");
 
         SetCurrentDns("-");
         foreach (var item in PingResults)
