@@ -67,6 +67,9 @@ public static partial class ProRecommendedProfilesBootstrap
             .ToList();
     }
 
+    public static ProRecommendedSeedResult SeedRecommended(ProQuizAnswers? quiz = null, Action<ProSettingsSnapshot>? adjust = null) =>
+        Apply(ProHardwareAdvisor.Analyze(), quiz, adjust);
+
     public static ProRecommendedSeedResult Apply(ProHardwareAdvice advice, ProQuizAnswers? quiz = null, Action<ProSettingsSnapshot>? adjust = null)
     {
         quiz ??= new ProQuizAnswers();

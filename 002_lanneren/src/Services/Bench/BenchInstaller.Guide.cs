@@ -22,15 +22,21 @@ public static partial class BenchInstaller
         if (have != null && (m == null || !IsNewer(m, have)) && await VerifyForRunAsync(ct).ConfigureAwait(false) == null) return true;
         if (m == null) return false;
         var progress = new Progress<BenchDownloadProgress>(p => report?.Report(new BenchDownloadStatus(
-            // The download line as the Bench page words it: done / total, speed, time left.
-            p.Stage is "download" or "retry" ? string.Format(CultureInfo.CurrentCulture, L("bench_progress_download"),
+            // The download line as the Bench page words it: done / total, speed, time left (m:ss).
+            p.Stage is "download" or "retry" && p.Total > 0 ? string.Format(CultureInfo.CurrentCulture, L("bench_progress_download"),
                 (p.Done / 1048576.0).ToString("0", CultureInfo.CurrentCulture) + " MB", (p.Total / 1048576.0).ToString("0", CultureInfo.CurrentCulture) + " MB",
-                (p.BytesPerSecond / 1048576.0).ToString("0.0", CultureInfo.CurrentCulture) + " MB/s",
-                p.BytesPerSecond > 0 ? TimeSpan.FromSeconds((p.Total - p.Done) / p.BytesPerSecond).ToString(@"m\:ss", CultureInfo.CurrentCulture) : "-") : "",
-            p.Total > 0 ? (p.Done / 1048576.0).ToString("0", CultureInfo.CurrentCulture) + " / " + (p.Total / 1048576.0).ToString("0", CultureInfo.CurrentCulture) + " MB" : "",
+                (p.BytesPerSecond / 1048576.0).ToString("0.0", CultureInfo.CurrentCulture) + " MB/s", Eta(p)) : "",
+            "",
             p.Total > 0 ? (double)p.Done / p.Total : null)));
         await InstallAsync(m, progress, ct).ConfigureAwait(false);
         return Installed != null && await VerifyForRunAsync(ct).ConfigureAwait(false) == null;
+    }
+
+    /// <summary>Time left of a download as the Bench page shows it (m:ss).</summary>
+    private static string Eta(BenchDownloadProgress p)
+    {
+        double s = p.BytesPerSecond > 0 ? (p.Total - p.Done) / p.BytesPerSecond : 0;
+        return $"{(int)(s / 60)}:{(int)(s % 60):00}";
     }
 
     private static string L(string key) => lanneren.Core.LangExtension.Get(key, null);
