@@ -1,4 +1,5 @@
 using lanneren.Engine.Management;
+using static lanneren.Services.PrefsStore;
 
 namespace lanneren.Services;
 
@@ -81,19 +82,4 @@ internal static class NotifyPrefs
 
     private static void Put(string key, int value, int min, int max) =>
         UserDataVault.UpsertSettingValue(key, Math.Clamp(value, min, max).ToString());
-
-    private static string Read(string key)
-    {
-        try { return UserDataVault.IsInitialized ? UserDataVault.GetSettingValue(key) ?? "" : ""; }
-        catch { return ""; }
-    }
-
-    private static bool ReadBool(string key, bool fallback)
-    {
-        if (string.IsNullOrWhiteSpace(Read(key))) return fallback;
-        try { return UserDataVault.GetSettingBool(key, fallback); } catch { return fallback; }
-    }
-
-    private static int ReadInt(string key, int fallback) =>
-        int.TryParse(Read(key), out int value) ? value : fallback;
 }

@@ -1,4 +1,4 @@
-using lanneren.Engine.Management;
+using static lanneren.Services.PrefsStore;
 
 namespace lanneren.Services;
 
@@ -42,36 +42,7 @@ internal static class OverlayManualProPrefs
 
     public static readonly OverlayChipDrag Drag = new("OverlayManualProPosX", "OverlayManualProPosY");
 
-    private static string Pick(string key, string fallback, params string[] choices)
-    {
-        string v = Read(key);
-        return Array.IndexOf(choices, v) >= 0 ? v : fallback;
-    }
+    private static void Put(string key, string value) => PrefsStore.Put(key, value, Changed);
 
-    private static void Put(string key, string value)
-    {
-        UserDataVault.UpsertSettingValue(key, value ?? "");
-        Changed?.Invoke();
-    }
-
-    private static void PutBool(string key, bool value)
-    {
-        UserDataVault.UpsertSettingBool(key, value);
-        Changed?.Invoke();
-    }
-
-    private static string Read(string key)
-    {
-        try { return UserDataVault.IsInitialized ? UserDataVault.GetSettingValue(key) ?? "" : ""; }
-        catch { return ""; }
-    }
-
-    private static bool ReadBool(string key, bool fallback)
-    {
-        if (string.IsNullOrWhiteSpace(Read(key))) return fallback;
-        try { return UserDataVault.GetSettingBool(key, fallback); } catch { return fallback; }
-    }
-
-    private static int ReadInt(string key, int fallback) =>
-        int.TryParse(Read(key), out int value) ? value : fallback;
+    private static void PutBool(string key, bool value) => PrefsStore.PutBool(key, value, Changed);
 }

@@ -1,4 +1,4 @@
-using lanneren.Engine.Management;
+using static lanneren.Services.PrefsStore;
 
 namespace lanneren.Services;
 
@@ -37,39 +37,9 @@ internal static class OverlayProStatusPrefs
 
     public static readonly OverlayChipDrag Drag = new("OverlayProStatusPosX", "OverlayProStatusPosY");
 
-    // A stored value that is not one of the choices reads as the default.
-    private static string Pick(string key, string fallback, params string[] choices)
-    {
-        string v = Read(key);
-        return Array.IndexOf(choices, v) >= 0 ? v : fallback;
-    }
+    private static void Put(string key, string value) => PrefsStore.Put(key, value, Changed);
 
-    private static void Put(string key, string value)
-    {
-        UserDataVault.UpsertSettingValue(key, value ?? "");
-        Changed?.Invoke();
-    }
-
-    private static void PutBool(string key, bool value)
-    {
-        UserDataVault.UpsertSettingBool(key, value);
-        Changed?.Invoke();
-    }
-
-    private static string Read(string key)
-    {
-        try { return UserDataVault.IsInitialized ? UserDataVault.GetSettingValue(key) ?? "" : ""; }
-        catch { return ""; }
-    }
-
-    private static bool ReadBool(string key, bool fallback)
-    {
-        if (string.IsNullOrWhiteSpace(Read(key))) return fallback;
-        try { return UserDataVault.GetSettingBool(key, fallback); } catch { return fallback; }
-    }
-
-    private static int ReadInt(string key, int fallback) =>
-        int.TryParse(Read(key), out int value) ? value : fallback;
+    private static void PutBool(string key, bool value) => PrefsStore.PutBool(key, value, Changed);
 }
 
 /// <summary>The PRO status chip's look, read from the settings at once.</summary>
