@@ -226,6 +226,11 @@ namespace lanneren.Engine
             get { lock (Sync) return _priorityApplied; }
         }
 
+        public static int GamePriorityPid
+        {
+            get { lock (Sync) return _priorityPid; }
+        }
+
         /// <summary>
         /// Kind is kept alongside the value so restore writes back the same registry type that was
         /// read.

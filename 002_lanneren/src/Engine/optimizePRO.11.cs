@@ -174,6 +174,8 @@ namespace lanneren.Engine
             try
             {
                 ((App)Application.Current)._timerService.EnableHighPrecision();
+                // The session stats' Timer tile when high precision went on.
+                _testMetrics.KernelTimer = ((App)Application.Current)._timerService.IsActive;
             }
             catch (Exception)
             {

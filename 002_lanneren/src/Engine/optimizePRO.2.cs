@@ -677,6 +677,8 @@ namespace lanneren.Engine
 
                 if (snapshot.FocusAssist)
                     ApplyFocusAssistIfEnabled();
+                // The session stats' Focus tile when the switch's Focus Assist went through.
+                _testMetrics.FocusAssist = snapshot.FocusAssist && ProSessionEnhancements.FocusAssistApplied;
 
                 // Hiding Explorer can restart shell processes that escape the first pass, so the
                 // masks are set again after a short 120 ms wait.
@@ -690,9 +692,17 @@ namespace lanneren.Engine
                 // priority exclusions, the MMCSS games profile, the minimum CPU state and the standby purge.
                 var game = SessionGameName;
                 if (settings.GamePriority && !settings.GamePriorityExcludeProcesses.Any(x => string.Equals(Path.GetFileNameWithoutExtension(x), game, StringComparison.OrdinalIgnoreCase)))
-                    ProSessionEnhancements.ApplySessionEnter_PriorityOnly(game, ProSessionEnhancements.ParsePriorityLevel(settings.GamePriorityLevel));
+                {
+                    var level = ProSessionEnhancements.ParsePriorityLevel(settings.GamePriorityLevel);
+                    ProSessionEnhancements.ApplySessionEnter_PriorityOnly(game, level);
+                    // The session stats' Priority tile (level, game pid) and GPU (MMCSS) tile when those went through.
+                    _testMetrics.GamePriority = ProSessionEnhancements.IsGamePriorityApplied;
+                    _testMetrics.GamePriorityLevel = level.ToString();
+                    _testMetrics.GamePriorityPid = ProSessionEnhancements.GamePriorityPid;
+                }
                 if (settings.MmcssGames)
                     ProSessionEnhancements.ApplySessionEnter_MmcssOnly();
+                _testMetrics.Mmcss = settings.MmcssGames && ProSessionEnhancements.IsMmcssApplied;
                 ProSessionTweaks.Enter(settings.CpuMinState, settings.StandbyPurge);
             }
             catch (Exception ex)
@@ -741,6 +751,8 @@ namespace lanneren.Engine
                 try { ProSessionEnhancements.RestoreAfterSession(); } catch { }
                 ProSessionTweaks.Exit();
                 await DisableKernelTimerAsync();
+                // Those passes are undone, and with them the session stats' tiles of them.
+                _testMetrics.FocusAssist = _testMetrics.GamePriority = _testMetrics.Mmcss = _testMetrics.KernelTimer = false;
             }
 
             ApplyFocusAssistOnFullscreenExit();

@@ -183,7 +183,7 @@ public class ProSessionEndAndAffinityTests
     }
 
     [Fact]
-    public async Task An_entered_session_gives_the_game_the_priority_the_page_saved()
+    public async Task An_entered_session_gives_the_game_the_priority_the_page_saved_and_its_stats_tile()
     {
         if (OperatingSystem.IsWindows()) return;
         UserDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-proprio-").FullName);
@@ -200,6 +200,9 @@ public class ProSessionEndAndAffinityTests
             await Call(pro, "EnterProSessionAsync", game.Id.ToString());
             game.Refresh();
             Assert.Equal(ProcessPriorityClass.BelowNormal, game.PriorityClass);
+            // The stats the exit hands the history and the stats toast carry its Priority tile.
+            var stats = (ProSessionTestMetrics)typeof(optimizePRO).GetMethod("ProHistorySnapshot", Inst)!.Invoke(pro, null)!;
+            Assert.Contains(stats.EnumerateTiles(false), t => t.Title == "Priority" && t.Value == "BelowNormal" && t.Hint == $"pid {game.Id}");
         }
         finally
         {
