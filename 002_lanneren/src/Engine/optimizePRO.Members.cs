@@ -169,12 +169,12 @@ namespace lanneren.Engine
             return set.Count > 0 && ProcessSkipLists.IsSkipped(set, processName);
         }
 
-        /// <summary>The RAM clean skips the protected set, the given user names and the RAM catalog.</summary>
+        /// <summary>The RAM clean skips the protected set, the given user names and the RAM catalog (the page's RAM
+        /// clean skip list RamCleaner adds itself, for every clean).</summary>
         private HashSet<string> BuildRamCleanSkipList(string[] userProcesses)
         {
             var skip = ProcessSkipLists.CloneCoreSkip();
             ProcessSkipLists.AddNames(skip, userProcesses ?? Array.Empty<string>());
-            ProcessSkipLists.AddNames(skip, ProProcessListUi.ParseNames(ReadProList(ProDataVault.ListKeys.RamCleanSkipList)));
             ProcessSkipLists.AddNames(skip, ProProcessListUi.ParseNames(GetApiCatalogRamLast()));
             return skip;
         }
