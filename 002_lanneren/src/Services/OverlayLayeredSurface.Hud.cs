@@ -83,7 +83,7 @@ internal sealed partial class OverlayLayeredSurface
         }
         if (boxes.Count == 0) return new HudLayout(boxes, Size.Empty, s, []);
         // The HUD style's text alignment: a row narrower than the widest moves by its share of the room it leaves.
-        float share = OverlayHudStyle.AlignShare(OverlayHudStyle.Current.TextAlign);
+        float share = OverlayHudStyle.AlignShare(look.TextAlign);
         for (int i = 0; i < boxes.Count; i++)
         {
             var r = boxes[i].Box;
@@ -159,10 +159,11 @@ internal sealed partial class OverlayLayeredSurface
         static Color ink(string hex, Color skin) => OverlayHudStyle.TryInk(hex, out var c) ? c : skin;
         Color hot = ink(look.AccentInk, accent), rim = Color.FromArgb(220, 8, 8, 10);
         var passes = new List<(float Dx, float Dy, Color? Tint)>();
-        if (OverlayHudStyle.EffectiveFx(look) == "outline")
+        string fx = OverlayHudStyle.EffectiveFx(look);
+        if (fx == "outline")
             foreach (var (dx, dy) in new[] { (-1, -1), (0, -1), (1, -1), (-1, 0), (1, 0), (-1, 1), (0, 1), (1, 1) })
                 passes.Add((dx * s, dy * s, rim));
-        else if (OverlayHudStyle.EffectiveFx(look) == "shadow")
+        else if (fx == "shadow")
             passes.Add((1.5f * s, 1.5f * s, rim));
         passes.Add((0, 0, null));
         return (look.Plate && look.PlateAlpha > 0
