@@ -150,8 +150,8 @@ namespace lanneren.Views
             if (power != null) Lift(NvmlGpu.TrySetPower(power.Value, gpu));
             if (core != null) Lift(NvmlGpu.TrySetCore(core.Value, gpu));
             if (mem != null) Lift(NvmlGpu.TrySetMem(mem.Value, gpu));
-            // Clock is always written explicitly on this path.
-            if (clock != null) Lift(NvmlGpu.TrySetClockLimit(clock.Value, gpu));
+            // No cap asked for: a card that cannot lock clocks has none to take off (as GpuOcProfiles.Apply).
+            if (clock != null) { var l = NvmlGpu.TrySetClockLimit(clock.Value, gpu); Lift(clock <= 0 && l == "unsupported" ? "ok" : l); }
             return worst;
 
             void Lift(string r) { worst = Core.GpuMath.Worst(worst, r); }

@@ -79,7 +79,8 @@ public static partial class NvmlGpu
         if (tune.Power && tune.PowerDefaultW > 0) Take(TrySetPower(tune.PowerDefaultW, card));
         if (tune.Offsets) { Take(TrySetCore(0, card)); Take(TrySetMem(0, card)); }
         if (tune.Fan) Take(TrySetFanAuto(card));
-        if (tune.ClockLock) Take(TrySetClockLimit(0, card));
+        // A card that cannot lock clocks has no cap to take off.
+        if (tune.ClockLock) { string l = TrySetClockLimit(0, card); Take(l == "unsupported" ? "ok" : l); }
         return worst;
     }
 
