@@ -48,4 +48,21 @@ public class LangTests
         Assert.All(lanneren.Services.RamCleanSchedule.Choices.Select(lanneren.Services.RamCleanSchedule.LabelKey),
             k => Assert.False(lang.ResourceManager.GetString(k, CultureInfo.InvariantCulture) is null || pl.GetString(k) is null, k));
     }
+
+    // The settings theme tiles, the HUD skin tiles and the PC Log rows title themselves with these
+    // keys and fall back to the raw id ("onyx", "magenta", "sensors") when no lang file has them.
+    [Fact]
+    public void Every_theme_skin_and_pc_log_area_has_english_and_polish_title()
+    {
+        string root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "lanneren.sln"))) root = Path.GetDirectoryName(root);
+        var areas = Directory.GetFiles(Path.Combine(root, "002_lanneren", "src"), "*.cs", SearchOption.AllDirectories)
+            .SelectMany(f => Regex.Matches(File.ReadAllText(f), @"(?:PcInfoLog\.Add\(|\bLaunch\(""[^""]*"", )""([\w-]+)""").Select(m => "pc_log_area_" + m.Groups[1].Value));
+        var keys = lanneren.Services.RedesignThemeService.All.Select(id => "settings_theme_" + id)
+            .Concat(lanneren.Services.OverlayHudTheme.All.Select(t => t.LabelKey)).Concat(areas).ToList();
+        var pl = lang.ResourceManager.GetResourceSet(CultureInfo.GetCultureInfo("pl"), true, false);
+
+        Assert.Contains("pc_log_area_sensors", keys);
+        Assert.All(keys, k => Assert.False(lang.ResourceManager.GetString(k, CultureInfo.InvariantCulture) is null || pl.GetString(k) is null, k));
+    }
 }
