@@ -542,8 +542,8 @@ namespace lanneren.Engine
             if (!retarget) try { _ramSampleBeforeEnter = ProSessionTestMetrics.GetAvailablePhysicalBytes(); } catch { }
             // The spoken cue of the PRO page's voice switch: a session starts (a retarget goes on quietly).
             if (!retarget) ProSessionVoice("pro-on");
-            // A game listed in a custom PRO profile runs with that profile's settings (the exit ends it).
-            try { var profile = ProSettingsProfileStore.ResolveForProcess(SessionGameName); if (!profile.IsDefault) ProSessionRuntime.Activate(profile.Settings); } catch { }
+            // Each entry (a retarget too) runs with the game's custom PRO profile, else with none: the Default (the exit ends it).
+            try { var profile = ProSettingsProfileStore.ResolveForProcess(SessionGameName); ProSessionRuntime.Activate(profile.IsDefault ? null : profile.Settings); } catch { }
             await KernelTimer_ON().ConfigureAwait(false);
 
             try

@@ -13,6 +13,7 @@ namespace Lanneren.Tests.Pro;
 // it enters with, the loop delays the settings share carries, the detection switches and fullscreen mode
 // the scan loop starts with (and its idle delay), the suspend pass following the page's suspend list switch, and the page's
 // session tweaks (game priority) a session enters with, its loop delay and MMCSS level, a custom profile's settings, and the stats tiles it ends with.
+// A session moved on to a game on the Default drops the first game's custom profile.
 public class ProSessionEndAndAffinityTests
 {
     private const BindingFlags Inst = BindingFlags.NonPublic | BindingFlags.Instance;
@@ -37,8 +38,19 @@ public class ProSessionEndAndAffinityTests
     private static Task Call(optimizePRO pro, string name, params object[] args) =>
         (Task)typeof(optimizePRO).GetMethod(name, Inst)!.Invoke(pro, args)!;
 
-    private static void EndRuntime() =>
+    private static void EndRuntime()
+    {
         typeof(ProSessionRuntime).GetProperty(nameof(ProSessionRuntime.Active))!.SetValue(null, null);
+        ProDataVault.SetSettingsProfiles(new List<ProSettingsProfile> { new() { Id = "default", Name = "Default", IsDefault = true } });
+    }
+
+    // The settings a session enters with, as its game's custom profile (each entry activates the game's profile; here, with no App, the Default's are the snapshot's defaults).
+    private static void ProfileFor(string game, ProSettingsSnapshot settings) =>
+        ProDataVault.SetSettingsProfiles(new List<ProSettingsProfile>
+        {
+            new() { Id = "default", Name = "Default", IsDefault = true },
+            new() { Id = "game", Name = "Game", ProcessNames = { game }, Settings = settings }
+        });
 
     [Fact]
     public async Task A_session_left_is_recorded_as_ended_in_the_history()
@@ -47,7 +59,7 @@ public class ProSessionEndAndAffinityTests
         var pro = Pro();
         int pid = Environment.ProcessId;
         pro.FullScreenApp = pid.ToString();
-        ProSessionRuntime.Activate(new ProSettingsSnapshot { KillList = false });
+        ProfileFor(Process.GetCurrentProcess().ProcessName, new ProSettingsSnapshot { KillList = false });
         try
         {
             await Call(pro, "EnterProSessionAsync", pid.ToString());
@@ -93,7 +105,7 @@ public class ProSessionEndAndAffinityTests
         UserDataVault.WriteCpuCoresJson("{\"GameCores\":[1],\"BackgroundCores\":[0]}");
         var pro = Pro();
         int pid = Environment.ProcessId;
-        ProSessionRuntime.Activate(new ProSettingsSnapshot { KillList = false, Affinity = true, RamBackground = true });
+        ProfileFor(Process.GetCurrentProcess().ProcessName, new ProSettingsSnapshot { KillList = false, Affinity = true, RamBackground = true });
         try
         {
             await Call(pro, "EnterProSessionAsync", pid.ToString());
@@ -194,7 +206,7 @@ public class ProSessionEndAndAffinityTests
         using var game = Process.Start(exe, "30")!;
         var pro = Pro();
         pro.FullScreenApp = game.Id.ToString();
-        ProSessionRuntime.Activate(new ProSettingsSnapshot { KillList = false, GamePriority = true, GamePriorityLevel = "BelowNormal" });
+        ProfileFor(game.ProcessName, new ProSettingsSnapshot { KillList = false, GamePriority = true, GamePriorityLevel = "BelowNormal" });
         try
         {
             await Call(pro, "EnterProSessionAsync", game.Id.ToString());
@@ -217,10 +229,10 @@ public class ProSessionEndAndAffinityTests
     public async Task A_session_loops_at_the_saved_delay_and_its_mmcss_level_names_a_profile_by_strength()
     {
         ProDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-prodelay-").FullName);
-        ProDataVault.SetSettingsProfiles(new List<ProSettingsProfile> { new() { Id = "default", Name = "Default", IsDefault = true } });
         var pro = Pro();
         int pid = Environment.ProcessId;
-        ProSessionRuntime.Activate(new ProSettingsSnapshot { KillList = false, DelayEnabled = true, DelayMs = 5000, MmcssLevel = "Aggressive" });
+        var me = Process.GetCurrentProcess().ProcessName;
+        ProfileFor(me, new ProSettingsSnapshot { KillList = false, DelayEnabled = true, DelayMs = 5000, MmcssLevel = "Aggressive" });
         var resolve = typeof(ProSessionEnhancements).GetMethod("ResolveMmcssProfile", Stat)!;
         int LoopDelay() => (int)typeof(optimizePRO).GetMethod("CurrentLoopDelayMs", Inst)!.Invoke(pro, null)!;
         string Profile(string level) => ((ValueTuple<string, int, int, string, string>)resolve.Invoke(null, new object[] { level })!).Item1;
@@ -232,7 +244,7 @@ public class ProSessionEndAndAffinityTests
             Assert.Equal(new[] { "MediaPlayback", "Pro" }, new[] { "Mild", "Balanced" }.Select(Profile));
 
             // No delay saved: the engine's default, not a Thread.Sleep(0) loop.
-            ProSessionRuntime.Activate(new ProSettingsSnapshot { KillList = false, DelayEnabled = true, DelayMs = 0 });
+            ProfileFor(me, new ProSettingsSnapshot { KillList = false, DelayEnabled = true, DelayMs = 0 });
             await Call(pro, "EnterProSessionAsync", pid.ToString());
             Assert.Equal(2000, LoopDelay());
         }
@@ -265,6 +277,29 @@ public class ProSessionEndAndAffinityTests
         {
             EndRuntime();
             ProDataVault.SetSettingsProfiles(new List<ProSettingsProfile> { new() { Id = "default", Name = "Default", IsDefault = true } });
+        }
+    }
+
+    [Fact]
+    public async Task A_session_moved_from_a_custom_profile_game_to_a_default_one_reads_the_default()
+    {
+        ProDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-proswitch-").FullName);
+        ProfileFor(Process.GetCurrentProcess().ProcessName, new ProSettingsSnapshot { KillList = false, DelayMs = 5000 });
+        using var b = Process.Start(OperatingSystem.IsWindows() ? "ping" : "sleep", OperatingSystem.IsWindows() ? "-n 30 127.0.0.1" : "30")!;
+        var pro = Pro();
+        try
+        {
+            await Call(pro, "EnterProSessionAsync", Environment.ProcessId.ToString());
+            Assert.Equal(5000, ProSessionRuntime.Active!.DelayMs);
+            // None active: B's session reads the app's settings, the Default's.
+            await Call(pro, "EnterProSessionAsync", b.Id.ToString());
+            Assert.Null(ProSessionRuntime.Active);
+        }
+        finally
+        {
+            await Call(pro, "ExitProSessionAsync");
+            EndRuntime();
+            b.Kill();
         }
     }
 }
