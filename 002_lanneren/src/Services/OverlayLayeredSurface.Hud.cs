@@ -18,6 +18,9 @@ internal sealed partial class OverlayLayeredSurface
     internal sealed record HudBox(string Key, string Label, string Value, Rectangle Box);
     internal sealed record HudLayout(List<HudBox> Boxes, Size Size, float Scale, float[] Frames);
 
+    // The style's compact density halves the box's padding, at its sides and under its value.
+    private static float Pad(OverlayHudStyle.Look look) => look.Compact ? BoxPad / 2 : BoxPad;
+
     private static List<HudBox> _hudBoxes = [];
     private static bool _lastAdvanced = true;
 
@@ -69,11 +72,12 @@ internal sealed partial class OverlayLayeredSurface
         }
 
         var boxes = new List<HudBox>();
-        int gap = (int)Math.Round(OverlayLookPrefs.Gap * s), h = (int)Math.Round(BoxH * s);
+        float boxPad = Pad(look);
+        int gap = (int)Math.Round(OverlayLookPrefs.Gap * s), h = (int)Math.Round((BoxH - BoxPad + boxPad) * s);
         int x = 0, y = 0, width = 0;
         foreach (var (key, label, value) in items)
         {
-            int w = (int)Math.Ceiling((Math.Max(look.Labels ? label.Length * LabelPx : 0, value.Length * ValuePx) * Advance + BoxPad * 2) * s);
+            int w = (int)Math.Ceiling((Math.Max(look.Labels ? label.Length * LabelPx : 0, value.Length * ValuePx) * Advance + boxPad * 2) * s);
             // A box that does not fit beside the last one starts a new row; in the style's column layout every box does.
             if (x > 0 && (x + w > maxW || look.Vertical)) { x = 0; y += h + gap; }
             if (w > maxW) return new HudLayout([], Size.Empty, s, []);
@@ -122,7 +126,7 @@ internal sealed partial class OverlayLayeredSurface
             if (inks.Plate != null) g.FillPath(plate, path);
             if (inks.Edge is { } edge) using (var pen = new Pen(edge)) g.DrawPath(pen, path);
             // Tile alignment: each text takes the style's share of the room its box leaves it (same advance as the layout).
-            float pad = BoxPad * s * 0.75f, room = b.Box.Width - 2 * pad;
+            float pad = Pad(style) * s * 0.75f, room = b.Box.Width - 2 * pad;
             if (style.Labels) text(b.Label, Font(LabelPx * s, false, family), inks.Label,
                 b.Box.X + pad + Math.Max(0, room - b.Label.Length * LabelPx * s * Advance) * share, b.Box.Y + 2 * s);
             text(b.Value, Font(ValuePx * s, true, family), b.Key == "fps" ? inks.Accent : inks.Value,
@@ -232,10 +236,10 @@ internal sealed partial class OverlayLayeredSurface
                 float ih = shape == "custom" || app?.OverlayXhPngKeep != false ? iw * img.Height / Math.Max(1, img.Width)
                     : size * (float)((app?.OverlayXhPngScaleY ?? 100) / 100.0);
                 // The image's shadow is the image itself, shifted and faded to the shadow's strength.
-                foreach (var (dx, dy, tint, _) in XhPasses(app, k, 255))
+                foreach (var (dx, dy, tint, _) in XhPasses(app, k, alpha))
                 {
                     using var fade = new System.Drawing.Imaging.ImageAttributes();
-                    fade.SetColorMatrix(new System.Drawing.Imaging.ColorMatrix { Matrix33 = (tint?.A ?? 255) / 255f });
+                    fade.SetColorMatrix(new System.Drawing.Imaging.ColorMatrix { Matrix33 = (tint?.A ?? alpha) / 255f });
                     g.TranslateTransform(dx, dy, MatrixOrder.Append);
                     g.DrawImage(img, new[] { new PointF(-iw / 2, -ih / 2), new PointF(iw / 2, -ih / 2), new PointF(-iw / 2, ih / 2) },
                         new RectangleF(0, 0, img.Width, img.Height), GraphicsUnit.Pixel, fade);
@@ -281,16 +285,7 @@ internal sealed partial class OverlayLayeredSurface
                 arm(-r, -r + l, -r, -r); arm(-r, -r, -r + l, -r); arm(r - l, -r, r, -r); arm(r, -r, r, -r + l);
                 arm(r, r - l, r, r); arm(r, r, r - l, r); arm(-r + l, r, -r, r); arm(-r, r, -r, r - l);
                 break;
-            case "valo":
-                foreach (var set in new[] { OverlayXhExtra.Inner, OverlayXhExtra.Outer })
-                {
-                    if (!set.Show) continue;
-                    using var p = new Pen(Color.FromArgb(alpha * set.Opacity / 100, color), set.Thick * k);
-                    float o = set.Offset * k;
-                    g.DrawLine(p, -o - set.Length * k, 0, -o, 0); g.DrawLine(p, o, 0, o + set.Length * k, 0);
-                    g.DrawLine(p, 0, o, 0, o + set.Vertical * k);
-                    if (set.Vertical > 0) g.DrawLine(p, 0, -o - set.Vertical * k, 0, -o);
-                }
+            case "valo": // its inner and outer sets are drawn in the passes below
                 break;
             default: // cross, plus, quad, crossdot, t
                 arm(-gap - size, 0, -gap, 0); arm(gap, 0, gap + size, 0); arm(0, gap, 0, gap + size);
@@ -315,6 +310,15 @@ internal sealed partial class OverlayLayeredSurface
             }
             using (var pen = new Pen(tint ?? color, thick + grow) { StartCap = cap, EndCap = cap }) g.DrawPath(pen, path);
             using (var brush = new SolidBrush(tint ?? color)) g.FillPath(brush, fill);
+            foreach (var set in shape == "valo" ? new[] { OverlayXhExtra.Inner, OverlayXhExtra.Outer } : [])
+            {
+                if (!set.Show) continue;
+                using var p = new Pen(tint ?? Color.FromArgb(alpha * set.Opacity / 100, color), set.Thick * k + grow) { StartCap = cap, EndCap = cap };
+                float o = set.Offset * k;
+                g.DrawLine(p, -o - set.Length * k, 0, -o, 0); g.DrawLine(p, o, 0, o + set.Length * k, 0);
+                g.DrawLine(p, 0, o, 0, o + set.Vertical * k);
+                if (set.Vertical > 0) g.DrawLine(p, 0, -o - set.Vertical * k, 0, -o);
+            }
             foreach (var (a, b) in tint == null && tone != OverlayXhExtra.TwoToneOff ? arms : [])
             {
                 if (a == b) continue;

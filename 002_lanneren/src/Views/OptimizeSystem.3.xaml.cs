@@ -297,6 +297,7 @@ namespace lanneren.Views
                 // Toggles are loaded before the Auto-Heal box is bound, and the cached advice is
                 // applied after both.
                 await LoadOptimizeSystemTogglesAsync();
+                UpdateExtraPanelsVisibility();
                 BindAutoHealCheckbox();
 
                 var cached = LanneRenService.GetCachedSystemOptimizeAdvice();
@@ -514,6 +515,8 @@ namespace lanneren.Views
             // The snapshot is taken on the UI thread before RunToggle, so OptimizeTelemetry uses
             // the sub-check states from the moment of the click.
             var desired = CaptureUiDesired();
+            UpdateExtraPanelsVisibility();
+            RelayoutOptSysCards();
             RunToggle(BlockTelemetryandSomeAdds, v => OptimizeTelemetry(v, desired), v => OptimizeBlockTelemetryandSomeAddsBool = v, false);
         }
 

@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using lanneren;
 using lanneren.Engine.Windows;
@@ -44,6 +45,27 @@ public class HudLayoutTests
         var look = OverlayHudStyle.Current;
         Assert.Equal(look.ShowLow, boxes.Any(b => b.Key == "low" && b.Value == "118"));
         Assert.Equal(look.ShowLow01, boxes.Any(b => b.Key == "low01" && b.Value == "96"));
+    }
+
+    [Fact]
+    public void CompactDensityHalvesTheBoxPadding()
+    {
+        var app = (App)RuntimeHelpers.GetUninitializedObject(typeof(App));
+        app.OverlayShowFps = true;
+        app.OverlayHudScale = 100;
+        var look = typeof(OverlayHudStyle).GetField("_look", BindingFlags.NonPublic | BindingFlags.Static)!;
+        var saved = look.GetValue(null);
+        try
+        {
+            Rectangle Box(bool compact)
+            {
+                look.SetValue(null, OverlayHudStyle.Defaults with { Compact = compact });
+                return OverlayLayeredSurface.LayoutHud(new OverlayHudSnapshot { Fps = "144" }, app, 1000, advanced: true).Boxes[0].Box;
+            }
+            var full = Box(false);
+            Assert.Equal((full.Width - 8, full.Height - 4), (Box(true).Width, Box(true).Height));
+        }
+        finally { look.SetValue(null, saved); }
     }
 
     [Fact]
