@@ -395,10 +395,26 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
     private void LoadBoxFunc(bool loading = false) =>
         LoadBox.Visibility = loading ? Visibility.Visible : Visibility.Collapsed;
 
+    /// <summary>The app list cache wins, then the app's list, as the games page's catalogue lookup.</summary>
+    private static AppsListDataSimple? TryParseCatalogApp(string id)
+    {
+        try
+        {
+            var cache = AppListCache.TryLoad();
+            var lines = cache.HasApps ? cache.Apps : AppCurrent?.appslist ?? Array.Empty<string>();
+            var line = lines.FirstOrDefault(l => (l ?? "").Split('|')[0].Trim().Trim('"') == id);
+            return line == null ? null : ParseAppLine(line);
+        }
+        catch { }
+
+        return null;
+    }
+
     public void ShowAppsOptimize(string id, string name, string exe, string imgurl, string func, string pathneed)
     {
-        // An id not found in the catalog still opens a page, built from the passed values alone.
-        var selected = _allApps.FirstOrDefault(a => a.Id == id);
+        // An id not yet in the page's catalogue (the page built by the header search) is taken from
+        // the catalogue cache; one found nowhere still opens a page, built from the passed values alone.
+        var selected = _allApps.FirstOrDefault(a => a.Id == id) ?? TryParseCatalogApp(id);
         if (selected == null)
         {
             selected = new AppsListDataSimple();
