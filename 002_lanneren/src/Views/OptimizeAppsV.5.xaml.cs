@@ -27,13 +27,14 @@ public sealed partial class OptimizeAppsV
 {
     /// <summary>
     /// Rebuilds the numbered instruction list for the item with this id, in the app's language (its
-    /// language setting, App.language). A cancelled token leaves the current list untouched.
+    /// language setting, App.language), sent as two letters ("pl"/"en") as the other API calls send
+    /// it. A cancelled token leaves the current list untouched.
     /// </summary>
     private async Task RunTweakerFixByIdAsync(string id, CancellationToken token)
     {
         if (Instruction_List == null) return;
 
-        var dlLang = AppCurrent?.language ?? "";
+        var dlLang = IsPl() ? "pl" : "en";
 
         string[] instructions;
         try
