@@ -214,11 +214,10 @@ public sealed partial class OverlayWebCard
       else imported++;
     }
 
-    // Math.Max keeps the folder count at least 1 in the text; with 5 bookmarks and 0 folders the
-    // plain message gets 1.
+    // Bookmarks with no folders take the plain message, which shows the bookmark count alone.
     var summary = bookmarked == 0 ? ""
-      : string.Format(LangExtension.Get(folders > 0 ? "overlay_web_import_done_folders" : "overlay_web_import_done"),
-          bookmarked, Math.Max(folders, 1));
+      : string.Format(LangExtension.Get(folders > 0 ? "overlay_web_import_done_folders" : "overlay_web_import_done_marks"),
+          bookmarked, folders);
     // Only the history part checks for an empty summary; the later parts always add a leading
     // space, which can leave one at the start.
     if (info > 0) summary += (summary == "" ? "" : " ") + string.Format(LangExtension.Get("overlay_web_history_done"), info);

@@ -48,4 +48,16 @@ public class LangTests
         Assert.All(lanneren.Services.RamCleanSchedule.Choices.Select(lanneren.Services.RamCleanSchedule.LabelKey),
             k => Assert.False(lang.ResourceManager.GetString(k, CultureInfo.InvariantCulture) is null || pl.GetString(k) is null, k));
     }
+
+    // The web import summaries, in English and Polish: OverlayWebCard.4 formats a bookmark import with
+    // no folders with (bookmarks, folders), OverlayWebCard.8 its import with (browser, bookmarks, pages).
+    [Fact]
+    public void Web_import_summaries_format_with_the_values_each_call_passes()
+    {
+        foreach (var c in new[] { CultureInfo.InvariantCulture, CultureInfo.GetCultureInfo("pl") })
+        {
+            Assert.Contains("12", string.Format(lang.ResourceManager.GetString("overlay_web_import_done_marks", c)!, 12, 0));
+            Assert.Contains("34", string.Format(lang.ResourceManager.GetString("overlay_web_import_done", c)!, "Edge", 12, 34));
+        }
+    }
 }
