@@ -295,6 +295,8 @@ public sealed partial class OptimizeGamesV
         if (item == null) return;
 
         _selected = item;
+        // Another game opened by the user drops the suggestion still waiting for the catalogue.
+        if (!string.Equals(item.Id, _pendingOpenGameId, StringComparison.OrdinalIgnoreCase)) _pendingOpenGameId = null;
         // Cancelling the previous token stops older async loads from writing into the view after
         // another game is opened.
         _detailLoadCts?.Cancel();
