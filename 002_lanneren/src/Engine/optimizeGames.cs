@@ -249,11 +249,8 @@ namespace lanneren.Engine
 
                                 if (action == "backup")
                                 {
-                                    // BackupName returns the first argument unless it holds a
-                                    // wildcard. Because an empty string is passed here, the file
-                                    // name part is always empty and dest becomes
-                                    // "<dir>\1<Filter>".
-                                    string dest = backupfolder + @"\" + BackupName("", path) + "1" + item.Filter;
+                                    // "<dir>\1<file name>", the copy the restore reads back.
+                                    string dest = backupfolder + @"\" + "1" + IOPath.GetFileName(path);
                                     if (!GConfig.GConfigConnectivity.ConnectionAvailable() && runLog != null)
                                         runLog.NoInternetForBackup = true;
                                     // The slot-2 mirror copy is made only when online and the item
@@ -261,7 +258,7 @@ namespace lanneren.Engine
                                     // written.
                                     if (GConfig.GConfigConnectivity.ConnectionAvailable() && GConfigService.ShouldMirrorCloudProfileBackup(item))
                                     {
-                                        string mirror = backupfolder + @"\" + BackupName("", path) + "2" + item.Filter;
+                                        string mirror = backupfolder + @"\" + "2" + IOPath.GetFileName(path);
                                         GConfigService.TryCopyFileIfChanged(path, dest, overwrite: true);
                                         GConfigService.TryCopyFileIfChanged(path, mirror, overwrite: true);
                                     }
