@@ -94,7 +94,7 @@ public sealed partial class BenchmarkView : UserControl
         var fwt = (string?)hw["fw"];
         if (fwt != null) fw.Add(fwt == "uefi" ? "UEFI" : "Legacy");
         foreach (var (k, lbl) in new[] { ("sb", "Secure Boot"), ("virt", T("virt")), ("rebar", "ReBAR"), ("hags", "HAGS") })
-            if ((string?)hw[k] is { Length: > 0 } s) fw.Add(lbl + " " + (s == "on" ? T("on") : T("off")));
+            if (hw[k] is JsonValue b && b.TryGetValue<bool>(out var on)) fw.Add(lbl + " " + (on ? T("on") : T("off")));
         add("set_fw", string.Join("  ·  ", fw));
         // The note appears only when "pawn" is a JSON boolean that is false; a missing key, null
         // or a value of another type adds nothing.

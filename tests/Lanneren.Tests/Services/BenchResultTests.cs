@@ -1,6 +1,7 @@
 using System.Reflection;
 using LanneRen.Bench.Shared;
 using lanneren.Services.Bench;
+using lanneren.Views;
 using Xunit;
 
 namespace Lanneren.Tests.Services;
@@ -27,5 +28,15 @@ public class BenchResultTests
 
         Assert.Equal("", row.Untrusted);
         Assert.True(BenchRanking.Eligible(row));
+    }
+
+    // The run's settings record is the BIOS snapshot (FriendsBios.GetMineAsync), whose switches are true/false;
+    // the result card's settings box (SettingsRows) shows them as on/off.
+    [Fact]
+    public void The_settings_box_shows_the_snapshot_switches_on_and_off()
+    {
+        var row = new BenchHistoryRow { HwJson = System.Text.Json.JsonSerializer.Serialize(new Dictionary<string, object?> { ["fw"] = "uefi", ["sb"] = true, ["rebar"] = false }) };
+        var rows = (List<(string, string)>)typeof(BenchmarkView).GetMethod("SettingsRows", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, [row])!;
+        Assert.Equal($"UEFI  ·  Secure Boot {lanneren.Core.LangExtension.Get("bench_on")}  ·  ReBAR {lanneren.Core.LangExtension.Get("bench_off")}", rows.Single().Item2);
     }
 }
