@@ -89,10 +89,10 @@ public sealed partial class BenchmarkView : UserControl
             // A new auto-height row starts every cols cards. With 6 parts and cols 4, rows hold 4
             // + 2 cards, and cards go to row k / cols, column k % cols.
             if (k % cols == 0) grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            var (part, key) = parts[k];
+            var (part, _) = parts[k];
             int pts = r.Parts[part];
             var cell = new StackPanel { Spacing = 1 };
-            cell.Children.Add(new TextBlock { Text = key.Get(), FontSize = 11, Foreground = dimB, TextTrimming = TextTrimming.CharacterEllipsis });
+            cell.Children.Add(new TextBlock { Text = T("rank_s_" + part), FontSize = 11, Foreground = dimB, TextTrimming = TextTrimming.CharacterEllipsis });
             cell.Children.Add(new TextBlock { Text = Pts(pts), FontSize = 15, FontFamily = Res<FontFamily>("SwFontSemiBold"), Foreground = valB });
             // The comparison is skipped on the user's own row, and also when the user has no score
             // for this part.
