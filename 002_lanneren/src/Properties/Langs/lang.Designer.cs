@@ -4897,6 +4897,30 @@ namespace lanneren.Properties.Langs {
             }
         }
 
+        public static string mobile_vbcable_install {
+            get {
+                return ResourceManager.GetString("mobile_vbcable_install", resourceCulture);
+            }
+        }
+
+        public static string nav_overlay {
+            get {
+                return ResourceManager.GetString("nav_overlay", resourceCulture);
+            }
+        }
+
+        public static string cfg_chip_standby {
+            get {
+                return ResourceManager.GetString("cfg_chip_standby", resourceCulture);
+            }
+        }
+
+        public static string cockpit_health_run {
+            get {
+                return ResourceManager.GetString("cockpit_health_run", resourceCulture);
+            }
+        }
+
         public static string mobile_log_connected {
             get {
                 return ResourceManager.GetString("mobile_log_connected", resourceCulture);
