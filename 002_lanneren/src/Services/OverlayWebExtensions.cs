@@ -207,7 +207,7 @@ internal static partial class OverlayWebExtensions
             Version = (string?)manifest["version"] ?? "",
             IconFile = IconFile(folder, manifest),
             Permissions = Describe(manifest),
-            Blocked = blocked == null ? null : string.Format(LangExtension.Get("overlay_web_perm_blocked", "This extension asks for \"{0}\" - it could control your computer or all network traffic, so the browser does not allow it."), blocked)
+            Blocked = blocked == null ? null : string.Format(LangExtension.Get("overlay_web_ext_blocked", "This extension asks for \"{0}\" - it could control your computer or all network traffic, so the browser does not allow it."), blocked)
         };
     }
 

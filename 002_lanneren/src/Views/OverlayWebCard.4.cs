@@ -294,7 +294,7 @@ public sealed partial class OverlayWebCard
         status.Text = await Task.Run(async () => await ImportAsync(
           source, marks.IsChecked.GetValueOrDefault(), histCheck.IsChecked.GetValueOrDefault()));
       }
-      catch (Exception ex) { status.Text = string.Format(LangExtension.Get("overlay_web_import_failed"), source.Name, ex.Message); }
+      catch (Exception ex) { status.Text = string.Format(LangExtension.Get("overlay_web_import_failed_from"), source.Name, ex.Message); }
       // Outside the try, so Go is re-enabled after both success and a caught failure.
       go.IsEnabled = true;
     };

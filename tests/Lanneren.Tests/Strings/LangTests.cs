@@ -77,4 +77,17 @@ public class LangTests
             Assert.Contains("34", string.Format(lang.ResourceManager.GetString("overlay_web_import_done", c)!, "Edge", 12, 34));
         }
     }
+
+    // Texts formatted with values (NotificationFormat: the friend's nick; OverlayWebCard.4: source and
+    // error; OverlayWebExtensions: the blocked API) hold their own {n}, apart from the plain texts.
+    [Fact]
+    public void Friend_import_and_extension_messages_show_the_values_their_calls_pass()
+    {
+        foreach (var c in new[] { CultureInfo.InvariantCulture, CultureInfo.GetCultureInfo("pl") })
+        {
+            Assert.Contains("Ala", string.Format(lang.ResourceManager.GetString("friends_accepted_by", c)!, "Ala"));
+            Assert.Contains("disk full", string.Format(lang.ResourceManager.GetString("overlay_web_import_failed_from", c)!, "Edge", "disk full"));
+            Assert.Contains("debugger", string.Format(lang.ResourceManager.GetString("overlay_web_ext_blocked", c)!, "debugger"));
+        }
+    }
 }
