@@ -105,7 +105,7 @@ public sealed partial class BenchmarkView
 
     /// <summary>The RAM profile a stress run used, as a caption suffix; empty when it had none.</summary>
     static string ProfileLabel(BenchHistoryRow r)
-        => string.IsNullOrEmpty(r.Profile) ? "" : "  ·  " + lanneren.Core.LangExtension.Get("bench_profile_" + r.Profile, r.Profile);
+        => string.IsNullOrEmpty(r.Profile) ? "" : "  ·  " + lanneren.Core.LangExtension.Get("bench_prof_" + r.Profile, r.Profile);
     /// <summary>The result card's settings box: one labelled line per setting the run recorded; hidden when there are none.</summary>
     void FillSettings(BenchHistoryRow row)
     {

@@ -90,4 +90,18 @@ public class LangTests
             Assert.Contains("debugger", string.Format(lang.ResourceManager.GetString("overlay_web_ext_blocked", c)!, "debugger"));
         }
     }
+
+    // The HUD style presets and text effects, the shortcut icon styles and the site permission rows
+    // title themselves "prefix_" + id and fall back to the raw id ("esport", "windows-sw", "use: Camera").
+    [Fact]
+    public void Every_hud_style_shortcut_style_and_site_permission_id_has_english_and_polish_text()
+    {
+        var keys = lanneren.Services.OverlayHudStyle.Presets.Select(p => "overlay_hstyle_preset_" + p.Id)
+            .Concat(lanneren.Services.OverlayHudStyle.TextFxIds.Select(id => "overlay_hstyle_fx_" + id))
+            .Concat(lanneren.Core.ToolShortcut.Styles.Select(id => "settings_shortcut_style_" + id))
+            .Concat(Enum.GetNames<Microsoft.Web.WebView2.Core.CoreWebView2PermissionKind>().Select(n => "overlay_web_site_" + n.ToLowerInvariant()));
+        var pl = lang.ResourceManager.GetResourceSet(CultureInfo.GetCultureInfo("pl"), true, false);
+
+        Assert.All(keys, k => Assert.False(lang.ResourceManager.GetString(k, CultureInfo.InvariantCulture) is null || pl.GetString(k) is null, k));
+    }
 }
