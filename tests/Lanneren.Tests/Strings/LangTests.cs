@@ -77,4 +77,31 @@ public class LangTests
             Assert.Contains("34", string.Format(lang.ResourceManager.GetString("overlay_web_import_done", c)!, "Edge", 12, 34));
         }
     }
+
+    // Texts formatted with values (NotificationFormat: the friend's nick; OverlayWebCard.4: source and
+    // error; OverlayWebExtensions: the blocked API) hold their own {n}, apart from the plain texts.
+    [Fact]
+    public void Friend_import_and_extension_messages_show_the_values_their_calls_pass()
+    {
+        foreach (var c in new[] { CultureInfo.InvariantCulture, CultureInfo.GetCultureInfo("pl") })
+        {
+            Assert.Contains("Ala", string.Format(lang.ResourceManager.GetString("friends_accepted_by", c)!, "Ala"));
+            Assert.Contains("disk full", string.Format(lang.ResourceManager.GetString("overlay_web_import_failed_from", c)!, "Edge", "disk full"));
+            Assert.Contains("debugger", string.Format(lang.ResourceManager.GetString("overlay_web_ext_blocked", c)!, "debugger"));
+        }
+    }
+
+    // The HUD style presets and text effects, the shortcut icon styles and the site permission rows
+    // title themselves "prefix_" + id and fall back to the raw id ("esport", "windows-sw", "use: Camera").
+    [Fact]
+    public void Every_hud_style_shortcut_style_and_site_permission_id_has_english_and_polish_text()
+    {
+        var keys = lanneren.Services.OverlayHudStyle.Presets.Select(p => "overlay_hstyle_preset_" + p.Id)
+            .Concat(lanneren.Services.OverlayHudStyle.TextFxIds.Select(id => "overlay_hstyle_fx_" + id))
+            .Concat(lanneren.Core.ToolShortcut.Styles.Select(id => "settings_shortcut_style_" + id))
+            .Concat(Enum.GetNames<Microsoft.Web.WebView2.Core.CoreWebView2PermissionKind>().Select(n => "overlay_web_site_" + n.ToLowerInvariant()));
+        var pl = lang.ResourceManager.GetResourceSet(CultureInfo.GetCultureInfo("pl"), true, false);
+
+        Assert.All(keys, k => Assert.False(lang.ResourceManager.GetString(k, CultureInfo.InvariantCulture) is null || pl.GetString(k) is null, k));
+    }
 }
