@@ -37,4 +37,17 @@ public class GConfigBackupCatalogTests
         Assert.False(GConfigBackupCatalog.TryParseBackupTimestamp("Engine.ini_2024-13-02_03-04-05", out _));
         Assert.False(GConfigBackupCatalog.TryParseBackupTimestamp("short", out _));
     }
+
+    [Fact]
+    public void A_session_id_made_under_a_thai_calendar_reads_back_as_this_year()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("th-TH");
+        try
+        {
+            using var ctx = new GConfigBackupContext("optimize", "Before optimize");
+            Assert.StartsWith(DateTime.Now.Year + "-", GConfigBackupCatalog.FormatSessionTitle(ctx.Session.Id, false));
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+    }
 }

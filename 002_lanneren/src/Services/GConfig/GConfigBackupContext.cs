@@ -48,8 +48,8 @@ public sealed class GConfigBackupContext : IDisposable
 
     internal static string CreateSessionId()
     {
-        // Second resolution only: two contexts started in the same second share an id. Uses
-        // current culture and UTC, unlike the invariant parsing in the catalog.
-        return DateTime.UtcNow.ToString("yyyy-MM-dd_HH-mm-ss");
+        // Second resolution only: two contexts started in the same second share an id. UTC, in the
+        // invariant culture the catalog parses it with.
+        return DateTime.UtcNow.ToString("yyyy-MM-dd_HH-mm-ss", System.Globalization.CultureInfo.InvariantCulture);
     }
 }
