@@ -48,4 +48,14 @@ public class SettingsProfileRoundTripTests
         Assert.Null(added);
         Assert.Equal(before, SettingsProfileStore.GetAll().Count);
     }
+
+    [Fact]
+    public void Profile_imported_under_a_thai_calendar_is_stamped_with_this_year()
+    {
+        var json = SettingsProfileStore.ExportJson(Profile());
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("th-TH");
+        try { Assert.Null(SettingsProfileStore.ImportJson(json, out var added)); SettingsProfileStore.Delete(added.Id); Assert.StartsWith(DateTime.UtcNow.Year + "-", added.CreatedUtc); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+    }
 }

@@ -381,7 +381,7 @@ namespace lanneren.Engine.Management
 
             // Second-precision UTC with a literal Z. The format is fixed so stored stamps sort as
             // text.
-            var now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            var now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
             return new Profile
             {
                 Id = Guid.NewGuid().ToString("N"),
@@ -695,7 +695,7 @@ namespace lanneren.Engine.Management
                 }
             }
 
-            var now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            var now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture);
             var created = new Profile
             {
                 Id = Guid.NewGuid().ToString("N"),
