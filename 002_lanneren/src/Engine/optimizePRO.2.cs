@@ -1239,7 +1239,7 @@ namespace lanneren.Engine
             SnapshotUserProcessList(GetAddonProcessListToSuspend, kill: false);
 
         private string[] SnapshotUserKillList() =>
-            SnapshotUserProcessList(GetAddonProcessListToKill, kill: true);
+            SnapshotUserProcessList(() => SessionProList(ProDataVault.ListKeys.AddonKillProcessList, s => s.KillProcesses), kill: true);
 
         private string[] SnapshotUserProcessList(Func<string> readList, bool kill)
         {

@@ -78,6 +78,10 @@ namespace lanneren.Engine
         // ── PRO lists (stored in ProDataVault) ──
         private static string ReadProList(string key) => ProDataVault.GetList(key) ?? string.Empty;
 
+        /// <summary>A list a session pass reads: the running session's custom profile's (ProSessionRuntime.Active), else the stored one.</summary>
+        private static string SessionProList(string key, Func<ProSettingsSnapshot, List<string>> pick) =>
+            ProSessionRuntime.Active is { } active ? string.Join(";", pick(active)) : ReadProList(key);
+
         /// <summary>Adds one name to a ';' list unless it is there already.</summary>
         private static void AppendProList(string key, string processName)
         {

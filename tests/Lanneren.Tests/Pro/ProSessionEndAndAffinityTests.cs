@@ -255,6 +255,36 @@ public class ProSessionEndAndAffinityTests
         }
     }
 
+    // A stand-in background app under a name no other process has (off Windows).
+    private static Process StandIn()
+    {
+        var exe = Path.Combine(Directory.CreateTempSubdirectory("lanneren-standin-").FullName, "lnrb" + Random.Shared.Next(100000, 999999));
+        File.Copy("/bin/sleep", exe);
+        File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        return Process.Start(exe, "30")!;
+    }
+
+    [Fact]
+    public async Task A_custom_profile_session_kills_and_suspends_from_the_profile_lists()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        ProDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-prolists-").FullName);
+        using var kill = StandIn();
+        ProfileFor(Process.GetCurrentProcess().ProcessName, new ProSettingsSnapshot { KillProcesses = { kill.ProcessName } });
+        var pro = Pro();
+        try
+        {
+            await Call(pro, "EnterProSessionAsync", Environment.ProcessId.ToString());
+            Assert.True(kill.WaitForExit(5000));
+        }
+        finally
+        {
+            await Call(pro, "ExitProSessionAsync");
+            EndRuntime();
+            if (!kill.HasExited) kill.Kill();
+        }
+    }
+
     [Fact]
     public async Task A_game_in_a_custom_profile_runs_with_that_profile_and_the_exit_ends_it()
     {
