@@ -1236,7 +1236,7 @@ namespace lanneren.Engine
         /// leaving out names that belong to the active catalog.
         /// </summary>
         private string[] SnapshotUserSuspendList() =>
-            SnapshotUserProcessList(GetAddonProcessListToSuspend, kill: false);
+            SnapshotUserProcessList(() => SessionProList(ProDataVault.ListKeys.AddonSuspendProcessList, s => s.SuspendProcesses), kill: false);
 
         private string[] SnapshotUserKillList() =>
             SnapshotUserProcessList(() => SessionProList(ProDataVault.ListKeys.AddonKillProcessList, s => s.KillProcesses), kill: true);

@@ -270,18 +270,23 @@ public class ProSessionEndAndAffinityTests
         if (OperatingSystem.IsWindows()) return;
         ProDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-prolists-").FullName);
         using var kill = StandIn();
-        ProfileFor(Process.GetCurrentProcess().ProcessName, new ProSettingsSnapshot { KillProcesses = { kill.ProcessName } });
+        using var freeze = StandIn();
+        ProfileFor(Process.GetCurrentProcess().ProcessName, new ProSettingsSnapshot { KillProcesses = { kill.ProcessName }, SuspendProcesses = { freeze.ProcessName } });
         var pro = Pro();
         try
         {
             await Call(pro, "EnterProSessionAsync", Environment.ProcessId.ToString());
             Assert.True(kill.WaitForExit(5000));
+            // The suspend pass as the session's cleaner tick runs it (the entry resumes what its own run paused).
+            pro.FullScreenAppONOFF = true;
+            await Call(pro, "SuspendProcessesAsync", new OptimizePC());
+            Assert.Contains(freeze.ProcessName, (HashSet<string>)Field("SuspendedProcessesThisSession").GetValue(pro)!);
         }
         finally
         {
             await Call(pro, "ExitProSessionAsync");
             EndRuntime();
-            if (!kill.HasExited) kill.Kill();
+            foreach (var p in new[] { kill, freeze }) if (!p.HasExited) p.Kill();
         }
     }
 
