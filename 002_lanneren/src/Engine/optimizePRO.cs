@@ -222,7 +222,9 @@ namespace lanneren.Engine
             ProcessSkipLists.AddNames(active, ProProcessListUi.ParseNames(kill ? GetApiCatalogKillLast() : GetApiCatalogSuspendLast()));
 
             var skip = ProcessSkipLists.NewNameSet();
-            ProcessSkipLists.AddNames(skip, ProProcessListUi.ParseNames(kill ? GetApiCatalogKillSkip() : GetApiCatalogSuspendSkip()));
+            ProcessSkipLists.AddNames(skip, ProProcessListUi.ParseNames(kill
+                ? SessionProList(Management.ProDataVault.ListKeys.ApiCatalogKillSkip, s => s.CatalogKillSkipProcesses)
+                : SessionProList(Management.ProDataVault.ListKeys.ApiCatalogSuspendSkip, s => s.CatalogSuspendSkipProcesses)));
             if (skip.Count > 0)
                 active.RemoveWhere(n => ProcessSkipLists.IsSkipped(skip, n));
             return active;

@@ -271,7 +271,9 @@ public class ProSessionEndAndAffinityTests
         ProDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-prolists-").FullName);
         using var kill = StandIn();
         using var freeze = StandIn();
-        ProfileFor(Process.GetCurrentProcess().ProcessName, new ProSettingsSnapshot { KillProcesses = { kill.ProcessName }, SuspendProcesses = { freeze.ProcessName } });
+        // On the kill catalog too, but also on the profile's catalog kill skip list, so the user list keeps it.
+        ProDataVault.SetList(ProDataVault.ListKeys.ApiCatalogKillLast, kill.ProcessName);
+        ProfileFor(Process.GetCurrentProcess().ProcessName, new ProSettingsSnapshot { KillProcesses = { kill.ProcessName }, CatalogKillSkipProcesses = { kill.ProcessName }, SuspendProcesses = { freeze.ProcessName } });
         var pro = Pro();
         try
         {
