@@ -770,7 +770,7 @@ namespace lanneren.Engine
         {
             var skip = ProcessSkipLists.CloneCoreSkip();
             ProcessSkipLists.AddNames(skip, ProcessSkipLists.VoiceChat);
-            ProcessSkipLists.AddNames(skip, GetExcludesListAffinity().Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
+            ProcessSkipLists.AddNames(skip, SessionProList(ProDataVault.ListKeys.AffinityExcludes, s => s.AffinityExcludeProcesses).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
             return skip;
         }
 

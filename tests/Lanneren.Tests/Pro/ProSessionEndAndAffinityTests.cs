@@ -293,6 +293,33 @@ public class ProSessionEndAndAffinityTests
     }
 
     [Fact]
+    public async Task A_custom_profile_session_skips_what_the_profile_skip_lists_name()
+    {
+        ProDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-proskips-").FullName);
+        var pro = Pro();
+        int pid = Environment.ProcessId;
+        var me = Process.GetCurrentProcess().ProcessName;
+        ProfileFor(me, new ProSettingsSnapshot { KillList = false, Affinity = true, AffinityExcludeProcesses = { me } });
+        // The seek runner's trace notes the mask each affinity call gives its game pid.
+        var seek = typeof(ProSeekRunner);
+        seek.GetField("_cts", Stat)!.SetValue(null, new CancellationTokenSource());
+        seek.GetField("_gamePid", Stat)!.SetValue(null, pid);
+        seek.GetField("_ourMask", Stat)!.SetValue(null, -1L);
+        try
+        {
+            await Call(pro, "EnterProSessionAsync", pid.ToString());
+            Assert.Equal(-1L, (long)seek.GetField("_ourMask", Stat)!.GetValue(null)!);
+        }
+        finally
+        {
+            seek.GetField("_cts", Stat)!.SetValue(null, null);
+            seek.GetField("_gamePid", Stat)!.SetValue(null, 0);
+            await Call(pro, "ExitProSessionAsync");
+            EndRuntime();
+        }
+    }
+
+    [Fact]
     public async Task A_game_in_a_custom_profile_runs_with_that_profile_and_the_exit_ends_it()
     {
         ProDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-proprofile-").FullName);
