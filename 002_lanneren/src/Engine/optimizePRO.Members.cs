@@ -139,7 +139,7 @@ namespace lanneren.Engine
         /// <summary>True when the user's fullscreen excludes list holds the name.</summary>
         private bool CheckIFProcesIsInexclude(string processName) => OnList(ProDataVault.ListKeys.ExcludesFullscreenProcessList, processName);
 
-        private bool IsProcessInKernelTimerSkipList(string processName) => OnList(ProDataVault.ListKeys.KernelTimerSkipList, processName);
+        private bool IsProcessInKernelTimerSkipList(string processName) => OnList(ProDataVault.ListKeys.KernelTimerSkipList, processName, s => s.KernelTimerSkipProcesses);
 
         /// <summary>
         /// True when the user's "PRO without fullscreen" list holds the name. checkForegroundOnly
@@ -166,10 +166,10 @@ namespace lanneren.Engine
             try { AppendCatalogSkip(key, processName); } catch { }
         }
 
-        private static bool OnList(string key, string processName)
+        private static bool OnList(string key, string processName, Func<ProSettingsSnapshot, List<string>> session = null)
         {
             var set = ProcessSkipLists.NewNameSet();
-            ProcessSkipLists.AddNames(set, ProProcessListUi.ParseNames(ReadProList(key)));
+            ProcessSkipLists.AddNames(set, ProProcessListUi.ParseNames(session == null ? ReadProList(key) : SessionProList(key, session)));
             return set.Count > 0 && ProcessSkipLists.IsSkipped(set, processName);
         }
 

@@ -299,7 +299,11 @@ public class ProSessionEndAndAffinityTests
         var pro = Pro();
         int pid = Environment.ProcessId;
         var me = Process.GetCurrentProcess().ProcessName;
-        ProfileFor(me, new ProSettingsSnapshot { KillList = false, Affinity = true, AffinityExcludeProcesses = { me } });
+        ProfileFor(me, new ProSettingsSnapshot
+        {
+            KillList = false, Affinity = true, AffinityExcludeProcesses = { me },
+            KernelTimer = true, KernelTimerSkipList = true, KernelTimerSkipProcesses = { me }
+        });
         // The seek runner's trace notes the mask each affinity call gives its game pid.
         var seek = typeof(ProSeekRunner);
         seek.GetField("_cts", Stat)!.SetValue(null, new CancellationTokenSource());
@@ -309,6 +313,7 @@ public class ProSessionEndAndAffinityTests
         {
             await Call(pro, "EnterProSessionAsync", pid.ToString());
             Assert.Equal(-1L, (long)seek.GetField("_ourMask", Stat)!.GetValue(null)!);
+            Assert.False(pro.ShouldEnableKernelTimerForProcess(me));
         }
         finally
         {
