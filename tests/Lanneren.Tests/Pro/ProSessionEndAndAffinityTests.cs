@@ -13,7 +13,7 @@ namespace Lanneren.Tests.Pro;
 // it enters with, the loop delays the settings share carries, the detection switches and fullscreen mode
 // the scan loop starts with (and its idle delay), the suspend pass following the page's suspend list switch, and the page's
 // session tweaks (game priority) a session enters with, its loop delay and MMCSS level, a custom profile's settings, and the stats tiles it ends with.
-// A session moved on to a game on the Default drops the first game's custom profile.
+// A session moved on to a game on the Default drops the first game's custom profile; a custom profile's session reads that profile's own lists.
 public class ProSessionEndAndAffinityTests
 {
     private const BindingFlags Inst = BindingFlags.NonPublic | BindingFlags.Instance;
@@ -302,7 +302,8 @@ public class ProSessionEndAndAffinityTests
         ProfileFor(me, new ProSettingsSnapshot
         {
             KillList = false, Affinity = true, AffinityExcludeProcesses = { me },
-            KernelTimer = true, KernelTimerSkipList = true, KernelTimerSkipProcesses = { me }
+            KernelTimer = true, KernelTimerSkipList = true, KernelTimerSkipProcesses = { me },
+            RamCleanSkipProcesses = { "lnrram" }
         });
         // The seek runner's trace notes the mask each affinity call gives its game pid.
         var seek = typeof(ProSeekRunner);
@@ -314,6 +315,8 @@ public class ProSessionEndAndAffinityTests
             await Call(pro, "EnterProSessionAsync", pid.ToString());
             Assert.Equal(-1L, (long)seek.GetField("_ourMask", Stat)!.GetValue(null)!);
             Assert.False(pro.ShouldEnableKernelTimerForProcess(me));
+            // The skip set the session's RAM clean hands RamCleaner (which cleans only on Windows).
+            Assert.Contains("lnrram", (HashSet<string>)typeof(optimizePRO).GetMethod("BuildRamCleanSkipList", Inst)!.Invoke(pro, new object[] { new[] { me } })!);
         }
         finally
         {
