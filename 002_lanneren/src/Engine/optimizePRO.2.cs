@@ -770,7 +770,7 @@ namespace lanneren.Engine
         {
             var skip = ProcessSkipLists.CloneCoreSkip();
             ProcessSkipLists.AddNames(skip, ProcessSkipLists.VoiceChat);
-            ProcessSkipLists.AddNames(skip, GetExcludesListAffinity().Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
+            ProcessSkipLists.AddNames(skip, SessionProList(ProDataVault.ListKeys.AffinityExcludes, s => s.AffinityExcludeProcesses).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
             return skip;
         }
 
@@ -1236,10 +1236,10 @@ namespace lanneren.Engine
         /// leaving out names that belong to the active catalog.
         /// </summary>
         private string[] SnapshotUserSuspendList() =>
-            SnapshotUserProcessList(GetAddonProcessListToSuspend, kill: false);
+            SnapshotUserProcessList(() => SessionProList(ProDataVault.ListKeys.AddonSuspendProcessList, s => s.SuspendProcesses), kill: false);
 
         private string[] SnapshotUserKillList() =>
-            SnapshotUserProcessList(GetAddonProcessListToKill, kill: true);
+            SnapshotUserProcessList(() => SessionProList(ProDataVault.ListKeys.AddonKillProcessList, s => s.KillProcesses), kill: true);
 
         private string[] SnapshotUserProcessList(Func<string> readList, bool kill)
         {

@@ -78,6 +78,10 @@ namespace lanneren.Engine
         // ── PRO lists (stored in ProDataVault) ──
         private static string ReadProList(string key) => ProDataVault.GetList(key) ?? string.Empty;
 
+        /// <summary>A list a session pass reads: the running session's custom profile's (ProSessionRuntime.Active), else the stored one.</summary>
+        private static string SessionProList(string key, Func<ProSettingsSnapshot, List<string>> pick) =>
+            ProSessionRuntime.Active is { } active ? string.Join(";", pick(active)) : ReadProList(key);
+
         /// <summary>Adds one name to a ';' list unless it is there already.</summary>
         private static void AppendProList(string key, string processName)
         {
@@ -135,7 +139,7 @@ namespace lanneren.Engine
         /// <summary>True when the user's fullscreen excludes list holds the name.</summary>
         private bool CheckIFProcesIsInexclude(string processName) => OnList(ProDataVault.ListKeys.ExcludesFullscreenProcessList, processName);
 
-        private bool IsProcessInKernelTimerSkipList(string processName) => OnList(ProDataVault.ListKeys.KernelTimerSkipList, processName);
+        private bool IsProcessInKernelTimerSkipList(string processName) => OnList(ProDataVault.ListKeys.KernelTimerSkipList, processName, s => s.KernelTimerSkipProcesses);
 
         /// <summary>
         /// True when the user's "PRO without fullscreen" list holds the name. checkForegroundOnly
@@ -162,20 +166,21 @@ namespace lanneren.Engine
             try { AppendCatalogSkip(key, processName); } catch { }
         }
 
-        private static bool OnList(string key, string processName)
+        private static bool OnList(string key, string processName, Func<ProSettingsSnapshot, List<string>> session = null)
         {
             var set = ProcessSkipLists.NewNameSet();
-            ProcessSkipLists.AddNames(set, ProProcessListUi.ParseNames(ReadProList(key)));
+            ProcessSkipLists.AddNames(set, ProProcessListUi.ParseNames(session == null ? ReadProList(key) : SessionProList(key, session)));
             return set.Count > 0 && ProcessSkipLists.IsSkipped(set, processName);
         }
 
-        /// <summary>The RAM clean skips the protected set, the given user names and the RAM catalog (the page's RAM
-        /// clean skip list RamCleaner adds itself, for every clean).</summary>
+        /// <summary>The RAM clean skips the protected set, the given user names, the RAM catalog and a custom profile's
+        /// RAM clean skip list in its session (the page's stored RAM clean skip list RamCleaner adds itself, for every clean).</summary>
         private HashSet<string> BuildRamCleanSkipList(string[] userProcesses)
         {
             var skip = ProcessSkipLists.CloneCoreSkip();
             ProcessSkipLists.AddNames(skip, userProcesses ?? Array.Empty<string>());
             ProcessSkipLists.AddNames(skip, ProProcessListUi.ParseNames(GetApiCatalogRamLast()));
+            ProcessSkipLists.AddNames(skip, ProSessionRuntime.Active?.RamCleanSkipProcesses);
             return skip;
         }
 

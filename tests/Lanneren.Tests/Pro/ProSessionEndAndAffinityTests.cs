@@ -13,7 +13,7 @@ namespace Lanneren.Tests.Pro;
 // it enters with, the loop delays the settings share carries, the detection switches and fullscreen mode
 // the scan loop starts with (and its idle delay), the suspend pass following the page's suspend list switch, and the page's
 // session tweaks (game priority) a session enters with, its loop delay and MMCSS level, a custom profile's settings, and the stats tiles it ends with.
-// A session moved on to a game on the Default drops the first game's custom profile.
+// A session moved on to a game on the Default drops the first game's custom profile; a custom profile's session reads that profile's own lists.
 public class ProSessionEndAndAffinityTests
 {
     private const BindingFlags Inst = BindingFlags.NonPublic | BindingFlags.Instance;
@@ -250,6 +250,78 @@ public class ProSessionEndAndAffinityTests
         }
         finally
         {
+            await Call(pro, "ExitProSessionAsync");
+            EndRuntime();
+        }
+    }
+
+    // A stand-in background app under a name no other process has (off Windows).
+    private static Process StandIn()
+    {
+        var exe = Path.Combine(Directory.CreateTempSubdirectory("lanneren-standin-").FullName, "lnrb" + Random.Shared.Next(100000, 999999));
+        File.Copy("/bin/sleep", exe);
+        File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        return Process.Start(exe, "30")!;
+    }
+
+    [Fact]
+    public async Task A_custom_profile_session_kills_and_suspends_from_the_profile_lists()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        ProDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-prolists-").FullName);
+        using var kill = StandIn();
+        using var freeze = StandIn();
+        // On the kill catalog too, but also on the profile's catalog kill skip list, so the user list keeps it.
+        ProDataVault.SetList(ProDataVault.ListKeys.ApiCatalogKillLast, kill.ProcessName);
+        ProfileFor(Process.GetCurrentProcess().ProcessName, new ProSettingsSnapshot { KillProcesses = { kill.ProcessName }, CatalogKillSkipProcesses = { kill.ProcessName }, SuspendProcesses = { freeze.ProcessName } });
+        var pro = Pro();
+        try
+        {
+            await Call(pro, "EnterProSessionAsync", Environment.ProcessId.ToString());
+            Assert.True(kill.WaitForExit(5000));
+            // The suspend pass as the session's cleaner tick runs it (the entry resumes what its own run paused).
+            pro.FullScreenAppONOFF = true;
+            await Call(pro, "SuspendProcessesAsync", new OptimizePC());
+            Assert.Contains(freeze.ProcessName, (HashSet<string>)Field("SuspendedProcessesThisSession").GetValue(pro)!);
+        }
+        finally
+        {
+            await Call(pro, "ExitProSessionAsync");
+            EndRuntime();
+            foreach (var p in new[] { kill, freeze }) if (!p.HasExited) p.Kill();
+        }
+    }
+
+    [Fact]
+    public async Task A_custom_profile_session_skips_what_the_profile_skip_lists_name()
+    {
+        ProDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-proskips-").FullName);
+        var pro = Pro();
+        int pid = Environment.ProcessId;
+        var me = Process.GetCurrentProcess().ProcessName;
+        ProfileFor(me, new ProSettingsSnapshot
+        {
+            KillList = false, Affinity = true, AffinityExcludeProcesses = { me },
+            KernelTimer = true, KernelTimerSkipList = true, KernelTimerSkipProcesses = { me },
+            RamCleanSkipProcesses = { "lnrram" }
+        });
+        // The seek runner's trace notes the mask each affinity call gives its game pid.
+        var seek = typeof(ProSeekRunner);
+        seek.GetField("_cts", Stat)!.SetValue(null, new CancellationTokenSource());
+        seek.GetField("_gamePid", Stat)!.SetValue(null, pid);
+        seek.GetField("_ourMask", Stat)!.SetValue(null, -1L);
+        try
+        {
+            await Call(pro, "EnterProSessionAsync", pid.ToString());
+            Assert.Equal(-1L, (long)seek.GetField("_ourMask", Stat)!.GetValue(null)!);
+            Assert.False(pro.ShouldEnableKernelTimerForProcess(me));
+            // The skip set the session's RAM clean hands RamCleaner (which cleans only on Windows).
+            Assert.Contains("lnrram", (HashSet<string>)typeof(optimizePRO).GetMethod("BuildRamCleanSkipList", Inst)!.Invoke(pro, new object[] { new[] { me } })!);
+        }
+        finally
+        {
+            seek.GetField("_cts", Stat)!.SetValue(null, null);
+            seek.GetField("_gamePid", Stat)!.SetValue(null, 0);
             await Call(pro, "ExitProSessionAsync");
             EndRuntime();
         }
