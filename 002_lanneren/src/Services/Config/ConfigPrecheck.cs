@@ -34,7 +34,7 @@ internal static class ConfigPrecheck
             tips.Add(new PcTip(L("ram"), d.RamGb + " GB", "16 GB", "", d.RamGb < 16 ? TipLevel.Consider : TipLevel.Ok));
         if (d.Ram != null && d.Ram.Level != TipLevel.Ok)
             tips.Add(new PcTip(L("ram"), d.Ram.Slots.Count(s => s.Filled) + " × " + (d.Ram.Slots.FirstOrDefault(s => s.Filled)?.Gb ?? 0) + " GB",
-                "", L(d.Ram.Key), d.Ram.Level == TipLevel.Change ? TipLevel.Wrong : TipLevel.Consider));
+                "", string.Format(L(d.Ram.Key), d.Ram.Args.Split('|')), d.Ram.Level == TipLevel.Change ? TipLevel.Wrong : TipLevel.Consider));
         return tips;
     }
 

@@ -47,7 +47,8 @@ internal static class ConfigRamSlots
             // One module (or all in one channel) halves the memory bandwidth; mixed modules run at the slowest one's settings.
             (TipLevel level, string key, string args) = filled.Count == 1 || (channels == 1 && total > 1)
                 ? (TipLevel.Change, "cfg_hw_ram_single", filled.Count.ToString(System.Globalization.CultureInfo.InvariantCulture))
-                : cap || maker || part || speed ? (TipLevel.Consider, "cfg_hw_mixed", "")
+                : cap || maker || part || speed ? (TipLevel.Consider, "cfg_hw_mixed", string.Join(", ", new[] { cap ? "cfg_hw_mixed_cap" : "", maker ? "cfg_hw_mixed_make" : "",
+                    part && !maker ? "cfg_hw_mixed_model" : "", speed ? "cfg_hw_mixed_speed" : "" }.Where(k => k.Length > 0).Select(k => lanneren.Core.LangExtension.Get(k, null))))
                 : (TipLevel.Ok, "cfg_hw_ram_ok", filled.Count.ToString(System.Globalization.CultureInfo.InvariantCulture));
             return new RamLayout(slots, level, key, args, cap, maker, part, speed);
         }
