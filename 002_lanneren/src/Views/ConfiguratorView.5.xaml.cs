@@ -189,7 +189,7 @@ public sealed partial class ConfiguratorView : UserControl
         {
             _answers.RestorePoint = sw.IsOn;
             Configurator.SaveAnswers(_answers);
-            hint.Text = T(_answers.RestorePoint ? "cfg_rp_on" : "cfg_rp_off");
+            Render();
         };
         return grid;
     }
