@@ -78,7 +78,7 @@ public sealed partial class ConfiguratorView
         var card = Card(false);
         var stack = new StackPanel { Spacing = 10 };
         bool stopped = r.Phase == "stop";
-        string why = stopped ? T("cfg_hist_unfinished") : Configurator.Error is { Length: > 0 } e ? e : T("cfg_hist_error");
+        string why = stopped ? T("cfg_hist_unfinished") : ReferenceEquals(r, Configurator.Last) && Configurator.Error is { Length: > 0 } e ? e : T("cfg_hist_error");
         stack.Children.Add(Head("M12,3 A9,9 0 1 0 12.01,3 Z M12,11 V16.5 M12,7.6 V7.7", T(stopped ? "cfg_hist_unfinished" : "cfg_hist_error"), why, 42));
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
         actions.Children.Add(NewTestButton());
