@@ -93,9 +93,9 @@ public sealed partial class ConfiguratorView
     {
         if (_quizNav == null) return;
         _quizNav.Children.Clear();
-        var back = new Button { Content = T("cfg_out_back"), Style = (Style)Resources["CfgSmallButton"], IsEnabled = state != "Busy" };
+        var back = new Button { Content = T("cfg_quiz_back"), Style = (Style)Resources["CfgSmallButton"], IsEnabled = state != "Busy" };
         back.Click += (_, _) => _evt.TrySetResult("back");
-        var next = new Button { Content = T(AStep >= 3 ? "cfg_run_button" : "cfg_yes"), Style = Res<Style>("SwAccentButton"), IsEnabled = state != "Busy" };
+        var next = new Button { Content = T(AStep >= 3 ? "cfg_run_button" : "cfg_quiz_next"), Style = Res<Style>("SwAccentButton"), IsEnabled = state != "Busy" };
         AutomationProperties.SetAutomationId(next, "CfgQuizNext");
         next.Click += (_, _) => _evt.TrySetResult("next");
         _quizNav.Children.Add(back);
