@@ -91,14 +91,13 @@ namespace lanneren.Views
             string root = _app?.mainfolderofapp ?? lanneren.Core.AppPaths.Root;
             var session = GConfigBackupRestoreWindow.LoadSessions(root, "game", id).FirstOrDefault();
             if (session == null) return;
-            string dir = GConfigBackupRestoreWindow.EntityBackupDir(root, "game", id);
-            foreach (var target in optimizeGames.ListConfigFiles(id).Where(f => !File.Exists(f)))
-            {
-                var entry = session.Files.FirstOrDefault(f => string.Equals(f.ConfigName, Path.GetFileName(target), StringComparison.OrdinalIgnoreCase));
-                if (entry == null || !Directory.Exists(dir)) continue;
-                var copy = Directory.GetFiles(dir, entry.BackupFileName, SearchOption.AllDirectories).FirstOrDefault();
-                try { if (copy != null) File.Copy(copy, target, overwrite: false); } catch (IOException) { }
-            }
+            // The session's own backup profile goes back into the config folders as a restore run maps it; only missing files are written.
+            string dir = Path.Combine(GConfigBackupRestoreWindow.EntityBackupDir(root, "game", id), session.Profile.ToString());
+            if (!Directory.Exists(dir)) return;
+            foreach (var item in Services.GConfig.GConfigLib.Instance.InstallList(optimizeGames.OptimizeSettingsFile.GetLine(id).Resolved?.SteamGameId?.ToString()))
+                foreach (var folder in (item.Cfgs ?? new List<optimizeGames.GConfigCfg>()).Select(c => lanneren.Core.KnownFolderPaths.Expand(c.Path)).Where(Directory.Exists))
+                    foreach (var copy in Directory.GetFiles(dir, string.IsNullOrWhiteSpace(item.Filter) ? "*" : item.Filter, SearchOption.AllDirectories))
+                        try { Services.GConfig.GConfigService.TryCopyFileIfChanged(copy, Path.Combine(folder, Path.GetRelativePath(dir, copy)), overwrite: false); } catch (IOException) { }
         });
     }
 
