@@ -1133,7 +1133,10 @@ public sealed partial class OptimizeGamesV : UserControl
             return;
         }
 
-        await NvidiaNpi.ApplyLodBiasAsync(NvidiaNpi.GetLodBiasOnPath, true);
+        if (!await NvidiaNpi.ApplyLodBiasAsync(NvidiaNpi.GetLodBiasOnPath, true)) return;
+        _lodBiasEnabled = true;
+        _lodBiasAppliedMode = Math.Clamp(_lodBiasModeIndex, 0, 6);
+        UpdateLodBiasActions();
     }
 
     private async void LodBias_Off_Click(object sender, RoutedEventArgs e)
@@ -1152,7 +1155,10 @@ public sealed partial class OptimizeGamesV : UserControl
             return;
         }
 
-        await NvidiaNpi.ApplyLodBiasAsync(NvidiaNpi.GetLodBiasOffPath, false);
+        if (!await NvidiaNpi.ApplyLodBiasAsync(NvidiaNpi.GetLodBiasOffPath, false)) return;
+        _lodBiasEnabled = false;
+        _lodBiasAppliedMode = -1;
+        UpdateLodBiasActions();
     }
 
     private async void CS2_config_file_data_TextChanged(object sender, RoutedEventArgs e)
