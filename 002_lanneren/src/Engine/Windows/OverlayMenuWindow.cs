@@ -213,6 +213,8 @@ namespace lanneren.Engine.Windows
                 "music" => "overlay_tab_music",
                 "input" => "overlay_tab_input",
                 "thermal" => "overlay_tab_thermal",
+                "friends" => "overlay_tab_friends",
+                "prostatus" => "overlay_tab_pro_status",
                 _ => ""
             };
             var button = new Button
