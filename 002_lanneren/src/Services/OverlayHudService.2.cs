@@ -144,6 +144,7 @@ public static partial class OverlayHudService
             case "music": OverlayMusicPrefs.Enabled = false; break;
             case "input": OverlayInputPrefs.Enabled = false; break;
             case "prostatus": OverlayProStatusPrefs.Enabled = false; break;
+            case "pad": OverlayPadPrefs.Enabled = false; break;
         }
         ApplyEnabled();
         SyncModuleDocks();

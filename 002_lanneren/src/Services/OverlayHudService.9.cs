@@ -250,7 +250,7 @@ public static partial class OverlayHudService
         int px = sx - surface.X, py = sy - surface.Y;
         switch (kind)
         {
-            case OverlayMouse.Right: ShowChipMenu(sx, sy, "input"); return;
+            case OverlayMouse.Right: ShowChipMenu(sx, sy, "pad"); return;
             case OverlayMouse.Down:
                 if (OverlayChipResize.Hit(_padW, _padH, px, py))
                 {
