@@ -104,4 +104,14 @@ public class LangTests
 
         Assert.All(keys, k => Assert.False(lang.ResourceManager.GetString(k, CultureInfo.InvariantCulture) is null || pl.GetString(k) is null, k));
     }
+
+    // A text that is only "{0}" shows the bare value its call passes (a driver date, a device count)
+    // with no words around it.
+    [Fact]
+    public void No_english_or_polish_text_is_only_its_placeholder()
+    {
+        foreach (var c in new[] { CultureInfo.InvariantCulture, CultureInfo.GetCultureInfo("pl") })
+            Assert.Empty(lang.ResourceManager.GetResourceSet(c, true, false).Cast<System.Collections.DictionaryEntry>()
+                .Where(e => e.Value as string == "{0}").Select(e => (string)e.Key));
+    }
 }
