@@ -149,6 +149,8 @@ public sealed partial class SupportV : UserControl
     {
         bool pl = SupportGuide.Polish();
         if (CapsTabLabel is not null) CapsTabLabel.Text = pl ? "Co potrafi czat" : "What chat can do";
+        if (ModeChat is not null) ModeChat.Content = pl ? "Czat" : "Chat";
+        if (ModeTicket is not null) ModeTicket.Content = pl ? "Zgłoszenia" : "Tickets";
         if (CapsLead is not null) CapsLead.Text = pl ? "Co potrafi czat" : "What chat can do";
         if (CapsBody is not null) CapsBody.Text = pl
             ? "Czat w aplikacji łączy się z tym komputerem lokalnym kanałem akcji. To jest serwer MCP tej sesji: widzi stan LanneRen i może poprosić o zmianę. Nic nie włącza sam, dopóki nie potwierdzisz przyciskiem pod wiadomością. Zakładka jest w becie."
