@@ -173,13 +173,15 @@ namespace lanneren.Engine
             return set.Count > 0 && ProcessSkipLists.IsSkipped(set, processName);
         }
 
-        /// <summary>The RAM clean skips the protected set, the given user names, the RAM catalog and a custom profile's
+        /// <summary>The RAM clean skips the protected set, the given user names, the RAM catalog less its skip list (locked names stay) and a custom profile's
         /// RAM clean skip list in its session (the page's stored RAM clean skip list RamCleaner adds itself, for every clean).</summary>
         private HashSet<string> BuildRamCleanSkipList(string[] userProcesses)
         {
             var skip = ProcessSkipLists.CloneCoreSkip();
             ProcessSkipLists.AddNames(skip, userProcesses ?? Array.Empty<string>());
-            ProcessSkipLists.AddNames(skip, ProProcessListUi.ParseNames(GetApiCatalogRamLast()));
+            var catalogSkip = ProcessSkipLists.NewNameSet();
+            ProcessSkipLists.AddNames(catalogSkip, ProProcessListUi.ParseNames(SessionProList(ProDataVault.ListKeys.ApiCatalogRamSkip, s => s.CatalogRamSkipProcesses)));
+            ProcessSkipLists.AddNames(skip, ProProcessListUi.ParseNames(GetApiCatalogRamLast()).Where(n => !ProcessSkipLists.IsSkipped(catalogSkip, n) || IsRamCleanSkipLocked(n)));
             ProcessSkipLists.AddNames(skip, ProSessionRuntime.Active?.RamCleanSkipProcesses);
             return skip;
         }

@@ -374,4 +374,17 @@ public class ProSessionEndAndAffinityTests
             b.Kill();
         }
     }
+
+    [Fact]
+    public void The_session_RAM_clean_skips_the_RAM_catalog_less_its_exceptions_but_not_its_locked_names()
+    {
+        ProDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-proramcat-").FullName);
+        ProDataVault.SetList(ProDataVault.ListKeys.ApiCatalogRamLast, "lnrkeep;lnrtrim;lnrlock");
+        ProDataVault.SetList(ProDataVault.ListKeys.ApiCatalogRamLastLevels, "lnrlock|anticheat");
+        ProDataVault.SetList(ProDataVault.ListKeys.ApiCatalogRamSkip, "lnrtrim;lnrlock");
+        var skip = (HashSet<string>)typeof(optimizePRO).GetMethod("BuildRamCleanSkipList", Inst)!.Invoke(Pro(), new object[] { Array.Empty<string>() })!;
+        Assert.Contains("lnrkeep", skip);
+        Assert.Contains("lnrlock", skip);
+        Assert.DoesNotContain("lnrtrim", skip);
+    }
 }
