@@ -248,6 +248,7 @@ public static partial class OptimizeRunner
             app.BasicSessionApplying = false;
             app.IsBasicBusy = false;
             app.OptimizeStepsIndeterminate = true;
+            app.optimizeBasicStepText = "";
             app.NotifyOptimizeStepUiChanged();
             Interlocked.Exchange(ref _basicRunInFlight, 0);
             // A switch queued while this run went on: the session restarts for the newest request.
