@@ -373,6 +373,8 @@ public sealed partial class ProProcessListWindow : AppWindowBase
             {
                 var extraSet = ProcessSkipLists.NewNameSet();
                 ProcessSkipLists.AddNames(extraSet, ProProcessListUi.ParseNames(csv));
+                // The catalogue's exceptions are trimmed, so they are no part of the preview.
+                ProcessSkipLists.AddNames(extraSet, ProProcessListUi.ParseNames(pro.GetApiCatalogRamSkip()));
                 var catalogNames = ProProcessListUi.ParseNames(pro.GetApiCatalogRamLast())
                     .Where(n => !ProcessSkipLists.IsSkipped(extraSet, n))
                     .ToList();
