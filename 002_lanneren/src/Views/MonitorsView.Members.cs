@@ -56,7 +56,6 @@ public sealed partial class MonitorsView
         };
         apply.positions = _layoutPos.ToDictionary(p => p.Key, p => apply.Relative(p), StringComparer.OrdinalIgnoreCase);
         var primaryName = _monitors.FirstOrDefault(apply.IsPrimary)?.Name ?? primary.Replace(@"\\.\", "");
-        _layoutDirty = false;
         return RunLayoutAsync(LangExtension.Get("mon_layout_title", "Monitor layout"),
             string.Format(LangExtension.Get("mon_layout_desc", "the monitor layout (primary: {0})"), primaryName),
             apply.Apply);
