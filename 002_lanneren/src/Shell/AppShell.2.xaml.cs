@@ -586,7 +586,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
         // back onto it.
         var result = await lanneren.Services.IDDSDCheck.CheckIfCanUseAsync(skipResourceCheck: true).ConfigureAwait(false);
         // A result with no match leaves the current banner as it is.
-        if (result == "ok") ShowAllert("hide", "");
+        if (result == "ok") HideAllert("info");
         else if (result == "notinstalled") ShowAllert("info", lanneren.Properties.Langs.lang.lanneren_not_installed);
         else if (result == "softlocked") ShowAllert("info", lanneren.Properties.Langs.lang.banlogin);
         else if (result == "newdevice") ShowAllert("info", lanneren.Properties.Langs.lang.License_NewDevice);
@@ -605,6 +605,9 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
         if (lanneren.Core.Compat.UiDispatcher.CheckAccess()) ApplyAllertRow();
         else lanneren.Core.Compat.UiDispatcher.Invoke(ApplyAllertRow);
     }
+
+    // The licence alert and the update banner share the row: each check takes down only its own kind.
+    private void HideAllert(string kind) { if (_allertKind == kind) ShowAllert("hide", ""); }
 
     private void ApplyAllertRow()
     {
@@ -637,14 +640,14 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
         {
             var s = UpdateBannerPrefs.Load();
             // When PingMonitor is not 1, the banner is hidden and no update check runs.
-            if (s.PingMonitor != 1) { ShowAllert("hide", ""); return; }
+            if (s.PingMonitor != 1) { HideAllert("update"); return; }
             // Single shared check path; an unchanged session answers from the cache without a new HTTP
             // call (#350). A superseded version is not an update, so it never raises the banner.
             var (result, newVersion) = await lanneren.Engine.Windows.UpdateCheck.CheckOnceAsync().ConfigureAwait(false);
             // The banner is raised only for a version the user has not already marked as seen.
             if (result == "update" && newVersion != s.SeenupdateVersion) ShowAllert("update", newVersion);
-            else ShowAllert("hide", "");
+            else HideAllert("update");
         }
-        catch (System.Exception ex) { lanneren.Core.CrashProbe.Line($"CheckUpdateBanner FAILED: {ex.GetType().Name}: {ex.Message}"); ShowAllert("hide", ""); }
+        catch (System.Exception ex) { lanneren.Core.CrashProbe.Line($"CheckUpdateBanner FAILED: {ex.GetType().Name}: {ex.Message}"); HideAllert("update"); }
     }
 }
