@@ -513,6 +513,7 @@ public sealed partial class OptimizeGamesV
                     SetVis(BackupFolder_new, false);
                     SetVis(BackupConfig_new, false);
                     SetVis(func_minecraft, true);
+                    ApplyMinecraftLabels();
                     LoadMinecraftVersionsAsync();
                     break;
                 case "mods":
