@@ -293,6 +293,7 @@ public sealed partial class OverlayWebCard
         // before the work starts.
         status.Text = await Task.Run(async () => await ImportAsync(
           source, marks.IsChecked.GetValueOrDefault(), histCheck.IsChecked.GetValueOrDefault()));
+        RefreshAll();
       }
       catch (Exception ex) { status.Text = string.Format(LangExtension.Get("overlay_web_import_failed_from"), source.Name, ex.Message); }
       // Outside the try, so Go is re-enabled after both success and a caught failure.
@@ -370,9 +371,8 @@ public sealed partial class OverlayWebCard
         "WebCtaImport_" + src.Key, async card =>
       {
         card.IsEnabled = false;
-        // The card stays disabled after the import; the summary appears only when the prompt is
-        // rebuilt, since no refresh is requested here.
         _ctaStatus = await Task.Run(async () => await ImportAsync(src, true, true));
+        RefreshAll();
       }));
     if (!OverlayWebDefault.IsDefault())
       cards.Children.Add(CtaCard("\uE774", LangExtension.Get("overlay_web_cta_default", "Set as the default browser"),
