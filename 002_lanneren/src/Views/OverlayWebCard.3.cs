@@ -378,21 +378,7 @@ namespace lanneren.Views
         private MenuFlyout GameMenu()
         {
             var menu = new MenuFlyout { MenuFlyoutPresenterStyle = Res("SwFlyoutPresenter") as Style };
-            menu.Opening += (_, _) =>
-            {
-                menu.Items.Clear();
-                var tab = Active();
-
-                var origin = tab != null ? Origin(tab.Url) : "";
-                var onThis = tab != null && OverlayWebPrefs.IsGameSite("fps", origin);
-                var item = new MenuFlyoutItem
-                {
-                    Text = LangExtension.Get(onThis ? "overlay_web_fps_off" : "overlay_web_fps_on"),
-                    IsEnabled = !string.IsNullOrEmpty(origin),
-                };
-                item.Click += (_, _) => SetFpsSite(origin, !onThis);
-                menu.Items.Add(item);
-            };
+            menu.Opening += (_, _) => FillGameMenu(menu);
             return menu;
         }
 
