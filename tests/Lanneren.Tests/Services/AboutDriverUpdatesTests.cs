@@ -37,4 +37,18 @@ public class AboutDriverUpdatesTests
         var ex = new InvalidOperationException("outer", new COMException("inner", unchecked((int)0x80070422)));
         Assert.EndsWith("(0x80070422)", DriverUpdates.FriendlyError(ex));
     }
+
+    // FriendlyError and Install answer with these keys; a key in no lang file gives the raw COM message.
+    [Fact]
+    public void Every_windows_update_error_key_has_english_and_polish_text()
+    {
+        string root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "lanneren.sln"))) root = Path.GetDirectoryName(root)!;
+        var keys = System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(Path.Combine(root, "002_lanneren", "src", "Services", "Hardware", "DriverUpdates.cs")), "\"(pc_wu_err_\\w+)\"")
+            .Select(m => m.Groups[1].Value).ToList();
+        var pl = lanneren.Properties.Langs.lang.ResourceManager.GetResourceSet(System.Globalization.CultureInfo.GetCultureInfo("pl"), true, false)!;
+
+        Assert.Contains("pc_wu_err_disabled", keys);
+        Assert.All(keys, k => Assert.False(lanneren.Properties.Langs.lang.ResourceManager.GetString(k, System.Globalization.CultureInfo.InvariantCulture) is null || pl.GetString(k) is null, k));
+    }
 }
