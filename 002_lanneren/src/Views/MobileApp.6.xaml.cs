@@ -244,7 +244,7 @@ namespace lanneren.Views
 
         private async void OptimizeToggle_Toggled(object sender, global::Microsoft.UI.Xaml.RoutedEventArgs e)
         {
-            if (MobileOptimizeToggle == null) return;
+            if (MobileOptimizeToggle == null || _syncingToggles) return;
             var want = MobileOptimizeToggle.IsOn;
             if (!want)
             {
