@@ -162,6 +162,8 @@ namespace lanneren.Views
             if (!MobileFeatSettings.WantVcamDriver())
             {
                 // Camera off - nothing to install; revert master.
+                AppCurrent.MobileVcamWindowsVisible = false;
+                AppCurrent.SettingUse("MobileVcamWindowsVisible", false);
                 _syncingToggles = true;
                 try { VcamWindowsSwitch.IsOn = false; }
                 finally { _syncingToggles = false; }
