@@ -164,7 +164,8 @@ public sealed partial class AboutV
 
         // The inventory is built on a worker thread so the UI thread does not block during
         // enumeration.
-        _drivers = await System.Threading.Tasks.Task.Run(DeviceInventory.ReadDrivers);
+        try { _drivers = await System.Threading.Tasks.Task.Run(DeviceInventory.ReadDrivers); }
+        catch (Exception ex) { PcInfoLog.Add("drivers", ex.GetType().Name + ": " + ex.Message, true); _drivers = new DeviceInventory.Result<DriverEntry>(new List<DriverEntry>(), "-", true); }
         // The drivers view is redrawn only when tab 4 is the active tab. If another tab is active,
         // _drivers is still refreshed for later use.
         if (_pcTab == 4) RenderDrivers();
