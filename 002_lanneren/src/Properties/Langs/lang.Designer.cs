@@ -3753,6 +3753,12 @@ namespace lanneren.Properties.Langs {
             }
         }
 
+        public static string home_install_powershell {
+            get {
+                return ResourceManager.GetString("home_install_powershell", resourceCulture);
+            }
+        }
+
         /// <summary>
         ///   Looks up a localized string similar to Ignore.
         /// </summary>
@@ -4855,6 +4861,54 @@ namespace lanneren.Properties.Langs {
             }
         }
 
+        public static string mobile_tab_manage {
+            get {
+                return ResourceManager.GetString("mobile_tab_manage", resourceCulture);
+            }
+        }
+
+        public static string mobile_tab_pair {
+            get {
+                return ResourceManager.GetString("mobile_tab_pair", resourceCulture);
+            }
+        }
+
+        public static string mobile_tab_desk {
+            get {
+                return ResourceManager.GetString("mobile_tab_desk", resourceCulture);
+            }
+        }
+
+        public static string mobile_feat_files_title {
+            get {
+                return ResourceManager.GetString("mobile_feat_files_title", resourceCulture);
+            }
+        }
+
+        public static string mobile_feat_mic_title {
+            get {
+                return ResourceManager.GetString("mobile_feat_mic_title", resourceCulture);
+            }
+        }
+
+        public static string mobile_feat_cam_title {
+            get {
+                return ResourceManager.GetString("mobile_feat_cam_title", resourceCulture);
+            }
+        }
+
+        public static string mobile_cam_window_title {
+            get {
+                return ResourceManager.GetString("mobile_cam_window_title", resourceCulture);
+            }
+        }
+
+        public static string settings_bg_pick {
+            get {
+                return ResourceManager.GetString("settings_bg_pick", resourceCulture);
+            }
+        }
+
         public static string mobile_log_empty {
             get {
                 return ResourceManager.GetString("mobile_log_empty", resourceCulture);
@@ -4906,6 +4960,18 @@ namespace lanneren.Properties.Langs {
         public static string nav_overlay {
             get {
                 return ResourceManager.GetString("nav_overlay", resourceCulture);
+            }
+        }
+
+        public static string nav_fps {
+            get {
+                return ResourceManager.GetString("nav_fps", resourceCulture);
+            }
+        }
+
+        public static string nav_tools {
+            get {
+                return ResourceManager.GetString("nav_tools", resourceCulture);
             }
         }
 
@@ -7096,6 +7162,24 @@ namespace lanneren.Properties.Langs {
         public static string Settings {
             get {
                 return ResourceManager.GetString("Settings", resourceCulture);
+            }
+        }
+
+        public static string settings_mcp_copy_config {
+            get {
+                return ResourceManager.GetString("settings_mcp_copy_config", resourceCulture);
+            }
+        }
+
+        public static string settings_mcp_new_token {
+            get {
+                return ResourceManager.GetString("settings_mcp_new_token", resourceCulture);
+            }
+        }
+
+        public static string settings_guardian_reset {
+            get {
+                return ResourceManager.GetString("settings_guardian_reset", resourceCulture);
             }
         }
 
