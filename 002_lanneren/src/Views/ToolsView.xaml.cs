@@ -309,9 +309,9 @@ public sealed partial class ToolsView : UserControl
         if (!CleanWindowsPack.Items.Any(i => wanted.TryGetValue(i.Id, out bool on) && CleanWindowsPack.IsOnSafe(i) != on))
         { Notify(T("Nic do zmiany.", "Nothing to change.")); return; }
         CleanWinApplyBtn.IsEnabled = false;
-        await Task.Run(() => CleanWindowsPack.Apply(wanted));
+        int changed = await Task.Run(() => CleanWindowsPack.Apply(wanted));
         CleanWinApplyBtn.IsEnabled = true;
-        CleanWinDone.IsOpen = true;
+        CleanWinDone.IsOpen = changed > 0;
     }
 
     // "New" markers on the system tweak cards.
