@@ -594,6 +594,9 @@ namespace Updater_LanneRen {
                         },
                         null,
                         cts.Token);
+                } catch (OperationCanceledException) {
+                    await SetStatusAsync("Check failed");
+                    return false;
                 } finally {
                     _downloadCts = null;
                 }
