@@ -114,4 +114,21 @@ public class LangTests
             Assert.Empty(lang.ResourceManager.GetResourceSet(c, true, false).Cast<System.Collections.DictionaryEntry>()
                 .Where(e => e.Value as string == "{0}").Select(e => (string)e.Key));
     }
+
+    // {core:Lang Key=...} in XAML and the fold keys SensCalcCard picks at run time show the raw key
+    // when no lang file has them.
+    [Fact]
+    public void Every_xaml_lang_key_and_sens_card_key_has_english_and_polish_text()
+    {
+        string root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "lanneren.sln"))) root = Path.GetDirectoryName(root);
+        string src = Path.Combine(root, "002_lanneren", "src");
+        var keys = Directory.GetFiles(src, "*.xaml", SearchOption.AllDirectories)
+            .SelectMany(f => Regex.Matches(File.ReadAllText(f), @"\{core:Lang Key=(\w+)\}").Select(m => m.Groups[1].Value))
+            .Concat(Regex.Matches(File.ReadAllText(Path.Combine(src, "Views", "SensCalcCard.xaml.cs")), "\"(sens_\\w+)\"").Select(m => m.Groups[1].Value))
+            .Distinct().ToList();
+        var pl = lang.ResourceManager.GetResourceSet(CultureInfo.GetCultureInfo("pl"), true, false);
+
+        Assert.All(keys, k => Assert.False(lang.ResourceManager.GetString(k, CultureInfo.InvariantCulture) is null || pl.GetString(k) is null, k));
+    }
 }
