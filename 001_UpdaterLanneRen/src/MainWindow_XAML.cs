@@ -502,7 +502,7 @@ namespace Updater_LanneRen {
             _forceFullZip = false;
             _verifyFiles = false;
             if (verifyOnce) {
-                return await VerifyFilesAsync();
+                return await VerifyCheckedAsync();
             }
             if (fullZipOnce) {
                 Dispatcher.Invoke(() => SetProgressUi(0, "Reinstalling full package..."));
@@ -519,7 +519,7 @@ namespace Updater_LanneRen {
                 }
                 if (_verifyFiles) {
                     _verifyFiles = false;
-                    return await VerifyFilesAsync();
+                    return await VerifyCheckedAsync();
                 }
                 if (_forceFullZip) {
                     _forceFullZip = false;
@@ -532,6 +532,17 @@ namespace Updater_LanneRen {
                 Dispatcher.Invoke(() => SetProgressUi(0, "Delta unavailable - full package..."));
             }
             return await UpdateAppByDownloadZipAndExtractAsync();
+        }
+
+        // Verify asked for during an update: a failure is a failed check, as the Verify button and --verify show it.
+        private async Task<bool> VerifyCheckedAsync() {
+            try {
+                return await VerifyFilesAsync();
+            } catch (Exception ex) {
+                Console.WriteLine("Verify failed: " + ex.Message);
+                await SetStatusAsync("Check failed");
+                return false;
+            }
         }
 
         private async Task<bool> VerifyFilesAsync() {
