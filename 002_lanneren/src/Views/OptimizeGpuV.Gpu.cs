@@ -69,7 +69,7 @@ public sealed partial class OptimizeGpuV : UserControl
     {
         if (_profileBox?.SelectedItem is not ComboBoxItem { Tag: GpuOcProfiles.Profile p }) return Task.CompletedTask;
         // Only profiles of the current card can be deleted, and not while a test or load runs.
-        if (_tuneStatus == null || p.Gpu != _gpuName || _bootTesting || _profileLoading) return Task.CompletedTask;
+        if (_tuneStatus == null || !GpuOcProfiles.SameGpu(p.Gpu, _gpuName) || _bootTesting || _profileLoading) return Task.CompletedTask;
         using var op = GpuOperationLocks.TryClaim(GpuOperationLocks.Bench(_gpuName));
         if (op == null)
         {
