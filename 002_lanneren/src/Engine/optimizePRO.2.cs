@@ -1247,7 +1247,7 @@ namespace lanneren.Engine
             {
                 // Names that belong to the active catalog are removed, so the user list and the
                 // catalog never act on the same process twice.
-                var catalog = ActiveCatalogNameSet(kill);
+                var catalog = ActiveCatalogNameSet(kill, session: true);
 
                 return readList()
                     .Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)

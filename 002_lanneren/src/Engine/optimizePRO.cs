@@ -216,13 +216,14 @@ namespace lanneren.Engine
             return cat.Count > 0 && ProcessSkipLists.IsSkipped(cat, processName);
         }
 
-        private HashSet<string> ActiveCatalogNameSet(bool kill)
+        /// <summary>The active catalog less its skip list: the stored skip list, or with <paramref name="session"/> (session passes) the running custom profile's.</summary>
+        private HashSet<string> ActiveCatalogNameSet(bool kill, bool session = false)
         {
             var active = ProcessSkipLists.NewNameSet();
             ProcessSkipLists.AddNames(active, ProProcessListUi.ParseNames(kill ? GetApiCatalogKillLast() : GetApiCatalogSuspendLast()));
 
             var skip = ProcessSkipLists.NewNameSet();
-            ProcessSkipLists.AddNames(skip, ProProcessListUi.ParseNames(kill
+            ProcessSkipLists.AddNames(skip, ProProcessListUi.ParseNames(!session ? (kill ? GetApiCatalogKillSkip() : GetApiCatalogSuspendSkip()) : kill
                 ? SessionProList(Management.ProDataVault.ListKeys.ApiCatalogKillSkip, s => s.CatalogKillSkipProcesses)
                 : SessionProList(Management.ProDataVault.ListKeys.ApiCatalogSuspendSkip, s => s.CatalogSuspendSkipProcesses)));
             if (skip.Count > 0)
