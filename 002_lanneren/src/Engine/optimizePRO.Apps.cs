@@ -64,9 +64,10 @@ namespace lanneren.Engine
 
         /// <summary>
         /// Called after a catalog exception list changed. The engine reads every catalog list and its
-        /// skip list from the vault at each use (ActiveCatalogNameSet, IsExcludedProcess,
-        /// BuildRamCleanSkipList, SnapshotUserProcessList), so it holds no filtered copy to rebuild and
-        /// the change is in force from the next use on.
+        /// skip list at each use (ActiveCatalogNameSet, IsExcludedProcess, BuildRamCleanSkipList,
+        /// SnapshotUserProcessList): from the vault, but during a custom-profile session the session passes
+        /// (BuildRamCleanSkipList, SnapshotUserProcessList) read the profile's skip lists. It holds no
+        /// filtered copy to rebuild, and the change is in force from the next use on.
         /// </summary>
         public void ReapplyCatalogFiltersFromVault()
         {
