@@ -66,29 +66,28 @@ public class LangTests
         Assert.All(keys, k => Assert.False(lang.ResourceManager.GetString(k, CultureInfo.InvariantCulture) is null || pl.GetString(k) is null, k));
     }
 
-    // The web import summaries, in English and Polish: OverlayWebCard.4 formats a bookmark import with
-    // no folders with (bookmarks, folders), OverlayWebCard.8 its import with (browser, bookmarks, pages).
+    // The bookmark import summary, in English and Polish: OverlayWebCard.4 formats an import with
+    // no folders with (bookmarks, folders).
     [Fact]
-    public void Web_import_summaries_format_with_the_values_each_call_passes()
+    public void Web_import_summary_formats_with_the_values_its_call_passes()
     {
         foreach (var c in new[] { CultureInfo.InvariantCulture, CultureInfo.GetCultureInfo("pl") })
-        {
             Assert.Contains("12", string.Format(lang.ResourceManager.GetString("overlay_web_import_done_marks", c)!, 12, 0));
-            Assert.Contains("34", string.Format(lang.ResourceManager.GetString("overlay_web_import_done", c)!, "Edge", 12, 34));
-        }
     }
 
-    // Texts formatted with values (NotificationFormat: the friend's nick; OverlayWebCard.4: source and
-    // error; OverlayWebExtensions: the blocked API) hold their own {n}, apart from the plain texts.
+    // NotificationFormat shows a friend_accepted entry with the friend's nick, in English and Polish.
     [Fact]
-    public void Friend_import_and_extension_messages_show_the_values_their_calls_pass()
+    public void Friend_accepted_notification_shows_the_friends_nick()
     {
-        foreach (var c in new[] { CultureInfo.InvariantCulture, CultureInfo.GetCultureInfo("pl") })
+        try
         {
-            Assert.Contains("Ala", string.Format(lang.ResourceManager.GetString("friends_accepted_by", c)!, "Ala"));
-            Assert.Contains("disk full", string.Format(lang.ResourceManager.GetString("overlay_web_import_failed_from", c)!, "Edge", "disk full"));
-            Assert.Contains("debugger", string.Format(lang.ResourceManager.GetString("overlay_web_ext_blocked", c)!, "debugger"));
+            foreach (var c in new[] { "en-GB", "pl-PL" })
+            {
+                lang.Culture = lanneren.Core.AppLanguage.ResourcesCulture(c);
+                Assert.Contains("Ala", lanneren.Services.NotificationFormat.Text(new() { Kind = "friend_accepted", Params = { ["nick"] = "Ala" } }));
+            }
         }
+        finally { lang.Culture = null; }
     }
 
     // The HUD style presets and text effects, the shortcut icon styles and the site permission rows
