@@ -288,7 +288,7 @@ public class ProSessionEndAndAffinityTests
         {
             await Call(pro, "ExitProSessionAsync");
             EndRuntime();
-            foreach (var p in new[] { kill, freeze }) if (!p.HasExited) p.Kill();
+            foreach (var p in new[] { kill, freeze }) { if (!p.HasExited) p.Kill(); Directory.Delete(Path.GetDirectoryName(p.StartInfo.FileName)!, true); }
         }
     }
 
