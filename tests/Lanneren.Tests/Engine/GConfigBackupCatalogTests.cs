@@ -46,7 +46,7 @@ public class GConfigBackupCatalogTests
         try
         {
             using var ctx = new GConfigBackupContext("optimize", "Before optimize");
-            Assert.StartsWith(DateTime.Now.Year + "-", GConfigBackupCatalog.FormatSessionTitle(ctx.Session.Id, false));
+            Assert.StartsWith(DateTime.UtcNow.Year + "-", GConfigBackupCatalog.FormatSessionTitle(ctx.Session.Id, false));
         }
         finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
     }
