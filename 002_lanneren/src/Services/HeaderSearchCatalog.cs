@@ -198,7 +198,7 @@ public static class HeaderSearchCatalog
     /// <summary>
     /// App catalog lines, with the same order of sources and the same error handling as GameLines.
     /// </summary>
-    private static string[] AppLines()
+    internal static string[] AppLines()
     {
         try
         {

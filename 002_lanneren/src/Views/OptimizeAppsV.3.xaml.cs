@@ -400,9 +400,7 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
     {
         try
         {
-            var cache = AppListCache.TryLoad();
-            var lines = cache.HasApps ? cache.Apps : AppCurrent?.appslist ?? Array.Empty<string>();
-            var line = lines.FirstOrDefault(l => (l ?? "").Split('|')[0].Trim().Trim('"') == id);
+            var line = HeaderSearchCatalog.AppLines().FirstOrDefault(l => (l ?? "").Split('|')[0].Trim().Trim('"') == id);
             return line == null ? null : ParseAppLine(line);
         }
         catch { }
