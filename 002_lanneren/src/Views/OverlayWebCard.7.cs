@@ -47,7 +47,7 @@ public sealed partial class OverlayWebCard
     MenuFlyout MediaMenu()
     {
         var menu = new MenuFlyout { MenuFlyoutPresenterStyle = Res("SwFlyoutPresenter") as Style };
-        menu.Opening += (_, _) => menu.Items.Clear();
+        menu.Opening += (_, _) => FillMediaMenu(menu);
         return menu;
     }
 
