@@ -355,8 +355,7 @@ internal static partial class OverlayWebExtensions
                     CrashProbe.Line("OverlayWeb: aktualizacja " + e.StoreId + " " + prepared.Version + " prosi o nowe uprawnienia - wymaga zgody");
                     continue;
                 }
-                await CommitAsync(core, prepared);
-                updated++;
+                if (await CommitAsync(core, prepared) == null) updated++;
             }
             catch (Exception ex)
             {
