@@ -132,19 +132,19 @@ public sealed partial class OverlayWebCard : UserControl
         row.Children.Add(title);
         var url = e.Url;
         var controls = new StackPanel { Orientation = Orientation.Horizontal };
-        // Unlike folder rows, bookmark moves use the index captured when the row was built, so
-        // they rely on the shelf being rebuilt after each change.
+        // Like folder rows, the bookmark is looked up by its address when clicked: the bar's list
+        // popup numbers its rows with folders opened out, which is not the shelf's index.
         var up = Icon("\uE70E", "overlay_web_mark_up", (_, _) => MutateShelf(library =>
         {
-            if (index <= 0) return;
-            (library[index], library[index - 1]) = (library[index - 1], library[index]);
+            var at = OverlayWebPrefs.IndexOf(library, url);
+            if (at <= 0) return;
+            (library[at], library[at - 1]) = (library[at - 1], library[at]);
         }), 30, 12);
         var down = Icon("\uE70D", "overlay_web_mark_down", (_, _) => MutateShelf(library =>
         {
-            // The bound is checked against the live list, so a stale index past the end does
-            // nothing.
-            if (index >= library.Count - 1) return;
-            (library[index], library[index + 1]) = (library[index + 1], library[index]);
+            var at = OverlayWebPrefs.IndexOf(library, url);
+            if (at < 0 || at >= library.Count - 1) return;
+            (library[at], library[at + 1]) = (library[at + 1], library[at]);
         }), 30, 12);
         up.IsEnabled = index > 0;
         down.IsEnabled = index < count - 1;
