@@ -1738,6 +1738,12 @@ namespace lanneren.Properties.Langs {
             }
         }
 
+        public static string home_clean_temp_menu {
+            get {
+                return ResourceManager.GetString("home_clean_temp_menu", resourceCulture);
+            }
+        }
+
         public static string basic_clean_temp {
             get {
                 return ResourceManager.GetString("basic_clean_temp", resourceCulture);
