@@ -175,12 +175,12 @@ namespace lanneren.Views
             try
             {
                 citizenJson = await _games.GetFiveMData("citizen").ConfigureAwait(true);
-                installedModsCsv = await _games.GetFiveMData("installed_mods").ConfigureAwait(true);
+                installedModsCsv = await _games.GetFiveMData("mods").ConfigureAwait(true);
             }
             catch { }
 
             var installedModFileNames = new HashSet<string>(
-                (installedModsCsv ?? "").Split('|', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
+                (installedModsCsv ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
                 StringComparer.OrdinalIgnoreCase);
 
             _fivemCitizenList.Clear();
