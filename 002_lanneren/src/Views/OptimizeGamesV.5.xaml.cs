@@ -801,7 +801,7 @@ namespace lanneren.Views
             // ini/id counts.
             int repCountForGame = fileRepCount.Count > 0 ? fileRepCount.Values.Sum() : repCount.Values.Sum();
             int gobalCountForGame = fileRepCount.Count > 0 ? fileRepCount.Count : repCount.Count;
-            if (CS2Opt != null) CS2Opt.Text = L("Zainstaluj {0} optymalizacji", "Install {0} optimizations", gameName, repCountForGame);
+            if (CS2Opt != null) CS2Opt.Text = L("Zainstaluj {1} optymalizacji", "Install {1} optimizations", gameName, repCountForGame);
             _pendingModCount = repCountForGame;
             _pendingModFileCount = gobalCountForGame;
             int modRevBoost = ModRuntime.ModMenuRevisionBump;
@@ -1292,7 +1292,7 @@ namespace lanneren.Views
             }
 
             if (FiveMLv != null) FiveMLv.ItemsSource = orderedGroups;
-            if (FiMods != null && FiveM != null) FiMods.Text = L("Zainstaluj {0} optymalizacji", "Install {0} optimizations", "FiveM", effectiveOptimized);
+            if (FiMods != null && FiveM != null) FiMods.Text = L("Zainstaluj {1} optymalizacji", "Install {1} optimizations", "FiveM", effectiveOptimized);
             _pendingModCount = 0;
             _pendingModFileCount = 1;
             // From 50 installed items on, the remove label shows the full count. Below that, the
