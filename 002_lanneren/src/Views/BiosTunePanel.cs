@@ -432,8 +432,9 @@ namespace lanneren.Views
                 1    => LevelChip(BiosTuneLevel.Fix, T("bt_conf_mid", "średnia")),
                 _    => Chip(T("bt_conf_low", "niska"), new SolidColorBrush(RiskBg), new SolidColorBrush(RiskFg))
             };
-            MissingText.Text = string.Format(CultureInfo.CurrentCulture, T("bt_plan_missing",
-                "Brakuje: {0}. Podasz je przed krokami, które ich potrzebują."), d.Missing);
+            MissingText.Text = d.Missing.Length == 0 ? "" : string.Format(CultureInfo.CurrentCulture, T("bt_plan_missing",
+                "Brakuje: {0}. Podasz je przed krokami, które ich potrzebują."), string.Join(", ", d.Missing));
+            MissingText.Visibility = d.Missing.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
 
             StepList.Children.Clear();
             int todo = 0, minutes = 0;
