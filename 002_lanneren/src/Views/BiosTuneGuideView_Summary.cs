@@ -154,6 +154,7 @@ public sealed partial class BiosTuneGuideView
         // Log upload is never enabled for demo sessions.
         _gate4 = !demo && BiosTuneStore.LoadSettings().LogUpload;
         _testProgress = 0;
+        _userNote = _testNote = _panelKey = _phoneError = "";
         _session = new BiosTuneSessionData
         {
             Demo = demo,
