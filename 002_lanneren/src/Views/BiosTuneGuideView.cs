@@ -171,10 +171,11 @@ public sealed partial class BiosTuneGuideView
             // shows as done.
             var last = _session!.Log.LastOrDefault(e => e.Number == n);
             bool cur = n == _session.Step;
-            // A step counts as done when its latest log entry is a pass, or when it lies before
-            // the current step and has no log entry at all. A later "skip" entry shows grey only
-            // if the step is neither done nor current.
-            bool done = last?.Result == "pass" || (n < _session.Step && last == null);
+            // A step counts as done when its latest log entry is a pass or a kept own setting
+            // ("better", which History also marks as finished), or when it lies before the current
+            // step and has no log entry at all. A later "skip" entry shows grey only if the step is
+            // neither done nor current.
+            bool done = last?.Result is "pass" or "better" || (n < _session.Step && last == null);
             bool skipped = last?.Result == "skip";
             var col = new StackPanel { Spacing = 5 };
             col.Children.Add(new Border
