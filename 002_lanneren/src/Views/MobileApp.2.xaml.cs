@@ -130,7 +130,7 @@ namespace lanneren.Views
         private void OnTrayIdleLeft()
             => DispatcherQueue.TryEnqueue(() =>
             {
-                EnsureServerStatusTimer();
+                ijb();
                 if (_activeFeatGroup != null)
                     EnsureFeat(_activeFeatGroup);
             });
