@@ -156,6 +156,7 @@ namespace lanneren.Views
             AppCurrent.SettingUse("MobileVcamWindowsVisible", on);
             if (!on)
             {
+                MobileFeatSettings.ApplyVcamIdle();
                 RefreshVcamUi();
                 return;
             }
