@@ -719,7 +719,7 @@ public sealed partial class AboutV : UserControl, INotifyPropertyChanged, ITrayR
         if (frame.Snapshot.Count == 0)
             return;
 
-        // The whole tree is rebuilt only when the set of hardware names changes. Otherwise only
+        // The whole tree is rebuilt only when the set of hardware ids changes. Otherwise only
         // the sensor values are refreshed in place.
         if (SensorTreeRoots.Count == 0 || SensorRootsChanged(frame.Snapshot))
             RebuildSensorTree(frame.Snapshot);
@@ -1067,7 +1067,7 @@ public sealed partial class AboutV : UserControl, INotifyPropertyChanged, ITrayR
     private bool SensorRootsChanged(IEnumerable<LhmHardwareSnap> hardware)
     {
         List<string> incoming = new();
-        HardwareSnapshot.Walk(hardware, hw => incoming.Add(hw.Name ?? ""));
+        HardwareSnapshot.Walk(hardware, hw => incoming.Add(hw.Id ?? ""));
         incoming.Sort(StringComparer.OrdinalIgnoreCase);
 
         List<string> current = new();
@@ -1091,8 +1091,8 @@ public sealed partial class AboutV : UserControl, INotifyPropertyChanged, ITrayR
         foreach (HardwareMonitorNode node in nodes)
         {
             // Only hardware nodes add a key; category and sensor nodes do not. The result is then
-            // compared with hw.Name from the snapshot walk, with NodeKey first and the display
-            // name as fallback.
+            // compared with hw.Id from the snapshot walk (the NodeKey the tree was built with),
+            // with the display name as fallback.
             if (!node.IsCategory && !node.IsSensor)
                 into.Add(node.NodeKey ?? node.Name ?? "");
 
