@@ -502,7 +502,7 @@ namespace lanneren.Views
             // sensors instead of installing again.
             if (PawnIoInstaller.IsInstalled())
             {
-                await PawnIoInstaller.PromptIfMissingAsync(Langs.lang.PawnIO_Installed_Reboot);
+                await lanneren.Engine.Windows.OptimizeMessageWindow.ShowOnUi(Langs.lang.PawnIO_Installed_Reboot, null, Langs.lang.PawnIO_Title);
                 _pawnLogged = false;
                 RefreshPawnIoBanner();
                 RefreshAfterPawnIOInstalled();
