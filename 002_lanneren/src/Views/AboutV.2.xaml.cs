@@ -663,8 +663,9 @@ namespace lanneren.Views
             foreach (var root in SensorTreeRoots)
                 AppendCsvRows(sb, root, root.Name ?? string.Empty, string.Empty);
             // UTF-8 is written without a BOM, which some spreadsheet tools need in order to read
-            // non-ASCII names correctly.
-            File.WriteAllText(path, sb.ToString(), new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
+            // non-ASCII names correctly. A failed write (e.g. the file open elsewhere) is shown.
+            try { File.WriteAllText(path, sb.ToString(), new UTF8Encoding(encoderShouldEmitUTF8Identifier: false)); }
+            catch (Exception ex) { UiNotify.Error(Core.LangExtension.Get("pc_export_csv_title", "Export CSV"), ex.Message); }
         }
 
         private static void AppendCsvRows(StringBuilder sb, HardwareMonitorNode node, string hardware, string category)
