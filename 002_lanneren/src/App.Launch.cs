@@ -165,6 +165,8 @@ public partial class App
         autostart = CheckAutoStart();
         // The local MCP server starts with the app when the setting is on (as SettingsV starts it).
         if (McpServerEnabled) lanneren.Services.Mcp.McpHttpServer.Start();
+        // The phone camera driver follows its saved autostart/visibility switches (as the Mobile page applies them).
+        MobileFeatSettings.ApplyIdleBackends();
         NotifyAutostartUiChanged();
         NotifyProSettingsUiChanged();
         ThemeChanged?.Invoke();
