@@ -341,12 +341,12 @@ public sealed partial class AboutV : UserControl, INotifyPropertyChanged, lanner
         sensorToolbar.Children.Add(collapseAll);
         sensorToolbar.Children.Add(exportCsv);
 
-        SensorHwFilter_All = new RadioButton { GroupName = "SensorHwFilter", Tag = "all", IsChecked = true };
-        SensorHwFilter_Cpu = new RadioButton { GroupName = "SensorHwFilter", Tag = "cpu" };
-        SensorHwFilter_Gpu = new RadioButton { GroupName = "SensorHwFilter", Tag = "gpu" };
-        SensorHwFilter_Ram = new RadioButton { GroupName = "SensorHwFilter", Tag = "memory" };
-        SensorHwFilter_Disks = new RadioButton { GroupName = "SensorHwFilter", Tag = "storage" };
-        SensorHwFilter_Network = new RadioButton { GroupName = "SensorHwFilter", Tag = "network" };
+        SensorHwFilter_All = new RadioButton { GroupName = "SensorHwFilter", Tag = "all", IsChecked = true, Content = LangExtension.Get("pc_sensor_filter_all", "All") };
+        SensorHwFilter_Cpu = new RadioButton { GroupName = "SensorHwFilter", Tag = "cpu", Content = LangExtension.Get("cpu", "Processor") };
+        SensorHwFilter_Gpu = new RadioButton { GroupName = "SensorHwFilter", Tag = "gpu", Content = LangExtension.Get("gpu", "GPU") };
+        SensorHwFilter_Ram = new RadioButton { GroupName = "SensorHwFilter", Tag = "memory", Content = LangExtension.Get("ram", "RAM") };
+        SensorHwFilter_Disks = new RadioButton { GroupName = "SensorHwFilter", Tag = "storage", Content = LangExtension.Get("pc_disks", "Disks") };
+        SensorHwFilter_Network = new RadioButton { GroupName = "SensorHwFilter", Tag = "network", Content = LangExtension.Get("pc_sensor_filter_network", "Network") };
         SensorHwFilter_All.Checked += SensorHwFilter_Checked;
         SensorHwFilter_Cpu.Checked += SensorHwFilter_Checked;
         SensorHwFilter_Gpu.Checked += SensorHwFilter_Checked;

@@ -130,4 +130,32 @@ public class LangTests
 
         Assert.All(keys, k => Assert.False(lang.ResourceManager.GetString(k, CultureInfo.InvariantCulture) is null || pl.GetString(k) is null, k));
     }
+
+    // The BIOS Optimization panel's tabs, titles and buttons read lang keys, so the English UI shows
+    // no Polish literal.
+    [Fact]
+    public void BiosTunePanel_captions_are_lang_keys_not_literals()
+    {
+        string root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "lanneren.sln"))) root = Path.GetDirectoryName(root);
+        string xaml = File.ReadAllText(Path.Combine(root, "002_lanneren", "src", "Views", "BiosTunePanel.xaml"));
+
+        Assert.Contains("{core:Lang Key=bt_sub_state}", xaml);
+        Assert.Empty(Regex.Matches(xaml, @"\b(?:Content|Text)=""[^{""][^""]*""").Select(m => m.Value));
+    }
+
+    // The About PC sensor filter radio buttons are built in code; each gets a caption with English and Polish text.
+    [Fact]
+    public void Every_sensor_filter_radio_button_has_an_english_and_polish_caption()
+    {
+        string root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "lanneren.sln"))) root = Path.GetDirectoryName(root);
+        var lines = File.ReadAllLines(Path.Combine(root, "002_lanneren", "src", "Views", "AboutV.4.xaml.cs"))
+            .Where(l => l.Contains("new RadioButton { GroupName = \"SensorHwFilter\"")).ToList();
+        var keys = lines.Select(l => Regex.Match(l, @"Content = LangExtension\.Get\(""(\w+)""").Groups[1].Value).ToList();
+        var pl = lang.ResourceManager.GetResourceSet(CultureInfo.GetCultureInfo("pl"), true, false);
+
+        Assert.Equal(6, keys.Count);
+        Assert.All(keys, k => Assert.False(k == "" || lang.ResourceManager.GetString(k, CultureInfo.InvariantCulture) is null || pl.GetString(k) is null, k));
+    }
 }
