@@ -166,13 +166,13 @@ public sealed partial class AboutV : UserControl, INotifyPropertyChanged, lanner
         Content = about_pc_root;
 
         // Tab bar with "new" badges
-        PcTab_Overview = new RadioButton { GroupName = "PcTabs", Content = "Overview", Tag = "0", IsChecked = true };
-        PcTab_Specs = new RadioButton { GroupName = "PcTabs", Content = "Specs", Tag = "1" };
-        PcTab_Sensors = new RadioButton { GroupName = "PcTabs", Content = "Sensors", Tag = "2" };
-        PcTab_Devices = new RadioButton { GroupName = "PcTabs", Content = "Devices", Tag = "3" };
-        PcTab_Drivers = new RadioButton { GroupName = "PcTabs", Content = "Drivers", Tag = "4" };
-        PcTab_Log = new RadioButton { GroupName = "PcTabs", Content = "Log", Tag = "5" };
-        PcTab_Info = new RadioButton { GroupName = "PcTabs", Content = "Info", Tag = "6" };
+        PcTab_Overview = new RadioButton { GroupName = "PcTabs", Content = LangExtension.Get("pc_tab_overview", "Overview"), Tag = "0", IsChecked = true };
+        PcTab_Specs = new RadioButton { GroupName = "PcTabs", Content = LangExtension.Get("pc_log_area_specs", "Specs"), Tag = "1" };
+        PcTab_Sensors = new RadioButton { GroupName = "PcTabs", Content = LangExtension.Get("pc_log_area_sensors", "Sensors"), Tag = "2" };
+        PcTab_Devices = new RadioButton { GroupName = "PcTabs", Content = LangExtension.Get("pc_log_area_devices", "Devices"), Tag = "3" };
+        PcTab_Drivers = new RadioButton { GroupName = "PcTabs", Content = LangExtension.Get("pc_tab_drivers", "Drivers"), Tag = "4" };
+        PcTab_Log = new RadioButton { GroupName = "PcTabs", Content = LangExtension.Get("pc_tab_log", "Log"), Tag = "5" };
+        PcTab_Info = new RadioButton { GroupName = "PcTabs", Content = LangExtension.Get("pc_tab_info", "Info"), Tag = "6" };
         PcTab_Overview.Checked += PcTab_Checked;
         PcTab_Specs.Checked += PcTab_Checked;
         PcTab_Sensors.Checked += PcTab_Checked;
@@ -341,12 +341,12 @@ public sealed partial class AboutV : UserControl, INotifyPropertyChanged, lanner
         sensorToolbar.Children.Add(collapseAll);
         sensorToolbar.Children.Add(exportCsv);
 
-        SensorHwFilter_All = new RadioButton { GroupName = "SensorHwFilter", Tag = "all", IsChecked = true };
-        SensorHwFilter_Cpu = new RadioButton { GroupName = "SensorHwFilter", Tag = "cpu" };
-        SensorHwFilter_Gpu = new RadioButton { GroupName = "SensorHwFilter", Tag = "gpu" };
-        SensorHwFilter_Ram = new RadioButton { GroupName = "SensorHwFilter", Tag = "memory" };
-        SensorHwFilter_Disks = new RadioButton { GroupName = "SensorHwFilter", Tag = "storage" };
-        SensorHwFilter_Network = new RadioButton { GroupName = "SensorHwFilter", Tag = "network" };
+        SensorHwFilter_All = new RadioButton { GroupName = "SensorHwFilter", Content = LangExtension.Get("bench_hist_all", "All"), Tag = "all", IsChecked = true };
+        SensorHwFilter_Cpu = new RadioButton { GroupName = "SensorHwFilter", Content = LangExtension.Get("bench_hist_cpu", "CPU"), Tag = "cpu" };
+        SensorHwFilter_Gpu = new RadioButton { GroupName = "SensorHwFilter", Content = LangExtension.Get("bench_hist_gpu", "GPU"), Tag = "gpu" };
+        SensorHwFilter_Ram = new RadioButton { GroupName = "SensorHwFilter", Content = LangExtension.Get("bench_hist_ram", "RAM"), Tag = "memory" };
+        SensorHwFilter_Disks = new RadioButton { GroupName = "SensorHwFilter", Content = LangExtension.Get("pc_disks", "Disks"), Tag = "storage" };
+        SensorHwFilter_Network = new RadioButton { GroupName = "SensorHwFilter", Content = LangExtension.Get("bench_hist_net", "Network"), Tag = "network" };
         SensorHwFilter_All.Checked += SensorHwFilter_Checked;
         SensorHwFilter_Cpu.Checked += SensorHwFilter_Checked;
         SensorHwFilter_Gpu.Checked += SensorHwFilter_Checked;
