@@ -123,8 +123,8 @@ public sealed partial class ConfiguratorView : UserControl
         else if (_pauseDecision == "no")
         {
             var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
-            row.Children.Add(new TextBlock { Text = T(""), Style = (Style)Resources["CfgCap"], VerticalAlignment = VerticalAlignment.Center });
-            var again = new HyperlinkButton { Content = T(""), Padding = new Thickness(0), FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
+            row.Children.Add(new TextBlock { Text = T("cfg_pre_bg_left"), Style = (Style)Resources["CfgCap"], VerticalAlignment = VerticalAlignment.Center });
+            var again = new HyperlinkButton { Content = T("cfg_pre_bg_change"), Padding = new Thickness(0), FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
             again.Click += (_, _) => Safe(() => { _pauseDecision = ""; BuildStart(); }, "PauseAgain");
             row.Children.Add(again);
             stack.Children.Add(row);
