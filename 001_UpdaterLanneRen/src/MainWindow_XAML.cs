@@ -605,9 +605,6 @@ namespace Updater_LanneRen {
                         },
                         null,
                         cts.Token);
-                } catch (OperationCanceledException) {
-                    await SetStatusAsync("Check failed");
-                    return false;
                 } finally {
                     _downloadCts = null;
                 }
