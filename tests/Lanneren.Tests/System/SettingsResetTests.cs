@@ -23,4 +23,9 @@ public class SettingsResetTests
         Assert.False(Directory.Exists(profile));
         Assert.All(kept, file => Assert.True(File.Exists(file)));
     }
+
+    // BtnAutoBackupRestore_Click shows ApplyAuto's answer as it is, so a failed restore answers text, not a code.
+    [Fact]
+    public void Restoring_a_backup_no_longer_stored_answers_the_restore_failed_text()
+        => Assert.Equal("Nie udało się przywrócić kopii.", SettingsProfileStore.ApplyAuto(new SettingsProfileStore.Profile { Id = "gone" }));
 }

@@ -18,13 +18,14 @@ namespace lanneren.Engine.Management
 
         public static string ApplyAuto(Profile backup)
         {
-            if (backup is null || FindById(backup.Id) is null) return "missing";
+            string fail = LangExtension.Get("setauto_restore_fail", "Nie udało się przywrócić kopii.");
+            if (backup is null || FindById(backup.Id) is null) return fail;
             AutoSnapshot(true, "restore");
             // The "restore" backup rolls the oldest one off a full list; when that is the chosen one it goes back for its apply.
             lock (Sync) if (FindById(backup.Id) is null) Load().Profiles.Insert(0, backup);
             // Run on the pool: ApplyAsync resumes on the calling context, which would wait on itself here.
             var result = System.Threading.Tasks.Task.Run(() => ApplyAsync(backup.Id)).GetAwaiter().GetResult();
-            return result.Ok ? null : (string.IsNullOrEmpty(result.Error) ? "failed" : result.Error);
+            return result.Ok ? null : fail;
         }
 
         public static string ResetAll()
