@@ -339,11 +339,12 @@ public sealed partial class SettingsV
             ShowProfileMessage(P("setprof_none_picked", "Zostaw zaznaczoną przynajmniej jedną sekcję."));
             return;
         }
-        // Saving runs off the UI thread. The confirmation uses Normalize so it shows the name as
-        // stored, not as typed.
+        // Saving runs off the UI thread. The confirmation shows the name as stored (numbered on a
+        // clash), not as typed; a null profile (list full, nothing captured) gets the failure text.
         string typed = name.Text; // read here: a text box can be read on the UI thread only
-        await Task.Run(() => SettingsProfileStore.Create(typed, chosen));
-        ShowProfileMessage(string.Format(P("setprof_saved", "Zapisano profil „{0}”."), SettingsProfileStore.CleanName(name.Text)));
+        var created = await Task.Run(() => SettingsProfileStore.Create(typed, chosen));
+        ShowProfileMessage(created == null ? P("setprof_save_fail", "Nie udało się zapisać profilu.")
+            : string.Format(P("setprof_saved", "Zapisano profil „{0}”."), created.Name));
         RebuildProfiles();
         }
         catch (Exception ex) { CrashProbe.Fail("SettingsV.ProfileNew_Click", ex); }
