@@ -136,15 +136,19 @@ public static partial class ProRecommendedProfilesBootstrap
         // The default is the first flagged IsDefault or with Id "default"; it receives every
         // seeded process so those run windowed under it too.
         var defaultProfile = profiles.Find(p => p.IsDefault || p.Id.Equals("default", StringComparison.OrdinalIgnoreCase));
-        if (defaultProfile?.Settings is not null)
-            defaultProfile.Settings.WindowedGameProcesses = allWindowed.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        snapshot.WindowedGameProcesses = allWindowed.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        if (defaultProfile is not null)
+            defaultProfile.Settings = snapshot.Clone();
 
         ProSettingsProfileStore.SaveAll(profiles);
 
         // Without a running App, profiles are still saved but nothing is applied live.
         var app = Application.Current as App;
         if (app != null)
+        {
+            ProSettingsProfileStore.SetActiveEditProfileId(ProSettingsProfileStore.DefaultId);
             snapshot.ApplyToApp(app, true);
+        }
 
         return new ProRecommendedSeedResult
         {
