@@ -270,6 +270,11 @@ public sealed partial class ProProfilesWindow : AppWindowBase
         var snapshot = SelectedRow?.Profile.Settings ?? ProSettingsProfileStore.GetDefault().Settings;
         var created = ProSettingsProfileStore.CreateCustom(NextNewProfileName(), snapshot);
         ProSettingsProfileStore.SetActiveEditProfileId(created.Id);
+        if (Application.Current is App app)
+        {
+            created.Settings.ApplyToApp(app, isDefault: false);
+            app.NotifyOptimizeStepUiChanged();
+        }
         // The new profile becomes the active edit profile and is selected, with its name selected
         // so typing replaces it at once.
         ReloadProfiles(created.Id);
