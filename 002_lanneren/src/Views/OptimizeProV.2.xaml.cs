@@ -360,6 +360,7 @@ namespace lanneren.Views
         private async void Afinity_pro_Click(object sender, RoutedEventArgs e)
         {
             _affinityProOnOff = Afinity_pro_new.IsOn;
+            OptimizeCoreControl.Visibility = _affinityProOnOff ? Visibility.Visible : Visibility.Collapsed;
             PersistProBool("Afinity_pro", _affinityProOnOff);
 
             if (_affinityProOnOff)
