@@ -503,7 +503,7 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
         if (showNvidiaCp)
         {
             _nvidiaCpFunctionsCache = func ?? "";
-            ApplyNvidiaCpOptionsFromApi(_nvidiaCpFunctionsCache);
+            _ = InitializeNvidiaCpOptionsAsync(_nvidiaCpFunctionsCache);
             _ = RefreshNvidiaCpUiAsync(_nvidiaCpFunctionsCache);
             _ = NvidiaNpiCatalog.PopulateComboAsync(
                 ChooseNvidiaCpNpiVersion,
