@@ -47,6 +47,7 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
         // allOk is OR-ed across every step, so one successful step is enough for the run to report
         // success.
         bool allOk = false;
+        bool configOk = false;
         bool pickerCancelled = false;
         GConfigRunSummary? gConfigSummary = null;
         try
@@ -77,7 +78,8 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
                 // The summary is read straight after GConfigAsync, so it belongs to this run and
                 // not an earlier one.
                 gConfigSummary = _games.LastGConfigRun;
-                allOk = allOk || string.Equals(res, "ConfigOptimized", StringComparison.OrdinalIgnoreCase);
+                configOk = string.Equals(res, "ConfigOptimized", StringComparison.OrdinalIgnoreCase);
+                allOk = allOk || configOk;
                 // Only the config step can report a cancelled folder pick. The flag changes the
                 // summary shown after the window closes.
                 pickerCancelled = string.Equals(res, "FolderPickCancelled", StringComparison.OrdinalIgnoreCase);
@@ -133,7 +135,7 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
 
         // The config summary is shown only after the progress window is gone.
         if (wantsConfig)
-            ShowGConfigRunSummary(pickerCancelled, allOk, gConfigSummary);
+            ShowGConfigRunSummary(pickerCancelled, configOk, gConfigSummary);
 
         // Feedback is requested only when at least one step succeeded.
         if (allOk)
