@@ -235,6 +235,7 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
             InstallFolder.Text = FuncP;
             InstallFolder.Visibility = Visibility.Visible;
         }
+        else if (InstallFolder != null) InstallFolder.Text = "";
         if (CustomFolderRemove != null) CustomFolderRemove.Visibility = FuncP_Bool ? Visibility.Visible : Visibility.Collapsed;
         if (CustomFolderSet != null) CustomFolderSet.Visibility = FuncP_Bool ? Visibility.Collapsed : Visibility.Visible;
         // The folder to open is FuncP when set, otherwise the displayed InstallFolder text. The
