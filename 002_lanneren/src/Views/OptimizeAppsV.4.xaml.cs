@@ -106,7 +106,7 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
                     // may have picked another app while the install check ran.
                     if (token.IsCancellationRequested || _selected is null || !SameApp(_selected.Name, name)) return;
                     AppInstalledOrAdded.Visibility = installed || added ? Visibility.Visible : Visibility.Collapsed;
-                    AppInstalledOrAdded.Text = installed ? "Already installed" : added ? "Already in LanneRen" : "";
+                    AppInstalledOrAdded.Text = installed ? (IsPl() ? "Już zainstalowana" : "Already installed") : added ? (IsPl() ? "Już w LanneRen" : "Already in LanneRen") : "";
                 });
             }
 
