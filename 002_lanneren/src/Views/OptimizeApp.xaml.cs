@@ -185,6 +185,7 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
                     _newlyAdded.Add(item);
             }
             EnsureLocalSteamApp();
+            ApplyCatalogFilter(SearchGame?.Text);
 
             // The installed scan runs on a worker thread, so it reads a copy instead of the list
             // the UI thread clears and refills.
