@@ -65,6 +65,8 @@ namespace lanneren.Engine.Windows
             // title.
             AppName_TopBar.Text += ": " + Group.Name;
             LaunchDelayTextBox.Text = Group.LaunchDelayMs.ToString();
+            RbSubMenu.IsChecked = Group.IsSubMenuGroup;
+            RbLaunchAll.IsChecked = !Group.IsSubMenuGroup;
             AppWindow.Closing += AppWindow_Closing;
         }
 
