@@ -21,7 +21,7 @@ public sealed partial class Tray_SelectAppWindow : AppWindowBase
     private CancellationTokenSource? _iconCts;
     private static readonly List<string> AvailableSources = new()
     {
-        "All","Steam", "Epic Games", "GOG Galaxy", "Store (UWP)", "Shell Folder", "Rejestr (HKLM)", "Rejestr (HKCU)"
+        "All","Steam", "Epic Games", "GOG Galaxy", "UWP Store", "Shell Folder", "Registry"
     };
 
     public InstalledAppInfo? SelectedApp { get; private set; }
