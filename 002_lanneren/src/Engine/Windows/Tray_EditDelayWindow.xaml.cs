@@ -21,6 +21,8 @@ namespace lanneren.Engine.Windows
             set 
             { 
                 _delay = value; 
+                _originalName = value?.Name;
+                _originalDelayMs = value?.DelayMs ?? 0;
                 RootContainer.DataContext = value; 
             } 
         }
@@ -112,6 +114,11 @@ namespace lanneren.Engine.Windows
             Close();
         }
 
-        private void Exit_func(object sender, RoutedEventArgs e) => Close();
+        private void Exit_func(object sender, RoutedEventArgs e)
+        {
+            // Closing without Save leaves the delay as it was (the name box writes through on every keystroke).
+            if (Delay != null) { Delay.Name = _originalName; Delay.DelayMs = _originalDelayMs; }
+            Close();
+        }
     }
 }
