@@ -58,6 +58,7 @@ public sealed partial class CrashLogWindow : AppWindowBase
             _logTimer?.Stop();
         };
         CrashList.ItemsSource = _rows;
+        RangeText.Text = string.Format(L("CrashLog_Range"), CrashLogReader.Days);
         // Loading is queued at low priority so that the window can appear first. It is skipped if
         // the window has closed by the time the item runs.
         DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () => { if (!_closed) _ = LoadAsync(); });
