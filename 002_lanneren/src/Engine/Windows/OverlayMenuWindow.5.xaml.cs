@@ -248,6 +248,7 @@ public sealed partial class OverlayMenuWindow : AppWindowBase
                 SeekOptPrio.IsChecked == true, SeekOptTimer.IsChecked == true, SeekOptFocus.IsChecked == true,
                 SeekOptCores.IsChecked == true, SeekOptShell.IsChecked == true, SeekOptSuspend.IsChecked == true);
             ProSeekRunner.UseExtras(true, true, true, false);
+            try { _suspendWindow?.Close(); } catch { }
             ProSeekRunner.Start();
             OverlayHudService.PrepareSeekRun();
             _seekVersion = -1;
@@ -255,7 +256,6 @@ public sealed partial class OverlayMenuWindow : AppWindowBase
             _suspendPrompted = false;
             _seekSetupBrought = false;
             _seekFocusHanded = false;
-            try { _suspendWindow?.Close(); } catch { }
             PaintSeek();
         }
         catch (Exception ex)
