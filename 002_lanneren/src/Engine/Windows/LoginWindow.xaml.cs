@@ -127,8 +127,8 @@ namespace lanneren.Engine.Windows
             {
                 LoginPanelView.Visibility = Visibility.Collapsed;
                 AccountPanelView.Visibility = Visibility.Visible;
-                UsernameLoggedIn.Text = string.IsNullOrEmpty(_uiUsername) ? "Not found" : _uiUsername;
-                UsernameLoggedInLicenseType.Text = string.IsNullOrEmpty(_uiLicenseType) ? "Not found" : _uiLicenseType;
+                UsernameLoggedIn.Text = string.IsNullOrEmpty(_uiUsername) ? LangExtension.Get("ram_id_not_found", "Not found") : _uiUsername;
+                UsernameLoggedInLicenseType.Text = string.IsNullOrEmpty(_uiLicenseType) ? LangExtension.Get("ram_id_not_found", "Not found") : _uiLicenseType;
                 SetHeroText(Properties.Langs.lang.Menageprofile, Properties.Langs.lang.login_window_account_desc);
             }
             else

@@ -1067,7 +1067,7 @@ namespace lanneren.Engine.Windows
 
         private void AddShortcut_Click(object sender, RoutedEventArgs e)
         {
-            var name = _lang == "pl-PL" ? "Nowy Skrót (Edytuj)" : "New schortcut (Edit)";
+            var name = _lang == "pl-PL" ? "Nowy Skrót (Edytuj)" : "New shortcut (Edit)";
             TrayItems.Add(new TrayShortcut
             {
                 Name = name,

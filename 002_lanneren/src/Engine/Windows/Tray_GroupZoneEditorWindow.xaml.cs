@@ -262,7 +262,7 @@ namespace lanneren.Engine.Windows
                                 BorderThickness = new Thickness(1),
                                 IsHitTestVisible = false
                             };
-                            ToolTipService.SetToolTip(tbRect, "Taskbar");
+                            ToolTipService.SetToolTip(tbRect, LangExtension.Get("overlay_web_taskbar", "Taskbar"));
                             Canvas.SetLeft(tbRect, occRect.X);
                             Canvas.SetTop(tbRect, occRect.Y);
                             Canvas.SetZIndex(tbRect, 10);
