@@ -165,7 +165,7 @@ public partial class App
         autostart = CheckAutoStart();
         // The local MCP server starts with the app when the setting is on (as SettingsV starts it).
         if (McpServerEnabled) lanneren.Services.Mcp.McpHttpServer.Start();
-        // The phone camera driver follows its saved autostart/visibility switches (as the Mobile page applies them).
+        // The phone backends follow their saved switches from start: the camera driver its autostart/visibility ones.
         MobileFeatSettings.ApplyIdleBackends();
         NotifyAutostartUiChanged();
         NotifyProSettingsUiChanged();

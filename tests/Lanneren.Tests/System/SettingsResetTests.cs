@@ -27,5 +27,5 @@ public class SettingsResetTests
     // BtnAutoBackupRestore_Click shows ApplyAuto's answer as it is, so a failed restore answers text, not a code.
     [Fact]
     public void Restoring_a_backup_no_longer_stored_answers_the_restore_failed_text()
-        => Assert.Equal("Nie udało się przywrócić kopii.", SettingsProfileStore.ApplyAuto(new SettingsProfileStore.Profile { Id = "gone" }));
+        => Assert.Equal(lanneren.Core.LangExtension.Get("setauto_restore_fail", "Nie udało się przywrócić kopii."), SettingsProfileStore.ApplyAuto(new SettingsProfileStore.Profile { Id = "gone" }));
 }
