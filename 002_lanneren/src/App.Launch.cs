@@ -10,7 +10,6 @@ public partial class App
 {
     protected override async void OnLaunched(LaunchActivatedEventArgs args)
     {
-        CrashProbe.Reset();
         CrashProbe.Hook();
         CrashPending.CapturePreviousRun();
         CrashPending.Hook();
@@ -19,7 +18,6 @@ public partial class App
 
         string[] argv = Environment.GetCommandLineArgs().Skip(1).ToArray();
         var flags = AppStartup.ParseArgs(argv);
-        CrashProbe.Line("Launch args=" + argv.Length + " task=" + flags.LaunchedFromTask + " boot=" + flags.BootAutostart + " elevated=" + flags.Elevated);
         LaunchedAtBoot = flags.BootAutostart;
         BootAsAdmin = TaskSchedulerHelper.IsRunningAsAdmin();
 
@@ -35,6 +33,8 @@ public partial class App
         // The launcher hop (not from the task, not admin) hands over to the elevation task's instance.
         if (!flags.LaunchedFromTask && !BootAsAdmin && !flags.Elevated && flags.LanguageRestartFromPid <= 0 && RunAsTask() && await AppStartup.WaitForElevatedPeerAsync())
             AppStartup.ActivateExistingAndExit();
+        CrashProbe.Reset();
+        CrashProbe.Line("Launch args=" + argv.Length + " task=" + flags.LaunchedFromTask + " boot=" + flags.BootAutostart + " elevated=" + flags.Elevated);
         AppWindowIpc.EnsureEarlyListener();
         CrashPending.MarkAlive();
         OpenStores();
