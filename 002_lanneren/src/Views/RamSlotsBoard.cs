@@ -184,12 +184,6 @@ internal static class RamSlotsBoard {
     }
 
     private static FrameworkElement MixedWarning(RamLayout ram) {
-        List<string> what = new();
-        if (ram.MixedCap) what.Add(T("cfg_hw_mixed_cap"));
-        if (ram.MixedMaker) what.Add(T("cfg_hw_mixed_make"));
-        if (ram.MixedPart && !ram.MixedMaker) what.Add(T("cfg_hw_mixed_model"));
-        if (ram.MixedSpeed) what.Add(T("cfg_hw_mixed_speed"));
-
         Border box = new Border {
             Background = Res<Brush>("SwWarnSoftBrush"), CornerRadius = new CornerRadius(8),
             Padding = new Thickness(10, 8, 10, 8)
@@ -208,7 +202,7 @@ internal static class RamSlotsBoard {
             }
         });
         TextBlock msg = new TextBlock {
-            Text = string.Format(T("cfg_hw_mixed"), string.Join(", ", what)),
+            Text = string.Format(T("cfg_hw_mixed"), ConfigRamSlots.MixedWhat(ram.MixedCap, ram.MixedMaker, ram.MixedPart, ram.MixedSpeed)),
             FontSize = 11.5, Foreground = Res<Brush>("SwFgBrush"), TextWrapping = TextWrapping.Wrap
         };
         Grid.SetColumn(msg, 1);

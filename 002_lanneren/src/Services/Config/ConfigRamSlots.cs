@@ -47,13 +47,17 @@ internal static class ConfigRamSlots
             // One module (or all in one channel) halves the memory bandwidth; mixed modules run at the slowest one's settings.
             (TipLevel level, string key, string args) = filled.Count == 1 || (channels == 1 && total > 1)
                 ? (TipLevel.Change, "cfg_hw_ram_single", filled.Count.ToString(System.Globalization.CultureInfo.InvariantCulture))
-                : cap || maker || part || speed ? (TipLevel.Consider, "cfg_hw_mixed", string.Join(", ", new[] { cap ? "cfg_hw_mixed_cap" : "", maker ? "cfg_hw_mixed_make" : "",
-                    part && !maker ? "cfg_hw_mixed_model" : "", speed ? "cfg_hw_mixed_speed" : "" }.Where(k => k.Length > 0).Select(k => lanneren.Core.LangExtension.Get(k, null))))
+                : cap || maker || part || speed ? (TipLevel.Consider, "cfg_hw_mixed", MixedWhat(cap, maker, part, speed))
                 : (TipLevel.Ok, "cfg_hw_ram_ok", filled.Count.ToString(System.Globalization.CultureInfo.InvariantCulture));
             return new RamLayout(slots, level, key, args, cap, maker, part, speed);
         }
         catch (Exception ex) { Debug.WriteLine($"[Config] ram: {ex.Message}"); return null; }
     }
+
+    /// <summary>What differs between mixed modules, as the RAM tip and the slots board name it (the model only when the maker is the same).</summary>
+    internal static string MixedWhat(bool cap, bool maker, bool part, bool speed) =>
+        string.Join(", ", new[] { cap ? "cfg_hw_mixed_cap" : "", maker ? "cfg_hw_mixed_make" : "", part && !maker ? "cfg_hw_mixed_model" : "",
+            speed ? "cfg_hw_mixed_speed" : "" }.Where(k => k.Length > 0).Select(k => lanneren.Core.LangExtension.Get(k, null)));
 
     /// <summary>The channel letter from "P0 CHANNEL A" / "ChannelA-DIMM0" / "BANK 0"; empty when none is named.</summary>
     private static string Channel(string bank, string loc)
