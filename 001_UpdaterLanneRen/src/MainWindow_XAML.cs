@@ -311,13 +311,7 @@ namespace Updater_LanneRen {
                             return;
                         }
                         ShowProgressUi();
-                        bool verifyok = false;
-                        try {
-                            verifyok = await VerifyFilesAsync();
-                        } catch (Exception ex) {
-                            Console.WriteLine("Verify failed: " + ex.Message);
-                            await SetStatusAsync("Check failed");
-                        }
+                        bool verifyok = await VerifyCheckedAsync();
                         if (!verifyok) {
                             return;
                         }
@@ -409,13 +403,7 @@ namespace Updater_LanneRen {
                 return;
             }
             ShowProgressUi();
-            bool ok = false;
-            try {
-                ok = await VerifyFilesAsync();
-            } catch (Exception ex) {
-                Console.WriteLine("Verify failed: " + ex.Message);
-                await SetStatusAsync("Check failed");
-            }
+            bool ok = await VerifyCheckedAsync();
             if (!ok) {
                 ShowRepairButtons();
                 return;
@@ -534,7 +522,7 @@ namespace Updater_LanneRen {
             return await UpdateAppByDownloadZipAndExtractAsync();
         }
 
-        // Verify asked for during an update: a failure is a failed check, as the Verify button and --verify show it.
+        // Every Verify (the button, --verify, or one asked for during an update): a failure is a failed check.
         private async Task<bool> VerifyCheckedAsync() {
             try {
                 return await VerifyFilesAsync();
