@@ -168,7 +168,7 @@ public sealed partial class ConfiguratorView
         {
             Title = T("cfg_adv_title"),
             Content = new ScrollViewer { Content = col, MaxHeight = 520 },
-            PrimaryButtonText = T("cfg_cov_start"),
+            PrimaryButtonText = T("ok"),
             SecondaryButtonText = T("cfg_adv_all"),
             CloseButtonText = T("cfg_adv_cancel"),
             DefaultButton = ContentDialogButton.Primary,
