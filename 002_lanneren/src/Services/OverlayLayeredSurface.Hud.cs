@@ -252,12 +252,15 @@ internal sealed partial class OverlayLayeredSurface
 
         var path = new GraphicsPath();
         var fill = new GraphicsPath();
-        // Each arm from its end nearer the middle to its outer end, for the two-tone colouring.
-        var arms = new List<(PointF In, PointF Out)>();
-        void arm(float x1, float y1, float x2, float y2)
+        // Each arm from its end nearer the middle to its outer end, for the two-tone colouring; a valo set's
+        // arms go into that set's own path (its pen has the set's thickness and opacity) and carry the set.
+        var arms = new List<(PointF In, PointF Out, OverlayXhLines? Set)>();
+        var sets = new List<(OverlayXhLines Set, GraphicsPath Path)>();
+        void arm(float x1, float y1, float x2, float y2, OverlayXhLines? set = null)
         {
-            path.StartFigure(); path.AddLine(x1, y1, x2, y2);
-            arms.Add(Math.Abs(x1) + Math.Abs(y1) <= Math.Abs(x2) + Math.Abs(y2) ? (new(x1, y1), new(x2, y2)) : (new(x2, y2), new(x1, y1)));
+            var to = set == null ? path : sets[^1].Path;
+            to.StartFigure(); to.AddLine(x1, y1, x2, y2);
+            arms.Add(Math.Abs(x1) + Math.Abs(y1) <= Math.Abs(x2) + Math.Abs(y2) ? (new(x1, y1), new(x2, y2), set) : (new(x2, y2), new(x1, y1), set));
         }
         switch (shape)
         {
@@ -285,7 +288,15 @@ internal sealed partial class OverlayLayeredSurface
                 arm(-r, -r + l, -r, -r); arm(-r, -r, -r + l, -r); arm(r - l, -r, r, -r); arm(r, -r, r, -r + l);
                 arm(r, r - l, r, r); arm(r, r, r - l, r); arm(-r + l, r, -r, r); arm(-r, r, -r, r - l);
                 break;
-            case "valo": // its inner and outer sets are drawn in the passes below
+            case "valo": // its inner and outer sets
+                foreach (var set in new[] { OverlayXhExtra.Inner, OverlayXhExtra.Outer })
+                {
+                    if (!set.Show) continue;
+                    sets.Add((set, new GraphicsPath()));
+                    float o = set.Offset * k, len = set.Length * k, v = set.Vertical * k;
+                    arm(-o - len, 0, -o, 0, set); arm(o, 0, o + len, 0, set); arm(0, o, 0, o + v, set);
+                    if (set.Vertical > 0) arm(0, -o - v, 0, -o, set);
+                }
                 break;
             default: // cross, plus, quad, crossdot, t
                 arm(-gap - size, 0, -gap, 0); arm(gap, 0, gap + size, 0); arm(0, gap, 0, gap + size);
@@ -305,26 +316,22 @@ internal sealed partial class OverlayLayeredSurface
                 var ol = Color.FromArgb((int)Math.Round(Math.Clamp(app.OverlayXhOutlineOpac, 0, 100) * 2.55), Hex(app.OverlayXhOutlineColor, Color.Black));
                 using var olPen = new Pen(ol, thick + app.OverlayXhOutlineThick * 2 * k) { LineJoin = LineJoin.Round, StartCap = cap, EndCap = cap };
                 g.DrawPath(olPen, path);
+                foreach (var (set, sp) in sets)
+                    using (var olSet = new Pen(ol, (set.Thick + app.OverlayXhOutlineThick * 2) * k) { LineJoin = LineJoin.Round, StartCap = cap, EndCap = cap }) g.DrawPath(olSet, sp);
                 using var olFill = new Pen(ol, app.OverlayXhOutlineThick * 2 * k);
                 g.DrawPath(olFill, fill);
             }
             using (var pen = new Pen(tint ?? color, thick + grow) { StartCap = cap, EndCap = cap }) g.DrawPath(pen, path);
             using (var brush = new SolidBrush(tint ?? color)) g.FillPath(brush, fill);
-            foreach (var set in shape == "valo" ? new[] { OverlayXhExtra.Inner, OverlayXhExtra.Outer } : [])
-            {
-                if (!set.Show) continue;
-                using var p = new Pen(tint ?? Color.FromArgb(alpha * set.Opacity / 100, color), set.Thick * k + grow) { StartCap = cap, EndCap = cap };
-                float o = set.Offset * k;
-                g.DrawLine(p, -o - set.Length * k, 0, -o, 0); g.DrawLine(p, o, 0, o + set.Length * k, 0);
-                g.DrawLine(p, 0, o, 0, o + set.Vertical * k);
-                if (set.Vertical > 0) g.DrawLine(p, 0, -o - set.Vertical * k, 0, -o);
-            }
-            foreach (var (a, b) in tint == null && tone != OverlayXhExtra.TwoToneOff ? arms : [])
+            foreach (var (set, sp) in sets)
+                using (var p = new Pen(tint ?? Color.FromArgb(alpha * set.Opacity / 100, color), set.Thick * k + grow) { StartCap = cap, EndCap = cap }) g.DrawPath(p, sp);
+            foreach (var (a, b, set) in tint == null && tone != OverlayXhExtra.TwoToneOff ? arms : [])
             {
                 if (a == b) continue;
                 bool tips = tone == OverlayXhExtra.TwoToneTips;
-                using Brush toned = tips ? new SolidBrush(color2) : new LinearGradientBrush(a, b, Color.FromArgb(0, color2), color2) { WrapMode = WrapMode.TileFlipX };
-                using var tonePen = new Pen(toned, thick) { EndCap = cap };
+                Color c2 = set is { } l ? Color.FromArgb(alpha * l.Opacity / 100, color2) : color2;
+                using Brush toned = tips ? new SolidBrush(c2) : new LinearGradientBrush(a, b, Color.FromArgb(0, c2), c2) { WrapMode = WrapMode.TileFlipX };
+                using var tonePen = new Pen(toned, set?.Thick * k ?? thick) { EndCap = cap };
                 g.DrawLine(tonePen, tips ? new PointF(a.X + (b.X - a.X) * 0.6f, a.Y + (b.Y - a.Y) * 0.6f) : a, b);
             }
             if (app?.OverlayXhDot == true && shape != "dot")
@@ -342,6 +349,7 @@ internal sealed partial class OverlayLayeredSurface
         }
         path.Dispose();
         fill.Dispose();
+        foreach (var (_, sp) in sets) sp.Dispose();
         g.Restore(saved);
     }
 
