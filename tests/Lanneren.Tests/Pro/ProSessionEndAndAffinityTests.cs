@@ -20,7 +20,7 @@ public class ProSessionEndAndAffinityTests
     private const BindingFlags Stat = BindingFlags.NonPublic | BindingFlags.Static;
 
     // optimizePRO's constructor needs a running App; these paths use neither.
-    private static optimizePRO Pro()
+    internal static optimizePRO Pro()
     {
         var pro = (optimizePRO)RuntimeHelpers.GetUninitializedObject(typeof(optimizePRO));
         typeof(optimizePRO).GetField("SuspendedProcessesThisSession", Inst)!.SetValue(pro, new HashSet<string>(StringComparer.OrdinalIgnoreCase));
@@ -38,14 +38,14 @@ public class ProSessionEndAndAffinityTests
     private static Task Call(optimizePRO pro, string name, params object[] args) =>
         (Task)typeof(optimizePRO).GetMethod(name, Inst)!.Invoke(pro, args)!;
 
-    private static void EndRuntime()
+    internal static void EndRuntime()
     {
         typeof(ProSessionRuntime).GetProperty(nameof(ProSessionRuntime.Active))!.SetValue(null, null);
         ProDataVault.SetSettingsProfiles(new List<ProSettingsProfile> { new() { Id = "default", Name = "Default", IsDefault = true } });
     }
 
     // The settings a session enters with, as its game's custom profile (each entry activates the game's profile; here, with no App, the Default's are the snapshot's defaults).
-    private static void ProfileFor(string game, ProSettingsSnapshot settings) =>
+    internal static void ProfileFor(string game, ProSettingsSnapshot settings) =>
         ProDataVault.SetSettingsProfiles(new List<ProSettingsProfile>
         {
             new() { Id = "default", Name = "Default", IsDefault = true },

@@ -16,17 +16,13 @@ public class ProSessionStateTests
     [Fact]
     public async Task An_entered_session_is_on_for_its_app_and_the_app_readers_until_it_is_left()
     {
-        // optimizePRO's constructor needs a running App; the session path uses neither (only the stats set below).
-        var pro = (optimizePRO)RuntimeHelpers.GetUninitializedObject(typeof(optimizePRO));
-        typeof(optimizePRO).GetField("SuspendedProcessesThisSession", BindingFlags.NonPublic | BindingFlags.Instance)!
-            .SetValue(pro, new HashSet<string>(StringComparer.OrdinalIgnoreCase));
-        // The session stats the exit clears, as the constructor makes them.
-        typeof(optimizePRO).GetField("_testMetrics", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(pro, new ProSessionTestMetrics());
+        // optimizePRO's constructor needs a running App; the session path uses neither.
+        var pro = ProSessionEndAndAffinityTests.Pro();
         var app = (App)RuntimeHelpers.GetUninitializedObject(typeof(App));
         app.optimizeProApp = pro;
         int pid = Environment.ProcessId;
         pro.FullScreenApp = pid.ToString();
-        ProSessionRuntime.Activate(new ProSettingsSnapshot { KillList = false });
+        ProSessionEndAndAffinityTests.ProfileFor(System.Diagnostics.Process.GetCurrentProcess().ProcessName, new ProSettingsSnapshot { KillList = false });
         try
         {
             await Call(pro, "EnterProSessionAsync", pid.ToString());
@@ -38,10 +34,7 @@ public class ProSessionStateTests
             Assert.False(pro.SessionActive);
             Assert.False(app.optimizeagressivepro);
         }
-        finally
-        {
-            typeof(ProSessionRuntime).GetProperty(nameof(ProSessionRuntime.Active))!.SetValue(null, null);
-        }
+        finally { ProSessionEndAndAffinityTests.EndRuntime(); }
     }
 
     [Fact]
