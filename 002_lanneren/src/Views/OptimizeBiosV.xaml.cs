@@ -1216,7 +1216,7 @@ namespace lanneren.Views
                     ? new[] { ("Windows nie wpuszcza prosto do UEFI na tym PC. Po restarcie ", false), ("spamuj Del, F2 albo inny klawisz BIOS", true), (" od razu, jak zgaśnie ekran.", false) }
                     : new[] { ("Windows will not reboot straight into UEFI on this PC. Right after it restarts, ", false), ("mash Del, F2, or your board's other BIOS key", true), (" as soon as the screen goes dark.", false) };
                 var second = await lanneren.Engine.Windows.OptimizeConfirmWindow.ShowYesNoMarkedAsync(
-                    L("bios_confirm_title"), lines, "Restart PC", zh ? "Pomiń" : "Skip");
+                    L("bios_confirm_title"), lines, zh ? "Uruchom ponownie" : "Restart PC", zh ? "Pomiń" : "Skip");
                 if (second != lanneren.Engine.Windows.OptimizePromptChoice.Yes) return;
                 await Task.Run(() => lanneren.Scripts.SystemOpt.BiosGuideSnapshot.TryBeginNormalRestart());
             }
