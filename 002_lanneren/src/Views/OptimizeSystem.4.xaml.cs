@@ -188,8 +188,17 @@ public sealed partial class OptimizeSystem : UserControl
         // Precision comes from cached hardware advice, not from the checkbox; with no advice it is
         // false.
         var desiredPrecision = _cachedHardwareAdvice?.MousePrecision ?? false;
+        // After switching on, the applied curve, speed and precision are read back into the
+        // sub-options (queued before RunToggle's save, under the sync guard so their handlers do
+        // not apply again), so the saved extras are the applied ones.
         RunToggle(OptimizeMouse,
-            work: on => { if (on) MouseOptimization.Optimize(desiredSpeed, desiredPrecision); else MouseOptimization.Optimize(false); },
+            work: on =>
+            {
+                if (!on) { MouseOptimization.Optimize(false); return; }
+                MouseOptimization.Optimize(desiredSpeed, desiredPrecision);
+                var live = MouseOptimization.Read();
+                UiDispatcher.BeginInvoke(() => { _syncingToggles = true; try { BindMouseExtras(live); } finally { _syncingToggles = false; } });
+            },
             setFlag: v => OptimizeMouseBool = v);
     }
 
@@ -204,11 +213,13 @@ public sealed partial class OptimizeSystem : UserControl
             work: on =>
             {
                 OptimizeExplorerWork(on);
-                // Live Explorer options are read back only after switching on. They are handed to
-                // the UI thread because this callback may run off it.
+                // Live Explorer options are read back only after switching on and shown in the
+                // sub-option boxes (queued before RunToggle's save, which captures the boxes), so
+                // the saved extras are the applied ones. Handed to the UI thread because this
+                // callback may run off it.
                 if (!on) return;
                 var live = ExplorerOptimization.ReadOptions();
-                UiDispatcher.BeginInvoke(() => _cachedExplorerOptions = live);
+                UiDispatcher.BeginInvoke(() => BindExplorerExtras(_cachedExplorerOptions = live));
             },
             setFlag: v => OptimizeExplorerBool = v);
     }
