@@ -362,8 +362,12 @@ namespace lanneren.Views
                     : "Processing basic optimization…";
             SessionStatusText.Text = text;
             SessionProgressBar.Value = pct;
+            // Basic's steps report no percent (the runner marks them indeterminate, its toast gets
+            // -1): the bar runs without a figure instead of standing at 0%.
+            bool indeterminate = running && app.OptimizeStepsIndeterminate;
+            SessionProgressBar.IsIndeterminate = indeterminate;
             if (SessionPercentText is not null)
-                SessionPercentText.Text = running ? $"{pct}%" : "";
+                SessionPercentText.Text = running && !indeterminate ? $"{pct}%" : "";
         }
 
         private async void BtnOptimize_Optimize_Yes_Not(object sender, RoutedEventArgs e)
