@@ -484,9 +484,16 @@ namespace lanneren.Views
             if (OptimizeHags != null) OptimizeHags.IsEnabled = isEnabled;
             if (OptimizeUsbSuspend != null) OptimizeUsbSuspend.IsEnabled = isEnabled;
             if (OptimizeVbs != null) OptimizeVbs.IsEnabled = isEnabled;
+            SetExtrasEnabled(isEnabled);
+        }
 
-            // Sub-options follow both the global enabled state and their master toggle; the mouse
-            // speed and precision also need their own edit checks.
+        /// <summary>
+        /// Sub-options follow both the global enabled state and their master toggle; the mouse
+        /// speed and precision also need their own edit checks. RunToggle calls it when a switch
+        /// is done, so the boxes of a switch just turned on can be used.
+        /// </summary>
+        private void SetExtrasEnabled(bool isEnabled)
+        {
             bool mouseOn = isEnabled && OptimizeMouse?.IsOn == true;
             if (MouseCurveCombo != null) MouseCurveCombo.IsEnabled = mouseOn;
             if (MouseSpeedSlider != null) MouseSpeedSlider.IsEnabled = mouseOn && CanEditMouseSpeed();

@@ -132,7 +132,12 @@ namespace lanneren.Views
                         control.IsOn = !on;
                         _syncingToggles = false;
                         ShowApplyFailure(rec, detail);
+                        UpdateExtraPanelsVisibility();
+                        RelayoutOptSysCards();
                     }
+                    // The sub-options of the mouse, Explorer and telemetry switches follow the
+                    // switch as it now stands (usable after turning on, locked after a revert).
+                    SetExtrasEnabled(true);
                     // The choice is saved per setting (intent kept as it is), so the start-up heal
                     // re-applies what the page now shows.
                     if (ok)
