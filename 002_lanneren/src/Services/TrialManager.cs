@@ -7,9 +7,8 @@ namespace lanneren.Services
         NotStarted,
     }
 
-    // Starts no trial: the answer is always NotStarted and nothing is sent or stored. Nothing
-    // calls it; the Optimize System page's test button asks for the trial through
-    // Functions.BTNTrial (StartTrialAndWarm), as the other pages' trial buttons do.
+    // The Optimize System page's test button asks for a trial. New code starts no trial: the
+    // answer is always NotStarted and nothing is sent or stored.
     public sealed class TrialManager
     {
         public Task<TrialResult> ActivateTrialAsync() => Task.FromResult(TrialResult.NotStarted);

@@ -439,7 +439,23 @@ namespace lanneren.Views
         private void upgradeLicensce_click(object sender, RoutedEventArgs e)
             => TrialUpsellService.OpenPurchase("system_view");
 
-        private void test_pro_click(object sender, RoutedEventArgs e) => StartTrialAndWarm();
+        private async void test_pro_click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                var app = AppCurrent;
+                if (app == null)
+                    return;
+
+                var trial = new TrialManager();
+                TrialResult result = await trial.ActivateTrialAsync();
+                System.Diagnostics.Debug.WriteLine($"Trial: {result}");
+                await app.RefreshLicenseStateAsync();
+                ApplyLicenseGateUi();
+            }
+            catch
+            { }
+        }
 
         private void CheckLicenseType_load(object sender, RoutedEventArgs e)
         {
