@@ -4,13 +4,17 @@ namespace lanneren.Services
 {
     public enum TrialResult
     {
-        NotStarted,
+        Requested,
     }
 
-    // The Optimize System page's test button asks for a trial. New code starts no trial: the
-    // answer is always NotStarted and nothing is sent or stored.
+    // The Optimize System page's test button asks for a trial through Functions.BTNTrial, as the
+    // other pages' trial buttons do; the licence state is read again by the caller.
     public sealed class TrialManager
     {
-        public Task<TrialResult> ActivateTrialAsync() => Task.FromResult(TrialResult.NotStarted);
+        public async Task<TrialResult> ActivateTrialAsync()
+        {
+            await new lanneren.Engine.Functions().BTNTrial();
+            return TrialResult.Requested;
+        }
     }
 }
