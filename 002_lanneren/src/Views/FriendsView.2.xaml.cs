@@ -380,12 +380,20 @@ public sealed partial class FriendsView : UserControl
 		var moreBtn = Button("", false, enabled: true, click: null, glyph: "\uE712", tip: L("friends_more", "Więcej"));
 		var more = new MenuFlyout();
 		var del = new MenuFlyoutItem { Text = L("friends_remove", "Usuń ze znajomych") };
-		// The notice is shown at once without waiting for RemoveAsync, so it appears even if the
-		// removal later fails.
-		del.Click += (_, _) => { FriendsSync.RequestNow(); App.AccountSync?.PushIfLoggedIn(); _ = App.FriendsClient.RemoveAsync(f.Pid); ShowNotice(L("friends_removed", "Znajomy usunięty. Twoja strona zaktualizuje się wkrótce."), true); };
+		// Confirmed as in the list rows' menu; the notice follows the server's answer.
+		del.Click += async (_, _) => await ConfirmThenAsync(L("friends_remove_confirm", "Usunąć tę osobę ze znajomych?"), L("friends_remove", "Usuń"), async () =>
+		{
+			bool ok = await App.FriendsClient.RemoveAsync(f.Pid);
+			if (ok) App.AccountSync?.PushIfLoggedIn();
+			ShowNotice(ok ? L("friends_removed", "Znajomy usunięty. Twoja strona zaktualizuje się wkrótce.") : L("friends_err", "Nie udało się."), ok);
+		});
 		more.Items.Add(del);
 		var blk = new MenuFlyoutItem { Text = L("friends_block", "Zablokuj") };
-		blk.Click += async (_, _) => ShowNotice(await App.FriendsClient.BlockAsync(f.Pid) ? L("flap_done", "Zakończono.") : L("friends_err", "Nie udało się."), true);
+		blk.Click += async (_, _) => await ConfirmThenAsync(L("friends_block_confirm", "Zablokować tę osobę? Nie będzie mogła wysyłać Ci zaproszeń."), L("friends_block", "Zablokuj"), async () =>
+		{
+			bool ok = await App.FriendsClient.BlockAsync(f.Pid);
+			ShowNotice(ok ? L("flap_done", "Zakończono.") : L("friends_err", "Nie udało się."), ok);
+		});
 		more.Items.Add(blk);
 		var rep = new MenuFlyoutItem { Text = L("friends_report", "Zgłoś") };
 		rep.Click += async (_, _) => ShowNotice(await App.FriendsClient.ReportAsync(f.Pid) ? L("friends_reported", "Zgłoszenie wysłane. Zespół LanneRen je przeanalizuje.") : L("friends_err", "Nie udało się."), true);
