@@ -396,7 +396,7 @@ public sealed partial class FriendsView : UserControl
 		});
 		more.Items.Add(blk);
 		var rep = new MenuFlyoutItem { Text = L("friends_report", "Zgłoś") };
-		rep.Click += async (_, _) => ShowNotice(await App.FriendsClient.ReportAsync(f.Pid) ? L("friends_reported", "Zgłoszenie wysłane. Zespół LanneRen je przeanalizuje.") : L("friends_err", "Nie udało się."), true);
+		rep.Click += async (_, _) => await ReportAsync(f.Pid, null);
 		more.Items.Add(rep);
 		var plan = FriendsPlanInvite.BuildItem(f, (note, ok) => ShowNotice(note, ok));
 		// The plan item is inserted at index 0 so it heads the menu above remove, block and
