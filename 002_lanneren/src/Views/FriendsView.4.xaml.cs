@@ -50,17 +50,17 @@ public sealed partial class FriendsView : UserControl
     /// <summary>Send menu for one friend — FriendsSend builds it; banners and acks come
     /// back here.</summary>
     private MenuFlyout BuildSendMenu(FriendEntry f)
-        => FriendsSend.BuildMenu(f, ShowBanner, AckAsync);
+        => FriendsSend.BuildMenu(f, ShowNotice, AckAsync);
 
     /// <summary>Send one outgoing share: copy its stamped code, then fire the P2P send and
     /// say what happened.</summary>
     private Task<FriendsResult> SendAsync(FriendEntry f, FriendsShareCodec.Outgoing share)
-        => FriendsSend.SendAsync(f, share, (m) => ShowBanner(m));
+        => FriendsSend.SendAsync(f, share, (m) => ShowNotice(m));
 
     /// <summary>Send a «⚙️ Send settings» checklist to one friend, optionally answering
     /// a share request.</summary>
     private Task SendSettingsAsync(FriendEntry f, ShareItem? request)
-        => FriendsSend.SendSettingsAsync(f, request?.Id, ShowBanner, AckAsync);
+        => FriendsSend.SendSettingsAsync(f, request?.Id, ShowNotice, AckAsync);
 
     private sealed record ShareItem(string Id, string Kind, string Title, string Summary,
                              string FromPid, string FromNick);
