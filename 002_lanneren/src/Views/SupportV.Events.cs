@@ -76,6 +76,10 @@ public sealed partial class SupportV
             // The e-mail is kept so another ticket can be sent without retyping it.
             TicketSubject.Text = "";
             TicketBody.Text = "";
+            // The captcha went with this ticket: the next one gets a new picture and an empty answer.
+            if (CaptchaAnswer != null) CaptchaAnswer.Text = "";
+            _captchaToken = "";
+            _ = LoadCaptchaAsync();
             await RefreshTicketsAsync();
         }
         finally { _busy = false; if (SendTicketBtn != null) SendTicketBtn.IsEnabled = true; }
