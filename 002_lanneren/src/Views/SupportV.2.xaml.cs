@@ -365,9 +365,9 @@ public sealed partial class SupportV : UserControl
             _thinkTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1600) };
             _thinkTimer.Tick += (_, _) =>
             {
-                // The timer stops itself once no request is busy, so it never keeps repainting an
-                // idle composer.
-                if (!_busy)
+                // The timer stops itself once no chat request is in flight (_chatCts is set for one),
+                // so it never keeps repainting an idle composer.
+                if (_chatCts is null)
                 {
                     _thinkTimer?.Stop();
                     return;
