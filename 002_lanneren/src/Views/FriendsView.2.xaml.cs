@@ -384,6 +384,7 @@ public sealed partial class FriendsView : UserControl
 		del.Click += async (_, _) => await ConfirmThenAsync(L("friends_remove_confirm", "Usunąć tę osobę ze znajomych?"), L("friends_remove", "Usuń"), async () =>
 		{
 			bool ok = await App.FriendsClient.RemoveAsync(f.Pid);
+			FriendsSync.RequestNow();
 			if (ok) App.AccountSync?.PushIfLoggedIn();
 			ShowNotice(ok ? L("friends_removed", "Znajomy usunięty. Twoja strona zaktualizuje się wkrótce.") : L("friends_err", "Nie udało się."), ok);
 		});
