@@ -47,6 +47,8 @@ public sealed partial class HomeView : UserControl
                 // forced.
                 installed = true;    // probe failed: stay quiet (next launch re-checks)
             }
+            // The Install PowerShell card shows only while PowerShell 7 is missing.
+            if (PowershellNotFound != null) PowershellNotFound.Visibility = installed ? Visibility.Collapsed : Visibility.Visible;
 
             if (installed)
             {
