@@ -159,6 +159,10 @@ namespace lanneren.Views
             OptimizePro_btn.Opacity = app.HasProCatalogAccess() ? 1.0 : 0.5;
             if (HomeFoundProBadge != null)
                 HomeFoundProBadge.Visibility = app.HasProCatalogAccess() ? Visibility.Collapsed : Visibility.Visible;
+            // The Pro upsell is for users without Pro access; while the brief clear-RAM upsell
+            // shows, it stands in for it.
+            if (HomeProUpsellPanel != null && HomeClearRamUpsellPanel?.Visibility != Visibility.Visible)
+                HomeProUpsellPanel.Visibility = app.HasProCatalogAccess() ? Visibility.Collapsed : Visibility.Visible;
             ApplyRamCleanLicenseUi(app);
 
             if (HomeProUpsellTrialBtn != null)

@@ -107,9 +107,9 @@ public sealed partial class HomeView : UserControl
         _ramUpsellTimer?.Stop();
         if (HomeClearRamUpsellPanel is not null)
             HomeClearRamUpsellPanel.Visibility = Visibility.Collapsed;
-        // The Pro upsell the brief clear-RAM upsell stood in for comes back.
+        // The Pro upsell the brief clear-RAM upsell stood in for comes back, for users without Pro.
         if (HomeProUpsellPanel is not null)
-            HomeProUpsellPanel.Visibility = Visibility.Visible;
+            HomeProUpsellPanel.Visibility = HasProCatalogNow() ? Visibility.Collapsed : Visibility.Visible;
     }
 
     private void NavigateFromCockpit(MenuTarget target)
