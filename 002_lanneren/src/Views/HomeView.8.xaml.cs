@@ -93,9 +93,11 @@ public sealed partial class HomeView : UserControl
                 var shown = OrderFoundByRecent(installed, recent).Take(12).ToList();
 
                 // No installed games: the old cards and the found-game list are cleared so the
-                // health status no longer counts removed games.
+                // health status no longer counts removed games, and the empty note shows again.
                 if (shown.Count == 0)
                 {
+                    if (HomeFoundGamesEmpty != null)
+                        HomeFoundGamesEmpty.Visibility = Visibility.Visible;
                     _cockpitFound.Clear();
                     DetachFoundCovers();
                     _foundCovers.Clear();
