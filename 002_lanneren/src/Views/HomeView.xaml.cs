@@ -146,6 +146,8 @@ public sealed partial class HomeView : UserControl
             UpdateCockpitStatusUi();
             EnsureHomeCheckTimer();
             RefreshHealthAsync();
+            // A Configurator run finished while Home was hidden shows in the strip.
+            _ = RefreshConfigStripAsync();
         }
         else
         {
