@@ -736,7 +736,7 @@ public sealed partial class AccountV : Microsoft.UI.Xaml.Controls.UserControl
         // otherwise the row is hidden.
         if (app.trialPartner && App.PartnerLic != null && !string.IsNullOrWhiteSpace(App.PartnerLic.EndDate))
         {
-            ShowValidity(lanneren.Properties.Langs.lang.LicenseTime, App.PartnerLic.EndDate);
+            ShowValidity(L("acct2_valid_until", "Ważna do"), App.PartnerLic.EndDate);
         }
         else if (app.trialbool)
         {
@@ -748,13 +748,13 @@ public sealed partial class AccountV : Microsoft.UI.Xaml.Controls.UserControl
             var exp = app.nextPayment;
             if (LicenseValidityText.HasDisplayValue(exp))
             {
-                ShowValidity(lanneren.Properties.Langs.lang.LicenseTime, LicenseValidityText.Format(exp));
+                ShowValidity(L("acct2_valid_until", "Ważna do"), LicenseValidityText.Format(exp));
             }
             else
             {
                 // This placeholder stays until the async payment fetch replaces it with a date or
                 // an error.
-                ShowValidity(lanneren.Properties.Langs.lang.LicenseTime, lanneren.Properties.Langs.lang.account_checking);
+                ShowValidity(L("acct2_valid_until", "Ważna do"), lanneren.Properties.Langs.lang.account_checking);
             }
         }
         else
@@ -773,7 +773,7 @@ public sealed partial class AccountV : Microsoft.UI.Xaml.Controls.UserControl
 
     void SetPlanValidityValue(string value)
     {
-        ShowValidity(lanneren.Properties.Langs.lang.LicenseTime, value);
+        ShowValidity(L("acct2_valid_until", "Ważna do"), value);
         FixSeparators();
     }
 
