@@ -14,7 +14,7 @@ internal static partial class NotificationFormat
     {
         "friend_invite" => string.Format(L("friends_invite_from", "{0} zaprasza Cię do znajomych."), P(n, "nick")),
         "friend_accepted" => string.Format(L("friends_accepted_by", "{0} przyjął(a) zaproszenie."), P(n, "nick")),
-        "share_received" => string.Format(L("friends_share_from", "{0} coś Ci udostępnił(a)."), P(n, "nick")),
+        "share_received" => string.Format(L("friends_shared_by", "{0} coś Ci udostępnił(a)."), P(n, "nick")),
         _ => P(n, "text"),
     };
 
