@@ -343,7 +343,7 @@ public sealed partial class AccountV : Microsoft.UI.Xaml.Controls.UserControl
         DetailDeviceValue.Text = Environment.MachineName;
         DetailHwidLabel.Text = L("acct2_hwid", "Identyfikator (HWID)");
         ToolTipService.SetToolTip(HwidCopyBtn, L("acct2_copy", "Kopiuj"));
-        ConnectionLabel.Text = lanneren.Properties.Langs.lang.account_label_offline;
+        ConnectionLabel.Text = L("acct2_connection", "Połączenie");
 
         var openLabel = L("acct2_open", "Otwórz");
         SubsLabel.Text = lanneren.Properties.Langs.lang.account_subscriptions_pay;
