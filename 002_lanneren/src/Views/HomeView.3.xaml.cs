@@ -47,6 +47,8 @@ public sealed partial class HomeView : UserControl
                 // forced.
                 installed = true;    // probe failed: stay quiet (next launch re-checks)
             }
+            // The Install PowerShell card shows only while PowerShell 7 is missing.
+            if (PowershellNotFound != null) PowershellNotFound.Visibility = installed ? Visibility.Collapsed : Visibility.Visible;
 
             if (installed)
             {
@@ -105,9 +107,9 @@ public sealed partial class HomeView : UserControl
         _ramUpsellTimer?.Stop();
         if (HomeClearRamUpsellPanel is not null)
             HomeClearRamUpsellPanel.Visibility = Visibility.Collapsed;
-        // The Pro upsell the brief clear-RAM upsell stood in for comes back.
+        // The Pro upsell the brief clear-RAM upsell stood in for comes back, for users without Pro.
         if (HomeProUpsellPanel is not null)
-            HomeProUpsellPanel.Visibility = Visibility.Visible;
+            HomeProUpsellPanel.Visibility = HasProCatalogNow() ? Visibility.Collapsed : Visibility.Visible;
     }
 
     private void NavigateFromCockpit(MenuTarget target)
