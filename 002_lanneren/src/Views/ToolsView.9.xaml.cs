@@ -148,9 +148,11 @@ public sealed partial class ToolsView
                 // Not available on this system — the whole tile hides.
                 ToolsTileReserve.Visibility = Visibility.Collapsed;
                 // After the tile is hidden, the new-item markers and the layout are recomputed so
-                // no gap or stale badge remains.
+                // no gap or stale badge remains; the tile view, built from the rows shown at load
+                // before this read came back, is rebuilt without it.
                 SyncToolNew();
                 ReflowTools(ActualWidth);
+                if (_tiles) SetToolsView(true, persist: false);
                 return;
             }
             // The switch is inverted: it shows on when the reservation is off.
