@@ -196,9 +196,9 @@ public sealed partial class DnsPingWindow : lanneren.Core.Compat.AppWindowBase
         }
 
         var optimizePc = new OptimizePC();
-        optimizePc.DNSOptimize("reset");
-
-        SetCurrentDns("-");
+        // The line shows what the adapters use after the reset (the DHCP servers), as the Tools
+        // page's reset does.
+        SetCurrentDns(optimizePc.DNSOptimize("reset"));
         foreach (var item in PingResults)
             item.IsBest = false;
 
