@@ -302,6 +302,7 @@ public sealed partial class ToolsView : UserControl
 
     async void CleanWinApply_Click(object sender, RoutedEventArgs e)
     {
+        MarkToolSeen("tool-cleanwin");
         // Every row goes to CleanWindowsPack.Apply by its id: ticked turns the item on, unticked
         // undoes it. When no row differs from the item's current state, a notice is shown and
         // nothing runs.
