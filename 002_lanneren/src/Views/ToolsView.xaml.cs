@@ -311,6 +311,10 @@ public sealed partial class ToolsView : UserControl
         { Notify(T("Nic do zmiany.", "Nothing to change.")); return; }
         CleanWinApplyBtn.IsEnabled = false;
         int changed = await Task.Run(() => CleanWindowsPack.Apply(wanted));
+        // Re-read like the other switches of the page, so an item Windows refused (e.g. the lock
+        // screen policy without admin rights) shows unticked again.
+        foreach (CheckBox c in CleanWinItems.Children.OfType<CheckBox>())
+            if (CleanWindowsPack.Items.FirstOrDefault(i => i.Id == (string)c.Tag) is { } item) c.IsChecked = CleanWindowsPack.IsOnSafe(item);
         CleanWinApplyBtn.IsEnabled = true;
         CleanWinDone.IsOpen = changed > 0;
     }
