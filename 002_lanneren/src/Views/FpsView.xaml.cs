@@ -48,7 +48,7 @@ public sealed partial class FpsView : UserControl
         FpsLiveSnapshot live = FpsSessionService.Live;
         if (FpsSessionService.TryGetLiveSpark(out var samples, out var lows, out _, out var avg, out var low, out var name))
         {
-            StatusText.Text = string.IsNullOrEmpty(name) ? FpsSessionService.Status : name;
+            StatusText.Text = string.IsNullOrEmpty(name) ? LangExtension.Get("fps_status_rec", "Recording FPS") : name;
             ShowFigures(avg, low);
             ShowSpark(samples, FpsSparkPath.LowSeries(samples, lows), low);
         }
@@ -61,7 +61,15 @@ public sealed partial class FpsView : UserControl
         }
         else
         {
-            StatusText.Text = live.Recording ? LangExtension.Get("fps_status_wait", "Looking for game frames") : FpsSessionService.Status;
+            // FpsSessionService.Status holds the counter's internal state words; the page shows them
+            // through lang keys.
+            StatusText.Text = live.Recording ? LangExtension.Get("fps_status_wait", "Looking for game frames") : FpsSessionService.Status switch
+            {
+                "off" => LangExtension.Get("fps_status_off", "FPS measuring is switched off"),
+                "paused" => LangExtension.Get("fps_status_paused", "Measuring paused"),
+                "err" or "etw-fail" => LangExtension.Get("fps_status_fail", "Could not read the game's frames"),
+                _ => LangExtension.Get("fps_status_idle", "No game is being measured"),
+            };
             ShowFigures(0, 0);
             ShowSpark(null, null, 0);
         }
