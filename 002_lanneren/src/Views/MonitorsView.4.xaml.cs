@@ -53,10 +53,9 @@ public sealed partial class MonitorsView : UserControl
     // Peker til skjermen som sender bildet, knappen åpner det den er speilet fra.
     FrameworkElement CloneRow(MonitorInfo m)
     {
-        // The leader is the non-clone monitor whose target equals CloneOf; if none matches, the
-        // row has no button.
-        var leader = _monitors!.FirstOrDefault(o => !o.IsClone && o.Target != null
-            && o.Target.Value.Equals(m.CloneOf));
+        // The leader is the non-clone monitor on the same source (DisplayMonitors.Read gives a
+        // clone its leader's Device, and CloneOf its name); if none matches, the row has no button.
+        var leader = _monitors!.FirstOrDefault(o => !o.IsClone && o.Device.Equals(m.Device, StringComparison.OrdinalIgnoreCase));
         var desc = string.Format(LangExtension.Get("mon_clone_hint", "{0} × {1}, {2} Hz. Set on {3}."),
             m.Width, m.Height, m.CurrentHzText, m.CloneOf);
         Button? go = null;
