@@ -124,14 +124,23 @@ public sealed partial class OptimizeGpuV : UserControl
         PaywallHeroGrid = new Grid();
         PaywallHeroGrid.SizeChanged += PaywallHero_SizeChanged;
         PaywallHeroActions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
-        var upgrade = new Button();
+        // Captioned as the other pages' paywall buttons are (Uplic, TrialTestBtn).
+        var upgrade = new Button { Content = lanneren.Properties.Langs.lang.Uplic };
         upgrade.Click += Upgrade_Click;
         TestPro = new Button
         {
-            Content = new Microsoft.UI.Xaml.Shapes.Path
+            Content = new StackPanel
             {
-                Width = 16, Height = 16, Stretch = Stretch.Uniform, Stroke = BrushOf("SwAccHiBrush"), StrokeThickness = 1.6,
-                Data = (Geometry)XamlBindingHelper.ConvertValue(typeof(Geometry), NavIconData.Gpu)
+                Orientation = Orientation.Horizontal, Spacing = 8,
+                Children =
+                {
+                    new Microsoft.UI.Xaml.Shapes.Path
+                    {
+                        Width = 16, Height = 16, Stretch = Stretch.Uniform, Stroke = BrushOf("SwAccHiBrush"), StrokeThickness = 1.6,
+                        Data = (Geometry)XamlBindingHelper.ConvertValue(typeof(Geometry), NavIconData.Gpu)
+                    },
+                    new TextBlock { Text = lanneren.Properties.Langs.lang.TrialTestBtn },
+                }
             }
         };
         TestPro.Click += TestPro_Click;
