@@ -99,7 +99,8 @@ public sealed partial class OptimizeGpuV : UserControl
         NotInLicenseBasic = new StackPanel();
         GpuContentRoot.Children.Add(NotInLicenseBasic);
 
-        GpuLoadingPanel = new SwPageLoader();
+        // Hidden until a read shows it (ReadAsync, PRO only), so the paywall has no spinning loader.
+        GpuLoadingPanel = new SwPageLoader { Visibility = Visibility.Collapsed };
         GpuContentRoot.Children.Add(GpuLoadingPanel);
 
         GpuErrorText = new TextBlock { Foreground = BrushOf("SwMutedBrush"), FontFamily = FontFrom("SwFont"), FontSize = 13, TextWrapping = TextWrapping.Wrap };
