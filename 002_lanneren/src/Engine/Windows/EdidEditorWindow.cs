@@ -106,7 +106,9 @@ namespace lanneren.Engine.Windows
 					TextWrapping = TextWrapping.Wrap,
 					Foreground = SwUi.Brush("SwWarnBrush"),
 				});
-				Body.Children.Add(Help());
+				// The example is the native (first base-block) mode; an EDID with none gets no example,
+				// so it still renders and can be given one with Add.
+				if (_doc.BaseModes.Count > 0) Body.Children.Add(Help());
 				// The counts show used and free slots, and AddModes disables Add once the block is
 				// full.
 				Body.Children.Add(SwUi.Section(string.Format(LangExtension.Get("edid_base_modes", "Detailed resolutions, base block ({0} of {1})"), _doc.BaseModes.Count, _doc.BaseCapacity)));
