@@ -84,8 +84,9 @@ public sealed partial class SettingsV : UserControl
             if (file is null) return;
 
             AppProfileService.ExportSettings(file.Path);
+            SettingsDataStatus.Text = "";
         }
-        catch (Exception ex) { StatusLog.Err($"Settings export: {ex.Message}"); }
+        catch (Exception ex) { StatusLog.Err($"Settings export: {ex.Message}"); SettingsDataStatus.Text = LangExtension.Get("settings_share_export_fail"); }
     }
 
     private async void BtnImportSettings_Click(object sender, RoutedEventArgs e)
@@ -130,7 +131,7 @@ public sealed partial class SettingsV : UserControl
             if (await dlg.ShowAsync() == ContentDialogResult.Primary)
                 App.RestartApplication();
         }
-        catch (Exception ex) { StatusLog.Err($"Settings import: {ex.Message}"); }
+        catch (Exception ex) { StatusLog.Err($"Settings import: {ex.Message}"); SettingsDataStatus.Text = LangExtension.Get("settings_share_import_fail"); }
     }
 
     private static Task WaitClosedAsync(Window window)
