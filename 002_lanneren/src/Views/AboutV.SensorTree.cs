@@ -509,16 +509,13 @@ namespace lanneren.Views
                 return;
             }
 
-            await PawnIoInstaller.PromptIfMissingAsync(Langs.lang.PawnIO_NotInstalled_Message);
-            // Install failures are shown to the user rather than escaping this async void handler.
-            try
-            {
-                await PawnIoInstaller.DownloadAndInstallAsync();
-            }
-            catch (Exception ex)
-            {
-                UiNotify.Error(Langs.lang.PawnIO_Install_Failed_Title, ex.Message);
-            }
+            // The prompt runs the setup from its Install button and shows its own failure; Later or
+            // closing it leaves PawnIO out, so nothing is installed here after it.
+            if (await PawnIoInstaller.PromptNowAsync(Langs.lang.PawnIO_NotInstalled_Message) != lanneren.Engine.Windows.PawnIoInstallOutcome.Restarting)
+                return;
+            _pawnLogged = false;
+            RefreshPawnIoBanner();
+            RefreshAfterPawnIOInstalled();
         }
 
         private void MaybeAskPawnIo(string cpuTempText)
