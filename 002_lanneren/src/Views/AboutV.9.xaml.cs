@@ -79,10 +79,10 @@ public sealed partial class AboutV : UserControl, INotifyPropertyChanged, ITrayR
         UpdatePcHero();
 
         cpu.Text = DisplayOrDash(cpuParts[0]);
-        cpufreqmax.Text = "Base: " + DisplayOrDash(cpuParts[1]) + " MHz";
-        cores.Text = "Cores: " + DisplayOrDash(cpuParts[2]);
-        threads.Text = "Threads: " + DisplayOrDash(cpuParts[3]);
-        socket.Text = "Socket: " + DisplayOrDash(cpuParts[4]);
+        cpufreqmax.Text = LangExtension.Get("pc_spec_cpu_base", "Base") + ": " + DisplayOrDash(cpuParts[1]) + " MHz";
+        cores.Text = lang.CpuCoresLabel + ": " + DisplayOrDash(cpuParts[2]);
+        threads.Text = lang.CpuThreadsLabel + ": " + DisplayOrDash(cpuParts[3]);
+        socket.Text = lang.CpuSocketLabel + ": " + DisplayOrDash(cpuParts[4]);
 
         string coresText = !string.IsNullOrWhiteSpace(cpuParts[2]) && cpuParts[2] != "NULL" ? cpuParts[2] : "N/A";
         string threadsText = !string.IsNullOrWhiteSpace(cpuParts[3]) && cpuParts[3] != "NULL" ? cpuParts[3] : "N/A";
