@@ -39,6 +39,8 @@ public partial class App
         CrashPending.MarkAlive();
         OpenStores();
         language = ReadLangFile(); // the stored UI language (a -newlang restart comes back in it)
+        // The x:Uid texts (Strings/<lang>/Resources.resw) follow it, not the Windows language; English reads the en-US set.
+        try { Microsoft.Windows.Globalization.ApplicationLanguages.PrimaryLanguageOverride = AppLanguage.IsPolish(language) ? AppLanguage.Polish : "en-US"; } catch { }
         // The window and its tray icon are made before StartupPipeline reads the settings: these two decide them.
         systemTray = lanneren.Engine.Management.UserDataVault.GetSettingBool("systemTR", false);
         startMinimized = lanneren.Engine.Management.UserDataVault.GetSettingBool("startMinimized", false);
