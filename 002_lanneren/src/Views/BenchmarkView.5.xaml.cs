@@ -16,6 +16,10 @@ public sealed partial class BenchmarkView : UserControl
     private void FillResult()
     {
         StopButton.IsEnabled = true;
+        // The settings box above the card and the trust block are one history row's: only a row's
+        // card sets them again below, so a run in flight, an error, an Arena run or a closed card
+        // does not keep the previous row's.
+        ResultSettings.Visibility = ResultUntrusted.Visibility = Visibility.Collapsed;
         BenchHistoryRow? last = BenchController.LastResult;
         string? error = BenchController.LastError;
         BenchController.ArenaRun? arena = BenchController.LastArena;
@@ -147,8 +151,6 @@ public sealed partial class BenchmarkView : UserControl
     {
         RepeatButton.Visibility = Visibility.Visible;
         HowButton.Visibility = Visibility.Collapsed;                 // no formula behind a survival time
-        ResultUntrusted.Visibility = Visibility.Collapsed;            // the trust block is one BenchHistoryRow's; an Arena run has no history row
-        ResultSettings.Visibility = Visibility.Collapsed;             // the settings block above the result card is one BenchHistoryRow's too
 
         IReadOnlyList<BenchLoop> loops = run.Loops;
         // These are plain means of the per-loop figures, with every loop weighted the same
