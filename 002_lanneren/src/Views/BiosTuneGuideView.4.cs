@@ -306,7 +306,7 @@ public sealed partial class BiosTuneGuideView : UserControl
         _session!.TestStartedUtc = startedUtc;
         Save();
         _testNote = "";
-        await lanneren.Services.Bench.BenchController.RunAsync(minutes, ExpectedMode);
+        await lanneren.Services.Bench.BenchController.RunAsync(minutes, ExpectedMode, ExpectedMode == "stress-ram" ? RamProfile() : null);
         _runWatch?.Stop();
         // A timeout is reported only through _runTimedOut, set by the watch timer before it calls
         // Stop, so it stands in for an error when the bench itself recorded none.
