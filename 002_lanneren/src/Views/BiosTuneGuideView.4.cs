@@ -323,6 +323,7 @@ public sealed partial class BiosTuneGuideView : UserControl
                 Save();
                 _testNote = _runTimedOut
                     ? T("bt_g_run_timeout", "Test nie zakończył się w czasie i został przerwany. Ten przebieg nie liczy się jako zdany ani niezdany. Uruchom test jeszcze raz.")
+                    : err == "missing" ? T("bt_g_run_err_missing", "Brakuje narzędzia testów. Pobierz je ponownie.")
                     : string.Format(System.Globalization.CultureInfo.CurrentCulture,
                         T("bt_g_run_err", "Test się nie uruchomił ({0}). Spróbuj ponownie albo pobierz narzędzie jeszcze raz."), err);
                 // Reset here so the next run does not inherit the timeout and report it again.
