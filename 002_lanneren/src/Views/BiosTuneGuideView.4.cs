@@ -306,7 +306,7 @@ public sealed partial class BiosTuneGuideView : UserControl
         _session!.TestStartedUtc = startedUtc;
         Save();
         _testNote = "";
-        await lanneren.Services.Bench.BenchController.RunAsync(minutes, ExpectedMode);
+        await lanneren.Services.Bench.BenchController.RunAsync(minutes, ExpectedMode, ExpectedMode == "stress-ram" ? RamProfile() : null);
         _runWatch?.Stop();
         // A timeout is reported only through _runTimedOut, set by the watch timer before it calls
         // Stop, so it stands in for an error when the bench itself recorded none.
@@ -323,6 +323,7 @@ public sealed partial class BiosTuneGuideView : UserControl
                 Save();
                 _testNote = _runTimedOut
                     ? T("bt_g_run_timeout", "Test nie zakończył się w czasie i został przerwany. Ten przebieg nie liczy się jako zdany ani niezdany. Uruchom test jeszcze raz.")
+                    : err == "missing" ? T("bt_g_run_err_missing", "Brakuje narzędzia testów. Pobierz je ponownie.")
                     : string.Format(System.Globalization.CultureInfo.CurrentCulture,
                         T("bt_g_run_err", "Test się nie uruchomił ({0}). Spróbuj ponownie albo pobierz narzędzie jeszcze raz."), err);
                 // Reset here so the next run does not inherit the timeout and report it again.
