@@ -62,7 +62,7 @@ namespace lanneren.Services
             {
                 var p = (line ?? "").Split('|');
                 if (p.Length < 2) continue;
-                yield return new GameCardItem { Id = p[0], Name = p[1], ImagePath = p.Length > 2 ? p[2] : "", IconPath = p.Length > 2 ? p[2] : "", Exe = p.Length > 3 ? p[3] : "" };
+                yield return new GameCardItem { Id = p[0], Name = p[1], ImagePath = p.Length > 2 ? p[2] : "", IconPath = p.Length > 2 ? p[2] : "", Exe = p.Length > 3 ? p[3] : "", Functions = p.Length > 4 ? p[4] : "" };
             }
         }
     }
