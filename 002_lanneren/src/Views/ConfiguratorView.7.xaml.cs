@@ -30,7 +30,7 @@ public sealed partial class ConfiguratorView : UserControl
                 if (v.PlanWins && A != null) Row(T("cfg_chip_plan"), T(A.PowerPlanChange ? "cfg_chg_plan_sw" : "cfg_chg_plan_own"), T(""));
                 if (A != null)
                     foreach (var (key, off) in new[] { ("telemetry", A.BasicSvcTelemetry), ("location", A.BasicSvcLocation),
-                        ("search", A.BasicSvcSearch), ("xbox", A.TurnOfXbox) })
+                        ("remote", A.BasicSvcRemote), ("network", A.BasicSvcNetwork), ("search", A.BasicSvcSearch), ("xbox", A.TurnOfXbox) })
                     {
                         // The runner measures every Basic service group as one unit (svc-all-off/-on).
                         var (off2R, on2) = SeekRows(v.Rows, "all");
