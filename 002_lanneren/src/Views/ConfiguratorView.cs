@@ -102,7 +102,7 @@ public sealed partial class ConfiguratorView
         switch (tip.Level)
         {
             case TipLevel.Ok: (lv, lvBrush) = ("cfg_pre_lv_ok", "SwAccBrush"); break;
-            case TipLevel.Change: (lv, lvBrush) = ("cfg_pre_lv_change", "SwWarnBrush"); break;
+            case TipLevel.Change: case TipLevel.Wrong: (lv, lvBrush) = ("cfg_pre_lv_change", "SwWarnBrush"); break;
             case TipLevel.Consider: (lv, lvBrush) = ("cfg_pre_lv_consider", "SwMutedBrush"); break;
             case TipLevel.Test: (lv, lvBrush) = ("cfg_pre_lv_test", "SwMutedBrush"); break;
             case TipLevel.Info: (lv, lvBrush) = ("cfg_pre_lv_info", "SwMutedBrush"); break;
@@ -124,7 +124,7 @@ public sealed partial class ConfiguratorView
         badge.VerticalAlignment = VerticalAlignment.Top;
         Grid.SetColumn(badge, 1);
         row.Children.Add(badge);
-        string body = tip.Why + (tip.Level == TipLevel.Change && tip.Recommended.Length > 0
+        string body = tip.Why + (tip.Level is TipLevel.Change or TipLevel.Wrong && tip.Recommended.Length > 0
             ? " " + Tf("cfg_pre_rec", tip.Recommended) : "");
         TextBlock t2 = new() { Text = body, FontSize = 11.5, Foreground = Res<Brush>("SwDimBrush"), TextWrapping = TextWrapping.Wrap };
         Grid.SetRow(t2, 1);
