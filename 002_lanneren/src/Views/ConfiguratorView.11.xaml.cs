@@ -99,7 +99,7 @@ public sealed partial class ConfiguratorView : UserControl
 
         // In-test rows in BOTH tiers. No "free / Pro" labels — a token on
         // consent screens is the opposite of the posture.
-        var inTest = AdvItems.Where(x => pro || !x.Item4).ToList();
+        var (inTest, canTest) = SplitTests(AdvItems, a, pro);
         col.Children.Add(Header(T("cfg_cov_in"), "SwAccBrush",
                                         Tf("cfg_cov_in_sub", inTest.Count)));
         var inWrap = new lanneren.Core.Compat.WrapPanel();
@@ -111,10 +111,8 @@ public sealed partial class ConfiguratorView : UserControl
                                         T("cfg_cov_pro_session"), true, false));
         col.Children.Add(inWrap);
 
-        // Pro-flagged items show here only in the free tier, so for Pro this list is empty and the
-        // whole section is skipped. That also makes the pro branch of the subtitle below
-        // unreachable.
-        var canTest = AdvItems.Where(x => x.Item4 && !pro).ToList();
+        // The tests this run leaves out (not in the scope, switched off, or PRO-only without a
+        // licence); the section is skipped when every test runs.
         if (canTest.Count > 0)
         {
             col.Children.Add(Header(T("cfg_cov_can"), "SwMutedBrush",
