@@ -481,6 +481,13 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
         ApplyStartCommandUi("");
         if (AppStartToolTipText != null)
             AppStartToolTipText.Text = "";
+        // The previous app's installed note, banner and icon go too: an NVIDIA app skips the install
+        // check, and the image loaders below leave the artwork as it is when this app has none.
+        AppInstalledOrAdded.Visibility = Visibility.Collapsed;
+        AppHeroIconLoaded.Visibility = Visibility.Collapsed;
+        if (Right_image != null)
+            Right_image.Source = null;
+        HeroAppIcon?.ClearValue(Border.BackgroundProperty);
         func_instruction.Visibility = Visibility.Collapsed;
         if (Instruction_List != null)
         {
