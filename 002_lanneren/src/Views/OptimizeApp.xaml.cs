@@ -186,6 +186,10 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
             }
             EnsureLocalSteamApp();
             ApplyCatalogFilter(SearchGame?.Text);
+            // The installed scan below (FindGame.FindGameExeByAppId) and the icon lookups read the
+            // catalogue from App.appslist, so it holds this list before they run.
+            if (AppCurrent is not null)
+                AppCurrent.appslist = apps;
 
             // The installed scan runs on a worker thread, so it reads a copy instead of the list
             // the UI thread clears and refills.
@@ -228,8 +232,6 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
             ApplyFoundOnPcUi();
 
             NewlyAddedAppsDock.Visibility = _newlyAdded.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
-            if (AppCurrent is not null)
-                AppCurrent.appslist = apps;
 
             ApplyAppCatalogLiteBanners();
             // Deliberately not awaited: icons fill in while banners load, and the two run
