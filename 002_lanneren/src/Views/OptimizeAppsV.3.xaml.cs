@@ -522,6 +522,9 @@ public sealed partial class OptimizeAppsV : UserControl, IDisposable, ITrayResto
                 InstallFolder.Text = IsPl() ? "GPU NVIDIA wykryte" : "NVIDIA GPU detected";
                 InstallFolder.Visibility = Visibility.Visible;
             }
+            // The folder line holds no folder here, so the previous app's 'Open folder' goes.
+            if (OpenFolder != null)
+                OpenFolder.Visibility = Visibility.Collapsed;
             BackupConfig_new.Visibility = Visibility.Collapsed;
             BackupFolder_new.Visibility = Visibility.Collapsed;
         }
