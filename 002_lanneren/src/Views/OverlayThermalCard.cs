@@ -206,6 +206,10 @@ public sealed partial class OverlayThermalCard : UserControl
         ScaleLabel.Text = Core.LangExtension.Get("overlay_chip_size", null) + ": " + (int)ScaleSlider.Value + "%";
         OpacityLabel.Text = Core.LangExtension.Get("overlay_chip_opacity", null) + ": " + (int)OpacitySlider.Value + "%";
         HoverLabel.Text = Core.LangExtension.Get("overlay_chip_hover", null) + ": " + (int)HoverSlider.Value + "%";
+        ThermalSwitch.Header = Core.LangExtension.Get("overlay_tab_thermal", null);
+        LoadSwitch.Header = Core.LangExtension.Get("overlay_thermal_load_alert", null);
+        ModeAlways.Content = Core.LangExtension.Get("overlay_thermal_mode_always", null);
+        ModeAlert.Content = Core.LangExtension.Get("overlay_thermal_mode_alert", null);
     }
 
     // Resets the plaque's saved position.
