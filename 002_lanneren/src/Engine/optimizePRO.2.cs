@@ -538,6 +538,8 @@ namespace lanneren.Engine
             LastKnownFullScrenApp = targetApp;
             if (retarget) ProHistoryRetarget();
             else try { lanneren.Engine.Session.ProSessionHistory.Begin(SessionGameName); } catch { }
+            // The start the session panel's and the overlay's running time count from (a retarget goes on).
+            if (!retarget) _sessionSinceUtc = DateTime.UtcNow;
             // The memory available before the session's passes, which its RAM tile compares with the sample at the exit.
             if (!retarget) try { _ramSampleBeforeEnter = ProSessionTestMetrics.GetAvailablePhysicalBytes(); } catch { }
             // The spoken cue of the PRO page's voice switch: a session starts (a retarget goes on quietly).
@@ -563,6 +565,7 @@ namespace lanneren.Engine
                 try { if ((Application.Current as App)?.ProSessionStatsToast == true) ProSessionStatsToast.Offer(metrics); } catch { }
             }
             optimizeSTATUS = _proSessionActive = false;
+            _sessionSinceUtc = DateTime.MinValue;
             LastKnownFullScrenApp = string.Empty;
             Volatile.Write(ref _lastProSessionExitTick, Environment.TickCount);
             await KernelTimer_OFF();

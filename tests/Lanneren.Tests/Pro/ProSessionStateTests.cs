@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Lanneren.Tests.Pro;
 
-// The PRO session's on/off state: what the engine, the app's readers and the live switch see once a session is entered.
+// The PRO session's on/off state: what the engine, the app's readers and the live switch see once a session is entered, and its running time.
 public class ProSessionStateTests
 {
     private static Task Call(optimizePRO pro, string name, params object[] args) =>
@@ -33,6 +33,25 @@ public class ProSessionStateTests
             await Call(pro, "ExitProSessionAsync");
             Assert.False(pro.SessionActive);
             Assert.False(app.optimizeagressivepro);
+        }
+        finally { ProSessionEndAndAffinityTests.EndRuntime(); }
+    }
+
+    [Fact]
+    public async Task An_entered_session_counts_its_running_time_from_the_entry_and_a_left_one_none()
+    {
+        var pro = ProSessionEndAndAffinityTests.Pro();
+        int pid = Environment.ProcessId;
+        pro.FullScreenApp = pid.ToString();
+        ProSessionEndAndAffinityTests.ProfileFor(System.Diagnostics.Process.GetCurrentProcess().ProcessName, new ProSettingsSnapshot { KillList = false });
+        try
+        {
+            var before = DateTime.UtcNow;
+            await Call(pro, "EnterProSessionAsync", pid.ToString());
+            Assert.InRange(pro.SessionSinceUtc, before, DateTime.UtcNow);
+
+            await Call(pro, "ExitProSessionAsync");
+            Assert.Equal(DateTime.MinValue, pro.SessionSinceUtc);
         }
         finally { ProSessionEndAndAffinityTests.EndRuntime(); }
     }
