@@ -413,7 +413,7 @@ namespace lanneren.Engine
 
         // ── session report and the live switches' actions ──
 
-        /// <summary>After entering: the RAM now available against the sample taken before, and the session flags.</summary>
+        /// <summary>After entering: the RAM now available against the sample taken before, the paused and closed counts, and the session flags.</summary>
         private void CaptureTestMetricsAfterEnter()
         {
             var m = _testMetrics;
@@ -421,6 +421,8 @@ namespace lanneren.Engine
             m.SessionActive = _proSessionActive;
             m.ExplorerKilled = _explorerKilledThisSession;
             lock (SuspendedProcessesThisSession) m.SuspendedCount = SuspendedProcessesThisSession.Count;
+            // The session stats' Close tile: the names the session's kill passes closed.
+            lock (_killRelaunchSync) m.KilledCount = _killedThisSession.Count;
             if (_ramSampleBeforeEnter > 0 && OsMemoryInfo.TryRead(out _, out double availGb, out _))
             {
                 m.HasRamSample = true;

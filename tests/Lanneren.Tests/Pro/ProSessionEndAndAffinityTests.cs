@@ -12,7 +12,7 @@ namespace Lanneren.Tests.Pro;
 // A PRO session's end in the history, the core layout its affinity pass pins, the catalog switches
 // it enters with, the loop delays the settings share carries, the detection switches and fullscreen mode
 // the scan loop starts with (and its idle delay), the suspend pass following the page's suspend list switch, and the page's
-// session tweaks (game priority) a session enters with, its loop delay and MMCSS level, a custom profile's settings, and the stats tiles it ends with.
+// session tweaks (game priority) a session enters with, its loop delay and MMCSS level, a custom profile's settings, and the stats tiles it ends with (CPU, Close).
 // A session moved on to a game on the Default drops the first game's custom profile; a custom profile's session reads that profile's own lists.
 public class ProSessionEndAndAffinityTests
 {
@@ -289,6 +289,30 @@ public class ProSessionEndAndAffinityTests
             await Call(pro, "ExitProSessionAsync");
             EndRuntime();
             foreach (var p in new[] { kill, freeze }) { if (!p.HasExited) p.Kill(); Directory.Delete(Path.GetDirectoryName(p.StartInfo.FileName)!, true); }
+        }
+    }
+
+    [Fact]
+    public async Task A_session_ends_with_the_close_tile_of_the_processes_its_kill_pass_closed()
+    {
+        if (OperatingSystem.IsWindows()) return;
+        ProDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-prokilled-").FullName);
+        using var kill = StandIn();
+        ProfileFor(Process.GetCurrentProcess().ProcessName, new ProSettingsSnapshot { KillProcesses = { kill.ProcessName } });
+        var pro = Pro();
+        try
+        {
+            await Call(pro, "EnterProSessionAsync", Environment.ProcessId.ToString());
+            Assert.True(kill.WaitForExit(5000));
+            var stats = (ProSessionTestMetrics)typeof(optimizePRO).GetMethod("ProHistorySnapshot", Inst)!.Invoke(pro, null)!;
+            Assert.Contains(stats.EnumerateTiles(false), t => t.Title == "Close" && t.Value == "1");
+        }
+        finally
+        {
+            await Call(pro, "ExitProSessionAsync");
+            EndRuntime();
+            if (!kill.HasExited) kill.Kill();
+            Directory.Delete(Path.GetDirectoryName(kill.StartInfo.FileName)!, true);
         }
     }
 
