@@ -610,7 +610,6 @@ namespace lanneren.Engine
                 // session are not relaunched or skipped by mistake.
                 KillRelaunchStore.BeginFreshSession();
                 BeginFreshKillSessionTracking();
-                SuspendedProcessesThisSession.Clear();
 
                 var optimizepc = new OptimizePC();
 
@@ -621,7 +620,7 @@ namespace lanneren.Engine
                 lanneren.Engine.Management.CpuStateManager.EnablePerformanceBoost();
 
                 // Resume runs after the suspend pass inside the affinity step and uses the set
-                // that pass filled, so processes are suspended and resumed again on entry.
+                // that pass filled (with the names a retargeted session held), so processes are suspended and resumed again on entry.
                 await ResumeSuspendedProcessesAsync(optimizepc);
 
                 if (snapshot.KillProcessONOFF)
@@ -1163,6 +1162,9 @@ namespace lanneren.Engine
                     if (ProcessSkipLists.IsSkipped(suspendSkipSet, proc)) continue;
 
                     var norm = ProcessSkipLists.NormalizeName(proc);
+                    // A name this session already holds is not suspended again: Windows counts each suspend and the
+                    // exit resumes a name once, so a second suspend (a live switch's pass) would leave it frozen.
+                    if (SuspendedProcessesThisSession.Contains(norm)) continue;
                     if (!IsProcessRunning(norm)) continue;
 
                     SuspendProcess(proc, optimizepc);
