@@ -538,6 +538,8 @@ namespace lanneren.Engine
             LastKnownFullScrenApp = targetApp;
             if (retarget) ProHistoryRetarget();
             else try { lanneren.Engine.Session.ProSessionHistory.Begin(SessionGameName); } catch { }
+            // The start the session panel's and the overlay's running time count from (a retarget goes on).
+            if (!retarget) _sessionSinceUtc = DateTime.UtcNow;
             // The memory available before the session's passes, which its RAM tile compares with the sample at the exit.
             if (!retarget) try { _ramSampleBeforeEnter = ProSessionTestMetrics.GetAvailablePhysicalBytes(); } catch { }
             // The spoken cue of the PRO page's voice switch: a session starts (a retarget goes on quietly).
@@ -563,6 +565,7 @@ namespace lanneren.Engine
                 try { if ((Application.Current as App)?.ProSessionStatsToast == true) ProSessionStatsToast.Offer(metrics); } catch { }
             }
             optimizeSTATUS = _proSessionActive = false;
+            _sessionSinceUtc = DateTime.MinValue;
             LastKnownFullScrenApp = string.Empty;
             Volatile.Write(ref _lastProSessionExitTick, Environment.TickCount);
             await KernelTimer_OFF();
@@ -607,7 +610,6 @@ namespace lanneren.Engine
                 // session are not relaunched or skipped by mistake.
                 KillRelaunchStore.BeginFreshSession();
                 BeginFreshKillSessionTracking();
-                SuspendedProcessesThisSession.Clear();
 
                 var optimizepc = new OptimizePC();
 
@@ -618,7 +620,7 @@ namespace lanneren.Engine
                 lanneren.Engine.Management.CpuStateManager.EnablePerformanceBoost();
 
                 // Resume runs after the suspend pass inside the affinity step and uses the set
-                // that pass filled, so processes are suspended and resumed again on entry.
+                // that pass filled (with the names a retargeted session held), so processes are suspended and resumed again on entry.
                 await ResumeSuspendedProcessesAsync(optimizepc);
 
                 if (snapshot.KillProcessONOFF)
@@ -1160,6 +1162,9 @@ namespace lanneren.Engine
                     if (ProcessSkipLists.IsSkipped(suspendSkipSet, proc)) continue;
 
                     var norm = ProcessSkipLists.NormalizeName(proc);
+                    // A name this session already holds is not suspended again: Windows counts each suspend and the
+                    // exit resumes a name once, so a second suspend (a live switch's pass) would leave it frozen.
+                    if (SuspendedProcessesThisSession.Contains(norm)) continue;
                     if (!IsProcessRunning(norm)) continue;
 
                     SuspendProcess(proc, optimizepc);
