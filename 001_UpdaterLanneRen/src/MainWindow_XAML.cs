@@ -313,6 +313,7 @@ namespace Updater_LanneRen {
                         ShowProgressUi();
                         bool verifyok = await VerifyCheckedAsync();
                         if (!verifyok) {
+                            HideRetryDownloadBtn();
                             return;
                         }
                         await Task.Delay(1200);
@@ -405,6 +406,7 @@ namespace Updater_LanneRen {
             ShowProgressUi();
             bool ok = await VerifyCheckedAsync();
             if (!ok) {
+                HideRetryDownloadBtn();
                 ShowRepairButtons();
                 return;
             }
