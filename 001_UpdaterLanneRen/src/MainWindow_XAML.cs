@@ -519,6 +519,9 @@ namespace Updater_LanneRen {
                 if (deltaOk) {
                     return true;
                 }
+                if (_restartDownload) {
+                    return false;
+                }
                 Dispatcher.Invoke(() => SetProgressUi(0, "Delta unavailable - full package..."));
             }
             return await UpdateAppByDownloadZipAndExtractAsync();
