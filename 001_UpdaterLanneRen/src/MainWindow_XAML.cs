@@ -527,10 +527,14 @@ namespace Updater_LanneRen {
             return await UpdateAppByDownloadZipAndExtractAsync();
         }
 
-        // Every Verify (the button, --verify, or one asked for during an update): a failure is a failed check.
+        // Every Verify (the button, --verify, or one asked for during an update): a failure is a failed check;
+        // a download cancelled by Retry download runs the check again.
         private async Task<bool> VerifyCheckedAsync() {
             try {
                 return await VerifyFilesAsync();
+            } catch (OperationCanceledException) when (_restartDownload) {
+                _restartDownload = false;
+                return await VerifyCheckedAsync();
             } catch (Exception ex) {
                 Console.WriteLine("Verify failed: " + ex.Message);
                 await SetStatusAsync("Check failed");
