@@ -544,6 +544,7 @@ namespace Updater_LanneRen {
 
         private async Task<bool> VerifyFilesAsync() {
             await SetStatusAsync("Checking files...");
+            Dispatcher.Invoke(() => HideDeltaFiles());
             string manifest = await Task.Run(() => UpdaterApi.UpdateManifest());
             UpdatePlanDto? plan = UpdatePlanDto.TryParse(manifest);
             if (plan is null || plan.Mode is null || plan.Mode.Equals("legacy", StringComparison.OrdinalIgnoreCase) || plan.Files is null || plan.Files.Count == 0) {
