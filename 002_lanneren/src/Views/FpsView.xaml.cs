@@ -68,6 +68,7 @@ public sealed partial class FpsView : UserControl
                 "off" => LangExtension.Get("fps_status_off", "FPS measuring is switched off"),
                 "paused" => LangExtension.Get("fps_status_paused", "Measuring paused"),
                 "err" or "etw-fail" => LangExtension.Get("fps_status_fail", "Could not read the game's frames"),
+                var s when s.StartsWith("pm-get", StringComparison.Ordinal) => LangExtension.Get("fps_status_wait", "Looking for game frames"),
                 _ => LangExtension.Get("fps_status_idle", "No game is being measured"),
             };
             ShowFigures(0, 0);

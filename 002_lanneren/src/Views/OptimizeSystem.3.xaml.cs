@@ -459,8 +459,12 @@ namespace lanneren.Views
             OverlayRegistryBlock(Rec_TransferInternet, OptimizeTransferInternet, reason, !isOn);
         }
 
+        // The page's enabled state as SetControlsEnabled last set it (a finished switch's sub-options follow it).
+        private bool _controlsEnabled = true;
+
         private void SetControlsEnabled(bool isEnabled)
         {
+            _controlsEnabled = isEnabled;
             FixPrivacySettings.IsEnabled = isEnabled;
             BlockTelemetryandSomeAdds.IsEnabled = isEnabled;
             UserInterface.IsEnabled = isEnabled;

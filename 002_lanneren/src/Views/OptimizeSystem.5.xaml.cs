@@ -136,8 +136,9 @@ namespace lanneren.Views
                         RelayoutOptSysCards();
                     }
                     // The sub-options of the mouse, Explorer and telemetry switches follow the
-                    // switch as it now stands (usable after turning on, locked after a revert).
-                    SetExtrasEnabled(true);
+                    // switch as it now stands (usable after turning on, locked after a revert), within the page's
+                    // enabled state (a batch that locked the page keeps them locked).
+                    SetExtrasEnabled(_controlsEnabled);
                     // The choice is saved per setting (intent kept as it is), so the start-up heal
                     // re-applies what the page now shows.
                     if (ok)

@@ -91,6 +91,7 @@ public sealed partial class SettingsV : UserControl
 
     private async void BtnImportSettings_Click(object sender, RoutedEventArgs e)
     {
+        AppProfileService.ImportOutcome? imported = null;
         try
         {
             var picker = new FileOpenPicker();
@@ -100,7 +101,7 @@ public sealed partial class SettingsV : UserControl
             var file = await picker.PickSingleFileAsync();
             if (file is null) return;
 
-            var imported = AppProfileService.ImportSettings(file.Path);
+            imported = AppProfileService.ImportSettings(file.Path);
             // A settings file that also carries profiles is routed entirely to the profile
             // importer, and the restart prompt below is skipped.
             if (imported.HasProfiles)
@@ -131,7 +132,8 @@ public sealed partial class SettingsV : UserControl
             if (await dlg.ShowAsync() == ContentDialogResult.Primary)
                 App.RestartApplication();
         }
-        catch (Exception ex) { StatusLog.Err($"Settings import: {ex.Message}"); SettingsDataStatus.Text = LangExtension.Get("settings_share_import_fail"); }
+        // A failure after the import (the restart prompt) leaves the imported line.
+        catch (Exception ex) { StatusLog.Err($"Settings import: {ex.Message}"); if (imported is null) SettingsDataStatus.Text = LangExtension.Get("settings_share_import_fail"); }
     }
 
     private static Task WaitClosedAsync(Window window)
