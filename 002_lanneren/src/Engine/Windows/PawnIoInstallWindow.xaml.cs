@@ -144,12 +144,20 @@ public sealed partial class PawnIoInstallWindow : AppWindowBase
 
     private void Finish(PawnIoInstallOutcome outcome)
     {
-        if (_finished) return;
+        // After a Restarting outcome, Later and the close button close the window.
+        if (_finished) { SafeDismiss(); return; }
         _finished = true;
         _outcome = outcome;
         Completed?.Invoke(_outcome);
-        // A Restarting outcome leaves the window open.
+        // A Restarting outcome leaves the window open on its restart note, with the spinner
+        // stopped and Later and the close button enabled again.
         if (outcome != PawnIoInstallOutcome.Restarting)
             SafeDismiss();
+        else
+        {
+            _busy = false;
+            SetBusyUi(false, StatusText.Text);
+            InstallButton.IsEnabled = false;
+        }
     }
 }
