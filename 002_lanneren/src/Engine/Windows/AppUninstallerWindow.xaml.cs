@@ -181,6 +181,7 @@ namespace lanneren.Engine.Windows
                 _rows.Clear();
                 foreach (var target in targets) _rows.Add(new UninstallRow(target));
                 UpdateStats();
+                EndLog(); // the HUD goes first, so ApplyFilter can show the empty state for an empty list
                 ApplyFilter();
                 LoadIconsAsync([.. _rows], ++_iconEpoch);
             }
