@@ -149,11 +149,10 @@ public sealed partial class DiskUsageWindow : lanneren.Core.Compat.AppWindowBase
         var hwndOwner = WindowNative.GetWindowHandle(this);
         var target = NativeFileDialog.PickFolder(hwndOwner, T("Gdzie przenieść?", "Move where?"), null);
         if (string.IsNullOrWhiteSpace(target)) return;
-        // Normalising to one trailing backslash makes the StartsWith test match whole path
-        // segments, so a target inside a picked folder is caught; whether a picked folder's own
-        // path needs the same separator is not settled here.
+        // Both sides end in one backslash, so the StartsWith test matches whole path segments: a
+        // target inside a picked folder is caught, a sibling such as C:\Games2 for C:\Games is not.
         var full = Path.GetFullPath(target).TrimEnd('\\') + "\\";
-        if (removable.Any(n => full.StartsWith(n.FullPath, StringComparison.OrdinalIgnoreCase)))
+        if (removable.Any(n => full.StartsWith(n.FullPath.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)))
         {
             ScanStatus.Text = T("Nie da się przenieść folderu do niego samego.", "A folder cannot be moved into itself.");
             return;
