@@ -91,9 +91,18 @@ public sealed partial class KillRelaunchAskToast : AppWindowBase
         var pending = _pending.ToList();
         AppWindow.Hide();
         KillRelaunchStore.LaunchPending(pending);
+        Answered(pending);
     }
 
-    private void NoButton_Click(object sender, RoutedEventArgs e) => AppWindow.Hide();
+    private void NoButton_Click(object sender, RoutedEventArgs e)
+    {
+        AppWindow.Hide();
+        Answered(_pending);
+    }
+
+    /// <summary>An answer (Yes or No) acknowledges the list, so the next session end does not offer it again.</summary>
+    private static void Answered(IReadOnlyList<KillRelaunchPending> pending)
+        => (Application.Current as App)?.optimizeProApp?.AckKillRelaunchAsk(pending);
 
     private void PreviewButton_Click(object sender, RoutedEventArgs e)
     {
