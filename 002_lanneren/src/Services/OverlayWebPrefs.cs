@@ -909,8 +909,9 @@ internal static partial class OverlayWebPrefs
         return nodes.Where(n => n.Items != null).Any(f => RemoveNode(f.Items!, id));
     }
 
+    /// <summary>An empty folder id means the top level of the bar.</summary>
     public static void MoveToFolder(string url, string folderId)
-    { lock (Gate) { var s = Load(); var folder = FolderItems(s, folderId); var hit = Walk(s.Marks).Concat(Walk(s.Other)).FirstOrDefault(e => string.Equals(e.Url, url, StringComparison.OrdinalIgnoreCase)); if (folder == null || hit == null) return; hit = Clone(hit); RemoveEverywhere(s.Marks, e => string.Equals(e.Url, url, StringComparison.OrdinalIgnoreCase)); RemoveEverywhere(s.Other, e => string.Equals(e.Url, url, StringComparison.OrdinalIgnoreCase)); folder.Add(hit); Save(); } }
+    { lock (Gate) { var s = Load(); var folder = FolderItems(s, folderId.Length > 0 ? folderId : null); var hit = Walk(s.Marks).Concat(Walk(s.Other)).FirstOrDefault(e => string.Equals(e.Url, url, StringComparison.OrdinalIgnoreCase)); if (folder == null || hit == null) return; hit = Clone(hit); RemoveEverywhere(s.Marks, e => string.Equals(e.Url, url, StringComparison.OrdinalIgnoreCase)); RemoveEverywhere(s.Other, e => string.Equals(e.Url, url, StringComparison.OrdinalIgnoreCase)); folder.Add(hit); Save(); } }
     public static void RemoveMark(string url) { lock (Gate) { var s = Load(); if (RemoveEverywhere(s.Marks, e => string.Equals(e.Url, url, StringComparison.OrdinalIgnoreCase)) + RemoveEverywhere(s.Other, e => string.Equals(e.Url, url, StringComparison.OrdinalIgnoreCase)) > 0) Save(); } }
     /// <summary>Reorders within the bar itself, never into a folder.</summary>
     public static void MoveMark(string url, int to) { MoveNode(e => e.Items == null && string.Equals(e.Url, url, StringComparison.OrdinalIgnoreCase), to); }

@@ -30,4 +30,23 @@ public class OverlayWebShelfTests
         Assert.Equal(1, OverlayWebPrefs.IndexOf(list, "https://site.example/"));
         Assert.Equal(-1, OverlayWebPrefs.IndexOf(list, ""));
     }
+
+    // The star flyout's 'Bookmarks bar' choice and the bookmark menu's 'Move to the bar' hand
+    // MoveToFolder an empty folder id: the bookmark leaves its folder for the bar's top level.
+    [Fact]
+    public void Moving_a_bookmark_to_the_bar_takes_it_out_of_its_folder()
+    {
+        const string url = "https://move-to-bar.example/";
+        var folder = OverlayWebPrefs.AddFolder("move-to-bar test");
+        OverlayWebPrefs.ToggleMark(url, "move-to-bar");
+        OverlayWebPrefs.MoveToFolder(url, folder);
+        Assert.Equal(folder, OverlayWebPrefs.MarkEntry(url)!.ParentId);
+
+        OverlayWebPrefs.MoveToFolder(url, "");
+
+        Assert.Null(OverlayWebPrefs.MarkEntry(url)!.ParentId);
+        Assert.Contains(OverlayWebPrefs.Marks(), e => e.Url == url);
+        OverlayWebPrefs.RemoveMark(url);
+        OverlayWebPrefs.RemoveFolder(folder);
+    }
 }
