@@ -137,15 +137,15 @@ internal static partial class OverlayWebPrefs
     public static int IndexOf(List<Entry> list, string idOrUrl) =>
         list.FindIndex(e => e.Id == idOrUrl || (!e.IsFolder && string.Equals(e.Url, idOrUrl, StringComparison.OrdinalIgnoreCase)));
 
-    /// <summary>Stores the bar in the order of these ids (a dragged chip); entries without an id
-    /// keep their place after them.</summary>
+    /// <summary>Stores the bar in the order of these keys, a folder's id or a bookmark's address
+    /// (a dragged chip); entries not named keep their place after them.</summary>
     public static void Restwithout(List<string> ids)
     {
         lock (Gate)
         {
             var s = Load();
-            var ordered = s.Marks.Where(e => e.Id != null && ids.Contains(e.Id)).OrderBy(e => ids.IndexOf(e.Id!)).ToList();
-            ordered.AddRange(s.Marks.Where(e => e.Id == null || !ids.Contains(e.Id)));
+            var ordered = s.Marks.Where(e => ids.Contains(e.Id ?? e.Url)).OrderBy(e => ids.IndexOf(e.Id ?? e.Url)).ToList();
+            ordered.AddRange(s.Marks.Where(e => !ids.Contains(e.Id ?? e.Url)));
             s.Marks.Clear();
             s.Marks.AddRange(ordered);
             Save();

@@ -285,6 +285,7 @@ public sealed partial class OverlayWebCard : UserControl
             Background = new SolidColorBrush(Colors.Transparent),
         };
         AutomationProperties.SetName(button, folder.Title);
+        button.Tag = folder.Id;
         MenuFlyout flyout = new() { MenuFlyoutPresenterStyle = Res("SwFlyoutPresenter") as Style, ShouldConstrainToRootBounds = false };
         List<OverlayWebPrefs.Entry> items = folder.Items;
         button.Click += (_, _) =>
@@ -349,6 +350,7 @@ public sealed partial class OverlayWebCard : UserControl
             Foreground = Brush("SwFgBrush"), VerticalAlignment = VerticalAlignment.Center });
         Border chip = new() { Child = inner, Padding = new Thickness(8, 4, 10, 4), CornerRadius = new CornerRadius(6),
             Background = new SolidColorBrush(Colors.Transparent), MinHeight = 28 };
+        chip.Tag = url;
         ToolTipService.SetToolTip(chip, title == url ? url : title + "\n" + url);
         AutomationProperties.SetName(chip, title);
         chip.PointerEntered += (_, _) => chip.Background = Brush("SwSurfaceDim");
@@ -358,10 +360,10 @@ public sealed partial class OverlayWebCard : UserControl
         // Only the left button starts a drag. Right-click must stay free for the context flyout.
         chip.PointerPressed += (_, args) => { if (args.GetCurrentPoint(chip).Properties.IsLeftButtonPressed) chip.CapturePointer(args.Pointer); };
         chip.PointerMoved += (_, args) => { if (chip.PointerCaptures?.Count > 0) MoveChip(chip, args.GetCurrentPoint(_barPanel).Position.X); };
-        // Only a drag that held capture until release is persisted. The order is read back from
-        // OverlayWebPrefs.Marks() and limited to entries with a non-empty Id, then the bar is
-        // rebuilt.
-        chip.PointerReleased += (_, _) => { if (chip.PointerCaptures?.Count > 0) { chip.ReleasePointerCaptures(); OverlayWebPrefs.Restwithout(OverlayWebPrefs.Marks().Select(x => x.Id ?? "").Where(y => y.Length > 0).ToList()); PaintBar(); } };
+        // Only a drag that held capture until release is persisted. The order is read from the
+        // chips as MoveChip left them (each carries its address or folder id in Tag) before the
+        // capture goes, then the bar is rebuilt.
+        chip.PointerReleased += (_, _) => { if (chip.PointerCaptures?.Count > 0) { var order = _barPanel.Children.OfType<FrameworkElement>().Select(c => c.Tag as string ?? "").Where(y => y.Length > 0).ToList(); chip.ReleasePointerCaptures(); OverlayWebPrefs.Restwithout(order); PaintBar(); } };
         // Losing capture without a release repaints from the stored order, which discards the
         // visual reorder.
         chip.PointerCaptureLost += (_, _) => PaintBar();        // anulowanie też oddaje porządek zachowany

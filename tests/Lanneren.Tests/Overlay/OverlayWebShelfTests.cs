@@ -49,4 +49,23 @@ public class OverlayWebShelfTests
         OverlayWebPrefs.RemoveMark(url);
         OverlayWebPrefs.RemoveFolder(folder);
     }
+
+    // A chip dragged along the bar hands the bar's new order as its chips' keys: bookmarks by
+    // address (they have no id), folders by id.
+    [Fact]
+    public void A_dragged_bookmark_chip_stores_the_bars_new_order()
+    {
+        const string a = "https://drag-a.example/", b = "https://drag-b.example/";
+        OverlayWebPrefs.ToggleMark(a, "drag-a");
+        OverlayWebPrefs.ToggleMark(b, "drag-b");
+        var folder = OverlayWebPrefs.AddFolder("drag test");
+
+        OverlayWebPrefs.Restwithout([b, folder, a]);
+
+        var bar = OverlayWebPrefs.Marks();
+        Assert.Equal([0, 1, 2], new[] { b, folder, a }.Select(k => OverlayWebPrefs.IndexOf(bar, k)));
+        OverlayWebPrefs.RemoveMark(a);
+        OverlayWebPrefs.RemoveMark(b);
+        OverlayWebPrefs.RemoveFolder(folder);
+    }
 }
