@@ -250,7 +250,9 @@ public sealed partial class OverlayWebCard
                     else html.Append(indent).Append("<DT><A HREF=\"").Append(System.Net.WebUtility.HtmlEncode(e.Url)).Append("\">").Append(title).Append("</A>\n");
                 }
             }
-            Write(OverlayWebPrefs.Marks(), "    ");
+            // The bar's tree, then 'Other bookmarks' as one folder, as the bar shows it.
+            var other = OverlayWebPrefs.Other();
+            Write(other.Count == 0 ? OverlayWebPrefs.Marks() : OverlayWebPrefs.Marks().Append(new OverlayWebPrefs.Entry { Title = LangExtension.Get("overlay_web_folder_other", "Other bookmarks"), Items = other }), "    ");
             html.Append("</DL><p>\n");
             var path = Path.Combine(DownloadDir(), "bookmarks.html");
             File.WriteAllText(path, html.ToString());
