@@ -187,7 +187,7 @@ public sealed partial class OverlayWebCard
     {
       // Firefox profiles are read through a snapshot with an 8 second limit; other engines use the
       // shared bookmark reader.
-      var (bookmarks, folderList) = OverlayWebImport.Bookmarks(source);
+      var (bookmarks, folderList) = await Task.Run(() => OverlayWebImport.Bookmarks(source));
       bookmarked = OverlayWebPrefs.ImportMarks(bookmarks, folderList);
       // folders counts the source's folder list, not how many folders ImportMarks actually
       // created.
@@ -198,15 +198,16 @@ public sealed partial class OverlayWebCard
     {
       // renamed counts renamed entries reported by the reader and added holds the entries handed
       // on to the history import.
-      var (added, renamed) = (OverlayWebImport.History(source), 0);
+      var (added, renamed) = (await Task.Run(() => OverlayWebImport.History(source)), 0);
       names = renamed;
       info = OverlayWebPrefs.ImportHistory(added);
     }
 
     var imported = 0;
     // Extensions are imported on every run, whatever the bookmark and history flags say; a run
-    // with both false imports only extensions.
-    foreach (var found in source.Firefox ? new List<OverlayWebImport.Found>() : OverlayWebImport.Extensions(source))
+    // with both false imports only extensions. The source's files are read on a worker thread;
+    // the installs stay on the UI thread, which the engine's views (AnyCore) belong to.
+    foreach (var found in source.Firefox ? new List<OverlayWebImport.Found>() : await Task.Run(() => OverlayWebImport.Extensions(source)))
     {
       // A failed install of one extension is counted as missing and the loop continues with the
       // rest.
@@ -289,10 +290,10 @@ public sealed partial class OverlayWebCard
       var source = sources[pick.SelectedIndex];
       try
       {
-        // The import runs on a worker thread; the checkbox states are read here on the UI thread
-        // before the work starts.
-        status.Text = await Task.Run(async () => await ImportAsync(
-          source, marks.IsChecked.GetValueOrDefault(), histCheck.IsChecked.GetValueOrDefault()));
+        // The import reads the source's files on a worker thread (ImportAsync); the checkbox
+        // states are read here on the UI thread before the work starts.
+        status.Text = await ImportAsync(
+          source, marks.IsChecked.GetValueOrDefault(), histCheck.IsChecked.GetValueOrDefault());
         RefreshAll();
       }
       catch (Exception ex) { status.Text = string.Format(LangExtension.Get("overlay_web_import_failed_from"), source.Name, ex.Message); }
@@ -371,7 +372,7 @@ public sealed partial class OverlayWebCard
         "WebCtaImport_" + src.Key, async card =>
       {
         card.IsEnabled = false;
-        _ctaStatus = await Task.Run(async () => await ImportAsync(src, true, true));
+        _ctaStatus = await ImportAsync(src, true, true);
         RefreshAll();
       }));
     if (!OverlayWebDefault.IsDefault())
@@ -389,7 +390,7 @@ public sealed partial class OverlayWebCard
       // ElementAtOrDefault yields null when the list has shrunk.
       var source = withExtensions >= 0 ? OverlayWebImport.Sources().ElementAtOrDefault(withExtensions) : null;
       // Both flags are false, so only extensions are imported.
-      var summary = source == null ? "" : await Task.Run(async () => await ImportAsync(source, false, false));
+      var summary = source == null ? "" : await ImportAsync(source, false, false);
       _ctaStatus = $"{summary} {LangExtension.Get(source == null
         ? "overlay_web_ext_hint" : "overlay_web_cta_ext_later")}".Trim();
       RefreshAll();
