@@ -30,4 +30,42 @@ public class OverlayWebShelfTests
         Assert.Equal(1, OverlayWebPrefs.IndexOf(list, "https://site.example/"));
         Assert.Equal(-1, OverlayWebPrefs.IndexOf(list, ""));
     }
+
+    // The star flyout's 'Bookmarks bar' choice and the bookmark menu's 'Move to the bar' hand
+    // MoveToFolder an empty folder id: the bookmark leaves its folder for the bar's top level.
+    [Fact]
+    public void Moving_a_bookmark_to_the_bar_takes_it_out_of_its_folder()
+    {
+        const string url = "https://move-to-bar.example/";
+        var folder = OverlayWebPrefs.AddFolder("move-to-bar test");
+        OverlayWebPrefs.ToggleMark(url, "move-to-bar");
+        OverlayWebPrefs.MoveToFolder(url, folder);
+        Assert.Equal(folder, OverlayWebPrefs.MarkEntry(url)!.ParentId);
+
+        OverlayWebPrefs.MoveToFolder(url, "");
+
+        Assert.Null(OverlayWebPrefs.MarkEntry(url)!.ParentId);
+        Assert.Contains(OverlayWebPrefs.Marks(), e => e.Url == url);
+        OverlayWebPrefs.RemoveMark(url);
+        OverlayWebPrefs.RemoveFolder(folder);
+    }
+
+    // A chip dragged along the bar hands the bar's new order as its chips' keys: bookmarks by
+    // address (they have no id), folders by id.
+    [Fact]
+    public void A_dragged_bookmark_chip_stores_the_bars_new_order()
+    {
+        const string a = "https://drag-a.example/", b = "https://drag-b.example/";
+        OverlayWebPrefs.ToggleMark(a, "drag-a");
+        OverlayWebPrefs.ToggleMark(b, "drag-b");
+        var folder = OverlayWebPrefs.AddFolder("drag test");
+
+        OverlayWebPrefs.Restwithout([b, folder, a]);
+
+        var bar = OverlayWebPrefs.Marks();
+        Assert.Equal([0, 1, 2], new[] { b, folder, a }.Select(k => OverlayWebPrefs.IndexOf(bar, k)));
+        OverlayWebPrefs.RemoveMark(a);
+        OverlayWebPrefs.RemoveMark(b);
+        OverlayWebPrefs.RemoveFolder(folder);
+    }
 }
