@@ -368,9 +368,9 @@ public sealed partial class RequestsView : UserControl
         if (_admin)
         {
             menu.Items.Add(MenuItem(c.Hidden ? L("req_admin_unhide", "Przywróć") : L("req_admin_hide_comment", "Ukryj"), c.Hidden ? "\uE7B3" : "\uED1A", async () => { await AdminOpAsync("comment-hide", c.Id, new() { ["value"] = c.Hidden ? "0" : "1" }); if (_detail != null) await ReloadDetailAsync(_detail.Id); }, false));
-            // The block is sent against the open request's id, or 0 when no detail is open, with
-            // "subscriber" as the target.
-            if (!c.IsMine) menu.Items.Add(MenuItem(L("req_ctx_ban", "Zablokuj autora w zgłoszeniach"), "\uE8F8", () => AdminOpAsync("requests-block", _detail?.Id ?? 0, new() { ["target"] = "subscriber" }), true));
+            // The block names the comment (its id, "subscriber" as the target), so the board bans
+            // that comment's author.
+            if (!c.IsMine) menu.Items.Add(MenuItem(L("req_ctx_ban", "Zablokuj autora w zgłoszeniach"), "\uE8F8", () => AdminOpAsync("requests-block", c.Id, new() { ["target"] = "subscriber" }), true));
             menu.Items.Add(MenuItem(L("req_admin_delete_comment", "Usuń"), "\uE74D", () => AdminOpAsync("comment-delete", c.Id, null), true));
         }
         else if (!string.IsNullOrEmpty(_user) && !c.IsMine) menu.Items.Add(MenuItem(L("req_report", "Zgłoś"), "\uE7C1", () => ReportAsync("comment", c.Id), false));
