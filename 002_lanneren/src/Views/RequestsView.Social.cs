@@ -40,21 +40,21 @@ public sealed partial class RequestsView : UserControl
         if (_detail != null) await ReloadDetailAsync(_detail.Id);
     }
 
-    /// <summary>The context menus' team actions in the board's terms (AdminAsync ops and fields).</summary>
+    /// <summary>The context menus' team actions in the board's terms (AdminAsync ops and fields); delete and block ask first, as the page's own buttons do.</summary>
     private Task RequestsOpAsync(string op, int id, Dictionary<string, string>? extra)
     {
         string Get(string key) => extra != null && extra.TryGetValue(key, out var v) ? v : "";
         switch (op)
         {
             case "comment-hide": return AdminCommentOpAsync(Get("value") == "0" ? "comment_unhide" : "comment_hide", id);
-            case "comment-delete": return AdminCommentOpAsync("comment_delete", id);
+            case "comment-delete": return DeleteCommentAsync(id);
             case "request-status": return AdminOpItem("status", id, new() { ["status"] = Get("status") });
             case "request-category": return AdminOpItem("category", id, new() { ["cat"] = Get("category") });
             case "request-pin": return AdminOpItem("pin", id, new());
             case "request-hide": return AdminOpItem(_items.FirstOrDefault(x => x.Id == id)?.Hidden == true ? "unhide" : "hide", id, new());
             case "request-unhide": return AdminOpItem("unhide", id, new());
-            case "request-delete": return AdminOpItem("delete", id, new());
-            case "requests-block": return AdminOpItem("ban", id, new() { ["type"] = Get("target") == "publisher" ? "request" : "comment" });
+            case "request-delete": return RemoveItemAsync(id);
+            case "requests-block": return BanAuthor(Get("target") == "publisher" ? "request" : "comment", id);
             default: return AdminOpItem(op, id, extra ?? new());
         }
     }

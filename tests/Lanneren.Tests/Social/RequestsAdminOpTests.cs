@@ -29,4 +29,28 @@ public class RequestsAdminOpTests
         }
         finally { ApiAddress.Value = ""; }
     }
+
+    // The menus' delete and block go through the page's confirmation; a view that cannot show it counts as "no".
+    [Theory]
+    [InlineData("request-delete", "")]
+    [InlineData("requests-block", "publisher")]
+    [InlineData("requests-block", "subscriber")]
+    [InlineData("comment-delete", "")]
+    public async Task Delete_and_block_reach_the_board_only_once_confirmed(string menuOp, string target)
+    {
+        UserDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-rop-").FullName);
+        using var server = new ApiServer.ApiServer();
+        server.Start();
+        ApiAddress.Value = server.BaseAddress.ToString();
+        try
+        {
+            var view = (RequestsView)RuntimeHelpers.GetUninitializedObject(typeof(RequestsView));
+            var op = typeof(RequestsView).GetMethod("RequestsOpAsync", BindingFlags.NonPublic | BindingFlags.Instance)!;
+
+            await (Task)op.Invoke(view, new object?[] { menuOp, 7, new Dictionary<string, string> { ["target"] = target } })!;
+
+            Assert.DoesNotContain(server.State.Reports, r => r.Action == "requests_admin");
+        }
+        finally { ApiAddress.Value = ""; }
+    }
 }
