@@ -58,8 +58,7 @@ namespace lanneren.Views
                 first.IsChecked = true;
                 if (current) ApplyComposeCategory();
             }
-            // Admins have no daily limit, so the remaining-count line is left empty for them.
-            ComposeLeft.Text = _admin ? "" : Lf("req_left_today", "Dziś możesz dodać jeszcze: {0}", _left);
+            // The remaining-count line (or the PRO notice) was written by ApplyComposeCategory above.
             ComposeSendBtn.IsEnabled = true;
             ComposeOverlay.Visibility = Visibility.Visible;
             ComposeTitle.Focus(FocusState.Programmatic);
