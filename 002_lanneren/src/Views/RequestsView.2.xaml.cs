@@ -298,8 +298,8 @@ public sealed partial class RequestsView : UserControl
     {
         if (!_admin || _detail == null) return;
         // The id is captured before the dialog so the chosen request is used even if _detail
-        // changes while the dialog is open.
-        var hide = !_detail.Hidden; var id = _detail.Id;
+        // changes while the dialog is open; the direction follows the button's own label.
+        var hide = !_detailHidden; var id = _detail.Id;
         if (!await YesNoAsync(hide
                     ? Lf("req_admin_hide_title", "Ukryć zgłoszenie: „{0}”?", _detail.Title)
                     : Lf("req_admin_unhide_title", "Przywrócić zgłoszenie „{0}”?", _detail.Title),
