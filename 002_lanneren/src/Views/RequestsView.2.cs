@@ -190,6 +190,8 @@ public sealed partial class RequestsView : UserControl
         CommentsHeader.Text = L("req_comments", "Komentarze");
         NoComments.Visibility = Visibility.Collapsed;
         DetailAttachBox.Visibility = Visibility.Collapsed;
+        DetailCopyLogBtn.Visibility = Visibility.Collapsed;
+        DetailCopyLogBtn.Content = L("req_copy_log", "Kopiuj log");
         AdminBox.Visibility = Visibility.Collapsed;
         DetailHiddenChip.Visibility = Visibility.Collapsed;
         CommentBox.Text = "";
