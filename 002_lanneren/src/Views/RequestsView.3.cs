@@ -175,8 +175,9 @@ namespace lanneren.Views
             ApplyMe(res.Root);
             _following = RequestsApi.Int(res.Root, "following") == 1;
             RenderFollow();
-            // Users cannot report their own entries, and anonymous users see no button at all.
-            ReportBtn.Visibility = (!string.IsNullOrEmpty(_user) && !_detail.IsMine) ? Visibility.Visible : Visibility.Collapsed;
+            // Users cannot report their own entries, and anonymous users and the team (who see the
+            // reports) get no button at all, as in the card's menu.
+            ReportBtn.Visibility = (!string.IsNullOrEmpty(_user) && !_detail.IsMine && !_admin) ? Visibility.Visible : Visibility.Collapsed;
             // Reports are read from the item object and count as 0 when it is absent.
             int reports = res.Root.TryGetProperty("item", out var rit) ? RequestsApi.Int(rit, "reports") : 0;
             DetailReportsText.Text = Lf("req_reports_n", "Zgłoszenia nadużyć: {0}", reports);
