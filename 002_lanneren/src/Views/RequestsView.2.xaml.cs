@@ -298,8 +298,8 @@ public sealed partial class RequestsView : UserControl
     {
         if (!_admin || _detail == null) return;
         // The id is captured before the dialog so the chosen request is used even if _detail
-        // changes while the dialog is open.
-        var hide = !_detail.Hidden; var id = _detail.Id;
+        // changes while the dialog is open; the direction follows the button's own label.
+        var hide = !_detailHidden; var id = _detail.Id;
         if (!await YesNoAsync(hide
                     ? Lf("req_admin_hide_title", "Ukryć zgłoszenie: „{0}”?", _detail.Title)
                     : Lf("req_admin_unhide_title", "Przywrócić zgłoszenie „{0}”?", _detail.Title),
@@ -368,9 +368,9 @@ public sealed partial class RequestsView : UserControl
         if (_admin)
         {
             menu.Items.Add(MenuItem(c.Hidden ? L("req_admin_unhide", "Przywróć") : L("req_admin_hide_comment", "Ukryj"), c.Hidden ? "\uE7B3" : "\uED1A", async () => { await AdminOpAsync("comment-hide", c.Id, new() { ["value"] = c.Hidden ? "0" : "1" }); if (_detail != null) await ReloadDetailAsync(_detail.Id); }, false));
-            // The block is sent against the open request's id, or 0 when no detail is open, with
-            // "subscriber" as the target.
-            if (!c.IsMine) menu.Items.Add(MenuItem(L("req_ctx_ban", "Zablokuj autora w zgłoszeniach"), "\uE8F8", () => AdminOpAsync("requests-block", _detail?.Id ?? 0, new() { ["target"] = "subscriber" }), true));
+            // The block names the comment (its id, "subscriber" as the target), so the board bans
+            // that comment's author.
+            if (!c.IsMine) menu.Items.Add(MenuItem(L("req_ctx_ban", "Zablokuj autora w zgłoszeniach"), "\uE8F8", () => AdminOpAsync("requests-block", c.Id, new() { ["target"] = "subscriber" }), true));
             menu.Items.Add(MenuItem(L("req_admin_delete_comment", "Usuń"), "\uE74D", () => AdminOpAsync("comment-delete", c.Id, null), true));
         }
         else if (!string.IsNullOrEmpty(_user) && !c.IsMine) menu.Items.Add(MenuItem(L("req_report", "Zgłoś"), "\uE7C1", () => ReportAsync("comment", c.Id), false));
