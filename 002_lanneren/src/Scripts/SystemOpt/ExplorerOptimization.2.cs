@@ -28,8 +28,8 @@ namespace lanneren.Scripts.SystemOpt
                 advanced.SetValue("UseCompactMode", options.CompactView ? 1 : 0, RegistryValueKind.DWord);
                 advanced.SetValue("MultiTaskingAltTabFilter", options.AltTabWindowsOnly ? 3 : 0, RegistryValueKind.DWord);
                 advanced.SetValue("FullPath", options.FullPath ? 1 : 0, RegistryValueKind.DWord);
-                advanced.SetValue("ShowRecent", options.HideQuickAccessRecent ? 0 : 1, RegistryValueKind.DWord);
             }
+            SysOptReg.WriteDword(Registry.CurrentUser, ExplorerPath, "ShowRecent", options.HideQuickAccessRecent ? 0 : 1);
             SetMarker(true);
             var now = ReadOptions();
             TweakSnapshot.Record("ExplorerOptimize", state, "marker=" + (HasMarker() ? "1" : "0") + " compact=" + now.CompactView + " alt=" + now.AltTabWindowsOnly + " full=" + now.FullPath + " hide=" + now.HideQuickAccessRecent);

@@ -38,9 +38,9 @@ namespace lanneren.Scripts.SystemOpt
                     // false.
                     opts.AltTabWindowsOnly = Dword(advanced, "MultiTaskingAltTabFilter", 0) == 3;
                     opts.FullPath = Dword(advanced, "FullPath", 0) != 0;
-                    // The Quick Access tweak is the inverse of the stored flag: ShowRecent 0 means
-                    // recent items are hidden.
-                    opts.HideQuickAccessRecent = Dword(advanced, "ShowRecent", 0) == 0;
+                    // The Quick Access tweak is the inverse of Explorer's flag: ShowRecent 0 means
+                    // recent items are hidden; a missing value is Windows' default (shown).
+                    opts.HideQuickAccessRecent = SysOptReg.Dword(Registry.CurrentUser, ExplorerPath, "ShowRecent") == 0;
                 }
             }
             catch
@@ -92,8 +92,8 @@ namespace lanneren.Scripts.SystemOpt
                 advanced.SetValue("UseCompactMode", 1, RegistryValueKind.DWord);
                 advanced.SetValue("MultiTaskingAltTabFilter", 3, RegistryValueKind.DWord);
                 advanced.SetValue("FullPath", 1, RegistryValueKind.DWord);
-                advanced.SetValue("ShowRecent", 0, RegistryValueKind.DWord);
             }
+            SysOptReg.WriteDword(Registry.CurrentUser, ExplorerPath, "ShowRecent", 0);
             SetMarker(true);
             // The new state is re-read from the registry after writing instead of assumed, so the
             // record shows what actually stuck.
@@ -113,9 +113,9 @@ namespace lanneren.Scripts.SystemOpt
                     advanced.SetValue("UseCompactMode", 0, RegistryValueKind.DWord);
                     advanced.SetValue("MultiTaskingAltTabFilter", 0, RegistryValueKind.DWord);
                     advanced.SetValue("FullPath", 0, RegistryValueKind.DWord);
-                    advanced.SetValue("ShowRecent", 1, RegistryValueKind.DWord);
                 }
             }
+            SysOptReg.WriteDword(Registry.CurrentUser, ExplorerPath, "ShowRecent", 1);
             SysOptReg.DeleteValue(Registry.CurrentUser, MarkerKeyPath, MarkerValueName);
             Registry.SetValue(@"HKEY_CURRENT_USER\" + ExplorerPath, "EnableAutoTray", 1, RegistryValueKind.DWord);
             // The new state is written as fixed zeros, not re-read, even though ShowRecent was
