@@ -369,7 +369,7 @@ namespace lanneren.Views
             SetRecommendation(Rec_WindowsUpdate, advice.WindowsUpdate, advice.ReasonWindowsUpdate);
             SetRecommendation(Rec_LowerRam, advice.LowerRamUsage, advice.ReasonLowerRam);
             SetRecommendation(Rec_Drivers, advice.BlockAutoDrivers, advice.ReasonDrivers);
-            SetRecommendation(Rec_FastStartup, !advice.FastStartupEnabled, advice.ReasonFastStartup);
+            SetRecommendation(Rec_FastStartup, advice.FastStartupEnabled, advice.ReasonFastStartup);
             SetRecommendation(Rec_GameDVR, advice.OptimizeGameDvr, advice.ReasonGameDvr);
             SetRecommendation(Rec_GameMode, advice.GameMode, advice.ReasonGameMode);
             SetRecommendation(Rec_Recall, advice.RecallOff, advice.ReasonRecall);

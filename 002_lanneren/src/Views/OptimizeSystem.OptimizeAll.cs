@@ -45,7 +45,7 @@ namespace lanneren.Views
             private static SystemOptiVault.SystemOptiDesired FromAdvice(SystemOptimizeAdvice a) => new()
             {
                 Privacy = a.Privacy, Telemetry = a.Telemetry, UserInterface = a.UserInterface, WindowsUpdate = a.WindowsUpdate,
-                LowerRam = a.LowerRamUsage, BlockAutoDrivers = a.BlockAutoDrivers, FastStartup = !a.FastStartupEnabled,
+                LowerRam = a.LowerRamUsage, BlockAutoDrivers = a.BlockAutoDrivers, FastStartup = a.FastStartupEnabled,
                 GameMode = a.GameMode, GameDvrOff = a.OptimizeGameDvr, RecallOff = a.RecallOff, WidgetsOff = a.WidgetsOff,
                 CopilotButtonOff = a.CopilotButtonOff, SearchHighlightsOff = a.SearchHighlightsOff, DeliveryOptOff = a.DeliveryOptOff,
                 RemoveTransferLimit = a.RemoveTransferLimit, MouseOptimize = a.MouseOptimize, KeyboardOptimize = a.KeyboardOptimize,
