@@ -48,7 +48,10 @@ internal static partial class RequestsNotify
         {
             if (NotifyCenter.InGame()) { next = InGameRecheck; return; }
             next = MainShown() ? VisibleEvery : TrayEvery;
-            if (new SwApiClient().GetLoginData()[0].Length == 0 || DateTime.UtcNow - _lastListUtc < FreshEnough) return;
+            string account = new SwApiClient().GetLoginData()[0];
+            // Another account (or none) on this PC starts from an empty inbox whose first list is not announced, as FriendsSync starts afresh per account.
+            if (!string.Equals(account, _account, StringComparison.OrdinalIgnoreCase)) { _account = account; Items = Array.Empty<RequestNotification>(); _primed = false; _lastListUtc = default; Changed?.Invoke(); }
+            if (account.Length == 0 || DateTime.UtcNow - _lastListUtc < FreshEnough) return;
             int epoch = Volatile.Read(ref _epoch);
             FriendsResult r = await RequestsApi.RequestInboxAsync().ConfigureAwait(false);
             if (!r.Ok || epoch != Volatile.Read(ref _epoch)) return;

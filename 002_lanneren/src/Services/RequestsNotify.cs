@@ -29,4 +29,5 @@ internal static partial class RequestsNotify
     static DateTime _lastListUtc;
     static int _epoch;
     static bool _primed;
+    static string? _account;
 }

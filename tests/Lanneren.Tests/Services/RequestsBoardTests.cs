@@ -61,4 +61,31 @@ public class RequestsBoardTests
         }
         finally { ApiAddress.Value = ""; }
     }
+
+    // Signing out and in with another account on this PC: the bell's request notices are that account's, not the last one's.
+    [Fact]
+    public async Task Another_account_signed_in_on_this_PC_does_not_get_the_last_accounts_request_notices()
+    {
+        UserDataVault.WriteUserDataJson("""{"username":"Dana","password":"x"}""");
+        using var server = new ApiServer.ApiServer();
+        server.Start();
+        ApiAddress.Value = server.BaseAddress.ToString();
+        try
+        {
+            int id = RequestsApi.Int((await RequestsApi.CreateAsync("bug", "Tray menu is slow", "The tray menu opens slowly.", null, null)).Root, "id");
+            using var http = new HttpClient();
+            foreach (var form in new[] { ("friends_set_nick", "nick", "bob_2"), ("requests_comment", "text", "Here too.") })
+                await http.PostAsync(new Uri(server.BaseAddress, "api/friends.php"), new FormUrlEncodedContent(new Dictionary<string, string>
+                {
+                    ["action"] = form.Item1, ["uid"] = "other-uid", ["id"] = id.ToString(), [form.Item2] = form.Item3,
+                }));
+            await RequestsNotify.PollAsync();
+            Assert.Single(RequestsNotify.Items);
+
+            UserDataVault.WriteUserDataJson("""{"username":"Carl","password":"y"}""");
+            await RequestsNotify.PollAsync();
+            Assert.Empty(RequestsNotify.Items);
+        }
+        finally { ApiAddress.Value = ""; }
+    }
 }
