@@ -4951,6 +4951,42 @@ namespace lanneren.Properties.Langs {
             }
         }
 
+        public static string mobile_opt_terms_title {
+            get {
+                return ResourceManager.GetString("mobile_opt_terms_title", resourceCulture);
+            }
+        }
+
+        public static string mobile_pin_own {
+            get {
+                return ResourceManager.GetString("mobile_pin_own", resourceCulture);
+            }
+        }
+
+        public static string mobile_vcam_autostart {
+            get {
+                return ResourceManager.GetString("mobile_vcam_autostart", resourceCulture);
+            }
+        }
+
+        public static string mobile_vcam_windows {
+            get {
+                return ResourceManager.GetString("mobile_vcam_windows", resourceCulture);
+            }
+        }
+
+        public static string mobile_vcam_preview {
+            get {
+                return ResourceManager.GetString("mobile_vcam_preview", resourceCulture);
+            }
+        }
+
+        public static string mobile_vcam_smooth {
+            get {
+                return ResourceManager.GetString("mobile_vcam_smooth", resourceCulture);
+            }
+        }
+
         public static string mobile_log_folder {
             get {
                 return ResourceManager.GetString("mobile_log_folder", resourceCulture);
