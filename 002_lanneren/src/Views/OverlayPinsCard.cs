@@ -108,6 +108,7 @@ public sealed partial class OverlayPinsCard : UserControl, IComponentConnector
 	public OverlayPinsCard()
 	{
 		InitializeComponent();
+		PresetName.PlaceholderText = LangExtension.Get("overlay_pins_preset_name");
 		base.Loaded += delegate
 		{
 			OverlayPinPrefs.Changed -= OnChanged;
