@@ -131,9 +131,11 @@ internal static class LiveOptionApply
         switch (key)
         {
             case "xboxServiceOff":
-                // Turning Xbox off runs the service tweak. The floor handler is told about the new
-                // value in both directions.
+                // Turning Xbox off runs the service tweak; switching the option off puts the Xbox
+                // services back as Basic off does. The floor handler is told about the new value in
+                // both directions.
                 if (app.TurnOfXbox) await pc.XboxOptimizeServices(true).ConfigureAwait(false);
+                else await pc.XboxOptimizeServices(false).ConfigureAwait(false);
                 await FpsGainFloor.OnXboxOptionChangedAsync(app.TurnOfXbox).ConfigureAwait(false);
                 break;
 
