@@ -105,7 +105,9 @@ internal static class LiveOptionApply
 
         if (key == "BasicSvcSearch")
         {
-            if (app.BasicSvcSearch) SearchIndexerTweak.Apply(); else SearchIndexerTweak.Restore();
+            // Off also starts again the Windows Search that Basic on stopped, as Basic off does.
+            if (app.BasicSvcSearch) SearchIndexerTweak.Apply();
+            else { SearchIndexerTweak.Restore(); await ServiceTweaks.StartStoppedAsync(BasicOptiCatalog.Group("search")).ConfigureAwait(false); }
             return;
         }
 

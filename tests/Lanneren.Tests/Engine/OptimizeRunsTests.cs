@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using lanneren;
 using lanneren.Engine;
@@ -40,6 +41,28 @@ public class OptimizeRunsTests
         Assert.Contains("gupdate", managed);
         Assert.DoesNotContain(managed, n => n.StartsWith("Xb", StringComparison.OrdinalIgnoreCase));
         Assert.Equal(new[] { "WSearch" }, OptimizePC.BasicServicePlan("search", true).Stop);
+    }
+
+    [Fact]
+    public async Task Search_switched_off_while_Basic_is_on_hands_back_the_Windows_Search_Basic_on_stopped()
+    {
+        // What Basic on's search step stopped (StopSelectedAsync), as it is kept for the start that puts it back.
+        var stopped = (HashSet<string>)typeof(ServiceTweaks).GetField("Stopped", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        lock (stopped) stopped.Add("WSearch");
+        try
+        {
+            var app = NewApp();
+            app.BasicSvcSearch = false;
+
+            await LiveOptionApply.ApplyKeyAsync(app, "BasicSvcSearch");
+
+            // Basic off's search step (StartStoppedAsync) takes it the same way.
+            lock (stopped) Assert.DoesNotContain("WSearch", stopped);
+        }
+        finally
+        {
+            lock (stopped) stopped.Remove("WSearch");
+        }
     }
 
     [Fact]
