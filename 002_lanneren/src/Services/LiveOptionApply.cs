@@ -105,7 +105,9 @@ internal static class LiveOptionApply
 
         if (key == "BasicSvcSearch")
         {
-            if (app.BasicSvcSearch) SearchIndexerTweak.Apply(); else SearchIndexerTweak.Restore();
+            // Off also starts again the Windows Search that Basic on stopped, as Basic off does.
+            if (app.BasicSvcSearch) SearchIndexerTweak.Apply();
+            else { SearchIndexerTweak.Restore(); await ServiceTweaks.StartStoppedAsync(BasicOptiCatalog.Group("search")).ConfigureAwait(false); }
             return;
         }
 
@@ -131,9 +133,11 @@ internal static class LiveOptionApply
         switch (key)
         {
             case "xboxServiceOff":
-                // Turning Xbox off runs the service tweak. The floor handler is told about the new
-                // value in both directions.
+                // Turning Xbox off runs the service tweak; switching the option off puts the Xbox
+                // services back as Basic off does. The floor handler is told about the new value in
+                // both directions.
                 if (app.TurnOfXbox) await pc.XboxOptimizeServices(true).ConfigureAwait(false);
+                else await pc.XboxOptimizeServices(false).ConfigureAwait(false);
                 await FpsGainFloor.OnXboxOptionChangedAsync(app.TurnOfXbox).ConfigureAwait(false);
                 break;
 
