@@ -198,6 +198,9 @@ namespace lanneren.Shell
                     navName = "BasicCatNav_" + name["BasicCat_".Length..];
                 else if (name.StartsWith("SetCat_", StringComparison.Ordinal))
                     navName = "SetCatNav_" + name["SetCat_".Length..];
+                // The System page names its category grids OptSys*Grid and their tabs SysCatNav_*.
+                else if (pageRoot is OptimizeSystem)
+                    navName = name switch { "OptSysBasicGrid" => "SysCatNav_Privacy", "OptSysLookGrid" => "SysCatNav_Look", "OptSysGameGrid" => "SysCatNav_Game", "OptSysRegGrid" => "SysCatNav_Windows", _ => "" };
 
                 if (navName.Length > 0 && pageRoot.FindName(navName) is RadioButton rb)
                     rb.IsChecked = true;
