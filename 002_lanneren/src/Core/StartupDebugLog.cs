@@ -6,8 +6,8 @@ namespace lanneren.Core;
 
 /// <summary>
 /// Startup debug log: lines of the startup (and of a crash report) collected in memory and in
-/// data\startup-debug.log, shown live by StartupDebugWindow. The window hooks are on while the
-/// file data\startup-debug.on exists.
+/// data\startup-debug.log (StartupDebugWindow, which would show them live, is opened by nothing). The
+/// window hooks are on while the file data\startup-debug.on exists.
 /// </summary>
 internal static class StartupDebugLog
 {

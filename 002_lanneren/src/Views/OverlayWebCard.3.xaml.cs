@@ -358,14 +358,14 @@ public sealed partial class OverlayWebCard : UserControl
         chip.ContextFlyout = MarkMenu(url);
         chip.ManipulationMode = ManipulationModes.TranslateX;   // przeciąganie w bok zmienia kolejność
         // Only the left button starts a drag. Right-click must stay free for the context flyout.
-        int pressedAt = -1;
-        chip.PointerPressed += (_, args) => { if (args.GetCurrentPoint(chip).Properties.IsLeftButtonPressed) { pressedAt = _barPanel.Children.IndexOf(chip); chip.CapturePointer(args.Pointer); } };
+        int pressedAt = -1; double pressedX = 0;
+        chip.PointerPressed += (_, args) => { if (args.GetCurrentPoint(chip).Properties.IsLeftButtonPressed) { pressedAt = _barPanel.Children.IndexOf(chip); pressedX = args.GetCurrentPoint(_barPanel).Position.X; chip.CapturePointer(args.Pointer); } };
         chip.PointerMoved += (_, args) => { if (chip.PointerCaptures?.Count > 0) MoveChip(chip, args.GetCurrentPoint(_barPanel).Position.X); };
         // Only a drag that held capture until release is persisted. The order is read from the
         // chips as MoveChip left them (each carries its address or folder id in Tag) before the
-        // capture goes, then the bar is rebuilt. A chip released where it was pressed was clicked:
-        // it opens its page.
-        chip.PointerReleased += (_, _) => { if (chip.PointerCaptures?.Count > 0) { var order = _barPanel.Children.OfType<FrameworkElement>().Select(c => c.Tag as string ?? "").Where(y => y.Length > 0).ToList(); bool moved = _barPanel.Children.IndexOf(chip) != pressedAt; chip.ReleasePointerCaptures(); if (!moved) { Navigate(url); return; } OverlayWebPrefs.Restwithout(order); PaintBar(); } };
+        // capture goes, then the bar is rebuilt. A chip released where it was pressed (same slot, the
+        // pointer moved no more than 4 px) was clicked: it opens its page.
+        chip.PointerReleased += (_, args) => { if (chip.PointerCaptures?.Count > 0) { var order = _barPanel.Children.OfType<FrameworkElement>().Select(c => c.Tag as string ?? "").Where(y => y.Length > 0).ToList(); bool moved = _barPanel.Children.IndexOf(chip) != pressedAt || Math.Abs(args.GetCurrentPoint(_barPanel).Position.X - pressedX) > 4; chip.ReleasePointerCaptures(); if (!moved) { Navigate(url); return; } OverlayWebPrefs.Restwithout(order); PaintBar(); } };
         // Losing capture without a release repaints from the stored order, which discards the
         // visual reorder.
         chip.PointerCaptureLost += (_, _) => PaintBar();        // anulowanie też oddaje porządek zachowany

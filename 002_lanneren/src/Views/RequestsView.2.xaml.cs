@@ -307,7 +307,8 @@ public sealed partial class RequestsView : UserControl
                      : L("req_admin_unhide_body", "Znów będzie widoczne dla wszystkich osób."),
                 hide ? L("req_admin_hide", "Ukryj zgłoszenie") : L("req_admin_unhide", "Przywróć")))
             return;
-        await AdminOpAsync(hide ? "request-hide" : "request-unhide", id, null);
+        // "hide" itself (the board's op): "request-hide" toggles by the list row's flag, which may be stale.
+        await AdminOpAsync(hide ? "hide" : "request-unhide", id, null);
         _items.Clear();
         _offset = 0;
         await LoadAsync(append: false);

@@ -14,8 +14,8 @@ namespace lanneren.Engine.Windows;
 public sealed partial class PawnIoInstallWindow : AppWindowBase
 {
     /// <summary>
-    /// Set once by Finish; later Finish calls (window Closed, repeated clicks) become no-ops so
-    /// Completed fires exactly once.
+    /// Set once by Finish; later Finish calls (window Closed, repeated clicks) only dismiss the
+    /// window, so Completed fires exactly once.
     /// </summary>
     private bool _finished;
     private bool _busy;
