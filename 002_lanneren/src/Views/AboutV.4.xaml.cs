@@ -299,7 +299,7 @@ public sealed partial class AboutV : UserControl, INotifyPropertyChanged, lanner
         SpecBoard = new TextBlock();
         SpecBios = new TextBlock();
 
-        SystemSpecsPanel = new StackPanel { Spacing = 4 };
+        SystemSpecsPanel = new StackPanel { Name = "SystemSpecsPanel", Spacing = 4 };
         foreach (var element in new UIElement[]
         {
             GPU_Model, GPU_Company, GPU_Drivers, GpuClockLiveText,
