@@ -24,7 +24,7 @@ public static class OptimizeTour
         // List order is the slide order. These four welcome and basic steps are always first.
         var steps = new List<OptimizeTourStep>
         {
-            S("tour_welcome", "Menu_Welcome", null),
+            S("tour_welcome", "Menu_Welcome", "HeaderCta"),
             S("tour_kokpit", "Menu_Welcome", "PcHealthRunBtn"),
             S("tour_quick", "Menu_Welcome", "ClearRamBTN"),
             S("tour_basic", "Menu_OptimizeStatus", "BtnOptimize_New"),
