@@ -92,7 +92,7 @@ public sealed partial class AboutV : UserControl, INotifyPropertyChanged, ITrayR
         Ram_Channels.Text = FormatSemicolonList(ramParts[2], null, false);
         Ram_Banklabel.Text = FormatSemicolonList(ramParts[1], null, true);
         Ram_ManuFac.Text = FormatSemicolonList(ramParts[4], null, true);
-        Ram_PartNumber.Text = FormatSemicolonList(ramParts[5], "Models", true);
+        Ram_PartNumber.Text = FormatSemicolonList(ramParts[5], LangExtension.Get("pc_spec_ram_models", "Models"), true);
         Ram_basespeed.Text = FormatSemicolonList(ramParts[6], null, true);
         Ram_speed.Text = FormatSemicolonList(ramParts[3], null, true);
         ApplyXmpExpoStatus(ramParts[6], ramParts[3]);

@@ -626,13 +626,13 @@ namespace lanneren.Views
             // count; any mismatch falls back to the merged driver list.
             if (models.Length > 0 && drivers.Length == models.Length)
             {
-                var lines = new List<string> { "Drivers:" };
+                var lines = new List<string> { LangExtension.Get("pc_tab_drivers", "Drivers") + ":" };
                 for (var i = 0; i < models.Length; i++)
                     lines.Add("• " + models[i] + "  ->  " + drivers[i]);
                 return string.Join(Environment.NewLine, lines);
             }
 
-            return FormatSemicolonList(gpuDriversRaw, "Drivers", true);
+            return FormatSemicolonList(gpuDriversRaw, LangExtension.Get("pc_tab_drivers", "Drivers"), true);
         }
 
         /// <summary>

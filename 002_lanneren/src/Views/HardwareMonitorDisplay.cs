@@ -183,7 +183,7 @@ internal static class HardwareMonitorDisplay
         "clocks" => polish ? "Taktowanie" : "Clocks",
         "power" => polish ? "Moc" : "Power",
         "voltage" => polish ? "Napięcia" : "Voltage",
-        "timings" => polish ? "Timings" : "Timings",
+        "timings" => polish ? "Timingi" : "Timings",
         "data" => polish ? "Dane" : "Data",
         "controls" => polish ? "Sterowanie" : "Controls",
         _ => polish ? "Inne" : "Other"
