@@ -51,7 +51,15 @@ public sealed partial class OptimizeGpuV : UserControl
                 if (fallback.Tune.Power) NvmlGpu.TrySetPower(fallback.Tune.PowerW, testedGpu);
                 if (fallback.Tune.ClockLock) NvmlGpu.TrySetClockLimit(fallback.Tune.ClockLimitMhz, testedGpu);
             }
-            _tuneStatus.Text = string.Format(CultureInfo.CurrentCulture, LangExtension.Get("gpu_boot_fail"), outcome, "");
+            string reason = outcome switch
+            {
+                "no-gpu" => LangExtension.Get("gpu_boot_why_nogpu"),
+                "fail" => LangExtension.Get("gpu_boot_why_fail"),
+                // "ok" gets here only when the card was switched during the test, as "cancel" does.
+                "cancel" or "ok" => LangExtension.Get("bench_result_stopped"),
+                _ => outcome
+            };
+            _tuneStatus.Text = string.Format(CultureInfo.CurrentCulture, LangExtension.Get("gpu_boot_fail"), reason, "");
             _tuneStatus.Foreground = BrushOf("SwWarnBrush");
             GpuBootTune.SetOn(false);
             return;
