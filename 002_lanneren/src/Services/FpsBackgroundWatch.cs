@@ -237,9 +237,9 @@ internal static class FpsBackgroundWatch
             string r = RamText(cpuRam);
             if (r.Length > 0) cpu += " RAM " + r;
         }
-        // When the same process leads both CPU and GPU, the GPU figure is appended to one entry
-        // instead of naming the process twice.
-        if (cpuName.Length > 0 && gpuName.Length > 0 && string.Equals(cpuName, gpuName, StringComparison.OrdinalIgnoreCase) && gpuPct >= 5f)
+        // When the same process leads both CPU and GPU and has a CPU entry, the GPU figure is
+        // appended to it instead of naming the process twice.
+        if (cpu.Length > 0 && gpuName.Length > 0 && string.Equals(cpuName, gpuName, StringComparison.OrdinalIgnoreCase) && gpuPct >= 5f)
             return (cpu + $" GPU {gpuPct.ToString("0", c)}%").Trim();
         string gpu = gpuPct >= 5f && gpuName.Length > 0
             ? $"{TrimExe(gpuName)} GPU {gpuPct.ToString("0", c)}%"
