@@ -182,10 +182,7 @@ public sealed partial class ToolsView
                 SpaceTweaks.HiberBytes(),
                 FaultTolerantHeap.IsOn(),
                 FaultTolerantHeap.Listed(),
-                CleanWindowsPack.Items
-                    .Where(CleanWindowsPack.Available)
-                    .Select(i => (item: i, on: CleanWindowsPack.IsOnSafe(i)))
-                    .ToList()));
+                ReadCleanWinItems()));
             ShowHiber(hiberOn, hiberBytes);
             ShowFth(fthOn, fthList);
             ShowCleanWinItems(candidates);

@@ -285,7 +285,10 @@ public sealed partial class ToolsView : UserControl
         SetTweakSwitch(FthSwitch, !on);
     }
 
-    // "Clean Windows" checklist
+    // "Clean Windows" checklist: the items this Windows offers, each with its current state (registry reads).
+    static List<(CleanWindowsPack.Item item, bool on)> ReadCleanWinItems() =>
+        CleanWindowsPack.Items.Where(CleanWindowsPack.Available).Select(i => (item: i, on: CleanWindowsPack.IsOnSafe(i))).ToList();
+
     void ShowCleanWinItems(List<(CleanWindowsPack.Item item, bool on)> items)
     {
         CleanWinItems.Children.Clear();
@@ -311,10 +314,9 @@ public sealed partial class ToolsView : UserControl
         { Notify(T("Nic do zmiany.", "Nothing to change.")); return; }
         CleanWinApplyBtn.IsEnabled = false;
         int changed = await Task.Run(() => CleanWindowsPack.Apply(wanted));
-        // Re-read like the other switches of the page, so an item Windows refused (e.g. the lock
-        // screen policy without admin rights) shows unticked again.
-        foreach (CheckBox c in CleanWinItems.Children.OfType<CheckBox>())
-            if (CleanWindowsPack.Items.FirstOrDefault(i => i.Id == (string)c.Tag) is { } item) c.IsChecked = CleanWindowsPack.IsOnSafe(item);
+        // Re-read like the other switches of the page (off the UI thread, as the load reads them), so an
+        // item Windows refused (e.g. the lock screen policy without admin rights) shows unticked again.
+        ShowCleanWinItems(await Task.Run(ReadCleanWinItems));
         CleanWinApplyBtn.IsEnabled = true;
         CleanWinDone.IsOpen = changed > 0;
     }
