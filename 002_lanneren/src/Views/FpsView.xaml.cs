@@ -62,15 +62,18 @@ public sealed partial class FpsView : UserControl
         else
         {
             // FpsSessionService.Status holds the counter's internal state words; the page shows them
-            // through lang keys.
-            StatusText.Text = live.Recording ? LangExtension.Get("fps_status_wait", "Looking for game frames") : FpsSessionService.Status switch
-            {
-                "off" => LangExtension.Get("fps_status_off", "FPS measuring is switched off"),
-                "paused" => LangExtension.Get("fps_status_paused", "Measuring paused"),
-                "err" or "etw-fail" => LangExtension.Get("fps_status_fail", "Could not read the game's frames"),
-                var s when s.StartsWith("pm-get", StringComparison.Ordinal) => LangExtension.Get("fps_status_wait", "Looking for game frames"),
-                _ => LangExtension.Get("fps_status_idle", "No game is being measured"),
-            };
+            // through lang keys. Waiting covers a recording with no frames yet and a game whose
+            // PresentMon is being fetched ("pm-get").
+            string status = FpsSessionService.Status;
+            StatusText.Text = live.Recording || status.StartsWith("pm-get", StringComparison.Ordinal)
+                ? LangExtension.Get("fps_status_wait", "Looking for game frames")
+                : status switch
+                {
+                    "off" => LangExtension.Get("fps_status_off", "FPS measuring is switched off"),
+                    "paused" => LangExtension.Get("fps_status_paused", "Measuring paused"),
+                    "err" or "etw-fail" => LangExtension.Get("fps_status_fail", "Could not read the game's frames"),
+                    _ => LangExtension.Get("fps_status_idle", "No game is being measured"),
+                };
             ShowFigures(0, 0);
             ShowSpark(null, null, 0);
         }
