@@ -70,7 +70,8 @@ public sealed partial class MainWindow
     {
         var app = AppInstance;
         if (app == null) return Task.CompletedTask;
-        return OptimizeRunner.OptimizeBasic_Run(!app.optimize);
+        return OptimizeRunner.RunWithTrayProgressAsync(Properties.Langs.lang.OptimizeBasic,
+            () => OptimizeRunner.OptimizeBasic_Run(!app.optimize));
     }
 
     /// <summary>Turns Optimize PRO on or off from the tray (Pro licence or trial only).</summary>
@@ -84,7 +85,8 @@ public sealed partial class MainWindow
             AppShell?.NavigateToOptimizePro();
             return Task.CompletedTask;
         }
-        return OptimizeRunner.OptimizePro_Run(true, !app.optimizePro);
+        return OptimizeRunner.RunWithTrayProgressAsync(Properties.Langs.lang.OptimizePro,
+            () => OptimizeRunner.OptimizePro_Run(true, !app.optimizePro));
     }
 
     /// <summary>Turns the in-game overlay on or off from the tray (Pro only).</summary>

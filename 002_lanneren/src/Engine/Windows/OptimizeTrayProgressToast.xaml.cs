@@ -95,7 +95,9 @@ public sealed partial class OptimizeTrayProgressToast : AppWindowBase
     {
         void Callback()
         {
-            PercentText.Text = percentage + "%";
+            // A negative percent (a step with no share of the run) shows a moving bar and no number.
+            ProgressBar.IsIndeterminate = percentage < 0;
+            PercentText.Text = percentage < 0 ? "" : percentage + "%";
             ProgressBar.Value = percentage;
             StatusText.Text = status;
 
