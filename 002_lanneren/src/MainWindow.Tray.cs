@@ -11,6 +11,8 @@ public sealed partial class MainWindow
 {
     private System.Drawing.Icon _trayBaseIcon;
     private DispatcherQueueTimerHolder _badgePreview;
+    private System.Drawing.Icon _trayBadgeIcon;
+    private int _trayUnread;
 
     /// <summary>The tray icon; the tray menu opens at it.</summary>
     public TaskbarIcon TrayIconControl { get; private set; }
@@ -45,22 +47,25 @@ public sealed partial class MainWindow
         TrayIconControl = null;
     }
 
-    /// <summary>Puts the plain app icon back (after a badge or an idle change).</summary>
+    /// <summary>Shows the bell's unread count on the tray icon (NotifyPrefs.TrayBadge picks how).</summary>
+    public void ShowTrayUnread(int count)
+    {
+        if (count == _trayUnread) return;
+        _trayUnread = count;
+        RestoreTrayIcon();
+    }
+
+    /// <summary>Puts the app icon back with the current unread count (after a preview, an idle change or a setting change); the plain icon at 0 or with the counter off.</summary>
     public void RestoreTrayIcon()
     {
         if (TrayIconControl == null) return;
-        TrayIconControl.Icon = _trayBaseIcon;
+        SetTrayBadge(_trayUnread > 0 ? NotifyPrefs.TrayBadge : 0, _trayUnread);
     }
 
     /// <summary>Shows the tray icon with a badge of count for the given seconds.</summary>
     public void PreviewTrayBadge(int count, int seconds)
     {
-        if (TrayIconControl == null) return;
-        byte[] png = RenderTrayBadgePng(NotifyPrefs.TrayBadge, count, 32);
-        if (png == null) return;
-        using (var stream = new System.IO.MemoryStream(png))
-        using (var bitmap = new System.Drawing.Bitmap(stream))
-            TrayIconControl.Icon = System.Drawing.Icon.FromHandle(bitmap.GetHicon());
+        if (TrayIconControl == null || !SetTrayBadge(NotifyPrefs.TrayBadge, count)) return;
         _badgePreview?.Stop();
         _badgePreview = new DispatcherQueueTimerHolder(DispatcherQueue, TimeSpan.FromSeconds(seconds), RestoreTrayIcon);
     }
@@ -112,6 +117,27 @@ public sealed partial class MainWindow
         if (server.CheckServerStatus()) server.StopServer();
         else await server.StartServerAsync();
     }
+
+    // Mode 0 is the plain icon. The previous badge icon's handle (GetHicon) is destroyed once replaced.
+    private bool SetTrayBadge(int mode, int count)
+    {
+        var old = _trayBadgeIcon;
+        if (mode == 0) _trayBadgeIcon = null;
+        else
+        {
+            byte[] png = RenderTrayBadgePng(mode, count, 32);
+            if (png == null) return false;
+            using (var stream = new System.IO.MemoryStream(png))
+            using (var bitmap = new System.Drawing.Bitmap(stream))
+                _trayBadgeIcon = System.Drawing.Icon.FromHandle(bitmap.GetHicon());
+        }
+        TrayIconControl.Icon = _trayBadgeIcon ?? _trayBaseIcon;
+        if (old != null) DestroyIcon(old.Handle);
+        return true;
+    }
+
+    [System.Runtime.InteropServices.DllImport("user32.dll")]
+    private static extern bool DestroyIcon(nint hIcon);
 
     private static System.Drawing.Icon LoadAppIcon()
     {

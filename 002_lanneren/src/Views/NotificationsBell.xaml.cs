@@ -62,9 +62,10 @@ public sealed partial class NotificationsBell : UserControl
         var snap = FriendsSync.Current;
         var show = App.Current is App app && app.IsLoggedIn && snap != null;
         Visibility = show ? Visibility.Visible : Visibility.Collapsed;
+        _unread = show ? Visible(snap!).Count(n => !n.Read) + RequestsNotify.Unread : 0;
+        App.ResolveMainWindow()?.ShowTrayUnread(_unread);
         if (!show) return;
 
-        _unread = Visible(snap!).Count(n => !n.Read) + RequestsNotify.Unread;
         Badge.Visibility = _unread > 0 ? Visibility.Visible : Visibility.Collapsed;
         BadgeText.Text = _unread > 9 ? "9+" : _unread.ToString();
         MarkReadButton.IsEnabled = _unread > 0;

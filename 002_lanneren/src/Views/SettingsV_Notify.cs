@@ -234,6 +234,7 @@ namespace lanneren.Views
             }, NotifyPrefs.TrayBadge, i =>
             {
                 NotifyPrefs.TrayBadge = i;
+                App.ResolveMainWindow()?.RestoreTrayIcon();
                 // The preview repaint is fire-and-forget so the selection handler returns at once;
                 // its result is discarded.
                 _ = PaintBadgePreviewAsync(i);
