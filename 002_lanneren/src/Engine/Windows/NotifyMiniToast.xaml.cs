@@ -1,0 +1,97 @@
+using System;
+using Microsoft.UI.Windowing;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Input;
+using Windows.Graphics;
+using lanneren.Core;
+using lanneren.Core.Compat;
+using lanneren.Services;
+
+namespace lanneren.Engine.Windows;
+
+/// <summary>
+/// The LanneRen mini toast of a notification (NotifyPrefs.Style 0, in game InGame 2): title and text
+/// at the ToastPos corner of the primary work area, at most three stacked, the newest at the corner.
+/// It closes after ToastSeconds, counted only while the pointer is off the card; a click on the card,
+/// or on its Open button (ToastWithButton), closes it and runs the item's Open. It takes no focus.
+/// </summary>
+public sealed partial class NotifyMiniToast : AppWindowBase
+{
+    private const int ToastDipWidth = 360, ToastDipHeight = 84, MarginPx = 16, MaxShown = 3;
+
+    // The toasts on screen, oldest first.
+    private static readonly List<NotifyMiniToast> Shown = new();
+    private readonly NotifyItem _item;
+    private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(1) };
+    private int _secondsLeft = NotifyPrefs.ToastSeconds;
+    private bool _hovered;
+
+    private NotifyMiniToast(NotifyItem item)
+    {
+        InitializeComponent();
+        UseToastChrome(false);
+        WindowDwmHelper.TrySetShownInSwitchers(AppWindow, false);
+        if (AppWindow.Presenter is OverlappedPresenter op) { op.IsResizable = false; op.IsMaximizable = false; op.IsMinimizable = false; op.IsAlwaysOnTop = true; }
+        _item = item;
+        TitleText.Text = item.Title ?? "";
+        BodyText.Text = item.Text ?? "";
+        OpenButton.Content = LangExtension.Get("Open", "Open");
+        OpenButton.Visibility = NotifyPrefs.ToastWithButton ? Visibility.Visible : Visibility.Collapsed;
+        _timer.Tick += (_, _) => { if (!_hovered && --_secondsLeft <= 0) Dismiss(); };
+    }
+
+    /// <summary>Shows a toast for the item, from any thread; with three on screen the oldest closes.</summary>
+    internal static void Show(NotifyItem item) => UiDispatcher.Enqueue(() =>
+    {
+        if (Shown.Count >= MaxShown) Shown[0].Dismiss();
+        var toast = new NotifyMiniToast(item);
+        Shown.Add(toast);
+        Restack();
+        toast.AppWindow.Show(false);
+        toast._timer.Start();
+    });
+
+    /// <summary>
+    /// Where the toast in stack slot <paramref name="slot"/> (0 at the corner) goes for a ToastPos
+    /// (0 by the tray = bottom right, 1 top right, 2 bottom left, 3 top left): 16 px in from the
+    /// corner, each slot one card and margin further from it.
+    /// </summary>
+    internal static RectInt32 Place(RectInt32 work, SizeInt32 size, int pos, int slot)
+    {
+        int step = slot * (size.Height + MarginPx);
+        int x = pos >= 2 ? work.X + MarginPx : work.X + work.Width - MarginPx - size.Width;
+        int y = pos == 1 || pos == 3 ? work.Y + MarginPx + step : work.Y + work.Height - MarginPx - size.Height - step;
+        return new RectInt32(x, y, size.Width, size.Height);
+    }
+
+    private static void Restack()
+    {
+        var work = DisplayArea.Primary.WorkArea;
+        for (int i = 0; i < Shown.Count; i++)
+            Shown[i].AppWindow.MoveAndResize(Place(work,
+                TrayIconAnchorHelper.GetToastPixelSize(ToastDipWidth, ToastDipHeight, Shown[i]), NotifyPrefs.ToastPos, Shown.Count - 1 - i));
+    }
+
+    /// <summary>Closes the toast and closes the gap it leaves; false when it was closed already.</summary>
+    private bool Dismiss()
+    {
+        if (!Shown.Remove(this)) return false;
+        _timer.Stop();
+        Close();
+        Restack();
+        return true;
+    }
+
+    private void Open()
+    {
+        if (Dismiss()) _item.Open?.Invoke();
+    }
+
+    private void Card_Tapped(object sender, TappedRoutedEventArgs e) => Open();
+
+    private void OpenButton_Click(object sender, RoutedEventArgs e) => Open();
+
+    private void Card_PointerEntered(object sender, PointerRoutedEventArgs e) => _hovered = true;
+
+    private void Card_PointerExited(object sender, PointerRoutedEventArgs e) => _hovered = false;
+}
