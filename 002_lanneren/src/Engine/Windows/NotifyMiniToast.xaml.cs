@@ -87,11 +87,11 @@ public sealed partial class NotifyMiniToast : AppWindowBase
         if (Dismiss()) _item.Open?.Invoke();
     }
 
-    private void Card_Tapped(object sender, TappedRoutedEventArgs e) => Open();
+    private void Toast_Tapped(object sender, TappedRoutedEventArgs e) => Open();
 
     private void OpenButton_Click(object sender, RoutedEventArgs e) => Open();
 
-    private void Card_PointerEntered(object sender, PointerRoutedEventArgs e) => _hovered = true;
+    private void Toast_PointerEntered(object sender, PointerRoutedEventArgs e) => _hovered = true;
 
-    private void Card_PointerExited(object sender, PointerRoutedEventArgs e) => _hovered = false;
+    private void Toast_PointerExited(object sender, PointerRoutedEventArgs e) => _hovered = false;
 }
