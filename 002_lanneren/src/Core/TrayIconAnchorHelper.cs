@@ -47,9 +47,21 @@ namespace lanneren.Core
             var monitors = TrayDisplayHelper.GetMonitors();
             RectInt32 work = new(0, 0, 1920, 1040);
             foreach (var m in monitors) if (m.IsPrimary) { work = m.WorkArea; break; }
-            int x = work.X + work.Width - pixelSize.Width - MarginPx;
-            int y = work.Y + work.Height - (pixelSize.Height + MarginPx) * (Math.Max(0, stack) + 1);
-            appWindow.MoveAndResize(new RectInt32(Math.Max(work.X, x), Math.Max(work.Y, y), pixelSize.Width, pixelSize.Height));
+            var at = Place(work, pixelSize, 0, Math.Max(0, stack));
+            appWindow.MoveAndResize(new RectInt32(Math.Max(work.X, at.X), Math.Max(work.Y, at.Y), pixelSize.Width, pixelSize.Height));
+        }
+
+        /// <summary>
+        /// Where a toast of the given size goes in a work area: margin px in from the corner (0 by the
+        /// tray = bottom right, 1 top right, 2 bottom left, 3 top left), each toast already in the
+        /// stack pushing it one height plus a margin further from the corner.
+        /// </summary>
+        public static RectInt32 Place(RectInt32 work, SizeInt32 size, int corner, int stack, int margin = MarginPx)
+        {
+            int step = stack * (size.Height + margin);
+            int x = corner >= 2 ? work.X + margin : work.X + work.Width - margin - size.Width;
+            int y = corner == 1 || corner == 3 ? work.Y + margin + step : work.Y + work.Height - margin - size.Height - step;
+            return new RectInt32(x, y, size.Width, size.Height);
         }
 
         private static double Scale(Window? window)

@@ -1,4 +1,4 @@
-using lanneren.Engine.Windows;
+using lanneren.Core;
 using Windows.Graphics;
 using Xunit;
 
@@ -12,7 +12,7 @@ public class NotifyMiniToastTests
     {
         var work = new RectInt32(0, 0, 1920, 1040);
         var size = new SizeInt32(360, 84);
-        Assert.Equal(new RectInt32(1544, 840, 360, 84), NotifyMiniToast.Place(work, size, 0, 1));
-        Assert.Equal(new RectInt32(16, 216, 360, 84), NotifyMiniToast.Place(work, size, 3, 2));
+        Assert.Equal(new RectInt32(1544, 840, 360, 84), TrayIconAnchorHelper.Place(work, size, 0, 1, 16));
+        Assert.Equal(new RectInt32(16, 216, 360, 84), TrayIconAnchorHelper.Place(work, size, 3, 2, 16));
     }
 }

@@ -2,7 +2,6 @@ using System;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Input;
-using Windows.Graphics;
 using lanneren.Core;
 using lanneren.Core.Compat;
 using lanneren.Services;
@@ -51,25 +50,12 @@ public sealed partial class NotifyMiniToast : AppWindowBase
         toast._timer.Start();
     });
 
-    /// <summary>
-    /// Where the toast in stack slot <paramref name="slot"/> (0 at the corner) goes for a ToastPos
-    /// (0 by the tray = bottom right, 1 top right, 2 bottom left, 3 top left): 16 px in from the
-    /// corner, each slot one card and margin further from it.
-    /// </summary>
-    internal static RectInt32 Place(RectInt32 work, SizeInt32 size, int pos, int slot)
-    {
-        int step = slot * (size.Height + MarginPx);
-        int x = pos >= 2 ? work.X + MarginPx : work.X + work.Width - MarginPx - size.Width;
-        int y = pos == 1 || pos == 3 ? work.Y + MarginPx + step : work.Y + work.Height - MarginPx - size.Height - step;
-        return new RectInt32(x, y, size.Width, size.Height);
-    }
-
     private static void Restack()
     {
         var work = DisplayArea.Primary.WorkArea;
         for (int i = 0; i < Shown.Count; i++)
-            Shown[i].AppWindow.MoveAndResize(Place(work,
-                TrayIconAnchorHelper.GetToastPixelSize(ToastDipWidth, ToastDipHeight, Shown[i]), NotifyPrefs.ToastPos, Shown.Count - 1 - i));
+            Shown[i].AppWindow.MoveAndResize(TrayIconAnchorHelper.Place(work,
+                TrayIconAnchorHelper.GetToastPixelSize(ToastDipWidth, ToastDipHeight, Shown[i]), NotifyPrefs.ToastPos, Shown.Count - 1 - i, MarginPx));
     }
 
     /// <summary>Closes the toast and closes the gap it leaves; false when it was closed already.</summary>
