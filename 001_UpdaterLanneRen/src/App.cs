@@ -60,7 +60,7 @@ namespace Updater_LanneRen
                     // throws, which leads to the message below.
                     Process.Start(new ProcessStartInfo
                     {
-                        FileName = Assembly.GetExecutingAssembly().Location,
+                        FileName = (string.IsNullOrEmpty(Assembly.GetExecutingAssembly().Location) ? Process.GetCurrentProcess().MainModule.FileName : Assembly.GetExecutingAssembly().Location),
                         WorkingDirectory = InstallDirectory,
                         UseShellExecute = true,
                         Verb = "runas",

@@ -861,6 +861,7 @@ namespace Updater_LanneRen {
         private void RestartAsAdmin() {
             try {
                 string exePath = Assembly.GetExecutingAssembly().Location;
+                if (string.IsNullOrEmpty(exePath)) exePath = Process.GetCurrentProcess().MainModule.FileName;
                 Process.Start(new ProcessStartInfo {
                     FileName = exePath,
                     WorkingDirectory = InstallDir,
