@@ -374,7 +374,8 @@ namespace Updater_LanneRen
             }
 
             var parts = new string[streams];
-            for (int i = 0; i < streams; i++) { parts[i] = destPath + ".part" + i; }
+            // Each part name carries its byte range, so a leftover part from another layout is never resumed.
+            for (int i = 0; i < streams; i++) { parts[i] = destPath + ".part" + i + "-" + from[i] + "-" + to[i]; }
 
             var clock = Stopwatch.StartNew();
             long shared = 0;
@@ -447,6 +448,7 @@ namespace Updater_LanneRen
             // join leaves them for a resume.
             ConcatParts(parts, destPath);
             DeleteParts(parts);
+            DeleteSiblingParts(destPath);
             if (!FileLooksComplete(destPath, total))
             {
                 throw new IOException("Parallel download size mismatch.");

@@ -586,9 +586,10 @@ namespace Updater_LanneRen
             }
 
             string[] partPaths = new string[aggregate.n];
+            // Each part name carries its byte range, so a leftover part from another layout is never resumed.
             for (int i = 0; i < aggregate.n; i++)
             {
-                partPaths[i] = destPath + ".part" + i.ToString();
+                partPaths[i] = destPath + ".part" + i.ToString() + "-" + rangeStart[i] + "-" + rangeEnd[i];
             }
 
             aggregate.clock = Stopwatch.StartNew();
@@ -669,6 +670,7 @@ namespace Updater_LanneRen
             // deleted only after the join.
             ConcatParts(partPaths, destPath);
             DeleteParts(partPaths);
+            DeleteSiblingParts(destPath);
 
             // A joined file of the wrong size throws, so the caller retries instead of accepting
             // it.
