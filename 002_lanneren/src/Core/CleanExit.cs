@@ -175,9 +175,10 @@ namespace lanneren.Core
       {
          while (!ct.IsCancellationRequested)
             {
-            NamedPipeServerStream server = CreateServer();
+            NamedPipeServerStream server = null;
             try
                {
+               server = CreateServer();
                await server.WaitForConnectionAsync(ct).ConfigureAwait(false);
                // The accepted pipe is not disposed here; HandleClientAsync's using block closes
                // it, and the loop immediately creates the next server instance so another client
@@ -185,8 +186,8 @@ namespace lanneren.Core
                _ = Task.Run(() => HandleClientAsync(server, ct), ct);     // pipe ownership passes to the handler
                continue;
                }
-            catch (OperationCanceledException) { server.Dispose(); break; }
-            catch { server.Dispose(); }   // failed accept: wait, then retry
+            catch (OperationCanceledException) { server?.Dispose(); break; }
+            catch { server?.Dispose(); }   // failed accept: wait, then retry
             // A failed accept waits 300 ms before retrying, so a persistent failure (for example,
             // all 10 instances busy) does not spin the loop.
             try { await Task.Delay(300, ct).ConfigureAwait(false); }
