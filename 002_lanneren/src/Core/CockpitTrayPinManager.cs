@@ -204,7 +204,9 @@ namespace lanneren.Core
             // A bare JSON array holds pin ids only, so the display mode stays List.
             if (json.StartsWith('['))
             {
-                var arr = JsonConvert.DeserializeObject<List<string>>(json);
+                List<string>? arr;
+                try { arr = JsonConvert.DeserializeObject<List<string>>(json); }
+                catch (JsonException) { return false; }
                 // Explicit empty list = user chose zero actions. Valid — never re-migrate defaults.
                 if (arr != null)
                     pinned = new HashSet<string>(arr, StringComparer.OrdinalIgnoreCase);
@@ -213,7 +215,9 @@ namespace lanneren.Core
                 return true;
             }
 
-            var cfg = JsonConvert.DeserializeObject<CockpitTrayPinsConfig>(json);
+            CockpitTrayPinsConfig? cfg;
+            try { cfg = JsonConvert.DeserializeObject<CockpitTrayPinsConfig>(json); }
+            catch (JsonException) { return false; }
             if (cfg == null)
                 return false;
 
