@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Microsoft.UI;
@@ -68,6 +69,8 @@ internal static class WindowAppWindow
 
 internal static class TitleBarDrag
 {
+    private static readonly ConditionalWeakTable<UIElement, Action> Detachers = new();
+
     public static void Attach(Window window, UIElement bar, bool doubleClickMaximize = false)
     {
         if (bar == null) { return; }
@@ -98,6 +101,7 @@ internal static class TitleBarDrag
             }
         }
 
+        if (Detachers.TryGetValue(bar, out var detachPrevious)) { detachPrevious(); }
         bar.PointerPressed -= OnPointerPressed;
         bar.PointerMoved -= OnPointerMoved;
         bar.PointerReleased -= OnPointerReleased;
@@ -113,6 +117,15 @@ internal static class TitleBarDrag
             bar.DoubleTapped -= OnDoubleTapped;
             bar.DoubleTapped += OnDoubleTapped;
         }
+        Detachers.AddOrUpdate(bar, () =>
+        {
+            bar.PointerPressed -= OnPointerPressed;
+            bar.PointerMoved -= OnPointerMoved;
+            bar.PointerReleased -= OnPointerReleased;
+            bar.PointerCanceled -= OnPointerCanceled;
+            bar.PointerCaptureLost -= OnPointerCanceled;
+            bar.DoubleTapped -= OnDoubleTapped;
+        });
         return;
 
         void OnPointerPressed(object sender, PointerRoutedEventArgs e)
@@ -361,12 +374,14 @@ public static class UiDispatcher
 
         using var done = new System.Threading.ManualResetEventSlim();
         Exception? error = null;
-        Queue.TryEnqueue(() =>
+        var accepted = Queue.TryEnqueue(() =>
         {
             try { action(); }
             catch (Exception ex) { error = ex; }
             finally { done.Set(); }
         });
+        // A refused action is dropped, as in Enqueue, so the caller does not wait for it.
+        if (!accepted) { return; }
         // Blocks the caller until the work has run; an exception from the work is rethrown here.
         done.Wait();
         if (error != null) { throw error; }
@@ -379,12 +394,13 @@ public static class UiDispatcher
         using var done = new System.Threading.ManualResetEventSlim();
         var result = default(T);
         Exception? error = null;
-        Queue.TryEnqueue(() =>
+        var accepted = Queue.TryEnqueue(() =>
         {
             try { result = func(); }
             catch (Exception ex) { error = ex; }
             finally { done.Set(); }
         });
+        if (!accepted) { throw new InvalidOperationException("The dispatcher queue did not accept the work."); }
         done.Wait();
         if (error != null) { throw error; }
         return result!;
@@ -467,7 +483,7 @@ public sealed class UniformGrid : Panel
             var row = index / _columnsComputed;
             var col = index % _columnsComputed;
             child.Arrange(new Rect(col * cellWidth, row * cellHeight, cellWidth, cellHeight));
-            index++;
+            if (child.Visibility == Visibility.Visible) { index++; }
         }
         return finalSize;
     }
