@@ -94,18 +94,34 @@ public static class EmbeddedAssets
         if (File.Exists(dst))
             return dst;
 
-        using var stream = OpenStream(rel);
-        if (stream is null)
-            return null;
+        lock (TempLock)
+        {
+            if (File.Exists(dst))
+                return dst;
 
-        var dir = Path.GetDirectoryName(dst);
-        if (!string.IsNullOrEmpty(dir))
-            Directory.CreateDirectory(dir);
+            using var stream = OpenStream(rel);
+            if (stream is null)
+                return null;
 
-        // FileShare.Read lets other readers open the file while it is being written.
-        using var fs = new FileStream(dst, FileMode.Create, FileAccess.Write, FileShare.Read);
-        stream.CopyTo(fs);
-        return dst;
+            var dir = Path.GetDirectoryName(dst);
+            if (!string.IsNullOrEmpty(dir))
+                Directory.CreateDirectory(dir);
+
+            // The resource is written to a side file and moved into place only once complete.
+            var tmp = dst + "." + Guid.NewGuid().ToString("N") + ".tmp";
+            try
+            {
+                using (var fs = new FileStream(tmp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                    stream.CopyTo(fs);
+                File.Move(tmp, dst, true);
+            }
+            catch
+            {
+                File.Delete(tmp);
+                throw;
+            }
+            return dst;
+        }
     }
 
     public static bool IsAppAssetPath(string? path)
