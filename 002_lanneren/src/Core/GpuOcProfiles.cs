@@ -29,7 +29,11 @@ internal static partial class GpuOcProfiles
     /// <summary>Append a profile for its GPU. Trims to MaxPerGpu by tested date (oldest out).</summary>
     public static void AppendForGpu(Profile profile)
     {
-        var all = All();
+        List<Profile> all;
+        // A malformed file is replaced; one that cannot be read now is left untouched.
+        try { all = Read(); }
+        catch (JsonException) { all = new List<Profile>(); }
+        catch { return; }
 
         // Remove existing entries with the same gpu + name so a re-tune replaces, not duplicates.
         all.RemoveAll(x =>
@@ -57,30 +61,36 @@ internal static partial class GpuOcProfiles
     /// </summary>
     public static void Remove(string gpu, string name)
     {
-        var list = All();
+        List<Profile> list;
+        try { list = Read(); }
+        catch { return; }
         list.RemoveAll(p => SameGpu(p.Gpu, gpu) && SameName(p.Name, name));
         Write(list);
     }
 
     /// <summary>
-    /// A missing, unreadable or malformed file yields an empty list, so a following AppendForGpu
-    /// overwrites it with just the new data.
+    /// A missing, unreadable or malformed file yields an empty list.
     /// </summary>
     public static List<Profile> All()
     {
         try
         {
-            var p = FilePath;
-            if (!File.Exists(p)) return new List<Profile>();
-            var json = File.ReadAllText(p);
-            var list = JsonSerializer.Deserialize<List<Profile>>(json,
-                new JsonSerializerOptions { PropertyNameCaseInsensitive = true })
-                   ?? new List<Profile>();
-            // Entries with a blank name are filtered out on every read, so they disappear from the
-            // file at the next Write.
-            return list.Where(x => !string.IsNullOrWhiteSpace(x.Name)).ToList();
+            return Read();
         }
         catch { return new List<Profile>(); }
+    }
+
+    private static List<Profile> Read()
+    {
+        var p = FilePath;
+        if (!File.Exists(p)) return new List<Profile>();
+        var json = File.ReadAllText(p);
+        var list = JsonSerializer.Deserialize<List<Profile>>(json,
+            new JsonSerializerOptions { PropertyNameCaseInsensitive = true })
+               ?? new List<Profile>();
+        // Entries with a blank name are filtered out on every read, so they disappear from the
+        // file at the next Write.
+        return list.Where(x => !string.IsNullOrWhiteSpace(x.Name)).ToList();
     }
 
     /// <summary>
