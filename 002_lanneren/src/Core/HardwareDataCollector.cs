@@ -101,7 +101,7 @@ namespace lanneren.Core
 
                 bool read = false;
                 // The walk visits every node, so the flag limits the read to the first hardware
-                // reached; that node's TryRead result is kept whether or not it succeeded.
+                // whose TryRead succeeds; that node's result is kept.
                 WalkOpenHardware(c.Hardware, hw =>
                 {
                     if (read)
@@ -109,8 +109,11 @@ namespace lanneren.Core
                         return;
                     }
 
-                    AmdPboReader.TryRead(hw, out result);
-                    read = true;
+                    if (AmdPboReader.TryRead(hw, out AmdPboSnapshot snap))
+                    {
+                        result = snap;
+                        read = true;
+                    }
                 });
             });
             return result;
