@@ -23,6 +23,11 @@ namespace lanneren.Core
 
             // Scan registry for installed applications
             ScanRegistryKey(Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall", applications, "Registry");
+            if (Environment.Is64BitProcess)
+            {
+                using var localMachine32 = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+                ScanRegistryKey(localMachine32, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall", applications, "Registry");
+            }
             ScanRegistryKey(Registry.CurrentUser, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall", applications, "Registry");
             
             // Scan Steam installed games
@@ -347,9 +352,9 @@ namespace lanneren.Core
                 }
             }
             
-            // Plain folders group by their last segment only, so two apps whose folders share a
-            // name under different parents merge into one entry.
-            return dirName.ToLowerInvariant(); // Group by folder name
+            // Plain folders group by their full path, so apps whose folders share a last segment
+            // under different parents stay separate.
+            return path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).ToLowerInvariant(); // Group by folder path
         }
 
         private static string? ExtractExePathFromCommand(string command)
