@@ -53,7 +53,7 @@ namespace lanneren.Core
             SHFILEINFO info;
             // The PIDL is freed right after this call and never used again; the icon handle in
             // info goes to the caller.
-            SHGetFileInfo(pidl, 0, out info, (uint)Marshal.SizeOf<SHFILEINFO>(), 1284u);
+            SHGetFileInfo(pidl, 0, out info, (uint)Marshal.SizeOf<SHFILEINFO>(), 1284u | 0x8u);
             ShellNative.CoTaskMemFree(pidl);
             return info.hIcon;
         }
