@@ -51,7 +51,15 @@ internal static class MobileFileApi
         // A blank or unparsable custom setting falls back to the default, so this always yields a
         // usable root and also creates the to-phone subfolder.
         var folder = ResolveCustomOrDefault(ReadVault(UserDataVault.GetMobileFilesFolder), DefaultFolder());
-        EnsureSaveTree(folder);
+        try
+        {
+            EnsureSaveTree(folder);
+        }
+        catch
+        {
+            folder = DefaultFolder();
+            EnsureSaveTree(folder);
+        }
         return folder;
     }
 
