@@ -572,7 +572,7 @@ internal static class MobileMediaGate
             Write(stream, 200,
                 "{\"ok\":true"
                 + ",\"id\":\"" + id + "\""
-                + ",\"got\":" + (appendOff + totalWritten) + ",\"bytes\":" + outName + "}");
+                + ",\"got\":" + (appendOff + totalWritten) + ",\"bytes\":" + totalWritten + "}");
             return;
         }
 
