@@ -50,9 +50,11 @@ public static partial class MobileUsageV2Fallback
         try
         {
             var category = new PerformanceCounterCategory("Processor");
-            // Ordinal sort keeps the core order stable between runs; with string ordering an
-            // instance "10" comes before "2".
-            foreach (var instance in category.GetInstanceNames().OrderBy(static name => name, StringComparer.Ordinal))
+            // Numeric sort keeps the core order stable between runs; with string ordering an
+            // instance "10" would come before "2".
+            foreach (var instance in category.GetInstanceNames()
+                         .OrderBy(static name => int.TryParse(name, out var number) ? number : int.MaxValue)
+                         .ThenBy(static name => name, StringComparer.Ordinal))
             {
                 if (instance == "_Total" ||
                     instance.Equals("Idle", StringComparison.OrdinalIgnoreCase))
