@@ -147,7 +147,9 @@ namespace lanneren.Core
         {
             if (element.GetValue(FadeProperty) is Storyboard sb)
             {
+                var opacity = element.Opacity;
                 sb.Stop();
+                element.Opacity = opacity;
                 element.SetValue(FadeProperty, null);
             }
         }
