@@ -403,7 +403,8 @@ public static class RamIdentityReader
                 DensityText = First(s?.DensityText, w?.DensityText),
                 Profiles = MergeProfiles(w?.Profiles, s?.Profiles, missing),
                 Source = s != null ? "SPD" : "WMI",
-                ConfiguredMhz = w?.ConfiguredMhz ?? 0
+                ConfiguredMhz = w?.ConfiguredMhz ?? 0,
+                Pmic = s?.Pmic
             });
         }
 
