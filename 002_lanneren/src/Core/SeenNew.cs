@@ -28,9 +28,10 @@ public static class SeenNew
         ["pc"] = ["pc-devices", "pc-drivers", "pc-log", "pc-info"]
     };
     /// <summary>
-    /// Stays null until the first Load, then is never read from disk again.
+    /// Stays null until the first Load; the file is read again until one read succeeds.
     /// </summary>
     private static HashSet<string>? _seen;
+    private static bool _loaded;
 
     public static event Action? Changed;
 
@@ -119,16 +120,19 @@ public static class SeenNew
     {
         // Ordinal on purpose: the ids are constant identifiers, and
         // "BIOS-PBO" must not count as ticking "bios-pbo".
-        if (_seen != null)
+        if (_seen != null && _loaded)
             return _seen;
-        _seen = new HashSet<string>(StringComparer.Ordinal);
-        // A read failure keeps what was parsed so far, and because _seen is already set the file
-        // is not retried.
+        _seen ??= new HashSet<string>(StringComparer.Ordinal);
+        // A read failure keeps what was parsed so far, and the file is read again on the next
+        // call.
         try
         {
             var path = Path.Combine(AppPaths.Data, "seen-new.txt");
             if (!File.Exists(path))
+            {
+                _loaded = true;
                 return _seen;
+            }
             foreach (var line in File.ReadAllLines(path))
             {
                 var id = line.Trim();
@@ -150,6 +154,7 @@ public static class SeenNew
                 }
                 _seen.Add(id);
             }
+            _loaded = true;
         }
         catch
         {
@@ -161,6 +166,8 @@ public static class SeenNew
     /// "@group" line per group with its match ids.</summary>
     private static void Save(HashSet<string> set)
     {
+        if (!_loaded)
+            return;
         try
         {
             Directory.CreateDirectory(AppPaths.Data);
