@@ -102,6 +102,8 @@ internal static class DiskUsageScanner {
         if (!Directory.Exists(path)) return null;
         var fresh = new DiskDir { Name = old.Name, Parent = old.Parent, ModifiedTicks = old.ModifiedTicks };
         ScanTree(fresh, path, exts, new DiskScanProgress(), token);
+        // The walk added every file to the table; Replace adds the kept files back when it splices.
+        ForEachFile(fresh, f => { if (f.Ext >= 0 && f.Ext < exts.List.Count) { exts.List[f.Ext].Bytes -= f.Size; exts.List[f.Ext].Count--; } });
         Summarize(fresh);
         if (fresh.FileCount > KeepAllUpToFiles) {
             Prune(fresh, SmallThreshold);
@@ -561,7 +563,7 @@ internal static class DiskUsageScanner {
     }
 
     private static readonly EnumerationOptions Options = new() {
-        IgnoreInaccessible = true,
+        IgnoreInaccessible = false,
         RecurseSubdirectories = false,
         ReturnSpecialDirectories = false,
         AttributesToSkip = FileAttributes.None,
