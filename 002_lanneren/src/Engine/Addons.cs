@@ -188,9 +188,9 @@ public partial class Addons
     {
         try
         {
-            // The returned flag is passed straight to the manifest reader as its offline flag.
-            bool isOffline = await InternetConnectivityManager.Current.EnsureMachineOnlineAsync().ConfigureAwait(false);
-            var epicManager = new EpicGameManifest(isOffline);
+            // The returned online flag is inverted and passed to the manifest reader as its offline flag.
+            bool isOnline = await InternetConnectivityManager.Current.EnsureMachineOnlineAsync().ConfigureAwait(false);
+            var epicManager = new EpicGameManifest(!isOnline);
             var appName = await epicManager.GetGameName(startcommand);
 
             if (!string.IsNullOrEmpty(appName))
