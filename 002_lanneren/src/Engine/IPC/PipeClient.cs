@@ -13,7 +13,7 @@ public static class PipeClient
             ".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
 
         // The token is checked only before and after connecting; the connect waits up to 5000 ms
-        // regardless, and the write and read below do not observe it.
+        // regardless, while the write and read below observe it.
         if (ct.IsCancellationRequested)
             throw new OperationCanceledException(ct);
 
@@ -42,9 +42,9 @@ public static class PipeClient
         using var reader = new StreamReader(pipe, Encoding.UTF8, detectEncodingFromByteOrderMarks: false, bufferSize: 1024, leaveOpen: true);
 
         string json = JsonSerializer.Serialize(request, JsonCfg.Opts);
-        await writer.WriteLineAsync(json).ConfigureAwait(false);
+        await writer.WriteLineAsync(json.AsMemory(), ct).ConfigureAwait(false);
 
-        string? line = await reader.ReadLineAsync().ConfigureAwait(false);
+        string? line = await reader.ReadLineAsync(ct).ConfigureAwait(false);
         if (line == null) throw new IOException("Pipe: empty response");
 
         T? result = JsonSerializer.Deserialize<T>(line, JsonCfg.Opts);

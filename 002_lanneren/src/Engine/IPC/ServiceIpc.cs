@@ -54,8 +54,8 @@ public static class ServiceIpc
                 : JsonDocument.Parse(JsonSerializer.Serialize(payload, JsonCfg.Opts)).RootElement
         };
 
-        // With the default 4000 ms, a service that never answers can still hold the call longer,
-        // since only the connect itself is bounded (5000 ms).
+        // A service that never answers is cut off after timeoutMs; only the connect itself is
+        // bounded by its own 5000 ms instead.
         using var cts = new CancellationTokenSource(timeoutMs);
 
         var resp = await PipeClient.CallAsync<PipeResponse>(PIPE_NAME, req, cts.Token);
