@@ -18,8 +18,8 @@ public static class BasicTempTargets
         foreach (var token in (string.IsNullOrWhiteSpace(raw) ? "user,windows" : raw)
                      .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
-            // Unknown tokens are dropped; matching ignores case but keeps the token's casing.
-            if (All.Contains(token, StringComparer.OrdinalIgnoreCase)) recognized.Add(token);
+            // Unknown tokens are dropped; matching ignores case and stores the lowercase id.
+            if (All.Contains(token, StringComparer.OrdinalIgnoreCase)) recognized.Add(token.ToLowerInvariant());
         }
         return recognized;
     }
