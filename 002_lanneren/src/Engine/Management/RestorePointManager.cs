@@ -54,6 +54,7 @@ namespace lanneren.Engine.Management
             public string szDescription;
         }
 
+        [StructLayout(LayoutKind.Sequential, Pack = 1)]
         private struct STATEMGRSTATUS
         {
             public int nStatus;
