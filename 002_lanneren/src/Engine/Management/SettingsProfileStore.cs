@@ -72,7 +72,9 @@ namespace lanneren.Engine.Management
                 if (File.Exists(FilePath))
                     _blob = JsonConvert.DeserializeObject<Blob>(File.ReadAllText(FilePath, Encoding.UTF8));
             }
-            catch (Exception) { }
+            // An unreadable file is left untouched: nothing is cached, the next call reads again,
+            // and Save never writes this stand-in over it.
+            catch (Exception) { _blob = null; return new Blob(); }
             if (_blob is null) _blob = new Blob();
             _blob.Profiles ??= new List<Profile>();
             // Profiles without an id are dropped on load, because every lookup, rename and delete
@@ -89,6 +91,7 @@ namespace lanneren.Engine.Management
 
         static void Save(Blob blob)
         {
+            if (!ReferenceEquals(blob, _blob)) return;
             try
             {
                 AppPaths.EnsureDirectories();
