@@ -52,7 +52,7 @@ internal static class SystemImageRepair
 
         var checkExit = RunVisibleCmd(
             "LanneRen - DISM CheckHealth",
-            "echo [2/3] DISM CheckHealth && DISM /Online /Cleanup-Image /CheckHealth /English /NoRestart > %TEMP%\\sw_dism_check.txt 2>&1 && type %TEMP%\\sw_dism_check.txt");
+            "echo [2/3] DISM CheckHealth && DISM /Online /Cleanup-Image /CheckHealth /English /NoRestart > \"%TEMP%\\sw_dism_check.txt\" 2>&1 && type \"%TEMP%\\sw_dism_check.txt\"");
 
         var checkText = string.Empty;
         try { if (File.Exists(checkPath)) checkText = File.ReadAllText(checkPath); } catch { }
