@@ -254,7 +254,7 @@ namespace lanneren.Engine
                     if (windowsKey != null)
                     {
                         _savedToastEnabled = windowsKey.GetValue("NOC_GLOBAL_SETTING_TOASTS_ENABLED");
-                        windowsKey.SetValue("NOC_GLOBAL_SETTING_TOASTS_ENABLED", 1, RegistryValueKind.DWord);
+                        windowsKey.SetValue("NOC_GLOBAL_SETTING_TOASTS_ENABLED", 0, RegistryValueKind.DWord);
                     }
 
                     using var notifKey = Registry.CurrentUser.OpenSubKey(
