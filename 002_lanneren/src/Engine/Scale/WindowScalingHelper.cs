@@ -130,7 +130,8 @@ public static class WindowScalingHelper
     }
 
     /// <summary>
-    /// Defers fitting until the content reports a size change: a ScrollViewer waits for its first
+    /// Fits once the pending layout pass has run, and again when the content reports a size change:
+    /// a ScrollViewer waits for its first
     /// ScrollChanged or its child's SizeChanged, anything else waits for its own SizeChanged. Each
     /// handler detaches itself, so each one fits only once.
     /// </summary>
@@ -163,6 +164,9 @@ public static class WindowScalingHelper
                 content.UpdateLayout();
                 content.SizeChanged += Content_SizeChanged;
             }
+
+            // Layout may already be settled, in which case no size event follows, so fit now.
+            FitWindowNow();
         }), System.Windows.Threading.DispatcherPriority.Loaded);
 
         void Content_SizeChanged(object? sender, SizeChangedEventArgs e)
