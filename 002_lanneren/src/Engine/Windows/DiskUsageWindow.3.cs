@@ -172,10 +172,11 @@ namespace lanneren.Engine.Windows
             // Raising the load epoch before the waits lets a cache load still in flight recognise
             // itself as stale.
             _loadEpoch++;
+            SetBusy(true);
+            _scanCts = new CancellationTokenSource();
             await _cacheTask.ConfigureAwait(true);
             await _renderTask.ConfigureAwait(true);
             ClearResult();
-            _scanCts = new CancellationTokenSource();
             _progress = new DiskScanProgress();
             _scanClock.Restart();
             MapEmpty.Visibility = Visibility.Collapsed;
