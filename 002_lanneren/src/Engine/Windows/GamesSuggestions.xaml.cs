@@ -499,6 +499,12 @@ namespace lanneren.Engine.Windows
                     await LoadListAsync();
                 }
             }
+            catch (Exception ex)
+            {
+                await ShowMessageAsync(
+                    (_langPl ? "Wystąpił błąd: " : "An error occurred: ")
+                    + ex.Message);
+            }
             finally
             {
                 _voteBusy = false;
