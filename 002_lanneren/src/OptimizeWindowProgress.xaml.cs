@@ -35,6 +35,11 @@ namespace lanneren
 
         public void RequestCancel()
         {
+            if (!Dispatcher.CheckAccess())
+            {
+                Dispatcher.Invoke(() => RequestCancel());
+                return;
+            }
             // Only the first request disables the button and raises CancelRequested; later clicks
             // or calls return here.
             if (_cancelRequested) return;

@@ -14,8 +14,8 @@ namespace lanneren.Engine.Windows
     public sealed partial class OptimizeWindowProgress : AppWindowBase
     {
         /// <summary>
-        /// Raised at most once per window, after the button is disabled; handlers may run on
-        /// whichever thread called RequestCancel.
+        /// Raised at most once per window, after the button is disabled (off the UI thread, after
+        /// that is queued); handlers may run on whichever thread called RequestCancel.
         /// </summary>
         public event Action CancelRequested;
 
@@ -86,19 +86,24 @@ namespace lanneren.Engine.Windows
             // second cancel.
             if (_cancelRequested) return;
             _cancelRequested = true;
-            if (CancelOptimizeButton != null)
+            void Apply()
             {
-                CancelOptimizeButton.IsEnabled = false;
-                try
+                if (CancelOptimizeButton != null)
                 {
-                    // Falls back to an ellipsis if the localized resource lookup throws.
-                    CancelOptimizeButton.Content = Properties.Langs.lang.OptimizeWindow_Cancelling;
-                }
-                catch
-                {
-                    CancelOptimizeButton.Content = "…";
+                    CancelOptimizeButton.IsEnabled = false;
+                    try
+                    {
+                        // Falls back to an ellipsis if the localized resource lookup throws.
+                        CancelOptimizeButton.Content = Properties.Langs.lang.OptimizeWindow_Cancelling;
+                    }
+                    catch
+                    {
+                        CancelOptimizeButton.Content = "…";
+                    }
                 }
             }
+            if (DispatcherQueue.HasThreadAccess) Apply();
+            else DispatcherQueue.TryEnqueue(new DispatcherQueueHandler(Apply));
             CancelRequested?.Invoke();
         }
 
