@@ -46,7 +46,7 @@ public sealed partial class OverlayMenuWindow : AppWindowBase
         }
         ShowDock(Pane);
         PlaceOnGameMonitor();
-        Closed += (_, _) => { Gone(); OverlayHudService.AfterPaneDismissed(); };
+        Closed += (_, _) => { _tick?.Stop(); _tick = null; Gone(); OverlayHudService.AfterPaneDismissed(); };
         // Seek repaints every 120 ms for a live trace. The other panes refresh at 700 ms.
         _tick = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(Pane == "seek" ? 120 : 700) };
         _tick.Tick += (_, _) =>
