@@ -436,6 +436,7 @@ namespace lanneren.Engine.Windows
             _syncing = true;
             DiagGroupSwitch.IsOn = all;
             _syncing = prev;
+            PaintDiagButton();
         }
 
         /// <summary>
@@ -477,6 +478,7 @@ namespace lanneren.Engine.Windows
                 // PaintDiagGroup uses, so opening the menu and toggling a row can't disagree.
                 DiagGroupSwitch.IsOn = app.OverlayShowBottleneck && app.FpsWatchCore
                     && app.FpsWatchClock && app.FpsWatchVram && app.FpsWatchGpuTemp;
+                PaintDiagButton();
             }
             finally { _syncing = prev; }
         }
