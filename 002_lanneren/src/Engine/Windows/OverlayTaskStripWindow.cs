@@ -117,12 +117,13 @@ public sealed class OverlayTaskStripWindow : AppWindowBase
         // 14 pixels above the area's bottom.
         int y = _afterX != int.MinValue ? _afterMidY - h / 2 : _areaY + _areaH - h - 14;
         AppWindow.MoveAndResize(new global::Windows.Graphics.RectInt32(x, y, w, h));
+        Show();
     }
 
     private void Show()
     {
         // Showing waits for a placement area, so a first SetItems before PlaceIn leaves the strip
-        // hidden; the later Relayout does not show it.
+        // hidden until the later Relayout shows it.
         if (_shown || _areaX == int.MinValue) return;
         _shown = true;
         // Show failures are swallowed, but _shown is already set, so no retry happens until a
