@@ -691,9 +691,11 @@ public sealed partial class ProProcessListWindow : AppWindowBase
         if (string.IsNullOrWhiteSpace(processName))
             return;
 
-        // Manual entry repeats only the hard-exclude lock. The RAM lock check used in
-        // AddCandidate_Click is not applied here.
+        // Manual entry repeats the hard-exclude lock and the RAM lock check used in
+        // AddCandidate_Click.
         if (Mode == ProProcessListMode.CatalogExcludeSkip && ProHardExcludes.IsLocked(processName))
+            return;
+        if (Mode == ProProcessListMode.CatalogRamSkip && LivePro().IsRamCleanSkipLocked(processName))
             return;
 
         ProcessListIconHelper.CacheIconFromRunningProcess(processName);
