@@ -276,6 +276,7 @@ namespace lanneren.Engine.Windows
 
             KillProcessButton.IsEnabled = false;
             RefreshButton.IsEnabled = false;
+            GroupByNameSwitch.IsEnabled = false;
 
             int killedCount = 0;
             await Task.Run(() =>
