@@ -26,6 +26,7 @@ public sealed partial class StartupDebugWindow : lanneren.Core.Compat.AppWindowB
             p.PreferredMinimumHeight = 320;
         }
         Activated += OnActivated;
+        StartupDebugLog.LineAdded += OnLogLine;
         // Unsubscribes from the static log event on close so a closed window is not kept alive or
         // updated.
         Closed += (_, _) => StartupDebugLog.LineAdded -= OnLogLine;
