@@ -40,6 +40,7 @@ namespace lanneren.Engine.Windows
         private readonly string _lang;
         private bool _suppressTreeChanged;
         private bool _rebuildingFlat;
+        private bool _dataLoaded;
 
         private TrayFlatRow? _pressRow;
         private TrayFlatRow? _dragRow;
@@ -216,6 +217,8 @@ namespace lanneren.Engine.Windows
             if (TrayItems.Count == 0)
                 LoadSampleData();
 
+            _dataLoaded = true;
+
             // Child collections of loaded groups are hooked so later additions inside them get
             // their parent link set.
             foreach (var group in TrayItems.OfType<TrayGroup>())
@@ -324,6 +327,9 @@ namespace lanneren.Engine.Windows
 
         private void SaveData()
         {
+            // Before the load ends, the still-empty list must not overwrite the stored one.
+            if (!_dataLoaded)
+                return;
             TrayConfigManager.Save(TrayItems);
             // The status update is queued on the UI thread.
             _dispatcher.TryEnqueue(UpdateSaveStatusUi);
