@@ -162,12 +162,16 @@ public sealed class WebBrowserWindow : AppWindowBase
 
         void Route()
         {
-            // If no non-private window is open, the tray path opens the saved windows first.
+            // If no window is open, the tray path opens the saved windows first.
             // Private windows never receive external links.
-            if (!Wins.Keys.Any(k => !OverlayWebPrefs.IsPrivate(k))) ShowFromTray();
+            if (!Wins.Keys.Any(k => !OverlayWebPrefs.IsPrivate(k)))
+            {
+                if (Wins.Count == 0) ShowFromTray();
+                // Only private windows are open: a normal window is opened for the link.
+                else Open(OverlayWebPrefs.WindowIds(false).FirstOrDefault() ?? "d1", null, null);
+            }
             var win = Wins.Values.FirstOrDefault(w => !OverlayWebPrefs.IsPrivate(w._id));
-            // This can still be null when only private windows exist, because the tray path then
-            // only raises those windows.
+            // This is null only if opening a normal window failed.
             if (win is null) return;
             win.Front();
             win._card.AcceptTab(url, "live");
