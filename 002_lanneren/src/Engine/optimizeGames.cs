@@ -67,10 +67,10 @@ namespace lanneren.Engine
 
         private async Task<string> GConfigAsyncCore(string gameid, string action, string gameorapp, string gamenameTOfindFolder, bool pathneed, bool pathneed_steam, OptimizeWindowProgress WINDOW, string restoreSessionId, IReadOnlyList<string> removeOnlyPaths)
         {
-            // WINDOW is dereferenced here without a null check even though the public overload
-            // defaults it to null, so every caller must pass a progress window.
-            WINDOW.Refresh();
-            WINDOW.IncomprimentProgress(10);
+            // WINDOW may be null because the public overload defaults it to null, so it is only
+            // used through null checks.
+            WINDOW?.Refresh();
+            WINDOW?.IncomprimentProgress(10);
             string gamenameTOfindFolder_originalString = gamenameTOfindFolder;
             string workdone = "";
             string lang = Shared.get_setting("language.txt", get_app_name(), "english");
@@ -90,7 +90,7 @@ namespace lanneren.Engine
             string gamestatus = Shared.get_setting("gamestatus.txt", get_app_name(), "");
             int resolvedBackupConfigNr = 1;
 
-            WINDOW.progress.ChangeStatus(Strings.Text_GameFolderIs);
+            WINDOW?.progress.ChangeStatus(Strings.Text_GameFolderIs);
 
             IReadOnlyList<string> fiveMPreFiltered = null;
             var cid = "";
@@ -122,6 +122,7 @@ namespace lanneren.Engine
                 {
                     backupfolder = GConfigAppPaths.ResolveBackupFolder(gameid, aliasRow?.GameId, gameorapp);
                     Directoryhandler.CreateBackupfolder(backupfolder);
+                    string runBackupFolder = backupfolder;
 
                     if (action == "backup")
                     {
@@ -163,6 +164,7 @@ namespace lanneren.Engine
                         foreach (var chosenFolder in installFolders)
                         {
                             if (chosenFolder == null) continue;
+                            backupfolder = runBackupFolder;
                             // IndexOf returns the first match, so if the same choice object
                             // appears twice both iterations use the first index into item.Cfgs.
                             int f = installFolders.IndexOf(chosenFolder);
@@ -217,7 +219,7 @@ namespace lanneren.Engine
                                             // name.
                                             if (item.Filter == "GPUProfile.ini") comparestringfilename = "recommended.GPUProfile.ini";
 
-                                            WINDOW.progress.Log($"{Strings.Text_BackupDoesNotContain} {path}{item.Filter}");
+                                            WINDOW?.progress.Log($"{Strings.Text_BackupDoesNotContain} {path}{item.Filter}");
                                             var restoredCurrent = await _gconfigUi.TryRestoreCurrentFilesAsync(
                                                 WINDOW?.progress, lang, comparestringpath,
                                                 new[] { (comparestringfilename, IOPath.Combine(path, item.Filter)) });
@@ -243,8 +245,8 @@ namespace lanneren.Engine
                             if (File.Exists(path))
                             {
                                 // For a single-file target, backupfolder is reassigned to the
-                                // file's own directory. That reassignment carries over to every
-                                // later item and folder in this run, not just this file.
+                                // file's own directory. It is reset to the run's backup folder
+                                // before the next folder is processed.
                                 backupfolder = Path.GetDirectoryName(path);
 
                                 if (action == "backup")
@@ -360,11 +362,9 @@ namespace lanneren.Engine
                                         {
                                             if (action == "backup")
                                                 Shared.DeleteFilesFromDirectory(backupfolder, "_");
-                                            // For non-write actions, continuing re-lists the same
-                                            // folder and prompts again. The loop ends only on
-                                            // Skip, once no files remain, or when the guard runs
-                                            // out.
-                                            continue;
+                                            // For non-write actions, the prompt loop ends here
+                                            // after Ok.
+                                            break;
                                         }
 
                                         foreach (var file in vs)
@@ -379,14 +379,11 @@ namespace lanneren.Engine
                                             catch { }
                                         }
 
-                                        // This blocks the worker for 4 s before files in the
-                                        // immediate subfolders are moved to the recycle bin. Files
-                                        // at the top level and in deeper folders stay where they
-                                        // are.
+                                        // This blocks the worker for 4 s before the matched files
+                                        // are moved to the recycle bin.
                                         Task.Delay(4000).Wait();
-                                        foreach (var d in Directory.GetDirectories(path))
-                                            foreach (var file in Directory.GetFiles(d, item.Filter))
-                                                Shared.DeleteFileToTrash(file);
+                                        foreach (var file in vs)
+                                            Shared.DeleteFileToTrash(file);
                                         continue;
                                     }
                                     else
@@ -457,6 +454,7 @@ namespace lanneren.Engine
                         }
                     }
 
+                    backupfolder = runBackupFolder;
                     if (fiveMPreFiltered != null && fiveMPreFiltered.Count > 0)
                     {
                         // Existing resources backups are cleared only when the folder path
