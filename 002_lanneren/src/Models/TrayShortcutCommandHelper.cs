@@ -194,7 +194,8 @@ namespace lanneren.Models
         private static string NormalizeUrl(string value)
         {
             return value.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ||
-                   value.StartsWith("https://", StringComparison.OrdinalIgnoreCase)
+                   value.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ||
+                   value.IndexOf("://", StringComparison.Ordinal) > 0
                 ? value
                 : "https://" + value;
         }
