@@ -224,7 +224,7 @@ public static partial class AppRemovalPro
 
         // -Online targets the running Windows image. Removing provisioned packages stops the apps
         // from being installed for new user profiles.
-        const string powershellCmd2 = "Get-AppxProvisionedPackage -Online | Remove-AppProvisionedPackage -Online";
+        var powershellCmd2 = "Get-AppxProvisionedPackage -Online | Where-Object { $_.DisplayName -in @(" + string.Join(",", AppsToRemove.Select(a => $"'{a}'")) + ") } | Remove-AppProvisionedPackage -Online";
 
         await ExecuteAppRemovalProcessAsync(powershellCmd2, logAction);
 
