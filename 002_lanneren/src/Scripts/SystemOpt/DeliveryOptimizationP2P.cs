@@ -43,7 +43,7 @@ namespace lanneren.Scripts.SystemOpt
             TweakSnapshot.Record("DeliveryOptP2P.restore", before, Snapshot());
         }
 
-        private static bool WindowsUpdateOptiOwnsDoPolicy() => SysOptReg.ReadDword(Registry.LocalMachine, "SOFTWARE\\Wow6432Node\\Policies\\Microsoft\\Windows\\WindowsUpdate\\AU", "NoAutoUpdate") == 1;
+        private static bool WindowsUpdateOptiOwnsDoPolicy() => SysOptReg.ReadDword(Registry.LocalMachine, "SOFTWARE\\Policies\\Microsoft\\Windows\\WindowsUpdate\\AU", "NoAutoUpdate") == 1;
 
         /// <summary>
         /// Produces text like "policy=0;config=1".
