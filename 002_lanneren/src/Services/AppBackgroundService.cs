@@ -277,7 +277,7 @@ public static partial class AppBackgroundService
     {
         EnsureLoaded();
         // Changed is raised so the UI can show progress; Busy is cleared in finally, but no
-        // Changed is raised there; the following RefreshAsync raises it.
+        // Changed is raised there; the following RefreshAsync or the failure branch raises it.
         Busy = true;
         Changed?.Invoke();
         try
@@ -296,6 +296,8 @@ public static partial class AppBackgroundService
                     finally { FileGate.Release(); }
                 }))
             {
+                Busy = false;
+                Changed?.Invoke();
                 return false;
             }
 
