@@ -33,6 +33,7 @@ public static partial class BenchController
     /// <summary>Messages from the suite process (errors and crashes).</summary>
     public static string WorkerLog { get; private set; } = "";
     public static bool Running => Worker?.IsRunning == true;
+    private static bool _starting;
 
     private static readonly JsonSerializerOptions Json = new()
     {
@@ -55,7 +56,9 @@ public static partial class BenchController
         bool configurator = false, int light = 1, bool keepWindow = false)
     {
         // Only one run at a time. A second start returns the result key at once.
-        if (Running) return "busy";
+        if (Running || _starting) return "busy";
+        _starting = true;
+        try {
         // Verify the installed copy against the installed manifest each start (a handful of small files).
         var verify = await Task.Run(() => BenchInstaller.VerifyForRunAsync());
         if (verify is not null) return verify;
@@ -169,6 +172,7 @@ public static partial class BenchController
         });
         Changed?.Invoke();
         return null;
+        } finally { _starting = false; }
     }
 
     public static void Stop() { _arenaStop?.Invoke(); Worker?.Stop(); }
