@@ -152,8 +152,9 @@ public static class BenchRanking
         try
         {
             // Preferences are fetched lazily on the first flush after login; on failure
-            // _prefLoaded stays false and Pref keeps its defaults, so a later flush tries again.
+            // _prefLoaded stays false and pending runs stay queued, so a later flush tries again.
             if (!_prefLoaded) await LoadPrefAsync().ConfigureAwait(false);
+            if (!_prefLoaded) return;
             var pending = BenchVault.All()
                 .Where(r => r.Upload == "pending")
                 .OrderBy(r => r.AtUtc).ToList();
