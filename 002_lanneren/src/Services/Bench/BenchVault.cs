@@ -19,6 +19,7 @@ namespace lanneren.Services.Bench
         /// Cached after the first Load, so the file is read only once per process.
         /// </summary>
         private static List<BenchHistoryRow>? _rows;
+        private static bool _loadFailed;
 
         public static string RunsDir => Path.Combine(AppPaths.Data, "bench");   // capture files, one per run
         private static string FilePath => Path.Combine(AppPaths.Data, "benchruns.dat");
@@ -76,9 +77,11 @@ namespace lanneren.Services.Bench
 
         private static List<BenchHistoryRow> Load()
         {
-            // A failed or empty load still caches an empty list at the end. The next Save then
-            // writes that empty list over the file.
+            // An empty or unparsable file caches an empty list at the end, so new runs are kept
+            // again. A file that cannot be read is not cached, and Save leaves it alone until a
+            // later load succeeds.
             if (_rows is not null) return _rows;
+            _loadFailed = false;
             try
             {
                 if (File.Exists(FilePath))
@@ -88,12 +91,19 @@ namespace lanneren.Services.Bench
                         _rows = JsonSerializer.Deserialize<List<BenchHistoryRow>>(json);
                 }
             }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                Console.WriteLine($"[BenchVault] load: {ex.Message}");
+                _loadFailed = true;
+                return new List<BenchHistoryRow>();
+            }
             catch (Exception ex) { Console.WriteLine($"[BenchVault] load: {ex.Message}"); }
             return _rows ??= new List<BenchHistoryRow>();
         }
 
         private static void Save(List<BenchHistoryRow> rows)
         {
+            if (_loadFailed) return;
             try
             {
                 Directory.CreateDirectory(AppPaths.Data);
