@@ -103,7 +103,7 @@ internal static class BiosTuneIntel
                 && u.CL <= int.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
         // Used only when no "XMP nnnn CLnn" text is found. Profile-like settings are judged by
         // speed above the default range, or by CL below it. Either condition alone is enough.
-        return u.IsDdr5 ? u.FrequencyMt > 5650 || u.CL < 40 : u.FrequencyMt > 3250 || u.CL <= 19;
+        return u.IsDdr5 ? u.FrequencyMt > 5650 || u.CL < 40 : u.FrequencyMt > 3250 || u.CL < 15;
     }
 
     public static string TextOf(BiosTuneIntelInfo i) => i.DesktopModel
