@@ -26,7 +26,9 @@ public static partial class CockpitTrayActions
         switch (actionId)
         {
             case "task_manager":
-                Process.Start("taskmgr.exe");
+                // The shell asks for elevation; a declined prompt throws and leaves the click without effect.
+                try { Process.Start(new ProcessStartInfo("taskmgr.exe") { UseShellExecute = true }); }
+                catch (System.ComponentModel.Win32Exception) { }
                 break;
             case "fix_system":
                 await SystemFixSession.RunAsync(true, false, false, owner);
