@@ -81,9 +81,9 @@ internal static class FriendsProfiles {
         if (root.TryGetProperty("friends", out var f) && f.ValueKind == JsonValueKind.Object)
           foreach (var fp in f.EnumerateObject())
             dict[fp.Name] = new FriendProfile(FriendsSnapshot.NullableStr(fp.Value, "st"), FriendsSnapshot.NullableStr(fp.Value, "av"));
-        // The friends map is swapped in even when "me" was skipped as stale; readers only ever see
-        // a whole dictionary.
-        _friends = dict;
+        // The friends map is swapped in only when no SetMine or Reset happened during the call; readers
+        // only ever see a whole dictionary.
+        if (version == Volatile.Read(ref _mineVersion)) _friends = dict;
         Changed?.Invoke();
       } finally { Interlocked.Exchange(ref _refreshing, 0); }
     } catch { /* offline / signed out: keep the last mirror */ }
