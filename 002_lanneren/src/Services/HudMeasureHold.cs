@@ -13,7 +13,7 @@ internal static class HudMeasureHold
 {
     static readonly object Gate = new();
     static int _seq, _owner;
-    static bool _on;
+    static bool _on, _pending;
     static Snap _snap;
 
     /// <summary>Forces the look "on". Returns an id to hand back to Release; 0
@@ -25,7 +25,7 @@ internal static class HudMeasureHold
         // Only the first Arm of an overlapping run takes the snapshot, so a later Arm never
         // captures the already forced values as the user's choices. Each Arm still becomes the
         // owner, so an earlier id can no longer release.
-        lock (Gate) { id = ++_seq; if (!_on) _snap = Snap.Take(app); _on = true; _owner = id; }
+        lock (Gate) { id = ++_seq; if (!_on && !_pending) _snap = Snap.Take(app); _on = true; _owner = id; }
         // Forcing happens outside the lock. Setting writes then run without holding Gate.
         Snap.Force(app);
         Ping();
@@ -42,7 +42,7 @@ internal static class HudMeasureHold
             // A stale id, a repeated Release or 0 from a failed Arm leaves the settings forced.
             // Clearing _on under the lock means a second Release of the same id returns here.
             if (!_on || id == 0 || id != _owner) return;
-            _on = false; snap = _snap;
+            _on = false; _pending = true; snap = _snap;
         }
         // Settings are written back on the UI thread. The copy taken under the lock means a new
         // Arm arriving meanwhile cannot swap the snapshot being restored.
@@ -53,7 +53,11 @@ internal static class HudMeasureHold
             if (Application.Current is not App app) return;
             // A failed write is swallowed so the UI and overlay are still pinged and Release never
             // throws to its caller.
-            try { snap.Write(app); } catch (Exception) { }
+            lock (Gate)
+            {
+                if (!_on) try { snap.Write(app); } catch (Exception) { }
+                _pending = false;
+            }
             Ping();
         }
     }
