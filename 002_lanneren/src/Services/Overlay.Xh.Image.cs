@@ -191,12 +191,16 @@ internal static class OverlayXhImage
 
         var slim = new Bitmap(cw, ch, PixelFormat.Format32bppArgb);
         using (var g = Graphics.FromImage(slim))
+        using (var opaque = forceOpaque ? OpaqueCopy(src, x, y, w, h) : null)
         {
             g.Clear(Color.Transparent);
             g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
             g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
             g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
-            g.DrawImage(src, new Rectangle(0, 0, cw, ch), new Rectangle(x, y, w, h), GraphicsUnit.Pixel);
+            if (opaque is not null)
+                g.DrawImage(opaque, new Rectangle(0, 0, cw, ch), new Rectangle(0, 0, w, h), GraphicsUnit.Pixel);
+            else
+                g.DrawImage(src, new Rectangle(0, 0, cw, ch), new Rectangle(x, y, w, h), GraphicsUnit.Pixel);
         }
         // Without forceOpaque the copy keeps the alpha it was drawn with.
         if (!forceOpaque) return slim;
@@ -223,6 +227,34 @@ internal static class OverlayXhImage
             if (sd is not null) slim.UnlockBits(sd);
         }
         return slim;
+    }
+
+    private static Bitmap OpaqueCopy(Bitmap src, int x, int y, int w, int h)
+    {
+        var o = new Bitmap(w, h, PixelFormat.Format32bppArgb);
+        BitmapData? sd = null, od = null;
+        try
+        {
+            sd = src.LockBits(new Rectangle(x, y, w, h), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+            od = o.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+            var row = new byte[w * 4];
+            for (int yy = 0; yy < h; yy++)
+            {
+                System.Runtime.InteropServices.Marshal.Copy(sd.Scan0 + yy * sd.Stride, row, 0, row.Length);
+                for (int xx = 0; xx < w; xx++) row[xx * 4 + 3] = 255;
+                System.Runtime.InteropServices.Marshal.Copy(row, 0, od.Scan0 + yy * od.Stride, row.Length);
+            }
+            o.UnlockBits(od); od = null;
+            src.UnlockBits(sd); sd = null;
+            return o;
+        }
+        catch
+        {
+            if (od is not null) o.UnlockBits(od);
+            if (sd is not null) src.UnlockBits(sd);
+            o.Dispose();
+            throw;
+        }
     }
 
     /// <summary>
