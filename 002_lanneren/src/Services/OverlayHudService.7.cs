@@ -697,9 +697,8 @@ public static partial class OverlayHudService
 		{
 			if (s == null || !s.IsShown)
 				return;
-			// Callers pass absolute coordinates, and each Place gets them back relative to the
-			// area's origin.
-			visit(dragging, s, (cx, cy) => place(gx + cx, gy + cy));
+			// Callers pass absolute coordinates, and each Place gets them as they are.
+			visit(dragging, s, place);
 		}
 		at(_thermal, OverlayThermalPrefs.Drag.Active, (x, y) => OverlayThermalPrefs.Drag.Place(x, y, gx, gy, gw, gh, _thermal!.W, _thermal.H));
 		at(_music, OverlayMusicPrefs.Drag.Active, (x, y) => OverlayMusicPrefs.Drag.Place(x, y, gx, gy, gw, gh, _music!.W, _music.H));
