@@ -266,6 +266,8 @@ namespace lanneren.Services
         {
             App? app = Application.Current as App;
             bool held = app?.optimizeProApp?.ManualHold == true;
+            if (held && _manualProSince == DateTime.MinValue) _manualProSince = DateTime.UtcNow;
+            else if (!held) _manualProSince = DateTime.MinValue;
             // The mirrors show only while the hold is on; they are hidden rather than disposed so
             // they can be reused.
             if (app is null || !IsPro() || !OverlayManualProPrefs.Enabled ||
