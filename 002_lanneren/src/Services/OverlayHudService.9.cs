@@ -20,10 +20,9 @@ public static partial class OverlayHudService
     {
         if (!UiDispatcher.TryCheckAccess())
         {
-            // Off the UI thread the call is rescheduled and reports true before the outcome is
-            // known. A later failure therefore never triggers the caller's toast fallback.
-            UiDispatcher.Enqueue(() => ShowNotification(title, text, tone));
-            return true;
+            // Off the UI thread the call runs on the UI thread and waits for its outcome, so a
+            // failure there still triggers the caller's toast fallback.
+            return UiDispatcher.Invoke(() => ShowNotification(title, text, tone));
         }
         try
         {
