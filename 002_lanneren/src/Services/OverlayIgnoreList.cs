@@ -27,6 +27,10 @@ namespace lanneren.Services
 
         private static System.Collections.Generic.HashSet<string>? _set;
         private static System.Collections.Generic.List<string>? _recent;
+        // Set once a read of the stored list has succeeded; until then nothing is saved over it.
+        private static bool _setLoaded, _recentLoaded;
+        // Whether the last Read reached the vault without failing.
+        private static bool _readOk;
         /// <summary>
         /// Read and written outside the lock; it only skips repeat notes for the same process in a
         /// row.
@@ -199,26 +203,39 @@ namespace lanneren.Services
 
         // ---- persistence (the shared vault, same store as everything else) --------
 
-        // Read once, then kept in step with every save. Both getters are consulted
+        // Read until one read succeeds, then kept in step with every save. Both getters are consulted
         // for every process the scan touches, so re-reading the vault on each access
         // would cost a query per process — for data nothing outside this object
         // changes except through Save, which already updates the cache.
         private static System.Collections.Generic.HashSet<string> Set()
-            => _set ??= new System.Collections.Generic.HashSet<string>(Read(IgnoreKey), System.StringComparer.OrdinalIgnoreCase);
+        {
+            _set ??= new System.Collections.Generic.HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
+            if (!_setLoaded) { _set.UnionWith(Read(IgnoreKey)); _setLoaded = _readOk; }
+            return _set;
+        }
 
         /// <summary>
         /// Cached like Set, and NoteSeen edits this same list object in place before saving it.
         /// </summary>
         private static System.Collections.Generic.List<string> Recents()
-            => _recent ??= Read(RecentKey).ToList();
+        {
+            _recent ??= new System.Collections.Generic.List<string>();
+            if (!_recentLoaded)
+            {
+                foreach (var n in Read(RecentKey))
+                    if (_recent.Count < MaxRecent && !_recent.Contains(n, System.StringComparer.OrdinalIgnoreCase)) _recent.Add(n);
+                _recentLoaded = _readOk;
+            }
+            return _recent;
+        }
 
         private static System.Collections.Generic.IEnumerable<string> Read(string key)
         {
             string raw;
-            // Before the vault is ready, or if a read throws, the list starts empty; once cached,
-            // that empty result stays for this run.
-            try { raw = UserDataVault.IsInitialized ? UserDataVault.GetSettingValue(key) ?? "" : ""; }
-            catch { raw = ""; }
+            // Before the vault is ready, or if a read throws, the list reads as empty and the
+            // read is tried again on the next access.
+            try { _readOk = UserDataVault.IsInitialized; raw = _readOk ? UserDataVault.GetSettingValue(key) ?? "" : ""; }
+            catch { raw = ""; _readOk = false; }
             // Entries that normalize to empty are dropped so stray commas or blanks never become
             // names.
             return raw.Split(',', System.StringSplitOptions.RemoveEmptyEntries | System.StringSplitOptions.TrimEntries)
@@ -230,6 +247,7 @@ namespace lanneren.Services
         {
             // A failed write is swallowed: the in-memory cache keeps the change for this run even
             // though it was not stored.
+            if (!(key == IgnoreKey ? _setLoaded : _recentLoaded)) return;
             try { UserDataVault.UpsertSettingValue(key, string.Join(",", names)); }
             catch { /* best-effort; the next TryAdd/Remove re-saves */ }
         }
