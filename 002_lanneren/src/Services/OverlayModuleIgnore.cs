@@ -159,7 +159,7 @@ internal static class OverlayModuleIgnore
         return Ids.Contains(m) ? m : "";
     }
     // game -> modules switched off while it runs. Storage is "exe=mod+mod,exe=mod".
-    private static Dictionary<string, HashSet<string>> Map() => _map ?? (_map = Load());
+    private static Dictionary<string, HashSet<string>> Map() => _map ?? (UserDataVault.IsInitialized ? _map = Load() : Load());
     private static Dictionary<string, HashSet<string>> Load()
     {
         var d = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
@@ -195,16 +195,17 @@ internal static class OverlayModuleIgnore
     }
 
     // game -> modules to force ON while that game runs.
-    private static Dictionary<string, HashSet<string>> OnMap() => _on ?? (_on = LoadKey(OnKey));
+    private static Dictionary<string, HashSet<string>> OnMap() => _on ?? (UserDataVault.IsInitialized ? _on = LoadKey(OnKey) : LoadKey(OnKey));
     private static HashSet<string> Names()
     {
         if (_names != null) return _names;
-        _names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        if (UserDataVault.IsInitialized) _names = names;
         string raw; try { raw = UserDataVault.IsInitialized ? UserDataVault.GetSettingValue(NamesKey) ?? "" : ""; }
         catch { raw = ""; }
         foreach (var n in raw.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-        { var g = FpsDetectList.Normalize(n); if (g.Length > 0) _names.Add(g); }
-        return _names;
+        { var g = FpsDetectList.Normalize(n); if (g.Length > 0) names.Add(g); }
+        return names;
     }
     private static Dictionary<string, HashSet<string>> LoadKey(string key)
     {
