@@ -43,6 +43,8 @@ internal static class OverlayThermalChip
         // Clamping before EnsureFonts keeps the font cache keyed to the scale that is actually
         // drawn.
         scale = Math.Clamp(scale, 70, 150);
+        lock (FontLock)
+        {
         EnsureFonts(scale);
         float s = scale / 100f;
         g.SmoothingMode = SmoothingMode.AntiAlias;
@@ -112,6 +114,7 @@ internal static class OverlayThermalChip
 
         if (view.Edit)
             OverlayChipResize.DrawGrip(g, w, h, accent);
+        }
     }
 
     private static void DrawPart(Graphics g, RectangleF box, string name, ThermalPart part, int limit, float s)
