@@ -98,6 +98,8 @@ namespace lanneren.Services
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(token);
             using var res = await Http.SendAsync(Get(r, from, to), HttpCompletionOption.ResponseHeadersRead, cts.Token);
             res.EnsureSuccessStatusCode();
+            if (res.StatusCode != HttpStatusCode.PartialContent)
+                throw new IOException("server ignored range request");
 
             // write into the shared file at the slice's offset, RandomAccess so the four writers
             // never seek a shared position
