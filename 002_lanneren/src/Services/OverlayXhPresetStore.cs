@@ -155,7 +155,7 @@ namespace lanneren.Services
 
         /// <summary>
         /// Writes the current state OVER an existing row — id, name and hotkey kept, look snapshot
-        /// replaced, every other row untouched. An image the new snapshot no longer uses is deleted.
+        /// replaced, every other row untouched. An image of its own the new snapshot no longer uses is deleted.
         /// </summary>
         public static bool Overwrite(App app, string id)
         {
@@ -173,8 +173,9 @@ namespace lanneren.Services
             // id is used, the new file takes the old name and is compared as equal, so it is not
             // deleted.
             SnapshotImage(fresh);
-            if (!string.Equals(oldCustom, fresh.Custom, System.StringComparison.OrdinalIgnoreCase)) DropSnapshot(oldCustom);
-            if (!string.Equals(oldPngFile, fresh.Png, System.StringComparison.OrdinalIgnoreCase)) DropSnapshot(oldPngFile);
+            // Only this row's own snapshot files are dropped; a path taken over from another row stays.
+            if (!string.Equals(oldCustom, fresh.Custom, System.StringComparison.OrdinalIgnoreCase) && string.Equals(System.IO.Path.GetFileName(oldCustom ?? ""), old.Id + ".png", System.StringComparison.OrdinalIgnoreCase)) DropSnapshot(oldCustom);
+            if (!string.Equals(oldPngFile, fresh.Png, System.StringComparison.OrdinalIgnoreCase) && string.Equals(System.IO.Path.GetFileName(oldPngFile ?? ""), old.Id + "-src.png", System.StringComparison.OrdinalIgnoreCase)) DropSnapshot(oldPngFile);
             list[i] = fresh;
             Write(list);
             return true;
@@ -244,8 +245,9 @@ namespace lanneren.Services
             // inside the presets folder, so a path outside it is left alone.
             foreach (var gone in list.Where(p => p.Id == id))
             {
-                DropSnapshot(gone.Custom);
-                DropSnapshot(gone.Png);
+                // Only this row's own snapshot files are dropped; a path taken over from another row stays.
+                if (string.Equals(System.IO.Path.GetFileName(gone.Custom ?? ""), gone.Id + ".png", System.StringComparison.OrdinalIgnoreCase)) DropSnapshot(gone.Custom);
+                if (string.Equals(System.IO.Path.GetFileName(gone.Png ?? ""), gone.Id + "-src.png", System.StringComparison.OrdinalIgnoreCase)) DropSnapshot(gone.Png);
             }
             list.RemoveAll(p => p.Id == id);
             Write(list);
