@@ -115,7 +115,7 @@ namespace lanneren.Services.Zones
 				foreach (var l in d.Layouts.ToList())			// superseded copies of our own, from earlier imports
 				{
 					var again = catalog.FirstOrDefault(i => i.Id != l.Id && SameZones(i, l));
-					if (again != null)
+					if (again != null && l.Id != null && l.Id.StartsWith("fz-", StringComparison.Ordinal))
 					{
 						d.Layouts.Remove(l);
 						if (d.DefaultLayoutId == l.Id) d.DefaultLayoutId = again.Id;
