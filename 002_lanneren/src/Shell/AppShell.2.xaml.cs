@@ -286,10 +286,9 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
                     }
                     finally { done(); }
                 }
-                // Underscores are removed from the page name before it is matched against the nav
-                // radio names. Only a panel already in the cache is used, and nothing is built
-                // here.
-                panel = McpLoadedPage((PendingToolArg("page") ?? "home").Replace("_", ""))
+                // The page name is matched as given against the nav radio names. Only a panel
+                // already in the cache is used, and nothing is built here.
+                panel = McpLoadedPage(PendingToolArg("page") ?? Menu_Welcome.Name)
                     ?? throw new InvalidOperationException("page not loaded");
                 var t = FindElementByNameDeep(panel, PendingToolArg("name") ?? "")
                     ?? throw new InvalidOperationException("element not found");
