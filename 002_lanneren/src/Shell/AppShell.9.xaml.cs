@@ -115,9 +115,9 @@ namespace lanneren.Shell {
         }
 
         private void OnLanguageChanged() {
-            // Language events may arrive off the UI thread; the update is queued on the dispatcher
-            // of the calling thread before any element is touched.
-            Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread().TryEnqueue(() => {
+            // Language events may arrive off the UI thread; the update is queued on the shell's own
+            // dispatcher before any element is touched.
+            this.DispatcherQueue.TryEnqueue(() => {
                 try {
                     RefreshSidebarVersionLine();
                     string collapseTip = IsPolishLanguage((App)Application.Current) ? "Zwiń panel boczny" : "Collapse sidebar";
