@@ -60,7 +60,7 @@ namespace lanneren.SolvoVia.View
                 {
                     UseShellExecute = true
                 };
-                Process.Start(startInfo)?.WaitForExit(120000);
+                await Task.Run(() => Process.Start(startInfo)?.WaitForExit(120000));
 
                 await Task.Delay(2000);
                 RefreshAfterPawnIOInstalled();
