@@ -184,6 +184,8 @@ namespace lanneren.SolvoVia.View
         private string beforeid = String.Empty;
         public async Task ResolveAppInfo(string imgurl, string name, string id, string exe, string pathneed, string func)
         {
+            if (beforeid == id)
+                return;
             // Cancelling the previous token first makes any earlier ResolveAppInfo still running
             // stop at its next ThrowIfCancellationRequested or cancellable delay, so only the
             // latest selection writes to the panel.
@@ -352,7 +354,7 @@ namespace lanneren.SolvoVia.View
                 // is delayed 250 ms instead.
                 if (current_page)
                 {
-                    await Dispatcher.InvokeAsync<Task>(async () =>
+                    await await Dispatcher.InvokeAsync<Task>(async () =>
                     {
                         donechange = false;
                         Task task = s1(true);
