@@ -58,7 +58,7 @@ namespace lanneren.SolvoVia.View
         {
             // The flag blocks overlapping starts while one launch is awaited. It is cleared in
             // finally so a failed launch does not block later starts.
-            if (_lockAppStart || string.IsNullOrWhiteSpace(_appStartCommand)) return;
+            if (!(e.NewValue is bool shown && shown) || _lockAppStart || string.IsNullOrWhiteSpace(_appStartCommand)) return;
             _lockAppStart = true;
             try
             {
