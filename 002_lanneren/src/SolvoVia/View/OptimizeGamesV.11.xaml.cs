@@ -214,15 +214,17 @@ public partial class OptimizeGamesV : UserControl, ITabUiCancellable, ITrayResto
                             break;
                     }
 
-                    // A short download is reported by resetting progress to 0 with a warning.
+                    // A short download is reported by resetting progress to 0 with a warning, and the
+                    // install stops there.
                     if (totalRead < expectedBytes)
                     {
                         var infomsg = lang == "pl-PL" ? "Pobieranie niekompletne. Plik może być uszkodzony." : "Download incomplete. The file may be corrupted.";
                         installWindow.UpdateProgress(0, infomsg);
+                        return;
                     }
 
-                    // Any attempt that got a successful response ends the retry loop, whether the
-                    // file is complete or not.
+                    // Any attempt that got a successful response and the whole file ends the retry
+                    // loop.
                     break;
                 }
                 catch (HttpRequestException ex)
