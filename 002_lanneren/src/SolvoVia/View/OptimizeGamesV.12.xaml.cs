@@ -193,15 +193,16 @@ namespace lanneren.SolvoVia.View
                 if (string.IsNullOrEmpty(listofapivermc))
                 {
                     // ConfigureAwait(true) resumes on the UI thread, which the App field write and
-                    // the tile population require. The result is cached on App so later calls skip
-                    // the fetch.
+                    // the tile population require. A successful result is cached on App so later
+                    // calls skip the fetch.
                     listofapivermc = await Task.Run(() => new Minecraft().GetLatestListOfApiVersions()).ConfigureAwait(true);
-                    ((App)Application.Current).listofapivermc = listofapivermc;
+                    if (listofapivermc != "error")
+                        ((App)Application.Current).listofapivermc = listofapivermc;
                 }
 
                 // "error" is the failure sentinel. checkmc is set only on success, so a failed
-                // fetch is retried on the next call. An "error" result is still cached on App,
-                // though, and that cached value skips the fetch.
+                // fetch is retried on the next call. An "error" result is not cached on App, so
+                // the next call fetches again.
                 if (listofapivermc != "error" && !string.IsNullOrWhiteSpace(listofapivermc))
                 {
                     PopulateMinecraftVersionTiles(listofapivermc);
