@@ -162,7 +162,7 @@ namespace lanneren.SolvoVia.View
             _processGamesCts = new CancellationTokenSource();
             try
             {
-                await ProcessGamesAsync(processedGames, _processGamesCts.Token);
+                await ProcessGamesAsync(processedGames.ToList(), _processGamesCts.Token);
             }
             catch (OperationCanceledException)
             {
