@@ -504,6 +504,8 @@ namespace lanneren.SolvoVia.View
                 versions.Add(normalized);
 
             var chip = CreateMcModBaseTile(loader, $"{normalized} (+{loader})");
+            if (loader != "NeoForge")
+                chip.Tag = $"{loader} ({version})";
             MinecraftModBaseTiles.Children.Add(chip);
         }
 
@@ -527,26 +529,32 @@ namespace lanneren.SolvoVia.View
             fabricid = "";
             neoforgeid = "";
 
-            // The tile Tag holds the bare loader name, for example "Forge". In that case the
+            // The tile Tag may hold the bare loader name, for example "Forge". In that case the
             // version comes from minecraft_version, or for NeoForge from NeoForgeFinder. A label
-            // such as "Fabric (x)" uses the text before " (" instead.
+            // such as "Fabric (x)", set on Forge, Fabric and Quilt chips, uses the id inside the parentheses.
             if (label == "Forge" || label.StartsWith("Forge ("))
                 forgeid = label == "Forge"
                     ? minecraft_version
-                    : label.Split(new[] { " (" }, StringSplitOptions.RemoveEmptyEntries)[0];
+                    : LoaderIdFromLabel(label);
             else if (label == "NeoForge" || label.StartsWith("NeoForge ("))
                 neoforgeid = label.StartsWith("NeoForge ")
                     ? label.Split(new[] { " (" }, StringSplitOptions.RemoveEmptyEntries)[0]
                     : (NeoForgeFinder.FindNeoForgeVersion(minecraft_version) ?? "");
             else if (label == "Fabric" || label.StartsWith("Fabric ("))
                 fabricid = label.StartsWith("Fabric ")
-                    ? label.Split(new[] { " (" }, StringSplitOptions.RemoveEmptyEntries)[0]
+                    ? LoaderIdFromLabel(label)
                     : minecraft_version;
             else if (label == "Quilt" || label.StartsWith("Quilt ("))
                 fabricid = label.StartsWith("Quilt ")
-                    ? label.Split(new[] { " (" }, StringSplitOptions.RemoveEmptyEntries)[0]
+                    ? LoaderIdFromLabel(label)
                     : minecraft_version;
             // "Optimize Only" label → nothing set, which is the intended default.
+        }
+
+        private static string LoaderIdFromLabel(string label)
+        {
+            var start = label.IndexOf(" (", StringComparison.Ordinal) + 2;
+            return label.Substring(start).TrimEnd(')');
         }
 
         private Border CreateMcModBaseTile(string label, string? tooltip)
