@@ -21,7 +21,7 @@ namespace lanneren.SolvoVia.View
 
 			var opt = new lanneren.Engine.optimizeGames();
 
-			string exePath = this.GAMEEXE.Text;
+			string exePath = this.Dispatcher.Invoke(() => this.GAMEEXE.Text);
 
 			opt.Priority(priority, exePath);
 		}
