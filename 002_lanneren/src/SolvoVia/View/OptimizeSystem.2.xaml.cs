@@ -257,7 +257,7 @@ namespace lanneren.SolvoVia.View
                 UpdateProgress(42, lang.Hardware__created);
 
                 UpdateProgress(45, lang.Hardware____energy + (advice.HighPerformancePower ? lang.High : lang.Balanced));
-                await OptimizeOptimizeEnergy(!advice.HighPerformancePower);
+                await OptimizeOptimizeEnergy(advice.HighPerformancePower);
                 UpdateProgress(57, lang.Hardware__created);
 
                 UpdateProgress(60, advice.RemoveTransferLimit
@@ -328,11 +328,11 @@ namespace lanneren.SolvoVia.View
             var cancellableOnly = _systemViewReady && !_systemViewWarmed;
 
             var backdrop = EnsureHeavyAnalysisBackdrop();
+            OptimizeWindowProgress progressWindow = null;
             try
             {
 
                 // SHOW PROGRESS window
-            OptimizeWindowProgress progressWindow = null;
             if (!Settings.IsMinor())
             {
                 progressWindow = new OptimizeWindowProgress();
@@ -493,11 +493,15 @@ namespace lanneren.SolvoVia.View
             }
             catch
             {
+                try { progressWindow?.CloseWindow(); } catch { }
+                BalancedDownrendMessageBox.Show.ASYNC(
+                    Properties.Langs.lang.GlobalStrings.optimization,
+                    Properties.Langs.lang.Opt_could_not_connect_skills_to_settings);
             }
             finally
             {
-                // Closes the backdrop on every path, because the empty catch above hides any
-                // failure from the steps.
+                // Closes the backdrop on every path, including a failure from one of the
+                // steps.
                 TryCloseHeavyAnalysisBackdrop(backdrop);
             }
         }
