@@ -105,6 +105,7 @@ namespace lanneren.SolvoVia.View
                 // game recording off.
                 DisableOptimizeGameDVR(OptimizeGameDVR.IsChecked.Value).ContinueWith(task =>
                 {
+                    semaphore.Release();
                     // IsCompleted is also true for faulted and cancelled tasks, so this branch is
                     // taken whenever the change task has finished.
                     if (task.IsCompleted)
