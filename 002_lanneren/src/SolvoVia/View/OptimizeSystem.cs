@@ -158,7 +158,7 @@ public partial class OptimizeSystem : global::System.Windows.Controls.UserContro
             this.Dispatcher.Invoke<bool>(() => this.DisableOptimizeButtons());
             await global::System.Threading.Tasks.Task.Delay(50, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             bool createRestorePoint = true;
-            await this.Dispatcher.InvokeAsync(() => this.ReadRestorePointOption());
+            createRestorePoint = await this.Dispatcher.InvokeAsync(() => this.ReadRestorePointOption());
             bool restoreOk = true;
             if (createRestorePoint)
             {
