@@ -93,7 +93,7 @@ public partial class TaskbarIcon : Window
         // Game rows are named "GAME_" plus the game name. Rows for games in the new list are
         // dropped first, so calling this again with the same list replaces those rows and does not
         // duplicate them.
-        var gameNames = games.Select(g => $"GAME_{g.name}").ToHashSet();
+        var gameNames = games.Select(g => ToElementName($"GAME_{g.name}")).ToHashSet();
 
         for (int i = Main_TaskBar_Menu.Items.Count - 1; i >= 0; i--)
         {
@@ -104,7 +104,7 @@ public partial class TaskbarIcon : Window
         // the new list is removed here, so deleted manual games leave the menu.
         var currentManualNames = new HashSet<string>(
             games.Where(g => g.name.StartsWith("MANUAL_"))
-                 .Select(g => $"GAME_{g.name}"));
+                 .Select(g => ToElementName($"GAME_{g.name}")));
 
         for (int i = Main_TaskBar_Menu.Items.Count - 1; i >= 0; i--)
         {
@@ -143,9 +143,9 @@ public partial class TaskbarIcon : Window
     }
     public void RemoveGameFromMenu(string name)
     {
-        // The match is on the visible header string, not on the element name. Rows whose header is
-        // a StackPanel (rows with an icon) or a TextBlock never match.
-        var itemToRemove = Main_TaskBar_Menu.Items.OfType<MenuItem>().FirstOrDefault(i => (i.Header as string) == $"{name}");
+        // The match is on the element name that AddGameToMenu gives the row, not on the visible
+        // header, so rows match whatever their header holds.
+        var itemToRemove = Main_TaskBar_Menu.Items.OfType<MenuItem>().FirstOrDefault(i => i.Name == ToElementName($"GAME_{name}"));
 
         if (itemToRemove != null)
         {
@@ -290,6 +290,10 @@ public partial class TaskbarIcon : Window
         try { return new Ookii.Dialogs.Wpf.VistaOpenFileDialog(); }
         catch { return null; }
     }
+    private static string ToElementName(string value)
+    {
+        return new string(value.Select(c => (c < 128 && char.IsLetterOrDigit(c)) || c == '_' ? c : '_').ToArray());
+    }
     private MenuItem CreateMenuItem(ITrayItem configItem, string NameMenuItem)
     {
         var headerText = new TextBlock
@@ -304,7 +308,7 @@ public partial class TaskbarIcon : Window
         MenuItem menuItem = new MenuItem
         {
             Header = headerText,
-            Name = NameMenuItem,
+            Name = ToElementName(NameMenuItem),
             Margin = new Thickness(8, 8, 8, 0),
             Padding = new Thickness(12, 8, 12, 8)
         };
@@ -648,7 +652,7 @@ public partial class TaskbarIcon : Window
             // The package is saved before the config entry is added, and the menu is rebuilt only
             // after both have finished.
             await TrayAppPackageManager.SaveAppPackageAsync(appPackageData);
-            await TrayConfigManager.AddItemToConfigAsync(appPackageData).ConfigureAwait(false);
+            await TrayConfigManager.AddItemToConfigAsync(appPackageData).ConfigureAwait(true);
             await RebuildTrayMenuAsync();
         }
         catch (Exception ex)
