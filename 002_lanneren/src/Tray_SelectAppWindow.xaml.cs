@@ -86,7 +86,7 @@ namespace lanneren
                 bool matchesSource = selectedSource == "All Sources" ||
                                      (selectedSource == "PC Games" && app.SourceType == "PC") ||
                                      (selectedSource == "Steam Library" && app.SourceType == "Steam") ||
-                                     (selectedSource == "Both (PC + Steam)" && (app.InstallLocation ?? string.Empty).ToLower().Contains(@"microsoft games\minecraft"));
+                                     (selectedSource == "Both (PC + Steam)" && (app.SourceType == "PC" || app.SourceType == "Steam"));
                 return matchesSearch && matchesSource;
             };
             filteredCollection.Refresh();
