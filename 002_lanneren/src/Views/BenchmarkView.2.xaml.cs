@@ -127,14 +127,15 @@ public sealed partial class BenchmarkView : UserControl
         cols2.Children.Add(right);
 
         // Компоненты
-        left.Children.Add(Section(T("rank_d_pc"), KeyVals(
+        var pcRows = KeyVals(
             (T("rank_d_cpu"), r.Cpu),
             (T("rank_d_gpu"), r.Gpu),
             (T("rank_d_ram"), r.Ram),
             (T("rank_d_ram_kit"), r.RamKit),
             (T("rank_d_ram_ic"), r.RamIc),
             (T("rank_d_board"), r.Board)
-        ), "M7,7 H17 V17 H7 Z M10,10 H14 V14 H10 Z M9.5,3.5 V7 M14.5,3.5 V7 M9.5,17 V20.5 M14.5,17 V20.5 M3.5,9.5 H7 M3.5,14.5 H7 M17,9.5 H20.5 M17,14.5 H20.5"));
+        );
+        if (pcRows != null) left.Children.Add(Section(T("rank_d_pc"), pcRows, "M7,7 H17 V17 H7 Z M10,10 H14 V14 H10 Z M9.5,3.5 V7 M14.5,3.5 V7 M9.5,17 V20.5 M14.5,17 V20.5 M3.5,9.5 H7 M3.5,14.5 H7 M17,9.5 H20.5 M17,14.5 H20.5"));
         // Both RAM and board text are empty, so the spec is treated as hidden and a note is added
         // instead of leaving a silent gap.
         if (r.Ram.Length == 0 && r.Board.Length == 0)
