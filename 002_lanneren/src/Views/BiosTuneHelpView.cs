@@ -67,6 +67,10 @@ public sealed partial class BiosTuneHelpView : UserControl
     /// Raised only while code puts the consent switch back on.
     /// </summary>
     private bool _revertingSwitch;
+    /// <summary>
+    /// True only after the sent list loaded successfully and was empty.
+    /// </summary>
+    private bool _sentKnownEmpty;
     private readonly Dictionary<string, TextBox> _ref = new();
     /// <summary>
     /// The source is passed to SetReference with the typed values.
@@ -357,7 +361,7 @@ public sealed partial class BiosTuneHelpView : UserControl
             return;
         }
         // Wycofanie zgody usuwa wysłane zrzuty z serwera, więc najpierw pytamy.
-        if (_sentList is not null && _sentList.Children.OfType<Grid>().Any())
+        if (!_sentKnownEmpty)
         {
             var dlg = new ContentDialog
             {
@@ -701,10 +705,11 @@ public sealed partial class BiosTuneHelpView : UserControl
     private async Task LoadSentAsync()
     {
         if (_sentList is null) return;
+        _sentKnownEmpty = false;
         var (ok, items) = await HwDumpClient.ListAsync().ConfigureAwait(true);
         _sentList.Children.Clear();
         if (!ok) { _sentList.Children.Add(Note(T("bt_hd_sent_fail", "Nie udało się pobrać listy."))); return; }
-        if (items.Count == 0) { _sentList.Children.Add(Note(T("bt_hd_sent_none", "Nie wysłałeś jeszcze żadnego zrzutu."))); return; }
+        if (items.Count == 0) { _sentKnownEmpty = true; _sentList.Children.Add(Note(T("bt_hd_sent_none", "Nie wysłałeś jeszcze żadnego zrzutu."))); return; }
         foreach (var item in items)
         {
             // Jeden wiersz: dane zrzutu, a na końcu Usuń.
