@@ -272,7 +272,7 @@ public sealed partial class BiosTuneHistoryView : UserControl
 
         if (l.Changes is { Count: > 0 })
         {
-            var wrap = new VariableSizedWrapGrid { Orientation = Orientation.Horizontal, ItemHeight = 28 };
+            var wrap = new lanneren.Core.Compat.WrapPanel { Orientation = Orientation.Horizontal };
             foreach (var c in l.Changes)
             {
                 wrap.Children.Add(ChangePill(c, l.Result));
