@@ -44,7 +44,7 @@ public sealed partial class ConfiguratorView : UserControl
         catch (Exception) { apply.IsEnabled = true; }
     }
 
-    /// <summary>A thin bar whose width follows its size, so a before/after pair reads
+    /// <summary>A thin bar whose width follows its parent's width, so a before/after pair reads
     /// as a comparison even at a glance.</summary>
     static Border Meter(double fraction, Color color)
     {
@@ -61,8 +61,17 @@ public sealed partial class ConfiguratorView : UserControl
         // Until the first layout the bar assumes 120 px of room; it never gets narrower than 4 px
         // so a zero value still shows. For example, 0.5 gives 60 px.
         bar.Width = Math.Max(4, 120 * frac);
-        // Each resize re-derives the width from the new size and the same fraction.
-        bar.SizeChanged += (_, e) => bar.Width = Math.Max(4, e.NewSize.Width * frac);
+        // Each resize of the parent re-derives the width from its new size and the same fraction.
+        void Fit(object _, SizeChangedEventArgs e) => bar.Width = Math.Max(4, e.NewSize.Width * frac);
+        bar.Loaded += (_, __) =>
+        {
+            if (bar.Parent is FrameworkElement host)
+            {
+                host.SizeChanged -= Fit;
+                host.SizeChanged += Fit;
+                if (host.ActualWidth > 0) bar.Width = Math.Max(4, host.ActualWidth * frac);
+            }
+        };
         return bar;
     }
 
