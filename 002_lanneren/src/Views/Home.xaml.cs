@@ -671,7 +671,7 @@ namespace lanneren.Views
             // Returns false when no device config is loaded.
             if (Application.Current is not App app || app._deviceConfig == null)
                 return false;
-            return await OptimizeRunner.RunOptimizeAsync(HostCfg(), preferHyperV: OptimizeRunner.ResolveRun());
+            return (await OptimizeRunner.RunOptimizeAsync(HostCfg(), preferHyperV: OptimizeRunner.ResolveRun())).IsSuccess;
         }
 #endif
 
