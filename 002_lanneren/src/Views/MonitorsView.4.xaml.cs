@@ -159,7 +159,7 @@ public sealed partial class MonitorsView : UserControl
         // so the confirm flow has the exact state to return to.
         var snapshots = new SnapshotFileSet(new()
         {
-            { "Before", lanneren.Scripts.SystemOpt.DisplayTopology.AfterImage.Encode(snap) },
+            { "Before", DisplayTopology.Encode(snap) },
             { "Resolved", DisplayTopology.Encode(current) },
         });
         // The plan is built from the snapshot captured before apply, with a copy whose Revision is
