@@ -182,9 +182,9 @@ public sealed partial class MonitorsView : UserControl
             void CloseOtherPrompt()
             {
                 var xaml = lanneren.App.Current.MainWindow?.Content.XamlRoot;
-                // An in-page result of 0 closes the dialog, and a dialog answer of Keep closes the
+                // Any in-page result closes the dialog, and a dialog answer of Keep closes the
                 // in-page confirm.
-                if (choice.IsCompleted && choice.Result == 0) RunOnUi(() => DisplayChangeConfirmDialog.CloseFor(xaml));
+                if (choice.IsCompleted) RunOnUi(() => DisplayChangeConfirmDialog.CloseFor(xaml));
                 else if (keep.IsCompleted && keep.Result == RefreshRateFlow.ChangeChoice.Keep) RunOnUi(() => CloseConfirmDialog());
             }
             // The continuations close the other prompt whichever one finishes first.
@@ -193,6 +193,8 @@ public sealed partial class MonitorsView : UserControl
             // The wait allows two seconds beyond the dialog countdown before the change counts as
             // not kept.
             var r = RefreshRateFlow.ResolveChange(keep, TimeSpan.FromSeconds(DisplayChangeConfirmDialog.Seconds + 2));
+            // An in-page Keep counts as kept even though it closed the dialog.
+            if (!r.Keep && choice.IsCompleted && choice.Result == 0) r = (r.Note, true);
             if (!r.Keep)
             {
                 // Prompts still open are closed before the undo, so none of them can answer the
