@@ -2,7 +2,7 @@
 
 namespace lanneren.Views
 {
-    [global::WinRT.WinRTExposedTypeAttribute(typeof(global::WinRT.lannerenVtableClasses.lanneren_Views_AboutAppWinRTTypeDetails))]
+    [global::WinRT.WinRTExposedTypeAttribute(typeof(global::WinRT.lannerenVtableClasses.lanneren_Views_OptimizeAppsVWinRTTypeDetails))]
     [global::WinRT.WinRTRuntimeClassNameAttribute("Microsoft.UI.Xaml.IUIElementOverrides")]
     public sealed partial class OptimizeAppsV : global::Microsoft.UI.Xaml.Controls.UserControl, global::System.IDisposable, global::lanneren.Core.ITrayRestorable, global::Microsoft.UI.Xaml.Markup.IComponentConnector
     {
