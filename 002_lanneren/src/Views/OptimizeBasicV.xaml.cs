@@ -314,7 +314,7 @@ namespace lanneren.Views
         {
             UpdateStatusChip(locked);
             if (BLOCK_OPTIONS_WHEN_OPT_IS_ON == null) return;
-            Core.OptimizeToggleAnim.SetVisible(BLOCK_OPTIONS_WHEN_OPT_IS_ON, false,
+            Core.OptimizeToggleAnim.SetVisible(BLOCK_OPTIONS_WHEN_OPT_IS_ON, locked,
                                                _overlaysReady);
         }
 
