@@ -486,7 +486,7 @@ public sealed partial class OptimizeGamesV : UserControl
 
         if (!lanneren.Core.ConfigHolder.SuppressRisk)
         {
-            var (_, checkbox) = await ModernMessageBox.ShowAsync(
+            var (confirmed, checkbox) = await ModernMessageBox.ShowAsync(
                 _selected.Name,
                 ConfigT("Reset.ConfirmMessage.Default"),
                 ModernDialogVariant.Warning,
@@ -496,6 +496,8 @@ public sealed partial class OptimizeGamesV : UserControl
                 riskMode: RiskPolicy.Mode.Write,
                 countdownSeconds: 0);
             if (checkbox) lanneren.Core.ConfigHolder.SuppressRisk = true;
+            if (!confirmed)
+                return;
         }
 
         // A null return from the progress runner means canceled or failed; any other return counts
@@ -809,6 +811,8 @@ public sealed partial class OptimizeGamesV : UserControl
             return;
         }
 
+        if (_selected == null) return;
+
         if (string.IsNullOrWhiteSpace(ChooseLocIn?.SelectedText))
         {
             OptimizeMessageWindow.ShowOnUi(ConfigT("ChooseMonitor.SetPathFirst"));
@@ -1058,7 +1062,7 @@ public sealed partial class OptimizeGamesV : UserControl
                         _selected,
                         _isPl,
                         InstallFolder?.Text ?? _selected?.Date ?? "");
-                    await pathsPurge.RestoreAllBackupsAsync().ConfigureAwait(false);
+                    await pathsPurge.RestoreAllBackupsAsync().ConfigureAwait(true);
                 }
                 catch { }
             }
