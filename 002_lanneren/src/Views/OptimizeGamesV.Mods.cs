@@ -70,10 +70,11 @@ namespace lanneren.Views
                 response.EnsureSuccessStatusCode();
 
                 await using (var src = await response.Content.ReadAsStreamAsync().ConfigureAwait(true))
-                await using (var dst = File.Create(target))
+                await using (var dst = File.Create(target + ".part"))
                 {
                     await src.CopyToAsync(dst).ConfigureAwait(true);
                 }
+                File.Move(target + ".part", target, true);
 
                 window.UpdateProgress(100, IsPl() ? "Zainstalowano" : "Installed");
                 await Task.Delay(350).ConfigureAwait(true);
