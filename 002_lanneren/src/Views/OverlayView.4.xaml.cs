@@ -157,6 +157,7 @@ namespace lanneren.Views
             // profile being removed.
             OverlayModuleIgnore.Clear(id);
             FillProfileList();
+            OnModulesChanged();
         }
 
         // jedno miejsce: stan modułu widoczny w widoku aktywnej gry
