@@ -285,7 +285,7 @@ public sealed partial class OverlayWebCard : UserControl
         {
             // Button 0 maps to "left" and any other value to "right", so the page receives
             // leftDown, leftUp, rightDown or rightUp.
-            sink("{\"sw\":\"lock\",\"state\":\"" + (button == 0 ? "left" : "right") + (down ? "Down" : "Up") + "\",\"x\":" + x + ",\"y\":" + y + "}");
+            sink("{\"sw\":\"lock\",\"state\":\"" + (button == 0 ? "left" : "right") + (down ? "Down" : "Up") + "\",\"x\":" + x.ToString(System.Globalization.CultureInfo.InvariantCulture) + ",\"y\":" + y.ToString(System.Globalization.CultureInfo.InvariantCulture) + "}");
         }
         catch { }
     });
