@@ -88,7 +88,7 @@ namespace lanneren.Views
                 // Setting the state back to Default drops the entry from
                 // GetNonDefaultPermissionSettingsAsync, so the rebuild no longer lists it. The
                 // rebuild is not awaited.
-                var forget = Icon("\uE74D", "overlay_web_site_forget", async (_, _) => { await core.Profile.SetPermissionStateAsync(s.PermissionKind, s.PermissionOrigin, CoreWebView2PermissionState.Default); BuildSitePermissions(list); }, 30, 12);
+                var forget = Icon("\uE74D", "overlay_web_site_forget", async (_, _) => { try { await core.Profile.SetPermissionStateAsync(s.PermissionKind, s.PermissionOrigin, CoreWebView2PermissionState.Default); } catch (Exception e) { CrashProbe.Line("OverlayWeb: zapomnij uprawnienie strony: " + e.Message); return; } BuildSitePermissions(list); }, 30, 12);
                 Grid.SetColumn(forget, 3); row.Children.Add(forget);
                 list.Children.Add(row);
             }
