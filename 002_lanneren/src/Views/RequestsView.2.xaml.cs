@@ -290,7 +290,7 @@ public sealed partial class RequestsView : UserControl
     {
         if (!_admin || _detail == null || (sender as FrameworkElement)?.Tag is not RequestComment c) return;
         await AdminOpAsync("comment-hide", c.Id, new() { ["value"] = c.Hidden ? "0" : "1" });
-        await ReloadDetailAsync(_detail.Id);
+        if (_detail != null) await ReloadDetailAsync(_detail.Id);
     }
 
     // Ukrycie i przywrócenie idą na serwer dopiero po potwierdzeniu.

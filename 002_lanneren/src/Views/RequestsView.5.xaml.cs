@@ -55,6 +55,7 @@ public sealed partial class RequestsView : UserControl {
 
     private async void AdminSave_Click(object sender, RoutedEventArgs e) {
         if (!_admin || _detail == null) return;
+        int id = _detail.Id;
         // With no checked tab the current value is sent back, so the save never blanks the status
         // or category.
         string? st = AdminStatusTabs.Children.OfType<RadioButton>().FirstOrDefault(x => x.IsChecked == true)?.Tag as string ?? _detail.Status;
@@ -71,7 +72,7 @@ public sealed partial class RequestsView : UserControl {
         }
 
         var r = await RequestsApi.AdminAsync("status", new Dictionary<string, string> {
-            ["id"] = _detail.Id.ToString(CultureInfo.InvariantCulture),
+            ["id"] = id.ToString(CultureInfo.InvariantCulture),
             ["status"] = st,
             ["note"] = (AdminNote.Text ?? "").Trim()
         });
@@ -80,7 +81,7 @@ public sealed partial class RequestsView : UserControl {
             return;
         }
 
-        await ReloadDetailAsync(_detail.Id);
+        await ReloadDetailAsync(id);
     }
 
     private async Task BanAuthor(string type, int id) {
@@ -122,6 +123,6 @@ public sealed partial class RequestsView : UserControl {
             return;
         }
 
-        await ReloadDetailAsync(_detail.Id);
+        if (_detail != null) await ReloadDetailAsync(_detail.Id);
     }
 }

@@ -43,7 +43,7 @@ public sealed partial class RequestsView
         if ((sender as FrameworkElement)?.Tag is not RequestComment cm) return;
         var r = await RequestsApi.AdminAsync(cm.Hidden ? "comment_unhide" : "comment_hide", new Dictionary<string, string> { ["cid"] = cm.Id.ToString(CultureInfo.InvariantCulture) });
         if (!r.Ok) { await ShowMessageAsync(ErrorText(r.Error)); return; }
-        await ReloadDetailAsync(_detail.Id);
+        if (_detail != null) await ReloadDetailAsync(_detail.Id);
     }
 
     private async void OnSendComment()
@@ -65,6 +65,7 @@ public sealed partial class RequestsView
         _following = true; RenderFollow(); // komentowanie trwale subskrybuje
         CommentBox.Text = "";
         if (r.Root.TryGetProperty("comment", out var cm)) _comments.Add(RequestComment.From(cm, _admin, true));
+        if (_detail == null) return;
         // The count covers only visible comments, so hidden comments an admin can still see are
         // left out of the total shown on the card.
         _detail.Comments = _comments.Count(x => !x.Hidden);
