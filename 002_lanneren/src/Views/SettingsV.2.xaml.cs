@@ -338,7 +338,7 @@ namespace lanneren.Views
         {
             try
             {
-                bool on = await Task.Run(() => AppCurrent?.autostart == true || AppCurrent?.CheckAutoStart() == true);
+                bool on = await Task.Run(() => AppCurrent?.CheckAutoStart() == true);
                 // The await may resume off the UI thread, so the switch is set back on the
                 // dispatcher.
                 DispatcherQueue.TryEnqueue(() =>

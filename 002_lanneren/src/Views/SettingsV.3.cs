@@ -38,7 +38,7 @@ public sealed partial class SettingsV : UserControl
         {
             // ConfigureAwait(true) brings the continuation back to the UI thread, which the toggle
             // assignment below needs.
-            onTask = await Task.Run(() => app.autostart == true || app.RunAsTask() == true).ConfigureAwait(true);
+            onTask = await Task.Run(() => app.CheckAutoStart()).ConfigureAwait(true);
         }
         catch { return; }
         if (Autostart == null) return;
