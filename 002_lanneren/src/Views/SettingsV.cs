@@ -263,7 +263,7 @@ public sealed partial class SettingsV : UserControl
     private static DispatcherTimer CreateDebounce(int ms, Action action)
     {
         var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(ms) };
-        timer.Tick += (_, __) => action();
+        timer.Tick += (_, __) => { timer.Stop(); action(); };
         return timer;
     }
 
