@@ -107,7 +107,12 @@ namespace lanneren.Views
                     instwindow.SetTopmost(false);
                     await Task.Run(() => minecraft.Install_Mods_BaseAsync(modbasedownloadurl, installbasepath));
                 }
-                // This confirmation is asked even when the base folder lookup returned "Error".
+                else
+                {
+                    instwindow.ShowResult(lang.MC_txt_8, false);
+                    return;
+                }
+                // This confirmation is asked only after the base folder lookup succeeded.
                 bool installbase = await instwindow.AskConfirmAsync(lang.MC_txt_7, lang.MC_txt_6);
                 if (!installbase)
                 {
