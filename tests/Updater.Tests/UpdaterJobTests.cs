@@ -198,6 +198,23 @@ namespace Updater.Tests
         }
 
         [Fact]
+        public async Task Download_LeftoverPartOfAnEarlierRun_IsNotJoinedIntoTheFile()
+        {
+            string release = Release("r1", "2.4.1.0");
+            byte[] big = new byte[5 * 1024 * 1024];
+            new Random(5).NextBytes(big);
+            File.WriteAllBytes(Path.Combine(release, "pack.bin"), big);
+            Serve(release);
+            string zip = Path.Combine(_root, "update.zip");
+            // An earlier, interrupted run with another stream count left its second part behind.
+            File.WriteAllBytes(zip + ".part1", new byte[64 * 1024]);
+
+            await ParallelHttpDownload.DownloadAsync(UpdaterApi.UpdateZipUrl(), zip, null, null, null, CancellationToken.None);
+
+            Assert.Equal(UpdatePlanDto.TryParse(UpdaterApi.UpdateManifest()).Sha256, UpdateApply.Sha256File(zip));
+        }
+
+        [Fact]
         public void Recover_RollsBackACrashBetweenSwaps()
         {
             string install = Release("install", "2.4.0.0", "a.dll=old a", "b.dll=old b");
