@@ -21,4 +21,15 @@ public class CockpitTrayPinsTests
         Assert.Equal(CockpitTrayDisplayMode.SubMenu, CockpitTrayPinManager.DisplayMode);
         Assert.Equal(new[] { "clear_temp" }, CockpitTrayPinManager.GetPinnedActions(hasPro: false).Select(a => a.Id));
     }
+
+    [Fact]
+    public void A_cut_off_pins_entry_in_the_tray_vault_loads_the_defaults_instead_of_throwing()
+    {
+        TrayDataVault.Initialize(Directory.CreateTempSubdirectory("lanneren-tray-").FullName);
+        TrayDataVault.SetCockpitTrayPinsJson("{\"Pinned\":[\"clear_temp\"");
+        CockpitTrayPinManager.ReconcileDefaultizedPins();
+
+        Assert.Equal(CockpitTrayDisplayMode.List, CockpitTrayPinManager.DisplayMode);
+        Assert.Empty(CockpitTrayPinManager.GetPinnedActions(hasPro: false));
+    }
 }
