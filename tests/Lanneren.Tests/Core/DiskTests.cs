@@ -65,4 +65,25 @@ public class DiskTests
             try { Directory.Delete(dir, true); } catch { }
         }
     }
+
+    // Refreshing one folder (RescanFolder, then Replace) leaves the extension totals as a fresh scan gives them.
+    [Fact]
+    public void Refreshing_a_folder_keeps_the_extension_totals_of_its_files()
+    {
+        var dir = Directory.CreateTempSubdirectory("lanneren-rescan-").FullName;
+        try
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "sub"));
+            File.WriteAllBytes(Path.Combine(dir, "sub", "a.log"), new byte[100]);
+            var scan = DiskUsageScanner.Scan(dir, new DiskScanProgress(), CancellationToken.None, allowMft: false);
+            var sub = (DiskDir)scan.Root.Items.Single(n => n.Name == "sub");
+
+            var fresh = DiskUsageScanner.RescanFolder(sub, scan.ExtTable, CancellationToken.None);
+            DiskUsageScanner.Replace(scan, sub, fresh!);
+
+            var log = scan.Exts.Single(e => e.Name == ".log");
+            Assert.Equal((100L, 1L), (log.Bytes, log.Count));
+        }
+        finally { Directory.Delete(dir, true); }
+    }
 }
