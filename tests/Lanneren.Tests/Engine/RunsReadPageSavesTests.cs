@@ -84,4 +84,9 @@ public class RunsReadPageSavesTests
             Directory.Delete(root, true);
         }
     }
+
+    // A target written in other case ("USER") still names the user's temp folder, not the Windows one.
+    [Fact]
+    public void A_temp_target_in_upper_case_names_the_user_temp_folder()
+        => Assert.Equal(Path.GetTempPath(), BasicTempTargets.Folder(BasicTempTargets.Parse("USER").Single()));
 }
