@@ -46,4 +46,9 @@ public class TrayShortcutCommandTests
         for (int i = 0; i < 50 && (!File.Exists(args) || new FileInfo(args).Length == 0); i++) Thread.Sleep(100);
         Assert.Equal("-new-window https://example.org/a", File.ReadAllText(args).Trim());
     }
+
+    // A stored link of a scheme other than http(s) keeps its scheme; "https://ftp://..." would not launch.
+    [Fact]
+    public void A_legacy_link_of_another_scheme_keeps_its_scheme()
+        => Assert.Equal("URL|ftp://example.com/a", TrayShortcutCommandHelper.NormalizeStoredCommand("PATH|ftp://example.com/a"));
 }
