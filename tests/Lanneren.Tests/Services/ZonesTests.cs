@@ -39,6 +39,22 @@ public class ZonesTests
     }
 
     [Fact]
+    public void FancyZones_layout_shaped_like_a_built_in_one_leaves_the_built_in_and_the_default()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(dir, "custom-layouts.json"), """
+            {"custom-layouts":[{"uuid":"{BBBB}","name":"Halves","type":"grid","info":{
+              "rows":1,"columns":2,"rows-percentage":[10000],"columns-percentage":[5000,5000],
+              "cell-child-map":[[0,1]]}}]}
+            """);
+        var d = new ZoneSettings.Data();
+
+        Assert.True(FancyZonesImport.TryImport(d, dir, out _));
+        Assert.Contains(d.Layouts, l => l.Id == "cols2");
+        Assert.Equal("cols2", d.DefaultLayoutId);
+    }
+
+    [Fact]
     public void FancyZones_folder_without_layouts_imports_nothing()
     {
         var d = new ZoneSettings.Data();
