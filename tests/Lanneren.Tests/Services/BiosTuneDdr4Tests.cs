@@ -34,4 +34,10 @@ public class BiosTuneDdr4Tests
         Assert.False(d.Sure);
         Assert.False(BiosTuneDdr4.MildRfc(d));
     }
+
+    [Fact]
+    public void Ddr4_at_the_jedec_2666_cl19_without_a_profile_text_is_not_taken_for_xmp()
+    {
+        Assert.False(BiosTuneIntel.XmpOn(new AmdUmcTimings { FrequencyMt = 2666, CL = 19 }, null));
+    }
 }
