@@ -21,7 +21,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
         Interval = System.TimeSpan.FromSeconds(10)
     };
 
-    // #721: Health segmented-bar state (hue-by-progress, updated per cockpit poll).
+    // Health segmented-bar state (hue-by-progress, updated per cockpit poll).
     private readonly System.Collections.Generic.List<Microsoft.UI.Xaml.Shapes.Ellipse> _healthRunDots = [];
     private readonly System.Collections.Generic.List<Microsoft.UI.Xaml.Controls.TextBlock> _healthRunLabels = [];
     private System.Collections.Generic.IReadOnlyList<lanneren.Services.CockpitHealthAction> _healthRunActions = System.Array.Empty<lanneren.Services.CockpitHealthAction>();
@@ -66,7 +66,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
             if (DispatcherQueue != null) DispatcherQueue.TryEnqueue(SyncNavProBadges);
             else SyncNavProBadges();
         };
-        // Support-tab How-To runs the shared cockpit pipeline on this window (#462).
+        // Support-tab How-To runs the shared cockpit pipeline on this window.
         lanneren.Services.SupportGuide.Handler = SupportGuideAsync;
         // My own FriendId loads in the background; the top-right badges fill in once it lands.
         lanneren.Services.FriendsSync.Changed += () =>
@@ -74,7 +74,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
             if (DispatcherQueue != null) DispatcherQueue.TryEnqueue(SyncNavProBadges);
         };
         lanneren.Services.FriendsSync.Start();
-        // #481: global per-account awaited-requests watcher.
+        // Global per-account awaited-requests watcher.
         lanneren.Services.RequestsNotify.Start();
         // The footer "Becoming <plan>" preview appears/disappears with server/admin/preview state.
         lanneren.Services.AdminView.Changed += () =>
@@ -99,7 +99,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
                 FocusElementByName(ContentHost, highlight);
             });
 
-        // A lanneren:// link to a portal page switches the shell to that page in place (#324).
+        // A lanneren:// link to a portal page switches the shell to that page in place.
         lanneren.Core.DeepLink.Requested += target =>
             DispatcherQueue?.TryEnqueue(() =>
             {
@@ -108,7 +108,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
                     lanneren.Core.DeepLink.MinimizeHostWindow?.Invoke();
             });
 
-        // A direct download URL opens the in-app WebBrowser (#424).
+        // A direct download URL opens the in-app WebBrowser.
         lanneren.Core.DeepLink.UrlRequested += url =>
             lanneren.Engine.Windows.WebBrowserWindow.OpenUrl(url);
         Loaded += (_, _) =>
@@ -125,7 +125,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
             var pending = lanneren.Core.DeepLink.Consume();
             if (pending is not null && DispatcherQueue != null)
             {
-                // Below the initial nav posts: the landing link wins (#333).
+                // Below the initial nav posts: the landing link wins.
                 DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low,
                     () => NavigateToDeepLink(pending));
             }
@@ -134,7 +134,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
         // Register the link handler for the current user on a background thread.
         _ = System.Threading.Tasks.Task.Run(lanneren.Core.DeepLink.RegisterForCurrentUser);
 
-        // #449: re-apply a remembered BIOS tune if needed.
+        // Re-apply a remembered BIOS tune if needed.
         _ = System.Threading.Tasks.Task.Run(lanneren.Services.BiosTune.BiosTuneResume.RunAsync);
 
         _panelFactories = new()
@@ -207,7 +207,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
     }
 #endif
 
-    /// <summary>Mount a page off-screen on a hidden popup without navigating (#671).</summary>
+    /// <summary>Mount a page off-screen on a hidden popup without navigating.</summary>
 #if APPSHELL_OLDER_COPY // stays out: AppShell.11 holds the copy its callers use (Panel, Restore)
     public async Task<(FrameworkElement Panel, Action Done)> McpPeekPageAsync(string navName)
     {
@@ -502,7 +502,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
             lanneren.Services.AdminView.RefreshAsync(force: false);
         });
 
-    // The account changed (logout / login / account switch). Drop the cached login-only pages (#525).
+    // The account changed (logout / login / account switch). Drop the cached login-only pages.
     private void OnAppAccountChanged(object sender, AccountChangedEventArgs e) =>
         DispatcherQueue.TryEnqueue(() =>
         {
@@ -535,9 +535,9 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
             _tourFloatSb?.Stop();
             // Drop the full-window acrylic backdrop sampling while tucked away.
             WindowGlassService.SetSamplingActive(false);
-            // Suspend the pointer-over acrylic sampling too (#447).
+            // Suspend the pointer-over acrylic sampling too.
             BlurAcrylicRefreshHelper.SetEnabledInTree(this, false);
-            // Pause every cached panel while hidden (#466).
+            // Pause every cached panel while hidden.
             foreach (var panel in _navPanels.Values)
                 if (panel is lanneren.Core.ITrayRestorable restorable) restorable.PauseForTray();
             ContentHost.Visibility = Visibility.Collapsed;
@@ -641,7 +641,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
             // When PingMonitor is not 1, the banner is hidden and no update check runs.
             if (s.PingMonitor != 1) { HideAllert("update"); return; }
             // Single shared check path; an unchanged session answers from the cache without a new HTTP
-            // call (#350). A superseded version is not an update, so it never raises the banner.
+            // call. A superseded version is not an update, so it never raises the banner.
             var (result, newVersion) = await lanneren.Engine.Windows.UpdateCheck.CheckOnceAsync().ConfigureAwait(false);
             // The banner is raised only for a version the user has not already marked as seen.
             if (result == "update" && newVersion != s.SeenupdateVersion) ShowAllert("update", newVersion);

@@ -98,13 +98,13 @@ public sealed partial class OverlayWebCard : UserControl
             if (!_suggestUrls.ContainsKey(line)) { _suggestUrls[line] = e.Url; lines.Add(line); if (lines.Count >= 8) break; }
         }
         _address.ItemsSource = lines;
-        // 포커스 안 잡혀 있는데도 목록이 뜨던 터라(#201) 입력 중일 때만
+        // 포커스 안 잡혀 있는데도 목록이 뜨던 터라 입력 중일 때만
         _address.IsSuggestionListOpen = lines.Count > 0 && _address.FocusState != FocusState.Unfocused;
     }
 
     private void Address_QuerySubmitted(AutoSuggestBox sender, AutoSuggestBoxQuerySubmittedEventArgs args)
     {
-        // 고른 줄에서 URL만 떼어 간다 (#205) — "제목  ·  URL"째로 가면 주소 줄에 긴 줄이 그대로 박혔다
+        // 고른 줄에서 URL만 떼어 간다 — "제목  ·  URL"째로 가면 주소 줄에 긴 줄이 그대로 박혔다
         string url = args.ChosenSuggestion is string pick && _suggestUrls.TryGetValue(pick, out var u)
             ? u
             : OverlayWebPrefs.Resolve(args.QueryText);
@@ -113,7 +113,7 @@ public sealed partial class OverlayWebCard : UserControl
     }
 
 
-    // <summary>마크 목록을 팝업으로 — 한 줄에 한 개씩 세로로 (#195), 본체가 부모 밖을 그릴 수 없어 떼어 낸다</summary>
+    // <summary>마크 목록을 팝업으로 — 한 줄에 한 개씩 세로로, 본체가 부모 밖을 그릴 수 없어 떼어 낸다</summary>
     private Flyout BuildListFlyout()
     {
         var panel = new StackPanel { Spacing = 4, Width = 360 };
@@ -165,7 +165,7 @@ public sealed partial class OverlayWebCard : UserControl
     }
 
     // <summary>창이 넓으면 옆표(카테고리 왼쪽 · 내용 오른쪽), 좁으면 위아래로</summary>
-    // 오버레이 본체는 이 폭을 쓸 수 없다 — 오른쪽/아래가 잘림 (#200)
+    // 오버레이 본체는 이 폭을 쓸 수 없다 — 오른쪽/아래가 잘림
     private bool SettingsSide => !_overlay && _settings.ActualWidth >= 760;
 
     private void PaintSettings()
@@ -232,7 +232,7 @@ public sealed partial class OverlayWebCard : UserControl
             }
 
             case "perf":
-                // 성능 모드가 즐겨찾기에 묻혀 못 찾는다는 피드백 — 이 세 메뉴는 성능 쪽으로 (#201)
+                // 성능 모드가 즐겨찾기에 묻혀 못 찾는다는 피드백 — 이 세 메뉴는 성능 쪽으로
                 root.Children.Add(Section("overlay_web_perf", PerfSection()));
                 // 게임할 때만 — 오버레이가 있어도 슬립에 들지 않고, GPU는 오버레이에서 내림
                 root.Children.Add(Section("overlay_web_game",
@@ -284,7 +284,7 @@ public sealed partial class OverlayWebCard : UserControl
                     var mode = lockModes[Math.Clamp(lockBox.SelectedIndex, 0, lockModes.Length - 1)];
                     if (mode == OverlayWebPrefs.LockMode) return;
                     OverlayWebPrefs.LockMode = mode;
-                    // 바꾸자마자 적용(#204) — 지금 보던 사이트가 그 자리에서 잠긴다
+                    // 바꾸자마자 적용 — 지금 보던 사이트가 그 자리에서 잠긴다
                     _lockNonce++;
                     foreach (var t in _tabs) if (t.View?.CoreWebView2 != null) ApplyLock(t);
                 };
@@ -333,7 +333,7 @@ public sealed partial class OverlayWebCard : UserControl
         Fit(_settings, _settingsSide ? 1020 : 680);
     }
 
-    // <summary>카테고리 칸 — 옆표면 선택한 줄에서 채움으로, 위아래면 줄(pill)에서 채움으로(#206)</summary>
+    // <summary>카테고리 칸 — 옆표면 선택한 줄에서 채움으로, 위아래면 줄(pill)에서 채움으로</summary>
     private Button CatButton(string key, string glyph, string textKey, bool side)
     {
         bool on = key == _settingsCat;

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Lanneren.Tests.Engine;
 
-// Issue 17: the Basic and PRO runs.
+// The Basic and PRO runs.
 public class OptimizeRunsTests
 {
     // The WinUI Application cannot be constructed off Windows; these rules only read and write its state.

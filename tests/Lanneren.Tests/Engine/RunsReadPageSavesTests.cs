@@ -7,8 +7,8 @@ using Xunit;
 
 namespace Lanneren.Tests.Engine;
 
-// Issue 23: the Basic run reads what the Basic page saves; the run-busy state is one; Basic's temp clean cleans the folders its page picked.
-// Issue 38: Basic off with no saved power panel uses the page's plan timeouts.
+// The Basic run reads what the Basic page saves; the run-busy state is one; Basic's temp clean cleans the folders its page picked.
+// Basic off with no saved power panel uses the page's plan timeouts.
 public class RunsReadPageSavesTests
 {
     // The WinUI Application cannot be constructed off Windows; these rules only read and write its state.

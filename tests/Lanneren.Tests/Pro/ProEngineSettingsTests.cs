@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Lanneren.Tests.Pro;
 
-// Issue 24: the PRO engine hears its settings (live apply, session flags, list names, Configurator services).
+// The PRO engine hears its settings (live apply, session flags, list names, Configurator services).
 public class ProEngineSettingsTests
 {
     // optimizePRO's constructor and the WinUI Application need a running App; these paths use neither.
