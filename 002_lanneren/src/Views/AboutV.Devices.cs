@@ -182,7 +182,7 @@ public sealed partial class AboutV
         return AgeYears(d.Date) >= (IsRealGpu(d) ? 1 : 3);
     }
 
-#if ABOUT_WU_PROBE_GENERATION // stays out: older generation of the Windows Update search (WindowsUpdateDrivers.Probe, ShellPrefs, a status object in _wu); nothing calls it, AboutV.9 SearchWindowsUpdateDriversAsync searches through DriverUpdates
+#if ABOUT_WU_PROBE_GENERATION // stays out: older generation of the Windows Update search (WindowsUpdateDrivers.Probe, ShellPrefs, a status object in _wu); nothing calls it, AboutV.SpecsAndSensors SearchWindowsUpdateDriversAsync searches through DriverUpdates
     // ========================= Windows Update: szukanie i instalacja =========================
     // Przycisk „Wyszukaj” w dziale Sterowniki.
     private async System.Threading.Tasks.Task SearchWindowsUpdateAsync()

@@ -110,7 +110,7 @@ public sealed partial class AboutV
 
     // ---- drivers pane ----
 
-    /// <summary>The drivers pane's "Check for updates": a Windows Update driver search (AboutV.9).</summary>
+    /// <summary>The drivers pane's "Check for updates": a Windows Update driver search (AboutV.SpecsAndSensors).</summary>
     private Task CheckUpdatesAsync() => SearchWindowsUpdateDriversAsync();
 
     /// <summary>Searches Windows Update once when no result is there yet; true when a result list exists.</summary>
