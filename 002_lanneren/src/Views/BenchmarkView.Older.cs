@@ -90,7 +90,7 @@ public sealed partial class BenchmarkView : UserControl
         new(BenchTask.WindowsStability, "Стабильность Windows", "Короткая пачка входов, чистка памяти через NtSetSystemInformation, SetWorkingSetSize, обычные аллокации, стабильность и GC.", Symbols.Diagnostic),
     ];
 
-    // from BenchmarkView.3.xaml.cs
+    // from BenchmarkView.Versions.cs
     private async void PrefTick(DispatcherQueueTimer t, object o)
     {
         try
@@ -102,7 +102,7 @@ public sealed partial class BenchmarkView : UserControl
         catch (Exception ex) { FileLog.Write("Bench.PrefTick: " + ex.Message); }
     }
 
-    // from BenchmarkView.3.xaml.cs
+    // from BenchmarkView.Versions.cs
     private async void PrefDelete_Click(object sender, RoutedEventArgs e)
     {
         try
@@ -133,7 +133,7 @@ public sealed partial class BenchmarkView : UserControl
         catch (Exception ex) { FileLog.Write("Bench.PrefDelete: " + ex.Message); }
     }
 
-    // from BenchmarkView.4.xaml.cs
+    // from BenchmarkView.StatusCards.cs
     // Downloading an older version sets it active — the deliberate full-suite choice; the next run is
     // always marked as deviating, and it no longer compares with runs of the newer version
     async void InstallVersion_Changed(object sender, SelectionChangedEventArgs e)
@@ -148,7 +148,7 @@ public sealed partial class BenchmarkView : UserControl
             await InstallAsync(_manifest);
     }
 
-    // from BenchmarkView.4.xaml.cs
+    // from BenchmarkView.StatusCards.cs
     // Download + verify + extract the full benchmark suite. Also the update path: the install
     // card is shown in update mode when an installed version is no longer the newest.
     async void InstallButton_Click(object sender, RoutedEventArgs e)
@@ -191,7 +191,7 @@ public sealed partial class BenchmarkView : UserControl
         }
     }
 
-    // from BenchmarkView.4.xaml.cs
+    // from BenchmarkView.StatusCards.cs
     // Manual re-check ("Check for updates") — bypasses the once-per-session guard. The local
     // scan is cheap and shows immediately; if the suite folder then turns out to be stale the
     // second pass (network) switches on.
@@ -218,7 +218,7 @@ public sealed partial class BenchmarkView : UserControl
         catch (Exception ex) { AppLogger.Warn("Bench.Check", ex); }
     }
 
-    // from BenchmarkView.4.xaml.cs
+    // from BenchmarkView.StatusCards.cs
     // Confirm the Remove flyout — the checkbox decides about the runs
     async void Remove_Click(object sender, RoutedEventArgs e)
     {
@@ -257,7 +257,7 @@ public sealed partial class BenchmarkView : UserControl
         catch (Exception ex) { AppLogger.Warn("Bench.Remove", ex); }
     }
 
-    // from BenchmarkView.4.xaml.cs
+    // from BenchmarkView.StatusCards.cs
     // Start a benchmark. Without a confirmed cost the flyout asks the configurator right away.
     async void Mode_Click(object sender, RoutedEventArgs e)
     {
@@ -294,7 +294,7 @@ public sealed partial class BenchmarkView : UserControl
         catch (Exception ex) { AppLogger.Warn("Bench.Mode", ex); }
     }
 
-    // from BenchmarkView.6.xaml.cs
+    // from BenchmarkView.History.cs
     private async void Repeat_Click(object sender, RoutedEventArgs e)
     {
         // Capture the mode before stopping, because stopping the running test may reset _mode. It
@@ -306,7 +306,7 @@ public sealed partial class BenchmarkView : UserControl
         Start((int)s.Minutes, (int)s.Temp, s.CoresOn);
     }
 
-    // from BenchmarkView.6.xaml.cs
+    // from BenchmarkView.History.cs
     private async void How_Click(object sender, RoutedEventArgs e)
     {
         var panel = new StackPanel { Spacing = 8 };
