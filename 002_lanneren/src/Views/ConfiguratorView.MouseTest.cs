@@ -1,6 +1,6 @@
 // Stays out of the build: the page's in-app mouse-test flow of another generation. Its types
 // (MouseTracker, ReqOverlay, TestSteps, MouseTestResult, ...) exist nowhere and nothing built calls it.
-// Members cut whole from ConfiguratorView.5.xaml.cs (StartTestAsync) and ConfiguratorView.10.xaml.cs (OnTest).
+// Members cut whole from ConfiguratorView.Questions.cs (StartTestAsync) and ConfiguratorView.GuidedMaker.cs (OnTest).
 using System;
 using Microsoft.UI.Xaml.Controls;
 using lanneren.Services;
