@@ -16,9 +16,9 @@ using lanneren.Services;
 namespace lanneren.Views;
 
 // The other generations of the friends page's members: the levelled-rank rows (FriendCardBuilder.Profile,
-// FriendsSocialModel, LanneRenCore.Entitlements) from FriendsView.5, the FriendsService/CrewManager/SmooCatalog
-// share and card members from FriendsView.4, and the ListSharesAsync/ClaimSharesAsync share loader from
-// FriendsView.3. The page builds the generation of FriendsApi/FriendsSync (FriendsView.Social.cs joins it).
+// FriendsSocialModel, LanneRenCore.Entitlements) from FriendsView.AddFriend, the FriendsService/CrewManager/SmooCatalog
+// share and card members from FriendsView.SendHelpers, and the ListSharesAsync/ClaimSharesAsync share loader from
+// FriendsView.Lists. The page builds the generation of FriendsApi/FriendsSync (FriendsView.Social.cs joins it).
 public sealed partial class FriendsView : UserControl
 {
     /// <summary>Wiersz: nick / awatar / ranga, przycisk profilu, akcje.</summary>
