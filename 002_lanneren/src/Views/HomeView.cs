@@ -183,7 +183,7 @@ public sealed partial class HomeView : UserControl
         return _chipTemplate;
     }
 
-#if HOME_COVERSERVICE_GENERATION // stays out: its cover-art half exists nowhere (CockpitServices, SteamCoverBanner, GameExecutableResolver/Icon, HomeGameArtwork, GameApplication, GameLaunchCommand); HomeView.Members paints the card's own art and the Start chip runs HomeView.7 GameCardLaunch_Click
+#if HOME_COVERSERVICE_GENERATION // stays out: its cover-art half exists nowhere (CockpitServices, SteamCoverBanner, GameExecutableResolver/Icon, HomeGameArtwork, GameApplication, GameLaunchCommand); HomeView.Members paints the card's own art and the Start chip runs HomeView.Cleaning GameCardLaunch_Click
     private async void FoundLaunch_Click(object sender, RoutedEventArgs e)
     {
         // Only a Button whose Tag is a string can launch. Any other sender does nothing.
@@ -245,7 +245,7 @@ public sealed partial class HomeView : UserControl
     // executable's own icon. The resolving call also reads `store_url`, so it
     // refreshes the detail modal's SteamHost / badge / CTA when that row landed
     // after the card rendered.
-#if HOME_COVERSERVICE_GENERATION // stays out: its cover-art half exists nowhere (CockpitServices, SteamCoverBanner, GameExecutableResolver/Icon, HomeGameArtwork, GameApplication, GameLaunchCommand); HomeView.Members paints the card's own art and the Start chip runs HomeView.7 GameCardLaunch_Click
+#if HOME_COVERSERVICE_GENERATION // stays out: its cover-art half exists nowhere (CockpitServices, SteamCoverBanner, GameExecutableResolver/Icon, HomeGameArtwork, GameApplication, GameLaunchCommand); HomeView.Members paints the card's own art and the Start chip runs HomeView.Cleaning GameCardLaunch_Click
     private static async Task FillCoverBannerAsync(FrameworkElement cover, GameCardItem game)
     {
         if (cover.Tag is not Image image)
