@@ -12,7 +12,7 @@ using lanneren.Properties.Langs;
 using WinRT;
 namespace lanneren.Views;
 
-// The hand-written members that stood in MobileApp.5.xaml.cs beside the XAML compiler's x:Bind output.
+// The hand-written members that stood in MobileApp.Bindings.cs beside the XAML compiler's x:Bind output.
 public sealed partial class MobileApp : UserControl
 {
 		private sealed class PairContext

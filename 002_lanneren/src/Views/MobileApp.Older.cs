@@ -23,8 +23,8 @@ namespace lanneren.Views
 {
     // The older generation of the Mobile page's members (MobileClient's interface cache, FeatureToggle,
     // MobileServer.TryComposeQrPayload with the CDP settings, PowershellHelper's firewall rule), moved
-    // out of MobileApp.3.xaml.cs; the page builds the newer ones (MobileApp.7: the camera switches,
-    // MobileApp.6: RefreshPairingAsync, Repair_Firewall).
+    // out of MobileApp.PanelHandlers.cs; the page builds the newer ones (MobileApp.Vcam: the camera switches,
+    // MobileApp.Pairing: RefreshPairingAsync, Repair_Firewall).
     public sealed partial class MobileApp : UserControl
     {
         private async void VcamDriver_Toggled(object sender, RoutedEventArgs e)
