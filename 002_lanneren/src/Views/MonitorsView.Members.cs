@@ -11,13 +11,13 @@ using MonitorInfo = lanneren.Scripts.SystemOpt.DisplayMonitors.MonitorInfo;
 namespace lanneren.Views;
 
 // The page's members its parts call that none of them holds (the built generation: ReadAsync,
-// RunAsync, RunLayoutAsync and the rows of MonitorsView.3/.4).
+// RunAsync, RunLayoutAsync and the rows of MonitorsView.Rows/.ModeRows).
 public sealed partial class MonitorsView
 {
     /// <summary>The scale shown when the scale row was built; cleared while a new scale is applied.</summary>
     private int? _scaleOld;
 
-    /// <summary>Re-reads monitors and layout and redraws (MonitorsView.7 ReadAsync).</summary>
+    /// <summary>Re-reads monitors and layout and redraws (MonitorsView.ReadAndRun ReadAsync).</summary>
     private Task RefreshAsync() => ReadAsync();
 
     /// <summary>Sets the refresh rate (current resolution), with the shared confirm-or-revert and a page refresh.</summary>

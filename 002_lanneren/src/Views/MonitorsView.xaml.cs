@@ -186,7 +186,7 @@ public sealed partial class MonitorsView : UserControl
         return row;
     }
 
-#if MONITORSVIEW_PLANNER_GENERATION // stays out: another generation of the layout apply (DisplayTopologyInspector/Planner/ApplyFlow, StatusHint, LanguageManager, RefreshRateFlow.BeginCancel/FinishAsync); the built one goes through MonitorsView.6 RunLayoutAsync (see MonitorsView.Members)
+#if MONITORSVIEW_PLANNER_GENERATION // stays out: another generation of the layout apply (DisplayTopologyInspector/Planner/ApplyFlow, StatusHint, LanguageManager, RefreshRateFlow.BeginCancel/FinishAsync); the built one goes through MonitorsView.LayoutRun RunLayoutAsync (see MonitorsView.Members)
     private async Task ApplyLayoutAsync()
     {
         var lang = LanguageManager.Instance;
