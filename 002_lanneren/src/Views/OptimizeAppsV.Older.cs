@@ -1,6 +1,6 @@
-// Older generations of OptimizeAppsV's members, moved here from OptimizeAppsV.2/.4/.7.xaml.cs, OptimizeAppsV.g.cs and OptimizeApp.xaml.cs.
+// Older generations of OptimizeAppsV's members, moved here from OptimizeAppsV.AmdAndPaywall/.SteamAndPriority/.ExePathAndBackup.cs, OptimizeAppsV.g.cs and OptimizeApp.xaml.cs.
 // They drive the same buttons as the built generation (AMD: OptimizeAppsV.g.cs ApplyAmdCpBtn_Click/AmdCpBackupBtn_Click/
-// AmdCpRestoreBtn_Click; NVIDIA: OptimizeAppsV.Nvidia.cs NvidiaCp*Click; optimize: OptimizeAppsV.6.xaml.cs InvokeApp_Click;
+// AmdCpRestoreBtn_Click; NVIDIA: OptimizeAppsV.Nvidia.cs NvidiaCp*Click; optimize: OptimizeAppsV.Invoke.cs InvokeApp_Click;
 // config backup: OptimizeAppsV.g.cs GConfigBackupAsync; start: OptimizeAppsPage.xaml.cs AppStart_Click) through helpers of
 // the earlier app (win, L, MessagesSmooth, GStore, NvidiaUpdate, _config, FolderEdit, Log.LogInfo, ShowToast ...) that the
 // built generation replaced. This file stays out of the build (lanneren.csproj exclude list).
@@ -629,7 +629,7 @@ public sealed partial class OptimizeAppsV
             ApplyAppHeroIconSource(src);
     }
 
-    // from OptimizeAppsV.4.xaml.cs
+    // from OptimizeAppsV.SteamAndPriority.cs
     async Task LoadInstructionsAppAsync(string id, CancellationToken token)
     {
         SetPolishInstructions(id, await AppInstructions.GetAsync(id, token));
@@ -637,7 +637,7 @@ public sealed partial class OptimizeAppsV
         instruction.Text = AddInstruction.TextFile(AppCurrent.Instructions);
     }
 
-    // from OptimizeAppsV.4.xaml.cs
+    // from OptimizeAppsV.SteamAndPriority.cs
     async Task ResolveAppStartCommandAsync(string appName, string exe, string? functions, CancellationToken token)
     {
         if (_selected is not { } app || !SameApp(app.Name, appName) || token.IsCancellationRequested)
@@ -662,7 +662,7 @@ public sealed partial class OptimizeAppsV
         });
     }
 
-    // from OptimizeAppsV.7.xaml.cs
+    // from OptimizeAppsV.ExePathAndBackup.cs
     private async Task LoadPaywallMatchedAppsAsync()
     {
         if (PaywallMatchedAppsList == null) return;
@@ -713,7 +713,7 @@ public sealed partial class OptimizeAppsV
         }
     }
 
-    // from OptimizeAppsV.7.xaml.cs
+    // from OptimizeAppsV.ExePathAndBackup.cs
     private async Task LoadAppHeroImageAsync(string id, CancellationToken token)
     {
         string imagePath = "";
