@@ -2,7 +2,7 @@ using System.IO;
 using System.Text.RegularExpressions;
 
 // The add-on runtime pieces the games page's CS2 config, game mods and FiveM list loaders call
-// (OptimizeGamesV.5.xaml.cs). Small: only what those loaders call.
+// (OptimizeGamesV.Cs2AndMinecraft.cs). Small: only what those loaders call.
 namespace lanneren.Views
 {
     internal static class FindGames

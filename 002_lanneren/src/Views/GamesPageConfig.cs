@@ -4,7 +4,7 @@ using lanneren.Engine.Windows;
 using lanneren.Services;
 
 // The config-run helpers of the games page's startup-command, monitor, config-reset and G-Config
-// run code (OptimizeGamesV.4.xaml.cs). Small: only what that code calls.
+// run code (OptimizeGamesV.DetailActions.cs). Small: only what that code calls.
 namespace lanneren.Views
 {
     internal static class StartupCommandsConfig

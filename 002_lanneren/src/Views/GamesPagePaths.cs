@@ -4,7 +4,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.Win32;
 
 // The install-path and LOD-bias helpers the games page's install-state, custom-path and
-// LOD-bias loaders call (OptimizeGamesV.3.xaml.cs). Small: only what those loaders call.
+// LOD-bias loaders call (OptimizeGamesV.LodBias.cs). Small: only what those loaders call.
 namespace lanneren.Views
 {
     /// <summary>
