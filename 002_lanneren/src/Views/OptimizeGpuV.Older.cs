@@ -2,8 +2,8 @@
 // the GpuLoadTester/GpuSession/GpuCrash/GpuBootReplay/GpuClampBoot boot test, profile pins, the
 // TuneTasks/GpuKnobKind vendor probe). The built generation uses NvmlGpu's string results
 // (TrySet* "ok"|"unsupported"|"admin"|"fail"), GpuLoadProbe.Run and GpuVendorTune.ReadAsync; its
-// members of the same names are in OptimizeGpuV.cs, OptimizeGpuV.3.xaml.cs and OptimizeGpuV.Gpu.cs.
-// Moved here unchanged from OptimizeGpuV.cs and OptimizeGpuV.3.xaml.cs.
+// members of the same names are in OptimizeGpuV.cs, OptimizeGpuV.Rows.cs and OptimizeGpuV.Gpu.cs.
+// Moved here unchanged from OptimizeGpuV.cs and OptimizeGpuV.Rows.cs.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
