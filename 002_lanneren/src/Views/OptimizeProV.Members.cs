@@ -1,6 +1,6 @@
 namespace lanneren.Views;
 
-// The switch states OptimizeProV.2's handlers keep between clicks (read back from the PRO store by
+// The switch states OptimizeProV.OptionClicks's handlers keep between clicks (read back from the PRO store by
 // ApplyPulledStateToToggles).
 public sealed partial class OptimizeProV
 {
