@@ -66,7 +66,7 @@ public class LangTests
         Assert.All(keys, k => Assert.False(lang.ResourceManager.GetString(k, CultureInfo.InvariantCulture) is null || pl.GetString(k) is null, k));
     }
 
-    // The bookmark import summary, in English and Polish: OverlayWebCard.4 formats an import with
+    // The bookmark import summary, in English and Polish: OverlayWebCard.SettingsSections formats an import with
     // no folders with (bookmarks, folders).
     [Fact]
     public void Web_import_summary_formats_with_the_values_its_call_passes()
