@@ -15,8 +15,8 @@ namespace lanneren.Views
 {
     // The older generation of the requests page's members (RequestCard as a record with UserComments,
     // RequestsApi.GetRequestAsync/SendCommentAsync/FixedBalloon/AdminCommentOpAsync/DeleteRequestAsync/BanAsync/
-    // ProbeLogAsync, ListAsync(...).Items, 4-argument CreateAsync, ProbeLog), moved out of RequestsView.2.xaml.cs
-    // and RequestsView.3.xaml.cs; the page builds the newer generation (RequestsView.Social.cs wires its handlers).
+    // ProbeLogAsync, ListAsync(...).Items, 4-argument CreateAsync, ProbeLog), moved out of RequestsView.ListHandlers.cs
+    // and RequestsView.Compose.cs; the page builds the newer generation (RequestsView.Social.cs wires its handlers).
     public sealed partial class RequestsView : UserControl
     {
     private async void Follow_Click(object sender, RoutedEventArgs e)
