@@ -33,7 +33,7 @@ namespace lanneren.Views;
 
 // Older generation of SupportV's confirm card: it applies through SupportGuide.ConfirmAndApply /
 // SupportGuideResult and answers through a page Send/_nav pair; the built SupportGuide asks through
-// AskAsync (the GuideCard in SupportV.2.cs). Kept out of the build (see lanneren.csproj).
+// AskAsync (the GuideCard in SupportV.GuideCard.cs). Kept out of the build (see lanneren.csproj).
 public sealed partial class SupportV : UserControl
 {
     /// <summary>Amber card in the log under the reply: confirm applies, no leaves it untouched.</summary>
