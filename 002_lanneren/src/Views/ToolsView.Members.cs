@@ -24,7 +24,7 @@ namespace lanneren.Views
             if (EndTaskSwitch.IsOn != on) EndTaskSwitch.IsOn = on;
         }
 
-        /// <summary>The temp tile's click runs the temp clean of ToolsView.11 (TempCleanSession).</summary>
+        /// <summary>The temp tile's click runs the temp clean of ToolsView.TempClean (TempCleanSession).</summary>
         private Task TempCleanAsync() => OnTempClean(this, new RoutedEventArgs());
 
         /// <summary>The fix tile's button (FixSystemBTN) runs the repair with the ticked options (SystemFixSession).</summary>
@@ -61,7 +61,7 @@ namespace lanneren.Views
                 new ButtonAutomationPeer(b).Invoke();
         }
 
-        /// <summary>The tool window of the width-first generation (ToolsView.10): width in DIP, a fixed height.</summary>
+        /// <summary>The tool window of the width-first generation (ToolsView.RestoreAndShader): width in DIP, a fixed height.</summary>
         private static FriendDialogWindow ToolWindow(string glyph, string title, string subtitle, int widthDip, int heightDip = 460)
         {
             var f = new FriendDialogWindow(widthDip, heightDip);

@@ -2,7 +2,7 @@
 // FTH switches, cut whole from ToolsView.xaml.cs. It ran PowerShell scripts of a tools bundle the
 // product never shipped, so its switches never did anything; its helpers (ToolsBundle, ToolAdminRunner,
 // WindowsTweaks, ModeString, ManagedRestore, ShowReserved, _hiberActionOn/_reserveActionOn/_fthActionOn)
-// exist nowhere now. The built page drives the same switches in process (ToolsView.9/.10:
+// exist nowhere now. The built page drives the same switches in process (ToolsView.Switches/.RestoreAndShader:
 // HiberToggle_Toggled, FthToggle_Toggled, OnReserveToggle, RefreshToolTilesAsync).
 using System;
 using System.Threading.Tasks;
