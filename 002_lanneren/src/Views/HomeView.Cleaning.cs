@@ -23,7 +23,7 @@ namespace lanneren.Views
 {
     public sealed partial class HomeView : UserControl
     {
-#if HOME_COORDINATOR_GENERATION // stays out: another generation of the cockpit cleaning (TempCleanCoordinator, TempCleanProvider, GpuDriverCache, ProLockMenu/ProLockAlert, NavigationService/DiagnosticsView, MiniInfoDialog, HomeActionTile, RamSnapshotFlyout exist nowhere); the built cockpit runs TempCleanSession/ShaderCacheSession (HomeView.9 RunClearTempAsync/RunClearShaderCacheAsync)
+#if HOME_COORDINATOR_GENERATION // stays out: another generation of the cockpit cleaning (TempCleanCoordinator, TempCleanProvider, GpuDriverCache, ProLockMenu/ProLockAlert, NavigationService/DiagnosticsView, MiniInfoDialog, HomeActionTile, RamSnapshotFlyout exist nowhere); the built cockpit runs TempCleanSession/ShaderCacheSession (HomeView.Actions RunClearTempAsync/RunClearShaderCacheAsync)
         private void Cockpit_ActionsList_ItemClick(object sender, ItemClickEventArgs e)
         {
             // A pair holds one or two tiles; each tile that maps to an action runs in order, first
@@ -39,7 +39,7 @@ namespace lanneren.Views
         }
 #endif
 
-#if HOME_COORDINATOR_GENERATION // stays out: another generation of the cockpit cleaning (TempCleanCoordinator, TempCleanProvider, GpuDriverCache, ProLockMenu/ProLockAlert, NavigationService/DiagnosticsView, MiniInfoDialog, HomeActionTile, RamSnapshotFlyout exist nowhere); the built cockpit runs TempCleanSession/ShaderCacheSession (HomeView.9 RunClearTempAsync/RunClearShaderCacheAsync)
+#if HOME_COORDINATOR_GENERATION // stays out: another generation of the cockpit cleaning (TempCleanCoordinator, TempCleanProvider, GpuDriverCache, ProLockMenu/ProLockAlert, NavigationService/DiagnosticsView, MiniInfoDialog, HomeActionTile, RamSnapshotFlyout exist nowhere); the built cockpit runs TempCleanSession/ShaderCacheSession (HomeView.Actions RunClearTempAsync/RunClearShaderCacheAsync)
         private async void RamUsedFooter_Tapped(object sender, TappedRoutedEventArgs e)
         {
             try
@@ -86,7 +86,7 @@ namespace lanneren.Views
         private async void RunTempClean_Click(object sender, RoutedEventArgs e) =>
             await RunClearTempAsync();
 
-#if HOME_COORDINATOR_GENERATION // stays out: another generation of the cockpit cleaning (TempCleanCoordinator, TempCleanProvider, GpuDriverCache, ProLockMenu/ProLockAlert, NavigationService/DiagnosticsView, MiniInfoDialog, HomeActionTile, RamSnapshotFlyout exist nowhere); the built cockpit runs TempCleanSession/ShaderCacheSession (HomeView.9 RunClearTempAsync/RunClearShaderCacheAsync)
+#if HOME_COORDINATOR_GENERATION // stays out: another generation of the cockpit cleaning (TempCleanCoordinator, TempCleanProvider, GpuDriverCache, ProLockMenu/ProLockAlert, NavigationService/DiagnosticsView, MiniInfoDialog, HomeActionTile, RamSnapshotFlyout exist nowhere); the built cockpit runs TempCleanSession/ShaderCacheSession (HomeView.Actions RunClearTempAsync/RunClearShaderCacheAsync)
         private async void CleanTempMenu_Opening(object sender, object e)
         {
             if (CleanTempMenu == null || CleanTempMenu.Items.Count == 0) return;
@@ -112,7 +112,7 @@ namespace lanneren.Views
         }
 #endif
 
-#if HOME_COORDINATOR_GENERATION // stays out: another generation of the cockpit cleaning (TempCleanCoordinator, TempCleanProvider, GpuDriverCache, ProLockMenu/ProLockAlert, NavigationService/DiagnosticsView, MiniInfoDialog, HomeActionTile, RamSnapshotFlyout exist nowhere); the built cockpit runs TempCleanSession/ShaderCacheSession (HomeView.9 RunClearTempAsync/RunClearShaderCacheAsync)
+#if HOME_COORDINATOR_GENERATION // stays out: another generation of the cockpit cleaning (TempCleanCoordinator, TempCleanProvider, GpuDriverCache, ProLockMenu/ProLockAlert, NavigationService/DiagnosticsView, MiniInfoDialog, HomeActionTile, RamSnapshotFlyout exist nowhere); the built cockpit runs TempCleanSession/ShaderCacheSession (HomeView.Actions RunClearTempAsync/RunClearShaderCacheAsync)
         private async Task RunTempCleanAsync()
         {
             var scope = CurrentTempCleanScope();
@@ -264,7 +264,7 @@ namespace lanneren.Views
 
         // ---------------- runners ----------------
 
-#if HOME_COORDINATOR_GENERATION // stays out: another generation of the cockpit cleaning (TempCleanCoordinator, TempCleanProvider, GpuDriverCache, ProLockMenu/ProLockAlert, NavigationService/DiagnosticsView, MiniInfoDialog, HomeActionTile, RamSnapshotFlyout exist nowhere); the built cockpit runs TempCleanSession/ShaderCacheSession (HomeView.9 RunClearTempAsync/RunClearShaderCacheAsync)
+#if HOME_COORDINATOR_GENERATION // stays out: another generation of the cockpit cleaning (TempCleanCoordinator, TempCleanProvider, GpuDriverCache, ProLockMenu/ProLockAlert, NavigationService/DiagnosticsView, MiniInfoDialog, HomeActionTile, RamSnapshotFlyout exist nowhere); the built cockpit runs TempCleanSession/ShaderCacheSession (HomeView.Actions RunClearTempAsync/RunClearShaderCacheAsync)
         private async Task RunShaderCleanAsync()
         {
             // When no shader target exists the buttons are never disabled and the driver cache is

@@ -214,7 +214,7 @@ public sealed partial class HomeView : UserControl
         }
     }
 
-#if HOME_RUNTASK_GENERATION // stays out: another generation of the cockpit buttons (OptimizeRunner.RuntTask/RunMode/EnableBasicToggleFromMainAsync, MobileServerRunner, _iconProService exist nowhere); HomeView.8 QuickOptimize_Click/ProOptimize_Click/ToggleMobileServer*_Click run the built OptimizeRunner and phone server
+#if HOME_RUNTASK_GENERATION // stays out: another generation of the cockpit buttons (OptimizeRunner.RuntTask/RunMode/EnableBasicToggleFromMainAsync, MobileServerRunner, _iconProService exist nowhere); HomeView.Loading QuickOptimize_Click/ProOptimize_Click/ToggleMobileServer*_Click run the built OptimizeRunner and phone server
     private async void OptimizeBasicToggleMenu_Click(object sender, RoutedEventArgs e)
     {
         await OptimizeRunner.EnableBasicToggleFromMainAsync(OptimizeBasicAutostartToggle, refreshHealth: false);
@@ -243,7 +243,7 @@ public sealed partial class HomeView : UserControl
         NavigateFromCockpit(MenuTarget.OptimizeBasic);
     }
 
-#if HOME_RUNTASK_GENERATION // stays out: another generation of the cockpit buttons (OptimizeRunner.RuntTask/RunMode/EnableBasicToggleFromMainAsync, MobileServerRunner, _iconProService exist nowhere); HomeView.8 QuickOptimize_Click/ProOptimize_Click/ToggleMobileServer*_Click run the built OptimizeRunner and phone server
+#if HOME_RUNTASK_GENERATION // stays out: another generation of the cockpit buttons (OptimizeRunner.RuntTask/RunMode/EnableBasicToggleFromMainAsync, MobileServerRunner, _iconProService exist nowhere); HomeView.Loading QuickOptimize_Click/ProOptimize_Click/ToggleMobileServer*_Click run the built OptimizeRunner and phone server
     private async void OptimizeBasic_click(object sender, RoutedEventArgs e)
     {
         var tsk = new OptimizeRunner.RuntTask(this);
@@ -268,7 +268,7 @@ public sealed partial class HomeView : UserControl
         }
     }
 
-#if HOME_RUNTASK_GENERATION // stays out: another generation of the cockpit buttons (OptimizeRunner.RuntTask/RunMode/EnableBasicToggleFromMainAsync, MobileServerRunner, _iconProService exist nowhere); HomeView.8 QuickOptimize_Click/ProOptimize_Click/ToggleMobileServer*_Click run the built OptimizeRunner and phone server
+#if HOME_RUNTASK_GENERATION // stays out: another generation of the cockpit buttons (OptimizeRunner.RuntTask/RunMode/EnableBasicToggleFromMainAsync, MobileServerRunner, _iconProService exist nowhere); HomeView.Loading QuickOptimize_Click/ProOptimize_Click/ToggleMobileServer*_Click run the built OptimizeRunner and phone server
     private async void OptimizeProToggleMenu_Click(object sender, RoutedEventArgs e)
     {
         await OptimizeRunner.EnableProToggleFromMainAsync(OptimizeProAutostartToggle, refreshHealth: false);
@@ -295,7 +295,7 @@ public sealed partial class HomeView : UserControl
         NavigateFromCockpit(MenuTarget.OptimizePro);
     }
 
-#if HOME_RUNTASK_GENERATION // stays out: another generation of the cockpit buttons (OptimizeRunner.RuntTask/RunMode/EnableBasicToggleFromMainAsync, MobileServerRunner, _iconProService exist nowhere); HomeView.8 QuickOptimize_Click/ProOptimize_Click/ToggleMobileServer*_Click run the built OptimizeRunner and phone server
+#if HOME_RUNTASK_GENERATION // stays out: another generation of the cockpit buttons (OptimizeRunner.RuntTask/RunMode/EnableBasicToggleFromMainAsync, MobileServerRunner, _iconProService exist nowhere); HomeView.Loading QuickOptimize_Click/ProOptimize_Click/ToggleMobileServer*_Click run the built OptimizeRunner and phone server
     private async void OptimizePro_click(object sender, RoutedEventArgs e)
     {
         if (Application.Current is not App app || !app.HasProLicense())
@@ -404,7 +404,7 @@ public sealed partial class HomeView : UserControl
         }
     }
 
-#if HOME_RUNTASK_GENERATION // stays out: another generation of the cockpit buttons (OptimizeRunner.RuntTask/RunMode/EnableBasicToggleFromMainAsync, MobileServerRunner, _iconProService exist nowhere); HomeView.8 QuickOptimize_Click/ProOptimize_Click/ToggleMobileServer*_Click run the built OptimizeRunner and phone server
+#if HOME_RUNTASK_GENERATION // stays out: another generation of the cockpit buttons (OptimizeRunner.RuntTask/RunMode/EnableBasicToggleFromMainAsync, MobileServerRunner, _iconProService exist nowhere); HomeView.Loading QuickOptimize_Click/ProOptimize_Click/ToggleMobileServer*_Click run the built OptimizeRunner and phone server
     private async void MobileServerToggleMenu_Click(object sender, RoutedEventArgs e)
     {
         await MobileServerRunner.EnableMobileToggleFromMainAsync(this, MobileServerAutostartToggle, refreshHealth: false);
@@ -431,7 +431,7 @@ public sealed partial class HomeView : UserControl
         NavigateFromCockpit(MenuTarget.Mobile);
     }
 
-#if HOME_RUNTASK_GENERATION // stays out: another generation of the cockpit buttons (OptimizeRunner.RuntTask/RunMode/EnableBasicToggleFromMainAsync, MobileServerRunner, _iconProService exist nowhere); HomeView.8 QuickOptimize_Click/ProOptimize_Click/ToggleMobileServer*_Click run the built OptimizeRunner and phone server
+#if HOME_RUNTASK_GENERATION // stays out: another generation of the cockpit buttons (OptimizeRunner.RuntTask/RunMode/EnableBasicToggleFromMainAsync, MobileServerRunner, _iconProService exist nowhere); HomeView.Loading QuickOptimize_Click/ProOptimize_Click/ToggleMobileServer*_Click run the built OptimizeRunner and phone server
     private async void MobileServer_click(object sender, RoutedEventArgs e)
     {
         var result = await _iconProService.OpenMobileServer();
@@ -744,7 +744,7 @@ public sealed partial class HomeView : UserControl
         }
     }
 
-#if HOME_RAMSERVICE_GENERATION // stays out: another generation of the cockpit RAM clean (RamCleaner.CleanRamNow/RamCleanResult, _ramMemoryService, FakeStatus, ShowHomeRamDone exist nowhere); HomeView.7 BoostRamButton_Click runs RamCleanSession
+#if HOME_RAMSERVICE_GENERATION // stays out: another generation of the cockpit RAM clean (RamCleaner.CleanRamNow/RamCleanResult, _ramMemoryService, FakeStatus, ShowHomeRamDone exist nowhere); HomeView.Cleaning BoostRamButton_Click runs RamCleanSession
     private async void CleanRam_Click(object sender, RoutedEventArgs e)
     {
         StopRamAnimation();

@@ -19,7 +19,7 @@ namespace lanneren.Views
 {
     public sealed partial class HomeView : UserControl
     {
-#if HOME_UNCALLED_GENERATION // stays out: nothing calls it (older PowerShell check through PowerShellHost; HomeView.3 CheckPowershellAsync is the one Loaded runs)
+#if HOME_UNCALLED_GENERATION // stays out: nothing calls it (older PowerShell check through PowerShellHost; HomeView.FoundGames CheckPowershellAsync is the one Loaded runs)
         private async System.Threading.Tasks.Task UpdatePowershellIndicatorAsync()
         {
             bool ok = false;

@@ -130,7 +130,7 @@ public sealed partial class MonitorsView : UserControl
             title, desc, btn);
     }
 
-#if MONITORSVIEW_OLDER_COPY // stays out: another generation (BootSequence, DisplayLayoutPlan exist nowhere); MonitorsView.6 holds the copy its callers use
+#if MONITORSVIEW_OLDER_COPY // stays out: another generation (BootSequence, DisplayLayoutPlan exist nowhere); MonitorsView.LayoutRun holds the copy its callers use
     async Task RunLayoutAsync(string what, string description, Func<Snapshot, int> apply)
     {
         // The layout is captured before apply so its hash and snapshot describe the state to

@@ -149,7 +149,7 @@ public sealed partial class MonitorsView : UserControl
         }
     }
 
-#if MONITORSVIEW_APPLYFLOW_GENERATION // stays out: another generation of the topology change (DisplayTopology.Apply/NullSnapshot, DisplayChangeConfirmDialog, RefreshRateFlow.ResolveChange/TryRevert, a 4-part Result); nothing calls it, MonitorsView.6 RunLayoutAsync is the built path
+#if MONITORSVIEW_APPLYFLOW_GENERATION // stays out: another generation of the topology change (DisplayTopology.Apply/NullSnapshot, DisplayChangeConfirmDialog, RefreshRateFlow.ResolveChange/TryRevert, a 4-part Result); nothing calls it, MonitorsView.LayoutRun RunLayoutAsync is the built path
     // Applies a DisplayTopology change through RunAsync: when Windows wants confirmation
     // the change is undone once the countdown ends, "keep" keeps it.
     private async Task TopologyAsync(string description, Func<DisplayTopology.Snapshot, int> apply, string what)

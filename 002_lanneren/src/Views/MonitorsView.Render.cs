@@ -212,7 +212,7 @@ namespace lanneren.Views
             });
         }
 
-#if MONITORSVIEW_PROBE_GENERATION // stays out: another generation of the refresh (RefreshRateFlow.Timed/Probe, DisplayTopology.ProbeLayout, _displayTopology, _topoChoices, PatchModeFromTopology); MonitorsView.7 ReadAsync reads the built DisplayMonitors/DisplayTopology (see MonitorsView.Members)
+#if MONITORSVIEW_PROBE_GENERATION // stays out: another generation of the refresh (RefreshRateFlow.Timed/Probe, DisplayTopology.ProbeLayout, _displayTopology, _topoChoices, PatchModeFromTopology); MonitorsView.ReadAndRun ReadAsync reads the built DisplayMonitors/DisplayTopology (see MonitorsView.Members)
         /// <summary>
         /// Re-reads the attached displays and their layout, keeps the selected page by
         /// device name, then redraws.
@@ -283,7 +283,7 @@ namespace lanneren.Views
 
         private void ErrorClose_Click(object sender, RoutedEventArgs e) => ErrorBar.Visibility = Visibility.Collapsed;
 
-#if MONITORSVIEW_OLDER_COPY // stays out: MonitorsView.7 holds the fuller copy
+#if MONITORSVIEW_OLDER_COPY // stays out: MonitorsView.ReadAndRun holds the fuller copy
         private async Task RunAsync(string what, Func<Task<RefreshRateFlow.Result>> action)
         {
             try { await action(); }
@@ -392,8 +392,8 @@ namespace lanneren.Views
                 MonitorPage.Children.Add(Hero(m));
 
                 MonitorPage.Children.Add(SwUi.Section(LangExtension.Get("mon_section_picture", "Picture")));
-                // The rows of the built generation (MonitorsView.3/.4), in the order its
-                // MonitorRows closure (MonitorsView.5) lists them.
+                // The rows of the built generation (MonitorsView.Rows/.ModeRows), in the order its
+                // MonitorRows closure (MonitorsView.Closures) lists them.
                 var rows = new MonitorRows { m = m, view = this };
                 if (m.IsClone)
                 {

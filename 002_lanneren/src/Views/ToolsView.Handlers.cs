@@ -63,7 +63,7 @@ namespace lanneren.Views
 
         private void TempClean_Click(object sender, RoutedEventArgs e) => TempCleanAsync();
 
-#if TOOLS_PROGRESSWINDOW_GENERATION // stays out: older generation of the temp clean (ProgressWindow + OptimizePC.TempClean); ToolsView.11 OnTempClean runs TempCleanSession (see ToolsView.Members)
+#if TOOLS_PROGRESSWINDOW_GENERATION // stays out: older generation of the temp clean (ProgressWindow + OptimizePC.TempClean); ToolsView.TempClean OnTempClean runs TempCleanSession (see ToolsView.Members)
         private async Task TempCleanAsync()
         {
             var progress = new ProgressWindow();
@@ -315,7 +315,7 @@ namespace lanneren.Views
             SetDnsCurrentDisplay(current);
         }
 
-#if TOOLS_PROGRESSWINDOW_GENERATION // stays out: older generation of the system repair (OptimizationLock, FixOptimizePC, Serilog log move); ToolsView.8 FixSystemBTN_Click runs SystemFixSession (see ToolsView.Members)
+#if TOOLS_PROGRESSWINDOW_GENERATION // stays out: older generation of the system repair (OptimizationLock, FixOptimizePC, Serilog log move); ToolsView.FixAndDns FixSystemBTN_Click runs SystemFixSession (see ToolsView.Members)
         private async void FixSystem_Click(object sender, RoutedEventArgs e)
         {
             var hold = lanneren.Services.Optimization.OptimizationLock.TryHold(
