@@ -647,7 +647,7 @@ namespace lanneren.Services
             else HideManualPro();
         }
 
-#if false // older copy of RepaintMusic; OverlayHudService.8.cs holds the newer one
+#if false // older copy of RepaintMusic; OverlayHudService.ManualProMusic.cs holds the newer one
         internal static void RepaintMusic()
         {
             if (!_musicOn || !_started || !WantsWatch()) return;
