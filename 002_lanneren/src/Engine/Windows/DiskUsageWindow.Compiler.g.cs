@@ -1,5 +1,5 @@
 // WinUI XAML compiler output of the first commit (Connect, GetBindingConnector), moved here from
-// DiskUsageWindow.5.xaml.cs. It stays out of the build: the XAML compiler (off Windows stubs/XamlCompiler) makes
+// DiskUsageWindow.StaticInit.cs. It stays out of the build: the XAML compiler (off Windows stubs/XamlCompiler) makes
 // them itself from DiskUsageWindow.xaml, whose elements carry the names and handlers wired here.
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
