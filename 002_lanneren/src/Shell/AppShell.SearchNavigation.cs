@@ -44,7 +44,7 @@ namespace lanneren.Shell
         /// Returns the note of what the step did as a JSON object, or null when
         /// there is none.
         /// </summary>
-#if SUPPORT_GUIDE_CATALOG_GENERATION // stays out: older generation of the support guide (SupportGuideStep.Page/Highlight/Action/Id, SupportGuideCatalog, SoundSchemeController); the built SupportGuideStep is (Do, Nav, Focus, Value) and AppShell.12 SupportGuideAsync is the handler
+#if SUPPORT_GUIDE_CATALOG_GENERATION // stays out: older generation of the support guide (SupportGuideStep.Page/Highlight/Action/Id, SupportGuideCatalog, SoundSchemeController); the built SupportGuideStep is (Do, Nav, Focus, Value) and AppShell.SupportGuide SupportGuideAsync is the handler
         async Task<Newtonsoft.Json.Linq.JObject> RunSupportGuide(SupportGuideStep step)
         {
             PulseSearchTarget(step.Page, step.Highlight);

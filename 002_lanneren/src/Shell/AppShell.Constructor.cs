@@ -195,7 +195,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
         EnumNavRadios().FirstOrDefault(r => r.IsChecked == true)?.Name;
 
     /// <summary>Navigate via the same NavigateTo path the nav click takes.</summary>
-#if APPSHELL_OLDER_COPY // stays out: AppShell.11 holds the fuller copy
+#if APPSHELL_OLDER_COPY // stays out: AppShell.McpDispatch holds the fuller copy
     public async Task<FrameworkElement?> McpOpenPageAsync(string navName)
     {
         var radio = FindNavRadio(navName);
@@ -208,7 +208,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
 #endif
 
     /// <summary>Mount a page off-screen on a hidden popup without navigating.</summary>
-#if APPSHELL_OLDER_COPY // stays out: AppShell.11 holds the copy its callers use (Panel, Restore)
+#if APPSHELL_OLDER_COPY // stays out: AppShell.McpDispatch holds the copy its callers use (Panel, Restore)
     public async Task<(FrameworkElement Panel, Action Done)> McpPeekPageAsync(string navName)
     {
         var radio = FindNavRadio(navName) ?? throw new InvalidOperationException("unknown page");
@@ -328,7 +328,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
         return radio.Name!;
     }
 
-#if APPSHELL_OLDER_COPY // stays out: AppShell.10 holds the same method (public)
+#if APPSHELL_OLDER_COPY // stays out: AppShell.Checks holds the same method (public)
     private static IEnumerable<T> FindVisualChildren<T>(DependencyObject root) where T : DependencyObject
     {
         var count = Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChildrenCount(root);
@@ -425,7 +425,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
     private static string RefreshBarKey(lanneren.Scripts.SystemOpt.DisplayMonitors.MonitorInfo m) =>
         "disp-bar:" + m.Name + ":" + m.Width.ToString() + "x" + m.Height.ToString() + "@" + m.MaxHz.ToString();
 
-#if APPSHELL_OLDER_COPY // stays out: AppShell.10 holds the fuller copy (RefreshRateFlow)
+#if APPSHELL_OLDER_COPY // stays out: AppShell.Checks holds the fuller copy (RefreshRateFlow)
     private async Task CheckRefreshBarAsync()
     {
         try
@@ -459,7 +459,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
         RefreshRateRow.Height = new GridLength(36);
     }
 
-#if APPSHELL_OLDER_COPY // stays out: AppShell.11 holds the fuller copy (RefreshRateFlow)
+#if APPSHELL_OLDER_COPY // stays out: AppShell.McpDispatch holds the fuller copy (RefreshRateFlow)
     private async void RefreshBarSet_Click(object sender, RoutedEventArgs e)
     {
         var m = _refreshBarMonitor;
