@@ -36,8 +36,7 @@ namespace Updater_LanneRen
             // Location can be empty, and GetDirectoryName then yields null or empty, so the base
             // directory is used as a fallback.
             InstallDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            bool flag = string.IsNullOrEmpty(InstallDirectory);
-            if (flag)
+            if (string.IsNullOrEmpty(InstallDirectory))
             {
                 InstallDirectory = AppDomain.CurrentDomain.BaseDirectory;
             }
@@ -51,8 +50,7 @@ namespace Updater_LanneRen
             catch (Exception)
             {
             }
-            bool flag2 = !IsRunningAsAdministrator();
-            if (flag2)
+            if (!IsRunningAsAdministrator())
             {
                 try
                 {
