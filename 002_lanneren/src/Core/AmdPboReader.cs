@@ -266,13 +266,13 @@ internal static partial class AmdPboReader
         model = (feature.Eax >> 4) & 0xF;
         // The extended family is added only when the base family is 0xF, and the extended model
         // bits are used only from family 0xF up, so 0x19 and 0x1A decode correctly.
-        if (family == 0xF) family += (int)((feature.Eax >> 20) & 0xFF);
-        if (family >= 0xF) model |= (int)((feature.Eax >> 12) & 0xF0);
+        if (family == 0xF) family += (feature.Eax >> 20) & 0xFF;
+        if (family >= 0xF) model |= (feature.Eax >> 12) & 0xF0;
         // Without extended leaf 0x8000001E the CPU still counts as identified, but the core count
         // stays 0, so no curve topology can match.
         if ((uint)X86Base.CpuId(unchecked((int)0x80000000), 0).Eax < 0x8000001E) return true;
-        int threads = ((int)(X86Base.CpuId(unchecked((int)0x8000001E), 0).Ebx >> 8) & 0xFF) + 1;
-        int logical = (int)((feature.Ebx >> 16) & 0xFF);
+        int threads = ((X86Base.CpuId(unchecked((int)0x8000001E), 0).Ebx >> 8) & 0xFF) + 1;
+        int logical = (feature.Ebx >> 16) & 0xFF;
         // Cores come from logical processors per package divided by threads per core. A count that
         // does not divide evenly becomes 0, and CoreAddresses then returns an empty list.
         cores = logical % threads == 0 ? logical / threads : 0;

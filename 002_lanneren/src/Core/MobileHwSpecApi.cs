@@ -193,7 +193,7 @@ namespace lanneren.Core
         {
             // A null value or a value that cannot be converted gives 0, which the Format helpers
             // turn into "" and so into a dropped row.
-            try { return Convert.ToUInt64(obj[key] ?? (object)0); }
+            try { return Convert.ToUInt64(obj[key] ?? 0); }
             catch { return 0; }
         }
         private static bool Bool(ManagementObject obj, string key)

@@ -50,7 +50,7 @@ namespace lanneren.Core
                 {
                     ["id"] = group.Id,
                     ["name"] = string.IsNullOrWhiteSpace(group.Name) ? group.Id : group.Name,
-                    ["items"] = itemsByGroup.TryGetValue(group.Id, out JArray bucket) ? (JToken)bucket : new JArray()
+                    ["items"] = itemsByGroup.TryGetValue(group.Id, out JArray bucket) ? bucket : new JArray()
                 });
             }
 

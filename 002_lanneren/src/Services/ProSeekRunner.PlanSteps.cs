@@ -338,7 +338,7 @@ internal static partial class ProSeekRunner
             IntPtr hwnd = proc.MainWindowHandle;
             if (hwnd == IntPtr.Zero || hwnd == fg0) return;
             uint myTid = GetCurrentThreadId();
-            uint fgTid = (uint)(fg0 != IntPtr.Zero ? GetWindowThreadProcessId(fg0, out _) : 0);
+            uint fgTid = fg0 != IntPtr.Zero ? GetWindowThreadProcessId(fg0, out _) : 0;
             // Windows ignores SetForegroundWindow from a thread that does not own the foreground;
             // attaching input to the foreground thread lets the call go through. It is detached in
             // finally so the link never outlives the raise.

@@ -99,7 +99,7 @@ public static class RamCleanSession
         {
             foreach (var pid in FpsGameProbe.PidsKnownGames())
             {
-                var name = FpsGameProbe.TrySnapshotExeName((int)pid);
+                var name = FpsGameProbe.TrySnapshotExeName(pid);
                 if (!string.IsNullOrWhiteSpace(name))
                     names.Add(name);
             }

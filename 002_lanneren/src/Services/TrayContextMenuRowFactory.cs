@@ -93,10 +93,10 @@ namespace lanneren.Services
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            var left = new Border { Height = 1, Background = (Brush)new SolidColorBrush(Divider), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) };
+            var left = new Border { Height = 1, Background = new SolidColorBrush(Divider), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 8, 0) };
             Grid.SetColumn(left, 0);
             Grid.SetColumn(lbl, 1);
-            var right = new Border { Height = 1, Background = (Brush)new SolidColorBrush(Divider), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
+            var right = new Border { Height = 1, Background = new SolidColorBrush(Divider), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
             Grid.SetColumn(right, 2);
             grid.Children.Add(left); grid.Children.Add(lbl); grid.Children.Add(right);
             return new Border { Margin = new Thickness(3, 4, 3, 2), Background = new SolidColorBrush(Colors.Transparent), Child = grid };

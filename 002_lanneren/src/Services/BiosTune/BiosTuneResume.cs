@@ -25,10 +25,10 @@ namespace lanneren.Services.BiosTune
                 // is signed in.
                 for (int i = 0; i < 36; i++)
                 {
-                    if ((App.Current as App)?.IsLoggedIn == true) break;
+                    if (App.Current?.IsLoggedIn == true) break;
                     await Task.Delay(5000).ConfigureAwait(false);
                 }
-                var loggedIn = (App.Current as App)?.IsLoggedIn == true;
+                var loggedIn = App.Current?.IsLoggedIn == true;
                 // The server check only happens when signed in; a null answer is treated as "not
                 // ended" and the session continues.
                 if (loggedIn && (await BiosPhoneLink.EndedOnServerAsync(s.Id).ConfigureAwait(false)) == true)

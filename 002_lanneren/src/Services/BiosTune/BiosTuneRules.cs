@@ -134,7 +134,7 @@ internal static class BiosTuneRules
                 BiosTuneRuleData.RfcData rp = rules.Rfc;
                 uint startRfc = RfcCeil(rp.StartNs);
                 uint floor = RfcCeil(rp.FloorNs);
-                uint rfc = (uint)(t?.RFC ?? 0);
+                uint rfc = t?.RFC ?? 0;
 
                 // Najwyżej rp.Rungs stopni po rp.Step w dół, od startRfc albo od obecnej niższej wartości,
                 // nie poniżej floor. tRFC1 i tRFC2 dostają tę samą wartość, tRFCsb proporcjonalnie.

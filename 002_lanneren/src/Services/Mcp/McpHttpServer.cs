@@ -311,7 +311,7 @@ public static class McpHttpServer
             case "list_pages": return McpAppTools.ListPagesAsync();
             case "list_options": return McpAppTools.ListOptionsAsync(a.Value<string>("page") ?? "");
             case "set_option": return McpAppTools.SetOptionAsync(a.Value<string>("id") ?? "",
-                a["value"] ?? (JToken)JValue.CreateNull(), false);
+                a["value"] ?? JValue.CreateNull(), false);
             case "run_action": return McpAppTools.RunActionAsync(a.Value<string>("id") ?? "", false);
             case "highlight": return McpAppTools.HighlightAsync(
                 a.Value<string>("id") ?? a.Value<string>("page") ?? "");

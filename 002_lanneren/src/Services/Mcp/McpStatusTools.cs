@@ -45,7 +45,7 @@ public static class McpStatusTools
             var entry = new JObject { ["card"] = card, ["vendor"] = vendor, ["tuning"] = t?.Any == true ? "beta" : "not offered by the driver" };
             if (t is not null)
             {
-                entry["knobs"] = new JArray(t.Knobs.Select(k => (JObject)new JObject { ["id"] = k.Id, ["value"] = k.Value, ["min"] = k.Min, ["max"] = k.Max, ["unit"] = k.Unit }));
+                entry["knobs"] = new JArray(t.Knobs.Select(k => new JObject { ["id"] = k.Id, ["value"] = k.Value, ["min"] = k.Min, ["max"] = k.Max, ["unit"] = k.Unit }));
                 if (t.Fan) { entry["fan_percent"] = t.FanPercent; entry["fan_mode"] = FanMode(t.FanMode); }
             }
             amd.Add(entry);

@@ -792,7 +792,7 @@ internal static class HwDumpCollector
     {
         // Type 16 carries no form factor field, the DIMM FormFactor is read from the modules
         // below, which is where it actually lives.
-        long max = flen >= 11 ? (uint)BitConverter.ToUInt32(b, p + 7) : 0;
+        long max = flen >= 11 ? BitConverter.ToUInt32(b, p + 7) : 0;
         return FormattableString.Invariant($"t16 loc={B(b, p, 4, flen)} use={B(b, p, 5, flen)} ecc={B(b, p, 6, flen)} max={max / 1024}MB dev={W(b, p, 13, flen)}");
     }
 
@@ -803,7 +803,7 @@ internal static class HwDumpCollector
         // 0x7FFF means the real size is the 32-bit MB field at offset 28. With bit 15 set, the
         // value is in KB, so 0x8200 (512 KB) prints as 0 MB. Otherwise it is MB, so 0x4000 prints
         // as 16384 MB.
-        long mb = size == 0x7FFF && flen >= 32 ? (uint)BitConverter.ToUInt32(b, p + 28)
+        long mb = size == 0x7FFF && flen >= 32 ? BitConverter.ToUInt32(b, p + 28)
                 : (size & 0x8000) != 0 ? (size & 0x7FFF) / 1024 : size;
         // A size of 0 means an empty slot and 0xFFFF an unknown size; neither counts as populated.
         populated = size != 0 && size != 0xFFFF;
