@@ -196,12 +196,11 @@ namespace lanneren.Core
                 // Only top-level exes are searched. The filters test the full path, not just the
                 // file name, and the largest remaining file wins.
                 var exeFiles = Directory.GetFiles(gamePath, "*.exe", SearchOption.TopDirectoryOnly);
-                var bestMatch = exeFiles
+                return exeFiles
                     .Where(f => !f.Contains("unins", StringComparison.OrdinalIgnoreCase))
                     .Where(f => !f.Contains("crash", StringComparison.OrdinalIgnoreCase))
                     .OrderByDescending(f => new FileInfo(f).Length)
                     .FirstOrDefault();
-                return bestMatch;
             }
             catch { }
             return null;

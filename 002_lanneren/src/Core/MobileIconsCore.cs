@@ -10,7 +10,6 @@ internal static class MobileIconsCore
     {
         var data = new QRCodeGenerator().CreateQrCode(text ?? "", QRCodeGenerator.ECCLevel.M);
         byte[] Rgb(int c) => new[] { (byte)(c >> 16), (byte)(c >> 8), (byte)c };
-        var png = new PngByteQRCode(data).GetGraphic(pixelsPerModule, Rgb(dark), Rgb(light), quietModules > 0);
-        return png;
+        return new PngByteQRCode(data).GetGraphic(pixelsPerModule, Rgb(dark), Rgb(light), quietModules > 0);
     }
 }

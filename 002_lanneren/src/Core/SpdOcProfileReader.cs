@@ -73,8 +73,7 @@ namespace lanneren.Core {
 			    At(acc, 0x342) != 'P' || At(acc, 0x343) != 'O') return default;
 			ushort tck  = At16(acc, 0x34E);
 			ushort taa  = At16(acc, 0x350);
-			var res = FromPs(tck, taa, "EXPO");
-			return res;
+			return FromPs(tck, taa, "EXPO");
 		}
 
 		//──────────────────────────────────────  DDR4 XMP-2

@@ -187,12 +187,11 @@ internal sealed class FpsEtwPresentSource : IDisposable
         // Once user-mode presents have been kept, kernel events would count the same frames twice.
         if (!isUserMode && Volatile.Read(ref _userKept) > 0) return;
         Interlocked.Increment(ref _seen);
-        int pid2 = data.ProcessID;
         // Pids 0 through 4 are never counted in the histogram and never kept.
-        if (pid2 > 4) NotePid(pid2);
+        if (pid > 4) NotePid(pid);
         // Rejected pids are remembered so LastOtherPid can show which process is actually
         // presenting.
-        if (pid2 <= 4 || !IsAllowed(pid2)) { if (pid2 > 4) Volatile.Write(ref _otherPid, pid2); return; }
+        if (pid <= 4 || !IsAllowed(pid)) { if (pid > 4) Volatile.Write(ref _otherPid, pid); return; }
         if (isUserMode) Interlocked.Increment(ref _userKept);
         Interlocked.Increment(ref _kept);
         double ts = data.TimeStampRelativeMSec;
