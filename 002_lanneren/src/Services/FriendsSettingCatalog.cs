@@ -82,19 +82,19 @@ internal static class FriendsSettingCatalog {
 			}
 			return info.Fallback;
 		}
-		string text2 = FriendsDiff.ShortName(key);
+		string name = FriendsDiff.ShortName(key);
 		// Split "fooBar" at each lower-to-upper case change and turn underscores into spaces, so
 		// "KernelTimer_SkipList" becomes "Kernel Timer Skip List".
-		text2 = System.Text.RegularExpressions.Regex.Replace(text2, "([a-z])([A-Z])", "$1 $2").Replace('_', ' ').Trim();
+		name = System.Text.RegularExpressions.Regex.Replace(name, "([a-z])([A-Z])", "$1 $2").Replace('_', ' ').Trim();
 		// If the cleaned name is empty or only separators, the raw key is shown rather than an
 		// empty title.
-		if (text2.Length <= 0) {
+		if (name.Length <= 0) {
 			return key;
 		}
 		// Only the first character is capitalized, using the invariant culture so the result does
 		// not change with the user's locale.
-		char c = char.ToUpperInvariant(text2[0]);
-		return c + text2.Substring(1, text2.Length - 1);
+		char c = char.ToUpperInvariant(name[0]);
+		return c + name.Substring(1, name.Length - 1);
 	}
 
 	public static bool IsPro(string key) {

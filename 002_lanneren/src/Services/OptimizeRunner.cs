@@ -345,8 +345,8 @@ public static partial class OptimizeRunner
             {
                 AppLog.NotifyProLicenseAllowedOnce();
 #pragma warning disable CS0618
-                if (Application.Current is App appE4)
-                    appE4.CriticalButtonOnOff = true;
+                if (Application.Current is App appOn)
+                    appOn.CriticalButtonOnOff = true;
 #pragma warning restore CS0618
             }
             else
@@ -440,8 +440,8 @@ public static partial class OptimizeRunner
                 await ReportAsync(app, -1, "Pro — gotowe", "Pro — ready", forPro: true).ConfigureAwait(false);
 
 #pragma warning disable CS0618
-                if (Application.Current is App appE4run)
-                    appE4run.CriticalButtonOnOff = true;
+                if (Application.Current is App appOn)
+                    appOn.CriticalButtonOnOff = true;
 #pragma warning restore CS0618
                 FocusManager.PauseProxy();
                 WindowsPriorityManager.OverrideForMasterOn();
@@ -449,8 +449,8 @@ public static partial class OptimizeRunner
             else
             {
 #pragma warning disable CS0618
-                if (Application.Current is App appE4off)
-                    appE4off.CriticalButtonOnOff = false;
+                if (Application.Current is App appOff)
+                    appOff.CriticalButtonOnOff = false;
 #pragma warning restore CS0618
             }
 

@@ -388,8 +388,8 @@ internal static class Configurator
     {
         try
         {
-            string num = v.Index >= 0 && v.Index < v.Rows.Count ? v.Rows[v.Index].Title : v.Note;
-            var text = v.Fps > 0 ? $"{num} · {v.Fps:0} FPS" : num;
+            string label = v.Index >= 0 && v.Index < v.Rows.Count ? v.Rows[v.Index].Title : v.Note;
+            var text = v.Fps > 0 ? $"{label} · {v.Fps:0} FPS" : label;
             Ui(() => BenchController.ConfigProgress(L("cfg_title"), text, v.Progress));
         }
         catch { }
