@@ -395,7 +395,7 @@ namespace lanneren.Services
                 if (mask == -1 || System.Environment.TickCount64 - System.Threading.Volatile.Read(ref _ourMaskAt) > 1500) PinGameThreads(p);
                 // This only applies during the first 15 seconds after the game starts, and only
                 // when the four lowest cores are all in the mask.
-                if (mask > 0 && (mask & 0xF) == 0xF && System.DateTime.UtcNow - _gameStartUtc < System.TimeSpan.FromSeconds(15)) Fix429(p);
+                if (mask > 0 && (mask & 0xF) == 0xF && System.DateTime.UtcNow - _gameStartUtc < System.TimeSpan.FromSeconds(15)) RepinFromLowCores(p);
             }, null, 0, 200);
         }
 

@@ -331,7 +331,7 @@ internal static partial class ProSeekRunner
 
     /// <summary>A game that moved itself onto the four lowest CPUs right after its start is placed
     /// back on the live cores.</summary>
-    private static void Fix429(int pid)
+    private static void RepinFromLowCores(int pid)
     {
         Trace("gra na czterech pierwszych rdzeniach po starcie, przywracam");
         PinGameThreads(pid);

@@ -308,7 +308,7 @@ internal static partial class ProSeekRunner
                 }
             }
 
-            // PHASE 3b: Game Mode
+            // Game Mode
             var smRow = rows.FirstOrDefault(r => r.Group == "sys");
             if (smRow is not null)
             {
@@ -316,7 +316,7 @@ internal static partial class ProSeekRunner
                 cur = c; curP = cp;
             }
 
-            // PHASE 4: PRO OPTIONS
+            // PRO OPTIONS
             if (!_optPro)
             {
                 SkipFrom(rows, "pro", LangExtension.Get("seek_skip_pro_off", "PRO options were not part of this test."));
