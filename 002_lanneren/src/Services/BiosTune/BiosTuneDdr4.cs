@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using lanneren.Core;
-using LNamespace = lanneren.Core.LangExtension;
 
 namespace lanneren.Services.BiosTune;
 
@@ -27,7 +26,7 @@ internal static class BiosTuneDdr4
     public static double VdimmMax => R4.Volt.VdimmMax;
     public static int FclkSweet => R4.Fclk.Sweet;
     public static int FclkTop => R4.Fclk.Top;
-    static string T(string key, string fallback) => LNamespace.Get(key, fallback);
+    static string T(string key, string fallback) => LangExtension.Get(key, fallback);
     // Format with fallback to the raw text if an arg mismatches.
     static string F(string format, params object[] args)
     {
