@@ -1046,15 +1046,15 @@ namespace lanneren.Core
             _seq++;
             _view.Write(0, Magic);
             _view.Write(4, _seq);
-            _view.Write(8, (uint)1280);
-            _view.Write(12, (uint)720);
-            _view.Write(16, (uint)1280);
+            _view.Write(8, (uint)Width);
+            _view.Write(12, (uint)Height);
+            _view.Write(16, (uint)Width);
             _view.Write(20, 1u); // NV12
             _view.Write(24, (uint)nv.Length);
             // Flag 1 marks a live frame and 2 the wait frame. Previews show black when bit 0 is
             // clear.
             _view.Write(28, live ? 1u : 2u);
-            _view.WriteArray(32, nv, 0, nv.Length);
+            _view.WriteArray(HeaderBytes, nv, 0, nv.Length);
         }
 
         private static int Nv12Bytes(int w, int h) => w * h + (w * h) / 2;
