@@ -88,7 +88,7 @@ public static partial class OverlayHudService
             // The callback captures this panel, so one OnInputMouse handler serves both Keys and
             // Mouse.
             s.MouseInput = (kind, sx, sy, _) => OnInputMouse(this, kind, sx, sy);
-            s.CursorId = 32646; // IDC_SIZEALL
+            s.CursorId = ChipMoveCursor;
             _set(s);
             return s;
         }

@@ -348,12 +348,12 @@ public static partial class OverlayHudService
 				if (OverlayChipResize.Hit(panel.W, panel.H, lx, ly))
 				{
 					panel.Resize.Begin(sx, ScaleFor(panel.Part), panel.W, s.X, s.Y);
-					s.CursorId = 32642;   // IDC_SIZEWE
+					s.CursorId = ChipResizeCursor;
 				}
 				else
 				{
 					drag.Begin(sx, sy, s.X, s.Y);
-					s.CursorId = 32646;   // IDC_SIZEALL
+					s.CursorId = ChipMoveCursor;
 				}
 				break;
 			case OverlayMouse.Move:
@@ -365,7 +365,7 @@ public static partial class OverlayHudService
 					s.MoveTo(mx, my);
 				}
 				else
-					s.CursorId = OverlayChipResize.Hit(panel.W, panel.H, lx, ly) ? 32642 : 32646;
+					s.CursorId = OverlayChipResize.Hit(panel.W, panel.H, lx, ly) ? ChipResizeCursor : ChipMoveCursor;
 				break;
 			case OverlayMouse.Up:
 			case OverlayMouse.Lost:
@@ -414,7 +414,7 @@ public static partial class OverlayHudService
 		int y = Math.Clamp(panel.Resize.PinY, gy, Math.Max(gy, gy + gh - h));
 		panel.W = w;
 		panel.H = h;
-		s.CursorId = 32642;   // IDC_SIZEWE
+		s.CursorId = ChipResizeCursor;
 		s.Place(x, y, w, h);
 		var view = InputView(panel.Part);
 		panel.Stamp = "";

@@ -160,7 +160,7 @@ public static partial class OverlayHudService
         _pad ??= new OverlayLayeredSurface("inputpad")
         {
             MouseInput = (kind, sx, sy, _) => OnPadMouse(kind, sx, sy),
-            CursorId = 32646
+            CursorId = ChipMoveCursor
         };
 
         var surface = _pad;
@@ -256,12 +256,12 @@ public static partial class OverlayHudService
                     // A resize records the start x, scale, width and top-left. Scaling is then
                     // driven from that anchor.
                     _padResize.Begin(sx, OverlayPadPrefs.Scale, _padW, surface.X, surface.Y);
-                    surface.CursorId = 32642;
+                    surface.CursorId = ChipResizeCursor;
                     return;
                 }
 
                 drag.Begin(sx, sy, surface.X, surface.Y);
-                surface.CursorId = 32646;
+                surface.CursorId = ChipMoveCursor;
                 break;
             case OverlayMouse.Move:
                 if (_padResize.Active)
@@ -277,7 +277,7 @@ public static partial class OverlayHudService
                     break;
                 }
 
-                surface.CursorId = OverlayChipResize.Hit(_padW, _padH, px, py) ? 32642 : 32646;
+                surface.CursorId = OverlayChipResize.Hit(_padW, _padH, px, py) ? ChipResizeCursor : ChipMoveCursor;
                 break;
             case OverlayMouse.Up:
             case OverlayMouse.Lost:
@@ -313,7 +313,7 @@ public static partial class OverlayHudService
         int y = Math.Clamp(_padResize.PinY, gy, Math.Max(gy, gy + gh - h));
         _padW = w;
         _padH = h;
-        surface.CursorId = 32642;
+        surface.CursorId = ChipResizeCursor;
         surface.Place(x, y, w, h);
         OverlayPadView view = PadView();
         _padStamp = "";
@@ -434,7 +434,7 @@ public static partial class OverlayHudService
                 string id = pin.Id;
                 surface = new OverlayLayeredSurface("pin." + id);
                 surface.MouseInput = (kind, sx, sy, delta) => OnPinMouse(id, kind, sx, sy, delta);
-                surface.CursorId = 32646;
+                surface.CursorId = ChipMoveCursor;
                 _pins[pin.Id] = surface;
                 _pinStamps.Remove(pin.Id);
             }
@@ -633,7 +633,7 @@ public static partial class OverlayHudService
     {
         PinResizeKind.Width => PinCursorWe,
         PinResizeKind.Height => PinCursorNs,
-        _ => 32642
+        _ => ChipResizeCursor
     };
 
     /// <summary>Free pins move a chosen axis; frozen pins only read the corner drag.</summary>
@@ -677,7 +677,7 @@ public static partial class OverlayHudService
                 _pinDragId = id;
                 _pinGrabX = sx - surface.X;
                 _pinGrabY = sy - surface.Y;
-                surface.CursorId = 32646;
+                surface.CursorId = ChipMoveCursor;
                 break;
             case OverlayMouse.Move:
                 if (_pinResizeId == id)
@@ -695,7 +695,7 @@ public static partial class OverlayHudService
                 }
 
                 PinResizeKind over = PinResizeHit(pin.KeepAspect, surface.Width, surface.Height, px, py);
-                surface.CursorId = over == PinResizeKind.None ? 32646 : PinCursor(over);
+                surface.CursorId = over == PinResizeKind.None ? ChipMoveCursor : PinCursor(over);
                 break;
             case OverlayMouse.Up:
             case OverlayMouse.Lost:

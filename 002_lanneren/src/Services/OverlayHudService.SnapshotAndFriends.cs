@@ -691,7 +691,7 @@ public static partial class OverlayHudService
         {
             _friends = new OverlayLayeredSurface(@"friends");
             _friends.MouseInput = OnFriendsMouse;
-            _friends.CursorId = 32646;
+            _friends.CursorId = ChipMoveCursor;
         }
 
         // While a drag or resize is in progress, the mouse handler owns the position; replacing it
@@ -757,11 +757,11 @@ public static partial class OverlayHudService
                 if (OverlayChipResize.Hit(_laidFriendsW, _laidFriendsH, lx, ly))
                 {
                     _friendsResize.Begin(sx, OverlayFriendsPrefs.Scale, _laidFriendsW, _friends.X, _friends.Y);
-                    _friends.CursorId = 32642;
+                    _friends.CursorId = ChipResizeCursor;
                     break;
                 }
                 drag.Begin(sx, sy, _friends.X, _friends.Y);
-                _friends.CursorId = 32646;
+                _friends.CursorId = ChipMoveCursor;
                 break;
 
             case OverlayMouse.Move:
@@ -780,8 +780,8 @@ public static partial class OverlayHudService
                 }
 
                 _friends.CursorId = OverlayChipResize.Hit(_laidFriendsW, _laidFriendsH, lx, ly)
-                    ? 32642
-                    : 32646;
+                    ? ChipResizeCursor
+                    : ChipMoveCursor;
                 break;
 
             case OverlayMouse.Up:
@@ -819,7 +819,7 @@ public static partial class OverlayHudService
         var py = Math.Clamp(_friendsResize.PinY, gy, Math.Max(gy, gy + gh - ch));
         _laidFriendsW = cw;
         _laidFriendsH = ch;
-        _friends.CursorId = 32642;
+        _friends.CursorId = ChipResizeCursor;
         _friends.Place(px, py, cw, ch);
         _friendsStamp = "";
         _friends.PaintCustom((g, _) => OverlayFriendsChip.Draw(g, view, cw, ch,
