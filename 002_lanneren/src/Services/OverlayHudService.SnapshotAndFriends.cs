@@ -514,7 +514,7 @@ public static partial class OverlayHudService
         if (q == null)
             return;
         _fadeTimer = q.CreateTimer();
-        _fadeTimer.Interval = TimeSpan.FromMilliseconds(60);
+        _fadeTimer.Interval = TimeSpan.FromMilliseconds(FadeIdleMs);
         _fadeTimer.Tick += (_, _) => TickChipFade();
         _fadeLastTick = Environment.TickCount64;
         _fadeTimer.Start();
@@ -525,7 +525,7 @@ public static partial class OverlayHudService
         var now = Environment.TickCount64;
         // While chips are moving, the real elapsed time is clamped to 1–100 ms so a stalled tick
         // does not make a jump. At rest a nominal 16 ms step is used.
-        double sincePrev = _fadeMoving ? Math.Clamp(now - _fadeLastTick, 1L, 100L) : 16L;
+        double sincePrev = _fadeMoving ? Math.Clamp(now - _fadeLastTick, 1L, 100L) : FadeFrameMs;
         _fadeLastTick = now;
         // Fades wait until the glide is almost done. The tick stamp is still updated, so the first
         // step afterwards does not see a large gap.
