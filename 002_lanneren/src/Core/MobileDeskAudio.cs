@@ -29,8 +29,8 @@ internal static class MobileDeskAudio
     private static readonly float[] Mix = new float[FrameSamples * Ch];
     // ~240 ms of stereo frames buffered per source.
     private const int SlotCap = 11520;
-    private static readonly float[] SlotA = new float[SlotCap * 2];
-    private static readonly float[] SlotB = new float[SlotCap * 2];
+    private static readonly float[] SlotA = new float[SlotCap * Ch];
+    private static readonly float[] SlotB = new float[SlotCap * Ch];
     private static int _aLen;
     private static int _bLen;
     private const int QueueCap = 24;
@@ -206,9 +206,9 @@ internal static class MobileDeskAudio
             if (!_live)
                 return;
             if (slot == 0)
-                _aLen = Append(SlotA, _aLen, stereo, n48 * 2);
+                _aLen = Append(SlotA, _aLen, stereo, n48 * Ch);
             else
-                _bLen = Append(SlotB, _bLen, stereo, n48 * 2);
+                _bLen = Append(SlotB, _bLen, stereo, n48 * Ch);
             Monitor.PulseAll(Gate);
         }
     }
