@@ -7,37 +7,37 @@ namespace lanneren.Engine
 {
     public sealed partial class ProHardwareAdvice
     {
-        private int number;
+        private int logicalProcessors;
         /// <summary>
         /// The text fields are never assigned in this type's members, so they stay null until
         /// something else sets them.
         /// </summary>
-        private string text1;
-        private bool flag1;
-        private bool flag2;
-        private bool flag3;
-        private bool flag4;
-        private bool flag5;
-        private bool flag6;
-        private bool flag7;
-        private bool flag8;
-        private string text2;
-        private string text3;
-        private string text4;
+        private string cpuSummary;
+        private bool recommendAffinity;
+        private bool recommendKernelTimer;
+        private bool recommendExplorerKill;
+        private bool recommendSuspend;
+        private bool recommendRamBackground;
+        private bool recommendGamePriority;
+        private bool recommendMmcss;
+        private bool recommendFocusAssist;
+        private string affinityReason;
+        private string kernelTimerReason;
+        private string explorerReason;
 
-        private static nint[] NumberGetterTable = null!;
-        private static nint[] Text1GetterTable = null!;
-        private static nint[] Flag1GetterTable = null!;
-        private static nint[] Flag2GetterTable = null!;
-        private static nint[] Flag3GetterTable = null!;
-        private static nint[] Flag4GetterTable = null!;
-        private static nint[] Flag5GetterTable = null!;
-        private static nint[] Flag6GetterTable = null!;
-        private static nint[] Flag7GetterTable = null!;
-        private static nint[] Flag8GetterTable = null!;
-        private static nint[] Text2GetterTable = null!;
-        private static nint[] Text3GetterTable = null!;
-        private static nint[] Text4GetterTable = null!;
+        private static nint[] LogicalProcessorsGetterTable = null!;
+        private static nint[] CpuSummaryGetterTable = null!;
+        private static nint[] RecommendAffinityGetterTable = null!;
+        private static nint[] RecommendKernelTimerGetterTable = null!;
+        private static nint[] RecommendExplorerKillGetterTable = null!;
+        private static nint[] RecommendSuspendGetterTable = null!;
+        private static nint[] RecommendRamBackgroundGetterTable = null!;
+        private static nint[] RecommendGamePriorityGetterTable = null!;
+        private static nint[] RecommendMmcssGetterTable = null!;
+        private static nint[] RecommendFocusAssistGetterTable = null!;
+        private static nint[] AffinityReasonGetterTable = null!;
+        private static nint[] KernelTimerReasonGetterTable = null!;
+        private static nint[] ExplorerReasonGetterTable = null!;
         private static nint[] ObjectActionTable = null!;
 
         /// <summary>
@@ -47,140 +47,140 @@ namespace lanneren.Engine
         static ProHardwareAdvice()
         {
             InitObjectActionTable();
-            InitText4GetterTable();
-            InitText3GetterTable();
-            InitText2GetterTable();
-            InitFlag8GetterTable();
-            InitFlag7GetterTable();
-            InitFlag6GetterTable();
-            InitFlag5GetterTable();
-            InitFlag4GetterTable();
-            InitFlag3GetterTable();
-            InitFlag2GetterTable();
-            InitFlag1GetterTable();
-            InitText1GetterTable();
-            InitNumberGetterTable();
+            InitExplorerReasonGetterTable();
+            InitKernelTimerReasonGetterTable();
+            InitAffinityReasonGetterTable();
+            InitRecommendFocusAssistGetterTable();
+            InitRecommendMmcssGetterTable();
+            InitRecommendGamePriorityGetterTable();
+            InitRecommendRamBackgroundGetterTable();
+            InitRecommendSuspendGetterTable();
+            InitRecommendExplorerKillGetterTable();
+            InitRecommendKernelTimerGetterTable();
+            InitRecommendAffinityGetterTable();
+            InitCpuSummaryGetterTable();
+            InitLogicalProcessorsGetterTable();
         }
 
         /// <summary>
         /// Static and takes the instance explicitly, so its address fits a
         /// delegate*&lt;ProHardwareAdvice, int&gt;.
         /// </summary>
-        private static int GetNumber(ProHardwareAdvice a) => a.number;
+        private static int GetLogicalProcessors(ProHardwareAdvice a) => a.logicalProcessors;
 
         /// <summary>
         /// A one-slot table. Index 0 is the only valid index.
         /// </summary>
-        private static unsafe void InitNumberGetterTable()
+        private static unsafe void InitLogicalProcessorsGetterTable()
         {
-            NumberGetterTable = new nint[1];
-            NumberGetterTable[0] = (nint)(delegate*<ProHardwareAdvice, int>)&GetNumber;
+            LogicalProcessorsGetterTable = new nint[1];
+            LogicalProcessorsGetterTable[0] = (nint)(delegate*<ProHardwareAdvice, int>)&GetLogicalProcessors;
         }
 
         /// <summary>
-        /// Returns null while text1 is unset. Readers should expect that.
+        /// Returns null while cpuSummary is unset. Readers should expect that.
         /// </summary>
-        private static string GetText1(ProHardwareAdvice a) => a.text1;
+        private static string GetCpuSummary(ProHardwareAdvice a) => a.cpuSummary;
 
-        private static unsafe void InitText1GetterTable()
+        private static unsafe void InitCpuSummaryGetterTable()
         {
-            Text1GetterTable = new nint[1];
-            Text1GetterTable[0] = (nint)(delegate*<ProHardwareAdvice, string>)&GetText1;
+            CpuSummaryGetterTable = new nint[1];
+            CpuSummaryGetterTable[0] = (nint)(delegate*<ProHardwareAdvice, string>)&GetCpuSummary;
         }
 
         /// <summary>
         /// The flag getters share one pattern: a static accessor with a one-slot table. An unset
         /// flag reads false.
         /// </summary>
-        private static bool GetFlag1(ProHardwareAdvice a) => a.flag1;
+        private static bool GetRecommendAffinity(ProHardwareAdvice a) => a.recommendAffinity;
 
-        private static unsafe void InitFlag1GetterTable()
+        private static unsafe void InitRecommendAffinityGetterTable()
         {
-            Flag1GetterTable = new nint[1];
-            Flag1GetterTable[0] = (nint)(delegate*<ProHardwareAdvice, bool>)&GetFlag1;
+            RecommendAffinityGetterTable = new nint[1];
+            RecommendAffinityGetterTable[0] = (nint)(delegate*<ProHardwareAdvice, bool>)&GetRecommendAffinity;
         }
 
-        private static bool GetFlag2(ProHardwareAdvice a) => a.flag2;
+        private static bool GetRecommendKernelTimer(ProHardwareAdvice a) => a.recommendKernelTimer;
 
-        private static unsafe void InitFlag2GetterTable()
+        private static unsafe void InitRecommendKernelTimerGetterTable()
         {
-            Flag2GetterTable = new nint[1];
-            Flag2GetterTable[0] = (nint)(delegate*<ProHardwareAdvice, bool>)&GetFlag2;
+            RecommendKernelTimerGetterTable = new nint[1];
+            RecommendKernelTimerGetterTable[0] = (nint)(delegate*<ProHardwareAdvice, bool>)&GetRecommendKernelTimer;
         }
 
-        private static bool GetFlag3(ProHardwareAdvice a) => a.flag3;
+        private static bool GetRecommendExplorerKill(ProHardwareAdvice a) => a.recommendExplorerKill;
 
-        private static unsafe void InitFlag3GetterTable()
+        private static unsafe void InitRecommendExplorerKillGetterTable()
         {
-            Flag3GetterTable = new nint[1];
-            Flag3GetterTable[0] = (nint)(delegate*<ProHardwareAdvice, bool>)&GetFlag3;
+            RecommendExplorerKillGetterTable = new nint[1];
+            RecommendExplorerKillGetterTable[0] = (nint)(delegate*<ProHardwareAdvice, bool>)&GetRecommendExplorerKill;
         }
 
-        private static bool GetFlag4(ProHardwareAdvice a) => a.flag4;
+        private static bool GetRecommendSuspend(ProHardwareAdvice a) => a.recommendSuspend;
 
-        private static unsafe void InitFlag4GetterTable()
+        private static unsafe void InitRecommendSuspendGetterTable()
         {
-            Flag4GetterTable = new nint[1];
-            Flag4GetterTable[0] = (nint)(delegate*<ProHardwareAdvice, bool>)&GetFlag4;
+            RecommendSuspendGetterTable = new nint[1];
+            RecommendSuspendGetterTable[0] = (nint)(delegate*<ProHardwareAdvice, bool>)&GetRecommendSuspend;
         }
 
-        private static bool GetFlag5(ProHardwareAdvice a) => a.flag5;
+        private static bool GetRecommendRamBackground(ProHardwareAdvice a) => a.recommendRamBackground;
 
-        private static unsafe void InitFlag5GetterTable()
+        private static unsafe void InitRecommendRamBackgroundGetterTable()
         {
-            Flag5GetterTable = new nint[1];
-            Flag5GetterTable[0] = (nint)(delegate*<ProHardwareAdvice, bool>)&GetFlag5;
+            RecommendRamBackgroundGetterTable = new nint[1];
+            RecommendRamBackgroundGetterTable[0] = (nint)(delegate*<ProHardwareAdvice, bool>)&GetRecommendRamBackground;
         }
 
-        private static bool GetFlag6(ProHardwareAdvice a) => a.flag6;
+        private static bool GetRecommendGamePriority(ProHardwareAdvice a) => a.recommendGamePriority;
 
-        private static unsafe void InitFlag6GetterTable()
+        private static unsafe void InitRecommendGamePriorityGetterTable()
         {
-            Flag6GetterTable = new nint[1];
-            Flag6GetterTable[0] = (nint)(delegate*<ProHardwareAdvice, bool>)&GetFlag6;
+            RecommendGamePriorityGetterTable = new nint[1];
+            RecommendGamePriorityGetterTable[0] = (nint)(delegate*<ProHardwareAdvice, bool>)&GetRecommendGamePriority;
         }
 
-        private static bool GetFlag7(ProHardwareAdvice a) => a.flag7;
+        private static bool GetRecommendMmcss(ProHardwareAdvice a) => a.recommendMmcss;
 
-        private static unsafe void InitFlag7GetterTable()
+        private static unsafe void InitRecommendMmcssGetterTable()
         {
-            Flag7GetterTable = new nint[1];
-            Flag7GetterTable[0] = (nint)(delegate*<ProHardwareAdvice, bool>)&GetFlag7;
+            RecommendMmcssGetterTable = new nint[1];
+            RecommendMmcssGetterTable[0] = (nint)(delegate*<ProHardwareAdvice, bool>)&GetRecommendMmcss;
         }
 
-        private static bool GetFlag8(ProHardwareAdvice a) => a.flag8;
+        private static bool GetRecommendFocusAssist(ProHardwareAdvice a) => a.recommendFocusAssist;
 
-        private static unsafe void InitFlag8GetterTable()
+        private static unsafe void InitRecommendFocusAssistGetterTable()
         {
-            Flag8GetterTable = new nint[1];
-            Flag8GetterTable[0] = (nint)(delegate*<ProHardwareAdvice, bool>)&GetFlag8;
+            RecommendFocusAssistGetterTable = new nint[1];
+            RecommendFocusAssistGetterTable[0] = (nint)(delegate*<ProHardwareAdvice, bool>)&GetRecommendFocusAssist;
         }
 
         /// <summary>
-        /// The text getters share text1's pattern and return null until the field is set.
+        /// The text getters share cpuSummary's pattern and return null until the field is set.
         /// </summary>
-        private static string GetText2(ProHardwareAdvice a) => a.text2;
+        private static string GetAffinityReason(ProHardwareAdvice a) => a.affinityReason;
 
-        private static unsafe void InitText2GetterTable()
+        private static unsafe void InitAffinityReasonGetterTable()
         {
-            Text2GetterTable = new nint[1];
-            Text2GetterTable[0] = (nint)(delegate*<ProHardwareAdvice, string>)&GetText2;
+            AffinityReasonGetterTable = new nint[1];
+            AffinityReasonGetterTable[0] = (nint)(delegate*<ProHardwareAdvice, string>)&GetAffinityReason;
         }
 
-        private static string GetText3(ProHardwareAdvice a) => a.text3;
+        private static string GetKernelTimerReason(ProHardwareAdvice a) => a.kernelTimerReason;
 
-        private static unsafe void InitText3GetterTable()
+        private static unsafe void InitKernelTimerReasonGetterTable()
         {
-            Text3GetterTable = new nint[1];
-            Text3GetterTable[0] = (nint)(delegate*<ProHardwareAdvice, string>)&GetText3;
+            KernelTimerReasonGetterTable = new nint[1];
+            KernelTimerReasonGetterTable[0] = (nint)(delegate*<ProHardwareAdvice, string>)&GetKernelTimerReason;
         }
 
-        private static string GetText4(ProHardwareAdvice a) => a.text4;
+        private static string GetExplorerReason(ProHardwareAdvice a) => a.explorerReason;
 
-        private static unsafe void InitText4GetterTable()
+        private static unsafe void InitExplorerReasonGetterTable()
         {
-            Text4GetterTable = new nint[1];
-            Text4GetterTable[0] = (nint)(delegate*<ProHardwareAdvice, string>)&GetText4;
+            ExplorerReasonGetterTable = new nint[1];
+            ExplorerReasonGetterTable[0] = (nint)(delegate*<ProHardwareAdvice, string>)&GetExplorerReason;
         }
 
         /// <summary>
