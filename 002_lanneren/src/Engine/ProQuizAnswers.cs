@@ -8,6 +8,6 @@ namespace lanneren.Engine;
 public sealed partial class ProQuizAnswers
 {
     private List<string> _answers = new();
-    private bool _choice1, _choice2, _choice3, _choice4, _choice5, _choice6, _choice7, _choice8, _choice9;
+    private bool _playsFaceit, _wantSuspend, _wantAffinity, _wantKernelTimer, _wantRam, _wantGamePriority, _wantMmcss, _wantFocusAssist, _wantExplorerKill;
     private List<string> _seedIds = new();
 }
