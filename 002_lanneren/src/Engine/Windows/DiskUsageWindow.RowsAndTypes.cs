@@ -33,11 +33,11 @@ public sealed partial class DiskUsageWindow : AppWindowBase
     private CancellationTokenSource? _liveCts;
     private List<TypeGroup> _typeGroups = new();
 
-    private static void InitializeStaticFields1() => AnimationDuration = TimeSpan.FromMilliseconds(260);
-    private static void InitializeStaticFields2() => SizeUnits = ["B", "KB", "MB", "GB", "TB"];
-    private static void InitializeStaticFields3() => DateFormat = "dd.MM.yyyy";
-    private static void InitializeStaticFields4() => MoreGlyph = "\uE712";
-    private static void InitializeStaticFields5() => BucketGlyph = "\uE8FD";
+    private static void InitAnimationDuration() => AnimationDuration = TimeSpan.FromMilliseconds(260);
+    private static void InitSizeUnits() => SizeUnits = ["B", "KB", "MB", "GB", "TB"];
+    private static void InitDateFormat() => DateFormat = "dd.MM.yyyy";
+    private static void InitMoreGlyph() => MoreGlyph = "\uE712";
+    private static void InitBucketGlyph() => BucketGlyph = "\uE8FD";
 
     /// <summary>The category glyph slots, as DiskCategories numbers them.</summary>
     private enum ExtCategory { Other = DiskCategories.Other }

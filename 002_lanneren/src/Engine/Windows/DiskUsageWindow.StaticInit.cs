@@ -22,11 +22,11 @@ namespace lanneren.Engine.Windows
         /// </summary>
         static DiskUsageWindow()
         {
-            InitializeStaticFields1();
-            InitializeStaticFields2();
-            InitializeStaticFields3();
-            InitializeStaticFields4();
-            InitializeStaticFields5();
+            InitAnimationDuration();
+            InitSizeUnits();
+            InitDateFormat();
+            InitMoreGlyph();
+            InitBucketGlyph();
             // The tab id is built from a character array at type load rather than written as a
             // literal. Any value compared against TabFoldersId must match the resulting string
             // exactly, with ordinal comparison.
