@@ -506,7 +506,7 @@ internal static partial class CrashLogReader
         return lines.Values.ToList();
     }
 
-    private static unsafe void getIdentitygetExceptionFallback()
+    private static unsafe void InitParseFaultCalls()
     {
         ParseFaultCalls = new nint[]
         {
@@ -546,7 +546,7 @@ internal static partial class CrashLogReader
         };
     }
 
-    private static unsafe void MicrosoftTelemetryGetLastWriteEventError()
+    private static unsafe void InitParseDotnetCalls()
     {
         ParseDotnetCalls = new nint[]
         {
@@ -584,7 +584,7 @@ internal static partial class CrashLogReader
         };
     }
 
-    private static unsafe void SorterObjectArrayNoCurrentDateDefault()
+    private static unsafe void InitParseWerCalls()
     {
         ParseWerCalls = new nint[]
         {
@@ -630,7 +630,7 @@ internal static partial class CrashLogReader
         };
     }
 
-    private static unsafe void IChannelSenderToSerializedString()
+    private static unsafe void InitMergeCalls()
     {
         MergeCalls = new nint[]
         {
@@ -660,7 +660,7 @@ internal static partial class CrashLogReader
         };
     }
 
-    private static unsafe void UCOMIBindCtxByte()
+    private static unsafe void InitSortCalls()
     {
         SortCalls = new nint[]
         {
@@ -680,7 +680,7 @@ internal static partial class CrashLogReader
         };
     }
 
-    private static unsafe void GetSingleArrayINVOKEKIND()
+    private static unsafe void InitReadSystemCalls()
     {
         ReadSystemCalls = new nint[]
         {
@@ -745,7 +745,7 @@ internal static partial class CrashLogReader
         };
     }
 
-    private static unsafe void IsNullOrWhiteSpaceIOUtil()
+    private static unsafe void InitHitKeyCalls()
     {
         HitKeyCalls = new nint[]
         {
@@ -757,7 +757,7 @@ internal static partial class CrashLogReader
         };
     }
 
-    private static unsafe void MiddayAtPersianObservationSiteIUnknownConstantAttribute()
+    private static unsafe void InitWhenCalls()
     {
         WhenCalls = new nint[]
         {
@@ -769,7 +769,7 @@ internal static partial class CrashLogReader
         };
     }
 
-    private static unsafe void FormatDoubleReferenceToTextBuffer()
+    private static unsafe void InitCodeCalls()
     {
         CodeCalls = new nint[]
         {
