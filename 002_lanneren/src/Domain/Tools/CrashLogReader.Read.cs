@@ -786,12 +786,12 @@ internal static partial class CrashLogReader
 
     private sealed partial class Lambdas
     {
-        private static void LevelFinalInternalParseStateE(object a) { }
+        private static void NoOp(object a) { }
     }
 
     private sealed partial class MatchState
     {
-        private static void ThreadPoolBoundHandleAssemblySignatureKeyAttribute(object a) { }
+        private static void NoOp(object a) { }
 
         /// <summary>The kept hit this state's report hit folds into.</summary>
         public bool Matches(CrashHit hit) => hit.Kind == extra.Kind && CrashLogReader.SameCrash(hit, extra);
@@ -799,7 +799,7 @@ internal static partial class CrashLogReader
 
     private sealed partial class ReadState
     {
-        private static void getAbbreviatedDayNamesStringComparison(object a) { }
+        private static void NoOp(object a) { }
 
         /// <summary>Runs one reader over its share of the progress bar; a failure is counted and described.</summary>
         public void xsz(string name, double from, double to, Func<Action<double>, IReadOnlyList<CrashHit>> reader)
@@ -819,7 +819,7 @@ internal static partial class CrashLogReader
 
     private sealed partial class ProgressRange
     {
-        private static void GetLogicalDrivesdefaultPermissionSetID(object a) { }
+        private static void NoOp(object a) { }
 
         public void Report(double value) => state.progress?.Invoke(from + (to - from) * Math.Clamp(value, 0, 1));
     }

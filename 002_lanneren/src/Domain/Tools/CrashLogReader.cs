@@ -1007,7 +1007,7 @@ internal static partial class CrashLogReader
         {
             CleanupCalls = new nint[]
             {
-                (nint)(delegate*<object, void>)(&LevelFinalInternalParseStateE),
+                (nint)(delegate*<object, void>)(&NoOp),
             };
         }
 
@@ -1070,7 +1070,7 @@ internal static partial class CrashLogReader
         {
             CleanupCalls = new nint[]
             {
-                (nint)(delegate*<object, void>)(&ThreadPoolBoundHandleAssemblySignatureKeyAttribute),
+                (nint)(delegate*<object, void>)(&NoOp),
             };
         }
         private static string KindOfHit(CrashHit a) => a.Kind;
@@ -1114,7 +1114,7 @@ internal static partial class CrashLogReader
         {
             CleanupCalls = new nint[]
             {
-                (nint)(delegate*<object, void>)(&getAbbreviatedDayNamesStringComparison),
+                (nint)(delegate*<object, void>)(&NoOp),
             };
         }
 
@@ -1171,7 +1171,7 @@ internal static partial class CrashLogReader
         {
             CleanupCalls = new nint[]
             {
-                (nint)(delegate*<object, void>)(&GetLogicalDrivesdefaultPermissionSetID),
+                (nint)(delegate*<object, void>)(&NoOp),
             };
         }
         private static ReadState StateOf(ProgressRange a) => a.state;

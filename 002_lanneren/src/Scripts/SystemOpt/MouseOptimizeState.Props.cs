@@ -10,6 +10,6 @@ namespace lanneren.Scripts.SystemOpt
 
         public bool PrecisionOn { get => _precisionEnabled; init => _precisionEnabled = value; }
 
-        private static void BitArrayEnumeratorSimpleDXMNN(object a) { }
+        private static void NoOp(object a) { }
     }
 }

@@ -57,7 +57,7 @@ namespace lanneren.Scripts.SystemOpt
 
         private static unsafe void InitObjectProxy()
         {
-            ObjectProxyTable[0] = (nint)(delegate*<object, void>)&BitArrayEnumeratorSimpleDXMNN;
+            ObjectProxyTable[0] = (nint)(delegate*<object, void>)&NoOp;
         }
 
         private bool _precisionEnabled;
