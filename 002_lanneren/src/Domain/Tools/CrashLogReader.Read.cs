@@ -41,9 +41,9 @@ internal static partial class CrashLogReader
     {
         if (!IsAllowed()) return new CrashLogBatch(NoHits(), true, "");
         var state = new ReadState { all = NewHitList(), errors = NewErrorList(), progress = progress };
-        state.xsz("Application: ", 0.0, 0.45, Readers.ProgramLog);
-        state.xsz("Bluescreen: ", 0.45, 0.7, Lambdas.BluescreenRead);
-        state.xsz("System: ", 0.7, 1.0, Readers.SystemLog);
+        state.Run("Application: ", 0.0, 0.45, Readers.ProgramLog);
+        state.Run("Bluescreen: ", 0.45, 0.7, Lambdas.BluescreenRead);
+        state.Run("System: ", 0.7, 1.0, Readers.SystemLog);
         progress?.Invoke(1.0);
         state.all.Sort(Lambdas.ByWhen);
         var failed = state.failed > 0 && state.all.Count == 0;
@@ -219,10 +219,10 @@ internal static partial class CrashLogReader
     {
         var merged = new List<CrashHit>(hits.Count);
         foreach (var hit in hits)
-            if (xsk(hit)) merged.Add(hit);
+            if (IsOwnEventHit(hit)) merged.Add(hit);
         foreach (var hit in hits)
         {
-            if (xsk(hit)) continue;
+            if (IsOwnEventHit(hit)) continue;
             var match = new MatchState { extra = hit };
             var i = merged.FindIndex(match.Matches);
             if (i < 0) { merged.Add(hit); continue; }
@@ -236,7 +236,7 @@ internal static partial class CrashLogReader
     }
 
     /// <summary>A hit read from the crash's own event (not an error-report echo of it).</summary>
-    private static bool xsk(CrashHit hit) => !hit.Source.Equals("Windows Error Reporting", StringComparison.OrdinalIgnoreCase);
+    private static bool IsOwnEventHit(CrashHit hit) => !hit.Source.Equals("Windows Error Reporting", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Two hits from different sources about the same program, minutes apart at most.</summary>
     internal static bool SameCrash(CrashHit a, CrashHit b)
@@ -802,7 +802,7 @@ internal static partial class CrashLogReader
         private static void NoOp(object a) { }
 
         /// <summary>Runs one reader over its share of the progress bar; a failure is counted and described.</summary>
-        public void xsz(string name, double from, double to, Func<Action<double>, IReadOnlyList<CrashHit>> reader)
+        public void Run(string name, double from, double to, Func<Action<double>, IReadOnlyList<CrashHit>> reader)
         {
             var range = new ProgressRange { from = from, to = to, state = this };
             try

@@ -107,7 +107,7 @@ internal static partial class CrashLogReader
     private static List<CrashHit> NewHitList() => [];
     private static List<string> NewErrorList() => [];
     private static Func<Action<double>, IReadOnlyList<CrashHit>> CachedProgramReader() => Readers.ProgramLog;
-    private static void RunStep(ReadState a, string b, double c, double d, Func<Action<double>, IReadOnlyList<CrashHit>> e) => a.xsz(b, c, d, e);
+    private static void RunStep(ReadState a, string b, double c, double d, Func<Action<double>, IReadOnlyList<CrashHit>> e) => a.Run(b, c, d, e);
     private static Func<Action<double>, IReadOnlyList<CrashHit>> CachedBluescreenReader() => Lambdas.BluescreenRead;
     private static Lambdas LambdaInstance() => Lambdas.Instance;
     private static Func<Action<double>, IReadOnlyList<CrashHit>> CachedSystemReader() => Readers.SystemLog;
@@ -397,7 +397,7 @@ internal static partial class CrashLogReader
     private static List<CrashHit> NewMergeList(int a) => new(a);
     private static List<CrashHit>.Enumerator MergeEnumerator(List<CrashHit> a) => a.GetEnumerator();
     private static CrashHit MergeCurrent(ref List<CrashHit>.Enumerator a) => a.Current;
-    private static bool KeepInMerge(CrashHit a) => xsk(a);
+    private static bool KeepInMerge(CrashHit a) => IsOwnEventHit(a);
     private static void AddMerged(List<CrashHit> a, CrashHit b) => a.Add(b);
     private static bool MergeMoveNext(ref List<CrashHit>.Enumerator a) => a.MoveNext();
     private static void MergeDispose(ref List<CrashHit>.Enumerator a) => a.Dispose();
