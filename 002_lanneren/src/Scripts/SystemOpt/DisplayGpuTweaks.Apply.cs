@@ -84,7 +84,7 @@ namespace lanneren.Scripts.SystemOpt
             }
         }
 
-        private static unsafe void getNamedPermissionSetsIValueTupleInternal()
+        private static unsafe void InitAuxOps()
         {
             AuxOps = new nint[]
             {

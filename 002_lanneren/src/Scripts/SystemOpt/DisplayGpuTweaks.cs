@@ -109,7 +109,7 @@ namespace lanneren.Scripts.SystemOpt
             InitRegistryWriteOps();
             InitRegistryReadOps();
             InitStringRegistryOps();
-            getNamedPermissionSetsIValueTupleInternal();
+            InitAuxOps();
 
             // Each output char is the XOR of one pair of values, for example 5 ^ 3 = 6. An odd
             // trailing element is dropped, and the unchecked cast keeps only the low 16 bits.

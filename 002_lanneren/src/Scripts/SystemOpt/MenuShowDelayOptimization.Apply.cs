@@ -66,7 +66,7 @@ namespace lanneren.Scripts.SystemOpt
             catch { return false; }
         }
 
-        private static unsafe void TryAddUrlIdentityPermission()
+        private static unsafe void InitReadRegistryProxies()
         {
             ReadRegistryProxyTable[0] = (nint)(delegate*<RegistryKey>)&ReadGetCurrentUser;
             ReadRegistryProxyTable[1] = (nint)(delegate*<RegistryKey, string, bool, RegistryKey>)&ReadOpenSubKey;
@@ -78,7 +78,7 @@ namespace lanneren.Scripts.SystemOpt
             ReadRegistryProxyTable[7] = (nint)(delegate*<IDisposable, void>)&ReadDispose;
         }
 
-        private static unsafe void ConstantsGetKeyAlgorithm()
+        private static unsafe void InitWriteRegistryProxies()
         {
             WriteRegistryProxyTable[0] = (nint)(delegate*<RegistryKey>)&WriteGetCurrentUser;
             WriteRegistryProxyTable[1] = (nint)(delegate*<RegistryKey, string, bool, RegistryKey>)&WriteCreateSubKey;

@@ -66,8 +66,8 @@ namespace lanneren.Scripts.SystemOpt
         static MenuShowDelayOptimization()
         {
             InitNotifyProxies();
-            TryAddUrlIdentityPermission();
-            ConstantsGetKeyAlgorithm();
+            InitReadRegistryProxies();
+            InitWriteRegistryProxies();
             InitSetMsProxies();
             InitTrySetProxiesB();
             InitTrySetProxiesA();
