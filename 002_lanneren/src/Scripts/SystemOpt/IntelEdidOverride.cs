@@ -25,12 +25,12 @@ internal static partial class IntelEdidOverride
     private const int OpRead = 1, OpOverride = 4, OpUndoOverride = 5;
     private const int TypeCurrent = 1, TypeOverride = 2, TypeMonitor = 3;
 
-    private static uint vrp;
+    private static uint _lastRaw;
 
-    private static uint vrq;
+    private static uint _lastOutFlags;
 
-    public static uint LastRaw { get => vrp; private set => vrp = value; }
-    public static uint LastOutFlags { get => vrq; private set => vrq = value; }
+    public static uint LastRaw { get => _lastRaw; private set => _lastRaw = value; }
+    public static uint LastOutFlags { get => _lastOutFlags; private set => _lastOutFlags = value; }
 
     private struct InitArgs
     {
