@@ -630,11 +630,11 @@ namespace lanneren.Engine
                     {
                         await Task.Run(() =>
                         {
-                            foreach (var huyu in procesesToKill)
+                            foreach (var processName in procesesToKill)
                             {
-                                if (WasKilledThisSession(huyu))
+                                if (WasKilledThisSession(processName))
                                     continue;
-                                KillNamedIfRunning(huyu, BuildProtectedProcessSkipSet(), optimizepc);
+                                KillNamedIfRunning(processName, BuildProtectedProcessSkipSet(), optimizepc);
                             }
                         });
                     }
