@@ -18,17 +18,16 @@ public static partial class LeftoverScanner
 		{
 			full = Path.GetFullPath(path).TrimEnd('\\');
 			string? pathRoot = Path.GetPathRoot(full);
-			string? text;
+			string? root;
 			if (pathRoot == null)
 			{
-				text = new string(Array.Empty<char>());
+				root = new string(Array.Empty<char>());
 			}
 			else
 			{
-				text = pathRoot;
+				root = pathRoot;
 			}
-			string text2 = text;
-			if (text2.Length == 0 || full.Equals(text2.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+			if (root.Length == 0 || full.Equals(root.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
 			{
 				return false;
 			}
