@@ -215,11 +215,11 @@ namespace lanneren.Engine
                 }
             }
 
-            // With 16 logical processors, num = (16 - 2) / 2 = 7. Since 7 >= 2 and (7 - 2) & 8 =
-            // 0, the reassignment below runs. With 4 processors num = 1, and the rows keep their
+            // With 16 logical processors, count = (16 - 2) / 2 = 7. Since 7 >= 2 and (7 - 2) & 8 =
+            // 0, the reassignment below runs. With 4 processors count = 1, and the rows keep their
             // read values.
-            int num = (Environment.ProcessorCount - 2) / 2;
-            if (num >= 2 && ((num - 2) & 8) == 0)
+            int count = (Environment.ProcessorCount - 2) / 2;
+            if (count >= 2 && ((count - 2) & 8) == 0)
             {
                 // Names in the important list are compared in lower case, so they keep their
                 // priority.
@@ -254,17 +254,17 @@ namespace lanneren.Engine
                 }
             }
 
-            int num4 = 0;
-            string text = string.Empty;
-            foreach (ProcessListRow item2 in allProcessList)
+            int rowIndex = 0;
+            string report = string.Empty;
+            foreach (ProcessListRow row in allProcessList)
             {
                 StringBuilder stringBuilder = new StringBuilder();
-                stringBuilder.Append(item2.ProcessName);
+                stringBuilder.Append(row.ProcessName);
                 stringBuilder.Append(",");
                 // Casting the affinity to int keeps only the low 32 bits of the mask on 64-bit.
-                stringBuilder.Append((int)(item2.ProcessorAffinity));
+                stringBuilder.Append((int)(row.ProcessorAffinity));
                 stringBuilder.Append(",");
-                switch (item2.PriorityClass)
+                switch (row.PriorityClass)
                 {
                     case ProcessPriorityClass.High:
                         stringBuilder.Append("/HIGH");
@@ -290,19 +290,19 @@ namespace lanneren.Engine
                 }
 
                 stringBuilder.Append(",");
-                stringBuilder.Append(item2.FileDescription);
+                stringBuilder.Append(row.FileDescription);
                 // A newline goes before every row except the first, so the text has no leading or
                 // trailing blank line.
-                if (num4 > 0)
+                if (rowIndex > 0)
                 {
                     stringBuilder.Insert(0, Environment.NewLine);
                 }
 
-                text += stringBuilder.ToString();
-                num4++;
+                report += stringBuilder.ToString();
+                rowIndex++;
             }
 
-            return text;
+            return report;
         }
 
         public bool IsOnRamCatalog(string processName)
@@ -443,16 +443,16 @@ namespace lanneren.Engine
                     }
                 }
 
-                int num4 = 0;
-                string text = string.Empty;
-                foreach (ProcessListRow item2 in allProcessList)
+                int rowIndex = 0;
+                string report = string.Empty;
+                foreach (ProcessListRow row in allProcessList)
                 {
                     StringBuilder stringBuilder = new StringBuilder();
-                    stringBuilder.Append(item2.ProcessName);
+                    stringBuilder.Append(row.ProcessName);
                     stringBuilder.Append(",");
-                    stringBuilder.Append((int)(item2.ProcessorAffinity));
+                    stringBuilder.Append((int)(row.ProcessorAffinity));
                     stringBuilder.Append(",");
-                    switch (item2.PriorityClass)
+                    switch (row.PriorityClass)
                     {
                         case ProcessPriorityClass.High:
                             stringBuilder.Append("/HIGH");
@@ -477,18 +477,18 @@ namespace lanneren.Engine
                     }
 
                     stringBuilder.Append(",");
-                    stringBuilder.Append(item2.FileDescription);
-                    if (num4 > 0)
+                    stringBuilder.Append(row.FileDescription);
+                    if (rowIndex > 0)
                     {
                         stringBuilder.Insert(0, Environment.NewLine);
                     }
 
-                    text += stringBuilder.ToString();
-                    num4++;
+                    report += stringBuilder.ToString();
+                    rowIndex++;
                 }
                 
                 
-                return text;    
+                return report;    
         }
 
 
