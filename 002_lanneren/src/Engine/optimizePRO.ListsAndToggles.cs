@@ -498,16 +498,12 @@ namespace lanneren.Engine
         public async Task<string> FixPrivacySettingsOLDAsync(string todo,int part)
         {
             bool auto = ((App)Application.Current).fsopt;
-           
-        string result="";
 
         lanneren.Core.LiveTraceLog.Log("FixPrivacySettingsOLD", "schtasks/reg group=" + part + " auto=" + auto);
         lanneren.Services.Privacy.PrivacySchedulerAndTelemetryTasks.DisableTaskGroupOne();
         lanneren.Services.Privacy.PrivacyOverwatchRegistryTweaks.ApplyGroupOne();
 
-        result = "PrivacytelematryApp";
-
-        return result;
+        return "PrivacytelematryApp";
         }
 
         /// <summary>
@@ -515,15 +511,13 @@ namespace lanneren.Engine
         /// </summary>
         public async Task<string> BlockTelemetryHostsOLDAsync(string todo,int part)
         {
-        string result="";
         // added is the count returned by BlockAll. IsFullyBlocked is logged alongside it to show
         // whether every entry is now present.
         var added = lanneren.Services.TelemetryHostsBlocker.BlockAll();
         lanneren.Core.LiveTraceLog.Log(
             "BlockTelemetryHosts",
             "hosts block group=blockhosts added=" + added + " complete=" + lanneren.Services.TelemetryHostsBlocker.IsFullyBlocked());
-        result = "TelemetryHosts";
-        return result;
+        return "TelemetryHosts";
         }
 
         public async Task<string> UserInterfaceOLDAsync(string todo,int part)
@@ -531,23 +525,17 @@ namespace lanneren.Engine
         lanneren.Core.LiveTraceLog.Log("UserInterfaceOLD", "win-optim tweaks=" + part);
         lanneren.Services.Interface.WindowsInterfaceTweaks.ApplyGroupOne();
 
-        string result="VisualfxTransparencyMotion";
-
-        return result;    
+        return "VisualfxTransparencyMotion";
         }
 
         public async Task<string> WindowsUpdateOptiOLDAsync(string todo)
         {
-       string result="";
-
         lanneren.Core.LiveTraceLog.Log("WindowsUpdateOptiOLD", "upd services group=" + todo);
         // The group name is passed straight to RunTaskGroup. The live "Updates" switch sends
         // "updates".
         lanneren.Services.WindowsUpdateOptimization.RunTaskGroup(todo);
 
-        result = "UpdService";
-
-        return result;
+        return "UpdService";
         }
 
         /// <summary>Debloat built-in AppX — packages only, never Program Files win32.</summary>
@@ -577,9 +565,7 @@ namespace lanneren.Engine
 
         public async Task<string> Regedit_LowerRamUsageAsync(string todo)
         {
-            string result="";
-
-            return result;
+            return "";
         }
 
         #endregion
