@@ -779,9 +779,7 @@ namespace lanneren.Engine
             // example, "abc" vs "abd" shares a and b, giving 2/3 ≈ 0.67. Order and repeats are
             // ignored.
             int intersect = source.Intersect(target).Count();
-            double score = (double)intersect / Math.Max(source.Length, target.Length);
-
-            return score;
+            return (double)intersect / Math.Max(source.Length, target.Length);
         }
 
         /// <summary>

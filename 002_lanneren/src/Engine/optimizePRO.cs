@@ -260,8 +260,7 @@ namespace lanneren.Engine
                 if (elapsed >= 0 && elapsed < IdleScanGraceMs)
                     return activeMs;
             }
-            int idleMs = idleInterval < 500 ? 5000 : idleInterval;
-            return idleMs;
+            return idleInterval < 500 ? 5000 : idleInterval;
         }
         private Task StartOptimizerTask()
         {

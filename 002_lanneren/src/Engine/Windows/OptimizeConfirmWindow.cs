@@ -222,8 +222,7 @@ namespace lanneren.Engine.Windows
                 yesLabel ?? Properties.Langs.lang.Btn_Yes);
             dlg.Completed += choice => closed.TrySetResult(choice);
             dlg.Activate();
-            var result = await closed.Task.ConfigureAwait(true);
-            return result;
+            return await closed.Task.ConfigureAwait(true);
         }
     }
 }

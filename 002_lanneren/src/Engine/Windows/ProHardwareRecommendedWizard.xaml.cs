@@ -414,9 +414,8 @@ namespace lanneren.Engine.Windows
                 // read into locals first so the worker never touches controls.
                 ProRecommendedSeedResult created = await Task.Run(() =>
                 {
-                    var r = ProRecommendedProfilesBootstrap.Apply(advice, quiz,
+                    return ProRecommendedProfilesBootstrap.Apply(advice, quiz,
                         measured != null ? new Action<lanneren.Engine.Management.ProSettingsSnapshot>(t => lanneren.Engine.Tune.ConfiguratorTune.TuneSnapshot(measured, quiz, t)) : null);
-                    return r;
                 }).ConfigureAwait(true);
                 // ApplyExtras takes the App instance and runs after the await on the UI thread,
                 // not inside the Task.Run.
