@@ -227,7 +227,7 @@ namespace lanneren.Engine
                 return false;
 
             // Flag 2 returns the nearest monitor, so a window partly off screen still maps to one.
-            IntPtr monitor = MonitorFromWindow(hwnd, 2);
+            IntPtr monitor = MonitorFromWindow(hwnd, MonitorDefaultToNearest);
             if (monitor == IntPtr.Zero)
                 return false;
 

@@ -137,7 +137,7 @@ public sealed partial class MinimizeMask : AppWindowBase {
 			// The app window is hidden first, then the native window is hidden, so both agree that
 			// the mask is invisible.
 			AppWindow.Hide();
-			ShowWindow(handle, 0);
+			ShowWindow(handle, SW_HIDE);
 			break;
 		case "show":
 			if (AppWindow.Presenter is OverlappedPresenter op) op.Restore();
@@ -145,10 +145,10 @@ public sealed partial class MinimizeMask : AppWindowBase {
 			// the taskbar.
 			AppWindow.MoveAndResize(DisplayArea.Primary.WorkArea);
 			AppWindow.Show(false);
-			ShowWindow(handle, 5);
+			ShowWindow(handle, SW_SHOW);
 			// With flag 19, only the Z order changes: the window moves to the bottom without
 			// stealing focus, and the size just set is kept.
-			SetWindowPos(handle, 1, 0, 0, 0, 0, 19u);
+			SetWindowPos(handle, HWND_BOTTOM, 0, 0, 0, 0, 19u);
 			break;
 		}
 	}

@@ -399,7 +399,7 @@ namespace lanneren.Engine.Windows
             SummaryBody.Text = lanneren.Properties.Langs.lang.pro_hw_wizard_applying_body;
             // The progress bar and counter are forced to the last step while profiles are written;
             // with _firstStep 0 this is 6 / 6, with 1 it is 5 / 5.
-            int lastNum = 5 - _firstStep + 1;
+            int lastNum = LastStep - _firstStep + 1;
             StepProgress.Value = lastNum;
             StepPercentText.Text = lastNum + " / " + lastNum;
 

@@ -45,14 +45,14 @@ internal static partial class AmdCustomDisplay
         int rc = WithCustomResolution(device, cr =>
         {
             byte applied;
-            int h = CallOut(cr, 3, &applied); // IsSupported
+            int h = CallOut(cr, CrIsSupported, &applied); // IsSupported
             // ADLX failures are reported as ErrBase minus the result, keeping them apart from the
             // named error codes.
             if (h != 0) return ErrBase - h;
             // The IsSupported flag is read as a byte; zero means no custom-resolution support.
             if (applied == 0) return ErrNotSupported;
             nint res;
-            h = CallOut(cr, 5, &res); // GetCurrentAppliedCustomResolution
+            h = CallOut(cr, CrGetCurrentApplied, &res); // GetCurrentAppliedCustomResolution
             if (h != 0) return ErrBase - h;
             // The resolution object is released even when GetValue fails.
             try { return GetValue(res, out got); }
