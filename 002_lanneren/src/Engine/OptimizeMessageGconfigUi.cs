@@ -106,7 +106,7 @@ public sealed partial class OptimizeMessageGconfigUi : IGconfigUi
     /// </summary>
     private static string PickLang(string pl, string en)
     {
-        var app = App.Current as App;
+        var app = App.Current;
         bool useEn = app?.language != "pl-PL";
         if (!useEn) return pl;
         if (!string.IsNullOrEmpty(en)) return en;

@@ -153,7 +153,7 @@ namespace lanneren.Engine
             _ = LoadProApiListsAsync().ContinueWith(
                 t =>
                 {
-                    var agg = t.Exception as AggregateException;
+                    var agg = t.Exception;
                     var inner = agg?.InnerException;
                     AppLog.WarnException(inner ?? t.Exception, "load PRO API lists (background)");
                 },

@@ -131,7 +131,7 @@ public sealed partial class OverlayHudWindow : AppWindowBase
         // Fundo #141418 quase opaco; borda com o accent em alfa 80.
         var bg     = Color.FromArgb(230, 0x14, 0x14, 0x18);
         // The border reuses the accent colour at alpha 80 of 255, roughly 31% opacity.
-        var border = Color.FromArgb((byte)80, accent.R, accent.G, accent.B);
+        var border = Color.FromArgb(80, accent.R, accent.G, accent.B);
         HudCard.Background    = new SolidColorBrush(bg);
         HudCard.BorderBrush   = new SolidColorBrush(border);
         SessionValue.Foreground = new SolidColorBrush(accent);

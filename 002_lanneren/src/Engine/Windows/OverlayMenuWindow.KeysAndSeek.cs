@@ -117,8 +117,8 @@ public sealed partial class OverlayMenuWindow : AppWindowBase
     public void ApplyBackdrop()
     {
         // Blur needs a transparent root to show through. Solid chrome uses the card brush instead.
-        if (OverlayWindowPrefs.Blur) { UseOverlayBlurChrome(); ((Panel)Root).Background = new SolidColorBrush(Colors.Transparent); }
-        else { UseOverlaySolidChrome(); ((Panel)Root).Background = (Brush)Application.Current.Resources["SwCardHiBrush"]; }
+        if (OverlayWindowPrefs.Blur) { UseOverlayBlurChrome(); Root.Background = new SolidColorBrush(Colors.Transparent); }
+        else { UseOverlaySolidChrome(); Root.Background = (Brush)Application.Current.Resources["SwCardHiBrush"]; }
     }
 
     private void ShowCard(bool show, string name)

@@ -30,7 +30,7 @@ public sealed partial class OverlayMenuWindow : AppWindowBase
     private static string _setTab = "general";
     internal static string NextSetTab = "";
 
-    private static readonly Microsoft.UI.Xaml.Media.SolidColorBrush ExcludedFill = new(global::Windows.UI.Color.FromArgb((byte)0x33, (byte)0xE5, (byte)0x48, (byte)0x4D));
+    private static readonly Microsoft.UI.Xaml.Media.SolidColorBrush ExcludedFill = new(global::Windows.UI.Color.FromArgb(0x33, 0xE5, 0x48, 0x4D));
     private static readonly Microsoft.UI.Xaml.Media.SolidColorBrush ExcludedEdge = new(global::Windows.UI.Color.FromArgb(255, 229, 72, 77));
     private static readonly Microsoft.UI.Xaml.Media.SolidColorBrush ExcludedInk = new(global::Windows.UI.Color.FromArgb(255, 255, 138, 142));
 

@@ -23,7 +23,7 @@ public sealed partial class OverlayMenuWindow
     {
         // While _syncing is set, the UI is being filled from stored values, so handlers skip
         // saving to avoid writing those values back.
-        if (_syncing || App.Current as App is not { } app) return;
+        if (_syncing || App.Current is not { } app) return;
         int value = (int)HudSizeSlider.Value;
         lanneren.Services.OverlayPrefs.SaveInt(app, "OverlayHudScale", value);
         // The label reads the value back from app after the save, so it shows the stored value
@@ -33,14 +33,14 @@ public sealed partial class OverlayMenuWindow
     }
     private void HudOpacity_Changed(object sender, Microsoft.UI.Xaml.Controls.Primitives.RangeBaseValueChangedEventArgs e)
     {
-        if (_syncing || App.Current as App is not { } app) return;
+        if (_syncing || App.Current is not { } app) return;
         lanneren.Services.OverlayPrefs.SaveInt(app, "OverlayHudOpacity", (int)HudOpacitySlider.Value);
         HudOpacityLabel.Text = LangExtension.Get("overlay_hud_opacity", "Opacity") + "  " + app.OverlayHudOpacity + "%";
         lanneren.Services.OverlayHudService.RefreshLook();
     }
     private void HudHoverOpacity_Changed(object sender, Microsoft.UI.Xaml.Controls.Primitives.RangeBaseValueChangedEventArgs e)
     {
-        if (_syncing || App.Current as App is not { } app) return;
+        if (_syncing || App.Current is not { } app) return;
         lanneren.Services.OverlayPrefs.SaveInt(app, "OverlayHudHoverOpacity", (int)HudHoverOpacitySlider.Value);
         HudHoverOpacityLabel.Text = LangExtension.Get("overlay_hud_hover_opacity", "Opacity on hover") + "  " + app.OverlayHudHoverOpacity + "%";
         lanneren.Services.OverlayHudService.RefreshLook();

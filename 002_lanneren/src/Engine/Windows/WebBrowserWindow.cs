@@ -131,7 +131,7 @@ public sealed class WebBrowserWindow : AppWindowBase
     public static void ShowFromTray()
     {
         if (UiDispatcher.CheckAccess()) ShowFromTrayCore();
-        else UiDispatcher.BeginInvoke((Action)ShowFromTrayCore);
+        else UiDispatcher.BeginInvoke(ShowFromTrayCore);
     }
 
     internal static void ShowFromTrayCore()
@@ -157,7 +157,7 @@ public sealed class WebBrowserWindow : AppWindowBase
             Route();
             return;
         }
-        UiDispatcher.BeginInvoke((Action)Route);
+        UiDispatcher.BeginInvoke(Route);
         return;
 
         void Route()
