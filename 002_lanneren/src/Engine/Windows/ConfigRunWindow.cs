@@ -639,8 +639,8 @@ public sealed class ConfigRunWindow : AppWindowBase
         Grid logHead = new();
         logHead.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         logHead.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        StackPanel logTitle0 = new() { Orientation = Orientation.Horizontal, Spacing = 8 };
-        logTitle0.Children.Add(new TextBlock
+        StackPanel logTitle = new() { Orientation = Orientation.Horizontal, Spacing = 8 };
+        logTitle.Children.Add(new TextBlock
         {
             Text = T("cfg_log_title"),
             FontSize = 11,
@@ -649,7 +649,7 @@ public sealed class ConfigRunWindow : AppWindowBase
             Foreground = Res<Brush>("SwDimBrush"),
             VerticalAlignment = VerticalAlignment.Center,
         });
-        logHead.Children.Add(logTitle0);
+        logHead.Children.Add(logTitle);
         _logMore.Content = T("cfg_log_more");
         _logMore.FontSize = 11;
         _logMore.Padding = new Thickness(8, 1, 8, 2);

@@ -269,8 +269,7 @@ namespace lanneren.Engine.Windows
             int fitBar = Fit(cap);
             // Window width is the bar plus room for the widest fan, or at least two buttons with
             // padding, capped at the area. Example: cap 1000, bar 400, fan 3×52+2×8=172 gives 572.
-            int fitBar2 = Math.Min(cap, fitBar + Math.Max(WidestFan(), 2 * (_buttonSize + 16)));
-            int width = fitBar2;
+            int width = Math.Min(cap, fitBar + Math.Max(WidestFan(), 2 * (_buttonSize + 16)));
 
             int height = WindowHeight();
             bool center = Services.OverlayWindowPrefs.DockCenter;

@@ -158,7 +158,6 @@ public sealed class OverlayTaskStripWindow : AppWindowBase
         {
             face = new FontIcon { Glyph = item.Icon, FontFamily = new FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets"), FontSize = 18 };
         }
-        UIElement icon = face;
         Border dot = new()
         {
             Height = 3, Width = item.Front ? 16 : 6, CornerRadius = new CornerRadius(1.5),
@@ -166,13 +165,13 @@ public sealed class OverlayTaskStripWindow : AppWindowBase
             HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Bottom,
             Margin = new Thickness(0, 0, 0, 2)
         };
-        Grid face2 = new() { Width = Cell, Height = Cell };
+        Grid content = new() { Width = Cell, Height = Cell };
         // The bottom margin lifts the icon clear of the indicator bar.
-        face2.Children.Add(new Border { Child = icon, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 0, 4) });
-        face2.Children.Add(dot);
+        content.Children.Add(new Border { Child = face, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 0, 4) });
+        content.Children.Add(dot);
         Button button = new()
         {
-            Content = face2, Padding = new Thickness(0), Width = Cell, Height = Cell, CornerRadius = new CornerRadius(8),
+            Content = content, Padding = new Thickness(0), Width = Cell, Height = Cell, CornerRadius = new CornerRadius(8),
             Style = Application.Current.Resources["SwGhostButton"] as Style,
             Background = item.Front ? Application.Current.Resources["SwAccSoftBrush"] as Microsoft.UI.Xaml.Media.Brush : null
         };
