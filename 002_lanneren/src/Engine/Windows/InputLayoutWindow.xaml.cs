@@ -471,7 +471,7 @@ public sealed partial class InputLayoutWindow : AppWindowBase
                 double cw = c.Span * Unit + (c.Span - 1) * Gap;
                 double ch = c.Tall * Unit + (c.Tall - 1) * Gap;
                 // Board-space pick, so canvases and the drag can never disagree.
-                double x = c.Col * 36, y = c.Row * 36;
+                double x = c.Col * PreviewStep, y = c.Row * PreviewStep;
                 bool shifted = c.Vk is 0x01 or 0x57 or 0xA0; // left mouse button, W or left Shift
                 var card = new Border
                 {
