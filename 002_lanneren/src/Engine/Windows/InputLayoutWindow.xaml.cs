@@ -463,10 +463,9 @@ public sealed partial class InputLayoutWindow : AppWindowBase
         // Same engine as the live overlay, so the preview cannot drift.
         var layout = OverlayInputChip.Arrange(picked, _shift);
         {
-            var placed = layout;
             double w = 0, h = 0;
             var res = Application.Current.Resources;
-            foreach (var c in placed)
+            foreach (var c in layout)
             {
                 double cw = c.Span * Unit + (c.Span - 1) * Gap;
                 double ch = c.Tall * Unit + (c.Tall - 1) * Gap;
