@@ -89,7 +89,7 @@ namespace lanneren.Engine
                                 effectiveRamGb < HighRamGb && weakCpu;
             // A second, stricter tight profile: 8 GB or less, or under 16 GB with 6 threads or
             // fewer. It ORs into the result, so it can only turn lowering on.
-            bool win11TightProfile = effectiveRamGb <= 8 ||
+            bool win11TightProfile = effectiveRamGb <= LowRamGb ||
                                        effectiveRamGb < MidRamGb && cores <= 6;
             advice.LowerRamUsage = autoLowerRam || win11TightProfile;
             // Final override that wins over both rules above. With 32 GB or more usable, 12 or

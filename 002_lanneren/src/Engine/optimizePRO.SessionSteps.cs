@@ -117,7 +117,7 @@ namespace lanneren.Engine
                             // Yields briefly after every batch so a long scan does not hold the
                             // thread continuously.
                             if (appliedCount % AffinityBatchSize == 0)
-                                await Task.Delay(1).ConfigureAwait(false);
+                                await Task.Delay(AffinityYieldMs).ConfigureAwait(false);
                         }
                     }
                     catch { }
