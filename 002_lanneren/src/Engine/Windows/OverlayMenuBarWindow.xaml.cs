@@ -288,7 +288,7 @@ namespace lanneren.Engine.Windows
         {
             // Fan row height: one button plus the 8 px top margin and the FanGap bottom margin. At
             // 52 this is 64, so the window is 30+64+80 = 174.
-            int dock = _buttonSize + 8 + FanGap;
+            int dock = _buttonSize + FanTop + FanGap;
             return OverlayMenuBarWindow.TipRow + dock + BarRow;
         }
 
