@@ -406,8 +406,8 @@ namespace lanneren.Engine.Windows
             // keep the item in place.
             updated.Id = dto.Id;
             updated.GroupId = dto.GroupId;
-            var i2 = ItemIndexById(row.Id);
-            if (i2 >= 0) _items[i2] = updated;
+            var itemIndex = ItemIndexById(row.Id);
+            if (itemIndex >= 0) _items[itemIndex] = updated;
             Persist();
         }
 
