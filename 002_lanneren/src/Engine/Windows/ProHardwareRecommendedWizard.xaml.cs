@@ -487,11 +487,11 @@ namespace lanneren.Engine.Windows
             // shown is 6 or 5 and the number is rebased; with _firstStep 1, _step 3 shows as "3 /
             // 5".
             int shown = LastStep - _firstStep + 1;
-            int num = _step - _firstStep + 1;
+            int shownStep = _step - _firstStep + 1;
             StepProgress.Maximum = shown;
-            StepProgress.Value = num;
-            StepPercentText.Text = num + " / " + shown;
-            StepLabel.Text = string.Format(lanneren.Core.LangExtension.Get("pro_hw_wizard_step_label", "Step {0} / {1}"), num, shown);
+            StepProgress.Value = shownStep;
+            StepPercentText.Text = shownStep + " / " + shown;
+            StepLabel.Text = string.Format(lanneren.Core.LangExtension.Get("pro_hw_wizard_step_label", "Step {0} / {1}"), shownStep, shown);
             BtnNext.Content = _step >= LastStep
                 ? lanneren.Properties.Langs.lang.pro_hw_wizard_apply
                 : lanneren.Properties.Langs.lang.pro_hw_wizard_next;
