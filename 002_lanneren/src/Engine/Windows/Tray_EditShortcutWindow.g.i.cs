@@ -53,7 +53,7 @@ namespace lanneren.Engine.Windows
             this.InitializeComponent();
             this.UsePopupDialogChrome(true);
 
-            ((global::Microsoft.UI.Xaml.FrameworkElement)this.RootBorder).DataContext = (object)this;
+            this.RootBorder.DataContext = this;
 
             this.SetTitleBar(this.TitleBar);
             this.SetSize(640, 680);
