@@ -48,5 +48,5 @@ public partial class App
     public static string Username;
     public static string Password;
 
-    public static string CurrentUsername => (Current as App)?.username ?? "";
+    public static string CurrentUsername => Current?.username ?? "";
 }

@@ -103,13 +103,13 @@ public sealed partial class AboutV : UserControl, INotifyPropertyChanged, ITrayR
             {
                 ulong capacity = 0;
                 // A bad or missing value becomes 0. Capacity 0 marks the slot as not installed.
-                try { capacity = Convert.ToUInt64(obj["Capacity"] ?? (object)0); } catch { }
+                try { capacity = Convert.ToUInt64(obj["Capacity"] ?? 0); } catch { }
 
                 uint configured = 0;
-                try { configured = Convert.ToUInt32(obj["ConfiguredClockSpeed"] ?? (object)0); } catch { }
+                try { configured = Convert.ToUInt32(obj["ConfiguredClockSpeed"] ?? 0); } catch { }
 
                 uint speed = 0;
-                try { speed = Convert.ToUInt32(obj["Speed"] ?? (object)0); } catch { }
+                try { speed = Convert.ToUInt32(obj["Speed"] ?? 0); } catch { }
 
                 // ConfiguredClockSpeed is preferred. The rated Speed is used when the configured
                 // value is 0.

@@ -999,7 +999,7 @@ public sealed partial class AccountV : Microsoft.UI.Xaml.Controls.UserControl
         OpenUrl(TrialUpsellService.GetDevicesUrl(app.language));
     }
 
-    static AppShell ShellHost => (App.ResolveMainWindow() as MainWindow)?.AppShell;
+    static AppShell ShellHost => App.ResolveMainWindow()?.AppShell;
 
     void ProfileFriends_click(object sender, RoutedEventArgs e)
     {

@@ -104,7 +104,7 @@ public sealed partial class BenchmarkView : UserControl
                 {
                     InstallBar.IsIndeterminate = false;
                     // A zero or unknown total leaves the bar at 0 rather than dividing by zero.
-                    InstallBar.Value = ((p.Total > 0) ? ((double)p.Done / (double)p.Total) : 0.0);
+                    InstallBar.Value = ((p.Total > 0) ? ((double)p.Done / p.Total) : 0.0);
                     // Remaining seconds are bytes left over the current rate, e.g. 300 MB left at
                     // 50 MB/s gives 6 s; a zero rate shows 0 instead of dividing by zero.
                     double totalSeconds = ((p.BytesPerSecond > 0.0) ? ((p.Total - p.Done) / p.BytesPerSecond) : 0.0);

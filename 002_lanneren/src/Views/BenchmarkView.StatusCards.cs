@@ -209,7 +209,7 @@ namespace lanneren.Views
                 _pulse = new Storyboard { RepeatBehavior = RepeatBehavior.Forever };
                 // The ring fades from 0.7 to 0.1 and the dot from 1.0 to 0.25, both over 900 ms
                 // and back again.
-                foreach (var (el, from, to) in new[] { ((DependencyObject)RunPulse, 0.7, 0.1), ((DependencyObject)RunDot, 1.0, 0.25) })
+                foreach (var (el, from, to) in new[] { (RunPulse, 0.7, 0.1), (RunDot, 1.0, 0.25) })
                 {
                     var a = new DoubleAnimation { From = from, To = to, Duration = new Duration(TimeSpan.FromMilliseconds(900)),
                                                   AutoReverse = true, EnableDependentAnimation = false };

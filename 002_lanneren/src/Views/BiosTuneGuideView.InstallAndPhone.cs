@@ -30,7 +30,7 @@ public sealed partial class BiosTuneGuideView : UserControl {
 					// A zero or unknown total gives 0, which switches the bar to indeterminate
 					// rather than dividing by zero. Example: 52428800 of 104857600 bytes gives
 					// 0.5, shown as 50 and "50 z 100 MB".
-					this._installFrac = p.Total > 0L ? (double)p.Done / (double)p.Total : 0.0;
+					this._installFrac = p.Total > 0L ? (double)p.Done / p.Total : 0.0;
 					if (this._dlBar != null) {
 						this._dlBar.IsIndeterminate = this._installFrac <= 0.0;
 						this._dlBar.Value = this._installFrac * 100.0;

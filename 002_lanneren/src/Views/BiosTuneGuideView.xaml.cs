@@ -376,7 +376,7 @@ public sealed partial class BiosTuneGuideView : UserControl
             "W BIOS-ie aplikacji nie widać. Zeskanuj kod telefonem: zobaczysz ten krok, gdzie są opcje i co wpisać. " +
             "Co odhaczysz albo napiszesz na telefonie, wróci tu po restarcie.")));
         // Konfigurator na telefonie wymaga zalogowania.
-        if ((App.Current as App)?.IsLoggedIn != true)
+        if (App.Current?.IsLoggedIn != true)
         {
             s.Children.Add(Banner(T("bt_g_phone_login", "Konfigurator na telefonie wymaga konta LanneRen (także przy trialu). Zaloguj się albo załóż darmowe konto: trial zostaje."), true, false, false));
             var ln = Button(T("bt_g_phone_login_btn", "Zaloguj się"), true, "BtPhoneLogin");

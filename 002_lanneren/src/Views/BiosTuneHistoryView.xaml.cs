@@ -110,8 +110,8 @@ public sealed partial class BiosTuneHistoryView : UserControl
         var countDefs = new[]
         {
             (Label: T("bt_h_k_pass", "Zdane"), Value: s.Log.Count(l => l.Result == "pass" && l.Number > 0), Fg: Res("SwAccHiBrush", Colors.LightGreen)),
-            (Label: T("bt_h_k_fail", "Nieudane próby"), Value: s.Log.Count(l => l.Result is "fail" or "no_boot"), Fg: (Brush)new SolidColorBrush(RiskFg)),
-            (Label: T("bt_h_k_better", "Mam lepiej"), Value: s.Log.Count(l => l.Result == "better"), Fg: (Brush)new SolidColorBrush(InfoFg)),
+            (Label: T("bt_h_k_fail", "Nieudane próby"), Value: s.Log.Count(l => l.Result is "fail" or "no_boot"), Fg: new SolidColorBrush(RiskFg)),
+            (Label: T("bt_h_k_better", "Mam lepiej"), Value: s.Log.Count(l => l.Result == "better"), Fg: new SolidColorBrush(InfoFg)),
             (Label: T("bt_h_k_skip", "Pominięte"), Value: s.Log.Count(l => l.Result == "skip"), Fg: Res("SwMutedBrush", Colors.Gray)),
         };
         for (var i = 0; i < countDefs.Length; i++)
@@ -225,12 +225,12 @@ public sealed partial class BiosTuneHistoryView : UserControl
         var (mark, markFg, markBg) = l.Result switch
         {
             "pass" => ("✓", Res("SwAccHiBrush", Colors.LightGreen), Res("SwAccSoftBrush", Colors.DarkGreen)),
-            "fail" => ("✗", (Brush)new SolidColorBrush(RiskFg), (Brush)new SolidColorBrush(RiskBg)),
-            "no_boot" => ("!", (Brush)new SolidColorBrush(RiskFg), (Brush)new SolidColorBrush(RiskBg)),
-            "better" => ("★", (Brush)new SolidColorBrush(InfoFg), (Brush)new SolidColorBrush(InfoBg)),
-            "ai" => ("AI", (Brush)new SolidColorBrush(InfoFg), (Brush)new SolidColorBrush(InfoBg)),
+            "fail" => ("✗", new SolidColorBrush(RiskFg), new SolidColorBrush(RiskBg)),
+            "no_boot" => ("!", new SolidColorBrush(RiskFg), new SolidColorBrush(RiskBg)),
+            "better" => ("★", new SolidColorBrush(InfoFg), new SolidColorBrush(InfoBg)),
+            "ai" => ("AI", new SolidColorBrush(InfoFg), new SolidColorBrush(InfoBg)),
             "retry" => ("↻", Res("SwWarnBrush", Colors.Orange), Res("SwWarnSoftBrush", Colors.DarkOrange)),
-            "read" => ("R", (Brush)new SolidColorBrush(InfoFg), (Brush)new SolidColorBrush(InfoBg)),
+            "read" => ("R", new SolidColorBrush(InfoFg), new SolidColorBrush(InfoBg)),
             _ => ("–", Res("SwMutedBrush", Colors.Gray), Res("SwRowBrush", Colors.DimGray)),
         };
 

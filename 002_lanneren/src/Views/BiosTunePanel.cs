@@ -608,8 +608,8 @@ namespace lanneren.Views
             var (bg, fg, letter) = src switch
             {
                 BiosTuneSource.Read     => (Res("SwAccSoftBrush", Colors.DarkGreen), Res("SwAccHiBrush", Colors.LightGreen), T("bt_src_read_l", "O")),
-                BiosTuneSource.Module   => ((Brush)new SolidColorBrush(InfoBg), (Brush)new SolidColorBrush(InfoFg), T("bt_src_module_l", "M")),
-                BiosTuneSource.Declared => ((Brush)new SolidColorBrush(DeclBg), (Brush)new SolidColorBrush(DeclFg), T("bt_src_declared_l", "D")),
+                BiosTuneSource.Module   => (new SolidColorBrush(InfoBg), new SolidColorBrush(InfoFg), T("bt_src_module_l", "M")),
+                BiosTuneSource.Declared => (new SolidColorBrush(DeclBg), new SolidColorBrush(DeclFg), T("bt_src_declared_l", "D")),
                 _                       => (Res("SwWarnSoftBrush", Colors.DarkOrange), Res("SwWarnBrush", Colors.Orange), T("bt_src_assumed_l", "Z")),
             };
             var b = new Border

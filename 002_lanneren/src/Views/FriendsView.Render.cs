@@ -211,7 +211,7 @@ public sealed partial class FriendsView : UserControl
 		if (!string.IsNullOrWhiteSpace(prof?.Status))
 			sub = f.State == "ingame" && showGame ? sub + " · " + prof.Status : prof.Status;
 		var idle = selected
-			? (Brush)(SwRes("SwCardHiBrush") ?? new SolidColorBrush(Colors.Transparent))
+			? SwRes("SwCardHiBrush") ?? new SolidColorBrush(Colors.Transparent)
 			: new SolidColorBrush(Colors.Transparent);
 		var row = new Grid
 		{
@@ -266,7 +266,7 @@ public sealed partial class FriendsView : UserControl
 		stack.Children.Add(new TextBlock { Text = sub, Foreground = stateBrush, FontSize = 11.5, TextTrimming = TextTrimming.CharacterEllipsis });
 		Grid.SetColumn(stack, 2);
 		row.Children.Add(stack);
-		var hover = (Brush?)SwRes("SwRowBrush") ?? new SolidColorBrush(Colors.Transparent);
+		var hover = SwRes("SwRowBrush") ?? new SolidColorBrush(Colors.Transparent);
 		// The selected row keeps its highlight; hover only recolours unselected rows, and
 		// "selected" is fixed when the row is built.
 		row.PointerEntered += (_, _) => { if (!selected) row.Background = hover; };

@@ -69,7 +69,7 @@ namespace lanneren.Views
                 });
         }
 
-        private static App? AppCurrent => App.Current as App;
+        private static App? AppCurrent => App.Current;
 
         private void PaywallHero_SizeChanged(object sender, SizeChangedEventArgs e)
             => lanneren.Core.PaywallHeroLayout.Apply(PaywallHeroGrid, PaywallHeroActions, e.NewSize.Width);

@@ -76,11 +76,11 @@ public sealed partial class OverlayPinsCard : UserControl, IComponentConnector
 			Grid.SetRow(OpacityHost, fitsHeight ? 1 : 0);
 			Grid.SetColumn(OpacityHost, fitsHeight ? 0 : 1);
 			Grid.SetColumnSpan(OpacityHost, fitsHeight ? 2 : 1);
-			if (Math.Abs(Size.Value - (double)pin.Size) > 0.5)
+			if (Math.Abs(Size.Value - pin.Size) > 0.5)
 			{
 				Size.Value = pin.Size;
 			}
-			if (Math.Abs(Opacity.Value - (double)pin.Opacity) > 0.5)
+			if (Math.Abs(Opacity.Value - pin.Opacity) > 0.5)
 			{
 				Opacity.Value = pin.Opacity;
 			}
@@ -88,7 +88,7 @@ public sealed partial class OverlayPinsCard : UserControl, IComponentConnector
 			if (fitsHeight)
 			{
 				int y = ((pin.SizeY >= 8) ? pin.SizeY : OverlayPinPrefs.SizeYFromAspect(pin));
-				if (Math.Abs(SizeY.Value - (double)y) > 0.5)
+				if (Math.Abs(SizeY.Value - y) > 0.5)
 				{
 					SizeY.Value = y;
 				}

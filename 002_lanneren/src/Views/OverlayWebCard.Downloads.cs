@@ -307,7 +307,7 @@ public sealed partial class OverlayWebCard : UserControl
             if (!url.StartsWith("http", StringComparison.OrdinalIgnoreCase)) return;
             var path = e.ResultFilePath;
             // An unknown size becomes -1 before it is handed to the fast path.
-            long total = e.DownloadOperation.TotalBytesToReceive is { } size ? (long)size : -1;
+            long total = e.DownloadOperation.TotalBytesToReceive is { } size ? size : -1;
             var cookies = await core.CookieManager.GetCookiesAsync(url);
             var request = new OverlayWebFastDownload.Request(url,
                 string.Join("; ", cookies.Select(c => c.Name + "=" + c.Value)), core.Settings.UserAgent, core.Source);

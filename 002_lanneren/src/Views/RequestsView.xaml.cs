@@ -173,7 +173,7 @@ namespace lanneren.Views
             if (_ready) return;
             _ready = true;
             // Patrz WalletView: tryb trial niesie tier Pro i omijał paywall.
-            var app = App.Current as App;
+            var app = App.Current;
             // Trial users carry the Pro tier, so an active trial (own or partner) is excluded from
             // Pro catalog access.
             bool trialActive = app is { trialbool: true } || (app?.trialPartner ?? false);

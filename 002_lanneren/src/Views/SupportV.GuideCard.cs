@@ -33,7 +33,7 @@ namespace lanneren.Views
             PaintAccount();
             FillTicketEmail();
             // Tickets and thread are loaded only when the panel is visible at load time.
-            _supportShown = ((FrameworkElement)this).Visibility == Visibility.Visible;
+            _supportShown = Visibility == Visibility.Visible;
             if (_supportShown)
                 await RefreshTicketsAndThreadAsync();
             await RefreshStatusAsync();

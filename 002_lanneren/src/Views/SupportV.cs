@@ -62,7 +62,7 @@ public sealed partial class SupportV : UserControl
         // Toggled and StateChanged can arrive before the template parts exist; then nothing is
         // painted.
         if (ChatMcpSwitch == null || ChatMcpHint == null) return;
-        bool on = (App.Current as App)?.McpServerEnabled ?? false;
+        bool on = App.Current?.McpServerEnabled ?? false;
         _mcpStripSyncing = true;
         // The guard flag suppresses ChatMcpSwitch_Toggled while the switch is set from code, so
         // syncing never restarts or stops the server or rewrites the setting.

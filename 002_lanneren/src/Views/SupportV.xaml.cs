@@ -198,7 +198,7 @@ public sealed partial class SupportV : UserControl
         // inside the halo.
         grid.Children.Add(new Image
         {
-            Source = (ImageSource)EmbeddedAssets.GetBitmap("characters/support-ghost.png", 96),
+            Source = EmbeddedAssets.GetBitmap("characters/support-ghost.png", 96),
             Margin = new Thickness(size * 0.1), Stretch = Stretch.Uniform
         });
         return grid;
