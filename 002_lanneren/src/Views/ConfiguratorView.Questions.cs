@@ -252,8 +252,7 @@ public sealed partial class ConfiguratorView : UserControl
                         FontSize = 11.5
                     }
                 };
-                var val = v;
-                rb.Checked += (_, _) => { q.Set(val); Configurator.SaveAnswers(_answers); BuildStep(); };
+                rb.Checked += (_, _) => { q.Set(v); Configurator.SaveAnswers(_answers); BuildStep(); };
                 bp.Children.Add(rb);
             }
             bar.Child = bp;
@@ -285,8 +284,7 @@ public sealed partial class ConfiguratorView : UserControl
                 }
             };
             Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(rb, label);
-            var val = v;
-            rb.Checked += (_, _) => { q.Set(val); Configurator.SaveAnswers(_answers); BuildStep(); };
+            rb.Checked += (_, _) => { q.Set(v); Configurator.SaveAnswers(_answers); BuildStep(); };
             panel.Children.Add(rb);
         }
         seg.Child = panel;

@@ -49,12 +49,9 @@ internal static class FriendsSend
             // same cap applies to PRO profiles.
             foreach (var preset in presets.Take(20))
             {
-                // The loop variable is copied into a local used by the click handler, keeping each
-                // item bound to its own preset.
-                var pr = preset;
-                xh.Items.Add(MenuItem(string.IsNullOrWhiteSpace(pr.Name) ? "-" : pr.Name, async () =>
+                xh.Items.Add(MenuItem(string.IsNullOrWhiteSpace(preset.Name) ? "-" : preset.Name, async () =>
                 {
-                    if (FriendsShareCodec.TryCrosshair(pr, out var share)) await SendAsync(f, share, notify);
+                    if (FriendsShareCodec.TryCrosshair(preset, out var share)) await SendAsync(f, share, notify);
                 }, "\uE734"));
             }
             fly.Items.Add(xh);
@@ -69,9 +66,8 @@ internal static class FriendsSend
             if (profiles.Count == 0) sub.Items.Add(new MenuFlyoutItem { Text = L("friends_send_pro_none", "Brak profili PRO"), IsEnabled = false });
             foreach (var p in profiles.Take(20))
             {
-                var pp = p;
-                sub.Items.Add(MenuItem(pp.Name, async () =>
-                    await SendAsync(f, FriendsShareCodec.ProProfile(pp), notify)));
+                sub.Items.Add(MenuItem(p.Name, async () =>
+                    await SendAsync(f, FriendsShareCodec.ProProfile(p), notify)));
             }
             fly.Items.Add(sub);
         }

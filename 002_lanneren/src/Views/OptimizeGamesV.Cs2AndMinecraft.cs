@@ -527,15 +527,14 @@ namespace lanneren.Views
             {
                 if (token.IsCancellationRequested) break;
                 await gate.WaitAsync(token).ConfigureAwait(false);
-                var captured = v;
                 tasks.Add(Task.Run(async () =>
                 {
                     try
                     {
                         if (token.IsCancellationRequested) return;
-                        var ids = await McLoaderUtil.FetchVersionLoaderIdsAsync(captured).ConfigureAwait(false);
+                        var ids = await McLoaderUtil.FetchVersionLoaderIdsAsync(v).ConfigureAwait(false);
                         if (ids != null && ids.HasAny)
-                            CacheMcLoaders(captured, ids);
+                            CacheMcLoaders(v, ids);
                     }
                     finally
                     {

@@ -63,10 +63,6 @@ namespace lanneren.Views
             if (_syncingToggles || control == null)
                 return;
 
-            var syncWork = work;
-            var syncFlag = setFlag;
-            var syncInverted = inverted;
-
             if (_toggleApplyBusy.Contains(control))
                 return;
 
@@ -84,7 +80,7 @@ namespace lanneren.Views
                 Exception? error = null;
                 try
                 {
-                    syncWork(on);
+                    work(on);
                     okWork = true;
                     CrashProbe.Line(tag + " work ok");
                 }
@@ -112,11 +108,11 @@ namespace lanneren.Views
                     // The stored flag changes only when the work succeeded and the control has a
                     // recommendation line. For a control with no line, a success changes nothing
                     // here.
-                    if (ok && syncFlag != null && rec != null)
+                    if (ok && setFlag != null && rec != null)
                     {
                         // With inverted set, the stored flag is the opposite of the switch, e.g.
                         // switch on stores false.
-                        syncFlag(syncInverted ? !on : on);
+                        setFlag(inverted ? !on : on);
                         // Turning mouse or Explorer off brings back the hardware recommendation
                         // text, which may have been replaced by a failure message.
                         if (control == OptimizeMouse && !on)

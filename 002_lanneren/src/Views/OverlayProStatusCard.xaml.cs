@@ -51,15 +51,13 @@ public sealed class OverlayProStatusCard : UserControl
 
     private static ComboBox Combo()
     {
-        var c = new ComboBox { MinWidth = 180 };
-        return c;
+        return new ComboBox { MinWidth = 180 };
     }
 
     private static Slider Range(int min, int max)
     {
         // StepFrequency 5 means the sliders move in steps of 5 percentage points.
-        var s = new Slider { Minimum = min, Maximum = max, StepFrequency = 5, Width = 260, HorizontalAlignment = HorizontalAlignment.Left };
-        return s;
+        return new Slider { Minimum = min, Maximum = max, StepFrequency = 5, Width = 260, HorizontalAlignment = HorizontalAlignment.Left };
     }
 
     private static void Add(ComboBox box, string tag, string key, string fallback) =>

@@ -61,10 +61,9 @@ namespace lanneren.Views
                     row.Children.Add(new FontIcon { Glyph = "\uE8A7", FontFamily = new FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets"), FontSize = 14, Foreground = Brush("SwMutedBrush"), VerticalAlignment = VerticalAlignment.Center });
                     var t = new TextBlock { Text = Host(o) + " - " + string.Format(LangExtension.Get("overlay_web_launch_row", "open {0}"), ProgramName(sch)), FontSize = 12.5, TextTrimming = TextTrimming.CharacterEllipsis, Foreground = Brush("SwFgBrush"), VerticalAlignment = VerticalAlignment.Center };
                     Grid.SetColumn(t, 1); row.Children.Add(t);
-                    var o2 = o; var sch2 = sch;
                     // The launch choice is forgotten synchronously, and the list is then rebuilt
                     // without awaiting.
-                    var forget = Icon("\uE74D", "overlay_web_site_forget", (_, _) => { lanneren.Services.OverlayWebPrefs.ForgetLaunch(o2, sch2); BuildSitePermissions(list); }, 30, 12);
+                    var forget = Icon("\uE74D", "overlay_web_site_forget", (_, _) => { lanneren.Services.OverlayWebPrefs.ForgetLaunch(o, sch); BuildSitePermissions(list); }, 30, 12);
                     Grid.SetColumn(forget, 2); row.Children.Add(forget);
                     list.Children.Add(row);
             }
@@ -84,11 +83,10 @@ namespace lanneren.Views
                 bool allowed = setting.PermissionState == CoreWebView2PermissionState.Allow;
                 var state = new TextBlock { Text = LangExtension.Get(allowed ? "overlay_web_site_allowed" : "overlay_web_site_blocked"), FontSize = 12, Foreground = Brush(allowed ? "SwAccBrush" : "SwWarnBrush"), VerticalAlignment = VerticalAlignment.Center };
                 Grid.SetColumn(state, 2); row.Children.Add(state);
-                var s = setting;
                 // Setting the state back to Default drops the entry from
                 // GetNonDefaultPermissionSettingsAsync, so the rebuild no longer lists it. The
                 // rebuild is not awaited.
-                var forget = Icon("\uE74D", "overlay_web_site_forget", async (_, _) => { try { await core.Profile.SetPermissionStateAsync(s.PermissionKind, s.PermissionOrigin, CoreWebView2PermissionState.Default); } catch (Exception e) { CrashProbe.Line("OverlayWeb: zapomnij uprawnienie strony: " + e.Message); return; } BuildSitePermissions(list); }, 30, 12);
+                var forget = Icon("\uE74D", "overlay_web_site_forget", async (_, _) => { try { await core.Profile.SetPermissionStateAsync(setting.PermissionKind, setting.PermissionOrigin, CoreWebView2PermissionState.Default); } catch (Exception e) { CrashProbe.Line("OverlayWeb: zapomnij uprawnienie strony: " + e.Message); return; } BuildSitePermissions(list); }, 30, 12);
                 Grid.SetColumn(forget, 3); row.Children.Add(forget);
                 list.Children.Add(row);
             }

@@ -96,11 +96,10 @@ public sealed partial class OverlayWebCard
                 };
                 // The entry object itself is changed and saved, so the Pinned flag stays in step
                 // with the stored list.
-                var entry = x;
                 pin.Click += (_, _) =>
                 {
-                    entry.Pinned = pin.IsChecked;
-                    OverlayWebPrefs.SaveExtension(entry);
+                    x.Pinned = pin.IsChecked;
+                    OverlayWebPrefs.SaveExtension(x);
                     RepaintPinnedAll();
                 };
                 _extMenu.Items.Add(pin);

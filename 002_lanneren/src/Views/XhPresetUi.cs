@@ -76,10 +76,7 @@ namespace lanneren.Views
                 }
                 var copyLabel = LangExtension.Get("overlay_xh_preset_copy", "Copy code");
                 var (copyBtn, copyText) = IconButton("copy", copyLabel);
-                // The preset is captured into its own local for the copy handler, so the code
-                // exported on click comes from this row's preset object.
-                var snap = preset;
-                copyBtn.Click += (_, _) => CopyCode(copyText, snap, copyLabel);
+                copyBtn.Click += (_, _) => CopyCode(copyText, preset, copyLabel);
                 var (useBtn, _) = IconButton("use", LangExtension.Get("overlay_xh_preset_use", "Use"));
                 var (overwriteBtn, _) = IconButton("overwrite", LangExtension.Get("overlay_xh_preset_overwrite", "Overwrite"));
                 ToolTipService.SetToolTip(overwriteBtn, LangExtension.Get("overlay_xh_preset_overwrite_tip", "Replace this crosshair with the current settings"));
@@ -163,7 +160,6 @@ namespace lanneren.Views
             };
             ToolTipService.SetToolTip(more, LangExtension.Get("fps_hist_more", "More actions"));
             AutomationProperties.SetName(more, LangExtension.Get("fps_hist_more", "More actions"));
-            var snap = preset;
             more.Click += (_, _) =>
             {
                 // The menu is created anew on each click, so its items reflect the captured preset
@@ -176,11 +172,11 @@ namespace lanneren.Views
                     LangExtension.Get("overlay_xh_preset_overwrite_tip", "Replace this crosshair with the current settings")));
                 // The compact row has no copy button, so the "Copied" confirmation is shown in
                 // place of the offset text, which is restored after the timer.
-                menu.Items.Add(MenuItem(LangExtension.Get("overlay_xh_preset_copy", "Copy code"), "\uE8C8", () => CopyCode(offset, snap, offsetText), null));
+                menu.Items.Add(MenuItem(LangExtension.Get("overlay_xh_preset_copy", "Copy code"), "\uE8C8", () => CopyCode(offset, preset, offsetText), null));
                 // Whether "Remove shortcut" appears is decided each time the menu opens, from the
                 // preset as it was when the row was built. After a shortcut is cleared or set, the
                 // item's visibility lags until Fill runs again.
-                if (OverlayHotkeyCombo.TryParse(snap.Hotkey, out _, out _))
+                if (OverlayHotkeyCombo.TryParse(preset.Hotkey, out _, out _))
                     menu.Items.Add(MenuItem(LangExtension.Get("overlay_xh_bind_clear", "Remove shortcut"), "\uE711", () =>
                     {
                         OverlayXhPresetStore.ClearHotkey(id);
