@@ -456,7 +456,7 @@ public sealed partial class AppShell : Microsoft.UI.Xaml.Controls.UserControl
         RefreshBarText.Text = string.Format(lanneren.Core.LangExtension.Get("disp_bar_text", "{0}: {1} / {2} Hz"), m.Name, m.CurrentHzText, m.MaxHzText);
         RefreshBarSet.Content = string.Format(lanneren.Core.LangExtension.Get("disp_refresh_set", "{0} Hz"), m.MaxHzText);
         RefreshBarSet.IsEnabled = true;
-        RefreshRateRow.Height = new GridLength(36);
+        RefreshRateRow.Height = new GridLength(RefreshBarRowHeight);
     }
 
 #if APPSHELL_OLDER_COPY // stays out: AppShell.McpDispatch holds the fuller copy (RefreshRateFlow)

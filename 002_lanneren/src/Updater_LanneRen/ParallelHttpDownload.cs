@@ -744,7 +744,7 @@ namespace Updater_LanneRen
 
                     // Zero progress is what a genuinely stalled HTTP read looks like. Give a couple of
                     // seconds of grace before flagging the group as stalled.
-                    if (delta < 2048)
+                    if (delta < MinReadToResetStall)
                     {
                         quietTicks++;
                         // Before any data has arrived, 5 quiet seconds trigger a stall. After data
@@ -795,7 +795,7 @@ namespace Updater_LanneRen
             long wantedLength = args.to - args.from + 1;
             Exception lastError = null;
 
-            for (int attempt = 0; attempt < 3; attempt++)
+            for (int attempt = 0; attempt < PartRetries; attempt++)
             {
                 ResumeState resume = new ResumeState();
                 resume.args = args;
@@ -842,7 +842,7 @@ namespace Updater_LanneRen
                     lastError = e;
                     if (IsUserCancel(e, resume.args.cancellationToken)) { throw e; }
 
-                    if (attempt < 2)
+                    if (attempt < PartRetries - 1)
                     {
                         // Cancellable backoff: a stop during a pause exits immediately.
                         await Task.Delay(300 * (attempt + 1), resume.args.cancellationToken).ConfigureAwait(false);

@@ -234,8 +234,7 @@ public sealed partial class AboutV : UserControl, INotifyPropertyChanged, ITrayR
 
         // The timer ticks every 500 ms only to redraw the countdown arc. Real collects are gated
         // in OnMonitorTick by CurrentMonitorIntervalMs.
-        int uiMs = 500;
-        _monitorTimer.Interval = TimeSpan.FromMilliseconds(uiMs);
+        _monitorTimer.Interval = TimeSpan.FromMilliseconds(MonitorUiTickMs);
         UpdateRefreshCountdown();
     }
 

@@ -334,7 +334,7 @@ public sealed partial class HomeView : UserControl
         int totalRows = Math.Max(1, fullRows + (leftover > 0 ? 1 : 0));
 
         // Card height tracks the column width at 16:9.
-        double tileHeight = Math.Max(48, (width - (10 * Math.Max(0, np - 1))) / Math.Max(1, np)) * 9.0 / 16.0;
+        double tileHeight = Math.Max(48, (width - (gap * Math.Max(0, np - 1))) / Math.Max(1, np)) * 9.0 / 16.0;
         tileHeight = Math.Round(tileHeight);
 
         // Changing Children and definitions can raise SizeChanged again. This flag stops

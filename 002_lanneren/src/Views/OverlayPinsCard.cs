@@ -87,7 +87,7 @@ public sealed partial class OverlayPinsCard : UserControl, IComponentConnector
 			SizeText.Text = LangExtension.Get(fitsHeight ? "overlay_pins_width" : "overlay_chip_size") + ": " + pin.Size + "%";
 			if (fitsHeight)
 			{
-				int y = ((pin.SizeY >= 8) ? pin.SizeY : OverlayPinPrefs.SizeYFromAspect(pin));
+				int y = ((pin.SizeY >= OverlayPinPrefs.MinSize) ? pin.SizeY : OverlayPinPrefs.SizeYFromAspect(pin));
 				if (Math.Abs(SizeY.Value - y) > 0.5)
 				{
 					SizeY.Value = y;
@@ -138,8 +138,8 @@ public sealed partial class OverlayPinsCard : UserControl, IComponentConnector
 		OptionsHost.Opacity = (PinsSwitch.IsOn ? 1.0 : 0.5);
 		OptionsHost.IsHitTestVisible = PinsSwitch.IsOn;
 		System.Collections.Generic.IReadOnlyList<OverlayPin> pins = OverlayPinPrefs.Pins;
-		CountText.Text = string.Format(LangExtension.Get("overlay_pins_count"), pins.Count, 8);
-		bool full = pins.Count >= 8;
+		CountText.Text = string.Format(LangExtension.Get("overlay_pins_count"), pins.Count, OverlayPinPrefs.MaxPins);
+		bool full = pins.Count >= OverlayPinPrefs.MaxPins;
 		AddBtn.IsEnabled = !full;
 		PasteBtn.IsEnabled = !full;
 		EmptyBox.Visibility = ((pins.Count != 0) ? Visibility.Collapsed : Visibility.Visible);
@@ -368,8 +368,8 @@ public sealed partial class OverlayPinsCard : UserControl, IComponentConnector
 		};
 		Slider size = new Slider
 		{
-			Minimum = 8.0,
-			Maximum = 90.0,
+			Minimum = OverlayPinPrefs.MinSize,
+			Maximum = OverlayPinPrefs.MaxSize,
 			StepFrequency = 1.0
 		};
 		TextBlock sizeYText = new TextBlock
@@ -379,8 +379,8 @@ public sealed partial class OverlayPinsCard : UserControl, IComponentConnector
 		};
 		Slider sizeY = new Slider
 		{
-			Minimum = 8.0,
-			Maximum = 90.0,
+			Minimum = OverlayPinPrefs.MinSize,
+			Maximum = OverlayPinPrefs.MaxSize,
 			StepFrequency = 1.0
 		};
 		TextBlock opacityText = new TextBlock

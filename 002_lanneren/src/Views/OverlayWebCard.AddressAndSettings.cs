@@ -194,7 +194,7 @@ public sealed partial class OverlayWebCard : UserControl
                 root.Children.Add(Section("overlay_web_bar", Switch("overlay_web_bar_desktop", OverlayWebPrefs.ShowBar(false), on => { OverlayWebPrefs.SetBar(false, on); RefreshAll(); }),
                     Switch("overlay_web_bar_overlay", OverlayWebPrefs.ShowBar(true), on => { OverlayWebPrefs.SetBar(true, on); RefreshAll(); }),
                     Hint("overlay_web_bar_hint")));
-                var home = new TextBox { Text = OverlayWebPrefs.Home, PlaceholderText = LangExtension.Get("overlay_web_home_hint"), MinWidth = 260 };
+                var home = new TextBox { Text = OverlayWebPrefs.Home, PlaceholderText = LangExtension.Get("overlay_web_home_hint"), MinWidth = SettingsWindow.ControlMinWidth };
                 AutomationProperties.SetName(home, LangExtension.Get("overlay_web_home"));
                 home.LostFocus += (_, _) => { OverlayWebPrefs.Home = home.Text; SaveMarks(() => Fill(true), "overlay_home", false); };
                 // Disabled when there is no active tab or its URL is empty.
@@ -270,7 +270,7 @@ public sealed partial class OverlayWebCard : UserControl
                 root.Children.Add(_privacySection);
                 root.Children.Add(Section("overlay_web_site", SitePermSection()));
                 string[] lockModes = ["ask", "allow", "block"];
-                var lockBox = new ComboBox { MinWidth = 260 };
+                var lockBox = new ComboBox { MinWidth = SettingsWindow.ControlMinWidth };
                 AutomationProperties.SetName(lockBox, LangExtension.Get("overlay_web_lock"));
                 AutomationProperties.SetAutomationId(lockBox, "WebLockMode");
                 foreach (var m in lockModes) lockBox.Items.Add(LangExtension.Get("overlay_web_lock_mode_" + m));

@@ -209,7 +209,7 @@ namespace lanneren.Views
             look.Children.Add(editor);
 
             string[] schemes = { "auto", "dark", "light" };
-            ComboBox scheme = new ComboBox { Header = LangExtension.Get("overlay_web_scheme", "Page colors"), MinWidth = 260 };
+            ComboBox scheme = new ComboBox { Header = LangExtension.Get("overlay_web_scheme", "Page colors"), MinWidth = SettingsWindow.ControlMinWidth };
             AutomationProperties.SetAutomationId(scheme, "WebPageScheme");
             foreach (string s in schemes) scheme.Items.Add(LangExtension.Get("overlay_web_scheme_" + s, null));
             // As with the saver box, an unknown stored scheme leaves this box with no selection.
