@@ -157,7 +157,7 @@ namespace lanneren.Views
             RamUsageUsedText = usedGb.ToString("0.0", CultureInfo.InvariantCulture);
             RamUsageRestText = " / " + FormatRamGb(totalGb);
             RamUsageText = usedGb.ToString("0.0", CultureInfo.InvariantCulture) + " / " + totalGb.ToString("0.0", CultureInfo.InvariantCulture) + " GB";
-            RamUsagePercent = ClampPercent(usedGb / totalGb * TempSparklineMaxC);
+            RamUsagePercent = ClampPercent(usedGb / totalGb * 100d);
         }
 
         private void UpdateRamSubtitle()
