@@ -40,10 +40,10 @@ internal static class GpuFanBadge
         case 0:
         case 1:
         {
-            bool flag = mode == 1;
-            textBlock.Text = flag ? "gpu_fan_mode_manual".Get("MANUAL") : "gpu_fan_mode_auto".Get("AUTO");
-            textBlock.Foreground = Res(flag ? "SwWarnBrush" : "SwAccHiBrush") as Brush;
-            badge.Background = Res(flag ? "SwWarnSoftBrush" : "SwAccSoftBrush") as Brush;
+            bool manual = mode == 1;
+            textBlock.Text = manual ? "gpu_fan_mode_manual".Get("MANUAL") : "gpu_fan_mode_auto".Get("AUTO");
+            textBlock.Foreground = Res(manual ? "SwWarnBrush" : "SwAccHiBrush") as Brush;
+            badge.Background = Res(manual ? "SwWarnSoftBrush" : "SwAccSoftBrush") as Brush;
             // The border reuses the text brush so the outline always matches the mode colour.
             badge.BorderBrush = textBlock.Foreground;
             badge.Visibility = Visibility.Visible;

@@ -41,21 +41,21 @@ public sealed partial class MobileApp : UserControl
 				PickHolder holder = new PickHolder();
 				List<MobileLanInfo.Addr> list = MobileLanInfo.ListV4();
 				holder.pick = wantIp;
-				bool flag = string.IsNullOrEmpty(holder.pick) || list.All(holder.IsNotPick);
+				bool pickMissing = string.IsNullOrEmpty(holder.pick) || list.All(holder.IsNotPick);
 				MobileLanInfo.Addr addr = list.FirstOrDefault(holder.IsPick);
 				// If the wanted address is missing, empty, or (without a user pick) rates worse
 				// than the first listed address, fall back to the first entry; an empty list
 				// yields "" and so no payload and no QR.
-				if (flag || (!userPick && addr != null && list.Count > 0 && MobileLanInfo.WorseDefault(addr, list [0])))
+				if (pickMissing || (!userPick && addr != null && list.Count > 0 && MobileLanInfo.WorseDefault(addr, list [0])))
 					holder.pick = ((list.Count > 0) ? list [0].Ip : "");
-				MobileLanInfo.Addr addr2 = list.FirstOrDefault(holder.IsFinalPick);
+				MobileLanInfo.Addr picked = list.FirstOrDefault(holder.IsFinalPick);
 				// The pair ticket is included only while the switch says on; with the server off
 				// or null the payload carries a null ticket.
-				string text = ((addr2 == null) ? "" : MobileLanInfo.Payload(addr2.Ip, port, user, on ? server?.PairTicket : null));
+				string text = ((picked == null) ? "" : MobileLanInfo.Payload(picked.Ip, port, user, on ? server?.PairTicket : null));
 				// No QR image is built for an empty payload, so callers get null bytes whenever no
 				// address matched.
-				byte[] item = (string.IsNullOrEmpty(text) ? null : MobileLanInfo.QrPng(text));
-				return new ValueTuple<List<MobileLanInfo.Addr>, string, string, byte[]>(list, holder.pick, text, item);
+				byte[] qrPng = (string.IsNullOrEmpty(text) ? null : MobileLanInfo.QrPng(text));
+				return new ValueTuple<List<MobileLanInfo.Addr>, string, string, byte[]>(list, holder.pick, text, qrPng);
 			}
 
 			internal void ShowPairError(string extra = "")

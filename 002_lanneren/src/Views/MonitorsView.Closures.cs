@@ -380,14 +380,14 @@ public sealed partial class MonitorsView
             if (!view._syncing)
             {
                 ComboBoxItem comboBoxItem = combo.SelectedItem as ComboBoxItem;
-                if (comboBoxItem == null || comboBoxItem.Tag is not int num)
+                if (comboBoxItem == null || comboBoxItem.Tag is not int taggedHz)
                 {
                     return;
                 }
 
                 // A tag of -1 stands for the monitor's highest rate, so it is resolved to MaxHz
                 // before comparing with the current rate.
-                int hz = ((num == -1) ? m.MaxHz : num);
+                int hz = ((taggedHz == -1) ? m.MaxHz : taggedHz);
                 // Picking the rate already in use only redraws the page, which puts the combo back
                 // in step with the monitor without applying a mode.
                 if (hz == m.CurrentHz)
@@ -531,22 +531,22 @@ public sealed partial class MonitorsView
             ComboBoxItem comboBoxItem = combo.SelectedItem as ComboBoxItem;
             // The tag is an index into options, so an index at or beyond its end is ignored rather
             // than read.
-            if (comboBoxItem == null || comboBoxItem.Tag is not int num || num >= options.Count)
+            if (comboBoxItem == null || comboBoxItem.Tag is not int index || index >= options.Count)
             {
                 return;
             }
 
-            var (num2, num3) = options[num];
+            var (width, height) = options[index];
             // Choosing the resolution already in use is a no-op.
-            if (num2 == m.Width && num3 == m.Height)
+            if (width == m.Width && height == m.Height)
             {
                 return;
             }
 
             ResolutionChange change = new ResolutionChange
             {
-                w = num2,
-                h = num3,
+                w = width,
+                h = height,
                 selection = this
             };
             await view.RunAsync(title, change.Apply).ConfigureAwait(continueOnCapturedContext: true);
@@ -580,9 +580,9 @@ public sealed partial class MonitorsView
 
         internal bool IsCurrent(ComboBoxItem i)
         {
-            if (i.Tag is int num)
+            if (i.Tag is int scale)
             {
-                return num == m.ScalePercent;
+                return scale == m.ScalePercent;
             }
 
             return false;

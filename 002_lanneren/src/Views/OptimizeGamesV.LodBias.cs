@@ -151,12 +151,12 @@ namespace lanneren.Views
         private async Task GetCustomPathAsync()
         {
             var tcs = new TaskCompletionSource<bool>();
-            bool wirtualNa34 = false;
+            bool pausedCollecting = false;
             // In this mode, command collection is paused while the folder picker is open. The
             // method waits on tcs until the picker closes and collection has resumed.
             if (AppCurrent.ppVirtualNumber347thVersion == 3)
             {
-                wirtualNa34 = true;
+                pausedCollecting = true;
                 QueueProcessorService.PauseCollectingCommands();
                 tcs = new TaskCompletionSource<bool>();
             }
@@ -177,14 +177,14 @@ namespace lanneren.Views
                 }
                 // Collection is resumed on every picker outcome, cancelled or not, so the pause
                 // set above never outlives the picker.
-                if (wirtualNa34)
+                if (pausedCollecting)
                 {
                     tcs.TrySetResult(true);
                     QueueProcessorService.ResumeCollectingCommands();
                 }
             });
 
-            if (wirtualNa34)
+            if (pausedCollecting)
                 await tcs.Task;
         }
 
@@ -280,8 +280,8 @@ namespace lanneren.Views
                             // For a "Disable ShaderLOD" entry that cannot be read, the "Disable
                             // LOD" value under the same key is tried instead.
                             if (reg.ValueName.Equals("Disable ShaderLOD", StringComparison.OrdinalIgnoreCase)
-                                && RegistryHelper.TryReadInt32(reg.Root, reg.SubKey, "Disable LOD", out int val2))
-                                val = val2;
+                                && RegistryHelper.TryReadInt32(reg.Root, reg.SubKey, "Disable LOD", out int disableLod))
+                                val = disableLod;
                             else
                                 continue;
                         }

@@ -197,9 +197,9 @@ namespace lanneren.Views
             if (Mod_list_fivem_unknown is not null) Mod_list_fivem_unknown.Children.Clear();
             SetVis(Unknown_text_fivem, false);
 
-            foreach (var martix in (citizenJson ?? "").Split("},{", StringSplitOptions.None))
+            foreach (var record in (citizenJson ?? "").Split("},{", StringSplitOptions.None))
             {
-                var martix_1 = martix
+                var fields = record
                     .Replace("[", "")
                     .Replace("{", "")
                     .Replace("}", "")
@@ -208,12 +208,12 @@ namespace lanneren.Views
                     .Replace("\n", "");
 
                 string id = "", name = "", about = "", img = "", download = "";
-                foreach (var martix_2 in martix_1.Split(','))
+                foreach (var field in fields.Split(','))
                 {
-                    var martix_3 = martix_2.Split("\":\"", StringSplitOptions.None);
-                    if (martix_3.Length < 2) continue;
-                    var key = martix_3[0].Replace("\"", "");
-                    var val = martix_3[1].Replace("\"", "");
+                    var keyValue = field.Split("\":\"", StringSplitOptions.None);
+                    if (keyValue.Length < 2) continue;
+                    var key = keyValue[0].Replace("\"", "");
+                    var val = keyValue[1].Replace("\"", "");
                     switch (key)
                     {
                         case "id": id = val; break;

@@ -233,11 +233,11 @@ namespace lanneren.Views
             int modeIndex = ChooseLODBIAS?.SelectedIndex ?? _lodBiasModeIndex;
             // A negative combo index means no selection, so the last known mode is used.
             if (modeIndex < 0) modeIndex = _lodBiasModeIndex;
-            int npiIdx2 = ChooseNPIversion?.SelectedIndex ?? 0;
+            int npiIndex = ChooseNPIversion?.SelectedIndex ?? 0;
             string npiVersionString = NvidiaNpiCatalog.GetSelectedVersion(ChooseNPIversion);
-            bool ok = await _games.ChangeLODBIAS("nVidia","off",_selected.Exe ?? "",_selected.Id ?? "",modeIndex,null,npiIdx2,npiVersionString).ConfigureAwait(true);
+            bool ok = await _games.ChangeLODBIAS("nVidia","off",_selected.Exe ?? "",_selected.Id ?? "",modeIndex,null,npiIndex,npiVersionString).ConfigureAwait(true);
             if (!ok) return;
-            SaveLodBiasGameState(_selected.Id ?? "", false, modeIndex, npiIdx2);
+            SaveLodBiasGameState(_selected.Id ?? "", false, modeIndex, npiIndex);
             _lodBiasEnabled = false;
             _lodBiasAppliedMode = -1;
             UpdateLodBiasActions();

@@ -158,10 +158,10 @@ public sealed partial class OverlayPinsCard : UserControl, IComponentConnector
 			foreach (PinRow row in PinRows.Children.OfType<FrameworkElement>().Select((FrameworkElement e) => e.Tag as PinRow).Where<PinRow>((PinRow r) => r != null)
 				.ToList())
 			{
-				OverlayPin pin2 = OverlayPinPrefs.Find(row.Id);
-				if (pin2 != null)
+				OverlayPin pin = OverlayPinPrefs.Find(row.Id);
+				if (pin != null)
 				{
-					row.Paint(pin2);
+					row.Paint(pin);
 				}
 			}
 		}

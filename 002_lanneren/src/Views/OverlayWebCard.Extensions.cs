@@ -222,8 +222,8 @@ public sealed partial class OverlayWebCard
                 core => OverlayWebExtensions.PrepareAsync(core, storeId));
         }
         // A ZIP of an unpacked extension, or a .crx.
-        var add2 = new Button { Background = Brush("Brand.Orange"), Content = "update_download_button".Get() };
-        add2.Click += (_, _) =>
+        var addFile = new Button { Background = Brush("Brand.Orange"), Content = "update_download_button".Get() };
+        addFile.Click += (_, _) =>
         {
             var file = NativeFileDialog.Open(OwnHwnd(), "overlay_web_ext_from_file".Get("From file (ZIP / CRX)"),
                 "ZIP / CRX (*.zip;*.crx)\0*.zip;*.crx\0\0", "zip");
@@ -233,8 +233,8 @@ public sealed partial class OverlayWebCard
                 core => OverlayWebExtensions.PrepareFileAsync(core, file));
         };
         // An unpacked extension folder loads as is.
-        var add3 = new Button { Background = Brush("Brand.Orange"), Content = "update_download_button".Get() };
-        add3.Click += (_, _) =>
+        var addFolder = new Button { Background = Brush("Brand.Orange"), Content = "update_download_button".Get() };
+        addFolder.Click += (_, _) =>
         {
             var folder = NativeFileDialog.PickFolder(OwnHwnd(), "overlay_web_ext_from_folder".Get("From folder"));
             if (folder == null) return;
@@ -317,11 +317,11 @@ public sealed partial class OverlayWebCard
             .Add(Section("overlay_web_extensions"))
             .Add(new TextBlock { Text = "overlay_web_ext_hint".Get(), FontSize = 12, Opacity = 0.62, TextWrapping = TextWrapping.Wrap })
             .Add(new TextBlock { Text = "overlay_web_ext_yours_dev".Get(), FontSize = 11, Opacity = 0.6, TextWrapping = TextWrapping.Wrap })
-            .Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 }.Add(input).Add(add).Add(add3))
+            .Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 }.Add(input).Add(add).Add(addFolder))
             .Add(new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 }
                 .Add(fromChrome)
                 .Add(update)
-                .Add(add2))
+                .Add(addFile))
             .Add(status)
             .Add(consent)
             .Add(list);

@@ -90,21 +90,21 @@ namespace lanneren.Views
             // round.
             while (true)
             {
-                var res2 = await RequestsApi.ReportAsync(type, id, reason, noteText, probe, token);
-                var cerr = res2.Error;
-                if (!res2.Ok && (cerr == "captcha_required" || cerr == "captcha_invalid"))
+                var reply = await RequestsApi.ReportAsync(type, id, reason, noteText, probe, token);
+                var cerr = reply.Error;
+                if (!reply.Ok && (cerr == "captcha_required" || cerr == "captcha_invalid"))
                 {
                     // The prompt is flagged as a retry once an answer has already been sent or the
                     // server calls the answer invalid, so a second challenge is never shown as a
                     // fresh one.
-                    var ans = await CaptchaPrompt.AskAsync(res2.Root, captchaSent || cerr == "captcha_invalid");
+                    var ans = await CaptchaPrompt.AskAsync(reply.Root, captchaSent || cerr == "captcha_invalid");
                     // Cancelling the captcha drops the report with no message.
                     if (ans == null) return;
                     probe = ans.Value.code; token = ans.Value.token;
                     captchaSent = true;
                     continue;
                 }
-                if (!res2.Ok)
+                if (!reply.Ok)
                 {
                     // The server's bad_input here means reporting one's own entry. Limit has its
                     // own text, and anything else goes through the shared error mapping.
@@ -114,11 +114,11 @@ namespace lanneren.Views
                     return;
                 }
                 // A repeat report counts as success, with a different thank-you message.
-                await ShowMessageAsync(RequestsApi.Int(res2.Root, "already") == 1
+                await ShowMessageAsync(RequestsApi.Int(reply.Root, "already") == 1
                     ? L("req_report_already", "Ten wpis już zgłosiłeś. Dziękujemy, zespół go sprawdzi.")
                     : L("req_report_thanks", "Dziękujemy. Zespół sprawdzi ten wpis."));
                 // wpis ukryty przez autoukrycie - zniknął z listy / zostaje ukryty do decyzji zespołu
-                if (RequestsApi.Int(res2.Root, "hidden") == 1 && _detail != null)
+                if (RequestsApi.Int(reply.Root, "hidden") == 1 && _detail != null)
                 {
                     // An auto-hidden request leaves the list, so the overlay is closed and the
                     // list reloaded. A hidden comment only needs the open detail refreshed.

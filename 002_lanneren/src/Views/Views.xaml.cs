@@ -68,7 +68,7 @@ public sealed partial class OptimizeGamesV : Microsoft.UI.Xaml.Controls.UserCont
 
                         lock (_mcLoaderCacheLock)
                         {
-                            if (_mcLoaderCache.TryGetValue(version, out McLoaderIds value2)) return value2;
+                            if (_mcLoaderCache.TryGetValue(version, out McLoaderIds value)) return value;
                         }
                     }
                     catch (OperationCanceledException)
