@@ -173,9 +173,8 @@ namespace lanneren.Services
             // id is used, the new file takes the old name and is compared as equal, so it is not
             // deleted.
             SnapshotImage(fresh);
-            // Only this row's own snapshot files are dropped; a path taken over from another row stays.
-            if (!string.Equals(oldCustom, fresh.Custom, System.StringComparison.OrdinalIgnoreCase) && string.Equals(System.IO.Path.GetFileName(oldCustom ?? ""), old.Id + ".png", System.StringComparison.OrdinalIgnoreCase)) DropSnapshot(oldCustom);
-            if (!string.Equals(oldPngFile, fresh.Png, System.StringComparison.OrdinalIgnoreCase) && string.Equals(System.IO.Path.GetFileName(oldPngFile ?? ""), old.Id + "-src.png", System.StringComparison.OrdinalIgnoreCase)) DropSnapshot(oldPngFile);
+            if (!string.Equals(oldCustom, fresh.Custom, System.StringComparison.OrdinalIgnoreCase)) DropSnapshot(oldCustom, old.Id, true);
+            if (!string.Equals(oldPngFile, fresh.Png, System.StringComparison.OrdinalIgnoreCase)) DropSnapshot(oldPngFile, old.Id, false);
             list[i] = fresh;
             Write(list);
             return true;
@@ -245,9 +244,8 @@ namespace lanneren.Services
             // inside the presets folder, so a path outside it is left alone.
             foreach (var gone in list.Where(p => p.Id == id))
             {
-                // Only this row's own snapshot files are dropped; a path taken over from another row stays.
-                if (string.Equals(System.IO.Path.GetFileName(gone.Custom ?? ""), gone.Id + ".png", System.StringComparison.OrdinalIgnoreCase)) DropSnapshot(gone.Custom);
-                if (string.Equals(System.IO.Path.GetFileName(gone.Png ?? ""), gone.Id + "-src.png", System.StringComparison.OrdinalIgnoreCase)) DropSnapshot(gone.Png);
+                DropSnapshot(gone.Custom, gone.Id, true);
+                DropSnapshot(gone.Png, gone.Id, false);
             }
             list.RemoveAll(p => p.Id == id);
             Write(list);
@@ -275,7 +273,7 @@ namespace lanneren.Services
             {
                 var dir = System.IO.Path.Combine(lanneren.Core.AppPaths.Data, "crosshair", "presets");
                 Directory.CreateDirectory(dir);
-                var dest = System.IO.Path.Combine(dir, row.Id + (custom ? ".png" : "-src.png"));
+                var dest = System.IO.Path.Combine(dir, SnapshotName(row.Id, custom));
                 // The source is already this row's snapshot, so copying it onto itself is skipped.
                 if (string.Equals(System.IO.Path.GetFullPath(src), System.IO.Path.GetFullPath(dest), System.StringComparison.OrdinalIgnoreCase)) return;
                 File.Copy(src, dest, true);
@@ -286,9 +284,15 @@ namespace lanneren.Services
             catch { }
         }
 
-        private static void DropSnapshot(string path)
+        private static string SnapshotName(string id, bool custom) => id + (custom ? ".png" : "-src.png");
+
+        /// <summary>
+        /// Drops the row's own snapshot file only; a path taken over from another row stays.
+        /// </summary>
+        private static void DropSnapshot(string path, string id, bool custom)
         {
             if (string.IsNullOrWhiteSpace(path)) return;
+            if (!string.Equals(System.IO.Path.GetFileName(path), SnapshotName(id, custom), System.StringComparison.OrdinalIgnoreCase)) return;
             try
             {
                 var dir = System.IO.Path.GetFullPath(System.IO.Path.Combine(lanneren.Core.AppPaths.Data, "crosshair", "presets"));
