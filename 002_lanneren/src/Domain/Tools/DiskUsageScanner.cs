@@ -103,7 +103,7 @@ internal static class DiskUsageScanner {
         var fresh = new DiskDir { Name = old.Name, Parent = old.Parent, ModifiedTicks = old.ModifiedTicks };
         ScanTree(fresh, path, exts, new DiskScanProgress(), token);
         // The walk added every file to the table; Replace adds the kept files back when it splices.
-        ForEachFile(fresh, f => { if (f.Ext >= 0 && f.Ext < exts.List.Count) { exts.List[f.Ext].Bytes -= f.Size; exts.List[f.Ext].Count--; } });
+        SubtractExts(fresh, exts.List);
         Summarize(fresh);
         if (fresh.FileCount > KeepAllUpToFiles) {
             Prune(fresh, SmallThreshold);
@@ -419,12 +419,7 @@ internal static class DiskUsageScanner {
             q.FileCount -= files;
             q.DirCount -= dirs;
         }
-        ForEachFile(node, f => {
-            if (f.Ext >= 0 && f.Ext < result.Exts.Count) {
-                result.Exts[f.Ext].Bytes -= f.Size;
-                result.Exts[f.Ext].Count--;
-            }
-        });
+        SubtractExts(node, result.Exts);
         node.Parent = null;
     }
 
@@ -436,7 +431,7 @@ internal static class DiskUsageScanner {
         if (parent == null) return;
         // The extension table is adjusted before the splice is checked, so if old is no longer in
         // its parent, the table changes but the tree does not.
-        ForEachFile(old, f => { if (f.Ext >= 0 && f.Ext < result.Exts.Count) { result.Exts[f.Ext].Bytes -= f.Size; result.Exts[f.Ext].Count--; } });
+        SubtractExts(old, result.Exts);
         ForEachFile(fresh, f => {
             if (f.Ext >= 0 && f.Ext < result.Exts.Count) {
                 result.Exts[f.Ext].Bytes += f.Size;
@@ -456,6 +451,10 @@ internal static class DiskUsageScanner {
         }
         old.Parent = null;
     }
+
+    /// <summary>Takes every file under the node off the extension totals.</summary>
+    private static void SubtractExts(DiskNode node, List<DiskExt> exts) =>
+        ForEachFile(node, f => { if (f.Ext >= 0 && f.Ext < exts.Count) { exts[f.Ext].Bytes -= f.Size; exts[f.Ext].Count--; } });
 
     private static void ForEachFile(DiskNode node, Action<DiskNode> action) {
         if (node is not DiskDir d) { action(node); return; }
