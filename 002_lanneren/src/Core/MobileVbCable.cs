@@ -195,14 +195,13 @@ internal static class MobileVbCable
 
     private static void EnsureSigned(string exe)
     {
-        // Signature validity is checked first; the subject check alone would accept any
-        // certificate naming one of these words.
+        // Signature validity is checked first; the name check alone would accept any
+        // certificate made out to that name.
         if (!VerifyAuthenticode(exe)) throw new InvalidOperationException("sign");
         using var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(exe));
-        var sub = cert.Subject ?? "";
-        // Passes when the subject contains any one of the three words, case-insensitive.
-        if (sub.IndexOf("VB", StringComparison.OrdinalIgnoreCase) < 0
-            && sub.IndexOf("Burel", StringComparison.OrdinalIgnoreCase) < 0
-            && sub.IndexOf("Audio", StringComparison.OrdinalIgnoreCase) < 0) throw new InvalidOperationException("sign");
+        var sub = cert.GetNameInfo(X509NameType.SimpleName, false) ?? "";
+        // Passes only when the signer's common name is VB-Audio's publisher name, case-insensitive.
+        if (!sub.Equals("Vincent Burel", StringComparison.OrdinalIgnoreCase)
+            && !sub.Equals("VB-Audio Software", StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("sign");
     }
 }
