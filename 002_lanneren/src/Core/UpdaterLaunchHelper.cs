@@ -30,7 +30,7 @@ namespace lanneren.Core
                 };
 
                 string url = (await fn.PostRequestAsync(sqlApiUrl, reqData1).ConfigureAwait(false) ?? string.Empty).Trim().Trim('"');
-                if (string.IsNullOrWhiteSpace(url) || url == "0" || !url.StartsWith("http", StringComparison.OrdinalIgnoreCase))
+                if (string.IsNullOrWhiteSpace(url) || url == "0" || !url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                     return false;
 
                 string appDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
