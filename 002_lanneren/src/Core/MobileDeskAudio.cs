@@ -313,7 +313,8 @@ internal static class MobileDeskAudio
         stereo = Array.Empty<float>();
         var inCh = Math.Max(1, fmt.Channels);
         var inRate = Math.Max(1, fmt.SampleRate);
-        var isFloat = fmt.Encoding == WaveFormatEncoding.IeeeFloat;
+        var isFloat = fmt.Encoding == WaveFormatEncoding.IeeeFloat
+            || (fmt as WaveFormatExtensible)?.SubFormat == NAudio.Dmo.AudioMediaSubtypes.MEDIASUBTYPE_IEEE_FLOAT;
         // When the format does not report a bit depth, it defaults to 32 for float and 16
         // otherwise.
         var bits = fmt.BitsPerSample > 0 ? fmt.BitsPerSample : isFloat ? 32 : 16;

@@ -93,4 +93,15 @@ public class MobileMediaGateTests
         }
         finally { server.StopServer(); }
     }
+
+    // Loopback capture hands over its mix in the extensible format with 32-bit float samples.
+    [Fact]
+    public void Desk_audio_reads_extensible_float_loopback_samples_as_floats()
+    {
+        var src = new byte[480 * 2 * 4];
+        for (int i = 0; i < 480 * 2; i++) BitConverter.GetBytes(0.5f).CopyTo(src, i * 4);
+        var args = new object[] { src, src.Length, new NAudio.Wave.WaveFormatExtensible(48000, 32, 2), null };
+        typeof(MobileDeskAudio).GetMethod("ConvertTo48kStereo", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, args);
+        Assert.All((float[])args[3]!, s => Assert.Equal(0.5f, s, 3));
+    }
 }
