@@ -272,10 +272,11 @@ namespace lanneren.Engine
             SetDetectionFlags(settings);
             // The idle scan waits the delay the PRO page saved, not the one the engine was built with.
             idleInterval = settings.DelayIdleMs;
+            // Set before the task starts, so a stop that comes before its body runs is not undone by it.
+            isTaskRunning = true;
             _optimizerTask = Task.Factory.StartNew(() =>
                 {
                     Trace.WriteLine("lanneren lifecycle started");
-                    isTaskRunning = true;
                     ApplyStartupFogBusterFromSavedState();
                     LoadApiData();
                     while (isTaskRunning)

@@ -171,7 +171,7 @@ public class ProSessionEndAndAffinityTests
         finally
         {
             EndRuntime();
-            // The loop sets its running flag as it starts; it is cleared once it has, so the loop ends.
+            // The running flag is set as the loop starts; it is cleared once it is, so the loop ends.
             for (int i = 0; i < 200 && !(bool)Field("isTaskRunning").GetValue(pro)!; i++) await Task.Delay(10);
             Field("isTaskRunning").SetValue(pro, false);
         }
@@ -410,5 +410,38 @@ public class ProSessionEndAndAffinityTests
         Assert.Contains("lnrkeep", skip);
         Assert.Contains("lnrlock", skip);
         Assert.DoesNotContain("lnrtrim", skip);
+    }
+
+    // Holds the scan loop's thread at its first line until the test lets it go.
+    private sealed class HoldTrace(string line, ManualResetEventSlim go) : TraceListener
+    {
+        public override void Write(string message) { }
+        public override void WriteLine(string message) { if (message == line) go.Wait(5000); }
+    }
+
+    [Fact]
+    public async Task A_stop_before_the_scan_loop_body_runs_ends_the_loop()
+    {
+        var pro = Pro();
+        using var go = new ManualResetEventSlim();
+        var hold = new HoldTrace("lanneren lifecycle started", go);
+        Trace.Listeners.Add(hold);
+        ProSessionRuntime.Activate(new ProSettingsSnapshot());
+        try
+        {
+            await Call(pro, "StartOptimizerTask");
+            Field("isTaskRunning").SetValue(pro, false); // what StopOptimizerTask clears
+            go.Set();
+            var loop = (Task)Field("_optimizerTask").GetValue(pro)!;
+            Assert.Same(loop, await Task.WhenAny(loop, Task.Delay(5000)));
+            Assert.True(loop.IsCompletedSuccessfully); // ended without a scan pass (one fails here, with no App)
+        }
+        finally
+        {
+            go.Set();
+            Trace.Listeners.Remove(hold);
+            Field("isTaskRunning").SetValue(pro, false);
+            EndRuntime();
+        }
     }
 }
