@@ -117,17 +117,17 @@ public static class GameCatalogFreshness
         if (value.Length == 0 || value.Equals("0", StringComparison.Ordinal) ||
             value.Equals("No information", StringComparison.OrdinalIgnoreCase) ||
             value.Equals("Brak informacji", StringComparison.OrdinalIgnoreCase)) return false;
-        // Invariant culture is tried before the current culture. AssumeUniversal makes input
-        // without an offset count as UTC instead of local time.
-        if (DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out when) ||
-            DateTimeOffset.TryParse(value, CultureInfo.CurrentCulture, DateTimeStyles.AssumeUniversal, out when)) return true;
-        // The fixed formats cover year-first and day-first dotted dates that the general parse may
-        // reject, e.g. "31.12.2023".
+        // The fixed formats cover year-first and day-first dotted dates, e.g. "31.12.2023". They come
+        // first, because the general parse reads a dotted date such as "05.03.2024" month-first.
         foreach (var format in new[] { "yyyy-MM-dd HH:mm:ss", "yyyy-MM-dd HH:mm", "yyyy-MM-dd", "dd.MM.yyyy HH:mm:ss", "dd.MM.yyyy" })
         {
             if (DateTimeOffset.TryParseExact(value, format, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out when) ||
                 DateTimeOffset.TryParseExact(value, format, CultureInfo.CurrentCulture, DateTimeStyles.AssumeUniversal, out when)) return true;
         }
+        // Invariant culture is tried before the current culture. AssumeUniversal makes input
+        // without an offset count as UTC instead of local time.
+        if (DateTimeOffset.TryParse(value, CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out when) ||
+            DateTimeOffset.TryParse(value, CultureInfo.CurrentCulture, DateTimeStyles.AssumeUniversal, out when)) return true;
         // Values in this range are read as Unix seconds, so a bare number such as 1700000000
         // becomes a UTC date, while short counts like 0 or 2024 never do.
         if (long.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var seconds) && seconds is > 1000000000L and < 4000000000L)
