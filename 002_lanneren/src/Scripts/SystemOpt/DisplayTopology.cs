@@ -77,8 +77,8 @@ internal static partial class DisplayTopology
 
     /// <summary>
     /// One desktop screen = one active source: GDI name + rect in virtual-desktop
-    /// space + every target driven by that source. The rect size accounts for 90/270
-    /// target rotation so layout math sees the visual rect.
+    /// space + every target driven by that source. The rect size is the source mode's,
+    /// which already accounts for 90/270 target rotation, so layout math sees the visual rect.
     /// </summary>
     internal sealed record Screen(string Gdi, int X, int Y, int Width, int Height, IReadOnlyList<DisplayMonitors.TargetRef> Targets)
     {
@@ -103,13 +103,9 @@ internal static partial class DisplayTopology
             string gdi = SourceName(first.sourceInfo.adapterId, first.sourceInfo.id) ?? "";
             var targets = srcGroup.Select(p => new DisplayMonitors.TargetRef(p.targetInfo.adapterId.LowPart,
                 p.targetInfo.adapterId.HighPart, p.targetInfo.id)).ToList();
-            // Only the first target's rotation is used; cloned targets of one source are assumed
-            // to share it.
-            bool swap = first.targetInfo.rotation == DISPLAYCONFIG_ROTATION_ROTATE90 ||
-                        first.targetInfo.rotation == DISPLAYCONFIG_ROTATION_ROTATE270;
-            // m0/m1 are the source width/height in the source-mode layout.
+            // m0/m1 are the source width/height in the source-mode layout, which for a 90/270
+            // rotated target is already the rotated desktop size.
             int w = (int)mode.m0, h = (int)mode.m1;
-            if (swap) (w, h) = (h, w);
             screens.Add(new Screen(gdi, mode.SourceX, mode.SourceY, w, h, targets));
         }
         return screens;
