@@ -489,11 +489,11 @@ public sealed partial class AboutV: UserControl, System.ComponentModel.INotifyPr
         // finished.
         _lastSensorRefreshTick = Environment.TickCount64;
 
-        // Up to six attempts, 350 ms apart, so about 2.1 s of delay in the worst case. An empty
-        // combo is waited on before any hardware reopen.
+        // Up to six attempts, 350 ms apart, so about 2.1 s of delay in the worst case. A combo
+        // not built yet is waited on before any hardware reopen.
         for (var attempt = 1; attempt <= 6; attempt++)
         {
-            if (CpuTempSourceSensorCombo != null && CpuTempSourceSensorCombo.Items.Count == 0)
+            if (CpuTempSourceSensorCombo == null)
             {
                 await Task.Delay(350);
                 continue;
