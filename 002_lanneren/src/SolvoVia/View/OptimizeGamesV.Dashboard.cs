@@ -173,12 +173,14 @@ namespace lanneren.SolvoVia.View
         }
 
         /// <summary>
-        /// Opens the detail page for one game. A new call cancels the one before it through
-        /// _cancellationTokenSource, so only the latest selection finishes its UI updates.
-        /// Selecting the game already shown returns early.
+        /// Opens the detail page for one game. A new call for another game cancels the one before
+        /// it through _cancellationTokenSource, so only the latest selection finishes its UI
+        /// updates. Selecting the game already shown or loading returns early.
         /// </summary>
         private async Task LaunchPath(string name, string id, string exe, string imgurl, string func, string pathneed, string pathneed_steam, string cfg_counter_versions)
         {
+            if (beforeid == id)
+                return;
             // The old source is cancelled but never disposed. Only the token checks below stop the
             // earlier call, and steps that were already queued on the dispatcher still run.
             _cancellationTokenSource?.Cancel();
@@ -187,11 +189,6 @@ namespace lanneren.SolvoVia.View
             try
             {
                 token.ThrowIfCancellationRequested();
-                if (beforeid == id)
-                {
-                    return;
-                }
-
                 beforeid = id;
                 await Dispatcher.InvokeAsync(delegate
                 {
