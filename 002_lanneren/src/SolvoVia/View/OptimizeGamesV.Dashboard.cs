@@ -271,9 +271,8 @@ namespace lanneren.SolvoVia.View
                             extraAddonBtn.Opacity = 1;
                         }
                     }
-                    // These feature flags are reset both here and after funcinfo is parsed. In the
-                    // code shown, nothing sets them in between, so the startcommands and
-                    // gamemods_bool branches further down see false.
+                    // These feature flags are reset here and again after funcinfo is parsed, where
+                    // startcommands and gamemods_bool are then set from its entries.
                     gamemods_bool = false;
                     addonoptions_monitor = false;
                     closesteamvr = false;
@@ -369,10 +368,10 @@ namespace lanneren.SolvoVia.View
                 });
                 // func is a list of feature names separated by semicolons.
                 funcinfo = func.Split(';');
-                gamemods_bool = false;
+                gamemods_bool = funcinfo.Contains("mods");
                 addonoptions_monitor = false;
                 closesteamvr = false;
-                startcommands = false;
+                startcommands = funcinfo.Contains("startupcommands");
                 lodbias = false;
                 cs2func = false;
                 await Dispatcher.InvokeAsync(delegate
