@@ -52,10 +52,9 @@ namespace lanneren.SolvoVia.View
 
             progressWindow.Show();
 
-            var gamepath = await new optimizeGames().InstallFivemDataGetPath();
-
             try
             {
+                var gamepath = await new optimizeGames().InstallFivemDataGetPath();
                 
                 string cachePath = Path.Combine(gamepath, "cache");
                 string serverCachePath = Path.Combine(gamepath, "server-cache");
