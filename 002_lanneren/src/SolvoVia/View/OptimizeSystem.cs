@@ -27,9 +27,9 @@ public partial class OptimizeSystem : global::System.Windows.Controls.UserContro
             // while it works.
             optimizePRO optpro = new optimizePRO();
             if (TurnONorOFF)
-                await global::System.Threading.Tasks.Task.Run<string>(() => optpro.OptimizeGameModeOFF());
-            else
                 await global::System.Threading.Tasks.Task.Run<string>(() => optpro.OptimizeGameModeON());
+            else
+                await global::System.Threading.Tasks.Task.Run<string>(() => optpro.OptimizeGameModeOFF());
             this.Dispatcher.Invoke(() => this.GameModeChanged());
         }
     }
