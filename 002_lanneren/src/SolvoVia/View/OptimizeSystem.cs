@@ -45,9 +45,9 @@ public partial class OptimizeSystem : global::System.Windows.Controls.UserContro
             // Unlike the game mode toggle, the transfer-limit edit is not awaited or offloaded, so
             // it runs on the calling thread and this method completes synchronously.
             if (TurnONorOFF)
-                new optimizePRO().RedEdit_TransferLimit("disable");
-            else
                 new optimizePRO().RedEdit_TransferLimit("enable");
+            else
+                new optimizePRO().RedEdit_TransferLimit("disable");
             this.Dispatcher.Invoke(() => this.TransferInternetChanged());
         }
     }
