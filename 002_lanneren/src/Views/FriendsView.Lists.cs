@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
 namespace lanneren.Views
@@ -384,8 +385,10 @@ namespace lanneren.Views
             var target = (AddBox.Text ?? "").Trim();
             if (target.Length == 0) return;
             FriendsResult r;
-            // A code is one unambiguous token (no spaces); a nick may contain spaces.
-            if (target.Contains(' '))
+            // A code holds a "/f/" link or is two groups of 4 letters or digits, optionally "sw"-prefixed
+            // and split by a space or hyphen; anything else is a nick.
+            if (!target.Contains("/f/", StringComparison.OrdinalIgnoreCase)
+                && !Regex.IsMatch(target, "^(sw[\\s-]?)?[a-z0-9]{4}[\\s-]?[a-z0-9]{4}$", RegexOptions.IgnoreCase))
             {
                 r = await RunAsync("friends_add", null, new Dictionary<string, string> { ["nick"] = target },
                     L("friends_invite_sent", "Zaproszenie wysłane."));
