@@ -278,7 +278,7 @@ public sealed partial class FriendsView : UserControl
         if (pick is null) return;
         string? text = null;
         for (var i = 0; i < texts.Length; i++)
-            if (string.Equals(texts[i], pick, StringComparison.Ordinal)) { text = greetings[i].Text; break; }
+            if (string.Equals(texts[i], pick, StringComparison.Ordinal)) { text = texts[i]; break; }
         // A pick that matches no shown text sends nothing.
         if (text is null) return;
         await SendGreetingAsync(CrewManager.GreetingMessage(text));
