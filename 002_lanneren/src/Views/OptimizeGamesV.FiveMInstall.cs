@@ -147,9 +147,16 @@ public sealed partial class OptimizeGamesV : UserControl
             // Needs a selected game because the border list is refreshed for it after the install
             // succeeds.
             if (_selected == null) return;
-            var installedFile = await InstallFivemFileAsync(url, filename, false);
-            if (installedFile && _selected != null)
-                await _games.ListCfgFilesBorders(_selected);
+            try
+            {
+                var installedFile = await InstallFivemFileAsync(url, filename, false);
+                if (installedFile && _selected != null)
+                    await _games.ListCfgFilesBorders(_selected);
+            }
+            catch (Exception ex)
+            {
+                NotificationWindow.Show(ex.Message, NotificationWindowTypes.red);
+            }
         };
         actionsPanel.Children.Add(remove);
         actionsPanel.Children.Add(install);

@@ -196,8 +196,15 @@ private async void LoadFiveMFunctionAsync()
 
 private async void UpdateCitizenFromCurrentUrl()
 {
-    if (await InstallFivemFileAsync(_currentCitizenUrl, "", true))
-        await LoadFiveMAsync();
+    try
+    {
+        if (await InstallFivemFileAsync(_currentCitizenUrl, "", true))
+            await LoadFiveMAsync();
+    }
+    catch (Exception ex)
+    {
+        NotificationWindow.Show(ex.Message, NotificationWindowTypes.red);
+    }
 }
 
 private async Task LoadCustomInstallFolderAsync()

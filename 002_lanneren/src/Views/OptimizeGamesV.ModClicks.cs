@@ -80,10 +80,17 @@ namespace lanneren.Views
 
         private async void fivem_install_game_mod_mod_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e, string url, string filename, Button install, Button remove)
         {
-            if (await InstallFivemFileAsync(url, filename, false))
+            try
             {
-                install.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
-                remove.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
+                if (await InstallFivemFileAsync(url, filename, false))
+                {
+                    install.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
+                    remove.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
+                }
+            }
+            catch (Exception ex)
+            {
+                NotificationWindow.Show(ex.Message, NotificationWindowTypes.red);
             }
         }
 
