@@ -11,9 +11,9 @@ namespace lanneren.Views;
 
 public sealed partial class OptimizeGpuV : UserControl
 {
-    private async void Guide_Click(object s, RoutedEventArgs a)
+    private void Guide_Click(object s, RoutedEventArgs a)
     {
-        await DeleteProfileAsync();
+        Guide("read");
     }
 
     private async void Enable_Click(object s, RoutedEventArgs e)
