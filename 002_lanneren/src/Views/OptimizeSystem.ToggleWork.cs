@@ -66,9 +66,10 @@ namespace lanneren.Views
             if (_toggleApplyBusy.Contains(control))
                 return;
 
-            // IsOn is read here on the UI thread; the background task must use this captured
-            // value, not the control.
+            // IsOn and Name are read here on the UI thread; the background task must use these
+            // captured values, not the control.
             bool on = control.IsOn;
+            string name = control.Name;
             string tag = $"SYS-TOGGLE {control.Name} on={on}";
             CrashProbe.Line(tag + " start");
             _toggleApplyBusy.Add(control);
@@ -88,13 +89,13 @@ namespace lanneren.Views
                 {
                     error = ex;
                     CrashProbe.Line(tag + " work fail: " + ex.GetType().Name + " | " + ex.Message);
-                    CrashProbe.Fail("OptimizeSystem " + control.Name, ex);
+                    CrashProbe.Fail("OptimizeSystem " + name, ex);
                 }
 
                 // RecForToggle only compares references, so calling it off the UI thread does not
                 // touch control properties.
                 var rec = RecForToggle(control);
-                App.ActivateWindow();
+                App.Dispatcher?.TryEnqueue(App.ActivateWindow);
                 App.Dispatcher?.TryEnqueue(() =>
                 {
                     // Everything from here runs on the UI thread. The busy entry is removed first
