@@ -23,6 +23,8 @@ public sealed partial class SensorTreeRow : UserControl {
         InitializeComponent();
         // Desprindere la demontare, ca abonamentul nodului să nu țină rândul în viață.
         Unloaded += (_, _) => Detach(Node);
+        // La remontare (schimbarea filei, reciclarea listei) abonamentul revine, iar rândul preia ce s-a schimbat între timp.
+        Loaded += (_, _) => { Detach(Node); Attach(Node); BindNode(); };
     }
 
     private static void OnNodeChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) {
