@@ -1565,9 +1565,16 @@ namespace lanneren.Engine
 
                 foreach (var proc in processes)
                 {
-                    if (!proc.HasExited)
+                    // Protected processes (Idle, System) deny the exit query; they are skipped.
+                    try
                     {
-                        processNames.Add(proc.ProcessName);
+                        if (!proc.HasExited)
+                        {
+                            processNames.Add(proc.ProcessName);
+                        }
+                    }
+                    catch
+                    {
                     }
                 }
 
