@@ -34,9 +34,9 @@ namespace lanneren.SolvoVia.View
                 {
                     optimizePRO optpro = new optimizePRO();
                     // The switch reads as checked when the current state reported by "check"
-                    // equals the value the "disable" call returns; anything else reads as
-                    // unchecked.
-                    if (optpro.RedEdit_GameMode("check") == optpro.RedEdit_GameMode("disable"))
+                    // equals "disabled", the answer a "disable" call leaves; anything else reads
+                    // as unchecked. Only "check" is called, so a refresh writes nothing.
+                    if (optpro.RedEdit_GameMode("check") == "disabled")
                     {
                         // Update UI on main thread
                         Dispatcher.Invoke(() =>
@@ -165,8 +165,8 @@ namespace lanneren.SolvoVia.View
                 await Task.Run(async () =>
                 {
                     optimizePRO optpro = new optimizePRO();
-                    // Checked means the reported state equals what the "disable" call returns.
-                    if (optpro.RedEdit_GameDVR("check") == optpro.RedEdit_GameDVR("disable"))
+                    // Checked means the reported state is "disabled", what the "disable" call answers.
+                    if (optpro.RedEdit_GameDVR("check") == "disabled")
                     {
                         // Update UI on main thread
                         Dispatcher.Invoke(() =>
@@ -202,8 +202,8 @@ namespace lanneren.SolvoVia.View
                 await Task.Run(async () =>
                 {
                     optimizePRO optpro = new optimizePRO();
-                    // Checked means the reported state equals what the "disable" call returns.
-                    if (optpro.RedEdit_FastStartup("check") == optpro.RedEdit_FastStartup("disable"))
+                    // Checked means the reported state is "disabled", what the "disable" call answers.
+                    if (optpro.RedEdit_FastStartup("check") == "disabled")
                     {
                         // Update UI on main thread
                         Dispatcher.Invoke(() =>
@@ -277,8 +277,8 @@ namespace lanneren.SolvoVia.View
                 await Task.Run(async () =>
                 {
                     optimizePRO optpro = new optimizePRO();
-                    // Checked means the reported state equals what the "disable" call returns.
-                    if (optpro.Regedit_AutomaticDrivers("check") == optpro.Regedit_AutomaticDrivers("disable"))
+                    // Checked means the reported state is "disabled", what the "disable" call answers.
+                    if (optpro.Regedit_AutomaticDrivers("check") == "disabled")
                     {
                         // Update UI on main thread
                         Dispatcher.Invoke(() =>
@@ -339,9 +339,9 @@ namespace lanneren.SolvoVia.View
                 await Task.Run(async () =>
                 {
                     optimizePRO optpro = new optimizePRO();
-                    // Unlike the other switches, this one compares against the "enable" result, so
-                    // checked means the reported state equals what "enable" returns.
-                    if (optpro.Regedit_LowerRamUsage("check") == optpro.Regedit_LowerRamUsage("enable"))
+                    // Unlike the other switches, this one compares against the "enable" answer, so
+                    // checked means the reported state is "enabled".
+                    if (optpro.Regedit_LowerRamUsage("check") == "enabled")
                     {
                         // Update UI on main thread
                         Dispatcher.Invoke(() =>
@@ -490,9 +490,9 @@ namespace lanneren.SolvoVia.View
                 await Task.Run(async () =>
                 {
                     optimizePRO optpro = new optimizePRO();
-                    // Checked means the reported power limit state equals what the "disable" call
-                    // returns.
-                    if (optpro.RedEdit_PowerLimit("check") == optpro.RedEdit_PowerLimit("disable"))
+                    // Checked means the reported power limit state is "disabled", what the
+                    // "disable" call answers.
+                    if (optpro.RedEdit_PowerLimit("check") == "disabled")
                     {
                         // Update UI on main thread
                         Dispatcher.Invoke(() =>
@@ -565,8 +565,8 @@ namespace lanneren.SolvoVia.View
                 await Task.Run(async () =>
                 {
                     optimizePRO optpro = new optimizePRO();
-                    // Checked means the reported state equals what the "disable" call returns.
-                    if (optpro.RedEdit_GameMode("check") == optpro.RedEdit_GameMode("disable"))
+                    // Checked means the reported state is "disabled", what the "disable" call answers.
+                    if (optpro.RedEdit_GameMode("check") == "disabled")
                     {
                         // Update UI on main thread
                         Dispatcher.Invoke(() =>
