@@ -236,8 +236,7 @@ public sealed partial class OptimizeSystem : UserControl
                 ? "выключить планирование GPU; риск: возврат привычного планирования GPU"
                 : "включить аппаратное планирование графической памяти; риск: GPU 10 серии на Windows 10 может вызвать проблемы стабильности, компьютер может перезагрузиться");
 
-            // This tile always shows "enable" advice, whatever the checked state.
-            SetRecText(Rec_GameDVR, true, "ограничить тропинг (вендоринг) одобренного режима игры");
+            SetRecText(Rec_GameDVR, dvr, "ограничить тропинг (вендоринг) одобренного режима игры");
 
             SetRecText(Rec_UsbSuspend, usb, usb
                 ? "отменить отключение выборочной приостановки USB ESS; риск: возврат энергосберегающего поведения USB, которое некоторые мыши/гарнитуры проверили"
