@@ -46,10 +46,17 @@ public sealed partial class OptimizeGamesV : UserControl
         };
         remove.Click += (_, _) =>
         {
-            var modsPath = optimizeGames.GetModPath();
-            var filePath = ResolvePathInModsFolder(modsPath, filename);
-            if (filePath != null && File.Exists(filePath)) File.Delete(filePath);
-            Choose_Citizen_SelectionChanged(this, EventArgs.Empty);
+            try
+            {
+                var modsPath = optimizeGames.GetModPath();
+                var filePath = ResolvePathInModsFolder(modsPath, filename);
+                if (filePath != null && File.Exists(filePath)) File.Delete(filePath);
+                Choose_Citizen_SelectionChanged(this, EventArgs.Empty);
+            }
+            catch (Exception ex)
+            {
+                NotificationWindow.Show(ex.Message, NotificationWindowTypes.red);
+            }
         };
         mainPanel.Children.Add(remove);
         return mainPanel;
