@@ -145,9 +145,16 @@ public sealed partial class OptimizeGamesV : UserControl
         };
         remove.Click += async (_, _) =>
         {
-            var removed = await RemoveFivemModWithProgressAsync(filename);
-            if (removed)
-                Choose_Citizen_SelectionChanged(this, EventArgs.Empty);
+            try
+            {
+                var removed = await RemoveFivemModWithProgressAsync(filename);
+                if (removed)
+                    Choose_Citizen_SelectionChanged(this, EventArgs.Empty);
+            }
+            catch (Exception ex)
+            {
+                NotificationWindow.Show(ex.Message, NotificationWindowTypes.red);
+            }
         };
         install.Click += async (_, _) =>
         {

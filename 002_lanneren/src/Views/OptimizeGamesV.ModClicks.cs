@@ -44,37 +44,51 @@ namespace lanneren.Views
 
         private async void fivem_citizen_delete_installed_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e, string filename, StackPanel mainPanel)
         {
-            if (await RemoveFivemModWithProgressAsync(filename))
+            try
             {
-                mainPanel.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
-                // The header stays only while at least one installed entry is still visible;
-                // removed entries are collapsed, not deleted from the panel.
-                bool any = Citizen_list_installed?.Children.OfType<FrameworkElement>().Any(el => el.Visibility == Microsoft.UI.Xaml.Visibility.Visible) == true;
-                if (!any) SetVis(Fivem_citizen_currently_installed, false);
+                if (await RemoveFivemModWithProgressAsync(filename))
+                {
+                    mainPanel.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
+                    // The header stays only while at least one installed entry is still visible;
+                    // removed entries are collapsed, not deleted from the panel.
+                    bool any = Citizen_list_installed?.Children.OfType<FrameworkElement>().Any(el => el.Visibility == Microsoft.UI.Xaml.Visibility.Visible) == true;
+                    if (!any) SetVis(Fivem_citizen_currently_installed, false);
+                }
+            }
+            catch (Exception ex)
+            {
+                NotificationWindow.Show(ex.Message, NotificationWindowTypes.red);
             }
         }
 
         private async void fivem_delete_installed_Click(object sender, Microsoft.UI.Xaml.RoutedEventArgs e, string filename, Button remove, bool unknown, string url, Button install, Grid grid)
         {
-            if (await RemoveFivemModWithProgressAsync(filename))
+            try
             {
-                remove.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
-                // Known mods with a download URL can be reinstalled, so the install button
-                // returns; otherwise the whole row is hidden.
-                if (!unknown && !string.IsNullOrWhiteSpace(url))
+                if (await RemoveFivemModWithProgressAsync(filename))
                 {
-                    install.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
-                }
-                else
-                {
-                    grid.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
-                    // The unknown-mods label hides once its list has no visible rows left.
-                    if (unknown && Mod_list_fivem_unknown != null)
+                    remove.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
+                    // Known mods with a download URL can be reinstalled, so the install button
+                    // returns; otherwise the whole row is hidden.
+                    if (!unknown && !string.IsNullOrWhiteSpace(url))
                     {
-                        bool any = Mod_list_fivem_unknown.Children.OfType<FrameworkElement>().Any(el => el.Visibility == Microsoft.UI.Xaml.Visibility.Visible);
-                        if (!any) SetVis(Unknown_text_fivem, false);
+                        install.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
+                    }
+                    else
+                    {
+                        grid.Visibility = Microsoft.UI.Xaml.Visibility.Collapsed;
+                        // The unknown-mods label hides once its list has no visible rows left.
+                        if (unknown && Mod_list_fivem_unknown != null)
+                        {
+                            bool any = Mod_list_fivem_unknown.Children.OfType<FrameworkElement>().Any(el => el.Visibility == Microsoft.UI.Xaml.Visibility.Visible);
+                            if (!any) SetVis(Unknown_text_fivem, false);
+                        }
                     }
                 }
+            }
+            catch (Exception ex)
+            {
+                NotificationWindow.Show(ex.Message, NotificationWindowTypes.red);
             }
         }
 
