@@ -211,6 +211,7 @@ namespace lanneren.Views
                 if (lg != null && lg.isgamebackup == true)
                 {
                     AppCurrent.IsBackupForTheseGame = true;
+                    toggleState = true;
                     _ = DispatcherQueue.TryEnqueue(() =>
                     {
                         if (toggleSwitch != null) toggleSwitch.IsOn = true;
@@ -222,8 +223,9 @@ namespace lanneren.Views
 
             await completionSource.Task;
 
-            // As the last step, the switch is set to the state captured at the start. This runs
-            // after the background step has queued its own update.
+            // As the last step, the switch is set to the state captured at the start, or on when
+            // the game has a stored backup. This runs after the background step has queued its own
+            // update.
             await ThreadHelper.RunOnUIAsync(async () =>
             {
                 if (toggleSwitch != null)
