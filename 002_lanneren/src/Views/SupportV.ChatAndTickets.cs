@@ -307,13 +307,18 @@ public sealed partial class SupportV : UserControl
         }
         finally
         {
-            HideThinking();
-            _activeBubble = null;
-            _chatCts = null;
-            _chatStream = null;
-            SetComposerBusy(false, "support_chat_online");
-            // The day's limit line follows the message just spent (a spent limit gives no reply, only this line says why).
-            _ = RefreshStatusAsync();
+            // Only the request still in flight cleans up: once a new chat sent another message, the
+            // thinking row, the composer lock and the token belong to that newer request.
+            if (_chatCts == token)
+            {
+                HideThinking();
+                _activeBubble = null;
+                _chatCts = null;
+                _chatStream = null;
+                SetComposerBusy(false, "support_chat_online");
+                // The day's limit line follows the message just spent (a spent limit gives no reply, only this line says why).
+                _ = RefreshStatusAsync();
+            }
         }
     }
 
@@ -498,7 +503,8 @@ public sealed partial class SupportV : UserControl
     private async void NewChat_Click(object sender, RoutedEventArgs e)
     {
         // Cancelling stops both the pending request and the delayed handoff. The in-flight
-        // SendChatTextAsync still runs its finally block.
+        // SendChatTextAsync still runs its finally block, which cleans up only while no newer
+        // message has been sent.
         _chatCts?.Cancel();
         _chatStream = null;
         _activeBubble = null;
