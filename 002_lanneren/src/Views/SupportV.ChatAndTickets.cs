@@ -304,6 +304,14 @@ public sealed partial class SupportV : UserControl
         catch (Exception ex)
         {
             Logger.Error(ex);
+            // A failed request answers like an empty reply: the error line fills the turn and shows as the
+            // assistant's bubble. A request that a new chat cancelled or replaced shows nothing.
+            if (_chatCts == token && !token.IsCancellationRequested)
+            {
+                _history[^1] = _history[^1] with { Eden = LangExtension.Get("support_chat_error") };
+                ChatLog?.Children.Add(Bubble(_history[^1].Eden, false, true));
+                ScrollChat();
+            }
         }
         finally
         {
