@@ -326,7 +326,10 @@ namespace lanneren.Views
             progress.Activate();
             progress.Show("SystemFiles");
 
-            string systemSfcDism = await Task.Run(() => new FixOptimizePC().SystemFilesOptimize());
+            string systemSfcDism;
+            // A repair that throws still releases the wizard lock, so later optimizations can start.
+            try { systemSfcDism = await Task.Run(() => new FixOptimizePC().SystemFilesOptimize()); }
+            catch { hold.Dispose(); throw; }
             await Task.Delay(1000);
 
             progress.Complete();
