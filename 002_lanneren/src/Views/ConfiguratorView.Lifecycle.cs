@@ -128,6 +128,8 @@ public sealed partial class ConfiguratorView : UserControl
         var d = await Task.Run(ConfigDiagnosis.Run);
         _diag = d;
         _diagBusy = false;
+        // Refresh only switches the panels, so the start panel is rebuilt here to show the new diagnosis.
+        BuildStart();
         Refresh();
     }
 
