@@ -145,8 +145,9 @@ namespace lanneren.Views {
                 if (_fullscreen) { _fullscreen = false; PaintChrome(); RaiseFull(); }
             }
             ReleaseLock(tab);
-            RetireView(tab);
-            WebView2 view = null;
+            // The page's view moves with the tab (not retired), so the target hosts and wires it.
+            var view = tab.View;
+            if (view != null) _host.Children.Remove(view);
             _tabs.RemoveAt(i);
             _strip.Children.Remove(tab.Chip);
             // Prosby o uprawnienia: tu odpowiada kontrolka, wiec leca do okna-celu
