@@ -348,6 +348,7 @@ namespace lanneren.Views {
             // into it. For example, with 2 pinned tabs, a pinned tab goes to index 0 or 1, and an
             // unpinned one goes to index 2 or later.
             target = tab.Pinned ? System.Math.Min(target, pinned - 1) : System.Math.Max(target, pinned);
+            var shown = Active();
             // Bubbles the tab one slot at a time, swapping the list entry and its chip together,
             // so _tabs and _strip.Children stay in the same order.
             while (target != at) {
@@ -359,8 +360,8 @@ namespace lanneren.Views {
                 _tabs[at + step] = tab;
                 at += step;
             }
-            // The dragged tab is the active one, so its final index becomes _active.
-            _active = at;
+            // The shown tab (the dragged one or another that the bubbling moved) keeps _active.
+            _active = _tabs.IndexOf(shown);
         }
 
         private void Detach(Tab tab, int screenX, int screenY, bool intoOther = true, OverlayWebCard forced = null) {
