@@ -304,7 +304,8 @@ public sealed partial class OverlayWebCard : UserControl
         {
             if (!OverlayWebPrefs.FastDownload) return;
             var url = e.DownloadOperation.Uri;
-            if (!url.StartsWith("http", StringComparison.OrdinalIgnoreCase)) return;
+            // An address whose fast transfer failed before is the engine's this time.
+            if (!url.StartsWith("http", StringComparison.OrdinalIgnoreCase) || _fastSkip.Remove(url)) return;
             var path = e.ResultFilePath;
             // An unknown size becomes -1 before it is handed to the fast path.
             long total = e.DownloadOperation.TotalBytesToReceive is { } size ? size : -1;
@@ -316,7 +317,7 @@ public sealed partial class OverlayWebCard : UserControl
             e.Cancel = true;
             // Not awaited, so the deferral completes without waiting for the transfer. RunFast
             // counts itself in the download badge.
-            _ = RunFast(request, path, total);
+            _ = RunFast(core, request, path, total);
         }
         catch { }
         finally
@@ -327,7 +328,7 @@ public sealed partial class OverlayWebCard : UserControl
         }
     }
 
-    private async Task RunFast(OverlayWebFastDownload.Request request, string path, long total)
+    private async Task RunFast(CoreWebView2 core, OverlayWebFastDownload.Request request, string path, long total)
     {
         _activeDownloads++;
         PaintDownloads();
@@ -335,7 +336,13 @@ public sealed partial class OverlayWebCard : UserControl
         {
             await OverlayWebFastDownload.DownloadAsync(request, path, total, _ => { }, CancellationToken.None);
         }
-        catch { }
+        catch
+        {
+            // A failed transfer goes back to the engine: the address is marked so that the
+            // engine's next download-starting event keeps it, then the engine fetches it again.
+            _fastSkip.Add(request.Url);
+            try { core.Navigate(request.Url); } catch { }
+        }
         finally
         {
             // Runs on success and on failure, so a fast download never stays in the count.

@@ -156,7 +156,7 @@ public sealed partial class OverlayWebCard : UserControl
             long engine = op.TotalBytesToReceive is var n && n > 0 ? n : -1;
             // With the fast download switch on, unknown sizes (-1) are probed too, since the server
             // may report a length the engine lacked; known sizes under 8 MB skip the probe.
-            if (OverlayWebPrefs.FastDownload && (engine < 0 || engine >= FastMin))
+            if (OverlayWebPrefs.FastDownload && !_fastSkip.Remove(op.Uri) && (engine < 0 || engine >= FastMin))
             {
                 req = new OverlayWebFastDownload.Request(op.Uri, null, core.Settings.UserAgent, core.Source);
                 size = await OverlayWebFastDownload.ProbeAsync(req, CancellationToken.None);
@@ -192,6 +192,6 @@ public sealed partial class OverlayWebCard : UserControl
         {
             CrashProbe.Line("OverlayWeb: przyspieszone pobieranie - ciasteczka: " + x.Message);
         }
-        RunFast(req!, path, size);
+        RunFast(core, req!, path, size);
     }
 }
