@@ -73,8 +73,9 @@ namespace lanneren.Views
             this.Loaded += AboutV_Loaded;
             this.RegisterPropertyChangedCallback(UIElement.VisibilityProperty, OnAboutVisibilityChanged);
             // Expand and collapse on any node raise this static event, so the flat list is rebuilt
-            // on the UI thread to match the new tree shape.
-            HardwareMonitorNode.TreeLayoutChanged += () => DispatcherQueue.TryEnqueue(RebuildFlatSensorRows);
+            // on the UI thread to match the new tree shape. Unloaded detaches it, Loaded attaches it
+            // again, so a page that left the tree is not kept alive by it.
+            HardwareMonitorNode.TreeLayoutChanged += OnTreeLayoutChanged;
             // Unsubscribe before subscribing so a second construction or a reload cannot attach
             // the same handler twice to the static tray events.
             TrayIdleService.IdleEntered -= OnTrayIdleEntered;
@@ -146,7 +147,10 @@ namespace lanneren.Views
         {
             TrayIdleService.IdleEntered -= OnTrayIdleEntered;
             TrayIdleService.IdleLeft -= OnTrayIdleLeft;
+            HardwareMonitorNode.TreeLayoutChanged -= OnTreeLayoutChanged;
         }
+
+        private void OnTreeLayoutChanged() => DispatcherQueue.TryEnqueue(RebuildFlatSensorRows);
 
         private void OnTrayIdleEntered() => DispatcherQueue.TryEnqueue(PauseLiveForLeave);
 
@@ -157,6 +161,8 @@ namespace lanneren.Views
 
         private void AboutV_Loaded(object sender, RoutedEventArgs e)
         {
+            HardwareMonitorNode.TreeLayoutChanged -= OnTreeLayoutChanged;
+            HardwareMonitorNode.TreeLayoutChanged += OnTreeLayoutChanged;
             InitCpuTempSourceUi();
             InitRefreshIntervalUi();
             BlurAcrylicRefreshHelper.ScheduleStartupRefresh(this);
