@@ -200,7 +200,7 @@ namespace lanneren.Shell {
             } catch { }
         }
         private void AssertNavWidthOrThrow() {
-            if (!AppShellSearchLogic.IsBelowMinAssumption(_navViewportWidth, MIN_SIDEWIDTH)) throw new InvalidOperationException(
+            if (AppShellSearchLogic.IsBelowMinAssumption(_navViewportWidth, MIN_SIDEWIDTH)) throw new InvalidOperationException(
                 $"INVARIANT: _navViewportWidth was {_navViewportWidth}, expected > {MIN_SIDEWIDTH}. " +
                 $"Do not gut NavViewport_SizeChanged's post-capture guards.");
         }
